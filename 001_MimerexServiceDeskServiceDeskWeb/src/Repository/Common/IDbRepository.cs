@@ -1,0 +1,15 @@
+using Mimerex.API.Common.Model.Database;
+
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common
+{
+    /// <summary>
+    /// Reads the single database descriptor record.
+    /// </summary>
+    public interface IDbRepository
+    {
+        /// <summary>
+        /// Takes no key, so there is only one record to return.
+        /// </summary>
+        tDb Get();
+    }
+}

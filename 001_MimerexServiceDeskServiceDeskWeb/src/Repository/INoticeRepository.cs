@@ -1,0 +1,7 @@
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository
+{
+    public interface INoticeRepository
+    {
+        int GetNoticeObjectId(int noticeId);
+    }
+}

@@ -1,0 +1,10 @@
+using Mimerex.API.Common.Model.Database;
+using Dapper;
+
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository
+{
+    public interface IPropertyRepository
+    {
+        tblProperty GetById(int propertyId);
+    }
+}

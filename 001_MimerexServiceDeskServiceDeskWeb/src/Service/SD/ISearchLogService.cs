@@ -1,0 +1,15 @@
+using Mimerex.API.Common.Model.Database;
+
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD
+{
+    /// <summary>
+    /// Writes one search log record.
+    /// </summary>
+    public interface ISearchLogService
+    {
+        /// <summary>
+        /// Creates record in SearchLog table
+        /// </summary>
+        void Create(SearchLog searchLogModel);
+    }
+}
