@@ -15,10 +15,11 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Metadata;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD;
 using Dapper;
-using Resources = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {
+    using Resources = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
+
     [TicketConditionalDisplay]
     public class TicketDetailsModel : tHdTicket
     {

@@ -5,7 +5,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System;
 using System.Web.Mvc;
-using Resources = Mimerex.ServiceDesk.Globalization.GlobalResources.Resources;
+using Resources = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using System.Web.Script.Serialization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
 using MvcMobile.UI.Mvc;
