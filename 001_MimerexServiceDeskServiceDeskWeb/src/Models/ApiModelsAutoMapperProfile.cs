@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SD.RequestParticipants;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

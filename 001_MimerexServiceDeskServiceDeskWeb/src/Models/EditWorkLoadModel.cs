@@ -4,6 +4,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 	using System.Collections.Generic;
 	using System.Linq;
 	using Mimerex.API.Common.Model.Database;
+	using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 	using Mimerex.API.SD;
 	using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 	using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

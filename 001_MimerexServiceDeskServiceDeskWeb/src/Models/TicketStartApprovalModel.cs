@@ -1,5 +1,6 @@
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

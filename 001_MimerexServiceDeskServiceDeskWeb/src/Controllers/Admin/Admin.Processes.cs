@@ -6,7 +6,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ReceivedMessageRules;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using System.Linq;
 using Dapper;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {

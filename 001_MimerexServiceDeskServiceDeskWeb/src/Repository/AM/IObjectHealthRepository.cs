@@ -1,4 +1,4 @@
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using System.Collections.Generic;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM

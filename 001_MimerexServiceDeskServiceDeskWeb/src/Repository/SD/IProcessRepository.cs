@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.Process;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM

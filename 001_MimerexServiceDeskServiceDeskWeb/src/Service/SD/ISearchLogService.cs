@@ -1,4 +1,4 @@
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD
 {

@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Model.Database.KindDataType;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;

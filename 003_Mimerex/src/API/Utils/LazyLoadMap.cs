@@ -37,7 +37,7 @@ namespace Mimerex.API.Utils
             values[key] = new Lazy<TValue>(() => value);
         }
 
-        public bool RemoveValue(TKey key)
+        public bool RemoveKey(TKey key)
         {
             return values.TryRemove(key, out _);
         }

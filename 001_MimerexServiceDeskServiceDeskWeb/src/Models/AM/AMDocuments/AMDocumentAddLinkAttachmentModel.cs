@@ -1,5 +1,5 @@
 using Mimerex.API.Common.Exceptions;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Repository;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -3,6 +3,7 @@ using Mimerex.API.AM.Model;
 using Mimerex.API.AM.Repository;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Repository;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -3,6 +3,7 @@ using System.Linq;
 using Mimerex.API.AM;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Repository;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mimerex.API.Common.Model;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;

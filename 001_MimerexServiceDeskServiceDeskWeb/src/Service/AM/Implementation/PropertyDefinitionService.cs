@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;

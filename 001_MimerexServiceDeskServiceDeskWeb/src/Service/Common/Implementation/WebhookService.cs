@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System.Collections.Generic;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation

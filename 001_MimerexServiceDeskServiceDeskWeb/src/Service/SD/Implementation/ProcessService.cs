@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Model.Paging;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD;

@@ -1,5 +1,6 @@
 using System;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.SD.Repository;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation

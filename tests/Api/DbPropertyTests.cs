@@ -1,0 +1,40 @@
+using System;
+using Mimerex.API.Common;
+using Mimerex.Context;
+using Mimerex.Context.Provider;
+using Xunit;
+
+namespace Mimerex.Tests.Api
+{
+    /// <summary>
+    /// Against the database stand-in: MIMEREX_TEST_DB, or the default connection string below.
+    /// </summary>
+    public class DbPropertyTests
+    {
+        private const string DefaultConnectionString = "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
+
+        public DbPropertyTests()
+        {
+            string connectionString = Environment.GetEnvironmentVariable("MIMEREX_TEST_DB") ?? DefaultConnectionString;
+            MimerexContext.DbContextProvider = new AsyncDbContextProvider(() => connectionString);
+        }
+
+        [Fact]
+        public void SettingsAreReadBackAsStored()
+        {
+            var lastUpdate = new DateTime(2024, 5, 6, 7, 8, 9);
+            DbProperty.ServiceDesk_UserCount_LastUpdate = lastUpdate;
+            DbProperty.PasswordMinimumLength = 9;
+            DbProperty.ServiceDesk_HtmlStyle = "font-family: Arial";
+            DbProperty.WaSessionBoundToIp = true;
+
+            Assert.Equal(lastUpdate, DbProperty.ServiceDesk_UserCount_LastUpdate);
+            Assert.Equal(9, DbProperty.PasswordMinimumLength);
+            Assert.Equal("font-family: Arial", DbProperty.ServiceDesk_HtmlStyle);
+            Assert.True(DbProperty.WaSessionBoundToIp);
+
+            DbProperty.WaSessionBoundToIp = false;
+            Assert.False(DbProperty.WaSessionBoundToIp);
+        }
+    }
+}
