@@ -53,9 +53,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                         // and case, and always come after the directory matches. Their IDs -1 and
                         // -2 keep them apart from real person IDs.
                         string search = StringLib.StripDiacritics(model.Query);
-                        if (StringExtensions.ContainsIgnoreCase(StringLib.StripDiacritics(requester.NameWithEmail), search))
+                        if (Infrastructure.StringExtensions.ContainsIgnoreCase(StringLib.StripDiacritics(requester.NameWithEmail), search))
                             suggests.Add(requester);
-                        if (StringExtensions.ContainsIgnoreCase(StringLib.StripDiacritics(solver.NameWithEmail), search))
+                        if (Infrastructure.StringExtensions.ContainsIgnoreCase(StringLib.StripDiacritics(solver.NameWithEmail), search))
                             suggests.Add(solver);
                     }
                     else

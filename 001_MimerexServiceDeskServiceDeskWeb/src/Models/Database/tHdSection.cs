@@ -150,7 +150,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                 if (_color != null)
                     return _color;
 
-                _color = StringExtensions.GetTileColorHexaString(TileColor);
+                _color = API.Utils.StringExtensions.GetTileColorHexaString(TileColor);
 
                 return _color;
             }

@@ -129,7 +129,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
             if (rowData["TileColor"] != null)
             {
                 if (int.TryParse(rowData["TileColor"]?.ToString(), out int color))
-                    rowData["TileColor"] = "#" + StringExtensions.GetTileColorHexaString(color);
+                    rowData["TileColor"] = "#" + API.Utils.StringExtensions.GetTileColorHexaString(color);
             }
 
             if (rowData["LibraryIconId"] != null)

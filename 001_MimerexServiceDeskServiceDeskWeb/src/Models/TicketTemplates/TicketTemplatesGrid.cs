@@ -172,7 +172,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
             {
                 if (int.TryParse(rowData["TileColor"]?.ToString(), out var tileInt))
                 {
-                    rowData["TileColor"] = '#' + StringExtensions.GetTileColorHexaString(tileInt);
+                    rowData["TileColor"] = '#' + API.Utils.StringExtensions.GetTileColorHexaString(tileInt);
                 }
             }
 

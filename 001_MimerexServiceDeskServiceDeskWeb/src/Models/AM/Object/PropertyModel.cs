@@ -71,7 +71,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object
 					// exists.
 					if (model.PropertyId == 0)
 					{
-						List<int> list2 = StringExtensions.ToIntList(model.ObjectIds, ',');
+						List<int> list2 = API.Utils.StringExtensions.ToIntList(model.ObjectIds, ',');
 						if (IEnumerableExtensions.Any(list2))
 						{
 							foreach (int item in list2)
