@@ -1,4 +1,4 @@
-using Mimerex.API.Common.AuditLog;
+using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;
