@@ -1,11 +1,12 @@
 using Mimerex.API.AM;
 using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Newtonsoft.Json;
 using System;
@@ -94,7 +95,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         {
             ObjectsTreeModel objectsModel = new ObjectsTreeModel();
             ObjectsViewModel viewModel = new ObjectsViewModel();
-            IObjectsService objectsService = new Service.Implementation.ObjectsService();
+            IObjectsService objectsService = new Service.AM.Implementation.ObjectsService();
 
             IEnumerable<int> classForPurpose = null;
             // When creating a new object, the tree offers only accounting groups and containers as

@@ -21,7 +21,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {
     [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
-    public class SectionController : Infrastructure.Controller
+    public partial class SectionController : Infrastructure.Controller
     {
         [HttpPost, ValidateAntiForgeryToken]
         [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]

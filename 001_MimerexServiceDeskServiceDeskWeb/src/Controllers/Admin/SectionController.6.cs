@@ -32,8 +32,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
     [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
     public partial class SectionController : Infrastructure.Controller
     {
-        private readonly INewTicketSectionFormService sectionFormService;
-
         public JsonResult SuggestForRights(SuggestQueryModel model)
         {
             if (model.Type == "suggestion")

@@ -21,7 +21,7 @@ using PersonModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.PersonModel;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
-    public class PersonController : Infrastructure.Controller
+    public partial class PersonController : Infrastructure.Controller
     {
         [OverrideAuthorization, AccessAuthorize(HideInSaaS = true)]
         public ActionResult Create()

@@ -21,8 +21,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
     public partial class PersonController : Infrastructure.Controller
     {
-        readonly IDbRepository dbRepository;
-
         public JsonResult GetSharedAccount(int id)
         {
             var person = tPerson.Get(id);

@@ -32,7 +32,7 @@ using Mimerex.Api.Hd.Models;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
-    public class PersonController : Infrastructure.Controller
+    public partial class PersonController : Infrastructure.Controller
     {
         #region Suggest
 

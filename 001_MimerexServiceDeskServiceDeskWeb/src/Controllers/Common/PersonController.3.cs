@@ -15,7 +15,7 @@ using System.Web.UI.WebControls.WebParts;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
-    public class PersonController : Infrastructure.Controller 
+    public partial class PersonController : Infrastructure.Controller 
     {
         [HttpPost]
         public async Task<JsonResult> SuggestPersonFromGroup(SuggestQueryModel model, CancellationToken cancellationToken, int roleId, bool rightLimitation = true)

@@ -13,7 +13,7 @@ using System.Web.UI;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
-    public class PersonController : Infrastructure.Controller
+    public partial class PersonController : Infrastructure.Controller
     {
 
         [HttpPost]

@@ -20,7 +20,7 @@ using System.Web.UI;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {
-    public class PersonController : Infrastructure.Controller
+    public partial class PersonController : Infrastructure.Controller
     {
         [OutputCache(Duration = 14400, VaryByParam = "*", Location = OutputCacheLocation.Client)]
         [ActionSessionState(System.Web.SessionState.SessionStateBehavior.ReadOnly)]

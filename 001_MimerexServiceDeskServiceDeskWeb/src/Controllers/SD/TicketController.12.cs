@@ -141,6 +141,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             return View(model);
         }
 
+        [HttpPost]
+        public ActionResult ChangeTicketStateWarning(int ticketId, int stateId, bool dontShowWarning)
+        {
+            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitOk);
+            var model = new ChangeTicketStateModel(ticketId, stateId);
+            if (dontShowWarning) {
+                model.Execute();
+                return Json(1);
+            }
+            return Json(new { msg = RenderPartialView("_TicketChangeState", model).ToString(), id = Url.DefaultAction("Index", "Ticket", new { id = ticketId })
+            });
+        }
+
+        public ActionResult ReadAllEvents(int ticketId, int personId, int fullMode)
+        {
+            return Json(tHdTicket.MarkAsReadAll(ticketId, personId, fullMode));
+        }
+
         public ActionResult AddObject(int? ticketId)
         {
             var model = new AddTicketObjectModel(ticketId);

@@ -23,7 +23,7 @@ using Mimerex.Global.Performance.Base;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {
     [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
-    public class TicketController : Infrastructure.Controller
+    public partial class TicketController : Infrastructure.Controller
     {
         /// <summary>
         /// Read-only session state lets these part requests run in parallel with other requests of

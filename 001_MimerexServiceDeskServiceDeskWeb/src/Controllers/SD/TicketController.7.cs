@@ -22,7 +22,7 @@ using TicketState = Mimerex.API.SD.TicketState;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {
     [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
-    public class TicketController : Infrastructure.Controller
+    public partial class TicketController : Infrastructure.Controller
     {
         [HttpPost, ValidateAntiForgeryToken]
 		public ActionResult EditRelation(RelationModel model)

@@ -14,7 +14,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Implementation;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.PortalApp;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.PortalApp.Implementation;
 

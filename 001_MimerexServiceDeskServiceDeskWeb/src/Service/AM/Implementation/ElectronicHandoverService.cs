@@ -16,7 +16,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
 {
     public class ElectronicHandoverService : IElectronicHandoverService
     {
-        public IDocumentService documentService = new Common.Implementation.DocumentService();
+        public Common.IDocumentService documentService = new Common.Implementation.DocumentService();
         public IAMDocumentRepository documentAmRepository = new AMDocumentRepository();
         public IElectronicHandoverRepository electronicHandoverRepository = new ElectronicHandoverRepository();
 
