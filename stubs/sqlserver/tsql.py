@@ -1,0 +1,471 @@
+"""T-SQL to PostgreSQL for the SQL Server stand-in (see server.py).
+
+A batch is cut into statements by a small lexer (T-SQL needs no ';' between statements). Each
+statement gets its @parameters and @variables written in as literals, loses its `dbo.` prefixes and
+its OUTPUT clause (which becomes RETURNING), and is then translated by sqlglot (read="tsql",
+write="postgres"). Where sqlglot 10.6's translation of a construct is wrong, `_mend` rewrites that
+construct in the parsed tree before PostgreSQL text is written; each case says what it mends.
+
+Names: the schema uses unquoted names, so PostgreSQL holds them in lower case; every identifier is
+written lower case and quoted (so [bracketed] and reserved names work). The names of the result
+columns are taken from the T-SQL text (alias or column as the query wrote it); `*` columns get the
+name as the schema files spell it (`case_map`).
+
+`bit` is PostgreSQL `smallint` (compares with 0 and 1, takes 0/1 on insert); the server sends every
+smallint column back as TDS BIT. T-SQL's own tinyint/smallint become `integer` for that reason.
+"""
+import datetime
+import decimal
+import re
+import uuid
+
+import sqlglot
+from sqlglot import exp
+
+
+class TsqlError(Exception):
+    def __init__(self, message, number=50000):
+        super().__init__(message)
+        self.number = number
+
+
+# ---------------------------------------------------------------- lexer and statement splitting
+
+_TOKEN = re.compile(r"""
+    (?P<ws>\s+|--[^\n]*|/\*.*?\*/)
+  | (?P<str>[Nn]?'(?:[^']|'')*')
+  | (?P<ident>\[(?:[^\]]|\]\])*\]|"(?:[^"]|"")*")
+  | (?P<var>@@?[\w#$@]+)
+  | (?P<num>0[xX][0-9a-fA-F]*|(?:\d+\.?\d*|\.\d+)(?:[eE][-+]?\d+)?)
+  | (?P<word>[^\W\d][\w#$@]*|[#][\w#$@]+)
+  | (?P<op>.)
+""", re.S | re.X)
+
+_STARTERS = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "WITH", "EXEC", "EXECUTE",
+             "MERGE", "BEGIN", "COMMIT", "ROLLBACK", "IF", "WHILE", "RETURN", "PRINT", "TRUNCATE",
+             "CREATE", "ALTER", "DROP", "RAISERROR", "THROW", "SAVE"}
+
+
+class Tok:
+    __slots__ = ("kind", "text")
+
+    def __init__(self, kind, text):
+        self.kind, self.text = kind, text
+
+    @property
+    def up(self):
+        return self.text.upper() if self.kind == "word" else None
+
+    def __repr__(self):
+        return self.text
+
+
+def lex(text):
+    toks = []
+    for m in _TOKEN.finditer(text):
+        kind = m.lastgroup
+        toks.append(Tok(kind, " " if kind == "ws" else m.group()))
+    return toks
+
+
+def _sig(toks):
+    return [t for t in toks if t.kind != "ws"]
+
+
+def split(text):
+    """Cut a batch into statements (lists of tokens)."""
+    stmts, cur, depth = [], [], 0
+
+    def first():
+        s = _sig(cur)
+        return s[0].up if s else None
+
+    def seen(word):
+        return any(t.up == word for t in cur) if word else False
+
+    toks = lex(text)
+    for i, t in enumerate(toks):
+        if t.text == "(":
+            depth += 1
+        elif t.text == ")":
+            depth -= 1
+        if depth == 0 and t.text == ";":
+            stmts.append(cur)
+            cur = []
+            continue
+        if depth == 0 and t.up in _STARTERS and _sig(cur):
+            prev = _sig(cur)[-1]
+            nxt = next((u for u in toks[i + 1:] if u.kind != "ws"), None)
+            head = first()
+            cont = (
+                prev.up in ("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS", "TRAN", "TRANSACTION")
+                or (t.up == "SELECT" and head == "INSERT" and not seen("VALUES") and not seen("SELECT"))
+                or (t.up in ("SELECT", "INSERT", "UPDATE", "DELETE") and head == "WITH" and prev.text == ")"
+                    and not any(u.up in ("SELECT", "INSERT", "UPDATE", "DELETE") for u in _top(cur)))
+                or (t.up == "SET" and head == "UPDATE" and not any(u.up == "SET" for u in _top(cur)))
+                or (t.up == "WITH" and (nxt is None or nxt.text == "(" or (nxt.up or "") in ("TIES", "ROLLUP", "CUBE")))
+                or (t.up in ("INSERT", "UPDATE", "DELETE") and head == "MERGE")
+                or (t.up in ("TRAN", "TRANSACTION") and head in ("BEGIN", "COMMIT", "ROLLBACK"))
+                or (head in ("BEGIN", "COMMIT", "ROLLBACK") and len(_sig(cur)) == 1 and t.up not in _STARTERS)
+            )
+            if not cont:
+                stmts.append(cur)
+                cur = []
+        cur.append(t)
+    stmts.append(cur)
+    return [s for s in stmts if _sig(s)]
+
+
+def _top(toks):
+    """The tokens of a statement that stand outside parentheses."""
+    depth, out = 0, []
+    for t in toks:
+        if t.text == "(":
+            depth += 1
+        elif t.text == ")":
+            depth -= 1
+        elif depth == 0:
+            out.append(t)
+    return out
+
+
+def text_of(toks):
+    return "".join(t.text for t in toks).strip()
+
+
+# ---------------------------------------------------------------- values written as T-SQL literals
+
+def literal(v):
+    """A Python value as T-SQL literal text (sqlglot then writes it as PostgreSQL)."""
+    if v is None:
+        return "NULL"
+    if isinstance(v, bool):
+        return "CAST(%d AS BIT)" % v
+    if isinstance(v, int):
+        return str(v)
+    if isinstance(v, decimal.Decimal):
+        return format(v, "f")
+    if isinstance(v, float):
+        return "CAST(%r AS FLOAT)" % v
+    if isinstance(v, str):
+        return "'" + v.replace("'", "''") + "'"
+    if isinstance(v, datetime.datetime):
+        if v.tzinfo is not None:
+            return "CAST('%s' AS DATETIMEOFFSET)" % v.isoformat(" ")
+        return "CAST('%s' AS DATETIME2)" % v.isoformat(" ")
+    if isinstance(v, datetime.date):
+        return "CAST('%s' AS DATE)" % v.isoformat()
+    if isinstance(v, datetime.time):
+        return "CAST('%s' AS TIME)" % v.isoformat()
+    if isinstance(v, uuid.UUID):
+        return "CAST('%s' AS UNIQUEIDENTIFIER)" % v
+    if isinstance(v, (bytes, bytearray, memoryview)):
+        return "CAST('\\x%s' AS VARBINARY(MAX))" % bytes(v).hex()
+    raise TsqlError("Parameter type %s is not supported" % type(v).__name__)
+
+
+# ---------------------------------------------------------------- one statement
+
+class Statement:
+    """A translated statement: kind is 'sql', 'declare', 'begin', 'commit', 'rollback' or 'noop'.
+    For 'sql': pg (PostgreSQL text), names (result column names, None = PostgreSQL's), verb
+    (SELECT/INSERT/UPDATE/DELETE or None) and assign (variables set from the last row)."""
+
+    def __init__(self, kind, pg=None, names=None, verb=None, assign=None, decls=None):
+        self.kind, self.pg, self.names, self.verb, self.assign, self.decls = kind, pg, names, verb, assign, decls
+
+
+def translate(toks, values, types, case_map):
+    """Translate one statement. values: lower-case '@name' -> Python value (parameters and declared
+    variables), types: '@name' -> declared T-SQL type text (DECLAREd variables)."""
+    sig = _sig(toks)
+    head = sig[0].up
+    if head in ("BEGIN", "COMMIT", "ROLLBACK") and (len(sig) == 1 or (sig[1].up or "") in ("TRAN", "TRANSACTION", "WORK")):
+        return Statement(head.lower())
+    if head == "SET" and len(sig) > 1 and sig[1].kind == "word":
+        return Statement("noop")    # SET NOCOUNT ON, SET ANSI_NULLS ON, ...: session options
+    if head == "DECLARE":
+        return Statement("declare", decls=_declarations(sig[1:]))
+    if head == "SET":               # SET @v = expr  ->  SELECT [@v] = CAST(expr AS type)
+        var = sig[1].text.lower()
+        if var not in values:
+            raise TsqlError('Must declare the scalar variable "%s".' % sig[1].text, 137)
+        expr = text_of(sig[3:])
+        if types.get(var):
+            expr = "CAST((%s) AS %s)" % (expr, types[var])
+        toks = lex("SELECT [%s] = %s" % (var, expr))
+    elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
+        toks = _mark_assignments(toks)
+
+    toks, returning = _output_clause(toks)
+    sql = _substitute(toks, values)
+    try:
+        tree = sqlglot.parse_one(sql, read="tsql")
+    except sqlglot.errors.ParseError as e:
+        raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
+    verb = {exp.Select: "SELECT", exp.Union: "SELECT", exp.Insert: "INSERT", exp.Update: "UPDATE",
+            exp.Delete: "DELETE"}.get(type(tree))
+    names = _names(tree)
+    pg = _mend(tree).sql(dialect="postgres")
+    if returning:
+        sel = sqlglot.parse_one("SELECT " + _substitute(returning, values), read="tsql")
+        names = _names(sel)
+        pg += " RETURNING " + _mend(sel).sql(dialect="postgres")[len("SELECT "):]
+    assign = None
+    if names and all(n and n.startswith("@") for n in names):
+        assign, names = [n.lower() for n in names], None
+    return Statement("sql", pg, names, verb, assign)
+
+
+def _declarations(sig):
+    """DECLARE @a INT = 1, @b NVARCHAR(10) -> [(name, type, initial value text or None)]."""
+    decls, i = [], 0
+    while i < len(sig):
+        name = sig[i].text.lower()
+        if sig[i].kind != "var":
+            raise TsqlError("Incorrect syntax near '%s'." % sig[i].text, 102)
+        i += 1
+        depth, typ, init = 0, [], None
+        while i < len(sig) and not (depth == 0 and sig[i].text in (",", "=")):
+            depth += (sig[i].text == "(") - (sig[i].text == ")")
+            typ.append(sig[i].text)
+            i += 1
+        if (typ[0] if typ else "").upper() == "TABLE":
+            raise TsqlError("Table variables are not supported by the stand-in", 50000)
+        if i < len(sig) and sig[i].text == "=":
+            i += 1
+            init, depth = [], 0
+            while i < len(sig) and not (depth == 0 and sig[i].text == ","):
+                depth += (sig[i].text == "(") - (sig[i].text == ")")
+                init.append(sig[i])
+                i += 1
+        decls.append((name, " ".join(typ), text_of(init) if init else None))
+        i += 1
+    return decls
+
+
+def _mark_assignments(toks):
+    out, depth, sig_prev = [], 0, None
+    for i, t in enumerate(toks):
+        if t.text == "(":
+            depth += 1
+        elif t.text == ")":
+            depth -= 1
+        if (t.kind == "var" and depth == 0 and sig_prev is not None
+                and (sig_prev.up in ("SELECT", "DISTINCT", "PERCENT", "TIES") or sig_prev.text in (",", ")")
+                     or sig_prev.kind == "num")
+                and next((u for u in toks[i + 1:] if u.kind != "ws"), Tok("op", "")).text == "="):
+            t = Tok("ident", "[%s]" % t.text.lower())
+        out.append(t)
+        if t.kind != "ws":
+            sig_prev = t
+    return out
+
+
+def _output_clause(toks):
+    """Mends `INSERT ... OUTPUT INSERTED.x ... VALUES`, `UPDATE/DELETE ... OUTPUT ...` (sqlglot
+    can't parse OUTPUT): the clause is cut out and comes back as the columns for RETURNING."""
+    top = _top(toks)
+    if not any(t.up == "OUTPUT" for t in top):
+        return toks, None
+    start = next(i for i, t in enumerate(toks) if t in top and t.up == "OUTPUT")
+    end, depth = start + 1, 0
+    while end < len(toks):
+        t = toks[end]
+        depth += (t.text == "(") - (t.text == ")")
+        if depth == 0 and t.up in ("VALUES", "SELECT", "DEFAULT", "FROM", "WHERE", "INTO"):
+            break
+        end += 1
+    if end < len(toks) and toks[end].up == "INTO":
+        raise TsqlError("OUTPUT ... INTO is not supported by the stand-in", 50000)
+    cols = [t for t in toks[start + 1:end]]
+    out = []
+    for i, t in enumerate(cols):     # INSERTED.x / DELETED.x -> x
+        if t.up in ("INSERTED", "DELETED") and i + 1 < len(cols) and cols[i + 1].text == ".":
+            continue
+        if t.text == "." and i > 0 and cols[i - 1].up in ("INSERTED", "DELETED"):
+            continue
+        out.append(t)
+    return toks[:start] + toks[end:], out
+
+
+def _substitute(toks, values):
+    """Parameters and variables become literals; `dbo.` prefixes go (sqlglot can't parse
+    `dbo.fn(...) alias`, and PostgreSQL has no schema dbo)."""
+    out = []
+    sig = [i for i, t in enumerate(toks) if t.kind != "ws"]
+    nxt = {a: b for a, b in zip(sig, sig[1:])}
+    skip = set()
+    for i, t in enumerate(toks):
+        if i in skip:
+            continue
+        if t.kind in ("word", "ident") and t.text.strip('[]"').lower() == "dbo" and i in nxt and toks[nxt[i]].text == ".":
+            skip.add(nxt[i])
+            continue
+        if t.kind == "num" and t.text[:2].lower() == "0x":   # sqlglot drops leading zeros of 0x0A
+            t = Tok("str", literal(bytes.fromhex(t.text[2:] if len(t.text) % 2 == 0 else "0" + t.text[2:])))
+        if t.kind == "var":
+            name = t.text.lower()
+            if name in ("@@identity",):
+                t = Tok("word", "SCOPE_IDENTITY()")
+            elif name == "@@trancount":
+                t = Tok("num", str(values.get("@@trancount", 0)))
+            elif name == "@@rowcount":
+                t = Tok("num", str(values.get("@@rowcount", 0)))
+            elif name in values:
+                t = Tok("str", literal(values[name]))
+            else:
+                raise TsqlError('Must declare the scalar variable "%s".' % t.text, 137)
+        out.append(t)
+    return "".join(t.text for t in out)
+
+
+# ---------------------------------------------------------------- result column names
+
+def _names(tree):
+    """The names SQL Server would give the result columns: alias, else column name, else ''
+    (None stands for one `*`, filled from PostgreSQL's names)."""
+    while isinstance(tree, exp.Union):
+        tree = tree.this
+    if not isinstance(tree, exp.Select):
+        return None
+    names = []
+    for p in tree.expressions:
+        if isinstance(p, exp.Alias):
+            names.append(p.alias)
+        elif isinstance(p, exp.EQ) and isinstance(p.this, exp.Column) and not p.this.table:
+            names.append(p.this.name)          # T-SQL `name = expr`
+        elif isinstance(p, exp.Star) or (isinstance(p, exp.Column) and isinstance(p.this, exp.Star)):
+            names.append(None)
+        elif isinstance(p, exp.Column):
+            names.append(p.name)
+        else:
+            names.append("")
+    return names
+
+
+def column_names(names, pg_names, case_map):
+    """Result names for the client: the T-SQL ones, `*` expanded with the schema's spelling."""
+    spelled = [case_map.get(n, n) for n in pg_names]
+    if names is None or names.count(None) > 1 or len(names) - names.count(None) > len(pg_names):
+        return spelled
+    out, i = [], 0
+    for n in names:
+        if n is None:
+            k = len(pg_names) - (len(names) - 1)
+            out.extend(spelled[i:i + k])
+            i += k
+        else:
+            out.append(n)
+            i += 1
+    return out if len(out) == len(pg_names) else spelled
+
+
+# ---------------------------------------------------------------- mending sqlglot's translation
+
+def _pg(template, **args):
+    """A PostgreSQL expression from a template; the bare names in args stand for subtrees."""
+    tree = sqlglot.parse_one(template, read="postgres")
+    return tree.transform(lambda n: args[n.name].copy() if isinstance(n, exp.Column) and n.name in args else n,
+                          copy=False)
+
+
+_UNITS = {"year": "year", "yy": "year", "yyyy": "year", "quarter": "quarter", "qq": "quarter", "q": "quarter",
+          "month": "month", "mm": "month", "m": "month", "day": "day", "dd": "day", "d": "day",
+          "dayofyear": "day", "dy": "day", "y": "day", "week": "week", "wk": "week", "ww": "week",
+          "weekday": "day", "dw": "day", "hour": "hour", "hh": "hour", "minute": "minute", "mi": "minute",
+          "n": "minute", "second": "second", "ss": "second", "s": "second", "millisecond": "millisecond",
+          "ms": "millisecond"}
+
+_SECONDS = {"hour": 3600, "minute": 60, "second": 1, "millisecond": 0.001}
+
+
+def _unit(node):
+    u = node.args.get("unit")
+    u = (u.name if isinstance(u, exp.Expression) else str(u or "day")).lower()
+    if u not in _UNITS:
+        raise TsqlError("'%s' is not a recognized datepart option." % u, 155)
+    return _UNITS[u]
+
+
+def _is_text(n):
+    return (isinstance(n, exp.Literal) and n.is_string) or isinstance(n, (exp.DPipe, exp.National)) or \
+        (isinstance(n, exp.Cast) and n.to.this in (exp.DataType.Type.VARCHAR, exp.DataType.Type.NVARCHAR,
+                                                    exp.DataType.Type.TEXT, exp.DataType.Type.CHAR,
+                                                    exp.DataType.Type.NCHAR))
+
+
+_TYPES = {  # T-SQL type as sqlglot reads it -> the PostgreSQL type the stand-in uses
+    exp.DataType.Type.BOOLEAN: "smallint",        # bit
+    exp.DataType.Type.TINYINT: "int",
+    exp.DataType.Type.SMALLINT: "int",
+    exp.DataType.Type.FLOAT: "double precision",  # T-SQL float is 8 bytes; sqlglot writes REAL
+    exp.DataType.Type.MONEY: "numeric(19, 4)",
+    exp.DataType.Type.UNIQUEIDENTIFIER: "uuid",
+    exp.DataType.Type.VARBINARY: "bytea",
+    exp.DataType.Type.TIMESTAMP: "time",          # sqlglot reads T-SQL TIME as TIMESTAMP
+}
+
+
+def _mend(tree):
+    def fix(n):
+        if isinstance(n, exp.Identifier):                 # case-insensitive names, [brackets]
+            return exp.Identifier(this=n.name.lower(), quoted=True)
+        if isinstance(n, exp.Table) and n.args.get("hints"):
+            n.set("hints", None)                          # WITH (NOLOCK) and other table hints
+        if isinstance(n, exp.National):                   # N'x' is bpchar in PostgreSQL
+            return exp.Literal.string(n.name)
+        if isinstance(n, exp.EQ) and isinstance(n.parent, exp.Select) and n.arg_key == "expressions" \
+                and isinstance(n.this, exp.Column) and not n.this.table:
+            return exp.alias_(n.expression, n.this.name)  # SELECT name = expr
+        if isinstance(n, exp.DataType) and n.this in _TYPES:
+            return exp.DataType.build(_TYPES[n.this], dialect="postgres")
+        if isinstance(n, exp.Count):                      # COUNT is int in T-SQL, bigint in PostgreSQL
+            return _pg("CAST(c AS INT)", c=exp.Count(this=n.this))
+        if isinstance(n, exp.Coalesce) and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal) \
+                and n.expressions[0].name in ("0", "1"):  # ISNULL(bit, 0) stays bit
+            n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])
+        if isinstance(n, exp.Add) and (_is_text(n.this) or _is_text(n.expression)):
+            return exp.DPipe(this=n.this, expression=n.expression)  # 'a' + b
+        if isinstance(n, exp.DateAdd):
+            return _pg("(d) + (k) * INTERVAL '1 %s'" % _unit(n), d=n.this, k=n.expression)
+        if isinstance(n, exp.DateDiff):
+            u, a, b = _unit(n), n.expression, n.this
+            if u == "year":
+                return _pg("CAST(EXTRACT(YEAR FROM b) - EXTRACT(YEAR FROM a) AS INT)", a=a, b=b)
+            if u == "month":
+                return _pg("CAST((EXTRACT(YEAR FROM b) - EXTRACT(YEAR FROM a)) * 12 + EXTRACT(MONTH FROM b)"
+                           " - EXTRACT(MONTH FROM a) AS INT)", a=a, b=b)
+            if u == "day":
+                return _pg("(CAST(b AS DATE) - CAST(a AS DATE))", a=a, b=b)
+            if u in _SECONDS:
+                return _pg("CAST(FLOOR(EXTRACT(EPOCH FROM DATE_TRUNC('%s', b) - DATE_TRUNC('%s', a)) / %s) AS INT)"
+                           % (u, u, _SECONDS[u]), a=a, b=b)
+            raise TsqlError("DATEDIFF(%s, ...) is not supported by the stand-in" % u)
+        if isinstance(n, exp.CurrentTimestamp):           # GETDATE(): local time, no time zone
+            return _pg("CAST(now() AS TIMESTAMP)")
+        if isinstance(n, exp.Anonymous):
+            name = n.name.upper()
+            if name in ("GETUTCDATE", "SYSUTCDATETIME"):
+                return _pg("timezone('UTC', now())")
+            if name in ("SYSDATETIME",):
+                return _pg("CAST(now() AS TIMESTAMP)")
+            if name == "SCOPE_IDENTITY":                  # numeric(38,0) as in SQL Server
+                return _pg("CAST(lastval() AS NUMERIC(38, 0))")
+            if name == "NEWID":
+                return _pg("gen_random_uuid()")
+            if name == "COUNT_BIG":
+                return exp.Count(this=n.expressions[0] if n.expressions else exp.Star())
+        return n
+
+    def walk(n):
+        # children first, so a mended node is built from mended parts
+        for key, val in list(n.args.items()):
+            if isinstance(val, exp.Expression):
+                n.set(key, walk(val))
+            elif isinstance(val, list):
+                n.set(key, [walk(v) if isinstance(v, exp.Expression) else v for v in val])
+        new = fix(n)
+        return new
+
+    return walk(tree)
