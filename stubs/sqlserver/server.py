@@ -16,8 +16,10 @@ Usage: /usr/bin/python3 server.py [port]     (port: argument, else $SQLSERVER_PO
 PostgreSQL: $PGHOST (default 127.0.0.1), $PGPORT (default 5432).
 Column names of `SELECT *` are spelled as in the schema files in $SQLSERVER_SCHEMA_DIR (default
 001_MimerexServiceDeskServiceDeskWeb/src/App_Data/Database of this repository).
-Not supported: encryption, integrated security, IF/WHILE blocks, table variables, temp tables,
-output parameters, MARS.
+T-SQL `bit` is PostgreSQL smallint (see tsql.py): every smallint column goes back as TDS BIT.
+Batches may hold several statements (several result sets), DECLARE/SET/SELECT @v = ..., and
+IF ... [ELSE ...] with BEGIN ... END blocks. Not supported: encryption, integrated security, WHILE,
+TRY/CATCH, table variables, temp tables, output parameters, MARS.
 """
 import datetime
 import decimal
@@ -450,7 +452,6 @@ class Session(socketserver.BaseRequestHandler):
             out.done(DONE_ERROR)
             self.send(out.bytes())
             return False
-        self.database = database
         out.env(1, bs(database), bs("master"))
         out.env(2, bs("us_english"), bs(""))
         out.env(7, bytes([5]) + COLLATION, b"\x00")
@@ -526,9 +527,21 @@ class Session(socketserver.BaseRequestHandler):
         values, types = dict(params), {}
         tok = 0xFF if inproc else 0xFD
         try:
-            for toks in tsql.split(text):
+            stmts, i = tsql.split(text), 0
+            while i < len(stmts):
+                toks, i = stmts[i], i + 1
                 values["@@trancount"] = 1 if self.tran else 0
                 st = tsql.translate(toks, values, types, CASE_MAP)
+                ctl = tsql.control(toks)
+                if ctl == "else":                       # reached after a true IF's body
+                    i = skip(stmts, i)
+                if ctl == "if":
+                    self.execute(st, values, out, tok)
+                    if not values["@@if"]:
+                        i = skip(stmts, i)
+                        if i < len(stmts) and tsql.control(stmts[i]) == "else":
+                            i += 1
+                    continue
                 if st.kind == "noop":
                     continue
                 if st.kind == "begin":
@@ -627,6 +640,26 @@ class Session(socketserver.BaseRequestHandler):
         except psycopg.Error as e:
             out.error(PG_ERRORS.get(e.diag.sqlstate, 50000), e.diag.message_primary or str(e))
             return False
+
+
+def skip(stmts, i):
+    """The index after the statement at i: one statement, BEGIN ... END, or IF with its ELSE."""
+    ctl = tsql.control(stmts[i]) if i < len(stmts) else None
+    if ctl == "block":
+        depth = 0
+        while i < len(stmts):
+            c = tsql.control(stmts[i])
+            depth += (c == "block") - (c == "end")
+            i += 1
+            if depth == 0:
+                return i
+        return i
+    if ctl == "if":
+        i = skip(stmts, i + 1)
+        if i < len(stmts) and tsql.control(stmts[i]) == "else":
+            i = skip(stmts, i + 1)
+        return i
+    return i + 1
 
 
 def prelogin_reply():

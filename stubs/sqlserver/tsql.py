@@ -43,7 +43,7 @@ _TOKEN = re.compile(r"""
 
 _STARTERS = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "WITH", "EXEC", "EXECUTE",
              "MERGE", "BEGIN", "COMMIT", "ROLLBACK", "IF", "WHILE", "RETURN", "PRINT", "TRUNCATE",
-             "CREATE", "ALTER", "DROP", "RAISERROR", "THROW", "SAVE"}
+             "CREATE", "ALTER", "DROP", "RAISERROR", "THROW", "SAVE", "ELSE", "END"}
 
 
 class Tok:
@@ -74,7 +74,7 @@ def _sig(toks):
 
 def split(text):
     """Cut a batch into statements (lists of tokens)."""
-    stmts, cur, depth = [], [], 0
+    stmts, cur, depth, cases = [], [], 0, 0
 
     def first():
         s = _sig(cur)
@@ -92,6 +92,12 @@ def split(text):
         if depth == 0 and t.text == ";":
             stmts.append(cur)
             cur = []
+            continue
+        if t.up == "CASE":
+            cases += 1
+        if t.up in ("ELSE", "END") and cases:       # CASE ... ELSE ... END
+            cases -= t.up == "END"
+            cur.append(t)
             continue
         if depth == 0 and t.up in _STARTERS and _sig(cur):
             prev = _sig(cur)[-1]
@@ -114,6 +120,15 @@ def split(text):
         cur.append(t)
     stmts.append(cur)
     return [s for s in stmts if _sig(s)]
+
+
+def control(toks):
+    """'if', 'else', 'block' (BEGIN of BEGIN ... END), 'end' or None for a statement's tokens."""
+    sig = _sig(toks)
+    head = sig[0].up
+    if head == "BEGIN" and (len(sig) == 1 or (sig[1].up or "") not in ("TRAN", "TRANSACTION")):
+        return "block"
+    return {"IF": "if", "ELSE": "else", "END": "end"}.get(head)
 
 
 def _top(toks):
@@ -180,17 +195,21 @@ def translate(toks, values, types, case_map):
     variables), types: '@name' -> declared T-SQL type text (DECLAREd variables)."""
     sig = _sig(toks)
     head = sig[0].up
-    if head in ("BEGIN", "COMMIT", "ROLLBACK") and (len(sig) == 1 or (sig[1].up or "") in ("TRAN", "TRANSACTION", "WORK")):
+    if head == "IF":                # the condition, as the value of @@if
+        toks = lex("SELECT [@@if] = CASE WHEN %s THEN 1 ELSE 0 END" % text_of(toks[toks.index(sig[0]) + 1:]))
+    elif control(toks):
+        return Statement("noop")
+    elif head in ("BEGIN", "COMMIT", "ROLLBACK") and (len(sig) == 1 or (sig[1].up or "") in ("TRAN", "TRANSACTION", "WORK")):
         return Statement(head.lower())
-    if head == "SET" and len(sig) > 1 and sig[1].kind == "word":
+    elif head == "SET" and len(sig) > 1 and sig[1].kind == "word":
         return Statement("noop")    # SET NOCOUNT ON, SET ANSI_NULLS ON, ...: session options
-    if head == "DECLARE":
-        return Statement("declare", decls=_declarations(sig[1:]))
-    if head == "SET":               # SET @v = expr  ->  SELECT [@v] = CAST(expr AS type)
+    elif head == "DECLARE":
+        return Statement("declare", decls=_declarations(toks[toks.index(sig[0]) + 1:]))
+    elif head == "SET":             # SET @v = expr  ->  SELECT [@v] = CAST(expr AS type)
         var = sig[1].text.lower()
         if var not in values:
             raise TsqlError('Must declare the scalar variable "%s".' % sig[1].text, 137)
-        expr = text_of(sig[3:])
+        expr = text_of(toks[toks.index(sig[2]) + 1:])
         if types.get(var):
             expr = "CAST((%s) AS %s)" % (expr, types[var])
         toks = lex("SELECT [%s] = %s" % (var, expr))
@@ -201,7 +220,7 @@ def translate(toks, values, types, case_map):
     sql = _substitute(toks, values)
     try:
         tree = sqlglot.parse_one(sql, read="tsql")
-    except sqlglot.errors.ParseError as e:
+    except Exception as e:          # sqlglot raises ParseError, and IndexError on some faults
         raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
     verb = {exp.Select: "SELECT", exp.Union: "SELECT", exp.Insert: "INSERT", exp.Update: "UPDATE",
             exp.Delete: "DELETE"}.get(type(tree))
@@ -217,9 +236,9 @@ def translate(toks, values, types, case_map):
     return Statement("sql", pg, names, verb, assign)
 
 
-def _declarations(sig):
+def _declarations(toks):
     """DECLARE @a INT = 1, @b NVARCHAR(10) -> [(name, type, initial value text or None)]."""
-    decls, i = [], 0
+    decls, i, sig = [], 0, [t for t in toks if t.kind != "ws"]
     while i < len(sig):
         name = sig[i].text.lower()
         if sig[i].kind != "var":
@@ -234,11 +253,12 @@ def _declarations(sig):
             raise TsqlError("Table variables are not supported by the stand-in", 50000)
         if i < len(sig) and sig[i].text == "=":
             i += 1
-            init, depth = [], 0
+            start, depth = sig[i], 0
             while i < len(sig) and not (depth == 0 and sig[i].text == ","):
                 depth += (sig[i].text == "(") - (sig[i].text == ")")
-                init.append(sig[i])
                 i += 1
+            stop = toks.index(sig[i]) if i < len(sig) else len(toks)
+            init = toks[toks.index(start):stop]
         decls.append((name, " ".join(typ), text_of(init) if init else None))
         i += 1
     return decls
