@@ -1,7 +1,5 @@
 using Mimerex.Context;
-using Mimerex.Context.Configuration;
 using Mimerex.Context.Provider;
-using Mimerex.Context.Utils;
 using Mimerex.Global;
 using Mimerex.Global.Connection;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

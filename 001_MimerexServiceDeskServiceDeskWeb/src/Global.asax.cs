@@ -58,7 +58,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 {
                     // Caught separately so one bad tenant configuration does not skip the
                     // controller factory, binders and API setup below.
-                    DatabaseConfig.Prepare(createDbContext: true);
+                    DatabaseConfig.Prepare(checkDbVersion: true);
                 }
                 catch (InvalidTenantConfigurationException e)
                 {

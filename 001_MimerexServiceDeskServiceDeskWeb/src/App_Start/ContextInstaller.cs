@@ -3,7 +3,6 @@ using Castle.Facilities.TypedFactory;
 using Castle.MicroKernel.Registration;
 using Castle.MicroKernel.SubSystems.Configuration;
 using Castle.Windsor;
-using AK.Extensions;
 using Mimerex.Context.DB;
 using Mimerex.Context;
 

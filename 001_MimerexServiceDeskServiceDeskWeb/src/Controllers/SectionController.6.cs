@@ -13,7 +13,6 @@ using Dapper.Contrib.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System.IO;
 using System.Data.SqlClient;
-using Mimerex.Global.Controls;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;

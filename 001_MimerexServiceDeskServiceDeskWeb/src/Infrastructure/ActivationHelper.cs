@@ -17,7 +17,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
 		/// The activation key is loaded from the database once and then cached for 60 units of
 		/// CacheUtil's expiry; call RefreshCachedKey after the key changes.
 		/// </summary>
-		public static ActivationKey Key => GetOrCreateCachedItem(KeyCacheId, LoadActivationKeyFromDb, 60);
+		public static Mimerex.ActivationKey.ActivationKey Key => GetOrCreateCachedItem(KeyCacheId, LoadActivationKeyFromDb, 60);
 
 		public static void RefreshCachedKey()
 		{
@@ -45,11 +45,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
 			return CheckSettings.GetOtherObjectsCount();
 		}
 
-		private static ActivationKey LoadActivationKeyFromDb()
+		private static Mimerex.ActivationKey.ActivationKey LoadActivationKeyFromDb()
 		{
 			using (ScopeInfo dsc = ConnectionScope.Get())
 			{
-				var activationKey = new ActivationKey();
+				var activationKey = new Mimerex.ActivationKey.ActivationKey();
 				activationKey.LoadKey(dsc.LegacyConnection, dsc.LegacyTransaction);
 				return activationKey;
 			}

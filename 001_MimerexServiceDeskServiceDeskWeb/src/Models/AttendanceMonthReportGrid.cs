@@ -1,6 +1,4 @@
 using Mimerex.API.Data;
-using Mimerex.Global.Exceptions;
-using Mimerex.Global.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.BLSecurity;

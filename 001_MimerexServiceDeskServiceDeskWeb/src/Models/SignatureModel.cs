@@ -1,6 +1,7 @@
 using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.Utils;
+using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

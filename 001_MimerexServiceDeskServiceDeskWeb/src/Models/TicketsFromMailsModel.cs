@@ -1,4 +1,3 @@
-using AK.Linq.Predicates;
 using Mimerex.Api.Common.Model;
 using Mimerex.Api.Common.Model.Database;
 using Mimerex.API.Common.Model;

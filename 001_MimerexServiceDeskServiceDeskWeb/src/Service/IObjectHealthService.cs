@@ -1,6 +1,4 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.Global.Constants.AssetsManagement;
-using Mimerex.Global.Transports.WebService.ObjectsService;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.ObjectHealth;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.AssetsManagement.ResourceSheet;

@@ -1,6 +1,4 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.Global.Constants;
-using Mimerex.Global.Constants.AssetsManagement;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
 using Dapper;

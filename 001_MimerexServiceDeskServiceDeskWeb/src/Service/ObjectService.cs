@@ -1,6 +1,3 @@
-using Mimerex.Global.Constants;
-using Mimerex.Global.Constants.AssetsManagement;
-using Mimerex.Global.Transports.WebService.ObjectsService;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object.Properties;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -9,7 +9,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.Global.Interfaces;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {

@@ -1,6 +1,5 @@
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.Global.Infrastructure.Contracts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.Hd.Infrastructure.Contracts;
 using Mimerex.Hd.ServiceInterface.Contracts;

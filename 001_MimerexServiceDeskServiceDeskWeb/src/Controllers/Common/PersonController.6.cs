@@ -1,5 +1,4 @@
 using Mimerex.API.Utils;
-using Mimerex.Context.v11_2;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;

@@ -6,7 +6,7 @@ using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.Apps.Commands;
 using Mimerex.Common.Enums;
-using Mimerex.Global.Performance.Models.AppOperation;
+using static Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.Hd.HdGlobal;
 using AutoMapper;
 using Castle.Core.Internal;

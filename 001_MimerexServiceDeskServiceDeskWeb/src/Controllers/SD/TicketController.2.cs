@@ -18,7 +18,6 @@ using ModelPerson = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Person
 using ModelTicket = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Ticket;
 using System.Web;
 using System.Net.Http;
-using Mimerex.Global.Performance.Base;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Web.Mvc;
 using Mimerex.API.SD.Exceptions;
-using Mimerex.Global.Performance.Models.AppOperation;
+using static Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Formatter;

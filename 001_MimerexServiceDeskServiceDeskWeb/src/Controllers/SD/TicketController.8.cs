@@ -5,7 +5,6 @@ using Mimerex.API.SD;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.Context;
-using Mimerex.Global.Extensions;
 using Mimerex.Global.Performance.Models;
 using Mimerex.ServiceDesk.Apps.CentralSystem.Common.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,4 +1,3 @@
-using Mimerex.API;
 using Mimerex.Context;
 using Mimerex.Context.DB;
 using System;

@@ -1,5 +1,4 @@
 using Mimerex.API.Common;
-using Mimerex.Context.Context.Activation;
 using Mimerex.ServiceDesk.Client.Process;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Interfaces;

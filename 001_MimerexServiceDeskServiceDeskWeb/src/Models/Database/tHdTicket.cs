@@ -5,6 +5,7 @@ using Mimerex.API.SD.Act;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.API.Utils;
+using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Db;

@@ -1,5 +1,4 @@
 using Mimerex.API.Utils;
-using Mimerex.Context.CsQuery;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Repositories;

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using Mimerex.API.Utils;
-using Mimerex.Global.BL.Helpers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Organizations
 {

@@ -1,4 +1,3 @@
-using Mimerex.Global.Constants;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Implementation;

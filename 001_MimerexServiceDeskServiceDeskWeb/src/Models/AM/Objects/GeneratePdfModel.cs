@@ -7,7 +7,6 @@ using Mimerex.API.Common.Model.Database.AM;
 using Mimerex.API.Utils.SmtpMail;
 using Mimerex.Context;
 using Mimerex.Global;
-using Mimerex.Global.ExcelReport;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
