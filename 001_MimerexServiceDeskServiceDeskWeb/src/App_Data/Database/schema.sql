@@ -45,7 +45,9 @@ CREATE TABLE tProperty (
     sProperty citext NOT NULL UNIQUE,
     sPropertyValue citext,
     iPropertyValue integer,
-    bPropertyValue smallint
+    bPropertyValue smallint,
+    nPropertyValue numeric(18,4),
+    dPropertyValue timestamp(3)
 );
 
 CREATE TABLE PersonPasswordHistory (
