@@ -7,7 +7,6 @@ using Dapper;
 using Dapper.Contrib.Extensions;
 using HtmlAgilityPack;
 using System;
-using Microsoft.VisualStudio.Services.WebApi.Patch;
 using System.Linq;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 

@@ -8,7 +8,6 @@ using System.Web.Mvc;
 using Resources = Mimerex.ServiceDesk.Globalization.GlobalResources.Resources;
 using System.Web.Script.Serialization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
-using MvcMobile.UI.Mvc;
 using Mimerex.API.Entities;
 
 

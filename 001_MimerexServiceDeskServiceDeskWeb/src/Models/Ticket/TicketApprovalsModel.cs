@@ -13,7 +13,6 @@ using Castle.Core.Internal;
 using System.Collections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Base;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Microsoft.Azure.Pipelines.WebApi;
 using System.Web;
 using Mimerex.Context;
 

@@ -3,6 +3,7 @@ using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;
+using Dapper.Contrib.Extensions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Implementation
 {
