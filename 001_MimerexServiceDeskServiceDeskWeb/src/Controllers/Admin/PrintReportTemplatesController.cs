@@ -8,7 +8,6 @@ using System.Web.Mvc;
 using Resources = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using System.Web.Script.Serialization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
-using MvcMobile.UI.Mvc;
 using Mimerex.API.Entities;
 
 
