@@ -282,7 +282,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 this.ModelState.AddModelError("AlreadyInDb", Localization.AlreadyInDb);
                 return PartialView("~/Views/SlaAlertRules/_Edit.cshtml", model);
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {                
                 this.ModelState.AddModelError(string.Empty, ex.Message);
                 if (model.id == 0)

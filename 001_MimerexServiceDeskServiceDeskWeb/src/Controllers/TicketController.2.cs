@@ -266,7 +266,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 
                 return View(model);
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
                 return View(model);

@@ -9,7 +9,7 @@ using Mimerex.API.Common.Model.AccessRoles;
 using Mimerex.API.Common.Model.Contacts;
 using Mimerex.API.Common.Model.PageActions;
 using Mimerex.API.Core.Consts;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.API.SD.Model.Searches;
 using Mimerex.API.SD.Model.Workflow;

@@ -9,7 +9,6 @@ using System.Transactions;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
@@ -21,7 +20,7 @@ using Mimerex.Global;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson;
 using static Mimerex.API.Common.Model.Database.ActMark;
 using Dapper;
-using ValidationException = Mimerex.API.SD.Exceptions.ValidationException;
+using ValidationException = Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

@@ -1,7 +1,6 @@
 using Mimerex.API.Common.Model;
 using Mimerex.API.Infrastructure;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
@@ -256,7 +255,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             throw new NotImplementedException("Not implemented operation for approval result.");
                     }
                 }
-                catch (API.SD.Exceptions.RequiredFieldsException requiredFieldsException)
+                catch (Models.Exceptions.RequiredFieldsException requiredFieldsException)
                 {
                     // Rethrown as the web-layer type so the page can list missing fields with its
                     // own message.

@@ -1,4 +1,3 @@
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -148,14 +147,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 throw new TicketNotFoundException(TicketId);
             if (this.ShowSolverGroup)
                 if (this.NewSolverGroupId == null)
-                    throw new Mimerex.API.SD.Exceptions.ValidationException("NewSolverGroupId", Localization.ChooseSolverGroup);
+                    throw new Models.Exceptions.ValidationException("NewSolverGroupId", Localization.ChooseSolverGroup);
             if ((Ticket.SolverAssignMode)this.SolverAssignMode == Ticket.SolverAssignMode.Person)
                 if (this.NewSolverId == null)
-                    throw new API.SD.Exceptions.ValidationException("NewSolverId", Localization.ChooseNewSolver);
+                    throw new Models.Exceptions.ValidationException("NewSolverId", Localization.ChooseNewSolver);
             if (this.Cost != null)
             {
                 if (!this.Cost.Validate())
-                    throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                    throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
 
             }
             // In group mode any solver picked earlier is dropped so the ticket goes to the group
@@ -196,10 +195,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     // pokud uživatelův výběr je stejný jako předchozí řešitel, uživatele na to upozornit
                     // 1) řešitel ve stejné skupině
                     if (currentSolver != null && (currentSolver == NewSolverId && newSolverGroupId == currentSolverGroupId))
-                        throw new API.SD.Exceptions.ValidationException("NewSolverId", Localization.SameSolver, (object)newSolverInfo.sPerson);
+                        throw new Models.Exceptions.ValidationException("NewSolverId", Localization.SameSolver, (object)newSolverInfo.sPerson);
                     // 2) skupina stejná, beze změny řešitele
                     if (currentSolverGroupId != null && (currentSolverGroupId == newSolverGroupId && currentSolver == NewSolverId))
-                        throw new API.SD.Exceptions.ValidationException("NewSolverGroupId", Localization.SameSolverGroup, (object)newSolverGroupInfo.sRole);
+                        throw new Models.Exceptions.ValidationException("NewSolverGroupId", Localization.SameSolverGroup, (object)newSolverGroupInfo.sRole);
 
                     // Must run before SolverChange so the stored HTML references the processed
                     // images.

@@ -1,4 +1,3 @@
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -78,7 +77,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             if (Cost != null)
             {
                 if (!Cost.Validate())
-                    throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                    throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
             }
 
             // zpracovat obsah (obrázky) před předáním na api a do databáze

@@ -348,7 +348,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             if (Cost != null && !Cost.Validate())
             {
-                throw new Mimerex.API.SD.Exceptions.ValidationException(String.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(String.Empty, Localization.InvalidCostFormat);
             }
 
             if (Ticket == null)

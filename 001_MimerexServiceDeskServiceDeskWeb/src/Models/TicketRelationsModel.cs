@@ -177,7 +177,7 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
         public abstract void Execute();
 
 
-        public class TicketActionValidationException : Mimerex.API.SD.Exceptions.ValidationException
+        public class TicketActionValidationException : Models.Exceptions.ValidationException
         {
             public int TicketId { get; private set; }
 
@@ -285,7 +285,7 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
 
             if (Cost != null && !Cost.Validate())
             {
-                throw new API.SD.Exceptions.ValidationException(string.Empty, Resources.Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(string.Empty, Resources.Localization.InvalidCostFormat);
             }
 
             // Cost may be null after binding. In that case an empty cost model stands in.

@@ -4,7 +4,6 @@ using Mimerex.API.External.Exceptions;
 using Mimerex.API.External.Localization;
 using Mimerex.API.Globals.Model;
 using Mimerex.API.Infrastructure;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.Common.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
@@ -79,7 +78,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // rejected.
             if (Cost != null && !Cost.Validate())
             {
-                throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
             }
 
             // Check, if solver was not yet deactivated
@@ -152,7 +151,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             if (Cost != null && !Cost.Validate())
             {
-                throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
             }
 
             // A shared account stands for several people, so the reopen is attributed to the

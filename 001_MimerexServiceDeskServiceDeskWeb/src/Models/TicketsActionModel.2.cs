@@ -516,7 +516,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             // is rolled back and none is moved.
                             if (Cost != null && !Cost.Validate())
                             {
-                                throw new API.SD.Exceptions.ValidationException("", Localization.InvalidCostFormat);
+                                throw new Models.Exceptions.ValidationException("", Localization.InvalidCostFormat);
                             }
                             scope.BeginTransaction();
 
@@ -754,13 +754,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 catch (Exception ex){
                     // Only required-field failures are counted. Any other exception leaves that
                     // ticket unchanged and is not reported.
-                    if (ex is API.SD.Exceptions.RequiredFieldsException) ++errorTicketsCount;
+                    if (ex is Models.Exceptions.RequiredFieldsException) ++errorTicketsCount;
                 }
             }
             if (errorTicketsCount > 0) {
                 // One exception covers all tickets with unfilled required fields. The number of
                 // those tickets is passed in Data under "errorTicketsCount".
-                var ex = new Mimerex.API.SD.Exceptions.RequiredFieldsException(Localization.NotFilledRequiredFieldsForFirstSolverStateChange);
+                var ex = new Models.Exceptions.RequiredFieldsException(Localization.NotFilledRequiredFieldsForFirstSolverStateChange);
                 ex.Data["errorTicketsCount"] = errorTicketsCount;
                 throw ex;
             }

@@ -14,7 +14,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
     /// </summary>
     public abstract class TicketsActionModel
     {
-        public class TicketsActionValidationException : API.SD.Exceptions.ValidationException
+        public class TicketsActionValidationException : Models.Exceptions.ValidationException
         {
             public int TicketId { get; private set; }
 

@@ -4,7 +4,7 @@ using Mimerex.Api.Common.Model.Database;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.Context;
 using Mimerex.Global;
@@ -26,7 +26,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
-using ValidationException = Mimerex.API.SD.Exceptions.ValidationException;
+using ValidationException = Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
     /// <summary>

@@ -8,7 +8,7 @@ using System.Web.SessionState;
 using Mimerex.API.AM;
 using Mimerex.API.AM.Exceptions;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

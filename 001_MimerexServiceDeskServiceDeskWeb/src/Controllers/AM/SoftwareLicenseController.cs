@@ -295,7 +295,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
                 else
                     ModelState.AddModelError(string.Empty, ex);
             }
-            catch (API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(ex.Field, ex.Message);
             }

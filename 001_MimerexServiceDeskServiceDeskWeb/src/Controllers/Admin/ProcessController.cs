@@ -271,7 +271,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 						ModelState.AddModelError("", e);
 					}
 				}
-				catch (Mimerex.API.SD.Exceptions.ValidationException exception)
+				catch (Models.Exceptions.ValidationException exception)
 				{
 					ModelState.AddModelError(exception.Field, exception.Message);
 				}

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.Exceptions;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Convertors;
@@ -278,7 +277,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                     return PartialView("~/Views/SlaAlertRules/_Edit.cshtml", model);
                 }
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
 

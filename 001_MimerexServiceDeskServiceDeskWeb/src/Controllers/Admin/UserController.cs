@@ -101,7 +101,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                     ModelState.AddModelError(string.Empty, ex.Message);
                     innerError = true;
                 }
-                catch (API.SD.Exceptions.ValidationException ex)
+                catch (Models.Exceptions.ValidationException ex)
                 {
                     ModelState.AddModelError(string.Empty, ex.Message);
                     innerError = true;

@@ -1,6 +1,5 @@
 using Mimerex.API.Common.Model.Database.TicketStateBehavior;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
@@ -299,14 +298,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     {
                         var selectedState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.Get(model.SelectedStateId).LocalizedState;
                         var currentState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.Get(model.Ticket.GetCurrentStateId()).LocalizedState;
-                        throw new Mimerex.API.SD.Exceptions.ValidationException(String.Format(Localization.TicketStateChangedDuringAction, currentState, selectedState));
+                        throw new Models.Exceptions.ValidationException(String.Format(Localization.TicketStateChangedDuringAction, currentState, selectedState));
                     }
 
                     if (tHdTicket.ApprovalInProgress(model.Ticket.iHdTicketId) && model.Ticket.GetCurrentStateId() != model.SelectedStateId)
-                        throw new API.SD.Exceptions.ValidationException(Localization.ApprovalChangedDuringAction);
+                        throw new Models.Exceptions.ValidationException(Localization.ApprovalChangedDuringAction);
                 }
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
             }
@@ -372,7 +371,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                         else
                             return View(model);
                     }
-                    catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+                    catch (Models.Exceptions.ValidationException ex)
                     {
                         ModelState.AddModelError(ex.Field, ex.Message);
                         if (IsAjaxRequest)
@@ -471,7 +470,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     model.Execute();
                 }
 
-                catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+                catch (Models.Exceptions.ValidationException ex)
                 {
                     model.load();
                     if (ex.Field == "dateAct")
@@ -523,7 +522,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 return Json(new { ticketId = model.liActHdTicketId, error = String.Empty, message = ex.Message });
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 return Json(new { ticketId = model.liActHdTicketId, error = ex.Field, message = ex.Message });
             }

@@ -1,6 +1,6 @@
 using Mimerex.API.SD;
 using Mimerex.API.SD.Enums;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;

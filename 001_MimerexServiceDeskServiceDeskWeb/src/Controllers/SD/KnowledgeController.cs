@@ -189,7 +189,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     }
                 }
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 model.knowledgeAttachments = Knowledge.GetKnowledgeAttachments(model.iArticleId, false, true);
                 ModelState.AddModelError(String.Empty, ex.Message);

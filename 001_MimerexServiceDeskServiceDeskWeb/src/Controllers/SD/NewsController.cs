@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

@@ -2,7 +2,7 @@ using Mimerex.API.Common.Extensions;
 using Mimerex.API.Common.Model.Sql;
 using Mimerex.API.Data.Global;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.Apps.Commands;
 using Mimerex.Common.Enums;

@@ -154,7 +154,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 ModelState.AddModelError(string.Empty, ex.Message);
                 return View(model);
             }
-            catch (API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 // validace z property je vyse.
                 ModelState.AddModelError(ex.Field, ex.Message);
@@ -327,7 +327,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 ModelState.AddModelError(ex.Field, ex.Message);
                 return View(model);
             }
-            catch (API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
                 return View(model);

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using Mimerex.API.Common;
 using Mimerex.API.Communication;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
@@ -51,7 +50,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 {
                     model.Cost.TryValidate();
                 }
-                catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+                catch (Models.Exceptions.ValidationException ex)
                 {
                     ModelState.AddModelError(ex.Field, ex.Message);
 					return View(model);
@@ -103,7 +102,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 ModelState.AddModelError(ex.Field, ex.Message);
                 return View(model);
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {
                 ModelState.AddModelError(string.Empty, ex.Message);
 				return View(model);

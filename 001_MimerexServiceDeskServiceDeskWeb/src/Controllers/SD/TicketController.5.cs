@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Web.Mvc;
 using Mimerex.API.Base.Helpers;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
@@ -17,7 +16,7 @@ using CommandsWrapper = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Co
 using Controller = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Controller;
 using Localization = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using Exception = System.Exception;
-using ValidationException = Mimerex.API.SD.Exceptions.ValidationException;
+using ValidationException = Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

@@ -2,7 +2,7 @@ using Mimerex.API.Common.Infrastructure.Common.Constants;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.Context;
 using Mimerex.Global.Extensions;

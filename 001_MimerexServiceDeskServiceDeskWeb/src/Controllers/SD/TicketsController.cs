@@ -4,7 +4,6 @@ using Mimerex.API.Common.ModelGeneric;
 using Mimerex.API.Common.Rebex;
 using Mimerex.API.Portal;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.Services;
 using Mimerex.API.Utils;
 using Mimerex.Hd.HdGlobal.GlobalStrLib;
@@ -628,7 +627,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 }
                 url = model.Execute();
             }
-            catch (Mimerex.API.SD.Exceptions.RequiredFieldsException ex)
+            catch (Models.Exceptions.RequiredFieldsException ex)
             {
                 ModelState.AddModelError("", ex.GetNewTicketMessage());
                 return View(model);
@@ -999,7 +998,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 model.Execute();
             }
-            catch (Mimerex.API.SD.Exceptions.RequiredFieldsException exc)
+            catch (Models.Exceptions.RequiredFieldsException exc)
             {
                 // A missing required field during the state change is reported as JSON with the
                 // count of failing tickets taken from the exception's Data.

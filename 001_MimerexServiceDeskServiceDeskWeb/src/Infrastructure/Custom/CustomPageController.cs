@@ -12,7 +12,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Dapper.Contrib.Extensions;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.Common.Model;
 using Resource = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using DateTime = System.DateTime;
@@ -197,7 +196,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                         return Redirect();
                     }
                 }
-                catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+                catch (Models.Exceptions.ValidationException ex)
                 {
                     ModelState.AddModelError(((DynamicModel)Model).GuessRequestParamKey(ex.Field), ex.Message);
                 }
@@ -581,9 +580,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                 {
                     TicketCreator.CreateNewHdTicket(null, uniqueIdUploadId, out newTicketId, out err_guid, (DynamicModel)Model);
                 }
-                catch (Mimerex.API.SD.Exceptions.RequiredFieldsException exc)
+                catch (Models.Exceptions.RequiredFieldsException exc)
                 {
-                    throw new Mimerex.API.SD.Exceptions.ValidationException(String.Empty, Localization.MissingRequiredCustomForm, exc.GetEmptyColumns());
+                    throw new Models.Exceptions.ValidationException(String.Empty, Localization.MissingRequiredCustomForm, exc.GetEmptyColumns());
                 }
 
                 if (rootTicketId != null && rootTicketId > 0 && linkTypeId != null && rootIsLinkBegin != null)

@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.Context.Web.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -1321,7 +1321,7 @@ ORDER BY nHdSectionOrder, LocalizedSection",
                     if (e.Number == 2628 || e.Number == 8152) //The string or binary data would be truncated. or String or binary data would be truncated.
                     {
                         var oversizeLength = GetPathOversizeLength(model, newSec);
-                        throw new API.SD.Exceptions.ValidationException("sHdSectionShort", Resources.Localization.FullServiceNameTooLong, oversizeLength);
+                        throw new Models.Exceptions.ValidationException("sHdSectionShort", Resources.Localization.FullServiceNameTooLong, oversizeLength);
                     }
                     throw;
                 }

@@ -2,7 +2,6 @@ using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Act;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
@@ -2193,7 +2192,7 @@ where tt.id = @ticketTemplateId";
             // nothing to hand back.
             if (this.SolverPerson == null && !this.SolverGroupRoleId.HasValue)
             {
-                throw new API.SD.Exceptions.ValidationException(Localization.NoSolver);
+                throw new Models.Exceptions.ValidationException(Localization.NoSolver);
             }
 
             var attachments = DocumentsStore.DocumentsStore.GetStore().ToApiAttachments(attachmentsStoreId);
@@ -2239,7 +2238,7 @@ where tt.id = @ticketTemplateId";
             {
                 return API.SD.Ticket.ChangeState(this.iHdTicketId, newStateId, authorId, settings);
             }
-            catch (API.SD.Exceptions.RequiredFieldsException ex)
+            catch (Models.Exceptions.RequiredFieldsException ex)
             {
                 // The API exception is rewrapped with the same fields and message, because the web
                 // layer handles its own RequiredFieldsException type.

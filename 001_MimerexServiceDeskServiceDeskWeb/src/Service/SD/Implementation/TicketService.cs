@@ -49,7 +49,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                 {
                     Approval.Cancel(ticketId);
                 }
-                catch (API.SD.Exceptions.RequiredFieldsException ex)
+                catch (Models.Exceptions.RequiredFieldsException ex)
                 {
                     throw new Models.Exceptions.RequiredFieldsException(ex.Fields, Localization.MissingRequiredColumnsCancelApprovalNoLink);
                 }
@@ -177,7 +177,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                     {
                         ticket.SolverChange(PersonPrincipal.CurrentPerson, PersonPrincipal.CurrentPerson.iPersonId, null, "", true);
                     }
-                    catch (API.SD.Exceptions.RequiredFieldsException) { }
+                    catch (Models.Exceptions.RequiredFieldsException) { }
                 }
                 else if (viewModel.Assign)
                 {
@@ -207,7 +207,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                     {
                         ticket.SolverChange(tPerson.GetSystemPerson(), solverId, connectedGroupId, null, true);
                     }
-                    catch (API.SD.Exceptions.RequiredFieldsException) { }
+                    catch (Models.Exceptions.RequiredFieldsException) { }
                 }
                 
                 if (viewModel.LinkedTicketId > 0)
