@@ -6,7 +6,7 @@ using Mimerex.API.Common;
 using Mimerex.API.Common.Dal;
 using Mimerex.API.Licence;
 using Mimerex.API.WF;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -5,7 +5,7 @@ using System.Web;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using Mimerex.API;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.API.Utils;
 using Mimerex.Hd;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

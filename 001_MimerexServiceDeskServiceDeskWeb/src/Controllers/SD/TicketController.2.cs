@@ -1,6 +1,6 @@
 using Mimerex.API.Common;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.Global.Performance.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attachment_Attachments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;

@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -5,7 +5,7 @@ using System.Web;
 using System.Web.Mvc;
 using Mimerex.API.AM;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;

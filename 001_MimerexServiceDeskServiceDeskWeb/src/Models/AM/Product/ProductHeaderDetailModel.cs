@@ -6,7 +6,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.API.Utils;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product

@@ -1,4 +1,4 @@
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Dapper;

@@ -1,5 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
 

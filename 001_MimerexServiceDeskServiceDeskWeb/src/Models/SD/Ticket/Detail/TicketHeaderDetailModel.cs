@@ -4,7 +4,7 @@ using System.Linq;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Web.Mvc;
 using System.Web;
-using Mimerex.API.SD.Act;
+using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
 using Mimerex.API.Common.Model.CustomApps;
