@@ -10,7 +10,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Integration.Approval;
 using Mimerex.API.SD.Model;
 using Mimerex.Global.Performance.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,5 +1,4 @@
 using Mimerex.API.AM;
-using Mimerex.Hd.HdGlobal;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;

@@ -22,7 +22,6 @@ using System.Net;
 using System.Web.UI;
 using System.Web.SessionState;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.Hd.HdGlobal;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Services.CommandServices;
 using System.Web.Script.Serialization;
 

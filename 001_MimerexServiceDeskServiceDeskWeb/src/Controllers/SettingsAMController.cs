@@ -4,7 +4,6 @@ using System.Web.Mvc;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.Global;
-using Mimerex.Hd.HdGlobal;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.SccmConnection;

@@ -24,8 +24,6 @@ using Mimerex.Apps.Common;
 using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.ORM;
-using Mimerex.API.SD.Models.SD;
-using Mimerex.API.SD.Fascades;
 using Mimerex.API.Sec;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers

@@ -11,8 +11,6 @@ using Mimerex.API.Common.Model.PageActions;
 using Mimerex.API.Core.Consts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.API.SD.Model.Searches;
-using Mimerex.API.SD.Model.Workflow;
 using Mimerex.DeviceDetector;
 using Mimerex.Global.EmailTracking;
 using Mimerex.Global.Performance.Models.AppOperation;
@@ -237,7 +235,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 
                 result = ticketService.CreateTicket(model.ViewModel, model.CustomColumns, Url);
             }
-            catch (RequiredFieldsException ex)
+            catch (RequiredFieldsException ex) when (ex.Fields != null && ex.Fields.Any())
             {
                 // With no field list, only a general message can be shown.
                 if (ex.Fields == null || !ex.Fields.Any())

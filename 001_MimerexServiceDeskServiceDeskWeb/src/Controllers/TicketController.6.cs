@@ -336,7 +336,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 			string ticketSolverPersonName = solverPerson?.sPerson ?? Localization.NoSolverCurrently;
 
 			// A positive id means the ticket's solver belongs to this section.
-			bool ticketSolverIsIn = Section.GetOnlySolverId(ticketId, sectionId) > 0;
+			bool ticketSolverIsIn = API.SD.Section.GetOnlySolverId(ticketId, sectionId) > 0;
 
 			bool someExceptionalSolverIsPresent = tHdSection.HasSomeExceptionalSolvers(sectionId, ticketId);
 

@@ -10,7 +10,6 @@ using System.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System.CodeDom;
-using Mimerex.Hd.HdGlobal;
 using Dapper;
 using Rebex.Mime.Headers;
 using Rebex.Mime;

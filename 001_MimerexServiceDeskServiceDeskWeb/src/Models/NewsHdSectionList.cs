@@ -1,6 +1,5 @@
 using Mimerex.API;
 using Mimerex.Global;
-using Mimerex.ServiceDesk.HD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Translation;

@@ -1,11 +1,9 @@
 using Mimerex.API.Settings;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.Portal.Controllers.Api;
 using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using AutoMapper;
-using Mimerex.ServiceDesk.Portal.Dto.Api.Requests;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models

@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.HD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Cells;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;

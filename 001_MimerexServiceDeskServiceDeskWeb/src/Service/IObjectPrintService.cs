@@ -13,7 +13,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.ServiceModel;
 using Mimerex.Global.Constants.AssetsManagement;
-using Mimerex.Hd.HdGlobal.ScriptingHost;
 using Mimerex.Support;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.Global.File.Model;

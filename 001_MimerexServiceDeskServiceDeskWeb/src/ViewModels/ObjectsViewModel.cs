@@ -1,5 +1,4 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.HD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;

@@ -7,8 +7,6 @@ using Mimerex.API.AM.Model.ObjectClass;
 using Mimerex.API.AM.Model.ObjectRight;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Model.Database;
-using Mimerex.API.SD.Tickets;
 using Mimerex.API.Utils;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

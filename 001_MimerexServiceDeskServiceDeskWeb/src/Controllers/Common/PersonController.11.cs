@@ -11,7 +11,6 @@ using Mimerex.API.Library;
 using Mimerex.API.Library.Infrastructure.Portal;
 using Mimerex.API.Library.Managers;
 using Mimerex.Apps.Library.Functions;
-using Mimerex.ServiceDesk.API;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Configuration.Collections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Procedures;

@@ -15,9 +15,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Search;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.DataSets;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.DataSets.SqlDependency;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using Mimerex.Hd.HdGlobal.Model;
 using TUt = Mimerex.ServiceDesk.ServiceDeskWebApp.Misc.Utils;
-using Mimerex.ServiceDesk.HdContext;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

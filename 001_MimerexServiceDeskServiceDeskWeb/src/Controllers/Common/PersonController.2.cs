@@ -8,7 +8,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.ChangeLog;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.Person;
-using Mimerex.ServiceDesk.Globals.Security;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using System.Linq.Expressions;
 using System.Net;

@@ -1,5 +1,4 @@
 using Mimerex.API.SD;
-using Mimerex.API.SD.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

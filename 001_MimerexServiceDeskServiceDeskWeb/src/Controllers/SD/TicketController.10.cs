@@ -7,7 +7,6 @@ using Mimerex.API.SD.Model;
 using Mimerex.Apps.Commands;
 using Mimerex.Common.Enums;
 using Mimerex.Global.Performance.Models.AppOperation;
-using Mimerex.Hd.HdGlobal;
 using AutoMapper;
 using Castle.Core.Internal;
 using Dapper;
@@ -178,7 +177,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 // redirects that use it.
                 ticketId = ticketService.CreateTicket(model.ViewModel, model.CustomColumns, Url);
             }
-            catch(RequiredFieldsException ex)
+            catch(RequiredFieldsException ex) when (ex.Fields != null && ex.Fields.Any())
             {
                 // Errors raised during creation that name fields are attached to those fields;
                 // without field details one summary message is shown instead.

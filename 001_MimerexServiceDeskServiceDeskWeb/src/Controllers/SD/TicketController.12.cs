@@ -2,7 +2,6 @@ using Mimerex.API.Common.Model;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.API.SD.Utils;
 using Mimerex.API.Utils;
 using Mimerex.API.Utils.Agreement;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Backup;

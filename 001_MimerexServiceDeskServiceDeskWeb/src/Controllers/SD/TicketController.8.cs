@@ -7,7 +7,6 @@ using Mimerex.API.SD.Model;
 using Mimerex.Context;
 using Mimerex.Global.Extensions;
 using Mimerex.Global.Performance.Models;
-using Mimerex.ServiceDesk.Apps.CentralSystem.Common.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;

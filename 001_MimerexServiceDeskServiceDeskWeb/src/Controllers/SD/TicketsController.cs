@@ -6,7 +6,6 @@ using Mimerex.API.Portal;
 using Mimerex.API.SD;
 using Mimerex.API.Services;
 using Mimerex.API.Utils;
-using Mimerex.Hd.HdGlobal.GlobalStrLib;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Outlook;

@@ -1,6 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.Context.Context.Activation;
-using Mimerex.ServiceDesk.Client.Process;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Interfaces;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

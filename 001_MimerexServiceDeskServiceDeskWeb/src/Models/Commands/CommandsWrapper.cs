@@ -8,7 +8,6 @@ using Mimerex.API.CustomItems.Model;
 using Mimerex.API.ExternalApps;
 using Mimerex.API.Model;
 using Mimerex.API.SD;
-using Mimerex.API.SD.CustomForms;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,7 +1,6 @@
 using Mimerex.API.Common.Model.CustomApps;
 using Mimerex.API.Common.Model.CustomApps.Requests;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Admin;
 using Mimerex.Apps;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -8,7 +8,6 @@ using System.Web.Mvc;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.Global;
-using Mimerex.ServiceDesk.HdGlobal.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.API.HD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System.Collections.Generic;
 using Dapper;

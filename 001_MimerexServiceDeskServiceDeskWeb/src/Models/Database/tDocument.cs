@@ -1,8 +1,6 @@
 using Mimerex.API.AM;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.HD;
-using Mimerex.API.HD.Model.Log;
 using Mimerex.API.TM.Model;
 using AutoMapper;
 using Dapper;

@@ -9,8 +9,6 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
-using Mimerex.ServiceDesk.DataAccess.Database;
-using Mimerex.ServiceDesk.DataAccess;
 using System.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

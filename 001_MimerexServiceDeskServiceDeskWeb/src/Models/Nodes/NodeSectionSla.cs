@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Web;
 using Mimerex.API.Security;
-using Mimerex.ServiceDesk.Model.Settings;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

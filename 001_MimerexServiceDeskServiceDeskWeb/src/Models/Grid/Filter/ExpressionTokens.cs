@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.Global;
 using System.Data;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
