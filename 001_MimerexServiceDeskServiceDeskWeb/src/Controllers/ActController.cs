@@ -186,7 +186,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 if (model.SelectedStateId != 0)
                 {
                     if (model.SelectedStateId ==
-                        Mimerex.API.SD.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolve,
+                        Models.Database.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolve,
                             model.Ticket.liHdTicketHdSectionId).id)
                     {
                         if (!model.Ticket.CanResolve(PersonPrincipal.CurrentPersonId))

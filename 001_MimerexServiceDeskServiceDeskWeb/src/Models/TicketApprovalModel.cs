@@ -190,7 +190,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 return false;
             }
 
-            var ticketState = API.SD.TicketState.GetById(this.newStateId.Value);
+            var ticketState = Models.Database.TicketState.GetById(this.newStateId.Value);
             // A state counts as closing either by its behavior or by closing right after solution.
             return ticketState.TicketStateBehaviorId == ClosedStateBehaviorId
                 || ticketState.CloseAfterSolution;

@@ -458,7 +458,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public void Execute()
         {
             Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket tHdTicket = Database.tHdTicket.Get(this.TicketID);
-            var currState = Mimerex.API.SD.TicketState.GetById(tHdTicket.TicketStateId);
+            var currState = Models.Database.TicketState.GetById(tHdTicket.TicketStateId);
 
             if (SolverName == null 
                 && currState != null 

@@ -53,7 +53,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         /// <summary>
         /// Indicates if ad-hoc approval have to be available for current ticket
         /// </summary>
-        public bool IsAdHocApprovalEnabled => Mimerex.API.SD.TicketState.IsAdHocApproval(StateId ?? Ticket.GetCurrentStateId());
+        public bool IsAdHocApprovalEnabled => Models.Database.TicketState.IsAdHocApproval(StateId ?? Ticket.GetCurrentStateId());
 
         /// <summary>
         /// List of persons with active approval
@@ -138,7 +138,7 @@ where iHdTicketId = @ticketId and ai.liHdTicketApprovalItemHdTicketApprovalItemR
             // state.
             if (StateId.HasValue && StateId != Ticket.TicketStateId && StateId > 0)
             {
-                var state = Mimerex.API.SD.TicketState.GetById(StateId.Value);
+                var state = Models.Database.TicketState.GetById(StateId.Value);
                 var emptyFields = Ticket.EmptyRequiredFieldsForState(state.id);
                 // A state that closes after solution must also satisfy the required fields of the
                 // section's Resolved state; the comparer keeps a field missing in both from being
@@ -146,7 +146,7 @@ where iHdTicketId = @ticketId and ai.liHdTicketApprovalItemHdTicketApprovalItemR
                 if (state.CloseAfterSolution)
                 {
                     emptyFields = (emptyFields ?? Enumerable.Empty<StateRequiredColumnModel>())
-                        .Union(Ticket.EmptyRequiredFieldsForState(Mimerex.API.SD.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolved, Ticket.liHdTicketHdSectionId).id), new StateRequiredColumnEqualityComparer());
+                        .Union(Ticket.EmptyRequiredFieldsForState(Models.Database.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolved, Ticket.liHdTicketHdSectionId).id), new StateRequiredColumnEqualityComparer());
                 }
 
                 // All required fields are checked before the state is changed, so a missing field

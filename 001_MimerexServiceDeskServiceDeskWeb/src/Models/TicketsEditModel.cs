@@ -460,7 +460,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     // A ticket already in the chosen state may still be moved on; the close check
                     // runs only when the state actually changes to one whose behavior is Closed
                     // and the current person lacks the right to close this ticket.
-                    if (editticket.Ticket.TicketStateId != editticket.TicketStateId && Mimerex.API.SD.TicketState.GetById(editticket.TicketStateId).TicketStateBehaviorId == (int)TicketStateBehavior.Closed && !tHdTicket.CanPersonCloseTicket(editticket.TicketId, PersonPrincipal.CurrentPersonId))
+                    if (editticket.Ticket.TicketStateId != editticket.TicketStateId && Models.Database.TicketState.GetById(editticket.TicketStateId).TicketStateBehaviorId == (int)TicketStateBehavior.Closed && !tHdTicket.CanPersonCloseTicket(editticket.TicketId, PersonPrincipal.CurrentPersonId))
                     {
                         throw new ValidationException("close");
                     }
@@ -483,7 +483,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         // of 0 means no such state exists now.
                         if (!tHdTicket.GetAvailableStates(editticket.TicketId, TicketStateModel.ChangeStateMode.EditTicket).Select(m => m.id).Contains(this.TicketStateId))
                         {
-                            TicketStateId = Mimerex.API.SD.TicketState.GetByName(Mimerex.API.SD.TicketState.GetById(this.TicketStateId)._TicketState, editticket.TicketId).id;
+                            TicketStateId = Models.Database.TicketState.GetByName(Models.Database.TicketState.GetById(this.TicketStateId)._TicketState, editticket.TicketId).id;
 
                             if (TicketStateId == 0)
                             {

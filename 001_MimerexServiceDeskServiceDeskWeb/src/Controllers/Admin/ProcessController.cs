@@ -469,7 +469,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 						int intId = 0;
 						if (int.TryParse(id, out intId) && intId > 0)
 						{
-							var state = Mimerex.API.SD.TicketState.GetById(intId);
+							var state = Models.Database.TicketState.GetById(intId);
 							result.Add(new { id = state.id, text = state._TicketState });
 						}
 					}

@@ -369,8 +369,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         {
             // The first state is the Created state, or the New state if the service has no Created
             // state. If neither exists, the id is 0 and the role is null.
-            var firstState = Mimerex.API.SD.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Created, (int)sectionId)
-                             ?? Mimerex.API.SD.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.New, (int)sectionId);
+            var firstState = Models.Database.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Created, (int)sectionId)
+                             ?? Models.Database.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.New, (int)sectionId);
 
             int firstStateId = firstState == null ? 0 : firstState.id;
             int? firstStateSolverGroupRoleId = firstState?.SolverGroupRoleId;

@@ -284,7 +284,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 if (model.SelectedStateId != 0)
                 {
-                    if (model.SelectedStateId == Mimerex.API.SD.TicketState.GetByBehaviorId(BehaviorId.WaitingForApproval, model.Ticket.liHdTicketHdSectionId).id && !model.Ticket.CanResolve(PersonPrincipal.CurrentPersonId))
+                    if (model.SelectedStateId == Models.Database.TicketState.GetByBehaviorId(BehaviorId.WaitingForApproval, model.Ticket.liHdTicketHdSectionId).id && !model.Ticket.CanResolve(PersonPrincipal.CurrentPersonId))
                     {
                         ModelState.AddModelError("SelectedState", Localization.TicketResolveDenied);
                         if (IsAjaxRequest)

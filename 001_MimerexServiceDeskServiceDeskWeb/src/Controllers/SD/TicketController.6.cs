@@ -134,9 +134,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                             var availableTicketStates = tHdTicket.GetAvailableStates(model.TicketId, TicketStateModel.ChangeStateMode.EditTicket).Select(m => m.id);
                             if (!availableTicketStates.Contains(model.TicketStateId.Value)) //should not happen
                             {
-                                var changeToState = Mimerex.API.SD.TicketState.GetById(model.TicketStateId.Value).LocalizedState;                    
+                                var changeToState = Models.Database.TicketState.GetById(model.TicketStateId.Value).LocalizedState;                    
                                 model.TicketStateId = model.Ticket.TicketStateId;//set to original state for "Change the state" window
-                                var originalState = Mimerex.API.SD.TicketState.GetById(model.Ticket.TicketStateId).LocalizedState;
+                                var originalState = Models.Database.TicketState.GetById(model.Ticket.TicketStateId).LocalizedState;
 
                                 throw new ValidationInExecuteException(String.Format(Localization.TicketStateChangedDuringAction, originalState, changeToState));
                             }

@@ -433,7 +433,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 				// the ticket. It acts as a "requester reopen allowed" flag with inverted meaning.
 				bool reopenCommand = true;
 
-				bool isAdHocApproval = API.SD.TicketState.IsAdHocApproval(model.TicketStateId);
+				bool isAdHocApproval = Models.Database.TicketState.IsAdHocApproval(model.TicketStateId);
 
 				bool isApprovalState = !model.ApprovalId.HasValue && string.IsNullOrEmpty(model.sHdTicketCustomWorkflowUrl) && Models.Database.tHdTicket.IsCurrentStateApprovalState(model.iHdTicketId);
 

@@ -13,7 +13,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         {
             // While approval is in progress no state is offered.
             AvailableStates = approvalInProgress ? new List<TicketState>() : tHdTicket.GetAvailableStates(ticketId, TicketStateModel.ChangeStateMode.QuickChange).ToList();
-            var actualState = API.SD.TicketState.GetCurrentStateByTicketId(ticketId);
+            var actualState = Models.Database.TicketState.GetCurrentStateByTicketId(ticketId);
             if (actualState != null)
             {
                 // Next states are those ordered after the current state; with no current state the

@@ -448,7 +448,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
         public IEnumerable<Mimerex.API.SD.Model.StateRequiredColumnModel> EmptyRequiredFieldsForState(int stateId)
         {
-            return Mimerex.API.SD.TicketState.GetEmptyRequiredFieldsForState(this.iHdTicketId, stateId);
+            return Models.Database.TicketState.GetEmptyRequiredFieldsForState(this.iHdTicketId, stateId);
         }
 
         public IEnumerable<tPerson> ApprovalAuthorities()
@@ -616,7 +616,7 @@ where TS.id = HDT.TicketStateId and TS.Removed is null";
 
         public int GetCurrentStateId()
         {
-            var result = Mimerex.API.SD.TicketState.GetCurrentStateByTicketId(iHdTicketId);
+            var result = Models.Database.TicketState.GetCurrentStateByTicketId(iHdTicketId);
             return (result == null) ? 0 : result.id;
         }
 

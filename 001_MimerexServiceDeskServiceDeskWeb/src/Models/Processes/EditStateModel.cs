@@ -151,7 +151,7 @@ where id = @StateId;", new { StateId = stateId }, scope.Transaction).SingleOrDef
 
         public static (int rulesCount, string rulesString) GetRelatedTicketRules(int stateId)
         {
-            var rules = Mimerex.API.SD.TicketState.GetRelatedTicketRules(stateId);
+            var rules = Models.Database.TicketState.GetRelatedTicketRules(stateId);
 
             return (
                 rulesCount: rules.Count(),

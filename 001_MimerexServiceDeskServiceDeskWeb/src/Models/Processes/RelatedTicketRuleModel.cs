@@ -69,7 +69,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 
             ViewModel.ProcessName = ProcessModel.GetProcessName(ticketTypeId);
             ViewModel.StateName = ticketState._TicketState;
-            ViewModel.ProcessStates = Mimerex.API.SD.TicketState.GetFromProcess(ticketTypeId)
+            ViewModel.ProcessStates = Models.Database.TicketState.GetFromProcess(ticketTypeId)
                 .Select(state => new SelectListItem { Selected = state.id == ViewModel.TicketStateId, Value = state.id.ToString(), Text = state._TicketState });
 
             if (ViewModel.TicketTemplateId > 0)
