@@ -60,10 +60,11 @@ namespace Mimerex.Tests.ApiSd
 
             using (var c = new SqlConnection(ConnectionString))
             {
-                var row = c.QueryFirst("SELECT TicketStateId, liHdTicketStartingActId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId });
+                int stateId = c.ExecuteScalar<int>("SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId });
+                int startingActId = c.ExecuteScalar<int>("SELECT liHdTicketStartingActId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId });
                 int firstActId = c.ExecuteScalar<int>("SELECT MIN(iActId) FROM tAct WHERE liActHdTicketId = @ticketId", new { ticketId });
-                Assert.Equal(newStateId, (int)row.TicketStateId);
-                Assert.Equal(firstActId, (int)row.liHdTicketStartingActId);
+                Assert.Equal(newStateId, stateId);
+                Assert.Equal(firstActId, startingActId);
             }
         }
 

@@ -69,6 +69,16 @@ namespace Mimerex.API.SD
             public int liHdTicketSlaId { get; set; }
         }
 
+        private class SectionRow
+        {
+            public int iHdSectionId { get; set; }
+            public int? TicketTypeId { get; set; }
+            public string TicketNameTemplate { get; set; }
+            public string sHdSectionMessageTagPrefix { get; set; }
+            public string sHdSectionMessageTagSuffix { get; set; }
+            public string CustomFeedbackUrl { get; set; }
+        }
+
         private class StateRow
         {
             public int id { get; set; }
@@ -108,19 +118,19 @@ FROM tHdTicket WHERE iHdTicketId = @ticketId AND dHdTicketRemoved IS NULL",
             ApiTicket ticket = model.Ticket;
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                var section = scope.Connection.QueryFirstOrDefault(@"
+                var section = scope.Connection.QueryFirstOrDefault<SectionRow>(@"
 SELECT iHdSectionId, TicketTypeId, TicketNameTemplate, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix
 FROM tHdSection WHERE iHdSectionId = @sectionId AND dHdSectionRemoved IS NULL",
                     new { sectionId = ticket.liHdTicketHdSectionId }, scope.Transaction);
                 if (section == null)
                     throw new ValidationException("liHdTicketHdSectionId", Localization.ChooseSection);
 
-                int? stateId = InitialStateId(scope, (int?)section.TicketTypeId);
+                int? stateId = InitialStateId(scope, section.TicketTypeId);
                 if (stateId == null)
                     throw new ValidationException("liHdTicketHdSectionId", Localization.InvalidValue);
 
                 if (string.IsNullOrEmpty(ticket.sHdTicket) && model.CreateSubjectFromTemplate)
-                    ticket.sHdTicket = (string)section.TicketNameTemplate;
+                    ticket.sHdTicket = section.TicketNameTemplate;
                 if (string.IsNullOrEmpty(ticket.sHdTicket))
                     throw new ValidationException("sHdTicket", Localization.EnterRequestName);
 
@@ -152,7 +162,7 @@ VALUES (@sHdTicket, @liHdTicketHdSectionId, @liHdTicketUserPersonId, @RequestedF
 SELECT CAST(SCOPE_IDENTITY() AS INT)", parameters, scope.Transaction);
 
                 // The message tag that mails about the ticket carry in their subject.
-                ticket.sHdTicketMessageTag = (string)section.sHdSectionMessageTagPrefix + ticket.iHdTicketId + (string)section.sHdSectionMessageTagSuffix;
+                ticket.sHdTicketMessageTag = section.sHdSectionMessageTagPrefix + ticket.iHdTicketId + section.sHdSectionMessageTagSuffix;
                 scope.Connection.Execute("UPDATE tHdTicket SET sHdTicketMessageTag = @tag WHERE iHdTicketId = @id",
                     new { tag = ticket.sHdTicketMessageTag, id = ticket.iHdTicketId }, scope.Transaction);
 
@@ -533,10 +543,9 @@ UNION ALL SELECT sAct FROM tAct WHERE liActHdTicketId = @ticketId AND dActRemove
         {
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                var row = scope.Connection.QueryFirstOrDefault(@"
-SELECT S.CustomFeedbackUrl, T.FeedbackLinkId FROM tHdTicket T JOIN tHdSection S ON S.iHdSectionId = T.liHdTicketHdSectionId
+                string custom = scope.Connection.QueryFirstOrDefault<string>(@"
+SELECT S.CustomFeedbackUrl FROM tHdTicket T JOIN tHdSection S ON S.iHdSectionId = T.liHdTicketHdSectionId
 WHERE T.iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
-                string custom = row?.CustomFeedbackUrl;
                 if (!string.IsNullOrEmpty(custom))
                     return custom.Replace("{TicketId}", ticketId.ToString());
                 string root = (Mimerex.API.Common.DbProperty.WebAppUrl ?? string.Empty).TrimEnd('/');
