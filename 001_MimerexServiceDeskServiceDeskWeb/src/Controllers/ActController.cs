@@ -10,8 +10,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
-using Mimerex.API.SD.Integration.Approval;
 using Mimerex.API.SD.Model;
 using Mimerex.Global.Performance.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
@@ -188,7 +186,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 if (model.SelectedStateId != 0)
                 {
                     if (model.SelectedStateId ==
-                        Mimerex.API.SD.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolve,
+                        Models.Database.TicketState.GetByBehaviorId(TicketStateBehavior.BehaviorId.Resolve,
                             model.Ticket.liHdTicketHdSectionId).id)
                     {
                         if (!model.Ticket.CanResolve(PersonPrincipal.CurrentPersonId))

@@ -24,8 +24,6 @@ using Mimerex.Apps.Common;
 using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.ORM;
-using Mimerex.API.SD.Models.SD;
-using Mimerex.API.SD.Fascades;
 using Mimerex.API.Sec;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
@@ -282,7 +280,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 this.ModelState.AddModelError("AlreadyInDb", Localization.AlreadyInDb);
                 return PartialView("~/Views/SlaAlertRules/_Edit.cshtml", model);
             }
-            catch (Mimerex.API.SD.Exceptions.ValidationException ex)
+            catch (Models.Exceptions.ValidationException ex)
             {                
                 this.ModelState.AddModelError(string.Empty, ex.Message);
                 if (model.id == 0)

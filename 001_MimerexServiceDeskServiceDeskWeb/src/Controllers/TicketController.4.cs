@@ -9,10 +9,8 @@ using Mimerex.API.Common.Model.AccessRoles;
 using Mimerex.API.Common.Model.Contacts;
 using Mimerex.API.Common.Model.PageActions;
 using Mimerex.API.Core.Consts;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.API.SD.Model.Searches;
-using Mimerex.API.SD.Model.Workflow;
 using Mimerex.DeviceDetector;
 using static Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extentions;
@@ -236,7 +234,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 
                 result = ticketService.CreateTicket(model.ViewModel, model.CustomColumns, Url);
             }
-            catch (RequiredFieldsException ex)
+            catch (RequiredFieldsException ex) when (ex.Fields != null && ex.Fields.Any())
             {
                 // With no field list, only a general message can be shown.
                 if (ex.Fields == null || !ex.Fields.Any())

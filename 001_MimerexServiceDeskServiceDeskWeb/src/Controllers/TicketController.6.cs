@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.API.SD.Exceptions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.API.SD;
@@ -336,7 +336,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 			string ticketSolverPersonName = solverPerson?.sPerson ?? Localization.NoSolverCurrently;
 
 			// A positive id means the ticket's solver belongs to this section.
-			bool ticketSolverIsIn = Section.GetOnlySolverId(ticketId, sectionId) > 0;
+			bool ticketSolverIsIn = API.SD.Section.GetOnlySolverId(ticketId, sectionId) > 0;
 
 			bool someExceptionalSolverIsPresent = tHdSection.HasSomeExceptionalSolvers(sectionId, ticketId);
 

@@ -1,7 +1,6 @@
 using Mimerex.API.Common.Model;
 using Mimerex.API.Infrastructure;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
@@ -191,7 +190,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 return false;
             }
 
-            var ticketState = API.SD.TicketState.GetById(this.newStateId.Value);
+            var ticketState = Models.Database.TicketState.GetById(this.newStateId.Value);
             // A state counts as closing either by its behavior or by closing right after solution.
             return ticketState.TicketStateBehaviorId == ClosedStateBehaviorId
                 || ticketState.CloseAfterSolution;
@@ -256,7 +255,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             throw new NotImplementedException("Not implemented operation for approval result.");
                     }
                 }
-                catch (API.SD.Exceptions.RequiredFieldsException requiredFieldsException)
+                catch (Models.Exceptions.RequiredFieldsException requiredFieldsException)
                 {
                     // Rethrown as the web-layer type so the page can list missing fields with its
                     // own message.

@@ -348,7 +348,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             if (Cost != null && !Cost.Validate())
             {
-                throw new Mimerex.API.SD.Exceptions.ValidationException(String.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(String.Empty, Localization.InvalidCostFormat);
             }
 
             if (Ticket == null)
@@ -458,7 +458,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public void Execute()
         {
             Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket tHdTicket = Database.tHdTicket.Get(this.TicketID);
-            var currState = Mimerex.API.SD.TicketState.GetById(tHdTicket.TicketStateId);
+            var currState = Models.Database.TicketState.GetById(tHdTicket.TicketStateId);
 
             if (SolverName == null 
                 && currState != null 

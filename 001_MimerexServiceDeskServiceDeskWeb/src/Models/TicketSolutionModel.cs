@@ -4,9 +4,7 @@ using Mimerex.API.External.Exceptions;
 using Mimerex.API.External.Localization;
 using Mimerex.API.Globals.Model;
 using Mimerex.API.Infrastructure;
-using Mimerex.API.SD.Exceptions;
 using Mimerex.Global;
-using Mimerex.ServiceDesk.Common.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extension;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
@@ -15,7 +13,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.SharedPrincipalSettings;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Web;
@@ -79,7 +76,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // rejected.
             if (Cost != null && !Cost.Validate())
             {
-                throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
             }
 
             // Check, if solver was not yet deactivated
@@ -152,7 +149,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             if (Cost != null && !Cost.Validate())
             {
-                throw new API.SD.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
+                throw new Models.Exceptions.ValidationException(string.Empty, Localization.InvalidCostFormat);
             }
 
             // A shared account stands for several people, so the reopen is attributed to the

@@ -7,7 +7,6 @@ using MIMEREX.Extensions;
 using System.Drawing.Imaging;
 using System.IO;
 using System.ServiceModel;
-using Mimerex.Hd.HdGlobal.ScriptingHost;
 using Mimerex.Support;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.SettingsAM;

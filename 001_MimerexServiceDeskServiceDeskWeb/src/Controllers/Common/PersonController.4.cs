@@ -1,9 +1,6 @@
 using System.Web;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.Hd.Infrastructure.Contracts;
-using Mimerex.Hd.ServiceInterface.Contracts;
-using Mimerex.Hd.ServiceInterface.Contracts.Helpdesk;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Helpdesk;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Administration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;

@@ -1,8 +1,7 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.API.SD.Act;
-using Mimerex.API.SD.Exceptions;
+using static Mimerex.API.SD.Act;
 using Mimerex.API.SD.Model;
 using Mimerex.API.Utils;
 using Mimerex.Global;
@@ -450,7 +449,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
         public IEnumerable<Mimerex.API.SD.Model.StateRequiredColumnModel> EmptyRequiredFieldsForState(int stateId)
         {
-            return Mimerex.API.SD.TicketState.GetEmptyRequiredFieldsForState(this.iHdTicketId, stateId);
+            return Models.Database.TicketState.GetEmptyRequiredFieldsForState(this.iHdTicketId, stateId);
         }
 
         public IEnumerable<tPerson> ApprovalAuthorities()
@@ -618,7 +617,7 @@ where TS.id = HDT.TicketStateId and TS.Removed is null";
 
         public int GetCurrentStateId()
         {
-            var result = Mimerex.API.SD.TicketState.GetCurrentStateByTicketId(iHdTicketId);
+            var result = Models.Database.TicketState.GetCurrentStateByTicketId(iHdTicketId);
             return (result == null) ? 0 : result.id;
         }
 
@@ -2194,7 +2193,7 @@ where tt.id = @ticketTemplateId";
             // nothing to hand back.
             if (this.SolverPerson == null && !this.SolverGroupRoleId.HasValue)
             {
-                throw new API.SD.Exceptions.ValidationException(Localization.NoSolver);
+                throw new Models.Exceptions.ValidationException(Localization.NoSolver);
             }
 
             var attachments = DocumentsStore.DocumentsStore.GetStore().ToApiAttachments(attachmentsStoreId);
@@ -2240,7 +2239,7 @@ where tt.id = @ticketTemplateId";
             {
                 return API.SD.Ticket.ChangeState(this.iHdTicketId, newStateId, authorId, settings);
             }
-            catch (API.SD.Exceptions.RequiredFieldsException ex)
+            catch (Models.Exceptions.RequiredFieldsException ex)
             {
                 // The API exception is rewrapped with the same fields and message, because the web
                 // layer handles its own RequiredFieldsException type.
