@@ -446,7 +446,7 @@ class Session(socketserver.BaseRequestHandler):
         out = Response()
         try:
             self.pg = psycopg.connect(host=os.environ.get("PGHOST", "127.0.0.1"), port=os.environ.get("PGPORT", "5432"),
-                                      user=user, password=pw, dbname=database, autocommit=True)
+                                      user=user, password=pw, dbname=database, autocommit=True, prepare_threshold=None)
         except psycopg.Error as e:
             out.error(18456, "Login failed for user '%s'. %s" % (user, str(e).strip().splitlines()[0]), cls=14)
             out.done(DONE_ERROR)
