@@ -29,6 +29,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.App_Start
                 .InNamespace("Mimerex.ServiceDesk.ServiceDeskWebApp.Repository", true)
                 .WithServiceAllInterfaces()
                 .LifestylePerWebRequest());
+
+            // The AM API's repository that controllers and services take in their constructors.
+            container.Register(Component.For<Mimerex.API.AM.Repository.IObjectPropertyRepository>()
+                .ImplementedBy<Mimerex.API.AM.Repository.ObjectPropertyRepository>()
+                .LifestylePerWebRequest());
         }
     }
 }

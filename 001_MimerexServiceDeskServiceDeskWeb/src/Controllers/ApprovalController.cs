@@ -1,6 +1,4 @@
-using Mimerex.AckTools.Security;
 using Mimerex.API.SD;
-using Mimerex.Apps;
 using Mimerex.Global;
 using Mimerex.Hd;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;

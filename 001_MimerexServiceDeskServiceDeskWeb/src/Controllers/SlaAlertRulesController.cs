@@ -20,7 +20,6 @@ using Controller = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Controll
 using System.Security.Policy;
 using Newtonsoft.Json;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Caching;
-using Mimerex.Apps.Common;
 using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.ORM;

@@ -13,7 +13,6 @@ using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.API.SD.Model.Searches;
 using Mimerex.API.SD.Model.Workflow;
-using Mimerex.DeviceDetector;
 using Mimerex.Global.EmailTracking;
 using Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extentions;

@@ -16,7 +16,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.DTO;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SD.RequestParticipants;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using MIMEREX.API;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 {

@@ -1,7 +1,6 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database.RoleBehavior;
 using Mimerex.API.Utils;
-using Mimerex.Apps.ServiceDesk.ServiceDeskWebApp.Controllers.API;
 using Mimerex.Global;
 using Mimerex.PortalLibs;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AP;

@@ -1,4 +1,3 @@
-using Mimerex.Apps;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 

@@ -20,7 +20,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.QueryResultHandler;
 using System.ComponentModel.DataAnnotations;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.API.Common;
-using IxraRa.Infrastructure;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

@@ -15,7 +15,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.Web.Mvc.AjaxUpload;
 using Dapper;
 using Rebex.Mail;
 using Rebex.Mime.Headers;

@@ -6,7 +6,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.Web.Mvc.AjaxUpload;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

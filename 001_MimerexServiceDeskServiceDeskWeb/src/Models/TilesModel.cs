@@ -1,5 +1,4 @@
 using Mimerex.API.Services.Impl;
-using Mimerex.HelpDesk.HdGlobal;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

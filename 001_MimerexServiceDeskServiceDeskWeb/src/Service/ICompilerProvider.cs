@@ -1,7 +1,6 @@
 using Mimerex.Apps;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
-using Mimerex.Support.Repository;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service
 {

@@ -34,7 +34,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
             var productIds = ProductIds.ToIntList(',');
             foreach (var productId in productIds)
             {
-                var product = AM.Product.GetById(productId);
+                var product = API.AM.Product.GetById(productId);
                 // The stored Id is the parsed request id, and Valid mirrors the product's bolValid
                 // flag so invalid products can still be shown.
                 products.Add(new SuggestProductModel() { Id = productId, Name = product.FullName, Valid = product.bolValid });

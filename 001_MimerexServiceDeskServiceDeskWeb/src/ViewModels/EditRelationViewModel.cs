@@ -1,4 +1,3 @@
-using Mimerex.API.AM.Repository;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;

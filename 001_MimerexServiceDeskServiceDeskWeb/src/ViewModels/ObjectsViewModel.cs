@@ -11,7 +11,6 @@ using System.Web;
 
 using Mimerex.API.AM.Model;
 using Mimerex.API.Common;
-using API = Mimerex.API.AM;
 
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
@@ -37,7 +36,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
             Grid = new ObjectsGrid();
             SelectedObjectId = selectedObjectId;
             AddViewToGridByStateString(stateString);
-            RecycleBinId = API.Object.GetSpecialObject(ObjectClass.Code.amoSpecialRecycleBin).intNodeId;
+            RecycleBinId = API.AM.Object.GetSpecialObject(ObjectClass.Code.RecycleBin).intNodeId;
         }
 
         /// <summary>
@@ -51,7 +50,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
             // last position.
             view.Index = Grid.Views.Count();
 
-            var node = API.Object.GetById(PersonPrincipal.CurrentPersonId, SelectedObjectId.GetValueOrDefault());
+            var node = API.AM.Object.GetById(PersonPrincipal.CurrentPersonId, SelectedObjectId.GetValueOrDefault());
             view.ViewId = Guid.NewGuid();
             view.Changed = true;
             // The trailing asterisk marks the view as a changed, unsaved view.

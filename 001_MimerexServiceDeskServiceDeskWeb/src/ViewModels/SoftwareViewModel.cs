@@ -46,7 +46,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
             }
 
             IsUserAMAdmin = PersonPrincipal.CurrentPerson.IsAMAdmin();
-            CanModify = AM.License.CanUserManageAny(null);
+            CanModify = API.AM.License.CanUserManageAny(null);
             // The grid is built from the adjusted OrganizationId, so it follows the same
             // rights-based override.
             Grid = new SoftwareGrid(CostCenter, OrganizationId, SearchedText);
@@ -101,7 +101,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
 
             if (productId.HasValue)
             {
-                var product = AM.Product.GetById(productId.Value);
+                var product = API.AM.Product.GetById(productId.Value);
                 if (product != null)
                 {
                     ProductName = product.FullName;

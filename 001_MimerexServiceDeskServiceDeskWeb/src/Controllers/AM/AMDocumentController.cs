@@ -18,7 +18,6 @@ using Mimerex.API.Common.Repository;
 using Mimerex.API.Common.Searching.SearchFields;
 using Mimerex.API.Utils;
 using Newtonsoft.Json;
-using Mimerex.API.AM.Model.UserDefinedFields;
 using Mimerex.API.AM.Repository;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM

@@ -1,9 +1,6 @@
 using Mimerex.API.AM;
-using Mimerex.API.AM.Clients;
 using Mimerex.API.AM.Exceptions;
-using Mimerex.API.AM.Model.Database;
-using Mimerex.API.AM.Model.Installation;
-using Mimerex.API.AM.Model.ObjectClass;
+using ObjectClassCode = Mimerex.API.AM.Model.ObjectClass.Code;
 using Mimerex.API.AM.Model.ObjectRight;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;

@@ -5,7 +5,6 @@ using System.Net;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.SessionState;
-using Mimerex.API.AM;
 using Mimerex.API.AM.Exceptions;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD.Exceptions;

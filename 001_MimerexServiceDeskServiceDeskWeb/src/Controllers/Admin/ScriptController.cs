@@ -12,7 +12,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Newtonsoft.Json;
 using AK;
-using Mimerex.Apps.Model;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {

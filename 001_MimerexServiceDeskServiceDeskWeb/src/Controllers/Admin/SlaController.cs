@@ -18,7 +18,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ViewModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
-using MimerexWeb.Plugins.Global;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {

@@ -8,16 +8,10 @@ using AutoMapper;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Attributes;
 using System.Web;
-using Mimerex.URF.Subject.DataManager.Client;
-using Mimerex.URF.Subject.View;
-using Mimerex.URF.Subject.DataManager;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Utils;
 
 using UrfObjects = Mimerex.URF.Subject.View.Objects;
-using Mimerex.URF.Foundation.DataManager;
-using Mimerex.URF.Foundation.DataManager.Client;
-using Mimerex.URF.Foundation.View;
 using System.Transactions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common

@@ -6,7 +6,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
-using IxraRa.Infrastructure.Components;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -4,8 +4,6 @@ using Mimerex.API.Data.Global;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.Apps.Commands;
-using Mimerex.Common.Enums;
 using Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.Hd.HdGlobal;
 using AutoMapper;

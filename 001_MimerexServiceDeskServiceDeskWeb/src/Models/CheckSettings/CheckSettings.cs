@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Mimerex.API.AM;
 using Mimerex.API.SD;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings

@@ -1,7 +1,3 @@
-using Mimerex.API.AM;
-using Mimerex.API.AM.Enum;
-using Mimerex.API.AM.Model;
-using Mimerex.API.AM.Model.DataQuery;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model;
 using Mimerex.API.CustomItems.Model;
@@ -63,7 +59,6 @@ using System.Data;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
-using static Mimerex.API.AM.Model.SoftwareLicense;
 using static Mimerex.API.Common.Model.ApiEnumExtensions;
 using static Mimerex.API.SD.Ticket;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands

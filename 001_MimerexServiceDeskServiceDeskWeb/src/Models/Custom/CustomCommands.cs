@@ -2,7 +2,6 @@ using Mimerex.API.Common.Model.CustomApps;
 using Mimerex.API.Common.Model.CustomApps.Requests;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Admin;
-using Mimerex.Apps;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;

@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.HD;

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Web.Mvc;
 
-using Mimerex.API.AM;
 using Dapper;
 using System.Dynamic;
 using System.Threading.Tasks;

@@ -9,7 +9,6 @@ using Dapper;
 using System.Collections;
 using System.Threading.Tasks;
 
-using Mimerex.Framework;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

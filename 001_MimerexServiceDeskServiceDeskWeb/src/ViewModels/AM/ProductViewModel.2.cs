@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
-using Mimerex.API.AM;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
@@ -169,7 +168,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM
 
             // If no product has this id, the result of the Map call is used directly, so the model
             // returned depends on that call.
-            tblProduct dbProduct = Product.GetById(id);
+            tblProduct dbProduct = API.AM.Product.GetById(id);
             var vm = mapper.Map<ProductEditViewModel>(dbProduct);
             // Needed because the constructor ran before Id was mapped and built the new-record
             // column set.
@@ -221,7 +220,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM
             // today in UTC.
             if (productIds.Count == 1)
             {
-                var product = Product.GetById(productIds[0]);
+                var product = API.AM.Product.GetById(productIds[0]);
                 Status = product.ProductStateId;
                 WillBeRetired = new CustomDateTimeModel(product.ProductRejectedFrom ?? DateTime.UtcNow.Date, true, true)
                 {
@@ -301,7 +300,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM
         {
             ProductId = productId;
             // An unknown id leaves ProductName null instead of throwing.
-            var product = Product.GetById(ProductId);
+            var product = API.AM.Product.GetById(ProductId);
             if (product != null)
             {
                 ProductName = product.FullName;

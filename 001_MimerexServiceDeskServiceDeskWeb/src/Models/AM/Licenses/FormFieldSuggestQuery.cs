@@ -1,4 +1,3 @@
-using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Licenses

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using Mimerex.API.Common.Model.CustomApps;
-using Mimerex.API.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementations;
 using System;

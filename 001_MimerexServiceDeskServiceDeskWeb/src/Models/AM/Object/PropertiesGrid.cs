@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web.Routing;
-using Mimerex.API.AM;
-using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

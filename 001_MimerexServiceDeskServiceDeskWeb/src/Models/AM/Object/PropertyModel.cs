@@ -1,5 +1,4 @@
 using Mimerex.API.AM.Exceptions;
-using Mimerex.API.AM.ObjectProperty;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.API.AM;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD.Act;
 using Mimerex.API.Utils;
@@ -67,7 +66,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product
                 }
             }
 
-            CanModify = License.CanUserManageAny();
+            CanModify = API.AM.License.CanUserManageAny();
 
             this.Path = "~/Views/AM/Product/Detail/_Header.cshtml";
             ProductId = id;

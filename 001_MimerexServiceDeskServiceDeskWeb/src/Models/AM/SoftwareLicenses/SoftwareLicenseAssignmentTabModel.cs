@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
@@ -29,7 +28,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
             Grid = new SoftwareLicenseDetailAssignmentGrid(model.Id, model.QuantityUnitEnum);
             LicenseType = model.LicenseTypeEnum;
             // Edit rights are checked for this specific licence.
-            CanModify = License.CanUserManage(model.Id);
+            CanModify = API.AM.License.CanUserManage(model.Id);
         }
     }
 }

@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 
@@ -27,7 +26,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
             // Comes from a static check on the documents controller and does not depend on this
             // licence.
             HasAnyDocumentFolderChangePermission = AMDocumentsController.UserCanReadAnyDocumentFolder();
-            CanModify = License.CanUserManage(model.Id);
+            CanModify = API.AM.License.CanUserManage(model.Id);
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Web;
 using System.Web.Mvc;
 
 using Mimerex.Api;
-using Mimerex.DB;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;

@@ -76,7 +76,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
         /// </summary>
         public SoftwareLicenseModel GetById(int id, bool loadDetails = false)
         {
-            var license = License.GetById(id);
+            var license = API.AM.License.GetById(id);
             var model = _mapper.Map<SoftwareLicenseModel>(license);
             if (loadDetails)
             {

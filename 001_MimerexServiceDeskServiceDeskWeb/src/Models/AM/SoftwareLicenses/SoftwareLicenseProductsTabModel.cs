@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
@@ -24,7 +23,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
             SoftwareLicenseDetail = model;
             Grid = new SoftwareLicenseDetailProductsGrid(model.Id);
             // Edit rights are checked for this licence id, not granted per user role alone.
-            CanModify = License.CanUserManage(model.Id);
+            CanModify = API.AM.License.CanUserManage(model.Id);
         }
     }
 }

@@ -1,4 +1,3 @@
-using Mimerex.API.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
@@ -22,7 +21,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
             Grid = new SoftwareLicenseDetailRelatedLicensesGrid(model.Id);
 
             // Same per-licence edit check as the other editable tabs.
-            CanModify = License.CanUserManage(model.Id);
+            CanModify = API.AM.License.CanUserManage(model.Id);
         }
     }
 }

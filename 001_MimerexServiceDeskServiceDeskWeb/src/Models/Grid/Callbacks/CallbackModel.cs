@@ -1,4 +1,3 @@
-using Mimerex.Apps.Grid;
 
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using Mimerex.API.AM;
-using Mimerex.API.AM.Model;
 using Mimerex.API.AM.Repository;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;

@@ -7,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM;
 using Mimerex.API;
 using Mimerex.API.AM;
-using Mimerex.API.AM.Helper;
 using Mimerex.API.Common.Model.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
@@ -47,7 +46,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return product;
         }
 
-        public IEnumerable<Object> SuggestProductProperty(PropertyFieldType fieldType, string productName, int? publisherId, string query)
+        public IEnumerable<object> SuggestProductProperty(PropertyFieldType fieldType, string productName, int? publisherId, string query)
         {
             switch (fieldType)
             {

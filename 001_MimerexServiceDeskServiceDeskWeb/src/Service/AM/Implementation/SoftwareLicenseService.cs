@@ -1,5 +1,4 @@
 using Mimerex.API.AM;
-using Mimerex.API.AM.Model;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
@@ -60,7 +59,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
 
                 if (isUpdate)
                 {                    
-                    if (originalLicense.LicKindId == (int)SoftwareLicenseForm.LicenseKind.PerCompany &&
+                    if (originalLicense.LicKindId == (int)tblLicHist.LicenseKind.PerCompany &&
                         dbModel.LicKindId != originalLicense.LicKindId)
                     {
                         licenseRepository.SetLicenseAssignmentCountToOne(model.Id.Value);

@@ -21,7 +21,7 @@ namespace Mimerex.API.AM.Model
         /// The special objects (site, templates root, recycle bin) are never copied, moved or
         /// deleted.
         /// </summary>
-        public static bool IsSpecial(int classId)
+        public static bool IsSpecial(int? classId)
         {
             return classId == (int)Code.Site || classId == (int)Code.Templates || classId == (int)Code.RecycleBin;
         }
