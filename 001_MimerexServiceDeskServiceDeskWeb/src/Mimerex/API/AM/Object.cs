@@ -196,6 +196,29 @@ namespace Mimerex.API.AM
             return ids;
         }
 
+        /// <summary>
+        /// Adds an object of the class under the parent (with its ancestors in tblNodeParent) and
+        /// returns its id.
+        /// </summary>
+        internal static int Insert(ScopeInfo scope, int classId, string name, int? parentId, string directoryObjectId = null)
+        {
+            int nodeId = scope.Connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, txtLDAPGUID, IsTemplate, IsHidden)
+values (@parentId, @classId, @name, @directoryObjectId, 0, 0);
+select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, directoryObjectId }, scope.Transaction);
+            AddAncestors(scope, nodeId, parentId);
+            return nodeId;
+        }
+
+        private static void AddAncestors(ScopeInfo scope, int nodeId, int? parentId)
+        {
+            if (parentId.HasValue)
+            {
+                scope.Connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId)
+select @nodeId, lintParentNodeId from tblNodeParent where lintNodeId = @parentId
+union all select @nodeId, @parentId", new { nodeId, parentId }, scope.Transaction);
+            }
+        }
+
         private static int CopyNode(ScopeInfo scope, int sourceId, int? parentId, bool keepTemplate)
         {
             int newId = scope.Connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, lintIconId, IsTemplate, IsHidden)
@@ -205,12 +228,7 @@ select cast(SCOPE_IDENTITY() as int)", new { parentId, sourceId, keepTemplate = 
             scope.Connection.Execute(@"insert into tblProperty (lintNodeId, lintKindId, txtValue, intNameOrder, bolInheritable, NodeIdValue)
 select @newId, lintKindId, txtValue, intNameOrder, bolInheritable, NodeIdValue from tblProperty where lintNodeId = @sourceId", new { newId, sourceId }, scope.Transaction);
 
-            if (parentId.HasValue)
-            {
-                scope.Connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId)
-select @newId, lintParentNodeId from tblNodeParent where lintNodeId = @parentId
-union all select @newId, @parentId", new { newId, parentId }, scope.Transaction);
-            }
+            AddAncestors(scope, newId, parentId);
             return newId;
         }
 

@@ -23,13 +23,7 @@ namespace Mimerex.API.AM
             int? siteId = Object.GetSpecialObject(ObjectClass.Code.Site)?.intNodeId;
             using (var scope = ConnectionScope.Get())
             {
-                int nodeId = scope.Connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, txtLDAPGUID, IsTemplate, IsHidden)
-values (@siteId, @classId, @login, @directoryObjectId, 0, 0);
-select cast(SCOPE_IDENTITY() as int)", new { siteId, classId = UserClassId, login, directoryObjectId }, scope.Transaction);
-                if (siteId.HasValue)
-                {
-                    scope.Connection.Execute("insert into tblNodeParent (lintNodeId, lintParentNodeId) values (@nodeId, @siteId)", new { nodeId, siteId }, scope.Transaction);
-                }
+                int nodeId = Object.Insert(scope, UserClassId, login, siteId, directoryObjectId);
 
                 var values = new Dictionary<int, string>(propertiesByKindId);
                 foreach (var pair in propertiesByCode)
