@@ -11,7 +11,6 @@ using Mimerex.API.Common.Model.PageActions;
 using Mimerex.API.Core.Consts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.DeviceDetector;
 using static Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extentions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -4,8 +4,6 @@ using Mimerex.API.Data.Global;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;
-using Mimerex.Apps.Commands;
-using Mimerex.Common.Enums;
 using static Mimerex.Global.Performance.Models.AppOperation;
 using AutoMapper;
 using Castle.Core.Internal;
