@@ -7,6 +7,8 @@ dotnet build Mimerex.slnx -nologo -v q -clp:NoSummary || exit 1
 dotnet test Mimerex.slnx --no-build -nologo --logger "console;verbosity=normal" 2>&1 | tee .test.log
 status=${PIPESTATUS[0]}
 # The runner's summary line, as plain counts.
-grep -E 'Failed: +[0-9]+, Passed: +[0-9]+' .test.log | tail -1 | sed -E 's/.*Failed: +([0-9]+), Passed: +([0-9]+).*/\2 passed, \1 failed/'
+passed=$(grep -E '^ +Passed: +[0-9]+' .test.log | tail -1 | grep -oE '[0-9]+')
+failed=$(grep -E '^ +Failed: +[0-9]+' .test.log | tail -1 | grep -oE '[0-9]+')
+echo "${passed:-0} passed, ${failed:-0} failed"
 rm -f .test.log
 exit $status
