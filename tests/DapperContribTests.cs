@@ -12,14 +12,10 @@ namespace Mimerex.Tests
     /// </summary>
     public class DapperContribTests
     {
-        private static string ConnectionString =>
-            Environment.GetEnvironmentVariable("MIMEREX_TEST_CONNECTION_STRING")
-            ?? "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-
         [Fact]
         public void EmailSignature_IsInsertedReadBackAndUpdated()
         {
-            using (var connection = new SqlConnection(ConnectionString))
+            using (var connection = new SqlConnection(TestDb.ConnectionString))
             {
                 connection.Open();
                 using (var transaction = connection.BeginTransaction())

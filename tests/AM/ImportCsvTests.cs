@@ -34,9 +34,7 @@ namespace Mimerex.Tests.AM
         [Fact]
         public void ImportCreatesTheObjectWithItsPropertyThenFindsItByKey()
         {
-            string connectionString = Environment.GetEnvironmentVariable("MIMEREX_TEST_DB")
-                ?? "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-            using (var connection = new SqlConnection(connectionString))
+            using (var connection = new SqlConnection(TestDb.ConnectionString))
             {
                 connection.Open();
                 string kindName = "Serial" + Guid.NewGuid().ToString("N").Substring(0, 8);

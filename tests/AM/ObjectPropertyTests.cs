@@ -9,17 +9,13 @@ using Xunit;
 namespace Mimerex.Tests.AM
 {
     /// <summary>
-    /// Database tests of the AM API: the API works through the application's database context,
-    /// which must point at the same database as MIMEREX_TEST_DB.
+    /// Database tests of the AM API, through the application's database context (TestDb).
     /// </summary>
     public class ObjectPropertyTests
     {
-        private static readonly string ConnectionString = Environment.GetEnvironmentVariable("MIMEREX_TEST_DB")
-            ?? "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-
         private static SqlConnection Open()
         {
-            var connection = new SqlConnection(ConnectionString);
+            var connection = new SqlConnection(TestDb.ConnectionString);
             connection.Open();
             return connection;
         }

@@ -6,17 +6,11 @@ using Xunit;
 
 namespace Mimerex.Tests.Api
 {
-    /// <summary>
-    /// Against the database stand-in: MIMEREX_TEST_DB, or the default connection string below.
-    /// </summary>
     public class DbPropertyTests
     {
-        private const string DefaultConnectionString = "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-
         public DbPropertyTests()
         {
-            string connectionString = Environment.GetEnvironmentVariable("MIMEREX_TEST_DB") ?? DefaultConnectionString;
-            MimerexContext.DbContextProvider = new AsyncDbContextProvider(() => connectionString);
+            TestDb.UseContext();
         }
 
         [Fact]

@@ -16,15 +16,12 @@ namespace Mimerex.Tests.ApiSd
     /// </summary>
     public class TicketApiTests
     {
-        private static readonly string ConnectionString = Environment.GetEnvironmentVariable("MIMEREX_TEST_DB")
-            ?? "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-
         private readonly int sectionId, newStateId, workedStateId, resolvedStateId;
 
         public TicketApiTests()
         {
-            MimerexContext.DbContextProvider = new AsyncDbContextProvider(() => ConnectionString);
-            using (var c = new SqlConnection(ConnectionString))
+            TestDb.UseContext();
+            using (var c = new SqlConnection(TestDb.ConnectionString))
             {
                 int processId = new Random().Next(100000, 1000000);
                 Func<string, int, int> state = (name, behavior) => c.ExecuteScalar<int>(
@@ -58,7 +55,7 @@ namespace Mimerex.Tests.ApiSd
         {
             int ticketId = CreateTicket();
 
-            using (var c = new SqlConnection(ConnectionString))
+            using (var c = new SqlConnection(TestDb.ConnectionString))
             {
                 int stateId = c.ExecuteScalar<int>("SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId });
                 int startingActId = c.ExecuteScalar<int>("SELECT liHdTicketStartingActId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId });
@@ -76,7 +73,7 @@ namespace Mimerex.Tests.ApiSd
             Assert.Throws<ValidationException>(() => Ticket.ChangeState(ticketId, resolvedStateId, 1, new ChangeTicketStateSettingsModel()));
             Assert.True(Ticket.ChangeState(ticketId, workedStateId, 1, new ChangeTicketStateSettingsModel()));
 
-            using (var c = new SqlConnection(ConnectionString))
+            using (var c = new SqlConnection(TestDb.ConnectionString))
                 Assert.Equal(workedStateId, c.ExecuteScalar<int>("SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
         }
     }

@@ -10,17 +10,10 @@ namespace Mimerex.Tests.Core
 {
     public class ConnectionScopeTests
     {
-        /// <summary>
-        /// The database the tests use: MIMEREX_TEST_CONNECTION_STRING, else the local SQL Server stand-in.
-        /// </summary>
-        private static string ConnectionString =>
-            Environment.GetEnvironmentVariable("MIMEREX_TEST_CONNECTION_STRING")
-            ?? "Server=127.0.0.1,1433;Database=mimerex;User Id=mimerex;Password=mimerex;Encrypt=False;TrustServerCertificate=True";
-
         [Fact]
         public void NestedScopesShareOneConnectionAndTransaction()
         {
-            MimerexContext.DbContextProvider = new AsyncDbContextProvider(() => ConnectionString);
+            TestDb.UseContext();
             SqlConnection connection;
 
             using (var outer = ConnectionScope.Get())
