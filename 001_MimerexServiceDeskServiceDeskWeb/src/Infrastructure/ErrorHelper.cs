@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using System.Web.Routing;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Properties;
 using Mimerex.Global;
 using System.Diagnostics;
 using System.Web.WebPages;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Web.Mvc;
 using System.Web.Mvc.Html;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Properties;
 using System.Linq.Expressions;
 using System.Configuration;
 using System.IO;

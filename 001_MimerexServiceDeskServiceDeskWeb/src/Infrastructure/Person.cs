@@ -1,6 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Authentication;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -716,7 +715,7 @@ where
                 };
         }
 
-        private void LogSuccessfulLogin()
+        internal void LogSuccessfulLogin()
         {
             var model = AuditLog.CreateSystemBlockModel();
             model.CurrentUserLogin = _name;

@@ -3,7 +3,6 @@ using Mimerex.API.Common.Model.Database.RoleBehavior;
 using Mimerex.API.Utils;
 using Mimerex.Global;
 using Mimerex.PortalLibs;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AP;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System;
@@ -87,7 +86,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             }
         }
 
-        public static int Authenticate(string usernameFull, string password, bool infiniteLogin, bool checkPasswordExpiration)
+        public static int Authenticate(string usernameFull, string password, bool infiniteLogin, bool checkPasswordExpiration = false, bool suppressLoginResult = false)
         {
             string name, domain = null;
             string[] parts = usernameFull.Split('\\');
@@ -103,7 +102,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                     domain = DbProperty.Authentication_DefaultDomain;
             }
             Person implicitIdentity = new Person(name, domain);
-            bool authenticated = implicitIdentity.Authenticate(password ?? "");
+            bool authenticated = implicitIdentity.Authenticate(false, password ?? "", !suppressLoginResult);
             if (authenticated && checkPasswordExpiration && string.IsNullOrEmpty(implicitIdentity.Details.sPersonAdGuid) && PasswordExpired(implicitIdentity.Details.iPersonId))
                 return -1;
             if (authenticated)
@@ -114,21 +113,25 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             return authenticated ? implicitIdentity.Details.iPersonId : 0;
         }
 
-        public static int Authenticate(IIdentity originalIdentity, string username, bool infiniteLogin, bool checkPasswordExpiration)
+        public static int Authenticate(IIdentity originalIdentity, string username, bool infiniteLogin, bool checkPasswordExpiration = false, bool suppressLoginResult = false)
         {
             Person implicitIdentity = new Person(username);
             implicitIdentity.SetType(originalIdentity);
-            implicitIdentity.Authenticate(true);                        
+            implicitIdentity.Authenticate(true, null, !suppressLoginResult);
             SetCookie(implicitIdentity, infiniteLogin);
             implicitIdentity.SetSession();
             HttpContext.Current.User = new PersonPrincipal(implicitIdentity);
             return implicitIdentity.Details.iPersonId;
         }
 
-        public void ForceCookie(bool infiniteLogin)
+        public void ForceCookie(bool infiniteLogin = false, bool suppressLoginResult = false)
         {
             if (this.Identity.IsAuthenticated)
+            {
                 PersonPrincipal.SetCookie(this.LocalIdentity, infiniteLogin);
+                if (!suppressLoginResult)
+                    this.LocalIdentity.LogSuccessfulLogin();
+            }
         }
 
         private static void SetCookie(Person identity, bool infiniteLogin)

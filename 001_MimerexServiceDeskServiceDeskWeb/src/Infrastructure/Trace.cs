@@ -10,5 +10,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
         {
             System.Diagnostics.Trace.TraceInformation(message);
         }
+
+        public static void TraceError(string message)
+        {
+            System.Diagnostics.Trace.TraceError(message);
+        }
     }
 }

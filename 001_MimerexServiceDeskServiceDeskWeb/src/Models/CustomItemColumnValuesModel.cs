@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CustomItems;
 using System.ComponentModel.DataAnnotations;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Mimerex.API.Core;
 using Dapper;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.AttributeHelpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models

@@ -13,7 +13,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System.Collections.Generic;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.IdentityRows;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
     public class MonthBillModels {

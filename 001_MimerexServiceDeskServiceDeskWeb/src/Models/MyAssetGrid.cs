@@ -7,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models

@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,6 @@ using System.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using ListDefinition = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ListDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AppCollector;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 

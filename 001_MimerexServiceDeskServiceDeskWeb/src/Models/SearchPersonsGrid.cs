@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Persons;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Security;
 using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;

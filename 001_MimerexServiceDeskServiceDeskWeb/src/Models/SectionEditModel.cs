@@ -9,7 +9,6 @@ using AutoMapper;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Common.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

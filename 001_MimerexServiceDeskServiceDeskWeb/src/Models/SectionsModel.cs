@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.ModelApi;
 using System.Web;
 using System.Web.Mvc;
 

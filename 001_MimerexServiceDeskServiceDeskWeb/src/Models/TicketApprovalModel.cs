@@ -1,7 +1,6 @@
 using Mimerex.API.Common.Model;
 using Mimerex.API.Infrastructure;
 using Mimerex.API.SD;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

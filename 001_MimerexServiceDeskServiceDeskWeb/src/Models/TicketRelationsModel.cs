@@ -11,7 +11,6 @@ using System.Linq;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using System.Web;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AppsExtension;
 using System.Data;
 
 

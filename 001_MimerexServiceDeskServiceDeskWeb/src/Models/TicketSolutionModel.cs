@@ -5,8 +5,6 @@ using Mimerex.API.External.Localization;
 using Mimerex.API.Globals.Model;
 using Mimerex.API.Infrastructure;
 using Mimerex.Global;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extension;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ActionFilters;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.CustomAutoActions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.API.Common.Model.Database;
@@ -12,7 +10,6 @@ using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.DataAccess.Model;
 using System.Web.Mvc;
 using ValidationException = Models.Exceptions.ValidationException;
 

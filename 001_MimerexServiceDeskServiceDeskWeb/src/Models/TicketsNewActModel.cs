@@ -1,6 +1,4 @@
 using Mimerex.Global;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ActionFilters;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.CustomAutoActions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -57,7 +57,7 @@ namespace Mimerex.Global
         /// The type and message of the exception and of each inner exception, then the stack
         /// trace.
         /// </summary>
-        public static string ExplodeException(Exception ex)
+        public static string ExplodeException(this Exception ex)
         {
             var sb = new StringBuilder();
             for (var e = ex; e != null; e = e.InnerException)

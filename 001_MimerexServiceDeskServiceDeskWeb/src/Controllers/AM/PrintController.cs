@@ -10,7 +10,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Newtonsoft.Json;
 using Db = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -20,7 +19,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
     /// <summary>
     /// Every action requires an AM role and the AM module combination.
     /// </summary>
-    [AccessAuthorize(Roles = Roles.AnyAMRole, RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
+    [AccessAuthorize(Roles = "AnyAMRole", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
 
     public class PrintController : Infrastructure.Controller
     {

@@ -11,7 +11,6 @@ using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Core;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses;
@@ -27,7 +26,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 {
     using AM = Mimerex.API.AM;
 
-    [AccessAuthorize(Roles = RoleNames.CanReadLicenses, RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
+    [AccessAuthorize(Roles = "CanReadLicenses", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
     public class SoftwareLicenseController : Infrastructure.Controller
     {
         private readonly IAMDocumentService amDocumentService;
@@ -204,7 +203,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 
         [HttpPost]
         [OverrideAuthorization]
-        [AccessAuthorize(Roles = RoleNames.CanModifyLicenses, RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
+        [AccessAuthorize(Roles = "CanModifyLicenses", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM)]
         public ActionResult Delete(IEnumerable<int> ids)
         {
             var result = licenseService.Delete(ids);

@@ -6,12 +6,7 @@ using Mimerex.API;
 using Mimerex.API.Common;
 using Mimerex.API.Request;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Base;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Enums;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.ExtensionClasses;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utilities;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Service;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Buffers.P2PClientModels;
@@ -19,7 +14,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ServiceDesk;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ServiceDesk.Attachments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.ServiceDesk;
 using AutoMapper;
 using Castle.Core.Logging;
 using Dapper;
@@ -27,7 +21,6 @@ using Newtonsoft.Json;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using NPOI.SS.Formula.Eval;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Utilities;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {

@@ -4,7 +4,6 @@ using System.Web.Mvc;
 
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Scripts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;

@@ -3,13 +3,11 @@ using System.Web;
 using System.Web.Mvc;
 
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.ExtensionClasses;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 {

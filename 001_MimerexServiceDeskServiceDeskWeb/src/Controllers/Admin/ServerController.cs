@@ -17,7 +17,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
     /// Only administrators and settings managers with the AM module reach these pages, and they are
     /// hidden in SaaS.
     /// </summary>
-    [AccessAuthorize(Roles = MimerexRoles.Administrator + "," + MimerexRoles.SettingsManager,
+    [AccessAuthorize(Roles = "Administrator,SettingsManager",
                              RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM,
                              HideInSaaS = true)]                             
     public class ServerController : Infrastructure.Controller

@@ -4,7 +4,6 @@ using Mimerex.API.Utils;
 using Mimerex.Context;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -7,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsSD;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Abstract;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin

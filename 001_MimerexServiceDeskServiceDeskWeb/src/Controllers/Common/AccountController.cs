@@ -29,8 +29,6 @@ using Mimerex.API.Internal;
 using Microsoft.Identity.Client;
 using Dapper;
 using Dapper.Contrib.Extensions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Person;
-using Authentication = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Authentication;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Linq;
 using System.Web.Mvc;
 using Newtonsoft.Json;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Structs;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common

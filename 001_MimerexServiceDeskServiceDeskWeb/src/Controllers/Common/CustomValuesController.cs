@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System.Collections.Generic;

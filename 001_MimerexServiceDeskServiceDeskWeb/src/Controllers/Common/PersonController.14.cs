@@ -9,13 +9,7 @@ using System.Web.SessionState;
 
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Suggestions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Cacheable;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Security;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Search;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.DataSets;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.DataSets.SqlDependency;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using TUt = Mimerex.ServiceDesk.ServiceDeskWebApp.Misc.Utils;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

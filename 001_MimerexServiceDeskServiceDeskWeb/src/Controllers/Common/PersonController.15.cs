@@ -2,8 +2,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.PersonDetails;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Services;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Util_;
 using System;
 using System.Linq;
 using System.Web.Mvc;
@@ -13,7 +11,6 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Threading;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tables;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Util;
 using HtmlAgilityPack;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common

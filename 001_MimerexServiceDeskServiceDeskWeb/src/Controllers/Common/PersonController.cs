@@ -1,15 +1,10 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Utils.Services;
 using AutoMapper;
 using System.Web.Mvc;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Attributes;
 using System.Web;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Utils;
 
 using UrfObjects = Mimerex.URF.Subject.View.Objects;
 using System.Transactions;

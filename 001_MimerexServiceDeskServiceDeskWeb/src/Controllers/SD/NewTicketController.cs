@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Interface;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD

@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using System.Web.Mvc;
 

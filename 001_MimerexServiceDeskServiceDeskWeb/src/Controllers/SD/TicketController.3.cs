@@ -7,8 +7,6 @@ using Mimerex.API.SD.Exceptions;
 using static Mimerex.Global.Performance.Models.AppOperation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Formatter;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.GridHelpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Cost;

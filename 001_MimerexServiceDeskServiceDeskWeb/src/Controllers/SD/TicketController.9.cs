@@ -11,7 +11,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Services;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket.Columns;
     using Resources;
     using System;
     using System.Collections.Generic;

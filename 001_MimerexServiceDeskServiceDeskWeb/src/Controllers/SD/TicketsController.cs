@@ -8,8 +8,6 @@ using Mimerex.API.Services;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Outlook;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Services;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

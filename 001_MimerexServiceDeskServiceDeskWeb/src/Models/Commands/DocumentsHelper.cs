@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Persistence;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.AMDocuments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;

@@ -1,7 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Equalities;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;

@@ -5,7 +5,6 @@ using Mimerex.API.Utils.Localization;
 using AutoMapper;
 using Dapper;
 using Dapper.Contrib.Extensions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Controls;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System.Collections.Generic;
 using System.Data;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 

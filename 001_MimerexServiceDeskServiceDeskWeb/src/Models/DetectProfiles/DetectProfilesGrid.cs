@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading.Tasks;
 using System.Web.Mvc;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions.WebControlsExtensions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles
 {

@@ -12,8 +12,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using System.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Groups.Messages;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utilities.Extensions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups
 {

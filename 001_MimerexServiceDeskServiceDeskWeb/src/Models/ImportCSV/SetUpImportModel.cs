@@ -2,7 +2,6 @@ using Mimerex.API.AM;
 using Mimerex.API.AM.Model;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using System;

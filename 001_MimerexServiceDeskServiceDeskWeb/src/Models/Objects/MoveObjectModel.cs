@@ -1,5 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -9,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Common;
 using AutoMapper;
 using Dapper;
 using Localization = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;

@@ -1,6 +1,4 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Caching;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -10,8 +10,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.OrganizationsRepository;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.CustomFieldsRespository;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
 using Dapper;
 

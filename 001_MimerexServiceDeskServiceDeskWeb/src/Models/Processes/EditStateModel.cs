@@ -1,7 +1,6 @@
 using Mimerex.API.Common.Support;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes.FilterHandlers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;

@@ -1,8 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Resources;
 using Dapper;
 using System;
 using System.Collections.Generic;

@@ -6,8 +6,6 @@ using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using System.Linq;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {

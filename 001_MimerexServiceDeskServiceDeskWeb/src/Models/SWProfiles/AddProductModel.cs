@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Member;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System.Collections.Generic;

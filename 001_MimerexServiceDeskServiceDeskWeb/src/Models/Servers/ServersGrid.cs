@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Dapper;
 using System;
@@ -12,7 +11,6 @@ using Localization = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localizatio
 using System.Data;
 using System.Threading.Tasks;
 using Mimerex.API.Utils;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Notifications;
 using System.Web;
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;

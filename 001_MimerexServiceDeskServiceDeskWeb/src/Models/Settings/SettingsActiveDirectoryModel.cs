@@ -1,7 +1,6 @@
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings
 {
     using Mimerex.API.Common;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Azure;
     using System;
     using System.Linq;
 

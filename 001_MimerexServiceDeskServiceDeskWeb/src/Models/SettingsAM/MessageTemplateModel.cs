@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.API.Common.Model.Enums;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Web;

@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Configuration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Cross;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -2,8 +2,6 @@ using Mimerex.API.Common;
 using Mimerex.API.Common.Services.Database;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utilities;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;

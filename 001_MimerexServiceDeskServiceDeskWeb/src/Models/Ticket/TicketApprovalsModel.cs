@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
@@ -11,7 +10,6 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using Castle.Core.Internal;
 using System.Collections;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Base;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using System.Web;
 using Mimerex.Context;

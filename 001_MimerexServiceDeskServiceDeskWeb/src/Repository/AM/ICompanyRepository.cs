@@ -8,7 +8,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM
     /// </summary>
     public interface ICompanyRepository
     {
-        IEnumerable<object> SuggestCompany(string sample);
+        IEnumerable<dynamic> SuggestCompany(string sample);
         tblCompany GetById(int companyId);
     }
 }

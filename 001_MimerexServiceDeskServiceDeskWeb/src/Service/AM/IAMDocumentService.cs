@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.AMDocuments;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.DocumentStorage.Interfaces;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Common.Model;
 

@@ -11,7 +11,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM
         /// <summary>
         /// Returns suggestions for the typed sample.
         /// </summary>
-        IEnumerable<object> SuggestCompany(string sample);
+        IEnumerable<dynamic> SuggestCompany(string sample);
 
         tblCompany GetById(int companyID);
     }

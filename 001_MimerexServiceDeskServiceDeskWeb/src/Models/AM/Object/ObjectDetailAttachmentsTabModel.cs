@@ -1,15 +1,11 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Attachments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementations;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.DMS;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.DMS.Implementation;
 using System;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object

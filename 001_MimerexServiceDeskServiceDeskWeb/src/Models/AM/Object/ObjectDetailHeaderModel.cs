@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.CFG.Implementations;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using System.Collections.Generic;
 using System.Web;

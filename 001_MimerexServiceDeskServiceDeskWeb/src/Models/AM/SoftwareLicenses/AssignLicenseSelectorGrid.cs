@@ -8,14 +8,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
     using System.Web.Mvc;
     using MimerexAPI = Mimerex.API;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utilities;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.PortalApp;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.PortalApp.Implementation;
 
     [AccessAuthorize(Roles = "AssetAdministrator,SoftwareLicensesManager")]
     public class AssignLicenseSelectorGrid : WebGrid

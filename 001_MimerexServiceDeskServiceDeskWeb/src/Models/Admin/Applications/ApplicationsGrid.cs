@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using System.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
@@ -9,7 +8,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Renderers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using System.Web.Mvc;
 using System;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using System.Threading.Tasks;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications

@@ -9,7 +9,6 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Profile;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -27,7 +27,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
         /// Suggests only valid companies whose name contains the sample, ignoring case and accents;
         /// a null or empty sample returns every valid company, ordered by name.
         /// </summary>
-        public IEnumerable<object> SuggestCompany(string sample)
+        public IEnumerable<dynamic> SuggestCompany(string sample)
         {
             var sql = @"
                     SELECT * FROM (

@@ -1,12 +1,9 @@
 using System.Linq;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Assing;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.View;
 using Dapper;
 using Dapper.Contrib.Extensions;
 

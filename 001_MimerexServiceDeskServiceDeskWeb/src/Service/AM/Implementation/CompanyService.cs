@@ -13,7 +13,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return companyRepository.GetById(companyId);
         }
 
-        public IEnumerable<object> SuggestCompany(string sample)
+        public IEnumerable<dynamic> SuggestCompany(string sample)
         {
             return companyRepository.SuggestCompany(sample);
         }

@@ -16,8 +16,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Dapper;
 using ScopeInfo = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.ScopeInfo;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD;
 using Mimerex.API.Common.Repository.Database;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultOptions;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultViewOptions;

@@ -1,7 +1,6 @@
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Services.Interfaces;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD;
