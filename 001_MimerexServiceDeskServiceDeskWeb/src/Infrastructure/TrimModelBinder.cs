@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Web.Mvc;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
 {
