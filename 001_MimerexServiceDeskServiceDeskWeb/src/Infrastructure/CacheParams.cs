@@ -31,7 +31,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
       /// A random int is cached under the prefixed id for 4320 units of CacheUtil's expiry. The
       /// shared Random is not locked, so concurrent first reads may race.
       /// </summary>
-      public int Value => CacheUtil.GetOrCreateCachedItem<int>(cacheId, randomInstance.Next, 4320, 0, true);
+      public int Value => CacheUtil.GetOrCreateCachedItem<int>(cacheId, randomInstance.Next, 4320);
 
       public void InvalidateCache()
       {

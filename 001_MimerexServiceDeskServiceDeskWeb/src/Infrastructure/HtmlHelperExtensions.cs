@@ -7,7 +7,6 @@ using System.Web.Mvc.Html;
 using System.Linq.Expressions;
 using System.Configuration;
 using System.IO;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Utils;
 using System.Web;
 using System.Text.RegularExpressions;
 using System.Web.Optimization;
@@ -119,8 +118,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             string memberName = GetMemberName(expression);
             TModel model = helper.ViewData.Model;
             IEnumerable<TModelProperty> memberVal = expression.Compile().Invoke(model);
-            List<wb<string, Func<TModelProperty, object>>> memberPropsExpressionsCltn = memberPropsExpressions
-                .Select(x => new wb<string, Func<TModelProperty, object>>(GetMemberName(x), x.Compile())).ToList();
+            var memberPropsExpressionsCltn = memberPropsExpressions
+                .Select(x => new { MemberPropName = GetMemberName(x), ListItemPropGetter = x.Compile() }).ToList();
             // Count and ElementAt re-enumerate the sequence, so a lazy source is evaluated again
             // on each iteration.
             for (int i = 0; i < memberVal.Count(); i++)
@@ -156,8 +155,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             IEnumerable<TModelProperty> memberVal = expression.Compile().Invoke(model);
             var membersDynamic = typeof(TModelProperty).GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(x => x.GetSetMethod(false) != null && x.GetGetMethod(false) != null);
-            List<wb<string, Func<TModelProperty, object>>> memberPropsExpressionsCltn = membersDynamic
-                .Select(x => new wb<string, Func<TModelProperty, object>>(x.Name, (p) => x.GetValue(p))).ToList();
+            var memberPropsExpressionsCltn = membersDynamic
+                .Select(x => new { MemberPropName = x.Name, ListItemPropGetter = (Func<TModelProperty, object>)((p) => x.GetValue(p)) }).ToList();
             if(memberPropsExpressionsCltn.Count == 0)
             {
                 return HiddenForEnumerable<TModel, TModelProperty>(helper, expression);
@@ -198,14 +197,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             return memberExpression?.Member.Name;
         }
 
-        public static HtmlTextModel PreparePlainTextMessageForAPI(string message, Guid attachmentsUniqueUploadId = default(Guid))
+        public static HtmlTextModel PreparePlainTextMessageForAPI(this string message, Guid attachmentsUniqueUploadId = default(Guid))
         {
             // Plain text is encoded first and then goes through the same HTML path, with no
             // UrlHelper and no in-text upload id.
             return PrepareHtmlMessageForAPI(message.HtmlEncode2(true), null, attachmentsUniqueUploadId);
         }
 
-        public static HtmlTextModel PrepareHtmlMessageForAPI(string message, UrlHelper url = null, Guid attachmentsUniqueUploadId = default(Guid), Guid intextUniqueUploadId = default(Guid))
+        public static HtmlTextModel PrepareHtmlMessageForAPI(this string message, UrlHelper url = null, Guid attachmentsUniqueUploadId = default(Guid), Guid intextUniqueUploadId = default(Guid))
         {
             message = message ?? string.Empty;
 

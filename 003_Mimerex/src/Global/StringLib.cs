@@ -76,7 +76,7 @@ namespace Mimerex.Global
         /// <summary>
         /// HTML-encodes a text; with newLinesToBr each line break becomes &lt;br /&gt;.
         /// </summary>
-        public static string HtmlEncode2(string text, bool newLinesToBr = false)
+        public static string HtmlEncode2(this string text, bool newLinesToBr = false)
         {
             if (text == null)
             {

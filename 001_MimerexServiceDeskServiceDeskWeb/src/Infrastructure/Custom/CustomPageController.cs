@@ -34,7 +34,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
         {
             PersonContacts = Models.Database.tPerson.Get(PersonPrincipal.CurrentPerson.iPersonId);
 
-            var httpRequest = new HttpContextWrapper(HttpContext.Current);
+            var httpRequest = new HttpContextWrapper(System.Web.HttpContext.Current);
             TicketCreator = new HdTicketCreator(httpRequest);
             IsHtmlText = httpRequest.Request.Params["BodyHtmlUniqueidUploadId"] != null;
         }

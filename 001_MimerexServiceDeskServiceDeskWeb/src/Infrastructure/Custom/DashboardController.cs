@@ -119,13 +119,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
     {
         public enum Rows
         {
-            Section, 
+            Service, 
             Solver
         }
 
         public enum Columns
         {
-            Deadline,
+            Deadlines,
             Sla
         }
     }

@@ -587,7 +587,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
             }
         }
 
-        public object GetControl<T>(string name)
+        public dynamic GetControl<T>(string name)
         {
             return GetControl(typeof(T), name);
         }

@@ -2,7 +2,7 @@ using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using System;

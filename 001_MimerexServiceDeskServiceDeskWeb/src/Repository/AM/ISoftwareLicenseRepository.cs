@@ -59,7 +59,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM
         /// <summary>
         /// Narrows licence suggestions by product, computer and activation key together.
         /// </summary>
-        IEnumerable<object> SuggestLicenseForProduct(string sample, int productId, int computerId, string activationKey);
+        IEnumerable<dynamic> SuggestLicenseForProduct(string sample, int productId, int computerId, string activationKey);
 
         /// <summary>
         /// Both the old and new product ids are required, so the caller must know the current link.

@@ -109,7 +109,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM
         /// <summary>
         /// Suggests license for product
         /// </summary>
-        IEnumerable<object> SuggestLicenseForProduct(string sample, int productId, int computerId);
+        IEnumerable<dynamic> SuggestLicenseForProduct(string sample, int productId, int computerId);
 
         /// <summary>
         /// Updates license product

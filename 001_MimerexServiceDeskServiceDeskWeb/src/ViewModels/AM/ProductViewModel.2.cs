@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web.Mvc;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SWProfiles;

@@ -5,13 +5,12 @@ using System.Linq;
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries.Examples;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin
 {

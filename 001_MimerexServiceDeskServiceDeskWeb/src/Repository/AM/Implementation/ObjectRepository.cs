@@ -2,7 +2,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -231,7 +231,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return CacheUtil.GetOrCreateCachedItem(
                 string.Format("AMDocumentId{0}_Person{1}_read", id, personId),
                 () => amDocumentRepository.CanRead(id, personId),
-                cacheLength: 1);
+                minutes: 1);
         }
 
         public bool CanModify(int id, int personId)
@@ -239,7 +239,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return CacheUtil.GetOrCreateCachedItem(
                 string.Format("AMDocumentId{0}_Person{1}_modify", id, personId),
                 () => amDocumentRepository.CanModify(id, personId),
-                cacheLength: 1);
+                minutes: 1);
         }
 
         public bool CanDelete(int id, int personId)
@@ -247,7 +247,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return CacheUtil.GetOrCreateCachedItem(
                 string.Format("AMDocumentId{0}_Person{1}_delete", id, personId),
                 () => amDocumentRepository.CanDelete(id, personId),
-                cacheLength: 1);
+                minutes: 1);
         }
 
         public IEnumerable<object> SuggestDocument(string sample)

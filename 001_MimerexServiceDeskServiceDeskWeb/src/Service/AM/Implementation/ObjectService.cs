@@ -8,7 +8,7 @@ using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;

@@ -174,7 +174,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return CacheUtil.GetOrCreateCachedItem(
                 string.Format("Organization_user_has_read_rights_to_{0}_{1}", modify, PersonPrincipal.CurrentPersonId),
                 () => OrganizationUserHasRightsTo(modify),
-                cacheLength: 5);
+                minutes: 5);
         }
 
         public LicDowngrade GetLinkedProduct(int licenseId, int productId)
@@ -239,7 +239,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return licenseRepository.SuggestLicense(sample);
         }
 
-        public IEnumerable<object> SuggestLicenseForProduct(string sample, int productId, int computerId)
+        public IEnumerable<dynamic> SuggestLicenseForProduct(string sample, int productId, int computerId)
         {
             string detected = null;
             if (productId > 0 && computerId > 0)

@@ -2,7 +2,6 @@ using Mimerex.Apps;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings;
 using Mimerex.API.Utils;
 using System.Web;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CacheParams;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation
 {
