@@ -23,7 +23,9 @@ namespace Mimerex.Tests.Web
         [Fact]
         public void EveryControllerResolvesWithAllItsServices()
         {
-            TestDb.UseContext();
+            // Set only when unset: replacing the provider would cut the connection of a test running beside this one.
+            if (Mimerex.Context.MimerexContext.DbContextProvider == null)
+                TestDb.UseContext();
             var web = Assembly.Load("Mimerex.ServiceDesk.ServiceDeskWebApp");
             Type[] types;
             try { types = web.GetTypes(); }
@@ -47,7 +49,7 @@ namespace Mimerex.Tests.Web
                     CheckDependencies(container, controller, new HashSet<Type>(), missing);
                     Assert.IsType(controller, container.Resolve(controller));
                 }
-                Assert.Empty(missing);
+                Assert.True(missing.Count == 0, string.Join("\n", missing));
             }
             finally
             {

@@ -2,7 +2,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SLA;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
 using Dapper;

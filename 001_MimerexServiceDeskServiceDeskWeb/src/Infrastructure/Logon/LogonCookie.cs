@@ -42,7 +42,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Logon
 		public HttpCookie MakeCookie(Boolean infiniteLogin)
 		{
 			DateTime issueDate;
-            var person = Person.GetById(userData.personId);
+            var person = Mimerex.API.Common.Person.GetById(userData.personId);
 
             Int32 autoLogoutMinutes = DbProperty.AutoLogoutMinutes;
 			// Only a positive value of at most 5256000 minutes is used; zero, negative or larger

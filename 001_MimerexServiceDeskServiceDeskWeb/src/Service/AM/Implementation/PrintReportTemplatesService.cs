@@ -17,8 +17,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Dapper;
 using ScopeInfo = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.ScopeInfo;
 using Mimerex.API.Common.Repository.Database;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultOptions;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultViewOptions;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.PrintReportTemplateInfo;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation

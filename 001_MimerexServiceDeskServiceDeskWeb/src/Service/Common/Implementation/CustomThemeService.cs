@@ -1,5 +1,4 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Mail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common.Implementation;
