@@ -3,7 +3,6 @@ using Mimerex.API.Common.Model.Database.RoleBehavior;
 using Mimerex.API.Utils;
 using Mimerex.Global;
 using Mimerex.PortalLibs;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AP;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using System;
@@ -17,7 +16,6 @@ using System.Web.Security;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System.Runtime.Remoting;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Messages.AM;
 using System.Web.Routing;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 
@@ -87,7 +85,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             }
         }
 
-        public static int Authenticate(string usernameFull, string password, bool infiniteLogin, bool checkPasswordExpiration)
+        public static int Authenticate(string usernameFull, string password, bool infiniteLogin, bool checkPasswordExpiration = false, bool suppressLoginResult = false)
         {
             string name, domain = null;
             string[] parts = usernameFull.Split('\\');
@@ -103,7 +101,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                     domain = DbProperty.Authentication_DefaultDomain;
             }
             Person implicitIdentity = new Person(name, domain);
-            bool authenticated = implicitIdentity.Authenticate(password ?? "");
+            bool authenticated = implicitIdentity.Authenticate(false, password ?? "", !suppressLoginResult);
             if (authenticated && checkPasswordExpiration && string.IsNullOrEmpty(implicitIdentity.Details.sPersonAdGuid) && PasswordExpired(implicitIdentity.Details.iPersonId))
                 return -1;
             if (authenticated)
@@ -114,21 +112,25 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             return authenticated ? implicitIdentity.Details.iPersonId : 0;
         }
 
-        public static int Authenticate(IIdentity originalIdentity, string username, bool infiniteLogin, bool checkPasswordExpiration)
+        public static int Authenticate(IIdentity originalIdentity, string username, bool infiniteLogin, bool checkPasswordExpiration = false, bool suppressLoginResult = false)
         {
             Person implicitIdentity = new Person(username);
             implicitIdentity.SetType(originalIdentity);
-            implicitIdentity.Authenticate(true);                        
+            implicitIdentity.Authenticate(true, null, !suppressLoginResult);
             SetCookie(implicitIdentity, infiniteLogin);
             implicitIdentity.SetSession();
             HttpContext.Current.User = new PersonPrincipal(implicitIdentity);
             return implicitIdentity.Details.iPersonId;
         }
 
-        public void ForceCookie(bool infiniteLogin)
+        public void ForceCookie(bool infiniteLogin = false, bool suppressLoginResult = false)
         {
             if (this.Identity.IsAuthenticated)
+            {
                 PersonPrincipal.SetCookie(this.LocalIdentity, infiniteLogin);
+                if (!suppressLoginResult)
+                    this.LocalIdentity.LogSuccessfulLogin();
+            }
         }
 
         private static void SetCookie(Person identity, bool infiniteLogin)
