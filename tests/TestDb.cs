@@ -1,6 +1,10 @@
 using System;
 using Mimerex.Context;
 using Mimerex.Context.Provider;
+using Xunit;
+
+// The tests share the program's static state (the connection provider, caches, the database rows they touch).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Mimerex.Tests
 {

@@ -23,9 +23,7 @@ namespace Mimerex.Tests.Web
         [Fact]
         public void EveryControllerResolvesWithAllItsServices()
         {
-            // Set only when unset: replacing the provider would cut the connection of a test running beside this one.
-            if (Mimerex.Context.MimerexContext.DbContextProvider == null)
-                TestDb.UseContext();
+            TestDb.UseContext();
             var web = Assembly.Load("Mimerex.ServiceDesk.ServiceDeskWebApp");
             Type[] types;
             try { types = web.GetTypes(); }
