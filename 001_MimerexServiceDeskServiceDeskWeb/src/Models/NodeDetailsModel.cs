@@ -130,11 +130,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 			public string NodeName { get; set; }
 			public bool RightToRead { get; set; }
 			public ObjectNavigation() { }
-			public ObjectNavigation(int nodeId, string nodeName, bool rightToRead)
+			public ObjectNavigation(int nodeId, string nodeName, bool haveReadRight)
 			{
 				NodeId = nodeId;
 				NodeName = nodeName;
-				RightToRead = rightToRead;
+				RightToRead = haveReadRight;
 			}
 		}
 	}

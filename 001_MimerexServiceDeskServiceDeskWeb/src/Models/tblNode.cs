@@ -17,6 +17,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {
     public class tblNode
     {
+        public virtual int intNodeId { get; set; }
+        public virtual int? lintParentId { get; set; }
+        public virtual int? lintClassId { get; set; }
+        public virtual string txtName { get; set; }
+        public virtual string txtPath { get; set; }
+        public virtual int? lintIconId { get; set; }
+        public virtual bool IsTemplate { get; set; }
+        public virtual bool IsHidden { get; set; }
+        public virtual bool IsRemoved { get; set; }
+        public virtual string txtLDAPGUID { get; set; }
+        /// <summary>A property that the object's class requires is not filled in.</summary>
+        public virtual bool RequiredPropertyAlert { get; set; }
+
         /// <summary>
         /// Dapper fills these by matching column aliases to property names, so renaming a property
         /// requires renaming the alias in the queries.

@@ -12,9 +12,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository
     {
         int Insert(tblDocument document);
 
-        int InsertAtom(tblAtom atom);
+        int InsertAtom(Atom atom);
 
-        int InsertAsset(tblAsset asset);
+        int InsertAsset(Asset asset);
 
         void LinkDocumentToObjects(string objectIds, int atomId);
     }

@@ -10,6 +10,29 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
     [Table("dbo.TransferConfirmAlertRule")]
     public class TransferConfirmAlertRule
     {
+        /// <summary>
+        /// The alert rules (rows of this table, by id) and the message templates of the transfer
+        /// confirmation (tEmailTemplate.TransferConfirmAlertRuleId). Rules 2, 3 and 4 alert the
+        /// recipient, the transferring person and the team; each template kind of the editor is
+        /// the template of one rule.
+        /// </summary>
+        public enum RuleType
+        {
+            None = 0,
+            InitialMessage = 1,
+            Recipient = 2,
+            TransferringPerson = 3,
+            Team = 4,
+            Manager = 5,
+            /// <summary>The message on a new transfer.</summary>
+            TransferAlerts = InitialMessage,
+            Simple = InitialMessage,
+            Send = Recipient,
+            Take = TransferringPerson,
+            Revision = Team,
+            Substitute = Manager
+        }
+
         public virtual bool Active { get; set; }
         public virtual int? AlertAfterDays { get; set; }
         public virtual int? AlertRoleId { get; set; }
@@ -36,7 +59,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         /// AlertRoleId.
         /// </summary>
         public static void UpdateRule(
-            global::Mimerex.API.Common.Model.Database.TransferConfirmAlertRule.RuleType rule,
+            RuleType rule,
             bool active,
             int alertAfterDays,
             int? roleId = null)

@@ -6,7 +6,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System;
 using System.ComponentModel.DataAnnotations;
-using static Mimerex.API.Common.Model.Database.TransferConfirmAlertRule;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM
 {

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Linq;
 using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;
 using Dapper.Contrib.Extensions;
@@ -23,13 +24,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Implementation
                 return (int)scope.Connection.Insert(document, scope.Transaction);
         }
 
-        public int InsertAtom(tblAtom atom)
+        public int InsertAtom(Atom atom)
         {
             using (var scope = ConnectionScope.Get())
                 return (int)scope.Connection.Insert(atom, scope.Transaction);
         }
 
-        public int InsertAsset(tblAsset asset)
+        public int InsertAsset(Asset asset)
         {
             using (var scope = ConnectionScope.Get())
                 return (int)scope.Connection.Insert(asset, scope.Transaction);

@@ -4,7 +4,7 @@ using System.Linq;
 using Dapper;
 using Mimerex.API.AM.Model;
 using Mimerex.API.AM.Model.ObjectRight;
-using Mimerex.API.Common.Model.Database;
+using tblNode = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 

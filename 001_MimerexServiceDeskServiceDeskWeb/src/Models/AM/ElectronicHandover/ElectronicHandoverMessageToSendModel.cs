@@ -1,4 +1,3 @@
-using Mimerex.API.Common.Model.Database.AM;
 using System;
 using System.Web;
 

@@ -1,5 +1,3 @@
-using Mimerex.API.Common.Model.Database.AM;
-using Mimerex.API.Common.Model.Database.AM.Query;
 using System.Web;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Icons

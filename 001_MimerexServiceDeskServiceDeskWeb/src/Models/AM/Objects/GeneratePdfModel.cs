@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
 using Mimerex.API.Common.Model.Database.Query;
-using Mimerex.API.Common.Model.Database.AM;
 using Mimerex.API.Utils.SmtpMail;
 using Mimerex.Context;
 using Mimerex.Global;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web.Mvc;
 using System.Xml;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.Common.Model.Database.AM;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

@@ -12,7 +12,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation
     using Mimerex.API.Common.Model.Database;
     using Dapper;
     using Dapper.Contrib.Extensions;
-    using global::Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+    using static global::Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 
     /// <summary>
     /// Each method opens its own ConnectionScope and passes its transaction, so callers can group

@@ -39,7 +39,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
                 ElectronicHandoverMessageToSendModel messageToSend = electronicHandoverRepository.MessageToSend(model.GeneratedDocumentId);
                 // The template is picked in the recipient's locale, so subject and body follow the
                 // recipient's language.
-                vEmailTemplateLoc template = localizationRepository.GetEmailTemplateByTransferRule(Mimerex.API.Common.Model.Database.TransferConfirmAlertRule.RuleType.TransferAlerts, messageToSend.PersonLocaleId);
+                vEmailTemplateLoc template = localizationRepository.GetEmailTemplateByTransferRule(TransferConfirmAlertRule.RuleType.TransferAlerts, messageToSend.PersonLocaleId);
                 message.DefaultCharset = System.Text.Encoding.UTF8;
                 // The subject is filled without HTML encoding, since it is not HTML.
                 message.Subject = EvaluateTemplate(template.LocalizedSubject.StripNonPrintableCharacters(), model);
