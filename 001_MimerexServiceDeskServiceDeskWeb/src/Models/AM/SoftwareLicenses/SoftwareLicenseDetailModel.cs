@@ -10,6 +10,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
     /// </summary>
     public class SoftwareLicenseDetailModel : DetailBaseModel
     {
+        /// <summary>The tab a licence opens on.</summary>
+        public const string GeneralTab = SoftwareLicenseGeneralTabModel.TabName;
+
         public SoftwareLicenseDetailModel(int? id, string tab) : base()
         {
             // A null id becomes an empty string.

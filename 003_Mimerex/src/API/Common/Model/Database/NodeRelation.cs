@@ -12,6 +12,9 @@ namespace Mimerex.API.Common.Model.Database
         public virtual int BeginNodeId { get; set; }
         public virtual int EndNodeId { get; set; }
         public virtual int NodeRelationTypeId { get; set; }
+        public virtual DateTime? CreatedDate { get; set; }
+        public virtual int? CreatedByPersonId { get; set; }
         public virtual DateTime? RemovedDate { get; set; }
+        public virtual int? RemovedByPersonId { get; set; }
     }
 }
