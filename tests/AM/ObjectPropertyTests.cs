@@ -13,6 +13,11 @@ namespace Mimerex.Tests.AM
     /// </summary>
     public class ObjectPropertyTests
     {
+        public ObjectPropertyTests()
+        {
+            TestDb.UseContext();
+        }
+
         private static SqlConnection Open()
         {
             var connection = new SqlConnection(TestDb.ConnectionString);

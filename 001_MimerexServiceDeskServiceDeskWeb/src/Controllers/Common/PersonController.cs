@@ -11,7 +11,6 @@ using System.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Utils;
 
-using UrfObjects = Mimerex.URF.Subject.View.Objects;
 using System.Transactions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
