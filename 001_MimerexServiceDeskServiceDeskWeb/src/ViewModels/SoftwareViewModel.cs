@@ -2,7 +2,6 @@ using System.Linq;
 using Mimerex.API;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Configuration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;

@@ -10,8 +10,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using System.Web.Mvc;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Document;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM.Document;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 {

@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Notice;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM

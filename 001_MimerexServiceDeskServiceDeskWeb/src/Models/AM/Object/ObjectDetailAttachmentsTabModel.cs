@@ -7,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementations;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.DMS;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.DMS.Implementation;
 using System;

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementations;
 using System;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object

@@ -14,7 +14,6 @@ using System.Web;
 using System.Web.Mvc;
 using Mimerex.API.Common.Model.CustomApps;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementations;
 using System;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object

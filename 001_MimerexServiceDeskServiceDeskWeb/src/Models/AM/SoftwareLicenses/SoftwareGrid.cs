@@ -1,7 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Interfaces.AM.Services.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Internationalization;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.ObjectDetail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Customization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Localization = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;

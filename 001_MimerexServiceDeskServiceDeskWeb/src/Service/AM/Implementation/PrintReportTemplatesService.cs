@@ -19,8 +19,6 @@ using ScopeInfo = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.Scop
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD;
 using Mimerex.API.Common.Repository.Database;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultOptions;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultViewOptions;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.PrintReportTemplateInfo;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
