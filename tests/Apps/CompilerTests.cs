@@ -38,5 +38,27 @@ namespace Mimerex.Tests.Apps
             Assert.Null(results[3].CompilationErrors);
             Assert.True(results[1].CompilationSucceeded);
         }
+
+        [Fact]
+        public void ScriptImplementingAGeneralCommandCompiles()
+        {
+            // The script names Microsoft.Data.SqlClient, so it must be loaded as in the application.
+            Assert.NotNull(typeof(Microsoft.Data.SqlClient.SqlConnection));
+            var script = new Script { id = 4, AppId = 8, Name = "Hello", Code = @"using System;
+using Microsoft.Data.SqlClient;
+using Mimerex.Apps.API;
+
+public class Hello : IGeneralCommand
+{
+    public Hello() { CommandDesc = new CommandDesc(1, ""Hello"", 1, ""Emoji2""); }
+    public CommandDesc CommandDesc { get; set; }
+    public Tuple<bool, string, string> Run(SqlConnection con, int personId) { return Tuple.Create(true, ""Hello"", (string)null); }
+    public bool Show(SqlConnection con, int personId) { return true; }
+}" };
+
+            var result = NewCompiler(script).Compile(script);
+
+            Assert.True(result.CompilationSucceeded, string.Join("\n", (result.CompilationErrors ?? Enumerable.Empty<Mimerex.Apps.Model.CompilationModel>()).Select(e => e.FullText)));
+        }
     }
 }
