@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.ObjectDetail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

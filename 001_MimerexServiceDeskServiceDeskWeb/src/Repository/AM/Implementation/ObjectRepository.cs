@@ -4,7 +4,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System;

@@ -9,7 +9,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
