@@ -1,5 +1,5 @@
 using Mimerex.API.Common;
-using Mimerex.API.Common.Model.Database.RoleBehavior;
+using static Mimerex.API.Common.Model.Database.RoleBehavior;
 using Mimerex.API.Utils;
 using Mimerex.Global;
 using Mimerex.PortalLibs;

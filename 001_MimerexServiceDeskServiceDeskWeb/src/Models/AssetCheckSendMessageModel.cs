@@ -1,7 +1,6 @@
 #region Using
 
 using Mimerex.API.Common;
-using Mimerex.API.Common.Model.Constants;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Mimerex.API.Core;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.AttributeHelpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;

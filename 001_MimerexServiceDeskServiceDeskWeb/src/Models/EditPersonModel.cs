@@ -15,7 +15,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using static Mimerex.API.Common.AuditLog;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.RoleBehavior;
+using static Mimerex.API.Common.Model.Database.RoleBehavior;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

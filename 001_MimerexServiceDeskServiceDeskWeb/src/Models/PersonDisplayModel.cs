@@ -1,4 +1,3 @@
-using Mimerex.API.Settings;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.API.Common;

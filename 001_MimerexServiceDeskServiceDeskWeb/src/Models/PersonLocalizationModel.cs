@@ -7,7 +7,6 @@ using System.Web;
 using Dapper;
 using System.Globalization;
 using Mimerex.API.Common;
-using Mimerex.API.Common.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -1,5 +1,4 @@
 using Mimerex.API.Common.Model;
-using Mimerex.API.Infrastructure;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,9 +1,4 @@
 using Mimerex.API.Common.Model;
-using Mimerex.API.External;
-using Mimerex.API.External.Exceptions;
-using Mimerex.API.External.Localization;
-using Mimerex.API.Globals.Model;
-using Mimerex.API.Infrastructure;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers.Extension;

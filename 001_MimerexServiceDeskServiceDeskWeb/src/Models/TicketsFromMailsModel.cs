@@ -1,5 +1,3 @@
-using Mimerex.Api.Common.Model;
-using Mimerex.Api.Common.Model.Database;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;

@@ -1,4 +1,4 @@
-using Mimerex.Api.Common.Model.Database;
+using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,10 +1,8 @@
-using Mimerex.API.Services.Impl;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using Mimerex.API.Utils;
-using Mimerex.API.Services;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

@@ -15,7 +15,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Repository;
-using Mimerex.API.Common.Searching.SearchFields;
 using Mimerex.API.Utils;
 using Newtonsoft.Json;
 using Mimerex.API.AM.Repository;

@@ -4,7 +4,6 @@ using System.Web.Mvc;
 
 using Mimerex.API;
 using Mimerex.API.Common;
-using Mimerex.API.Request;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Base;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Core.Enums;

@@ -8,7 +8,6 @@ using System.Web.Mvc;
 using Resources = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using System.Web.Script.Serialization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
-using Mimerex.API.Entities;
 
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin

@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.Mvc;
 using Mimerex.API;
 using Mimerex.API.Common;
-using Mimerex.API.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Convertors;

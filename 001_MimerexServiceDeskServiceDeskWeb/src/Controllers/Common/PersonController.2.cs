@@ -22,9 +22,6 @@ using AttributeTargets = System.AttributeTargets;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.Ticket;
 using System.Security.Principal;
 using Microsoft.Graph;
-using static Mimerex.Api.HelpDesk.Models.ContactFields;
-using Mimerex.Api.HelpDesk.Models;
-using Mimerex.Api.Hd.Models;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

@@ -9,10 +9,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using AutoMapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes;
-using Mimerex.API.Interface.Administration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Popups;
 using Castle.Components.DictionaryAdapter;
-using Mimerex.API.Model.EventControl;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 
 #endregion

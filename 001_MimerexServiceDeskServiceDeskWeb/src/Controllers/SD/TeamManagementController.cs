@@ -8,8 +8,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Requests;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Lov;
-using Mimerex.API.Services;
-using Mimerex.API.Services.Shared;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

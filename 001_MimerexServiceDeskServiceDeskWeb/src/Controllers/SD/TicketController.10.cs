@@ -1,6 +1,3 @@
-using Mimerex.API.Common.Extensions;
-using Mimerex.API.Common.Model.Sql;
-using Mimerex.API.Data.Global;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.API.SD.Model;

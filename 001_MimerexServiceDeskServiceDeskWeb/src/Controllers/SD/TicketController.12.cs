@@ -3,7 +3,6 @@ using Mimerex.API.SD;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD.Model;
 using Mimerex.API.Utils;
-using Mimerex.API.Utils.Agreement;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Backup;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

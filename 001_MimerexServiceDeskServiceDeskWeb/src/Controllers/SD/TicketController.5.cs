@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Web.Mvc;
-using Mimerex.API.Base.Helpers;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

@@ -1,10 +1,5 @@
-using Mimerex.API.ApplicationInsights;
 using Mimerex.API.Common;
-using Mimerex.API.Common.ModelGeneric;
-using Mimerex.API.Common.Rebex;
-using Mimerex.API.Portal;
 using Mimerex.API.SD;
-using Mimerex.API.Services;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;

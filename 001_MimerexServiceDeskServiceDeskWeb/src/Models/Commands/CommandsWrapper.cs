@@ -1,8 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model;
-using Mimerex.API.CustomItems.Model;
-using Mimerex.API.ExternalApps;
-using Mimerex.API.Model;
 using Mimerex.API.SD;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
@@ -58,7 +55,6 @@ using System.Data;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web.Script.Serialization;
-using static Mimerex.API.Common.Model.ApiEnumExtensions;
 using static Mimerex.API.SD.Ticket;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 {

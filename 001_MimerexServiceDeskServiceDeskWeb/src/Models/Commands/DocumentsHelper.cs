@@ -8,7 +8,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.API.Common.Model.Database;
 using System.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.API.Common.Services;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 {

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using static Mimerex.API.Common.AuditLog;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
-using Mimerex.API.Common.User;
 using Dapper.Contrib.Extensions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database

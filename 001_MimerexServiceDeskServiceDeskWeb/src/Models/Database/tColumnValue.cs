@@ -1,7 +1,6 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
-using Mimerex.API.Utils.Localization;
 using AutoMapper;
 using Dapper;
 using Dapper.Contrib.Extensions;

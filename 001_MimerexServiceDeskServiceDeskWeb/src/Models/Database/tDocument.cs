@@ -1,6 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.TM.Model;
 using AutoMapper;
 using Dapper;
 using Dapper.Contrib.Extensions;

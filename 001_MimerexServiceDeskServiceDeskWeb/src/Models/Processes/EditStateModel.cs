@@ -1,4 +1,3 @@
-using Mimerex.API.Common.Support;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;

@@ -10,9 +10,7 @@ using System.Threading.Tasks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.API.Common.Enums.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
-using Mimerex.API.Common.Model.SQLBuilder.Clauses;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Users;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes

@@ -9,7 +9,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
 using Dapper;
-using static Mimerex.API.Common.Localization;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM
 {

@@ -1,5 +1,4 @@
 using Mimerex.API.Common;
-using Mimerex.API.Common.Services.Database;
 using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;

@@ -21,7 +21,6 @@ using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Menu;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Communication;
-using Mimerex.API.Common.Globalization;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Newtonsoft.Json;
 

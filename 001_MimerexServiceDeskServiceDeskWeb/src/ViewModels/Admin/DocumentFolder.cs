@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.Mvc;
 
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.Client.Api;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DocumentFolders;
 using System.ComponentModel.DataAnnotations;

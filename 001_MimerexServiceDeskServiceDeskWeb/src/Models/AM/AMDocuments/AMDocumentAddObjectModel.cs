@@ -1,5 +1,4 @@
 using Mimerex.API.Common.Exceptions;
-using Mimerex.API.Common.Execution;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Common.Repository;
 using Mimerex.API.Utils;

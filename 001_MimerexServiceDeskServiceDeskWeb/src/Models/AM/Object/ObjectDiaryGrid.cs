@@ -1,6 +1,5 @@
 using Mimerex.API.Common;
-using Mimerex.API.Common.Constants.Database.AssetManagement;
-using Mimerex.API.Common.Model.Database.RoleBehavior;
+using static Mimerex.API.Common.Model.Database.RoleBehavior;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;

@@ -1,5 +1,4 @@
 using Mimerex.API.Utils;
-using Mimerex.API.Utils.SmtpMail;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Common;
 using System;

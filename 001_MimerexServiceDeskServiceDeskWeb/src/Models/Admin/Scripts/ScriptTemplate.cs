@@ -1,4 +1,3 @@
-using Mimerex.API.Common.Constants;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Scripts
 {

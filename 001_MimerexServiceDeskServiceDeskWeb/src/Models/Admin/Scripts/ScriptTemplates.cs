@@ -1,4 +1,3 @@
-using Mimerex.API.Common.Constants;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using System.Collections.Generic;
 

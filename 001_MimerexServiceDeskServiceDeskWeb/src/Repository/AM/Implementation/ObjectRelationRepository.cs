@@ -1,5 +1,4 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.Common.Support.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;

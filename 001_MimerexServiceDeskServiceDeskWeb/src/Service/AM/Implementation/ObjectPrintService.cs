@@ -1,7 +1,5 @@
-using Mimerex.API.Common.Contract;
 using Mimerex.API.Common.Repository;
 using Mimerex.API.AM.Repository;
-using Mimerex.API.Exceptions;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
-using Mimerex.API.Common.Infrastructure;
-using Mimerex.API.CMDB.Infrastructure;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.Common.Model.PagingParams.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
@@ -18,7 +15,6 @@ using Dapper;
 using ScopeInfo = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.ScopeInfo;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AD;
-using Mimerex.API.Common.Repository.Database;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultOptions;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.ObjectsTreeResultViewOptions;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.PrintReportTemplateInfo;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.API.Common.Model.Paging;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;

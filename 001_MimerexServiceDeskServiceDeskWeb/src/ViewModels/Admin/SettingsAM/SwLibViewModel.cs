@@ -1,4 +1,4 @@
-using Mimerex.API.Utils.AutoMapperConfiguration;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.SettingsAM;
 using AutoMapper;

@@ -15,7 +15,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.HdSetting;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.HdTemplate;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.HdForm.FormEditor.Models;
 using Newtonsoft.Json;
-using Mimerex.API.Common.Helpers;
 using Dapper;
 using DbModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

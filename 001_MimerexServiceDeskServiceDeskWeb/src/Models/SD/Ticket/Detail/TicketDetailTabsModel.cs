@@ -1,6 +1,4 @@
 using Mimerex.API;
-using Mimerex.API.AI;
-using Mimerex.API.AI.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;

@@ -1,0 +1,6 @@
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
+{
+    public class EmailModel
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings
+{
+    public class tSmtp
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common
+{
+    public static class CustomColumn
+    {
+    }
+}

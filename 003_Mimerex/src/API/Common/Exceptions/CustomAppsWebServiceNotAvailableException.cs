@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Exceptions
+{
+    public class CustomAppsWebServiceNotAvailableException : System.Exception
+    {
+    }
+}

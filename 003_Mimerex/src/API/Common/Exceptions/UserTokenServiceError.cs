@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Exceptions
+{
+    public class UserTokenServiceError : System.Exception
+    {
+    }
+}

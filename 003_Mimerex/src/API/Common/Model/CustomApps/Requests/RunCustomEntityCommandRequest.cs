@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Model.CustomApps.Requests
+{
+    public class RunCustomEntityCommandRequest
+    {
+    }
+}

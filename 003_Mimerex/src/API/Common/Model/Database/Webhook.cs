@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Model.Database
+{
+    public class Webhook
+    {
+    }
+}

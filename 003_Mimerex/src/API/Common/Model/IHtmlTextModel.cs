@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Model
+{
+    public interface IHtmlTextModel
+    {
+    }
+}

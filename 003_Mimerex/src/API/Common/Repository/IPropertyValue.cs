@@ -1,0 +1,6 @@
+namespace Mimerex.API.Common.Repository
+{
+    public interface IPropertyValue<T>
+    {
+    }
+}

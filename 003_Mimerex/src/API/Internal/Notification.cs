@@ -1,0 +1,6 @@
+namespace Mimerex.API.Internal
+{
+    public static class Notification
+    {
+    }
+}

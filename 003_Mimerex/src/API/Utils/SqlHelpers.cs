@@ -1,0 +1,6 @@
+namespace Mimerex.API.Utils
+{
+    public static class SqlHelpers
+    {
+    }
+}
