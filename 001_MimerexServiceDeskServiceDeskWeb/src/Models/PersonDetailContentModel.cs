@@ -204,7 +204,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         /// </summary>
         public static int GetMyAssetDisplayType()
         {
-            Mimerex.API.Common.Model.Database.ProfileValue pv = null;
+            Mimerex.API.Common.ProfileValue pv = null;
             if (PersonPrincipal.CurrentPersonId > 0)
             {
                 pv = ProfileValue.Get(PersonPrincipal.CurrentPersonId, "Software\\ALC\\MIMEREX Asset Management\\WebApp\\ObjectsViewFormat");

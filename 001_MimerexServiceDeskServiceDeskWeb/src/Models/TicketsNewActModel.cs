@@ -12,7 +12,6 @@ using System.Web.Mvc;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Model;
-using static Mimerex.API.Common.Model.Database.vCustomSearchFormSectionColumnLoc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using System.Linq;
 

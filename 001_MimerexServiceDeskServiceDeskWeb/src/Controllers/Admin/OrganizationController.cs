@@ -224,7 +224,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             var deserializer = new System.Web.Script.Serialization.JavaScriptSerializer();
             // The address comes in as a JSON string in tAddress shape; number tells the partial
             // view which address slot it is rendering.
-            var deserializedAddress = deserializer.Deserialize<Mimerex.API.Common.Model.Database.tAddress>(address);
+            var deserializedAddress = deserializer.Deserialize<Models.Database.tAddress>(address);
 
             ViewBag.AddressNumber = number;
             ViewBag.HelpUrl = Infrastructure.Help.GetUrl("list-of-windows/mimerex-webapp/administration/organization/address");

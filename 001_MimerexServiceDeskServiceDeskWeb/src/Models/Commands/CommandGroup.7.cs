@@ -594,7 +594,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         {
             int id = GetIntFromObject(selectedId);
             // The list must hold DataQuery items only; Cast throws on any other element type.
-            List<DataQuery> queries = ((IEnumerable<object>)queriesList).Cast<DataQuery>().ToList();
+            List<API.Common.Model.Database.DataQuery> queries = ((IEnumerable<object>)queriesList).Cast<API.Common.Model.Database.DataQuery>().ToList();
 
             if (queries.Any())
             {

@@ -536,13 +536,5 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
             return false;
         }
-
-        private class AutoMapperProfile : Profile
-        {
-            public AutoMapperProfile()
-            {
-                CreateMap<tDocument, API.Common.Model.Database.tDocument>().ReverseMap();
-            }
-        }
     }
 }

@@ -2549,7 +2549,7 @@ AND EXISTS(
                     scope.Connection.Execute("update tHdTicket set TopTicketAlertId = null where iHdTicketId = @TicketId", new { TicketId = ticketId }, scope.Transaction);
 
                     scope.Connection.Execute("delete from TicketAlert where TicketId = @TicketId and TicketAlertTypeId = @AlertType",
-                        new { TicketId = ticketId, AlertType = (int)API.Common.Model.Database.TicketAlertType.AlertTypeEnum.InternalDeadline },
+                        new { TicketId = ticketId, AlertType = (int)TicketAlertType.AlertTypeEnum.InternalDeadline },
                         scope.Transaction);
 
                     scope.Connection.Execute("exec spUpdateTicketAlert @TicketId", new { TicketId = ticketId }, scope.Transaction);

@@ -1,4 +1,5 @@
 using Mimerex.API.Common;
+using Mimerex.API.Common.Model.Database;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;

@@ -14,7 +14,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM
     {
         IEnumerable<PrintReportTemplateInfo> GetPrintReportTemplateList();
 
-        IEnumerable<DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders);
+        IEnumerable<Models.Database.DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders);
 
         IEnumerable<SequenceInfo> GetEnabledSequenceInfoList();
 

@@ -36,7 +36,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM
         /// </summary>
         int CreateOrUpdate(AMDocumentsEditModel model);
 
-        IEnumerable<Mimerex.API.Common.Model.Database.tDocument> GetAttachmentsById(int id);
+        IEnumerable<Models.Database.tDocument> GetAttachmentsById(int id);
 
         void LinkObjects(int id, IEnumerable<int> list);
 

@@ -20,7 +20,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM
         /// <summary>
         /// Gets document folder list for person
         /// </summary>
-        IEnumerable<DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders);
+        IEnumerable<Models.Database.DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders);
 
         /// <summary>
         /// Gets enabled sequence info list

@@ -184,8 +184,8 @@ namespace Mimerex.API.Common
 
         public static string CustomAppsWebServiceUrl
         {
-            get { return GetString("CustomAppsWebServiceUrl"); }
-            set { SetString("CustomAppsWebServiceUrl", value); }
+            get { return GetString("CustomAppsWebService.Url"); }
+            set { SetString("CustomAppsWebService.Url", value); }
         }
 
         public static string DbOptimization_LastErrorMessage

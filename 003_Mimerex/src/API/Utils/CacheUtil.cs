@@ -25,6 +25,15 @@ namespace Mimerex.API.Utils
         /// </summary>
         public static T GetOrCreateCachedItem<T>(string key, Func<T> create, int minutes = DefaultMinutes)
         {
+            return GetOrCreateCachedItem(key, create, minutes, CacheItemPriority.Default, false);
+        }
+
+        /// <summary>
+        /// As above; a sliding item is kept for cacheLength minutes from its last use, and an item
+        /// of priority NotRemovable is not dropped when memory runs short.
+        /// </summary>
+        public static T GetOrCreateCachedItem<T>(string key, Func<T> create, int cacheLength, CacheItemPriority priority = CacheItemPriority.Default, bool slidingExpiration = false)
+        {
             var cache = Cache;
             if (cache.Get(key) is T cached)
             {
@@ -39,10 +48,24 @@ namespace Mimerex.API.Utils
                 T value = create();
                 if (value != null)
                 {
-                    cache.Set(key, value, DateTimeOffset.UtcNow.AddMinutes(minutes));
+                    cache.Set(key, value, Policy(cacheLength, priority, slidingExpiration));
                 }
                 return value;
             }
+        }
+
+        private static CacheItemPolicy Policy(int minutes, CacheItemPriority priority, bool slidingExpiration)
+        {
+            var policy = new CacheItemPolicy { Priority = priority };
+            if (slidingExpiration)
+            {
+                policy.SlidingExpiration = TimeSpan.FromMinutes(minutes);
+            }
+            else
+            {
+                policy.AbsoluteExpiration = DateTimeOffset.UtcNow.AddMinutes(minutes);
+            }
+            return policy;
         }
 
         public static bool TryGetFromCache<T>(string key, out T value)

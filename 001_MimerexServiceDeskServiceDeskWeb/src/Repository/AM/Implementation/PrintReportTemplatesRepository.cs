@@ -37,7 +37,7 @@ from PrintReportTemplate pt
             }
         }
 
-        public IEnumerable<DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
+        public IEnumerable<Models.Database.DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
         {
             var filter = string.Empty;
             switch (documentFolders)
@@ -60,7 +60,7 @@ where (dfr.PersonId = @personId or rp.liRolePersonPersonId = @personId)
     {filter}";
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Query<DocumentFolder>(command, param: new { personId }, transaction: scope.Transaction);
+                return scope.Connection.Query<Models.Database.DocumentFolder>(command, param: new { personId }, transaction: scope.Transaction);
             }
         }
 

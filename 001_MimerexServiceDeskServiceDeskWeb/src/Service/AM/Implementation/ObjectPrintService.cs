@@ -310,7 +310,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
                     }
 
                     model.GeneratedDocumentId = documentAmRepository.Insert(doc2);
-                    var pdfDocument = new API.Common.Model.Database.tDocument();
+                    var pdfDocument = new tDocument();
                     pdfDocument.sDocument = model.DocumentNumber + ".pdf";
                     pdfDocument.oDocument = pdfBytes;
                     pdfDocument.sDocumentContentType = "application/pdf";

@@ -34,7 +34,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return repo.GetPrintReportTemplateList();
         }
 
-        public IEnumerable<DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
+        public IEnumerable<Models.Database.DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
         {
             return repo.GetDocumentFolderListForPerson(personId, documentFolders);
         }

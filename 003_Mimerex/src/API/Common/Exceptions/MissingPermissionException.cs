@@ -1,6 +1,15 @@
+using System;
+
 namespace Mimerex.API.Common.Exceptions
 {
-    public class MissingPermissionException : System.Exception
+    /// <summary>
+    /// Raised when the person lacks the right that the operation needs; the message says which.
+    /// </summary>
+    public class MissingPermissionException : Exception
     {
+        public MissingPermissionException(string message)
+            : base(message)
+        {
+        }
     }
 }

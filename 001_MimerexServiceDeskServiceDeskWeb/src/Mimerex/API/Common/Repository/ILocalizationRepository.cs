@@ -1,0 +1,16 @@
+using Mimerex.API.Common.Model.Database;
+
+namespace Mimerex.API.Common.Repository
+{
+    /// <summary>
+    /// Texts in the language of their reader.
+    /// </summary>
+    public interface ILocalizationRepository
+    {
+        /// <summary>
+        /// The e-mail template of the transfer confirmation rule in the language; null when the
+        /// rule has no template.
+        /// </summary>
+        vEmailTemplateLoc GetEmailTemplateByTransferRule(TransferConfirmAlertRule.RuleType ruleType, int localeId);
+    }
+}

@@ -1,6 +1,0 @@
-namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings
-{
-    public class IntegratedAuthIpRange
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace Mimerex.API.Common
-{
-    public static class CustomColumn
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace Mimerex.API.Common.Repository
-{
-    public interface ILocalizationRepository
-    {
-    }
-}

@@ -1,6 +1,0 @@
-namespace Mimerex.API.Internal
-{
-    public static class Notification
-    {
-    }
-}
