@@ -21,6 +21,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using DeviceDetectorNET;
 using Microsoft.ApplicationInsights.Extensibility;
+using Person = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp
 {

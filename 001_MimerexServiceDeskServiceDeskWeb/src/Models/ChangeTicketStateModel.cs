@@ -11,6 +11,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
+using Person = Mimerex.API.Common.Person;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

@@ -20,6 +20,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.QueryResultHandler;
 using System.ComponentModel.DataAnnotations;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.API.Common;
+using Person = Mimerex.API.Common.Person;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

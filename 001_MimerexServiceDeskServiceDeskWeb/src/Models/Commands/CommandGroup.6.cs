@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
+using Person = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 {

@@ -607,7 +607,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                         queries.Any(x => x.id == id) ? queries.First(x => x.id == id).Name : "Empty",
                         new CommandIcon(null, "IntersectShape", ""));
 
-                foreach (DataQuery quary in queries.Where(x => x.Hidden == false))
+                foreach (API.Common.Model.Database.DataQuery quary in queries.Where(x => x.Hidden == false))
                 {
                     resultMode.Commands.Add(new CommandOption(quary.Name, null, "Result", "DataQuery", new { id = quary.id }, quary.id == id));
                 }

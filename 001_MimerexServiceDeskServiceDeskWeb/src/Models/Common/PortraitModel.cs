@@ -8,6 +8,7 @@ using System.Linq;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using Person = Mimerex.API.Common.Person;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common
 {

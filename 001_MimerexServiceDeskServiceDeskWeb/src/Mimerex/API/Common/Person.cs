@@ -95,6 +95,14 @@ SELECT CAST(SCOPE_IDENTITY() AS int);",
         }
 
         /// <summary>
+        /// True when the person belongs to the role (see GetGroupMembership).
+        /// </summary>
+        public static bool IsMemberOfGroup(int personId, int groupId)
+        {
+            return GetGroupMembership(personId).Contains(groupId);
+        }
+
+        /// <summary>
         /// The ids of the roles the person belongs to; with includeEveryoneRoles also the roles that
         /// hold every person (bRoleEveryone).
         /// </summary>
