@@ -1,6 +1,5 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.TM.Model;
 using AutoMapper;
 using Dapper;
 using Dapper.Contrib.Extensions;
@@ -535,14 +534,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             }
 
             return false;
-        }
-
-        private class AutoMapperProfile : Profile
-        {
-            public AutoMapperProfile()
-            {
-                CreateMap<tDocument, API.Common.Model.Database.tDocument>().ReverseMap();
-            }
         }
     }
 }

@@ -8,7 +8,6 @@ using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
 using Dapper;
-using static Mimerex.API.Common.Localization;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM
 {

@@ -2,8 +2,6 @@ using System;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.UI;
-using Mimerex.API.Common.Model.Database.Query;
-using Mimerex.API.Utils.SmtpMail;
 using Mimerex.Context;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

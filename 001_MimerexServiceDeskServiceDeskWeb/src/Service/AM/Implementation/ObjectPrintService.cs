@@ -1,7 +1,5 @@
-using Mimerex.API.Common.Contract;
 using Mimerex.API.Common.Repository;
 using Mimerex.API.AM.Repository;
-using Mimerex.API.Exceptions;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
@@ -310,7 +308,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
                     }
 
                     model.GeneratedDocumentId = documentAmRepository.Insert(doc2);
-                    var pdfDocument = new API.Common.Model.Database.tDocument();
+                    var pdfDocument = new tDocument();
                     pdfDocument.sDocument = model.DocumentNumber + ".pdf";
                     pdfDocument.oDocument = pdfBytes;
                     pdfDocument.sDocumentContentType = "application/pdf";

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
-using Mimerex.API.Common.Infrastructure;
-using Mimerex.API.CMDB.Infrastructure;
 using Mimerex.API.Common.Model;
 using Mimerex.API.Common.Model.Database;
-using Mimerex.API.Common.Model.PagingParams.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
@@ -16,7 +13,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Dapper;
 using ScopeInfo = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.ScopeInfo;
-using Mimerex.API.Common.Repository.Database;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects.PrintReportTemplateInfo;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
@@ -34,7 +30,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             return repo.GetPrintReportTemplateList();
         }
 
-        public IEnumerable<DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
+        public IEnumerable<Models.Database.DocumentFolder> GetDocumentFolderListForPerson(int personId, DocumentsViewModel.DocumentFolders documentFolders)
         {
             return repo.GetDocumentFolderListForPerson(personId, documentFolders);
         }
