@@ -8,7 +8,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Properties;
 using System.Linq.Expressions;
 using System.Configuration;
 using System.IO;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Utils;
 using System.Web;
 using System.Text.RegularExpressions;
 using System.Web.Optimization;

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Mapping;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SLA;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
 using Dapper;

@@ -17,7 +17,6 @@ using System.Web.Security;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System.Runtime.Remoting;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Messages.AM;
 using System.Web.Routing;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 

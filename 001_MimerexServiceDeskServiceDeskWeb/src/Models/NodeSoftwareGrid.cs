@@ -8,7 +8,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Mvc;
-using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.InventoryModel;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.NodeSoftwareModel;
 

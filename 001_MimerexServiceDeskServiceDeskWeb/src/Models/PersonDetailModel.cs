@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Html;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ActionList;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;

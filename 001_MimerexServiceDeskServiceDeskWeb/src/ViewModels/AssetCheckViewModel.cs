@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Import;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Configuration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common.Implementation;
 

@@ -1,7 +1,6 @@
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketCopy;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;
 using HtmlAgilityPack;
 using System.Web;

@@ -2,8 +2,6 @@ using Mimerex.API.Common.Repository;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Helpers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Configuration;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDb;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common;

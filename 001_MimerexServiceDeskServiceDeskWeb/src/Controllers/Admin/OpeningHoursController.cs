@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DataSources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;

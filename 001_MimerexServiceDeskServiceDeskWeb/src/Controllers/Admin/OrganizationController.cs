@@ -5,7 +5,6 @@ using System.Web.Mvc;
 
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Organizations;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;

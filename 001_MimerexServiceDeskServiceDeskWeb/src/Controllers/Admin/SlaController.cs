@@ -15,7 +15,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ViewModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Web.Mvc;
 using PortalLibs.Settings;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;

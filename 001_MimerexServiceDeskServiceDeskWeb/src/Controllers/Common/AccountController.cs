@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;

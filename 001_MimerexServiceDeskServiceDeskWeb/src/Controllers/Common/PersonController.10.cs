@@ -13,11 +13,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Identity;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Notifications;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
-using PersonModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.PersonModel;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

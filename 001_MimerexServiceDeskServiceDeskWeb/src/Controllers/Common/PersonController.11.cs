@@ -16,7 +16,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Procedures;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Services.Data;
 using PortalLibs.Extensions;
 using PortalLibs.Extensions.Enums;

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grids;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System;

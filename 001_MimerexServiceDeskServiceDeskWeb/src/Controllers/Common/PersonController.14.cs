@@ -8,7 +8,6 @@ using System.Web.Mvc;
 using System.Web.SessionState;
 
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Suggestions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Cacheable;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Security;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Search;

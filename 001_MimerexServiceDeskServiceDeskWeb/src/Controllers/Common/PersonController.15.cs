@@ -1,7 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.PersonDetails;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Services;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Util_;
 using System;
@@ -12,7 +11,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web;
 using System.Threading;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tables;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Util;
 using HtmlAgilityPack;
 

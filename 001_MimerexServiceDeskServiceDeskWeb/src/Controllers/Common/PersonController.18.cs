@@ -4,7 +4,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Producers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.AnonymousFilter;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
@@ -15,7 +14,6 @@ using System.Net;
 using System.Net.Mime;
 using System.Web;
 using System.Web.Mvc;
-using ProfileModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Profile.ProfileModel;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 {

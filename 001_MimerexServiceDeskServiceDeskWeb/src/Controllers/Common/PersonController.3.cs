@@ -2,7 +2,6 @@ using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SelectItems;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,11 +2,8 @@ using System.Web;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Helpdesk;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Administration;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Helpdesk;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.ConstatntsAndEnums;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.UserRest;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common

@@ -6,8 +6,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Requests;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Lov;
 using Mimerex.API.Services;
 using Mimerex.API.Services.Shared;
 

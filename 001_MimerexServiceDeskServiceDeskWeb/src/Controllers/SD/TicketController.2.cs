@@ -14,8 +14,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using System.Net;
 using System.Web.Mvc;
-using ModelPerson = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Person;
-using ModelTicket = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Ticket;
 using System.Web;
 using System.Net.Http;
 

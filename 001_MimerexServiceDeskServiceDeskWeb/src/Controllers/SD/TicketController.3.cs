@@ -11,11 +11,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Formatter;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.GridHelpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Cost;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Unit;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD

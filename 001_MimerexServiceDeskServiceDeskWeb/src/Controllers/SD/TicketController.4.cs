@@ -9,12 +9,10 @@ using Mimerex.API.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CI;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SCOM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 

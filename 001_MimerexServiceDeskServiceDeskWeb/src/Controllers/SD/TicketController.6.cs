@@ -16,7 +16,6 @@ using System.Globalization;
 using Mimerex.API.SD.Exceptions;
 using Mimerex.API.SD;
 using Mimerex.Global.Performance.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TableInterfaces.Reports;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

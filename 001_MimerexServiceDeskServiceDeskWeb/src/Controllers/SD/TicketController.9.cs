@@ -8,7 +8,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Services;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket.Columns;

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ErrorM;
 using Dapper;
 using Newtonsoft.Json;
 using System;

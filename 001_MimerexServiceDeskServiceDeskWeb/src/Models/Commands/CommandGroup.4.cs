@@ -6,12 +6,10 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.EmailTemplates;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes;
 using Mimerex.API.Common.Kb;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CustomItems;
 using static Mimerex.API.Common.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Chats;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands

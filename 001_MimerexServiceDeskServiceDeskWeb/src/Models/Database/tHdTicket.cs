@@ -7,8 +7,6 @@ using Mimerex.API.Utils;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Db;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Dto;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Metadata;
@@ -487,7 +485,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             return ApprovalItemsCount(iHdTicketId);
         }
 
-        public void SaveCustomColumns(int personId, IEnumerable<Models.Dto.ColumnValueWithCustom> values)
+        public void SaveCustomColumns(int personId, IEnumerable<ColumnValueWithCustom> values)
         {
             SaveCustomColumns(iHdTicketId, personId, values);
         }
@@ -1654,7 +1652,7 @@ WHERE iHdTicketId=@ticketId",
             }
         }
 
-        public static void SaveCustomColumns(int id, int personId, IEnumerable<Models.Dto.ColumnValue> values)
+        public static void SaveCustomColumns(int id, int personId, IEnumerable<ColumnValue> values)
         {
             CustomColumns(id, personId).UpdateValues(values, null, false);
         }
@@ -1826,7 +1824,7 @@ WHERE iHdTicketId=@ticketId",
             return true;
         }
 
-        public static List<Models.Dto.TicketsTileModel> GetSendersCommunicationTickets(int senderPersonId, string senderEmail, IEnumerable<int> excludedTickets=null, int returnRecords = 5)
+        public static List<Models.TicketsTileModel> GetSendersCommunicationTickets(int senderPersonId, string senderEmail, IEnumerable<int> excludedTickets=null, int returnRecords = 5)
         {
             // A list containing 0 stands in for "nothing excluded" so that "NOT IN @ticketIds"
             // never expands to an empty list. Request ids start above 0, so no request is filtered
@@ -1901,7 +1899,7 @@ WHERE iHdTicketId=@ticketId",
 	        LastReaction DESC,
 	        T.iHdTicketId DESC";
 
-                    return (scope.Connection.Query<Models.Dto.TicketsTileModel, Models.Dto.TicketsTilePropertyValuesModel, Models.Dto.TileIconModel, Models.Dto.TicketsTileModel>(
+                    return (scope.Connection.Query<Models.TicketsTileModel, Models.TicketsTilePropertyValuesModel, Models.TileIconModel, Models.TicketsTileModel>(
                         sql,
                         (Tile, Props, Icon) =>
                         {
@@ -1926,7 +1924,7 @@ WHERE iHdTicketId=@ticketId",
             }
         }
 
-        public static List<Models.Dto.TicketsTileModel> GetLastDisplayedTickets(int personId, IEnumerable<Models.Dto.TicketsTileModel> excludedTickets, int returnRecords = 5)
+        public static List<Models.TicketsTileModel> GetLastDisplayedTickets(int personId, IEnumerable<Models.TicketsTileModel> excludedTickets, int returnRecords = 5)
         {
             if (excludedTickets != null)
             {
@@ -1935,7 +1933,7 @@ WHERE iHdTicketId=@ticketId",
             return GetLastDisplayedTickets(personId, null, returnRecords);
         }
 
-        public static List<Models.Dto.TicketsTileModel> GetLastDisplayedTickets(int personId, IEnumerable<int> excludedTickets = null, int returnRecords = 5)
+        public static List<Models.TicketsTileModel> GetLastDisplayedTickets(int personId, IEnumerable<int> excludedTickets = null, int returnRecords = 5)
         {
             // This uses the same {0} placeholder as in GetSendersCommunicationTickets, so NOT IN
             // always gets at least one value.
@@ -1959,7 +1957,7 @@ FROM PersonTicketDisplay TD
 WHERE TD.PersonId = @personId AND TD.TicketId NOT IN @ticketIds AND LastDisplayed IS NOT NULL
 ORDER BY TD.LastDisplayed DESC";
 
-                return (scope.Connection.Query<Models.Dto.TicketsTileModel, Models.Dto.TicketsTilePropertyValuesModel, Models.Dto.TileIconModel, Models.Dto.TicketsTileModel>(
+                return (scope.Connection.Query<Models.TicketsTileModel, Models.TicketsTilePropertyValuesModel, Models.TileIconModel, Models.TicketsTileModel>(
                         sql,
                         (Tile, Props, Icon) =>
                         {                            

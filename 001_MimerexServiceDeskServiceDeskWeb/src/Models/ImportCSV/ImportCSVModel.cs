@@ -5,7 +5,6 @@ using Mimerex.Context;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Service;
 using System;
 using System.Collections.Generic;
 using System.IO;

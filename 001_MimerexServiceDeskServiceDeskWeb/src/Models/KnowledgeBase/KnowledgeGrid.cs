@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Grid;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Services;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Service;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
 using System.Threading.Tasks;

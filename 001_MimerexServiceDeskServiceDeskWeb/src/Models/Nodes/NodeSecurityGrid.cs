@@ -15,7 +15,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TaskPlanner;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes

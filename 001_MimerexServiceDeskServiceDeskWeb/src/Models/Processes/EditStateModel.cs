@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Workflow;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {

@@ -4,14 +4,12 @@ using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes.FilterHandlers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Enums;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {

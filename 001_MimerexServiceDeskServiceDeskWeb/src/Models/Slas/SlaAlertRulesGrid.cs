@@ -1,7 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Helpers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
 using System.Collections.Generic;

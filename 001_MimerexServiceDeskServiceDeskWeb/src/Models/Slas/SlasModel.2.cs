@@ -1,7 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Enums;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Configuration;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Cross;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;

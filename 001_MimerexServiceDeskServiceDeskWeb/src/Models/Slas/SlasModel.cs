@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Customization.ViewParts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 

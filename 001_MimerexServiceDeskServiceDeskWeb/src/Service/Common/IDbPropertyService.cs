@@ -1,4 +1,3 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DbProperties;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common
 {

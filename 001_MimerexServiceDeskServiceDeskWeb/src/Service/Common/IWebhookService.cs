@@ -1,6 +1,5 @@
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.WebcallWebhooks;
 using System.Collections.Generic;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common

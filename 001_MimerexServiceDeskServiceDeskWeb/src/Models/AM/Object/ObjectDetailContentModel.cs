@@ -1,10 +1,8 @@
 using static Mimerex.API.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attachment_Attachments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;

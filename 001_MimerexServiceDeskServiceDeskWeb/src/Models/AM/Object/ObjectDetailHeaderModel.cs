@@ -1,7 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.CFG.Implementations;

@@ -3,7 +3,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Login;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;

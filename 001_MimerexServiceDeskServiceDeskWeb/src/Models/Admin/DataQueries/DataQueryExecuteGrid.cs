@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Collections.Generic;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Common;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Dapper;
 using Dapper.Contrib.Extensions;

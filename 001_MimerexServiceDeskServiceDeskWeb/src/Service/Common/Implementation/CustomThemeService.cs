@@ -1,6 +1,5 @@
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CacheParams;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Mail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common.Implementation;

@@ -10,7 +10,6 @@ using Model = Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewObjects;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
 {
