@@ -5,7 +5,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.API.DataLayer.SqlFrame;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 {
