@@ -20,7 +20,7 @@ using Mimerex.Global;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson;
 using static Mimerex.API.Common.Model.Database.ActMark;
 using Dapper;
-using ValidationException = Models.Exceptions.ValidationException;
+using ValidationException = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {
@@ -34,6 +34,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             ForwardMessage,
             ForwardTicket,
             ReplyToAll,
+            /// <summary>
+            /// A new message to the requester: the same as SendMessage.
+            /// </summary>
+            New = SendMessage,
         }
 
         [Display(ResourceType = typeof(Localization), Name = "Subject")]

@@ -10,7 +10,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
     public enum ColumnControlMode
     {
         View,
-        Edit
+        Edit,
+        /// <summary>
+        /// Values are shown and never written: the same as View.
+        /// </summary>
+        Readonly = View
     }
 
     public enum FillTicketList
@@ -70,7 +74,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
     {
         TicketsIndex,
         Communication,
-        RequesterTickets
+        RequesterTickets,
+        /// <summary>
+        /// All tickets, not one person's.
+        /// </summary>
+        All
     }
 
     /// <summary>
@@ -85,5 +93,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         Assets = 5,
         ObjectSearch = 6,
         ObjectPropertySearch = 7,
+        /// <summary>
+        /// Suggestion rows of the object search: objects by name, objects by property value.
+        /// </summary>
+        Objects = ObjectSearch,
+        PropertyValue = ObjectPropertySearch,
     }
 }

@@ -113,7 +113,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             if (HtmlArticle == null)
                 return;
-            var store = DocumentsStore.GetStore();
+            var store = DocumentsStore.DocumentsStore.GetStore();
             var uploadedfiles = store.GetFiles(UniqueUploadId);
 
             var CIDs = AttachmentHelper.GetCIDsFromHtml(HtmlArticle);
@@ -322,7 +322,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 // Reads the store under Attachments.UniqueUploadId, which is separate from the id
                 // used for inline images.
-                var uploadedfiles = DocumentsStore.GetStore().GetFiles(this.Attachments.UniqueUploadId);
+                var uploadedfiles = DocumentsStore.DocumentsStore.GetStore().GetFiles(this.Attachments.UniqueUploadId);
                 foreach (var guid in uploadedfiles.Keys)
                 {
                     uploadedfiles[guid].SaveAttachments(tAct.HtmlObjectType.KB, this.iArticleId);

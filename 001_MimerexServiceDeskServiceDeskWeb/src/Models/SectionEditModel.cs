@@ -28,7 +28,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public enum EwsAuthenticationType
         {
             OAuth,
-            Basic
+            Basic,
+            /// <summary>
+            /// OAuth 2 (client secret): the same as OAuth.
+            /// </summary>
+            Oauth2 = OAuth
         }
 
         public Database.tHdSectionPerson NotificationSettings { get; set; }

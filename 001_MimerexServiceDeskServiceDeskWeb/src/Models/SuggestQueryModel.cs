@@ -11,5 +11,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public string Query { get; set; }
         public string Type { get; set; }
         public string Delimiter { get; set; }
+
+        /// <summary>
+        /// The values of Type: a suggestion list for the typed Query, or the items of the values in
+        /// Query (separated by Delimiter).
+        /// </summary>
+        public const string Suggestion = "suggestion";
+        public const string Value = "value";
     }
 }

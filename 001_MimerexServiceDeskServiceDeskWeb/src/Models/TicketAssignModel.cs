@@ -67,6 +67,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public int SolverAssignMode { get; set; }
 
         /// <summary>
+        /// Values of SolverAssignMode: 2 sends the request to a particular solver (1 to a group).
+        /// </summary>
+        public static class SolverModeId
+        {
+            public const int Solver = 2;
+        }
+
+        /// <summary>
         /// Zpráva pro řešitel.Text je veden jako HTML a možnost libovolné přítomnosti prokliknutelných odkazů na přiložená interní nebo externí dokumenta.
         /// </summary>
         [Display(ResourceType = typeof(Localization), Name = "MessageForSolver")]

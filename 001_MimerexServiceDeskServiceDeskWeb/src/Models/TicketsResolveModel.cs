@@ -12,7 +12,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using ValidationException = Models.Exceptions.ValidationException;
+using ValidationException = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
     /// <summary>

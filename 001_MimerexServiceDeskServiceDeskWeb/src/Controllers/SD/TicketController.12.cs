@@ -222,7 +222,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             var attachmentsMap = tHdTicket.GetTicketTemplateColumnsMap(ticketTemplateId);
 
             // Zkopirovani sablony do documents store
-            Models.DocumentsStore.DocumentsStore dstore = Models.DocumentsStore.DocumentsStore.GetStore();
+            Models.DocumentsStore.ITemporaryDocumentsStore dstore = Models.DocumentsStore.DocumentsStore.GetStore();
             // The template's documents are copied into the temporary upload set named by
             // attachmentsUniqueUploadId, so the new ticket's form can list and delete them before
             // saving. A value that is not a GUID throws FormatException here.

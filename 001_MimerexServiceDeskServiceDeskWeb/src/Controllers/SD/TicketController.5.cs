@@ -16,7 +16,7 @@ using CommandsWrapper = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Co
 using Controller = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Controller;
 using Localization = Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization;
 using Exception = System.Exception;
-using ValidationException = Models.Exceptions.ValidationException;
+using ValidationException = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

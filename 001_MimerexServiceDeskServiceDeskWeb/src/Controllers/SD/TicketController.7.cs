@@ -17,7 +17,7 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Web.Mvc;
-using TicketState = Models.Database.TicketState;
+using TicketState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

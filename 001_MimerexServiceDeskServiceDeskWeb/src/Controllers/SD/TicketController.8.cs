@@ -12,7 +12,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ActNewModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ActNewModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
@@ -203,7 +203,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             var isThereAnyAttachmentColumn = NewTicketFormColumn.IsThereAttachmentsColumn(model.ViewModel.Columns);
             var commandFrom = isThereAnyAttachmentColumn ? CommandsForPage.SubmitAndAttachment : CommandsForPage.SubmitOk;
-            ViewBag.Navigation = CommandsWrapper.SetCommands(commandFrom, hasRequesterSharing: 0, isThereAnyAttachmentColumn);
+            ViewBag.Navigation = CommandsWrapper.SetCommands(commandFrom, 0, isThereAnyAttachmentColumn);
             model.ViewModel.PrepareFormData(PersonPrincipal.CurrentPerson.LocaleId(), true);
             return View("~/Views/Ticket/NewFromCatalog.cshtml", model.ViewModel);
         }
@@ -235,7 +235,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 model.CheckRequiredColumns(HttpContext, ModelState);
                 var isThereAnyAttachmentColumn = NewTicketFormColumn.IsThereAttachmentsColumn(model.ViewModel.Columns);
                 var commandFrom = isThereAnyAttachmentColumn ? CommandsForPage.SubmitAndAttachment : CommandsForPage.SubmitOk;
-                ViewBag.Navigation = CommandsWrapper.SetCommands(commandFrom, hasRequesterSharing: 0, isThereAnyAttachmentColumn);
+                ViewBag.Navigation = CommandsWrapper.SetCommands(commandFrom, 0, isThereAnyAttachmentColumn);
 
                 if (model.ViewModel.liHdTicketUserPersonId != PersonPrincipal.CurrentPersonId)
                 {

@@ -484,7 +484,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         ProductDetailComponents,
 
         [Description("Povolená užití")]
-        SoftwareLicensesRelatedLicenses
+        SoftwareLicensesRelatedLicenses,
+
+        /// <summary>
+        /// Names the new-request pages use for the pages above: the same values.
+        /// </summary>
+        SubmitOk = OnlySubmitOk,
+        SubmitAndAttachment = SubmitOkAndAttachment,
+        Sd_TicketNew = NewTicket,
+        Sd_TicketNewLinked = NewLinkedTicket
     }   
 	
 }

@@ -11,6 +11,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
     [Table("dbo.tblKind")]
     public class Kind
     {
+        /// <summary>
+        /// Data type ids of kinds (KindDataType.DataTypeId) as the grids name them.
+        /// </summary>
+        public enum EKindDataType
+        {
+            kdtDateTime = (int)KindDataType.DataTypeId.Date
+        }
+
         public string LocalizedName { get; set; }
 
         /// <summary>

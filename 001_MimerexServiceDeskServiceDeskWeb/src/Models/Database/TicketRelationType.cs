@@ -21,6 +21,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual Boolean OneToMany { get; set; }
         public virtual Int32 TicketRelationTypeBehaviorId { get; set; }
 
+        /// <summary>
+        /// The side of a relation type a name belongs to: Begin (BeginName) or End (EndName); kept in
+        /// the two lowest bits of a relation's composite id.
+        /// </summary>
+        public enum TicketRelationTypeSide
+        {
+            Begin = 0,
+            End = 1
+        }
+
+        /// <summary>
+        /// Relation types the code names: 2 is the parent/child relation.
+        /// </summary>
+        public enum TicketRelationTypeEnum
+        {
+            Parent = 2
+        }
+
 
         /// <summary>
         /// Filled by GetAllLocalized and GetLocalized from vTicketRelationTypeLoc.

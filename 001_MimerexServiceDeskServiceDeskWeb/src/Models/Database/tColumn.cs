@@ -274,7 +274,12 @@ ORDER BY nOrder,iColumnId ASC", new { name = tableName, columnLocaleId = PersonP
             IntWithValueList,
             Nvarchar,
             NvarcharWithValueList,
-            User
+            User,
+            /// <summary>
+            /// Yes/no columns: the same type as Bit.
+            /// </summary>
+            Logical = Bit,
+            Bool = Bit
 
         }
 

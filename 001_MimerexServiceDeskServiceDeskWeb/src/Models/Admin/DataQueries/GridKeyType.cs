@@ -10,6 +10,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries
         Ticket = 2,
         Node = 3,
         SoftwareLicense = 4,
-        Product = 5
+        Product = 5,
+        /// <summary>
+        /// No key type yet: the same as None.
+        /// </summary>
+        Null = None
     }
 }
