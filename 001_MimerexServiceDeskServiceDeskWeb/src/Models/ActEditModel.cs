@@ -178,7 +178,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 Act = scope.Connection.Get<tAct>(actId, scope.Transaction);
             };
-            dateAct = new CustomDateTimeModel(Act.dAct, showTime: true, showTimeOnline: false);
+            dateAct = new CustomDateTimeModel(Act.dAct, showOnlyDate: false);
             if (Attachments == null)
             {
                 Attachments = new AttachmentsModel();

@@ -13,7 +13,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Common.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;

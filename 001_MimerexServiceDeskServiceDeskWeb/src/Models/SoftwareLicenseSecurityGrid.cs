@@ -9,7 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;

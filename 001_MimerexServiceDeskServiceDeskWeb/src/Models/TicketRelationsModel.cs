@@ -266,7 +266,7 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
 
             Cost = new WorkTimeCostModel();
             Attachments = new AttachmentsModel();
-            BackResolveDate = new CustomDateTimeModel(Ticket.SuggestResolveDate, useDateOnly: true);
+            BackResolveDate = new CustomDateTimeModel(Ticket.SuggestResolveDate, showOnlyDate: true);
             Url = new System.Web.Mvc.UrlHelper(System.Web.HttpContext.Current.Request.RequestContext);
             UniqueUploadId = Guid.NewGuid();
 

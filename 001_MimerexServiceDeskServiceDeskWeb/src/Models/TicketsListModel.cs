@@ -34,7 +34,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
         }
 
-        public TicketsListModel(TicketsListTypes type, int? ticketId = null, int? personId = null, string sharedEmail = null) : base()
+        public TicketsListModel(TicketsListTypes type = TicketsListTypes.All, int? id = null, int? personId = null, string sharedEmail = null) : base()
         {
             TicketsListType = type;
             // With neither a person nor a shared mailbox given, the list is for the current user.
@@ -75,7 +75,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 Name = Title = Localization.PersonCommunication + (string.IsNullOrEmpty(personName) ? "":" - " + personName);
             }
 
-            TicketId = ticketId ?? 0;
+            TicketId = id ?? 0;
         }
         
 

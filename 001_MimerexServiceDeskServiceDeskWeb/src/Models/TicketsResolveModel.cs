@@ -59,7 +59,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
         /// </summary>
         public TicketsResolveModel(string ticketIds) : base(ticketIds, FillTicketList.OnlyNotRemoved) {
             var ticket = TicketList[0];
-            this.BackResolveDate = new CustomDateTimeModel(ticket.SuggestResolveDate, hasValue:true);
+            this.BackResolveDate = new CustomDateTimeModel(ticket.SuggestResolveDate) { HasValue = true };
 
             var message = this.Signature;
             this.Message = string.IsNullOrEmpty(message) ? "" : "<br />" + message;

@@ -7,7 +7,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Dapper;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object.Properties;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Security.Cryptography;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object.Right;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service
 {

@@ -41,7 +41,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
                 Name = document.Name;
                 IdNumber = document.IdNumber;
                 ExternalIdNumber = document.txtIdNumber2;
-                Issued = new CustomDateTimeModel(document.IssuedDate, date: true, time: false);
+                Issued = new CustomDateTimeModel(document.IssuedDate, showOnlyDate: true);
                 Vendor = document.lintResellerCompanyId;
                 DocumentFolder = document.DocumentFolderId;
                 Notes = document.txtMemo;
@@ -53,7 +53,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
             {
                 // The local "now" is converted to UTC before it is shown, so the default issued
                 // date follows the user's time zone.
-                Issued = new CustomDateTimeModel(PersonPrincipal.Current.LocalIdentity.Details.ConvertLocalDateToUtc(DateTime.Now), date: true, time: false);
+                Issued = new CustomDateTimeModel(PersonPrincipal.Current.LocalIdentity.Details.ConvertLocalDateToUtc(DateTime.Now), showOnlyDate: true);
             }
             else
             {

@@ -1,5 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using System.Collections.Generic;
 using System.Linq;

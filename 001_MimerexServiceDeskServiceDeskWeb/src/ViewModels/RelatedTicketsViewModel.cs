@@ -1,6 +1,6 @@
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;
 using HtmlAgilityPack;
 using System.Web;

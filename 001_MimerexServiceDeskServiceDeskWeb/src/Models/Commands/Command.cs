@@ -20,6 +20,26 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
         public bool PrimaryCommand { get; set; }
         public CommandIcon Icon { get; set; }
 
+        /// <summary>
+        /// The command shows in the bar itself, not only in its menu.
+        /// </summary>
+        public bool Show { get; set; }
+        /// <summary>
+        /// The command works on the selected people or on the selected request.
+        /// </summary>
+        public bool NeedPersons { get; set; }
+        public bool NeedTicket { get; set; }
+        /// <summary>
+        /// The command is offered to solvers, to administrators.
+        /// </summary>
+        public bool ShowForSolver { get; set; }
+        public bool ShowForAdmin { get; set; }
+        /// <summary>
+        /// The page the command opens keeps the list's paging and sorting.
+        /// </summary>
+        public bool WithPaging { get; set; }
+        public bool WithSorting { get; set; }
+
         public Command() { }
 
         public Command(string text, string action, string controller, object routeVariables, CommandIcon icon, bool openInNewWindow = false, bool openInPopup = false, bool separator = false, bool showIconInCollapsedState = false) {
@@ -78,6 +98,35 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
             this.Function = function;
             this.Class = className;
             this.Separator = separator;
+        }
+
+        /// <summary>
+        /// A command that runs a script (onClickFce, such as "onclick=...").
+        /// </summary>
+        public Command(string text, CommandIcon commandIcon, string onClickFce) : this(text, string.Empty, string.Empty, null, commandIcon) {
+            this.Url = string.Empty;
+            this.Function = onClickFce;
+        }
+
+        public Command(string text, string action, string controller, object routeVariables, CommandIcon icon, bool? show, bool separator = false)
+            : this(text, action, controller, routeVariables, icon, false, false, separator) {
+            this.Show = show ?? false;
+        }
+
+        public Command(string text, string action, string controller, object routeVariables, string className, string function, CommandIcon icon, bool? showForSolver)
+            : this(text, action, controller, routeVariables, className, function, icon) {
+            this.ShowForSolver = showForSolver ?? false;
+        }
+
+        public Command(string text, string action, string controller, object routeVariables, string className, string function, CommandIcon icon, bool? needPersons, bool? needTicket)
+            : this(text, action, controller, routeVariables, className, function, icon) {
+            this.NeedPersons = needPersons ?? false;
+            this.NeedTicket = needTicket ?? false;
+        }
+
+        public Command(string text, string action, string controller, object routeVariables, string className, string function, bool? needTicket)
+            : this(text, action, controller, routeVariables, className, function, (CommandIcon)null) {
+            this.NeedTicket = needTicket ?? false;
         }
 
         /// <summary>

@@ -277,7 +277,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             // step type.
             if (newStepTypeId != 0)
             {
-                group.Commands.Add(new Command(Localization.Process, "Index", "Process", new { id = GetIntFromObject(newStepTypeId) }, null, $"openPopup(event, '#placeholder#',false);", new CommandIcon(IconName: CommandIcon.VisioDiagram), isPopUpLoad: true));
+                group.Commands.Add(new Command(Localization.Process, "Index", "Process", new { id = GetIntFromObject(newStepTypeId) }, null, $"openPopup(event, '#placeholder#',false);", new CommandIcon(IconName: CommandIcon.VisioDiagram), putUrlIntoJSFunction: true));
             }
 
             group.VisibleCommandsCount = 0;

@@ -299,7 +299,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             CommandGroup commands = new CommandGroup
             {
                 Commands = {
-                    new Command(Localization.NewProperty, "Edit", "PropertyDefinition", null, commandIcon: new CommandIcon(null, "CirclePlus", ""), withPaging: true, withSorting: true)
+                    new Command(Localization.NewProperty, "Edit", "PropertyDefinition", null, new CommandIcon(null, "CirclePlus", "")) { WithPaging = true, WithSorting = true }
                 }
             };
             return commands;
@@ -372,7 +372,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             CommandGroup commands = new CommandGroup
             {
                 Commands = {
-                    new Command(Localization.NewDocument, "Edit", "AMDocument", new { objectIds = new List<int>() }, commandIcon: new CommandIcon(null, "CirclePlus", ""), withPaging: true, withSorting: true)
+                    new Command(Localization.NewDocument, "Edit", "AMDocument", new { objectIds = new List<int>() }, new CommandIcon(null, "CirclePlus", "")) { WithPaging = true, WithSorting = true }
                 }
             };
             return commands;

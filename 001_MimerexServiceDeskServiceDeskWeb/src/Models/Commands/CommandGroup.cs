@@ -50,10 +50,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             VisibleCommandsCount = 4;
         }
 
-        public CommandGroup(bool showInContextMenu)
+        /// <summary>
+        /// showMultiChoice: the group also shows in the context menu of the selected rows.
+        /// </summary>
+        public CommandGroup(bool showMultiChoice)
             : this()
         {
-            ShowInContextMenu = showInContextMenu;
+            ShowInContextMenu = showMultiChoice;
         }
 
         /// <summary>
@@ -960,7 +963,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             {
                 Commands =
                 {
-                    new Command(Localization.NewUser, "Create", "User", null, new CommandIcon(null, "CirclePlus", ""), showForSolver: true, showForAdmin:true)
+                    new Command(Localization.NewUser, "Create", "User", null, new CommandIcon(null, "CirclePlus", "")) { ShowForSolver = true, ShowForAdmin = true }
                 }
             };
         }
@@ -975,7 +978,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             {
                 Commands =
                 {
-                    new Command(Localization.NewApplicationAccount, "CreateApplicationAccount", "User", null, new CommandIcon(null, "CirclePlus", ""), showForSolver: true, showForAdmin: true)
+                    new Command(Localization.NewApplicationAccount, "CreateApplicationAccount", "User", null, new CommandIcon(null, "CirclePlus", "")) { ShowForSolver = true, ShowForAdmin = true }
                 }
             };
         }

@@ -23,6 +23,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         {
         }
 
+        /// <summary>
+        /// No icon.
+        /// </summary>
+        public CommandIcon() : this(null, null)
+        {
+        }
+
         public const string Accept = "Accept";
         public const string AddLink = "AddLink";
         public const string AddTo = "AddTo";

@@ -6,6 +6,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         public string MainCommandText { get; set; }
 
         /// <summary>
+        /// The option shows its (selection) icon.
+        /// </summary>
+        public bool ShowIcon { get; set; }
+
+        /// <summary>
         /// Parameterless constructor leaves every member at its default, including a null
         /// MainCommandText.
         /// </summary>
@@ -45,6 +50,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             Separator = separator;
             ShowIconInCollapsedState = showIconInCollapsedState;
             MainCommandText = mainCommandText == null ? text : mainCommandText;
-        }   
+        }
+
+        /// <summary>
+        /// Script-function variant that says whether the icon shows and whether a separator line
+        /// follows.
+        /// </summary>
+        public CommandOption(string text, CommandIcon icon, string onClick, bool selected, bool? showIcon, bool showSeparator = false)
+            : this(text, icon, onClick, selected, false, null, showSeparator)
+        {
+            ShowIcon = showIcon ?? false;
+        }
+
+        /// <summary>
+        /// Script-function variant without an icon.
+        /// </summary>
+        public CommandOption(string text, string onClick, bool selected, bool? showIcon)
+            : this(text, null, onClick, selected, showIcon)
+        {
+        }
     }
 }

@@ -12,6 +12,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         public object OptionModel { get; set; }
         public bool Clickable { get; set; }
 
+        /// <summary>
+        /// The command shows in the toolbar (else only in the menu).
+        /// </summary>
+        public bool ShowCommandInToolBar { get; set; } = true;
+
         public CommandWithCustomOption(string text, CommandIcon icon, string action, string controller, object routeVariables, string customOptionPath, object optionModel, bool clickable)
         {
             Text = text;
@@ -25,6 +30,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             Target = "_blank";
             OptionModel = optionModel;
             Clickable = clickable;
+        }
+
+        /// <summary>
+        /// The command itself is clickable when it has an action.
+        /// </summary>
+        public CommandWithCustomOption(string text, CommandIcon icon, string action, string controller, object routeVariables, string customOptionPath, object optionModel, bool? showCommandInToolBar = null)
+            : this(text, icon, action, controller, routeVariables, customOptionPath, optionModel, !string.IsNullOrEmpty(action))
+        {
+            ShowCommandInToolBar = showCommandInToolBar ?? true;
         }
     }
 }

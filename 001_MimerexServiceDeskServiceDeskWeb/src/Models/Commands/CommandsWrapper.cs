@@ -2757,7 +2757,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                     if (helper.MultipleSelection)
                     {
                         newCommandGroup.Commands.Add(new Command(Localization.Remove, "", "", null, "", $"onclick=objectCommands.objectCommands('deleteTemplate');", new CommandIcon(null, "Delete")));
-                        newCommandGroup.Commands.Add(new Command(Localization.Move, commandValue: "", text: "", iconPath: null, cssClasses: "", addon: $"onclick=objectCommands.objectCommands('moveTemplate',{helper.CommandsForDetail.ToString().ToLower()});", icon: new CommandIcon(null, "Move")));
+                        newCommandGroup.Commands.Add(new Command(Localization.Move, "", "", null, "", $"onclick=objectCommands.objectCommands('moveTemplate',{helper.CommandsForDetail.ToString().ToLower()});", new CommandIcon(null, "Move")));
                     }
                     else if (helper.ObjectIds.First() != 0)
                     {

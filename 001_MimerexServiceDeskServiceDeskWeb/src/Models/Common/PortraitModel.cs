@@ -169,6 +169,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common
         }
 
         /// <summary>
+        /// Grid cell of a group (or of a name that is no person): its initials and name.
+        /// </summary>
+        public static Dictionary<string, object> GetPortraitCellData(object adgUsernameOrName)
+        {
+            return GetPortraitCellData(null, adgUsernameOrName, null, false, false);
+        }
+
+        /// <summary>
         /// Grid cell helper. The portrait HTML is omitted in tile mode or when the name is empty,
         /// but the name is always returned.
         /// </summary>

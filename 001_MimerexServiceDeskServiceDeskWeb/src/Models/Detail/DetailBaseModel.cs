@@ -78,6 +78,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Detail
             this.Icon = icon;
         }
 
+        /// <summary>
+        /// Common tab by its label (the displayed name).
+        /// </summary>
+        public DetailBaseTabModel(string name, string label, string url)
+            : this(name, label, url, API.SD.Act.TicketLogMode.ModeSwitch)
+        {
+        }
+
         public DetailBaseTabModel(TabType type)
         {
             this.Type = type;

@@ -135,11 +135,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes
             else if (dbColumn == "Group")
             {
                 // A group cell has no person id or portrait and cannot open a profile.
-                return PortraitModel.GetPortraitCellData(null, rowData["Group"], null, showPortrait: false, allowOpenProfile: false);
+                return PortraitModel.GetPortraitCellData(null, rowData["Group"], null, true, false);
             }
             else if (dbColumn == "User")
             {
-                return PortraitModel.GetPortraitCellData(rowData["liPersonId"], rowData["User"], rowData["PersonPortraitHash"], showPortrait: false, allowOpenProfile: true);
+                return PortraitModel.GetPortraitCellData(rowData["liPersonId"], rowData["User"], rowData["PersonPortraitHash"], true);
             }
 
             return base.CustomViewParameters(dbColumn, rowData, ctx);

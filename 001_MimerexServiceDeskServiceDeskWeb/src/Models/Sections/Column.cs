@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
 {

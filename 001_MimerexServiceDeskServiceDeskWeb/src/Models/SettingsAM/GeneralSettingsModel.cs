@@ -7,7 +7,7 @@ using System.Web.Mvc;
 using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
 using Dapper;
 using static Mimerex.API.Common.Localization;
 

@@ -223,10 +223,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Users
 	            // The id and portrait hash are not visible columns. They come from the data
 	            // columns declared in DeclareColumns and the query aliases.
 	            return PortraitModel.GetPortraitCellData(
-		            psPersonId: rowData["iPersonId"], 
-		            psPersonName: rowData["sPerson"],
-		            psPortraitHash: rowData["PersonPortraitHash"],
-		            pbShowLinkToProfileOnly: false
+		            rowData["iPersonId"], 
+		            rowData["sPerson"],
+		            rowData["PersonPortraitHash"],
+		            false
 	            );
             }
 
@@ -235,10 +235,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Users
               // ManagerPersonId and ManagerPortraitHash are aliases of the M join in the select
               // query. Renaming either side breaks this lookup.
               return PortraitModel.GetPortraitCellData(
-	              psPersonId: rowData["ManagerPersonId"],
-	              psPersonName: rowData["Manager"],
-	              psPortraitHash: rowData["ManagerPortraitHash"],
-	              pbShowLinkToProfileOnly: false
+	              rowData["ManagerPersonId"],
+	              rowData["Manager"],
+	              rowData["ManagerPortraitHash"],
+	              false
 								);
         }
 
@@ -247,10 +247,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Users
                 // DelegatePersonId and DelegatePortraitHash are aliases of the D join in the
                 // select query.
                 return PortraitModel.GetPortraitCellData(
-	                psPersonId: rowData["DelegatePersonId"], 
-	                psPersonName: rowData["Delegate"],
-	                psPortraitHash: rowData["DelegatePortraitHash"],
-	                pbShowLinkToProfileOnly: false
+	                rowData["DelegatePersonId"], 
+	                rowData["Delegate"],
+	                rowData["DelegatePortraitHash"],
+	                false
                 );
             }
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common
 {

@@ -7,8 +7,8 @@ using System.Linq;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ObjectDetailsModel;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Implementation

@@ -1,7 +1,7 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.tblNode;
 using System;
 using System.Collections.Generic;
 

@@ -11,7 +11,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries.Examples;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin
 {

@@ -126,7 +126,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries
                               rowData["PersonId"],
                               rowData["Name"],
                               rowData["PersonPortraitHash"],
-                              personHasVisibleForbiddenResource: false, rowData["PersonId"] != null);
+                              false, rowData["PersonId"] != null);
                 default:
                     return base.CustomViewParameters(dbColumn, rowData, ctx);
             }

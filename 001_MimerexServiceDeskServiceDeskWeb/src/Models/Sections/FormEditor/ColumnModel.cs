@@ -7,7 +7,7 @@ using System.Web.Mvc;
 using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using AutoMapper;
 using Dapper;
 

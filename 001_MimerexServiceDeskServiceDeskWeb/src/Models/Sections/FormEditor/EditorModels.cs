@@ -1,6 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
 using Mimerex.API.Common.Model.Database;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;

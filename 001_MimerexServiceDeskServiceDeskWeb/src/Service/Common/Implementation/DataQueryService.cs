@@ -1,8 +1,8 @@
 using Mimerex.API.Common;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries.DataQueryExecuteGrid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries.DataQueryExecuteGrid;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.GroupMembers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.Common.Implementation;
 using System;

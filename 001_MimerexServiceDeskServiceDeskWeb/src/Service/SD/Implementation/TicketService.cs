@@ -5,7 +5,7 @@ using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ColumnsControl;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ColumnsControl;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using tColumn = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tColumn;
