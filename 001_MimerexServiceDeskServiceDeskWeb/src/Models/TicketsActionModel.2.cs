@@ -205,7 +205,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // waiting for approval. Tickets without a section stay in the list.
             InvalidTicketList = TicketList.Where(ticket => ticket.Section != null && 
                                                          (!string.IsNullOrEmpty(ticket.Section.sHdSectionHdTicketCustomWorkflowUrl) ||
-                                                        ticket.TicketState != null && ticket.TicketState.iHdTicketStateId == (int)tHdTicket.State.ichWaitApprove)).ToList();
+                                                        tHdTicket.ApprovalInProgress(ticket.iHdTicketId))).ToList();
             foreach (tHdTicket ticketInApprove in InvalidTicketList)
             {
                 TicketList.Remove(ticketInApprove);

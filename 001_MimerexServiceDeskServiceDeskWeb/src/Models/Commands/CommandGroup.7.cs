@@ -245,10 +245,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                     new CommandIcon(null, "IntersectShape", ""));
 
             myAssetDisplayMode.Commands.Add(new CommandOption(Localization.Tiles, null, "onclick=changeMyAssetDisplayMode("
-                + ((int)MyAssetDisplayTypes.Tiles).ToString() + ");", displayType == (int)MyAssetDisplayTypes.Tiles));
+                + ((int)MyAssetDisplayModel.Type.Tiles).ToString() + ");", displayType == (int)MyAssetDisplayModel.Type.Tiles));
 
             myAssetDisplayMode.Commands.Add(new CommandOption(Localization.Table, null, "onclick=changeMyAssetDisplayMode("
-                + ((int)MyAssetDisplayTypes.Table).ToString() + ");", displayType == (int)MyAssetDisplayTypes.Table));
+                + ((int)MyAssetDisplayModel.Type.Grid).ToString() + ");", displayType == (int)MyAssetDisplayModel.Type.Grid));
 
             // The chooser shows the selected mode's text; when the stored mode matches neither
             // option the text stays empty.

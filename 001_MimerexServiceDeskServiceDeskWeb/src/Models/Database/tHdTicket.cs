@@ -105,6 +105,28 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 		public virtual int? WaitingActId { get; set; }
 		public virtual double? WorkHours { get; set; }
 
+        /// <summary>
+        /// The service's name as the request lists show it (not a column of the table).
+        /// </summary>
+        [API.Utils.Ignore]
+        public string sHdTicketHdSection { get; set; }
+
+        /// <summary>
+        /// Ids of the request's objects (TicketNode, not removed), separated by commas.
+        /// </summary>
+        [API.Utils.Ignore]
+        public string Objects
+        {
+            get
+            {
+                using (var scope = ConnectionScope.Get())
+                {
+                    return string.Join(",", scope.Connection.Query<int>("SELECT NodeId FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL ORDER BY NodeId",
+                        new { ticketId = iHdTicketId }, scope.Transaction));
+                }
+            }
+        }
+
 
         [API.Utils.Ignore]
         public tPerson SolverPerson
@@ -1930,7 +1952,7 @@ WHERE iHdTicketId=@ticketId",
             {
                 return GetLastDisplayedTickets(personId, excludedTickets.Select(ticket => ticket.Id), returnRecords);
             }
-            return GetLastDisplayedTickets(personId, null, returnRecords);
+            return GetLastDisplayedTickets(personId, (IEnumerable<int>)null, returnRecords);
         }
 
         public static List<Models.TicketsTileModel> GetLastDisplayedTickets(int personId, IEnumerable<int> excludedTickets = null, int returnRecords = 5)

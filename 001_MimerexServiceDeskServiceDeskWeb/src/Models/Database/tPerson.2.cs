@@ -107,6 +107,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         }
 
         /// <summary>
+        /// The first person (not removed) with this e-mail address as the first or the second
+        /// address; null when there is none.
+        /// </summary>
+        public static tPerson Get(string sPersonEmail)
+        {
+            if (string.IsNullOrWhiteSpace(sPersonEmail))
+                return null;
+            using (var scope = ConnectionScope.Get())
+            {
+                return scope.Connection.Query<tPerson>(@"
+                    SELECT TOP 1 * FROM tPerson
+                    WHERE (sPersonEmail = @email OR Email2 = @email) AND dPersonRemoved IS NULL
+                    ORDER BY CASE WHEN sPersonEmail = @email THEN 0 ELSE 1 END, iPersonId",
+                    new { email = sPersonEmail.Trim() }, scope.Transaction).FirstOrDefault();
+            }
+        }
+
+        /// <summary>
         /// The guest person (bPersonGuest), who stands for unregistered requesters; null when there
         /// is none.
         /// </summary>

@@ -52,7 +52,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
             get
             {
                 if (id == 0)
-                    return new CustomColumns(createNewIfNotExists: true, "TicketStateCust");
+                    return new CustomColumns(true, "TicketStateCust");
                 else
                     return new CustomColumns(id, "TicketStateCust");
             }

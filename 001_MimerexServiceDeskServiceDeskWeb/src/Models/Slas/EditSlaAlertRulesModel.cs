@@ -30,6 +30,18 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
 
         public int? ReceiverId { get; set; } 
         public int NotificationType { get; set; }
+
+        /// <summary>
+        /// What NotificationType (the kind of the alert) holds: inactivity of the request, its
+        /// first reaction, its deadline or its internal target.
+        /// </summary>
+        public enum eTypeOfNotification
+        {
+            Inactivity,
+            FirstReaction,
+            Deadline,
+            InternalTarget
+        }
         public bool NotificationSendIndividually  { get; set; }
         public bool NotificationSendRepeat { get; set; }
         public string SlaAlertFromEmail { get; set; }

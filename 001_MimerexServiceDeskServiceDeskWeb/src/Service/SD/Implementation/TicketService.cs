@@ -266,7 +266,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
         /// </summary>
         private string MakeTicketBody(NewTicketViewModel model)
         {
-            Models.Database.tHdSection section = tHdSection.Get(model.liHdTicketHdSectionId, checkRights: false);
+            Models.Database.tHdSection section = tHdSection.Get(model.liHdTicketHdSectionId);
             if (section == null)
                 return string.Empty;
 
