@@ -32,7 +32,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 try
                 {
-                    Ticket.Remove(ticket.iHdTicketId, PersonPrincipal.CurrentPersonId, Ticket.RemoveFlags.NoFlag);
+                    API.SD.Ticket.Remove(ticket.iHdTicketId, PersonPrincipal.CurrentPersonId, API.SD.Ticket.RemoveFlags.NoFlag);
                 }
                 catch (Exception)
                 {
