@@ -11,7 +11,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using ValidationException = Models.Exceptions.ValidationException;
+using ValidationException = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ValidationException;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
     /// <summary>
@@ -58,7 +58,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
         /// </summary>
         public TicketsResolveModel(string ticketIds) : base(ticketIds, FillTicketList.OnlyNotRemoved) {
             var ticket = TicketList[0];
-            this.BackResolveDate = new CustomDateTimeModel(ticket.SuggestResolveDate, hasValue:true);
+            this.BackResolveDate = new CustomDateTimeModel(ticket.SuggestResolveDate) { HasValue = true };
 
             var message = this.Signature;
             this.Message = string.IsNullOrEmpty(message) ? "" : "<br />" + message;

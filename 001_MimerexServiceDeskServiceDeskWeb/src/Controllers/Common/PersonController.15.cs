@@ -1,7 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.PersonDetails;
 using System;
 using System.Linq;
 using System.Web.Mvc;
@@ -10,7 +9,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Web;
 using System.Threading;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tables;
 using HtmlAgilityPack;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common

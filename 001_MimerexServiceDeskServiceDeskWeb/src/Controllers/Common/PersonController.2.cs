@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.ChangeLog;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.Person;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using System.Linq.Expressions;
 using System.Net;
@@ -17,7 +15,6 @@ using Select.HtmlToPdf;
 using Microsoft.ApplicationInsights;
 using AttributeUsageAttribute = System.AttributeUsageAttribute;
 using AttributeTargets = System.AttributeTargets;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ViewModels.Ticket;
 using System.Security.Principal;
 using Microsoft.Graph;
 

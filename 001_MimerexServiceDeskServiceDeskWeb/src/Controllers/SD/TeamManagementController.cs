@@ -5,8 +5,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Requests;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Lov;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

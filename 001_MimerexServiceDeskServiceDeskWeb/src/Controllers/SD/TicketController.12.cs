@@ -11,13 +11,9 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.MasterPages;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Search;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SharedModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Detail;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Tile;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Modifications;
 using Dapper;
@@ -223,7 +219,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             var attachmentsMap = tHdTicket.GetTicketTemplateColumnsMap(ticketTemplateId);
 
             // Zkopirovani sablony do documents store
-            Models.DocumentsStore.DocumentsStore dstore = Models.DocumentsStore.DocumentsStore.GetStore();
+            Models.DocumentsStore.ITemporaryDocumentsStore dstore = Models.DocumentsStore.DocumentsStore.GetStore();
             // The template's documents are copied into the temporary upload set named by
             // attachmentsUniqueUploadId, so the new ticket's form can list and delete them before
             // saving. A value that is not a GUID throws FormatException here.

@@ -6,10 +6,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.EmailTemplates;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CustomItems;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Chats;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands

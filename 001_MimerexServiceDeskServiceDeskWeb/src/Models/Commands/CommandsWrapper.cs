@@ -4,10 +4,6 @@ using Mimerex.API.SD;
 using Mimerex.Global;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Administration;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Administration.Security;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AMIcons;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Applications;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attendances;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attendances.Helper;
@@ -15,29 +11,12 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attendances.OvertimeDisposal;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attendances.PersonAttendanceAbsences;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Attendances.TeamManagement;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DataQueries;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Documents;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Knowledge.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.News.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects.Diary;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects.Properties;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects.Templates;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OU;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Products;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Reports;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.Help;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers.Users;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SoftwareLicenses;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SystemGenerated;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Templates;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketsInitialisation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Webhooks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Workflow;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
@@ -2774,7 +2753,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                     if (helper.MultipleSelection)
                     {
                         newCommandGroup.Commands.Add(new Command(Localization.Remove, "", "", null, "", $"onclick=objectCommands.objectCommands('deleteTemplate');", new CommandIcon(null, "Delete")));
-                        newCommandGroup.Commands.Add(new Command(Localization.Move, commandValue: "", text: "", iconPath: null, cssClasses: "", addon: $"onclick=objectCommands.objectCommands('moveTemplate',{helper.CommandsForDetail.ToString().ToLower()});", icon: new CommandIcon(null, "Move")));
+                        newCommandGroup.Commands.Add(new Command(Localization.Move, "", "", null, "", $"onclick=objectCommands.objectCommands('moveTemplate',{helper.CommandsForDetail.ToString().ToLower()});", new CommandIcon(null, "Move")));
                     }
                     else if (helper.ObjectIds.First() != 0)
                     {

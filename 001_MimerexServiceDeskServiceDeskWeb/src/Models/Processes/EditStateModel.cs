@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Workflow;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {
@@ -51,7 +50,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
             get
             {
                 if (id == 0)
-                    return new CustomColumns(createNewIfNotExists: true, "TicketStateCust");
+                    return new CustomColumns(true, "TicketStateCust");
                 else
                     return new CustomColumns(id, "TicketStateCust");
             }

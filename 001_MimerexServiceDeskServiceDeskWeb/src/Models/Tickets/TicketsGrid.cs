@@ -18,9 +18,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.API;
 using Mimerex.API.Common;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Menu;
 using Mimerex.API.Utils;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Communication;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Newtonsoft.Json;
 

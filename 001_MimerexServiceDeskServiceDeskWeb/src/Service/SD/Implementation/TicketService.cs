@@ -5,7 +5,7 @@ using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ColumnsControl;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ColumnsControl;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using tColumn = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tColumn;
@@ -266,7 +266,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
         /// </summary>
         private string MakeTicketBody(NewTicketViewModel model)
         {
-            Models.Database.tHdSection section = tHdSection.Get(model.liHdTicketHdSectionId, checkRights: false);
+            Models.Database.tHdSection section = tHdSection.Get(model.liHdTicketHdSectionId);
             if (section == null)
                 return string.Empty;
 
