@@ -12,7 +12,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Enums;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.DataTab;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 

@@ -52,22 +52,22 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             // Published is the only visible column without the sortable flag, though the default
             // sort still orders by it.
-            AddDbColumn(Localization.Published, ColumnIds.Published, type: SqlDbType.DateTime, uiType: "~/Views/Shared/Grid/Cells/DateTimeCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight);
-            AddDbColumn(Localization.Document, ColumnIds.Document, type: SqlDbType.NVarChar, uiType: "~/Views/Shared/Grid/Cells/LinkCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable);
+            AddDbColumn(Localization.Published, ColumnIds.Published, type: SqlDbType.DateTime, viewName: "~/Views/Shared/Grid/Cells/DateTimeCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight);
+            AddDbColumn(Localization.Document, ColumnIds.Document, type: SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/LinkCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable);
             AddDbColumn(Localization.SignMethod, ColumnIds.SignMethod, type: SqlDbType.NVarChar, flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddDbColumn(Localization.SignedDate, ColumnIds.SignDate, type: SqlDbType.DateTime, flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight);
-            AddDbColumn(Localization.SignedBy, ColumnIds.SignedBy, type: SqlDbType.NVarChar, uiType: "~/Views/Shared/Grid/Cells/SignDocumentCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable);
-            AddDbColumn(Localization.AssignmentDirection, ColumnIds.AssignmentDirection, type: SqlDbType.NVarChar, uiType: "~/Views/Shared/Grid/Cells/FabricIconStringCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.SignedBy, ColumnIds.SignedBy, type: SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/SignDocumentCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable);
+            AddDbColumn(Localization.AssignmentDirection, ColumnIds.AssignmentDirection, type: SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/FabricIconStringCell.cshtml", flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddDbColumn(Localization.EntrustedAssetForUse, ColumnIds.EntrustedAssetForUse, type: SqlDbType.Bit, flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddDbColumn(Localization.OtherEntrustedAsset, ColumnIds.OtherEntrustedAsset, type: SqlDbType.Bit, flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             // Hidden data columns still reach the row so cells can build links and sign actions
             // from them.
-            AddDataColumn(nameof(Id), visible: false);
+            AddDataColumn(nameof(Id), isKey: false);
             AddDataColumn(nameof(AMDocumentId));
-            AddDataColumn(nameof(TransferConfirmType.TransferConfirmTypeId), visible: false);
-            AddDataColumn(nameof(SummaryProtocol), visible: false);
-            AddDataColumn(nameof(lintSrcNodeId), visible: false);
-            AddDataColumn(nameof(lintDestNodeId), visible: false);
+            AddDataColumn(nameof(TransferConfirmType.TransferConfirmTypeId), isKey: false);
+            AddDataColumn(nameof(SummaryProtocol), isKey: false);
+            AddDataColumn(nameof(lintSrcNodeId), isKey: false);
+            AddDataColumn(nameof(lintDestNodeId), isKey: false);
         }
 
         public override string DefaultSortExpression()

@@ -5,7 +5,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Translation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
+using Callbacks = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using AutoMapper;
 using Dapper;
 using Microsoft.Ajax.Utilities;
@@ -100,7 +101,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 // when the grid asks for them. The home page service and its direct children are
                 // left out.
                 _query = String.Format(
-                    (
 @"
 SELECT S.iHdSectionId,
         S.LocalizedSection sHdSection,
@@ -180,7 +180,6 @@ WHERE (S.dHdSectionRemoved IS NULL OR @Removed = 1)
     AND (S.liHdSectionParentHdSectionId != (SELECT top 1 HPsec.iHdSectionId from vHdSectionLoc HPsec WHERE HPsec.HomePage = 1) or S.liHdSectionParentHdSectionId is null)
     AND S.iHdSectionLocaleId = @iLocaleId",
                         SelectCustomColumns()
-                    )
                 );
                 // The @Removed, @personId and @iLocaleId parameters must match the names in the
                 // query above. Renaming any one of them here or there without the other breaks the

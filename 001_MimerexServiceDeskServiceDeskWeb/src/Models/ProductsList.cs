@@ -1,5 +1,4 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Cells;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Cells;
 using System.Collections.Generic;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;

@@ -24,7 +24,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.ParametrizationModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.EVAM;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;

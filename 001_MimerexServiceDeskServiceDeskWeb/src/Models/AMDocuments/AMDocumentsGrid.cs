@@ -1,6 +1,6 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.AMDocuments;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -13,7 +13,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.CustomFilters;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AMDocuments
 {

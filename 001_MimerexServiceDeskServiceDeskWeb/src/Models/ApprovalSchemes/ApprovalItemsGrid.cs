@@ -7,7 +7,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 
@@ -150,11 +150,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes
             AddCheckboxColumn<ColumnIds>(ColumnIds.cCheckBoxSelect,
                 EGridListHeaderDataFlag.gccfNoFilter | EGridListHeaderDataFlag.gccfAlignCenter | EGridListHeaderDataFlag.gccfPermanentCheckbox);
 
-            AddDbColumn<ColumnIds>(Localization.ApprovalItemType, ColumnIds.ApprovalItem, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/StringCell.cshtml", nFlags: EGridListHeaderDataFlag.gccfNoFilter);
-            AddDbColumn<ColumnIds>(Localization.ExpireAfterHours, ColumnIds.nExpirationHours, SqlDbType.Float, nFlags: EGridListHeaderDataFlag.gccfNoFilter);
-            AddDbColumn<ColumnIds>(Localization.OnlyRequesterOrSupervisorFromGroup, ColumnIds.OnlyRequesterOrHisManager, SqlDbType.Bit, nFlags: EGridListHeaderDataFlag.gccfNoFilter);
-            AddDbColumn<ColumnIds>(Localization.ApprovedAutomaticallyByRequester, ColumnIds.AutoApproveByRequester, SqlDbType.Bit, nFlags: EGridListHeaderDataFlag.gccfNoFilter);
-            AddDbColumn<ColumnIds>(Localization.CustomFormURL, ColumnIds.sApprovalSchemaItemCustomUrl, SqlDbType.NVarChar, nFlags: EGridListHeaderDataFlag.gccfNoFilter);
+            AddDbColumn<ColumnIds>(Localization.ApprovalItemType, ColumnIds.ApprovalItem, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/StringCell.cshtml", flags: EGridListHeaderDataFlag.gccfNoFilter);
+            AddDbColumn<ColumnIds>(Localization.ExpireAfterHours, ColumnIds.nExpirationHours, SqlDbType.Float, flags: EGridListHeaderDataFlag.gccfNoFilter);
+            AddDbColumn<ColumnIds>(Localization.OnlyRequesterOrSupervisorFromGroup, ColumnIds.OnlyRequesterOrHisManager, SqlDbType.Bit, flags: EGridListHeaderDataFlag.gccfNoFilter);
+            AddDbColumn<ColumnIds>(Localization.ApprovedAutomaticallyByRequester, ColumnIds.AutoApproveByRequester, SqlDbType.Bit, flags: EGridListHeaderDataFlag.gccfNoFilter);
+            AddDbColumn<ColumnIds>(Localization.CustomFormURL, ColumnIds.sApprovalSchemaItemCustomUrl, SqlDbType.NVarChar, flags: EGridListHeaderDataFlag.gccfNoFilter);
 
             // These hidden data columns must stay declared, since ConvertItemType reads them by
             // name from rowData and the indexer throws on a missing key.

@@ -10,7 +10,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using Dapper.Contrib.Extensions;
@@ -83,11 +83,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes
             AddCheckboxColumn<ColumnIds>(ColumnIds.cCheckBoxSelect,
                 EGridListHeaderDataFlag.gccfNoFilter | EGridListHeaderDataFlag.gccfAlignCenter | EGridListHeaderDataFlag.gccfPermanentCheckbox);
 
-            AddDbColumn<ColumnIds>(Localization.Scheme, ColumnIds.Scheme, SqlDbType.NVarChar, nFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.Description, ColumnIds.Description, SqlDbType.NVarChar, nFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.UsedInProcesses, ColumnIds.UsedInProcesses, SqlDbType.NVarChar, nFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.LockedForEditing, ColumnIds.LockedForEditing, SqlDbType.Bit, nFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.StepsApprovedAutomatically, ColumnIds.AutoApproveStepsSameApprover, SqlDbType.Bit, nFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.Scheme, ColumnIds.Scheme, SqlDbType.NVarChar, flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.Description, ColumnIds.Description, SqlDbType.NVarChar, flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.UsedInProcesses, ColumnIds.UsedInProcesses, SqlDbType.NVarChar, flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.LockedForEditing, ColumnIds.LockedForEditing, SqlDbType.Bit, flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.StepsApprovedAutomatically, ColumnIds.AutoApproveStepsSameApprover, SqlDbType.Bit, flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDataColumn("ApprovalSchemeId", true);
             AddDataColumn("ApprovalSchemeCreated", false);

@@ -2,7 +2,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.SessionData;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using System;
@@ -11,7 +10,6 @@ using System.Data;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.API;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.DataItemModels;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Companies
 {

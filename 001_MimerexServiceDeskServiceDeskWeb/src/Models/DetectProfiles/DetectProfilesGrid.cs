@@ -122,22 +122,22 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles
             // saved state.
             AddCheckboxColumn(ColumnIds.cCheckBoxSelect,
                           ColumnDefinition.EGridListHeaderDataFlag.gccfNoFilter | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignCenter | ColumnDefinition.EGridListHeaderDataFlag.gccfPermanentCheckbox);
-            AddDbColumn<ColumnIds>(Name: Localization.Name, Id: ColumnIds.ProfileName, type: SqlDbType.NVarChar,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.Default, Id: ColumnIds.DefaultProfile, type: SqlDbType.Bit,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.DetectPeriodDays, Id: ColumnIds.DetectPeriod, type: SqlDbType.Int,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.HwDetectMethod, Id: ColumnIds.HwDetectMethod, type: SqlDbType.NVarChar,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.UpdateObjectsShort, Id: ColumnIds.HwUpdateObjects, type: SqlDbType.Bit,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.SwDetectMethod, Id: ColumnIds.SwDetectMethod, type: SqlDbType.NVarChar,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.FullSwDetect, Id: ColumnIds.SwIsFull, type: SqlDbType.Bit,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Name: Localization.UpdateInstalationsShort, Id: ColumnIds.SwUpdateInstHist, type: SqlDbType.Bit,
-                                    dataListHeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.Name, id: ColumnIds.ProfileName, type: SqlDbType.NVarChar,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.Default, id: ColumnIds.DefaultProfile, type: SqlDbType.Bit,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.DetectPeriodDays, id: ColumnIds.DetectPeriod, type: SqlDbType.Int,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.HwDetectMethod, id: ColumnIds.HwDetectMethod, type: SqlDbType.NVarChar,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.UpdateObjectsShort, id: ColumnIds.HwUpdateObjects, type: SqlDbType.Bit,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.SwDetectMethod, id: ColumnIds.SwDetectMethod, type: SqlDbType.NVarChar,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.FullSwDetect, id: ColumnIds.SwIsFull, type: SqlDbType.Bit,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(caption: Localization.UpdateInstalationsShort, id: ColumnIds.SwUpdateInstHist, type: SqlDbType.Bit,
+                                    flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
             // Hidden id column, carried with each row so a click or a selection can reach the
             // profile.

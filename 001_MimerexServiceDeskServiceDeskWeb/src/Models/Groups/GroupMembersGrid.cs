@@ -124,8 +124,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups
         {
             AddCheckboxColumn(ColumnIds.cCheckBoxSelect, ColumnDefinition.EGridListHeaderDataFlag.gccfNoFilter | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignCenter | ColumnDefinition.EGridListHeaderDataFlag.gccfPermanentCheckbox);
             AddDbColumn(Localization.GroupSlashMember, ColumnIds.sRoleMember, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/PortraitCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.Type, ColumnIds.Type, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.LoginName, ColumnIds.sPersonLogin, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.Type, ColumnIds.Type, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.LoginName, ColumnIds.sPersonLogin, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddDataColumn("iRolePersonId");
             AddDataColumn("iPersonId");
             AddDataColumn("iRoleRoleId");

@@ -8,7 +8,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups

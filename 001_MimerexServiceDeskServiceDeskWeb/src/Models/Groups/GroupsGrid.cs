@@ -10,7 +10,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups

@@ -129,7 +129,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups
 
         public override void DeclareColumns()
         {
-            AddDbColumn(Localization.Group, ColumnIds.sRole, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/PortraitCell.cshtml", isMandatory: false);
+            AddDbColumn(Localization.Group, ColumnIds.sRole, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/PortraitCell.cshtml", slow: false);
             AddDbColumn(Localization.Description, ColumnIds.sDesc, SqlDbType.NVarChar);
             AddDbColumn(Localization.ADPath, ColumnIds.AdPath, SqlDbType.NVarChar);
             AddDbColumn(Localization.AdDistributionGroup, ColumnIds.AdDistributionGroup, SqlDbType.Bit);

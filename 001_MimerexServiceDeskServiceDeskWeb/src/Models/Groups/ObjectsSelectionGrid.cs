@@ -5,7 +5,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Components;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filters;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
@@ -138,26 +137,26 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Groups
         {
             if (Purpose == ObjectsSelectionTablePurpose.Computers)
             {
-                AddDbColumn(Localization.Kind, ColumnIds.Kind, SqlDbType.NVarChar, CustomCellPath: "~/Views/Shared/Grid/Cells/AssetKindCell.cshtml", HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.ParentNodeName, ColumnIds.ParentObject, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.AssetNumber, ColumnIds.InventoryNumber, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.SerialNumber, ColumnIds.SerialNumber, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.Kind, ColumnIds.Kind, SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/AssetKindCell.cshtml", flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.ParentNodeName, ColumnIds.ParentObject, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.AssetNumber, ColumnIds.InventoryNumber, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.SerialNumber, ColumnIds.SerialNumber, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
                 // NumberOfCores is carried as row data only, with no visible column.
                 AddDataColumn("NumberOfCores");
             }
             if (Purpose == ObjectsSelectionTablePurpose.Users)
             {
-                AddDbColumn(Localization.Department, ColumnIds.Department, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.WorkPosition, ColumnIds.WorkPosition, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.Office, ColumnIds.Office, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.Organization, ColumnIds.Organization, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-                AddDbColumn(Localization.PersonalNumber, ColumnIds.PersonalNumber, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.Department, ColumnIds.Department, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.WorkPosition, ColumnIds.WorkPosition, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.Office, ColumnIds.Office, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.Organization, ColumnIds.Organization, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+                AddDbColumn(Localization.PersonalNumber, ColumnIds.PersonalNumber, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             }
             // Name, cost center and path are shared by both purposes and come after the
             // purpose-specific columns.
-            AddDbColumn(Localization.NodeName, ColumnIds.Name, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.CostCenter, ColumnIds.CostCenter, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.NodePath2, ColumnIds.Path, SqlDbType.NVarChar, HeaderDataFlag: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.NodeName, ColumnIds.Name, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.CostCenter, ColumnIds.CostCenter, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.NodePath2, ColumnIds.Path, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
            
             // ObjectId is declared with true, unlike the other data-only columns, which pass

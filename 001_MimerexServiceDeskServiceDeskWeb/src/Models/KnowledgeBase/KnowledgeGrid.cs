@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using System.Collections.Generic;
 using Mimerex.API.Utils;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Grid;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Services;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Service;

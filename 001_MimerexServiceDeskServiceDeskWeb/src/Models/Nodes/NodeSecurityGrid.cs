@@ -12,7 +12,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TaskPlanner;
@@ -190,7 +190,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes
 
             /*  DATA COLUMNS  */
             //ID
-            AddDataColumn("intUserNodeRightId", hideState: true);
+            AddDataColumn("intUserNodeRightId", isKey: true);
             AddDataColumn("lintNodeId");
             AddDataColumn("liPersonId");
             AddDataColumn("liRoleId");

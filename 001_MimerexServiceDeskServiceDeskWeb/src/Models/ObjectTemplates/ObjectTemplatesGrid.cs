@@ -1,5 +1,5 @@
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;

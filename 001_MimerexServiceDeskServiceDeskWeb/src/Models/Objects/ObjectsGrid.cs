@@ -145,19 +145,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects
 			AddCheckboxColumn(ColumnIds.CheckBoxSelect, ColumnDefinition.EGridListHeaderDataFlag.gccfNoFilter | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignCenter | ColumnDefinition.EGridListHeaderDataFlag.gccfPermanentCheckbox);
 			AddDbColumn(Localization.Kind, ColumnIds.txtClass, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/AssetKindCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 			AddDbColumn(Localization.NodeName, ColumnIds.txtName, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/LinkCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.NodePath2, ColumnIds.txtPath, SqlDbType.NVarChar, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.NodePath2, ColumnIds.txtPath, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 			AddDbColumn(Localization.Warning, ColumnIds.RequiredPropertyAlertText, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/FabricIconStringCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 			AddDbColumn(Localization.ParentNodeClass, ColumnIds.ParentClass, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/AssetKindCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 			AddDbColumn(Localization.ParentNodeName, ColumnIds.ParentName, SqlDbType.NVarChar, "~/Views/Shared/Grid/Cells/LinkCell.cshtml", ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.HardwareFromLastDetection, ColumnIds.dteDetectHwLast, SqlDbType.DateTime, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.SoftwareFromLastDetection, ColumnIds.dteDetectSwLast, SqlDbType.DateTime, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.SoftwareProfile, ColumnIds.sSwProfile, SqlDbType.NVarChar, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.AllSWAllowed, ColumnIds.SwAllAllowed, SqlDbType.Bit, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.SWExceptions, ColumnIds.cntSwExceptions, SqlDbType.Int, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.DetectionProfile, ColumnIds.sDetectSettings, SqlDbType.NVarChar, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-			AddDbColumn(Localization.SubnodesCount, ColumnIds.SubNodesCount, SqlDbType.Int, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.HardwareFromLastDetection, ColumnIds.dteDetectHwLast, SqlDbType.DateTime, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.SoftwareFromLastDetection, ColumnIds.dteDetectSwLast, SqlDbType.DateTime, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.SoftwareProfile, ColumnIds.sSwProfile, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.AllSWAllowed, ColumnIds.SwAllAllowed, SqlDbType.Bit, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.SWExceptions, ColumnIds.cntSwExceptions, SqlDbType.Int, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.DetectionProfile, ColumnIds.sDetectSettings, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.SubnodesCount, ColumnIds.SubNodesCount, SqlDbType.Int, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
-			AddDbColumn(Localization.NodeId, ColumnIds.NodeId, SqlDbType.Int, gccfFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+			AddDbColumn(Localization.NodeId, ColumnIds.NodeId, SqlDbType.Int, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 			// NodeId is also added as a data column so LinkCell can build object URLs even if the
 			// NodeId column is hidden.
 			AddDataColumn("NodeId", true);//pouze kvuli odkazu

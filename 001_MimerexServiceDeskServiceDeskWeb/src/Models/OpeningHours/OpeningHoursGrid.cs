@@ -100,11 +100,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours
             this.AddDbColumn<ColumnIds>(Localization.ExcludeHolidays, ColumnIds.ExcludeHolidays, SqlDbType.NVarChar, null, ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft, false, false, null);
 
             // Row id for selection and click-through, declared protected.
-            AddDataColumn("OpeningHourId", protect: true);
+            AddDataColumn("OpeningHourId", isKey: true);
 
             // Left unprotected so the client can read whether an SLA still references the
             // schedule.
-            AddDataColumn("IsUsed", protect: false);
+            AddDataColumn("IsUsed", isKey: false);
         }
 
         public class OpeningHoursSelectResponse : SelectCallbackResponse

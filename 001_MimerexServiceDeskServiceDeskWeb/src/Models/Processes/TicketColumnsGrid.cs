@@ -7,7 +7,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes.FilterHand
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Dynamic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -8,7 +8,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Shared;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ReceivedMessageRules
@@ -140,22 +140,22 @@ left join tHdSection s on s.iHdSectionId = r.MoveToSectionId";
             // Declare Grid columns:
             AddCheckboxColumn<ColumnIds>(ColumnIds.cCheckBoxSelect, ColumnDefinition.EGridListHeaderDataFlag.gccfNoFilter | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignCenter | ColumnDefinition.EGridListHeaderDataFlag.gccfPermanentCheckbox);
             
-            AddDbColumn<ColumnIds>(Localization.Order2, ColumnIds.OrderNum, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.Rule, ColumnIds.RuleName, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.ConditionSubject, ColumnIds.SubjectCondition, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.ConditionBody, ColumnIds.BodyCondition, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.ConditionSender, ColumnIds.SenderCondition, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.ConditionReceiver, ColumnIds.ReceiverCondition, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.SendMessage, ColumnIds.SendMessage, Bit, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.To, ColumnIds.MailTo, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.Subject, ColumnIds.MailSubject, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.MeesageText, ColumnIds.MailText, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.CreateInSection, ColumnIds.sHdSection, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.ResolveTicket, ColumnIds.ResolveRequest, Bit, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn<ColumnIds>(Localization.RemoveTicket, ColumnIds.DeleteRequest, Bit, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.Order2, ColumnIds.OrderNum, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.Rule, ColumnIds.RuleName, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ConditionSubject, ColumnIds.SubjectCondition, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ConditionBody, ColumnIds.BodyCondition, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ConditionSender, ColumnIds.SenderCondition, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ConditionReceiver, ColumnIds.ReceiverCondition, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.SendMessage, ColumnIds.SendMessage, Bit, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.To, ColumnIds.MailTo, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.Subject, ColumnIds.MailSubject, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.MeesageText, ColumnIds.MailText, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.CreateInSection, ColumnIds.sHdSection, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ResolveTicket, ColumnIds.ResolveRequest, Bit, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.RemoveTicket, ColumnIds.DeleteRequest, Bit, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             // Date column is right aligned, unlike the other columns.
-            AddDbColumn<ColumnIds>(Localization.ModifiedDate, ColumnIds.ModifiedDate, System.Data.SqlDbType.DateTime, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight);
-            AddDbColumn<ColumnIds>(Localization.ModifiedByPerson, ColumnIds.sPerson, NVarChar, sortable: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn<ColumnIds>(Localization.ModifiedDate, ColumnIds.ModifiedDate, System.Data.SqlDbType.DateTime, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight);
+            AddDbColumn<ColumnIds>(Localization.ModifiedByPerson, ColumnIds.sPerson, NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
             // Hidden "id" data column carries the rule key for each row, which row clicks and
             // checkbox selection need.

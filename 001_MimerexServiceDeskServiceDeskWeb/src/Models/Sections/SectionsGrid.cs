@@ -3,9 +3,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Menu;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Query;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.View;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.View;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
 using System.Collections.Generic;
@@ -275,125 +274,125 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
                 EGridListHeaderDataFlag.gccfPermanentCheckbox);
 
             AddDbColumn<ColumnIds>(Localization.Service, ColumnIds.sHdSection, SqlDbType.NVarChar,
-                 gridCellView: "~/Views/Shared/Grid/Cells/SectionCell.cshtml",
-                 dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                 viewName: "~/Views/Shared/Grid/Cells/SectionCell.cshtml",
+                 flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.OrderInTree, ColumnIds.nHdSectionOrder, SqlDbType.Int,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Description, ColumnIds.mHdSectionDesc, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Folder, ColumnIds.bHdSectionFolder, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Email, ColumnIds.sHdSectionEmail, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Prefix, ColumnIds.sHdSectionMessageTagPrefix, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Sufix, ColumnIds.sHdSectionMessageTagSuffix, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Process, ColumnIds.TicketType, SqlDbType.NVarChar,
-                gridCellView: "~/Views/Shared/Grid/Cells/LinkCell.cshtml",
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                viewName: "~/Views/Shared/Grid/Cells/LinkCell.cshtml",
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ServiceName, ColumnIds.sHdSectionShort, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Phone, ColumnIds.sHdSectionPhone, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ImapServer, ColumnIds.sHdSectionImapServer, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             // ImapPort is declared as NVarChar, not Int.
             AddDbColumn<ColumnIds>(Localization.ImapPort, ColumnIds.ImapPort, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ImapSSL, ColumnIds.bHdSectionImapSsl, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.UserNameForReadingMessages, ColumnIds.sHdSectionMailboxLogin, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
                        
             AddDbColumn<ColumnIds>(Localization.ReadOnlyUnreadMessages, ColumnIds.bHdSectionMessageReadOnlyUnread, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.MarkReadMessages, ColumnIds.bHdSectionMessageMarkRead, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.MoveReadMessagesTo, ColumnIds.sHdSectionMessageFolder, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.RemoveReadMessages, ColumnIds.bHdSectionMessageRemove, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.OptionalFieldsNewRequest, ColumnIds.NewTicketFormColumns, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.NewTicketUrl, ColumnIds.sHdSectionNewHdTicketUrl, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.OptionalUserFields, ColumnIds.sHdSectionUserShowFields, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ReopenIntervalDays, ColumnIds.nHdSectionUserReopenDays, SqlDbType.Int,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.UserSeeTickets, ColumnIds.bHdSectionHdTicketUserRead, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.UserManagerCanReadTickets, ColumnIds.UserManagerCanReadTickets, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.CustomWorkflowUrl, ColumnIds.sHdSectionHdTicketCustomWorkflowUrl, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
             
             AddDbColumn<ColumnIds>(Localization.coLang, ColumnIds.sLocale, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.TimeZone, ColumnIds.DefaultTimeZone, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ShowInServiceCatalogue, ColumnIds.EffectiveShowInServiceCatalog, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.DrawsLicense, ColumnIds.LicenceType, SqlDbType.Int,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.DrawsLicenseNumber, ColumnIds.PersonCount, SqlDbType.Int,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.RequireSolverLicence, ColumnIds.ForceUseSolverLicense, SqlDbType.Bit,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.Keywords, ColumnIds.Keywords, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.DefaultTemplate, ColumnIds.DefaultTemplateName, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.SectionShortcutTargetSection, ColumnIds.TargetSectionName, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.IconName, ColumnIds.IconName, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ExchangeServer, ColumnIds.EwsServerName, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.ApplicationClientId, ColumnIds.EwsClientId, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.TenantId, ColumnIds.EwsTenantId, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             AddDbColumn<ColumnIds>(Localization.SlaRightsSectionName, ColumnIds.SlaRightsSectionName, SqlDbType.NVarChar,
-                dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft,
-                gridCellView: "~/Views/Shared/Grid/Cells/SectionCell.cshtml");
+                flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft,
+                viewName: "~/Views/Shared/Grid/Cells/SectionCell.cshtml");
 
             // The feedback columns are declared only when the feedback feature is activated. The
             // query always selects UseFeedback and CustomFeedbackUrl, so when the feature is off
@@ -401,14 +400,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
             if (ActivationHelper.IsSdFeedbackActivated)
             {
                 AddDbColumn<ColumnIds>(Localization.UseFeedbackColumn, ColumnIds.UseFeedback, SqlDbType.Bit, 
-                    dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                    flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
                 AddDbColumn<ColumnIds>(Localization.FeedbackURL, ColumnIds.CustomFeedbackUrl, SqlDbType.NVarChar,
-                    dataFlags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
+                    flags: EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
             }
 
             // iHdSectionId is marked as the row key.
-            AddDataColumn("iHdSectionId", isId: true);
+            AddDataColumn("iHdSectionId", isKey: true);
             AddDataColumn("LibraryIconId");
             AddDataColumn("dHdSectionRemoved");
             AddDataColumn("TileColor");

@@ -3,7 +3,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using System;

@@ -176,11 +176,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
         {
             this.AddCheckboxColumn(ColumnIds.cCheckBoxSelect, ColumnDefinition.EGridListHeaderDataFlag.gccfNoFilter | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignCenter | ColumnDefinition.EGridListHeaderDataFlag.gccfPermanentCheckbox);
             // table core fields
-            AddDbColumn(Localization.GroupPerson, ColumnIds.sSlaRightsMember, SqlDbType.NVarChar, viewNameMustBeFullPath: "~/Views/Shared/Grid/Cells/PortraitCell.cshtml", dataFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.DefaultSLA, ColumnIds.bSlaRightsDefault, SqlDbType.Bit, dataFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.SLA, ColumnIds.sSla, SqlDbType.NVarChar, dataFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.Type, ColumnIds.Type, SqlDbType.NVarChar, dataFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
-            AddDbColumn(Localization.SlaRightsSectionName, ColumnIds.SlaRightsSectionName, SqlDbType.NVarChar, viewNameMustBeFullPath: "~/Views/Shared/Grid/Cells/SectionCell.cshtml", dataFlags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.GroupPerson, ColumnIds.sSlaRightsMember, SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/PortraitCell.cshtml", flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.DefaultSLA, ColumnIds.bSlaRightsDefault, SqlDbType.Bit, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.SLA, ColumnIds.sSla, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.Type, ColumnIds.Type, SqlDbType.NVarChar, flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
+            AddDbColumn(Localization.SlaRightsSectionName, ColumnIds.SlaRightsSectionName, SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/SectionCell.cshtml", flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
             // additional fields used for creating string for the form
             AddDataColumn("iSlaRightsId");

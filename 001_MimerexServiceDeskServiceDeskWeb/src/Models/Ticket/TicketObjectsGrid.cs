@@ -5,7 +5,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -11,7 +11,6 @@ using System.Web.WebPages;
 using System.Data.SqlClient;
 using System.Threading.Tasks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket

@@ -5,6 +5,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using Dapper;
 using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;

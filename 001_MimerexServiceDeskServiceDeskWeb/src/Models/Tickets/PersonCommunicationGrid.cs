@@ -6,7 +6,7 @@ using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 

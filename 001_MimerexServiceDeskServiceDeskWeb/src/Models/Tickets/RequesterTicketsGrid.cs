@@ -6,7 +6,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.AdditionalFunctions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets.TicketsGrid;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Security;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Security.Roles;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;

@@ -9,7 +9,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.BulkDataProcess;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;

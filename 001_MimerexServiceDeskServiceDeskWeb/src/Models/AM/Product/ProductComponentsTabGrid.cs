@@ -9,7 +9,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Newtonsoft.Json;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 
 using Mimerex.API.Utils;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Helpers;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product
 {

@@ -11,8 +11,8 @@ using Mimerex.Api;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Responses;
+using Callbacks = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 
 using Mimerex.API.RemoteData;

@@ -5,7 +5,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using System.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Renderers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using System.Web.Mvc;
 using System;
@@ -102,11 +101,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications
             AddDbColumn(Localization.Description, ColumnIds.Description, SqlDbType.NVarChar, null, ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             
             // data columns
-            AddDataColumn("id", hidden: true);
-            AddDataColumn("IsEnabled", hidden: false);
-            AddDataColumn("IsCompilable", hidden: false);
-            AddDataColumn("Warning", hidden: false);
-            AddDataColumn("IsCertified", hidden: false);
+            AddDataColumn("id", isKey: true);
+            AddDataColumn("IsEnabled", isKey: false);
+            AddDataColumn("IsCompilable", isKey: false);
+            AddDataColumn("Warning", isKey: false);
+            AddDataColumn("IsCertified", isKey: false);
 
             #endregion
         }

@@ -11,6 +11,20 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
     /// </summary>
     public class CallbackModel
     {
+        /// <summary>
+        /// Names of the callbacks (the posted "callback").
+        /// </summary>
+        public static class Callbacks
+        {
+            public const string SELECT = "select";
+            public const string GRID_SETTINGS = "gridSettings";
+            public const string SHARE_VIEW = "shareView";
+            public const string POSSIBLE_VALUES = "possibleValues";
+            public const string ANALYZE_IN_EXCEL = "analyzeInExcel";
+            public const string COLUMNS_CHANGE = "columnsChange";
+            public const string UPDATE_VIEW = "updateView";
+        }
+
         public class Field
         {
             public string filter { get; set; }

@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Properties;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 

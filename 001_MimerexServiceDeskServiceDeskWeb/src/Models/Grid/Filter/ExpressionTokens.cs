@@ -371,6 +371,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
                         return colName + "<=" + correctionPH;
                     }
                 case TokenType.NotEqual:
+                    {
                     string paramName1, paramHolderName1, colDbVal1, paramNameLower, paramNameUpper;
                     if (_expr.LowerBound == _expr.UpperBound)
                     {
@@ -388,6 +389,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
                         parameters.Add(paramNameLower, _expr.LowerBound, DbType.DateTime);
                         parameters.Add(paramNameUpper, _expr.UpperBound, DbType.DateTime);
                         return "NOT (" + colDbVal1 + " BETWEEN @" + paramNameLower + " AND @" + paramNameUpper + ")";
+                    }
                     }
                 default:
                     throw new FilterFormatException();
