@@ -10,7 +10,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ActNewModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
@@ -20,12 +19,15 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Print;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Statistics;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.WorkArea;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ParametrizationModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
+<<<<<<< HEAD
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.EVAM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Act;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Grid;
+=======
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
+>>>>>>> main
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using Dapper;
 using System;

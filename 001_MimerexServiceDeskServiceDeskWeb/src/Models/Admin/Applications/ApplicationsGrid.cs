@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Data;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using System.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
@@ -8,7 +7,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using System.Web.Mvc;
 using System;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
 using System.Threading.Tasks;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications
