@@ -21,13 +21,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.WorkArea;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
-<<<<<<< HEAD
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.EVAM;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Act;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Grid;
-=======
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
->>>>>>> main
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using Dapper;
 using System;

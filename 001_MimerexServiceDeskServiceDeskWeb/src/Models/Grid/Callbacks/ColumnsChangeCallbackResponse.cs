@@ -1,11 +1,6 @@
 using System.Threading.Tasks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-<<<<<<< HEAD
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Extensions;
-=======
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Properties;
->>>>>>> main
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 
