@@ -440,8 +440,10 @@ def _mend(tree):
             return exp.alias_(n.expression, n.this.name)  # SELECT name = expr
         if isinstance(n, exp.DataType) and n.this in _TYPES:
             return exp.DataType.build(_TYPES[n.this], dialect="postgres")
-        if isinstance(n, exp.Count):                      # COUNT is int in T-SQL, bigint in PostgreSQL
+        if isinstance(n, exp.Count) and not isinstance(n.parent, exp.Window):  # COUNT is int in T-SQL, bigint in PostgreSQL
             return _pg("CAST(c AS INT)", c=exp.Count(this=n.this))
+        if isinstance(n, exp.Window) and isinstance(n.this, exp.Count):         # COUNT(...) OVER (...) as well
+            return _pg("CAST(w AS INT)", w=n)
         if isinstance(n, exp.Coalesce) and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal) \
                 and n.expressions[0].name in ("0", "1"):  # ISNULL(bit, 0) stays bit
             n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])

@@ -36,6 +36,7 @@ CREATE TABLE tPerson (
     App smallint NOT NULL DEFAULT 0,
     bPersonAccountDisabled smallint NOT NULL DEFAULT 0,
     bPersonGuest smallint NOT NULL DEFAULT 0,
+    PersonBehaviorId integer NOT NULL DEFAULT 1,
     dPersonCreated timestamp(3) DEFAULT timezone('UTC', now()),
     dPersonRemoved timestamp(3)
 );
