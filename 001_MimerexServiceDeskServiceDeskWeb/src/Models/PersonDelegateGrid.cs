@@ -5,7 +5,6 @@ using System.Web.Mvc;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using System.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using ListDefinition = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ListDefinition;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common;

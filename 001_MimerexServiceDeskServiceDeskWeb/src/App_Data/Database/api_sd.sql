@@ -86,7 +86,7 @@ CREATE TABLE IF NOT EXISTS TicketState (
     TicketTypeId int,
     TicketStateBehaviorId int NOT NULL,
     TransitToAllStates smallint NOT NULL DEFAULT 0,
-    "Order" int NOT NULL DEFAULT 0,
+    "order" int NOT NULL DEFAULT 0,
     Removed timestamp
 );
 

@@ -511,12 +511,17 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         public void LoadState(int personId, string stateString)
         {
             string saved = LoadProfileValue(personId);
-            if (!string.IsNullOrEmpty(stateString))
-                LoadState(GetStateString(stateString), GetStateString(saved));
-            else if (!string.IsNullOrEmpty(saved))
-                LoadState(GetStateString(saved), null);
+            if (!string.IsNullOrEmpty(saved))
+            {
+                LoadState(GetStateString(string.IsNullOrEmpty(stateString) ? saved : stateString), GetStateString(saved));
+            }
             else
+            {
+                // Without a profile the default views are the persistent ones.
                 LoadDefaultState();
+                if (!string.IsNullOrEmpty(stateString))
+                    LoadState(GetStateString(stateString), StateXml(PersistentViews, null));
+            }
         }
 
         /// <summary>
@@ -526,7 +531,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         public void LoadState(string state, string persistentState = null)
         {
             Views = ReadViews(state, true, out View selected);
-            PersistentViews = persistentState == null ? ReadViews(state, false, out _) : ReadViews(persistentState, false, out _);
+            PersistentViews = persistentState == null ? new List<View>(Views) : ReadViews(persistentState, false, out _);
             AddSharedViews();
 
             if (Views.Count == 0)

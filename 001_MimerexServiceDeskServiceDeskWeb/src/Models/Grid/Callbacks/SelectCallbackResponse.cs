@@ -176,6 +176,18 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
             }
         }
 
+        /// <summary>
+        /// The escaped names of the columns in ColumnList.
+        /// </summary>
+        private IEnumerable<string> ColumnNames()
+        {
+            yield return "RowNumber";
+            if (_grid.CountTotalItems)
+                yield return "TotalRowCount";
+            foreach (ColumnDefinition definition in FetchedColumns())
+                yield return definition.EscapedDisplayDbColumn;
+        }
+
         private string SortExpression
         {
             get
@@ -203,7 +215,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
         {
             AddArchiveParameters();
 
-            _query = @"select NumberedQuery.* from (
+            _query = @"select " + string.Join(", ", ColumnNames().Select(c => "NumberedQuery." + c)) + @" from (
     select
         " + ColumnList + @"
     from
