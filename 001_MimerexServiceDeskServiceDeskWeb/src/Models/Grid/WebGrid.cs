@@ -15,6 +15,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 using System.Xml;
 
@@ -150,6 +151,23 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         /// </summary>
         public List<IDictionary<string, object>> Records { get; set; }
 
+        /// <summary>
+        /// Key values of the selected rows (a grid whose Mode is Multi).
+        /// </summary>
+        public List<string> SelectedKeyValues { get; } = new List<string>();
+
+        /// <summary>
+        /// Takes the selection that a form posted for the grid: the comma-separated key values in
+        /// the field fieldName + ".SelectedKeyValues", or in selected when it is given.
+        /// </summary>
+        public void LoadSelected(string fieldName, string selected = null)
+        {
+            selected = selected ?? HttpContext.Current?.Request.Form[fieldName + ".SelectedKeyValues"];
+            SelectedKeyValues.Clear();
+            if (!string.IsNullOrEmpty(selected))
+                SelectedKeyValues.AddRange(selected.Split(',').Where(v => v.Length > 0));
+        }
+
         public virtual bool RefreshRowSupported => false;
 
         public virtual bool CheckOnlyRequester => false;
@@ -184,14 +202,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         public virtual bool EmptyInitialSelect()
         {
             return false;
-        }
-
-        /// <summary>
-        /// The rows a page renders with the grid: none when EmptyInitialSelect, else InitialSelect.
-        /// </summary>
-        public SelectCallbackResponse InitialData(ControllerContext ctx)
-        {
-            return EmptyInitialSelect() ? null : InitialSelect(ctx);
         }
 
         /// <summary>

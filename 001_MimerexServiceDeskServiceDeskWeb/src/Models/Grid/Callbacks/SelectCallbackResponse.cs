@@ -444,9 +444,15 @@ option (optimize for unknown)" : "");
                 using (StringWriter writer = new StringWriter())
                 {
                     CellHelper cells = new CellHelper(writer, _grid, _ctx, viewCache);
-                    writer.Write("<tr class=\"" + HttpUtility.HtmlAttributeEncode(_grid.RowClass(row, _ctx)) + "\"");
-                    if (_grid.KeyColumn != null && row.TryGetValue(_grid.KeyColumn.DisplayDbColumn, out object key))
-                        writer.Write(" data-key=\"" + HttpUtility.HtmlAttributeEncode(key?.ToString()) + "\"");
+                    object key = null;
+                    if (_grid.KeyColumn != null)
+                        row.TryGetValue(_grid.KeyColumn.DisplayDbColumn, out key);
+                    string rowClass = _grid.RowClass(row, _ctx);
+                    if (key != null && _grid.SelectedKeyValues.Contains(key.ToString()))
+                        rowClass += " selected";
+                    writer.Write("<tr class=\"" + HttpUtility.HtmlAttributeEncode(rowClass) + "\"");
+                    if (key != null)
+                        writer.Write(" data-key=\"" + HttpUtility.HtmlAttributeEncode(key.ToString()) + "\"");
                     writer.Write(">");
                     foreach (Column column in view?.Columns ?? new List<Column>())
                         cells.RenderCell(column, row);
