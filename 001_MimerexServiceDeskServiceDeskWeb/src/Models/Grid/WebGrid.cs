@@ -350,9 +350,18 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
             return definition;
         }
 
+        /// <summary>
+        /// Data columns are numbered from here, apart from the displayed columns, whose numbers
+        /// (often the values of the grid's ColumnIds enum) the saved states refer to.
+        /// </summary>
+        private const int DataColumnIndexBase = 100000;
+
+        private int _dataColumnCount;
+
         private int NextIndex()
         {
-            return Columns.Count == 0 ? 0 : Columns.Max(c => c.Index) + 1;
+            List<int> displayed = Columns.Where(c => c.Display).Select(c => c.Index).ToList();
+            return displayed.Count == 0 ? 0 : displayed.Max() + 1;
         }
 
         /// <summary>
@@ -400,7 +409,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         /// </summary>
         public ColumnDefinition AddDataColumn(string dbColumn, bool isKey = false)
         {
-            ColumnDefinition definition = Add(new ColumnDefinition(NextIndex(), dbColumn) { Id = dbColumn });
+            ColumnDefinition definition = Add(new ColumnDefinition(DataColumnIndexBase + _dataColumnCount++, dbColumn) { Id = dbColumn });
             if (isKey)
                 KeyColumn = definition;
             return definition;
