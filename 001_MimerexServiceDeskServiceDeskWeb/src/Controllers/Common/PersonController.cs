@@ -6,7 +6,6 @@ using AutoMapper;
 using System.Web.Mvc;
 using System.Web;
 
-using UrfObjects = Mimerex.URF.Subject.View.Objects;
 using System.Transactions;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
