@@ -17,7 +17,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Grid;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using Dapper;
 using System;

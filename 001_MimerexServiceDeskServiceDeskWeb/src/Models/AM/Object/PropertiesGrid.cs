@@ -7,7 +7,6 @@ using System.Web.Routing;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.BulkDataProcess;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Dapper;
