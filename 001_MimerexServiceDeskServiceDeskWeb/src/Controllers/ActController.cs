@@ -448,10 +448,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                     ActOperation = (ActOperation.ActOperationId?)model.ActOperationId,
                     ActCreated = model.dAct,
                     WaitingForUser = model.bWaitingForUser,
-                    ActMark = (Mimerex.API.Common.Model.Database.ActMark.ActMarkId?)model.ActMarkId
+                    ActMark = (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ActMark.ActMarkId?)model.ActMarkId
                 };
                 Act.Create(model.liActHdTicketId.Value, model.sAct, htmlTextModel, model.liActFromPersonId.Value,
-                    model.liActToPersonId, (Mimerex.API.Common.Model.Database.tActKind.ActKind)model.liActKindId.Value, settings);
+                    model.liActToPersonId, (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind)model.liActKindId.Value, settings);
                 return Json(new
                 {
                     liActHdTicketId = model.liActHdTicketId,

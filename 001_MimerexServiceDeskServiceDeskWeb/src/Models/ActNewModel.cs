@@ -18,7 +18,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Global;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson;
-using static Mimerex.API.Common.Model.Database.ActMark;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ActMark;
 using Dapper;
 using ValidationException = Models.Exceptions.ValidationException;
 
@@ -404,7 +404,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 WaitingForUser = bWaitingForUser,
                 ActMark = actMark
             };
-            Act.Create(Ticket.iHdTicketId, Subject, htmlText, liActFromPersonId.Value, liActToPersonId, (Mimerex.API.Common.Model.Database.tActKind.ActKind)liActKindId.Value, settings);
+            Act.Create(Ticket.iHdTicketId, Subject, htmlText, liActFromPersonId.Value, liActToPersonId, (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind)liActKindId.Value, settings);
             ChangeStateFromAct();
         }
 

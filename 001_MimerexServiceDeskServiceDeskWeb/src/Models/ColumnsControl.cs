@@ -651,7 +651,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 				return new List<string>();
 			}
 
-			var cols = tHdSection.GetType(sectionId).RequiredColumns(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.Create);
+			var cols = tHdSection.GetType(sectionId).RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Create);
 			if (cols == null)
 			{
 				return new List<string>();

@@ -81,7 +81,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             public AutoMapperProfile()
             {
-                CreateMap<SectionEditModel, API.Common.Model.Database.tHdSection>();
+                CreateMap<SectionEditModel, Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection>();
             }
         }
 
@@ -107,10 +107,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             UseExchangeServer = true;
         }
 
-        public API.Common.Model.Database.tHdSection ToApiModel()
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection ToApiModel()
         {
             var mapper = Infrastructure.AutoMapperConfig.Configuration.CreateMapper();
-            return mapper.Map<API.Common.Model.Database.tHdSection>(this);
+            return mapper.Map<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection>(this);
         }
 
         public SectionEditModel Get(int id)

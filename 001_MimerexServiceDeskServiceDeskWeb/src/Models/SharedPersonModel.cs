@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data.ConnectionScope;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using tHdTicket = Mimerex.API.Common.Model.Database.tHdTicket;
+using tHdTicket = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket;
 using System;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 

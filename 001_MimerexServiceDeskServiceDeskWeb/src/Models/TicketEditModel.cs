@@ -335,7 +335,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             if (Mimerex.API.Common.DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields)
             {
-                this.RequiredColumns(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.Unassigned);
+                this.RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Unassigned);
             }
         }
 
@@ -462,10 +462,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             if (SolverName == null 
                 && currState != null 
-                && currState.TicketStateBehaviorId == (int)Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.Unassigned 
+                && currState.TicketStateBehaviorId == (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Unassigned 
                 && !Database.tHdTicket.ApprovalInProgress(this.TicketID))
             {
-                int changeStateToAOnAssign = Database.TicketState.GetTicketStateIdByBehavior(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.AssignedTo, this.TicketID, true);
+                int changeStateToAOnAssign = Database.TicketState.GetTicketStateIdByBehavior(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.AssignedTo, this.TicketID, true);
                 if (changeStateToAOnAssign > 0 && Database.tHdTicket.GetAvailableStates(this.TicketID, TicketStateModel.ChangeStateMode.ChangeSolver).Select(m => m.id).Contains(changeStateToAOnAssign))
                 {
                     if (Database.TicketState.ShowStateChangeWindow(this.TicketID, Database.TicketState.Get(changeStateToAOnAssign)))

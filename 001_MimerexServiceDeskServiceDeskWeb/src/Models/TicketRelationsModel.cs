@@ -348,14 +348,14 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
             Required = new List<tColumn>();
             // The state the ticket moves to on Worked decides whether the solution closes it
             // automatically.
-            int nextStateId = Ticket.NextState(API.Common.Model.Database.TicketStateBehavior.BehaviorId.Worked);
+            int nextStateId = Ticket.NextState(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Worked);
 
             AutomaticClose = Database.TicketState.GetCloseAfterSolution(nextStateId);
 
-            RequiredColumns(API.Common.Model.Database.TicketStateBehavior.BehaviorId.Worked);
+            RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Worked);
             // When resolving also closes the ticket straight away, the Closed state's required
             // columns must be filled as well.
-            if (AutomaticClose) RequiredColumns(API.Common.Model.Database.TicketStateBehavior.BehaviorId.Closed);
+            if (AutomaticClose) RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Closed);
 
             base.LoadStuff();
         }
@@ -677,7 +677,7 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
                         ActCc = ccList,
                         MessageId = Email.MessageId != null ? Email.MessageId.ToString() : null,
                         StartingMailAct = true,
-                        ActKind = API.Common.Model.Database.tActKind.ActKind.Email,
+                        ActKind = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind.Email,
                         ActAuthor = person.ToApiPerson(),
                         ActCreated = (Email.ReceivedDate ?? Email.Date).UniversalTime,
                         RemoveServiceMail = false,
@@ -700,7 +700,7 @@ join TicketState TSNew on TC.ValueNewInt = TSNew.id
 
                 // A notification act in the section's language records that the ticket was created
                 // from e-mail.
-                API.SD.Act.Create(iHdTicketId, firstActSubject, createTicketContent, PersonPrincipal.CurrentPersonId, null, API.Common.Model.Database.tActKind.ActKind.Notification, new API.SD.Model.ActCreateSettings() { IgnoreRights = true });
+                API.SD.Act.Create(iHdTicketId, firstActSubject, createTicketContent, PersonPrincipal.CurrentPersonId, null, Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind.Notification, new API.SD.Model.ActCreateSettings() { IgnoreRights = true });
                 scope.CommitTransaction();
 
                 // Runs after the commit, so the ticket already exists even if this delete fails.

@@ -155,7 +155,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         tPerson currentSolver = ticket.liHdTicketSolverPersonId != null ? tPerson.Get((int)ticket.liHdTicketSolverPersonId) : null;
                         tRole oldSolverGroup = ticket.SolverGroupRoleId != null ? tRole.GetById((int)ticket.SolverGroupRoleId) : null;
                         CustomAutoAction action = new CustomAutoAction(ticket.iHdTicketId, PersonPrincipal.Current.LocalIdentity.Details.iPersonId);
-                        API.Common.Model.Database.TicketState oldState = Models.Database.TicketState.GetCurrentStateByTicketId(ticket.iHdTicketId);
+                        Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState oldState = Models.Database.TicketState.GetCurrentStateByTicketId(ticket.iHdTicketId);
 
                         if ((newSolver?.iPersonId ?? 0) == (currentSolver?.iPersonId ?? 0))
                             if ((newSolverGroup?.iRoleId ?? 0) == (oldSolverGroup?.iRoleId ?? 0))
@@ -177,7 +177,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         }
 
                         //only change state if change of solver did not change it                        
-                        API.Common.Model.Database.TicketState newState = Models.Database.TicketState.GetCurrentStateByTicketId(ticket.iHdTicketId);
+                        Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState newState = Models.Database.TicketState.GetCurrentStateByTicketId(ticket.iHdTicketId);
 
                         if(oldState.id == newState.id)
                         {

@@ -1,4 +1,4 @@
-using Mimerex.API.Common.Model.Database.TicketStateBehavior;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior;
 using Mimerex.API.SD;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
@@ -508,14 +508,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
                     ActTo = model.sActTo,
                     ActCc = model.sActCc,
-                    ActOperation = (Mimerex.API.Common.Model.Database.ActOperation.ActOperationId?)model.ActOperationId,
+                    ActOperation = (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActOperation.ActOperation?)model.ActOperationId,
                     ActCreated = model.dAct,
                     WaitingForUser = model.bWaitingForUser,
-                    ActMark = model.ActMarkId.HasValue ? (Mimerex.API.Common.Model.Database.ActMark.ActMarkId?)model.ActMarkId.Value : null,
+                    ActMark = model.ActMarkId.HasValue ? (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ActMark.ActMarkId?)model.ActMarkId.Value : null,
                     MessageId = model.sActMessageId,
                 };
 
-                Act.Create(model.liActHdTicketId.Value, model.sAct, actHtml, model.liActFromPersonId.Value, model.liActToPersonId, (Mimerex.API.Common.Model.Database.tActKind.ActKind)model.liActKindId.Value, actSettings);
+                Act.Create(model.liActHdTicketId.Value, model.sAct, actHtml, model.liActFromPersonId.Value, model.liActToPersonId, (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind)model.liActKindId.Value, actSettings);
                 return Json(new { ticketId = model.liActHdTicketId, actId = model.iActId });
             }
             catch (Mimerex.API.Common.Exceptions.MissingPermissionException ex)

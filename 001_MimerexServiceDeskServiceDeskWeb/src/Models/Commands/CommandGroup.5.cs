@@ -207,7 +207,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             #endregion
             #region act/index.cshtml
             else if (!isOnlyRequester && model.liActKindId == (int)tActKind.ActKind.SystemMessage && 
-                (model.ActOperationId == (int)ActModel.ActOperation.Delete || model.ActOperationId == (int)ActModel.ActOperation.Diary || model.ActOperationId == (int)ActModel.ActOperation.DiaryIncident))
+                (model.ActOperationId == (int)tActOperation.ActOperation.Delete || model.ActOperationId == (int)tActOperation.ActOperation.Diary || model.ActOperationId == (int)tActOperation.ActOperation.DiaryIncident))
             {
                 commandNewAct = new Command(Localization.Reply, "New", "Act", new PramActNewType<int?, tActKind.ActKind, ActNewModel.SendingModes, bool>(model.iActId, tActKind.ActKind.Email, ActNewModel.SendingModes.ReplyToAll, true), new CommandIcon(null, "Reply"), true, true, false, false);
             }

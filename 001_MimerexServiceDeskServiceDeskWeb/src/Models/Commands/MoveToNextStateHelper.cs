@@ -22,17 +22,17 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 if (NextStates.Any())
                 {
                     // Both flags use the first next state before resolved states are filtered out.
-                    NextStateIsResolved = NextStates.First().TicketStateBehaviorId == (int)API.Common.Model.Database.TicketState.TicketStateBehaviourEnum.Resolved;
-                    NextStateIsChangeSolver = NextStates.First().TicketStateBehaviorId == (int)API.Common.Model.Database.TicketState.TicketStateBehaviourEnum.Relay;
+                    NextStateIsResolved = NextStates.First().TicketStateBehaviorId == (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.TicketStateBehaviourEnum.Resolved;
+                    NextStateIsChangeSolver = NextStates.First().TicketStateBehaviorId == (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.TicketStateBehaviourEnum.Relay;
 
                     if (!showResolved)
-                        NextStates = NextStates.Where(x => x.TicketStateBehaviorId != (int)API.Common.Model.Database.TicketState.TicketStateBehaviourEnum.Resolved).ToList();
+                        NextStates = NextStates.Where(x => x.TicketStateBehaviorId != (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.TicketStateBehaviourEnum.Resolved).ToList();
                     LastStateId = NextStates.Any() ? NextStates.Last().id : 0;
                 }
                 // Puts next states first and the remaining available states after them.
                 AvailableStates = NextStates.Union(AvailableStates.Except(NextStates)).ToList();
             }
-            AvailableStates = AvailableStates.Where(x => showResolved || x.TicketStateBehaviorId != (int)API.Common.Model.Database.TicketState.TicketStateBehaviourEnum.Resolved).ToList();
+            AvailableStates = AvailableStates.Where(x => showResolved || x.TicketStateBehaviorId != (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState.TicketStateBehaviourEnum.Resolved).ToList();
 
             // A separator is shown only when there are next states and other states follow them.
             ShowSeparator = NextStates.Count > 0 && !(NextStates.Count == AvailableStates.Count);

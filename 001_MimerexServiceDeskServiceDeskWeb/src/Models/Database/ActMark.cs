@@ -19,7 +19,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public enum ActMarkId
         {
             Important = 1,
-            RequestSolution = 2
+            RequestSolution = 2,
+            RequestResolution = RequestSolution
         }
     }
 }

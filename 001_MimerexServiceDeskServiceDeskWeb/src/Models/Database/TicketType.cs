@@ -39,7 +39,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             return AllColumns(this.id, sectionId);
         }
 
-        public IEnumerable<tColumn> RequiredColumns(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId behaviorId)
+        public IEnumerable<tColumn> RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId behaviorId)
         {
             return RequiredColumns(this.id, behaviorId);
         }
@@ -115,7 +115,7 @@ Order by [Order]",
         }
         }
 
-        public static IEnumerable<tColumn> RequiredColumns(int id, Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId behaviorId)
+        public static IEnumerable<tColumn> RequiredColumns(int id, Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId behaviorId)
         {
             using (ScopeInfo c = ConnectionScope.Get())
             {

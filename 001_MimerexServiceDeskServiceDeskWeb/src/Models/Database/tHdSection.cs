@@ -362,7 +362,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             // This instance variant leaves out the title, description, attachments and
             // requested-for columns, which the form shows in fixed places.
             var cols =      AllColumnsForUser(iHdSectionId, type.id);
-            var required =  type.RequiredColumns(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.New);
+            var required =  type.RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.New);
             var solver =    ReguiredColumnsSetInEditor(iHdSectionId);
 
             var tmp = new List<NewTicketFormColumn>();
@@ -456,7 +456,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                 var type = TicketType.GetTicketTypeBySectionId(iHdSectionId);
 
                 var cols = AllColumnsForUser(iHdSectionId, type.id);
-                var required = type.RequiredColumns(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.New);
+                var required = type.RequiredColumns(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.New);
                 var solver = ReguiredColumnsSetInEditor(iHdSectionId);
 
                 var tmp = new List<NewTicketFormColumn>();
@@ -582,7 +582,7 @@ WHERE   Req.TicketStateId=(
             WHERE TicketTypeId=@typeId AND TicketStateBehaviorId=@behavior AND Removed IS NULL
         )  AND CL.ColumnLocaleId = @localeId and CL.iColumnId NOT IN (select ColumnId from NewTicketFormColumn where SectionId = @sectionId)
 order by [Order]",
-                    new { typeId = typeId, sectionId = sectionId, localeId = PersonPrincipal.CurrentPerson.LocaleId(), behavior = Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.New },
+                    new { typeId = typeId, sectionId = sectionId, localeId = PersonPrincipal.CurrentPerson.LocaleId(), behavior = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.New },
                     scope.Transaction);
         }
 

@@ -442,7 +442,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             return HaveNotClosedSubrequests(iHdTicketId);
         }
 
-        public int NextState(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId stateBahavior)
+        public int NextState(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId stateBahavior)
         {
             return NextState(iHdTicketId, stateBahavior);
         }
@@ -1316,7 +1316,7 @@ ORDER BY nSlaQuality DESC",
         /// <summary>
         /// Returns the first allowed state with the given behavior, or 0 when there is none.
         /// </summary>
-        public static int NextState(int id, Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId stateBehavior)
+        public static int NextState(int id, Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId stateBehavior)
         {
             using (var scope = ConnectionScope.Get())
             {
@@ -2151,7 +2151,7 @@ where tt.id = @ticketTemplateId";
 
         public void RequesterReopen(tPerson author, string message, tHdTicket model, Guid attachmentsStoreId, Guid attachmentsImagesStoreId, WorkTimeCostModel cost)
         {
-            var stateId = TicketState.GetTicketStateIdByBehavior(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
+            var stateId = TicketState.GetTicketStateIdByBehavior(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
             var messageModel = HtmlHelperExtensions.PrepareHtmlMessageForAPI(message, attachmentsStoreId: attachmentsStoreId, attachmentsImagesStoreId: attachmentsImagesStoreId);
 
             var settings = new ChangeTicketStateSettingsModel
@@ -2165,7 +2165,7 @@ where tt.id = @ticketTemplateId";
 
         public bool SolverReopen(tPerson reopenBy, string messageToRequester, tHdTicket model, Guid attachmentsStoreId, Guid attachmentsImagesStoreId = new Guid(), bool notifyUser = true, WorkTimeCostModel cost = null)
         {
-            var openStateId = TicketState.GetTicketStateIdByBehavior(Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
+            var openStateId = TicketState.GetTicketStateIdByBehavior(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
             var message = HtmlHelperExtensions.PrepareHtmlMessageForAPI(messageToRequester, attachmentsStoreId: attachmentsStoreId, attachmentsImagesStoreId: attachmentsImagesStoreId);
 
             var settings = new ChangeTicketStateSettingsModel
@@ -2461,11 +2461,11 @@ AND EXISTS(
             }
         }
 
-        public Mimerex.API.Common.Model.Database.tHdTicket ToApiTicket()
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket ToApiTicket()
         {
             var config = AutoMapperConfig.Configuration.CreateMapper();
 
-            return config.Map<Mimerex.API.Common.Model.Database.tHdTicket>(this);
+            return config.Map<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket>(this);
         }
 
         public string GetHtmlLink()
@@ -2579,7 +2579,7 @@ AND EXISTS(
 		{
 			public AutoMapperProfile()
 			{
-				CreateMap<tHdTicket, Mimerex.API.Common.Model.Database.tHdTicket>();                
+				CreateMap<tHdTicket, Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket>();                
 			}
 		}
 	}

@@ -17,7 +17,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Workflow;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 {
-    public class EditStateModel : Mimerex.API.Common.Model.Database.TicketState
+    public class EditStateModel : Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState
     {
         public EditStateModel()
         {
@@ -71,7 +71,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
             var model = new EditStateModel();
             var popup = (order == 0);
 
-            IEnumerable<Mimerex.API.Common.Model.Database.TicketState> states;
+            IEnumerable<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState> states;
 
             using (var scope = ConnectionScope.Get())
             {

@@ -445,7 +445,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
         {
             // The NextTicket state of the section is preferred, then BaseOpenState. With neither,
             // NewStateId is 0 and no state change is checked.
-            global::Mimerex.API.Common.Model.Database.TicketState newState = TicketState.GetByBehaviorId(global::Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.NextTicket, ViewModel.liHdTicketHdSectionId) ?? TicketState.GetByBehaviorId(global::Mimerex.API.Common.Model.Database.TicketStateBehavior.BehaviorId.BaseOpenState, ViewModel.liHdTicketHdSectionId);
+            global::Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState newState = TicketState.GetByBehaviorId(global::Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.NextTicket, ViewModel.liHdTicketHdSectionId) ?? TicketState.GetByBehaviorId(global::Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.BaseOpenState, ViewModel.liHdTicketHdSectionId);
             ViewModel.NewStateId = newState != null ? newState.id : 0;
             ViewModel.SolverGroupId = newState?.SolverGroupRoleId;
             ViewModel.CheckChangeState = ViewModel.NewStateId > 0;

@@ -39,8 +39,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD
         /// </summary>
         bool IsSolverForRequesterInSection(int solverId, int requesterId, int sectionId);
 
-        void Update(Mimerex.API.Common.Model.Database.tHdSection sectionToUpdate);
+        void Update(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection sectionToUpdate);
 
-        Mimerex.API.Common.Model.Database.tHdSection GetById(int sectionId);
+        Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection GetById(int sectionId);
     }
 }

@@ -20,7 +20,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD
         /// <summary>
         /// Gets process by id
         /// </summary>
-        Mimerex.API.Common.Model.Database.TicketType GetById(int processId);
+        Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType GetById(int processId);
 
         /// <summary>
         /// Creates process
@@ -45,6 +45,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD
         /// <summary>
         /// Finds processes by search query
         /// </summary>
-        IEnumerable<Mimerex.API.Common.Model.Database.TicketType> FindProcesses(string searchQuery);
+        IEnumerable<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType> FindProcesses(string searchQuery);
     }
 }

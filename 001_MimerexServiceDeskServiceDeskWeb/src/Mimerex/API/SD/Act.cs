@@ -3,7 +3,7 @@ using Dapper;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
-using ActKind = Mimerex.API.Common.Model.Database.tActKind.ActKind;
+using ActKind = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind;
 using HtmlTextModel = Mimerex.API.Common.Model.HtmlTextModel;
 
 namespace Mimerex.API.SD

@@ -7,8 +7,8 @@ using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using ActKind = Mimerex.API.Common.Model.Database.tActKind.ActKind;
-using ApiTicket = Mimerex.API.Common.Model.Database.tHdTicket;
+using ActKind = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind;
+using ApiTicket = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket;
 using IHtmlTextModel = Mimerex.API.Common.Model.IHtmlTextModel;
 
 namespace Mimerex.API.SD
@@ -233,6 +233,20 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
                     continue;
                 if (value == null || (value is string s && s.Length == 0) || (value is int i && i == 0 && column.sColumn != "Priority"))
                     yield return column;
+            }
+        }
+
+        /// <summary>
+        /// The ticket columns that the state requires and that are still empty on the ticket.
+        /// </summary>
+        public static IEnumerable<StateRequiredColumnModel> GetEmptyRequiredColumns(int ticketId, int stateId)
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                var row = (IDictionary<string, object>)scope.Connection.QueryFirstOrDefault("SELECT * FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+                if (row == null)
+                    throw new TicketNotFoundException(ticketId);
+                return EmptyRequiredColumns(scope, new Dictionary<string, object>(row, StringComparer.OrdinalIgnoreCase), stateId).ToList();
             }
         }
 

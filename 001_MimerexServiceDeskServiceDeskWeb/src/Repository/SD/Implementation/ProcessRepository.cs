@@ -30,13 +30,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation
             }
         }
 
-        public API.Common.Model.Database.TicketType GetById(int processId)
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType GetById(int processId)
         {
             using (var scope = ConnectionScope.Get())
             {
                 // The extra column _TicketType fills the model's _TicketType property, since a
                 // property cannot share its class's name TicketType.
-                return scope.Connection.QueryFirstOrDefault<API.Common.Model.Database.TicketType>(
+                return scope.Connection.QueryFirstOrDefault<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType>(
                     $"select *, TicketType as _TicketType from TicketType where id = @processId",
                     new { processId },
                     transaction: scope.Transaction);
@@ -187,11 +187,11 @@ where (sTable = 'TicketType' and sAttribute = 'TicketType' and iRecordId = (sele
             }
         }
 
-        public IEnumerable<API.Common.Model.Database.TicketState> FindStates(string searchQuery, int processId)
+        public IEnumerable<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState> FindStates(string searchQuery, int processId)
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Query<API.Common.Model.Database.TicketState>(
+                return scope.Connection.Query<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState>(
                     $@"
                     select *, TicketState as _TicketState 
                     from TicketState 
@@ -203,11 +203,11 @@ where (sTable = 'TicketType' and sAttribute = 'TicketType' and iRecordId = (sele
             }
         }
 
-        public IEnumerable<API.Common.Model.Database.TicketType> FindProcesses(string searchQuery)
+        public IEnumerable<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType> FindProcesses(string searchQuery)
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Query<API.Common.Model.Database.TicketType>(
+                return scope.Connection.Query<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketType>(
                     $@"
                     select *, TicketType as _TicketType from TicketType 
                         where @searchQuery IS NULL OR TicketType LIKE '%' + @searchQuery + '%' COLLATE Latin1_General_CI_AI

@@ -178,7 +178,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation
             }
         }
 
-        public void Update(API.Common.Model.Database.tHdSection sectionToUpdate)
+        public void Update(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection sectionToUpdate)
         {
             using (var scope = ConnectionScope.Get())
             {
@@ -188,11 +188,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation
             }
         }
 
-        public API.Common.Model.Database.tHdSection GetById(int sectionId)
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection GetById(int sectionId)
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Get<API.Common.Model.Database.tHdSection>(sectionId, scope.Transaction);
+                return scope.Connection.Get<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdSection>(sectionId, scope.Transaction);
             }
         }
     }

@@ -36,7 +36,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
         /// </summary>
         public void CancelApproval(int ticketId, IEnumerable<int> approvalItemIds)
         {
-            API.Common.Model.Database.tHdTicket ticket = API.SD.Ticket.GetById(ticketId);
+            Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket ticket = API.SD.Ticket.GetById(ticketId);
             if (ticket == null) return;
 
             if (TicketState.IsAdHocApproval(ticket.TicketStateId))
@@ -92,7 +92,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
 
                 viewModel.SharedPerson.FillTicketFields(model.Ticket);
 
-                API.Common.Model.Database.tHdTicket ticket = API.SD.Ticket.Create(model);
+                Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket ticket = API.SD.Ticket.Create(model);
 
                 scope.CommitTransaction();
 
@@ -137,9 +137,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
 
                 // A ticket recorded by its own requester starts as worked on unless the starting
                 // act is a solver change.
-                if (PersonPrincipal.CurrentPersonId == viewModel.liHdTicketUserPersonId && viewModel.StartingActKind != (int)API.Common.Model.Database.tActKind.ActKind.ChangeSolver)
+                if (PersonPrincipal.CurrentPersonId == viewModel.liHdTicketUserPersonId && viewModel.StartingActKind != (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind.ChangeSolver)
                 {
-                    viewModel.StartingActKind = (int)API.Common.Model.Database.tActKind.ActKind.WorkedOn;
+                    viewModel.StartingActKind = (int)Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind.WorkedOn;
                 }
 
                 var model = new NewTicketModel() {
@@ -150,7 +150,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                     InitialActModel = new InitialActSettings() {
                         Cost = viewModel.Cost?.ToApiCostModel(),
                         ActAuthor = PersonPrincipal.CurrentPerson.ToApiPerson(),
-                        ActKind = (API.Common.Model.Database.tActKind.ActKind) viewModel.StartingActKind,
+                        ActKind = (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind) viewModel.StartingActKind,
                         ToPerson = person?.ToApiPerson()
                     },
                     CreateSubjectFromTemplate = true,

@@ -15,8 +15,8 @@ namespace Mimerex.API.SD.Model
         public bool? WaitingForUser { get; set; }
         /// <summary>Whether the requester sees the act; null leaves it to the act kind.</summary>
         public bool? ShowToRequester { get; set; }
-        public Mimerex.API.Common.Model.Database.ActMark.ActMarkId? ActMark { get; set; }
-        public Mimerex.API.Common.Model.Database.ActOperation.ActOperationId? ActOperation { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.ActMark.ActMarkId? ActMark { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActOperation.ActOperation? ActOperation { get; set; }
         /// <summary>Writes the act without checking that the author may write to the ticket.</summary>
         public bool IgnoreRights { get; set; }
     }

@@ -12,7 +12,7 @@ namespace Mimerex.API.SD.Model
         /// <summary>Addressee of the act (a ticket recorded for someone else).</summary>
         public Mimerex.API.Common.Model.Database.tPerson ToPerson { get; set; }
         /// <summary>Kind of the act; an e-mail when not set.</summary>
-        public Mimerex.API.Common.Model.Database.tActKind.ActKind? ActKind { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind? ActKind { get; set; }
         public CostModel Cost { get; set; }
         public string ActTo { get; set; }
         public string ActCc { get; set; }

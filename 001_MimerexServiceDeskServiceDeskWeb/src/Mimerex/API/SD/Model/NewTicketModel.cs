@@ -7,7 +7,7 @@ namespace Mimerex.API.SD.Model
     /// </summary>
     public class NewTicketModel
     {
-        public Mimerex.API.Common.Model.Database.tHdTicket Ticket { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket Ticket { get; set; }
         /// <summary>Body of the first act.</summary>
         public Mimerex.API.Common.Model.HtmlTextModel Description { get; set; }
         public InitialActSettings InitialActModel { get; set; } = new InitialActSettings();
