@@ -73,6 +73,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual string LocalizedState { get; set; }
         [Computed]
         public virtual string LocalizedInstructions { get; set; }
+        /// <summary>Set by the state lists: the approval that the state starts takes a comment for the approver.</summary>
+        [Computed]
+        public bool ApprovalCommentForApproverEnabled { get; set; }
 
         public SuggestStateModel GetSuggestModel()
         {

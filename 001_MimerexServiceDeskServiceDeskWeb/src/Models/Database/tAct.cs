@@ -59,6 +59,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual int? liActToPersonId { get; set; }
         public virtual string sActFrom { get; set; }
         public virtual string sActFromEmail { get; set; }
+        public virtual string sActFromPhone { get; set; }
+        public virtual string sActFromMobile { get; set; }
+        public virtual string sActFromOffice { get; set; }
+        public virtual string sActFromDepartment { get; set; }
+        public virtual string sActFromCompany { get; set; }
+        public virtual string sActFromWorkPosition { get; set; }
+        public virtual string mActFromContact { get; set; }
+        public virtual string sActToEmail { get; set; }
         public virtual string sActTo { get; set; }
         public virtual string sActCc { get; set; }
         public virtual string sActMessageId { get; set; }
@@ -68,7 +76,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual bool bNoCharge { get; set; }
         public virtual bool? UserRead { get; set; }
         public virtual bool bWaitingForUser { get; set; }
-        public virtual int? ActMarkId { get; set; }
+        public virtual byte? ActMarkId { get; set; }
         public virtual int? ActOperationId { get; set; }
         public virtual int? CreatedByPersonId { get; set; }
         public virtual int? liActHdTicketApprovalItemId { get; set; }
@@ -79,6 +87,21 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         {
             get { return (tActKind.ActKind)(liActKindId ?? 0); }
             set { liActKindId = (int)value; }
+        }
+
+        /// <summary>The act waits for the requester's answer (bWaitingForUser).</summary>
+        [Computed]
+        public bool WaitForUser
+        {
+            get { return bWaitingForUser; }
+            set { bWaitingForUser = value; }
+        }
+
+        /// <summary>The act may be removed: it exists and didn't open its ticket.</summary>
+        [Computed]
+        public bool IsRemovable
+        {
+            get { return dActRemoved == null && !IsStartingAct(); }
         }
 
         /// <summary>The ticket of the act; setting it sets liActHdTicketId.</summary>
@@ -105,7 +128,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             get
             {
                 if (_fromPerson == null && liActFromPersonId != null)
-                    _fromPerson = tPerson.Get(liActFromPersonId.Value);
+                    using (ScopeInfo scope = ConnectionScope.Get())
+                        _fromPerson = scope.Connection.Get<tPerson>(liActFromPersonId.Value, scope.Transaction);
                 return _fromPerson;
             }
             set
@@ -168,6 +192,27 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                 default:
                     return true;
             }
+        }
+
+        /// <summary>Writes the act's row as it is now.</summary>
+        public void UpdateSimple()
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                scope.Connection.Update(this, scope.Transaction);
+            }
+        }
+
+        /// <summary>
+        /// Toggles the mark of the act: the given mark is set, or taken off when the act already
+        /// has it; saves and returns the act.
+        /// </summary>
+        public tAct ChangeActMark(tAct act, ActMark.ActMarkId actMarkId)
+        {
+            act = act ?? this;
+            act.ActMarkId = act.ActMarkId == (byte)actMarkId ? null : (byte?)actMarkId;
+            act.UpdateSimple();
+            return act;
         }
 
         public IEnumerable<tDocument> Attachments(bool withContent, bool withEmbeded)

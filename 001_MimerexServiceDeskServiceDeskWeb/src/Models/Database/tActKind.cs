@@ -23,6 +23,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
             email = Email,
             Message = Email,
             Zpr = Email,
+            Zpráva = Email,
             HD = Email,
             PhoneCall = 2,
             Meeting = 3,

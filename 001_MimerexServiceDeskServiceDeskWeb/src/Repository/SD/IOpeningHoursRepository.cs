@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD
 {

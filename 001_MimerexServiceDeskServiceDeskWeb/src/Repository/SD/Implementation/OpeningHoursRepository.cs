@@ -1,4 +1,4 @@
-using Mimerex.API.Common.Model.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Dapper;
 using Dapper.Contrib.Extensions;

@@ -8,9 +8,9 @@ namespace Mimerex.API.SD.Model
     public class InitialActSettings
     {
         /// <summary>Author of the act; the ticket's requester when not set.</summary>
-        public Mimerex.API.Common.Model.Database.tPerson ActAuthor { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson ActAuthor { get; set; }
         /// <summary>Addressee of the act (a ticket recorded for someone else).</summary>
-        public Mimerex.API.Common.Model.Database.tPerson ToPerson { get; set; }
+        public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson ToPerson { get; set; }
         /// <summary>Kind of the act; an e-mail when not set.</summary>
         public Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind? ActKind { get; set; }
         public CostModel Cost { get; set; }
