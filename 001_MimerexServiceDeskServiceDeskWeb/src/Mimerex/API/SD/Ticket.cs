@@ -25,6 +25,8 @@ namespace Mimerex.API.SD
         internal const int ResolvedStateBehavior = 3;
         /// <summary>TicketStateBehaviorId of the closed state.</summary>
         internal const int ClosedStateBehavior = 11;
+        /// <summary>TicketRelationTypeBehaviorId of the parent/child relation.</summary>
+        internal const int ParentChildRelationBehavior = 3;
 
         [Flags]
         public enum ChangeSolverFlags
@@ -500,7 +502,8 @@ VALUES (@ticketId, @personId, GETUTCDATE(), @tableName, @columnName, @columnId, 
         }
 
         /// <summary>
-        /// True when no ticket linked to this one as its child is still open (resolved or closed).
+        /// True when no ticket linked to this one as its child (a relation of the parent/child
+        /// type, behaviour 3, with this ticket at its begin) is still open (resolved or closed).
         /// </summary>
         public static bool HasClosedAllChildTickets(int ticketId)
         {
@@ -508,10 +511,12 @@ VALUES (@ticketId, @personId, GETUTCDATE(), @tableName, @columnName, @columnId, 
             {
                 return scope.Connection.ExecuteScalar<int>(@"
 SELECT COUNT(*) FROM TicketRelation R
-    JOIN tHdTicket T ON T.iHdTicketId = R.ChildTicketId
+    JOIN TicketRelationType RT ON RT.id = R.TicketRelationTypeId
+    JOIN tHdTicket T ON T.iHdTicketId = R.EndHdTicketId
     JOIN TicketState TS ON TS.id = T.TicketStateId
-WHERE R.ParentTicketId = @ticketId AND T.dHdTicketRemoved IS NULL AND TS.TicketStateBehaviorId NOT IN (@resolved, @closed)",
-                    new { ticketId, resolved = ResolvedStateBehavior, closed = ClosedStateBehavior }, scope.Transaction) == 0;
+WHERE R.BeginHdTicketId = @ticketId AND R.Removed IS NULL AND RT.TicketRelationTypeBehaviorId = @parentChild
+    AND T.dHdTicketRemoved IS NULL AND TS.TicketStateBehaviorId NOT IN (@resolved, @closed)",
+                    new { ticketId, parentChild = ParentChildRelationBehavior, resolved = ResolvedStateBehavior, closed = ClosedStateBehavior }, scope.Transaction) == 0;
             }
         }
 
