@@ -11,7 +11,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SD.TabsModels;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {

@@ -18,8 +18,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.MasterPages;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Search;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SharedModel;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Tile;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Web;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Modifications;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SD.Attendances;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD
 {
