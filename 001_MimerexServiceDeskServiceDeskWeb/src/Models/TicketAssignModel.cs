@@ -131,7 +131,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // SolverChange.
             NewSolverGroupId = this.Ticket.SolverGroupRoleId ?? 0;
             // The dialog always opens in person mode, whatever the ticket had before.
-            SolverAssignMode = (int)Ticket.SolverAssignMode.Person;
+            SolverAssignMode = (int)Mimerex.API.SD.Ticket.SolverAssignMode.Person;
             // The group field is required in Execute only when the requester's section offers at
             // least one solver group.
             ShowSolverGroup = tRole.GetSolverGroups(this.Ticket.liHdTicketHdSectionId, this.Ticket.RequesterPerson.iPersonId, false, "").Count() > 0;
@@ -148,7 +148,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             if (this.ShowSolverGroup)
                 if (this.NewSolverGroupId == null)
                     throw new Models.Exceptions.ValidationException("NewSolverGroupId", Localization.ChooseSolverGroup);
-            if ((Ticket.SolverAssignMode)this.SolverAssignMode == Ticket.SolverAssignMode.Person)
+            if ((Mimerex.API.SD.Ticket.SolverAssignMode)this.SolverAssignMode == Mimerex.API.SD.Ticket.SolverAssignMode.Person)
                 if (this.NewSolverId == null)
                     throw new Models.Exceptions.ValidationException("NewSolverId", Localization.ChooseNewSolver);
             if (this.Cost != null)
@@ -159,7 +159,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             }
             // In group mode any solver picked earlier is dropped so the ticket goes to the group
             // only.
-            if ((Ticket.SolverAssignMode)this.SolverAssignMode == Ticket.SolverAssignMode.Group)
+            if ((Mimerex.API.SD.Ticket.SolverAssignMode)this.SolverAssignMode == Mimerex.API.SD.Ticket.SolverAssignMode.Group)
                 this.NewSolverId = null;
 
 

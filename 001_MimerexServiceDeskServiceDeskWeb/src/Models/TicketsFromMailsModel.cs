@@ -380,7 +380,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
                         InsertToMainSolverServiceUsage = true,
                     };
 
-                    Ticket.Create(act);
+                    Mimerex.API.SD.Ticket.Create(act);
 
                     this.iHdTicketId = act.Ticket.iHdTicketId;
                     this.liHdTicketStartingActId = act.Ticket.liHdTicketStartingActId;

@@ -29,7 +29,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 try
                 {
-                    Ticket.RestoreRemoved(ticket.iHdTicketId, PersonPrincipal.CurrentPersonId, Ticket.RemoveFlags.NoFlag);
+                    Mimerex.API.SD.Ticket.RestoreRemoved(ticket.iHdTicketId, PersonPrincipal.CurrentPersonId, Mimerex.API.SD.Ticket.RemoveFlags.NoFlag);
                 }
                 catch (Exception)
                 {

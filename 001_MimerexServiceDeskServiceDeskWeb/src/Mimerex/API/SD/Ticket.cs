@@ -50,6 +50,21 @@ namespace Mimerex.API.SD
             IgnoreSolverTemplate = 1
         }
 
+        /// <summary>Whether a ticket is handed to a solver or to a solver group.</summary>
+        public enum SolverAssignMode
+        {
+            Person,
+            Group
+        }
+
+        [Flags]
+        public enum RemoveFlags
+        {
+            NoFlag = 0,
+            /// <summary>No act records the removal or restoration.</summary>
+            NoAct = 1
+        }
+
         public enum ChangeSlaReason
         {
             UserRequest,
@@ -535,6 +550,68 @@ WHERE R.BeginHdTicketId = @ticketId AND R.Removed IS NULL AND RT.TicketRelationT
                 scope.Connection.Execute("UPDATE tHdTicket SET " + columnName + " = @value WHERE iHdTicketId = @ticketId",
                     new { ticketId, value }, scope.Transaction);
             }
+        }
+
+        /// <summary>
+        /// Brings a removed ticket back: it is no longer removed, an act records who restored it
+        /// (unless NoAct) and the change is logged.
+        /// </summary>
+        public static void RestoreRemoved(int ticketId, int personId, RemoveFlags flags)
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                var removed = scope.Connection.QueryFirstOrDefault<DateTime?>(
+                    "SELECT dHdTicketRemoved FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+                bool exists = scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId = @ticketId",
+                    new { ticketId }, scope.Transaction) > 0;
+                if (!exists)
+                    throw new TicketNotFoundException(ticketId);
+                if (removed == null)
+                    return;
+
+                scope.Connection.Execute("UPDATE tHdTicket SET dHdTicketRemoved = NULL, LastActionDate = GETUTCDATE() WHERE iHdTicketId = @ticketId",
+                    new { ticketId }, scope.Transaction);
+                if (!flags.HasFlag(RemoveFlags.NoAct))
+                    Act.Insert(scope, ticketId, null, null, personId, null, (int)ActKind.SystemEvent,
+                        new ActCreateSettings { IgnoreRights = true, ActOperation = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActOperation.ActOperation.Create });
+                NewTicketChange(ticketId, personId, "tHdTicket", "dHdTicketRemoved", removed, null);
+            }
+        }
+
+        /// <summary>
+        /// The notification the requester gets when the ticket moves to the state: the state's
+        /// template for requesters in the language localeId (its own text where it has no
+        /// translation), with comment in the place of [$CommentForRequester$] and, with
+        /// evaluateVariables, the ticket's variables filled in. Empty when the state sends none.
+        /// </summary>
+        public static string GetChangeStateTemplate(int ticketId, int stateId, int localeId, bool evaluateVariables, IHtmlTextModel comment)
+        {
+            string template;
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                template = scope.Connection.QueryFirstOrDefault<string>(@"
+SELECT ISNULL(TSL.CustomNotificationForRequesterTemplate, TS.CustomNotificationForRequesterTemplate)
+FROM TicketState TS
+    LEFT JOIN TicketStateLoc TSL ON TSL.TicketStateId = TS.id AND TSL.LocaleId = @localeId
+WHERE TS.id = @stateId AND TS.SendNotificationForRequester = 1",
+                    new { stateId, localeId }, scope.Transaction);
+            }
+            if (string.IsNullOrEmpty(template))
+                return comment?.Html ?? string.Empty;
+
+            var extra = new Dictionary<string, string> { { "[$CommentForRequester$]", comment?.Html ?? string.Empty } };
+            if (!evaluateVariables)
+                return template.Replace("[$CommentForRequester$]", comment?.Html ?? string.Empty);
+            System.Globalization.CultureInfo culture;
+            try
+            {
+                culture = new System.Globalization.CultureInfo(localeId);
+            }
+            catch (System.Globalization.CultureNotFoundException)
+            {
+                culture = System.Globalization.CultureInfo.CurrentCulture;
+            }
+            return MessageTemplate.Evaluate(template, ticketId, culture, extra);
         }
 
         /// <summary>

@@ -384,10 +384,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
             var value = null as object;
             foreach (var val in column.Values)
             {
-                if (val is TicketRelatedAccountColumnValue)
-                    value = (val as TicketRelatedAccountColumnValue).stringValue;
-                else if (val is DeviceColumnValue)
-                    value = (val as DeviceColumnValue).stringValue;
+                if (val is ColumnsControl.TicketRelatedAccountColumnValue)
+                    value = (val as ColumnsControl.TicketRelatedAccountColumnValue).stringValue;
+                else if (val is ColumnsControl.DeviceColumnValue)
+                    value = (val as ColumnsControl.DeviceColumnValue).stringValue;
                 else if (val is ColumnValueWithCustom)
                     value = (val as ColumnValueWithCustom).DisplayValueLocalized(localeId);
                 else if (val != null)
