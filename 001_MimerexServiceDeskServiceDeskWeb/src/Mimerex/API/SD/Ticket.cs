@@ -102,6 +102,11 @@ namespace Mimerex.API.SD
             public int? TicketTypeId { get; set; }
             public int TicketStateBehaviorId { get; set; }
             public bool TransitToAllStates { get; set; }
+            public bool IsApprovalState { get; set; }
+            public bool ApprovalAutoStart { get; set; }
+            public int? ApprovalSchemaId { get; set; }
+            public int? ApprovalPersonId { get; set; }
+            public double? ApprovalExpirationHours { get; set; }
         }
 
         private static TicketRow Load(ScopeInfo scope, int ticketId)
@@ -284,8 +289,9 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
 
                 var processId = scope.Connection.QueryFirstOrDefault<int?>(
                     "SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @sectionId", new { sectionId = ticket.liHdTicketHdSectionId }, scope.Transaction);
-                var target = scope.Connection.QueryFirstOrDefault<StateRow>(
-                    "SELECT id, TicketTypeId, TicketStateBehaviorId, TransitToAllStates FROM TicketState WHERE id = @stateId AND Removed IS NULL",
+                var target = scope.Connection.QueryFirstOrDefault<StateRow>(@"
+SELECT id, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, IsApprovalState, ApprovalAutoStart, ApprovalSchemaId, ApprovalPersonId, ApprovalExpirationHours
+FROM TicketState WHERE id = @stateId AND Removed IS NULL",
                     new { stateId }, scope.Transaction);
                 // The closed state is shared by all processes (no TicketTypeId).
                 if (target == null || (target.TicketTypeId != null && target.TicketTypeId != processId))
@@ -297,7 +303,8 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
                 bool allowed = (current != null && current.TransitToAllStates) || scope.Connection.ExecuteScalar<int>(
                     "SELECT COUNT(*) FROM TicketStateRelation WHERE BeginTicketStateId = @begin AND EndTicketStateId = @end",
                     new { begin = ticket.TicketStateId, end = stateId }, scope.Transaction) > 0;
-                if (!allowed && !settings.SolverReopen)
+                // The state an approval's result leads to is reached whatever the process's steps.
+                if (!allowed && !settings.SolverReopen && !settings.IsAfterApproval)
                     throw new ValidationException("TicketStateId", Localization.InvalidValue);
 
                 if (ticket.ApprovalId != null && !settings.IgnoreApprovalCheck)
@@ -333,6 +340,15 @@ WHERE iHdTicketId = @ticketId",
                 WriteChangeAct(scope, ticketId, author, settings.Message, settings.Cost, null);
                 if (settings.LogChange)
                     NewTicketChange(ticketId, author, "tHdTicket", "TicketStateId", ticket.TicketStateId, stateId);
+
+                // A state that starts its approval by itself does so now, by its schema or its person.
+                if (target.IsApprovalState && target.ApprovalAutoStart && !settings.IsAfterApproval)
+                {
+                    if (target.ApprovalSchemaId != null)
+                        Approval.EnterBySchema(ticketId, target.ApprovalSchemaId.Value, author, settings.ApprovalNoticeModel);
+                    else if (target.ApprovalPersonId != null)
+                        Approval.EnterByPerson(ticketId, target.ApprovalPersonId.Value, target.ApprovalExpirationHours ?? 0, author, settings.ApprovalNoticeModel);
+                }
                 return true;
             }
         }
