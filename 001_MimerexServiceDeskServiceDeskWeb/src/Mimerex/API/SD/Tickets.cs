@@ -79,9 +79,12 @@ WHERE TicketId = @sourceId AND PersonId NOT IN (SELECT PersonId FROM TicketReque
 DELETE FROM TicketRequestParticipant WHERE TicketId = @sourceId;
 UPDATE TicketRelation SET BeginHdTicketId = @targetTicketId WHERE BeginHdTicketId = @sourceId AND Removed IS NULL;
 UPDATE TicketRelation SET EndHdTicketId = @targetTicketId WHERE EndHdTicketId = @sourceId AND Removed IS NULL;
-UPDATE T SET WorkHours = ISNULL(T.WorkHours, 0) + ISNULL(S.WorkHours, 0), TravelHours = ISNULL(T.TravelHours, 0) + ISNULL(S.TravelHours, 0),
-    TravelKm = ISNULL(T.TravelKm, 0) + ISNULL(S.TravelKm, 0), LastActionDate = GETUTCDATE()
-FROM tHdTicket T, tHdTicket S WHERE T.iHdTicketId = @targetTicketId AND S.iHdTicketId = @sourceId;
+UPDATE tHdTicket SET
+    WorkHours = ISNULL(WorkHours, 0) + ISNULL((SELECT S.WorkHours FROM tHdTicket S WHERE S.iHdTicketId = @sourceId), 0),
+    TravelHours = ISNULL(TravelHours, 0) + ISNULL((SELECT S.TravelHours FROM tHdTicket S WHERE S.iHdTicketId = @sourceId), 0),
+    TravelKm = ISNULL(TravelKm, 0) + ISNULL((SELECT S.TravelKm FROM tHdTicket S WHERE S.iHdTicketId = @sourceId), 0),
+    LastActionDate = GETUTCDATE()
+WHERE iHdTicketId = @targetTicketId;
 UPDATE tHdTicket SET dHdTicketRemoved = GETUTCDATE(), WorkHours = 0, TravelHours = 0, TravelKm = 0 WHERE iHdTicketId = @sourceId",
                         new { sourceId, targetTicketId }, scope.Transaction);
 
