@@ -8,8 +8,6 @@ using static Mimerex.Global.Performance.Models.AppOperation;
 using AutoMapper;
 using Castle.Core.Internal;
 using Dapper;
-using HelperMethodSD;
-using HelperMethodSD.RecordTicket;
 using Newtonsoft.Json;
 using NPOI.Util;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Helpers;
