@@ -488,7 +488,7 @@ ORDER BY TS.[Order], TS.id", new { sectionId = ticket.liHdTicketHdSectionId, beh
                 var ticket = Load(scope, ticketId);
                 scope.Connection.Execute(@"
 UPDATE tHdTicket SET liHdTicketSlaId = @slaId,
-    dHdTicketDeadline = ISNULL(DATEADD(minute, CAST((SELECT nSlaSolutionHours FROM tSla WHERE iSlaId = @slaId) * 60 AS INT), dHdTicket), dHdTicketDeadline)
+    dHdTicketDeadline = ISNULL(DATEADD(minute, CAST((SELECT nSlaDeadlineHours FROM tSla WHERE iSlaId = @slaId) * 60 AS INT), dHdTicket), dHdTicketDeadline)
 WHERE iHdTicketId = @ticketId", new { ticketId, slaId }, scope.Transaction);
                 NewTicketChange(ticketId, authorId ?? CurrentPersonIdOr(ticket.liHdTicketUserPersonId), "tHdTicket", "liHdTicketSlaId", ticket.liHdTicketSlaId, slaId);
             }
