@@ -42,7 +42,7 @@ namespace Mimerex.Tests.ApiSd
         {
             var model = new NewTicketModel
             {
-                Ticket = new Mimerex.API.Common.Model.Database.tHdTicket { sHdTicket = "Printer broken", liHdTicketHdSectionId = sectionId, liHdTicketUserPersonId = 1 },
+                Ticket = new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket { sHdTicket = "Printer broken", liHdTicketHdSectionId = sectionId, liHdTicketUserPersonId = 1 },
                 Description = new Mimerex.API.Common.Model.HtmlTextModel("<p>It prints nothing.</p>", null),
                 AssignSolver = false,
                 IgnoreRequiredColumns = true

@@ -171,7 +171,7 @@ CREATE TABLE IF NOT EXISTS TicketState (
     DisplayCommandMoveToService smallint NOT NULL DEFAULT 0,
     DisplayCommandAssignToSolver smallint NOT NULL DEFAULT 0,
     SolverGroupRoleId integer,
-    "Order" integer NOT NULL DEFAULT 0,
+    "order" integer NOT NULL DEFAULT 0,
     Removed timestamp(3),
     TicketState citext
 );
@@ -587,7 +587,7 @@ CREATE TABLE IF NOT EXISTS News (
     Subject citext,
     Text citext,
     HtmlText citext,
-    "Order" integer NOT NULL DEFAULT 0,
+    "order" integer NOT NULL DEFAULT 0,
     Important smallint NOT NULL DEFAULT 0,
     ShowToRequesters smallint NOT NULL DEFAULT 0,
     PublishToTenants smallint NOT NULL DEFAULT 0,
@@ -621,7 +621,7 @@ CREATE TABLE IF NOT EXISTS tArticle (
     HtmlArticleBinaryExt citext,
     Keywords citext,
     Published smallint NOT NULL DEFAULT 0,
-    "Order" integer NOT NULL DEFAULT 0,
+    "order" integer NOT NULL DEFAULT 0,
     dArticleCreated timestamp(3),
     dArticleModified timestamp(3),
     liArticleAuthorPersonId integer,
