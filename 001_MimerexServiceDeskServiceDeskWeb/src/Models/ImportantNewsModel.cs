@@ -1,4 +1,5 @@
 using System.Web;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {

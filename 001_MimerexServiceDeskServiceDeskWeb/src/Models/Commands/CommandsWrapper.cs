@@ -16,7 +16,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DataQueries;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Documents;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Knowledge.Models;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.News.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects.Diary;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects.Properties;

@@ -242,10 +242,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket
         /// Convert RecordTicketViewModel to tHdTicket
         /// </summary>
         /// <returns>tHdTicket with core ticket data</returns>
-        public ApiModel.tHdTicket ToApiTicket()
+        public DbModel.tHdTicket ToApiTicket()
         {
             // mapping RecordTicketViewModel to tHdTicket - use AutoMapper
-            return AutoMapperConfig.Configuration.CreateMapper().Map<ApiModel.tHdTicket>(this);
+            return AutoMapperConfig.Configuration.CreateMapper().Map<DbModel.tHdTicket>(this);
         }
 
         #endregion
@@ -338,7 +338,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket
             /// </summary>
             public AutoMapperProfile()
             {
-                CreateMap<RecordTicketViewModel, ApiModel.tHdTicket>()
+                CreateMap<RecordTicketViewModel, DbModel.tHdTicket>()
                     .ForMember(dest => dest.sHdTicketUser, m => m.MapFrom(src => src.RequesterContacts.sPerson))
                     .ForMember(dest => dest.sHdTicketUserMobile, m => m.MapFrom(src => src.RequesterContacts.sPersonMobile))
                     .ForMember(dest => dest.sHdTicketUserEmail, m => m.MapFrom(src => src.RequesterContacts.sPersonEmail))
