@@ -12,8 +12,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Detail;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket.Tile;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Modifications;
 using Dapper;

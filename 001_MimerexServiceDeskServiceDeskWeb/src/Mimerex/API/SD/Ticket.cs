@@ -7,8 +7,8 @@ using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using ActKind = Mimerex.API.Common.Model.Database.tActKind.ActKind;
-using ApiTicket = Mimerex.API.Common.Model.Database.tHdTicket;
+using ActKind = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind;
+using ApiTicket = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tHdTicket;
 using IHtmlTextModel = Mimerex.API.Common.Model.IHtmlTextModel;
 
 namespace Mimerex.API.SD
@@ -25,6 +25,8 @@ namespace Mimerex.API.SD
         internal const int ResolvedStateBehavior = 3;
         /// <summary>TicketStateBehaviorId of the closed state.</summary>
         internal const int ClosedStateBehavior = 11;
+        /// <summary>TicketRelationTypeBehaviorId of the parent/child relation.</summary>
+        internal const int ParentChildRelationBehavior = 3;
 
         [Flags]
         public enum ChangeSolverFlags
@@ -46,6 +48,21 @@ namespace Mimerex.API.SD
         public enum ResolveFlags
         {
             IgnoreSolverTemplate = 1
+        }
+
+        /// <summary>Whether a ticket is handed to a solver or to a solver group.</summary>
+        public enum SolverAssignMode
+        {
+            Person,
+            Group
+        }
+
+        [Flags]
+        public enum RemoveFlags
+        {
+            NoFlag = 0,
+            /// <summary>No act records the removal or restoration.</summary>
+            NoAct = 1
         }
 
         public enum ChangeSlaReason
@@ -85,6 +102,11 @@ namespace Mimerex.API.SD
             public int? TicketTypeId { get; set; }
             public int TicketStateBehaviorId { get; set; }
             public bool TransitToAllStates { get; set; }
+            public bool IsApprovalState { get; set; }
+            public bool ApprovalAutoStart { get; set; }
+            public int? ApprovalSchemaId { get; set; }
+            public int? ApprovalPersonId { get; set; }
+            public double? ApprovalExpirationHours { get; set; }
         }
 
         private static TicketRow Load(ScopeInfo scope, int ticketId)
@@ -237,6 +259,20 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
         }
 
         /// <summary>
+        /// The ticket columns that the state requires and that are still empty on the ticket.
+        /// </summary>
+        public static IEnumerable<StateRequiredColumnModel> GetEmptyRequiredColumns(int ticketId, int stateId)
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                var row = (IDictionary<string, object>)scope.Connection.QueryFirstOrDefault("SELECT * FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+                if (row == null)
+                    throw new TicketNotFoundException(ticketId);
+                return EmptyRequiredColumns(scope, new Dictionary<string, object>(row, StringComparer.OrdinalIgnoreCase), stateId).ToList();
+            }
+        }
+
+        /// <summary>
         /// Moves the ticket to another state of its process. The process must allow the step
         /// (a TicketStateRelation from the current state, or a current state that may go to all
         /// states); a running approval and unfilled required columns stop it. Returns false when
@@ -253,8 +289,9 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
 
                 var processId = scope.Connection.QueryFirstOrDefault<int?>(
                     "SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @sectionId", new { sectionId = ticket.liHdTicketHdSectionId }, scope.Transaction);
-                var target = scope.Connection.QueryFirstOrDefault<StateRow>(
-                    "SELECT id, TicketTypeId, TicketStateBehaviorId, TransitToAllStates FROM TicketState WHERE id = @stateId AND Removed IS NULL",
+                var target = scope.Connection.QueryFirstOrDefault<StateRow>(@"
+SELECT id, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, IsApprovalState, ApprovalAutoStart, ApprovalSchemaId, ApprovalPersonId, ApprovalExpirationHours
+FROM TicketState WHERE id = @stateId AND Removed IS NULL",
                     new { stateId }, scope.Transaction);
                 // The closed state is shared by all processes (no TicketTypeId).
                 if (target == null || (target.TicketTypeId != null && target.TicketTypeId != processId))
@@ -266,7 +303,8 @@ WHERE R.TicketStateId = @stateId AND C.sTable = 'tHdTicket' AND C.Removed IS NUL
                 bool allowed = (current != null && current.TransitToAllStates) || scope.Connection.ExecuteScalar<int>(
                     "SELECT COUNT(*) FROM TicketStateRelation WHERE BeginTicketStateId = @begin AND EndTicketStateId = @end",
                     new { begin = ticket.TicketStateId, end = stateId }, scope.Transaction) > 0;
-                if (!allowed && !settings.SolverReopen)
+                // The state an approval's result leads to is reached whatever the process's steps.
+                if (!allowed && !settings.SolverReopen && !settings.IsAfterApproval)
                     throw new ValidationException("TicketStateId", Localization.InvalidValue);
 
                 if (ticket.ApprovalId != null && !settings.IgnoreApprovalCheck)
@@ -302,6 +340,15 @@ WHERE iHdTicketId = @ticketId",
                 WriteChangeAct(scope, ticketId, author, settings.Message, settings.Cost, null);
                 if (settings.LogChange)
                     NewTicketChange(ticketId, author, "tHdTicket", "TicketStateId", ticket.TicketStateId, stateId);
+
+                // A state that starts its approval by itself does so now, by its schema or its person.
+                if (target.IsApprovalState && target.ApprovalAutoStart && !settings.IsAfterApproval)
+                {
+                    if (target.ApprovalSchemaId != null)
+                        Approval.EnterBySchema(ticketId, target.ApprovalSchemaId.Value, author, settings.ApprovalNoticeModel);
+                    else if (target.ApprovalPersonId != null)
+                        Approval.EnterByPerson(ticketId, target.ApprovalPersonId.Value, target.ApprovalExpirationHours ?? 0, author, settings.ApprovalNoticeModel);
+                }
                 return true;
             }
         }
@@ -441,7 +488,7 @@ ORDER BY TS.[Order], TS.id", new { sectionId = ticket.liHdTicketHdSectionId, beh
                 var ticket = Load(scope, ticketId);
                 scope.Connection.Execute(@"
 UPDATE tHdTicket SET liHdTicketSlaId = @slaId,
-    dHdTicketDeadline = ISNULL(DATEADD(minute, CAST((SELECT nSlaSolutionHours FROM tSla WHERE iSlaId = @slaId) * 60 AS INT), dHdTicket), dHdTicketDeadline)
+    dHdTicketDeadline = ISNULL(DATEADD(minute, CAST((SELECT nSlaDeadlineHours FROM tSla WHERE iSlaId = @slaId) * 60 AS INT), dHdTicket), dHdTicketDeadline)
 WHERE iHdTicketId = @ticketId", new { ticketId, slaId }, scope.Transaction);
                 NewTicketChange(ticketId, authorId ?? CurrentPersonIdOr(ticket.liHdTicketUserPersonId), "tHdTicket", "liHdTicketSlaId", ticket.liHdTicketSlaId, slaId);
             }
@@ -486,7 +533,8 @@ VALUES (@ticketId, @personId, GETUTCDATE(), @tableName, @columnName, @columnId, 
         }
 
         /// <summary>
-        /// True when no ticket linked to this one as its child is still open (resolved or closed).
+        /// True when no ticket linked to this one as its child (a relation of the parent/child
+        /// type, behaviour 3, with this ticket at its begin) is still open (resolved or closed).
         /// </summary>
         public static bool HasClosedAllChildTickets(int ticketId)
         {
@@ -494,10 +542,12 @@ VALUES (@ticketId, @personId, GETUTCDATE(), @tableName, @columnName, @columnId, 
             {
                 return scope.Connection.ExecuteScalar<int>(@"
 SELECT COUNT(*) FROM TicketRelation R
-    JOIN tHdTicket T ON T.iHdTicketId = R.ChildTicketId
+    JOIN TicketRelationType RT ON RT.id = R.TicketRelationTypeId
+    JOIN tHdTicket T ON T.iHdTicketId = R.EndHdTicketId
     JOIN TicketState TS ON TS.id = T.TicketStateId
-WHERE R.ParentTicketId = @ticketId AND T.dHdTicketRemoved IS NULL AND TS.TicketStateBehaviorId NOT IN (@resolved, @closed)",
-                    new { ticketId, resolved = ResolvedStateBehavior, closed = ClosedStateBehavior }, scope.Transaction) == 0;
+WHERE R.BeginHdTicketId = @ticketId AND R.Removed IS NULL AND RT.TicketRelationTypeBehaviorId = @parentChild
+    AND T.dHdTicketRemoved IS NULL AND TS.TicketStateBehaviorId NOT IN (@resolved, @closed)",
+                    new { ticketId, parentChild = ParentChildRelationBehavior, resolved = ResolvedStateBehavior, closed = ClosedStateBehavior }, scope.Transaction) == 0;
             }
         }
 
@@ -516,6 +566,68 @@ WHERE R.ParentTicketId = @ticketId AND T.dHdTicketRemoved IS NULL AND TS.TicketS
                 scope.Connection.Execute("UPDATE tHdTicket SET " + columnName + " = @value WHERE iHdTicketId = @ticketId",
                     new { ticketId, value }, scope.Transaction);
             }
+        }
+
+        /// <summary>
+        /// Brings a removed ticket back: it is no longer removed, an act records who restored it
+        /// (unless NoAct) and the change is logged.
+        /// </summary>
+        public static void RestoreRemoved(int ticketId, int personId, RemoveFlags flags)
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                var removed = scope.Connection.QueryFirstOrDefault<DateTime?>(
+                    "SELECT dHdTicketRemoved FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+                bool exists = scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId = @ticketId",
+                    new { ticketId }, scope.Transaction) > 0;
+                if (!exists)
+                    throw new TicketNotFoundException(ticketId);
+                if (removed == null)
+                    return;
+
+                scope.Connection.Execute("UPDATE tHdTicket SET dHdTicketRemoved = NULL, LastActionDate = GETUTCDATE() WHERE iHdTicketId = @ticketId",
+                    new { ticketId }, scope.Transaction);
+                if (!flags.HasFlag(RemoveFlags.NoAct))
+                    Act.Insert(scope, ticketId, null, null, personId, null, (int)ActKind.SystemEvent,
+                        new ActCreateSettings { IgnoreRights = true, ActOperation = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActOperation.ActOperation.Create });
+                NewTicketChange(ticketId, personId, "tHdTicket", "dHdTicketRemoved", removed, null);
+            }
+        }
+
+        /// <summary>
+        /// The notification the requester gets when the ticket moves to the state: the state's
+        /// template for requesters in the language localeId (its own text where it has no
+        /// translation), with comment in the place of [$CommentForRequester$] and, with
+        /// evaluateVariables, the ticket's variables filled in. Empty when the state sends none.
+        /// </summary>
+        public static string GetChangeStateTemplate(int ticketId, int stateId, int localeId, bool evaluateVariables, IHtmlTextModel comment)
+        {
+            string template;
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                template = scope.Connection.QueryFirstOrDefault<string>(@"
+SELECT ISNULL(TSL.CustomNotificationForRequesterTemplate, TS.CustomNotificationForRequesterTemplate)
+FROM TicketState TS
+    LEFT JOIN TicketStateLoc TSL ON TSL.TicketStateId = TS.id AND TSL.LocaleId = @localeId
+WHERE TS.id = @stateId AND TS.SendNotificationForRequester = 1",
+                    new { stateId, localeId }, scope.Transaction);
+            }
+            if (string.IsNullOrEmpty(template))
+                return comment?.Html ?? string.Empty;
+
+            var extra = new Dictionary<string, string> { { "[$CommentForRequester$]", comment?.Html ?? string.Empty } };
+            if (!evaluateVariables)
+                return template.Replace("[$CommentForRequester$]", comment?.Html ?? string.Empty);
+            System.Globalization.CultureInfo culture;
+            try
+            {
+                culture = new System.Globalization.CultureInfo(localeId);
+            }
+            catch (System.Globalization.CultureNotFoundException)
+            {
+                culture = System.Globalization.CultureInfo.CurrentCulture;
+            }
+            return MessageTemplate.Evaluate(template, ticketId, culture, extra);
         }
 
         /// <summary>
