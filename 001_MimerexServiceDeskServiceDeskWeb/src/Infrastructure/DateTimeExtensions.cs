@@ -60,7 +60,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
         /// hours is a time of day in UTC hours, e.g. 6.5 for 06:30; today's date is used, so the
         /// result follows today's daylight-saving offset.
         /// </summary>
-        public static string GetLocalSendingTimeString(double hours)
+        public static string GetLocalSendingTimeString(this double hours)
         {
 
             DateTime dtNow = DateTime.Now;
@@ -76,7 +76,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
         /// Reverse of GetLocalSendingTimeString: parses a user-local time and returns the UTC time
         /// of day in hours, which wraps past midnight, e.g. 00:30 at UTC+1 gives 23.5.
         /// </summary>
-        public static double GetUtcSendingTimeDouble(string hours)
+        public static double GetUtcSendingTimeDouble(this string hours)
         {
 
             DateTime dtNow = DateTime.Now;

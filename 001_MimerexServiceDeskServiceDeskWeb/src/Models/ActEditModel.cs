@@ -202,8 +202,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             }
 
             Cost = new WorkTimeCostModel(Act);
-            // Throws when the entry has no ticket.
-            TicketId = Act.liActHdTicketId.Value;
+            TicketId = Act.liActHdTicketId;
         }
 
         /// <summary>
@@ -243,7 +242,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             {
                                 caa.AddProperty(nameof(tAct) + "." + nameof(tAct.dAct));
                             }
-                            act.dAct = dateAct.Value;
+                            act.dAct = dateAct.Value.Value;
                         }
 
                         // The requested kind must appear exactly once among the kinds allowed for

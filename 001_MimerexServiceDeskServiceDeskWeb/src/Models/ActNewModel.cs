@@ -290,7 +290,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             liActHdTicketId = ticketId;
             liActKindId = (int)type;
-            Type = type;
+            Type = type.Value;
 
             tPerson person = PersonPrincipal.Current.LocalIdentity.Details;
             ActFromPerson = person;
@@ -363,9 +363,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             CreatedByPersonId = PersonPrincipal.CurrentPersonId;
 
             if (Ticket == null)
-                throw new TicketNotFoundException(liActHdTicketId.Value);
+                throw new TicketNotFoundException(liActHdTicketId);
 
-            if (!PersonPrincipal.Current.LocalIdentity.Details.CanCreateAct(liActHdTicketId.Value))
+            if (!PersonPrincipal.Current.LocalIdentity.Details.CanCreateAct(liActHdTicketId))
                 throw new ValidationException(Localization.AccessDeniedTextExtended, Ticket.sHdTicket);
 
             if (!liActFromPersonId.HasValue)
@@ -396,9 +396,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // Important takes precedence; when both flags are set, only Important is recorded.
             ActMarkId? actMark = null;
             if (Important)
-                actMark = ActMarkId.Important;
+                actMark = ActMark.ActMarkId.Important;
             else if (RequestSolution)
-                actMark = ActMarkId.RequestSolution;
+                actMark = ActMark.ActMarkId.RequestSolution;
 
             ActCreateSettings settings = new ActCreateSettings
             {
@@ -681,7 +681,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     try
                     {
                         if (Ticket == null)
-                            throw new TicketNotFoundException(liActHdTicketId ?? 0);
+                            throw new TicketNotFoundException(liActHdTicketId);
 
                         if (Cost != null && !Cost.Validate())
                         {
@@ -690,9 +690,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                         ActMarkId? actMark = null;
                         if (Important)
-                            actMark = ActMarkId.Important;
+                            actMark = ActMark.ActMarkId.Important;
                         else if (RequestSolution)
-                            actMark = ActMarkId.RequestSolution;
+                            actMark = ActMark.ActMarkId.RequestSolution;
 
                         // Shared accounts send as the person named in the form; otherwise the
                         // current person sends.
@@ -753,7 +753,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         return ctrl.PRedirectToAction("Index", "Ticket", new { id = liActHdTicketId });
                     }
                     else
-                        return ctrl.PRedirectToAction("Index", "Act", ActDetailModel.GetActParameters(ActId, ticketId: liActHdTicketId, popup: Popup));
+                        return ctrl.PRedirectToAction("Index", "Act", ActDetailModel.GetActParameters(ActId, null, null, null, null, false, liActHdTicketId, Popup));
                 }
             }
             catch (Exception ex)

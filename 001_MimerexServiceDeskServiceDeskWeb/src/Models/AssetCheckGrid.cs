@@ -190,7 +190,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // Columns named "K_<kindId>", for example "K_12" for kind 12, are node property
             // columns; date kinds are shown without a time. The part after the prefix must parse
             // as an int, or int.Parse throws.
-            if (dbColumn.StartsWith(COLUMN_PREFIX) && Kind.GetById(int.Parse(dbColumn.Substring(dbColumn.IndexOf(COLUMN_PREFIX) + COLUMN_PREFIX.Length))).KindDataTypeId == TKindDataType.Date)
+            if (dbColumn.StartsWith(COLUMN_PREFIX) && Kind.GetById(int.Parse(dbColumn.Substring(dbColumn.IndexOf(COLUMN_PREFIX) + COLUMN_PREFIX.Length))).KindDataTypeId == (int)KindDataType.DataTypeId.Date)
             {
                 return new Dictionary<string, object>() {
                     { "value", rowData[dbColumn] },

@@ -114,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 if (this.StartInterval2 != null && this.StartInterval2.HasValue)
                 {
                     interval = new tWorkTime();
-                    interval.dCreated = interval.dModified = DateTime.UtcNow;
+                    interval.dModified = interval.dCreated = DateTime.UtcNow;
                     interval.dStart = (DateTime)this.StartInterval2.Value;
                     if (this.EndInterval2.HasValue)
                     {

@@ -12,6 +12,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Threading;
 using System.Threading.Tasks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 {
@@ -327,7 +328,7 @@ SELECT DISTINCT tPerson.iPersonId, tPerson.sPerson, tPerson.PersonPortraitHash
 	or (dStart<=dateadd(M,1,GETUTCDATE()) and dStart>GETUTCDATE()) 
 	or (isnull(dEnd,GETUTCDATE())>=dateadd(M,-2,GETUTCDATE()) and isnull(dEnd,GETUTCDATE())<GETUTCDATE())) 
     AND (sPerson LIKE N'%' + @Pattern + N'%' COLLATE Latin1_General_CI_AI OR @Pattern IS NULL OR @Pattern = '')
-	ORDER BY sPerson", new { Pattern = Pattern }, scope.Transaction, commandFlags: CommandFlags.Buffered, cancellationToken: cancellationToken));
+	ORDER BY sPerson", new { Pattern = Pattern }, scope.Transaction, flags: CommandFlags.Buffered, cancellationToken: cancellationToken));
             }
         }
 

@@ -309,17 +309,17 @@ WHEN NOT MATCHED BY source AND t.ColumnId = @iColumnId THEN DELETE
             // When a name is generated, the same name must be used for the later lookup and for
             // the cache key.
             string columnName = generateName ? GetName(sColumn) : sColumn;
-            dynamParams.Add("@sTable", sTable, DbType.String);
-            dynamParams.Add("@sColumn", columnName, DbType.String);
-            dynamParams.Add("@sTitle", sTitle, DbType.String);
-            dynamParams.Add("@mDescription", mDescription, DbType.String);
-            dynamParams.Add("@nOrder", nOrder, DbType.Double);
-            dynamParams.Add("@bUseColumnValue", bUseColumnValue, DbType.Boolean);
-            dynamParams.Add("@sType", DbTypeName, DbType.String);
-            dynamParams.Add("@nLength", maxLength, DbType.Int32);
-            dynamParams.Add("@Multiline", Multiline, DbType.Boolean);
-            dynamParams.Add("@Localize", Localize, DbType.Boolean);
-            dynamParams.Add("@RoleId", RoleId, DbType.Int32);
+            dynamParams.Add("@sTable", sTable, System.Data.DbType.String);
+            dynamParams.Add("@sColumn", columnName, System.Data.DbType.String);
+            dynamParams.Add("@sTitle", sTitle, System.Data.DbType.String);
+            dynamParams.Add("@mDescription", mDescription, System.Data.DbType.String);
+            dynamParams.Add("@nOrder", nOrder, System.Data.DbType.Double);
+            dynamParams.Add("@bUseColumnValue", bUseColumnValue, System.Data.DbType.Boolean);
+            dynamParams.Add("@sType", DbTypeName, System.Data.DbType.String);
+            dynamParams.Add("@nLength", maxLength, System.Data.DbType.Int32);
+            dynamParams.Add("@Multiline", Multiline, System.Data.DbType.Boolean);
+            dynamParams.Add("@Localize", Localize, System.Data.DbType.Boolean);
+            dynamParams.Add("@RoleId", RoleId, System.Data.DbType.Int32);
             scope.Connection.Execute("spCustomColumn_Add", dynamParams, commandType: CommandType.StoredProcedure);
             // Reads back the id assigned to the new row, so the model points at the stored record.
             iColumnId = tColumn.GetByTableName(columnName, sTable).iColumnId;

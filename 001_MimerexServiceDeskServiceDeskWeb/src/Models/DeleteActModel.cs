@@ -21,7 +21,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 throw new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ActNotFoundException(actId);
             }
-            Act.Ticket = Database.tHdTicket.Get(Act.liActHdTicketId.Value);
+            Act.Ticket = Database.tHdTicket.Get(Act.liActHdTicketId);
 
             if(Act.Ticket != null)
             {
@@ -96,8 +96,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                 scope.AddNotification((() =>
                 {
-                    CustomAutoAction actRemoveCustomAutoAction = new CustomAutoAction(actId: this.Act.iActId, personId: PersonPrincipal.CurrentPersonId);
-                    CustomAutoAction actChangeCustomAutoAction = new CustomAutoAction(actId: this.Act.iActId, personId: PersonPrincipal.CurrentPersonId);
+                    CustomAutoAction actRemoveCustomAutoAction = new CustomAutoAction(entityId: this.Act.iActId, personId: PersonPrincipal.CurrentPersonId);
+                    CustomAutoAction actChangeCustomAutoAction = new CustomAutoAction(entityId: this.Act.iActId, personId: PersonPrincipal.CurrentPersonId);
 
                     actRemoveCustomAutoAction.CallCustomApps(CustomAutoAction.Service.OnActRemove);
                     actChangeCustomAutoAction.CallCustomApps(CustomAutoAction.Service.OnActChange);

@@ -119,7 +119,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 retval.Add("isGrayedOut", false);
                 return retval;
             }
-            else if (dbColumn.StartsWith(COLUMN_PREFIX) && Kind.GetById(int.Parse(dbColumn.Substring(dbColumn.IndexOf(COLUMN_PREFIX) + COLUMN_PREFIX.Length))).KindDataTypeId == (int)Resources.Classes.Enums.KindDataTypes.Date)
+            else if (dbColumn.StartsWith(COLUMN_PREFIX) && Kind.GetById(int.Parse(dbColumn.Substring(dbColumn.IndexOf(COLUMN_PREFIX) + COLUMN_PREFIX.Length))).KindDataTypeId == (int)KindDataType.DataTypeId.Date)
             {
                 return new Dictionary<string, object>() {
                     { "value", rowData[dbColumn]},

@@ -62,12 +62,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             AddDbColumn(Localization.OtherEntrustedAsset, ColumnIds.OtherEntrustedAsset, type: SqlDbType.Bit, flags: Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             // Hidden data columns still reach the row so cells can build links and sign actions
             // from them.
-            AddDataColumn(nameof(Id), isKey: false);
-            AddDataColumn(nameof(AMDocumentId));
-            AddDataColumn(nameof(TransferConfirmType.TransferConfirmTypeId), isKey: false);
-            AddDataColumn(nameof(SummaryProtocol), isKey: false);
-            AddDataColumn(nameof(lintSrcNodeId), isKey: false);
-            AddDataColumn(nameof(lintDestNodeId), isKey: false);
+            AddDataColumn("Id", isKey: false);
+            AddDataColumn("AMDocumentId");
+            AddDataColumn("TransferConfirmTypeId", isKey: false);
+            AddDataColumn("SummaryProtocol", isKey: false);
+            AddDataColumn("lintSrcNodeId", isKey: false);
+            AddDataColumn("lintDestNodeId", isKey: false);
         }
 
         public override string DefaultSortExpression()

@@ -69,7 +69,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
         void  prepareModel()
         {
-            HtmlText = HtmlText.SecureTargetBlankLinks();
+            HtmlText = StringLib.SecureTargetBlankLinks(HtmlText);
             CreatedDate = PersonPrincipal.Current.LocalIdentity.Details.ConvertUtcDateToLocal(CreatedDate);
             if (ShowEndDate != null)
             {

@@ -117,7 +117,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 controllerName: "Person/",
                 id: SiteIds.MyAsset)
             {
-                LinkParam = new rv<string>("asset")
+                LinkParam = new { tab = "asset" }
             };
             Sites.Add(MyAssetSite);
 

@@ -212,7 +212,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     // images.
                     this.Message = tAct.ProcessHtmlAndImages(this.Message, this.Url, this.UniqueUploadId);
 
-                    AssignActId = Ticket.SolverChange(PersonPrincipal.CurrentPerson, this.NewSolverId, newSolverGroupId, this.Message, attachmentId: this.Attachments.UniqueUploadId, attachmentTempId: this.UniqueUploadId, cost: this.Cost);
+                    AssignActId = Ticket.SolverChange(PersonPrincipal.CurrentPerson, this.NewSolverId, newSolverGroupId, this.Message, true, attachmentsStoreId: this.Attachments.UniqueUploadId, attachmentsImagesStoreId: this.UniqueUploadId, cost: this.Cost);
 
                     if (TicketStateId != null && Ticket.TicketStateId != TicketStateId)
                     {
@@ -222,7 +222,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         if (TicketState.ShowStateChangeWindow(Ticket.iHdTicketId, newState))
                             throw new ChangeStateException();
                         // Users are not notified of the state change here.
-                        Ticket.ChangeState(PersonPrincipal.CurrentPersonId, newState.id, notifyUsers: false);
+                        Ticket.ChangeState(PersonPrincipal.CurrentPersonId, newState.id);
                     }
 
                     s.CommitTransaction();

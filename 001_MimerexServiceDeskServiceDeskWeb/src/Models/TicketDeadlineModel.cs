@@ -95,7 +95,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             // Deadline is set by the constructor taking an id; after the parameterless one it is
             // only set by model binding, and Value is read regardless.
-            API.SD.Ticket.ChangeDeadline(TicketId, this.Deadline.Value, htmlText, this.Cost?.ToApiCostModel(), flags);
+            API.SD.Ticket.ChangeDeadline(TicketId, this.Deadline.Value.Value, htmlText, this.Cost?.ToApiCostModel(), flags);
         }
     }
 }

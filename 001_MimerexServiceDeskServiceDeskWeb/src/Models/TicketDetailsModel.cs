@@ -27,7 +27,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         /// These are the service custom-column names that turn on the assistant tab. A name must
         /// match exactly, since the default string comparer is ordinal.
         /// </summary>
-        private static readonly HashSet<string> AssistantFeatures = new(new[]
+        internal static readonly HashSet<string> AssistantFeatures = new(new[]
         {
             "AssistantDetectMajorIncident",
             "AssistantFindSimilarTickets",
@@ -459,7 +459,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             get
             {
-                return PersonPrincipal.Current.LocalIdentity.Details.HaveTicketRole(iHdTicketId: iHdTicketId,
+                return PersonPrincipal.Current.LocalIdentity.Details.HaveTicketRole(iHdTicketId: iHdTicketId, liHdSectionId: null,
                     roles: tPerson.TicketRoles.SectionSolver
                            | tPerson.TicketRoles.SectionOperator
                            | tPerson.TicketRoles.SectionManager

@@ -500,7 +500,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             Mimerex.API.SD.Ticket.ChangeSolverOrGroup(
                 this.TicketID,
                 PersonPrincipal.CurrentPersonId, 
-                solverGroup);
+                solverGroup, null, null, PersonPrincipal.CurrentPersonId, Mimerex.API.SD.Ticket.ChangeSolverFlags.Default);
         }
     }
 

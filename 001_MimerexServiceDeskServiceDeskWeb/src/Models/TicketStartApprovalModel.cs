@@ -158,7 +158,7 @@ where iHdTicketId = @ticketId and ai.liHdTicketApprovalItemHdTicketApprovalItemR
                 }
 
                 // Escalations are kept across this state change.
-                Ticket.ChangeState(PersonPrincipal.CurrentPersonId, state.id, keepEscalations: true);
+                Ticket.ChangeState(PersonPrincipal.CurrentPersonId, state.id);
             }
 
             // Inline images are processed before the message model is built, since the model takes

@@ -345,7 +345,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                             API.Common.Model.IHtmlTextModel message = new API.Common.Model.HtmlTextModel(Message, documents);
 
-                            int actId = Mimerex.API.SD.Ticket.ChangeDeadline(tick.iHdTicketId, Deadline.Value, message);
+                            int actId = Mimerex.API.SD.Ticket.ChangeDeadline(tick.iHdTicketId, Deadline.Value.Value, message);
 
                             // The transaction is committed and the act kept only for a positive
                             // act id.
@@ -556,7 +556,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             // A group id of 0 means no group, and 0 is the value set in the
                             // constructor. It is passed on as null.
                             int? solverGroupId = NewSolverGroupId.GetValueOrDefault() != 0 ? NewSolverGroupId : null;
-                            var actId = hdt.MoveToService(liHdSectionId.Value, Message, UniqueUploadId, solverId: NewSolverId, solverGroupId: solverGroupId);
+                            var actId = hdt.MoveToService(liHdSectionId.Value, Message, UniqueUploadId, newSolverId: NewSolverId, newSolverGroupId: solverGroupId);
                             tAct act = tAct.Get(actId);
 
                             // If no act is found, the move is rolled back and the ticket adds
@@ -752,7 +752,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             if (errorTicketsCount > 0) {
                 // One exception covers all tickets with unfilled required fields. The number of
                 // those tickets is passed in Data under "errorTicketsCount".
-                var ex = new Models.Exceptions.RequiredFieldsException(Localization.NotFilledRequiredFieldsForFirstSolverStateChange);
+                var ex = new Models.Exceptions.RequiredFieldsException(Enumerable.Empty<API.SD.Model.StateRequiredColumnModel>(), Localization.NotFilledRequiredFieldsForFirstSolverStateChange);
                 ex.Data["errorTicketsCount"] = errorTicketsCount;
                 throw ex;
             }

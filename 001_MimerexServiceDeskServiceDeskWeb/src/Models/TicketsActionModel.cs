@@ -89,7 +89,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // An empty id list leaves TicketList empty without a database call.
             if (String.IsNullOrWhiteSpace(TicketIds)) { return; }
 
-            List<tHdTicket> tmpTicketList = tHdTicket.GetSelectedList(TicketIds);
+            List<tHdTicket> tmpTicketList = tHdTicket.GetSelectedList(TicketIds).ToList();
 
             foreach (tHdTicket ticket in tmpTicketList)
             {

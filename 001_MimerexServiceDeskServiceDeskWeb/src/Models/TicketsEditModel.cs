@@ -429,7 +429,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 // Set to true only when no requester among the tickets is a guest, as returned by
                 // IsAnyoneGuest.
-                UnregisteredUser = !tPerson.IsAnyoneGuest(RequesterIds);
+                UnregisteredUser = !tPerson.IsAnyoneGuest(TicketList.Select(p => p.RequesterPerson.iPersonId));
             }
 
             // Reads the first ticket's Section without a null check, while the loop treats a null

@@ -155,7 +155,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     this.Subject,
                     messageModel,
                     this.liActFromPersonId ?? PersonPrincipal.CurrentPersonId,
-                    actKindId: tActKind.ActKind.Poznámka,
+                    toPersonId: null,
+                    actKind: tActKind.ActKind.Poznámka,
                     settings: settings);
             }
         }

@@ -80,7 +80,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
                 if (this.Cost != null && !this.Cost.Validate()) {
                     throw new ValidationException(string.Empty, Localization.InvalidCostFormat);
                 }
-                this.Message = this.Message.ProcessHtmlAndImages(this.Url, this.UniqueUploadId);
+                this.Message = tAct.ProcessHtmlAndImages(this.Message, this.Url, this.UniqueUploadId);
                 var attachments = DocumentsStore.DocumentsStore.GetStore().ToApiAttachments(this.Attachments.UniqueUploadId);
                 // Files uploaded as attachments and images pasted into the message are sent
                 // together on every ticket.
@@ -98,7 +98,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
                     try {
                         db.BeginTransaction();
 
-                        var actId = tHdTicket.ResolveTicket(ticket, PersonPrincipal.CurrentPersonId, model, backResolveDate: this.BackResolveDate?.Value, notifyAllTicketWatchers: !this.DontNotifyUser);
+                        var actId = tHdTicket.ResolveTicket(ticket, PersonPrincipal.CurrentPersonId, model, this.Cost?.ToApiCostModel(), backResolved: this.BackResolveDate?.Value, notifyUser: !this.DontNotifyUser);
 
                         // The transaction is left open when no act id is returned.
                         if (actId > 0) {

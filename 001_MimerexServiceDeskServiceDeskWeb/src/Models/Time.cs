@@ -188,7 +188,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     TravelDistance = act.nActTravelKm;
                     DontCharge = act.bNoCharge;
                     // Map date from Act (stored as UTC) to user-local Date for UI and persistence
-                    Date = act.dAct.Value.ToUserLocal().Date;
+                    Date = act.dAct.ToUserLocal().Date;
                     ActId = act.iActId;
                 }
             }

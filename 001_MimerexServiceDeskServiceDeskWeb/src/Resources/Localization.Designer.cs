@@ -1631,6 +1631,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string Certificate {
+            get {
+                return ResourceManager.GetString("Certificate", resourceCulture);
+            }
+        }
+        
         public static string CertificateNumber {
             get {
                 return ResourceManager.GetString("CertificateNumber", resourceCulture);
@@ -4067,6 +4073,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string Invoice {
+            get {
+                return ResourceManager.GetString("Invoice", resourceCulture);
+            }
+        }
+        
         public static string IsOutOfOffice {
             get {
                 return ResourceManager.GetString("IsOutOfOffice", resourceCulture);
@@ -4274,6 +4286,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
         public static string License {
             get {
                 return ResourceManager.GetString("License", resourceCulture);
+            }
+        }
+        
+        public static string LicenseAgreement {
+            get {
+                return ResourceManager.GetString("LicenseAgreement", resourceCulture);
             }
         }
         

@@ -19,7 +19,8 @@ CREATE TABLE IF NOT EXISTS apps.script (
     islibcode smallint NOT NULL DEFAULT 0,
     iscompilable smallint NOT NULL DEFAULT 1,
     lastchanged timestamp,
-    codesign text
+    codesign text,
+    warning smallint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE IF NOT EXISTS tblnode (
@@ -33,7 +34,8 @@ CREATE TABLE IF NOT EXISTS tblnode (
     isremoved smallint NOT NULL DEFAULT 0,
     txtldapguid varchar(100),
     txtpath citext,
-    requiredpropertyalert smallint NOT NULL DEFAULT 0
+    requiredpropertyalert smallint NOT NULL DEFAULT 0,
+    detectprofileid integer
 );
 
 -- Every ancestor of a node, one row each.

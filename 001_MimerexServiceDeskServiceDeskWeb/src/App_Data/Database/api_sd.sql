@@ -184,7 +184,8 @@ CREATE TABLE IF NOT EXISTS TicketState (
     SolverGroupRoleId integer,
     "order" integer NOT NULL DEFAULT 0,
     Removed timestamp(3),
-    TicketState citext
+    TicketState citext,
+    CustomField1 integer
 );
 
 -- Translations of states, per locale.

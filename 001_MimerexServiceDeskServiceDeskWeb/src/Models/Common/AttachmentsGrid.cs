@@ -154,7 +154,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common
                 // Images and PDFs open in a new tab instead of downloading. Rows with an external
                 // LinkUrl also open in a new tab, and the link goes to that URL instead of the
                 // Document/Get action.
-                bool openInNewTab = (name.EndsWithAnyIgnoreCase(imageExtensions)) || !string.IsNullOrEmpty(linkUrl);
+                bool openInNewTab = (StringLib.EndsWithAnyIgnoreCase(name, imageExtensions)) || !string.IsNullOrEmpty(linkUrl);
                 if (rowData["DocumentId"] != null)
                     return new Dictionary<string, object>
                     {

@@ -185,7 +185,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common
             object personId,
             object name, 
             object portraitHash, 
-            bool? showTiles, 
+            bool? showTiles = null, 
             bool isPerson = true)
         {
             Dictionary<string, object> data = new();

@@ -66,6 +66,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual bool DisplayCommandAssignToSolver { get; set; }
         public virtual int? SolverGroupRoleId { get; set; }
         public virtual int Order { get; set; }
+        public virtual int? CustomField1 { get; set; }
         public virtual DateTime? Removed { get; set; }
 
         /// <summary>The name in the reader's language (filled by the localized lookups).</summary>

@@ -204,6 +204,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         }
 
         /// <summary>
+        /// Writes the act's row and recounts its ticket's work, travel time and distance from the
+        /// ticket's acts that are not removed, so an edited cost shows in the ticket's totals.
+        /// </summary>
+        public void Update()
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                scope.Connection.Update(this, scope.Transaction);
+                scope.Connection.Execute(@"
+UPDATE tHdTicket SET
+    WorkHours = (SELECT SUM(nActWorkHours) FROM tAct WHERE liActHdTicketId = @ticketId AND dActRemoved IS NULL),
+    TravelHours = (SELECT SUM(nActTravelHours) FROM tAct WHERE liActHdTicketId = @ticketId AND dActRemoved IS NULL),
+    TravelKm = (SELECT SUM(nActTravelKm) FROM tAct WHERE liActHdTicketId = @ticketId AND dActRemoved IS NULL)
+WHERE iHdTicketId = @ticketId", new { ticketId = liActHdTicketId }, scope.Transaction);
+            }
+        }
+
+        /// <summary>
         /// Toggles the mark of the act: the given mark is set, or taken off when the act already
         /// has it; saves and returns the act.
         /// </summary>

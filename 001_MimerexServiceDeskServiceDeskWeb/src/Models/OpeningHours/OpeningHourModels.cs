@@ -9,7 +9,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours
     using global::Dapper;
     using Resources;
 
-    public class OpeningHourEditModel : Database.tOpeningHours
+    public class OpeningHourEditModel : Models.Database.tOpeningHours
     {
         public static OpeningHourEditModel GetOpeningHour(int id)
         {

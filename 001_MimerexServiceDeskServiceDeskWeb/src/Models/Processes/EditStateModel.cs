@@ -112,7 +112,7 @@ where id = @StateId;", new { StateId = stateId }, scope.Transaction).SingleOrDef
                     model.SolverInstructions = AttachmentHelper.InsertIntextImageToHtml(model.SolverInstructions, tDocuments, out tDocuments);
 
                     model.UniqueUploadId = new AttachmentsModel().UniqueUploadId;                    
-                    (model.AllowedStatesPreview, model.AllowedStatesIds) = Models.Database.State.GetAllowedStates(processId, stateId);
+                    (model.AllowedStatesPreview, model.AllowedStatesIds) = State.GetAllowedStates(processId, stateId);
                     model.SolverGroupRoleIdEnabled = model.SolverGroupRoleId != null;
                     (model.RelatedTicketRulesCount, model.RelatedTicketRules) = GetRelatedTicketRules(stateId);
                 }

@@ -28,7 +28,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers
         {
             get
             {
-                using(ConnectionScope conScope = ConnectionScope.Get())
+                using(ScopeInfo conScope = ConnectionScope.Get())
                 {
                     return conScope.Connection.Query<string>("select Hostname from Server where [Default] != 1 order by Hostname", new { }, conScope.Transaction);
                 }

@@ -22,7 +22,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers
         /// </summary>
         public static NetScanSettingsModel Get(int id)
         {
-            using (ConnectionScope conScope = ConnectionScope.Get())
+            using (ScopeInfo conScope = ConnectionScope.Get())
             {
                 return conScope.Connection.Query<NetScanSettingsModel>
                     (@"
@@ -47,7 +47,7 @@ select id as ServerId, NetScanActive as Active, NetScanAlwaysSaveIP as AlwaysSav
             {
                 AlwaysSaveIP = false;
             }
-            using (ConnectionScope conScope = ConnectionScope.Get())
+            using (ScopeInfo conScope = ConnectionScope.Get())
             {
                 conScope.Connection.Execute("update [Server] set NetScanActive=@Active, NetScanAlwaysSaveIP = @AlwaysSaveIP  where id = @ServerId", new { Active, AlwaysSaveIP, ServerId }, conScope.Transaction);
             }

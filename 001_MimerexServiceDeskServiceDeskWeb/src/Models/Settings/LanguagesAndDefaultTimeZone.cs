@@ -1,5 +1,6 @@
 using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using Dapper;
 using System.Collections.Generic;
 using System.Linq;
 

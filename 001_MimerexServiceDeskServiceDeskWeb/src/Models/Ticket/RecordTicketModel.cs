@@ -82,7 +82,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
             // SetRequesterId runs after ViewModel is assigned because it writes into the view
             // model.
             SetRequesterId(PersonPrincipal.CurrentPersonId);
-            CustomColumns = new CustomColumns(forApprovingTicket: true);
+            CustomColumns = new CustomColumns(allColumns: true);
             PresetDeviceCode();
             SetAvailableActKinds();
         }

@@ -22,7 +22,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Users
         /// Never returns null: when the service finds no presence, a hidden default instance is
         /// returned instead, and size and inline are then not applied.
         /// </summary>
-        public UserPresence GetPresenceForUser(string azureObjectId, int size, bool inline)
+        public UserPresence GetPresenceForUser(string azureObjectId, int size, bool inline = false)
         {
             Service.SD.Implementation.UserPresenceService service = new Service.SD.Implementation.UserPresenceService();
             

@@ -63,7 +63,7 @@ namespace Mimerex.API.Utils
         /// Removes script elements from HTML; with stripEventHandlers also on... attributes and
         /// javascript: links.
         /// </summary>
-        public static string StripJavaScript(this string html, bool stripEventHandlers)
+        public static string StripJavaScript(this string html, bool stripEventHandlers = false)
         {
             if (string.IsNullOrEmpty(html))
             {

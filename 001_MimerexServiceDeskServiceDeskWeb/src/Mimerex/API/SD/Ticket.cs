@@ -569,6 +569,33 @@ WHERE R.BeginHdTicketId = @ticketId AND R.Removed IS NULL AND RT.TicketRelationT
         }
 
         /// <summary>
+        /// Removes the ticket (softly: dHdTicketRemoved is set): an act records who removed it
+        /// (unless NoAct) and the change is logged. A ticket removed already stays as it is.
+        /// </summary>
+        public static void Remove(int ticketId, int personId, RemoveFlags flags)
+        {
+            using (ScopeInfo scope = ConnectionScope.Get())
+            {
+                bool exists = scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdTicket WHERE iHdTicketId = @ticketId",
+                    new { ticketId }, scope.Transaction) > 0;
+                if (!exists)
+                    throw new TicketNotFoundException(ticketId);
+                var removed = scope.Connection.QueryFirstOrDefault<DateTime?>(
+                    "SELECT dHdTicketRemoved FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+                if (removed != null)
+                    return;
+
+                DateTime now = DateTime.UtcNow;
+                scope.Connection.Execute("UPDATE tHdTicket SET dHdTicketRemoved = @now, LastActionDate = @now WHERE iHdTicketId = @ticketId",
+                    new { ticketId, now }, scope.Transaction);
+                if (!flags.HasFlag(RemoveFlags.NoAct))
+                    Act.Insert(scope, ticketId, null, null, personId, null, (int)ActKind.SystemEvent,
+                        new ActCreateSettings { IgnoreRights = true, ActOperation = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActOperation.ActOperation.Delete });
+                NewTicketChange(ticketId, personId, "tHdTicket", "dHdTicketRemoved", null, now);
+            }
+        }
+
+        /// <summary>
         /// Brings a removed ticket back: it is no longer removed, an act records who restored it
         /// (unless NoAct) and the change is logged.
         /// </summary>

@@ -22,7 +22,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.AMDocuments
 
         public AMDocumentHeaderDetailModel(IDocumentRepository documentRepository, IObjectPropertyRepository propertyRepository)
         {
-            amDocumentService = new Implementation.AMDocumentService(documentRepository, propertyRepository);
+            amDocumentService = new Service.AM.Implementation.AMDocumentService(documentRepository, propertyRepository);
         }
 
         public AMDocumentDetailInfoModel AMDocumentDetail { get; set; }

@@ -86,7 +86,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object
 			list.Add(item6);
 			// Custom view tabs are named "CustomView-" plus their id, e.g. "CustomView-12", and
 			// the content model resolves such names through its default branch.
-			List<EntityTabShowResult> tabs = CustomTabs.GetTabs(Mimerex.API.Common.Model.CustomApps.Entity.Object, base.Id);
+			List<EntityTabShowResult> tabs = CustomTabs.GetTabs(Mimerex.API.Common.Model.CustomApps.Entity.Object, base.Id).ToList();
 			foreach (EntityTabShowResult item7 in tabs)
 			{
 				string name = "CustomView-" + item7.Id.ToString();

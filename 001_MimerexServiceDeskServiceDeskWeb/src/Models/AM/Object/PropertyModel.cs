@@ -71,7 +71,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object
 					if (model.PropertyId == 0)
 					{
 						List<int> list2 = API.Utils.StringExtensions.ToIntList(model.ObjectIds, ',');
-						if (IEnumerableExtensions.Any(list2))
+						if (list2.Any())
 						{
 							foreach (int item in list2)
 							{

@@ -376,12 +376,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects
 
             switch (SelectedPrintReportTemplate.Type)
             {
-                case PrintReportTemplateInfo.PrintTemplateType.General:
+                case PrintReportTemplateInfo.PrintTemplateType.Null:
                     CreateXmlForGeneralTemplate(doc);
                     break;
 
                 case PrintReportTemplateInfo.PrintTemplateType.TransferInner:
-                case PrintReportTemplateInfo.PrintTemplateType.TransferInnerTemporary:
+                case PrintReportTemplateInfo.PrintTemplateType.TransferInnerSummary:
                 case PrintReportTemplateInfo.PrintTemplateType.TransferOuter:
                     CreateXmlForTransferTemplate(doc, SelectedPrintReportTemplate.Type);
                     break;

@@ -101,6 +101,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
         public int RecordsPerSelect { get; private set; }
 
         /// <summary>
+        /// When set, the page query returns at most this many rows (TOP).
+        /// </summary>
+        protected int? TopSelectOverride { get; set; }
+
+        /// <summary>
         /// Rows that pass the filters (all pages).
         /// </summary>
         public int RowCount { get; private set; }
@@ -215,7 +220,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
         {
             AddArchiveParameters();
 
-            _query = @"select " + string.Join(", ", ColumnNames().Select(c => "NumberedQuery." + c)) + @" from (
+            _query = @"select " + (TopSelectOverride.HasValue ? "TOP " + TopSelectOverride.Value + " " : "") + string.Join(", ", ColumnNames().Select(c => "NumberedQuery." + c)) + @" from (
     select
         " + ColumnList + @"
     from

@@ -82,7 +82,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SD.Ticket.Detail
 
             if (this.TicketModel.ShowRelationsTab)
             {
-                DetailBaseTabModel relationTab = new DetailBaseTabModel("relations", Localization.Links, GetTabUrl(Id, tab: "relations", useCustomWorkflow: this.UseCustomWorkflow, logMode: TicketLogMode.Communication)) { TabCount = TicketModel.RelationsCount() };
+                DetailBaseTabModel relationTab = new DetailBaseTabModel("relations", Localization.Links, GetTabUrl(Id, tab: "relations", useCustomWorkflow: this.UseCustomWorkflow, logMode: TicketLogMode.Communication)) { TabCount = TicketModel.RelationsCount(false) };
                 tabs.Add(relationTab);
             }
 

@@ -16,5 +16,6 @@ namespace Mimerex.API.Common.Model.Database
         public bool IsCompilable { get; set; }
         public DateTime? LastChanged { get; set; }
         public string Codesign { get; set; }
+        public bool Warning { get; set; }
     }
 }
