@@ -24,6 +24,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual int? RemovedByPersonId { get; set; }
 
         /// <summary>
+        /// The ticket's links with objects that are not removed.
+        /// </summary>
+        public static IEnumerable<TicketNode> GetNodes(int ticketId)
+        {
+            using (var scope = ConnectionScope.Get())
+            {
+                return scope.Connection.Query<TicketNode>(
+                    "SELECT * FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL ORDER BY NodeId",
+                    new { ticketId }, scope.Transaction).ToList();
+            }
+        }
+
+        /// <summary>
         /// Ids of the objects linked to the ticket (links not removed), separated by commas.
         /// </summary>
         public static string GetNodesInCommaString(int ticketId)
