@@ -186,7 +186,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 var amUsers = await tblNode.GetAmUsersSuggestionWithTopAsync(model.Query, 20, cancellationTokenSources.Token, useTreeRights);
 
                 List<tblNode.SuggestAmUserModel> suggests = new List<tblNode.SuggestAmUserModel>();
-                foreach (var amUser in amUsers.Take(50))
+                foreach (dynamic amUser in amUsers.Take(50))
                 {
                     suggests.Add(new tblNode.SuggestAmUserModel()
                     {
@@ -226,7 +226,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 {
                     if (int.TryParse(query, out int id) && id > 0)
                     {
-                        var node = await tblNode.GetSpecificAmUserSuggestionAsync(id, cancellationToken, useTreeRights);
+                        dynamic node = await tblNode.GetSpecificAmUserSuggestionAsync(id, cancellationToken, useTreeRights);
                         // An id that doesn't exist or lies outside the person's tree rights is
                         // dropped without error, so the result can be shorter than the id list.
                         // Results keep the order of the query.
@@ -261,7 +261,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 var amOrganizations = await tblNode.GetAmOrganizationsSuggestionWithTopAsync(model.Query, 20, cancellationTokenSources.Token, useTreeRights);
 
                 List<tblNode.SuggestAmUserModel> suggests = new List<tblNode.SuggestAmUserModel>();
-                foreach (var amOrganization in amOrganizations.Take(50))
+                foreach (dynamic amOrganization in amOrganizations.Take(50))
                 {
                     suggests.Add(new tblNode.SuggestAmUserModel()
                     {
@@ -293,7 +293,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 {
                     if (int.TryParse(query, out int id) && id > 0)
                     {
-                        var node = await tblNode.GetSpecificAmOrganizationSuggestionAsync(id, cancellationToken, useTreeRights);
+                        dynamic node = await tblNode.GetSpecificAmOrganizationSuggestionAsync(id, cancellationToken, useTreeRights);
 
                         if (node != null)
                         {

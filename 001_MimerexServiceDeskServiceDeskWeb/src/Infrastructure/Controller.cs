@@ -107,7 +107,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             }
         }
 
-        public string RenderPartialView(string viewName, object model, ViewDataDictionary viewData)
+        public string RenderPartialView(string viewName, object model, ViewDataDictionary viewData = null)
         {
             // An action that renders a partial to a string runs before OnActionExecuted, so the
             // settings are filled here first.

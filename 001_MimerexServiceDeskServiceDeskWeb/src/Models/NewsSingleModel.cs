@@ -81,6 +81,31 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         }
 
         /// <summary>
+        /// Marks the item as opened by the current person (NewsRead, the first time only), in the
+        /// database it comes from: a provider tenant's (providerId above 0) or this one.
+        /// </summary>
+        public void ReadNews(int providerId = -1)
+        {
+            const string sql = @"INSERT INTO NewsRead (NewsId, PersonId, FirstDisplayed)
+SELECT @newsId, @personId, GETUTCDATE()
+WHERE NOT EXISTS (SELECT 1 FROM NewsRead WHERE NewsId = @newsId AND PersonId = @personId)";
+            var param = new { newsId = id, personId = PersonPrincipal.CurrentPersonId };
+            if (providerId > 0)
+            {
+                using (var conn = new SqlConnection(Multitenant.GetConnectionStringForTenantId(providerId, true)))
+                {
+                    conn.Open();
+                    conn.Execute(sql, param);
+                }
+                return;
+            }
+            using (var scope = ConnectionScope.Get())
+            {
+                scope.Connection.Execute(sql, param, scope.Transaction);
+            }
+        }
+
+        /// <summary>
         /// A single NewsHdSection row with a null service means the news is for all services. In
         /// that case any active service of the person is enough; otherwise one of the news item's
         /// own services must be among the person's active services.

@@ -278,6 +278,7 @@ CREATE TABLE IF NOT EXISTS tHdSection (
     sHdSectionMessageTagPrefix citext,
     sHdSectionMessageTagSuffix citext,
     sHdSectionNewHdTicketUrl citext,
+    sHdSectionQueueNewHdTicketUrl citext,
     sHdSectionPhone citext,
     sHdSectionShort citext,
     sHdSectionUserShowFields citext,

@@ -593,7 +593,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         public JsonResult GetObjectTreeTooltip(int nodeId)
         {
             var tooltip = objectService.GetObjectTreeTooltip(nodeId, PersonPrincipal.CurrentPersonId, PersonPrincipal.CurrentPerson.LocaleId(), PersonPrincipal.CurrentPerson.IsAMAdmin());
-            return Json(tooltip.HtmlEncode2(true), JsonRequestBehavior.AllowGet);
+            return Json(StringLib.HtmlEncode2(tooltip, true), JsonRequestBehavior.AllowGet);
         }
 
         [HttpPost]
@@ -655,7 +655,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
                 {
                     foreach (string x in vals)
                     {
-                        var r = tblDict.GetSpecificClassSuggestion(int.Parse(x));
+                        dynamic r = tblDict.GetSpecificClassSuggestion(int.Parse(x));
                         if (r != null)
                         {
                             if (!string.IsNullOrEmpty(model.AllClassesLabel) && r.Id == 0)
@@ -705,7 +705,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
                 {
                     foreach (string x in vals)
                     {
-                        var r = Models.tblNode.GetSpecificNodeSuggestionForMoving(int.Parse(x));
+                        dynamic r = Models.tblNode.GetSpecificNodeSuggestionForMoving(int.Parse(x));
                         if (r != null)
                         {
                             result.Add(new Models.tblNode.SuggestNodeModel

@@ -112,7 +112,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitOk);
             ViewBag.isPopup = isPopup;
 
-            model.Validate(ModelState, checkNewRecord: true);
+            model.Validate(ModelState, true);
 
             if (!ModelState.IsValid)
             {

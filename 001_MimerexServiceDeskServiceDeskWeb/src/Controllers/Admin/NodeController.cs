@@ -31,7 +31,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 List<SuggestDictModel> list = new List<SuggestDictModel>();
 
                 // At most 50 suggestions are returned.
-                foreach (var c in classes.Take(50))
+                foreach (dynamic c in classes.Take(50))
                 {
                     list.Add(new SuggestDictModel()
                     {
@@ -56,7 +56,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 {
                     foreach (var id in ids)
                     {
-                        var c = GetSpecificClassSuggestion(Int32.Parse(id));
+                        dynamic c = GetSpecificClassSuggestion(Int32.Parse(id));
 
                         // Ids without a matching class are skipped, so the list can be shorter
                         // than the query.

@@ -462,7 +462,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             int objectId;
             if (int.TryParse(id, out objectId) && objectId > 0)
             {
-              var displayValue = await objectRepository.SuggestSpecificObjectClassValue(objectId, cancellationSource.Token);
+              dynamic displayValue = await objectRepository.SuggestSpecificObjectClassValue(objectId, cancellationSource.Token);
               if (displayValue != null)
               {
                 suggests.Add(new SuggestNodeModel

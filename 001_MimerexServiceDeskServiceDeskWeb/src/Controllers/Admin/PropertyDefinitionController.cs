@@ -267,7 +267,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 // has to narrow the query.
                 var classSuggestions = Models.Database.tblDict.GetClassesForPropertyDefinition(kindId, model.Query)
                     .Take(50)
-                    .Select(d => new Models.Database.tblDict.SuggestDictModel()
+                    .Select((dynamic d) => new Models.Database.tblDict.SuggestDictModel()
                     {
                         Id = d.id,
                         Name = d.Name,
@@ -290,7 +290,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                         // Each id is parsed with int.Parse, so a stray separator or non-numeric
                         // segment fails the request. Ids that resolve to no class are dropped
                         // silently, so the result can be shorter than the id list.
-                        var specificClass = Models.Database.tblDict.GetSpecificClassSuggestion(int.Parse(id));
+                        dynamic specificClass = Models.Database.tblDict.GetSpecificClassSuggestion(int.Parse(id));
                         if (specificClass != null)
                         {
                             specificClassSuggestions.Add(new Models.Database.tblDict.SuggestDictModel()
@@ -328,7 +328,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 // When excludeUserName is set, only kinds whose Flags is zero or null are offered;
                 // any kind with a nonzero flag is dropped. The filter runs before Take(50), so
                 // fewer than 50 results means no more matches exist.
-                var classSuggestions = this.propertyDefinitionService.SuggestPropertyKinds(model.Query).Where(d => excludeUserName ? ((int?)d.Flags).GetValueOrDefault() == 0 : true);
+                var classSuggestions = this.propertyDefinitionService.SuggestPropertyKinds(model.Query).Where((dynamic d) => excludeUserName ? ((int?)d.Flags).GetValueOrDefault() == 0 : true);
                 var kindSuggestions = new List<ViewModels.Admin.SuggestPropertyKindModel>();
                 // The "this property" entry goes first and does not count toward the 50-item
                 // limit, so the list can hold 51 entries.

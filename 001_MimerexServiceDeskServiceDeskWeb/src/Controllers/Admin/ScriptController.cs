@@ -39,7 +39,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         {
             // CheckScriptName writes any name problem into ModelState, so it must run before the
             // IsValid check for that check to see it.
-            scriptModel.CheckScriptName(ModelState, model.Name, model.AppId);
+            scriptModel.CheckScriptName(ModelState, model.Name, model.AppId, null);
             if (!ModelState.IsValid)
             {
                 // The help link is set again on this path because the form is rendered anew with

@@ -94,7 +94,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                     //set extra something to display in autoSuggest when nothing matches
                     if (model.Query == null)
                     {
-                        var section = new SuggestSectionModel(-1, Localization.SectionsForOperatorByRequestorNotExist) { RowType = SuggestionRowType.NoResults };
+                        var section = new SuggestSectionModel(-1, Localization.SectionsForOperatorByRequestorNotExist, null, null, null, null, null, false, null, null) { RowType = SuggestionRowType.NoResults };
                         sections.Add(section);
                         return Json(sections);
                     }

@@ -601,7 +601,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
             // At most three names are put together into the text. An empty result is taken to mean
             // that no selected sections resolved.
-            string text = _sectionService.GetSectionNames(model.SectionsGrid.SelectedKeyValues.Select(int.Parse).ToList(), PersonPrincipal.CurrentPerson.LocaleId(), maxItems: 3);
+            string text = _sectionService.GetSectionNames(model.SectionsGrid.SelectedKeyValues.Select(int.Parse).ToList(), PersonPrincipal.CurrentPerson.LocaleId(), top: 3);
 
 
             List<string> sectionIdList = new List<string>();

@@ -255,7 +255,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             NetScanModel model = new NetScanModel(id);
 
             // The server id and its scan active flag are passed to the page commands as JSON.
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.NetScanIndex, JsonConvert.SerializeObject(new ServerJsonModel(id, model.Settings.Active)));
+            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.NetScanIndex, JsonConvert.SerializeObject(new ServerJsonModel(id, model.Settings.Active, 0)));
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/asset-management/servers/detail/scan-network");
 
             return View(model);

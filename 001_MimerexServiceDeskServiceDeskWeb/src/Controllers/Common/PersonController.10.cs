@@ -37,7 +37,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                     selectedRoles.Add(e);
                 }
 
-                var model = EditPersonModel.GetPerson();
+                var model = EditPersonModel.GetPerson(0);
                 model.RolesCheckBoxes = selectedRoles;
                 model.Password = GeneratePassword();
                 // Stores the creating manager as the new person's manager.
@@ -228,7 +228,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 // scope is disposed.
                 var commandDefinition = new CommandDefinition(
                     sql, new { iLoginPersonId = personId, iAccountId = accountId, query = query },
-                    scope.Transaction, commandFlags: CommandFlags.Buffered, cancellationToken: cancellationToken);
+                    scope.Transaction, flags: CommandFlags.Buffered, cancellationToken: cancellationToken);
 
                 return await scope.Connection.QueryAsync(commandDefinition);
             }

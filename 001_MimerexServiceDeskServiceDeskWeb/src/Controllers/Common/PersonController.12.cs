@@ -66,7 +66,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
         public ActionResult AddSignature()
         {
             SignatureModel model = new SignatureModel();
-            ViewBag.Heading = Localization.NewSignature;
+            ViewBag.Heading = Resources.Localization.NewSignature;
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/settings/signatures/add-signature");
 
@@ -129,7 +129,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 if(model.SignatureSectionType == null)
                     model.SignatureSectionType = "selectedSections";
 
-                ViewBag.Heading = Localization.EditSignature;
+                ViewBag.Heading = Resources.Localization.EditSignature;
 
                 if (IsAjaxRequest)
                     return Json(model, JsonRequestBehavior.AllowGet);

@@ -76,7 +76,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 
             if (model.IsFromAd)
             {
-                throw new CustomHttpException(HttpStatusCode.Forbidden, String.Format(Localization.AccessDenied));
+                throw new CustomHttpException(HttpStatusCode.Forbidden, String.Format(Resources.Localization.AccessDenied));
             }
 
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/settings/password");
@@ -98,13 +98,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 if (!Mimerex.PortalLibs.WebPerson.CheckPassword(PersonPrincipal.CurrentPersonId, model.CurrentPassword, scope.LegacyConnection, scope.LegacyTransaction))
                 {
-                    ModelState.AddModelError("CurrentPassword", Localization.IncorrectPassword + ".");
+                    ModelState.AddModelError("CurrentPassword", Resources.Localization.IncorrectPassword + ".");
                     return View(model);
                 }
             }
             if (model.NewPassword != model.NewPasswordAgain)
             {
-                ModelState.AddModelError("NewPasswordAgain", Localization.PasswordMismatch + ".");
+                ModelState.AddModelError("NewPasswordAgain", Resources.Localization.PasswordMismatch + ".");
                 return View(model);
             }
             if (model.NewPassword == null)
@@ -149,7 +149,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                     , new { personId = PersonPrincipal.CurrentPersonId }
                     , transaction: scope.Transaction);
             }
-            return Json(Localization.BackupCreated, JsonRequestBehavior.AllowGet);
+            return Json(Resources.Localization.BackupCreated, JsonRequestBehavior.AllowGet);
         }
         public ActionResult RestoreBackup()
         {
@@ -166,7 +166,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                     , new { personId = PersonPrincipal.CurrentPersonId }
                     , transaction: scope.Transaction);
             }
-            return Json(Localization.BackupRestored, JsonRequestBehavior.AllowGet);
+            return Json(Resources.Localization.BackupRestored, JsonRequestBehavior.AllowGet);
         }
 
         public ActionResult RestoreDefault()
@@ -178,7 +178,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                     , new { personId = PersonPrincipal.CurrentPersonId }
                     , transaction: scope.Transaction);
             }
-            return Json(Localization.DefaultRestored, JsonRequestBehavior.AllowGet);
+            return Json(Resources.Localization.DefaultRestored, JsonRequestBehavior.AllowGet);
         }
         #endregion  
         #region Revisions
@@ -207,23 +207,23 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 if (!model.OutOfOfficeSince_Delegate.Validate())
                 {
-                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Localization.InvalidFormat);
+                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Resources.Localization.InvalidFormat);
                     return PartialView("_SetOutOfOffice", model);
                 }
                 if (!model.OutOfOfficeUntil_Delegate.Validate())
                 {
-                    ModelState.AddModelError("OutOfOfficeUntil_Delegate", Localization.InvalidFormat);
+                    ModelState.AddModelError("OutOfOfficeUntil_Delegate", Resources.Localization.InvalidFormat);
                     return PartialView("_SetOutOfOffice", model);
                 }
                 if (!model.OutOfOfficeSince_Delegate.HasValue && model.OutOfOfficeUntil_Delegate.HasValue)
                 {
-                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Localization.EnterOutOfOfficeStart);
+                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Resources.Localization.EnterOutOfOfficeStart);
                     return PartialView("_SetOutOfOffice", model);
                 }
                 if (model.OutOfOfficeSince_Delegate.HasValue && model.OutOfOfficeUntil_Delegate.HasValue &&
                     model.OutOfOfficeSince_Delegate.Value > model.OutOfOfficeUntil_Delegate.Value)
                 {
-                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Localization.OutOfOfficeIntervalError);
+                    ModelState.AddModelError("OutOfOfficeSince_Delegate", Resources.Localization.OutOfOfficeIntervalError);
                     return PartialView("_SetOutOfOffice", model);
                 }
                 model.Execute();
@@ -312,7 +312,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 if (amWebServiceClient == null)
                 {
-                    throw new HttpException(500, Localization.AmWsUrlNotFound);
+                    throw new HttpException(500, Resources.Localization.AmWsUrlNotFound);
                 };
                 amWebServiceClient.Open();
                 application = amWebServiceClient.GetAppInstaller(appName);
@@ -329,7 +329,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             }
             else
             {
-                throw new HttpException(500, String.Format(Localization.MsiInstallerNotFound, appName));
+                throw new HttpException(500, String.Format(Resources.Localization.MsiInstallerNotFound, appName));
             }
         }
     }

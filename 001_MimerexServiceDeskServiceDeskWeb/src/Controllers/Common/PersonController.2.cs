@@ -11,7 +11,6 @@ using System.Linq.Expressions;
 using System.Net;
 using System.Web;
 using AutoMapper;
-using Select.HtmlToPdf;
 using Microsoft.ApplicationInsights;
 using AttributeUsageAttribute = System.AttributeUsageAttribute;
 using AttributeTargets = System.AttributeTargets;

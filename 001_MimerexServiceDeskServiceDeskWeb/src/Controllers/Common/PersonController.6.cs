@@ -30,8 +30,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 case "suggestion":
                     suggests = new List<SuggestPersonModel>();
-                    SuggestPersonModel requester = new SuggestPersonModel(-1, Localization.MarkSolver, Localization.MessageWillBeSentToSolver, null, "", true);
-                    SuggestPersonModel solver = new SuggestPersonModel(-2, Localization.MarkRequester, Localization.MessageWillBeSentToRequester, null, "" ,true);
+                    SuggestPersonModel requester = new SuggestPersonModel(-1, Resources.Localization.MarkSolver, Resources.Localization.MessageWillBeSentToSolver, null, "", true);
+                    SuggestPersonModel solver = new SuggestPersonModel(-2, Resources.Localization.MarkRequester, Resources.Localization.MessageWillBeSentToRequester, null, "" ,true);
                     // With an empty query, no directory lookup is made and only the two special
                     // entries are returned.
                     if (!string.IsNullOrEmpty(model.Query))

@@ -105,7 +105,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 throw new CustomHttpException(HttpStatusCode.NotFound);
 
             if (PersonPrincipal.CurrentPerson.liAccountId != detailModel.PersonDetail.liAccountId && PersonPrincipal.CurrentPerson.IsOnlyRequester())
-                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
 
             if (string.IsNullOrEmpty(tab))
                 tab = PersonPrincipal.Current.IsOnlyTreeUser ? "asset" : "general";
@@ -125,7 +125,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 throw new CustomHttpException(HttpStatusCode.NotFound);
 
             if (PersonPrincipal.CurrentPerson.liAccountId != detailModel.PersonDetail.liAccountId && PersonPrincipal.CurrentPerson.IsOnlyRequester())
-                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
 
             if (string.IsNullOrEmpty(tab))
                 tab = PersonPrincipal.Current.IsOnlyTreeUser ? "asset" : "general";
@@ -168,7 +168,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 var accountId = sc.Connection.Query<int>(sql, new { iHdTicketId = id }, sc.Transaction).FirstOrDefault();
                 if(!PersonPrincipal.Current.LocalIdentity.Details.HaveAnySectionAnyRole())
                     if (PersonPrincipal.CurrentPerson.liAccountId != accountId)
-                        throw new CustomHttpException(HttpStatusCode.Forbidden, string.Format(Localization.AccessDenied));
+                        throw new CustomHttpException(HttpStatusCode.Forbidden, string.Format(Resources.Localization.AccessDenied));
                 model = tAccount.Get(accountId);
             }
 
@@ -218,13 +218,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 }
             }
             var dayEnd = dayBegin.AddDays(1);
-            var nonReportedHours = person.NonReportedTimeHours(ignoreAct ?? 0, dayBegin, dayEnd);
+            var nonReportedHours = tPerson.NonReportedTimeHours(person.iPersonId, ignoreAct ?? 0, dayBegin, dayEnd);
 
             if (nonReportedHours < 0)
             {
-                return Json(new rz<string>(""));
+                return Json(new { nonReportedTime = "" });
             }
-            return Json(new rz<string>(WorkTimeCostModel.Format(TimeSpan.FromHours(nonReportedHours))));
+            return Json(new { nonReportedTime = WorkTimeCostModel.Format(TimeSpan.FromHours(nonReportedHours)) });
         }
     }
 }

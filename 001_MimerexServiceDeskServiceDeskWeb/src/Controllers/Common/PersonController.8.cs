@@ -29,7 +29,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 				var attendanceSpaceSuggestResult = await AttendanceModel.GetAttendanceComboBoxItemsAsync(cancellationSource.Token, model.Query);
 				List<SuggestPersonModel> suggests = new List<SuggestPersonModel>();
 
-				foreach (var suggestionSourceItem in attendanceSpaceSuggestResult)
+				foreach (dynamic suggestionSourceItem in attendanceSpaceSuggestResult)
 				{
 					suggests.Add(new SuggestPersonModel(suggestionSourceItem.iPersonId, suggestionSourceItem.sPerson, !string.IsNullOrEmpty(suggestionSourceItem.sAccount) ? suggestionSourceItem.sAccount : string.Empty, suggestionSourceItem.PersonPortraitHash, suggestionSourceItem.sPersonEmalil));
 				}

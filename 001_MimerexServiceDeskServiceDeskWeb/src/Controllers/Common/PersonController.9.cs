@@ -20,7 +20,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 
             if (PersonRights.IsAdmin(id) && !PersonPrincipal.CurrentPerson.IsAdmin())
             {
-                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
             }
 
             if (PersonPrincipal.Current.IsTeamManager && EditPersonModel.CanEditPerson(id))
@@ -48,14 +48,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 EditPersonModel model = EditPersonModel.GetPerson(id);
                 model.RolesCheckBoxes = checkBoxList;
 
-                ViewBag.Heading = Localization.UserSettings;
-                ViewBag.buttonLabel = Localization.Edit;
+                ViewBag.Heading = Resources.Localization.UserSettings;
+                ViewBag.buttonLabel = Resources.Localization.Edit;
                 ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.PersonEdit);
                 ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/my-team/new-user-edit");
                 return View(model);
             }
             
-            throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToEditPerson);
+            throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToEditPerson);
             
         }
 
@@ -67,8 +67,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 if (model.CreatingPerson)
                 {
-                    ViewBag.Heading = Localization.NewUser;
-                    ViewBag.buttonLabel = Localization.Create;
+                    ViewBag.Heading = Resources.Localization.NewUser;
+                    ViewBag.buttonLabel = Resources.Localization.Create;
                     ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.PersonCreate);
                     ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/my-team/new-user");
                     return View(model);
@@ -77,11 +77,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 {
                     if (PersonRights.IsAdmin(model.iPersonId) && !PersonPrincipal.CurrentPerson.IsAdmin())
                     {
-                        throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
+                        throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
                     }
 
-                    ViewBag.Heading = Localization.UserSettings;
-                    ViewBag.buttonLabel = Localization.Edit;
+                    ViewBag.Heading = Resources.Localization.UserSettings;
+                    ViewBag.buttonLabel = Resources.Localization.Edit;
                     ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.PersonEdit);
                     ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/my-team/new-user-edit");
                     return View(model);
@@ -106,15 +106,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 ModelState.AddModelError(string.Empty, ex.Message);
                 if (model.CreatingPerson)
                 {
-                    ViewBag.Heading = Localization.NewUser;
-                    ViewBag.buttonLabel = Localization.Create;
+                    ViewBag.Heading = Resources.Localization.NewUser;
+                    ViewBag.buttonLabel = Resources.Localization.Create;
                     ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/my-team/new-user");
                     return View(model);
                 }
                 else
                 {
-                    ViewBag.Heading = Localization.UserSettings;
-                    ViewBag.buttonLabel = Localization.Edit;
+                    ViewBag.Heading = Resources.Localization.UserSettings;
+                    ViewBag.buttonLabel = Resources.Localization.Edit;
                     ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/my-team/new-user-edit");
                     return View(model);
                 }
@@ -125,7 +125,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
         {
             if (PersonRights.IsAdmin(id) && !PersonPrincipal.CurrentPerson.IsAdmin())
             {
-                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
             }
 
             tPerson.RemoveOrRecoverUser(id, true);

@@ -174,7 +174,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Edit(NewsEditModel model)
         {
-            model.AttachmentList = tDocument.GetBySingleNews(model.id);
+            model.AttachmentList = tDocument.GetBySingleNews(model.id, false, false);
 
             ViewBag.Heading = Localization.Edit;
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.NewNewsPost);

@@ -53,7 +53,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     {
                         // Each id must parse as an int; a non-numeric part throws before any
                         // result is returned.
-                        var item = await tHdTicket.SpecificTicketSuggestionAsync(int.Parse(roleId), source.Token);
+                        dynamic item = await tHdTicket.SpecificTicketSuggestionAsync(int.Parse(roleId), source.Token);
                         // Ids with no matching ticket are left out, so the result can be shorter
                         // than the id list.
                         if (item != null)

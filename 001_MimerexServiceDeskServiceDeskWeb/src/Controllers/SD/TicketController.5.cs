@@ -173,7 +173,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 }
 
                 var currentStep = tHdTicketApprovalItem.GetCurrentStep(model.TicketId);
-                if (currentStep != null && !currentStep.sApprovalSchemaItemCustomUrl.IsNullOrEmpty())
+                if (currentStep != null && !string.IsNullOrEmpty(currentStep.sApprovalSchemaItemCustomUrl))
                 {
                     return Redirect(Url.Static($"{currentStep.sApprovalSchemaItemCustomUrl}/Approve", new { approvalItemId, Popup }));
                 }

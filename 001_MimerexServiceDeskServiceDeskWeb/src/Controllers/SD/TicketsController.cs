@@ -1407,7 +1407,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 // Each ticket is marked read through two calls, the API call and the per-person
                 // mark for the current user.
                 Mimerex.API.Internal.Ticket.MarkAsRead(ticketId);
-                tHdTicket.MarkAsReadAll(ticketId, person.iPersonId);
+                tHdTicket.MarkAsReadAll(ticketId, person.iPersonId, 1);
             }
             return Json(1);
         }

@@ -11,7 +11,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.StandardHwRequestFor
         public int nodeId;
         public string nodeName;
         public List<SelectListItem> subNodesSelectList;
-        public List<object> subNodesProperties;
+        public List<dynamic> subNodesProperties;
         public Dictionary<object, object> imageNodes;
     }
 }

@@ -16,7 +16,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             TicketId = ticketId;
         }
 
-        public ActNewHelper(int actKindId, int ticketId, int selectedStateId, bool bulkAction = false, string ticketIds = null)
+        public ActNewHelper(int actKindId, int ticketId = 0, int selectedStateId = 0, bool bulkAction = false, string ticketIds = null)
         {
             SelectedActKindId = actKindId;
             TicketId = ticketId;

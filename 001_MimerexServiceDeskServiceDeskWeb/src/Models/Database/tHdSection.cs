@@ -104,6 +104,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual string sHdSectionMessageTagPrefix { get; set; }
         public virtual string sHdSectionMessageTagSuffix { get; set; }
         public virtual string sHdSectionNewHdTicketUrl { get; set; }
+        public virtual string sHdSectionQueueNewHdTicketUrl { get; set; }
         public virtual string sHdSectionPhone { get; set; }
         public virtual string sHdSectionShort { get; set; }
         public virtual string sHdSectionUserShowFields { get; set; }

@@ -156,6 +156,26 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects
             return viewModel;
         }
 
+        /// <summary>
+        /// Builds the tree with the switches given instead of a purpose: classIds limits the roots,
+        /// treeRootName (when not null) shows the root pseudo-node.
+        /// </summary>
+        public ObjectsViewModel GetViewModel(UrlHelper url, bool showHidden, string searchedText, bool searchInNames, bool searchInProperties, int? selectedNodeId, IEnumerable<int> classIds, string treeRootName, bool showRequiredPropAlert)
+        {
+            var viewModel = new ObjectsViewModel();
+            var usingRights = tPerson.UsingNodeRights();
+            var isAmAdmin = PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(tPerson.GlobalRoles.AssetAdministrators, haveOneFromMoreRoles: true);
+            viewModel.Objects = MapSearchToViewModel(isAmAdmin, usingRights, PersonPrincipal.Current.LocalIdentity.Details.HaveAnyAMRole(), searchedText, searchInNames, searchInProperties, selectedNodeId, showHidden, classIds, treeRootName, showRequiredPropAlert).ToList();
+            viewModel.ResultsCount = viewModel.Objects.Count(o => o.target);
+            viewModel.AfterSearch = searchInNames || searchInProperties;
+            viewModel.SelectedObjectId = selectedNodeId;
+            foreach (var o in viewModel.Objects)
+            {
+                o.icon = url.DefaultAction("Icon", "Object", new { id = o.icon, v = CacheParams.ObjectIcons.Value });
+            }
+            return viewModel;
+        }
+
         IObjectService nodeService = new ObjectService();
 
         private class AutoMapperProfile : Profile

@@ -27,7 +27,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
         /// selectedSectionId becomes 0, which matches no section, so only the requested level is
         /// returned.
         /// </summary>
-        public SectionsTreeModel(int? selectedSectionId, UrlHelper Url, bool showRemoved, bool showLocalizedNames, string associatedComboName = "", bool allowWorkWithDirectoriesAndTarget = false, int? expandSectionId = 0, bool hideLinks = false, int requiredSectionRoles = 0)
+        public SectionsTreeModel(int? selectedSectionId, UrlHelper Url, bool showRemoved = false, bool showLocalizedNames = true, string associatedComboName = "", bool allowWorkWithDirectoriesAndTarget = false, int? expandSectionId = 0, bool hideLinks = false, int requiredSectionRoles = 0)
         {
             // Zero stands for "no selection". It is also what Value holds for the view's combo.
             Value = selectedSectionId.HasValue ? selectedSectionId.Value : 0;

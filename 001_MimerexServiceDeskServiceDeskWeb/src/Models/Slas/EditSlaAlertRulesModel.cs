@@ -42,6 +42,18 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
             Deadline,
             InternalTarget
         }
+        /// <summary>
+        /// liToRoleStringId of a rule that goes to the receivers chosen in SlaRuleReceivers (the
+        /// "other receivers" option of AllRoles).
+        /// </summary>
+        public enum eRoleMember
+        {
+            Custom = 29
+        }
+
+        /// <summary>Whether a sender address is set; its errors are shown under this name.</summary>
+        public bool SenderAddressFilled => !string.IsNullOrEmpty(SlaAlertFromEmail);
+
         public bool NotificationSendIndividually  { get; set; }
         public bool NotificationSendRepeat { get; set; }
         public string SlaAlertFromEmail { get; set; }

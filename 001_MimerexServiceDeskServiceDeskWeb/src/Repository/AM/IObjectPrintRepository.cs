@@ -21,6 +21,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM
         /// </summary>
         int GetLastUsedConfirmType(int personId);
 
-        (bool hasOwnAssets, bool hasMovedAssets, bool hasLoanedAssets, bool hasFormerAssets) GetAssetsRelationships(int originatorId, int receiverId, string objectIds);
+        (bool ReceiverEntrusted, bool ReceiverResponsible, bool OriginatorEntrusted, bool OriginatorResponsible) GetAssetsRelationships(int originatorId, int receiverId, string objectIds);
     }
 }

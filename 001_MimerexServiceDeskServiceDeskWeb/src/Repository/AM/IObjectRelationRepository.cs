@@ -9,7 +9,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM
     /// </summary>
     public interface IObjectRelationRepository
     {
-        (IEnumerable<LinkDiagramObjectModel>, IEnumerable<LinkDiagramLinkModel>) GetRelations(int rootObjectId, string showRelationTypeIds, string diagramObjectIds = null, int? expandedObjectId = null, int? collapsedObjectId = null);
+        (IEnumerable<LinkDiagramObjectModel> Objects, IEnumerable<LinkDiagramLinkModel> Links) GetRelations(int rootObjectId, string showRelationTypeIds, string diagramObjectIds = null, int? expandedObjectId = null, int? collapsedObjectId = null);
 
         IEnumerable<RelationTypesModel> GetRelationTypes(int personId);
 

@@ -105,6 +105,15 @@ namespace Mimerex.API.Utils
             return newLinesToBreaks ? encoded.ReplaceLineEndings("<br />") : encoded;
         }
 
+        /// <summary>
+        /// The text without control characters (line breaks, tabs and the like), e.g. for a mail
+        /// subject; null stays null.
+        /// </summary>
+        public static string StripNonPrintableCharacters(this string text)
+        {
+            return text == null ? null : new string(text.Where(c => !char.IsControl(c)).ToArray());
+        }
+
         public static bool EndsWithAnyIgnoreCase(this string source, IEnumerable<string> endings)
         {
             return source != null && endings != null && endings.Any(e => !string.IsNullOrEmpty(e) && source.EndsWith(e, StringComparison.OrdinalIgnoreCase));

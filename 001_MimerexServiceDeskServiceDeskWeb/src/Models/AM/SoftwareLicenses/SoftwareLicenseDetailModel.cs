@@ -12,6 +12,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
     {
         /// <summary>The tab a licence opens on.</summary>
         public const string GeneralTab = SoftwareLicenseGeneralTabModel.TabName;
+        public const string AssignmentTab = SoftwareLicenseAssignmentTabModel.TabName;
+        public const string ProductsTab = SoftwareLicenseProductsTabModel.TabName;
+        public const string AttachmentsTab = SoftwareLicenseAttachmentsTabModel.TabName;
+        public const string RelatedLicensesTab = SoftwareLicenseRelatedLicensesTabModel.TabName;
+        public const string LogTab = SoftwareLicenseLogTabModel.TabName;
 
         public SoftwareLicenseDetailModel(int? id, string tab) : base()
         {

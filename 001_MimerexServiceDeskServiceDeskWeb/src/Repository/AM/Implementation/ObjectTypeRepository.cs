@@ -503,7 +503,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
                 from dbo.ftCommaListToTableIds(@nodeIds) ids
 	                join tblNode n on n.intNodeId=ids.id
 	                join tblClass c on c.intClassId=n.lintClassId
-	                " + (PersonPrincipal.CurrentPerson.HaveGlobalRole(BehaviorId.ApplicationWrite) ? "" 
+	                " + (PersonPrincipal.CurrentPerson.HaveGlobalRole(RoleBehavior.BehaviorId.ApplicationWrite) ? "" 
                      : "join vPersonNodeRight_Write w on w.liNodeId=n.intNodeId and w.liPersonId=@personId");
             
             using var scope = ConnectionScope.Get();

@@ -6,6 +6,8 @@ using Dapper;
 using Dapper.Contrib.Extensions;
 using System.Collections.Generic;
 using System.Xml;
+using Kinds = Mimerex.API.Common.Model.Database.tblKind.KindCode;
+using ClassKinds = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.Class.ClassCode;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
 {
@@ -97,9 +99,9 @@ where bUse=1
 	p.[{(int)Kinds.AssetUserPersonalNum}] [PersonalNumber]
 from tPerson logp
 	left join tblNodeParent np on np.lintNodeId=@nodeId
-	left join tblNode curru on curru.intNodeId=np.lintParentNodeId and curru.lintClassId={(int)ClassKinds.AbstractUser}
+	left join tblNode curru on curru.intNodeId=np.lintParentNodeId and curru.lintClassId={(int)ClassKinds.clcUser}
 	left join tblHistory h on h.lintNodeId=@nodeId and h.intFlags=768 and h.lintOpNodeId!=isnull(curru.intNodeId,0)
-	left join tblNode prevu on prevu.intNodeId=h.lintOp2NodeId and prevu.lintClassId={(int)ClassKinds.AbstractUser}
+	left join tblNode prevu on prevu.intNodeId=h.lintOp2NodeId and prevu.lintClassId={(int)ClassKinds.clcUser}
 	left join (
 			select p.lintNodeId, k.intKindCode, isnull(p.txtValue, '') txtValue
 			from tblProperty p
@@ -146,7 +148,7 @@ from tPerson logp
 			np.lintNodeId,
 			curru.intNodeId UserNodeId
 		from tblNodeParent np 
-			join tblNode curru on curru.intNodeId=np.lintParentNodeId and curru.lintClassId={(int)ClassKinds.AbstractUser}
+			join tblNode curru on curru.intNodeId=np.lintParentNodeId and curru.lintClassId={(int)ClassKinds.clcUser}
 	) cu on cu.lintNodeId=@nodeId
 	left join (
 			select p.lintNodeId, k.intKindCode, isnull(p.txtValue, '') txtValue
@@ -203,10 +205,10 @@ where logp.iPersonId=@personId";
 	--replace(p.[{(int) Kinds.Location}],';','<br />') [Location]
     p.[{(int) Kinds.AbstractOrganizationLocation}] [Location]
 from tblNodeParent np
-	left join tblNode currorg on currorg.intNodeId=np.lintParentNodeId and currorg.lintClassId={(int)ClassKinds.AbstractOrganization}
+	left join tblNode currorg on currorg.intNodeId=np.lintParentNodeId and currorg.lintClassId={(int)ClassKinds.clcOrganization}
 	left join tblHistory h on h.lintNodeId=@nodeId and h.intFlags=768 and h.lintOpNodeId!=currorg.intNodeId
 	left join tblNodeParent np2 on np2.lintNodeId=h.lintOpNodeId
-	left join tblNode prevorg on prevorg.intNodeId=np2.lintParentNodeId and prevorg.lintClassId={(int)ClassKinds.AbstractOrganization}
+	left join tblNode prevorg on prevorg.intNodeId=np2.lintParentNodeId and prevorg.lintClassId={(int)ClassKinds.clcOrganization}
 	left join (
 			select p.lintNodeId, k.intKindCode, isnull(p.txtValue, '') txtValue
 			from tblProperty p
@@ -234,7 +236,7 @@ order by h.dteDateTime desc";
 	--replace(p.[{(int)Kinds.Location}],';','<br />') [Location]
 	p.[{(int) Kinds.AbstractOrganizationLocation}] [Location]
 from tblNodeParent np
-	left join tblNode currorg on currorg.intNodeId=np.lintParentNodeId and currorg.lintClassId={(int)ClassKinds.AbstractOrganization}
+	left join tblNode currorg on currorg.intNodeId=np.lintParentNodeId and currorg.lintClassId={(int)ClassKinds.clcOrganization}
 	left join (
 			select p.lintNodeId, k.intKindCode, isnull(p.txtValue, '') txtValue
 			from tblProperty p

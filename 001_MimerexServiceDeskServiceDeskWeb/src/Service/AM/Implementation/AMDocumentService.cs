@@ -181,7 +181,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
 
         public void LinkLicenses(int id, IEnumerable<int> licenseIds)
         {
-            int documentId = GetById(id).IdNumber;
+            string documentId = GetById(id).IdNumber;
 
             using (var scope = ConnectionScope.Get())
             {
@@ -202,7 +202,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
 
         public void RemoveLicenseLinks(int id, IEnumerable<int> licenseIds)
         {
-            int documentId = GetById(id).IdNumber;
+            string documentId = GetById(id).IdNumber;
 
             using (var scope = ConnectionScope.Get())
             {

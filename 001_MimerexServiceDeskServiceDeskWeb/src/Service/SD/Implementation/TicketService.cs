@@ -182,7 +182,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                 else if (viewModel.Assign)
                 {
                     viewModel.MessageForSolver = tAct.ProcessHtmlAndImages(viewModel.MessageForSolver, url, viewModel.Solver_UniqueUploadId);
-                    ticket.SolverChange(PersonPrincipal.CurrentPerson, viewModel.SolverPersonId, groupId, viewModel.MessageForSolver, attachmentsUploadId: viewModel.Solver_UniqueUploadId);
+                    ticket.SolverChange(PersonPrincipal.CurrentPerson, viewModel.SolverPersonId, groupId, viewModel.MessageForSolver, true, viewModel.Solver_UniqueUploadId);
                     if (viewModel.CheckChangeState && viewModel.NewStateId.HasValue)
                     {
                         try
@@ -274,7 +274,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
             // labels and values.
             int localeId = section.DefaultLanguageId ?? tLocale.GetDefaultDbLocaleId();
 
-            model.PrepareFormData(localeId, onlyVisibleToRequester: false);
+            model.PrepareFormData(localeId);
 
             StringBuilder sb = new StringBuilder();
             string header = "<table style=\"width: 100%; table-layout: auto; border: none; " + API.Common.DbProperty.ServiceDesk_HtmlStyle + "\"><tbody>";

@@ -1,4 +1,4 @@
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Settings;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin;
 using System.Web;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.Settings

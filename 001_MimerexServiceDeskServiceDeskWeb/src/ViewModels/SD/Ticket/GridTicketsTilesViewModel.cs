@@ -110,7 +110,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket
                     {
                         // Date columns are converted from UTC to the current user's local time in
                         // short "g" format.
-                        itemValue = PersonPrincipal.Current.LocalIdentity.Details.ConvertUtcDateToLocal(itemValue, "g");
+                        itemValue = PersonPrincipal.Current.LocalIdentity.Details.ConvertUtcDateToLocal((DateTime)ticketData[column.Definition.DisplayDbColumn], "g");
                     }
                     else if (column.Definition.Flags.HasFlag(ColumnDefinition.EGridListHeaderDataFlag.gccfHoursAndMinutesFormat))
                     {
@@ -131,7 +131,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket
         /// </summary>
         private string GetColor()
         {
-            if ((int)Data["TileType"] == (int)HdTicketListConfiguration.ETileType.ettStandard)
+            if ((int)Data["TileType"] == (int)Models.Database.tHdSection.TileTypes.Tile)
             {
                 return "#" + ((int?)Data["TileColor"]).GetTileColorHexaString();
             }

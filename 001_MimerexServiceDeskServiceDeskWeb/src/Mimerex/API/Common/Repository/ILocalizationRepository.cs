@@ -11,6 +11,6 @@ namespace Mimerex.API.Common.Repository
         /// The e-mail template of the transfer confirmation rule in the language; null when the
         /// rule has no template.
         /// </summary>
-        vEmailTemplateLoc GetEmailTemplateByTransferRule(TransferConfirmAlertRule.RuleType ruleType, int localeId);
+        vEmailTemplateLoc GetEmailTemplateByTransferRule(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule.RuleType ruleType, int localeId);
     }
 }

@@ -7,7 +7,7 @@ namespace Mimerex.API.Common.Repository
 {
     public class LocalizationRepository : ILocalizationRepository
     {
-        public vEmailTemplateLoc GetEmailTemplateByTransferRule(TransferConfirmAlertRule.RuleType ruleType, int localeId)
+        public vEmailTemplateLoc GetEmailTemplateByTransferRule(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule.RuleType ruleType, int localeId)
         {
             using (var scope = ConnectionScope.Get())
             {

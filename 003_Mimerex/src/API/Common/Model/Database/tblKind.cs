@@ -12,7 +12,17 @@ namespace Mimerex.API.Common.Model.Database
         {
             PName = 45,
             PEmail = 46,
-            PPersonAzureUpn = 157
+            PPersonAzureUpn = 157,
+            // Kinds of asset user objects (class 7) and organizations (class 51), as the user and
+            // organization suggestions of Models/tblNode.cs read them: user name, location, personal
+            // number; the organization's address.
+            SecondName = 5,
+            AssetUserSecondName = SecondName,
+            Location = 7,
+            Department = Location,
+            AssetUserDepartament = Location,
+            AbstractOrganizationLocation = 8,
+            AssetUserPersonalNum = 74
         }
 
         /// <summary>Bits of intFlags.</summary>

@@ -15,6 +15,7 @@ namespace Mimerex.API.Common.Model.Database
         {
             Device = 1,
             User = 2,
+            PerUser = User,
             Connection = 3,
             Processor = 4,
             Core = 5,
