@@ -267,6 +267,8 @@ CREATE TABLE IF NOT EXISTS tbldocument (
     transferconfirmtypeid integer,
     summaryprotocol smallint NOT NULL DEFAULT 0,
     signdate timestamp(3),
+    signpersonid integer,
+    signcomputer citext,
     giverflags integer,
     receiverflags integer
 );

@@ -67,7 +67,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
       var confirmAlertConfig = TransferConfirmAlertConfig.Get();
       if (confirmAlertConfig.RequireUserAuthentication)
       {
-        allowedToSign = PersonPrincipal.Authenticate(PersonPrincipal.CurrentPerson.sPersonLogin, psswd) > 0;
+        allowedToSign = PersonPrincipal.Authenticate(PersonPrincipal.CurrentPerson.sPersonLogin, psswd, false) > 0;
       }
 
       if (allowedToSign)
