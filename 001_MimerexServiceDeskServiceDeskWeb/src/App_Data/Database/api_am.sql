@@ -33,7 +33,8 @@ CREATE TABLE IF NOT EXISTS tblnode (
     isremoved smallint NOT NULL DEFAULT 0,
     txtldapguid varchar(100),
     txtpath citext,
-    requiredpropertyalert smallint NOT NULL DEFAULT 0
+    requiredpropertyalert smallint NOT NULL DEFAULT 0,
+    detectprofileid integer
 );
 
 -- Every ancestor of a node, one row each.

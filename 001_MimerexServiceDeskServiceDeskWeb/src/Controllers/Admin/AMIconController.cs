@@ -9,7 +9,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.AMIcons;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
-using PortalLibs.Settings;
 
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin

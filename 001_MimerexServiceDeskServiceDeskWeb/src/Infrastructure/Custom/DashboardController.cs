@@ -163,7 +163,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
 
             // The SQL text only ever receives fixed column fragments, and the values travel as
             // parameters. All parameters are added even when the filter does not use them.
-            var parameters = new DynamicParameters(new dr());
+            var parameters = new DynamicParameters(new { });
             parameters.Add("sectionId", sectionId);
             parameters.Add("sectionName", sectionName);
             parameters.Add("sectionEmail", sectionEmail);
@@ -230,7 +230,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                 filter += personLogin != "" ? "sPersonLogin = @personLogin" : "";
             }
 
-            var parameters = new DynamicParameters(new dr());
+            var parameters = new DynamicParameters(new { });
             parameters.Add("personId", personId);
             parameters.Add("personName", personName);
             parameters.Add("personEmail", personEmail);
@@ -289,7 +289,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                 filter = slaName != "" ? "sSla = @slaName" : "";
             }
 
-            var parameters = new DynamicParameters(new dr());
+            var parameters = new DynamicParameters(new { });
             parameters.Add("slaId", slaId);
             parameters.Add("slaName", slaName);
 

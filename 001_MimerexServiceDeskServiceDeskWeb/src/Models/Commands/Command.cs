@@ -91,13 +91,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
         /// The separator passed here replaces the one from the chained constructor, which is always
         /// false.
         /// </summary>
-        public Command(string text, string action, string controller, object routeVariables, string className, string function, CommandIcon icon, bool openInNewWindow = false, bool openInPopup = false, bool putUrlIntoJSFunction = false, bool separator = false)
+        public Command(string text, string action, string controller, object routeVariables, string className, string function, CommandIcon icon, bool openInNewWindow = false, bool openInPopup = false, bool putUrlIntoJSFunction = false, bool separator = false, bool show = false)
             : this(text, action, controller, routeVariables, icon, openInNewWindow, openInPopup, false, false) {
 
             this.PutUrlIntoJSFunction = putUrlIntoJSFunction;
             this.Function = function;
             this.Class = className;
             this.Separator = separator;
+            this.Show = show;
         }
 
         /// <summary>
@@ -124,7 +125,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
             this.NeedTicket = needTicket ?? false;
         }
 
-        public Command(string text, string action, string controller, object routeVariables, string className, string function, bool? needTicket)
+        public Command(string text, string action, string controller, object routeVariables, CommandIcon icon, bool? needPersons, bool? needTicket)
+            : this(text, action, controller, routeVariables, icon) {
+            this.NeedPersons = needPersons ?? false;
+            this.NeedTicket = needTicket ?? false;
+        }
+
+        public Command(string text, string action, string controller, object routeVariables, string className, string function, bool? needTicket = null)
             : this(text, action, controller, routeVariables, className, function, (CommandIcon)null) {
             this.NeedTicket = needTicket ?? false;
         }

@@ -27,7 +27,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			int selectedCount;
 			bool isSelectedCountParsed = int.TryParse(lastLogonWarningArray[2].ToString(), out selectedCount);
 			
-			Person person = Models.Database.tPerson.Get(personId);
+			var person = Models.Database.tPerson.Get(personId);
 			
 			bool changePassword = person?.CanSetPassword() == true;
             // True only when the target person is an admin and the current user is not. In that

@@ -51,7 +51,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                     // does, the "don't change" option below becomes the selected one.
                     isCurrentState |= selected;
 
-                    bool isSecondState = st.TicketStateBehaviorId == (int)TicketStateType.SecondState;
+                    bool isSecondState = st.TicketStateBehaviorId == (int)TicketStateBehavior.BehaviorId.AssignedTo;
 
                     // The label keeps its earlier value for states that are not selected. It ends
                     // as the selected state's name, or stays unchanged if no state is selected.

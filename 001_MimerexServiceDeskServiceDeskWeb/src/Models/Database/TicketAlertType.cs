@@ -14,5 +14,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual String MsgTemplateNoParams { get; set; }
         public virtual String MsgTemplateParam1 { get; set; }
         public virtual String Name { get; set; }
+
+        /// <summary>
+        /// Ids of the TicketAlertType rows that the code sets itself.
+        /// </summary>
+        public enum AlertTypeEnum
+        {
+            InternalDeadline = 1
+        }
     }
 }

@@ -22,6 +22,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual int TicketTypeNodeHealthImpactId { get; set; }
 
         /// <summary>
+        /// TicketTypeBehaviorId values: 1 is an ordinary process that the administrator made and
+        /// edits; other numbers are system processes.
+        /// </summary>
+        public enum TicketTypeBehaviorEnum
+        {
+            DEFAULT = 1
+        }
+
+        /// <summary>
         /// Instance wrappers pass this.id to the static lookups below.
         /// </summary>
         public bool HaveColumn(string tableName, string columnName)

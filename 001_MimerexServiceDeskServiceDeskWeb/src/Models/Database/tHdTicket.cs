@@ -2172,7 +2172,7 @@ where tt.id = @ticketTemplateId";
         public void RequesterReopen(tPerson author, string message, tHdTicket model, Guid attachmentsStoreId, Guid attachmentsImagesStoreId, WorkTimeCostModel cost)
         {
             var stateId = TicketState.GetTicketStateIdByBehavior(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
-            var messageModel = HtmlHelperExtensions.PrepareHtmlMessageForAPI(message, attachmentsStoreId: attachmentsStoreId, attachmentsImagesStoreId: attachmentsImagesStoreId);
+            var messageModel = HtmlHelperExtensions.PrepareHtmlMessageForAPI(message, attachmentsUniqueUploadId: attachmentsStoreId, intextUniqueUploadId: attachmentsImagesStoreId);
 
             var settings = new ChangeTicketStateSettingsModel
             {
@@ -2186,7 +2186,7 @@ where tt.id = @ticketTemplateId";
         public bool SolverReopen(tPerson reopenBy, string messageToRequester, tHdTicket model, Guid attachmentsStoreId, Guid attachmentsImagesStoreId = new Guid(), bool notifyUser = true, WorkTimeCostModel cost = null)
         {
             var openStateId = TicketState.GetTicketStateIdByBehavior(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketStateBehavior.BehaviorId.Open, model.iHdTicketId, true);
-            var message = HtmlHelperExtensions.PrepareHtmlMessageForAPI(messageToRequester, attachmentsStoreId: attachmentsStoreId, attachmentsImagesStoreId: attachmentsImagesStoreId);
+            var message = HtmlHelperExtensions.PrepareHtmlMessageForAPI(messageToRequester, attachmentsUniqueUploadId: attachmentsStoreId, intextUniqueUploadId: attachmentsImagesStoreId);
 
             var settings = new ChangeTicketStateSettingsModel
             {

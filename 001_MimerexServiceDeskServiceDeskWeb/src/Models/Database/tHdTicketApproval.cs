@@ -25,9 +25,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
         /// <summary>
         /// The waiting item of the ticket's running approval that the person may decide (as its
-        /// approver), or 0.
+        /// approver), or null.
         /// </summary>
-        public static int GetApprovalItemToApprove(int ticketId, int personId)
+        public static int? GetApprovalItemToApprove(int ticketId, int personId)
         {
             using (ScopeInfo scope = ConnectionScope.Get())
             {
@@ -38,7 +38,7 @@ FROM tHdTicketApprovalItem AI
 WHERE T.iHdTicketId = @ticketId AND AI.liHdTicketApprovalItemPersonId = @personId
     AND AI.liHdTicketApprovalItemHdTicketApprovalItemResultId = @waiting
 ORDER BY AI.iHdTicketApprovalItemId",
-                    new { ticketId, personId, waiting = (int)tHdTicketApprovalItem.ApprovalResult.Waiting }, scope.Transaction) ?? 0;
+                    new { ticketId, personId, waiting = (int)tHdTicketApprovalItem.ApprovalResult.Waiting }, scope.Transaction);
             }
         }
     }

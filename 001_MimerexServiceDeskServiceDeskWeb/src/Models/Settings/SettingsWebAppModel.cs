@@ -2,7 +2,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Settings
 {
     using Mimerex.API.Common;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
-    using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CacheParams;
+    using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CacheParams;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
     using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;

@@ -69,7 +69,7 @@ WHERE r.bRoleEveryone = 1
         /// True when the person belongs to the system role of the behaviour; with
         /// administratorHasRole an administrator holds every global role.
         /// </summary>
-        public static bool HaveGlobalRole(int personId, RoleBehavior.BehaviorId behaviorId, bool administratorHasRole)
+        public static bool HaveGlobalRole(int personId, RoleBehavior.BehaviorId behaviorId, bool administratorHasRole = true)
         {
             return HaveAnyGlobalRole(personId, new[] { behaviorId }, administratorHasRole);
         }
@@ -77,7 +77,7 @@ WHERE r.bRoleEveryone = 1
         /// <summary>
         /// True when the person holds any of the asset management roles.
         /// </summary>
-        public static bool HaveAnyAssetManagementRole(int personId, bool administratorHasRole)
+        public static bool HaveAnyAssetManagementRole(int personId, bool administratorHasRole = true)
         {
             return HaveAnyGlobalRole(personId, AssetManagementRoles, administratorHasRole);
         }

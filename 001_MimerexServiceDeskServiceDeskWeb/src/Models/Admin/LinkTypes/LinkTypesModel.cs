@@ -1,5 +1,5 @@
 using Mimerex.API.Common.Model.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.Mvc;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using AutoMapper;

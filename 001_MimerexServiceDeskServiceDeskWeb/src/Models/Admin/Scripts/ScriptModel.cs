@@ -1,6 +1,6 @@
 using Mimerex.API.Common.Model.Database;
 using Mimerex.Apps.Model;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
+using static Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.AutoMapperConfig;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation;

@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using TransferConfirmAlertRule = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule;
 
 namespace Mimerex.API.Common.Repository
 {

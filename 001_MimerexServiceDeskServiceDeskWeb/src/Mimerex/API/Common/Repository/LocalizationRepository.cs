@@ -1,6 +1,7 @@
 using System.Linq;
 using Dapper;
 using Mimerex.API.Common.Model.Database;
+using TransferConfirmAlertRule = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 
 namespace Mimerex.API.Common.Repository

@@ -45,6 +45,11 @@ namespace Mimerex.API.Common.Model.Database
             INVENTORY_SPECIFIC_PLACE_ASSIGNED = 30,
             SETTINGS_EDIT_ASSET = 31,
             SW_MODIFY_LICENSE = 32,
+            /// <summary>
+            /// Writes the custom applications.
+            /// </summary>
+            ApplicationWrite = 33,
+            AssetManagementAdministrator = AMAdministrator,
         }
 
         /// <summary>
