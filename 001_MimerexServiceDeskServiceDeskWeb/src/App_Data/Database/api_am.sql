@@ -19,7 +19,8 @@ CREATE TABLE IF NOT EXISTS apps.script (
     islibcode smallint NOT NULL DEFAULT 0,
     iscompilable smallint NOT NULL DEFAULT 1,
     lastchanged timestamp,
-    codesign text
+    codesign text,
+    warning smallint NOT NULL DEFAULT 0
 );
 
 CREATE TABLE IF NOT EXISTS tblnode (

@@ -1,12 +1,14 @@
 using Dapper;
 using Dapper.Contrib.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using System.Linq;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 {
     /// <summary>
-    /// How the hardware and software of computers are detected (DetectMethod ids, agent port,
-    /// shared folder); a computer (tblNode.DetectProfileId) without a profile uses the default one.
+    /// A detection profile: how often computers are detected (DetectPeriod) and by which method
+    /// (DetectMethod) hardware and software are read. A null method id means "not detected".
+    /// Computers name their profile in tblNode.DetectProfileId; one profile may be the default.
     /// </summary>
     [Table("dbo.DetectProfile")]
     public class DetectProfile
@@ -17,67 +19,99 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual bool DefaultProfile { get; set; }
         public virtual int DetectPeriod { get; set; }
         public virtual int? HwMethodId { get; set; }
-        public virtual int? HwTcpIpPort { get; set; }
         public virtual string HwSharePath { get; set; }
+        public virtual int? HwTcpIpPort { get; set; }
         public virtual bool HwUpdateObjects { get; set; }
         public virtual int? SwMethodId { get; set; }
-        public virtual int? SwTcpIpPort { get; set; }
         public virtual string SwSharePath { get; set; }
+        public virtual int? SwTcpIpPort { get; set; }
         public virtual bool SwIsFull { get; set; }
         public virtual string SwIncludeFiles { get; set; }
         public virtual string SwExcludeFiles { get; set; }
         public virtual bool SwUpdateInstHist { get; set; }
 
+        /// <summary>
+        /// The profile; null when there is none.
+        /// </summary>
         public static DetectProfile Get(int id)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Get<DetectProfile>(id, scope.Transaction);
+                return scope.Connection.Query<DetectProfile>("select * from DetectProfile where id = @id", new { id }, scope.Transaction).SingleOrDefault();
             }
         }
 
         /// <summary>
-        /// Inserts a new profile (id 0; the new id is set on it) or updates the stored one.
+        /// Inserts the profile when its id is 0 (and sets the new id on it), else updates its row.
         /// </summary>
         public static void CreateOrUpdate(DetectProfile profile)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            var values = new
+            {
+                profile.id,
+                profile.ProfileName,
+                profile.DefaultProfile,
+                profile.DetectPeriod,
+                profile.HwMethodId,
+                profile.HwSharePath,
+                profile.HwTcpIpPort,
+                profile.HwUpdateObjects,
+                profile.SwMethodId,
+                profile.SwSharePath,
+                profile.SwTcpIpPort,
+                profile.SwIsFull,
+                profile.SwIncludeFiles,
+                profile.SwExcludeFiles,
+                profile.SwUpdateInstHist
+            };
+
+            using (var scope = ConnectionScope.Get())
             {
                 if (profile.id == 0)
                 {
-                    profile.id = (int)scope.Connection.Insert(profile, scope.Transaction);
+                    profile.id = scope.Connection.ExecuteScalar<int>(@"
+INSERT INTO DetectProfile (ProfileName, DefaultProfile, DetectPeriod, HwMethodId, HwSharePath, HwTcpIpPort, HwUpdateObjects,
+    SwMethodId, SwSharePath, SwTcpIpPort, SwIsFull, SwIncludeFiles, SwExcludeFiles, SwUpdateInstHist)
+VALUES (@ProfileName, @DefaultProfile, @DetectPeriod, @HwMethodId, @HwSharePath, @HwTcpIpPort, @HwUpdateObjects,
+    @SwMethodId, @SwSharePath, @SwTcpIpPort, @SwIsFull, @SwIncludeFiles, @SwExcludeFiles, @SwUpdateInstHist);
+SELECT CAST(SCOPE_IDENTITY() AS int);", values, scope.Transaction);
                 }
                 else
                 {
-                    scope.Connection.Update(profile, scope.Transaction);
+                    scope.Connection.Execute(@"
+UPDATE DetectProfile SET ProfileName = @ProfileName, DefaultProfile = @DefaultProfile, DetectPeriod = @DetectPeriod,
+    HwMethodId = @HwMethodId, HwSharePath = @HwSharePath, HwTcpIpPort = @HwTcpIpPort, HwUpdateObjects = @HwUpdateObjects,
+    SwMethodId = @SwMethodId, SwSharePath = @SwSharePath, SwTcpIpPort = @SwTcpIpPort, SwIsFull = @SwIsFull,
+    SwIncludeFiles = @SwIncludeFiles, SwExcludeFiles = @SwExcludeFiles, SwUpdateInstHist = @SwUpdateInstHist
+WHERE id = @id", values, scope.Transaction);
                 }
             }
         }
 
         public static void Delete(int id)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                scope.Connection.Execute("delete from DetectProfile where id = @id", new { id }, scope.Transaction);
+                scope.Connection.Execute("DELETE FROM DetectProfile WHERE id = @id", new { id }, scope.Transaction);
             }
         }
 
         /// <summary>
-        /// Whether a computer uses the profile.
+        /// True when some object (computer) is set to detect with this profile.
         /// </summary>
         public static bool IsProfileUsed(int id)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.ExecuteScalar<int>("select count(*) from tblNode where DetectProfileId = @id", new { id }, scope.Transaction) > 0;
+                return scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tblNode WHERE DetectProfileId = @id", new { id }, scope.Transaction) > 0;
             }
         }
 
         public static bool IsDefaultProfile(int id)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.ExecuteScalar<int>("select count(*) from DetectProfile where id = @id and DefaultProfile = 1", new { id }, scope.Transaction) > 0;
+                return scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM DetectProfile WHERE id = @id AND DefaultProfile = 1", new { id }, scope.Transaction) > 0;
             }
         }
     }

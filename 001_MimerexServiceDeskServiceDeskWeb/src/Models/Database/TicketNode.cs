@@ -1,15 +1,15 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Dapper;
 using Dapper.Contrib.Extensions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
-using System;
-using System.Collections.Generic;
-using System.Linq;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 {
     /// <summary>
-    /// An object (tblNode) linked to a ticket; a removed link keeps its row with Removed set.
+    /// A link of a ticket with an object (asset); a removed link keeps its row with Removed set.
     /// </summary>
     [Table("dbo.TicketNode")]
     public class TicketNode
@@ -26,45 +26,56 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         /// <summary>
         /// The ticket's links that are not removed.
         /// </summary>
-        public static IEnumerable<TicketNode> GetNodes(int ticketId)
+        public static List<TicketNode> GetNodes(int ticketId)
         {
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Query<TicketNode>("SELECT * FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL ORDER BY NodeId",
+                return scope.Connection.Query<TicketNode>(
+                    "SELECT * FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL ORDER BY NodeId",
                     new { ticketId }, scope.Transaction).ToList();
             }
         }
 
         /// <summary>
-        /// Ids of the ticket's objects, separated by commas.
+        /// Ids of the objects linked to the ticket (links not removed), separated by commas.
         /// </summary>
         public static string GetNodesInCommaString(int ticketId)
         {
-            return string.Join(",", GetNodes(ticketId).Select(n => n.NodeId));
+            using (var scope = ConnectionScope.Get())
+            {
+                return string.Join(",", scope.Connection.Query<int>(
+                    "SELECT NodeId FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL ORDER BY NodeId",
+                    new { ticketId }, scope.Transaction));
+            }
         }
 
         /// <summary>
-        /// Makes the ticket's objects those of the comma-separated list: links the new ones and
-        /// removes the links of the objects the list no longer holds.
+        /// Makes the ticket's objects those of the comma-separated id list: links of objects not in
+        /// the list are removed (by the current person), objects of the list not linked yet are
+        /// linked. An empty list removes every link.
         /// </summary>
-        public static void CreateAndRemoveNonExistingNodes(int ticketId, string objects)
+        public static void CreateAndRemoveNonExistingNodes(int ticketId, string nodeIds)
         {
-            var wanted = (objects ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(x => int.Parse(x.Trim())).Distinct().ToList();
-            var current = GetNodes(ticketId).Select(n => n.NodeId).ToList();
+            var wanted = (nodeIds ?? string.Empty)
+                .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(id => int.TryParse(id.Trim(), out int nodeId) ? nodeId : 0)
+                .Where(nodeId => nodeId > 0)
+                .Distinct()
+                .ToList();
             int personId = PersonPrincipal.CurrentPersonId;
 
-            using (ScopeInfo scope = ConnectionScope.Get())
+            using (var scope = ConnectionScope.Get())
             {
-                foreach (int nodeId in wanted.Except(current))
-                {
-                    API.SD.Relation.CreateWithObject(ticketId, nodeId, personId, true);
-                }
-                var gone = current.Except(wanted).ToList();
-                if (gone.Count > 0)
-                {
-                    API.SD.Relation.RemoveWithObjectsByIds(ticketId, gone, personId, true);
-                }
+                List<int> linked = scope.Connection.Query<int>(
+                    "SELECT NodeId FROM TicketNode WHERE TicketId = @ticketId AND Removed IS NULL",
+                    new { ticketId }, scope.Transaction).ToList();
+
+                var toRemove = linked.Except(wanted).ToList();
+                if (toRemove.Any())
+                    API.SD.Relation.RemoveWithObjectsByIds(ticketId, toRemove, personId, ignoreMissing: true);
+
+                foreach (int nodeId in wanted.Except(linked))
+                    API.SD.Relation.CreateWithObject(ticketId, nodeId, personId, ignoreExisting: true);
             }
         }
     }
