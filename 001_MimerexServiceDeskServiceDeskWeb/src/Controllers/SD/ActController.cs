@@ -261,7 +261,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 throw new CustomHttpException(HttpStatusCode.BadRequest, Resources.Localization.TicketWasPermanentlyDeleted);
             }
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.NewAct, new ActNewHelper(model.liActKindId.Value, model.liActHdTicketId.Value, model.SelectedStateId, false), null);
+            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.NewAct, new ActNewHelper(model.liActKindId.Value, model.liActHdTicketId, model.SelectedStateId, false), null);
             ViewBag.HelpUrl = model.Type == tActKind.ActKind.Email ? Help.GetUrl("list-of-windows/mimerex-webapp/requests/request/message") : Help.GetUrl("list-of-windows/mimerex-webapp/requests/request/note");
             model.IsAjaxRequest = IsAjaxRequest;
             if (model.Cost != null && model.Cost.Visible)
@@ -515,7 +515,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     MessageId = model.sActMessageId,
                 };
 
-                Act.Create(model.liActHdTicketId.Value, model.sAct, actHtml, model.liActFromPersonId.Value, model.liActToPersonId, (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind)model.liActKindId.Value, actSettings);
+                Act.Create(model.liActHdTicketId, model.sAct, actHtml, model.liActFromPersonId.Value, model.liActToPersonId, (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind)model.liActKindId.Value, actSettings);
                 return Json(new { ticketId = model.liActHdTicketId, actId = model.iActId });
             }
             catch (Mimerex.API.Common.Exceptions.MissingPermissionException ex)
