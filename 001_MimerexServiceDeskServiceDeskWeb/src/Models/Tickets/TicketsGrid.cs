@@ -32,6 +32,34 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets
             eTicketMarkBehaviorAll = 2
         }
 
+        /// <summary>
+        /// Priorities by their order (tColumnValue.nOrder of the ticket's Priority).
+        /// </summary>
+        public enum Priority
+        {
+            LOW = 1,
+            NORMAL = 2,
+            HIGH = 3,
+            VERY_HIGH = 4,
+            CRITICAL = 5
+        }
+
+        /// <summary>
+        /// How the act detail shows a row of the ticket's log; the numbers are those of
+        /// ActDetailModel.ActType.
+        /// </summary>
+        public enum ActViewMode
+        {
+            HdTicketConsoleDocumentActCtrl = (int)ActDetailModel.ActType.Act,
+            HdTicketConsoleApprovingAct = (int)ActDetailModel.ActType.ApprovalItem,
+            HdTicketConsoleChangeAct = (int)ActDetailModel.ActType.TicketChange,
+            HdTicketConsoleRelationAct = (int)ActDetailModel.ActType.RelationCreated,
+            HdTicketConsoleRelationRemovedAct = (int)ActDetailModel.ActType.RelationRemoved,
+            HdTicketConsoleSlaAlertAct = (int)ActDetailModel.ActType.SlaAlert,
+            HdTicketConsoleTicketNodeAct = (int)ActDetailModel.ActType.TicketNodeCreated,
+            HdTicketConsoleTicketNodeRemovedAct = (int)ActDetailModel.ActType.TicketNodeRemoved
+        }
+
         new public const string DEFAULT_PROFILE_NAME = "Console\\HdTicketListCtrl_AllRequest";
 
         public enum ViewMode
