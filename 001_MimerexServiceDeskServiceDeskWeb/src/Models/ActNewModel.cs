@@ -353,6 +353,56 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             }
         }
 
+        /// <summary>
+        /// For a reaction to an act: a reply (to all) quotes it and goes to its sender (and its
+        /// other recipients), a forward quotes it with its attachments and no recipient. With
+        /// isReplyToRequester the message goes to the ticket's requester; a given address wins.
+        /// </summary>
+        public ActNewModel(tAct act, SendingModes mode, UrlHelper url, string to, bool isReplyToRequester = false) : this(act.liActHdTicketId, mode, false)
+        {
+            Url = url;
+            ReactAct = act;
+            ActId = act.iActId;
+            OpenedFromActId = act.iActId;
+            if (Ticket == null)
+                return;
+
+            switch (mode)
+            {
+                case SendingModes.ReplyMessage:
+                case SendingModes.ReplyToAll:
+                    PrepareReply();
+                    if (mode == SendingModes.ReplyToAll)
+                    {
+                        // The act's other recipients go to the copy, without the sections' own
+                        // addresses and without the sender, who is already in "to".
+                        var others = Message.ParseMulti(string.Join(";", act.sActTo, act.sActCc), true).Item1
+                            .Where(a => !string.Equals(a.Address, act.sActFromEmail, StringComparison.OrdinalIgnoreCase))
+                            .Select(a => new EmailModel(a.Address, a.DisplayName)).ToList();
+                        RecipientsCc = string.Join("; ", Message.RemoveSectionEmails(others).Item1);
+                    }
+                    break;
+                case SendingModes.ForwardMessage:
+                    Subject = Message.GetSubject(Message.RemoveLeadingRefw(act.sAct), Ticket.sHdTicketMessageTag, "FW: ");
+                    RecipientsTo = string.Empty;
+                    Text += tAct.ExtractBodyAndHead(tAct.RenderOriginalMessage(act, (int)tAct.RenderOrigMsgStyle.Full, _defaultHtmlEscapeFunc), out string origMsgHead);
+                    OriginalMsgHead = tAct.PrepareHtmlHead(origMsgHead);
+                    DocumentsStore.DocumentsStore.GetStore().CopyFromAct(Attachments.UniqueUploadId, act.iActId);
+                    RemoveProhibitedAttachments();
+                    Text = AttachmentHelper.InsertIntextImageTemporaryToHtml(Text, UniqueUploadId);
+                    break;
+            }
+
+            if (isReplyToRequester && !string.IsNullOrEmpty(Ticket.sHdTicketUserEmail))
+            {
+                RecipientsTo = string.IsNullOrEmpty(Ticket.sHdTicketUser) ? Ticket.sHdTicketUserEmail : string.Format("{0} <{1}>;", Ticket.sHdTicketUser, Ticket.sHdTicketUserEmail);
+            }
+            if (!string.IsNullOrEmpty(to))
+            {
+                RecipientsTo = to;
+            }
+        }
+
         #region execute act
 
         /// <summary>
