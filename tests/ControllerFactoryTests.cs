@@ -17,7 +17,20 @@ namespace Mimerex.Tests
         // Controller names from RouteConfig and from literal controller names in Url.Action, RedirectToAction,
         // Command and Site links (and the "Error" route value of ErrorHelper), for the controllers that are in
         // the build. Extend as more controllers compile.
-        static readonly string[] Names = { "Error" };
+        static readonly string[] Names =
+        {
+            "Error", "AMDocument", "AMDocuments", "Account", "Act", "Administration", "Application", "Applications",
+            "ApprovalScheme", "AssetCheck", "Attendance", "CustomCommands", "CustomItem", "CustomItems",
+            "DataQueries", "DataQuery", "DbMaintenance", "DetectProfile", "DetectProfiles", "Diary", "Document",
+            "Feedback", "Home", "ImportCSV", "Knowledge", "KnowledgeBase", "LinkDiagram", "Main", "MyAsset",
+            "MyDocuments", "NewTicket", "Node", "Object", "Objects", "OpeningHour", "Organization", "Organizations",
+            "OutlookAddin", "PeriodicAlert", "PeriodicAlerts", "Person", "PopupEmpty", "PrintReportTemplate",
+            "PrintReportTemplates", "Process", "Product", "PropertyDefinition", "ReceivedMessageRule",
+            "RequesterSearch", "Rights", "SWProfile", "SWProfiles", "Scripts", "Section", "Sections", "Server",
+            "SettingsAM", "SettingsSD", "Sla", "SlaAlertRules", "Slas", "Software", "SoftwareLicense",
+            "SoftwareLicenses", "TeamManagement", "Ticket", "TicketTemplate", "TicketTemplates", "Tickets", "User",
+            "Users"
+        };
 
         class NoHttpContext : HttpContextBase { }
 

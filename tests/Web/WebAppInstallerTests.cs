@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,9 +33,20 @@ namespace Mimerex.Tests.Web
                 && t.Namespace != null && t.Namespace.StartsWith("Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers")).ToList();
             Assert.NotEmpty(controllers);
 
+            // Some controllers read the database in their constructors. The SQL client reads its
+            // configuration once, on its first connection: that must happen before the fake
+            // HttpContext below, with which Mono's configuration system fails outside a web host.
+            using (var connection = new Microsoft.Data.SqlClient.SqlConnection(TestDb.ConnectionString))
+                connection.Open();
+
             var previous = LibraryLifecycle.CurrentContainer;
             LibraryLifecycle.CurrentContainer = new WindsorContainer();
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
+            // With a request at hand Mono reads the configuration through System.Web's system, which
+            // fails outside a web host: the constructors' reads go to the test's own configuration.
+            var changeConfigurationSystem = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic);
+            var previousConfiguration = changeConfigurationSystem.Invoke(null, new[] {
+                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true) });
             try
             {
                 LibraryLifecycle.CurrentContainer.Install(FromAssembly.Instance(web));
@@ -51,6 +63,7 @@ namespace Mimerex.Tests.Web
             }
             finally
             {
+                changeConfigurationSystem.Invoke(null, new[] { previousConfiguration });
                 PerWebRequestLifestyleModule.End(HttpContext.Current);
                 HttpContext.Current = null;
                 LibraryLifecycle.DisposeLibrary();

@@ -30,9 +30,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.App_Start
                 .WithServiceAllInterfaces()
                 .LifestylePerWebRequest());
 
-            // The AM API's repository that controllers and services take in their constructors.
+            // The AM and SD APIs' repositories that controllers and services take in their constructors.
             container.Register(Component.For<Mimerex.API.AM.Repository.IObjectPropertyRepository>()
                 .ImplementedBy<Mimerex.API.AM.Repository.ObjectPropertyRepository>()
+                .LifestylePerWebRequest());
+            container.Register(Component.For<Mimerex.API.SD.Repository.ISearchLogRepository>()
+                .ImplementedBy<Mimerex.API.SD.Repository.SearchLogRepository>()
                 .LifestylePerWebRequest());
         }
     }
