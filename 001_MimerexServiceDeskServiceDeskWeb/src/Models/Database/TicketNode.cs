@@ -24,9 +24,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual int? RemovedByPersonId { get; set; }
 
         /// <summary>
-        /// The ticket's links with objects that are not removed.
+        /// The ticket's links that are not removed.
         /// </summary>
-        public static IEnumerable<TicketNode> GetNodes(int ticketId)
+        public static List<TicketNode> GetNodes(int ticketId)
         {
             using (var scope = ConnectionScope.Get())
             {

@@ -1,217 +1,176 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Dapper;
-using Mimerex.API.Common;
-using Mimerex.API.Common.Model;
-using Mimerex.API.Common.Repository;
 using Mimerex.API.SD.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
-using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
-using Rebex.Mail;
-using Rebex.Mime.Headers;
-using ActKind = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tActKind.ActKind;
+using HtmlTextModel = Mimerex.API.Common.Model.HtmlTextModel;
+using MailAddress = System.Net.Mail.MailAddress;
 
 namespace Mimerex.API.SD
 {
     /// <summary>
-    /// E-mail messages of tickets: address lists, subjects, and sending a message from a ticket
-    /// (recorded as an act of the ticket's log).
+    /// E-mail messages of a ticket: the subject carries the ticket's message tag, the message is
+    /// written into the ticket's log as an e-mail act and sent to its recipients.
     /// </summary>
     public static class Message
     {
-        private static readonly Regex LeadingReplyOrForward = new Regex(@"^\s*((re|fw|fwd|aw|wg)\s*(\[\d+\])?\s*:\s*)+", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        private static readonly Regex StoredImage = new Regex(@"\[\$cid:(?<id>\d+)\$\]", RegexOptions.Compiled);
+        private static readonly Regex LeadingRefw = new Regex(@"^\s*((re|fw|fwd)\s*(\[\d+\])?\s*:\s*)+", RegexOptions.IgnoreCase);
 
         /// <summary>
-        /// Reads a list of addresses separated by ';' or ',', each "Name &lt;user@host&gt;" or a
-        /// bare address. Item1 holds the addresses read, Item2 the parts that are no address. With
-        /// skipInvalid false the first such part raises a ValidationException.
+        /// The subject without its leading "RE:", "FW:" and "FWD:" prefixes.
         /// </summary>
-        public static Tuple<List<MailAddress>, List<string>> ParseMulti(string recipients, bool skipInvalid)
+        public static string RemoveLeadingRefw(string subject)
         {
-            var addresses = new List<MailAddress>();
-            var invalid = new List<string>();
-            foreach (string part in (recipients ?? string.Empty).Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                string text = part.Trim();
-                if (text.Length == 0)
-                    continue;
-                try
-                {
-                    var parsed = new System.Net.Mail.MailAddress(text);
-                    addresses.Add(new MailAddress(parsed.Address, parsed.DisplayName));
-                }
-                catch (FormatException)
-                {
-                    if (!skipInvalid)
-                        throw new ValidationException("Recipients", Localization.EnterValidEmailOrListWithNames);
-                    invalid.Add(text);
-                }
-            }
-            return Tuple.Create(addresses, invalid);
+            return LeadingRefw.Replace(subject ?? string.Empty, string.Empty);
         }
 
         /// <summary>
-        /// The addresses of the list (as ParseMulti reads them) and whether every part of it is an
-        /// address; an empty list is valid.
+        /// The prefix and the subject, with the ticket's message tag added when the subject does
+        /// not hold it yet.
         /// </summary>
-        public static Tuple<List<MailAddress>, bool> ParseMultiAndValidate(string recipients)
+        public static string GetSubject(string subject, string messageTag, string prefix)
         {
-            var parsed = ParseMulti(recipients, true);
+            string result = (prefix ?? string.Empty) + (subject ?? string.Empty);
+            if (!string.IsNullOrEmpty(messageTag) && result.IndexOf(messageTag, StringComparison.OrdinalIgnoreCase) < 0)
+            {
+                result = result + " " + messageTag;
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The addresses of a list separated by ';' or ','; Item2 holds the parts that are no
+        /// e-mail address (with ignoreInvalid they are only left out of Item1).
+        /// </summary>
+        public static Tuple<List<MailAddress>, List<string>> ParseMulti(string addresses, bool ignoreInvalid)
+        {
+            var valid = new List<MailAddress>();
+            var invalid = new List<string>();
+            foreach (string part in (addresses ?? string.Empty).Split(new[] { ';', ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string text = part.Trim();
+                if (text.Length == 0)
+                {
+                    continue;
+                }
+                try
+                {
+                    valid.Add(new MailAddress(text));
+                }
+                catch (FormatException)
+                {
+                    if (!ignoreInvalid)
+                    {
+                        invalid.Add(text);
+                    }
+                }
+            }
+            return Tuple.Create(valid, invalid);
+        }
+
+        /// <summary>
+        /// The addresses of the list, and whether every part of it is an e-mail address.
+        /// </summary>
+        public static Tuple<List<MailAddress>, bool> ParseMultiAndValidate(string addresses)
+        {
+            var parsed = ParseMulti(addresses, false);
             return Tuple.Create(parsed.Item1, parsed.Item2.Count == 0);
         }
 
         /// <summary>
-        /// The subject without the reply and forward marks it starts with ("RE: FW: Printer"
-        /// gives "Printer").
+        /// Splits the recipients into those that are no section's address (Item1) and the
+        /// sections' own addresses (Item2), so that a section does not write to itself.
         /// </summary>
-        public static string RemoveLeadingRefw(string subject)
+        public static Tuple<List<EmailModel>, List<EmailModel>> RemoveSectionEmails(List<EmailModel> recipients)
         {
-            return LeadingReplyOrForward.Replace(subject ?? string.Empty, string.Empty);
-        }
-
-        /// <summary>
-        /// The prefix, the subject and the ticket's message tag (at the front or, by default, in
-        /// brackets at the end, as property LeadingRequestTag says); a subject that carries the tag
-        /// already gets no second one.
-        /// </summary>
-        public static string GetSubject(string subject, string messageTag, string prefix)
-        {
-            subject = (prefix ?? string.Empty) + (subject ?? string.Empty);
-            if (string.IsNullOrEmpty(messageTag) || subject.IndexOf(messageTag, StringComparison.OrdinalIgnoreCase) >= 0)
-                return subject;
-            return DbProperty.LeadingRequestTag ? messageTag + " " + subject : subject + " (" + messageTag + ")";
-        }
-
-        /// <summary>
-        /// Splits the addresses into those that are no service's own address (Item1) and those
-        /// that are (Item2), so that a service never writes to itself.
-        /// </summary>
-        public static Tuple<List<EmailModel>, List<EmailModel>> RemoveSectionEmails(IEnumerable<EmailModel> emails)
-        {
-            HashSet<string> sectionEmails;
+            List<string> sectionEmails;
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                sectionEmails = new HashSet<string>(scope.Connection.Query<string>(
-                    "SELECT sHdSectionEmail FROM tHdSection WHERE sHdSectionEmail IS NOT NULL AND dHdSectionRemoved IS NULL",
-                    null, scope.Transaction).Select(e => e.Trim()), StringComparer.OrdinalIgnoreCase);
+                sectionEmails = scope.Connection.Query<string>(
+                    "SELECT sHdSectionEmail FROM tHdSection WHERE sHdSectionEmail IS NOT NULL AND sHdSectionEmail <> ''",
+                    null, scope.Transaction).ToList();
             }
-            var list = (emails ?? Enumerable.Empty<EmailModel>()).ToList();
-            var kept = list.Where(e => string.IsNullOrEmpty(e.Email) || !sectionEmails.Contains(e.Email.Trim())).ToList();
-            return Tuple.Create(kept, list.Except(kept).ToList());
+            var kept = new List<EmailModel>();
+            var removed = new List<EmailModel>();
+            foreach (var recipient in recipients ?? new List<EmailModel>())
+            {
+                if (sectionEmails.Any(e => string.Equals(e.Trim(), recipient.Email?.Trim(), StringComparison.OrdinalIgnoreCase)))
+                {
+                    removed.Add(recipient);
+                }
+                else
+                {
+                    kept.Add(recipient);
+                }
+            }
+            return Tuple.Create(kept, removed);
         }
 
         /// <summary>
-        /// Sends the message of the ticket to settings.RecipientsTo and RecipientsCc from the
-        /// ticket's service address and records it as an e-mail act of the person; the files of
-        /// the message are stored with the act. Returns the act.
+        /// Writes the message into the ticket's log as an e-mail act of the person (with its
+        /// cost, mark and recipients) and sends it to the recipients from the ticket's section
+        /// address; returns the act.
         /// </summary>
         public static tAct Send(int ticketId, string subject, int personId, HtmlTextModel message, SendMessageSettingsModel settings)
         {
             settings = settings ?? new SendMessageSettingsModel();
-            message = message ?? new HtmlTextModel(string.Empty);
-            tHdTicket ticket = tHdTicket.Get(ticketId);
-            if (ticket == null)
-                throw new TicketNotFoundException(ticketId);
-
-            subject = GetSubject(subject, ticket.sHdTicketMessageTag, string.Empty);
-            var to = ParseMulti(settings.RecipientsTo, false).Item1;
-            var cc = ParseMulti(settings.RecipientsCc, false).Item1;
-            string messageId = Guid.NewGuid().ToString("N") + "@" + Environment.MachineName;
+            var to = ParseMulti(settings.RecipientsTo, true).Item1;
+            var cc = ParseMulti(settings.RecipientsCc, true).Item1;
+            if (to.Count == 0 && cc.Count == 0)
+            {
+                throw new ServiceDesk.ServiceDeskWebApp.Models.Exceptions.ValidationException("RecipientsTo", ServiceDesk.ServiceDeskWebApp.Resources.Localization.InvalidValue);
+            }
 
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                // The files are stored first, so that the act's text can name its images by
-                // their document ids.
-                var documents = new DocumentRepository();
-                string actHtml = message.Html ?? string.Empty;
-                foreach (var attachment in message.Attachments)
-                {
-                    attachment.DocumentId = documents.Insert(attachment, personId);
-                    if (attachment.EmbeddedImage)
-                        actHtml = actHtml.Replace("cid:" + attachment.UniqueName, "[$cid:" + attachment.DocumentId + "$]");
-                }
-
-                int actId = Act.Create(ticketId, subject, new HtmlTextModel(actHtml), personId,
-                    settings.FirstRecipientToId > 0 ? settings.FirstRecipientToId : (int?)null, ActKind.Email,
+                int actId = Act.Create(ticketId, subject, message, personId,
+                    settings.FirstRecipientToId > 0 ? settings.FirstRecipientToId : (int?)null,
+                    tActKind.ActKind.Email,
                     new ActCreateSettings
                     {
                         Cost = settings.Cost,
-                        ActTo = string.Join("; ", to),
-                        ActCc = string.Join("; ", cc),
-                        MessageId = messageId,
+                        ActTo = settings.RecipientsTo,
+                        ActCc = settings.RecipientsCc,
                         WaitingForUser = settings.WaitForReply,
                         ShowToRequester = settings.UserRead,
                         ActMark = settings.ActMark
                     });
-                var documentIds = message.Attachments.Where(a => a.DocumentId != null).Select(a => a.DocumentId.Value).ToList();
-                if (documentIds.Any())
-                    scope.Connection.Execute("UPDATE tDocument SET liDocumentActId = @actId WHERE iDocumentId IN @documentIds",
-                        new { actId, documentIds }, scope.Transaction);
 
-                if (to.Any() || cc.Any())
-                    Email.Queue(CreateMail(ticket, subject, message, to, cc, messageId));
+                string sectionEmail = scope.Connection.QueryFirstOrDefault<string>(@"
+SELECT S.sHdSectionEmail FROM tHdTicket T JOIN tHdSection S ON S.iHdSectionId = T.liHdTicketHdSectionId
+WHERE T.iHdTicketId = @ticketId", new { ticketId }, scope.Transaction);
+
+                var mail = new Rebex.Mail.MailMessage
+                {
+                    Subject = subject,
+                    BodyHtml = message?.Html ?? string.Empty
+                };
+                if (!string.IsNullOrWhiteSpace(sectionEmail))
+                {
+                    mail.From.Add(sectionEmail);
+                }
+                foreach (var address in to)
+                {
+                    mail.To.Add(new Rebex.Mime.Headers.MailAddress(address.Address, address.DisplayName));
+                }
+                foreach (var address in cc)
+                {
+                    mail.CC.Add(new Rebex.Mime.Headers.MailAddress(address.Address, address.DisplayName));
+                }
+                foreach (var attachment in message?.Attachments ?? new List<Common.Model.AttachmentModel>())
+                {
+                    var file = new Rebex.Mail.Attachment();
+                    file.SetContent(attachment.GetStream(), attachment.Name, attachment.ContentType ?? "application/octet-stream");
+                    mail.Attachments.Add(file);
+                }
+                Common.Email.Queue(mail);
 
                 return tAct.Get(actId);
             }
-        }
-
-        /// <summary>
-        /// The mail of the message: images it shows go along as inline parts, the other files
-        /// (not links) as attachments.
-        /// </summary>
-        private static MailMessage CreateMail(tHdTicket ticket, string subject, HtmlTextModel message, IEnumerable<MailAddress> to, IEnumerable<MailAddress> cc, string messageId)
-        {
-            var mail = new MailMessage { Subject = subject, MessageId = new MessageId(messageId) };
-            string sectionEmail = ticket.Section?.sHdSectionEmail;
-            if (!string.IsNullOrWhiteSpace(sectionEmail))
-                mail.From.Add(sectionEmail);
-            foreach (var address in to)
-                mail.To.Add(address);
-            foreach (var address in cc)
-                mail.CC.Add(address);
-
-            foreach (var attachment in message.Attachments.Where(a => string.IsNullOrEmpty(a.Url)))
-            {
-                using (Stream content = attachment.GetStream())
-                {
-                    if (attachment.EmbeddedImage)
-                    {
-                        var resource = new LinkedResource { ContentId = new ContentId(attachment.UniqueName.ToString()) };
-                        resource.SetContent(content, attachment.Name, attachment.ContentType);
-                        mail.Resources.Add(resource);
-                    }
-                    else
-                    {
-                        var file = new Attachment();
-                        file.SetContent(content, attachment.Name, attachment.ContentType);
-                        mail.Attachments.Add(file);
-                    }
-                }
-            }
-
-            // Images stored already (quoted from earlier messages) are sent along as well.
-            mail.BodyHtml = StoredImage.Replace(message.Html ?? string.Empty, match =>
-            {
-                tDocument document = tDocument.Get(int.Parse(match.Groups["id"].Value));
-                if (document?.oDocument == null)
-                    return match.Value;
-                string contentId = "document" + document.iDocumentId;
-                if (!mail.Resources.Any(r => r.ContentId?.Id == contentId))
-                {
-                    var resource = new LinkedResource { ContentId = new ContentId(contentId) };
-                    resource.SetContent(new MemoryStream(document.oDocument), document.sDocument, document.sDocumentContentType);
-                    mail.Resources.Add(resource);
-                }
-                return "cid:" + contentId;
-            });
-            return mail;
         }
     }
 }

@@ -1,4 +1,5 @@
 using Mimerex.API.Common.Model.Database;
+using TransferConfirmAlertRule = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule;
 
 namespace Mimerex.API.Common.Repository
 {
@@ -11,6 +12,6 @@ namespace Mimerex.API.Common.Repository
         /// The e-mail template of the transfer confirmation rule in the language; null when the
         /// rule has no template.
         /// </summary>
-        vEmailTemplateLoc GetEmailTemplateByTransferRule(TransferConfirmAlertRule.RuleType ruleType, int localeId);
+        vEmailTemplateLoc GetEmailTemplateByTransferRule(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TransferConfirmAlertRule.RuleType ruleType, int localeId);
     }
 }
