@@ -583,7 +583,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets
                     return new Dictionary<string, object>
                     {
                         { "text", (string)rowData["sAct"] },
-                        { "url", url.DefaultAction("Index", "Act", new { id = value, viewMode = type }) }
+                        { "url", url.DefaultAction("Index", "Act", new { id = value, type = type }) }
                     };
                 }
                 else
