@@ -502,8 +502,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             {
                 var cookie = context.Response.Cookies[name];
                 cookie.Secure = true;
-                cookie.SameSite = SameSiteMode.None;
+                SetSameSiteNone(cookie);
             }
+        }
+
+        /// <summary>
+        /// A method of its own, so that SetSecureCookie also runs where System.Web has no
+        /// SameSiteMode (Mono 6.8, whose JIT refuses a method naming it): there the type is needed
+        /// only over HTTPS.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void SetSameSiteNone(HttpCookie cookie)
+        {
+            cookie.SameSite = SameSiteMode.None;
         }
 
         protected void Application_Error(object sender, EventArgs e)

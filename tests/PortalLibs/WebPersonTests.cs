@@ -7,14 +7,17 @@ namespace Mimerex.Tests.PortalLibs
     public class WebPersonTests
     {
         [Fact]
-        public void AuthorizeAppAcceptsTheAdministratorsPasswordOnly()
+        public void TheAdministratorSignsInWithHisPasswordOnly()
         {
             using (var connection = new SqlConnection(TestDb.ConnectionString))
             {
                 connection.Open();
-                Assert.True(WebPerson.AuthorizeApp(connection, null, "admin", "admin") > 0);
-                Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeApp(connection, null, "admin", "wrong"));
-                Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeApp(connection, null, "nobody", "admin"));
+                int id = WebPerson.AuthorizeUser(connection, null, "ADMIN", out bool adUser);
+                Assert.True(id > 0);
+                Assert.False(adUser);
+                Assert.True(WebPerson.CheckPassword(id, "admin", connection, null));
+                Assert.False(WebPerson.CheckPassword(id, "wrong", connection, null));
+                Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeUser(connection, null, "nobody", out adUser));
             }
         }
     }

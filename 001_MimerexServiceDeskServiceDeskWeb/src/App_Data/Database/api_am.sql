@@ -80,7 +80,8 @@ CREATE TABLE IF NOT EXISTS tblproperty (
     txtvalue text,
     intnameorder integer,
     bolinheritable smallint NOT NULL DEFAULT 0,
-    nodeidvalue integer
+    nodeidvalue integer,
+    parentnodeid integer
 );
 
 CREATE TABLE IF NOT EXISTS tblusernoderight (
@@ -381,3 +382,15 @@ CREATE TABLE IF NOT EXISTS libraryicon (
 );
 
 CREATE OR REPLACE VIEW vclass AS SELECT intclassid, txtclass, bcomputer FROM tblclass;
+
+-- Internal.spNodePersonFromLogin (Infrastructure.Person): the object of a person in the tree, by the
+-- login held in its top-level property of kind code 5 (the user name), case-insensitively.
+CREATE SCHEMA IF NOT EXISTS internal;
+CREATE FUNCTION internal.spnodepersonfromlogin(login citext)
+RETURNS TABLE (nodeid integer, nodeuser text) LANGUAGE sql STABLE AS $$
+    SELECT p.lintnodeid, p.txtvalue
+    FROM tblproperty p JOIN tblkind k ON k.intkindid = p.lintkindid AND k.intkindcode = 5
+    WHERE p.parentnodeid IS NULL AND lower(p.txtvalue) = lower(login)
+    ORDER BY p.lintnodeid
+    LIMIT 1
+$$;

@@ -97,3 +97,12 @@ CREATE TABLE tEmailSignature (
     EmailSignatureHtml citext,
     liEmailSignaturePersonId integer
 );
+
+-- dbo.ftPersonFromLogin (WebPerson.AuthorizeUser): the persons, not removed, whose login is the
+-- given one (case-insensitively, as citext compares).
+CREATE FUNCTION ftPersonFromLogin(UserWithLogin citext)
+RETURNS TABLE (id integer, AdGuid citext, AccountDisabled smallint, Guest smallint) LANGUAGE sql STABLE AS $$
+    SELECT iPersonId, sPersonAdGuid, bPersonAccountDisabled, bPersonGuest
+    FROM tPerson WHERE sPersonLogin = UserWithLogin AND dPersonRemoved IS NULL
+$$;
+
