@@ -1,18 +1,22 @@
-using Mimerex.ActivationKey;
-using Mimerex.General;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Xunit;
 
 namespace Mimerex.Tests.Core
 {
     public class ActivationKeyTests
     {
-        [Fact]
-        public void ModuleCheckRefuses()
+        public ActivationKeyTests()
         {
-            var key = new Mimerex.ActivationKey.ActivationKey();
+            TestDb.UseContext();
+        }
 
-            Assert.Throws<ActivationKeyException>(() => key.LoadKey("any key text"));
-            Assert.False(key.CheckModuleValidity(ModuleCodes.SD));
+        [Fact]
+        public void ModuleChecksRefuse()
+        {
+            ActivationHelper.RefreshCachedKey();
+
+            Assert.False(ActivationHelper.IsSdActivated);
+            Assert.False(ActivationHelper.IsAmActivated);
         }
     }
 }

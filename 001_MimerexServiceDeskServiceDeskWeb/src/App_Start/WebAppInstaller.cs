@@ -34,6 +34,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.App_Start
             container.Register(Component.For<Mimerex.API.AM.Repository.IObjectPropertyRepository>()
                 .ImplementedBy<Mimerex.API.AM.Repository.ObjectPropertyRepository>()
                 .LifestylePerWebRequest());
+
+            // The SD API's repository that the search log service takes.
+            container.Register(Component.For<Mimerex.API.SD.Repository.ISearchLogRepository>()
+                .ImplementedBy<Mimerex.API.SD.Repository.SearchLogRepository>()
+                .LifestylePerWebRequest());
         }
     }
 }

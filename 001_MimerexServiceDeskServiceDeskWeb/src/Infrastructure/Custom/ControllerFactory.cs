@@ -53,7 +53,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
     {
       Type type = null;
       
-      Type controllerBase = typeof(Controller);
+      Type controllerBase = typeof(System.Web.Mvc.Controller);
 
       if (
         requestContext.RouteData.DataTokens["custom"] != null
