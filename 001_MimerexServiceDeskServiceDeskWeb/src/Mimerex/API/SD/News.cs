@@ -1,103 +1,117 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
 using Dapper;
+using Mimerex.API.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Rebex.Mail;
+using Rebex.Mime.Headers;
+using NewsItem = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.News;
 
 namespace Mimerex.API.SD
 {
     /// <summary>
-    /// News items sent out by e-mail (each recipient as a blind copy, so none sees the others).
+    /// Sending news items by e-mail. Recipients get the mail as blind copies, at most
+    /// MaxRecipientsPerMail in one mail.
     /// </summary>
     public static class News
     {
-        /// <summary>
-        /// Persons (enabled, visible, not removed, of behaviour 1, with an e-mail address) with
-        /// access to a service of the news; a news row without a service means every service.
-        /// </summary>
-        private const string SectionRequestersSql = @"
-SELECT DISTINCT p.sPersonEmail
-FROM vSlaAccess vsa
-    INNER JOIN tPerson p ON p.iPersonId = vsa.liSlaAccessPersonId
-WHERE (EXISTS (SELECT 1 FROM NewsHdSection WHERE NewsId = @newsId AND HdSectionId IS NULL)
-        OR vsa.liSlaAccessHdSectionId IN (SELECT HdSectionId FROM NewsHdSection WHERE NewsId = @newsId))
-    AND p.dPersonRemoved IS NULL AND p.bPersonAccountDisabled = 0 AND p.bHidden = 0
-    AND p.PersonBehaviorId = 1 AND p.sPersonEmail IS NOT NULL";
+        private const int MaxRecipientsPerMail = 400;
+        private static readonly Regex StoredImage = new Regex(@"\[\$cid:(?<id>\d+)\$\]", RegexOptions.Compiled);
+
+        // Persons who may get mail: not removed, enabled, visible, ordinary persons with an address.
+        private const string MailablePerson = @"p.dPersonRemoved is null and p.bPersonAccountDisabled = 0 and p.bHidden = 0
+    and p.PersonBehaviorId = 1 and p.sPersonEmail is not null";
 
         /// <summary>
-        /// The same persons among the managers, operators and solvers of the news' services that
-        /// are not removed.
-        /// </summary>
-        private const string SectionTeamSql = @"
-SELECT DISTINCT p.sPersonEmail
-FROM (
-    SELECT PersonId, HdSectionId FROM HdSectionManager
-    UNION ALL
-    SELECT PersonId, HdSectionId FROM vHdSectionOperator
-    UNION ALL
-    SELECT PersonId, HdSectionId FROM HdSectionSolver
-) st
-    INNER JOIN tHdSection s ON s.iHdSectionId = st.HdSectionId
-    INNER JOIN tPerson p ON p.iPersonId = st.PersonId
-WHERE s.dHdSectionRemoved IS NULL
-    AND (EXISTS (SELECT 1 FROM NewsHdSection WHERE NewsId = @newsId AND HdSectionId IS NULL)
-        OR st.HdSectionId IN (SELECT HdSectionId FROM NewsHdSection WHERE NewsId = @newsId))
-    AND p.dPersonRemoved IS NULL AND p.bPersonAccountDisabled = 0 AND p.bHidden = 0
-    AND p.PersonBehaviorId = 1 AND p.sPersonEmail IS NOT NULL";
-
-        /// <summary>
-        /// Sends the news to the requesters and/or the team members of its services and to the
-        /// addresses of the list (separated by ';' or ',').
+        /// Sends the news item to the requesters of its services (those with access to their
+        /// SLAs; with sectionRequesters), to the team of its services (managers, operators and
+        /// solvers; with sectionTeam) and to the addresses of recipients (';' or ','
+        /// separated). A news item for all services (a NewsHdSection row without a service) goes
+        /// to those of every service.
         /// </summary>
         public static void Send(int newsId, bool sectionRequesters, bool sectionTeam, string recipients)
         {
-            var emails = new List<string>();
+            var addresses = new List<string>();
             using (ScopeInfo scope = ConnectionScope.Get())
             {
+                bool allSections = scope.Connection.ExecuteScalar<int>(
+                    "SELECT COUNT(*) FROM NewsHdSection WHERE NewsId = @newsId AND HdSectionId IS NULL", new { newsId }, scope.Transaction) > 0;
+                string sections = allSections
+                    ? "SELECT iHdSectionId FROM tHdSection WHERE dHdSectionRemoved IS NULL"
+                    : "SELECT n.HdSectionId FROM NewsHdSection n JOIN tHdSection s ON s.iHdSectionId = n.HdSectionId WHERE n.NewsId = @newsId AND s.dHdSectionRemoved IS NULL";
+
                 if (sectionRequesters)
-                {
-                    emails.AddRange(scope.Connection.Query<string>(SectionRequestersSql, new { newsId }, scope.Transaction));
-                }
+                    addresses.AddRange(scope.Connection.Query<string>(@"
+SELECT DISTINCT p.sPersonEmail FROM vSlaAccess vsa
+JOIN tPerson p ON p.iPersonId = vsa.liSlaAccessPersonId
+WHERE vsa.liSlaAccessHdSectionId IN (" + sections + ") AND " + MailablePerson, new { newsId }, scope.Transaction));
+
                 if (sectionTeam)
-                {
-                    emails.AddRange(scope.Connection.Query<string>(SectionTeamSql, new { newsId }, scope.Transaction));
-                }
+                    addresses.AddRange(scope.Connection.Query<string>(@"
+SELECT DISTINCT p.sPersonEmail FROM (
+    SELECT HdSectionId, PersonId FROM HdSectionManager
+    UNION ALL SELECT HdSectionId, PersonId FROM vHdSectionOperator
+    UNION ALL SELECT HdSectionId, PersonId FROM HdSectionSolver) st
+JOIN tPerson p ON p.iPersonId = st.PersonId
+WHERE st.HdSectionId IN (" + sections + ") AND " + MailablePerson, new { newsId }, scope.Transaction));
             }
-            emails.AddRange(Message.ParseMulti(recipients, true).Item1.Select(a => a.Address));
-            SendMail(newsId, emails, null);
+            addresses.AddRange(Message.ParseMulti(recipients, true).Item1.Select(a => a.Address));
+
+            NewsItem news = NewsItem.GetById(newsId);
+            if (news != null)
+                SendMail(news, news.HtmlText, addresses);
         }
 
         /// <summary>
-        /// Sends the news to the addresses with a link to the page that shows it.
+        /// Sends the news item to the addresses (the people of another tenant) with a link to it
+        /// at url, where they read it.
         /// </summary>
         public static void Send(int newsId, List<string> emails, string url)
         {
-            SendMail(newsId, emails, url);
+            NewsItem news = NewsItem.GetById(newsId);
+            if (news == null)
+                return;
+            string link = "<p><a href=\"" + WebUtility.HtmlEncode(url) + "\">" + WebUtility.HtmlEncode(url) + "</a></p>";
+            SendMail(news, (news.HtmlText ?? WebUtility.HtmlEncode(news.Text ?? string.Empty)) + link, emails);
         }
 
-        private static void SendMail(int newsId, IEnumerable<string> emails, string url)
+        private static void SendMail(NewsItem news, string html, IEnumerable<string> addresses)
         {
-            var recipients = emails.Where(e => !string.IsNullOrWhiteSpace(e)).Distinct(System.StringComparer.OrdinalIgnoreCase).ToList();
-            if (recipients.Count == 0)
-            {
+            var recipients = addresses.Where(a => !string.IsNullOrWhiteSpace(a))
+                .Select(a => a.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (!recipients.Any())
                 return;
-            }
-            var news = ServiceDesk.ServiceDeskWebApp.Models.Database.News.GetById(newsId);
-            string body = news.HtmlText ?? string.Empty;
-            if (!string.IsNullOrEmpty(url))
+
+            var resources = new List<LinkedResource>();
+            // The images the news shows ([$cid:documentId$]) go along as inline parts.
+            html = StoredImage.Replace(html ?? string.Empty, match =>
             {
-                string link = System.Net.WebUtility.HtmlEncode(url);
-                body += "<p><a href=\"" + link + "\">" + link + "</a></p>";
-            }
-            var mail = new Rebex.Mail.MailMessage
+                tDocument document = tDocument.Get(int.Parse(match.Groups["id"].Value));
+                if (document?.oDocument == null)
+                    return match.Value;
+                string contentId = "document" + document.iDocumentId;
+                if (!resources.Any(r => r.ContentId.Id == contentId))
+                {
+                    var resource = new LinkedResource { ContentId = new ContentId(contentId) };
+                    resource.SetContent(new MemoryStream(document.oDocument), document.sDocument, document.sDocumentContentType);
+                    resources.Add(resource);
+                }
+                return "cid:" + contentId;
+            });
+
+            for (int i = 0; i < recipients.Count; i += MaxRecipientsPerMail)
             {
-                Subject = news.Subject,
-                BodyHtml = body
-            };
-            foreach (string recipient in recipients)
-            {
-                mail.Bcc.Add(recipient);
+                var mail = new MailMessage { Subject = news.Subject, BodyHtml = html };
+                mail.Resources.AddRange(resources);
+                foreach (string address in recipients.Skip(i).Take(MaxRecipientsPerMail))
+                    mail.Bcc.Add(new MailAddress(address));
+                Email.Queue(mail);
             }
-            Common.Email.Queue(mail);
         }
     }
 }
