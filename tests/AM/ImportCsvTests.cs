@@ -20,6 +20,11 @@ namespace Mimerex.Tests.AM
             public void WriteLine(string value) { Text.AppendLine(value); }
         }
 
+        public ImportCsvTests()
+        {
+            TestDb.UseContext();
+        }
+
         private static Stream Csv(string text) => new MemoryStream(Encoding.UTF8.GetBytes(text));
 
         [Fact]
