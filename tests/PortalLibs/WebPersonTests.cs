@@ -20,5 +20,27 @@ namespace Mimerex.Tests.PortalLibs
                 Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeUser(connection, null, "nobody", out adUser));
             }
         }
+
+        [Fact]
+        public void AnApplicationAccountIsAuthorizedWithItsPasswordOnly()
+        {
+            using (var connection = new SqlConnection(TestDb.ConnectionString))
+            {
+                connection.Open();
+                var insert = new SqlCommand("INSERT INTO tPerson (sPerson, sPersonLogin, sPersonPswd, App) VALUES ('Test application', 'test-app', @password, 1)", connection);
+                insert.Parameters.AddWithValue("@password", WebPerson.CalculateSha1("app-secret"));
+                insert.ExecuteNonQuery();
+                try
+                {
+                    Assert.True(WebPerson.AuthorizeApp(connection, null, "Test-App", "app-secret") > 0);
+                    Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeApp(connection, null, "test-app", "wrong"));
+                    Assert.Equal(WebPerson.UserNotAuthorized, WebPerson.AuthorizeApp(connection, null, "admin", "admin"));
+                }
+                finally
+                {
+                    new SqlCommand("DELETE FROM tPerson WHERE sPersonLogin = 'test-app'", connection).ExecuteNonQuery();
+                }
+            }
+        }
     }
 }

@@ -7,3 +7,6 @@ INSERT INTO tDb (iDbVersion, Version, iDbLocaleId) VALUES (100, '112dev', 1033);
 -- SHA1 of the cp1250 bytes, upper-case hex); a person who signs in on the site (App = 0, WebPerson.AuthorizeUser).
 INSERT INTO tPerson (sPerson, sPersonLogin, sPersonPswd)
 VALUES ('Administrator', 'admin', 'D033E22AE348AEB5660FC2140AEC35850C4DA997');
+
+-- The outgoing mail server: this machine (the Rebex stand-in keeps sent mail in SMTP_PICKUP_DIRECTORY).
+INSERT INTO tSmtp (sSmtpAddress) VALUES ('localhost');
