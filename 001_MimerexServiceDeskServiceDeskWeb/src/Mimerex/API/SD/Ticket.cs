@@ -363,6 +363,9 @@ WHERE iHdTicketId = @ticketId",
             {
                 var ticket = Load(scope, ticketId);
                 int author = authorId ?? ticket.liHdTicketUserPersonId;
+                // -1 keeps the ticket's current solver or group, as in MoveToSection.
+                solverId = solverId == -1 ? ticket.liHdTicketSolverPersonId : solverId;
+                groupId = groupId == -1 ? ticket.SolverGroupRoleId : groupId;
 
                 scope.Connection.Execute(@"
 UPDATE tHdTicket SET liHdTicketSolverPersonId = @solverId, SolverGroupRoleId = @groupId, LastActionDate = GETUTCDATE()
