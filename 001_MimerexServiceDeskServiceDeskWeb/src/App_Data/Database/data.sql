@@ -10,3 +10,6 @@ VALUES ('Administrator', 'admin', 'D033E22AE348AEB5660FC2140AEC35850C4DA997');
 
 -- The outgoing mail server: this machine (the Rebex stand-in keeps sent mail in SMTP_PICKUP_DIRECTORY).
 INSERT INTO tSmtp (sSmtpAddress) VALUES ('localhost');
+
+-- The language of the database (tDb.iDbLocaleId), in which the texts are shown.
+INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033, 'English', 'en', 1);

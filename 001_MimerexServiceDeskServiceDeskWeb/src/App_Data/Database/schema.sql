@@ -20,7 +20,8 @@ CREATE TABLE tDb (
     Version citext,
     iDbLocaleId integer NOT NULL DEFAULT 0,
     sDb citext,
-    sDbActivation citext
+    sDbActivation citext,
+    MimerexVersion citext
 );
 
 CREATE TABLE tPerson (
@@ -48,6 +49,7 @@ CREATE TABLE tPerson (
     sPersonOffice citext,
     sPersonDepartment citext,
     sPersonWorkPosition citext,
+    sPersonCompany citext,
     sPersonPersonalNumber citext,
     sPersonCity citext,
     sPersonCountry citext,
