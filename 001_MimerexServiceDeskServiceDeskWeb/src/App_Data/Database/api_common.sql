@@ -550,3 +550,29 @@ BEGIN
             t.base, COALESCE(cols, ''), t.base, t.cust, t.custkey, t.basekey);
     END LOOP;
 END $$;
+
+-- fAddressString (the organization grids): an address on one line, "Street, ZIP City, Country",
+-- its empty parts left out; null for no address.
+CREATE FUNCTION fAddressString(AddressId integer) RETURNS citext LANGUAGE sql STABLE AS $$
+    SELECT CAST(NULLIF(concat_ws(', ', NULLIF(Street, ''), NULLIF(trim(concat_ws(' ', NULLIF(ZIP, ''), NULLIF(City, ''))), ''),
+        NULLIF(Country, '')), '') AS citext)
+    FROM tAddress WHERE id = AddressId
+$$;
+
+-- ftPersonSearchExtended (SearchPersonsGrid): the persons not removed in whose name, e-mail
+-- addresses, login, phones, department, office, work position, personal number or organization
+-- each word of Expression occurs; with the filters of spPersonSearch (accountId, guest, personId).
+CREATE FUNCTION ftPersonSearchExtended(Expression citext, accountId integer = NULL, guest integer = 1, personId integer = NULL)
+RETURNS TABLE (PersonId integer) LANGUAGE sql STABLE AS $$
+    SELECT p.iPersonId
+    FROM tPerson p LEFT JOIN tAccount a ON a.iAccountId = p.liAccountId
+    WHERE p.dPersonRemoved IS NULL AND p.bPersonSystem = 0
+        AND (ftPersonSearchExtended.accountId IS NULL OR p.liAccountId = ftPersonSearchExtended.accountId)
+        AND (ftPersonSearchExtended.accountId IS NOT NULL OR ftPersonSearchExtended.personId IS NULL
+            OR p.liAccountId = (SELECT liAccountId FROM tPerson WHERE iPersonId = ftPersonSearchExtended.personId))
+        AND (COALESCE(ftPersonSearchExtended.guest, 0) = 1 OR p.bPersonGuest = 0)
+        AND NOT EXISTS (SELECT 1 FROM regexp_split_to_table(trim(COALESCE(Expression, '')), '\s+') w
+            WHERE w <> '' AND CAST(concat_ws(' ', p.sPerson, p.sPersonEmail, p.Email2, p.sPersonLogin, p.sPersonPhone, p.sPersonMobile,
+                p.Phone2, p.sPersonDepartment, p.sPersonOffice, p.sPersonWorkPosition, p.sPersonPersonalNumber, a.sAccount) AS citext)
+                NOT LIKE '%' || w || '%')
+$$;

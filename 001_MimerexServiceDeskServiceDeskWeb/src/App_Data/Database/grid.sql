@@ -40,3 +40,8 @@ CREATE TABLE PersonGridView (
 
 -- The grid filters compare text "COLLATE Latin1_General_CI_AI" (case and accent insensitive).
 CREATE COLLATION IF NOT EXISTS latin1_general_ci_ai (provider = icu, locale = 'und-u-ks-level1', deterministic = false);
+
+-- fDateHoursMinutes (grid filters on dates): the time to the minute, seconds left out.
+CREATE FUNCTION fDateHoursMinutes(d timestamp) RETURNS timestamp LANGUAGE sql IMMUTABLE AS $$
+    SELECT date_trunc('minute', d)
+$$;
