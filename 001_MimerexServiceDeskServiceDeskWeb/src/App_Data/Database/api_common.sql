@@ -395,12 +395,12 @@ CREATE TABLE RoleMembershipLog (
 );
 
 -- spPersonSearch (the person pickers, INSERT ... EXEC): persons not removed whose name, e-mail
--- addresses or login hold sample; of the organization accountId, else of the organization of
--- personId, when given; guests only with guest = 1; only ordinary persons (PersonBehaviorId 1)
--- with onlyCustomizableUsers = 1; only whom rightLimitationPersonId may look up when given (an
--- administrator, a contacts reader or manager, or a member of a service team sees everybody, a
--- requester himself, his organization and his subordinates); "where" is a condition of the
--- caller on p (tPerson) that starts with AND. The first top persons by name.
+-- addresses or login hold sample; of the organization accountId when given; guests only with
+-- guest = 1; only ordinary persons (PersonBehaviorId 1) with onlyCustomizableUsers = 1; only whom
+-- rightLimitationPersonId may look up when given (an administrator, a contacts reader or manager,
+-- or a member of a service team sees everybody, a requester himself, his organization and his
+-- subordinates); "where" is a condition of the caller on p (tPerson) that starts with AND. The
+-- first top persons by name, the person personId (the one chosen so far) first.
 CREATE FUNCTION spPersonSearch(sample citext, accountId integer = NULL, guest integer = 1, personId integer = NULL,
     "where" text = NULL, top integer = 50, onlyCustomizableUsers integer = 1, rightLimitationPersonId integer = NULL)
 RETURNS TABLE (iPersonId integer, PersonEmail citext, PersonEmail2 citext, DisplayLine1 citext, DisplayLine2 citext,
@@ -415,7 +415,6 @@ BEGIN
             AND (COALESCE($1, '''') = '''' OR p.sPerson LIKE ''%'' || $1 || ''%'' OR p.sPersonEmail LIKE ''%'' || $1 || ''%''
                 OR p.Email2 LIKE ''%'' || $1 || ''%'' OR p.sPersonLogin LIKE ''%'' || $1 || ''%'')
             AND ($2 IS NULL OR p.liAccountId = $2)
-            AND ($2 IS NOT NULL OR $4 IS NULL OR p.liAccountId = (SELECT liAccountId FROM tPerson WHERE iPersonId = $4))
             AND (COALESCE($3, 0) = 1 OR p.bPersonGuest = 0)
             AND (COALESCE($6, 1) = 0 OR p.PersonBehaviorId = 1)
             AND ($7 IS NULL OR p.iPersonId = $7 OR p.liPersonManagerPersonId = $7
@@ -428,7 +427,7 @@ BEGIN
                         AND (sr.bHdSectionRightsSolver = 1 OR sr.bHdSectionRightsOperator = 1 OR sr.bHdSectionRightsManager = 1
                             OR sr.Reader = 1 OR sr.ExceptionalSolver = 1)))
             ' || COALESCE("where", '') || '
-        ORDER BY p.sPerson
+        ORDER BY CASE WHEN p.iPersonId = $4 THEN 0 ELSE 1 END, p.sPerson
         LIMIT $5'
     USING sample, accountId, guest, personId, top, onlyCustomizableUsers, rightLimitationPersonId;
 END $$;
@@ -561,18 +560,18 @@ $$;
 
 -- ftPersonSearchExtended (SearchPersonsGrid): the persons not removed in whose name, e-mail
 -- addresses, login, phones, department, office, work position, personal number or organization
--- each word of Expression occurs; with the filters of spPersonSearch (accountId, guest, personId).
+-- each word of Expression occurs; accountId and guest filter and personId comes first, as in
+-- spPersonSearch.
 CREATE FUNCTION ftPersonSearchExtended(Expression citext, accountId integer = NULL, guest integer = 1, personId integer = NULL)
 RETURNS TABLE (PersonId integer) LANGUAGE sql STABLE AS $$
     SELECT p.iPersonId
     FROM tPerson p LEFT JOIN tAccount a ON a.iAccountId = p.liAccountId
     WHERE p.dPersonRemoved IS NULL AND p.bPersonSystem = 0
         AND (ftPersonSearchExtended.accountId IS NULL OR p.liAccountId = ftPersonSearchExtended.accountId)
-        AND (ftPersonSearchExtended.accountId IS NOT NULL OR ftPersonSearchExtended.personId IS NULL
-            OR p.liAccountId = (SELECT liAccountId FROM tPerson WHERE iPersonId = ftPersonSearchExtended.personId))
         AND (COALESCE(ftPersonSearchExtended.guest, 0) = 1 OR p.bPersonGuest = 0)
         AND NOT EXISTS (SELECT 1 FROM regexp_split_to_table(trim(COALESCE(Expression, '')), '\s+') w
             WHERE w <> '' AND CAST(concat_ws(' ', p.sPerson, p.sPersonEmail, p.Email2, p.sPersonLogin, p.sPersonPhone, p.sPersonMobile,
                 p.Phone2, p.sPersonDepartment, p.sPersonOffice, p.sPersonWorkPosition, p.sPersonPersonalNumber, a.sAccount) AS citext)
                 NOT LIKE '%' || w || '%')
+    ORDER BY CASE WHEN p.iPersonId = ftPersonSearchExtended.personId THEN 0 ELSE 1 END, p.sPerson
 $$;
