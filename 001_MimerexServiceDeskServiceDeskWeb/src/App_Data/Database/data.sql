@@ -13,3 +13,9 @@ INSERT INTO tSmtp (sSmtpAddress) VALUES ('localhost');
 
 -- The language of the database (tDb.iDbLocaleId), in which the texts are shown.
 INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033, 'English', 'en', 1);
+
+-- Texts of tString that the grids show (StringLoc): 1 the default of a setting (UsersGrid,
+-- SectionsGrid: "Default (<language>)"), 62 and 63 a yes/no value (TicketTemplatesGrid), 96-98
+-- the kind of an account (UsersGrid: from a directory, local, an application's).
+INSERT INTO tString (iStringId, mString) VALUES (1, 'Default'), (62, 'Yes'), (63, 'No'),
+    (96, 'Directory account'), (97, 'Local account'), (98, 'Application account');
