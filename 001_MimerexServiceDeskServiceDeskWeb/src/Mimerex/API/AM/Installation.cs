@@ -8,8 +8,8 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 namespace Mimerex.API.AM
 {
     /// <summary>
-    /// Installations of products on computers (tblInstHist; Uninstalled marks an installation
-    /// that is gone) and installations on special terms (tblInstTrial).
+    /// Installations of products on computers (tblInstHist; Uninstalled, the date an installation
+    /// went, is null while it is there) and installations on special terms (tblInstTrial).
     /// </summary>
     public static class Installation
     {
@@ -18,8 +18,8 @@ namespace Mimerex.API.AM
         {
             using (var scope = ConnectionScope.Get())
             {
-                scope.Connection.Execute(@"insert into tblInstHist (lintProductId, lintComputerNodeId, liInstalledPersonId, txtMemo, dteInstalled, Uninstalled)
-values (@productId, @computerId, @personId, @note, GETUTCDATE(), 0)", new { productId, computerId, note, personId = PersonPrincipal.CurrentPersonId }, scope.Transaction);
+                scope.Connection.Execute(@"insert into tblInstHist (lintProductId, lintComputerNodeId, liInstalledPersonId, txtMemo, dteInstalled)
+values (@productId, @computerId, @personId, @note, GETUTCDATE())", new { productId, computerId, note, personId = PersonPrincipal.CurrentPersonId }, scope.Transaction);
             }
         }
 
@@ -27,7 +27,7 @@ values (@productId, @computerId, @personId, @note, GETUTCDATE(), 0)", new { prod
         {
             using (var scope = ConnectionScope.Get())
             {
-                scope.Connection.Execute("update tblInstHist set Uninstalled = 1 where intInstHistId in @installationIds", new { installationIds }, scope.Transaction);
+                scope.Connection.Execute("update tblInstHist set dteUninstalled = GETUTCDATE(), liUninstalledPersonId = @personId where intInstHistId in @installationIds", new { installationIds, personId = PersonPrincipal.CurrentPersonId }, scope.Transaction);
             }
         }
 
@@ -37,9 +37,9 @@ values (@productId, @computerId, @personId, @note, GETUTCDATE(), 0)", new { prod
             using (var scope = ConnectionScope.Get())
             {
                 var parameters = new { productId, computerId, note, validUntil };
-                if (scope.Connection.Execute("update tblInstTrial set txtDesc = @note, ValidUntil = @validUntil where ProductId = @productId and ComputerNodeId = @computerId", parameters, scope.Transaction) == 0)
+                if (scope.Connection.Execute("update tblInstTrial set txtDesc = @note, ValidUntil = @validUntil where lintProductId = @productId and lintComputerNodeId = @computerId", parameters, scope.Transaction) == 0)
                 {
-                    scope.Connection.Execute("insert into tblInstTrial (ProductId, ComputerNodeId, txtDesc, ValidUntil) values (@productId, @computerId, @note, @validUntil)", parameters, scope.Transaction);
+                    scope.Connection.Execute("insert into tblInstTrial (lintProductId, lintComputerNodeId, txtDesc, ValidUntil) values (@productId, @computerId, @note, @validUntil)", parameters, scope.Transaction);
                 }
             }
         }
@@ -48,7 +48,7 @@ values (@productId, @computerId, @personId, @note, GETUTCDATE(), 0)", new { prod
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.QueryFirstOrDefault<SpecialInstallation>("select * from tblInstTrial where ProductId = @productId and ComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
+                return scope.Connection.QueryFirstOrDefault<SpecialInstallation>("select lintProductId ProductId, lintComputerNodeId ComputerNodeId, txtDesc, ValidUntil from tblInstTrial where lintProductId = @productId and lintComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
             }
         }
 
@@ -56,7 +56,7 @@ values (@productId, @computerId, @personId, @note, GETUTCDATE(), 0)", new { prod
         {
             using (var scope = ConnectionScope.Get())
             {
-                scope.Connection.Execute("delete from tblInstTrial where ProductId = @productId and ComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
+                scope.Connection.Execute("delete from tblInstTrial where lintProductId = @productId and lintComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
             }
         }
     }

@@ -185,9 +185,9 @@ and ((BeginLicHistId = @begin and EndLicHistId = @end) or (BeginLicHistId = @end
             using (var scope = ConnectionScope.Get())
             {
                 var parameters = new { productId, computerId, licenseObjectId, note };
-                if (scope.Connection.Execute("update LicShare set LicNodeId = @licenseObjectId, txtDesc = @note where ProductId = @productId and ComputerNodeId = @computerId", parameters, scope.Transaction) == 0)
+                if (scope.Connection.Execute("update tblLicTrans set LicNodeId = @licenseObjectId, txtDesc = @note where lintProductId = @productId and NodeId = @computerId", parameters, scope.Transaction) == 0)
                 {
-                    scope.Connection.Execute("insert into LicShare (ProductId, ComputerNodeId, LicNodeId, txtDesc) values (@productId, @computerId, @licenseObjectId, @note)", parameters, scope.Transaction);
+                    scope.Connection.Execute("insert into tblLicTrans (lintProductId, NodeId, LicNodeId, txtDesc) values (@productId, @computerId, @licenseObjectId, @note)", parameters, scope.Transaction);
                 }
             }
         }
@@ -196,7 +196,7 @@ and ((BeginLicHistId = @begin and EndLicHistId = @end) or (BeginLicHistId = @end
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.QueryFirstOrDefault<LicenseSharing>("select * from LicShare where ProductId = @productId and ComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
+                return scope.Connection.QueryFirstOrDefault<LicenseSharing>("select lintProductId ProductId, NodeId ComputerNodeId, LicNodeId, txtDesc from tblLicTrans where lintProductId = @productId and NodeId = @computerId", new { productId, computerId }, scope.Transaction);
             }
         }
 
@@ -204,7 +204,7 @@ and ((BeginLicHistId = @begin and EndLicHistId = @end) or (BeginLicHistId = @end
         {
             using (var scope = ConnectionScope.Get())
             {
-                scope.Connection.Execute("delete from LicShare where ProductId = @productId and ComputerNodeId = @computerId", new { productId, computerId }, scope.Transaction);
+                scope.Connection.Execute("delete from tblLicTrans where lintProductId = @productId and NodeId = @computerId", new { productId, computerId }, scope.Transaction);
             }
         }
 
