@@ -244,7 +244,14 @@ CREATE TABLE Server (
     AutoLoadActive smallint NOT NULL DEFAULT 0,
     AutoLoadFolder citext,
     AutoLoadDeleteOnSucc smallint NOT NULL DEFAULT 0,
-    AutoloadDeleteOnFail smallint NOT NULL DEFAULT 0
+    AutoloadDeleteOnFail smallint NOT NULL DEFAULT 0,
+    AutoLoadStorageConString citext,
+    IsMimerexService smallint NOT NULL DEFAULT 0,
+    NetScanAlwaysSaveIP smallint NOT NULL DEFAULT 0,
+    SwLibSendAddUnknownReq smallint NOT NULL DEFAULT 0,
+    SwLibSearchUnknownSW smallint NOT NULL DEFAULT 0,
+    SwlibSendAnon smallint NOT NULL DEFAULT 0,
+    SwLibSendContactEmail citext
 );
 
 -- Webhooks and their topics; topic 1 (Mimerex.API.Common.Webhook.RequestFieldChangedTopicId).

@@ -69,10 +69,10 @@ GROUP BY n.intNodeId;
 -- Companies (tAccount) whose name, numbers, contacts or address hold the expression (all of them
 -- for an empty one; only the given account when AccountId is set), with their addresses as text.
 CREATE OR REPLACE FUNCTION ftCompanySearch(Expression citext, AccountId integer)
-RETURNS TABLE (AccountId integer, Address text, Address2 text) LANGUAGE sql STABLE AS $$
+RETURNS TABLE (AccountId integer, Address citext, Address2 citext) LANGUAGE sql STABLE AS $$
     SELECT a.iAccountId,
-           concat_ws(', ', nullif(ad.Street, ''), nullif(concat_ws(' ', nullif(ad.ZIP, ''), nullif(ad.City, '')), ''), nullif(ad.Country, '')),
-           concat_ws(', ', nullif(ad2.Street, ''), nullif(concat_ws(' ', nullif(ad2.ZIP, ''), nullif(ad2.City, '')), ''), nullif(ad2.Country, ''))
+           concat_ws(', ', nullif(ad.Street, ''), nullif(concat_ws(' ', nullif(ad.ZIP, ''), nullif(ad.City, '')), ''), nullif(ad.Country, ''))::citext,
+           concat_ws(', ', nullif(ad2.Street, ''), nullif(concat_ws(' ', nullif(ad2.ZIP, ''), nullif(ad2.City, '')), ''), nullif(ad2.Country, ''))::citext
     FROM tAccount a
     LEFT JOIN tAddress ad ON ad.id = a.AddressId
     LEFT JOIN tAddress ad2 ON ad2.id = a.Address2Id
@@ -221,7 +221,7 @@ CREATE OR REPLACE FUNCTION spUpdateInsertProperty(DbName citext, PropertyValue c
 $$;
 
 -- A free name for the copy of a property kind's values kept when its data type changes.
-CREATE OR REPLACE FUNCTION fnGetBackupKindName(kindId integer) RETURNS text LANGUAGE sql STABLE AS $$
+CREATE OR REPLACE FUNCTION fnGetBackupKindName(kindId integer) RETURNS citext LANGUAGE sql STABLE AS $$
     SELECT k.txtName || ' (backup' || CASE WHEN i = 1 THEN '' ELSE ' ' || i END || ')'
     FROM tblKind k, generate_series(1, 1000) i
     WHERE k.intKindId = $1
@@ -264,6 +264,9 @@ BEGIN
     END IF;
     FOR r IN SELECT intPropertyId, txtValue FROM tblProperty WHERE lintKindId = $1 AND coalesce(txtValue, '') <> '' LOOP
         BEGIN
+            IF trim(r.txtValue) !~ '^[0-9]' THEN
+                RAISE EXCEPTION 'not a date';
+            END IF;
             d := r.txtValue::timestamp;
             UPDATE tblProperty SET txtValue = to_char(d, 'YYYY-MM-DD HH24:MI:SS') WHERE intPropertyId = r.intPropertyId;
         EXCEPTION WHEN others THEN
@@ -272,3 +275,191 @@ BEGIN
     END LOOP;
 END
 $$;
+
+-- The relations of a licence to other licences, seen from it: Begin* the licence itself, End* the
+-- other one, Straight 1 when the licence is the relation's begin; the relation's name from each side.
+CREATE OR REPLACE FUNCTION ftLicHistRelations(LicHistId integer)
+RETURNS TABLE (id integer, BeginLicHistId integer, EndLicHistId integer, Straight smallint,
+    BeginLicHistRelation citext, EndLicHistRelation citext, ModifiedDate timestamp(3), ModifiedByPerson citext,
+    BeginDteDate timestamp, BeginTxtLicName citext, BeginTxtProductName citext, BeginTxtResellerCompany citext, BeginTxtLicType citext,
+    BeginTxtProductType citext, BeginIntCurrentCount integer, BeginIntAssignedCount integer, BeginDteDateExpire timestamp,
+    BeginTxtActivationKey citext, BeginTxtInventoryNum citext, BeginTxtInvoice citext, BeginTxtLang citext, BeginBolDowngrade smallint, BeginTxtMemo citext,
+    EndDteDate timestamp, EndTxtLicName citext, EndTxtProductName citext, EndTxtResellerCompany citext, EndTxtLicType citext,
+    EndTxtProductType citext, EndIntCurrentCount integer, EndIntAssignedCount integer, EndDteDateExpire timestamp,
+    EndTxtActivationKey citext, EndTxtInventoryNum citext, EndTxtInvoice citext, EndTxtLang citext, EndBolDowngrade smallint, EndTxtMemo citext)
+LANGUAGE sql STABLE AS $$
+    WITH lic AS (
+        SELECT lh.intLicHistId, lh.dteDate, lh.txtLicName, p.FullName, c.txtName AS Reseller, lt.LicType, pt.txtProductType, lh.LicenseCount,
+               (SELECT sum(i.LicensesCount)::integer FROM tblLicHistItem i WHERE i.lintLicHistId = lh.intLicHistId AND i.NodeId IS NOT NULL) AS Assigned,
+               lh.dteDateExpire, lh.txtActivationKey, lh.txtInventoryNum, d.IdNumber AS Invoice, lg.sLocale AS Lang,
+               CASE WHEN EXISTS (SELECT 1 FROM LicDowngrade ld WHERE ld.LicHistId = lh.intLicHistId) THEN 1 ELSE 0 END::smallint AS Downgrade,
+               lh.txtMemo
+        FROM tblLicHist lh
+        LEFT JOIN tblProduct p ON p.intProductId = lh.lintProductId
+        LEFT JOIN tblProductType pt ON pt.intProductTypeId = p.lintProductTypeId
+        LEFT JOIN tLocale lg ON lg.iLocaleId = p.lintLangId
+        LEFT JOIN LicType lt ON lt.id = lh.LicTypeId
+        LEFT JOIN vLicHist_InvoiceDocumentLast il ON il.LicHistId = lh.intLicHistId
+        LEFT JOIN tblDocument d ON d.id = il.AMDocumentId
+        LEFT JOIN tblCompany c ON c.intCompanyId = d.lintResellerCompanyId
+    ), rel AS (
+        SELECT r.id, r.BeginLicHistId AS SelfId, r.EndLicHistId AS OtherId, 1::smallint AS Straight, t.BeginName AS SelfName, t.EndName AS OtherName, r.ModifiedDate, r.ModifiedByPersonId
+        FROM LicHistRelation r JOIN LicHistRelationType t ON t.id = r.LicHistRelationTypeId WHERE r.BeginLicHistId = $1
+        UNION ALL
+        SELECT r.id, r.EndLicHistId, r.BeginLicHistId, 0::smallint, t.EndName, t.BeginName, r.ModifiedDate, r.ModifiedByPersonId
+        FROM LicHistRelation r JOIN LicHistRelationType t ON t.id = r.LicHistRelationTypeId WHERE r.EndLicHistId = $1
+    )
+    SELECT rel.id, rel.SelfId, rel.OtherId, rel.Straight, rel.SelfName, rel.OtherName, rel.ModifiedDate, mp.sPerson,
+           b.dteDate, b.txtLicName, b.FullName, b.Reseller, b.LicType, b.txtProductType, b.LicenseCount, b.Assigned, b.dteDateExpire,
+           b.txtActivationKey, b.txtInventoryNum, b.Invoice, b.Lang, b.Downgrade, b.txtMemo,
+           e.dteDate, e.txtLicName, e.FullName, e.Reseller, e.LicType, e.txtProductType, e.LicenseCount, e.Assigned, e.dteDateExpire,
+           e.txtActivationKey, e.txtInventoryNum, e.Invoice, e.Lang, e.Downgrade, e.txtMemo
+    FROM rel
+    JOIN lic b ON b.intLicHistId = rel.SelfId
+    JOIN lic e ON e.intLicHistId = rel.OtherId
+    LEFT JOIN tPerson mp ON mp.iPersonId = rel.ModifiedByPersonId
+$$;
+
+-- The object tree as the tree control starts it: the roots (the objects of rootClassIds, a comma
+-- list of ids, else the top objects the person sees; under a pseudo-root of id 0 when treeRootName
+-- is given), and, opened down to them, the objects found (target: their name or, searchInProperties,
+-- a property value holds searchText) and the object objectId. What the person sees: with object
+-- rights (usingObjectsRights) what they may read unless they administer asset management, else
+-- everything when they have a role in it; hidden objects, scrapped ones and templates as asked.
+CREATE OR REPLACE FUNCTION internal.spObjectTree(personId integer, isAMAdmin smallint, usingObjectsRights smallint, haveAnyAmRole smallint,
+    searchText citext, searchInNames smallint, searchInProperties smallint, objectId integer, showHidden smallint, rootClassIds text,
+    treeRootName citext, showDiscardedAssets smallint, showTemplates smallint)
+RETURNS TABLE (id integer, pId integer, icon integer, name citext, isParent smallint, classId integer, requiredPropertyAlert smallint,
+    hideRequiredPropertyAlert smallint, isDefaultTemplate smallint, className citext, target smallint, drag smallint)
+LANGUAGE sql STABLE AS $$
+    WITH RECURSIVE v AS (
+        SELECT n.intNodeId, n.lintParentId FROM tblNode n
+        WHERE (CASE WHEN coalesce($3, 0) = 1
+                    THEN coalesce($2, 0) = 1 OR EXISTS (SELECT 1 FROM vPersonNodeRight_Read r WHERE r.liPersonId = $1 AND r.liNodeId = n.intNodeId)
+                    ELSE coalesce($4, 0) = 1 END)
+          AND (coalesce($9, 0) = 1 OR n.IsHidden = 0)
+          AND (coalesce($12, 1) = 1 OR n.IsDiscarded = 0)
+          AND (coalesce($13, 0) = 1 OR n.IsTemplate = 0)
+    ), roots AS (
+        SELECT v.intNodeId FROM v
+        WHERE CASE WHEN $10 IS NOT NULL
+                   THEN v.intNodeId IN (SELECT trim(x)::integer FROM unnest(string_to_array($10, ',')) x WHERE trim(x) ~ '^[0-9]+$')
+                   ELSE v.lintParentId IS NULL OR v.lintParentId NOT IN (SELECT intNodeId FROM v) END
+    ), tree AS (
+        SELECT intNodeId FROM roots
+        UNION SELECT v.intNodeId FROM v JOIN tree t ON v.lintParentId = t.intNodeId
+    ), hits AS (
+        SELECT t.intNodeId FROM tree t JOIN tblNode n ON n.intNodeId = t.intNodeId
+        WHERE coalesce($5, '') <> ''
+          AND ((coalesce($6, 0) = 1 AND n.txtName LIKE '%' || $5 || '%')
+               OR (coalesce($7, 0) = 1 AND EXISTS (SELECT 1 FROM vProperty p WHERE p.lintNodeId = n.intNodeId AND p.ParentNodeId IS NULL
+                                                    AND p.txtValue LIKE '%' || $5 || '%')))
+    ), up AS (
+        SELECT n.intNodeId, n.lintParentId FROM tblNode n
+        WHERE n.intNodeId IN (SELECT intNodeId FROM hits) OR (n.intNodeId = $8 AND n.intNodeId IN (SELECT intNodeId FROM tree))
+        UNION
+        SELECT n.intNodeId, n.lintParentId FROM up JOIN tblNode n ON n.intNodeId = up.lintParentId
+        WHERE up.intNodeId NOT IN (SELECT intNodeId FROM roots) AND n.intNodeId IN (SELECT intNodeId FROM tree)
+    ), shown AS (
+        SELECT intNodeId FROM roots
+        UNION SELECT intNodeId FROM up
+        UNION SELECT t.intNodeId FROM tree t JOIN tblNode n ON n.intNodeId = t.intNodeId
+        WHERE n.lintParentId IN (SELECT lintParentId FROM up) AND t.intNodeId NOT IN (SELECT intNodeId FROM roots)
+    )
+    SELECT * FROM (
+        SELECT 0, NULL::integer, (SELECT intIconId FROM tblIcon WHERE uid = 195 LIMIT 1), $11, 1::smallint, 0, 0::smallint, 1::smallint,
+               0::smallint, $11, 0::smallint, 0::smallint
+        WHERE $11 IS NOT NULL
+        UNION ALL
+        SELECT n.intNodeId,
+               CASE WHEN n.intNodeId IN (SELECT intNodeId FROM roots) THEN CASE WHEN $11 IS NOT NULL THEN 0 END ELSE n.lintParentId END,
+               n.lintIconId, n.txtName,
+               CASE WHEN EXISTS (SELECT 1 FROM v WHERE v.lintParentId = n.intNodeId) THEN 1 ELSE 0 END::smallint,
+               n.lintClassId, n.RequiredPropertyAlert, CASE WHEN n.IsActive = 1 THEN 0 ELSE 1 END::smallint,
+               CASE WHEN EXISTS (SELECT 1 FROM tblClass dc WHERE dc.DefaultObjectTemplateNodeId = n.intNodeId) THEN 1 ELSE 0 END::smallint,
+               c.txtClass,
+               CASE WHEN n.intNodeId IN (SELECT intNodeId FROM hits) THEN 1 ELSE 0 END::smallint,
+               CASE WHEN coalesce($2, 0) = 1 THEN 1
+                    WHEN coalesce($3, 0) = 1 THEN CASE WHEN EXISTS (SELECT 1 FROM vPersonNodeRight_Move m WHERE m.liPersonId = $1 AND m.liNodeId = n.intNodeId) THEN 1 ELSE 0 END
+                    ELSE coalesce($4, 0) END::smallint
+        FROM shown s JOIN tblNode n ON n.intNodeId = s.intNodeId LEFT JOIN vClass c ON c.intClassId = n.lintClassId
+    ) t (id, pId, icon, name, isParent, classId, requiredPropertyAlert, hideRequiredPropertyAlert, isDefaultTemplate, className, target, drag)
+    ORDER BY t.id <> 0, t.className, t.name
+$$;
+
+-- Objects for the suggestions: the first top ones the person sees whose name (spSearchObjectByName)
+-- or one of whose property values (spSearchObjectByPropertyValue) holds searchedText; hidden ones
+-- with includeHidden, templates only with templates, else objects that are not removed; with
+-- treeRootName a pseudo-object of id 0 first for the top of the tree.
+CREATE OR REPLACE FUNCTION internal.spSearchObjectByName(searchedText citext, top integer, personId integer, includeHidden smallint,
+    isAmAdmin smallint, haveAnyAmRole smallint, nodeRightsOn smallint, treeRootName citext, templates smallint)
+RETURNS TABLE (Id integer, Name citext, Path citext, ImgId integer, IsComputer smallint) LANGUAGE sql STABLE AS $$
+    SELECT * FROM (
+        SELECT 0, $8, NULL::citext, (SELECT intIconId FROM tblIcon WHERE uid = 195 LIMIT 1), 0::smallint
+        WHERE $8 IS NOT NULL AND (coalesce($1, '') = '' OR $8 LIKE '%' || $1 || '%')
+        UNION ALL
+        (SELECT n.intNodeId, n.txtName, n.txtPath, n.lintIconId, c.bComputer
+         FROM tblNode n JOIN tblClass c ON c.intClassId = n.lintClassId
+         WHERE (coalesce($1, '') = '' OR n.txtName LIKE '%' || $1 || '%')
+           AND (coalesce($4, 0) = 1 OR n.IsHidden = 0)
+           AND CASE WHEN coalesce($9, 0) = 1 THEN n.IsTemplate = 1 ELSE n.IsTemplate = 0 AND n.IsRemoved = 0 END
+           AND CASE WHEN coalesce($5, 0) = 1 THEN true
+                    WHEN coalesce($7, 0) = 1 THEN EXISTS (SELECT 1 FROM vPersonNodeRight_Read r WHERE r.liPersonId = $3 AND r.liNodeId = n.intNodeId)
+                    ELSE coalesce($6, 0) = 1 END
+         ORDER BY length(n.txtName), n.txtName
+         LIMIT $2)
+    ) s (Id, Name, Path, ImgId, IsComputer)
+$$;
+
+CREATE OR REPLACE FUNCTION internal.spSearchObjectByPropertyValue(searchedText citext, top integer, personId integer, includeHidden smallint,
+    isAmAdmin smallint, haveAnyAmRole smallint, nodeRightsOn smallint, templates smallint)
+RETURNS TABLE (Id integer, Name citext, Value citext, PropertyName citext, Path citext, ImgId integer) LANGUAGE sql STABLE AS $$
+    SELECT n.intNodeId, n.txtName, p.txtValue, k.txtName, n.txtPath, n.lintIconId
+    FROM vProperty p
+    JOIN tblKind k ON k.intKindId = p.lintKindId
+    JOIN tblNode n ON n.intNodeId = p.lintNodeId
+    WHERE p.ParentNodeId IS NULL AND coalesce($1, '') <> '' AND p.txtValue LIKE '%' || $1 || '%'
+      AND (coalesce($4, 0) = 1 OR n.IsHidden = 0)
+      AND CASE WHEN coalesce($8, 0) = 1 THEN n.IsTemplate = 1 ELSE n.IsTemplate = 0 AND n.IsRemoved = 0 END
+      AND CASE WHEN coalesce($5, 0) = 1 THEN true
+               WHEN coalesce($7, 0) = 1 THEN EXISTS (SELECT 1 FROM vPersonNodeRight_Read r WHERE r.liPersonId = $3 AND r.liNodeId = n.intNodeId)
+               ELSE coalesce($6, 0) = 1 END
+    ORDER BY length(p.txtValue), p.txtValue
+    LIMIT $2
+$$;
+
+-- Views over the dictionary of asset management (tblDict of api_common.sql); made only when that
+-- table is there (psql: createdb.sh runs these files with psql).
+SELECT to_regclass('tbldict') IS NOT NULL AS have_tbldict \gset
+\if :have_tbldict
+
+-- Each class in each language: its name in the dictionary and the translation of it.
+CREATE OR REPLACE VIEW vClassLoc AS
+SELECT c.intClassId AS lintClassId, l.iLocaleId AS ClassLocaleId, coalesce(d.txtText, c.txtClass) AS txtText,
+       coalesce(z.mLocalization, d.txtText, c.txtClass) AS LocalizedText
+FROM tblClass c
+LEFT JOIN tblDict d ON d.lintClassId = c.intClassId
+CROSS JOIN tLocale l
+LEFT JOIN tLocalization z ON z.sTable = 'tblClass' AND z.sAttribute = 'txtClass' AND z.iRecordId = c.intClassId AND z.iLocaleId = l.iLocaleId;
+
+-- Asset management documents with the names of what they refer to: the kind, the reseller, the
+-- objects handed over from and to, the people who created, removed and signed them, and the
+-- number of files attached (txtLink).
+CREATE OR REPLACE VIEW wDocument AS
+SELECT d.*, d.lintDocumentKindId AS intDocumentKindId, dk.txtText AS txtDocumentKind,
+       c.txtName AS txtResellerCompany, src.txtName AS txtSrcNodeName, dst.txtName AS txtDestNodeName,
+       cp.sPerson AS sCreatedPersonName, rp.sPerson AS sRemovedPersonName, sp.sPerson AS SignedBy,
+       (SELECT count(*)::integer FROM tDocument f WHERE f.AMDocumentId = d.id) AS txtLink
+FROM tblDocument d
+LEFT JOIN tblDict dk ON dk.lintDocumentKindId = d.lintDocumentKindId
+LEFT JOIN tblCompany c ON c.intCompanyId = d.lintResellerCompanyId
+LEFT JOIN tblNode src ON src.intNodeId = d.lintSrcNodeId
+LEFT JOIN tblNode dst ON dst.intNodeId = d.lintDestNodeId
+LEFT JOIN tPerson cp ON cp.iPersonId = d.liCreatedPersonId
+LEFT JOIN tPerson rp ON rp.iPersonId = d.liRemovedPersonId
+LEFT JOIN tPerson sp ON sp.iPersonId = d.SignPersonId;
+
+CREATE OR REPLACE VIEW vDocument AS
+SELECT * FROM wDocument;
+
+\endif
