@@ -45,7 +45,9 @@ CREATE TABLE IF NOT EXISTS tblnode (
     bolautoupdate smallint NOT NULL DEFAULT 0,
     -- computers: the software profile, or every product allowed
     liswprofileid integer,
-    bswallallowed smallint NOT NULL DEFAULT 0
+    bswallallowed smallint NOT NULL DEFAULT 0,
+    intState integer,
+    bolIgnoreDifferences smallint NOT NULL DEFAULT 0
 );
 
 -- Every ancestor of a node, one row each.
@@ -318,7 +320,8 @@ CREATE TABLE IF NOT EXISTS tblnetscanrange (
     intfromip bigint,
     inttoip bigint,
     txtcollector citext,
-    nperiodhours integer
+    nperiodhours integer,
+    dteLastScan timestamp(3)
 );
 
 -- Rights of roles on property kinds, for all classes or one.
@@ -733,53 +736,6 @@ CREATE OR REPLACE VIEW vProperty AS
 SELECT p.intPropertyId, p.lintNodeId, p.lintKindId, coalesce(v.txtName, p.txtValue) AS txtValue, p.intNameOrder,
        p.bolInheritable, p.NodeIdValue, p.ParentNodeId, p.intState
 FROM tblProperty p LEFT JOIN tblNode v ON v.intNodeId = p.NodeIdValue;
-
--- Properties of objects with their kind: every property (vPropertyKindInherited, also the values an
--- object takes from an object above it, lintParentNodeId that object) and the object's own ones
--- (vPropertyKind). A value the directory import keeps (a system kind of an object imported from the
--- directory) is not changed by hand (bFromAD, bCanModify).
-CREATE OR REPLACE VIEW vPropertyKindInherited AS
-SELECT p.intPropertyId, p.lintNodeId, p.lintKindId, p.txtValue, p.intNameOrder, p.bolInheritable, p.NodeIdValue,
-       p.ParentNodeId, p.ParentNodeId AS lintParentNodeId, p.intState,
-       k.intKindCode, k.txtName AS txtKind, k.KindDataTypeId, k.intFlags,
-       CASE WHEN n.txtLDAPGUID IS NOT NULL AND k.intKindCode IS NOT NULL THEN 1 ELSE 0 END AS bFromAD,
-       CASE WHEN n.txtLDAPGUID IS NOT NULL AND k.intKindCode IS NOT NULL THEN 0 ELSE 1 END AS bCanModify
-FROM tblProperty p JOIN tblKind k ON k.intKindId = p.lintKindId JOIN tblNode n ON n.intNodeId = p.lintNodeId;
-
-CREATE OR REPLACE VIEW vPropertyKind AS
-SELECT * FROM vPropertyKindInherited WHERE ParentNodeId IS NULL;
-
-CREATE OR REPLACE VIEW vPropertyFromAD AS
-SELECT lintNodeId AS intNodeId, intPropertyId, bFromAD, bCanModify FROM vPropertyKindInherited;
-
--- Assets: objects that carry an inventory (kind 11), serial (12) or evidentiary (102) number.
-CREATE OR REPLACE VIEW vPropertyKind_Asset AS
-SELECT lintNodeId AS intNodeId,
-       max(CASE WHEN intKindCode = 11 THEN txtValue END) AS InventoryNumber,
-       max(CASE WHEN intKindCode = 12 THEN txtValue END) AS SerialNumber,
-       max(CASE WHEN intKindCode = 102 THEN txtValue END) AS EvidentiaryNumber
-FROM vPropertyKindInherited WHERE intKindCode IN (11, 12, 102)
-GROUP BY lintNodeId;
-
--- The department (kind 39) and the cost centre (kind 57) of objects.
-CREATE OR REPLACE VIEW vPropertyKind_Department AS
-SELECT * FROM vPropertyKindInherited WHERE intKindCode = 39;
-
-CREATE OR REPLACE VIEW vNodeCostCentre AS
-SELECT lintNodeId AS NodeId, max(txtValue) AS Centre FROM vPropertyKindInherited WHERE intKindCode = 57 GROUP BY lintNodeId;
-
--- Asset users (objects of class 7) and the people whose login is the user's user name (kind 5).
-CREATE OR REPLACE VIEW vAssetUser AS
-SELECT n.intNodeId, n.txtName, u.txtValue AS "user", pn.txtValue AS PersonalNum
-FROM tblNode n
-LEFT JOIN vPropertyKind u ON u.lintNodeId = n.intNodeId AND u.intKindCode = 5
-LEFT JOIN vPropertyKind pn ON pn.lintNodeId = n.intNodeId AND pn.intKindCode = 74
-WHERE n.lintClassId = 7;
-
-CREATE OR REPLACE VIEW vAssetUserPerson AS
-SELECT DISTINCT u.intNodeId AS NodeId, p.iPersonId AS PersonId
-FROM vAssetUser u JOIN tPerson p ON lower(u."user") IN (lower(p.sPersonLogin), lower(p.SamAccountName))
-WHERE p.dPersonRemoved IS NULL;
 
 -- Products with their name as the lists show it.
 CREATE OR REPLACE VIEW vProduct AS

@@ -3,6 +3,55 @@
 -- entities of models.sql); this file loads after them. PostgreSQL as described at the top of
 -- schema.sql.
 
+-- Properties of objects with their kind: every property (vPropertyKindInherited, also the values an
+-- object takes from an object above it, lintParentNodeId that object) and the object's own ones
+-- (vPropertyKind). A value the directory import keeps (a system kind of an object imported from the
+-- directory) is not changed by hand (bFromAD, bCanModify); bDetected: detections fill the kind for
+-- the object's class (tDetectedClassKind).
+CREATE OR REPLACE VIEW vPropertyKindInherited AS
+SELECT p.intPropertyId, p.lintNodeId, p.lintKindId, p.txtValue, p.intNameOrder, p.bolInheritable, p.NodeIdValue,
+       p.ParentNodeId, p.ParentNodeId AS lintParentNodeId, p.intState,
+       k.intKindCode, k.txtName AS txtKind, k.KindDataTypeId, k.intFlags,
+       CASE WHEN n.txtLDAPGUID IS NOT NULL AND k.intKindCode IS NOT NULL THEN 1 ELSE 0 END AS bFromAD,
+       CASE WHEN n.txtLDAPGUID IS NOT NULL AND k.intKindCode IS NOT NULL THEN 0 ELSE 1 END AS bCanModify,
+       CASE WHEN EXISTS (SELECT 1 FROM tDetectedClassKind d WHERE d.liClassId = n.lintClassId AND d.liKindId = p.lintKindId) THEN 1 ELSE 0 END AS bDetected
+FROM tblProperty p JOIN tblKind k ON k.intKindId = p.lintKindId JOIN tblNode n ON n.intNodeId = p.lintNodeId;
+
+CREATE OR REPLACE VIEW vPropertyKind AS
+SELECT * FROM vPropertyKindInherited WHERE ParentNodeId IS NULL;
+
+CREATE OR REPLACE VIEW vPropertyFromAD AS
+SELECT lintNodeId AS intNodeId, intPropertyId, bFromAD, bCanModify FROM vPropertyKindInherited;
+
+-- Assets: objects that carry an inventory (kind 11), serial (12) or evidentiary (102) number.
+CREATE OR REPLACE VIEW vPropertyKind_Asset AS
+SELECT lintNodeId AS intNodeId,
+       max(CASE WHEN intKindCode = 11 THEN txtValue END) AS InventoryNumber,
+       max(CASE WHEN intKindCode = 12 THEN txtValue END) AS SerialNumber,
+       max(CASE WHEN intKindCode = 102 THEN txtValue END) AS EvidentiaryNumber
+FROM vPropertyKindInherited WHERE intKindCode IN (11, 12, 102)
+GROUP BY lintNodeId;
+
+-- The department (kind 39) and the cost centre (kind 57) of objects.
+CREATE OR REPLACE VIEW vPropertyKind_Department AS
+SELECT * FROM vPropertyKindInherited WHERE intKindCode = 39;
+
+CREATE OR REPLACE VIEW vNodeCostCentre AS
+SELECT lintNodeId AS NodeId, max(txtValue) AS Centre FROM vPropertyKindInherited WHERE intKindCode = 57 GROUP BY lintNodeId;
+
+-- Asset users (objects of class 7) and the people whose login is the user's user name (kind 5).
+CREATE OR REPLACE VIEW vAssetUser AS
+SELECT n.intNodeId, n.txtName, u.txtValue AS "user", pn.txtValue AS PersonalNum
+FROM tblNode n
+LEFT JOIN vPropertyKind u ON u.lintNodeId = n.intNodeId AND u.intKindCode = 5
+LEFT JOIN vPropertyKind pn ON pn.lintNodeId = n.intNodeId AND pn.intKindCode = 74
+WHERE n.lintClassId = 7;
+
+CREATE OR REPLACE VIEW vAssetUserPerson AS
+SELECT DISTINCT u.intNodeId AS NodeId, p.iPersonId AS PersonId
+FROM vAssetUser u JOIN tPerson p ON lower(u."user") IN (lower(p.sPersonLogin), lower(p.SamAccountName))
+WHERE p.dPersonRemoved IS NULL;
+
 -- Names of languages (LCIDs): the locales.
 CREATE OR REPLACE VIEW vLang AS
 SELECT iLocaleId AS intNameLangId, sLocale AS txtLang FROM tLocale;
@@ -426,6 +475,53 @@ RETURNS TABLE (Id integer, Name citext, Value citext, PropertyName citext, Path 
                ELSE coalesce($6, 0) = 1 END
     ORDER BY length(p.txtValue), p.txtValue
     LIMIT $2
+$$;
+
+-- The licence a person draws (the users' lists): a person with rights in a section draws the
+-- licence of tString 70 when a section of theirs makes its people draw a solver licence (a guest
+-- has access to it through an SLA, or ForceUseSolverLicense), else that of tString 69, as the
+-- section rights list shows it. Made when api_sd.sql made vSectionRightsPerson and vSlaAccess.
+SELECT to_regclass('vsectionrightsperson') IS NOT NULL AND to_regclass('vslaaccess') IS NOT NULL AS have_section_rights \gset
+\if :have_section_rights
+CREATE OR REPLACE VIEW vUserLicence AS
+SELECT r.PersonId, s.mString AS LicenceType
+FROM (SELECT sr.PersonId,
+             max(CASE WHEN hs.ForceUseSolverLicense = 1
+                        OR EXISTS (SELECT 1 FROM vSlaAccess a JOIN tPerson g ON g.iPersonId = a.liSlaAccessPersonId AND g.bPersonGuest = 1
+                                   WHERE a.liSlaAccessHdSectionId = hs.iHdSectionId) THEN 1 ELSE 0 END) AS SolverLicence
+      FROM vSectionRightsPerson sr
+      JOIN tHdSection hs ON hs.iHdSectionId = sr.liHdSectionRightsHdSectionId AND hs.dHdSectionRemoved IS NULL
+      GROUP BY sr.PersonId) r
+JOIN tString s ON s.iStringId = 69 + r.SolverLicence;
+\endif
+
+-- Objects a request may be about (Models/tblNode.cs): active objects whose name or path holds the
+-- sample, of the classes in classIds (a comma list; all when null or empty), the requester's assets
+-- (under the requester's asset user, or the requester responsible for them, kind 145) first; with
+-- object rights in use (tblSystemSetting.bolNode_Rights) only those the person may read and the
+-- requester's. skip and top page the list; ItemOrder is the order.
+CREATE OR REPLACE FUNCTION ftDeviceSearch(sample citext, skip integer, top integer, personId integer, requesterId integer, classIds text)
+RETURNS TABLE (DeviceId integer, DeviceName citext, DeviceInfo citext, DevicePath citext, DeviceIconId integer, ItemOrder bigint)
+LANGUAGE sql STABLE AS $$
+    WITH own AS (
+        SELECT np.lintNodeId AS NodeId FROM vAssetUserPerson u JOIN tblNodeParent np ON np.lintParentNodeId = u.NodeId WHERE u.PersonId = $5
+        UNION
+        SELECT p.lintNodeId FROM vAssetUserPerson u JOIN vPropertyKindInherited p ON p.intKindCode = 145 AND p.NodeIdValue = u.NodeId WHERE u.PersonId = $5
+    ), found AS (
+        SELECT n.intNodeId, n.txtName, c.txtClass, n.txtPath, n.lintIconId, CASE WHEN n.intNodeId IN (SELECT NodeId FROM own) THEN 0 ELSE 1 END AS Own
+        FROM tblNode n JOIN vClass c ON c.intClassId = n.lintClassId
+        WHERE n.IsActive = 1 AND n.IsHidden = 0
+          AND (coalesce($1, '') = '' OR n.txtName LIKE '%' || $1 || '%' OR n.txtPath LIKE '%' || $1 || '%')
+          AND (coalesce($6, '') = '' OR n.lintClassId IN (SELECT trim(x)::integer FROM unnest(string_to_array($6, ',')) x WHERE trim(x) ~ '^[0-9]+$'))
+          AND (coalesce((SELECT max(bolNode_Rights) FROM tblSystemSetting), 0) = 0
+               OR n.intNodeId IN (SELECT NodeId FROM own)
+               OR EXISTS (SELECT 1 FROM vPersonNodeRight_Read r WHERE r.liPersonId = $4 AND r.liNodeId = n.intNodeId))
+    )
+    SELECT intNodeId, txtName, (coalesce(txtClass, '') || ': ' || coalesce(txtName, ''))::citext, txtPath, lintIconId,
+           row_number() OVER (ORDER BY Own, txtName, intNodeId)
+    FROM found
+    ORDER BY Own, txtName, intNodeId
+    OFFSET coalesce($2, 0) LIMIT $3
 $$;
 
 -- Views over the dictionary of asset management (tblDict of api_common.sql); made only when that
