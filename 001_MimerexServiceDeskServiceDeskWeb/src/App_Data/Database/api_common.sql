@@ -151,7 +151,9 @@ CREATE TABLE ReceivedMessageRule (
     MoveRequestToService smallint NOT NULL DEFAULT 0,
     MoveToSectionId integer,
     ResolveRequest smallint NOT NULL DEFAULT 0,
-    DeleteRequest smallint NOT NULL DEFAULT 0
+    DeleteRequest smallint NOT NULL DEFAULT 0,
+    ModifiedDate timestamp(3),
+    ModifiedByPersonId integer
 );
 
 CREATE TABLE WebAppActiveSession (
@@ -185,7 +187,10 @@ CREATE TABLE tEmailTemplate (
     mSubject citext,
     mTextBody citext,
     SamAlertRuleId integer,
-    TransferConfirmAlertRuleId integer
+    TransferConfirmAlertRuleId integer,
+    liHdSectionId integer,
+    sNotificationKind citext,
+    bActive smallint NOT NULL DEFAULT 0
 );
 
 -- Each e-mail template in each language: the translation, or the template's own text.
