@@ -1513,6 +1513,82 @@ LANGUAGE sql STABLE AS $$
     FROM D
 $$;
 
+-- Who may decide an approval item: its approver, else the members of the group its step names.
+CREATE FUNCTION ftApprovers(ApprovalItemId integer) RETURNS TABLE (iPersonId integer, sPerson citext) LANGUAGE sql STABLE AS $$
+    SELECT P.iPersonId, P.sPerson FROM tHdTicketApprovalItem I JOIN tPerson P ON P.iPersonId = I.liHdTicketApprovalItemPersonId
+    WHERE I.iHdTicketApprovalItemId = ApprovalItemId
+    UNION
+    SELECT P.iPersonId, P.sPerson FROM tHdTicketApprovalItem I
+    JOIN tApprovalSchemaItem SI ON SI.iApprovalSchemaItemId = I.liHdTicketApprovalItemApprovalSchemaItemId
+    JOIN tRolePerson RP ON RP.liRolePersonRoleId = SI.liApprovalSchemaItemAuthorityRoleId
+    JOIN tPerson P ON P.iPersonId = RP.liRolePersonPersonId
+    WHERE I.iHdTicketApprovalItemId = ApprovalItemId AND I.liHdTicketApprovalItemPersonId IS NULL
+$$;
+
+-- Unread events of a ticket for a person: its acts (not removed, not his own) and decided approval
+-- items that have no PersonEventDisplay row of his. spCalcUnreadTicket counts them for the ticket
+-- (given, or of the act or approval item) and keeps the ticket's PersonTicketDisplay mark of unread
+-- events; spReadAllCommunication marks the acts read, spReadAllDiary the acts and approval items.
+CREATE FUNCTION spCalcUnreadTicket(HdTicketId integer DEFAULT NULL, ActId integer DEFAULT NULL, ApprovalItemId integer DEFAULT NULL, PersonId integer DEFAULT NULL)
+RETURNS TABLE (Unread integer) LANGUAGE plpgsql AS $$
+DECLARE
+    ticket integer := COALESCE(HdTicketId,
+        (SELECT liActHdTicketId FROM tAct WHERE iActId = ActId),
+        (SELECT A.liHdTicketApprovalHdTicketId FROM tHdTicketApprovalItem I JOIN tHdTicketApproval A ON A.iHdTicketApprovalId = I.liHdTicketApprovalItemHdTicketApprovalId
+         WHERE I.iHdTicketApprovalItemId = ApprovalItemId));
+    n integer;
+BEGIN
+    SELECT (SELECT count(*) FROM tAct A WHERE A.liActHdTicketId = ticket AND A.dActRemoved IS NULL AND A.liActFromPersonId IS DISTINCT FROM PersonId
+                AND NOT EXISTS (SELECT 1 FROM PersonEventDisplay D WHERE D.PersonId = spCalcUnreadTicket.PersonId AND D.ActId = A.iActId))
+         + (SELECT count(*) FROM tHdTicketApprovalItem I JOIN tHdTicketApproval AP ON AP.iHdTicketApprovalId = I.liHdTicketApprovalItemHdTicketApprovalId
+            WHERE AP.liHdTicketApprovalHdTicketId = ticket AND I.dHdTicketApprovalItem IS NOT NULL
+                AND NOT EXISTS (SELECT 1 FROM PersonEventDisplay D WHERE D.PersonId = spCalcUnreadTicket.PersonId AND D.TicketApprovalItemId = I.iHdTicketApprovalItemId))
+    INTO n;
+    IF ticket IS NOT NULL AND PersonId IS NOT NULL THEN
+        INSERT INTO PersonTicketDisplay (PersonId, TicketId, EventsNotDisplayed) VALUES (PersonId, ticket, CASE WHEN n > 0 THEN 1 ELSE 0 END)
+        ON CONFLICT ON CONSTRAINT personticketdisplay_pkey DO UPDATE SET EventsNotDisplayed = EXCLUDED.EventsNotDisplayed;
+    END IF;
+    RETURN QUERY SELECT n;
+END
+$$;
+
+CREATE FUNCTION spReadAllCommunication(PersonId integer, TicketId integer) RETURNS void LANGUAGE sql AS $$
+    INSERT INTO PersonEventDisplay (PersonId, ActId)
+    SELECT spReadAllCommunication.PersonId, A.iActId FROM tAct A
+    WHERE A.liActHdTicketId = spReadAllCommunication.TicketId AND A.dActRemoved IS NULL
+        AND NOT EXISTS (SELECT 1 FROM PersonEventDisplay D WHERE D.PersonId = spReadAllCommunication.PersonId AND D.ActId = A.iActId)
+$$;
+
+CREATE FUNCTION spReadAllDiary(PersonId integer, TicketId integer) RETURNS void LANGUAGE sql AS $$
+    SELECT spReadAllCommunication(spReadAllDiary.PersonId, spReadAllDiary.TicketId);
+    INSERT INTO PersonEventDisplay (PersonId, TicketApprovalItemId)
+    SELECT spReadAllDiary.PersonId, I.iHdTicketApprovalItemId FROM tHdTicketApprovalItem I
+    JOIN tHdTicketApproval AP ON AP.iHdTicketApprovalId = I.liHdTicketApprovalItemHdTicketApprovalId
+    WHERE AP.liHdTicketApprovalHdTicketId = spReadAllDiary.TicketId AND I.dHdTicketApprovalItem IS NOT NULL
+        AND NOT EXISTS (SELECT 1 FROM PersonEventDisplay D WHERE D.PersonId = spReadAllDiary.PersonId AND D.TicketApprovalItemId = I.iHdTicketApprovalItemId)
+$$;
+
+-- Internal.spRequestLinksCount: how many relations the ticket has with tickets the person may read
+-- (removed relations too with ShowRemovedRelations).
+CREATE FUNCTION internal.spRequestLinksCount(PersonId integer, TicketId integer, ShowRemovedRelations boolean DEFAULT false)
+RETURNS TABLE (LinksCount integer) LANGUAGE sql STABLE AS $$
+    SELECT count(*)::integer FROM TicketRelation R
+    JOIN vHdTicketPersonRead P ON P.liPersonId = spRequestLinksCount.PersonId
+        AND P.liHdTicketId = CASE WHEN R.BeginHdTicketId = spRequestLinksCount.TicketId THEN R.EndHdTicketId ELSE R.BeginHdTicketId END
+    WHERE spRequestLinksCount.TicketId IN (R.BeginHdTicketId, R.EndHdTicketId) AND (R.Removed IS NULL OR ShowRemovedRelations)
+$$;
+
+-- Internal.spSectionCatalog: the sections of the service catalog under a section (at the top
+-- without one) in a language: not removed and shown in the catalog, in their order.
+CREATE FUNCTION internal.spSectionCatalog(hdSectionId integer DEFAULT NULL, iLocaleId integer DEFAULT NULL)
+RETURNS SETOF vHdSectionLoc LANGUAGE sql STABLE AS $$
+    SELECT S.* FROM vHdSectionLoc S JOIN vHdSectionEffectiveShowInServiceCatalog E ON E.iHdSectionId = S.iHdSectionId
+    WHERE S.iHdSectionLocaleId = COALESCE(spSectionCatalog.iLocaleId, (SELECT iDbLocaleId FROM tDb LIMIT 1))
+        AND S.liHdSectionParentHdSectionId IS NOT DISTINCT FROM spSectionCatalog.hdSectionId
+        AND S.dHdSectionRemoved IS NULL AND E.EffectiveShowInServiceCatalog = 1
+    ORDER BY S.nHdSectionOrder, S.LocalizedSection
+$$;
+
 INSERT INTO TicketStateBehavior (id, TicketStateBehavior) VALUES
     (1, 'New'), (2, 'Assigned'), (3, 'Resolved'), (4, 'Relay'), (5, 'Waiting for approval'), (6, 'Next ticket'), (10, 'Open'), (11, 'Closed')
 ON CONFLICT DO NOTHING;

@@ -127,3 +127,124 @@ RETURNS SETOF vAct LANGUAGE sql STABLE AS $$
     WHERE X.n >= COALESCE(start, 0)
     ORDER BY X.n
 $$;
+
+-- Internal.spTicketInfo: a ticket as its detail page shows it to a person (AssigneePersonId) in his
+-- language (PersonLocale): the ticket's columns, its section, process, state, SLA, solver, solver
+-- group, priority and requester's account by name, its costs (the sums of its acts), its SLA state
+-- (vHdTicket), next action (the internal target when it comes first), subscribers, request
+-- participants, the person it is requested for, its top alert and the person's tag of it.
+CREATE FUNCTION internal.spTicketInfo(HdTicketId integer, PersonLocale integer DEFAULT NULL, AssigneePersonId integer DEFAULT NULL)
+RETURNS TABLE (iHdTicketId integer,
+    ApprovalId integer,
+    ClosedByPersonId integer,
+    ClosedDate timestamp(3),
+    CurrentSlaPauseStart timestamp(3),
+    dHdTicket timestamp(3),
+    dHdTicketDeadline timestamp(3),
+    dHdTicketReceived timestamp(3),
+    dHdTicketRemoved timestamp(3),
+    dHdTicketResolved timestamp(3),
+    FeedbackComment citext,
+    FeedbackExpertise integer,
+    FeedbackGeneral integer,
+    FeedbackLinkId uuid,
+    FeedbackProfessionality integer,
+    FeedbackSolveSpeed integer,
+    FirstReactionActId integer,
+    FirstReactionDeadline timestamp(3),
+    FirstReactionTriggeredByActId integer,
+    FullTextSearch citext,
+    iHdTicketSolverOrder integer,
+    Impact integer,
+    InternalTarget citext,
+    InternalTargetDeadline timestamp(3),
+    LastActionDate timestamp(3),
+    liHdTicketHdSectionId integer,
+    liHdTicketResolvedPersonId integer,
+    liHdTicketRoomId integer,
+    liHdTicketSlaId integer,
+    liHdTicketSolverPersonId integer,
+    liHdTicketStartingActId integer,
+    liHdTicketUserPersonId integer,
+    mHdTicketNotice citext,
+    mHdTicketUserContact citext,
+    NextActionDeadline timestamp(3),
+    OriginalDeadline timestamp(3),
+    RelatedAccountId integer,
+    RequestedForPersonId integer,
+    sHdTicket citext,
+    sHdTicketDeviceCode citext,
+    sHdTicketGroup citext,
+    sHdTicketMessageTag citext,
+    sHdTicketUser citext,
+    sHdTicketUserCompany citext,
+    sHdTicketUserDepartment citext,
+    sHdTicketUserEmail citext,
+    sHdTicketUserMobile citext,
+    sHdTicketUserOffice citext,
+    sHdTicketUserPhone citext,
+    sHdTicketUserWorkPosition citext,
+    sHdTicketWaitingForEmail citext,
+    ShiftedDeadline timestamp(3),
+    ShiftedFirstReactionDeadline timestamp(3),
+    SlaPausedHours double precision,
+    SolverGroupRoleId integer,
+    SumOfAllOpeningHoursIntervalsToCurrentTarget double precision,
+    TicketStateId integer,
+    TopTicketAlertId integer,
+    TravelHours double precision,
+    TravelKm double precision,
+    Urgency integer,
+    UserEmail2 citext,
+    UserPhone2 citext,
+    WaitedForUserHours double precision,
+    WaitingActId integer,
+    WorkHours double precision,
+    sHdSection citext, sHdSectionShort citext, mHdSectionDesc citext, sHdSectionUserShowFields citext, sHdSectionEmail citext,
+    sHdTicketCustomWorkflowUrl citext, processOnTicket citext, TicketState citext, sHdTicketSolverPerson citext, SolverGroup citext,
+    Priority citext, sHdTicketSla citext, iSlaId integer, sUserAccount citext, mHdTicketStartingActNotice citext,
+    nHdTicketWorkHours double precision, nHdTicketTravelHours double precision, nHdTicketTravelKm double precision,
+    SlaPause smallint, IsSlaPaused smallint, IsNextActionInternalTarget smallint, NextAction citext,
+    DisplayCommandMoveToService smallint, DisplayCommandAssignToSolver smallint,
+    FirstSubscriber citext, SubscribersCount integer, FirstRequestParticipant citext, RequestParticipantsCount integer,
+    RequestedForName citext, RequestedForAzureAdObjectId citext, RequestedForAccountName citext,
+    TicketAlertText citext, TicketAlertSeverityId integer, TicketTagTypeId integer, TicketTagColor citext, TicketTagName citext)
+LANGUAGE sql STABLE AS $$
+    SELECT T.iHdTicketId, T.ApprovalId, T.ClosedByPersonId, T.ClosedDate, T.CurrentSlaPauseStart, T.dHdTicket, T.dHdTicketDeadline, T.dHdTicketReceived, T.dHdTicketRemoved, T.dHdTicketResolved, T.FeedbackComment, T.FeedbackExpertise, T.FeedbackGeneral, T.FeedbackLinkId, T.FeedbackProfessionality, T.FeedbackSolveSpeed, T.FirstReactionActId, T.FirstReactionDeadline, T.FirstReactionTriggeredByActId, T.FullTextSearch, T.iHdTicketSolverOrder, T.Impact, T.InternalTarget, T.InternalTargetDeadline, T.LastActionDate, T.liHdTicketHdSectionId, T.liHdTicketResolvedPersonId, T.liHdTicketRoomId, T.liHdTicketSlaId, T.liHdTicketSolverPersonId, T.liHdTicketStartingActId, T.liHdTicketUserPersonId, T.mHdTicketNotice, T.mHdTicketUserContact, T.NextActionDeadline, T.OriginalDeadline, T.RelatedAccountId, T.RequestedForPersonId, T.sHdTicket, T.sHdTicketDeviceCode, T.sHdTicketGroup, T.sHdTicketMessageTag, T.sHdTicketUser, T.sHdTicketUserCompany, T.sHdTicketUserDepartment, T.sHdTicketUserEmail, T.sHdTicketUserMobile, T.sHdTicketUserOffice, T.sHdTicketUserPhone, T.sHdTicketUserWorkPosition, T.sHdTicketWaitingForEmail, T.ShiftedDeadline, T.ShiftedFirstReactionDeadline, T.SlaPausedHours, T.SolverGroupRoleId, T.SumOfAllOpeningHoursIntervalsToCurrentTarget, T.TicketStateId, T.TopTicketAlertId, T.TravelHours, T.TravelKm, T.Urgency, T.UserEmail2, T.UserPhone2, T.WaitedForUserHours, T.WaitingActId, T.WorkHours,
+        S.LocalizedSection, S.LocalizedSectionShort, S.LocalizedSectionDesc, S.sHdSectionUserShowFields, S.sHdSectionEmail,
+        S.sHdSectionHdTicketCustomWorkflowUrl, TT.LocalizedType, TS.LocalizedState, PS.sPerson, SG.sRole,
+        PRI.LocalizedColumnValueShort, SL.LocalizedSla, SL.iSlaId, UA.sAccount, SA.mActNotice,
+        COALESCE(C.WorkHours, 0), COALESCE(C.TravelHours, 0), COALESCE(C.TravelKm, 0),
+        V.SlaPause, V.IsSlaPaused, V.IsNextActionInternalTarget, CASE WHEN V.IsNextActionInternalTarget = 1 THEN T.InternalTarget END,
+        TS.DisplayCommandMoveToService, TS.DisplayCommandAssignToSolver,
+        (SELECT P.sPerson FROM Subscriber X JOIN tPerson P ON P.iPersonId = X.PersonId WHERE X.TicketId = T.iHdTicketId ORDER BY X.id LIMIT 1),
+        (SELECT count(*) FROM Subscriber X WHERE X.TicketId = T.iHdTicketId)::integer,
+        (SELECT P.sPerson FROM TicketRequestParticipant X JOIN tPerson P ON P.iPersonId = X.PersonId WHERE X.TicketId = T.iHdTicketId ORDER BY P.sPerson LIMIT 1),
+        (SELECT count(*) FROM TicketRequestParticipant X WHERE X.TicketId = T.iHdTicketId)::integer,
+        RF.sPerson, RF.AzureAdObjectId, RFA.sAccount,
+        CASE WHEN AL.Param1 IS NULL THEN ATL.MsgTemplateNoParams ELSE replace(ATL.MsgTemplateParam1, '$1', AL.Param1::text) END, AL.SeverityId,
+        TG.TicketTagTypeId, TGT.Color, COALESCE(TGL.Name, TGT.Name)
+    FROM tHdTicket T
+    CROSS JOIN (SELECT COALESCE(PersonLocale, (SELECT iDbLocaleId FROM tDb LIMIT 1)) AS LocaleId) L
+    JOIN vHdTicket V ON V.liHdTicketId = T.iHdTicketId
+    LEFT JOIN vHdSectionLoc S ON S.iHdSectionId = T.liHdTicketHdSectionId AND S.iHdSectionLocaleId = L.LocaleId
+    LEFT JOIN vTicketTypeLoc TT ON TT.id = S.TicketTypeId AND TT.TicketTypeLocaleId = L.LocaleId
+    LEFT JOIN vTicketStateLoc TS ON TS.id = T.TicketStateId AND TS.TicketStateLocaleId = L.LocaleId
+    LEFT JOIN vSlaLoc SL ON SL.iSlaId = T.liHdTicketSlaId AND SL.SlaLocaleId = L.LocaleId
+    LEFT JOIN vColumnValueLoc PRI ON PRI.iColumnValueId = T.Priority AND PRI.ColumnValueLocaleId = L.LocaleId
+    LEFT JOIN tPerson PS ON PS.iPersonId = T.liHdTicketSolverPersonId
+    LEFT JOIN tRole SG ON SG.iRoleId = T.SolverGroupRoleId
+    LEFT JOIN tPerson U ON U.iPersonId = T.liHdTicketUserPersonId
+    LEFT JOIN tAccount UA ON UA.iAccountId = U.liAccountId
+    LEFT JOIN tPerson RF ON RF.iPersonId = T.RequestedForPersonId
+    LEFT JOIN tAccount RFA ON RFA.iAccountId = RF.liAccountId
+    LEFT JOIN tAct SA ON SA.iActId = T.liHdTicketStartingActId
+    LEFT JOIN (SELECT liActHdTicketId, sum(nActWorkHours) AS WorkHours, sum(nActTravelHours) AS TravelHours, sum(nActTravelKm) AS TravelKm
+               FROM tAct WHERE dActRemoved IS NULL GROUP BY liActHdTicketId) C ON C.liActHdTicketId = T.iHdTicketId
+    LEFT JOIN TicketAlert AL ON AL.id = T.TopTicketAlertId
+    LEFT JOIN TicketAlertTypeLoc ATL ON ATL.TicketAlertTypeId = AL.TicketAlertTypeId AND ATL.LocaleId = L.LocaleId
+    LEFT JOIN TicketTag TG ON TG.TicketId = T.iHdTicketId AND TG.PersonId = AssigneePersonId
+    LEFT JOIN TicketTagType TGT ON TGT.id = TG.TicketTagTypeId
+    LEFT JOIN TicketTagTypeLoc TGL ON TGL.TicketTagTypeId = TGT.id AND TGL.LocaleId = L.LocaleId
+    WHERE T.iHdTicketId = spTicketInfo.HdTicketId
+$$;
