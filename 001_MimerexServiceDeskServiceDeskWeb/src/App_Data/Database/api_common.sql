@@ -152,6 +152,7 @@ CREATE TABLE ReceivedMessageRule (
     MoveToSectionId integer,
     ResolveRequest smallint NOT NULL DEFAULT 0,
     DeleteRequest smallint NOT NULL DEFAULT 0,
+    ModifiedDate timestamp(3),
     ModifiedByPersonId integer
 );
 
