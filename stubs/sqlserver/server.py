@@ -17,9 +17,10 @@ PostgreSQL: $PGHOST (default 127.0.0.1), $PGPORT (default 5432).
 Column names of `SELECT *` are spelled as in the schema files in $SQLSERVER_SCHEMA_DIR (default
 001_MimerexServiceDeskServiceDeskWeb/src/App_Data/Database of this repository).
 T-SQL `bit` is PostgreSQL smallint (see tsql.py): every smallint column goes back as TDS BIT.
-Batches may hold several statements (several result sets), DECLARE/SET/SELECT @v = ..., and
-IF ... [ELSE ...] with BEGIN ... END blocks. Not supported: encryption, integrated security, WHILE,
-TRY/CATCH, table variables, temp tables, output parameters, MARS.
+Batches may hold several statements (several result sets), DECLARE/SET/SELECT @v = ..., IF ...
+[ELSE ...] and WHILE with BEGIN ... END blocks, cursors (DECLARE c CURSOR FOR, OPEN, FETCH NEXT ...
+INTO, @@FETCH_STATUS, CLOSE, DEALLOCATE) and temp tables #t (PostgreSQL temp tables of the session).
+Not supported: encryption, integrated security, TRY/CATCH, table variables, output parameters, MARS.
 """
 import datetime
 import decimal
@@ -36,12 +37,10 @@ import psycopg.sql
 
 import tsql
 
-HERE = os.path.dirname(os.path.abspath(__file__))
-SCHEMA_DIR = os.environ.get("SQLSERVER_SCHEMA_DIR") or os.path.join(
-    HERE, "..", "..", "001_MimerexServiceDeskServiceDeskWeb", "src", "App_Data", "Database")
+SCHEMA_DIR = tsql.SCHEMA_DIR
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])          # SQL_Latin1_General_CP1_CI_AS
 DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
-CURCMD = {"SELECT": 0xC1, "INSERT": 0xC3, "DELETE": 0xC4, "UPDATE": 0xC5}
+CURCMD = {"SELECT": 0xC1, "INSERT": 0xC3, "DELETE": 0xC4, "UPDATE": 0xC5, "MERGE": 0x117}
 PG_ERRORS = {"23505": 2627, "23503": 547, "23502": 515, "42P01": 208, "42703": 207, "42883": 195,
              "22012": 8134, "22P02": 245}
 
@@ -525,21 +524,26 @@ class Session(socketserver.BaseRequestHandler):
     # -- statements
     def run_batch(self, text, params, out, inproc=False):
         values, types = dict(params), {}
+        declared, opened, loops = {}, {}, []   # cursors: name -> SELECT tokens, rows not fetched yet
         tok = 0xFF if inproc else 0xFD
         try:
             stmts, i = tsql.split(text), 0
-            while i < len(stmts):
+            while i < len(stmts) or loops:
+                if loops and i == loops[-1][1]:         # the end of a WHILE's body: test again
+                    i = loops.pop()[0]
                 toks, i = stmts[i], i + 1
                 values["@@trancount"] = 1 if self.tran else 0
                 st = tsql.translate(toks, values, types, CASE_MAP)
                 ctl = tsql.control(toks)
                 if ctl == "else":                       # reached after a true IF's body
                     i = skip(stmts, i)
-                if ctl == "if":
+                if ctl in ("if", "while"):
                     self.execute(st, values, out, tok)
-                    if not values["@@if"]:
+                    if values["@@if"] and ctl == "while":
+                        loops.append((i - 1, skip(stmts, i)))
+                    elif not values["@@if"]:
                         i = skip(stmts, i)
-                        if i < len(stmts) and tsql.control(stmts[i]) == "else":
+                        if ctl == "if" and i < len(stmts) and tsql.control(stmts[i]) == "else":
                             i += 1
                     continue
                 if st.kind == "noop":
@@ -554,6 +558,17 @@ class Session(socketserver.BaseRequestHandler):
                         if init is not None:
                             st2 = tsql.translate(tsql.lex("SET %s = %s" % (name, init)), values, types, CASE_MAP)
                             self.execute(st2, values, out, tok)
+                elif st.kind == "cursor":
+                    declared[st.cursor] = st.decls
+                elif st.kind == "open":                 # the rows as of OPEN, with the variables then
+                    opened[st.cursor] = self.run(tsql.translate(declared[st.cursor], values, types, CASE_MAP).pg)[1]
+                elif st.kind == "fetch":
+                    rows = opened[st.cursor]
+                    values["@@fetch_status"] = 0 if rows else -1
+                    if rows:
+                        values.update(zip(st.assign, rows.pop(0)))
+                elif st.kind == "close":
+                    opened.pop(st.cursor, None)
                 else:
                     self.execute(st, values, out, tok)
             return True
@@ -565,12 +580,14 @@ class Session(socketserver.BaseRequestHandler):
         out.done(DONE_ERROR, token=tok)
         return False
 
-    def execute(self, st, values, out, tok):
+    def run(self, pg):
+        """Runs PostgreSQL text: (description, rows, row count). In a transaction an error undoes the
+        statement, not the transaction."""
         cur = self.pg.cursor()
-        if self.tran:                                   # an error undoes the statement, not the transaction
+        if self.tran:
             cur.execute("SAVEPOINT stmt")
         try:
-            cur.execute(st.pg)
+            cur.execute(pg)
             desc, rows = cur.description, cur.fetchall() if cur.description else None
             count = len(rows) if rows is not None else max(cur.rowcount, 0)
         except psycopg.Error:
@@ -579,13 +596,17 @@ class Session(socketserver.BaseRequestHandler):
             raise
         if self.tran:
             cur.execute("RELEASE SAVEPOINT stmt")
+        return desc, rows, count
+
+    def execute(self, st, values, out, tok):
+        desc, rows, count = self.run(st.pg)
         values["@@rowcount"] = count
         if st.assign:
             if rows:
                 values.update(zip(st.assign, rows[-1]))
             return
         if rows is not None:
-            names = tsql.column_names(st.names, [c.name for c in desc], CASE_MAP)
+            names = tsql.column_names(st.names, [c.name for c in desc], {**CASE_MAP, **st.spelling})
             if not out.result(names, desc, rows):
                 out.done(0, CURCMD.get(st.verb, 0), 0, token=tok)
                 return

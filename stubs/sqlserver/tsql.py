@@ -13,20 +13,56 @@ name as the schema files spell it (`case_map`).
 
 `bit` is PostgreSQL `smallint` (compares with 0 and 1, takes 0/1 on insert); the server sends every
 smallint column back as TDS BIT. T-SQL's own tinyint/smallint become `integer` for that reason.
+
+Some T-SQL constructs sqlglot 10.6 can't parse at all; they are rewritten before parsing: at token
+level into T-SQL it parses (`_rewrite`: hints, COLLATE, APPLY, PIVOT, UNPIVOT, FOR XML PATH), or,
+for whole statement forms (EXEC, UPDATE/DELETE ... FROM with joins, MERGE), by translating their
+parts through sqlglot and writing the PostgreSQL statement around them. Where T-SQL's meaning
+depends on a type (`+` of strings, a date plus a number, SUM of int), the type of a column is taken
+from the schema files (`_column_types`).
 """
 import datetime
 import decimal
+import glob
+import os
 import re
 import uuid
 
 import sqlglot
 from sqlglot import exp
+from sqlglot.dialects.tsql import TSQL
+from sqlglot.tokens import TokenType
+
+SCHEMA_DIR = os.environ.get("SQLSERVER_SCHEMA_DIR") or os.path.join(
+    os.path.dirname(os.path.abspath(__file__)), "..", "..", "001_MimerexServiceDeskServiceDeskWeb", "src",
+    "App_Data", "Database")
 
 
 class TsqlError(Exception):
     def __init__(self, message, number=50000):
         super().__init__(message)
         self.number = number
+
+
+class _Parser(TSQL.Parser):
+    """sqlglot's T-SQL reading, mended where it loses the meaning."""
+    FUNCTIONS = {**TSQL.Parser.FUNCTIONS,
+                 "DATEPART": lambda args: exp.Anonymous(this="DATEPART", expressions=args)}  # not FORMAT
+
+    def _parse_limit(self, this=None, top=False):
+        if top and self._match(TokenType.TOP):          # TOP (expression): sqlglot reads only a number
+            if not self._match(TokenType.L_PAREN):
+                return self.expression(exp.Limit, this=this, expression=self._parse_number())
+            query = self._parse_select()
+            limit = self.expression(exp.Limit, this=this, expression=self.expression(
+                exp.Paren, this=self.expression(exp.Subquery, this=query) if query else self._parse_conjunction()))
+            self._match_r_paren()
+            return limit
+        return super()._parse_limit(this, top)
+
+
+class _Tsql(TSQL):
+    Parser = _Parser
 
 
 # ---------------------------------------------------------------- lexer and statement splitting
@@ -44,6 +80,7 @@ _TOKEN = re.compile(r"""
 _STARTERS = {"SELECT", "INSERT", "UPDATE", "DELETE", "DECLARE", "SET", "WITH", "EXEC", "EXECUTE",
              "MERGE", "BEGIN", "COMMIT", "ROLLBACK", "IF", "WHILE", "RETURN", "PRINT", "TRUNCATE",
              "CREATE", "ALTER", "DROP", "RAISERROR", "THROW", "SAVE", "ELSE", "END"}
+# (OPEN, FETCH, CLOSE and DEALLOCATE start a statement when a cursor of that name was declared)
 
 
 class Tok:
@@ -74,7 +111,7 @@ def _sig(toks):
 
 def split(text):
     """Cut a batch into statements (lists of tokens)."""
-    stmts, cur, depth, cases = [], [], 0, 0
+    stmts, cur, depth, cases, cursors = [], [], 0, 0, set()
 
     def first():
         s = _sig(cur)
@@ -99,16 +136,23 @@ def split(text):
             cases -= t.up == "END"
             cur.append(t)
             continue
-        if depth == 0 and t.up in _STARTERS and _sig(cur):
+        if depth == 0 and t.up == "CURSOR" and len(_sig(cur)) == 2 and first() == "DECLARE":
+            cursors.add(_sig(cur)[1].up)            # OPEN/FETCH/CLOSE/DEALLOCATE of it start statements
+        if depth == 0 and _sig(cur) and t.up in ("OPEN", "CLOSE", "DEALLOCATE", "FETCH"):
+            words = [u.up for u in toks[i + 1:i + 8] if u.kind != "ws"] + [None] * 3   # FETCH NEXT FROM name
+            if words[2 if t.up == "FETCH" else 0] in cursors:
+                stmts.append(cur)
+                cur = []
+        elif depth == 0 and t.up in _STARTERS and _sig(cur):
             prev = _sig(cur)[-1]
             nxt = next((u for u in toks[i + 1:] if u.kind != "ws"), None)
             head = first()
             cont = (
-                prev.up in ("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS", "TRAN", "TRANSACTION")
+                prev.up in ("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS", "TRAN", "TRANSACTION", "FOR")
                 or (t.up == "SELECT" and head == "INSERT" and not seen("VALUES") and not seen("SELECT"))
                 or (t.up in ("SELECT", "INSERT", "UPDATE", "DELETE") and head == "WITH" and prev.text == ")"
                     and not any(u.up in ("SELECT", "INSERT", "UPDATE", "DELETE") for u in _top(cur)))
-                or (t.up == "SET" and head == "UPDATE" and not any(u.up == "SET" for u in _top(cur)))
+                or (t.up == "SET" and [u.up for u in _top(cur)].count("UPDATE") > [u.up for u in _top(cur)].count("SET"))
                 or (t.up == "WITH" and (nxt is None or nxt.text == "(" or (nxt.up or "") in ("TIES", "ROLLUP", "CUBE")))
                 or (t.up in ("INSERT", "UPDATE", "DELETE") and head == "MERGE")
                 or (t.up in ("TRAN", "TRANSACTION") and head in ("BEGIN", "COMMIT", "ROLLBACK"))
@@ -123,12 +167,12 @@ def split(text):
 
 
 def control(toks):
-    """'if', 'else', 'block' (BEGIN of BEGIN ... END), 'end' or None for a statement's tokens."""
+    """'if', 'while', 'else', 'block' (BEGIN of BEGIN ... END), 'end' or None for a statement's tokens."""
     sig = _sig(toks)
     head = sig[0].up
     if head == "BEGIN" and (len(sig) == 1 or (sig[1].up or "") not in ("TRAN", "TRANSACTION")):
         return "block"
-    return {"IF": "if", "ELSE": "else", "END": "end"}.get(head)
+    return {"IF": "if", "WHILE": "while", "ELSE": "else", "END": "end"}.get(head)
 
 
 def _top(toks):
@@ -182,12 +226,15 @@ def literal(v):
 # ---------------------------------------------------------------- one statement
 
 class Statement:
-    """A translated statement: kind is 'sql', 'declare', 'begin', 'commit', 'rollback' or 'noop'.
-    For 'sql': pg (PostgreSQL text), names (result column names, None = PostgreSQL's), verb
-    (SELECT/INSERT/UPDATE/DELETE or None) and assign (variables set from the last row)."""
+    """A translated statement: kind is 'sql', 'declare', 'begin', 'commit', 'rollback', 'noop' or, for a
+    cursor, 'cursor' (its SELECT's tokens in decls), 'open', 'fetch' (into the variables of assign) or
+    'close' (of the cursor named by cursor). For 'sql': pg (PostgreSQL text), names (result column names,
+    None = PostgreSQL's), verb (SELECT/INSERT/UPDATE/DELETE/MERGE or None), assign (variables set from the
+    last row) and spelling (lower-case name -> the query's own spelling of the columns it names with AS)."""
 
-    def __init__(self, kind, pg=None, names=None, verb=None, assign=None, decls=None):
+    def __init__(self, kind, pg=None, names=None, verb=None, assign=None, decls=None, spelling=None, cursor=None):
         self.kind, self.pg, self.names, self.verb, self.assign, self.decls = kind, pg, names, verb, assign, decls
+        self.spelling, self.cursor = spelling or {}, cursor
 
 
 def translate(toks, values, types, case_map):
@@ -195,7 +242,7 @@ def translate(toks, values, types, case_map):
     variables), types: '@name' -> declared T-SQL type text (DECLAREd variables)."""
     sig = _sig(toks)
     head = sig[0].up
-    if head == "IF":                # the condition, as the value of @@if
+    if head in ("IF", "WHILE"):     # the condition, as the value of @@if
         toks = lex("SELECT [@@if] = CASE WHEN %s THEN 1 ELSE 0 END" % text_of(toks[toks.index(sig[0]) + 1:]))
     elif control(toks):
         return Statement("noop")
@@ -203,6 +250,13 @@ def translate(toks, values, types, case_map):
         return Statement(head.lower())
     elif head == "SET" and len(sig) > 1 and sig[1].kind == "word":
         return Statement("noop")    # SET NOCOUNT ON, SET ANSI_NULLS ON, ...: session options
+    elif head == "DECLARE" and len(sig) > 2 and sig[2].up == "CURSOR":   # DECLARE c CURSOR [options] FOR SELECT ...
+        start = next(i for i, t in enumerate(toks) if t.up == "FOR")
+        return Statement("cursor", cursor=sig[1].up, decls=toks[start + 1:])
+    elif head in ("OPEN", "CLOSE", "DEALLOCATE"):
+        return Statement("close" if head == "DEALLOCATE" else head.lower(), cursor=sig[1].up)
+    elif head == "FETCH":           # FETCH NEXT FROM c INTO @a, @b
+        return Statement("fetch", cursor=sig[3].up, assign=[t.text.lower() for t in sig[5:] if t.kind == "var"])
     elif head == "DECLARE":
         return Statement("declare", decls=_declarations(toks[toks.index(sig[0]) + 1:]))
     elif head == "SET":             # SET @v = expr  ->  SELECT [@v] = CAST(expr AS type)
@@ -215,25 +269,37 @@ def translate(toks, values, types, case_map):
         toks = lex("SELECT [%s] = %s" % (var, expr))
     elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
         toks = _mark_assignments(toks)
+    elif head in ("EXEC", "EXECUTE"):
+        return Statement("sql", _exec(toks, values))
 
     toks, returning = _output_clause(toks)
-    sql = _substitute(toks, values)
-    try:
-        tree = sqlglot.parse_one(sql, read="tsql")
-    except Exception as e:          # sqlglot raises ParseError, and IndexError on some faults
-        raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
+    toks = _rewrite(lex(_substitute(toks, values)))
+    if head == "MERGE":
+        return Statement("sql", _merge(toks), verb="MERGE")
+    dml = _dml_from(toks)
+    if dml:
+        return Statement("sql", dml[0], verb=dml[1])
+    tree = _parse(text_of(toks))
     verb = {exp.Select: "SELECT", exp.Union: "SELECT", exp.Insert: "INSERT", exp.Update: "UPDATE",
             exp.Delete: "DELETE"}.get(type(tree))
     names = _names(tree)
+    spelling = {a.alias.lower(): a.alias for a in tree.find_all(exp.Alias) if a.alias}
     pg = _mend(tree).sql(dialect="postgres")
     if returning:
-        sel = sqlglot.parse_one("SELECT " + _substitute(returning, values), read="tsql")
+        sel = _parse("SELECT " + _substitute(returning, values))
         names = _names(sel)
         pg += " RETURNING " + _mend(sel).sql(dialect="postgres")[len("SELECT "):]
     assign = None
     if names and all(n and n.startswith("@") for n in names):
         assign, names = [n.lower() for n in names], None
-    return Statement("sql", pg, names, verb, assign)
+    return Statement("sql", pg, names, verb, assign, spelling=spelling)
+
+
+def _parse(sql):
+    try:
+        return sqlglot.parse_one(sql, read=_Tsql)
+    except Exception as e:          # sqlglot raises ParseError, and IndexError on some faults
+        raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
 
 
 def _declarations(toks):
@@ -309,6 +375,10 @@ def _output_clause(toks):
     return toks[:start] + toks[end:], out
 
 
+_GLOBALS = {"@@trancount": 0, "@@rowcount": 0, "@@fetch_status": -1,
+            "@@datefirst": 7}                          # us_english, the session language (server.py)
+
+
 def _substitute(toks, values):
     """Parameters and variables become literals; `dbo.` prefixes go (sqlglot can't parse
     `dbo.fn(...) alias`, and PostgreSQL has no schema dbo)."""
@@ -328,16 +398,348 @@ def _substitute(toks, values):
             name = t.text.lower()
             if name in ("@@identity",):
                 t = Tok("word", "SCOPE_IDENTITY()")
-            elif name == "@@trancount":
-                t = Tok("num", str(values.get("@@trancount", 0)))
-            elif name == "@@rowcount":
-                t = Tok("num", str(values.get("@@rowcount", 0)))
+            elif name in _GLOBALS:                      # @@ROWCOUNT, @@FETCH_STATUS, ...: kept by the server
+                t = Tok("num", str(values.get(name, _GLOBALS[name])))
             elif name in values:
                 t = Tok("str", literal(values[name]))
             else:
                 raise TsqlError('Must declare the scalar variable "%s".' % t.text, 137)
         out.append(t)
     return "".join(t.text for t in out)
+
+
+# ---------------------------------------------------------------- token-level rewrites before parsing
+
+def _close(toks, i):
+    """The index of the ')' that closes the '(' at i."""
+    depth = 0
+    for j in range(i, len(toks)):
+        depth += (toks[j].text == "(") - (toks[j].text == ")")
+        if depth == 0:
+            return j
+    raise TsqlError("Incorrect syntax: a ')' is missing.", 102)
+
+
+def _open(toks, i):
+    """The index of the '(' that the ')' at i closes."""
+    depth = 0
+    for j in range(i, -1, -1):
+        depth += (toks[j].text == ")") - (toks[j].text == "(")
+        if depth == 0:
+            return j
+    raise TsqlError("Incorrect syntax near ')'.", 102)
+
+
+def _next(toks, i):
+    """The index of the first significant token after i (len(toks) if none)."""
+    return next((j for j in range(i + 1, len(toks)) if toks[j].kind != "ws"), len(toks))
+
+
+def _prev(toks, i):
+    return next((j for j in range(i - 1, -1, -1) if toks[j].kind != "ws"), -1)
+
+
+def _top_at(toks):
+    """The indexes of the significant tokens outside parentheses."""
+    out, depth = [], 0
+    for i, t in enumerate(toks):
+        if t.text == ")":
+            depth -= 1
+        elif t.kind != "ws" and depth == 0:
+            out.append(i)
+        if t.text == "(":
+            depth += 1
+    return out
+
+
+def _split_commas(toks):
+    parts, start = [], 0
+    for i in _top_at(toks):
+        if toks[i].text == ",":
+            parts.append(toks[start:i])
+            start = i + 1
+    return parts + [toks[start:]]
+
+
+def _rewrite(toks):
+    """Token-level mends of constructs sqlglot 10.6 can't parse: each leaves T-SQL it parses."""
+    toks = _drop_hints(toks)
+    while any(t.up == "PIVOT" for t in toks):
+        toks = _pivot(toks)
+    while any(t.up == "UNPIVOT" for t in toks):
+        toks = _unpivot(toks)
+    return _for_xml(_apply(toks))
+
+
+def _drop_hints(toks):
+    """Drops what changes no result: OPTION (...) query hints, HASH/MERGE/LOOP join hints, COLLATE
+    (the text columns are citext: case-insensitive already) and the `tempdb..` of temp table names."""
+    out, i = [], 0
+    while i < len(toks):
+        t, j = toks[i], _next(toks, i)
+        nxt = toks[j] if j < len(toks) else Tok("op", "")
+        if t.up == "OPTION" and nxt.text == "(":
+            i = _close(toks, j) + 1
+        elif t.up in ("HASH", "MERGE", "LOOP", "REMOTE") and nxt.up == "JOIN":
+            i += 1
+        elif t.up == "COLLATE":
+            i = j + 1
+        elif t.up == "TEMPDB" and nxt.text == "." and toks[_next(toks, j)].text == ".":
+            i = _next(toks, j) + 1
+        else:
+            out.append(t)
+            i += 1
+    return out
+
+
+def _apply(toks):
+    """CROSS APPLY x -> CROSS JOIN LATERAL x; OUTER APPLY x a -> LEFT JOIN LATERAL x a ON 1 = 1."""
+    out, i = [], 0
+    while i < len(toks):
+        t, j = toks[i], _next(toks, i)
+        if t.up in ("CROSS", "OUTER") and j < len(toks) and toks[j].up == "APPLY":
+            out += lex("CROSS JOIN LATERAL" if t.up == "CROSS" else "LEFT JOIN LATERAL")
+            if t.up == "OUTER":         # the ON goes after the applied item and its alias
+                k = _next(toks, j)
+                while toks[k].text != "(":      # a function's name
+                    k = _next(toks, k)
+                k = _close(toks, k)
+                a = _next(toks, k)
+                if a < len(toks) and toks[a].up == "AS":
+                    a = _next(toks, a)
+                if a < len(toks) and toks[a].kind in ("word", "ident") and toks[a].up not in _CLAUSES:
+                    k = a
+                    if _next(toks, k) < len(toks) and toks[_next(toks, k)].text == "(":
+                        k = _close(toks, _next(toks, k))
+                toks = toks[:k + 1] + lex(" ON 1 = 1") + toks[k + 1:]
+            i = j + 1
+        else:
+            out.append(t)
+            i += 1
+    return out
+
+
+_CLAUSES = {"WHERE", "GROUP", "ORDER", "HAVING", "JOIN", "INNER", "LEFT", "RIGHT", "FULL", "CROSS", "OUTER",
+            "ON", "UNION", "EXCEPT", "INTERSECT", "FOR", "OPTION"}
+
+
+def _pivot(toks):
+    """(SELECT ...) a PIVOT (agg(v) FOR c IN ([x], [y])) p -> a grouped SELECT of the derived table's
+    other columns with agg(CASE WHEN c = 'x' THEN v END) AS [x], ... as p."""
+    i = next(i for i, t in enumerate(toks) if t.up == "PIVOT")
+    a = _prev(toks, i)                                  # the derived table's alias
+    b = _prev(toks, a)
+    end_src = _prev(toks, b) if toks[b].up == "AS" else b
+    if toks[end_src].text != ")":
+        raise TsqlError("PIVOT of a table (not a derived table) is not supported by the stand-in")
+    start_src = _open(toks, end_src)
+    inner = text_of(toks[start_src + 1:end_src])
+    p_open = _next(toks, i)
+    p_close = _close(toks, p_open)
+    body = _sig(toks[p_open + 1:p_close])               # agg ( v ) FOR c IN ( items )
+    f = next(k for k, t in enumerate(body) if t.up == "FOR")
+    agg, value, col = body[0].text, text_of(body[2:f - 1]), body[f + 1].text
+    items = [t.text for t in body[f + 4:-1] if t.text != ","]
+    drop = {value.strip("[]").lower(), col.strip("[]").lower()}
+    others = ["[%s]" % n for n in _names(_parse(inner)) if n and n.lower() not in drop]
+    cols = others + ["%s(CASE WHEN %s = '%s' THEN %s END) AS %s" % (agg, col, it.strip("[]").replace("'", "''"),
+                                                                    value, it) for it in items]
+    sql = "(SELECT %s FROM (%s) AS %s%s)" % (", ".join(cols), inner, toks[a].text,
+                                            " GROUP BY " + ", ".join(others) if others else "")
+    return toks[:start_src] + lex(sql) + toks[p_close + 1:]
+
+
+def _unpivot(toks):
+    """t UNPIVOT (v FOR n IN (c1, c2)) u -> t CROSS JOIN LATERAL (the non-null (n, v) pairs of t's
+    columns c1, c2) u: the other columns of t stay as they are."""
+    i = next(i for i, t in enumerate(toks) if t.up == "UNPIVOT")
+    src = toks[_prev(toks, i)].text                     # the table's alias (or name)
+    p_open = _next(toks, i)
+    p_close = _close(toks, p_open)
+    body = _sig(toks[p_open + 1:p_close])               # v FOR n IN ( c1, c2 )
+    value, name = body[0].text, body[2].text
+    cols = [t.text for t in body[5:-1] if t.text != ","]
+    alias = toks[_next(toks, p_close)].text
+    pairs = ", ".join("('%s', %s.%s)" % (c.strip("[]"), src, c) for c in cols)
+    sql = " CROSS JOIN LATERAL (SELECT * FROM (VALUES %s) AS %s (%s, %s) WHERE %s IS NOT NULL) AS %s" % (
+        pairs, alias, name, value, value, alias)
+    return toks[:i] + lex(sql) + toks[_next(toks, p_close) + 1:]
+
+
+def _for_xml(toks):
+    """SELECT ... FOR XML PATH('p')[, TYPE] [...).value('.', type)]: the SELECT gets a last column
+    __XMLPATH('p', TYPE?, value?), which _mend turns into the aggregate of the rows as XML text."""
+    for i, t in enumerate(toks):
+        j = _next(toks, i)
+        if t.up == "FOR" and j < len(toks) and toks[j].up == "XML":
+            break
+    else:
+        return toks
+    k = _next(toks, j)                                  # PATH
+    path, end = "row", k
+    if _next(toks, k) < len(toks) and toks[_next(toks, k)].text == "(":
+        end = _close(toks, _next(toks, k))
+        path = text_of(toks[_next(toks, k) + 1:end]).strip("'")
+    typed = _next(toks, end) < len(toks) and toks[_next(toks, end)].text == "," and \
+        toks[_next(toks, _next(toks, end))].up == "TYPE"
+    if typed:
+        end = _next(toks, _next(toks, end))
+    depth, s = 0, i                                     # the SELECT the clause belongs to
+    while s > 0 and not (depth == 0 and toks[s].up == "SELECT"):
+        s -= 1
+        depth += (toks[s].text == ")") - (toks[s].text == "(")
+    frm = next((f for f in _top_at(toks[s:i]) if toks[s + f].up == "FROM"), i - s) + s
+    value = False                                       # ).value('.', 'nvarchar(max)') after the subquery
+    close = next((c for c in range(end + 1, len(toks)) if toks[c].text == ")" and
+                  sum((u.text == "(") - (u.text == ")") for u in toks[end + 1:c]) == 0), None)
+    after = toks[close + 1:] if close is not None else []
+    if close is not None and [u.text.lower() for u in _sig(after)[:2]] == [".", "value"]:
+        value = True
+        v_open = _next(toks, _next(toks, _next(toks, close)))
+        toks = toks[:close + 1] + toks[_close(toks, v_open) + 1:]
+    marker = lex(", __XMLPATH('%s', %d, %d) " % (path, typed, value))
+    return _for_xml(toks[:frm] + marker + toks[frm:i] + toks[end + 1:])
+
+
+# ---------------------------------------------------------------- statement forms sqlglot can't read
+
+def _expr(text):
+    """PostgreSQL text of a T-SQL expression."""
+    return _mend(_parse("SELECT " + text)).expressions[0].sql(dialect="postgres")
+
+
+def _cond(text):
+    """PostgreSQL text of a T-SQL condition."""
+    return _mend(_parse("SELECT 1 WHERE " + text)).args["where"].this.sql(dialect="postgres")
+
+
+def _from_item(text):
+    """PostgreSQL text of a T-SQL table (with alias, column list, joins)."""
+    return _mend(_parse("SELECT 1 FROM " + text)).sql(dialect="postgres")[len("SELECT 1 FROM "):]
+
+
+def _column(toks):
+    """A target column as PostgreSQL names it: `t.[Col]` -> "col"."""
+    return '"%s"' % _sig(toks)[-1].text.strip('[]"').lower()
+
+
+def _exec(toks, values):
+    """EXEC proc a, @p = b: a stored procedure is the PostgreSQL function of that name (see the header
+    of schema.sql), called with positional or named (p => b) arguments; its rows are the result."""
+    sig = _sig(toks)
+    k = 1
+    while k + 1 < len(sig) and sig[k + 1].text == ".":
+        k += 2
+    name = ".".join('"%s"' % t.text.strip('[]"').lower() for t in sig[1:k + 1:2] if t.text.strip('[]"').lower() != "dbo")
+    args = []
+    rest = toks[toks.index(sig[k]) + 1:]
+    for part in _split_commas(rest) if _sig(rest) else []:
+        part = [t for t in part if t.up not in ("OUTPUT", "OUT")]
+        p = _sig(part)
+        if len(p) > 1 and p[0].kind == "var" and p[1].text == "=":
+            args.append("%s => %s" % (p[0].text[1:].lower(), _expr(_substitute(part[part.index(p[1]) + 1:], values))))
+        else:
+            args.append(_expr(_substitute(part, values)))
+    return "SELECT * FROM %s(%s)" % (name, ", ".join(args))
+
+
+def _dml_from(toks):
+    """UPDATE x SET ... FROM ... and DELETE x FROM ...: sqlglot 10.6 reads no joins there (nor DELETE's
+    alias). The FROM part is read as a SELECT's; when it names the target (by alias or table name), the
+    table comes once more as the row to change: UPDATE tbl AS "__t" SET c = ... FROM <from>
+    WHERE "__t".ctid = alias.ctid AND (<where>). Returns (PostgreSQL text, verb) or None."""
+    top = _top_at(toks)
+    verb = next((i for i in top if toks[i].up in ("UPDATE", "DELETE", "SELECT", "INSERT")), None)
+    if verb is None or toks[verb].up not in ("UPDATE", "DELETE"):
+        return None
+    after = [i for i in top if i > verb]
+    if toks[verb].up == "UPDATE":
+        set_ = next((i for i in after if toks[i].up == "SET"), None)
+        frm = next((i for i in after if set_ and i > set_ and toks[i].up == "FROM"), None)
+        if frm is None:
+            return None
+        target = toks[verb + 1:set_]
+        assigns = _split_commas(toks[set_ + 1:frm])
+        lhs = [a[:a.index(next(t for t in a if t.text == "="))] for a in assigns]
+        rhs = [text_of(a[a.index(next(t for t in a if t.text == "=")) + 1:]) for a in assigns]
+    else:
+        start = after[0] + 1 if toks[after[0]].up == "FROM" else verb + 1
+        frm = next((i for i in after if i >= start and toks[i].up == "FROM"), None)
+        if frm is None:
+            return None
+        target, rhs = toks[start:frm], ["1"]
+    tree = _mend(_parse("%s SELECT %s FROM %s" % (text_of(toks[:verb]), ", ".join(rhs), text_of(toks[frm + 1:]))))
+    with_, where = tree.args.get("with"), tree.args.get("where")
+    exprs = [e.sql(dialect="postgres") for e in tree.expressions]
+    tree.set("with", None)
+    tree.set("where", None)
+    tree.set("expressions", [exp.Literal.number(1)])
+    from_ = tree.sql(dialect="postgres")[len("SELECT 1 FROM "):]
+    name = _sig(target)[-1].text.strip('[]"').lower()
+    tables = [t for t in tree.args["from"].expressions + [j.this for j in tree.args.get("joins") or []]
+              if isinstance(t, exp.Table)]
+    tables = [t for t in tables if t.alias == name] or [t for t in tables if t.name == name and not t.alias]
+    conds = [where.this.sql(dialect="postgres")] if where else []
+    if tables:
+        conds.insert(0, '"__t".ctid = "%s".ctid' % name)
+        table = exp.Table(this=tables[0].this.copy(), db=tables[0].args.get("db")).sql(dialect="postgres") + ' AS "__t"'
+    else:
+        table = _from_item(text_of(target))
+    cond = " WHERE " + " AND ".join("(%s)" % c if len(conds) > 1 else c for c in conds) if conds else ""
+    head = with_.sql(dialect="postgres") + " " if with_ else ""
+    if toks[verb].up == "UPDATE":
+        sets = ", ".join("%s = %s" % (_column(c), e) for c, e in zip(lhs, exprs))
+        return "%sUPDATE %s SET %s FROM %s%s" % (head, table, sets, from_, cond), "UPDATE"
+    return "%sDELETE FROM %s USING %s%s" % (head, table, from_, cond), "DELETE"
+
+
+def _merge(toks):
+    """MERGE [INTO] t USING s ON c WHEN ...: PostgreSQL 15 has MERGE, but no WHEN NOT MATCHED BY
+    SOURCE: such a clause becomes a DELETE (or UPDATE) of the target rows no source row matches, run
+    before the MERGE (whose other clauses touch none of those rows)."""
+    top = _top_at(toks)
+    at = lambda word, start=0: next(i for i in top if i >= start and toks[i].up == word)
+    start = _next(toks, top[0])
+    if toks[start].up == "INTO":
+        start = _next(toks, start)
+    using = at("USING")
+    on = at("ON", using)
+    whens = [i for i in top if toks[i].up == "WHEN"] + [len(toks)]
+    target, source = _from_item(text_of(toks[start:using])), _from_item(text_of(toks[using + 1:on]))
+    on_pg = _cond(text_of(toks[on + 1:whens[0]]))
+    before, clauses = [], []
+    for w, w_end in zip(whens, whens[1:]):
+        part = toks[w + 1:w_end]
+        then = next(i for i in _top_at(part) if part[i].up == "THEN")
+        words = [t.up for t in _sig(part[:then])]
+        cond = next((i for i in _top_at(part[:then]) if part[i].up == "AND"), None)
+        extra = _cond(text_of(part[cond + 1:then])) if cond is not None else None
+        action = part[then + 1:]
+        kind = _sig(action)[0].up
+        if kind == "UPDATE":
+            sets = []
+            for a in _split_commas(action[action.index(next(t for t in action if t.up == "SET")) + 1:]):
+                eq = a.index(next(t for t in a if t.text == "="))
+                sets.append("%s = %s" % (_column(a[:eq]), _expr(text_of(a[eq + 1:]))))
+            do = "UPDATE SET " + ", ".join(sets)
+        elif kind == "DELETE":
+            do = "DELETE"
+        else:                                           # INSERT (cols) VALUES (exprs)
+            c_open = next(i for i, t in enumerate(action) if t.text == "(")
+            c_close = _close(action, c_open)
+            cols = ", ".join(_column(c) for c in _split_commas(action[c_open + 1:c_close]))
+            v_open = next(i for i in range(c_close + 1, len(action)) if action[i].text == "(")
+            vals = ", ".join(_expr(text_of(v)) for v in _split_commas(action[v_open + 1:_close(action, v_open)]))
+            do = "INSERT (%s) VALUES (%s)" % (cols, vals)
+        if words[:4] == ["NOT", "MATCHED", "BY", "SOURCE"]:
+            unmatched = "NOT EXISTS (SELECT 1 FROM %s WHERE %s)" % (source, on_pg)
+            where = " WHERE %s%s" % (extra + " AND " if extra else "", unmatched)
+            before.append(("DELETE FROM %s" % target if kind == "DELETE" else "UPDATE %s %s" % (target, do[7:])) + where)
+        else:
+            clauses.append("WHEN %sMATCHED%s THEN %s" % ("NOT " if words[0] == "NOT" else "", " AND " + extra if extra else "", do))
+    if clauses:
+        before.append("MERGE INTO %s USING %s ON %s %s" % (target, source, on_pg, " ".join(clauses)))
+    return "; ".join(before)
 
 
 # ---------------------------------------------------------------- result column names
@@ -408,11 +810,83 @@ def _unit(node):
     return _UNITS[u]
 
 
-def _is_text(n):
-    return (isinstance(n, exp.Literal) and n.is_string) or isinstance(n, (exp.DPipe, exp.National)) or \
-        (isinstance(n, exp.Cast) and n.to.this in (exp.DataType.Type.VARCHAR, exp.DataType.Type.NVARCHAR,
-                                                    exp.DataType.Type.TEXT, exp.DataType.Type.CHAR,
-                                                    exp.DataType.Type.NCHAR))
+_SCHEMA_TYPES = {"citext": "text", "text": "text", "varchar": "text", "character": "text", "char": "text",
+                 "xml": "text", "integer": "int", "int": "int", "int4": "int", "bigint": "bigint", "int8": "bigint",
+                 "smallint": "bit", "timestamp": "datetime", "timestamptz": "datetime", "date": "datetime",
+                 "numeric": "numeric", "decimal": "numeric", "double": "float", "real": "float", "bytea": "binary",
+                 "uuid": "uuid", "boolean": "bool", "time": "time"}
+_COLUMN_TYPES = None
+
+
+def _column_types():
+    """lower-case column name -> its type ('text', 'int', 'bit', 'datetime', ...: _SCHEMA_TYPES) where
+    every table and function result in the schema files that has a column of that name gives it the
+    same type. (A view's columns mostly bear the names of its tables'.)"""
+    global _COLUMN_TYPES
+    if _COLUMN_TYPES is None:
+        seen = {}
+        for path in sorted(glob.glob(os.path.join(SCHEMA_DIR, "*.sql"))):
+            with open(path, encoding="utf-8") as f:
+                text = f.read()
+            cols = [c for body in re.findall(r"CREATE\s+TABLE\s+[\w.]+\s*\((.*?)\n\s*\);", text, re.S | re.I) +
+                    re.findall(r"RETURNS\s+TABLE\s*\(((?:[^()]|\([^()]*\))*)\)", text, re.I)
+                    for c in re.split(r",(?![^(]*\))", body)]
+            cols += re.findall(r"ADD\s+(?:COLUMN\s+)?(?:IF\s+NOT\s+EXISTS\s+)?(\w+\s+\w+)", text, re.I)
+            for c in cols:
+                m = re.match(r"\s*(\w+)\s+(\w+)", c)
+                if m and m.group(1).upper() not in ("PRIMARY", "UNIQUE", "CONSTRAINT", "FOREIGN", "CHECK"):
+                    seen.setdefault(m.group(1).lower(), set()).add(_SCHEMA_TYPES.get(m.group(2).lower()))
+        _COLUMN_TYPES = {name: types.pop() for name, types in seen.items() if len(types) == 1}
+    return _COLUMN_TYPES
+
+
+_T = exp.DataType.Type
+_CAST_TYPES = {_T.VARCHAR: "text", _T.NVARCHAR: "text", _T.TEXT: "text", _T.CHAR: "text", _T.NCHAR: "text",
+               _T.INT: "int", _T.BIGINT: "bigint", _T.SMALLINT: "bit", _T.BOOLEAN: "bit",  # (after _TYPES)
+               _T.DATETIME: "datetime", _T.TIMESTAMP: "datetime", _T.DATE: "datetime", _T.DECIMAL: "numeric",
+               _T.FLOAT: "float", _T.DOUBLE: "float", _T.VARBINARY: "binary", _T.BINARY: "binary"}
+_FUNCTION_TYPES = {"LEFT": "text", "RIGHT": "text", "LTRIM": "text", "RTRIM": "text", "REPLACE": "text",
+                   "STUFF": "text", "CHAR": "text", "NCHAR": "text", "SPACE": "text", "REVERSE": "text",
+                   "GETUTCDATE": "datetime", "GETDATE": "datetime", "SYSUTCDATETIME": "datetime",
+                   "SYSDATETIME": "datetime", "TIMEZONE": "datetime"}
+
+
+def _type(n):
+    """The type ('text', 'int', 'datetime', ...: _SCHEMA_TYPES) of an expression as its form or the
+    schema tells it, or None."""
+    if isinstance(n, (exp.Paren, exp.Alias, exp.Max, exp.Min, exp.Sum)):
+        return _type(n.this)
+    if isinstance(n, exp.Literal):
+        return "text" if n.is_string else "int" if n.name.isdigit() else "numeric"
+    if isinstance(n, (exp.National, exp.DPipe, exp.Concat, exp.Upper, exp.Lower, exp.Substring, exp.Trim,
+                      exp.Repeat, exp.GroupConcat)):
+        return "text"
+    if isinstance(n, exp.Cast):
+        return _CAST_TYPES.get(n.to.this)
+    if isinstance(n, exp.Column):
+        return _column_types().get(n.name.lower())
+    if isinstance(n, (exp.Count, exp.Length)):
+        return "int"
+    if isinstance(n, (exp.CurrentTimestamp, exp.DateAdd)):
+        return "datetime"
+    if isinstance(n, exp.Anonymous):
+        return _FUNCTION_TYPES.get(n.name.upper())
+    if isinstance(n, exp.Subquery) and isinstance(n.this, exp.Select):
+        return _type(n.this.expressions[0])
+    parts = []
+    if isinstance(n, exp.Coalesce):
+        parts = [n.this] + n.expressions
+    elif isinstance(n, exp.Case):
+        parts = [i.args["true"] for i in n.args["ifs"]] + [n.args.get("default")]
+    elif isinstance(n, (exp.Add, exp.Sub)):
+        parts = [n.this, n.expression]
+        if "datetime" in map(_type, parts):         # a date plus days
+            return "datetime"
+    types = [t for t in map(_type, filter(None, parts)) if t]
+    return types[0] if types else None
+
+
+_NUMBERS = ("int", "bigint", "bit", "numeric", "float")
 
 
 _TYPES = {  # T-SQL type as sqlglot reads it -> the PostgreSQL type the stand-in uses
@@ -425,6 +899,70 @@ _TYPES = {  # T-SQL type as sqlglot reads it -> the PostgreSQL type the stand-in
     exp.DataType.Type.VARBINARY: "bytea",
     exp.DataType.Type.TIMESTAMP: "time",          # sqlglot reads T-SQL TIME as TIMESTAMP
 }
+
+
+_PARTS = {"year": "YEAR", "yy": "YEAR", "yyyy": "YEAR", "quarter": "QUARTER", "qq": "QUARTER", "q": "QUARTER",
+          "month": "MONTH", "mm": "MONTH", "m": "MONTH", "dayofyear": "DOY", "dy": "DOY", "y": "DOY",
+          "day": "DAY", "dd": "DAY", "d": "DAY", "week": "WEEK", "wk": "WEEK", "ww": "WEEK", "weekday": "DOW",
+          "dw": "DOW", "hour": "HOUR", "hh": "HOUR", "minute": "MINUTE", "mi": "MINUTE", "n": "MINUTE",
+          "second": "SECOND", "ss": "SECOND", "s": "SECOND", "millisecond": "MILLISECONDS", "ms": "MILLISECONDS"}
+
+
+def _datepart(name, args):
+    """DATEPART(part, d), YEAR(d), MONTH(d), DAY(d): a whole number. Weekdays count from Sunday = 1
+    and weeks from the one holding 1 January (@@DATEFIRST 7, us_english)."""
+    part, d = (args[0].name.lower(), args[1]) if name == "DATEPART" else (name.lower(), args[0])
+    if part not in _PARTS:
+        raise TsqlError("'%s' is not a recognized datepart option." % part, 155)
+    field = _PARTS[part]
+    if field == "DOW":
+        return _pg("CAST(EXTRACT(DOW FROM d) AS INT) + 1", d=d)
+    if field == "WEEK":
+        return _pg("CAST(FLOOR((EXTRACT(DOY FROM d) + EXTRACT(DOW FROM DATE_TRUNC('year', d)) - 1) / 7) AS INT) + 1", d=d)
+    if field == "MILLISECONDS":
+        return _pg("CAST(FLOOR(EXTRACT(MILLISECONDS FROM d)) AS INT) % 1000", d=d)
+    return _pg("CAST(FLOOR(EXTRACT(%s FROM d)) AS INT)" % field, d=d)
+
+
+def _as_xml(v):
+    return exp.Cast(this=v, to=exp.DataType(this=exp.DataType.Type.XML))
+
+
+def _xml_path(sel):
+    """A SELECT ending in __XMLPATH('p', typed, value) (see _for_xml) becomes the one row FOR XML PATH
+    gives: its rows concatenated in its order, each as <p>...</p> (no element for p = ''), each column
+    as <name>value</name> or, unnamed or [text()], bare; NULLs left out; text escaped for XML unless
+    read back with .value('.', ...). With TYPE the result is PostgreSQL xml."""
+    path, typed, value = [a.name for a in sel.expressions[-1].expressions]
+    parts = []
+    for e in sel.expressions[:-1]:
+        v = e.this if isinstance(e, exp.Alias) else e
+        name = e.alias if isinstance(e, exp.Alias) else e.name if isinstance(e, exp.Column) else ""
+        xml = isinstance(v, exp.Subquery) and isinstance(v.this.expressions[0], exp.Cast) and \
+            v.this.expressions[0].to.this == exp.DataType.Type.XML
+        if value == "1" or xml:
+            text = _pg("CAST(v AS TEXT)", v=v)
+        else:
+            text = _pg("REPLACE(REPLACE(REPLACE(CAST(v AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;')", v=v)
+        if name and name != "text()":
+            text = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % name), expression=text),
+                             expression=exp.Literal.string("</%s>" % name))
+        parts.append(text)
+    row = exp.Anonymous(this="CONCAT", expressions=parts)
+    if path:
+        row = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % path), expression=row),
+                        expression=exp.Literal.string("</%s>" % path))
+    if not sel.args.get("from"):                        # one row (an aggregate here would be the outer query's)
+        sel.set("expressions", [_as_xml(row) if typed == "1" and value != "1" else row])
+        return sel
+    order = sel.args.get("order")
+    agg = exp.GroupConcat(this=exp.Order(this=row, expressions=order.expressions) if order else row,
+                          separator=exp.Literal.string(""))
+    if typed == "1" and value != "1":
+        agg = _as_xml(agg)
+    sel.set("expressions", [agg])
+    sel.set("order", None)
+    return sel
 
 
 def _mend(tree):
@@ -447,8 +985,34 @@ def _mend(tree):
         if isinstance(n, exp.Coalesce) and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal) \
                 and n.expressions[0].name in ("0", "1"):  # ISNULL(bit, 0) stays bit
             n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])
-        if isinstance(n, exp.Add) and (_is_text(n.this) or _is_text(n.expression)):
+        if isinstance(n, (exp.Add, exp.Sub, exp.Neg)) and all(isinstance(v, exp.Null) for v in n.args.values() if v):
+            return exp.Null()                             # NULL + NULL, -NULL: PostgreSQL can't type them
+        if isinstance(n, exp.Add) and {"text", "binary"} & {_type(n.this), _type(n.expression)}:
             return exp.DPipe(this=n.this, expression=n.expression)  # 'a' + b
+        if isinstance(n, (exp.Add, exp.Sub)) and (_type(n.this), _type(n.expression)) in \
+                [("datetime", t) for t in _NUMBERS] + [(t, "datetime") for t in _NUMBERS if isinstance(n, exp.Add)]:
+            d, k = (n.this, n.expression) if _type(n.this) == "datetime" else (n.expression, n.this)
+            return _pg("(d) %s (k) * INTERVAL '1 day'" % ("+" if isinstance(n, exp.Add) else "-"), d=d, k=k)
+        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in _NUMBERS and isinstance(n.this, exp.Sub) \
+                and _type(n.this.this) == _type(n.this.expression) == "datetime":   # days between (as datetime)
+            n.set("this", _pg("EXTRACT(EPOCH FROM (a - b)) / 86400", a=n.this.this, b=n.this.expression))
+        if isinstance(n, exp.Sum) and _type(n.this) == "int" and not isinstance(n.parent, exp.Window):
+            return _pg("CAST(s AS INT)", s=exp.Sum(this=n.this))  # SUM of int is int in T-SQL, bigint in PostgreSQL
+        if isinstance(n, exp.Window) and isinstance(n.this, exp.Sum) and _type(n.this.this) == "int":
+            return _pg("CAST(w AS INT)", w=n)
+        if isinstance(n, (exp.Year, exp.Month, exp.Day)):
+            return _datepart(type(n).__name__.upper(), [n.this])
+        if isinstance(n, exp.Length):                     # LEN: of any type, without trailing blanks
+            return _pg("LENGTH(RTRIM(CAST(v AS TEXT)))", v=n.this)
+        if isinstance(n, exp.Create) and n.find(exp.Table).name.startswith("#"):
+            n.set("temporary", True)                      # CREATE TABLE #t: a temp table
+        if isinstance(n, exp.Into) and n.this.name.startswith("#"):
+            n.set("temporary", True)                      # SELECT ... INTO #t
+        if isinstance(n, exp.With) and any(t.name == cte.alias for cte in n.expressions for t in cte.find_all(exp.Table)):
+            n.set("recursive", True)                      # a CTE that reads itself
+        if isinstance(n, exp.Select) and n.expressions and isinstance(n.expressions[-1], exp.Anonymous) \
+                and n.expressions[-1].name.upper() == "__XMLPATH":
+            return _xml_path(n)
         if isinstance(n, exp.DateAdd):
             return _pg("(d) + (k) * INTERVAL '1 %s'" % _unit(n), d=n.this, k=n.expression)
         if isinstance(n, exp.DateDiff):
@@ -478,6 +1042,31 @@ def _mend(tree):
                 return _pg("gen_random_uuid()")
             if name == "COUNT_BIG":
                 return exp.Count(this=n.expressions[0] if n.expressions else exp.Star())
+            if name == "DATEPART":
+                return _datepart(name, n.expressions)
+            if name == "OBJECT_ID":                       # 'tempdb..#t', 'dbo.x' -> the regclass or NULL
+                names = n.expressions[0].name.replace("tempdb..", "").split(".")
+                return _pg("to_regclass(n)", n=exp.Literal.string(".".join(
+                    '"%s"' % p.strip('[]"').lower() for p in names if p.strip('[]"').lower() != "dbo")))
+            if name == "IDENT_CURRENT":                   # the last value of the table's identity column
+                return _pg("CAST(COALESCE(pg_sequence_last_value(to_regclass(pg_get_serial_sequence(t, (SELECT attname"
+                           " FROM pg_attribute WHERE attrelid = to_regclass(t) AND attidentity <> '')))), 1)"
+                           " AS NUMERIC(38, 0))", t=exp.Literal.string(n.expressions[0].name.lower()))
+            if name == "DATALENGTH":
+                return _pg("OCTET_LENGTH(v)", v=n.expressions[0])
+            if name in ("CHAR", "NCHAR"):
+                return _pg("CHR(v)", v=n.expressions[0])
+            if name == "SPACE":
+                return _pg("REPEAT(' ', v)", v=n.expressions[0])
+            if name == "STUFF":                           # STUFF(s, start, length, new)
+                s, a, k, r = n.expressions
+                return _pg("SUBSTRING(s, 1, a - 1) || r || SUBSTRING(s, a + k)", s=s, a=a, k=k, r=r)
+            if name == "SYSDATETIMEOFFSET":
+                return _pg("now()")
+            if name == "RAND":
+                return _pg("random()")
+            if name == "FULLTEXTSERVICEPROPERTY":         # the stand-in has no full-text search
+                return exp.Literal.number(0)
         return n
 
     def walk(n):
