@@ -522,8 +522,8 @@ class Session(socketserver.BaseRequestHandler):
         return out.bytes()
 
     # -- statements
-    def run_batch(self, text, params, out, inproc=False):
-        values, types = dict(params), {}
+    def run_batch(self, text, params, out, inproc=False, types=None):
+        values, types = dict(params), dict(types or {})
         declared, opened, loops = {}, {}, []   # cursors: name -> SELECT tokens, rows not fetched yet
         tok = 0xFF if inproc else 0xFD
         try:
@@ -645,7 +645,8 @@ class Session(socketserver.BaseRequestHandler):
         if name.lower() == "sp_executesql":
             text = params[0][1] if params else ""
             values = {p.lower(): v for p, v in params[2:]}
-            return self.run_batch(text, values, out, inproc=True)
+            types = tsql.parameter_types(params[1][1] or "") if len(params) > 1 else {}
+            return self.run_batch(text, values, out, inproc=True, types=types)
         proc = ".".join(p.strip("[]\"") for p in name.split(".")).lower()
         if proc.startswith("dbo."):
             proc = proc[4:]

@@ -19,7 +19,7 @@ level into T-SQL it parses (`_rewrite`: hints, COLLATE, APPLY, PIVOT, UNPIVOT, F
 for whole statement forms (EXEC, UPDATE/DELETE ... FROM with joins, MERGE), by translating their
 parts through sqlglot and writing the PostgreSQL statement around them. Where T-SQL's meaning
 depends on a type (`+` of strings, a date plus a number, SUM of int), the type of a column is taken
-from the schema files (`_column_types`).
+from the schema files (`_schema`).
 """
 import datetime
 import decimal
@@ -270,10 +270,10 @@ def translate(toks, values, types, case_map):
     elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
         toks = _mark_assignments(toks)
     elif head in ("EXEC", "EXECUTE"):
-        return Statement("sql", _exec(toks, values))
+        return Statement("sql", _exec(toks, values, types))
 
     toks, returning = _output_clause(toks)
-    toks = _rewrite(lex(_substitute(toks, values)))
+    toks = _rewrite(lex(_substitute(toks, values, types)))
     if head == "MERGE":
         return Statement("sql", _merge(toks), verb="MERGE")
     dml = _dml_from(toks)
@@ -286,7 +286,7 @@ def translate(toks, values, types, case_map):
     spelling = {a.alias.lower(): a.alias for a in tree.find_all(exp.Alias) if a.alias}
     pg = _mend(tree).sql(dialect="postgres")
     if returning:
-        sel = _parse("SELECT " + _substitute(returning, values))
+        sel = _parse("SELECT " + _substitute(returning, values, types))
         names = _names(sel)
         pg += " RETURNING " + _mend(sel).sql(dialect="postgres")[len("SELECT "):]
     assign = None
@@ -300,6 +300,11 @@ def _parse(sql):
         return sqlglot.parse_one(sql, read=_Tsql)
     except Exception as e:          # sqlglot raises ParseError, and IndexError on some faults
         raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
+
+
+def parameter_types(text):
+    """sp_executesql's parameter list ('@a int, @b nvarchar(10) OUTPUT') -> {'@a': 'int', ...}."""
+    return {name: re.sub(r"(?i)\s+OUT(PUT)?$", "", typ) for name, typ, _ in _declarations(lex(text))}
 
 
 def _declarations(toks):
@@ -375,13 +380,15 @@ def _output_clause(toks):
     return toks[:start] + toks[end:], out
 
 
+_TEXT_TYPE = re.compile(r"\s*(n?(var)?char|n?text|xml|sysname)\b", re.I)
 _GLOBALS = {"@@trancount": 0, "@@rowcount": 0, "@@fetch_status": -1,
             "@@datefirst": 7}                          # us_english, the session language (server.py)
 
 
-def _substitute(toks, values):
+def _substitute(toks, values, types):
     """Parameters and variables become literals; `dbo.` prefixes go (sqlglot can't parse
-    `dbo.fn(...) alias`, and PostgreSQL has no schema dbo)."""
+    `dbo.fn(...) alias`, and PostgreSQL has no schema dbo). A NULL of a declared type other than
+    text keeps its type (PostgreSQL takes a bare NULL in a UNION or DISTINCT list for text)."""
     out = []
     sig = [i for i, t in enumerate(toks) if t.kind != "ws"]
     nxt = {a: b for a, b in zip(sig, sig[1:])}
@@ -400,6 +407,8 @@ def _substitute(toks, values):
                 t = Tok("word", "SCOPE_IDENTITY()")
             elif name in _GLOBALS:                      # @@ROWCOUNT, @@FETCH_STATUS, ...: kept by the server
                 t = Tok("num", str(values.get(name, _GLOBALS[name])))
+            elif name in values and values[name] is None and not _TEXT_TYPE.match(types.get(name) or "nvarchar"):
+                t = Tok("str", "CAST(NULL AS %s)" % types[name])
             elif name in values:
                 t = Tok("str", literal(values[name]))
             else:
@@ -473,7 +482,8 @@ def _rewrite(toks):
 
 def _drop_hints(toks):
     """Drops what changes no result: OPTION (...) query hints, HASH/MERGE/LOOP join hints, COLLATE
-    (the text columns are citext: case-insensitive already) and the `tempdb..` of temp table names."""
+    (the text columns are citext: case-insensitive already), CLUSTERED, a column's INDEX in CREATE
+    TABLE and the `tempdb..` of temp table names."""
     out, i = [], 0
     while i < len(toks):
         t, j = toks[i], _next(toks, i)
@@ -484,6 +494,10 @@ def _drop_hints(toks):
             i += 1
         elif t.up == "COLLATE":
             i = j + 1
+        elif t.up in ("CLUSTERED", "NONCLUSTERED"):
+            i += 1
+        elif t.up == "INDEX" and toks[_prev(toks, i)].up not in ("CREATE", "UNIQUE", "CLUSTERED", "NONCLUSTERED", "DROP"):
+            i = j + 1                                   # c int INDEX ix: a column's index in CREATE TABLE
         elif t.up == "TEMPDB" and nxt.text == "." and toks[_next(toks, j)].text == ".":
             i = _next(toks, j) + 1
         else:
@@ -623,7 +637,7 @@ def _column(toks):
     return '"%s"' % _sig(toks)[-1].text.strip('[]"').lower()
 
 
-def _exec(toks, values):
+def _exec(toks, values, types):
     """EXEC proc a, @p = b: a stored procedure is the PostgreSQL function of that name (see the header
     of schema.sql), called with positional or named (p => b) arguments; its rows are the result."""
     sig = _sig(toks)
@@ -637,9 +651,9 @@ def _exec(toks, values):
         part = [t for t in part if t.up not in ("OUTPUT", "OUT")]
         p = _sig(part)
         if len(p) > 1 and p[0].kind == "var" and p[1].text == "=":
-            args.append("%s => %s" % (p[0].text[1:].lower(), _expr(_substitute(part[part.index(p[1]) + 1:], values))))
+            args.append("%s => %s" % (p[0].text[1:].lower(), _expr(_substitute(part[part.index(p[1]) + 1:], values, types))))
         else:
-            args.append(_expr(_substitute(part, values)))
+            args.append(_expr(_substitute(part, values, types)))
     return "SELECT * FROM %s(%s)" % (name, ", ".join(args))
 
 
@@ -815,29 +829,33 @@ _SCHEMA_TYPES = {"citext": "text", "text": "text", "varchar": "text", "character
                  "smallint": "bit", "timestamp": "datetime", "timestamptz": "datetime", "date": "datetime",
                  "numeric": "numeric", "decimal": "numeric", "double": "float", "real": "float", "bytea": "binary",
                  "uuid": "uuid", "boolean": "bool", "time": "time"}
-_COLUMN_TYPES = None
+_SCHEMA = None
 
 
-def _column_types():
-    """lower-case column name -> its type ('text', 'int', 'bit', 'datetime', ...: _SCHEMA_TYPES) where
-    every table and function result in the schema files that has a column of that name gives it the
-    same type. (A view's columns mostly bear the names of its tables'.)"""
-    global _COLUMN_TYPES
-    if _COLUMN_TYPES is None:
-        seen = {}
+def _schema():
+    """From the schema files: (lower-case column name -> its type ('text', 'int', 'bit', 'datetime', ...:
+    _SCHEMA_TYPES) where every table and function result that has a column of that name gives it the
+    same type (a view's columns mostly bear the names of its tables'), lower-case table name -> its
+    columns in order, as (name, is identity))."""
+    global _SCHEMA
+    if _SCHEMA is None:
+        seen, tables = {}, {}
         for path in sorted(glob.glob(os.path.join(SCHEMA_DIR, "*.sql"))):
             with open(path, encoding="utf-8") as f:
                 text = f.read()
-            cols = [c for body in re.findall(r"CREATE\s+TABLE\s+[\w.]+\s*\((.*?)\n\s*\);", text, re.S | re.I) +
-                    re.findall(r"RETURNS\s+TABLE\s*\(((?:[^()]|\([^()]*\))*)\)", text, re.I)
-                    for c in re.split(r",(?![^(]*\))", body)]
-            cols += re.findall(r"ADD\s+(?:COLUMN\s+)?(?:IF\s+NOT\s+EXISTS\s+)?(\w+\s+\w+)", text, re.I)
-            for c in cols:
+            bodies = re.findall(r"CREATE\s+TABLE\s+(?:IF\s+NOT\s+EXISTS\s+)?([\w.]+)\s*\((.*?)\n\s*\);", text, re.S | re.I)
+            bodies += [(None, b) for b in re.findall(r"RETURNS\s+TABLE\s*\(((?:[^()]|\([^()]*\))*)\)", text, re.I)]
+            cols = [(table, c) for table, body in bodies for c in re.split(r",(?![^(]*\))", body)]
+            cols += re.findall(r"ALTER\s+TABLE\s+(?:IF\s+EXISTS\s+)?([\w.]+)\s+ADD\s+(?:COLUMN\s+)?(?:IF\s+NOT\s+EXISTS\s+)?"
+                               r"(\w+\s+[^,;]+)", text, re.I)
+            for table, c in cols:
                 m = re.match(r"\s*(\w+)\s+(\w+)", c)
                 if m and m.group(1).upper() not in ("PRIMARY", "UNIQUE", "CONSTRAINT", "FOREIGN", "CHECK"):
                     seen.setdefault(m.group(1).lower(), set()).add(_SCHEMA_TYPES.get(m.group(2).lower()))
-        _COLUMN_TYPES = {name: types.pop() for name, types in seen.items() if len(types) == 1}
-    return _COLUMN_TYPES
+                    if table:
+                        tables.setdefault(table.lower(), []).append((m.group(1).lower(), "IDENTITY" in c.upper()))
+        _SCHEMA = {name: types.pop() for name, types in seen.items() if len(types) == 1}, tables
+    return _SCHEMA
 
 
 _T = exp.DataType.Type
@@ -864,7 +882,7 @@ def _type(n):
     if isinstance(n, exp.Cast):
         return _CAST_TYPES.get(n.to.this)
     if isinstance(n, exp.Column):
-        return _column_types().get(n.name.lower())
+        return _schema()[0].get(n.name.lower())
     if isinstance(n, (exp.Count, exp.Length)):
         return "int"
     if isinstance(n, (exp.CurrentTimestamp, exp.DateAdd)):
@@ -1004,7 +1022,11 @@ def _mend(tree):
             return _datepart(type(n).__name__.upper(), [n.this])
         if isinstance(n, exp.Length):                     # LEN: of any type, without trailing blanks
             return _pg("LENGTH(RTRIM(CAST(v AS TEXT)))", v=n.this)
-        if isinstance(n, exp.Create) and n.find(exp.Table).name.startswith("#"):
+        if isinstance(n, exp.Insert) and isinstance(n.this, exp.Table) and \
+                any(identity for _, identity in _schema()[1].get(n.this.name, [])):   # INSERT t VALUES: not the identity
+            n.set("this", exp.Schema(this=n.this, expressions=[exp.Identifier(this=c, quoted=True)
+                                                                for c, identity in _schema()[1][n.this.name] if not identity]))
+        if isinstance(n, exp.Create) and n.args["kind"].upper() == "TABLE" and n.find(exp.Table).name.startswith("#"):
             n.set("temporary", True)                      # CREATE TABLE #t: a temp table
         if isinstance(n, exp.Into) and n.this.name.startswith("#"):
             n.set("temporary", True)                      # SELECT ... INTO #t
