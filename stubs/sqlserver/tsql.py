@@ -1050,6 +1050,8 @@ def _mend(tree):
                 return _pg("CAST(FLOOR(EXTRACT(EPOCH FROM DATE_TRUNC('%s', b) - DATE_TRUNC('%s', a)) / %s) AS INT)"
                            % (u, u, _SECONDS[u]), a=a, b=b)
             raise TsqlError("DATEDIFF(%s, ...) is not supported by the stand-in" % u)
+        if isinstance(n, exp.StrToTime):                  # CONVERT(datetime, s, style): no time zone
+            return exp.Cast(this=n, to=exp.DataType.build("TIMESTAMP"))
         if isinstance(n, exp.CurrentTimestamp):           # GETDATE(): local time, no time zone
             return _pg("CAST(now() AS TIMESTAMP)")
         if isinstance(n, exp.Anonymous):
