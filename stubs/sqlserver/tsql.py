@@ -869,11 +869,12 @@ _FUNCTION_TYPES = {"LEFT": "text", "RIGHT": "text", "LTRIM": "text", "RTRIM": "t
                    "SYSDATETIME": "datetime", "TIMEZONE": "datetime"}
 
 
-def _type(n):
+def _type(n, aliases):
     """The type ('text', 'int', 'datetime', ...: _SCHEMA_TYPES) of an expression as its form or the
-    schema tells it, or None."""
+    schema tells it, or None. aliases: the statement's column aliases (name -> expression), for the
+    columns of derived tables."""
     if isinstance(n, (exp.Paren, exp.Alias, exp.Max, exp.Min, exp.Sum)):
-        return _type(n.this)
+        return _type(n.this, aliases)
     if isinstance(n, exp.Literal):
         return "text" if n.is_string else "int" if n.name.isdigit() else "numeric"
     if isinstance(n, (exp.National, exp.DPipe, exp.Concat, exp.Upper, exp.Lower, exp.Substring, exp.Trim,
@@ -882,7 +883,10 @@ def _type(n):
     if isinstance(n, exp.Cast):
         return _CAST_TYPES.get(n.to.this)
     if isinstance(n, exp.Column):
-        return _schema()[0].get(n.name.lower())
+        name = n.name.lower()
+        if name in _schema()[0] or name not in aliases:
+            return _schema()[0].get(name)
+        return _type(aliases[name], {k: v for k, v in aliases.items() if k != name})
     if isinstance(n, (exp.Count, exp.Length)):
         return "int"
     if isinstance(n, (exp.CurrentTimestamp, exp.DateAdd)):
@@ -890,7 +894,7 @@ def _type(n):
     if isinstance(n, exp.Anonymous):
         return _FUNCTION_TYPES.get(n.name.upper())
     if isinstance(n, exp.Subquery) and isinstance(n.this, exp.Select):
-        return _type(n.this.expressions[0])
+        return _type(n.this.expressions[0], aliases)
     parts = []
     if isinstance(n, exp.Coalesce):
         parts = [n.this] + n.expressions
@@ -898,10 +902,8 @@ def _type(n):
         parts = [i.args["true"] for i in n.args["ifs"]] + [n.args.get("default")]
     elif isinstance(n, (exp.Add, exp.Sub)):
         parts = [n.this, n.expression]
-        if "datetime" in map(_type, parts):         # a date plus days
-            return "datetime"
-    types = [t for t in map(_type, filter(None, parts)) if t]
-    return types[0] if types else None
+    types = [t for t in (_type(p, aliases) for p in parts if p) if t]
+    return "datetime" if "datetime" in types and isinstance(n, (exp.Add, exp.Sub)) else types[0] if types else None
 
 
 _NUMBERS = ("int", "bigint", "bit", "numeric", "float")
@@ -984,6 +986,11 @@ def _xml_path(sel):
 
 
 def _mend(tree):
+    aliases = {a.alias.lower(): a.this for a in tree.find_all(exp.Alias) if a.alias}
+
+    def typ(n):
+        return _type(n, aliases)
+
     def fix(n):
         if isinstance(n, exp.Identifier):                 # case-insensitive names, [brackets]
             return exp.Identifier(this=n.name.lower(), quoted=True)
@@ -1005,18 +1012,18 @@ def _mend(tree):
             n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])
         if isinstance(n, (exp.Add, exp.Sub, exp.Neg)) and all(isinstance(v, exp.Null) for v in n.args.values() if v):
             return exp.Null()                             # NULL + NULL, -NULL: PostgreSQL can't type them
-        if isinstance(n, exp.Add) and {"text", "binary"} & {_type(n.this), _type(n.expression)}:
+        if isinstance(n, exp.Add) and {"text", "binary"} & {typ(n.this), typ(n.expression)}:
             return exp.DPipe(this=n.this, expression=n.expression)  # 'a' + b
-        if isinstance(n, (exp.Add, exp.Sub)) and (_type(n.this), _type(n.expression)) in \
+        if isinstance(n, (exp.Add, exp.Sub)) and (typ(n.this), typ(n.expression)) in \
                 [("datetime", t) for t in _NUMBERS] + [(t, "datetime") for t in _NUMBERS if isinstance(n, exp.Add)]:
-            d, k = (n.this, n.expression) if _type(n.this) == "datetime" else (n.expression, n.this)
+            d, k = (n.this, n.expression) if typ(n.this) == "datetime" else (n.expression, n.this)
             return _pg("(d) %s (k) * INTERVAL '1 day'" % ("+" if isinstance(n, exp.Add) else "-"), d=d, k=k)
         if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in _NUMBERS and isinstance(n.this, exp.Sub) \
-                and _type(n.this.this) == _type(n.this.expression) == "datetime":   # days between (as datetime)
+                and typ(n.this.this) == typ(n.this.expression) == "datetime":   # days between (as datetime)
             n.set("this", _pg("EXTRACT(EPOCH FROM (a - b)) / 86400", a=n.this.this, b=n.this.expression))
-        if isinstance(n, exp.Sum) and _type(n.this) == "int" and not isinstance(n.parent, exp.Window):
+        if isinstance(n, exp.Sum) and typ(n.this) == "int" and not isinstance(n.parent, exp.Window):
             return _pg("CAST(s AS INT)", s=exp.Sum(this=n.this))  # SUM of int is int in T-SQL, bigint in PostgreSQL
-        if isinstance(n, exp.Window) and isinstance(n.this, exp.Sum) and _type(n.this.this) == "int":
+        if isinstance(n, exp.Window) and isinstance(n.this, exp.Sum) and typ(n.this.this) == "int":
             return _pg("CAST(w AS INT)", w=n)
         if isinstance(n, (exp.Year, exp.Month, exp.Day)):
             return _datepart(type(n).__name__.upper(), [n.this])
