@@ -289,10 +289,28 @@ def translate(toks, values, types, case_map):
         sel = _parse("SELECT " + _substitute(returning, values, types))
         names = _names(sel)
         pg += " RETURNING " + _mend(sel).sql(dialect="postgres")[len("SELECT "):]
+        if any(t.up == "DELETED" for t in returning):
+            pg = _old_values(tree, pg)
     assign = None
     if names and all(n and n.startswith("@") for n in names):
         assign, names = [n.lower() for n in names], None
     return Statement("sql", pg, names, verb, assign, spelling=spelling)
+
+
+def _old_values(update, pg):
+    """UPDATE ... RETURNING "deleted".x (OUTPUT DELETED.x): the values before the update come from the
+    table joined once more (a FROM row is read as it was when the statement began), as one row value:
+    UPDATE t SET ... FROM (SELECT ctid AS __ctid, t AS __row FROM t WHERE ...) AS deleted
+    WHERE t.ctid = deleted.__ctid RETURNING (deleted.__row).x."""
+    if update.args.get("from"):
+        raise TsqlError("OUTPUT DELETED of an UPDATE ... FROM is not supported by the stand-in")
+    table = update.this.sql(dialect="postgres")
+    ref = exp.to_identifier(update.this.alias or update.this.name, quoted=True).sql(dialect="postgres")
+    where = update.args.get("where")
+    sets = ", ".join(e.sql(dialect="postgres") for e in update.expressions)
+    returning = pg[pg.index(" RETURNING "):].replace('"deleted".', '("deleted"."__row").')
+    return 'UPDATE %s SET %s FROM (SELECT ctid AS "__ctid", %s AS "__row" FROM %s%s) AS "deleted" WHERE %s.ctid = ' \
+           '"deleted"."__ctid"%s' % (table, sets, ref, table, where.sql(dialect="postgres") if where else "", ref, returning)
 
 
 def _parse(sql):
@@ -355,7 +373,8 @@ def _mark_assignments(toks):
 
 def _output_clause(toks):
     """Mends `INSERT ... OUTPUT INSERTED.x ... VALUES`, `UPDATE/DELETE ... OUTPUT ...` (sqlglot
-    can't parse OUTPUT): the clause is cut out and comes back as the columns for RETURNING."""
+    can't parse OUTPUT): the clause is cut out and comes back as the columns for RETURNING. An
+    UPDATE's DELETED.x (the value before) stays as it is (see _old_values)."""
     top = _top(toks)
     if not any(t.up == "OUTPUT" for t in top):
         return toks, None
@@ -370,11 +389,11 @@ def _output_clause(toks):
     if end < len(toks) and toks[end].up == "INTO":
         raise TsqlError("OUTPUT ... INTO is not supported by the stand-in", 50000)
     cols = [t for t in toks[start + 1:end]]
-    out = []
+    out, rows = [], ("INSERTED",) if _sig(toks)[0].up == "UPDATE" else ("INSERTED", "DELETED")
     for i, t in enumerate(cols):     # INSERTED.x / DELETED.x -> x
-        if t.up in ("INSERTED", "DELETED") and i + 1 < len(cols) and cols[i + 1].text == ".":
+        if t.up in rows and i + 1 < len(cols) and cols[i + 1].text == ".":
             continue
-        if t.text == "." and i > 0 and cols[i - 1].up in ("INSERTED", "DELETED"):
+        if t.text == "." and i > 0 and cols[i - 1].up in rows:
             continue
         out.append(t)
     return toks[:start] + toks[end:], out
