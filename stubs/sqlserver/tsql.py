@@ -9,7 +9,8 @@ construct in the parsed tree before PostgreSQL text is written; each case says w
 Names: the schema uses unquoted names, so PostgreSQL holds them in lower case; every identifier is
 written lower case and quoted (so [bracketed] and reserved names work). The names of the result
 columns are taken from the T-SQL text (alias or column as the query wrote it); `*` columns get the
-name as the schema files spell it (`case_map`).
+name as the query spells it in an alias (of a derived table) or else as the schema files spell it
+(`case_map`).
 
 `bit` is PostgreSQL `smallint` (compares with 0 and 1, takes 0/1 on insert); the server sends every
 smallint column back as TDS BIT. T-SQL's own tinyint/smallint become `integer` for that reason.
@@ -239,7 +240,8 @@ class Statement:
 
 def translate(toks, values, types, case_map):
     """Translate one statement. values: lower-case '@name' -> Python value (parameters and declared
-    variables), types: '@name' -> declared T-SQL type text (DECLAREd variables)."""
+    variables), types: '@name' -> declared T-SQL type text (DECLAREd variables, sp_executesql's
+    parameters)."""
     sig = _sig(toks)
     head = sig[0].up
     if head in ("IF", "WHILE"):     # the condition, as the value of @@if
