@@ -923,8 +923,11 @@ def _type(n, aliases):
         parts = [i.args["true"] for i in n.args["ifs"]] + [n.args.get("default")]
     elif isinstance(n, (exp.Add, exp.Sub)):
         parts = [n.this, n.expression]
-    types = [t for t in (_type(p, aliases) for p in parts if p) if t]
-    return "datetime" if "datetime" in types and isinstance(n, (exp.Add, exp.Sub)) else types[0] if types else None
+    types = [t for t in (_type(p, aliases) for p in parts if p) if t in _PRECEDENCE]
+    return max(types, key=_PRECEDENCE.index) if types else None
+
+
+_PRECEDENCE = ["binary", "text", "uuid", "bit", "int", "bigint", "numeric", "float", "time", "datetime"]  # T-SQL's, low to high
 
 
 _NUMBERS = ("int", "bigint", "bit", "numeric", "float")
