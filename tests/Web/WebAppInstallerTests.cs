@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Web;
 using System.Web.Mvc;
-using Castle.MicroKernel.Lifestyle;
 using Castle.Windsor;
-using Castle.Windsor.Installer;
 using Mimerex.API.Setting;
 using Xunit;
 
@@ -16,15 +11,14 @@ namespace Mimerex.Tests.Web
 {
     /// <summary>
     /// The program's container, installed as Infrastructure/APIConfig.cs does (the web app's installers, then
-    /// LibraryLifecycle.Init), gives every controller of the build with the services and repositories its
-    /// constructor takes, within a web request (they are per-web-request components).
+    /// LibraryLifecycle.Init; see WebRequest), gives every controller of the build with the services and
+    /// repositories its constructor takes, within a web request (they are per-web-request components).
     /// </summary>
     public class WebAppInstallerTests
     {
         [Fact]
         public void EveryControllerResolvesWithAllItsServices()
         {
-            TestDb.UseContext();
             var web = Assembly.Load("Mimerex.ServiceDesk.ServiceDeskWebApp");
             Type[] types;
             try { types = web.GetTypes(); }
@@ -33,26 +27,9 @@ namespace Mimerex.Tests.Web
                 && t.Namespace != null && t.Namespace.StartsWith("Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers")).ToList();
             Assert.NotEmpty(controllers);
 
-            // Some controllers read the database in their constructors. The SQL client reads its
-            // configuration once, on its first connection: that must happen before the fake
-            // HttpContext below, with which Mono's configuration system fails outside a web host.
-            using (var connection = new Microsoft.Data.SqlClient.SqlConnection(TestDb.ConnectionString))
-                connection.Open();
-
-            var previous = LibraryLifecycle.CurrentContainer;
-            LibraryLifecycle.CurrentContainer = new WindsorContainer();
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", ""), new HttpResponse(new StringWriter()));
-            // With a request at hand Mono reads the configuration through System.Web's system, which
-            // fails outside a web host: the constructors' reads go to the test's own configuration.
-            var changeConfigurationSystem = typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            var previousConfiguration = changeConfigurationSystem.Invoke(null, new[] {
-                Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true) });
-            try
+            using (new WebRequest())
             {
-                LibraryLifecycle.CurrentContainer.Install(FromAssembly.Instance(web));
-                LibraryLifecycle.Init();
                 var container = LibraryLifecycle.CurrentContainer;
-
                 var missing = new List<string>();
                 foreach (var controller in controllers)
                 {
@@ -60,14 +37,6 @@ namespace Mimerex.Tests.Web
                     Assert.IsType(controller, container.Resolve(controller));
                 }
                 Assert.True(missing.Count == 0, string.Join("\n", missing));
-            }
-            finally
-            {
-                changeConfigurationSystem.Invoke(null, new[] { previousConfiguration });
-                PerWebRequestLifestyleModule.End(HttpContext.Current);
-                HttpContext.Current = null;
-                LibraryLifecycle.DisposeLibrary();
-                LibraryLifecycle.CurrentContainer = previous;
             }
         }
 
