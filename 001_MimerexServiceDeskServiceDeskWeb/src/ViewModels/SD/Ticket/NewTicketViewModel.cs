@@ -346,6 +346,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket
                     .ForMember(dest => dest.sHdTicketUserWorkPosition, m => m.MapFrom(src => src.RequesterContacts.sPersonWorkPosition))
                     .ForMember(dest => dest.sHdTicketUserOffice, m => m.MapFrom(src => src.RequesterContacts.sPersonOffice))
                     .ForMember(dest => dest.mHdTicketUserContact, m => m.MapFrom(src => src.RequesterContacts.mPersonContact));
+                CreateMap<DbModel.tPerson, RequesterContactsViewModel>();
             }
         }
         #endregion
