@@ -164,7 +164,8 @@ FROM tHdSection WHERE iHdSectionId = @sectionId AND dHdSectionRemoved IS NULL",
 
                 if (!model.IgnoreRequiredColumns)
                 {
-                    var values = ticket.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
+                    // The properties marked Ignore are no columns: they load other rows.
+                    var values = ticket.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && !p.IsDefined(typeof(Mimerex.API.Utils.IgnoreAttribute), true))
                         .ToDictionary(p => p.Name, p => p.GetValue(ticket), StringComparer.OrdinalIgnoreCase);
                     var empty = EmptyRequiredColumns(scope, values, stateId.Value).ToList();
                     if (empty.Any())
