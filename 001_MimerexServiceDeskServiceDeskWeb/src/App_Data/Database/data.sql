@@ -8,6 +8,14 @@ INSERT INTO tDb (iDbVersion, Version, iDbLocaleId) VALUES (100, '112dev', 1033);
 INSERT INTO tPerson (sPerson, sPersonLogin, sPersonPswd)
 VALUES ('Administrator', 'admin', 'D033E22AE348AEB5660FC2140AEC35850C4DA997');
 
+-- The guest: the requester of tickets from people who have no account (tPerson.GetGuest; the new-ticket
+-- form compares the requester with him).
+INSERT INTO tPerson (sPerson, bPersonGuest) VALUES ('Guest', 1);
+
+-- The system person: the author of what the application does by itself (tPerson.GetSystemPerson; a new
+-- ticket goes to its section's only solver in his name).
+INSERT INTO tPerson (sPerson, bPersonSystem) VALUES ('System', 1);
+
 -- The outgoing mail server: this machine (the Rebex stand-in keeps sent mail in SMTP_PICKUP_DIRECTORY).
 INSERT INTO tSmtp (sSmtpAddress) VALUES ('localhost');
 
@@ -19,3 +27,19 @@ INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033
 -- the kind of an account (UsersGrid: from a directory, local, an application's).
 INSERT INTO tString (iStringId, mString) VALUES (1, 'Default'), (62, 'Yes'), (63, 'No'),
     (96, 'Directory account'), (97, 'Local account'), (98, 'Application account');
+
+-- The system relation types of tickets, ids 1-5 in this order: TicketRelationTypeBehaviorId is the low
+-- four bits of TicketRelationType.SystemTicketRelationType (2 relates to, 3 parent/child, 4 precedes,
+-- 5 blocks, 6 duplicates); id 2 is TicketRelationTypeEnum.Parent (RelationModel's default type).
+INSERT INTO TicketRelationType (BeginName, EndName, Directional, MenuOrder, TicketRelationTypeBehaviorId) VALUES
+    ('Relates to', 'Relates to', 0, 1, 2), ('Is parent of', 'Is child of', 1, 2, 3), ('Precedes', 'Follows', 1, 3, 4),
+    ('Blocks', 'Is blocked by', 1, 4, 5), ('Is duplicated by', 'Duplicates', 1, 5, 6);
+
+-- The ticket columns of the column dictionary that the code looks up by name (tColumn.GetByTableName):
+-- the fixed fields of the new-ticket form (tHdSection.NewTicketTypeColumns), the deadline, solver and
+-- requester; '@' names a field that is no column of tHdTicket.
+INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
+    ('tHdTicket', 'RequestedForPersonId', 'Requested for', 'user', 0, 0), ('tHdTicket', 'sHdTicket', 'Name', 'nvarchar', 1, 0),
+    ('tHdTicket', '@Description', 'Description', 'nvarchar', 2, 1), ('tHdTicket', '@Attachments', 'Attachments', 'nvarchar', 3, 0),
+    ('tHdTicket', 'liHdTicketSlaId', 'SLA', 'int', 4, 0), ('tHdTicket', 'dHdTicketDeadline', 'Deadline', 'datetime', 5, 0),
+    ('tHdTicket', 'liHdTicketSolverPersonId', 'Solver', 'user', 6, 0), ('tHdTicket', 'liHdTicketUserPersonId', 'Requester', 'user', 7, 0);
