@@ -1291,6 +1291,14 @@ CREATE FUNCTION ftRelations(TicketId integer, PersonId integer, Recursive intege
     WHERE Related.id <> ftRelations.TicketId
 $$;
 
+-- dbo.fSuggestResolutionDate (tHdTicket.SuggestResolveDate): the date the resolve form suggests for a
+-- back-dated resolution: the time of the request's last act, else its creation, at most now.
+CREATE FUNCTION fSuggestResolutionDate(TicketId integer) RETURNS timestamp(3) LANGUAGE sql STABLE AS $$
+    SELECT LEAST(COALESCE((SELECT max(A.dAct) FROM tAct A WHERE A.liActHdTicketId = T.iHdTicketId AND A.dActRemoved IS NULL), T.dHdTicket),
+        timezone('UTC', now()))
+    FROM tHdTicket T WHERE T.iHdTicketId = fSuggestResolutionDate.TicketId
+$$;
+
 -- dbo.DefaultSlaId: the SLA a person asks a section under by default: of the SLA rights that reach
 -- him there (given to him, to a group of his, or to everyone), the one marked default, then his
 -- own, then the best quality.

@@ -248,3 +248,33 @@ LANGUAGE sql STABLE AS $$
     LEFT JOIN TicketTagTypeLoc TGL ON TGL.TicketTagTypeId = TGT.id AND TGL.LocaleId = L.LocaleId
     WHERE T.iHdTicketId = spTicketInfo.HdTicketId
 $$;
+
+-- Internal.spRequestCustomColumns (CustomColumns of a request): the custom columns of the request's
+-- process (TicketTypeColumn) that the person may see (no group, or a group of his), described in the
+-- locale, each with the request's values (its tHdTicketCust row, which CustomColumns reads by the
+-- column's name). The row type inherits tHdTicketCust so that the columns spCustomColumn_Add adds come
+-- into it; the table holds no rows.
+CREATE TABLE internal.RequestCustomColumn (
+    bUseColumnValue smallint, iColumnId integer, mDescription citext, Multiline smallint, nOrder double precision,
+    Removed timestamp(3), sColumn citext, sTable citext, sTitle citext, sType citext, nLength integer, Localize smallint,
+    ColumnLocaleId integer, LocalizedTitle citext, LocalizedDescription citext, RoleId integer
+) INHERITS (tHdTicketCust);
+
+CREATE FUNCTION internal.spRequestCustomColumns(ID integer, columnLocaleId integer, personId integer)
+RETURNS SETOF internal.RequestCustomColumn LANGUAGE sql STABLE AS $$
+    SELECT (jsonb_populate_record(NULL::internal.RequestCustomColumn, COALESCE(to_jsonb(TC), '{}') || to_jsonb(C))).*
+    FROM (
+        SELECT CL.bUseColumnValue, CL.iColumnId, CL.mDescription, CL.Multiline, CL.nOrder, CL.Removed, CL.sColumn, CL.sTable, CL.sTitle,
+            CL.Type AS sType, CL.MaxLength AS nLength, CL.Localize, CL.ColumnLocaleId, CL.LocalizedTitle, CL.LocalizedDescription, CL.RoleId
+        FROM tHdTicket T
+        JOIN tHdSection S ON S.iHdSectionId = T.liHdTicketHdSectionId
+        JOIN TicketTypeColumn TTC ON TTC.TicketTypeId = S.TicketTypeId
+        JOIN vColumnLoc CL ON CL.iColumnId = TTC.ColumnId
+        WHERE T.iHdTicketId = spRequestCustomColumns.ID AND CL.sTable = 'tHdTicketCust' AND CL.Removed IS NULL
+            AND CL.ColumnLocaleId = spRequestCustomColumns.columnLocaleId
+            AND (CL.RoleId IS NULL OR CL.RoleId IN (SELECT iRoleId FROM tRole WHERE bRoleEveryone = 1)
+                OR CL.RoleId IN (SELECT liRolePersonRoleId FROM tRolePerson WHERE liRolePersonPersonId = spRequestCustomColumns.personId))
+    ) C
+    LEFT JOIN tHdTicketCust TC ON TC.liHdTicketId = spRequestCustomColumns.ID
+    ORDER BY C.nOrder
+$$;
