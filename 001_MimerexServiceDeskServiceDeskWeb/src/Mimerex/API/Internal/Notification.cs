@@ -21,7 +21,7 @@ namespace Mimerex.API.Internal
             using (ScopeInfo scope = ConnectionScope.Get())
             {
                 var ticket = scope.Connection.QueryFirstOrDefault<TicketRow>(@"
-SELECT T.iHdTicketId, T.sHdTicket, T.sHdTicketMessageTag, A.mActNotice,
+SELECT T.iHdTicketId, T.sHdTicket, T.sHdTicketMessageTag, ISNULL(A.ActHtml, A.mActNotice) AS mActNotice,
     ISNULL(T.sHdTicketUserEmail, P.sPersonEmail) AS RequesterEmail, S.sHdSectionEmail
 FROM tAct A
     JOIN tHdTicket T ON T.iHdTicketId = A.liActHdTicketId

@@ -67,10 +67,10 @@ namespace Mimerex.API.SD
             double? travelKm = cost?.TravelDistance;
 
             int actId = scope.Connection.ExecuteScalar<int>(@"
-INSERT INTO tAct (liActHdTicketId, sAct, mActNotice, dAct, liActKindId, liActFromPersonId, liActToPersonId,
+INSERT INTO tAct (liActHdTicketId, sAct, mActNotice, ActHtml, dAct, liActKindId, liActFromPersonId, liActToPersonId,
     sActTo, sActCc, sActMessageId, nActWorkHours, nActTravelHours, nActTravelKm, bNoCharge,
     UserRead, bWaitingForUser, ActMarkId, ActOperationId, CreatedByPersonId)
-VALUES (@ticketId, @subject, @html, @created, @actKindId, @fromPersonId, @toPersonId,
+VALUES (@ticketId, @subject, @text, @html, @created, @actKindId, @fromPersonId, @toPersonId,
     @actTo, @actCc, @messageId, @workHours, @travelHours, @travelKm, @noCharge,
     @userRead, @waiting, @actMarkId, @actOperationId, @fromPersonId);
 SELECT CAST(SCOPE_IDENTITY() AS INT)",
@@ -78,6 +78,8 @@ SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 {
                     ticketId,
                     subject,
+                    // The log shows ActHtml; mActNotice keeps its plain text.
+                    text = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tAct.GetPlaintextWithImages(html, Guid.Empty),
                     html,
                     created = settings.ActCreated ?? DateTime.UtcNow,
                     actKindId,
