@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Web;
 using System.Web.Mvc;
@@ -87,9 +88,17 @@ namespace Mimerex.Tests.Web
             routeData.Values["controller"] = typeof(T).Name.Substring(0, typeof(T).Name.Length - "Controller".Length);
             routeData.Values["action"] = action;
             var requestContext = new RequestContext(new HttpContextWrapper(Context), routeData);
+            // As the routing module does (Mono's setter is internal).
+            typeof(HttpRequest).GetProperty("RequestContext").GetSetMethod(true).Invoke(Context.Request, new object[] { requestContext });
             controller.ControllerContext = new ControllerContext(requestContext, controller);
             controller.Url = new UrlHelper(requestContext, RouteTable.Routes);
             return controller;
+        }
+
+        /// <summary>The errors an action put into its ModelState, for a failed assertion's message.</summary>
+        public static string Errors(System.Web.Mvc.Controller controller)
+        {
+            return string.Join("; ", controller.ModelState.SelectMany(e => e.Value.Errors.Select(x => e.Key + ": " + (string.IsNullOrEmpty(x.ErrorMessage) ? x.Exception?.ToString() : x.ErrorMessage))));
         }
 
         public void Dispose()
