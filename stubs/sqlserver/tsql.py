@@ -415,6 +415,13 @@ def _is_text(n):
                                                     exp.DataType.Type.NCHAR))
 
 
+def _is_binary(n):
+    """0x... (a '\\x...' literal after _substitute), a CAST(... AS VARBINARY) or its bytes."""
+    return (isinstance(n, exp.Literal) and n.is_string and n.name.startswith("\\x")) or \
+        (isinstance(n, exp.Cast) and n.to.this == exp.DataType.Type.VARBINARY) or \
+        (isinstance(n, exp.Anonymous) and n.name.lower() == "convert_to")
+
+
 _TYPES = {  # T-SQL type as sqlglot reads it -> the PostgreSQL type the stand-in uses
     exp.DataType.Type.BOOLEAN: "smallint",        # bit
     exp.DataType.Type.TINYINT: "int",
@@ -447,6 +454,16 @@ def _mend(tree):
         if isinstance(n, exp.Coalesce) and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal) \
                 and n.expressions[0].name in ("0", "1"):  # ISNULL(bit, 0) stays bit
             n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])
+        if isinstance(n, (exp.Create, exp.Into)) and isinstance(n.find(exp.Table), exp.Table) \
+                and n.find(exp.Table).name.startswith("#") and (not isinstance(n, exp.Create) or n.args.get("kind", "").upper() == "TABLE"):
+            n.set("temporary", True)                      # CREATE TABLE #t, SELECT ... INTO #t: a temporary table
+        if isinstance(n, exp.In) and isinstance(n.args.get("query"), exp.Select) \
+                and n.args["query"].sql(dialect="tsql").upper() == "SELECT NULL WHERE 1 = 0":
+            return exp.false()                            # x IN @list of an empty list (Dapper): an untyped NULL
+        if isinstance(n, exp.Cast) and n.to.this == exp.DataType.Type.VARBINARY and not _is_binary(n.this):
+            return _pg("convert_to(CAST(v AS TEXT), 'UTF8')", v=n.this)  # CAST(text AS VARBINARY): its bytes (UTF-8 here)
+        if isinstance(n, exp.Add) and (_is_binary(n.this) or _is_binary(n.expression)):
+            return exp.DPipe(this=n.this, expression=n.expression)  # 0xFFFE + CAST(x AS VARBINARY)
         if isinstance(n, exp.Add) and (_is_text(n.this) or _is_text(n.expression)):
             return exp.DPipe(this=n.this, expression=n.expression)  # 'a' + b
         if isinstance(n, exp.DateAdd):
@@ -472,6 +489,10 @@ def _mend(tree):
                 return _pg("timezone('UTC', now())")
             if name in ("SYSDATETIME",):
                 return _pg("CAST(now() AS TIMESTAMP)")
+            if name == "OBJECT_ID" and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal):
+                o = n.expressions[0].name                 # OBJECT_ID('tempdb..#t') of a temporary table, OBJECT_ID('dbo.t')
+                o = 'pg_temp."%s"' % o[8:].lower() if o.lower().startswith("tempdb..") else '"%s"' % o.split(".")[-1].strip("[]").lower()
+                return _pg("to_regclass(%s)" % literal(o))
             if name == "SCOPE_IDENTITY":                  # numeric(38,0) as in SQL Server
                 return _pg("CAST(lastval() AS NUMERIC(38, 0))")
             if name == "NEWID":
