@@ -52,8 +52,8 @@ ORDER BY A.[Order], A.dArticleModified DESC, A.dArticleCreated DESC";
         }
 
         /// <summary>
-        /// The readable articles (of the service, when one is given) whose name, text, annotation
-        /// or keywords contain every searched word.
+        /// The readable articles (of the service, when one is given) whose name, text (plain or, as
+        /// the web app writes it, HTML), annotation or keywords contain every searched word.
         /// </summary>
         public void GetKnowledges(string searchedText, int personId, bool subordinateServices, int? sectionId)
         {
@@ -63,7 +63,7 @@ ORDER BY A.[Order], A.dArticleModified DESC, A.dArticleCreated DESC";
             for (int i = 0; i < words.Length; i++)
             {
                 sql += $@"
-    AND (A.sArticle LIKE @w{i} OR A.mArticle LIKE @w{i} OR A.mArticleAnnotation LIKE @w{i} OR A.Keywords LIKE @w{i})";
+    AND (A.sArticle LIKE @w{i} OR A.mArticle LIKE @w{i} OR A.HtmlArticle LIKE @w{i} OR A.mArticleAnnotation LIKE @w{i} OR A.Keywords LIKE @w{i})";
                 parameters.Add("w" + i, "%" + words[i] + "%");
             }
             using (ScopeInfo scope = ConnectionScope.Get())
