@@ -148,6 +148,44 @@ def text_of(toks):
     return "".join(t.text for t in toks).strip()
 
 
+def _close(toks, i):
+    """The index of the parenthesis that closes the one at i (or opens the one at i, going back)."""
+    step, depth = (1, 0) if toks[i].text == "(" else (-1, 0)
+    while True:
+        depth += {"(": step, ")": -step}.get(toks[i].text, 0)
+        if depth == 0:
+            return i
+        i += step
+
+
+def _pivot(toks):
+    """(subquery) a PIVOT (agg(v) FOR c IN ([x], ...)) b  ->  (SELECT <the subquery's other columns>,
+    agg(CASE WHEN c = 'x' THEN v END) AS [x], ... FROM (subquery) a GROUP BY <other columns>) b"""
+    while True:
+        sig = [i for i, t in enumerate(toks) if t.kind != "ws"]
+        k = next((j for j in range(2, len(sig) - 1) if toks[sig[j]].up == "PIVOT" and toks[sig[j - 2]].text == ")"), None)
+        if k is None:
+            return toks
+        sub_end, p_open = sig[k - 2], sig[k + 1]
+        sub_start, p_end = _close(toks, sub_end), _close(toks, p_open)
+        body = _sig(toks[p_open + 1:p_end])
+        v_end = body.index(next(t for t in body if t.text == ")"))
+        agg, v = body[0].text, text_of(body[2:v_end]).split(".")[-1]
+        f, i = [body.index(next(t for t in body if t.up == w)) for w in ("FOR", "IN")]
+        c = text_of(body[f + 1:i]).split(".")[-1]
+        cols = [t.text for t in body[i + 2:-1] if t.text != ","]
+        try:
+            names = sqlglot.parse_one(text_of(toks[sub_start + 1:sub_end]), read="tsql").named_selects
+        except Exception as e:
+            raise TsqlError("Incorrect syntax: %s" % str(e).splitlines()[0], 102)
+        others = ", ".join("[%s]" % n for n in names if n.lower() not in (c.strip("[]").lower(), v.strip("[]").lower()))
+        cases = ", ".join("%s(CASE WHEN %s = %s THEN %s END) AS %s" % (agg, c, literal(x.strip("[]").replace("]]", "]")), v, x)
+                          for x in cols)
+        new = "(SELECT %s FROM %s %s%s)" % (", ".join(x for x in (others, cases) if x), text_of(toks[sub_start:sub_end + 1]),
+                                           toks[sig[k - 1]].text, " GROUP BY " + others if others else "")
+        toks = toks[:sub_start] + lex(new) + toks[p_end + 1:]
+
+
 # ---------------------------------------------------------------- values written as T-SQL literals
 
 def literal(v):
@@ -216,7 +254,7 @@ def translate(toks, values, types, case_map):
     elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
         toks = _mark_assignments(toks)
 
-    toks, returning = _output_clause(toks)
+    toks, returning = _output_clause(_pivot(toks))
     sql = _substitute(toks, values)
     try:
         tree = sqlglot.parse_one(sql, read="tsql")
