@@ -3,7 +3,7 @@
 // ([Table], [Key], [ExplicitKey], [Computed], [Write(false)]) and run through Dapper, as Dapper.Contrib's
 // SQL Server adapter does. A property marked with an attribute named IgnoreAttribute (the web app's
 // [Ignore]) is left out of INSERT and UPDATE like [Write(false)]; the table attribute is found by name as
-// in Dapper.Contrib.
+// in Dapper.Contrib, and a class derived from the entity maps the entity's properties.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -34,7 +34,12 @@ namespace Dapper.Contrib.Extensions
                 var tableAttr = t.GetCustomAttributes(true).FirstOrDefault(a => a.GetType().Name == "TableAttribute");
                 string table = tableAttr != null ? (string)tableAttr.GetType().GetProperty("Name").GetValue(tableAttr) : t.Name + "s";
 
-                var all = t.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+                // An edit model derived from the entity (XModel : tX) writes the entity's columns: the
+                // properties of the class that carries [Table].
+                var entity = t;
+                while (tableAttr != null && !entity.GetCustomAttributes(false).Any(a => a.GetType().Name == "TableAttribute"))
+                    entity = entity.BaseType;
+                var all = entity.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                     .Where(p => p.GetIndexParameters().Length == 0).ToList();
                 var writable = all.Where(p =>
                 {
