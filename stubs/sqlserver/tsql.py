@@ -251,6 +251,15 @@ def translate(toks, values, types, case_map):
         if types.get(var):
             expr = "CAST((%s) AS %s)" % (expr, types[var])
         toks = lex("SELECT [%s] = %s" % (var, expr))
+    elif head in ("EXEC", "EXECUTE"):  # EXEC [schema.]proc a, b: its function, as an RPC call runs it
+        rest = toks[toks.index(sig[0]) + 1:]
+        while rest and rest[0].kind == "ws":
+            rest = rest[1:]
+        n = next((i for i, t in enumerate(rest) if t.kind not in ("word", "ident") and t.text != "."), len(rest))
+        name = ".".join('"%s"' % p.strip('[]"').lower() for p in text_of(rest[:n]).split(".") if p.lower() != "dbo")
+        args = sqlglot.parse_one("SELECT " + _substitute(rest[n:], values), read="tsql").expressions if _sig(rest[n:]) else []
+        return Statement("sql", "SELECT * FROM %s(%s)" % (name, ", ".join(_mend(a).sql(dialect="postgres") for a in args)),
+                         None, "SELECT")
     elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
         toks = _mark_assignments(toks)
 
