@@ -43,3 +43,8 @@ INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
     ('tHdTicket', '@Description', 'Description', 'nvarchar', 2, 1), ('tHdTicket', '@Attachments', 'Attachments', 'nvarchar', 3, 0),
     ('tHdTicket', 'liHdTicketSlaId', 'SLA', 'int', 4, 0), ('tHdTicket', 'dHdTicketDeadline', 'Deadline', 'datetime', 5, 0),
     ('tHdTicket', 'liHdTicketSolverPersonId', 'Solver', 'user', 6, 0), ('tHdTicket', 'liHdTicketUserPersonId', 'Requester', 'user', 7, 0);
+
+-- The states a new process starts with (ProcessRepository.CreateDefaultStates copies the states without
+-- a process): new, assigned, resolved and closed (TicketStateBehavior.BehaviorId 1, 2, 3, 11).
+INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
+    ('New', 1, 1), ('Assigned', 2, 2), ('Resolved', 3, 3), ('Closed', 11, 4);
