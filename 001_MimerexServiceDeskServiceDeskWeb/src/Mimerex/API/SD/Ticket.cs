@@ -184,6 +184,16 @@ VALUES (@sHdTicket, @liHdTicketHdSectionId, @liHdTicketUserPersonId, @RequestedF
     @sHdTicketUser, @sHdTicketUserEmail, @sHdTicketUserPhone, @sHdTicketUserCompany, GETUTCDATE());
 SELECT CAST(SCOPE_IDENTITY() AS INT)", parameters, scope.Transaction);
 
+                // The SLA's deadlines (the given deadline kept), counted in its opening hours from the creation.
+                var deadlines = scope.Connection.QueryFirst(@"
+UPDATE tHdTicket SET
+    dHdTicketDeadline = ISNULL(dHdTicketDeadline, (SELECT dbo.fDeadline(S.liOpeningHoursId, tHdTicket.dHdTicket, S.nSlaDeadlineHours) FROM tSla S WHERE S.iSlaId = tHdTicket.liHdTicketSlaId)),
+    FirstReactionDeadline = (SELECT dbo.fDeadline(S.liOpeningHoursId, tHdTicket.dHdTicket, S.nSlaReactionHours) FROM tSla S WHERE S.iSlaId = tHdTicket.liHdTicketSlaId)
+WHERE iHdTicketId = @id;
+SELECT dHdTicketDeadline, FirstReactionDeadline FROM tHdTicket WHERE iHdTicketId = @id", new { id = ticket.iHdTicketId }, scope.Transaction);
+                ticket.dHdTicketDeadline = deadlines.dHdTicketDeadline;
+                ticket.FirstReactionDeadline = deadlines.FirstReactionDeadline;
+
                 // The message tag that mails about the ticket carry in their subject.
                 ticket.sHdTicketMessageTag = section.sHdSectionMessageTagPrefix + ticket.iHdTicketId + section.sHdSectionMessageTagSuffix;
                 scope.Connection.Execute("UPDATE tHdTicket SET sHdTicketMessageTag = @tag WHERE iHdTicketId = @id",
