@@ -42,7 +42,7 @@ namespace Mimerex.Tests.Sd
                 Func<string, int> section = name =>
                 {
                     int sectionId = c.ExecuteScalar<int>(
-                        "INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES (@name, @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                        "INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, TileColor) VALUES (@name, @processId, '[#', ']', 43775); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                         new { name, processId });
                     c.Execute(@"INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager)
 VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @solverId, 1, 0, 0)", new { sectionId, AdminId, solverId });

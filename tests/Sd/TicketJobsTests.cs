@@ -20,12 +20,12 @@ namespace Mimerex.Tests.Sd
     public class TicketJobsTests
     {
         /// <summary>The new-ticket form of the section, filled in and posted.</summary>
-        internal static int NewTicket(string name)
+        internal static int NewTicket(string name, int? sectionId = null)
         {
             using (var request = new WebRequest())
             {
                 var form = (RecordTicketViewModel)((ViewResult)request.Controller<TicketController>("New")
-                    .New(null, null, null, null, null, sectionId: ServiceDesk.SectionId)).Model;
+                    .New(null, null, null, null, null, sectionId: sectionId ?? ServiceDesk.SectionId)).Model;
                 form.sHdTicket = name;
                 form.RequestDescription = "<p>" + name + "</p>";
                 var controller = request.Controller<TicketController>("New");

@@ -1,0 +1,137 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
+using Mimerex.Tests.Web;
+using Xunit;
+using TicketState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState;
+
+namespace Mimerex.Tests.Sd
+{
+    /// <summary>
+    /// The service desk settings (Controllers/Admin: processes and their states, sections, opening
+    /// hours, SLAs and who may ask under them) through their forms, and their effect on new tickets.
+    /// </summary>
+    public class SettingsJobsTests
+    {
+        [Fact]
+        public void ProcessIsCreatedWithItsDefaultStatesAndGetsANewState()
+        {
+            int processId;
+            using (var request = new WebRequest())
+            {
+                var model = (EditProcessModel)((PartialViewResult)request.Controller<ProcessController>("New").New()).Model;
+                model.TicketType = "Change " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var controller = request.Controller<ProcessController>("Edit");
+                var result = controller.Edit(model);
+                Assert.True(result is JsonResult, WebRequest.Errors(controller));
+                processId = (int)((JsonResult)result).Data;
+            }
+            var defaults = TicketState.GetFromProcess(processId).Select(s => s.TicketStateBehaviorId).ToList();
+            Assert.Contains((int)TicketStateBehavior.BehaviorId.New, defaults);
+            Assert.Contains((int)TicketStateBehavior.BehaviorId.Resolved, defaults);
+
+            using (var request = new WebRequest())
+            {
+                var state = (EditStateModel)((ViewResult)request.Controller<ProcessController>("EditState").EditState(processId, 0, 1)).Model;
+                state.TicketState = "Waiting for parts";
+                state.MandatoryColumnsJson = Newtonsoft.Json.JsonConvert.SerializeObject(state.MandatoryColumns);   // the form's list of the columns
+                var controller = request.Controller<ProcessController>("EditState");
+                Assert.True(controller.EditState(state) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            Assert.Contains(TicketState.GetFromProcess(processId), s => s.LocalizedState == "Waiting for parts");
+        }
+
+        [Fact]
+        public void SectionIsCreatedUnderItsParentWithItsProcess()
+        {
+            int sectionId;
+            using (var request = new WebRequest())
+            {
+                var model = (SectionEditModel)((ViewResult)request.Controller<SectionController>("Create").Create(ServiceDesk.SectionId)).Model;
+                model.sHdSection = model.sHdSectionShort = "Printers";
+                model.sHdSectionEmail = "printers@example.test";
+                var controller = request.Controller<SectionController>("Edit");
+                var result = controller.Edit(model);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                sectionId = (int)((RedirectToRouteResult)result).RouteValues["sectionId"];
+            }
+
+            var section = tHdSection.Get(sectionId);
+            Assert.Equal("Printers", section.sHdSectionShort);
+            Assert.Equal(ServiceDesk.SectionId, section.liHdSectionParentHdSectionId);
+            Assert.Equal(ServiceDesk.ProcessId, section.TicketTypeId);
+        }
+
+        /// <summary>
+        /// Opening hours open only in two intervals today (exceptions; a week row valid from a later
+        /// year adds nothing now), an SLA of 2 deadline hours over them granted in a section: a new
+        /// ticket's deadline is 2 open hours after its creation, 11 hours in all.
+        /// </summary>
+        [Fact]
+        public void SlaCountsTheDeadlineOfNewTicketsInItsOpeningHours()
+        {
+            var now = DateTime.UtcNow;
+            now = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc);
+            int sectionId, openingHoursId, slaId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                sectionId = c.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES ('Night shift', @ProcessId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { ServiceDesk.ProcessId });
+            using (var request = new WebRequest())
+            {
+                var hours = (OpeningHourEditModel)((ViewResult)request.Controller<OpeningHourController>("Create").Create()).Model;
+                hours.sOpeningHours = "Two shifts";
+                var result = request.Controller<OpeningHourController>("Edit").Edit(hours, false);
+                openingHoursId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+
+                foreach (var (from, to) in new[] { (now.AddHours(-1), now.AddHours(1)), (now.AddHours(10), now.AddHours(12)) })
+                {
+                    var exception = (OpeningHourExceptionModel)((PartialViewResult)request.Controller<OpeningHourController>("EditOpeningHoursExceptions")
+                        .EditOpeningHoursExceptions(0, openingHoursId)).Model;
+                    exception.From = new CustomDateTimeModel(from, false);
+                    exception.To = new CustomDateTimeModel(to, false);
+                    exception.bOpen = true;
+                    var controller = request.Controller<OpeningHourController>("EditOpeningHoursExceptions");
+                    Assert.True(controller.EditOpeningHoursExceptions(exception) is JsonResult, WebRequest.Errors(controller));
+                }
+                var week = (WeekOpeningHourModel)((PartialViewResult)request.Controller<OpeningHourController>("EditWeekOpeningHours")
+                    .EditWeekOpeningHours(0, openingHoursId)).Model;
+                week.OpenedFrom = "00:00";
+                week.OpenedTo = "23:59";
+                week.bSaturday = week.bSunday = true;
+                week.ValidSince = new CustomDateTimeModel(new DateTime(now.Year + 20, 1, 1, 0, 0, 0, DateTimeKind.Utc), false);
+                var weekController = request.Controller<OpeningHourController>("EditWeekOpeningHours");
+                Assert.True(weekController.EditWeekOpeningHours(week) is JsonResult, WebRequest.Errors(weekController));
+
+                var sla = (SlaEditModel)((ViewResult)request.Controller<SlaController>("Create").Create()).Model;
+                sla.sSla = "Two open hours";
+                sla.slaDeadline = true;
+                sla.nSlaDeadlineHours = 2;
+                sla.liOpeningHoursId = openingHoursId;
+                var slaController = request.Controller<SlaController>("Edit");
+                var saved = slaController.Edit(sla, false);
+                Assert.True(saved is RedirectToRouteResult, WebRequest.Errors(slaController));
+                slaId = (int)((RedirectToRouteResult)saved).RouteValues["slaId"];
+
+                var right = (EditSlaRightsModel)((PartialViewResult)request.Controller<SlasController>("CreateSlasRight").CreateSlasRight(sectionId, 1)).Model;
+                right.liSlaRightsSlaId = slaId;
+                right.PersonsIds = ServiceDesk.AdminId.ToString();
+                right.RolesIds = null;
+                var rightController = request.Controller<SlasController>("EditSlaRight");
+                Assert.True(rightController.EditSlaRight(right) is JsonResult, WebRequest.Errors(rightController));
+            }
+            Assert.True(tPerson.HasSla(ServiceDesk.AdminId, sectionId, slaId));
+
+            var ticket = tHdTicket.Get(TicketJobsTests.NewTicket("Night job", sectionId));
+            Assert.Equal(slaId, ticket.liHdTicketSlaId);
+            Assert.Equal(ticket.dHdTicket.Value.AddHours(11), ticket.dHdTicketDeadline.Value, TimeSpan.FromSeconds(1));
+        }
+    }
+}
