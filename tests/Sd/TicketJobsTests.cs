@@ -195,6 +195,41 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void SolverTakesTheTicket()
+        {
+            int ticketId = NewTicket("Keyboard");
+            using (var request = new WebRequest(ServiceDesk.SolverLogin))
+                Assert.IsType<JsonResult>(request.Controller<TicketController>("TakeThis").TakeThis(ticketId, ServiceDesk.SolverId));
+
+            Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+        }
+
+        [Fact]
+        public void ParentIsNotResolvedWhileItsChildIsOpen()
+        {
+            int parentId = NewTicket("New office"), childId = NewTicket("Desks for the new office");
+            int relationId;
+            using (var request = new WebRequest())
+            {
+                var relation = (RelationModel)((PartialViewResult)request.Controller<TicketController>("AddRelation").AddRelation(childId, "Desks")).Model;
+                relation.BeginTicketId = parentId;
+                var controller = request.Controller<TicketController>("AddRelation");
+                var result = controller.AddRelation(relation);
+                Assert.True(result is JsonResult, WebRequest.Errors(controller));
+                relationId = (int)((JsonResult)result).Data;
+
+                var resolve = (TicketResolveModel)((ViewResult)request.Controller<TicketController>("Resolve").Resolve(parentId)).Model;
+                Assert.False(resolve.HasClosedAllChildRequests);
+            }
+            using (var request = new WebRequest())
+            {
+                request.Controller<TicketController>("RemoveRelation").RemoveRelation(relationId);
+                var resolve = (TicketResolveModel)((ViewResult)request.Controller<TicketController>("Resolve").Resolve(parentId)).Model;
+                Assert.True(resolve.HasClosedAllChildRequests);
+            }
+        }
+
+        [Fact]
         public void ApprovalByChosenApproversMovesTheTicketOnItsResult()
         {
             int approvedId = NewTicket("New laptop"), rejectedId = NewTicket("New car");
