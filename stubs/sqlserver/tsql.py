@@ -158,6 +158,32 @@ def _close(toks, i):
         i += step
 
 
+_DATEPARTS = {"year": "year", "yy": "year", "yyyy": "year", "quarter": "quarter", "qq": "quarter", "q": "quarter",
+              "month": "month", "mm": "month", "m": "month", "dayofyear": "doy", "dy": "doy", "y": "doy",
+              "day": "day", "dd": "day", "d": "day", "week": "week", "wk": "week", "ww": "week",
+              "hour": "hour", "hh": "hour", "minute": "minute", "mi": "minute", "n": "minute",
+              "second": "second", "ss": "second", "s": "second", "weekday": "dow", "dw": "dow"}
+
+
+def _datepart(toks):
+    """DATEPART(unit, x) -> CAST(DATE_PART('unit', x) AS INT); the weekday counts from Sunday = 1
+    (DATEFIRST 7). sqlglot would make a text of it."""
+    i = 0
+    while i < len(toks):
+        sig = [j for j in range(i + 1, len(toks)) if toks[j].kind != "ws"][:3]
+        if toks[i].up == "DATEPART" and len(sig) == 3 and toks[sig[0]].text == "(" and toks[sig[2]].text == ",":
+            unit = _DATEPARTS.get(toks[sig[1]].text.strip("[]").lower())
+            if unit is None:
+                raise TsqlError("'%s' is not a recognized datepart option." % toks[sig[1]].text, 155)
+            end = _close(toks, sig[0])
+            new = lex("(CAST(DATE_PART('%s', " % unit) + toks[sig[2] + 1:end] + lex(") AS INT)%s)" % (" + 1" if unit == "dow" else ""))
+            toks = toks[:i] + new + toks[end + 1:]
+            i += len(new)
+        else:
+            i += 1
+    return toks
+
+
 def _pivot(toks):
     """(subquery) a PIVOT (agg(v) FOR c IN ([x], ...)) b  ->  (SELECT <the subquery's other columns>,
     agg(CASE WHEN c = 'x' THEN v END) AS [x], ... FROM (subquery) a GROUP BY <other columns>) b"""
@@ -263,7 +289,7 @@ def translate(toks, values, types, case_map):
     elif head == "SELECT":          # SELECT @v = expr, ...: mark the targets as [@v]
         toks = _mark_assignments(toks)
 
-    toks, returning = _output_clause(_pivot(toks))
+    toks, returning = _output_clause(_datepart(_pivot(toks)))
     sql = _substitute(toks, values)
     try:
         tree = sqlglot.parse_one(sql, read="tsql")
@@ -375,6 +401,8 @@ def _substitute(toks, values):
             name = t.text.lower()
             if name in ("@@identity",):
                 t = Tok("word", "SCOPE_IDENTITY()")
+            elif name == "@@datefirst":                  # SET DATEFIRST of us_english: the week starts on Sunday
+                t = Tok("num", "7")
             elif name == "@@trancount":
                 t = Tok("num", str(values.get("@@trancount", 0)))
             elif name == "@@rowcount":
@@ -528,6 +556,8 @@ def _mend(tree):
                 return _pg("CAST(FLOOR(EXTRACT(EPOCH FROM DATE_TRUNC('%s', b) - DATE_TRUNC('%s', a)) / %s) AS INT)"
                            % (u, u, _SECONDS[u]), a=a, b=b)
             raise TsqlError("DATEDIFF(%s, ...) is not supported by the stand-in" % u)
+        if isinstance(n, (exp.Year, exp.Month, exp.Day)):  # YEAR(x), MONTH(x), DAY(x)
+            return _pg("CAST(EXTRACT(%s FROM x) AS INT)" % type(n).__name__.upper(), x=n.this)
         if isinstance(n, exp.CurrentTimestamp):           # GETDATE(): local time, no time zone
             return _pg("CAST(now() AS TIMESTAMP)")
         if isinstance(n, exp.Anonymous):
