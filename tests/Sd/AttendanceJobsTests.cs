@@ -1,0 +1,55 @@
+using System;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.Sd
+{
+    /// <summary>
+    /// Attendance (Controllers/SD/AttendanceController, WorkLoadsController): a person's work load
+    /// and the work put in for him make his month. The attendance screen itself is behind the
+    /// licence check (ActivationHelper.IsAttendanceActivated); its month model is read directly.
+    /// </summary>
+    public class AttendanceJobsTests
+    {
+        [Fact]
+        public void WorkPutInCountsInTheMonthAndASecondOpenWorkLoadIsRefused()
+        {
+            int personId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson) VALUES ('Worker'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+            var today = DateTime.Today;
+            var first = new DateTime(today.Year, today.Month, 1);
+            using (var request = new WebRequest())
+            {
+                Func<ActionResult> workLoad = () =>
+                {
+                    var load = (EditWorkLoadModel)((PartialViewResult)request.Controller<WorkLoadsController>("Create").Create(0, personId)).Model;
+                    load.iWorkHoursPerDay = 8;
+                    load.StartingDay = new CustomDateTimeModel(first.ToUniversalTime(), false);
+                    return request.Controller<WorkLoadsController>("Edit").Edit(load);
+                };
+                Assert.IsType<JsonResult>(workLoad());
+                Assert.IsType<PartialViewResult>(workLoad());
+
+                var work = (AttendanceInsertWorkModel)((PartialViewResult)request.Controller<AttendanceController>("InsertWork")
+                    .InsertWork(personId, first.Day, first.Month, first.Year, null)).Model;
+                work.StartInterval = new CustomDateTimeModel(first.AddHours(8).ToUniversalTime(), false);
+                work.EndInterval = new CustomDateTimeModel(first.AddHours(12).ToUniversalTime(), false);
+                work.StartInterval2 = new CustomDateTimeModel();     // the form's second interval, left empty
+                work.EndInterval2 = new CustomDateTimeModel();
+                var controller = request.Controller<AttendanceController>("InsertWork");
+                Assert.True(controller.InsertWork(work) is JsonResult, WebRequest.Errors(controller));
+
+                var month = new AttendanceModel(personId, first.Month, first.Year);
+                month.Calculate();
+                Assert.StartsWith("04:00", month.workTime);
+                Assert.NotEqual("00:00", month.workLoad);
+            }
+        }
+    }
+}
