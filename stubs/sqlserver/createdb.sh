@@ -16,6 +16,9 @@ admin "DROP DATABASE IF EXISTS \"$DB\" WITH (FORCE)"
 admin "DO \$\$ BEGIN IF NOT EXISTS (SELECT FROM pg_roles WHERE rolname = '$ROLE') THEN CREATE ROLE \"$ROLE\"; END IF; END \$\$"
 admin "ALTER ROLE \"$ROLE\" LOGIN PASSWORD '$PASSWORD'"
 admin "CREATE DATABASE \"$DB\" OWNER \"$ROLE\""
+# The deeply nested views (section rights, SLA access) make the planner's estimates large enough for
+# the JIT compiler, which then spends seconds on a query that runs in milliseconds.
+admin "ALTER DATABASE \"$DB\" SET jit = off"
 for f in schema.sql $(cd "$SCHEMA" && ls *.sql | grep -v -x -e schema.sql -e data.sql) data.sql; do
     PGPASSWORD=$PASSWORD psql -X -q -v ON_ERROR_STOP=1 -h 127.0.0.1 -U "$ROLE" -d "$DB" -f "$SCHEMA/$f"
 done

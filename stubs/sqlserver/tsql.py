@@ -532,6 +532,11 @@ def _mend(tree):
         if isinstance(n, (exp.Create, exp.Into)) and isinstance(n.find(exp.Table), exp.Table) \
                 and n.find(exp.Table).name.startswith("#") and (not isinstance(n, exp.Create) or n.args.get("kind", "").upper() == "TABLE"):
             n.set("temporary", True)                      # CREATE TABLE #t, SELECT ... INTO #t: a temporary table
+        if isinstance(n, exp.Like) and any(isinstance(x, exp.Collate) and x.expression.name.lower() == "latin1_general_ci_ai"
+                                           for x in (n.this, n.expression)):
+            # LIKE under the case- and accent-insensitive collation, which PostgreSQL's LIKE refuses: ILIKE (case only)
+            return exp.ILike(this=n.this.this if isinstance(n.this, exp.Collate) else n.this,
+                             expression=n.expression.this if isinstance(n.expression, exp.Collate) else n.expression)
         if isinstance(n, exp.In) and isinstance(n.args.get("query"), exp.Select) \
                 and n.args["query"].sql(dialect="tsql").upper() == "SELECT NULL WHERE 1 = 0":
             return exp.false()                            # x IN @list of an empty list (Dapper): an untyped NULL

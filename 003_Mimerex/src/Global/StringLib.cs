@@ -89,7 +89,8 @@ namespace Mimerex.Global
         /// <summary>
         /// SQL condition that every word of the query occurs in the column, ignoring case and
         /// diacritics, prefixed by the operator (AND by default; none when empty). The words are
-        /// written as N'...' literals with quotes doubled and LIKE wildcards escaped.
+        /// written as N'...' literals with quotes doubled and LIKE wildcards escaped. The collation
+        /// goes with the pattern, so a binary column (tArticle.HtmlArticleBinary) is matched as text.
         /// </summary>
         public static string LikeFilterWoDiacritics(string column, string query, string op = "AND")
         {
@@ -99,7 +100,7 @@ namespace Mimerex.Global
                 return string.Empty;
             }
             var conditions = words.Select(w => string.Format(
-                "{0} COLLATE Latin1_General_CI_AI LIKE N'%{1}%' ESCAPE '\\'",
+                "{0} LIKE N'%{1}%' COLLATE Latin1_General_CI_AI ESCAPE '\\'",
                 column,
                 w.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_").Replace("[", "\\[").Replace("'", "''")));
             return string.Format(" {0} ({1})", op, string.Join(" AND ", conditions));
