@@ -164,7 +164,8 @@ FROM tHdSection WHERE iHdSectionId = @sectionId AND dHdSectionRemoved IS NULL",
 
                 if (!model.IgnoreRequiredColumns)
                 {
-                    var values = ticket.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0)
+                    // The properties marked Ignore are no columns: they load other rows.
+                    var values = ticket.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && !p.IsDefined(typeof(Mimerex.API.Utils.IgnoreAttribute), true))
                         .ToDictionary(p => p.Name, p => p.GetValue(ticket), StringComparer.OrdinalIgnoreCase);
                     var empty = EmptyRequiredColumns(scope, values, stateId.Value).ToList();
                     if (empty.Any())
@@ -182,6 +183,16 @@ VALUES (@sHdTicket, @liHdTicketHdSectionId, @liHdTicketUserPersonId, @RequestedF
     @Priority, @Impact, @Urgency, @RelatedAccountId, @sHdTicketDeviceCode, @sHdTicketGroup, @mHdTicketNotice,
     @sHdTicketUser, @sHdTicketUserEmail, @sHdTicketUserPhone, @sHdTicketUserCompany, GETUTCDATE());
 SELECT CAST(SCOPE_IDENTITY() AS INT)", parameters, scope.Transaction);
+
+                // The SLA's deadlines (the given deadline kept), counted in its opening hours from the creation.
+                var deadlines = scope.Connection.QueryFirst(@"
+UPDATE tHdTicket SET
+    dHdTicketDeadline = ISNULL(dHdTicketDeadline, (SELECT dbo.fDeadline(S.liOpeningHoursId, tHdTicket.dHdTicket, S.nSlaDeadlineHours) FROM tSla S WHERE S.iSlaId = tHdTicket.liHdTicketSlaId)),
+    FirstReactionDeadline = (SELECT dbo.fDeadline(S.liOpeningHoursId, tHdTicket.dHdTicket, S.nSlaReactionHours) FROM tSla S WHERE S.iSlaId = tHdTicket.liHdTicketSlaId)
+WHERE iHdTicketId = @id;
+SELECT dHdTicketDeadline, FirstReactionDeadline FROM tHdTicket WHERE iHdTicketId = @id", new { id = ticket.iHdTicketId }, scope.Transaction);
+                ticket.dHdTicketDeadline = deadlines.dHdTicketDeadline;
+                ticket.FirstReactionDeadline = deadlines.FirstReactionDeadline;
 
                 // The message tag that mails about the ticket carry in their subject.
                 ticket.sHdTicketMessageTag = section.sHdSectionMessageTagPrefix + ticket.iHdTicketId + section.sHdSectionMessageTagSuffix;
