@@ -114,7 +114,9 @@ order by p.txtValue", new { kindId = property.KindId, objectId = property.Object
             {
                 return;
             }
-            if (kind.KindDataTypeId == DateType && !DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out _)
+            // Dates are stored as the web app writes them ("dd. MM. yyyy"), or in the current culture.
+            if (kind.KindDataTypeId == DateType && !DateTime.TryParseExact(value, new[] { "dd.MM.yyyy", "dd. MM. yyyy" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out _)
+                && !DateTime.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.None, out _)
                 || kind.KindDataTypeId == NumberType && !double.TryParse(value, NumberStyles.Float, CultureInfo.CurrentCulture, out _))
             {
                 throw new InvalidPropertyValueTypeException($"Value {value} does not suit the data type of the property.");

@@ -1,0 +1,42 @@
+using System;
+using Dapper;
+using Microsoft.Data.SqlClient;
+
+namespace Mimerex.Tests.AmJobs
+{
+    /// <summary>Rows the asset management job tests start from, written straight into the test database.</summary>
+    internal static class AmRows
+    {
+        public static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public static SqlConnection Open()
+        {
+            var connection = new SqlConnection(TestDb.ConnectionString);
+            connection.Open();
+            return connection;
+        }
+
+        public static int Node(SqlConnection connection, string name, int classId = 100, int? parentId = null, bool template = false)
+        {
+            int id = connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, IsTemplate, IsHidden) values (@parentId, @classId, @name, @template, 0);
+select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, template = template ? 1 : 0 });
+            if (parentId.HasValue)
+                connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId) select @id, lintParentNodeId from tblNodeParent where lintNodeId = @parentId
+union all select @id, @parentId", new { id, parentId });
+            return id;
+        }
+
+        /// <summary>A property definition (tblKind) of the data type (1 text, 2 date, 3 number).</summary>
+        public static (int id, string name) Kind(SqlConnection connection, int dataType = 1)
+        {
+            string name = Unique("Kind");
+            int id = connection.ExecuteScalar<int>("insert into tblKind (txtName, KindDataTypeId, bolUnique) values (@name, @dataType, 0); select cast(SCOPE_IDENTITY() as int)", new { name, dataType });
+            return (id, name);
+        }
+
+        public static int Property(SqlConnection connection, int nodeId, int kindId, string value)
+        {
+            return connection.ExecuteScalar<int>("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) values (@nodeId, @kindId, @value, 0); select cast(SCOPE_IDENTITY() as int)", new { nodeId, kindId, value });
+        }
+    }
+}
