@@ -16,8 +16,19 @@ namespace Mimerex.Tests.AmJobs
             return connection;
         }
 
-        public static int Node(SqlConnection connection, string name, int classId = 100, int? parentId = null, bool template = false)
+        /// <summary>An object class (tblClass).</summary>
+        public static int Class(SqlConnection connection, string name = null, bool computer = false)
         {
+            return connection.ExecuteScalar<int>("insert into tblClass (txtClass, bComputer) values (@name, @computer); select cast(SCOPE_IDENTITY() as int)", new { name = name ?? Unique("Class"), computer = computer ? 1 : 0 });
+        }
+
+        private static int? deviceClassId;
+
+        /// <summary>An object (tblNode) with its ancestors (tblNodeParent), by default of a class of devices.</summary>
+        public static int Node(SqlConnection connection, string name, int classId = 0, int? parentId = null, bool template = false)
+        {
+            if (classId == 0)
+                classId = deviceClassId ?? (deviceClassId = Class(connection, "Device")).Value;
             int id = connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, IsTemplate, IsHidden) values (@parentId, @classId, @name, @template, 0);
 select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, template = template ? 1 : 0 });
             if (parentId.HasValue)

@@ -1,0 +1,43 @@
+using System.Web.Mvc;
+using System.Web.Routing;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmJobs
+{
+    /// <summary>Object relations drawn in the link diagram (Controllers/AM/LinkDiagramController).</summary>
+    public class LinkDiagramJobsTests
+    {
+        [Fact]
+        public void RelationsToSeveralTargetsAreMadeWhereAllowedShownInTheDiagramOfTheChosenTypesAndRemoved()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int typeId = db.ExecuteScalar<int>("insert into NodeRelationType (BeginName, EndName, Directional, Cyclic, OneToMany, NodeRelationTypeBehaviorId) values ('runs on', 'runs', 1, 0, 0, 3); select cast(SCOPE_IDENTITY() as int)");
+                int source = AmRows.Node(db, AmRows.Unique("App"));
+                int linked = AmRows.Node(db, AmRows.Unique("Server"));
+                int other = AmRows.Node(db, AmRows.Unique("Server"));
+                var controller = web.Controller<LinkDiagramController>("Edit");
+                controller.Edit(new EditRelationViewModel { SourceObject = new RelationObjectViewModel { Id = source }, TargetObjects = linked.ToString(), RelationTypeId = typeId });
+
+                var result = (JsonResult)controller.Edit(new EditRelationViewModel { SourceObject = new RelationObjectViewModel { Id = source }, TargetObjects = linked + "," + other, RelationTypeId = typeId });
+
+                var data = new RouteValueDictionary(result.Data);
+                Assert.Equal(new[] { source.ToString(), other.ToString() }, data["edges"]);
+                Assert.Contains(db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @linked", new { linked }), (string)data["errorMessage"]);
+                web.Controller<LinkDiagramController>("ChangeShownRelations").ChangeShownRelations(source, typeId.ToString());
+                var diagram = (ObjectLinkDiagramModel)((PartialViewResult)web.Controller<LinkDiagramController>().Index(source, null, null, null)).Model;
+                Assert.Contains("\"source\":" + source + ",\"target\":" + other, diagram.JsonDiagram);
+
+                int relationId = db.QuerySingle<int>("select id from NodeRelation where BeginNodeId = @source and EndNodeId = @other", new { source, other });
+                controller.Remove(relationId);
+                Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from NodeRelation where BeginNodeId = @source and RemovedDate is null", new { source }));
+            }
+        }
+    }
+}
