@@ -68,9 +68,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
             if (model == null)
                 throw new ArgumentNullException("Parameter model must not be null.");
 
-            // Id 0 means a new kind; any other id loads the stored kind, so fields not set below
+            // Id null or 0 means a new kind; any other id loads the stored kind, so fields not set below
             // keep their saved values.
-            var kind = model.Id != 0 ? GetById((int)model.Id) : new tblKind();
+            var kind = model.Id.GetValueOrDefault() != 0 ? GetById((int)model.Id) : new tblKind();
             kind.txtName = model.Name;
             kind.intOrder = model.Order;
             kind.bolGlobalScope = model.Global;
