@@ -281,7 +281,7 @@ $$;
 -- Converts the values of a kind to numbers (spConvertPropertiesToFloat) or dates
 -- (spConvertPropertiesToDate): every value is kept first in a new text kind named newKindName; a
 -- value that converts is written in the form the kind's type keeps (numbers with '.', dates
--- 'YYYY-MM-DD HH24:MI:SS'), one that does not is removed from the kind.
+-- 'DD. MM. YYYY' as the web app writes them), one that does not is removed from the kind.
 CREATE OR REPLACE FUNCTION spConvertPropertiesToFloat(intKindId integer, newKindName citext) RETURNS void LANGUAGE plpgsql AS $$
 DECLARE
     backupId integer;
@@ -316,8 +316,12 @@ BEGIN
             IF trim(r.txtValue) !~ '^[0-9]' THEN
                 RAISE EXCEPTION 'not a date';
             END IF;
-            d := r.txtValue::timestamp;
-            UPDATE tblProperty SET txtValue = to_char(d, 'YYYY-MM-DD HH24:MI:SS') WHERE intPropertyId = r.intPropertyId;
+            IF trim(r.txtValue) ~ '^[0-9]{1,2}\. ?[0-9]{1,2}\. ?[0-9]{4}' THEN
+                d := to_timestamp(replace(trim(r.txtValue), ' ', ''), 'DD.MM.YYYY');
+            ELSE
+                d := r.txtValue::timestamp;
+            END IF;
+            UPDATE tblProperty SET txtValue = to_char(d, 'DD. MM. YYYY') WHERE intPropertyId = r.intPropertyId;
         EXCEPTION WHEN others THEN
             DELETE FROM tblProperty WHERE intPropertyId = r.intPropertyId;
         END;
