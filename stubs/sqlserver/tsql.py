@@ -149,7 +149,7 @@ def split(text):
             nxt = next((u for u in toks[i + 1:] if u.kind != "ws"), None)
             head = first()
             cont = (
-                prev.up in ("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS", "TRAN", "TRANSACTION", "FOR")
+                prev.up in ("UNION", "ALL", "EXCEPT", "INTERSECT", "THEN", "AS", "FOR")
                 or (t.up == "SELECT" and head == "INSERT" and not seen("VALUES") and not seen("SELECT"))
                 or (t.up in ("SELECT", "INSERT", "UPDATE", "DELETE") and head == "WITH" and prev.text == ")"
                     and not any(u.up in ("SELECT", "INSERT", "UPDATE", "DELETE") for u in _top(cur)))
