@@ -8,12 +8,14 @@ namespace Mimerex.API.AM.Model
         public enum Code
         {
             Site = 1,
-            Container = 2,
+            /// <summary>A folder of objects (Models.Database.Class.ClassCode.clcFolder).</summary>
+            Container = 30,
             /// <summary>The root of the object templates.</summary>
             Templates = 3,
             /// <summary>Where a template without its own parent goes: the templates root.</summary>
             DefaultObjectType = 3,
-            RecycleBin = 8,
+            /// <summary>The recycle bin, a root object (Models.Database.Class.ClassCode.clcSpecObjTrash).</summary>
+            RecycleBin = 2,
             AccountingGroup = 9
         }
 
