@@ -19,3 +19,10 @@ INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033
 -- the kind of an account (UsersGrid: from a directory, local, an application's).
 INSERT INTO tString (iStringId, mString) VALUES (1, 'Default'), (62, 'Yes'), (63, 'No'),
     (96, 'Directory account'), (97, 'Local account'), (98, 'Application account');
+
+-- The special objects of the object tree, each a root of its system class (Models.Database.Class.ClassCode,
+-- API.AM.Model.ObjectClass.Code): the site new objects go under by default (1), the recycle bin (2) and the
+-- root of the object templates (3).
+INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
