@@ -1,0 +1,48 @@
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.API.AM.Model;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmJobs
+{
+    /// <summary>Object templates and their types (Controllers/Admin/ObjectTemplatesController).</summary>
+    public class ObjectTemplatesJobsTests
+    {
+        [Fact]
+        public void TemplateOfANewTypeGoesUnderTheTemplatesRootAndThroughTheRecycleBinAway()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int templatesRoot = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.Templates).intNodeId;
+                int source = AmRows.Node(db, "Generic device", parentId: templatesRoot, template: true);
+                string typeName = AmRows.Unique("Tablet");
+
+                var result = (JsonResult)web.Controller<ObjectTemplatesController>("Create").Create(new NewObjectTemplateModel
+                    { TemplateId = source, CreateNewObjectType = true, ObjectType = new ObjectTypeModel { Name = typeName, IconId = 5, Computer = true } });
+
+                int templateId = (int)result.Data;
+                var repository = new ObjectTypeRepository();
+                var node = Mimerex.API.AM.Object.GetById(web.Person.Details.iPersonId, templateId);
+                Assert.Equal(templatesRoot, node.lintParentId);
+                Assert.True(node.IsTemplate);
+                Assert.True(node.lintClassId >= 5000);
+                Assert.Equal(typeName, repository.GetById(node.lintClassId.Value).Name);
+                Assert.True(repository.IsDefaultTemplate(templateId));
+
+                Assert.Equal(0, ((JsonResult)web.Controller<ObjectTemplatesController>("Delete").Delete(new[] { templateId })).Data);
+                int recycleBin = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.RecycleBin).intNodeId;
+                Assert.Equal(recycleBin, db.QuerySingle<int>("select lintParentId from tblNode where intNodeId = @templateId and IsRemoved = 1", new { templateId }));
+                Assert.Equal(1, ((JsonResult)web.Controller<ObjectTemplatesController>("Delete").Delete(new[] { recycleBin })).Data);
+
+                web.Controller<ObjectController>("EmptyRecycleBin").EmptyRecycleBin();
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNode where lintParentId = @recycleBin", new { recycleBin }));
+            }
+        }
+    }
+}
