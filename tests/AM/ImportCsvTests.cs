@@ -45,7 +45,7 @@ namespace Mimerex.Tests.AM
                 string kindName = "Serial" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 string className = "Class" + Guid.NewGuid().ToString("N").Substring(0, 8);
                 connection.Execute("insert into tblKind (txtName, KindDataTypeId, bolUnique) values (@kindName, 1, 0)", new { kindName });
-                connection.Execute("insert into tblClass (txtClass) values (@className)", new { className });
+                connection.Execute("insert into tblClass (intClassId, txtClass) select coalesce(max(intClassId), 4999) + 1, @className from tblClass", new { className });
                 string objectName = "PC-" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
                 foreach (string value in new[] { "S1", "S2" })
