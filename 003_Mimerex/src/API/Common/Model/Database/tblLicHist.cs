@@ -54,6 +54,8 @@ namespace Mimerex.API.Common.Model.Database
         public virtual DateTime dteDate { get; set; }
         public virtual DateTime? dteDateExpire { get; set; }
         public virtual DateTime? dteUpgradeTo { get; set; }
+        /// <summary>Whether the licence is in force; the database keeps it (a new licence is valid), the code only reads it.</summary>
+        [Computed]
         public virtual bool IsValid { get; set; }
         public virtual bool MultiAssign { get; set; }
         public virtual bool AutoAssign { get; set; }
