@@ -77,7 +77,10 @@ namespace Mimerex.API.AM
                 CheckNotAssigned(scope, item);
                 if (item.intLicHistItemId == 0)
                 {
-                    item.intLicHistItemId = (int)scope.Connection.Insert(item, scope.Transaction);
+                    // Each call makes an assignment of its own: callers assign one item to several
+                    // objects in turn, so the item keeps no id.
+                    scope.Connection.Insert(item, scope.Transaction);
+                    item.intLicHistItemId = 0;
                 }
                 else
                 {
