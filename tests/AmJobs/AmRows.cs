@@ -16,10 +16,30 @@ namespace Mimerex.Tests.AmJobs
             return connection;
         }
 
+        /// <summary>
+        /// The login of a person in a role of administrators (RoleBehaviorId 2), who holds every
+        /// asset management role; made once in the test database.
+        /// </summary>
+        public static string Administrator(SqlConnection connection)
+        {
+            const string login = "amadmin";
+            if (connection.ExecuteScalar<int>("select count(*) from tPerson where sPersonLogin = @login", new { login }) == 0)
+            {
+                int personId = connection.ExecuteScalar<int>("insert into tPerson (sPerson, sPersonLogin) values ('Asset administrator', @login); select cast(SCOPE_IDENTITY() as int)", new { login });
+                int roleId = connection.ExecuteScalar<int>("insert into tRole (sRole, RoleBehaviorId) values ('Administrators', 2); select cast(SCOPE_IDENTITY() as int)");
+                connection.Execute("insert into tRolePerson (liRolePersonRoleId, liRolePersonPersonId) values (@roleId, @personId)", new { roleId, personId });
+            }
+            return login;
+        }
+
         /// <summary>An object class (tblClass).</summary>
         public static int Class(SqlConnection connection, string name = null, bool computer = false)
         {
-            return connection.ExecuteScalar<int>("insert into tblClass (txtClass, bComputer) values (@name, @computer); select cast(SCOPE_IDENTITY() as int)", new { name = name ?? Unique("Class"), computer = computer ? 1 : 0 });
+            // The ids of users' classes follow from 5000 as ObjectTypeRepository.Insert gives them.
+            int id = connection.ExecuteScalar<int>("select coalesce(max(intClassId), 4999) + 1 from tblClass where intClassId >= 5000");
+            connection.Execute("insert into tblClass (intClassId, txtClass, bComputer) values (@id, @name, @computer); insert into tblDict (lintClassId, txtText) values (@id, @name)",
+                new { id, name = name ?? Unique("Class"), computer = computer ? 1 : 0 });
+            return id;
         }
 
         private static int? deviceClassId;
