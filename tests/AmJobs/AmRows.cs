@@ -32,6 +32,19 @@ namespace Mimerex.Tests.AmJobs
             return login;
         }
 
+        /// <summary>The login of a person with no role, made once in the test database.</summary>
+        public static string Person(SqlConnection connection, string login)
+        {
+            if (connection.ExecuteScalar<int>("select count(*) from tPerson where sPersonLogin = @login", new { login }) == 0)
+                connection.Execute("insert into tPerson (sPerson, sPersonLogin) values (@login, @login)", new { login });
+            return login;
+        }
+
+        public static int PersonId(SqlConnection connection, string login)
+        {
+            return connection.QuerySingle<int>("select iPersonId from tPerson where sPersonLogin = @login", new { login });
+        }
+
         /// <summary>An object class (tblClass).</summary>
         public static int Class(SqlConnection connection, string name = null, bool computer = false)
         {
