@@ -1034,6 +1034,10 @@ def _mend(tree):
         if isinstance(n, exp.Coalesce) and len(n.expressions) == 1 and isinstance(n.expressions[0], exp.Literal) \
                 and n.expressions[0].name in ("0", "1"):  # ISNULL(bit, 0) stays bit
             n.set("expressions", [_pg("CAST(v AS SMALLINT)", v=n.expressions[0])])
+        if isinstance(n, exp.In) and isinstance(n.args.get("query"), exp.Select) \
+                and [type(e) for e in n.args["query"].expressions] == [exp.Null] and n.args["query"].args.get("where") \
+                and n.args["query"].args["where"].sql() == "WHERE 1 = 0":
+            return _pg("1 = 0")                           # x IN (SELECT NULL WHERE 1 = 0): Dapper's empty list
         if isinstance(n, (exp.Add, exp.Sub, exp.Neg)) and all(isinstance(v, exp.Null) for v in n.args.values() if v):
             return exp.Null()                             # NULL + NULL, -NULL: PostgreSQL can't type them
         if isinstance(n, exp.Add) and {"text", "binary"} & {typ(n.this), typ(n.expression)}:
