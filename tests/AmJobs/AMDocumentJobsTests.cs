@@ -1,0 +1,56 @@
+using System;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.Web;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Mimerex.Tests.AmJobs
+{
+    /// <summary>
+    /// Asset management documents in their folders (Controllers/Admin/DocumentFolderController,
+    /// Controllers/AM/AMDocumentController, AMDocumentsController).
+    /// </summary>
+    public class AMDocumentJobsTests
+    {
+        [Fact]
+        public void DocumentIsCreatedInAFolderOfItsWritersLinkedToObjectsAndUnlinked()
+        {
+            using (var db = AmRows.Open())
+            {
+                string login = AmRows.Person(db, "docwriter");
+                int personId = AmRows.PersonId(db, login);
+                string folderName = AmRows.Unique("Contracts");
+                int printer = AmRows.Node(db, "Printer"), scanner = AmRows.Node(db, "Scanner");
+                using (var web = new WebRequest())
+                {
+                    Assert.IsType<JsonResult>(web.Controller<DocumentFolderController>("Edit").Edit(new EditDocumentFolderViewModel { Name = folderName, Objects = true }));
+                    int folder = db.QuerySingle<int>("select id from DocumentFolder where Name = @folderName", new { folderName });
+                    Assert.IsType<JsonResult>(web.Controller<DocumentFolderController>("EditFolderRight").EditFolderRight(new EditDocumentFolderRightViewModel
+                        { DocumentFolderId = folder, MemberId = personId, IsPerson = true, CanRead = true, CanModify = true, CanDelete = true }));
+                }
+
+                using (var web = new WebRequest(login))
+                {
+                    int folder = db.QuerySingle<int>("select id from DocumentFolder where Name = @folderName", new { folderName });
+                    var created = (RedirectToRouteResult)web.Controller<AMDocumentController>("Edit").Edit(new DocumentEditViewModel
+                        { Name = "Lease", IdNumber = "L-1", Type = 3, DocumentFolder = folder, Objects = printer.ToString(), Attachments = new AttachmentsModel(Guid.NewGuid()) });
+                    int documentId = (int)created.RouteValues["data"];
+
+                    var linked = web.Controller<AMDocumentController>("LinkDocument").LinkDocument(new LinkDocumentViewModel
+                        { DocumentId = documentId, AddDocumentType = AddDocumentType.Object, ObjectIdsJson = JsonConvert.SerializeObject(new[] { scanner }) });
+                    Assert.IsType<JsonResult>(linked);
+                    Assert.Equal(new[] { printer, scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null order by lintNodeId", new { documentId }));
+
+                    web.Controller<AMDocumentController>("DeleteObject").DeleteObject(documentId, new[] { printer });
+                    Assert.Equal(new[] { scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null", new { documentId }));
+                }
+            }
+        }
+    }
+}
