@@ -48,3 +48,10 @@ INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
 -- a process): new, assigned, resolved and closed (TicketStateBehavior.BehaviorId 1, 2, 3, 11).
 INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
     ('New', 1, 1), ('Assigned', 2, 2), ('Resolved', 3, 3), ('Closed', 11, 4);
+
+-- The special objects of the object tree, each a root of its system class (Models.Database.Class.ClassCode,
+-- API.AM.Model.ObjectClass.Code): the site new objects go under by default (1), the recycle bin (2) and the
+-- root of the object templates (3).
+INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
