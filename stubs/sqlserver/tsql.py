@@ -1099,6 +1099,8 @@ def _mend(tree):
                 return exp.Count(this=n.expressions[0] if n.expressions else exp.Star())
             if name == "DATEPART":
                 return _datepart(name, n.expressions)
+            if name == "OBJECT_ID" and not isinstance(n.expressions[0], exp.Literal):   # a name built at run time -> its oid as int
+                return _pg("CAST((SELECT c.oid FROM pg_class AS c WHERE c.oid = TO_REGCLASS(v)) AS INTEGER)", v=n.expressions[0])
             if name == "OBJECT_ID":                       # 'tempdb..#t', 'dbo.x' -> the regclass or NULL
                 names = n.expressions[0].name.replace("tempdb..", "").split(".")
                 return _pg("to_regclass(n)", n=exp.Literal.string(".".join(
