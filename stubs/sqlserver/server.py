@@ -46,17 +46,18 @@ PG_ERRORS = {"23505": 2627, "23503": 547, "23502": 515, "42P01": 208, "42703": 2
 
 
 def load_case_map():
-    """lower-case name -> name as the schema files spell it."""
-    names = {}
+    """lower-case name -> name as the schema files spell it; and every lower-case word of the files."""
+    names, words = {}, set()
     for path in sorted(glob.glob(os.path.join(SCHEMA_DIR, "*.sql"))):
         with open(path, encoding="utf-8") as f:
             for word in re.findall(r"[A-Za-z_][A-Za-z0-9_]*", f.read()):
+                words.add(word.lower())
                 if word != word.lower():
                     names.setdefault(word.lower(), word)
-    return names
+    return names, words
 
 
-CASE_MAP = load_case_map()
+CASE_MAP, SCHEMA_WORDS = load_case_map()
 
 
 # ---------------------------------------------------------------- byte helpers
@@ -580,6 +581,19 @@ class Session(socketserver.BaseRequestHandler):
         out.done(DONE_ERROR, token=tok)
         return False
 
+    def spell_added(self, names):
+        """Columns added at run time (custom columns: spCustomColumn_Add) keep the spelling they were
+        added with, which tColumn holds: it goes into CASE_MAP; a name looked up is not looked up again."""
+        if not names:
+            return
+        SCHEMA_WORDS.update(names)
+        try:
+            rows = self.run("SELECT scolumn FROM tcolumn WHERE LOWER(scolumn) IN (%s)"
+                            % ", ".join("'%s'" % n.replace("'", "''") for n in names))[1]
+        except psycopg.Error:
+            return
+        CASE_MAP.update((name.lower(), name) for (name,) in rows)
+
     def run(self, pg):
         """Runs PostgreSQL text: (description, rows, row count). In a transaction an error undoes the
         statement, not the transaction."""
@@ -606,6 +620,7 @@ class Session(socketserver.BaseRequestHandler):
                 values.update(zip(st.assign, rows[-1]))
             return
         if rows is not None:
+            self.spell_added([c.name for c in desc if c.name not in SCHEMA_WORDS])
             names = tsql.column_names(st.names, [c.name for c in desc], {**CASE_MAP, **st.spelling})
             if not out.result(names, desc, rows):
                 out.done(0, CURCMD.get(st.verb, 0), 0, token=tok)
