@@ -1,0 +1,222 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.PortalLibs;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Organizations;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Xunit;
+
+namespace Mimerex.Tests.Web
+{
+    /// <summary>The administration of users, their rights in sections, organizations and custom items.</summary>
+    public class PeopleTests
+    {
+        private static string Unique(string prefix) => prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        private static int Insert(string sql, object args = null)
+        {
+            using (var scope = ConnectionScope.Get())
+                return scope.Connection.ExecuteScalar<int>(sql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", args, scope.Transaction);
+        }
+
+        private static T Query<T>(string sql, object args = null)
+        {
+            using (var scope = ConnectionScope.Get())
+                return scope.Connection.Query<T>(sql, args, scope.Transaction).SingleOrDefault();
+        }
+
+        /// <summary>Posts the user form (a request of its own) and gives the person's id from the redirect.</summary>
+        private static int PostUser(EditUserViewModel model, string form = "")
+        {
+            using (var web = new WebRequest(queryString: form))
+            {
+                var controller = web.Controller<UserController>("Edit");
+                var result = controller.Edit(model, false);
+                var redirect = Assert.IsType<RedirectToRouteResult>(result);
+                return (int)redirect.RouteValues["id"];
+            }
+        }
+
+        [Fact]
+        public void UserIsCreatedEditedHiddenAndRemoved()
+        {
+            EditUserViewModel model;
+            using (var web = new WebRequest())
+                model = (EditUserViewModel)Assert.IsType<ViewResult>(web.Controller<UserController>("Create").Create()).Model;
+            var login = Unique("user");
+            model.sPerson = "New User";
+            model.sPersonLogin = login;
+            model.sPersonEmail = login + "@example.com";
+            int id = PostUser(model);
+            var created = tPerson.Get(id);
+            Assert.Equal(login, created.sPersonLogin);
+            Assert.Equal(login + "@example.com", created.sPersonEmail);
+
+            using (var web = new WebRequest())
+                model = (EditUserViewModel)Assert.IsType<ViewResult>(web.Controller<UserController>("Edit").Edit(id)).Model;
+            Assert.Equal("New User", model.sPerson);
+            model.sPersonPhone = "+420 123";
+            Assert.Equal(id, PostUser(model));
+            Assert.Equal("+420 123", tPerson.Get(id).sPersonPhone);
+            Assert.Equal(login + "@example.com", tPerson.Get(id).sPersonEmail);
+
+            using (var web = new WebRequest())
+            {
+                var users = web.Controller<UserController>("ShowOrHide");
+                users.ShowOrHide(id, true, true);
+                Assert.True(tPerson.Get(id).bHidden);
+                users.RemoveOrRecover(id, true, false);
+                Assert.NotNull(Query<DateTime?>("SELECT dPersonRemoved FROM tPerson WHERE iPersonId = @id", new { id }));
+                web.Controller<UsersController>("RemoveOrRecover").RemoveOrRecover(id + ",", false);
+                Assert.Null(Query<DateTime?>("SELECT dPersonRemoved FROM tPerson WHERE iPersonId = @id", new { id }));
+            }
+        }
+
+        [Fact]
+        public void AdministratorSetsAUsersPassword()
+        {
+            var login = AccountTests.NewPerson("First-one1");
+            using (var web = new WebRequest())
+            {
+                int id = Query<int>("SELECT iPersonId FROM tPerson WHERE sPersonLogin = @login", new { login });
+                var users = web.Controller<UserController>("SetPassword");
+                var form = Assert.IsType<PartialViewResult>(users.SetPassword(new SetPasswordModel { PersonId = id, NewPassword = "Given-one2", NewPasswordAgain = "Given-one3" }));
+                Assert.Equal("_SetPassword", form.ViewName);
+
+                Assert.IsType<JsonResult>(users.SetPassword(new SetPasswordModel { PersonId = id, NewPassword = "Given-one2", NewPasswordAgain = "Given-one2" }));
+                using (var scope = ConnectionScope.Get())
+                    Assert.True(WebPerson.CheckPassword(id, "Given-one2", scope.LegacyConnection, scope.LegacyTransaction));
+            }
+        }
+
+        [Fact]
+        public void UserGetsTheSettingsProfileOfAnother()
+        {
+            using (var web = new WebRequest())
+            {
+                int model = Insert("INSERT INTO tPerson (sPerson) VALUES ('Model person')"), user = Insert("INSERT INTO tPerson (sPerson) VALUES ('Profiled person')");
+                using (var scope = ConnectionScope.Get())
+                    scope.Connection.Execute("INSERT INTO ProfileValue (PersonId, ValueName, StringValue, [Backup]) VALUES (@model, 'Grid.Tickets', 'model state', 0), (@user, 'Grid.Own', 'own state', 0)", new { model, user }, scope.Transaction);
+
+                Assert.IsType<PartialViewResult>(web.Controller<UserController>("SetProfile").SetProfile(new SetProfileModel { PersonId = user, ModelPersonId = 0 }));
+                Assert.IsType<JsonResult>(web.Controller<UserController>("SetProfile").SetProfile(new SetProfileModel { PersonId = user, ModelPersonId = model }));
+
+                using (var scope = ConnectionScope.Get())
+                    Assert.Equal(new[] { "Grid.Tickets=model state" }, scope.Connection.Query<string>("SELECT ValueName + '=' + StringValue FROM ProfileValue WHERE PersonId = @user", new { user }, scope.Transaction));
+            }
+        }
+
+        [Fact]
+        public void UserGetsRightsInTheChosenSections()
+        {
+            using (var web = new WebRequest())
+            {
+                int person = Insert("INSERT INTO tPerson (sPerson) VALUES ('Section solver')");
+                int requesters = Insert("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES (@name, 1)", new { name = Unique("requesters") });
+                int first = Insert("INSERT INTO tHdSection (sHdSection) VALUES ('Rights one')"), second = Insert("INSERT INTO tHdSection (sHdSection) VALUES ('Rights two')");
+                const int personRight = 2;
+
+                var rights = web.Controller<RightsController>("EditRight");
+                var refused = Assert.IsType<PartialViewResult>(rights.EditRight(new EditRightsModel { Type = personRight, IsPerson = true, liHdSectionRightsPersonId = person, RequesterRoleId = requesters }));
+                Assert.True(rights.ModelState.ContainsKey("sectionsGrid"));
+
+                rights = web.Controller<RightsController>("EditRight");
+                rights.ModelState.Clear();
+                Assert.IsType<JsonResult>(rights.EditRight(new EditRightsModel
+                {
+                    Type = personRight, IsPerson = true, liHdSectionRightsPersonId = person, SectionIds = first + "," + second,
+                    RequesterRoleId = requesters, bHdSectionRightsSolver = true
+                }));
+                using (var scope = ConnectionScope.Get())
+                {
+                    var ids = scope.Connection.Query<int>("SELECT iHdSectionRightsId FROM tHdSectionRights WHERE liHdSectionRightsPersonId = @person AND bHdSectionRightsSolver = 1 AND RequesterRoleId = @requesters ORDER BY liHdSectionRightsHdSectionId",
+                        new { person, requesters }, scope.Transaction).ToList();
+                    Assert.Equal(2, ids.Count);
+
+                    rights.DeleteMultipleRights(string.Join(",", ids));
+                    Assert.Equal(0, scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdSectionRights WHERE liHdSectionRightsPersonId = @person", new { person }, scope.Transaction));
+                }
+            }
+        }
+
+        [Fact]
+        public void OrganizationIsCreatedWithAnAddressAndItsNameIsKeptUnique()
+        {
+            var name = Unique("Org ");
+            OrganizationModel model;
+            using (var web = new WebRequest())
+                model = (OrganizationModel)Assert.IsType<ViewResult>(web.Controller<OrganizationController>("Create").Create()).Model;
+            model.sAccount = name;
+            model.Email = "office@example.com";
+            model.Address = new tAddress { Street = "Main 1", City = "Brno" };
+            int id;
+            using (var web = new WebRequest())
+                id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<OrganizationController>("Edit").Edit(model, false)).RouteValues["id"];
+
+            var stored = OrganizationModel.GetOrganization(id);
+            Assert.Equal(name, stored.sAccount);
+            Assert.Equal("office@example.com", stored.Email);
+            Assert.Equal("Brno", stored.Address.City);
+
+            using (var web = new WebRequest())
+            {
+                var again = web.Controller<OrganizationController>("Edit");
+                var copy = OrganizationModel.GetOrganization(0);
+                copy.sAccount = name.ToUpper();
+                Assert.IsType<ViewResult>(again.Edit(copy, false));
+                Assert.True(again.ModelState.ContainsKey("sAccount"));
+            }
+
+            using (var web = new WebRequest())
+            {
+                int worker = Insert("INSERT INTO tPerson (sPerson, liAccountId) VALUES ('Worker', @id)", new { id });
+                var organizations = web.Controller<OrganizationController>("Delete");
+                organizations.Delete(id.ToString());
+                Assert.NotNull(OrganizationModel.GetOrganization(id).dRemoved);
+                Assert.NotNull(Query<DateTime?>("SELECT dPersonRemoved FROM tPerson WHERE iPersonId = @worker", new { worker }));
+                organizations.Recover(id.ToString());
+                Assert.Null(OrganizationModel.GetOrganization(id).dRemoved);
+            }
+        }
+
+        [Fact]
+        public void CustomItemOfUsersIsCreatedAndHoldsAUsersValue()
+        {
+            var column = Unique("Badge");
+            CustomItemEditModel item;
+            using (var web = new WebRequest())
+                item = (CustomItemEditModel)Assert.IsType<ViewResult>(web.Controller<CustomItemController>("Create").Create()).Model;
+            item.sTable = "tPersonCust";
+            item.sColumn = column;
+            item.sTitle = "Badge " + column;
+            item.DbTypeName = "nvarchar";
+            item.Length = 40;
+            using (var web = new WebRequest())
+            {
+                var items = web.Controller<CustomItemController>("Edit");
+                var redirect = Assert.IsType<RedirectToRouteResult>(items.Edit(item, false));
+                Assert.True((int)redirect.RouteValues["id"] > 0);
+            }
+            using (var web = new WebRequest())
+            {
+                Assert.Equal("nvarchar", tColumn.GetByTableName(column, "tPersonCust").Type);
+                var twice = web.Controller<CustomItemController>("Edit");
+                Assert.IsType<ViewResult>(twice.Edit(new CustomItemEditModel { sTable = "tPersonCust", sColumn = column, sTitle = "Other title", DbTypeName = "nvarchar", Length = 40 }, false));
+                Assert.True(twice.ModelState.ContainsKey("sColumn"));
+            }
+
+            EditUserViewModel user;
+            using (var web = new WebRequest())
+                user = (EditUserViewModel)Assert.IsType<ViewResult>(web.Controller<UserController>("Create").Create()).Model;
+            user.sPerson = "Badge holder";
+            int id = PostUser(user, "customCols." + column + ".Value=B-42");
+            using (new WebRequest())
+                Assert.Equal("B-42", tPerson.Get(id).CustomColumns.GetValues().Single(v => v.Column.sColumn == column).Value);
+        }
+    }
+}
