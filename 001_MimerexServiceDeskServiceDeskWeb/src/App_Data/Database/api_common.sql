@@ -549,7 +549,7 @@ BEGIN
             ('ticketstate', 'id', 'ticketstatecust', 'ticketstateid')) AS v (base, basekey, cust, custkey)
         WHERE to_regclass(base) IS NOT NULL AND to_regclass(cust) IS NOT NULL
     LOOP
-        SELECT string_agg(format(', c.%I AS %I', a.attname, c.sTitle), '' ORDER BY c.nOrder, c.iColumnId) INTO cols
+        SELECT string_agg(format(', c.%I AS %I', a.attname, lower(c.sTitle)), '' ORDER BY c.nOrder, c.iColumnId) INTO cols
         FROM tColumn c JOIN pg_attribute a ON a.attrelid = to_regclass(t.cust) AND a.attname = lower(c.sColumn) AND NOT a.attisdropped
         WHERE lower(c.sTable) = t.cust AND c.Removed IS NULL;
         EXECUTE format('DROP VIEW IF EXISTS query.%I', t.base);
