@@ -29,11 +29,9 @@ WHERE sProperty = 'UnreportedTimeTolerance'", transaction: scope.Transaction).Fi
         {
             using (var scope = ConnectionScope.Get())
             {
-                // The UPDATE writes iPropertyValue, but the fallback INSERT fills sPropertyValue,
-                // so a newly created row has no iPropertyValue.
                 scope.Connection.Query(@"UPDATE tProperty SET iPropertyValue = @minutes where sProperty = 'UnreportedTimeTolerance'
                                          IF @@ROWCOUNT = 0
-                                         INSERT INTO tProperty(sProperty, sPropertyValue) VALUES('UnreportedTimeTolerance', @minutes)",
+                                         INSERT INTO tProperty(sProperty, iPropertyValue) VALUES('UnreportedTimeTolerance', @minutes)",
                     new { model.minutes },
                     transaction: scope.Transaction);
             }
