@@ -1,0 +1,119 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.API.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsSD;
+using Xunit;
+
+namespace Mimerex.Tests.Web
+{
+    /// <summary>The service desk settings (tProperty, the global notification row), the settings check and the database maintenance.</summary>
+    public class SettingsTests
+    {
+        [Fact]
+        public void GeneralSettingsAreStored()
+        {
+            using (var web = new WebRequest())
+            {
+                var model = SettingsSDGeneralModel.Get();
+                model.SubmissionMethod = model.SubmissionMethod == 2 ? 1 : 2;
+                model.DefaultHtmlFontStyle = "font-family: Verdana; font-size: 10pt";
+                model.ShowUsersPresence = false;
+                var result = Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("General").General(model));
+                Assert.Equal("SettingsSD", result.RouteValues["controller"]);
+
+                var stored = SettingsSDGeneralModel.Get();
+                Assert.Equal(model.SubmissionMethod, stored.SubmissionMethod);
+                Assert.Equal("font-family: Verdana; font-size: 10pt", stored.DefaultHtmlFontStyle);
+                Assert.False(stored.ShowUsersPresence);
+            }
+        }
+
+        [Fact]
+        public void NotificationSettingsAreStoredInTheGlobalRowAndTheHeader()
+        {
+            using (var web = new WebRequest())
+            {
+                var model = SettingsSDNotificationsModel.Get();
+                model.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged = !model.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged;
+                model.notificationStyle.HTMLHeader = "<p>Header " + Guid.NewGuid() + "</p>";
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Notifications").Notifications(model));
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Notifications").Notifications(model));
+
+                var stored = SettingsSDNotificationsModel.Get();
+                Assert.Equal(model.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged, stored.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged);
+                Assert.True(stored.bHdSectionPersonNotifySolverOnHdTicketPassed);
+                Assert.Equal(model.notificationStyle.HTMLHeader, stored.notificationStyle.HTMLHeader);
+                using (var scope = ConnectionScope.Get())
+                    Assert.Equal(1, scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdSectionPerson WHERE liHdSectionPersonHdSectionId IS NULL AND liHdSectionPersonPersonId IS NULL", null, scope.Transaction));
+            }
+        }
+
+        [Fact]
+        public void AttendanceToleranceMustBeANumberNotBelowZero()
+        {
+            using (var web = new WebRequest())
+            {
+                var settings = web.Controller<SettingsSDController>("Attendance");
+                Assert.IsType<ViewResult>(settings.Attendance(new SettingsSDAttendanceModel { minutes = "-5" }));
+                Assert.True(settings.ModelState.ContainsKey("minutes"));
+
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Attendance").Attendance(new SettingsSDAttendanceModel { minutes = "15" }));
+                Assert.Equal("15", SettingsSDAttendanceModel.Get().minutes);
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Attendance").Attendance(new SettingsSDAttendanceModel { minutes = "0" }));
+                Assert.Equal("0", SettingsSDAttendanceModel.Get().minutes);
+            }
+        }
+
+        [Fact]
+        public void SettingsCheckWithNothingToReportClearsTheAdministratorsWarning()
+        {
+            using (var web = new WebRequest())
+            {
+                // No activation key: no module has a licence that could run out or be exceeded.
+                DbProperty.WebApp_ShowWarningForAdmins = true;
+                var result = Assert.IsType<PartialViewResult>(web.Controller<CheckSettingsController>("RunCheck").RunCheck());
+                var model = Assert.IsType<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings.CheckSettings>(result.Model);
+                Assert.Empty(model.ReturnInvalidChecks());
+                Assert.False(DbProperty.WebApp_ShowWarningForAdmins);
+            }
+        }
+
+        [Fact]
+        public void MaintenanceRebuildsTheReportViewsWithCustomColumnsUnderTheirTitles()
+        {
+            using (var web = new WebRequest())
+            {
+                var column = "Room" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                var item = new CustomItemEditModel { sTable = "tPersonCust", sColumn = column, sTitle = "Room " + column, DbTypeName = "nvarchar", Length = 20 };
+                item.CreateOrUpdate();
+                int person;
+                using (var scope = ConnectionScope.Get())
+                {
+                    person = scope.Connection.ExecuteScalar<int>("INSERT INTO tPerson (sPerson) VALUES ('Roomed'); SELECT CAST(SCOPE_IDENTITY() AS int)", null, scope.Transaction);
+                    scope.Connection.Execute("UPDATE tPersonCust SET [" + column + "] = 'A-1' WHERE liPersonId = @person", new { person }, scope.Transaction);
+                }
+
+                var maintenance = web.Controller<DbMaintenanceController>("UpdateReportViews");
+                Assert.IsType<JsonResult>(maintenance.UpdateReportViews());
+                using (var scope = ConnectionScope.Get())
+                    Assert.Equal("A-1", scope.Connection.ExecuteScalar<string>("SELECT [Room " + column + "] FROM Query.tPerson WHERE iPersonId = @person", new { person }, scope.Transaction));
+
+                // A title that a report view of the table already shows as a column is refused.
+                var clash = new CustomItemEditModel { sTable = "tPersonCust", sColumn = "Other" + column, sTitle = "sPersonEmail", DbTypeName = "nvarchar", Length = 20 };
+                var items = web.Controller<CustomItemController>("Edit");
+                Assert.IsType<ViewResult>(items.Edit(clash, false));
+                Assert.True(items.ModelState.ContainsKey("sTitle"));
+
+                DbProperty.DbOptimization_LastRequestCreated = null;
+                maintenance.OptimizePerformance();
+                Assert.NotNull(DbProperty.DbOptimization_LastRequestCreated);
+                Assert.IsType<JsonResult>(maintenance.RepairDatabase());
+            }
+        }
+    }
+}
