@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ReceivedMessageRules;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.Settings;
+using Xunit;
+
+namespace Mimerex.Tests.Web
+{
+    /// <summary>Periodic alerts, the rules for received messages and webhooks.</summary>
+    public class AlertsAndRulesTests
+    {
+        private static int Insert(string sql, object args = null)
+        {
+            using (var scope = ConnectionScope.Get())
+                return scope.Connection.ExecuteScalar<int>(sql + "; SELECT CAST(SCOPE_IDENTITY() AS int)", args, scope.Transaction);
+        }
+
+        [Fact]
+        public void PeriodicAlertIsCreatedFromAnExampleThenDisabledAndDeleted()
+        {
+            using (var web = new WebRequest())
+            {
+                var model = (PeriodicAlertEditModel)Assert.IsType<ViewResult>(web.Controller<PeriodicAlertController>("Create").Create("DeviceWarantyExample")).Model;
+                Assert.False(string.IsNullOrEmpty(model.SqlQuery));
+                model.Name += " " + Guid.NewGuid();
+
+                model.CustomStartDate = new CustomDateTimeModel();
+                var noDate = web.Controller<PeriodicAlertController>("Edit");
+                Assert.IsType<ViewResult>(noDate.Edit(model, false));
+                Assert.True(noDate.ModelState.ContainsKey("CustomStartDate"));
+                noDate.ModelState.Clear();
+
+                var start = new DateTime(2031, 1, 2, 8, 0, 0, DateTimeKind.Utc);
+                model.CustomStartDate = new CustomDateTimeModel(start);
+                int id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<PeriodicAlertController>("Edit").Edit(model, false)).RouteValues["id"];
+
+                var stored = PeriodicAlertEditModel.GetById(id);
+                Assert.Equal(model.Name, stored.Name);
+                Assert.Equal(3, stored.PeriodicAlertPeriodId);
+                Assert.Equal("Monthly", stored.PeriodName);
+                Assert.Equal(start, stored.StartDate);
+                Assert.True(stored.IsEnabled);
+
+                var alerts = web.Controller<PeriodicAlertController>("SetEnabled");
+                alerts.SetEnabled(id + ",x", false);
+                Assert.False(PeriodicAlert.GetById(id).IsEnabled);
+                alerts.Delete(id.ToString());
+                Assert.Null(PeriodicAlert.GetById(id));
+            }
+        }
+
+        [Fact]
+        public void ReceivedMessageRulesKeepTheirOrderWhenMovedAndRemoved()
+        {
+            using (var web = new WebRequest())
+            {
+                var invalid = (ReceivedMessageRuleEditModel)Assert.IsType<ViewResult>(web.Controller<ReceivedMessageRuleController>("Create").Create()).Model;
+                invalid.RuleName = "Rule " + Guid.NewGuid();
+                invalid.SendMessage = true;
+                var refused = web.Controller<ReceivedMessageRuleController>("Edit");
+                Assert.IsType<ViewResult>(refused.Edit(invalid, false));
+                Assert.True(refused.ModelState.ContainsKey("SubjectCondition"));
+                Assert.True(refused.ModelState.ContainsKey("MailTo"));
+                refused.ModelState.Clear();
+
+                int Create(string name, string subject)
+                {
+                    var rule = ReceivedMessageRuleEditModel.Get(0);
+                    rule.RuleName = name;
+                    rule.SubjectCondition = subject;
+                    rule.MailTo = "ignored@example.com";
+                    return (int)Assert.IsType<RedirectToRouteResult>(web.Controller<ReceivedMessageRuleController>("Edit").Edit(rule, false)).RouteValues["ruleId"];
+                }
+                int first = Create("First " + Guid.NewGuid(), "urgent"), second = Create("Second " + Guid.NewGuid(), "invoice");
+                var firstRule = ReceivedMessageRuleEditModel.Get(first);
+                Assert.Null(firstRule.MailTo);
+                Assert.Equal(firstRule.OrderNum + 1, ReceivedMessageRuleEditModel.Get(second).OrderNum);
+
+                int position = firstRule.OrderNum;
+                web.Controller<ReceivedMessageRuleController>("MoveDown").MoveDown(position);
+                Assert.Equal(position, ReceivedMessageRuleEditModel.Get(second).OrderNum);
+                Assert.Equal(position + 1, ReceivedMessageRuleEditModel.Get(first).OrderNum);
+
+                web.Controller<ReceivedMessageRulesController>("RemoveRules").RemoveRules(second.ToString(), position.ToString());
+                Assert.Null(ReceivedMessageRuleEditModel.Get(second));
+                Assert.Equal(position, ReceivedMessageRuleEditModel.Get(first).OrderNum);
+                Assert.Equal("urgent", ReceivedMessageRuleDetailsModel.Get(first).SubjectCondition);
+            }
+        }
+
+        [Fact]
+        public void WebhooksOfTheTopicAreCalledAndOneThatFailsIsLeftOutUntilEnabled()
+        {
+            int port = FreePort(), closed = FreePort();
+            using (var listener = new HttpListener())
+            using (var web = new WebRequest())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
+                listener.Start();
+                // A thread of its own: the call waits for the answer on the test's thread.
+                string body = null;
+                var receiver = new Thread(() =>
+                {
+                    var context = listener.GetContext();
+                    using (var reader = new StreamReader(context.Request.InputStream))
+                        body = reader.ReadToEnd();
+                    context.Response.StatusCode = 200;
+                    context.Response.Close();
+                });
+                receiver.Start();
+                int working = Insert("INSERT INTO Webhook (Name, TopicId, Url, Enabled, Created) VALUES ('Working', 1, @url, 1, GETUTCDATE())", new { url = $"http://127.0.0.1:{port}/hook/" });
+                int failing = Insert("INSERT INTO Webhook (Name, TopicId, Url, Enabled, Created) VALUES ('Failing', 1, @url, 1, GETUTCDATE())", new { url = $"http://127.0.0.1:{closed}/hook/" });
+                try
+                {
+                    var ctx = System.Web.HttpContext.Current; System.Web.HttpContext.Current = null;
+                    Mimerex.API.Common.Webhook.WhenRequestFieldChanged(42, 7, new[] { "Name", "Name", "" });
+                    System.Web.HttpContext.Current = ctx;
+                    Assert.Equal("", Mimerex.API.Common.Webhook.GetById(working).ErrorMessage + "/" + Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);
+                    Assert.True(receiver.Join(10000));
+                    Assert.Contains("\"ChangedFields\":[\"Name\"]", body);
+                    Assert.Contains("\"TicketId\":42", body);
+                    var called = Mimerex.API.Common.Webhook.GetById(working);
+                    Assert.NotNull(called.LastInvoked);
+                    Assert.Null(called.ErrorMessage);
+                    Assert.NotNull(Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);
+
+                    var detail = Assert.IsType<ViewResult>(web.Controller<WebhookController>("Index").Index(failing));
+                    Assert.Equal("Request field changed", ((WebhookDetailViewModel)detail.Model).TopicName);
+                    var webhooks = web.Controller<WebhookController>("EnableOrDisable");
+                    webhooks.EnableOrDisable(new[] { failing }, true);
+                    Assert.Null(Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);
+                    webhooks.EnableOrDisable(new[] { working }, false);
+                    Assert.False(Mimerex.API.Common.Webhook.GetById(working).Enabled);
+                }
+                finally
+                {
+                    web.Controller<WebhookController>("Delete").Delete(new[] { working, failing });
+                }
+                Assert.Null(Mimerex.API.Common.Webhook.GetById(working));
+            }
+        }
+
+        private static int FreePort()
+        {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            int port = ((IPEndPoint)socket.LocalEndpoint).Port;
+            socket.Stop();
+            return port;
+        }
+    }
+}
