@@ -101,31 +101,42 @@ namespace Mimerex.Tests.Web
         [Fact]
         public void WebhooksOfTheTopicAreCalledAndOneThatFailsIsLeftOutUntilEnabled()
         {
-            int port = FreePort(), closed = FreePort();
-            using (var listener = new HttpListener())
+            int closed = FreePort();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             using (var web = new WebRequest())
             {
-                listener.Prefixes.Add($"http://127.0.0.1:{port}/hook/");
-                listener.Start();
-                // A thread of its own: the call waits for the answer on the test's thread.
+                // The receiving end of the call (a plain socket: Mono's HttpListener answers nothing in the
+                // test runner), on a thread of its own: the call waits for the answer on the test's thread.
                 string body = null;
                 var receiver = new Thread(() =>
                 {
-                    var context = listener.GetContext();
-                    using (var reader = new StreamReader(context.Request.InputStream))
-                        body = reader.ReadToEnd();
-                    context.Response.StatusCode = 200;
-                    context.Response.Close();
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    {
+                        var reader = new StreamReader(stream);
+                        int length = 0;
+                        for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+                        {
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                                length = int.Parse(line.Substring(15).Trim());
+                            if (line.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
+                                Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
+                        }
+                        var chars = new char[length];
+                        for (int read = 0; read < length;)
+                            read += reader.Read(chars, read, length - read);
+                        body = new string(chars);
+                        Write(stream, "HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                    }
                 });
                 receiver.Start();
                 int working = Insert("INSERT INTO Webhook (Name, TopicId, Url, Enabled, Created) VALUES ('Working', 1, @url, 1, GETUTCDATE())", new { url = $"http://127.0.0.1:{port}/hook/" });
                 int failing = Insert("INSERT INTO Webhook (Name, TopicId, Url, Enabled, Created) VALUES ('Failing', 1, @url, 1, GETUTCDATE())", new { url = $"http://127.0.0.1:{closed}/hook/" });
                 try
                 {
-                    var ctx = System.Web.HttpContext.Current; System.Web.HttpContext.Current = null;
                     Mimerex.API.Common.Webhook.WhenRequestFieldChanged(42, 7, new[] { "Name", "Name", "" });
-                    System.Web.HttpContext.Current = ctx;
-                    Assert.Equal("", Mimerex.API.Common.Webhook.GetById(working).ErrorMessage + "/" + Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);
                     Assert.True(receiver.Join(10000));
                     Assert.Contains("\"ChangedFields\":[\"Name\"]", body);
                     Assert.Contains("\"TicketId\":42", body);
@@ -145,9 +156,16 @@ namespace Mimerex.Tests.Web
                 finally
                 {
                     web.Controller<WebhookController>("Delete").Delete(new[] { working, failing });
+                    listener.Stop();
                 }
                 Assert.Null(Mimerex.API.Common.Webhook.GetById(working));
             }
+        }
+
+        private static void Write(Stream stream, string text)
+        {
+            var bytes = System.Text.Encoding.ASCII.GetBytes(text);
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         private static int FreePort()

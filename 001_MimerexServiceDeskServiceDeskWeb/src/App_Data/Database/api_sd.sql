@@ -660,11 +660,11 @@ CREATE TABLE IF NOT EXISTS tArticle (
 
 -- SQL Server compares a binary document (tArticle.HtmlArticleBinary: a byte order mark, then the
 -- article's HTML) with a text pattern as text; here its UTF-8 text (what the stand-in stores) is
--- matched (bytea ILIKE text, as the stand-in writes LIKE under the insensitive collation).
+-- matched, without regard to case as under the insensitive collation (bytea LIKE text: the stand-in drops COLLATE).
 CREATE FUNCTION bytea_ilike(b bytea, pattern text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$
     SELECT convert_from(CASE WHEN substring(b FROM 1 FOR 2) = '\xfffe'::bytea THEN substring(b FROM 3) ELSE b END, 'UTF8') ILIKE pattern
 $$;
-CREATE OPERATOR ~~* (LEFTARG = bytea, RIGHTARG = text, FUNCTION = bytea_ilike);
+CREATE OPERATOR ~~ (LEFTARG = bytea, RIGHTARG = text, FUNCTION = bytea_ilike);
 
 -- Sections of articles.
 CREATE TABLE IF NOT EXISTS ArticleHdSection (
