@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.API.SD.Model.XmlExport;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
+using Mimerex.Tests.AmJobs;
+using ServiceDesk = Mimerex.Tests.Sd.ServiceDesk;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AdminJobs
+{
+    /// <summary>The sections' list: moving, copying, editing several at once, export and import, search.</summary>
+    public class SectionsJobsTests
+    {
+        private static int Section(SqlConnection db, string name, int? parentId = null) => db.ExecuteScalar<int>(
+            "INSERT INTO tHdSection (sHdSection, sHdSectionShort, TicketTypeId, liHdSectionParentHdSectionId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES (@name, @name, @ProcessId, @parentId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+            new { name, ServiceDesk.ProcessId, parentId });
+
+        private static int? Parent(SqlConnection db, int id) => db.QuerySingle<int?>("SELECT liHdSectionParentHdSectionId FROM tHdSection WHERE iHdSectionId = @id", new { id });
+
+        private static int[] Children(SqlConnection db, int id) => db.Query<int>("SELECT iHdSectionId FROM tHdSection WHERE liHdSectionParentHdSectionId = @id", new { id }).ToArray();
+
+        private sealed class PostedFile : HttpPostedFileBase
+        {
+            private readonly Stream stream;
+            public PostedFile(Stream stream) { this.stream = stream; }
+            public override Stream InputStream => stream;
+            public override string FileName => "sections.xml";
+        }
+
+        [Fact]
+        public void SectionIsMovedAndCopiedWithItsSubtree()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int from = Section(db, "Move from"), to = Section(db, "Move to"), moved = Section(db, "Moved", from), child = Section(db, "Moved child", moved);
+            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @moved)", new { ServiceDesk.SlaId, moved });
+            using (var web = new WebRequest())
+            {
+                Assert.Contains("success = True", Assert.IsType<JsonResult>(web.Controller<SectionsController>("MoveSections").MoveSections(moved, to)).Data.ToString());
+                Assert.Equal(to, Parent(db, moved));
+
+                web.Controller<SectionsController>("CopySections").CopySections(from, moved, true, false);
+            }
+            int copy = Assert.Single(Children(db, from));
+            Assert.Equal("Moved", db.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE iHdSectionId = @copy", new { copy }));
+            Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM tSlaRights WHERE liHdSectionId = @copy", new { copy }));
+            Assert.Equal("Moved child", db.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE liHdSectionParentHdSectionId = @copy", new { copy }));
+            Assert.Equal(new[] { child }, Children(db, moved));
+        }
+
+        [Fact]
+        public void SectionsAreEditedTogetherAndLoseTheirSlaRights()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int first = Section(db, "Bulk one"), second = Section(db, "Bulk two");
+            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @first), (@SlaId, 1, @second)", new { ServiceDesk.SlaId, first, second });
+            using (var web = new WebRequest())
+            {
+                var model = (SectionsEditModel)Assert.IsType<ViewResult>(web.Controller<SectionsController>("EditSections").EditSections(first + "," + second)).Model;
+                model.sHdSectionShortEnabled = model.nHdSectionOrderEnabled = model.TileColorHexEnabled = true;
+                model.sHdSectionShort = "Bulk";
+                model.nHdSectionOrder = 7;
+                model.TileColorHex = "#112233";
+                var controller = web.Controller<SectionsController>("Edit");
+                Assert.IsType<RedirectToRouteResult>(controller.Edit(model, false));
+
+                web.Controller<SectionsController>("RemoveSlasRights").RemoveSlasRights(first + "," + second);
+            }
+            var rows = db.Query<(string, double, int)>("SELECT sHdSectionShort, nHdSectionOrder, TileColor FROM tHdSection WHERE iHdSectionId IN @ids", new { ids = new[] { first, second } }).ToList();
+            Assert.Equal(new[] { ("Bulk", 7.0, 0x332211), ("Bulk", 7.0, 0x332211) }, rows);
+            Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM tSlaRights WHERE liHdSectionId IN @ids", new { ids = new[] { first, second } }));
+        }
+
+        [Fact]
+        public void SectionTreeIsExportedAndImportedUnderAnotherSection()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmRows.Unique("Exported");
+            int exported = Section(db, name), target = Section(db, "Import target");
+            Section(db, name + " child", exported);
+            using (var web = new WebRequest())
+            {
+                var file = web.Controller<SectionsController>("DownloadSection").DownloadSection(exported, true);
+                var sections = web.Controller<SectionsController>("CheckImport");
+                var check = (ImportViewModel)Assert.IsType<ViewResult>(sections.CheckImport(new PostedFile(file.FileStream), target)).Model;
+                Assert.True(check.Valid, string.Join("; ", check.Errors));
+                Assert.Equal(new[] { name, name + " child" }, check.Sections);
+
+                web.Controller<SectionsController>("Import").Import(target, check.XmlGuid);
+            }
+            int imported = db.QuerySingle<int>("SELECT iHdSectionId FROM tHdSection WHERE liHdSectionParentHdSectionId = @target AND sHdSection = @name", new { target, name });
+            Assert.Equal(ServiceDesk.ProcessId, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @imported", new { imported }));
+            Assert.Equal(name + " child", db.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE liHdSectionParentHdSectionId = @imported", new { imported }));
+        }
+
+        [Fact]
+        public void SectionsAreFoundInTheTreeAndTheGrid()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmRows.Unique("Findable");
+            int id = Section(db, name);
+            using (var web = new WebRequest())
+            {
+                var found = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("SearchSectionsInTree").SearchSectionsInTree(name, null).Data;
+                Assert.Contains(found, s => s.id == id);
+                Assert.Equal(id, Assert.Single(AdminGrid.Rows(new SectionsGrid(), "sHdSection", name))["iHdSectionId"]);
+            }
+        }
+    }
+}
