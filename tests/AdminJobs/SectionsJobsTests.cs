@@ -10,7 +10,6 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.Tests.AmJobs;
-using ServiceDesk = Mimerex.Tests.Sd.ServiceDesk;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -21,7 +20,7 @@ namespace Mimerex.Tests.AdminJobs
     {
         private static int Section(SqlConnection db, string name, int? parentId = null) => db.ExecuteScalar<int>(
             "INSERT INTO tHdSection (sHdSection, sHdSectionShort, TicketTypeId, liHdSectionParentHdSectionId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES (@name, @name, @ProcessId, @parentId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
-            new { name, ServiceDesk.ProcessId, parentId });
+            new { name, Sd.ServiceDesk.ProcessId, parentId });
 
         private static int? Parent(SqlConnection db, int id) => db.QuerySingle<int?>("SELECT liHdSectionParentHdSectionId FROM tHdSection WHERE iHdSectionId = @id", new { id });
 
@@ -40,7 +39,7 @@ namespace Mimerex.Tests.AdminJobs
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
             int from = Section(db, "Move from"), to = Section(db, "Move to"), moved = Section(db, "Moved", from), child = Section(db, "Moved child", moved);
-            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @moved)", new { ServiceDesk.SlaId, moved });
+            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @moved)", new { Sd.ServiceDesk.SlaId, moved });
             using (var web = new WebRequest())
             {
                 Assert.Contains("success = True", Assert.IsType<JsonResult>(web.Controller<SectionsController>("MoveSections").MoveSections(moved, to)).Data.ToString());
@@ -60,7 +59,7 @@ namespace Mimerex.Tests.AdminJobs
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
             int first = Section(db, "Bulk one"), second = Section(db, "Bulk two");
-            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @first), (@SlaId, 1, @second)", new { ServiceDesk.SlaId, first, second });
+            db.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId) VALUES (@SlaId, 1, @first), (@SlaId, 1, @second)", new { Sd.ServiceDesk.SlaId, first, second });
             using (var web = new WebRequest())
             {
                 var model = (SectionsEditModel)Assert.IsType<ViewResult>(web.Controller<SectionsController>("EditSections").EditSections(first + "," + second)).Model;
@@ -96,7 +95,7 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<SectionsController>("Import").Import(target, check.XmlGuid);
             }
             int imported = db.QuerySingle<int>("SELECT iHdSectionId FROM tHdSection WHERE liHdSectionParentHdSectionId = @target AND sHdSection = @name", new { target, name });
-            Assert.Equal(ServiceDesk.ProcessId, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @imported", new { imported }));
+            Assert.Equal(Sd.ServiceDesk.ProcessId, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @imported", new { imported }));
             Assert.Equal(name + " child", db.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE liHdSectionParentHdSectionId = @imported", new { imported }));
         }
 
