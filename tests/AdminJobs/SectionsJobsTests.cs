@@ -7,6 +7,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.API.SD.Model.XmlExport;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.Tests.AmJobs;
@@ -83,9 +84,20 @@ namespace Mimerex.Tests.AdminJobs
             using var db = new SqlConnection(TestDb.ConnectionString);
             string name = AmRows.Unique("Exported");
             int exported = Section(db, name), target = Section(db, "Import target");
-            Section(db, name + " child", exported);
+            int child = Section(db, name + " child", exported);
+            int process = db.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES (@name); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name });
+            db.Execute("UPDATE tHdSection SET TicketTypeId = @process WHERE iHdSectionId = @exported", new { process, exported });
+            int state = db.ExecuteScalar<int>("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId) VALUES ('Follow-up', @process, 10); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { process });
+            int template = db.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Follow-up', @target); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { target });
+            db.Execute("INSERT INTO RelatedTicketRule (TicketStateId, TicketTemplateId) VALUES (@state, @template)", new { state, template });
             using (var web = new WebRequest())
             {
+                // The export warns of rules of the subtree's processes that make requests outside it.
+                bool Outside() => (bool)((JsonResult)web.Controller<SectionsController>("ExistsRelatedTicketRulesOutOfSubtree").ExistsRelatedTicketRulesOutOfSubtree(exported, true)).Data;
+                Assert.True(Outside());
+                db.Execute("UPDATE TicketTemplate SET HdSectionId = @child WHERE id = @template", new { child, template });
+                Assert.False(Outside());
+
                 var file = web.Controller<SectionsController>("DownloadSection").DownloadSection(exported, true);
                 var sections = web.Controller<SectionsController>("CheckImport");
                 var check = (ImportViewModel)Assert.IsType<ViewResult>(sections.CheckImport(new PostedFile(file.FileStream), target)).Model;
@@ -95,7 +107,7 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<SectionsController>("Import").Import(target, check.XmlGuid);
             }
             int imported = db.QuerySingle<int>("SELECT iHdSectionId FROM tHdSection WHERE liHdSectionParentHdSectionId = @target AND sHdSection = @name", new { target, name });
-            Assert.Equal(Sd.ServiceDesk.ProcessId, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @imported", new { imported }));
+            Assert.Equal(process, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @imported", new { imported }));
             Assert.Equal(name + " child", db.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE liHdSectionParentHdSectionId = @imported", new { imported }));
         }
 
@@ -110,6 +122,15 @@ namespace Mimerex.Tests.AdminJobs
                 var found = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("SearchSectionsInTree").SearchSectionsInTree(name, null).Data;
                 Assert.Contains(found, s => s.id == id);
                 Assert.Equal(id, Assert.Single(AdminGrid.Rows(new SectionsGrid(), "sHdSection", name))["iHdSectionId"]);
+                int child = Section(db, name + " child", id);
+                var children = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("ExpandSectionsTree").ExpandSectionsTree(id, false).Data;
+                Assert.Equal(new[] { child }, children.Select(s => s.id));
+
+                // The list is shown as a grid or as a tree, as the person last chose.
+                bool grid = CurrentUserSettings.AdminSectionShowedAsGrid.Value;
+                var shown = Assert.IsType<PartialViewResult>(web.Controller<SectionsController>("ShowSectionAsTreeOrGrid").ShowSectionAsTreeOrGrid(null));
+                Assert.Equal(!grid, CurrentUserSettings.AdminSectionShowedAsGrid.Value);
+                Assert.IsType(grid ? typeof(SectionsTreeModel) : typeof(SectionsModel), shown.Model);
             }
         }
     }
