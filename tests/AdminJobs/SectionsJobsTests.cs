@@ -10,6 +10,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Xunit;
@@ -132,6 +133,20 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.Equal(!grid, CurrentUserSettings.AdminSectionShowedAsGrid.Value);
                 Assert.IsType(grid ? typeof(SectionsTreeModel) : typeof(SectionsModel), shown.Model);
             }
+        }
+
+        [Fact]
+        public void FormEditorOffersTheTicketFieldsNotYetOnTheForm()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int section = Section(db, "Form");
+            string title = AmRows.Unique("Field");
+            int column = db.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, Type) VALUES ('tHdTicketCust', @title, @title, 'nvarchar'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { title });
+            using var web = new WebRequest();
+            IEnumerable<ColumnModel> Offered(string excluded) => ((SectionFormEditorModel)Assert.IsType<PartialViewResult>(
+                web.Controller<SectionsController>("NewFormField").NewFormField(section.ToString(), excluded)).Model).AvaliableColumns;
+            Assert.Contains(Offered(""), c => c.Id == column && c.Title == title);
+            Assert.DoesNotContain(Offered(column + ","), c => c.Id == column);
         }
     }
 }
