@@ -36,6 +36,8 @@ namespace Mimerex.Tests.AdminJobs
                 var detail = (DataQueryDetailViewModel)Assert.IsType<PartialViewResult>(web.Controller<DataQueryController>("Detail").Detail(id)).Model;
                 Assert.Equal("Tickets not resolved", detail.Description);
                 Assert.Equal(new[] { (false, 1) }, detail.Permissions.Select(p => (p.IsGroup, p.Id)));
+                var permissions = (DataQueryPermissionsViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Permissions").Permissions(id)).Model;
+                Assert.Equal(1, Assert.Single(permissions.Grid.InitialSelect(null).Records)["PersonId"]);
 
                 db.Execute("UPDATE DataQuery SET IsEnabled = 1 WHERE id = @id", new { id });
                 Assert.IsType<EmptyResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, false));
