@@ -21,7 +21,7 @@ namespace Mimerex.Tests.AdminJobs
     public class SectionsJobsTests
     {
         private static int Section(SqlConnection db, string name, int? parentId = null) => db.ExecuteScalar<int>(
-            "INSERT INTO tHdSection (sHdSection, sHdSectionShort, TicketTypeId, liHdSectionParentHdSectionId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES (@name, @name, @ProcessId, @parentId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+            "INSERT INTO tHdSection (sHdSection, sHdSectionShort, TicketTypeId, liHdSectionParentHdSectionId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, TileColor) VALUES (@name, @name, @ProcessId, @parentId, '[#', ']', 43775); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             new { name, Sd.ServiceDesk.ProcessId, parentId });
 
         private static int? Parent(SqlConnection db, int id) => db.QuerySingle<int?>("SELECT liHdSectionParentHdSectionId FROM tHdSection WHERE iHdSectionId = @id", new { id });
@@ -113,7 +113,7 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
-        public void SectionsAreFoundInTheTreeAndTheGrid()
+        public void SectionsAreFoundInTheTreeAndTheGridAndShowTheirDetail()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
             string name = AmRows.Unique("Findable");
@@ -123,6 +123,8 @@ namespace Mimerex.Tests.AdminJobs
                 var found = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("SearchSectionsInTree").SearchSectionsInTree(name, null).Data;
                 Assert.Contains(found, s => s.id == id);
                 Assert.Equal(id, Assert.Single(AdminGrid.Rows(new SectionsGrid(), "sHdSection", name))["iHdSectionId"]);
+                var detail = (SectionDetailsModel)Assert.IsType<PartialViewResult>(web.Controller<SectionsController>("GetDetail").GetDetail(id)).Model;
+                Assert.Equal((name, "Incident"), (detail.sHdSection, detail.TicketType));
                 int child = Section(db, name + " child", id);
                 var children = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("ExpandSectionsTree").ExpandSectionsTree(id, false).Data;
                 Assert.Equal(new[] { child }, children.Select(s => s.id));
