@@ -14,7 +14,7 @@ namespace Mimerex.Tests.AdminJobs
     public class DataQueryJobsTests
     {
         [Fact]
-        public void DataQueryIsWrittenGrantedListedDisabledAndDeleted()
+        public void DataQueryIsWrittenChangedGrantedListedDisabledAndDeleted()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
             int roleId = db.ExecuteScalar<int>("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES ('Query readers', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
@@ -27,6 +27,10 @@ namespace Mimerex.Tests.AdminJobs
                 model.Description = "Tickets not resolved";
                 id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<DataQueryController>("Edit").Edit(model)).RouteValues["id"];
 
+                model = (EditDataQueryViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Edit").Edit(id)).Model;
+                model.Description = "Tickets not resolved yet";
+                Assert.IsType<RedirectToRouteResult>(web.Controller<DataQueryController>("Edit").Edit(model));
+
                 var twice = web.Controller<DataQueryController>("Edit");
                 Assert.IsType<ViewResult>(twice.Edit(new EditDataQueryViewModel { Name = name.ToUpper() }));
                 Assert.True(twice.ModelState.ContainsKey("Name"));
@@ -34,7 +38,7 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<DataQueryController>("AddPermission").AddPermission(id, new[] { roleId }, new[] { 1 });
                 web.Controller<DataQueryController>("DeletePermission").DeletePermission(id, new[] { roleId }, new int[0]);
                 var detail = (DataQueryDetailViewModel)Assert.IsType<PartialViewResult>(web.Controller<DataQueryController>("Detail").Detail(id)).Model;
-                Assert.Equal("Tickets not resolved", detail.Description);
+                Assert.Equal("Tickets not resolved yet", detail.Description);
                 Assert.Equal(new[] { (false, 1) }, detail.Permissions.Select(p => (p.IsGroup, p.Id)));
                 var permissions = (DataQueryPermissionsViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Permissions").Permissions(id)).Model;
                 Assert.Equal(1, Assert.Single(permissions.Grid.InitialSelect(null).Records)["PersonId"]);

@@ -58,12 +58,26 @@ namespace Mimerex.Tests.AdminJobs
             Assert.Equal(4.0, db.QuerySingle<double>("SELECT fDeadlineExpireHours FROM tSlaAlertRule WHERE id = @ruleId", new { ruleId }));
             Assert.Equal(new int?[] { roleId }, db.Query<int?>("SELECT RoleId FROM SlaAlertRuleReceiver WHERE SlaAlertRuleId = @ruleId", new { ruleId }));
 
+            // A rule for the managers when a request is inactive, opened again in its form.
+            int inactivityId;
             using (var web = new WebRequest())
             {
-                var rule = Assert.Single(new SlaAlertRulesModel(slaId).Grid.InitialSelect(null).Records);
-                Assert.Equal(4.0, (double)rule["fDeadlineExpireHours"]);
+                var model = Form(web);
+                model.InactiveHours = "01:15";
+                model.SendByEmail = true;
+                model.liToRoleStringId = 10;
+                Assert.IsType<JsonResult>(Post(web, model, ""));
+                inactivityId = db.QuerySingle<int>("SELECT id FROM tSlaAlertRule WHERE liSlaId = @slaId AND fInactiveHours = 1.25", new { slaId });
+                var loaded = (EditSlaAlertRulesModel)Assert.IsType<PartialViewResult>(web.Controller<SlaAlertRulesController>("EditRule").EditRule(inactivityId)).Model;
+                Assert.Equal(((int)EditSlaAlertRulesModel.eTypeOfNotification.Inactivity, "01:15", 10), (loaded.NotificationType, loaded.InactiveHours, loaded.liToRoleStringId));
+            }
 
-                web.Controller<SlaAlertRulesController>("RemoveRules").RemoveRules(ruleId + ",", slaId);
+            using (var web = new WebRequest())
+            {
+                var rule = Assert.Single(AdminGrid.Rows(new SlaAlertRulesModel(slaId).Grid, "fDeadlineExpireHours", "4"));
+                Assert.Equal(ruleId, rule["id"]);
+
+                web.Controller<SlaAlertRulesController>("RemoveRules").RemoveRules(ruleId + "," + inactivityId, slaId);
                 Assert.Empty(new SlaAlertRulesModel(slaId).Grid.InitialSelect(null).Records);
             }
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM tSlaAlertRule WHERE liSlaId = @slaId", new { slaId }));
