@@ -105,11 +105,11 @@ CREATE TABLE IF NOT EXISTS tblusernoderight (
     lintclassid integer,
     lipersonid integer,
     liroleid integer,
-    bolread smallint NOT NULL DEFAULT 0,
-    bolwrite smallint NOT NULL DEFAULT 0,
-    bolmove smallint NOT NULL DEFAULT 0,
-    boldelete smallint NOT NULL DEFAULT 0,
-    createobj smallint NOT NULL DEFAULT 0
+    bolread smallint,
+    bolwrite smallint,
+    bolmove smallint,
+    boldelete smallint,
+    createobj smallint
 );
 
 CREATE TABLE IF NOT EXISTS troleperson (

@@ -15,10 +15,10 @@ namespace Mimerex.API.Common.Model.Database
         public virtual int? lintClassId { get; set; }
         public virtual int? liPersonId { get; set; }
         public virtual int? liRoleId { get; set; }
-        public virtual bool bolRead { get; set; }
-        public virtual bool bolWrite { get; set; }
-        public virtual bool bolMove { get; set; }
-        public virtual bool bolDelete { get; set; }
-        public virtual bool CreateObj { get; set; }
+        public virtual bool? bolRead { get; set; }
+        public virtual bool? bolWrite { get; set; }
+        public virtual bool? bolMove { get; set; }
+        public virtual bool? bolDelete { get; set; }
+        public virtual bool? CreateObj { get; set; }
     }
 }
