@@ -1,0 +1,53 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmAdminJobs
+{
+    /// <summary>Object icons (Controllers/Admin/AMIconController, AMIconsController).</summary>
+    public class AMIconJobsTests
+    {
+        [Fact]
+        public void IconIsUploadedFoundByNameSuggestedDownloadedAsZipAndDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            using (var bitmap = new Bitmap(16, 16))
+            using (var bmp = new MemoryStream())
+            {
+                bitmap.Save(bmp, ImageFormat.Bmp);
+                string name = AmRows.Unique("Printer"), svg = "<svg xmlns=\"http://www.w3.org/2000/svg\"/>";
+                var form = (AMIconEditViewModel)((PartialViewResult)web.Controller<AMIconController>("Create").Create(name, new[] {
+                    "data:image/svg+xml;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(svg)),
+                    "data:image/bmp;base64," + Convert.ToBase64String(bmp.ToArray()) })).Model;
+
+                int id = (int)((JsonResult)web.Controller<AMIconController>("Edit").Edit(form)).Data;
+                Assert.Equal(id, ((JsonResult)web.Controller<AMIconController>("IconNameAlreadyExist").IconNameAlreadyExist(name)).Data);
+                Assert.Equal(bmp.Length - 14, db.ExecuteScalar<byte[]>("select oleIcon from tblIcon where intIconId = @id", new { id }).Length);
+
+                var suggested = (System.Collections.Generic.IEnumerable<SuggestIconModel>)web.Controller<AMIconsController>("SuggestIcon")
+                    .SuggestIcon(new SuggestQueryModel { Type = "suggestion", Query = name.Substring(3) }, CancellationToken.None).Result.Data;
+                Assert.Equal(id, suggested.Single().IconId);
+
+                var zip = (FileContentResult)web.Controller<AMIconsController>("Download").Download(new[] { id });
+                string entries = System.Text.Encoding.ASCII.GetString(zip.FileContents);
+                Assert.Contains(name + ".bmp", entries);
+                Assert.Contains(name + ".svg", entries);
+
+                Assert.Equal(1, ((JsonResult)web.Controller<AMIconsController>("Delete").Delete(new[] { id })).Data);
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblIcon where intIconId = @id", new { id }));
+            }
+        }
+    }
+}

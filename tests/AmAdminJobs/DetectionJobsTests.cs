@@ -1,0 +1,137 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using System.Web.Routing;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.SettingsAM;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmAdminJobs
+{
+    /// <summary>Detection profiles, collector servers and SCCM connections (Controllers/Admin).</summary>
+    public class DetectionJobsTests
+    {
+        [Fact]
+        public void NewDefaultProfileTakesTheDefaultsSettingsAndTheDefaultMarkAndIsDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var controller = web.Controller<DetectProfileController>("Edit");
+                var first = new DetectProfileEditModel { ProfileName = AmRows.Unique("Daily"), DefaultProfile = true, DetectPeriod = 24, DetectHw = true, DetectSw = true,
+                    IsHwAndSwSettingsCommon = true, CommonMethodId = 5, CommonTcpIpPort = 8080, SwIsFull = true };
+                controller.Edit(first, false);
+
+                var second = (DetectProfileEditModel)((ViewResult)web.Controller<DetectProfileController>("Create").Create()).Model;
+                Assert.Equal(8080, second.CommonTcpIpPort);
+                second.ProfileName = AmRows.Unique("Weekly");
+                second.DefaultProfile = true;
+                second.DetectSw = false;
+                var saved = (RedirectToRouteResult)web.Controller<DetectProfileController>("Edit").Edit(second, false);
+
+                int id = (int)saved.RouteValues["id"];
+                var row = db.QuerySingle("select HwMethodId, HwTcpIpPort, SwMethodId, SwIsFull from DetectProfile where id = @id", new { id });
+                Assert.Equal(5, (int)row.HwMethodId);
+                Assert.Null(row.SwMethodId);
+                Assert.False((bool)row.SwIsFull);
+                Assert.Equal(new[] { id }, db.Query<int>("select id from DetectProfile where DefaultProfile = 1"));
+                Assert.False(web.Controller<DetectProfileController>("IsProfileUsed").IsProfileUsed(id));
+                web.Controller<DetectProfileController>("Delete").Delete(first.id);
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from DetectProfile where id = @id", new { id = first.id }));
+            }
+        }
+
+        [Fact]
+        public void CollectorIsSavedUniqueWithItsScheduleAndIsApprovedForbiddenAndRemoved()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                db.Execute("insert into Server (Hostname, [Default], SchedDetTimeFrom, SchedDetTimeTo, SchedDetDayExc) select 'default', 1, 8, 16, 65 where not exists (select * from Server where [Default] = 1)");
+                var form = (ServerEditModel)((ViewResult)web.Controller<ServerController>("New").New()).Model;
+                string host = AmRows.Unique("COL");
+                form.Hostname = host;
+                form.SchedEvalActive = true;
+                form.SchedEvalTimeFromString = "22:00";
+                form.SchedEvalTimeToString = "23:30";
+                form.ScheduleEvalDaysExc.Sunday = true;
+                form.DetEvalCntAtOnce = 2;
+                Assert.Equal("PopupEmpty", ((ViewResult)web.Controller<ServerController>("Edit").Edit(form)).ViewName);
+                var again = web.Controller<ServerController>("Edit");
+                again.Edit(new ServerEditModel { Hostname = host });
+                Assert.False(again.ModelState.IsValid);
+
+                var server = db.QuerySingle("select id, [Default], SchedDetDayExc, SchedEvalDayExc, SchedEvalTimeTo, ApprovedCollector from Server where Hostname = @host", new { host });
+                int id = server.id;
+                Assert.False((bool)server.Default);
+                Assert.Equal(65, (int)server.SchedDetDayExc);
+                Assert.Equal(1, (int)server.SchedEvalDayExc);
+                Assert.False((bool)server.ApprovedCollector);
+
+                var servers = web.Controller<ServersController>("Index");
+                int active = db.ExecuteScalar<int>("select count(*) from Server where [Default] = 0 and DetEvalCntAtOnce != 0 and ApprovedCollector = 1");
+                Assert.Equal(active + 1, new RouteValueDictionary(servers.GetActiveDetectionCount(id.ToString()).Data)["count"]);
+                servers.AllowServers(id.ToString());
+                Assert.True(db.ExecuteScalar<bool>("select ApprovedCollector from Server where id = @id", new { id }));
+                servers.ForbidServers(id.ToString());
+                Assert.False(db.ExecuteScalar<bool>("select ApprovedCollector from Server where id = @id", new { id }));
+                servers.RemoveServers(id.ToString());
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from Server where id = @id", new { id }));
+            }
+        }
+
+        [Fact]
+        public void NetworkScanIsTurnedOnAndItsRangesAreAddedWithoutOverlapAndDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int id = db.ExecuteScalar<int>("insert into Server (Hostname) values (@host); select cast(SCOPE_IDENTITY() as int)", new { host = AmRows.Unique("SCAN") });
+                var settings = (NetScanSettingsModel)((PartialViewResult)web.Controller<ServerController>("NetScanSettings").NetScanSettings(id)).Model;
+                settings.Active = true;
+                settings.AlwaysSaveIP = true;
+                web.Controller<ServerController>("NetScanSettings").NetScanSettings(settings);
+                Assert.True(db.ExecuteScalar<bool>("select NetScanAlwaysSaveIP from Server where id = @id", new { id }));
+
+                string net = "198.51." + new Random().Next(0, 255) + ".";
+                var range = (NetScanRangeModel)((PartialViewResult)web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(id)).Model;
+                range.FromIPAddress = net + "10";
+                range.ToIPAddress = net + "20";
+                range.nPeriodHours = 12;
+                Assert.IsType<JsonResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(range));
+                var overlap = new NetScanRangeModel { FromIPAddress = net + "15", UseOneAddress = true };
+                Assert.IsType<PartialViewResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(overlap));
+
+                var ranges = db.Query<int>("select intRangeId from tblNetScanRange where intFromIP = @from and intToIP = @to", new { from = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "10"), to = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "20") }).ToList();
+                Assert.Single(ranges);
+                Assert.Equal(net + "20", NetScanRangeModel.Get(id, ranges[0]).ToIPAddress);
+                web.Controller<ServerController>("DeleteNetScanRange").DeleteNetScanRange(ranges[0].ToString());
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNetScanRange where intRangeId = @id", new { id = ranges[0] }));
+            }
+        }
+
+        [Fact]
+        public void SccmConnectionIsSavedWithOnlyTheFieldsOfItsKindAndDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var model = new EditSccmConnectionViewModel { SccmConnectionKindId = 2, Url = "https://sccm/", ConnectionString = "Server=sccm;Database=CM" };
+                var saved = (RedirectToRouteResult)web.Controller<SccmConnectionController>("Edit").Edit(model, true);
+                int id = (int)saved.RouteValues["id"];
+                var row = db.QuerySingle("select Url, ConnectionString from SccmConnection where id = @id", new { id });
+                Assert.Null(row.Url);
+                Assert.Equal("Server=sccm;Database=CM", (string)row.ConnectionString);
+
+                web.Controller<SccmConnectionController>("Delete").Delete(id + ",x");
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from SccmConnection where id = @id", new { id }));
+                Assert.IsType<ViewResult>(web.Controller<SccmConnectionController>("Edit").Edit(new EditSccmConnectionViewModel { SccmConnectionKindId = 1, Url = "https://sccm/" }, true));
+            }
+        }
+    }
+}

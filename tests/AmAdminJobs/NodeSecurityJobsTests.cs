@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+using SuggestDictModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tblDict.SuggestDictModel;
+
+namespace Mimerex.Tests.AmAdminJobs
+{
+    /// <summary>Object rights of a person or a role and the class suggestion (Controllers/Admin/NodeController).</summary>
+    public class NodeSecurityJobsTests
+    {
+        [Fact]
+        public void RightOfARoleOnAClassIsSavedOnlyWithAPermissionEditedAndDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int roleId = db.ExecuteScalar<int>("insert into tRole (sRole, RoleBehaviorId) values (@name, 1); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Team") });
+                int classId = AmRows.Class(db);
+                var form = (NodeSecurityRightModel)((PartialViewResult)web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(0, 0, roleId)).Model;
+                form.lintClassId = classId;
+                var refused = web.Controller<NodeController>("EditNodeSecurityRight");
+                Assert.IsType<PartialViewResult>(refused.EditNodeSecurityRight(form));
+                refused.ModelState.Clear();
+
+                form.bolRead = true;
+                Assert.IsType<JsonResult>(web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(form));
+                int id = db.QuerySingle<int>("select intUserNodeRightId from tblUserNodeRight where liRoleId = @roleId and lintClassId = @classId and liPersonId is null", new { roleId, classId });
+                var edit = (NodeSecurityRightModel)((PartialViewResult)web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(id, 0, roleId)).Model;
+                edit.bolWrite = true;
+                web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(edit);
+                Assert.True(db.QuerySingle<bool>("select bolWrite from tblUserNodeRight where intUserNodeRightId = @id", new { id }));
+
+                web.Controller<NodeController>("DeleteNodeSecurityRight").DeleteNodeSecurityRight(id.ToString());
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblUserNodeRight where liRoleId = @roleId", new { roleId }));
+            }
+        }
+
+        [Fact]
+        public void ClassesWithTemplatesAreSuggestedByNameAndNamedById()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Scanner");
+                int classId = AmRows.Class(db, name), bare = AmRows.Class(db, name + "bare");
+                AmRows.Node(db, "Scanner template", classId, template: true);
+                var controller = web.Controller<NodeController>("SuggestClassForSectionObject");
+
+                var suggested = (List<SuggestDictModel>)controller.SuggestClassForSectionObject(new SuggestClassModel { Type = "suggestion", Query = name }).Data;
+                Assert.Equal(new int?[] { classId }, suggested.Select(s => s.Id));
+                var named = (List<SuggestDictModel>)controller.SuggestClassForSectionObject(new SuggestClassModel { Type = "value", Query = classId + "," + bare, Delimiter = "," }).Data;
+                Assert.Equal(new[] { name, name + "bare" }, named.Select(s => s.Name));
+            }
+        }
+    }
+}

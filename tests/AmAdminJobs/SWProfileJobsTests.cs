@@ -1,0 +1,66 @@
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SWProfiles;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmAdminJobs
+{
+    /// <summary>Software profiles (Controllers/Admin/SWProfileController): profiles, their products and subprofiles.</summary>
+    public class SWProfileJobsTests
+    {
+        private static int Product(System.Data.IDbConnection db) =>
+            db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Tool") });
+
+        private static int Create(SWProfileController controller, string name, bool member)
+        {
+            var created = (RedirectToRouteResult)controller.Edit(new SWProfileEditModel { sSwProfile = name, bMemberSwProfile = member }, false);
+            return (int)created.RouteValues["id"];
+        }
+
+        [Fact]
+        public void ProfileIsCreatedOnceByNameAndTakesTheProductsOfItsSubprofileUntilTheSubprofileIsDeleted()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var controller = web.Controller<SWProfileController>("Edit");
+                string name = AmRows.Unique("Office");
+                int office = Create(controller, name, false);
+                int tools = Create(controller, AmRows.Unique("Tools"), true);
+                Assert.IsType<ViewResult>(controller.Edit(new SWProfileEditModel { sSwProfile = name }, false));
+
+                int first = Product(db), second = Product(db);
+                var add = (AddProductModel)((PartialViewResult)web.Controller<SWProfileController>("AddProduct").AddProduct(tools)).Model;
+                add.ProductIds = first.ToString();
+                add.liSwPresenceId = 2;
+                web.Controller<SWProfileController>("AddProduct").AddProduct(add);
+                add = (AddProductModel)((PartialViewResult)web.Controller<SWProfileController>("AddProduct").AddProduct(tools)).Model;
+                Assert.Equal(first.ToString(), add.OldProductIds);
+                add.ProductIds = first + "," + second;
+                add.liSwPresenceId = 1;
+                web.Controller<SWProfileController>("AddProduct").AddProduct(add);
+
+                var subprofiles = (SubprofilesModel)((PartialViewResult)web.Controller<SWProfileController>("Subprofiles").Subprofiles(office)).Model;
+                Assert.Contains(subprofiles.ProfileSubprofiles, p => p.iSwProfileId == tools);
+                subprofiles.SubprofilesIds = tools.ToString();
+                web.Controller<SWProfileController>("Subprofiles").Subprofiles(subprofiles);
+                web.Controller<SWProfileController>("ChangeProductPresence").ChangeProductPresence(tools, second.ToString(), 3);
+                web.Controller<SWProfileController>("RemoveProduct").RemoveProduct(tools, first.ToString());
+
+                var taken = db.Query("select liProductId, liSwPresenceId, liMemberSwProfileId from tSwProfileProduct where liSwProfileId = @office", new { office }).Single();
+                Assert.Equal(second, (int)taken.liProductId);
+                Assert.Equal(3, (int)taken.liSwPresenceId);
+                Assert.Equal(tools, (int)taken.liMemberSwProfileId);
+                Assert.True(web.Controller<SWProfileController>("ProfileUsed").ProfileUsed(tools));
+
+                web.Controller<SWProfileController>("Delete").Delete(tools.ToString());
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tSwProfileProduct where liSwProfileId in @ids", new { ids = new[] { office, tools } }));
+                Assert.Equal(name, db.QuerySingle<string>("select sSwProfile from tSwProfile where iSwProfileId = @office", new { office }));
+            }
+        }
+    }
+}
