@@ -246,7 +246,7 @@ CREATE TABLE Server (
     DetBlockSleepTimeMinutes integer NOT NULL DEFAULT 0,
     SwLibDownloadLib smallint NOT NULL DEFAULT 0,
     SwLibLoadFromPath citext,
-    SwlibCheckNewLibDays integer NOT NULL DEFAULT 0,
+    SwlibCheckNewLibDays integer,
     SwlibEvalAllDetAfterDownload smallint NOT NULL DEFAULT 0,
     AutoLoadActive smallint NOT NULL DEFAULT 0,
     AutoLoadFolder citext,
