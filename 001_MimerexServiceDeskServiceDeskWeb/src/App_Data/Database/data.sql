@@ -55,3 +55,25 @@ INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
 INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+
+-- SAM alerting (Models.SettingsAM.SamAlertRulesModel reads rules 1-3 with their message templates and the
+-- one row of settings): the rules start off.
+INSERT INTO SamAlertRule (id, Active) VALUES (1, 0), (2, 0), (3, 0);
+INSERT INTO SamAlertConfig (CheckingDetectPeriod, SendTimeHour) VALUES (7, 8);
+INSERT INTO tEmailTemplate (sNotificationKind, SamAlertRuleId, mSubject, mTextBody) VALUES
+    ('SamAlert', 1, 'Computer not detected', 'A computer has not been detected.'),
+    ('SamAlert', 2, 'Computer still not detected', 'A computer has still not been detected.'),
+    ('SamAlert', 3, 'Computer not detected for long', 'A computer has not been detected for a long time.');
+-- The texts of the web-based assigned asset check (Models.Database.StringTypes 76-78): the form, the
+-- notification's subject and its body.
+INSERT INTO tString (iStringId, mString) VALUES (76, 'Please confirm the assets assigned to you.'),
+    (77, 'Check of your assigned assets'), (78, 'Please check the assets assigned to you.');
+-- The messages of electronic handover forms (Models.SettingsAM.ElectronicHandoverFormsModel), one for each
+-- TransferConfirmAlertRule.RuleType: the first message and the alerts of the recipient, the transferring
+-- person, the team and the manager.
+INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubject, mTextBody) VALUES
+    ('TransferConfirm', 1, 'Handover form to sign', 'Please sign the handover form.'),
+    ('TransferConfirm', 2, 'Handover form not signed', 'You have not signed the handover form yet.'),
+    ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
+    ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
+    ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
