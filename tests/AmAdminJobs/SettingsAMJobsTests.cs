@@ -1,0 +1,140 @@
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.API.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.SettingsAM;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+using SwLibModel = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.SettingsAM.SwLibModel;
+
+namespace Mimerex.Tests.AmAdminJobs
+{
+    /// <summary>Asset management settings (Controllers/Admin/SettingsAMController); each test puts back what it changed.</summary>
+    public class SettingsAMJobsTests
+    {
+        [Fact]
+        public void GeneralSettingsAndComputerIdentificationAreSavedAndAFolderIsRequiredForSharedFolderDocuments()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                db.Execute("insert into tblClass (intClassId, txtClass) select 8, 'Hard disk' where not exists (select * from tblClass where intClassId = 8)");
+                var before = (GeneralSettingsModel)((ViewResult)web.Controller<SettingsAMController>("GeneralSettings").GeneralSettings()).Model;
+                var identification = (ComputerIdentificationModel)((ViewResult)web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification()).Model;
+                bool disk = identification.HardDisk.Value;
+                try
+                {
+                    int classId = AmRows.Class(db, computer: true);
+                    var general = GeneralSettingsModel.Get();
+                    general.ShowDomainInComputerName = !before.ShowDomainInComputerName;
+                    general.DefaultComputerClassId = classId;
+                    general.DocumentSavingType = GeneralSettingsModel.DocumentSavingTypeDatabase;
+                    Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsAMController>("GeneralSettings").GeneralSettings(general));
+                    Assert.Equal(classId, GeneralSettingsModel.Get().DefaultComputerClassId);
+                    Assert.Equal(!before.ShowDomainInComputerName, DbProperty.Show_Domain);
+
+                    identification.HardDisk.Value = !disk;
+                    identification.Monitor.Value = true;
+                    web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification(identification);
+                    var saved = (ComputerIdentificationModel)((ViewResult)web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification()).Model;
+                    Assert.Equal(!disk, saved.HardDisk.Value);
+                    Assert.Equal(DbProperty.AM_ShowIdentificationByMonitorSerialNumber, saved.Monitor.Value);
+
+                    general.DocumentSavingType = GeneralSettingsModel.DocumentSavingTypeSharedFolder;
+                    general.DocumentSharedFolderPath = null;
+                    Assert.IsType<ViewResult>(web.Controller<SettingsAMController>("GeneralSettings").GeneralSettings(general));
+                }
+                finally
+                {
+                    before.Save();
+                    identification.HardDisk.Value = disk;
+                    identification.Save();
+                }
+            }
+        }
+
+        [Fact]
+        public void DetectionAndSoftwareLibrarySettingsOfTheServiceKeepOnlyTheChosenSource()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                db.Execute("insert into Server (Hostname, IsMimerexService) select 'service', 1 where not exists (select * from Server where IsMimerexService = 1)");
+                var detection = (DetectionViewModel)((ViewResult)web.Controller<SettingsAMController>("DetectionSettings").DetectionSettings()).Model;
+                detection.SchedEvalActive = true;
+                detection.SchedEvalTimeFromString = "1:00";
+                detection.SchedEvalTimeToString = "5:30";
+                detection.AutoLoadActive = true;
+                detection.AutoLoadFolder = @"\\share\detections";
+                detection.AutoLoadStorageConStringFake = "DefaultEndpointsProtocol=https;AccountName=mimerex";
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsAMController>("DetectionSettings").DetectionSettings(detection));
+                var service = db.QuerySingle("select SchedEvalActive, SchedEvalTimeTo - SchedEvalTimeFrom span, AutoLoadFolder, AutoLoadStorageConString from Server where IsMimerexService = 1");
+                Assert.True((bool)service.SchedEvalActive);
+                Assert.Equal(4.5, (double)service.span);
+                Assert.Null(service.AutoLoadFolder);
+                Assert.Equal("DefaultEndpointsProtocol=https;AccountName=mimerex", (string)service.AutoLoadStorageConString);
+
+                var library = (SwLibViewModel)((ViewResult)web.Controller<SettingsAMController>("SwProductsLibrary").SwProductsLibrary()).Model;
+                library.UpdateKindId = SwLibModel.UpdateKind.File;
+                library.LoadFromPath = @"\\share\library.xml";
+                library.CheckNewLibDays = 7;
+                library.SendAnonymously = true;
+                library.SendContactEmail = "it@example.com";
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsAMController>("SwProductsLibrary").SwProductsLibrary(library));
+                var saved = (SwLibViewModel)((ViewResult)web.Controller<SettingsAMController>("SwProductsLibrary").SwProductsLibrary()).Model;
+                Assert.Equal(SwLibModel.UpdateKind.File, saved.UpdateKindId);
+                Assert.True(saved.DownloadLib);
+                Assert.Null(saved.SendContactEmail);
+
+                detection.AutoLoadFolderActive = true;
+                detection.AutoLoadFolder = null;
+                Assert.IsType<ViewResult>(web.Controller<SettingsAMController>("DetectionSettings").DetectionSettings(detection));
+            }
+        }
+
+        [Fact]
+        public void SamAlertRulesHandoverAlertsAndAssetCheckTextsAreSaved()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var sam = (SamAlertRulesModel)((ViewResult)web.Controller<SettingsAMController>("SamAlertRules").SamAlertRules()).Model;
+                sam.Rules["1"].Active = sam.Rules["2"].Active = true;
+                sam.Rules["2"].AlertAfterDays = 14;
+                sam.Notifications["2"].mSubject = "Still missing";
+                sam.SendTimeHourString = "6";
+                var controller = web.Controller<SettingsAMController>("SamAlertRules");
+                controller.ModelState.Add("Config.CheckingDetectPeriod", new ModelState());
+                Assert.IsType<RedirectToRouteResult>(controller.SamAlertRules(sam));
+                Assert.Equal(14, db.ExecuteScalar<int>("select AlertAfterDays from SamAlertRule where id = 2 and Active = 1"));
+                Assert.Equal("Still missing", db.ExecuteScalar<string>("select mSubject from tEmailTemplate where SamAlertRuleId = 2"));
+
+                var handover = ElectronicHandoverFormsModel.Get();
+                handover.AlertTeam = true;
+                handover.AlertTeamAfterDays = 3;
+                handover.AlertTeamRoleId = 7;
+                handover.AlertTeamAutomaticallyRepeat = true;
+                handover.AlertTeamAutomaticallyRepeatAfterDays = 2;
+                handover.AlertSendingTime = "9";
+                handover.TeamMessageChanged = true;
+                handover.TeamMessageTemplateSubject = "Unsigned form";
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsAMController>("ElectronicHandoverForms").ElectronicHandoverForms(handover));
+                var team = db.QuerySingle("select Active, AlertAfterDays, AlertRoleId from TransferConfirmAlertRule where id = @id", new { id = (int)TransferConfirmAlertRule.RuleType.Team });
+                Assert.True((bool)team.Active);
+                Assert.Equal(7, (int)team.AlertRoleId);
+                Assert.Equal("Unsigned form", ElectronicHandoverFormsModel.Get().TeamMessageTemplateSubject);
+                Assert.Equal(2, db.ExecuteScalar<int>("select RepeatTeamAlertAfterDays from TransferConfirmAlertConfig"));
+
+                var check = new AssetCheckSettingsModel { Subject = "Check your assets", FormText = "<p>Confirm</p><script>x()</script>", From = "" };
+                web.Controller<SettingsAMController>("WebBasedAssignedAssetCheck").WebBasedAssignedAssetCheck(check);
+                Assert.Equal("Check your assets", tString.GetString(77));
+                Assert.DoesNotContain("script", tString.GetString(76));
+                Assert.Equal(DbProperty.MimerexStandardSenderAddress, DbProperty.Inventory_SenderAddress);
+            }
+        }
+    }
+}
