@@ -242,13 +242,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         #region object (node) rights
 
         /// <summary>
-        /// Object rights are in use once any is given (tblUserNodeRight).
+        /// Object rights are in use when the AM settings turn them on (tblSystemSetting.bolNode_Rights).
         /// </summary>
         public static bool UsingNodeRights()
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.Query<int>("SELECT COUNT(*) FROM tblUserNodeRight", null, scope.Transaction).FirstOrDefault() > 0;
+                return scope.Connection.Query<int>("SELECT ISNULL(MAX(bolNode_Rights), 0) FROM tblSystemSetting", null, scope.Transaction).FirstOrDefault() > 0;
             }
         }
 

@@ -14,14 +14,14 @@ namespace Mimerex.API.AM
     public static class ObjectRight
     {
         /// <summary>
-        /// Object rights are in force once at least one right is defined; until then every person
-        /// has every right on every object.
+        /// Object rights are in force when the AM settings turn them on (tblSystemSetting.bolNode_Rights);
+        /// until then every person has every right on every object.
         /// </summary>
         public static bool Enabled()
         {
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.ExecuteScalar<int>("select count(*) from tblUserNodeRight", transaction: scope.Transaction) > 0;
+                return scope.Connection.ExecuteScalar<int>("select isnull(max(bolNode_Rights), 0) from tblSystemSetting", transaction: scope.Transaction) > 0;
             }
         }
 
