@@ -56,6 +56,13 @@ INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 
+-- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
+-- server of the Mimerex service, which holds the detection and software library settings
+-- (DetectionRepository, ServerRepository).
+INSERT INTO Server (Hostname, "default", SchedDetTimeFrom, SchedDetTimeTo, SchedDetDayExc, SchedEvalTimeFrom, SchedEvalTimeTo, SchedEvalDayExc)
+    VALUES ('DEFAULT', 1, 8, 16, 65, 18, 22, 65);
+INSERT INTO Server (Hostname, IsMimerexService) VALUES ('MIMEREXSERVICE', 1);
+
 -- SAM alerting (Models.SettingsAM.SamAlertRulesModel reads rules 1-3 with their message templates and the
 -- one row of settings): the rules start off.
 INSERT INTO SamAlertRule (id, Active) VALUES (1, 0), (2, 0), (3, 0);
