@@ -38,11 +38,11 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
                 string host = AmRows.Unique("GRID");
-                db.Execute(@"insert into Server (Hostname, DetEvalCntAtOnce) values (@host, 3);
-insert into Server (Hostname, [Default]) values (@host + 'd', 1); insert into Server (Hostname, IsMimerexService) values (@host + 's', 1);
-insert into Server (Hostname, Unknown, DetEvalCntAtOnce) values (@host + 'u', 1, 3)", new { host });
+                db.Execute("insert into Server (Hostname, DetEvalCntAtOnce) values (@host, 3); insert into Server (Hostname, Unknown, DetEvalCntAtOnce) values (@host + 'u', 1, 3)", new { host });
+                var grid = new ServersGrid();
+                Assert.Empty(Rows(grid, "Hostname", "DEFAULT").Concat(Rows(grid, "Hostname", "MIMEREXSERVICE")));
 
-                var rows = Rows(new ServersGrid(), "Hostname", host, "Eval");
+                var rows = Rows(grid, "Hostname", host, "Eval");
                 Assert.Equal(new[] { host, host + "u" }, rows.Select(r => (string)r["Hostname"]).OrderBy(h => h));
                 Assert.Equal(new object[] { true, null }, rows.OrderBy(r => (string)r["Hostname"]).Select(r => r["Eval"]));
             }

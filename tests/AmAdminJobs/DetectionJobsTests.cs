@@ -52,14 +52,13 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute("insert into Server (Hostname, [Default], SchedDetTimeFrom, SchedDetTimeTo, SchedDetDayExc) select 'default', 1, 8, 16, 65 where not exists (select * from Server where [Default] = 1)");
                 var form = (ServerEditModel)((ViewResult)web.Controller<ServerController>("New").New()).Model;
                 string host = AmRows.Unique("COL");
                 form.Hostname = host;
                 form.SchedEvalActive = true;
                 form.SchedEvalTimeFromString = "22:00";
                 form.SchedEvalTimeToString = "23:30";
-                form.ScheduleEvalDaysExc.Sunday = true;
+                form.ScheduleEvalDaysExc.Saturday = false;
                 form.DetEvalCntAtOnce = 2;
                 Assert.Equal("PopupEmpty", ((ViewResult)web.Controller<ServerController>("Edit").Edit(form)).ViewName);
                 var again = web.Controller<ServerController>("Edit");

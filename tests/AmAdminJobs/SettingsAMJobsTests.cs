@@ -63,7 +63,6 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute("insert into Server (Hostname, IsMimerexService) select 'service', 1 where not exists (select * from Server where IsMimerexService = 1)");
                 var detection = (DetectionViewModel)((ViewResult)web.Controller<SettingsAMController>("DetectionSettings").DetectionSettings()).Model;
                 detection.SchedEvalActive = true;
                 detection.SchedEvalTimeFromString = "1:00";
