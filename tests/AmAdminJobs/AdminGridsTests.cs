@@ -17,7 +17,7 @@ namespace Mimerex.Tests.AmAdminJobs
     public class AdminGridsTests
     {
         /// <summary>The rows of a select callback whose view filters one column and shows it with the others given.</summary>
-        private static List<IDictionary<string, object>> Rows(WebGrid grid, string column = null, string filter = null, params string[] shown)
+        internal static List<IDictionary<string, object>> Rows(WebGrid grid, string column = null, string filter = null, params string[] shown)
         {
             var model = new CallbackModel
             {

@@ -41,6 +41,7 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.False((bool)row.SwIsFull);
                 Assert.Equal(new[] { id }, db.Query<int>("select id from DetectProfile where DefaultProfile = 1"));
                 Assert.False(web.Controller<DetectProfileController>("IsProfileUsed").IsProfileUsed(id));
+                Assert.Equal(second.ProfileName, ((DetectProfileDetailModel)((ViewResult)web.Controller<DetectProfileController>("Index").Index(id)).Model).ProfileName);
                 web.Controller<DetectProfileController>("Delete").Delete(first.id);
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from DetectProfile where id = @id", new { id = first.id }));
             }
@@ -71,12 +72,14 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(65, (int)server.SchedDetDayExc);
                 Assert.Equal(1, (int)server.SchedEvalDayExc);
                 Assert.False((bool)server.ApprovedCollector);
+                Assert.Equal(host, ((ServerModel)((ViewResult)web.Controller<ServerController>("Index").Index(id)).Model).Hostname);
 
                 var servers = web.Controller<ServersController>("Index");
                 int active = db.ExecuteScalar<int>("select count(*) from Server where [Default] = 0 and DetEvalCntAtOnce != 0 and ApprovedCollector = 1");
                 Assert.Equal(active + 1, new RouteValueDictionary(servers.GetActiveDetectionCount(id.ToString()).Data)["count"]);
                 servers.AllowServers(id.ToString());
                 Assert.True(db.ExecuteScalar<bool>("select ApprovedCollector from Server where id = @id", new { id }));
+                Assert.True((bool)new RouteValueDictionary(web.Controller<ServerController>("IsDetectionEvalActive").IsDetectionEvalActive(0).Data)["success"]);
                 servers.ForbidServers(id.ToString());
                 Assert.False(db.ExecuteScalar<bool>("select ApprovedCollector from Server where id = @id", new { id }));
                 servers.RemoveServers(id.ToString());
@@ -109,6 +112,9 @@ namespace Mimerex.Tests.AmAdminJobs
                 var ranges = db.Query<int>("select intRangeId from tblNetScanRange where intFromIP = @from and intToIP = @to", new { from = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "10"), to = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "20") }).ToList();
                 Assert.Single(ranges);
                 Assert.Equal(net + "20", NetScanRangeModel.Get(id, ranges[0]).ToIPAddress);
+                var page = (NetScanModel)((ViewResult)web.Controller<ServerController>("NetScan").NetScan(id)).Model;
+                Assert.True(page.Settings.AlwaysSaveIP);
+                Assert.True((bool)AdminGridsTests.Rows(page.Grid, "Name", range.txtCollector).Single(r => (int)r["id"] == ranges[0])["ShowIcon"]);
                 web.Controller<ServerController>("DeleteNetScanRange").DeleteNetScanRange(ranges[0].ToString());
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNetScanRange where intRangeId = @id", new { id = ranges[0] }));
             }

@@ -56,6 +56,10 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(3, (int)taken.liSwPresenceId);
                 Assert.Equal(tools, (int)taken.liMemberSwProfileId);
                 Assert.True(web.Controller<SWProfileController>("ProfileUsed").ProfileUsed(tools));
+                var detail = (SWProfileDetailModel)((ViewResult)web.Controller<SWProfileController>("Index").Index(office)).Model;
+                Assert.Empty(detail.ProfileProducts);
+                Assert.Equal(db.QuerySingle<string>("select sSwProfile from tSwProfile where iSwProfileId = @tools", new { tools }), detail.ProfileSubprofiles.Single());
+                Assert.Equal(3, ((SWProfileDetailModel)((PartialViewResult)web.Controller<SWProfileController>("Detail").Detail(tools)).Model).ProfileProducts.Single().Presence);
 
                 web.Controller<SWProfileController>("Delete").Delete(tools.ToString());
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tSwProfileProduct where liSwProfileId in @ids", new { ids = new[] { office, tools } }));
