@@ -50,19 +50,23 @@ namespace Mimerex.Tests.AmAdminJobs
                 web.Controller<SWProfileController>("Subprofiles").Subprofiles(subprofiles);
                 web.Controller<SWProfileController>("ChangeProductPresence").ChangeProductPresence(tools, second.ToString(), 3);
                 web.Controller<SWProfileController>("RemoveProduct").RemoveProduct(tools, first.ToString());
+                web.Controller<SWProfileController>("AddProduct").AddProduct(new AddProductModel { liSwProfileId = office, ProductIds = second.ToString(), liSwPresenceId = 1 });
 
-                var taken = db.Query("select liProductId, liSwPresenceId, liMemberSwProfileId from tSwProfileProduct where liSwProfileId = @office", new { office }).Single();
+                var page = (SWProfileProductsModel)((ViewResult)web.Controller<SWProfileController>("Products").Products(office)).Model;
+                var rows = AdminGridsTests.Rows(page.Grid, null, null, "liSwPresenceId", "active").OrderBy(r => (int)r["liSwPresenceId"]);
+                Assert.Equal(new object[] { false, true }, rows.Select(r => r["active"]));
+                var taken = db.Query("select liProductId, liSwPresenceId, liMemberSwProfileId from tSwProfileProduct where liSwProfileId = @office and liMemberSwProfileId is not null", new { office }).Single();
                 Assert.Equal(second, (int)taken.liProductId);
                 Assert.Equal(3, (int)taken.liSwPresenceId);
                 Assert.Equal(tools, (int)taken.liMemberSwProfileId);
                 Assert.True(web.Controller<SWProfileController>("ProfileUsed").ProfileUsed(tools));
                 var detail = (SWProfileDetailModel)((ViewResult)web.Controller<SWProfileController>("Index").Index(office)).Model;
-                Assert.Empty(detail.ProfileProducts);
+                Assert.Equal(1, detail.ProfileProducts.Single().Presence);
                 Assert.Equal(db.QuerySingle<string>("select sSwProfile from tSwProfile where iSwProfileId = @tools", new { tools }), detail.ProfileSubprofiles.Single());
                 Assert.Equal(3, ((SWProfileDetailModel)((PartialViewResult)web.Controller<SWProfileController>("Detail").Detail(tools)).Model).ProfileProducts.Single().Presence);
 
                 web.Controller<SWProfileController>("Delete").Delete(tools.ToString());
-                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tSwProfileProduct where liSwProfileId in @ids", new { ids = new[] { office, tools } }));
+                Assert.Equal(new[] { second }, db.Query<int>("select liProductId from tSwProfileProduct where liSwProfileId in @ids", new { ids = new[] { office, tools } }));
                 Assert.Equal(name, db.QuerySingle<string>("select sSwProfile from tSwProfile where iSwProfileId = @office", new { office }));
             }
         }
