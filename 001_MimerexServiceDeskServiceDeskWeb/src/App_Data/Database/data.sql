@@ -63,6 +63,9 @@ INSERT INTO Server (Hostname, "default", SchedDetTimeFrom, SchedDetTimeTo, Sched
     VALUES ('DEFAULT', 1, 8, 16, 65, 18, 22, 65);
 INSERT INTO Server (Hostname, IsMimerexService) VALUES ('MIMEREXSERVICE', 1);
 
+-- The kinds of SCCM connections (SccmConnectionModel.SccmConnectionKind), which the list of connections joins.
+INSERT INTO SccmConnectionKind (id, Name) VALUES (1, 'Administration service'), (2, 'Database');
+
 -- SAM alerting (Models.SettingsAM.SamAlertRulesModel reads rules 1-3 with their message templates and the
 -- one row of settings): the rules start off.
 INSERT INTO SamAlertRule (id, Active) VALUES (1, 0), (2, 0), (3, 0);
