@@ -126,12 +126,15 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                var model = new EditSccmConnectionViewModel { SccmConnectionKindId = 2, Url = "https://sccm/", ConnectionString = "Server=sccm;Database=CM" };
+                string connection = "Server=sccm;Database=" + AmRows.Unique("CM");
+                var model = new EditSccmConnectionViewModel { SccmConnectionKindId = 2, Url = "https://sccm/", ConnectionString = connection };
                 var saved = (RedirectToRouteResult)web.Controller<SccmConnectionController>("Edit").Edit(model, true);
                 int id = (int)saved.RouteValues["id"];
-                var row = db.QuerySingle("select Url, ConnectionString from SccmConnection where id = @id", new { id });
-                Assert.Null(row.Url);
-                Assert.Equal("Server=sccm;Database=CM", (string)row.ConnectionString);
+                var list = (SccmConnectionsViewModel)((ViewResult)web.Controller<SettingsAMController>("SccmConnections").SccmConnections()).Model;
+                var row = AdminGridsTests.Rows(list.Grid, "ConnectionString", connection, "ConnectionKind", "Url").Single();
+                Assert.Equal(id, (int)row["id"]);
+                Assert.Equal("Database", (string)row["ConnectionKind"]);
+                Assert.Null(row["Url"]);
 
                 web.Controller<SccmConnectionController>("Delete").Delete(id + ",x");
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from SccmConnection where id = @id", new { id }));
