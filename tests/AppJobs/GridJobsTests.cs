@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Scripts;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Mimerex.Tests.AppJobs
+{
+    /// <summary>The lists of the applications' screens and the settings of a grid's views, as the grid's script posts them to Grid/Callback.</summary>
+    public class GridJobsTests
+    {
+        private static CallbackModel Select(Type grid, string filter, Dictionary<string, string> data = null) => new CallbackModel
+        {
+            callback = CallbackModel.Callbacks.SELECT,
+            name = grid.FullName,
+            filterActive = true,
+            additionalData = data ?? new Dictionary<string, string>(),
+            fields = new List<CallbackModel.Field> { new CallbackModel.Field { id = "Name", filter = filter, sort = SortDirection.Ascending, sortOrder = 0 } }
+        };
+
+        private static JObject Callback(CallbackModel model)
+        {
+            string login;
+            using (var connection = AmRows.Open())
+                login = AmRows.Administrator(connection);
+            using (var web = new WebRequest(login))
+                return JObject.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("Callback").Callback(model)).Content);
+        }
+
+        [Fact]
+        public void ApplicationsListShowsTheApplicationsTheFilterLeaves()
+        {
+            var prefix = AmRows.Unique("Grid");
+            ApplicationJobsTests.NewApp(prefix + "One");
+            int two = ApplicationJobsTests.NewApp(prefix + "Two");
+
+            var both = Callback(Select(typeof(ApplicationsGrid), prefix));
+            Assert.Equal(2, (int)both["rowCount"]);
+            var one = Callback(Select(typeof(ApplicationsGrid), prefix + "Tw"));
+            Assert.Equal(1, (int)one["rowCount"]);
+            // Cells are rendered by views, which need a web host: the row is known by its key.
+            Assert.Contains("data-key=\"" + two + "\"", (string)one["html"]);
+        }
+
+        [Fact]
+        public void ScriptsListShowsTheScriptsOfItsApplicationTheFilterLeaves()
+        {
+            int appId = ApplicationJobsTests.NewApp(AmRows.Unique("App")), otherId = ApplicationJobsTests.NewApp(AmRows.Unique("App"));
+            int alpha = 0;
+            using (var web = new WebRequest())
+                foreach (var (app, name) in new[] { (appId, "Alpha"), (appId, "Beta"), (otherId, "Alpha") })
+                {
+                    int id = (int)ApplicationJobsTests.Json(web.Controller<ScriptController>("New").New(new NewScriptViewModel(app) { Name = name }));
+                    alpha = alpha == 0 ? id : alpha;
+                }
+
+            var data = new Dictionary<string, string> { ["AppId"] = appId.ToString() };
+            Assert.Equal(2, (int)Callback(Select(typeof(ScriptsGrid), "", data))["rowCount"]);
+            var filtered = Callback(Select(typeof(ScriptsGrid), "Al", data));
+            Assert.Equal(1, (int)filtered["rowCount"]);
+            Assert.Contains("data-key=\"" + alpha + "\"", (string)filtered["html"]);
+        }
+
+        [Fact]
+        public void ViewIsSavedWithItsFilterSortAndColumnsAndThenDeleted()
+        {
+            var viewId = Guid.NewGuid();
+            CallbackModel Command(string callback, string command, string columns = null)
+            {
+                var model = Select(typeof(ApplicationsGrid), "Mine");
+                model.callback = callback;
+                model.command = command;
+                model.viewId = viewId;
+                model.viewName = "My applications";
+                model.fields[0].sort = SortDirection.Descending;
+                model.additionalData["__viewId"] = viewId.ToString();
+                if (columns != null)
+                    model.additionalData["__columns"] = columns;
+                return model;
+            }
+            JToken SavedView()
+            {
+                using (var connection = AmRows.Open())
+                using (var web = new WebRequest(AmRows.Administrator(connection)))
+                {
+                    var view = JToken.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("GetViewCols").GetViewCols(Command(CallbackModel.Callbacks.SELECT, null), default)).Content);
+                    return view.Type == JTokenType.Null ? null : view;
+                }
+            }
+
+            Callback(Command(CallbackModel.Callbacks.UPDATE_VIEW, "save"));
+            var saved = SavedView();
+            Assert.Equal("My applications", (string)saved["Name"]);
+            var name = saved["Columns"].Single(c => (string)c["Definition"]["Id"] == "Name");
+            Assert.Equal("Mine", (string)name["Filter"]);
+            Assert.Equal((int)SortDirection.Descending, (int)name["Sort"]["Direction"]);
+
+            var changed = Callback(Command(CallbackModel.Callbacks.COLUMNS_CHANGE, null, "Name,Description"));
+            Assert.Equal(new[] { "Name", "Description" }, changed["View"]["Columns"].Select(c => (string)c["Definition"]["Id"]).Where(id => id == "Name" || id == "Description" || id == "State"));
+
+            Callback(Command(CallbackModel.Callbacks.UPDATE_VIEW, "delete"));
+            Assert.Null(SavedView());
+        }
+    }
+}
