@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.Global.Performance;
+using Mimerex.Global.Performance.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Sd;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AppJobs
+{
+    /// <summary>The jobs of the common screens: the main page, the suggestions of custom values, health and performance reports.</summary>
+    public class CommonJobsTests
+    {
+        [Fact]
+        public void ValuesOfACustomColumnAreSuggestedAndLookedUp()
+        {
+            int columnId, red;
+            using (var connection = AmRows.Open())
+            {
+                columnId = connection.ExecuteScalar<int>("insert into tColumn (sTable, sColumn, sTitle, Type, bUseColumnValue) values ('tHdTicketCust', @name, 'Colour', 'nvarchar', 1); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Colour") });
+                red = connection.ExecuteScalar<int>("insert into tColumnValue (liColumnId, mColumnValue, nOrder) values (@columnId, 'Red', 1); select cast(SCOPE_IDENTITY() as int)", new { columnId });
+                connection.Execute("insert into tColumnValue (liColumnId, mColumnValue, nOrder, liHdSectionId) values (@columnId, 'Reddish', 2, 999)", new { columnId });
+                connection.Execute("insert into tColumnValue (liColumnId, mColumnValue, nOrder) values (@columnId, 'Blue', 3)", new { columnId });
+            }
+            using (var web = new WebRequest())
+            {
+                var values = web.Controller<CustomValuesController>("Suggest");
+                IEnumerable<tColumnValue> Suggest(int? sectionId) => (IEnumerable<tColumnValue>)values.Suggest(new CustomValuesSuggestQuery { Type = "suggestion", ColumnId = columnId, SectionId = sectionId, Query = "Red" }).Data;
+                Assert.Equal(new[] { "Red" }, Suggest(null).Select(v => v.mColumnValue));
+                Assert.Equal(new[] { "Red", "Reddish" }, Suggest(999).Select(v => v.mColumnValue));
+
+                var found = (List<tColumnValue>)values.Suggest(new CustomValuesSuggestQuery { Type = "value", ColumnType = "string", ColumnId = columnId, Query = "Red;Green", Delimiter = ";" }).Data;
+                Assert.Equal(red, found[0].iColumnValueId);
+                Assert.Equal("Green", found[1].LocalizedColumnValue);
+            }
+        }
+
+        [Fact]
+        public void MainPageShowsTheRequestersTicketsAndItsBackgroundImage()
+        {
+            var name = AmRows.Unique("Main");
+            int ticketId = TicketJobsTests.NewTicket(name);
+            int documentId;
+            using (var connection = AmRows.Open())
+                documentId = connection.ExecuteScalar<int>("insert into tDocument (sDocument, oDocument) values ('background.png', @image); select cast(SCOPE_IDENTITY() as int)", new { image = new byte[] { 137, 80, 78, 71 } });
+
+            using (var web = new WebRequest())
+            {
+                var main = web.Controller<MainController>();
+                var model = (MainPageModel)Assert.IsType<ViewResult>(main.Index()).Model;
+                Assert.Contains(model.Tickets, t => t.Id == ticketId && t.Name == name);
+                Assert.Equal(new byte[] { 137, 80, 78, 71 }, Assert.IsType<FileContentResult>(main.Background(documentId)).FileContents);
+                Assert.IsType<HttpNotFoundResult>(main.Background(documentId + 100000));
+            }
+        }
+
+        [Fact]
+        public void HealthStatusAnswersNoContentWhileTheDatabaseAnswers()
+        {
+            using (var web = new WebRequest())
+            {
+                var result = web.Controller<HealthStatusController>().Index(CancellationToken.None).Result;
+                Assert.Equal(204, Assert.IsType<HttpStatusCodeResult>(result).StatusCode);
+            }
+        }
+
+        [Fact]
+        public void MeasurementOfTheBrowserIsKeptForTheSignedInPerson()
+        {
+            var started = new DateTime(2001, 2, 3, 4, 5, 6);
+            using (var web = new WebRequest())
+            {
+                web.Controller<PerformanceController>("SaveMeasurement").SaveMeasurement(new AppOperationRecord { Started = started, ClientDuration = 1.5f, UserPersonId = -7 });
+                Assert.Equal(204, web.Context.Response.StatusCode);
+                Assert.Contains(Performance.Instance.Data.Records, r => r.Started == started && r.UserPersonId == web.Person.Details.iPersonId);
+            }
+        }
+    }
+}
