@@ -83,5 +83,26 @@ namespace Mimerex.Tests.AppJobs
                 Assert.Contains(Performance.Instance.Data.Records, r => r.Started == started && r.UserPersonId == web.Person.Details.iPersonId);
             }
         }
+
+        [Fact]
+        public void HomeAndAdministrationOpenTheFirstScreenThePersonMayUse()
+        {
+            string Open<T>(string login, Func<T, ActionResult> action) where T : Controller
+            {
+                using (var web = new WebRequest(login))
+                    return (string)Assert.IsType<RedirectToRouteResult>(action(web.Controller<T>())).RouteValues["controller"];
+            }
+            string plain, administrator;
+            using (var connection = AmRows.Open())
+            {
+                plain = AmRows.Person(connection, "plainperson");
+                administrator = AmRows.Administrator(connection);
+            }
+
+            Assert.Equal("Main", Open<HomeController>(plain, c => c.Index()));
+            Assert.Equal("Tickets", Open<HomeController>(Sd.ServiceDesk.SolverLogin, c => c.Index()));
+            Assert.Equal("Home", Open<AdministrationController>(plain, c => c.Index()));
+            Assert.Equal("Users", Open<AdministrationController>(administrator, c => c.Index()));
+        }
     }
 }

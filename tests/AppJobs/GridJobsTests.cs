@@ -111,5 +111,26 @@ namespace Mimerex.Tests.AppJobs
             Callback(Command(CallbackModel.Callbacks.UPDATE_VIEW, "delete"));
             Assert.Null(SavedView());
         }
+
+        [Fact]
+        public void FilteredListIsDownloadedAsAWorkbook()
+        {
+            var prefix = AmRows.Unique("Excel");
+            ApplicationJobsTests.NewApp(prefix + "One", "exported row");
+            ApplicationJobsTests.NewApp(AmRows.Unique("Other"));
+            var model = Select(typeof(ApplicationsGrid), prefix);
+            model.callback = CallbackModel.Callbacks.ANALYZE_IN_EXCEL;
+            model.fields.Add(new CallbackModel.Field { id = "Description" });
+            using (var connection = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(connection)))
+            {
+                var grid = web.Controller<GridController>("Callback");
+                var sessionId = (string)JObject.Parse(Assert.IsType<ContentResult>(grid.Callback(model)).Content)["SessionId"];
+                var file = grid.DownloadExcelReport(sessionId, default).Result;
+                var sheet = new NPOI.XSSF.UserModel.XSSFWorkbook(new System.IO.MemoryStream(Assert.IsType<FileContentResult>(file).FileContents)).GetSheetAt(0);
+                Assert.Equal(1, sheet.LastRowNum);
+                Assert.Equal(new[] { prefix + "One", "exported row" }, sheet.GetRow(1).Cells.Select(c => c.StringCellValue));
+            }
+        }
     }
 }
