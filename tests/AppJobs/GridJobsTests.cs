@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
+using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Applications;
@@ -35,6 +36,32 @@ namespace Mimerex.Tests.AppJobs
                 login = AmRows.Administrator(connection);
             using (var web = new WebRequest(login))
                 return JObject.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("Callback").Callback(model)).Content);
+        }
+
+        /// <summary>A command of the view's menu on the applications' list, whose view filters and sorts the names.</summary>
+        private static CallbackModel ViewCommand(Guid viewId, string callback, string command, string columns = null)
+        {
+            var model = Select(typeof(ApplicationsGrid), "Mine");
+            model.callback = callback;
+            model.command = command;
+            model.viewId = viewId;
+            model.viewName = "My applications";
+            model.fields[0].sort = SortDirection.Descending;
+            model.additionalData["__viewId"] = viewId.ToString();
+            if (columns != null)
+                model.additionalData["__columns"] = columns;
+            return model;
+        }
+
+        /// <summary>The view as the person's grid holds it in a new request, or null.</summary>
+        private static JToken View(Guid viewId, string login = null)
+        {
+            using (var connection = AmRows.Open())
+            using (var web = new WebRequest(login ?? AmRows.Administrator(connection)))
+            {
+                var view = JToken.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("GetViewCols").GetViewCols(ViewCommand(viewId, CallbackModel.Callbacks.SELECT, null), default)).Content);
+                return view.Type == JTokenType.Null ? null : view;
+            }
         }
 
         [Fact]
@@ -75,28 +102,8 @@ namespace Mimerex.Tests.AppJobs
         public void ViewIsSavedWithItsFilterSortAndColumnsAndThenDeleted()
         {
             var viewId = Guid.NewGuid();
-            CallbackModel Command(string callback, string command, string columns = null)
-            {
-                var model = Select(typeof(ApplicationsGrid), "Mine");
-                model.callback = callback;
-                model.command = command;
-                model.viewId = viewId;
-                model.viewName = "My applications";
-                model.fields[0].sort = SortDirection.Descending;
-                model.additionalData["__viewId"] = viewId.ToString();
-                if (columns != null)
-                    model.additionalData["__columns"] = columns;
-                return model;
-            }
-            JToken SavedView()
-            {
-                using (var connection = AmRows.Open())
-                using (var web = new WebRequest(AmRows.Administrator(connection)))
-                {
-                    var view = JToken.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("GetViewCols").GetViewCols(Command(CallbackModel.Callbacks.SELECT, null), default)).Content);
-                    return view.Type == JTokenType.Null ? null : view;
-                }
-            }
+            CallbackModel Command(string callback, string command, string columns = null) => ViewCommand(viewId, callback, command, columns);
+            JToken SavedView() => View(viewId);
 
             Callback(Command(CallbackModel.Callbacks.UPDATE_VIEW, "save"));
             var saved = SavedView();
@@ -131,6 +138,30 @@ namespace Mimerex.Tests.AppJobs
                 Assert.Equal(1, sheet.LastRowNum);
                 Assert.Equal(new[] { prefix + "One", "exported row" }, sheet.GetRow(1).Cells.Select(c => c.StringCellValue));
             }
+        }
+
+        [Fact]
+        public void ViewIsSharedWithAnotherAdministrator()
+        {
+            var viewId = Guid.NewGuid();
+            string recipient = AmRows.Unique("admin");
+            int recipientId;
+            using (var connection = AmRows.Open())
+            {
+                int roleId = connection.QuerySingle<int>("select liRolePersonRoleId from tRolePerson where liRolePersonPersonId = @id", new { id = AmRows.PersonId(connection, AmRows.Administrator(connection)) });
+                recipientId = AmRows.PersonId(connection, AmRows.Person(connection, recipient));
+                connection.Execute("insert into tRolePerson (liRolePersonRoleId, liRolePersonPersonId) values (@roleId, @recipientId)", new { roleId, recipientId });
+            }
+            Assert.Null(View(viewId, recipient));
+
+            var share = ViewCommand(viewId, CallbackModel.Callbacks.UPDATE_VIEW, "share");
+            share.additionalData["__userIds"] = "[" + recipientId + "]";
+            share.additionalData["__groupIds"] = "[]";
+            Callback(share);
+
+            var shared = View(viewId, recipient);
+            Assert.Equal("Mine", (string)shared["Columns"].Single(c => (string)c["Definition"]["Id"] == "Name")["Filter"]);
+            Assert.True((int)shared["SharedViewId"] > 0);
         }
     }
 }
