@@ -80,7 +80,7 @@ namespace Mimerex.Tests.AppJobs
         }
 
         [Fact]
-        public void ScriptsListShowsTheScriptsOfItsApplicationTheFilterLeaves()
+        public void ScriptsListShowsTheScriptsOfItsApplicationTheFilterLeavesAndTheNamesToFilter()
         {
             int appId = ApplicationJobsTests.NewApp(AmRows.Unique("App")), otherId = ApplicationJobsTests.NewApp(AmRows.Unique("App"));
             int alpha = 0;
@@ -96,6 +96,12 @@ namespace Mimerex.Tests.AppJobs
             var filtered = Callback(Select(typeof(ScriptsGrid), "Al", data));
             Assert.Equal(1, (int)filtered["rowCount"]);
             Assert.Contains("data-key=\"" + alpha + "\"", (string)filtered["html"]);
+
+            // The values the filter of the Name column offers.
+            var values = Select(typeof(ScriptsGrid), "", data);
+            values.callback = CallbackModel.Callbacks.POSSIBLE_VALUES;
+            values.additionalData["__column"] = "Name";
+            Assert.Equal(new[] { "Alpha", "Beta" }, Callback(values)["Values"].Select(v => (string)v).OrderBy(v => v));
         }
 
         [Fact]
