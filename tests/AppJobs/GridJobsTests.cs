@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
@@ -29,13 +30,17 @@ namespace Mimerex.Tests.AppJobs
             fields = new List<CallbackModel.Field> { new CallbackModel.Field { id = "Name", filter = filter, sort = SortDirection.Ascending, sortOrder = 0 } }
         };
 
-        private static JObject Callback(CallbackModel model)
+        /// <summary>The grid's callback as the page posts it (the lists of the applications use the asynchronous one).</summary>
+        private static JObject Callback(CallbackModel model, bool async = false)
         {
             string login;
             using (var connection = AmRows.Open())
                 login = AmRows.Administrator(connection);
             using (var web = new WebRequest(login))
-                return JObject.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("Callback").Callback(model)).Content);
+            {
+                var grid = web.Controller<GridController>(async ? "CallbackAsync" : "Callback");
+                return JObject.Parse(Assert.IsType<ContentResult>(async ? grid.CallbackAsync(model, CancellationToken.None).Result : grid.Callback(model)).Content);
+            }
         }
 
         /// <summary>A command of the view's menu on the applications' list, whose view filters and sorts the names.</summary>
@@ -71,9 +76,9 @@ namespace Mimerex.Tests.AppJobs
             ApplicationJobsTests.NewApp(prefix + "One");
             int two = ApplicationJobsTests.NewApp(prefix + "Two");
 
-            var both = Callback(Select(typeof(ApplicationsGrid), prefix));
+            var both = Callback(Select(typeof(ApplicationsGrid), prefix), true);
             Assert.Equal(2, (int)both["rowCount"]);
-            var one = Callback(Select(typeof(ApplicationsGrid), prefix + "Tw"));
+            var one = Callback(Select(typeof(ApplicationsGrid), prefix + "Tw"), true);
             Assert.Equal(1, (int)one["rowCount"]);
             // Cells are rendered by views, which need a web host: the row is known by its key.
             Assert.Contains("data-key=\"" + two + "\"", (string)one["html"]);
