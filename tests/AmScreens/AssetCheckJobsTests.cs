@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
@@ -63,13 +62,6 @@ values (@inventoryId, @assetNodeId, 'Notebook', 'INV-1', 'SN-1', @readState); se
                         "select txtRead_State, NoteForAdmin, ConfirmedBy from tblInventoryAsset where intInventoryAssetId = @id and dRead_Date is not null", new { id = check.inventoryAssetId }));
                 }
             }
-        }
-
-        private class PostedFile : HttpPostedFileBase
-        {
-            private readonly Stream stream;
-            public PostedFile(byte[] content) { stream = new MemoryStream(content); }
-            public override Stream InputStream => stream;
         }
 
         [Fact]

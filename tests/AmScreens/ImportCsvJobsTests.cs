@@ -1,0 +1,62 @@
+using System;
+using System.Diagnostics;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ImportCSV;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Mimerex.Tests.AmScreens
+{
+    /// <summary>The import of objects from a CSV file screen by screen (Controllers/AM/ImportCSVController).</summary>
+    public class ImportCsvJobsTests
+    {
+        /// <summary>Polls the run's progress as the screen does, until it is finished; its protocol and result.</summary>
+        private static (string protocol, bool result) Progress(WebRequest web, Guid guid)
+        {
+            var watch = Stopwatch.StartNew();
+            while (true)
+            {
+                var progress = JObject.FromObject(web.Controller<ImportCSVController>("ReadProgress").ReadProgress(guid).Data);
+                if ((bool)progress["Finished"] || watch.Elapsed.TotalSeconds > 60)
+                    return ((string)progress["Protocol"], (bool)progress["Result"]);
+                Thread.Sleep(100);
+            }
+        }
+
+        [Fact]
+        public void FileIsUploadedSetUpCheckedAndImportedUnderTheParent()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int classId = AmRows.Class(db);
+                var kind = AmRows.Kind(db);
+                int parentId = AmRows.Node(db, "Branch");
+                string name = AmRows.Unique("PC-");
+
+                var uploaded = (JsonResult)web.Controller<ImportCSVController>("SelectFile").SelectFile(new PostedFile($"name;{kind.name}\n{name};S1\n", "objects.csv"), parentId, isIdRequest: true);
+                var guid = (Guid)uploaded.Data;
+                var setup = (SetUpImportModel)((ViewResult)web.Controller<ImportCSVController>("SetUpImport").SetUpImport(guid, parentId, false, ";")).Model;
+                Assert.Equal(new[] { "name", kind.name }, setup.AvailableKeyFields);
+
+                setup.ClassId = classId;
+                setup.KeyFields = "name";
+                web.Controller<ImportCSVController>("CheckImport").CheckImport(setup, false);
+                var check = Progress(web, guid);
+                Assert.True(check.result, check.protocol);
+                Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNode where txtName = @name", new { name }));
+
+                web.Controller<ImportCSVController>("DoImport").DoImport(guid, false);
+                var import = Progress(web, guid);
+                Assert.True(import.result, import.protocol);
+                Assert.Equal((parentId, classId, "S1"), db.QuerySingle<(int, int, string)>(@"select n.lintParentId, n.lintClassId, p.txtValue from tblNode n
+join tblProperty p on p.lintNodeId = n.intNodeId and p.lintKindId = @kind where n.txtName = @name", new { name, kind = kind.id }));
+            }
+        }
+    }
+}
