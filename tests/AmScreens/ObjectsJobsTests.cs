@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Mimerex.Tests.AmScreens
+{
+    /// <summary>The objects' tree and its look-ups (Controllers/ObjectsController).</summary>
+    public class ObjectsJobsTests
+    {
+        [Fact]
+        public void TreeIsSearchedByNameAndANodeExpandedToItsChildren()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Rack");
+                int rackId = AmRows.Node(db, name);
+                int serverId = AmRows.Node(db, "Server", parentId: rackId);
+
+                var found = (JsonResult)web.Controller<ObjectsController>("SearchTree").SearchTree(name, searchInNames: true, modal: true);
+                var objects = JsonConvert.DeserializeObject<List<ObjectsTreeViewModel>>((string)found.Data);
+                Assert.Equal(new[] { rackId }, objects.Where(o => o.target).Select(o => o.id));
+
+                var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId).Data;
+                Assert.Equal(new[] { (serverId, "Server") }, children.Select(o => (o.id, o.name)));
+            }
+        }
+
+        [Fact]
+        public void AssetUsersAreSuggestedByNameAndFoundByTheirIds()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var user = AssetCheckJobsTests.AssetInCheck(db);
+                var controller = web.Controller<ObjectsController>("SuggestAmUsers");
+
+                var suggested = (List<tblNode.SuggestAmUserModel>)controller.SuggestAmUsers(new SuggestQueryModel { Type = "suggestion", Query = user.login }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { (user.userNodeId, user.login) }, suggested.Select(s => (s.Id, s.UserName)));
+
+                var values = (List<tblNode.SuggestAmUserModel>)controller.SuggestAmUsers(new SuggestQueryModel { Type = "value", Query = $"{user.userNodeId};{int.MaxValue};x", Delimiter = ";" }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { user.userNodeId }, values.Select(s => s.Id));
+            }
+        }
+    }
+}
