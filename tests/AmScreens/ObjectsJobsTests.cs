@@ -37,7 +37,7 @@ namespace Mimerex.Tests.AmScreens
         }
 
         [Fact]
-        public void AssetUsersAreSuggestedByNameAndFoundByTheirIds()
+        public void AssetUsersAndOrganizationsAreSuggestedByNameAndFoundByTheirIds()
         {
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
@@ -50,6 +50,13 @@ namespace Mimerex.Tests.AmScreens
 
                 var values = (List<tblNode.SuggestAmUserModel>)controller.SuggestAmUsers(new SuggestQueryModel { Type = "value", Query = $"{user.userNodeId};{int.MaxValue};x", Delimiter = ";" }, CancellationToken.None).Result.Data;
                 Assert.Equal(new[] { user.userNodeId }, values.Select(s => s.Id));
+
+                db.Execute("insert into tblClass (intClassId, txtClass) select 51, 'Organization' where not exists (select 1 from tblClass where intClassId = 51)");
+                string organization = AmRows.Unique("Branch");
+                int organizationId = AmRows.Node(db, organization, 51);
+                var organizations = (List<tblNode.SuggestAmUserModel>)web.Controller<ObjectsController>("SuggestAmOrganizations")
+                    .SuggestAmOrganizations(new SuggestQueryModel { Type = "suggestion", Query = organization.Substring(2) }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { organizationId }, organizations.Select(s => s.Id));
             }
         }
     }
