@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Licenses;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AmScreens
+{
+    /// <summary>The software licences list and the licence look-up (Controllers/AM/SoftwareLicensesController, Common/AMLicenseController).</summary>
+    public class SoftwareListsJobsTests
+    {
+        /// <summary>A product (of a product type and SAM type) with a valid licence of the given count.</summary>
+        private static (int productId, int licenseId, string name) ProductWithLicense(SqlConnection db, int count)
+        {
+            db.Execute(@"insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1);
+insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1);
+insert into tblDict (lintProductTypeId, txtText) select 1, 'Application' where not exists (select 1 from tblDict where lintProductTypeId = 1);
+insert into tProperty (sProperty, bPropertyValue) select 'NonClasProdStateWarn', 0 where not exists (select 1 from tProperty where sProperty = 'NonClasProdStateWarn')");
+            string name = AmRows.Unique("Editor");
+            int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name });
+            int licenseId = db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
+values (@productId, @name, 1, 1, @count, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { productId, name, count });
+            return (productId, licenseId, name);
+        }
+
+        [Fact]
+        public void LicencesListIsNarrowedToTheProductAndLicencesAreSuggestedByName()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var first = ProductWithLicense(db, 5);
+                ProductWithLicense(db, 2);
+                var controller = web.Controller<SoftwareLicensesController>();
+
+                var model = (SoftwareLicensesViewModel)((ViewResult)controller.Index(productId: first.productId)).Model;
+                var rows = model.Grid.InitialSelect(controller.ControllerContext).Records;
+                Assert.Equal(new[] { (first.licenseId, 5) }, rows.Select(r => ((int)r["SoftwareLicenseId"], (int)r["AvailableLicenseCount"])));
+
+                var suggested = (List<SuggestLicenseModel>)web.Controller<AMLicenseController>("SuggestLicense").SuggestLicense(new SuggestQueryModel { Type = "suggestion", Query = first.name.Substring(3) }).Data;
+                Assert.Equal(new[] { (first.licenseId, 5) }, suggested.Select(s => (s.Id, s.Count)));
+            }
+        }
+    }
+}
