@@ -21,9 +21,7 @@ namespace Mimerex.Tests.AmScreens
         private static (int productId, int licenseId, string name) ProductWithLicense(SqlConnection db, int count)
         {
             db.Execute(@"insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1);
-insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1);
-insert into tblDict (lintProductTypeId, txtText) select 1, 'Application' where not exists (select 1 from tblDict where lintProductTypeId = 1);
-insert into tProperty (sProperty, bPropertyValue) select 'NonClasProdStateWarn', 0 where not exists (select 1 from tProperty where sProperty = 'NonClasProdStateWarn')");
+insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1)");
             string name = AmRows.Unique("Editor");
             int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name });
             int licenseId = db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
