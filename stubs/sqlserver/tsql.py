@@ -1085,6 +1085,9 @@ def _mend(tree):
                 return _pg("CAST(FLOOR(EXTRACT(EPOCH FROM DATE_TRUNC('%s', b) - DATE_TRUNC('%s', a)) / %s) AS INT)"
                            % (u, u, _SECONDS[u]), a=a, b=b)
             raise TsqlError("DATEDIFF(%s, ...) is not supported by the stand-in" % u)
+        if isinstance(n, exp.TimeToStr) and typ(n.this) == "binary":   # CONVERT(varchar, binary, 1 | 2): hex digits
+            return _pg("p || UPPER(ENCODE(b, 'hex'))", b=n.this, p=exp.Literal.string(
+                "0x" if n.args["format"].name == "%m/%d/%y" else ""))
         if isinstance(n, exp.StrToTime):                  # CONVERT(datetime, s, style): no time zone
             return exp.Cast(this=n, to=exp.DataType.build("TIMESTAMP"))
         if isinstance(n, exp.CurrentTimestamp):           # GETDATE(): local time, no time zone
