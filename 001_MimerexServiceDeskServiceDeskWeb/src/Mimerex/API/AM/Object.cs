@@ -12,7 +12,7 @@ namespace Mimerex.API.AM
 {
     /// <summary>
     /// The object tree: tblNode (lintParentId is the parent), tblNodeParent (every ancestor of a
-    /// node, one row each) and the properties of the objects (tblProperty).
+    /// node and the node itself, one row each) and the properties of the objects (tblProperty).
     /// </summary>
     public static class Object
     {
@@ -191,7 +191,7 @@ namespace Mimerex.API.AM
         /// <summary>The object and all its descendants.</summary>
         private static List<int> GetSubtree(ScopeInfo scope, int id)
         {
-            var ids = scope.Connection.Query<int>("select lintNodeId from tblNodeParent where lintParentNodeId = @id", new { id }, scope.Transaction).ToList();
+            var ids = scope.Connection.Query<int>("select lintNodeId from tblNodeParent where lintParentNodeId = @id and lintNodeId <> @id", new { id }, scope.Transaction).ToList();
             ids.Insert(0, id);
             return ids;
         }
@@ -211,12 +211,10 @@ select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, directoryO
 
         private static void AddAncestors(ScopeInfo scope, int nodeId, int? parentId)
         {
-            if (parentId.HasValue)
-            {
-                scope.Connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId)
-select @nodeId, lintParentNodeId from tblNodeParent where lintNodeId = @parentId
-union all select @nodeId, @parentId", new { nodeId, parentId }, scope.Transaction);
-            }
+            scope.Connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId)
+select @nodeId, lintParentNodeId from tblNodeParent where lintNodeId = @parentId and lintParentNodeId <> @parentId
+union all select @nodeId, @parentId where @parentId is not null
+union all select @nodeId, @nodeId", new { nodeId, parentId }, scope.Transaction);
         }
 
         private static int CopyNode(ScopeInfo scope, int sourceId, int? parentId, bool keepTemplate)
@@ -252,7 +250,7 @@ select @newId, lintKindId, txtValue, intNameOrder, bolInheritable, NodeIdValue f
             scope.Connection.Execute("update tblNode set lintParentId = @destinationId where intNodeId = @id", new { id, destinationId }, scope.Transaction);
             // The ancestors outside the moved subtree are replaced by the destination's.
             scope.Connection.Execute("delete from tblNodeParent where lintNodeId in @subtree and lintParentNodeId not in @subtree", new { subtree }, scope.Transaction);
-            var ancestors = scope.Connection.Query<int>("select lintParentNodeId from tblNodeParent where lintNodeId = @destinationId", new { destinationId }, scope.Transaction).ToList();
+            var ancestors = scope.Connection.Query<int>("select lintParentNodeId from tblNodeParent where lintNodeId = @destinationId and lintParentNodeId <> @destinationId", new { destinationId }, scope.Transaction).ToList();
             ancestors.Add(destinationId);
             foreach (int node in subtree)
             {
