@@ -1,10 +1,13 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -56,6 +59,28 @@ namespace Mimerex.Tests.AmScreens
 
                 web.Controller<DocumentController>("Remove").Remove(documentId);
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tDocument where iDocumentId = @documentId", new { documentId }));
+            }
+        }
+
+        [Fact]
+        public void PastedImageIsKeptForTheFormAndAnObjectsImageShownAsAThumbnail()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var png = new MemoryStream();
+                new Bitmap(40, 20).Save(png, ImageFormat.Png);
+                var form = Guid.NewGuid();
+                PostedFile.Post(web.Context.Request, ("pasted", png.ToArray()));
+
+                Assert.IsType<JsonResult>(web.Controller<DocumentController>("UploadImage").UploadImage(form, true));
+                Assert.Equal("pasted.png", DocumentsStore.GetStore().GetFiles(form).Single().Value.sDocument);
+
+                int documentId = db.ExecuteScalar<int>("insert into tDocument (sDocument, oDocument, NodeId) values ('photo.png', @content, @nodeId); select cast(SCOPE_IDENTITY() as int)",
+                    new { content = png.ToArray(), nodeId = AmRows.Node(db, "Camera") });
+                Assert.Equal(documentId, ((tDocument)((PartialViewResult)web.Controller<DocumentController>("ModalImage").ModalImage(documentId)).Model).iDocumentId);
+                web.Controller<DocumentController>("GetImageThumbnail").GetImageThumbnail(documentId, 10, 10);
+                Assert.Equal("image/png", web.Context.Response.ContentType, ignoreCase: true);
             }
         }
 
