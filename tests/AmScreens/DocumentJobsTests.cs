@@ -11,6 +11,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.AmScreens
@@ -81,6 +82,27 @@ namespace Mimerex.Tests.AmScreens
                 Assert.Equal(documentId, ((tDocument)((PartialViewResult)web.Controller<DocumentController>("ModalImage").ModalImage(documentId)).Model).iDocumentId);
                 web.Controller<DocumentController>("GetImageThumbnail").GetImageThumbnail(documentId, 10, 10);
                 Assert.Equal("image/png", web.Context.Response.ContentType, ignoreCase: true);
+            }
+        }
+
+        [Fact]
+        public void ArticlesAttachmentsButItsInlinePicturesAreCopiedIntoAForm()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int articleId = db.ExecuteScalar<int>("insert into tArticle (sArticle) values ('Printer setup'); select cast(SCOPE_IDENTITY() as int)");
+                int[] ids = new[] { "inline.png", "guide.pdf" }.Select(name => db.ExecuteScalar<int>(
+                    "insert into tDocument (sDocument, oDocument, liDocumentArticleId) values (@name, @content, @articleId); select cast(SCOPE_IDENTITY() as int)",
+                    new { name, content = new byte[] { 1, 2 }, articleId })).ToArray();
+                db.Execute("update tArticle set HtmlArticle = @html where iArticleId = @articleId", new { html = $"<p>[$CID:{ids[0]}$]</p>", articleId });
+                var form = Guid.NewGuid();
+
+                var copied = JArray.FromObject(((JsonResult)web.Controller<DocumentController>("CopyFromKBArticle").CopyFromKBArticle(form, articleId, false)).Data);
+                Assert.Equal(new[] { "guide.pdf" }, copied.Select(c => (string)c["name"]));
+                Assert.Equal(new[] { "guide.pdf" }, DocumentsStore.GetStore().GetFiles(form).Values.Select(d => d.sDocument));
+                var prohibited = JObject.FromObject(((JsonResult)web.Controller<DocumentController>("HasKBArticleProhibitedAttachment").HasKBArticleProhibitedAttachment(form, articleId)).Data);
+                Assert.False((bool)prohibited["hasProhibited"]);
             }
         }
 
