@@ -220,7 +220,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
         {
             AddArchiveParameters();
 
-            _query = @"select " + (TopSelectOverride.HasValue ? "TOP " + TopSelectOverride.Value + " " : "") + string.Join(", ", ColumnNames().Select(c => "NumberedQuery." + c)) + @" from (
+            _query = @"
+select " + (TopSelectOverride.HasValue ? "TOP " + TopSelectOverride.Value + " " : "") + string.Join(", ", ColumnNames().Select(c => "NumberedQuery." + c)) + @" from (
     select
         " + ColumnList + @"
     from
