@@ -214,7 +214,9 @@ select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, directoryO
             scope.Connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId)
 select @nodeId, lintParentNodeId from tblNodeParent where lintNodeId = @parentId and lintParentNodeId <> @parentId
 union all select @nodeId, @parentId where @parentId is not null
-union all select @nodeId, @nodeId", new { nodeId, parentId }, scope.Transaction);
+union all select @nodeId, @nodeId;
+update tblNode set txtPath = (select case when isnull(p.txtPath, '') = '' then p.txtName else p.txtPath + '/' + p.txtName end from tblNode p where p.intNodeId = @parentId)
+where intNodeId = @nodeId", new { nodeId, parentId }, scope.Transaction);
         }
 
         private static int CopyNode(ScopeInfo scope, int sourceId, int? parentId, bool keepTemplate)
