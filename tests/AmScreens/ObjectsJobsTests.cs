@@ -6,6 +6,8 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -33,6 +35,32 @@ namespace Mimerex.Tests.AmScreens
 
                 var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId).Data;
                 Assert.Equal(new[] { (serverId, "Server") }, children.Select(o => (o.id, o.name)));
+            }
+        }
+
+        [Fact]
+        public void ListOfAnObjectsSubtreeIsPreparedForItsScreen()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Shelf");
+                int shelfId = AmRows.Node(db, name, parentId: AmRows.Node(db, "Store"));
+                var server = (JsonResult)web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM.ObjectController>("CreateNewObject")
+                    .CreateNewObject(shelfId, AmRows.Node(db, "Switch", template: true));
+                var controller = web.Controller<ObjectsController>("Lists");
+
+                var viewGuid = (string)((JsonResult)controller.Lists(new ObjectsGrid().StateString, shelfId)).Data;
+                var model = (ObjectsViewModel)((ViewResult)controller.Lists(viewGuid)).Model;
+
+                // The list's view is named for the object and filters the paths below it; the grid asks for its rows with that view.
+                var view = model.Grid.ActiveView;
+                Assert.Equal(name + "*", view.Name);
+                var select = new CallbackModel { callback = CallbackModel.Callbacks.SELECT, viewId = view.ViewId, viewName = view.Name, additionalData = new Dictionary<string, string>(),
+                    fields = view.VisibleColumns.Select(c => new CallbackModel.Field { id = c.Definition.Id, filter = c.Filter }).ToList() };
+                var rows = model.Grid.GetSelCallRes(select, controller.ControllerContext);
+                rows.Execute();
+                Assert.Equal(new[] { (int)server.Data }, rows.Records.Select(r => (int)r["NodeId"]));
             }
         }
 
