@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Mimerex.Tests.AmScreens
 {
-    /// <summary>The objects' tree and its look-ups (Controllers/ObjectsController).</summary>
+    /// <summary>The objects' tree, their list and the look-ups (Controllers/ObjectsController).</summary>
     public class ObjectsJobsTests
     {
         [Fact]
