@@ -1,0 +1,91 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Web.Mvc;
+using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.Tests.AmJobs;
+using Mimerex.Tests.Web;
+using Newtonsoft.Json;
+using Xunit;
+
+namespace Mimerex.Tests.AmScreens
+{
+    /// <summary>The objects' tree, their list and the look-ups (Controllers/ObjectsController).</summary>
+    public class ObjectsJobsTests
+    {
+        [Fact]
+        public void TreeIsSearchedByNameAndANodeExpandedToItsChildren()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Rack");
+                int rackId = AmRows.Node(db, name);
+                int serverId = AmRows.Node(db, "Server", parentId: rackId);
+
+                var found = (JsonResult)web.Controller<ObjectsController>("SearchTree").SearchTree(name, searchInNames: true, modal: true);
+                var objects = JsonConvert.DeserializeObject<List<ObjectsTreeViewModel>>((string)found.Data);
+                Assert.Equal(new[] { rackId }, objects.Where(o => o.target).Select(o => o.id));
+
+                var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId).Data;
+                Assert.Equal(new[] { (serverId, "Server") }, children.Select(o => (o.id, o.name)));
+            }
+        }
+
+        [Fact]
+        public void ListOfAnObjectsSubtreeIsPreparedForItsScreen()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Shelf");
+                int shelfId = AmRows.Node(db, name, parentId: AmRows.Node(db, "Store"));
+                var server = (JsonResult)web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM.ObjectController>("CreateNewObject")
+                    .CreateNewObject(shelfId, AmRows.Node(db, "Switch", template: true));
+                var controller = web.Controller<ObjectsController>("Lists");
+
+                var viewGuid = (string)((JsonResult)controller.Lists(new ObjectsGrid().StateString, shelfId)).Data;
+                var model = (ObjectsViewModel)((ViewResult)controller.Lists(viewGuid)).Model;
+
+                // The list's view is named for the object and filters the paths below it; the grid asks for its rows with that view.
+                var view = model.Grid.ActiveView;
+                Assert.Equal(name + "*", view.Name);
+                var select = new CallbackModel { callback = CallbackModel.Callbacks.SELECT, viewId = view.ViewId, viewName = view.Name, additionalData = new Dictionary<string, string>(),
+                    fields = view.VisibleColumns.Select(c => new CallbackModel.Field { id = c.Definition.Id, filter = c.Filter }).ToList() };
+                var rows = model.Grid.GetSelCallRes(select, controller.ControllerContext);
+                rows.Execute();
+                Assert.Equal(new[] { (int)server.Data }, rows.Records.Select(r => (int)r["NodeId"]));
+            }
+        }
+
+        [Fact]
+        public void AssetUsersAndOrganizationsAreSuggestedByNameAndFoundByTheirIds()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var user = AssetCheckJobsTests.AssetInCheck(db);
+                var controller = web.Controller<ObjectsController>("SuggestAmUsers");
+
+                var suggested = (List<tblNode.SuggestAmUserModel>)controller.SuggestAmUsers(new SuggestQueryModel { Type = "suggestion", Query = user.login }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { (user.userNodeId, user.login) }, suggested.Select(s => (s.Id, s.UserName)));
+
+                var values = (List<tblNode.SuggestAmUserModel>)controller.SuggestAmUsers(new SuggestQueryModel { Type = "value", Query = $"{user.userNodeId};{int.MaxValue};x", Delimiter = ";" }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { user.userNodeId }, values.Select(s => s.Id));
+
+                db.Execute("insert into tblClass (intClassId, txtClass) select 51, 'Organization' where not exists (select 1 from tblClass where intClassId = 51)");
+                string organization = AmRows.Unique("Branch");
+                int organizationId = AmRows.Node(db, organization, 51);
+                var organizations = (List<tblNode.SuggestAmUserModel>)web.Controller<ObjectsController>("SuggestAmOrganizations")
+                    .SuggestAmOrganizations(new SuggestQueryModel { Type = "suggestion", Query = organization.Substring(2) }, CancellationToken.None).Result.Data;
+                Assert.Equal(new[] { organizationId }, organizations.Select(s => s.Id));
+            }
+        }
+    }
+}
