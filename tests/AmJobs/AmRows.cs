@@ -57,16 +57,16 @@ namespace Mimerex.Tests.AmJobs
 
         private static int? deviceClassId;
 
-        /// <summary>An object (tblNode) with its ancestors (tblNodeParent), by default of a class of devices.</summary>
+        /// <summary>An object (tblNode) with its ancestors and itself (tblNodeParent, as API.AM.Object writes them), by default of a class of devices.</summary>
         public static int Node(SqlConnection connection, string name, int classId = 0, int? parentId = null, bool template = false)
         {
             if (classId == 0)
                 classId = deviceClassId ?? (deviceClassId = Class(connection, "Device")).Value;
             int id = connection.ExecuteScalar<int>(@"insert into tblNode (lintParentId, lintClassId, txtName, IsTemplate, IsHidden) values (@parentId, @classId, @name, @template, 0);
 select cast(SCOPE_IDENTITY() as int)", new { parentId, classId, name, template = template ? 1 : 0 });
-            if (parentId.HasValue)
-                connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId) select @id, lintParentNodeId from tblNodeParent where lintNodeId = @parentId
-union all select @id, @parentId", new { id, parentId });
+            connection.Execute(@"insert into tblNodeParent (lintNodeId, lintParentNodeId) select @id, lintParentNodeId from tblNodeParent where lintNodeId = @parentId and lintParentNodeId <> @parentId
+union all select @id, @parentId where @parentId is not null
+union all select @id, @id", new { id, parentId });
             return id;
         }
 

@@ -55,6 +55,7 @@ INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
 INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
+INSERT INTO tblNodeParent (lintNodeId, lintParentNodeId) SELECT intNodeId, intNodeId FROM tblNode; -- each object is its own ancestor too
 
 -- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
 -- server of the Mimerex service, which holds the detection and software library settings
