@@ -41,6 +41,11 @@ SCHEMA_DIR = tsql.SCHEMA_DIR
 COLLATION = bytes([0x09, 0x04, 0xD0, 0x00, 0x34])          # SQL_Latin1_General_CP1_CI_AS
 DONE_MORE, DONE_ERROR, DONE_COUNT, DONE_ATTN = 0x01, 0x02, 0x10, 0x20
 CURCMD = {"SELECT": 0xC1, "INSERT": 0xC3, "DELETE": 0xC4, "UPDATE": 0xC5, "MERGE": 0x117}
+# sys.dm_exec_describe_first_result_set(@query, ...) in a statement, and the SQL Server type
+# (sys.types: system_type_id) of a PostgreSQL column type (oid); other types are nvarchar (231).
+DESCRIBE = re.compile(r"sys\s*\.\s*dm_exec_describe_first_result_set\s*\(\s*(@\w+)[^)]*\)", re.I)
+TYPE_IDS = {23: 56, 20: 127, 21: 104, 16: 104, 1114: 61, 1184: 61, 1082: 61, 1083: 41, 1700: 108, 701: 62,
+            700: 59, 17: 165, 2950: 36}
 PG_ERRORS = {"23505": 2627, "23503": 547, "23502": 515, "42P01": 208, "42703": 207, "42883": 195,
              "22012": 8134, "22P02": 245}
 
@@ -534,7 +539,7 @@ class Session(socketserver.BaseRequestHandler):
                     i = loops.pop()[0]
                 toks, i = stmts[i], i + 1
                 values["@@trancount"] = 1 if self.tran else 0
-                st = tsql.translate(toks, values, types, CASE_MAP)
+                st = tsql.translate(self.describe(toks, values, types), values, types, CASE_MAP)
                 ctl = tsql.control(toks)
                 if ctl == "else":                       # reached after a true IF's body
                     i = skip(stmts, i)
@@ -580,6 +585,27 @@ class Session(socketserver.BaseRequestHandler):
             out.error(PG_ERRORS.get(diag.sqlstate, 50000), diag.message_primary or str(e))
         out.done(DONE_ERROR, token=tok)
         return False
+
+    def describe(self, toks, values, types):
+        """sys.dm_exec_describe_first_result_set(@query, ...) becomes the rows it gives: the columns
+        (name, system_type_id, column_ordinal) of the first statement of the text in @query, found by
+        running it for no rows with the batch's values; a fault in it gives one row with error_state
+        and error_message."""
+        text = tsql.text_of(toks)
+        m = DESCRIBE.search(text)
+        if not m:
+            return toks
+        row = "SELECT %s AS name, %s AS system_type_id, %d AS column_ordinal, %s AS error_state, %s AS error_message"
+        try:
+            st = tsql.translate(tsql.split(values.get(m.group(1).lower()) or "")[0], values, types, CASE_MAP)
+            desc = self.run("SELECT * FROM (%s) AS q LIMIT 0" % st.pg.strip().rstrip(";"))[0]
+            names = tsql.column_names(st.names, [c.name for c in desc], {**CASE_MAP, **st.spelling})
+            rows = [row % (tsql.literal(n), TYPE_IDS.get(c.type_code, 231), i + 1, "CAST(NULL AS INT)", "CAST(NULL AS NVARCHAR(MAX))")
+                    for i, (n, c) in enumerate(zip(names, desc))]
+        except (tsql.TsqlError, psycopg.Error, IndexError) as e:
+            message = e.diag.message_primary if isinstance(e, psycopg.Error) else str(e) or "Incorrect syntax."
+            rows = [row % ("CAST(NULL AS NVARCHAR(MAX))", "CAST(NULL AS INT)", 0, 1, tsql.literal(message))]
+        return tsql.lex(text[:m.start()] + "(" + " UNION ALL ".join(rows) + ")" + text[m.end():])
 
     def spell_added(self, names):
         """Columns added at run time (custom columns: spCustomColumn_Add) keep the spelling they were

@@ -528,12 +528,18 @@ def _drop_hints(toks):
 
 
 def _apply(toks):
-    """CROSS APPLY x -> CROSS JOIN LATERAL x; OUTER APPLY x a -> LEFT JOIN LATERAL x a ON 1 = 1."""
+    """CROSS APPLY x -> CROSS JOIN LATERAL x (CROSS JOIN of a table, which LATERAL refuses);
+    OUTER APPLY x a -> LEFT JOIN LATERAL x a ON 1 = 1."""
     out, i = [], 0
     while i < len(toks):
         t, j = toks[i], _next(toks, i)
         if t.up in ("CROSS", "OUTER") and j < len(toks) and toks[j].up == "APPLY":
-            out += lex("CROSS JOIN LATERAL" if t.up == "CROSS" else "LEFT JOIN LATERAL")
+            k = _next(toks, j)                  # the applied item: a table's or a function's name, or (
+            table = k < len(toks) and toks[k].kind in ("word", "ident")
+            while table and _next(toks, k) < len(toks) and toks[_next(toks, k)].text == ".":
+                k = _next(toks, _next(toks, k))
+            table = table and (_next(toks, k) >= len(toks) or toks[_next(toks, k)].text != "(")
+            out += lex("CROSS JOIN" if t.up == "CROSS" and table else "CROSS JOIN LATERAL" if t.up == "CROSS" else "LEFT JOIN LATERAL")
             if t.up == "OUTER":         # the ON goes after the applied item and its alias
                 k = _next(toks, j)
                 while toks[k].text != "(":      # a function's name

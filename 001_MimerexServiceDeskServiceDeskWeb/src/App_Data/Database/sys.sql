@@ -19,3 +19,9 @@ FROM pg_attribute WHERE attnum > 0 AND NOT attisdropped;
 CREATE FUNCTION object_definition(object_id integer) RETURNS citext AS $$
     SELECT CAST(pg_get_viewdef(object_id) AS citext)
 $$ LANGUAGE sql STABLE;
+
+-- The types of sys.dm_exec_describe_first_result_set's columns (the stand-in gives their system_type_id).
+CREATE VIEW sys.types AS
+SELECT CAST(name AS citext) AS name, id AS system_type_id, id AS user_type_id
+FROM (VALUES ('uniqueidentifier', 36), ('time', 41), ('int', 56), ('real', 59), ('datetime', 61), ('float', 62),
+    ('bit', 104), ('numeric', 108), ('bigint', 127), ('varbinary', 165), ('nvarchar', 231)) AS t (name, id);
