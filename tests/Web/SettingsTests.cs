@@ -70,16 +70,20 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
-        public void SettingsCheckWithNothingToReportClearsTheAdministratorsWarning()
+        public void SettingsCheckReportsAServiceWithoutASolverAndWarnsTheAdministrators()
         {
+            // The service desk's section: the administrator reaches it through an SLA, and no solver stands for his role.
+            string section;
+            using (var c = new Microsoft.Data.SqlClient.SqlConnection(TestDb.ConnectionString))
+                section = c.QuerySingle<string>("SELECT sHdSection FROM tHdSection WHERE iHdSectionId = @id", new { id = Mimerex.Tests.Sd.ServiceDesk.SectionId });
             using (var web = new WebRequest())
             {
-                // No activation key: no module has a licence that could run out or be exceeded.
-                DbProperty.WebApp_ShowWarningForAdmins = true;
+                DbProperty.WebApp_ShowWarningForAdmins = false;
                 var result = Assert.IsType<PartialViewResult>(web.Controller<CheckSettingsController>("RunCheck").RunCheck());
                 var model = Assert.IsType<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings.CheckSettings>(result.Model);
-                Assert.Empty(model.ReturnInvalidChecks());
-                Assert.False(DbProperty.WebApp_ShowWarningForAdmins);
+                var coverage = Assert.Single(model.ReturnInvalidChecks().OfType<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings.CheckSectionCoverageSettings>());
+                Assert.Contains(coverage.Table, r => r.SectionName == section && r.Persons.Contains("Administrator"));
+                Assert.True(DbProperty.WebApp_ShowWarningForAdmins);
             }
         }
 

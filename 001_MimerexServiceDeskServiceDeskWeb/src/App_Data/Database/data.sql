@@ -7,6 +7,10 @@ INSERT INTO tDb (iDbVersion, Version, iDbLocaleId) VALUES (100, '112dev', 1033);
 -- SHA1 of the cp1250 bytes, upper-case hex); a person who signs in on the site (App = 0, WebPerson.AuthorizeUser).
 INSERT INTO tPerson (sPerson, sPersonLogin, sPersonPswd)
 VALUES ('Administrator', 'admin', 'D033E22AE348AEB5660FC2140AEC35850C4DA997');
+-- He is a member of the system role of administrators (RoleBehavior.BehaviorId.Administrator = 2,
+-- PersonRights.IsAdmin), which the administration's screens ask for.
+INSERT INTO tRole (sRole, RoleBehaviorId) VALUES ('Administrators', 2);
+INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) VALUES (1, 1);
 
 -- The guest: the requester of tickets from people who have no account (tPerson.GetGuest; the new-ticket
 -- form compares the requester with him).
