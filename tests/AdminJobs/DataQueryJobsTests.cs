@@ -53,5 +53,30 @@ namespace Mimerex.Tests.AdminJobs
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM DataQuery WHERE id = @id", new { id }));
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM DataQueryPermission WHERE DataQueryId = @id", new { id }));
         }
+
+        [Fact]
+        public void SqlOfADataQueryIsTriedSavedEnabledAndItsResultListed()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string role = AmRows.Unique("Result role");
+            db.Execute("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES (@role, 1)", new { role });
+            int id = db.ExecuteScalar<int>("INSERT INTO DataQuery (Name, IsEnabled) VALUES (@name, 0); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name = AmRows.Unique("Roles") });
+            using (var web = new WebRequest())
+            {
+                var refused = (JsonResult)web.Controller<DataQueryController>("Query").Query(id, "select nosuchcolumn from tRole");
+                Assert.Contains("nosuchcolumn", (string)refused.Data.GetType().GetProperty("data").GetValue(refused.Data));
+                Assert.NotNull(db.QuerySingle<string>("SELECT ErrorMessage FROM DataQuery WHERE id = @id", new { id }));
+                Assert.IsType<JsonResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, true));
+                Assert.Equal(0, db.QuerySingle<int>("SELECT IsEnabled FROM DataQuery WHERE id = @id", new { id }));
+
+                var saved = (JsonResult)web.Controller<DataQueryController>("Query").Query(id, "select iRoleId, sRole from tRole");
+                Assert.Equal("[]", (string)saved.Data.GetType().GetProperty("data").GetValue(saved.Data));
+                Assert.IsType<EmptyResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, true));
+                Assert.Equal(1, db.QuerySingle<int>("SELECT IsEnabled FROM DataQuery WHERE id = @id", new { id }));
+
+                var result = (DataQueryResultViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Result").Result(id)).Model;
+                Assert.Contains(AdminGrid.Rows(result.Grid, "sRole", role), row => (string)row["sRole"] == role);
+            }
+        }
     }
 }
