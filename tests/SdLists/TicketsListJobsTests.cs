@@ -1,0 +1,142 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.Tests.Sd;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.SdLists
+{
+    /// <summary>
+    /// The bulk actions of the ticket list (Controllers/SD/TicketsController): the tickets are
+    /// selected, the action's form is opened with their ids (as the list posts "selectedTickets"),
+    /// filled in and posted, and the tickets are read back.
+    /// </summary>
+    public class TicketsListJobsTests
+    {
+        private static string Selected(params int[] ids) => string.Join(",", ids);
+
+        /// <summary>Opens the bulk form of the selected tickets, fills it in and posts it; the list is shown again.</summary>
+        private static void Post<TModel>(Func<TicketsController, ActionResult> open, Action<TModel> fill, Func<TicketsController, TModel, ActionResult> post, string login = "admin")
+        {
+            using (var request = new WebRequest(login))
+            {
+                var model = (TModel)((ViewResult)open(request.Controller<TicketsController>())).Model;
+                fill(model);
+                var controller = request.Controller<TicketsController>();
+                var result = post(controller, model);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+        }
+
+        [Fact]
+        public void RemovedTicketsAreRestored()
+        {
+            int a = TicketJobsTests.NewTicket("Old laptop"), b = TicketJobsTests.NewTicket("Old phone");
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("Remove").Remove(Selected(a, b));
+            Assert.NotNull(tHdTicket.Get(a).dHdTicketRemoved);
+            Assert.NotNull(tHdTicket.Get(b).dHdTicketRemoved);
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("RestoreRemoved").RestoreRemoved(Selected(a));
+            Assert.Null(tHdTicket.Get(a).dHdTicketRemoved);
+            Assert.NotNull(tHdTicket.Get(b).dHdTicketRemoved);
+        }
+
+        [Fact]
+        public void MergedTicketsPassTheirActsToTheLowestTicket()
+        {
+            int target = TicketJobsTests.NewTicket("VPN down"), source = TicketJobsTests.NewTicket("VPN does not connect");
+            int[] acts;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                acts = c.Query<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @source", new { source }).ToArray();
+            Post<TicketsMergeModel>(c => c.Merge(Selected(source, target)), m =>
+            {
+                Assert.Equal(target, m.MergeToTicketId);
+                m.SourceTicketIds = Selected(m.TicketList.Select(t => t.iHdTicketId).ToArray());
+            }, (c, m) => c.Merge(m));
+
+            Assert.NotNull(tHdTicket.Get(source).dHdTicketRemoved);
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(new[] { target }, c.Query<int>("SELECT DISTINCT liActHdTicketId FROM tAct WHERE iActId IN @acts", new { acts }));
+        }
+
+        [Fact]
+        public void TagIsSetOnTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Paper");
+            int tagTypeId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                tagTypeId = c.ExecuteScalar<int>("INSERT INTO TicketTagType (Name, Color) VALUES ('Urgent', 'red'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("SetTag").SetTag(Selected(a, b), tagTypeId);
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketTag WHERE TicketId IN @ids AND PersonId = @AdminId AND TicketTagTypeId = @tagTypeId",
+                    new { ids = new[] { a, b }, Sd.ServiceDesk.AdminId, tagTypeId }));
+        }
+
+        [Fact]
+        public void TicketsAreMarkedReadAndUnread()
+        {
+            int a = TicketJobsTests.NewTicket("Projector"), b = TicketJobsTests.NewTicket("Speaker");
+            Func<int> unread = () =>
+            {
+                using (var c = new SqlConnection(TestDb.ConnectionString))
+                    return c.ExecuteScalar<int>("SELECT COUNT(*) FROM PersonTicketDisplay WHERE TicketId IN @ids AND PersonId = @AdminId AND EventsNotDisplayed = 1",
+                        new { ids = new[] { a, b }, Sd.ServiceDesk.AdminId });
+            };
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("MarkAsRead").MarkAsRead(Selected(a, b));
+            Assert.Equal(0, unread());
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("MarkAsUnread").MarkAsUnread(Selected(a, b));
+            Assert.Equal(2, unread());
+        }
+
+        [Fact]
+        public void SelectedTicketsAreResolvedAndReopened()
+        {
+            int a = TicketJobsTests.NewTicket("Disk full"), b = TicketJobsTests.NewTicket("Disk slow");
+            Post<TicketsResolveModel>(c => c.Resolve(Selected(a, b)), m => m.Message = "Cleaned up.", (c, m) => c.Resolve(m));
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.ResolvedStateId, tHdTicket.Get(id).TicketStateId));
+
+            Post<TicketsReopenModel>(c => c.Reopen(Selected(a, b)), m => m.Message = "Full again.", (c, m) => c.Reopen(m));
+            Assert.All(new[] { a, b }, id => Assert.Null(tHdTicket.Get(id).dHdTicketResolved));
+        }
+
+        [Fact]
+        public void SelectedTicketsAreAssignedToTheSolver()
+        {
+            int a = TicketJobsTests.NewTicket("Wi-Fi"), b = TicketJobsTests.NewTicket("Wi-Fi password");
+            Post<TicketsAssignModel>(c => c.Assign(Selected(a, b)), m =>
+            {
+                m.NewSolverId = Sd.ServiceDesk.SolverId;
+                m.Message = "Please have a look.";
+            }, (c, m) => c.Assign(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(id).liHdTicketSolverPersonId));
+        }
+
+        [Fact]
+        public void SelectedTicketsGetTheNewDeadline()
+        {
+            int a = TicketJobsTests.NewTicket("Audit"), b = TicketJobsTests.NewTicket("Audit report");
+            var deadline = new DateTime(2032, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+            Post<TicketsDeadlineModel>(c => c.Deadline(Selected(a, b)), m =>
+            {
+                m.Deadline = new CustomDateTimeModel(deadline);
+                m.Message = "Postponed.";
+            }, (c, m) => c.Deadline(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(deadline, tHdTicket.Get(id).dHdTicketDeadline));
+        }
+    }
+}
