@@ -964,8 +964,8 @@ ORDER BY ft.[Order] ASC";
                 //seznam stavů upravenej podle požadavků pro jednotlivý stavy.
                 bool isClosed = IsClosed(id);
                 var section = tHdSection.GetByTicket(id);
-                var sectionLocaleId = section.DefaultLanguageId;
-                var ticketTypeId = section.TicketTypeId;
+                var sectionLocaleId = section?.DefaultLanguageId;
+                var ticketTypeId = section?.TicketTypeId;
 
 
                 switch (changeStateMode)
