@@ -138,5 +138,44 @@ namespace Mimerex.Tests.SdLists
 
             Assert.All(new[] { a, b }, id => Assert.Equal(deadline, tHdTicket.Get(id).dHdTicketDeadline));
         }
+
+        [Fact]
+        public void SelectedTicketsAreMovedToTheOtherSection()
+        {
+            int a = TicketJobsTests.NewTicket("Broken screen"), b = TicketJobsTests.NewTicket("Broken dock");
+            Post<TicketsMoveToService>(c => c.MoveToService(Selected(a, b)), m =>
+            {
+                m.liHdSectionId = Sd.ServiceDesk.OtherSectionId;
+                m.Message = "Hardware.";
+            }, (c, m) => c.MoveToService(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.OtherSectionId, tHdTicket.Get(id).liHdTicketHdSectionId));
+        }
+
+        [Fact]
+        public void SolverTakesTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Headset"), b = TicketJobsTests.NewTicket("Webcam");
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
+                Assert.IsType<JsonResult>(request.Controller<TicketsController>("TakeThis").TakeThis(new TicketsTakeThisModel { TicketIds = Selected(a, b) }));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(id).liHdTicketSolverPersonId));
+        }
+
+        [Fact]
+        public void NoteIsWrittenToEachSelectedTicket()
+        {
+            int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");
+            Post<TicketsNewActModel>(c => c.Act(Selected(a, b), tActKind.ActKind.Note), m =>
+            {
+                m.Subject = "Ordered";
+                m.Text = "<p>The licences are ordered.</p>";
+                m.DatetimeOfCreate = new CustomDateTimeModel();
+            }, (c, m) => c.Act(m));
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM tAct WHERE liActHdTicketId IN @ids AND sAct = 'Ordered' AND liActKindId = @kind",
+                    new { ids = new[] { a, b }, kind = (int)tActKind.ActKind.Note }));
+        }
     }
 }
