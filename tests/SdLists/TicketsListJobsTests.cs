@@ -177,5 +177,21 @@ namespace Mimerex.Tests.SdLists
                 Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM tAct WHERE liActHdTicketId IN @ids AND sAct = 'Ordered' AND liActKindId = @kind",
                     new { ids = new[] { a, b }, kind = (int)tActKind.ActKind.Note }));
         }
+
+        [Fact]
+        public void EnabledFieldIsChangedOnTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Chair"), b = TicketJobsTests.NewTicket("Desk");
+            // A desk's tickets have a priority, which the edit keeps (no priority values are defined here).
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("UPDATE tHdTicket SET Priority = 1 WHERE iHdTicketId IN @ids", new { ids = new[] { a, b } });
+            Post<TicketsEditModel>(c => c.Edit(Selected(a, b)), m =>
+            {
+                m.mHdTicketNoticeEnabled = true;
+                m.mHdTicketNotice = "Office 12.";
+            }, (c, m) => c.Edit(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal("Office 12.", tHdTicket.Get(id).mHdTicketNotice));
+        }
     }
 }
