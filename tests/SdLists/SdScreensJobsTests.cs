@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.Tests.Sd;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.SdLists
+{
+    /// <summary>
+    /// The jobs of the service desk's other screens (Controllers/SD: the e-mail client add-in,
+    /// request templates, feedback, provider news, month bill, team, diary, service catalog,
+    /// approval messages), called as their pages and forms call them.
+    /// </summary>
+    public class SdScreensJobsTests
+    {
+        private static SqlConnection Db() => new SqlConnection(TestDb.ConnectionString);
+
+        [Fact]
+        public void MailsBecomeTicketsShownInTheAddInForTheirKnownSender()
+        {
+            string sender = "jane" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            string subject = "Printer jam " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string eml = "Date: " + DateTime.UtcNow.ToString("r") + "\r\nFrom: Jane <" + sender + ">\r\nTo: desk@example.test\r\nSubject: " + subject +
+                "\r\nMessage-ID: <" + Guid.NewGuid().ToString("N") + "@example.test>\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<p>Paper is stuck.</p>\r\n";
+            int mailId;
+            using (var c = Db())
+            {
+                c.Execute("INSERT INTO tPerson (sPerson, sPersonLogin, sPersonEmail) VALUES ('Jane', @sender, @sender)", new { sender });
+                mailId = c.ExecuteScalar<int>("INSERT INTO ReceivedMessage (EmlMail) VALUES (@eml); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { eml = Encoding.UTF8.GetBytes(eml) });
+            }
+
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsFromMailsModel)((ViewResult)request.Controller<TicketsController>("TicketsFromMails").TicketsFromMails(mailId.ToString())).Model;
+                Assert.Equal(subject, model.sHdTicket);
+                // The form posts its fields into a new model (the loaded mails stay behind).
+                var posted = new TicketsFromMailsModel { stringEmailIds = model.stringEmailIds, mailSender = model.mailSender, SectionRequesterId = model.SectionRequesterId,
+                    liHdTicketUserPersonId = model.liHdTicketUserPersonId, sHdTicket = model.sHdTicket, liHdTicketHdSectionId = Sd.ServiceDesk.SectionId };
+                var controller = request.Controller<TicketsController>("TicketsFromMails");
+                Assert.True(controller.TicketsFromMails(posted) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            int ticketId;
+            using (var c = Db())
+            {
+                ticketId = c.QuerySingle<int>("SELECT iHdTicketId FROM tHdTicket WHERE sHdTicket = @subject", new { subject });
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM ReceivedMessage WHERE id = @mailId", new { mailId }));
+            }
+            Assert.Equal(Sd.ServiceDesk.SectionId, tHdTicket.Get(ticketId).liHdTicketHdSectionId);
+
+            using (var request = new WebRequest())
+            {
+                var page = (DefaultPageModel)((ViewResult)request.Controller<OutlookAddinController>().Index(sender)).Model;
+                Assert.Contains(page.SendersCommunication, t => t.Id == ticketId);
+            }
+        }
+    }
+}
