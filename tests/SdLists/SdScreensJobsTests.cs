@@ -60,5 +60,31 @@ namespace Mimerex.Tests.SdLists
                 Assert.Contains(page.SendersCommunication, t => t.Id == ticketId);
             }
         }
+
+        [Fact]
+        public void TemplateIsRemovedRestoredAndDeletedOnTheSecondRemoval()
+        {
+            int templateId;
+            using (var c = Db())
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Password reset', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { Sd.ServiceDesk.SectionId });
+            Func<DateTime?> removed = () => { using (var c = Db()) return c.QuerySingleOrDefault<DateTime?>("SELECT RemovedDate FROM TicketTemplate WHERE id = @templateId", new { templateId }); };
+            Func<TicketTemplatesController, string, bool> delete = (controller, ids) => (bool)controller.Delete(ids).Data;
+
+            using (var request = new WebRequest())
+                Assert.True(delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString()));
+            Assert.NotNull(removed());
+            using (var request = new WebRequest())
+                request.Controller<TicketTemplatesController>("Restore").Restore(templateId.ToString());
+            Assert.Null(removed());
+
+            using (var request = new WebRequest())
+            {
+                delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString());
+                delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString());
+            }
+            using (var c = Db())
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketTemplate WHERE id = @templateId", new { templateId }));
+        }
     }
 }
