@@ -86,5 +86,27 @@ namespace Mimerex.Tests.SdLists
             using (var c = Db())
                 Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketTemplate WHERE id = @templateId", new { templateId }));
         }
+
+        [Fact]
+        public void MonthBillListsTheTicketsWithWorkInTheChosenMonth()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Server move");
+            var now = DateTime.UtcNow;
+            using (var c = Db())
+                c.Execute("INSERT INTO tAct (liActHdTicketId, sAct, dAct, liActKindId, liActFromPersonId, nActWorkHours, bNoCharge) VALUES (@ticketId, 'Moved', @now, 8, 1, 3, 0)",
+                    new { ticketId, now });
+            API.Common.DbProperty.ServiceDesk_WebApp_MonthBill_Enable = true;
+            Func<DateTime, int[]> billed = month =>
+            {
+                using (var request = new WebRequest())
+                {
+                    var model = (MonthBillModels)((ViewResult)request.Controller<MonthBillController>().Index(month.Month, month.Year)).Model;
+                    return model.Grid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iHdTicketId"])).ToArray();
+                }
+            };
+
+            Assert.Contains(ticketId, billed(now));
+            Assert.DoesNotContain(ticketId, billed(now.AddMonths(-1)));
+        }
     }
 }
