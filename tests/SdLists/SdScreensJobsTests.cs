@@ -108,5 +108,27 @@ namespace Mimerex.Tests.SdLists
             Assert.Contains(ticketId, billed(now));
             Assert.DoesNotContain(ticketId, billed(now.AddMonths(-1)));
         }
+
+        [Fact]
+        public void TeamManagerSeesThePeopleHeManages()
+        {
+            string manager = "manager" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int employeeId;
+            using (var c = Db())
+            {
+                int managerId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Manager', @manager); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { manager });
+                int roleId = c.ExecuteScalar<int>("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES ('Team managers', 4); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) VALUES (@roleId, @managerId)", new { roleId, managerId });
+                Func<string, int?, int> person = (name, managedBy) => c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, liPersonManagerPersonId) VALUES (@name, @managedBy); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, managedBy });
+                employeeId = person("Employee", managerId);
+                person("Someone else's employee", Sd.ServiceDesk.AdminId);
+            }
+            using (var request = new WebRequest(manager))
+            {
+                var model = (TeamManagementModel)((ViewResult)request.Controller<TeamManagementController>().Index(null)).Model;
+                var team = model.tmGrid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iPersonId"])).ToList();
+                Assert.Equal(new[] { employeeId }, team);
+            }
+        }
     }
 }
