@@ -255,12 +255,17 @@ option (optimize for unknown)" : "");
 
         /// <summary>
         /// The grids with an archive filter on @archiveMonths and @archiveBit (1: the archive is
-        /// left out, which is the default; the client's archive 1 shows it).
+        /// left out, which is the default; the client's archive 1 shows it). With no archive
+        /// months set the filter lets every row through.
         /// </summary>
         private void AddArchiveParameters()
         {
             if (_archiveMonths <= 0)
+            {
+                _whereParameters.Add("archiveMonths", 0, DbType.Int32);
+                _whereParameters.Add("archiveBit", 0, DbType.Int32);
                 return;
+            }
 
             if (Archive < 0)
                 Archive = LoadLastArchive() ?? 0;
