@@ -1091,7 +1091,9 @@ $$;
 -- The SLA state of tickets: SlaPause (the SLA stops its clock in pausing states), IsSlaPaused (it
 -- does now: the ticket is unresolved in a state that pauses the SLA), SlaPausedHours (the open
 -- hours of the pauses that ended), SlaPausingHours (of the pause that runs, since the last change
--- of state), nOpenTimeHours (open hours from creation to resolution or now), and whether the next
+-- of state), nOpenTimeHours (open hours from creation to resolution or now), the hours waited for
+-- the requester (nWaitedForUserHours: the waits that ended; nWaitingForUserHours: the one that
+-- runs, since the act that waits), nOpenTimeWithoutWaitingHours (open hours less both), and whether the next
 -- action is the internal target (it comes before the SLA's next deadline). NextActionStringId: no
 -- text of the strings table is known for the next action.
 CREATE VIEW vHdTicket AS
@@ -1105,12 +1107,18 @@ SELECT T.iHdTicketId AS liHdTicketId,
             timezone('UTC', now()))
         ELSE 0 END AS SlaPausingHours,
     fOpeningHoursBetween(S.liOpeningHoursId, T.dHdTicket, COALESCE(T.dHdTicketResolved, timezone('UTC', now()))) AS nOpenTimeHours,
+    COALESCE(T.WaitedForUserHours, 0) AS nWaitedForUserHours,
+    W.Hours AS nWaitingForUserHours,
+    fOpeningHoursBetween(S.liOpeningHoursId, T.dHdTicket, COALESCE(T.dHdTicketResolved, timezone('UTC', now())))
+        - COALESCE(T.WaitedForUserHours, 0) - W.Hours AS nOpenTimeWithoutWaitingHours,
     CASE WHEN T.InternalTargetDeadline IS NOT NULL AND T.dHdTicketResolved IS NULL
         AND (T.NextActionDeadline IS NULL OR T.InternalTargetDeadline < T.NextActionDeadline) THEN 1 ELSE 0 END::smallint AS IsNextActionInternalTarget,
     NULL::integer AS NextActionStringId
 FROM tHdTicket T
 LEFT JOIN tSla S ON S.iSlaId = T.liHdTicketSlaId
-LEFT JOIN TicketState TS ON TS.id = T.TicketStateId;
+LEFT JOIN TicketState TS ON TS.id = T.TicketStateId
+CROSS JOIN LATERAL (SELECT COALESCE((SELECT fOpeningHoursBetween(S.liOpeningHoursId, A.dAct, timezone('UTC', now()))
+    FROM tAct A WHERE A.iActId = T.WaitingActId AND T.dHdTicketResolved IS NULL), 0) AS Hours) W;
 
 -- The first reaction to a ticket: its first act (not removed) that someone else than the
 -- requester wrote to the requester (or for him to read).
