@@ -15,6 +15,11 @@
 
 CREATE EXTENSION IF NOT EXISTS citext;
 
+-- T-SQL's ROUND(float, n) (the grids round hours so): PostgreSQL rounds only numeric to n places.
+CREATE FUNCTION round(double precision, integer) RETURNS double precision LANGUAGE sql IMMUTABLE AS $$
+    SELECT round($1::numeric, $2)::double precision
+$$;
+
 CREATE TABLE tDb (
     iDbVersion integer,
     Version citext,
