@@ -1046,9 +1046,13 @@ def _mend(tree):
                 [("datetime", t) for t in _NUMBERS] + [(t, "datetime") for t in _NUMBERS if isinstance(n, exp.Add)]:
             d, k = (n.this, n.expression) if typ(n.this) == "datetime" else (n.expression, n.this)
             return _pg("(d) %s (k) * INTERVAL '1 day'" % ("+" if isinstance(n, exp.Add) else "-"), d=d, k=k)
-        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in _NUMBERS and isinstance(n.this, exp.Sub) \
-                and typ(n.this.this) == typ(n.this.expression) == "datetime":   # days between (as datetime)
-            n.set("this", _pg("EXTRACT(EPOCH FROM (a - b)) / 86400", a=n.this.this, b=n.this.expression))
+        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in _NUMBERS:   # days between (as datetime)
+            days = lambda d: _pg("EXTRACT(EPOCH FROM (a - b)) / 86400", a=d.this, b=d.expression) \
+                if isinstance(d, exp.Sub) and typ(d.this) == typ(d.expression) == "datetime" else d
+            n.set("this", days(n.this))
+            if isinstance(n.this, exp.Case):              # CAST(CASE WHEN ... THEN a - b ... END AS FLOAT)
+                for i in n.this.args["ifs"]:
+                    i.set("true", days(i.args["true"]))
         if isinstance(n, exp.Sum) and typ(n.this) == "int" and not isinstance(n.parent, exp.Window):
             return _pg("CAST(s AS INT)", s=exp.Sum(this=n.this))  # SUM of int is int in T-SQL, bigint in PostgreSQL
         if isinstance(n, exp.Window) and isinstance(n.this, exp.Sum) and typ(n.this.this) == "int":
