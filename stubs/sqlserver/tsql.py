@@ -1038,6 +1038,8 @@ def _mend(tree):
                 and [type(e) for e in n.args["query"].expressions] == [exp.Null] and n.args["query"].args.get("where") \
                 and n.args["query"].args["where"].sql() == "WHERE 1 = 0":
             return _pg("1 = 0")                           # x IN (SELECT NULL WHERE 1 = 0): Dapper's empty list
+        if isinstance(n, exp.Anonymous) and n.name.upper() == "REPLACE":    # REPLACE(s, '$1', number): its text
+            n.set("expressions", [_pg("CAST(v AS TEXT)", v=e) if typ(e) in _NUMBERS else e for e in n.expressions])
         if isinstance(n, (exp.Add, exp.Sub, exp.Neg)) and all(isinstance(v, exp.Null) for v in n.args.values() if v):
             return exp.Null()                             # NULL + NULL, -NULL: PostgreSQL can't type them
         if isinstance(n, exp.Add) and {"text", "binary"} & {typ(n.this), typ(n.expression)}:
