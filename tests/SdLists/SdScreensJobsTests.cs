@@ -130,5 +130,26 @@ namespace Mimerex.Tests.SdLists
                 Assert.Equal(new[] { employeeId }, team);
             }
         }
+
+        [Fact]
+        public void DiaryShowsTheEventsOfTicketsThatAreNotRemoved()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Diary entry");
+            Func<bool> listed = () =>
+            {
+                using (var request = new WebRequest())
+                {
+                    // What Global.asax keeps in the session of a desktop browser's request.
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    var model = (DiaryModel)((ViewResult)request.Controller<DiaryController>().Index()).Model;
+                    return model.Grid.InitialSelect(null).Records.Any(r => Convert.ToInt32(r["iHdTicketId"]) == ticketId);
+                }
+            };
+            Assert.True(listed());
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("Remove").Remove(ticketId.ToString());
+            Assert.False(listed());
+        }
     }
 }
