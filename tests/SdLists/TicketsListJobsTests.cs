@@ -193,5 +193,25 @@ namespace Mimerex.Tests.SdLists
 
             Assert.All(new[] { a, b }, id => Assert.Equal("Office 12.", tHdTicket.Get(id).mHdTicketNotice));
         }
+
+        [Fact]
+        public void RequesterTicketsListShowsOnlyThatPersonsTickets()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Monitor flickers");
+            Func<Func<TicketsController, ActionResult>, bool> listed = open =>
+            {
+                using (var request = new WebRequest())
+                {
+                    // What Global.asax keeps in the session of a desktop browser's request.
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    var model = (TicketsListModel)((ViewResult)open(request.Controller<TicketsController>())).Model;
+                    return model.Grid.InitialSelect(null).Records.Any(r => Convert.ToInt32(r["iHdTicketId"]) == ticketId);
+                }
+            };
+
+            Assert.True(listed(c => c.Index(null)));
+            Assert.True(listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
+            Assert.False(listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
+        }
     }
 }
