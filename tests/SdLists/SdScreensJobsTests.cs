@@ -151,5 +151,29 @@ namespace Mimerex.Tests.SdLists
                 request.Controller<TicketsController>("Remove").Remove(ticketId.ToString());
             Assert.False(listed());
         }
+
+        [Fact]
+        public void CatalogOpensAtTheFolderOfThePersonsOnlyService()
+        {
+            string login = "requester" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int folderId;
+            using (var c = Db())
+            {
+                int personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Requester', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+                Func<string, int?, int, int> section = (name, parentId, folder) => c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, liHdSectionParentHdSectionId, bHdSectionFolder, ShowInServiceCatalog)
+VALUES (@name, @ProcessId, @parentId, @folder, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, Sd.ServiceDesk.ProcessId, parentId, folder });
+                folderId = section("Office", null, 1);
+                int serviceId = section("Furniture", folderId, 0);
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @personId, @serviceId, 1)",
+                    new { Sd.ServiceDesk.SlaId, personId, serviceId });
+            }
+            // The person sees only the folder that leads to his service, and the catalog skips a root of one entry.
+            using (var request = new WebRequest(login))
+            {
+                var root = (RedirectToRouteResult)request.Controller<NewTicketController>("SectionCatalog").SectionCatalog((int?)null);
+                Assert.Equal("SectionCatalog", root.RouteValues["action"]);
+                Assert.Equal(folderId, root.RouteValues["id"]);
+            }
+        }
     }
 }
