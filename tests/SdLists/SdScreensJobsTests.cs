@@ -175,5 +175,24 @@ VALUES (@name, @ProcessId, @parentId, @folder, 1); SELECT CAST(SCOPE_IDENTITY() 
                 Assert.Equal(folderId, root.RouteValues["id"]);
             }
         }
+
+        [Fact]
+        public void ApproverMessagePreviewShowsTheStatesTemplateWithItsAutomaticParts()
+        {
+            int ticketId = TicketJobsTests.NewTicket("New phone");
+            int stateId;
+            using (var c = Db())
+                stateId = c.ExecuteScalar<int>(@"INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, IsApprovalState, CustomMessageForApproverTemplate)
+VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { Sd.ServiceDesk.ProcessId, template = "Please approve the phone.\r\n<span id=\"MimerexApprovalStepCurrentApprovers\">old</span>" });
+            using (var request = new WebRequest())
+            {
+                // What the preview action shows before it links the attachments (it needs the host's application path).
+                string message = ApprovalController.GetMessageForApproverForState(ticketId, stateId, Sd.ServiceDesk.AdminId);
+                Assert.Contains("Please approve the phone.<br>", message);
+                Assert.Contains("<span id=\"MimerexApprovalStepCurrentApprovers\"><i>&lt;", message);
+                Assert.DoesNotContain(">old<", message);
+            }
+        }
     }
 }
