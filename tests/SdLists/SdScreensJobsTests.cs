@@ -194,5 +194,30 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
                 Assert.DoesNotContain(">old<", message);
             }
         }
+
+        [Fact]
+        public void SatisfiedLinkOfTheFeedbackMailRecordsTheRequestersFeedback()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Laptop repaired");
+            var link = Guid.NewGuid();
+            int satisfiedId;
+            using (var c = Db())
+            {
+                // The feedback column of requests and its values (1 satisfied ... 4 unsatisfied).
+                int columnId = c.ExecuteScalar<int>("SELECT iColumnId FROM tColumn WHERE sColumn = 'FeedbackGeneral'");
+                if (columnId == 0)
+                {
+                    columnId = c.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, bUseColumnValue) VALUES ('tHdTicket', 'FeedbackGeneral', 'Satisfaction', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                    c.Execute("INSERT INTO tColumnValue (liColumnId, nOrder, mColumnValue) VALUES (@columnId, 1, 'Satisfied'), (@columnId, 4, 'Unsatisfied')", new { columnId });
+                }
+                satisfiedId = c.ExecuteScalar<int>("SELECT iColumnValueId FROM tColumnValue WHERE liColumnId = @columnId AND nOrder = 1", new { columnId });
+                c.Execute("UPDATE tHdTicket SET FeedbackLinkId = @link WHERE iHdTicketId = @ticketId", new { link, ticketId });
+            }
+            using (var request = new WebRequest("admin", "Id=" + link + "&FeedbackGeneral=satisfied"))
+                Assert.IsType<ViewResult>(request.Controller<FeedbackController>().Index());
+
+            using (var c = Db())
+                Assert.Equal(satisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
+        }
     }
 }
