@@ -134,22 +134,22 @@ namespace Mimerex.Tests.SdLists
         [Fact]
         public void DiaryShowsTheEventsOfTicketsThatAreNotRemoved()
         {
-            int ticketId = TicketJobsTests.NewTicket("Diary entry");
-            Func<bool> listed = () =>
+            string name = "Diary entry " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int ticketId = TicketJobsTests.NewTicket(name);
+            Func<int> listed = () =>
             {
                 using (var request = new WebRequest())
                 {
                     // What Global.asax keeps in the session of a desktop browser's request.
                     request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
-                    var model = (DiaryModel)((ViewResult)request.Controller<DiaryController>().Index()).Model;
-                    return model.Grid.InitialSelect(null).Records.Any(r => Convert.ToInt32(r["iHdTicketId"]) == ticketId);
+                    return TicketsListJobsTests.Rows(((DiaryModel)((ViewResult)request.Controller<DiaryController>().Index()).Model).Grid, name);
                 }
             };
-            Assert.True(listed());
+            Assert.NotEqual(0, listed());
 
             using (var request = new WebRequest())
                 request.Controller<TicketsController>("Remove").Remove(ticketId.ToString());
-            Assert.False(listed());
+            Assert.Equal(0, listed());
         }
 
         [Fact]

@@ -21,6 +21,23 @@ namespace Mimerex.Tests.SdLists
     {
         private static string Selected(params int[] ids) => string.Join(",", ids);
 
+        /// <summary>How many rows of the grid a filter on the ticket's name leaves, as the grid's select callback gives them.</summary>
+        internal static int Rows(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid grid, string ticketName)
+        {
+            var response = grid.GetSelCallRes(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel
+            {
+                callback = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Callbacks.SELECT,
+                viewId = grid.ActiveView.ViewId,
+                viewName = grid.ActiveView.Name,
+                filterActive = true,
+                additionalData = new System.Collections.Generic.Dictionary<string, string>(),
+                fields = new System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field>
+                    { new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "sHdTicket", filter = ticketName } }
+            }, null);
+            response.Execute();
+            return response.RowCount;
+        }
+
         /// <summary>Opens the bulk form of the selected tickets, fills it in and posts it; the list is shown again.</summary>
         private static void Post<TModel>(Func<TicketsController, ActionResult> open, Action<TModel> fill, Func<TicketsController, TModel, ActionResult> post, string login = "admin")
         {
@@ -197,21 +214,21 @@ namespace Mimerex.Tests.SdLists
         [Fact]
         public void RequesterTicketsListShowsOnlyThatPersonsTickets()
         {
-            int ticketId = TicketJobsTests.NewTicket("Monitor flickers");
-            Func<Func<TicketsController, ActionResult>, bool> listed = open =>
+            string name = "Monitor flickers " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            TicketJobsTests.NewTicket(name);
+            Func<Func<TicketsController, ActionResult>, int> listed = open =>
             {
                 using (var request = new WebRequest())
                 {
                     // What Global.asax keeps in the session of a desktop browser's request.
                     request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
-                    var model = (TicketsListModel)((ViewResult)open(request.Controller<TicketsController>())).Model;
-                    return model.Grid.InitialSelect(null).Records.Any(r => Convert.ToInt32(r["iHdTicketId"]) == ticketId);
+                    return Rows(((TicketsListModel)((ViewResult)open(request.Controller<TicketsController>())).Model).Grid, name);
                 }
             };
 
-            Assert.True(listed(c => c.Index(null)));
-            Assert.True(listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
-            Assert.False(listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
+            Assert.NotEqual(0, listed(c => c.Index(null)));
+            Assert.NotEqual(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
+            Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
         }
     }
 }
