@@ -134,7 +134,7 @@ namespace Mimerex.Tests.SdLists
         [Fact]
         public void DiaryShowsTheEventsOfTicketsThatAreNotRemoved()
         {
-            string name = "Diary entry " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "Diary" + Guid.NewGuid().ToString("N").Substring(0, 8);
             int ticketId = TicketJobsTests.NewTicket(name);
             Func<int> listed = () =>
             {

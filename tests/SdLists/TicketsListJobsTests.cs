@@ -214,7 +214,7 @@ namespace Mimerex.Tests.SdLists
         [Fact]
         public void RequesterTicketsListShowsOnlyThatPersonsTickets()
         {
-            string name = "Monitor flickers " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words
             TicketJobsTests.NewTicket(name);
             Func<Func<TicketsController, ActionResult>, int> listed = open =>
             {
@@ -226,8 +226,8 @@ namespace Mimerex.Tests.SdLists
                 }
             };
 
-            Assert.NotEqual(0, listed(c => c.Index(null)));
-            Assert.NotEqual(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
+            Assert.Equal(1, listed(c => c.Index(null)));
+            Assert.Equal(1, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
             Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
         }
     }
