@@ -430,7 +430,8 @@ CREATE TABLE IF NOT EXISTS tApprovalSchema (
     sApprovalSchema citext,
     mApprovalSchemaDescription citext,
     dApprovalSchemaCreated timestamp(3),
-    dApprovalSchemaRemoved timestamp(3)
+    dApprovalSchemaRemoved timestamp(3),
+    AutoApproveStepsSameApprover smallint NOT NULL DEFAULT 0
 );
 
 -- Steps of approval schemas.
