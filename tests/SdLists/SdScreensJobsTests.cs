@@ -219,5 +219,34 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
             using (var c = Db())
                 Assert.Equal(satisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
         }
+
+        [Fact]
+        public void SchemesListNamesTheProcessesThatUseTheScheme()
+        {
+            string scheme = "Purchases" + Guid.NewGuid().ToString("N").Substring(0, 8), process = "Buying" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var c = Db())
+            {
+                int schemeId = c.ExecuteScalar<int>("INSERT INTO tApprovalSchema (sApprovalSchema) VALUES (@scheme); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { scheme });
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES (@process); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { process });
+                c.Execute("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, IsApprovalState, ApprovalSchemaId) VALUES ('Approval', @processId, 5, 1, @schemeId)", new { processId, schemeId });
+            }
+            using (var request = new WebRequest())
+            {
+                var grid = ((Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes.ApprovalSchemesModel)((ViewResult)request.Controller<ApprovalSchemesController>().Index()).Model).Grid;
+                var response = grid.GetSelCallRes(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel
+                {
+                    callback = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Callbacks.SELECT,
+                    viewId = grid.ActiveView.ViewId,
+                    viewName = grid.ActiveView.Name,
+                    filterActive = true,
+                    additionalData = new System.Collections.Generic.Dictionary<string, string>(),
+                    fields = new System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field> {
+                        new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "Scheme", filter = scheme },
+                        new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "UsedInProcesses" } }
+                }, null);
+                response.Execute();
+                Assert.Equal(process, (string)Assert.Single(response.Records)["UsedInProcesses"]);
+            }
+        }
     }
 }
