@@ -230,5 +230,19 @@ namespace Mimerex.Tests.SdLists
             Assert.Equal(1, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
             Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
         }
+
+        [Fact]
+        public void AssignDialogSuggestsTheSolversOfTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Scanner jam"), b = TicketJobsTests.NewTicket("Scanner driver");
+            using (var request = new WebRequest())
+            {
+                var result = request.Controller<TicketsController>("SuggestTicketsSolvers").SuggestTicketsSolvers(System.Threading.CancellationToken.None,
+                    new SuggestQueryModel { Type = SuggestQueryModel.Suggestion, Query = "Solv" }, Selected(a, b)).Result;
+                var suggested = ((System.Collections.Generic.IEnumerable<SuggestPersonModel>)result.Data).Select(p => p.Id).ToList();
+                Assert.Contains(Sd.ServiceDesk.SolverId, suggested);
+                Assert.DoesNotContain(Sd.ServiceDesk.AdminId, suggested);
+            }
+        }
     }
 }
