@@ -212,7 +212,7 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
-        public void RequesterTicketsListShowsOnlyThatPersonsTickets()
+        public void RequesterAndCommunicationListsShowOnlyThatPersonsTickets()
         {
             string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words
             TicketJobsTests.NewTicket(name);
@@ -229,6 +229,8 @@ namespace Mimerex.Tests.SdLists
             Assert.Equal(1, listed(c => c.Index(null)));
             Assert.Equal(1, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
             Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
+            Assert.Equal(1, listed(c => c.Communication(Sd.ServiceDesk.AdminId, null, null)));
+            Assert.Equal(0, listed(c => c.Communication(Sd.ServiceDesk.SolverId, null, null)));
         }
 
         [Fact]
