@@ -1,0 +1,252 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.Tests.Sd;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.SdLists
+{
+    /// <summary>
+    /// The jobs of the service desk's other screens (Controllers/SD: the e-mail client add-in,
+    /// request templates, feedback, provider news, month bill, team, diary, service catalog,
+    /// approval messages), called as their pages and forms call them.
+    /// </summary>
+    public class SdScreensJobsTests
+    {
+        private static SqlConnection Db() => new SqlConnection(TestDb.ConnectionString);
+
+        [Fact]
+        public void MailsBecomeTicketsShownInTheAddInForTheirKnownSender()
+        {
+            string sender = "jane" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
+            string subject = "Printer jam " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string eml = "Date: " + DateTime.UtcNow.ToString("r") + "\r\nFrom: Jane <" + sender + ">\r\nTo: desk@example.test\r\nSubject: " + subject +
+                "\r\nMessage-ID: <" + Guid.NewGuid().ToString("N") + "@example.test>\r\nContent-Type: text/html; charset=utf-8\r\n\r\n<p>Paper is stuck.</p>\r\n";
+            int mailId;
+            using (var c = Db())
+            {
+                c.Execute("INSERT INTO tPerson (sPerson, sPersonLogin, sPersonEmail) VALUES ('Jane', @sender, @sender)", new { sender });
+                mailId = c.ExecuteScalar<int>("INSERT INTO ReceivedMessage (EmlMail) VALUES (@eml); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { eml = Encoding.UTF8.GetBytes(eml) });
+            }
+
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsFromMailsModel)((ViewResult)request.Controller<TicketsController>("TicketsFromMails").TicketsFromMails(mailId.ToString())).Model;
+                Assert.Equal(subject, model.sHdTicket);
+                // The form posts its fields into a new model (the loaded mails stay behind).
+                var posted = new TicketsFromMailsModel { stringEmailIds = model.stringEmailIds, mailSender = model.mailSender, SectionRequesterId = model.SectionRequesterId,
+                    liHdTicketUserPersonId = model.liHdTicketUserPersonId, sHdTicket = model.sHdTicket, liHdTicketHdSectionId = Sd.ServiceDesk.SectionId };
+                var controller = request.Controller<TicketsController>("TicketsFromMails");
+                Assert.True(controller.TicketsFromMails(posted) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            int ticketId;
+            using (var c = Db())
+            {
+                ticketId = c.QuerySingle<int>("SELECT iHdTicketId FROM tHdTicket WHERE sHdTicket = @subject", new { subject });
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM ReceivedMessage WHERE id = @mailId", new { mailId }));
+            }
+            Assert.Equal(Sd.ServiceDesk.SectionId, tHdTicket.Get(ticketId).liHdTicketHdSectionId);
+
+            using (var request = new WebRequest())
+            {
+                var page = (DefaultPageModel)((ViewResult)request.Controller<OutlookAddinController>().Index(sender)).Model;
+                Assert.Contains(page.SendersCommunication, t => t.Id == ticketId);
+            }
+        }
+
+        [Fact]
+        public void TemplateIsRemovedRestoredAndDeletedOnTheSecondRemoval()
+        {
+            int templateId;
+            using (var c = Db())
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Password reset', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { Sd.ServiceDesk.SectionId });
+            Func<DateTime?> removed = () => { using (var c = Db()) return c.QuerySingleOrDefault<DateTime?>("SELECT RemovedDate FROM TicketTemplate WHERE id = @templateId", new { templateId }); };
+            Func<TicketTemplatesController, string, bool> delete = (controller, ids) => (bool)controller.Delete(ids).Data;
+
+            using (var request = new WebRequest())
+                Assert.True(delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString()));
+            Assert.NotNull(removed());
+            using (var request = new WebRequest())
+                request.Controller<TicketTemplatesController>("Restore").Restore(templateId.ToString());
+            Assert.Null(removed());
+
+            using (var request = new WebRequest())
+            {
+                delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString());
+                delete(request.Controller<TicketTemplatesController>("Delete"), templateId.ToString());
+            }
+            using (var c = Db())
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketTemplate WHERE id = @templateId", new { templateId }));
+        }
+
+        [Fact]
+        public void MonthBillListsTheTicketsWithWorkInTheChosenMonth()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Server move");
+            var now = DateTime.UtcNow;
+            using (var c = Db())
+                c.Execute("INSERT INTO tAct (liActHdTicketId, sAct, dAct, liActKindId, liActFromPersonId, nActWorkHours, bNoCharge) VALUES (@ticketId, 'Moved', @now, 8, 1, 3, 0)",
+                    new { ticketId, now });
+            API.Common.DbProperty.ServiceDesk_WebApp_MonthBill_Enable = true;
+            Func<DateTime, int[]> billed = month =>
+            {
+                using (var request = new WebRequest())
+                {
+                    var model = (MonthBillModels)((ViewResult)request.Controller<MonthBillController>().Index(month.Month, month.Year)).Model;
+                    return model.Grid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iHdTicketId"])).ToArray();
+                }
+            };
+
+            Assert.Contains(ticketId, billed(now));
+            Assert.DoesNotContain(ticketId, billed(now.AddMonths(-1)));
+        }
+
+        [Fact]
+        public void TeamManagerSeesThePeopleHeManages()
+        {
+            string manager = "manager" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int employeeId;
+            using (var c = Db())
+            {
+                int managerId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Manager', @manager); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { manager });
+                int roleId = c.ExecuteScalar<int>("INSERT INTO tRole (sRole, RoleBehaviorId) VALUES ('Team managers', 4); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) VALUES (@roleId, @managerId)", new { roleId, managerId });
+                Func<string, int?, int> person = (name, managedBy) => c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, liPersonManagerPersonId) VALUES (@name, @managedBy); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, managedBy });
+                employeeId = person("Employee", managerId);
+                person("Someone else's employee", Sd.ServiceDesk.AdminId);
+            }
+            using (var request = new WebRequest(manager))
+            {
+                var model = (TeamManagementModel)((ViewResult)request.Controller<TeamManagementController>().Index(null)).Model;
+                var team = model.tmGrid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iPersonId"])).ToList();
+                Assert.Equal(new[] { employeeId }, team);
+            }
+        }
+
+        [Fact]
+        public void DiaryShowsTheEventsOfTicketsThatAreNotRemoved()
+        {
+            string name = "Diary" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int ticketId = TicketJobsTests.NewTicket(name);
+            Func<int> listed = () =>
+            {
+                using (var request = new WebRequest())
+                {
+                    // What Global.asax keeps in the session of a desktop browser's request.
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    return TicketsListJobsTests.Rows(((DiaryModel)((ViewResult)request.Controller<DiaryController>().Index()).Model).Grid, name);
+                }
+            };
+            Assert.NotEqual(0, listed());
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("Remove").Remove(ticketId.ToString());
+            Assert.Equal(0, listed());
+        }
+
+        [Fact]
+        public void CatalogOpensAtTheFolderOfThePersonsOnlyService()
+        {
+            string login = "requester" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int folderId;
+            using (var c = Db())
+            {
+                int personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Requester', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+                Func<string, int?, int, int> section = (name, parentId, folder) => c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, liHdSectionParentHdSectionId, bHdSectionFolder, ShowInServiceCatalog)
+VALUES (@name, @ProcessId, @parentId, @folder, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, Sd.ServiceDesk.ProcessId, parentId, folder });
+                folderId = section("Office", null, 1);
+                int serviceId = section("Furniture", folderId, 0);
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @personId, @serviceId, 1)",
+                    new { Sd.ServiceDesk.SlaId, personId, serviceId });
+            }
+            // The person sees only the folder that leads to his service, and the catalog skips a root of one entry.
+            using (var request = new WebRequest(login))
+            {
+                var root = (RedirectToRouteResult)request.Controller<NewTicketController>("SectionCatalog").SectionCatalog((int?)null);
+                Assert.Equal("SectionCatalog", root.RouteValues["action"]);
+                Assert.Equal(folderId, root.RouteValues["id"]);
+            }
+        }
+
+        [Fact]
+        public void ApproverMessagePreviewShowsTheStatesTemplateWithItsAutomaticParts()
+        {
+            int ticketId = TicketJobsTests.NewTicket("New phone");
+            int stateId;
+            using (var c = Db())
+                stateId = c.ExecuteScalar<int>(@"INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, IsApprovalState, CustomMessageForApproverTemplate)
+VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { Sd.ServiceDesk.ProcessId, template = "Please approve the phone.\r\n<span id=\"MimerexApprovalStepCurrentApprovers\">old</span>" });
+            using (var request = new WebRequest())
+            {
+                // What the preview action shows before it links the attachments (it needs the host's application path).
+                string message = ApprovalController.GetMessageForApproverForState(ticketId, stateId, Sd.ServiceDesk.AdminId);
+                Assert.Contains("Please approve the phone.<br>", message);
+                Assert.Contains("<span id=\"MimerexApprovalStepCurrentApprovers\"><i>&lt;", message);
+                Assert.DoesNotContain(">old<", message);
+            }
+        }
+
+        [Fact]
+        public void SatisfiedLinkOfTheFeedbackMailRecordsTheRequestersFeedback()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Laptop repaired");
+            var link = Guid.NewGuid();
+            int satisfiedId;
+            using (var c = Db())
+            {
+                // The feedback column of requests and its values (1 satisfied ... 4 unsatisfied).
+                int columnId = c.ExecuteScalar<int>("SELECT iColumnId FROM tColumn WHERE sColumn = 'FeedbackGeneral'");
+                if (columnId == 0)
+                {
+                    columnId = c.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, bUseColumnValue) VALUES ('tHdTicket', 'FeedbackGeneral', 'Satisfaction', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                    c.Execute("INSERT INTO tColumnValue (liColumnId, nOrder, mColumnValue) VALUES (@columnId, 1, 'Satisfied'), (@columnId, 4, 'Unsatisfied')", new { columnId });
+                }
+                satisfiedId = c.ExecuteScalar<int>("SELECT iColumnValueId FROM tColumnValue WHERE liColumnId = @columnId AND nOrder = 1", new { columnId });
+                c.Execute("UPDATE tHdTicket SET FeedbackLinkId = @link WHERE iHdTicketId = @ticketId", new { link, ticketId });
+            }
+            using (var request = new WebRequest("admin", "Id=" + link + "&FeedbackGeneral=satisfied"))
+                Assert.IsType<ViewResult>(request.Controller<FeedbackController>().Index());
+
+            using (var c = Db())
+                Assert.Equal(satisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
+        }
+
+        [Fact]
+        public void SchemesListNamesTheProcessesThatUseTheScheme()
+        {
+            string scheme = "Purchases" + Guid.NewGuid().ToString("N").Substring(0, 8), process = "Buying" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var c = Db())
+            {
+                int schemeId = c.ExecuteScalar<int>("INSERT INTO tApprovalSchema (sApprovalSchema) VALUES (@scheme); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { scheme });
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES (@process); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { process });
+                c.Execute("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, IsApprovalState, ApprovalSchemaId) VALUES ('Approval', @processId, 5, 1, @schemeId)", new { processId, schemeId });
+            }
+            using (var request = new WebRequest())
+            {
+                var grid = ((Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ApprovalSchemes.ApprovalSchemesModel)((ViewResult)request.Controller<ApprovalSchemesController>().Index()).Model).Grid;
+                var response = grid.GetSelCallRes(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel
+                {
+                    callback = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Callbacks.SELECT,
+                    viewId = grid.ActiveView.ViewId,
+                    viewName = grid.ActiveView.Name,
+                    filterActive = true,
+                    additionalData = new System.Collections.Generic.Dictionary<string, string>(),
+                    fields = new System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field> {
+                        new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "Scheme", filter = scheme },
+                        new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "UsedInProcesses" } }
+                }, null);
+                response.Execute();
+                Assert.Equal(process, (string)Assert.Single(response.Records)["UsedInProcesses"]);
+            }
+        }
+    }
+}

@@ -1,0 +1,250 @@
+using System;
+using System.Linq;
+using System.Web.Mvc;
+using Dapper;
+using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.Tests.Sd;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.SdLists
+{
+    /// <summary>
+    /// The bulk actions of the ticket list (Controllers/SD/TicketsController): the tickets are
+    /// selected, the action's form is opened with their ids (as the list posts "selectedTickets"),
+    /// filled in and posted, and the tickets are read back.
+    /// </summary>
+    public class TicketsListJobsTests
+    {
+        private static string Selected(params int[] ids) => string.Join(",", ids);
+
+        /// <summary>How many rows of the grid a filter on the ticket's name leaves, as the grid's select callback gives them.</summary>
+        internal static int Rows(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid grid, string ticketName)
+        {
+            var response = grid.GetSelCallRes(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel
+            {
+                callback = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Callbacks.SELECT,
+                viewId = grid.ActiveView.ViewId,
+                viewName = grid.ActiveView.Name,
+                filterActive = true,
+                additionalData = new System.Collections.Generic.Dictionary<string, string>(),
+                fields = new System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field>
+                    { new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "sHdTicket", filter = ticketName } }
+            }, null);
+            response.Execute();
+            return response.RowCount;
+        }
+
+        /// <summary>Opens the bulk form of the selected tickets, fills it in and posts it; the list is shown again.</summary>
+        private static void Post<TModel>(Func<TicketsController, ActionResult> open, Action<TModel> fill, Func<TicketsController, TModel, ActionResult> post, string login = "admin")
+        {
+            using (var request = new WebRequest(login))
+            {
+                var model = (TModel)((ViewResult)open(request.Controller<TicketsController>())).Model;
+                fill(model);
+                var controller = request.Controller<TicketsController>();
+                var result = post(controller, model);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+        }
+
+        [Fact]
+        public void RemovedTicketsAreRestored()
+        {
+            int a = TicketJobsTests.NewTicket("Old laptop"), b = TicketJobsTests.NewTicket("Old phone");
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("Remove").Remove(Selected(a, b));
+            Assert.NotNull(tHdTicket.Get(a).dHdTicketRemoved);
+            Assert.NotNull(tHdTicket.Get(b).dHdTicketRemoved);
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("RestoreRemoved").RestoreRemoved(Selected(a));
+            Assert.Null(tHdTicket.Get(a).dHdTicketRemoved);
+            Assert.NotNull(tHdTicket.Get(b).dHdTicketRemoved);
+        }
+
+        [Fact]
+        public void MergedTicketsPassTheirActsToTheLowestTicket()
+        {
+            int target = TicketJobsTests.NewTicket("VPN down"), source = TicketJobsTests.NewTicket("VPN does not connect");
+            int[] acts;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                acts = c.Query<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @source", new { source }).ToArray();
+            Post<TicketsMergeModel>(c => c.Merge(Selected(source, target)), m =>
+            {
+                Assert.Equal(target, m.MergeToTicketId);
+                m.SourceTicketIds = Selected(m.TicketList.Select(t => t.iHdTicketId).ToArray());
+            }, (c, m) => c.Merge(m));
+
+            Assert.NotNull(tHdTicket.Get(source).dHdTicketRemoved);
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(new[] { target }, c.Query<int>("SELECT DISTINCT liActHdTicketId FROM tAct WHERE iActId IN @acts", new { acts }));
+        }
+
+        [Fact]
+        public void TagIsSetOnTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Paper");
+            int tagTypeId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                tagTypeId = c.ExecuteScalar<int>("INSERT INTO TicketTagType (Name, Color) VALUES ('Urgent', 'red'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("SetTag").SetTag(Selected(a, b), tagTypeId);
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketTag WHERE TicketId IN @ids AND PersonId = @AdminId AND TicketTagTypeId = @tagTypeId",
+                    new { ids = new[] { a, b }, Sd.ServiceDesk.AdminId, tagTypeId }));
+        }
+
+        [Fact]
+        public void TicketsAreMarkedReadAndUnread()
+        {
+            int a = TicketJobsTests.NewTicket("Projector"), b = TicketJobsTests.NewTicket("Speaker");
+            Func<int> unread = () =>
+            {
+                using (var c = new SqlConnection(TestDb.ConnectionString))
+                    return c.ExecuteScalar<int>("SELECT COUNT(*) FROM PersonTicketDisplay WHERE TicketId IN @ids AND PersonId = @AdminId AND EventsNotDisplayed = 1",
+                        new { ids = new[] { a, b }, Sd.ServiceDesk.AdminId });
+            };
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("MarkAsRead").MarkAsRead(Selected(a, b));
+            Assert.Equal(0, unread());
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("MarkAsUnread").MarkAsUnread(Selected(a, b));
+            Assert.Equal(2, unread());
+        }
+
+        [Fact]
+        public void SelectedTicketsAreResolvedAndReopened()
+        {
+            int a = TicketJobsTests.NewTicket("Disk full"), b = TicketJobsTests.NewTicket("Disk slow");
+            Post<TicketsResolveModel>(c => c.Resolve(Selected(a, b)), m => m.Message = "Cleaned up.", (c, m) => c.Resolve(m));
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.ResolvedStateId, tHdTicket.Get(id).TicketStateId));
+
+            Post<TicketsReopenModel>(c => c.Reopen(Selected(a, b)), m => m.Message = "Full again.", (c, m) => c.Reopen(m));
+            Assert.All(new[] { a, b }, id => Assert.Null(tHdTicket.Get(id).dHdTicketResolved));
+        }
+
+        [Fact]
+        public void SelectedTicketsAreAssignedToTheSolver()
+        {
+            int a = TicketJobsTests.NewTicket("Wi-Fi"), b = TicketJobsTests.NewTicket("Wi-Fi password");
+            Post<TicketsAssignModel>(c => c.Assign(Selected(a, b)), m =>
+            {
+                m.NewSolverId = Sd.ServiceDesk.SolverId;
+                m.Message = "Please have a look.";
+            }, (c, m) => c.Assign(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(id).liHdTicketSolverPersonId));
+        }
+
+        [Fact]
+        public void SelectedTicketsGetTheNewDeadline()
+        {
+            int a = TicketJobsTests.NewTicket("Audit"), b = TicketJobsTests.NewTicket("Audit report");
+            var deadline = new DateTime(2032, 3, 4, 10, 0, 0, DateTimeKind.Utc);
+            Post<TicketsDeadlineModel>(c => c.Deadline(Selected(a, b)), m =>
+            {
+                m.Deadline = new CustomDateTimeModel(deadline);
+                m.Message = "Postponed.";
+            }, (c, m) => c.Deadline(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(deadline, tHdTicket.Get(id).dHdTicketDeadline));
+        }
+
+        [Fact]
+        public void SelectedTicketsAreMovedToTheOtherSection()
+        {
+            int a = TicketJobsTests.NewTicket("Broken screen"), b = TicketJobsTests.NewTicket("Broken dock");
+            Post<TicketsMoveToService>(c => c.MoveToService(Selected(a, b)), m =>
+            {
+                m.liHdSectionId = Sd.ServiceDesk.OtherSectionId;
+                m.Message = "Hardware.";
+            }, (c, m) => c.MoveToService(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.OtherSectionId, tHdTicket.Get(id).liHdTicketHdSectionId));
+        }
+
+        [Fact]
+        public void SolverTakesTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Headset"), b = TicketJobsTests.NewTicket("Webcam");
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
+                Assert.IsType<JsonResult>(request.Controller<TicketsController>("TakeThis").TakeThis(new TicketsTakeThisModel { TicketIds = Selected(a, b) }));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(id).liHdTicketSolverPersonId));
+        }
+
+        [Fact]
+        public void NoteIsWrittenToEachSelectedTicket()
+        {
+            int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");
+            Post<TicketsNewActModel>(c => c.Act(Selected(a, b), tActKind.ActKind.Note), m =>
+            {
+                m.Subject = "Ordered";
+                m.Text = "<p>The licences are ordered.</p>";
+                m.DatetimeOfCreate = new CustomDateTimeModel();
+            }, (c, m) => c.Act(m));
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(2, c.ExecuteScalar<int>("SELECT COUNT(*) FROM tAct WHERE liActHdTicketId IN @ids AND sAct = 'Ordered' AND liActKindId = @kind",
+                    new { ids = new[] { a, b }, kind = (int)tActKind.ActKind.Note }));
+        }
+
+        [Fact]
+        public void EnabledFieldIsChangedOnTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Chair"), b = TicketJobsTests.NewTicket("Desk");
+            // A desk's tickets have a priority, which the edit keeps (no priority values are defined here).
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("UPDATE tHdTicket SET Priority = 1 WHERE iHdTicketId IN @ids", new { ids = new[] { a, b } });
+            Post<TicketsEditModel>(c => c.Edit(Selected(a, b)), m =>
+            {
+                m.mHdTicketNoticeEnabled = true;
+                m.mHdTicketNotice = "Office 12.";
+            }, (c, m) => c.Edit(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal("Office 12.", tHdTicket.Get(id).mHdTicketNotice));
+        }
+
+        [Fact]
+        public void RequesterAndCommunicationListsShowOnlyThatPersonsTickets()
+        {
+            string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words
+            TicketJobsTests.NewTicket(name);
+            Func<Func<TicketsController, ActionResult>, int> listed = open =>
+            {
+                using (var request = new WebRequest())
+                {
+                    // What Global.asax keeps in the session of a desktop browser's request.
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    return Rows(((TicketsListModel)((ViewResult)open(request.Controller<TicketsController>())).Model).Grid, name);
+                }
+            };
+
+            Assert.Equal(1, listed(c => c.Index(null)));
+            Assert.Equal(1, listed(c => c.RequesterTickets(Sd.ServiceDesk.AdminId)));
+            Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
+            Assert.Equal(1, listed(c => c.Communication(Sd.ServiceDesk.AdminId, null, null)));
+            Assert.Equal(0, listed(c => c.Communication(Sd.ServiceDesk.SolverId, null, null)));
+        }
+
+        [Fact]
+        public void AssignDialogSuggestsTheSolversOfTheSelectedTickets()
+        {
+            int a = TicketJobsTests.NewTicket("Scanner jam"), b = TicketJobsTests.NewTicket("Scanner driver");
+            using (var request = new WebRequest())
+            {
+                var result = request.Controller<TicketsController>("SuggestTicketsSolvers").SuggestTicketsSolvers(System.Threading.CancellationToken.None,
+                    new SuggestQueryModel { Type = SuggestQueryModel.Suggestion, Query = "Solv" }, Selected(a, b)).Result;
+                var suggested = ((System.Collections.Generic.IEnumerable<SuggestPersonModel>)result.Data).Select(p => p.Id).ToList();
+                Assert.Contains(Sd.ServiceDesk.SolverId, suggested);
+                Assert.DoesNotContain(Sd.ServiceDesk.AdminId, suggested);
+            }
+        }
+    }
+}
