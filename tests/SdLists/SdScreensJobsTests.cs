@@ -88,6 +88,23 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void ObjectsTemplatesAreListedForIt()
+        {
+            int templateId, nodeId;
+            using (var c = Db())
+            {
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Toner', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { Sd.ServiceDesk.SectionId });
+                nodeId = AmJobs.AmRows.Node(c, "Printer");
+                c.Execute("INSERT INTO TicketTemplateNode (NodeId, TicketTemplateId) VALUES (@nodeId, @templateId)", new { nodeId, templateId });
+            }
+            using (var request = new WebRequest())
+            {
+                var model = (TicketTemplatesModel)((ViewResult)request.Controller<TicketTemplatesController>("Index").Index(nodeId)).Model;
+                Assert.Equal(new object[] { templateId }, model.Grid.InitialSelect(null).Records.Select(r => r["id"]));
+            }
+        }
+
+        [Fact]
         public void MonthBillListsTheTicketsWithWorkInTheChosenMonth()
         {
             int ticketId = TicketJobsTests.NewTicket("Server move");

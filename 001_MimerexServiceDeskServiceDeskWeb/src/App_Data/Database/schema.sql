@@ -20,6 +20,13 @@ CREATE FUNCTION round(double precision, integer) RETURNS double precision LANGUA
     SELECT round($1::numeric, $2)::double precision
 $$;
 
+-- T-SQL compares a text with a number by converting the text to the number (the ticket templates'
+-- default values, text pivoted into columns, are joined to the ids they hold): the same comparison here.
+CREATE FUNCTION citext_eq_int(citext, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT CAST($1 AS integer) = $2 $$;
+CREATE FUNCTION int_eq_citext(integer, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT $1 = CAST($2 AS integer) $$;
+CREATE OPERATOR = (LEFTARG = citext, RIGHTARG = integer, FUNCTION = citext_eq_int, COMMUTATOR = =);
+CREATE OPERATOR = (LEFTARG = integer, RIGHTARG = citext, FUNCTION = int_eq_citext, COMMUTATOR = =);
+
 CREATE TABLE tDb (
     iDbVersion integer,
     Version citext,
