@@ -10,6 +10,12 @@ namespace Mimerex.Tests.AdminJobs
     {
         public static List<IDictionary<string, object>> Rows(WebGrid grid, string column, string filter, Dictionary<string, string> additionalData = null)
         {
+            return Select(grid, column, filter, additionalData).Records.ToList();
+        }
+
+        /// <summary>The grid's select callback with one column's filter, executed.</summary>
+        public static SelectCallbackResponse Select(WebGrid grid, string column, string filter, Dictionary<string, string> additionalData = null)
+        {
             var response = grid.GetSelCallRes(new CallbackModel
             {
                 callback = CallbackModel.Callbacks.SELECT,
@@ -20,7 +26,7 @@ namespace Mimerex.Tests.AdminJobs
                 fields = new List<CallbackModel.Field> { new CallbackModel.Field { id = column, filter = filter } }
             }, null);
             response.Execute();
-            return response.Records.ToList();
+            return response;
         }
     }
 }

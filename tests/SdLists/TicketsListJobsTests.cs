@@ -24,18 +24,7 @@ namespace Mimerex.Tests.SdLists
         /// <summary>How many rows of the grid a filter on the ticket's name leaves, as the grid's select callback gives them.</summary>
         internal static int Rows(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.WebGrid grid, string ticketName)
         {
-            var response = grid.GetSelCallRes(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel
-            {
-                callback = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Callbacks.SELECT,
-                viewId = grid.ActiveView.ViewId,
-                viewName = grid.ActiveView.Name,
-                filterActive = true,
-                additionalData = new System.Collections.Generic.Dictionary<string, string>(),
-                fields = new System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field>
-                    { new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks.CallbackModel.Field { id = "sHdTicket", filter = ticketName } }
-            }, null);
-            response.Execute();
-            return response.RowCount;
+            return AdminJobs.AdminGrid.Select(grid, "sHdTicket", ticketName).RowCount;
         }
 
         /// <summary>Opens the bulk form of the selected tickets, fills it in and posts it; the list is shown again.</summary>
