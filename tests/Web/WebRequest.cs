@@ -30,6 +30,7 @@ namespace Mimerex.Tests.Web
         private static bool started;
 
         private readonly object previousConfiguration;
+        private readonly StringWriter output = new StringWriter();
 
         public HttpContext Context { get; }
 
@@ -39,7 +40,7 @@ namespace Mimerex.Tests.Web
         public WebRequest(string login = "admin", string queryString = "")
         {
             Start();
-            Context = new HttpContext(new HttpRequest("", "http://localhost/", queryString), new HttpResponse(new StringWriter()));
+            Context = new HttpContext(new HttpRequest("", "http://localhost/", queryString), new HttpResponse(output));
             SessionStateUtility.AddHttpSessionStateToContext(Context, new HttpSessionStateContainer(Guid.NewGuid().ToString("N"),
                 new SessionStateItemCollection(), new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             HttpContext.Current = Context;
@@ -76,6 +77,8 @@ namespace Mimerex.Tests.Web
                 FormsAuthentication.Initialize();
                 RouteConfig.RegisterRoutes(RouteTable.Routes);
                 APIConfig.ConfigureMimerexAPI();
+                ViewEngines.Engines.Clear();
+                ViewEngines.Engines.Add(new SiteViews());
                 started = true;
             }
         }
@@ -87,7 +90,7 @@ namespace Mimerex.Tests.Web
             var routeData = new RouteData();
             routeData.Values["controller"] = typeof(T).Name.Substring(0, typeof(T).Name.Length - "Controller".Length);
             routeData.Values["action"] = action;
-            var requestContext = new RequestContext(new HttpContextWrapper(Context), routeData);
+            var requestContext = new RequestContext(new LocalContext(Context), routeData);
             // As the routing module does (Mono's setter is internal).
             typeof(HttpRequest).GetProperty("RequestContext").GetSetMethod(true).Invoke(Context.Request, new object[] { requestContext });
             controller.ControllerContext = new ControllerContext(requestContext, controller);
@@ -95,10 +98,47 @@ namespace Mimerex.Tests.Web
             return controller;
         }
 
+        /// <summary>
+        /// The HTML of an action's result as the site sends it: the controller's filter after the action
+        /// (Infrastructure/Controller.OnActionExecuted, which fills the ViewBag the layout reads), then the
+        /// result executed with the site's views.
+        /// </summary>
+        public string Html(System.Web.Mvc.Controller controller, ActionResult result)
+        {
+            typeof(System.Web.Mvc.Controller).GetMethod("OnActionExecuted", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(controller, new object[] { new ActionExecutedContext() });
+            output.GetStringBuilder().Clear();
+            result.ExecuteResult(controller.ControllerContext);
+            Context.Response.Flush();
+            return output.ToString();
+        }
+
         /// <summary>The errors an action put into its ModelState, for a failed assertion's message.</summary>
         public static string Errors(System.Web.Mvc.Controller controller)
         {
             return string.Join("; ", controller.ModelState.SelectMany(e => e.Value.Errors.Select(x => e.Key + ": " + (string.IsNullOrEmpty(x.ErrorMessage) ? x.Exception?.ToString() : x.ErrorMessage))));
+        }
+
+        /// <summary>The request as MVC sees it, from this machine (Mono reads IsLocal from a host's worker request, which this request lacks).</summary>
+        private sealed class LocalContext : HttpContextWrapper
+        {
+            private readonly HttpRequestBase request;
+
+            public LocalContext(HttpContext context) : base(context)
+            {
+                request = new LocalRequest(context.Request);
+            }
+
+            public override HttpRequestBase Request => request;
+
+            private sealed class LocalRequest : HttpRequestWrapper
+            {
+                public LocalRequest(HttpRequest request) : base(request)
+                {
+                }
+
+                public override bool IsLocal => true;
+            }
         }
 
         public void Dispose()

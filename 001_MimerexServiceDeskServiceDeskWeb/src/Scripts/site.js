@@ -1,0 +1,9 @@
+// Parts of a page that their own actions render (a detail's commands, header and tab): each element with
+// data-load gets the HTML of its address, requested as the page's own script requests it.
+document.addEventListener('DOMContentLoaded', function () {
+    document.querySelectorAll('[data-load]').forEach(function (element) {
+        fetch(element.getAttribute('data-load'), { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+            .then(function (response) { return response.text(); })
+            .then(function (html) { element.innerHTML = html; });
+    });
+});
