@@ -13,11 +13,11 @@ stop() {
         [ -f "$run/$f.pid" ] && kill "$(cat "$run/$f.pid")" 2>/dev/null || true
         rm -f "$run/$f.pid"
     done
-    [ -x "$here/stubs/sqlserver/stop.sh" ] && "$here/stubs/sqlserver/stop.sh" || true
+    for s in sqlserver customapps assetwebservice; do "$here/stubs/$s/stop.sh" || true; done
 }
 if [ "$1" = stop ]; then stop; exit 0; fi
 stop
-"$here/stubs/sqlserver/start.sh"
+for s in sqlserver customapps assetwebservice; do "$here/stubs/$s/start.sh"; done
 export MONO_IOMAP=all TMPDIR="$run/tmp"
 fastcgi-mono-server4 --applications=/:"$webroot" --socket=tcp:127.0.0.1:$fcgi_port > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"

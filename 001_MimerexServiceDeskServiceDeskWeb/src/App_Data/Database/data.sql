@@ -23,6 +23,11 @@ INSERT INTO tPerson (sPerson, bPersonSystem) VALUES ('System', 1);
 -- The outgoing mail server: this machine (the Rebex stand-in keeps sent mail in SMTP_PICKUP_DIRECTORY).
 INSERT INTO tSmtp (sSmtpAddress) VALUES ('localhost');
 
+-- The web services of the custom applications and of the client applications' installers: their stand-ins on
+-- this machine (stubs/customapps on CUSTOMAPPS_PORT 8701, stubs/assetwebservice on ASSETWEBSERVICE_PORT 8702).
+INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('CustomAppsWebService.Url', 'http://127.0.0.1:8701/'),
+    ('AssetWebService.Url', 'http://127.0.0.1:8702/');
+
 -- The language of the database (tDb.iDbLocaleId), in which the texts are shown.
 INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033, 'English', 'en', 1);
 
