@@ -1246,7 +1246,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
                     text: customCommand.Name,
                     action: "CustomCommand",
                     controller: "CustomCommands",
-                    routeVariables: new { entity = customCommand.Entity, id = System.Web.HttpUtility.UrlEncode(customCommand.Id), entityId = entityId },
+                    routeVariables: new { entity = customCommand.Entity, commandId = System.Web.HttpUtility.UrlEncode(customCommand.Id), entityId = entityId },
                     icon: null
                 );
                 if (customCommand.Position == position) {
