@@ -36,7 +36,7 @@ namespace Mimerex.Tests.Sd
         }
 
         /// <summary>Opens a form of the ticket and posts it back with the changes.</summary>
-        private static ActionResult Post<TModel>(Func<TicketController, ActionResult> open, Action<TModel> fill, Func<TicketController, TModel, ActionResult> post, string login = "admin")
+        internal static ActionResult Post<TModel>(Func<TicketController, ActionResult> open, Action<TModel> fill, Func<TicketController, TModel, ActionResult> post, string login = "admin")
         {
             using (var request = new WebRequest(login))
             {
