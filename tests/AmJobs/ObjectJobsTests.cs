@@ -37,6 +37,60 @@ namespace Mimerex.Tests.AmJobs
         }
 
         [Fact]
+        public void DetailShowsTheObjectsNameItsPropertiesAndAPropertysValueInItsDialog()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                var kind = AmRows.Kind(db);
+                string name = AmRows.Unique("Plotter"), value = AmRows.Unique("SN");
+                int nodeId = AmRows.Node(db, name);
+                int propertyId = AmRows.Property(db, nodeId, kind.id, value);
+                var controller = web.Controller<ObjectController>("GetDetailHeader");
+
+                Assert.Contains(name, web.Html(controller, controller.GetDetailHeader(nodeId)));
+                Assert.Contains(kind.name, web.Html(controller, controller.GetDetailContent(nodeId)));
+                string row = JsonConvert.SerializeObject(new { PropertyId = propertyId, NodeId = nodeId, KindId = kind.id, Name = kind.name, KindDataTypeId = 1 });
+                Assert.Contains("value=\"" + value + "\"", web.Html(controller, controller.EditPropertyValue(row)));
+            }
+        }
+
+        [Fact]
+        public void TicketRelationWithoutATicketComesBackWithItsMessage()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                var controller = web.Controller<ObjectController>("AddTicketRelation");
+
+                string html = web.Html(controller, controller.AddTicketRelation(new RelatedTicketsViewModel(AmRows.Node(db, "Router"))));
+
+                Assert.Contains(Localization.FillInThisField, html);
+            }
+        }
+
+        [Fact]
+        public void InstallationIsAddedInItsDialogAndItsProductsLicenceOfferedForAssignment()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                string product = AmRows.Unique("Viewer"), license = AmRows.Unique("Viewer seats");
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@product); select cast(SCOPE_IDENTITY() as int)", new { product });
+                int licenseId = db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
+values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { productId, license });
+                int computer = AmRows.Node(db, "Workstation");
+                var controller = web.Controller<ObjectController>("AddInstallation");
+
+                Assert.Contains(product, web.Html(controller, controller.AddInstallation(computer.ToString(), productId.ToString())));
+                controller.AddInstallationPost(new AddInstallationViewModel(computer.ToString(), productId.ToString()));
+                Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from tblInstHist where lintComputerNodeId = @computer and lintProductId = @productId and dteInstalled is not null", new { computer, productId }));
+                Assert.Contains(license, web.Html(controller, controller.AssignLicense(computer.ToString(), productId.ToString())));
+                Assert.Contains(Localization.FillInThisField, web.Html(controller, controller.MoveLicensePost(new MoveLicenseViewModel(computer, licenseId.ToString(), true) { MoveToObject = true })));
+            }
+        }
+
+        [Fact]
         public void DateValueIsStoredInTheDatabaseFormatAndANumberOutOfFormatIsRefused()
         {
             using (var db = AmRows.Open())
@@ -70,6 +124,8 @@ namespace Mimerex.Tests.AmJobs
                 int second = AmRows.Node(db, "T2", template: true);
                 AmRows.Property(db, second, kind.id, "old");
 
+                var dialog = web.Controller<ObjectController>("EditProperty");
+                Assert.Contains("value=\"" + first + "," + second + "\"", web.Html(dialog, dialog.EditProperty(new[] { first, second })));
                 var result = web.Controller<ObjectController>("EditPropertyPost").EditPropertyPost(new EditPropertyValueViewModel
                     { ObjectIds = first + "," + second, KindId = kind.id, Name = kind.name, KindDataTypeId = 1, Value = "new", IsTemplate = true, Inherit = true });
 
@@ -89,7 +145,7 @@ namespace Mimerex.Tests.AmJobs
                 int nodeId = AmRows.Node(db, "Printer");
                 var controller = web.Controller<ObjectController>("AddLink");
 
-                Assert.IsType<PartialViewResult>(controller.AddLink(new AddLinkViewModel { ObjectId = nodeId }));
+                Assert.Contains(Localization.FillInThisField, web.Html(controller, controller.AddLink(new AddLinkViewModel { ObjectId = nodeId })));
                 controller.AddLink(new AddLinkViewModel { ObjectId = nodeId, Url = "https://example.org/manual" });
                 int documentId = db.QuerySingle<int>("select iDocumentId from tDocument where NodeId = @nodeId and Url = 'https://example.org/manual'", new { nodeId });
 

@@ -32,6 +32,8 @@ namespace Mimerex.Tests.AmScreens
                 var found = (JsonResult)web.Controller<ObjectsController>("SearchTree").SearchTree(name, searchInNames: true, modal: true);
                 var objects = JsonConvert.DeserializeObject<List<ObjectsTreeViewModel>>((string)found.Data);
                 Assert.Equal(new[] { rackId }, objects.Where(o => o.target).Select(o => o.id));
+                var tree = web.Controller<ObjectsController>("SearchTree");
+                Assert.Contains(">" + name + "</a>", web.Html(tree, tree.SearchTree(name, searchInNames: true)));
 
                 var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId).Data;
                 Assert.Equal(new[] { (serverId, "Server") }, children.Select(o => (o.id, o.name)));
@@ -51,7 +53,9 @@ namespace Mimerex.Tests.AmScreens
                 var controller = web.Controller<ObjectsController>("Lists");
 
                 var viewGuid = (string)((JsonResult)controller.Lists(new ObjectsGrid().StateString, shelfId)).Data;
-                var model = (ObjectsViewModel)((ViewResult)controller.Lists(viewGuid)).Model;
+                var list = (ViewResult)controller.Lists(viewGuid);
+                var model = (ObjectsViewModel)list.Model;
+                Assert.Contains(name, web.Html(controller, list));
 
                 // The list's view is named for the object and filters the paths below it; the grid asks for its rows with that view.
                 var view = model.Grid.ActiveView;

@@ -7,3 +7,12 @@ document.addEventListener('DOMContentLoaded', function () {
             .then(function (html) { element.innerHTML = html; });
     });
 });
+
+// A new template property: the inputs of the chosen property definition (data-kind-url: GetPropertyDefinition) in the form.
+document.addEventListener('change', function (event) {
+    var kind = event.target.closest('[data-kind-url]');
+    if (!kind) { return; }
+    fetch(kind.getAttribute('data-kind-url') + '?kindId=' + encodeURIComponent(event.target.value), { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+        .then(function (response) { return response.text(); })
+        .then(function (html) { event.target.form.querySelector('.property-value').innerHTML = html; });
+});
