@@ -31,8 +31,10 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Equal(new[] { source.ToString(), other.ToString() }, data["edges"]);
                 Assert.Contains(db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @linked", new { linked }), (string)data["errorMessage"]);
                 web.Controller<LinkDiagramController>("ChangeShownRelations").ChangeShownRelations(source, typeId.ToString());
-                var diagram = (ObjectLinkDiagramModel)((PartialViewResult)web.Controller<LinkDiagramController>().Index(source, null, null, null)).Model;
-                Assert.Contains("\"source\":" + source + ",\"target\":" + other, diagram.JsonDiagram);
+                var diagramPage = web.Controller<LinkDiagramController>();
+                var shown = (PartialViewResult)diagramPage.Index(source, null, null, null);
+                Assert.Contains("\"source\":" + source + ",\"target\":" + other, ((ObjectLinkDiagramModel)shown.Model).JsonDiagram);
+                Assert.Contains(db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @other", new { other }), web.Html(diagramPage, shown));
 
                 int relationId = db.QuerySingle<int>("select id from NodeRelation where BeginNodeId = @source and EndNodeId = @other", new { source, other });
                 controller.Remove(relationId);
