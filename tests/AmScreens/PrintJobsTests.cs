@@ -5,6 +5,7 @@ using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -20,38 +21,52 @@ namespace Mimerex.Tests.AmScreens
         public void ReportOfTheObjectsAssetsIsPreviewedFromItsTemplateAndItsPdfKeptAsADocumentOfTheObject()
         {
             using (var db = AmRows.Open())
-            using (var web = new WebRequest(AmRows.Administrator(db)))
             {
                 string office = AmRows.Unique("Office"), name = AmRows.Unique("Laptop");
-                int nodeId = AmRows.Node(db, office, parentId: AmRows.Node(db, "Site")), laptopTemplateId = AmRows.Node(db, name, template: true);
-                db.Execute("insert into tblKind (intKindCode, txtName, KindDataTypeId) select 11, 'Inventory number', 1 where not exists (select 1 from tblKind where intKindCode = 11)");
-                db.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) select @laptopTemplateId, intKindId, 'INV-7', 0 from tblKind where intKindCode = 11", new { laptopTemplateId });
-                web.Controller<ObjectController>("CreateNewObject").CreateNewObject(nodeId, laptopTemplateId);
-                int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Report") });
-                db.Execute("insert into tDocument (sDocument, sDocumentContentType, oDocument, PrintReportTemplateId) values ('report.htm', 'text/html', @html, @templateId)",
-                    new { html = Encoding.UTF8.GetBytes("<html><body><p>No. @Model.DocumentNumber</p><table><tr><td>@Node.Name</td></tr></table></body></html>"), templateId });
-                int folderId = db.ExecuteScalar<int>("insert into DocumentFolder (Name, Objects) values ('Reports', 1); select cast(SCOPE_IDENTITY() as int)");
-                db.Execute("insert into DocumentFolderRight (DocumentFolderId, PersonId, CanRead, CanModify, CanDelete) values (@folderId, @personId, 1, 1, 1)", new { folderId, personId = web.Person.Details.iPersonId });
+                int documentId;
+                using (var web = new WebRequest(AmRows.Administrator(db)))
+                {
+                    int nodeId = AmRows.Node(db, office, parentId: AmRows.Node(db, "Site")), laptopTemplateId = AmRows.Node(db, name, template: true);
+                    db.Execute("insert into tblKind (intKindCode, txtName, KindDataTypeId) select 11, 'Inventory number', 1 where not exists (select 1 from tblKind where intKindCode = 11)");
+                    db.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) select @laptopTemplateId, intKindId, 'INV-7', 0 from tblKind where intKindCode = 11", new { laptopTemplateId });
+                    web.Controller<ObjectController>("CreateNewObject").CreateNewObject(nodeId, laptopTemplateId);
+                    int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Report") });
+                    db.Execute("insert into tDocument (sDocument, sDocumentContentType, oDocument, PrintReportTemplateId) values ('report.htm', 'text/html', @html, @templateId)",
+                        new { html = Encoding.UTF8.GetBytes("<html><body><p>No. @Model.DocumentNumber</p><table><tr><td>@Node.Name</td></tr></table></body></html>"), templateId });
+                    int folderId = db.ExecuteScalar<int>("insert into DocumentFolder (Name, Objects) values ('Reports', 1); select cast(SCOPE_IDENTITY() as int)");
+                    db.Execute("insert into DocumentFolderRight (DocumentFolderId, PersonId, CanRead, CanModify, CanDelete) values (@folderId, @personId, 1, 1, 1)", new { folderId, personId = web.Person.Details.iPersonId });
 
-                var form = (ObjectsPrintModel)((PartialViewResult)web.Controller<PrintController>().Index(nodeId.ToString(), false)).Model;
-                Assert.Equal(office, form.FirstObjectName);
-                Assert.Contains(form.DocumentFolderList, f => f.Value == folderId.ToString());
-                var template = JsonConvert.DeserializeObject<PrintReportTemplateInfo[]>(form.PrintReportTemplateInfoData).Single(t => t.Id == templateId);
-                form.PrintReportTemplateInfoData = JsonConvert.SerializeObject(template);
-                form.DocumentNumber = "P-1";
-                form.DocumentFolderId = folderId;
+                    var print = web.Controller<PrintController>();
+                    var dialog = print.Index(nodeId.ToString(), false);
+                    Assert.Contains(office, web.Html(print, dialog));
+                    var form = (ObjectsPrintModel)((PartialViewResult)dialog).Model;
+                    Assert.Equal(office, form.FirstObjectName);
+                    Assert.Contains(form.DocumentFolderList, f => f.Value == folderId.ToString());
+                    var template = JsonConvert.DeserializeObject<PrintReportTemplateInfo[]>(form.PrintReportTemplateInfoData).Single(t => t.Id == templateId);
+                    form.PrintReportTemplateInfoData = JsonConvert.SerializeObject(template);
+                    form.DocumentNumber = "P-1";
+                    form.DocumentFolderId = folderId;
 
-                var preview = (PrintObjectPreviewViewModel)((ViewResult)web.Controller<PrintController>("PrintPreview").PrintPreview(form)).Model;
-                Assert.Contains("No. P-1", preview.Html);
-                Assert.Contains("<td>" + name + "</td>", preview.Html);
+                    var previewing = web.Controller<PrintController>("PrintPreview");
+                    var previewPage = previewing.PrintPreview(form);
+                    var preview = (PrintObjectPreviewViewModel)((ViewResult)previewPage).Model;
+                    Assert.Contains(name, web.Html(previewing, previewPage));
+                    Assert.Contains("No. P-1", preview.Html);
+                    Assert.Contains("<td>" + name + "</td>", preview.Html);
 
-                var generated = (JsonResult)web.Controller<PrintController>("GeneratePdf").GeneratePdf(new GeneratePdfModel
-                    { Html = preview.Html, DocumentNumber = "P-1", GenerateNewDocument = true, ObjectIds = nodeId.ToString(), DocumentFolderId = folderId, IssuedDate = DateTime.UtcNow, TransferConfirmType = 1 });
-                int documentId = (int)generated.Data;
-                Assert.Equal(new[] { nodeId }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId", new { documentId }));
-                var pdf = (FileContentResult)web.Controller<PrintController>("GetFile").GetFile(documentId);
-                Assert.Equal("application/pdf", pdf.ContentType);
-                Assert.Contains(name, Encoding.UTF8.GetString(pdf.FileContents));
+                    var generated = (JsonResult)web.Controller<PrintController>("GeneratePdf").GeneratePdf(new GeneratePdfModel
+                        { Html = preview.Html, DocumentNumber = "P-1", GenerateNewDocument = true, ObjectIds = nodeId.ToString(), DocumentFolderId = folderId, IssuedDate = DateTime.UtcNow, TransferConfirmType = 1 });
+                    documentId = (int)generated.Data;
+                    Assert.Contains(Localization.PrintTemplateIsReady, web.Html(print, print.PrintSuccessful(ObjectsPrintModel.TransferConfirmType.Paper)));
+                    Assert.Equal(new[] { nodeId }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId", new { documentId }));
+                }
+                // A page rendered sends the response's headers, which GetFile sets: the file in a request of its own.
+                using (var web = new WebRequest(AmRows.Administrator(db)))
+                {
+                    var pdf = (FileContentResult)web.Controller<PrintController>("GetFile").GetFile(documentId);
+                    Assert.Equal("application/pdf", pdf.ContentType);
+                    Assert.Contains(name, Encoding.UTF8.GetString(pdf.FileContents));
+                }
             }
         }
     }
