@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.AM;
@@ -24,14 +26,41 @@ namespace Mimerex.Tests.AmJobs
             {
                 string name = AmRows.Unique("Office");
                 var controller = web.Controller<ProductController>("Edit");
+                db.Execute("insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where not exists (select 1 from tblDict where lintProductTypeId = 1)");
 
-                var created = (RedirectToRouteResult)controller.Edit(new ProductEditViewModel { Name = name, Version = "16", AddToSoftwareLibrary = true });
+                var created = (RedirectToRouteResult)controller.Edit(new ProductEditViewModel { Name = name, Version = "16", AddToSoftwareLibrary = true, Licensing = 1 });
 
                 int productId = (int)created.RouteValues["id"];
                 Assert.Equal(name, Mimerex.API.AM.Product.GetById(productId).txtName);
                 Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from ProductValidationQueue where ProductId = @productId", new { productId }));
                 var again = (ViewResult)controller.Edit(new ProductEditViewModel { Name = name, Version = "16" });
                 Assert.False(again.ViewData.ModelState.IsValid);
+                Assert.Contains(Localization.ProductWithSamePropertiesAlreadyExists, web.Html(controller, again));
+                var unnamed = web.Controller<ProductController>("Edit");
+                Assert.Contains(Localization.FillInThisField, web.Html(unnamed, unnamed.Edit(new ProductEditViewModel { Version = "16" })));
+                var detail = web.Controller<ProductController>("GetDetailContent");
+                Assert.Contains(name, web.Html(detail, detail.GetDetailHeader(productId.ToString(), "general")));
+                Assert.Contains(name, web.Html(detail, detail.GetDetailContent(productId.ToString(), "general")));
+            }
+        }
+
+        [Fact]
+        public void ProductDetailListsItsComponentsAndItsStatusIsChangedInItsDialog()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                db.Execute(@"insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1);
+insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1)");
+                string suite = AmRows.Unique("Suite"), part = AmRows.Unique("Writer");
+                int[] ids = new[] { suite, part }.Select(name => db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name })).ToArray();
+                db.Execute("insert into tblProductPack (lintProductPackId, lintProductId, bolValid) values (@suite, @part, 1)", new { suite = ids[0], part = ids[1] });
+                var controller = web.Controller<ProductController>("GetDetailContent");
+
+                Assert.Contains(part, web.Html(controller, controller.GetDetailContent(ids[0].ToString(), "components")));
+                Assert.Contains(suite, web.Html(controller, controller.ChangeStatus(new List<int> { ids[0] })));
+                controller.ChangeStatusPost(new ProductStatusModel { ProductIdsString = ids[0].ToString(), Status = 3, WillBeRetired = new CustomDateTimeModel(DateTime.UtcNow.Date) });
+                Assert.Equal(3, db.ExecuteScalar<int>("select ProductStateId from tblProduct where intProductId = @id", new { id = ids[0] }));
             }
         }
 
@@ -41,7 +70,9 @@ namespace Mimerex.Tests.AmJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Editor") });
+                string productName = AmRows.Unique("Editor");
+                db.Execute("insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1)");
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId) values (@productName, 1); select cast(SCOPE_IDENTITY() as int)", new { productName });
                 int[] computers = Enumerable.Range(0, 3).Select(i => AmRows.Node(db, AmRows.Unique("PC"))).ToArray();
 
                 var created = (RedirectToRouteResult)web.Controller<SoftwareLicenseController>("Edit").Edit(new SoftwareLicenseEditModel
@@ -50,11 +81,16 @@ namespace Mimerex.Tests.AmJobs
                     LicenseTypeId = (int)tblLicHist.LicenseType.Normal, ValidFrom = new CustomDateTimeModel(DateTime.UtcNow.Date), Organization = 0
                 });
                 int licenseId = (int)created.RouteValues["id"];
+                var detail = web.Controller<SoftwareLicenseController>("GetDetailContent");
+                Assert.Contains("Editor 2 seats", web.Html(detail, detail.GetDetailHeader(licenseId)));
+                Assert.Contains(productName, web.Html(detail, detail.GetDetailContent(licenseId, "products")));
+                Assert.Contains("Editor 2 seats", web.Html(detail, detail.EditRelation(licenseId, null)));
                 var form = (AssignLicenseViewModel)((PartialViewResult)web.Controller<SoftwareLicenseController>("AssignLicense").AssignLicense(licenseId)).Model;
                 Assert.Equal(2, form.AvailableCount);
 
                 form.Objects = string.Join(",", computers);
-                Assert.IsType<PartialViewResult>(web.Controller<SoftwareLicenseController>("LicenseAssignment").LicenseAssignment(form));
+                var exceeded = web.Controller<SoftwareLicenseController>("LicenseAssignment");
+                Assert.Contains(Localization.NumberOfAssignedLicensesExceededLimit, web.Html(exceeded, exceeded.LicenseAssignment(form)));
                 var controller = web.Controller<SoftwareLicenseController>("LicenseAssignment");
                 controller.ModelState.Clear();
                 form.Objects = string.Join(",", computers.Take(2));

@@ -39,7 +39,9 @@ values (@productId, @name, 1, 1, @count, getutcdate(), getutcdate()); select cas
                 ProductWithLicense(db, 2);
                 var controller = web.Controller<SoftwareLicensesController>();
 
-                var model = (SoftwareLicensesViewModel)((ViewResult)controller.Index(productId: first.productId)).Model;
+                var page = (ViewResult)controller.Index(productId: first.productId);
+                var model = (SoftwareLicensesViewModel)page.Model;
+                Assert.Contains(first.name, web.Html(controller, page));
                 var rows = model.Grid.InitialSelect(controller.ControllerContext).Records;
                 Assert.Equal(new[] { (first.licenseId, 5) }, rows.Select(r => ((int)r["SoftwareLicenseId"], (int)r["AvailableLicenseCount"])));
 

@@ -140,7 +140,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product
         public override string DefaultSortExpression()
         {
             // Default sort is newest product id first.
-            return "ProductId DESC";
+            return "intProductId DESC";
         }
               
         /// <summary>
