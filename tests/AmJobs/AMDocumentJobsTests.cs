@@ -4,6 +4,7 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.Tests.Web;
@@ -38,9 +39,17 @@ namespace Mimerex.Tests.AmJobs
                 using (var web = new WebRequest(login))
                 {
                     int folder = db.QuerySingle<int>("select id from DocumentFolder where Name = @folderName", new { folderName });
+                    var edit = web.Controller<AMDocumentController>("Edit");
+                    Assert.Contains(Localization.FillAtLeastOneField, web.Html(edit, edit.Edit(new DocumentEditViewModel { Type = 3, DocumentFolder = folder, Attachments = new AttachmentsModel(Guid.NewGuid()) })));
+                    string name = AmRows.Unique("Lease");
                     var created = (RedirectToRouteResult)web.Controller<AMDocumentController>("Edit").Edit(new DocumentEditViewModel
-                        { Name = "Lease", IdNumber = "L-1", Type = 3, DocumentFolder = folder, Objects = printer.ToString(), Attachments = new AttachmentsModel(Guid.NewGuid()) });
+                        { Name = name, IdNumber = "L-1", Type = 3, DocumentFolder = folder, Objects = printer.ToString(), Attachments = new AttachmentsModel(Guid.NewGuid()) });
                     int documentId = (int)created.RouteValues["data"];
+                    var list = web.Controller<AMDocumentsController>();
+                    Assert.Contains(name, web.Html(list, list.Index()));
+                    var detail = web.Controller<AMDocumentController>("GetDetailContent");
+                    Assert.Contains("L-1 " + name, web.Html(detail, detail.GetDetailHeader(documentId)));
+                    Assert.Contains(folderName, web.Html(detail, detail.GetDetailContent(documentId)));
 
                     var linked = web.Controller<AMDocumentController>("LinkDocument").LinkDocument(new LinkDocumentViewModel
                         { DocumentId = documentId, AddDocumentType = AddDocumentType.Object, ObjectIdsJson = JsonConvert.SerializeObject(new[] { scanner }) });
