@@ -41,17 +41,22 @@ namespace Mimerex.Tests.AmScreens
 
                 var uploaded = (JsonResult)web.Controller<ImportCSVController>("SelectFile").SelectFile(new PostedFile($"name;{kind.name}\n{name};S1\n", "objects.csv"), parentId, isIdRequest: true);
                 var guid = (Guid)uploaded.Data;
-                var setup = (SetUpImportModel)((ViewResult)web.Controller<ImportCSVController>("SetUpImport").SetUpImport(guid, parentId, false, ";")).Model;
+                var page = web.Controller<ImportCSVController>("SetUpImport");
+                var setupPage = (ViewResult)page.SetUpImport(guid, parentId, false, ";");
+                var setup = (SetUpImportModel)setupPage.Model;
                 Assert.Equal(new[] { "name", kind.name }, setup.AvailableKeyFields);
+                Assert.Contains(kind.name, web.Html(page, setupPage));
 
                 setup.ClassId = classId;
                 setup.KeyFields = "name";
-                web.Controller<ImportCSVController>("CheckImport").CheckImport(setup, false);
+                var checking = web.Controller<ImportCSVController>("CheckImport");
+                Assert.Contains("objects.csv", web.Html(checking, checking.CheckImport(setup, false)));
                 var check = Progress(web, guid);
                 Assert.True(check.result, check.protocol);
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNode where txtName = @name", new { name }));
 
-                web.Controller<ImportCSVController>("DoImport").DoImport(guid, false);
+                var importing = web.Controller<ImportCSVController>("DoImport");
+                Assert.Contains("objects.csv", web.Html(importing, importing.DoImport(guid, false)));
                 var import = Progress(web, guid);
                 Assert.True(import.result, import.protocol);
                 Assert.Equal((parentId, classId, "S1"), db.QuerySingle<(int, int, string)>(@"select n.lintParentId, n.lintClassId, p.txtValue from tblNode n

@@ -9406,5 +9406,29 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("Platform", resourceCulture);
             }
         }
+        
+        public static string KeyFields {
+            get {
+                return ResourceManager.GetString("KeyFields", resourceCulture);
+            }
+        }
+        
+        public static string Separator {
+            get {
+                return ResourceManager.GetString("Separator", resourceCulture);
+            }
+        }
+        
+        public static string DateTimeFormat {
+            get {
+                return ResourceManager.GetString("DateTimeFormat", resourceCulture);
+            }
+        }
+        
+        public static string IncludeScrapped {
+            get {
+                return ResourceManager.GetString("IncludeScrapped", resourceCulture);
+            }
+        }
     }
 }

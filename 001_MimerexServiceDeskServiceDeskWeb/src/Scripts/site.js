@@ -8,6 +8,20 @@ document.addEventListener('DOMContentLoaded', function () {
     });
 });
 
+// A running CSV import's protocol (data-progress: its ReadProgress address), asked for until the run is finished.
+document.addEventListener('DOMContentLoaded', function () {
+    document.querySelectorAll('[data-progress]').forEach(function (element) {
+        (function poll() {
+            fetch(element.getAttribute('data-progress'), { credentials: 'same-origin' })
+                .then(function (response) { return response.json(); })
+                .then(function (progress) {
+                    element.innerHTML = progress.Protocol;
+                    if (!progress.Finished) { setTimeout(poll, 1000); }
+                });
+        })();
+    });
+});
+
 // A new template property: the inputs of the chosen property definition (data-kind-url: GetPropertyDefinition) in the form.
 document.addEventListener('change', function (event) {
     var kind = event.target.closest('[data-kind-url]');
