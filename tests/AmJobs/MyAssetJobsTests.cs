@@ -29,7 +29,9 @@ namespace Mimerex.Tests.AmJobs
 
                 using (var web = new WebRequest(login))
                 {
-                    var result = (ViewResult)web.Controller<MyAssetController>("Detail").Detail(notebook, null);
+                    var controller = web.Controller<MyAssetController>("Detail");
+                    var result = (ViewResult)controller.Detail(notebook, null);
+                    Assert.Contains("SN-7", web.Html(controller, result));
 
                     var properties = ((NodePropertiesModel)result.ViewBag.tabModel).NodeProperties.ToList();
                     Assert.Equal(new[] { serial.name }, properties.Select(p => p.Name));

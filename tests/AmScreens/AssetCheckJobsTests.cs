@@ -5,6 +5,7 @@ using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -49,7 +50,9 @@ values (@inventoryId, @assetNodeId, 'Notebook', 'INV-1', 'SN-1', @readState); se
                 using (var web = new WebRequest(check.login))
                 {
                     var controller = web.Controller<AssetCheckController>();
-                    var model = (AssetCheckModel)((ViewResult)controller.Index()).Model;
+                    var page = (ViewResult)controller.Index();
+                    var model = (AssetCheckModel)page.Model;
+                    Assert.Contains("SN-1", web.Html(controller, page));
                     Assert.Equal(1, model.NotChecked);
                     var rows = model.Grid.InitialSelect(controller.ControllerContext).Records;
                     Assert.Equal(new[] { (check.inventoryAssetId, "SN-1") }, rows.Select(r => ((int)r["Id"], (string)r["SerialNumber"])));
@@ -73,7 +76,9 @@ values (@inventoryId, @assetNodeId, 'Notebook', 'INV-1', 'SN-1', @readState); se
                 int assetNodeId = AmRows.Node(db, "Monitor");
                 var (packId, inventoryAssetId) = Pack(db, assetNodeId, readState: 1);
 
-                var exported = web.Controller<AssetCheckController>("Export").Export(new AssetCheckViewModel(packId));
+                var export = web.Controller<AssetCheckController>("Export");
+                Assert.Contains("value=\"" + packId + "\"", web.Html(export, export.Export(packId)));
+                var exported = export.Export(new AssetCheckViewModel(packId));
                 var workbook = new XSSFWorkbook(new MemoryStream(exported.FileContents));
                 var sheet = workbook.GetSheetAt(0);
                 var columns = sheet.GetRow(0).Cells.Select(c => c.StringCellValue).ToList();
@@ -91,9 +96,11 @@ values (@inventoryId, @assetNodeId, 'Notebook', 'INV-1', 'SN-1', @readState); se
                 var filled = new MemoryStream();
                 workbook.Write(filled);
 
-                var result = (ViewResult)web.Controller<AssetCheckController>("Import").Import(new PostedFile(filled.ToArray()), packId);
+                var import = web.Controller<AssetCheckController>("Import");
+                var result = (ViewResult)import.Import(new PostedFile(filled.ToArray()), packId);
 
                 Assert.Equal(true, result.Model);
+                Assert.Contains(Localization.Ok, web.Html(import, result));
                 Assert.Equal((2, "scratched"), db.QuerySingle<(int, string)>("select txtRead_State, NoteForAdmin from tblInventoryAsset where intInventoryAssetId = @inventoryAssetId", new { inventoryAssetId }));
                 Assert.Equal(4, db.QuerySingle<int>("select txtRead_State from tblInventoryAsset where txtRead_Asset_Name = @name", new { name = "Found" + packId }));
             }
