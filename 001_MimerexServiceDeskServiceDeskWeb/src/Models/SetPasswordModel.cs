@@ -44,6 +44,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
         public SetPasswordModel(int personId)
         {
+            PersonId = personId;
             Person = tPerson.Get(personId);
         }
 
