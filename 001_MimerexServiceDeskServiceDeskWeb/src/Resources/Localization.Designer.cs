@@ -9400,5 +9400,23 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("YouDontHavePermissionToMoveTicketToSection", resourceCulture);
             }
         }
+        
+        public static string Operator {
+            get {
+                return ResourceManager.GetString("Operator", resourceCulture);
+            }
+        }
+        
+        public static string Street {
+            get {
+                return ResourceManager.GetString("Street", resourceCulture);
+            }
+        }
+        
+        public static string ZIP {
+            get {
+                return ResourceManager.GetString("ZIP", resourceCulture);
+            }
+        }
     }
 }
