@@ -9418,5 +9418,29 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("ZIP", resourceCulture);
             }
         }
+        
+        public static string Daily {
+            get {
+                return ResourceManager.GetString("Daily", resourceCulture);
+            }
+        }
+        
+        public static string Weekly {
+            get {
+                return ResourceManager.GetString("Weekly", resourceCulture);
+            }
+        }
+        
+        public static string Monthly {
+            get {
+                return ResourceManager.GetString("Monthly", resourceCulture);
+            }
+        }
+        
+        public static string AttachCSV {
+            get {
+                return ResourceManager.GetString("AttachCSV", resourceCulture);
+            }
+        }
     }
 }
