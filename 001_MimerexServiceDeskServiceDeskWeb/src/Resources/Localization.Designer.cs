@@ -9442,5 +9442,95 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("AttachCSV", resourceCulture);
             }
         }
+        
+        public static string DefaultHtmlFontStyle {
+            get {
+                return ResourceManager.GetString("DefaultHtmlFontStyle", resourceCulture);
+            }
+        }
+        
+        public static string UnreportedTimeTolerance {
+            get {
+                return ResourceManager.GetString("UnreportedTimeTolerance", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketCreated {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketCreated", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnNewMessageReceived {
+            get {
+                return ResourceManager.GetString("NotifySolverOnNewMessageReceived", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketPassed {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketPassed", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketOpen {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketOpen", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketHdSectionChanged {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketHdSectionChanged", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketReturnedToOperators {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketReturnedToOperators", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketCreated {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketCreated", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketDeadlineChanged {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketDeadlineChanged", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketResolved {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketResolved", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketSolverOpen {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketSolverOpen", resourceCulture);
+            }
+        }
+        
+        public static string HTMLHeader {
+            get {
+                return ResourceManager.GetString("HTMLHeader", resourceCulture);
+            }
+        }
+        
+        public static string HTMLDefaultHeader {
+            get {
+                return ResourceManager.GetString("HTMLDefaultHeader", resourceCulture);
+            }
+        }
+        
+        public static string NoWrongSettingsFound {
+            get {
+                return ResourceManager.GetString("NoWrongSettingsFound", resourceCulture);
+            }
+        }
     }
 }

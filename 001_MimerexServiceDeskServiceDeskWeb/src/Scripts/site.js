@@ -7,3 +7,19 @@ document.addEventListener('DOMContentLoaded', function () {
             .then(function (html) { element.innerHTML = html; });
     });
 });
+
+// The application's root, for the addresses that the code writes as AppBase + "Controller/Action/": this
+// script is served from its bundles/ folder.
+var AppBase = new URL('..', document.currentScript.src).href;
+
+// A task of a settings page (the script of its SettingsSite): confirmed by its text, then called; its
+// answer (a message) shown where showResult asks for it, the page reloaded where reload asks for it.
+function DoWork(url, text, showResult, reload) {
+    if (!confirm(text)) return;
+    fetch(url, { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+        .then(function (response) { return response.json(); })
+        .then(function (message) {
+            if (showResult) alert(message);
+            if (reload) location.reload();
+        });
+}
