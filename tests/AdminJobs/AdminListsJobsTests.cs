@@ -63,6 +63,10 @@ namespace Mimerex.Tests.AdminJobs
             int processId = Insert("INSERT INTO TicketType (TicketType) VALUES ('With cost centre')", null);
             using var web = new WebRequest();
             Assert.Equal(id, Assert.Single(AdminGrid.Rows(new CustomItemsModel().Grid, "sTitle", title))["iColumnId"]);
+            var list = web.Controller<CustomItemsController>("Index");
+            var page = Assert.IsType<ViewResult>(list.Index());
+            ListFilter.Set(((CustomItemsModel)page.Model).Grid, "sTitle", title);
+            Assert.Contains(title, web.Html(list, page));
             var items = web.Controller<CustomItemsController>("SuggestFieldsForProcess");
             Assert.Equal($"[{{\"id\":{id},\"text\":\"{title}\"}}]", Json(items.SuggestFieldsForProcess(Suggest(title.Substring(2)), processId)));
             Insert("INSERT INTO TicketTypeColumn (TicketTypeId, ColumnId) VALUES (@processId, @id)", new { processId, id });
@@ -80,6 +84,11 @@ namespace Mimerex.Tests.AdminJobs
             Assert.Empty(AdminGrid.Rows(grid, "sAccount", name));
             grid.ShowRemoved = true;
             Assert.Equal(id, Assert.Single(AdminGrid.Rows(grid, "sAccount", name))["iAccountId"]);
+            var list = web.Controller<OrganizationsController>("Index");
+            var page = Assert.IsType<ViewResult>(list.Index());
+            ((OrganizationsModel)page.Model).Grid.ShowRemoved = true;
+            ListFilter.Set(((OrganizationsModel)page.Model).Grid, "sAccount", name);
+            Assert.Contains(name, web.Html(list, page));
         }
 
         [Fact]
@@ -89,6 +98,10 @@ namespace Mimerex.Tests.AdminJobs
             int id = Insert("INSERT INTO PeriodicAlert (Name, StartDate, IsEnabled, PeriodicAlertPeriodId) VALUES (@name, @now, 1, 2)", new { name, now = DateTime.UtcNow });
             using var web = new WebRequest();
             Assert.Equal(id, Assert.Single(AdminGrid.Rows(new PeriodicAlertsModel().Grid, "Name", name))["id"]);
+            var list = web.Controller<PeriodicAlertsController>("Index");
+            var page = Assert.IsType<ViewResult>(list.Index());
+            ListFilter.Set(((PeriodicAlertsModel)page.Model).Grid, "Name", name);
+            Assert.Contains(name, web.Html(list, page));
         }
     }
 }

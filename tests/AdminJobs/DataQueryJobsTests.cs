@@ -3,6 +3,7 @@ using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -10,7 +11,7 @@ using Xunit;
 
 namespace Mimerex.Tests.AdminJobs
 {
-    /// <summary>The administration's data queries: written, granted, listed, disabled and deleted.</summary>
+    /// <summary>The administration's data queries: written, granted, listed, disabled and deleted; their screens rendered.</summary>
     public class DataQueryJobsTests
     {
         [Fact]
@@ -27,26 +28,39 @@ namespace Mimerex.Tests.AdminJobs
                 model.Description = "Tickets not resolved";
                 id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<DataQueryController>("Edit").Edit(model)).RouteValues["id"];
 
-                model = (EditDataQueryViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Edit").Edit(id)).Model;
+                var edit = web.Controller<DataQueryController>("Edit");
+                var form = Assert.IsType<ViewResult>(edit.Edit(id));
+                Assert.Contains("Tickets not resolved</textarea>", web.Html(edit, form));
+                model = (EditDataQueryViewModel)form.Model;
                 model.Description = "Tickets not resolved yet";
                 Assert.IsType<RedirectToRouteResult>(web.Controller<DataQueryController>("Edit").Edit(model));
 
                 var twice = web.Controller<DataQueryController>("Edit");
-                Assert.IsType<ViewResult>(twice.Edit(new EditDataQueryViewModel { Name = name.ToUpper() }));
-                Assert.True(twice.ModelState.ContainsKey("Name"));
+                Assert.Contains(Localization.DataQueryNameExists, web.Html(twice, twice.Edit(new EditDataQueryViewModel { Name = name.ToUpper() })));
 
                 web.Controller<DataQueryController>("AddPermission").AddPermission(id, new[] { roleId }, new[] { 1 });
                 web.Controller<DataQueryController>("DeletePermission").DeletePermission(id, new[] { roleId }, new int[0]);
-                var detail = (DataQueryDetailViewModel)Assert.IsType<PartialViewResult>(web.Controller<DataQueryController>("Detail").Detail(id)).Model;
-                Assert.Equal("Tickets not resolved yet", detail.Description);
-                Assert.Equal(new[] { (false, 1) }, detail.Permissions.Select(p => (p.IsGroup, p.Id)));
-                var permissions = (DataQueryPermissionsViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Permissions").Permissions(id)).Model;
-                Assert.Equal(1, Assert.Single(permissions.Grid.InitialSelect(null).Records)["PersonId"]);
+                var details = web.Controller<DataQueryController>("Detail");
+                var detail = Assert.IsType<PartialViewResult>(details.Detail(id));
+                Assert.Equal(new[] { (false, 1) }, ((DataQueryDetailViewModel)detail.Model).Permissions.Select(p => (p.IsGroup, p.Id)));
+                Assert.Contains("Tickets not resolved yet", web.Html(details, detail));
+                var page = web.Controller<DataQueryController>("Index");
+                Assert.Contains("Tickets not resolved yet", web.Html(page, page.Index(id)));
+                var granted = web.Controller<DataQueryController>("Permissions");
+                var permissions = Assert.IsType<ViewResult>(granted.Permissions(id));
+                Assert.Equal(1, Assert.Single(((DataQueryPermissionsViewModel)permissions.Model).Grid.InitialSelect(null).Records)["PersonId"]);
+                Assert.Matches(@">\s*admin\s*<", web.Html(granted, permissions));
+                var grant = web.Controller<DataQueryController>("AddPermission");
+                Assert.Contains($"name=\"id\" type=\"hidden\" value=\"{id}\"", web.Html(grant, grant.AddPermission(id)));
 
                 db.Execute("UPDATE DataQuery SET IsEnabled = 1 WHERE id = @id", new { id });
                 Assert.IsType<EmptyResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, false));
                 Assert.Equal(0, db.QuerySingle<int>("SELECT IsEnabled FROM DataQuery WHERE id = @id", new { id }));
                 Assert.Equal(id, Assert.Single(AdminGrid.Rows(new DataQueriesViewModel().Grid, "Name", name))["id"]);
+                var list = web.Controller<DataQueriesController>("Index");
+                var queries = Assert.IsType<ViewResult>(list.Index());
+                ListFilter.Set(((DataQueriesViewModel)queries.Model).Grid, "Name", name);
+                Assert.Contains(name, web.Html(list, queries));
 
                 web.Controller<DataQueriesController>("Delete").Delete(new[] { id });
             }
@@ -69,13 +83,18 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.IsType<JsonResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, true));
                 Assert.Equal(0, db.QuerySingle<int>("SELECT IsEnabled FROM DataQuery WHERE id = @id", new { id }));
 
-                var saved = (JsonResult)web.Controller<DataQueryController>("Query").Query(id, "select iRoleId, sRole from tRole");
+                string sql = $"select iRoleId, sRole from tRole where sRole = '{role}'";
+                var tried = web.Controller<DataQueryController>("Execute");
+                Assert.Contains(role, web.Html(tried, tried.Execute(id, sql)));
+                var saved = (JsonResult)web.Controller<DataQueryController>("Query").Query(id, sql);
                 Assert.Equal("[]", (string)saved.Data.GetType().GetProperty("data").GetValue(saved.Data));
+                var editor = web.Controller<DataQueryController>("Query");
+                Assert.Contains(sql.Replace("'", "&#39;") + "</textarea>", web.Html(editor, editor.Query(id)));
                 Assert.IsType<EmptyResult>(web.Controller<DataQueriesController>("EnableOrDisable").EnableOrDisable(new[] { id }, true));
                 Assert.Equal(1, db.QuerySingle<int>("SELECT IsEnabled FROM DataQuery WHERE id = @id", new { id }));
 
-                var result = (DataQueryResultViewModel)Assert.IsType<ViewResult>(web.Controller<DataQueryController>("Result").Result(id)).Model;
-                Assert.Contains(AdminGrid.Rows(result.Grid, "sRole", role), row => (string)row["sRole"] == role);
+                var results = web.Controller<DataQueryController>("Result");
+                Assert.Contains(role, web.Html(results, results.Result(id)));
             }
         }
     }

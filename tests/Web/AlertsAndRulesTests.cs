@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
@@ -11,7 +12,9 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ReceivedMessageRules;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.Settings;
+using Mimerex.Tests.AdminJobs;
 using Xunit;
 
 namespace Mimerex.Tests.Web
@@ -36,8 +39,7 @@ namespace Mimerex.Tests.Web
 
                 model.CustomStartDate = new CustomDateTimeModel();
                 var noDate = web.Controller<PeriodicAlertController>("Edit");
-                Assert.IsType<ViewResult>(noDate.Edit(model, false));
-                Assert.True(noDate.ModelState.ContainsKey("CustomStartDate"));
+                Assert.Contains(Localization.EnterDateInRightFormat, web.Html(noDate, noDate.Edit(model, false)));
                 noDate.ModelState.Clear();
 
                 var start = new DateTime(2031, 1, 2, 8, 0, 0, DateTimeKind.Utc);
@@ -50,6 +52,9 @@ namespace Mimerex.Tests.Web
                 Assert.Equal("Monthly", stored.PeriodName);
                 Assert.Equal(start, stored.StartDate);
                 Assert.True(stored.IsEnabled);
+                var page = web.Controller<PeriodicAlertController>("Index");
+                Assert.Contains(HttpUtility.HtmlEncode(model.Name), web.Html(page, page.Index(id)));
+                Assert.Contains("<dd>Monthly</dd>", web.Html(page, page.Detail(id)));
 
                 var alerts = web.Controller<PeriodicAlertController>("SetEnabled");
                 alerts.SetEnabled(id + ",x", false);
@@ -68,9 +73,9 @@ namespace Mimerex.Tests.Web
                 invalid.RuleName = "Rule " + Guid.NewGuid();
                 invalid.SendMessage = true;
                 var refused = web.Controller<ReceivedMessageRuleController>("Edit");
-                Assert.IsType<ViewResult>(refused.Edit(invalid, false));
+                string form = web.Html(refused, refused.Edit(invalid, false));
                 Assert.True(refused.ModelState.ContainsKey("SubjectCondition"));
-                Assert.True(refused.ModelState.ContainsKey("MailTo"));
+                Assert.Contains($"{Localization.FillInThisField}</span>", form);
                 refused.ModelState.Clear();
 
                 int Create(string name, string subject)
@@ -95,6 +100,13 @@ namespace Mimerex.Tests.Web
                 Assert.Null(ReceivedMessageRuleEditModel.Get(second));
                 Assert.Equal(position, ReceivedMessageRuleEditModel.Get(first).OrderNum);
                 Assert.Equal("urgent", ReceivedMessageRuleDetailsModel.Get(first).SubjectCondition);
+                var rule = web.Controller<ReceivedMessageRuleController>("Index");
+                Assert.Contains("<dd>urgent</dd>", web.Html(rule, rule.Index(first)));
+                var rules = web.Controller<ReceivedMessageRulesController>("Index");
+                Assert.Contains("<dd>urgent</dd>", web.Html(rules, rules.GetDetail(first)));
+                var list = Assert.IsType<ViewResult>(rules.Index());
+                ListFilter.Set(((ReceivedMessageRulesModel)list.Model).Grid, "RuleName", ReceivedMessageRuleDetailsModel.Get(first).RuleName);
+                Assert.Contains(ReceivedMessageRuleDetailsModel.Get(first).RuleName, web.Html(rules, list));
             }
         }
 
@@ -145,8 +157,11 @@ namespace Mimerex.Tests.Web
                     Assert.Null(called.ErrorMessage);
                     Assert.NotNull(Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);
 
-                    var detail = Assert.IsType<ViewResult>(web.Controller<WebhookController>("Index").Index(failing));
+                    var webhook = web.Controller<WebhookController>("Index");
+                    var detail = Assert.IsType<ViewResult>(webhook.Index(failing));
                     Assert.Equal("Request field changed", ((WebhookDetailViewModel)detail.Model).TopicName);
+                    Assert.Contains("<h1>Failing</h1>", web.Html(webhook, detail));
+                    Assert.Contains($"<dd>http://127.0.0.1:{closed}/hook/</dd>", web.Html(webhook, webhook.Detail(failing)));
                     var webhooks = web.Controller<WebhookController>("EnableOrDisable");
                     webhooks.EnableOrDisable(new[] { failing }, true);
                     Assert.Null(Mimerex.API.Common.Webhook.GetById(failing).ErrorMessage);

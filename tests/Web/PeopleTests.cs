@@ -8,7 +8,9 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Organizations;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.AdminJobs;
 using Xunit;
 
 namespace Mimerex.Tests.Web
@@ -52,13 +54,28 @@ namespace Mimerex.Tests.Web
             model.sPerson = "New User";
             model.sPersonLogin = login;
             model.sPersonEmail = login + "@example.com";
+            model.sPersonPersonalNumber = login;
             int id = PostUser(model);
             var created = tPerson.Get(id);
             Assert.Equal(login, created.sPersonLogin);
             Assert.Equal(login + "@example.com", created.sPersonEmail);
 
             using (var web = new WebRequest())
-                model = (EditUserViewModel)Assert.IsType<ViewResult>(web.Controller<UserController>("Edit").Edit(id)).Model;
+            {
+                var edit = web.Controller<UserController>("Edit");
+                var form = Assert.IsType<ViewResult>(edit.Edit(id));
+                Assert.Contains($"value=\"{login}@example.com\"", web.Html(edit, form));
+                model = (EditUserViewModel)form.Model;
+
+                var detail = web.Controller<UserController>("Index");
+                Assert.Contains(login + "</dd>", web.Html(detail, detail.Index(id)));
+                var users = web.Controller<UsersController>("GetDetail");
+                Assert.Contains(login + "@example.com</dd>", web.Html(users, users.GetDetail(id)));
+                var list = web.Controller<UsersController>("Index");
+                var page = Assert.IsType<ViewResult>(list.Index());
+                ListFilter.Set(((UsersModel)page.Model).grid, "sPersonPersonalNumber", login);
+                Assert.Contains(login, web.Html(list, page));
+            }
             Assert.Equal("New User", model.sPerson);
             model.sPersonPhone = "+420 123";
             Assert.Equal(id, PostUser(model));
@@ -85,8 +102,9 @@ namespace Mimerex.Tests.Web
             {
                 int id = Query<int>("SELECT iPersonId FROM tPerson WHERE sPersonLogin = @login", new { login });
                 var users = web.Controller<UserController>("SetPassword");
+                Assert.Contains($"name=\"PersonId\" type=\"hidden\" value=\"{id}\"", web.Html(users, users.SetPassword(id)));
                 var form = Assert.IsType<PartialViewResult>(users.SetPassword(new SetPasswordModel { PersonId = id, NewPassword = "Given-one2", NewPasswordAgain = "Given-one3" }));
-                Assert.Equal("_SetPassword", form.ViewName);
+                Assert.Contains(Localization.PasswordMismatch, web.Html(users, form));
 
                 Assert.IsType<JsonResult>(users.SetPassword(new SetPasswordModel { PersonId = id, NewPassword = "Given-one2", NewPasswordAgain = "Given-one2" }));
                 using (var scope = ConnectionScope.Get())
@@ -103,7 +121,9 @@ namespace Mimerex.Tests.Web
                 using (var scope = ConnectionScope.Get())
                     scope.Connection.Execute("INSERT INTO ProfileValue (PersonId, ValueName, StringValue, [Backup]) VALUES (@model, 'Grid.Tickets', 'model state', 0), (@user, 'Grid.Own', 'own state', 0)", new { model, user }, scope.Transaction);
 
-                Assert.IsType<PartialViewResult>(web.Controller<UserController>("SetProfile").SetProfile(new SetProfileModel { PersonId = user, ModelPersonId = 0 }));
+                var profile = web.Controller<UserController>("SetProfile");
+                Assert.Contains("Profiled person", web.Html(profile, profile.SetProfile(user)));
+                Assert.Contains(Localization.FillInThisField, web.Html(profile, profile.SetProfile(new SetProfileModel { PersonId = user, ModelPersonId = 0 })));
                 Assert.IsType<JsonResult>(web.Controller<UserController>("SetProfile").SetProfile(new SetProfileModel { PersonId = user, ModelPersonId = model }));
 
                 using (var scope = ConnectionScope.Get())
@@ -165,11 +185,18 @@ namespace Mimerex.Tests.Web
 
             using (var web = new WebRequest())
             {
+                var organization = web.Controller<OrganizationController>("Index");
+                Assert.Contains("Brno", web.Html(organization, organization.Index(id)));
+                Assert.Contains("office@example.com", web.Html(organization, organization.Detail(id)));
+                var edit = web.Controller<OrganizationController>("Edit");
+                Assert.Contains("name=\"Address.Street\" type=\"text\" value=\"Main 1\"", web.Html(edit, edit.Edit(id)));
+                var address = web.Controller<OrganizationController>("Address");
+                Assert.Contains("name=\"Address2.City\" type=\"text\" value=\"Olomouc\"", web.Html(address, address.Address("{\"City\":\"Olomouc\"}", 2)));
+
                 var again = web.Controller<OrganizationController>("Edit");
                 var copy = OrganizationModel.GetOrganization(0);
                 copy.sAccount = name.ToUpper();
-                Assert.IsType<ViewResult>(again.Edit(copy, false));
-                Assert.True(again.ModelState.ContainsKey("sAccount"));
+                Assert.Contains(Localization.OrganizationNameAlreadyTaken, web.Html(again, again.Edit(copy, false)));
             }
 
             using (var web = new WebRequest())
@@ -206,8 +233,7 @@ namespace Mimerex.Tests.Web
             {
                 Assert.Equal("nvarchar", tColumn.GetByTableName(column, "tPersonCust").Type);
                 var twice = web.Controller<CustomItemController>("Edit");
-                Assert.IsType<ViewResult>(twice.Edit(new CustomItemEditModel { sTable = "tPersonCust", sColumn = column, sTitle = "Other title", DbTypeName = "nvarchar", Length = 40 }, false));
-                Assert.True(twice.ModelState.ContainsKey("sColumn"));
+                Assert.Contains(Localization.ColumnExists, web.Html(twice, twice.Edit(new CustomItemEditModel { sTable = "tPersonCust", sColumn = column, sTitle = "Other title", DbTypeName = "nvarchar", Length = 40 }, false)));
             }
 
             EditUserViewModel user;
@@ -215,8 +241,12 @@ namespace Mimerex.Tests.Web
                 user = (EditUserViewModel)Assert.IsType<ViewResult>(web.Controller<UserController>("Create").Create()).Model;
             user.sPerson = "Badge holder";
             int id = PostUser(user, "customCols." + column + ".Value=B-42");
-            using (new WebRequest())
+            using (var web = new WebRequest())
+            {
                 Assert.Equal("B-42", tPerson.Get(id).CustomColumns.GetValues().Single(v => v.Column.sColumn == column).Value);
+                var edit = web.Controller<UserController>("Edit");
+                Assert.Contains($"name=\"customCols.{column}.Value\" type=\"text\" value=\"B-42\"", web.Html(edit, edit.Edit(id)));
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.API.Common;
@@ -7,6 +8,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsSD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Xunit;
 
 namespace Mimerex.Tests.Web
@@ -30,6 +32,10 @@ namespace Mimerex.Tests.Web
                 Assert.Equal(model.SubmissionMethod, stored.SubmissionMethod);
                 Assert.Equal("font-family: Verdana; font-size: 10pt", stored.DefaultHtmlFontStyle);
                 Assert.False(stored.ShowUsersPresence);
+                var settings = web.Controller<SettingsSDController>("General");
+                Assert.Contains("value=\"font-family: Verdana; font-size: 10pt\"", web.Html(settings, settings.General()));
+                var index = web.Controller<SettingsSDController>("Index");
+                Assert.Contains("href=\"/SettingsSD/General\"", web.Html(index, index.Index()));
             }
         }
 
@@ -48,6 +54,9 @@ namespace Mimerex.Tests.Web
                 Assert.Equal(model.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged, stored.bHdSectionPersonNotifySolverOnHdTicketHdSectionChanged);
                 Assert.True(stored.bHdSectionPersonNotifySolverOnHdTicketPassed);
                 Assert.Equal(model.notificationStyle.HTMLHeader, stored.notificationStyle.HTMLHeader);
+                var settings = web.Controller<SettingsSDController>("Notifications");
+                Assert.Contains(HttpUtility.HtmlEncode(model.notificationStyle.HTMLHeader) + "</textarea>", web.Html(settings, settings.Notifications()));
+                Assert.Contains("&lt;p&gt;Edited&lt;/p&gt;</textarea>", web.Html(settings, settings.EditNotification("{\"HTMLHeader\":\"<p>Edited</p>\"}")));
                 using (var scope = ConnectionScope.Get())
                     Assert.Equal(1, scope.Connection.ExecuteScalar<int>("SELECT COUNT(*) FROM tHdSectionPerson WHERE liHdSectionPersonHdSectionId IS NULL AND liHdSectionPersonPersonId IS NULL", null, scope.Transaction));
             }
@@ -59,11 +68,12 @@ namespace Mimerex.Tests.Web
             using (var web = new WebRequest())
             {
                 var settings = web.Controller<SettingsSDController>("Attendance");
-                Assert.IsType<ViewResult>(settings.Attendance(new SettingsSDAttendanceModel { minutes = "-5" }));
-                Assert.True(settings.ModelState.ContainsKey("minutes"));
+                Assert.Contains(Localization.EnterPositiveNumber, web.Html(settings, settings.Attendance(new SettingsSDAttendanceModel { minutes = "-5" })));
 
                 Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Attendance").Attendance(new SettingsSDAttendanceModel { minutes = "15" }));
                 Assert.Equal("15", SettingsSDAttendanceModel.Get().minutes);
+                var page = web.Controller<SettingsSDController>("Attendance");
+                Assert.Contains("value=\"15\"", web.Html(page, page.Attendance()));
                 Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsSDController>("Attendance").Attendance(new SettingsSDAttendanceModel { minutes = "0" }));
                 Assert.Equal("0", SettingsSDAttendanceModel.Get().minutes);
             }
@@ -79,11 +89,15 @@ namespace Mimerex.Tests.Web
             using (var web = new WebRequest())
             {
                 DbProperty.WebApp_ShowWarningForAdmins = false;
-                var result = Assert.IsType<PartialViewResult>(web.Controller<CheckSettingsController>("RunCheck").RunCheck());
+                var check = web.Controller<CheckSettingsController>("RunCheck");
+                var result = Assert.IsType<PartialViewResult>(check.RunCheck());
+                Assert.Contains(HttpUtility.HtmlEncode(section), web.Html(check, result));
                 var model = Assert.IsType<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings.CheckSettings>(result.Model);
                 var coverage = Assert.Single(model.ReturnInvalidChecks().OfType<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.CheckSettings.CheckSectionCoverageSettings>());
                 Assert.Contains(coverage.Table, r => r.SectionName == section && r.Persons.Contains("Administrator"));
                 Assert.True(DbProperty.WebApp_ShowWarningForAdmins);
+                var page = web.Controller<CheckSettingsController>("Index");
+                Assert.Contains("data-load=\"/CheckSettings/RunCheck\"", web.Html(page, page.Index()));
             }
         }
 
@@ -116,6 +130,8 @@ namespace Mimerex.Tests.Web
                 DbProperty.DbOptimization_LastRequestCreated = null;
                 maintenance.OptimizePerformance();
                 Assert.NotNull(DbProperty.DbOptimization_LastRequestCreated);
+                var page = web.Controller<DbMaintenanceController>("Index");
+                Assert.Contains(Localization.CurrentlyRunningFrom, web.Html(page, page.Index()));
                 Assert.IsType<JsonResult>(maintenance.RepairDatabase());
             }
         }
