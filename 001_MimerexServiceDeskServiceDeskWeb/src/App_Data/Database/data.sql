@@ -92,3 +92,19 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
     ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
     ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
     ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
+
+-- The ticket's impact, urgency and priority: list columns of tHdTicket whose values the ticket forms offer
+-- (tHdTicket.GetImpactList, GetUrgencyList, GetPriorityList; a priority's text is its short text). Impact and
+-- urgency default to their value of order 2 (tColumn.ImpactUrgencyDefault); a ticket's priority is the one
+-- whose order is the impact's plus the urgency's minus 1 (TicketPriority.PriorityCalculator), so orders 1-5,
+-- order 1 the highest; the default priority is the middle one (tColumn.PriorityDefault), marked sExtra1 = '1'
+-- (TicketPriority.Default).
+INSERT INTO tColumn (sTable, sColumn, sTitle, Type, bUseColumnValue) VALUES
+    ('tHdTicket', 'Impact', 'Impact', 'int', 1), ('tHdTicket', 'Urgency', 'Urgency', 'int', 1), ('tHdTicket', 'Priority', 'Priority', 'int', 1);
+INSERT INTO tColumnValue (liColumnId, nOrder, mColumnValue, ColumnValueShort, sExtra1)
+SELECT C.iColumnId, V.nOrder, V.Name, V.Name, V.Extra
+FROM tColumn C JOIN (VALUES ('Impact', 1, 'High', NULL), ('Impact', 2, 'Medium', NULL), ('Impact', 3, 'Low', NULL),
+    ('Urgency', 1, 'High', NULL), ('Urgency', 2, 'Medium', NULL), ('Urgency', 3, 'Low', NULL),
+    ('Priority', 1, 'Very high', NULL), ('Priority', 2, 'High', NULL), ('Priority', 3, 'Medium', '1'), ('Priority', 4, 'Low', NULL),
+    ('Priority', 5, 'Very low', NULL)) V(ColumnName, nOrder, Name, Extra) ON C.sTable = 'tHdTicket' AND C.sColumn = V.ColumnName
+ORDER BY C.iColumnId, V.nOrder;
