@@ -9400,5 +9400,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("YouDontHavePermissionToMoveTicketToSection", resourceCulture);
             }
         }
+        
+        public static string DontChangeSolver {
+            get {
+                return ResourceManager.GetString("DontChangeSolver", resourceCulture);
+            }
+        }
     }
 }
