@@ -133,6 +133,11 @@ namespace Mimerex.Tests.Sd
             }
 
             Assert.Equal("Purchases", tApprovalSchema.GetSchemaById(schemeId).sApprovalSchema);
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<ApprovalSchemeController>("Index");
+                Assert.Contains("Purchases", request.Html(controller, controller.Index(schemeId)));
+            }
             var step = Assert.Single(tApprovalSchemaItem.GetItemsForSchema(schemeId));
             Assert.Equal(groupId, step.liApprovalSchemaItemAuthorityRoleId);
             Assert.Equal(1, step.iApprovalSchemaItemOrder);

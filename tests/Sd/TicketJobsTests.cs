@@ -7,6 +7,7 @@ using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using Mimerex.Tests.Web;
 using Xunit;
@@ -35,14 +36,19 @@ namespace Mimerex.Tests.Sd
             }
         }
 
-        /// <summary>Opens a form of the ticket and posts it back with the changes.</summary>
-        private static ActionResult Post<TModel>(Func<TicketController, ActionResult> open, Action<TModel> fill, Func<TicketController, TModel, ActionResult> post, string login = "admin")
+        /// <summary>Opens a form of the ticket (its page shows the ticket's name) and posts it back with the changes.</summary>
+        private static ActionResult Post<TModel>(int ticketId, string action, Func<TicketController, ActionResult> open, Action<TModel> fill, Func<TicketController, TModel, ActionResult> post, string login = "admin")
         {
             using (var request = new WebRequest(login))
             {
-                var model = (TModel)((ViewResult)open(request.Controller<TicketController>())).Model;
+                var form = request.Controller<TicketController>(action);
+                Assert.Contains(tHdTicket.Get(ticketId).sHdTicket, request.Html(form, open(form)));
+            }
+            using (var request = new WebRequest(login))
+            {
+                var model = (TModel)((ViewResult)open(request.Controller<TicketController>(action))).Model;
                 fill(model);
-                var controller = request.Controller<TicketController>();
+                var controller = request.Controller<TicketController>(action);
                 var result = post(controller, model);
                 Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
                 return result;
@@ -52,6 +58,11 @@ namespace Mimerex.Tests.Sd
         [Fact]
         public void NewTicketFormCreatesTheTicketInTheSectionsFirstState()
         {
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<TicketController>("New");
+                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"hidden\" value=\"" + ServiceDesk.SectionId + "\"", request.Html(form, form.New(null, null, null, null, null, sectionId: ServiceDesk.SectionId)));
+            }
             int ticketId = NewTicket("Printer broken");
 
             var ticket = tHdTicket.Get(ticketId);
@@ -63,9 +74,51 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
+        {
+            int sectionId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, ShowInServiceCatalog)
+VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.ProcessId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)",
+                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+            }
+            NewTicketFromCatalogViewModel form;
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("NewFromCatalog");
+                var opened = (ViewResult)controller.NewFromCatalog(sectionId);
+                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"hidden\" value=\"" + sectionId + "\"", request.Html(controller, opened));
+                form = (NewTicketFromCatalogViewModel)opened.Model;
+            }
+            // The form posts its fields into a new model.
+            Func<string, NewTicketFromCatalogViewModel> posted = name => new NewTicketFromCatalogViewModel { liHdTicketHdSectionId = form.liHdTicketHdSectionId,
+                liHdTicketUserPersonId = form.liHdTicketUserPersonId, liHdTicketSlaId = form.liHdTicketSlaId, UniqueUploadId = form.UniqueUploadId,
+                Attachments = form.Attachments, SharedPerson = form.SharedPerson, sHdTicket = name, RequestDescription = "<p>The chair is broken.</p>" };
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("NewFromCatalog");
+                Assert.Contains(System.Web.HttpUtility.HtmlEncode(Localization.EnterRequestName), request.Html(controller, controller.NewFromCatalog(posted(""))));
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("NewFromCatalog");
+                var created = controller.NewFromCatalog(posted("Broken chair"));
+                Assert.True(created is RedirectToRouteResult, WebRequest.Errors(controller));
+                Assert.Equal(sectionId, tHdTicket.Get((int)((RedirectToRouteResult)created).RouteValues["id"]).liHdTicketHdSectionId);
+            }
+        }
+
+        [Fact]
         public void ActOfTheChosenKindIsWrittenToTheTicket()
         {
             int ticketId = NewTicket("Slow network");
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<ActController>("New");
+                Assert.Contains("Slow network", request.Html(form, form.New(ticketId, null, tActKind.ActKind.PhoneCall, ActNewModel.SendingModes.None, null, null)));
+            }
             using (var request = new WebRequest())
             {
                 var model = (ActNewModel)((ViewResult)request.Controller<ActController>("New")
@@ -75,6 +128,23 @@ namespace Mimerex.Tests.Sd
                 var controller = request.Controller<ActController>("New");
                 Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
             }
+            // The ticket's detail: its header names it, its communication tab shows the act's text.
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailHeader");
+                Assert.Contains("Slow network", request.Html(controller, controller.GetDetailHeader(ticketId, "communication")));
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                Assert.Contains("The switch was restarted.", request.Html(controller, controller.GetDetailContent(ticketId, "communication", Mimerex.API.SD.Act.TicketLogMode.All)));
+            }
+            foreach (var tab in new[] { Tuple.Create("general", "Slow network"), Tuple.Create("workflow", "Worked") })
+                using (var request = new WebRequest())
+                {
+                    var controller = request.Controller<TicketController>("GetDetailContent");
+                    Assert.Contains(tab.Item2, request.Html(controller, controller.GetDetailContent(ticketId, tab.Item1)));
+                }
 
             tAct act;
             using (var c = new SqlConnection(TestDb.ConnectionString))
@@ -115,7 +185,7 @@ namespace Mimerex.Tests.Sd
         {
             int ticketId = NewTicket("No sound");
 
-            Post<ChangeTicketStateModel>(c => c.ChangeTicketState(ticketId, ServiceDesk.WorkedStateId), m => { }, (c, m) => c.ChangeTicketState(m));
+            Post<ChangeTicketStateModel>(ticketId, "ChangeTicketState", c => c.ChangeTicketState(ticketId, ServiceDesk.WorkedStateId), m => { }, (c, m) => c.ChangeTicketState(m));
 
             Assert.Equal(ServiceDesk.WorkedStateId, tHdTicket.Get(ticketId).TicketStateId);
         }
@@ -125,7 +195,7 @@ namespace Mimerex.Tests.Sd
         {
             int ticketId = NewTicket("New monitor");
 
-            Post<TicketAssignModel>(c => c.Assign(ticketId), m =>
+            Post<TicketAssignModel>(ticketId, "Assign", c => c.Assign(ticketId), m =>
             {
                 m.SolverAssignMode = (int)TicketAssignModel.SolverModeId.Solver;
                 m.NewSolverId = ServiceDesk.SolverId;
@@ -141,7 +211,7 @@ namespace Mimerex.Tests.Sd
             int ticketId = NewTicket("Backup failed");
             var deadline = new DateTime(2031, 5, 6, 7, 8, 0, DateTimeKind.Utc);
 
-            Post<TicketDeadlineModel>(c => c.Deadline(ticketId), m =>
+            Post<TicketDeadlineModel>(ticketId, "Deadline", c => c.Deadline(ticketId), m =>
             {
                 m.Deadline = new CustomDateTimeModel(deadline);
                 m.Message = "Moved.";
@@ -155,12 +225,12 @@ namespace Mimerex.Tests.Sd
         {
             int ticketId = NewTicket("Password reset");
 
-            Post<TicketResolveModel>(c => c.Resolve(ticketId), m => m.Message = "Done.", (c, m) => c.Resolve(m));
+            Post<TicketResolveModel>(ticketId, "Resolve", c => c.Resolve(ticketId), m => m.Message = "Done.", (c, m) => c.Resolve(m));
             var resolved = tHdTicket.Get(ticketId);
             Assert.Equal(ServiceDesk.ResolvedStateId, resolved.TicketStateId);
             Assert.NotNull(resolved.dHdTicketResolved);
 
-            Post<TicketReopenModel>(c => c.Reopen(ticketId), m => m.Message = "It came back.", (c, m) => c.Reopen(m));
+            Post<TicketReopenModel>(ticketId, "Reopen", c => c.Reopen(ticketId), m => m.Message = "It came back.", (c, m) => c.Reopen(m));
             var reopened = tHdTicket.Get(ticketId);
             Assert.NotEqual(ServiceDesk.ResolvedStateId, reopened.TicketStateId);
             Assert.Null(reopened.dHdTicketResolved);
@@ -170,16 +240,20 @@ namespace Mimerex.Tests.Sd
         public void EditChangesTheTicketsFields()
         {
             int ticketId = NewTicket("Mouse");
+            string priority = null;
 
-            Post<TicketEditModel>(c => c.Edit(ticketId), m =>
+            Post<TicketEditModel>(ticketId, "Edit", c => c.Edit(ticketId), m =>
             {
                 m.ticketName = "Wireless mouse";
                 m.mHdTicketNotice = "Left-handed.";
-                // No impact, urgency or priority values are defined here: their lists are empty and the browser posts none.
-                m.sImpact = m.sUrgency = m.sPriority = null;
+                // The ticket has no impact, urgency and priority yet: the browser posts each list's first value.
+                m.sImpact = m.impactList.First().Value;
+                m.sUrgency = m.urgencyList.First().Value;
+                m.sPriority = priority = m.priorityList.First().Value;
             }, (c, m) => c.Edit(m));
 
             var ticket = tHdTicket.Get(ticketId);
+            Assert.Equal(priority, ticket.Priority.ToString());
             Assert.Equal("Wireless mouse", ticket.sHdTicket);
             Assert.Equal("Left-handed.", ticket.mHdTicketNotice);
         }
@@ -189,7 +263,7 @@ namespace Mimerex.Tests.Sd
         {
             int ticketId = NewTicket("Broken keyboard");
 
-            Post<MoveToService>(c => c.MoveToService(ticketId, ServiceDesk.OtherSectionId), m => m.Message = "Hardware.", (c, m) => c.MoveToService(m));
+            Post<MoveToService>(ticketId, "MoveToService", c => c.MoveToService(ticketId, ServiceDesk.OtherSectionId), m => m.Message = "Hardware.", (c, m) => c.MoveToService(m));
 
             Assert.Equal(ServiceDesk.OtherSectionId, tHdTicket.Get(ticketId).liHdTicketHdSectionId);
         }
@@ -211,7 +285,10 @@ namespace Mimerex.Tests.Sd
             int relationId;
             using (var request = new WebRequest())
             {
-                var relation = (RelationModel)((PartialViewResult)request.Controller<TicketController>("AddRelation").AddRelation(childId, "Desks")).Model;
+                var form = request.Controller<TicketController>("AddRelation");
+                var opened = (PartialViewResult)form.AddRelation(childId, "Desks");
+                Assert.Contains("Desks", request.Html(form, opened));
+                var relation = (RelationModel)opened.Model;
                 relation.BeginTicketId = parentId;
                 var controller = request.Controller<TicketController>("AddRelation");
                 var result = controller.AddRelation(relation);
@@ -234,7 +311,7 @@ namespace Mimerex.Tests.Sd
         {
             int approvedId = NewTicket("New laptop"), rejectedId = NewTicket("New car");
             foreach (int ticketId in new[] { approvedId, rejectedId })
-                Post<TicketStartApprovalModel>(c => c.StartApproval(ticketId), m =>
+                Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
                 {
                     m.StateId = ServiceDesk.ApprovalStateId;
                     m.ApproverIds = ServiceDesk.SolverId.ToString();
@@ -243,9 +320,9 @@ namespace Mimerex.Tests.Sd
 
             Func<int, int> itemOf = ticketId => API.SD.Approval.GetCurrentApprovalItems(ticketId).Single(i => i.liHdTicketApprovalItemPersonId == ServiceDesk.SolverId).iHdTicketApprovalItemId;
             int approvedItem = itemOf(approvedId), rejectedItem = itemOf(rejectedId);
-            Post<TicketApprovalModel>(c => c.Approve(approvedItem), m => m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Accepted,
+            Post<TicketApprovalModel>(approvedId, "Approve", c => c.Approve(approvedItem), m => m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Accepted,
                 (c, m) => c.Approve(m), ServiceDesk.SolverLogin);
-            Post<TicketApprovalModel>(c => c.Approve(rejectedItem), m => m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Rejected,
+            Post<TicketApprovalModel>(rejectedId, "Approve", c => c.Approve(rejectedItem), m => m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Rejected,
                 (c, m) => c.Approve(m), ServiceDesk.SolverLogin);
 
             Assert.Equal(ServiceDesk.WorkedStateId, tHdTicket.Get(approvedId).TicketStateId);

@@ -27,14 +27,19 @@ namespace Mimerex.Tests.SdLists
             return AdminJobs.AdminGrid.Select(grid, "sHdTicket", ticketName).RowCount;
         }
 
-        /// <summary>Opens the bulk form of the selected tickets, fills it in and posts it; the list is shown again.</summary>
-        private static void Post<TModel>(Func<TicketsController, ActionResult> open, Action<TModel> fill, Func<TicketsController, TModel, ActionResult> post, string login = "admin")
+        /// <summary>Opens the bulk form of the selected tickets (its page names them), fills it in and posts it; the list is shown again.</summary>
+        private static void Post<TModel>(string action, string shown, Func<TicketsController, ActionResult> open, Action<TModel> fill, Func<TicketsController, TModel, ActionResult> post, string login = "admin")
         {
             using (var request = new WebRequest(login))
             {
-                var model = (TModel)((ViewResult)open(request.Controller<TicketsController>())).Model;
+                var form = request.Controller<TicketsController>(action);
+                Assert.Contains(shown, request.Html(form, open(form)));
+            }
+            using (var request = new WebRequest(login))
+            {
+                var model = (TModel)((ViewResult)open(request.Controller<TicketsController>(action))).Model;
                 fill(model);
-                var controller = request.Controller<TicketsController>();
+                var controller = request.Controller<TicketsController>(action);
                 var result = post(controller, model);
                 Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
             }
@@ -62,7 +67,7 @@ namespace Mimerex.Tests.SdLists
             int[] acts;
             using (var c = new SqlConnection(TestDb.ConnectionString))
                 acts = c.Query<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @source", new { source }).ToArray();
-            Post<TicketsMergeModel>(c => c.Merge(Selected(source, target)), m =>
+            Post<TicketsMergeModel>("Merge", "VPN does not connect", c => c.Merge(Selected(source, target)), m =>
             {
                 Assert.Equal(target, m.MergeToTicketId);
                 m.SourceTicketIds = Selected(m.TicketList.Select(t => t.iHdTicketId).ToArray());
@@ -111,10 +116,10 @@ namespace Mimerex.Tests.SdLists
         public void SelectedTicketsAreResolvedAndReopened()
         {
             int a = TicketJobsTests.NewTicket("Disk full"), b = TicketJobsTests.NewTicket("Disk slow");
-            Post<TicketsResolveModel>(c => c.Resolve(Selected(a, b)), m => m.Message = "Cleaned up.", (c, m) => c.Resolve(m));
+            Post<TicketsResolveModel>("Resolve", "Disk slow", c => c.Resolve(Selected(a, b)), m => m.Message = "Cleaned up.", (c, m) => c.Resolve(m));
             Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.ResolvedStateId, tHdTicket.Get(id).TicketStateId));
 
-            Post<TicketsReopenModel>(c => c.Reopen(Selected(a, b)), m => m.Message = "Full again.", (c, m) => c.Reopen(m));
+            Post<TicketsReopenModel>("Reopen", "Disk slow", c => c.Reopen(Selected(a, b)), m => m.Message = "Full again.", (c, m) => c.Reopen(m));
             Assert.All(new[] { a, b }, id => Assert.Null(tHdTicket.Get(id).dHdTicketResolved));
         }
 
@@ -122,7 +127,7 @@ namespace Mimerex.Tests.SdLists
         public void SelectedTicketsAreAssignedToTheSolver()
         {
             int a = TicketJobsTests.NewTicket("Wi-Fi"), b = TicketJobsTests.NewTicket("Wi-Fi password");
-            Post<TicketsAssignModel>(c => c.Assign(Selected(a, b)), m =>
+            Post<TicketsAssignModel>("Assign", "Wi-Fi password", c => c.Assign(Selected(a, b)), m =>
             {
                 m.NewSolverId = Sd.ServiceDesk.SolverId;
                 m.Message = "Please have a look.";
@@ -136,7 +141,7 @@ namespace Mimerex.Tests.SdLists
         {
             int a = TicketJobsTests.NewTicket("Audit"), b = TicketJobsTests.NewTicket("Audit report");
             var deadline = new DateTime(2032, 3, 4, 10, 0, 0, DateTimeKind.Utc);
-            Post<TicketsDeadlineModel>(c => c.Deadline(Selected(a, b)), m =>
+            Post<TicketsDeadlineModel>("Deadline", "Audit report", c => c.Deadline(Selected(a, b)), m =>
             {
                 m.Deadline = new CustomDateTimeModel(deadline);
                 m.Message = "Postponed.";
@@ -149,7 +154,7 @@ namespace Mimerex.Tests.SdLists
         public void SelectedTicketsAreMovedToTheOtherSection()
         {
             int a = TicketJobsTests.NewTicket("Broken screen"), b = TicketJobsTests.NewTicket("Broken dock");
-            Post<TicketsMoveToService>(c => c.MoveToService(Selected(a, b)), m =>
+            Post<TicketsMoveToService>("MoveToService", "Broken dock", c => c.MoveToService(Selected(a, b)), m =>
             {
                 m.liHdSectionId = Sd.ServiceDesk.OtherSectionId;
                 m.Message = "Hardware.";
@@ -163,6 +168,12 @@ namespace Mimerex.Tests.SdLists
         {
             int a = TicketJobsTests.NewTicket("Headset"), b = TicketJobsTests.NewTicket("Webcam");
             using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
+            {
+                // The confirmation names the tickets.
+                object confirmation = ((JsonResult)request.Controller<TicketsController>("TakeThis").TakeThis(Selected(a, b))).Data;
+                Assert.Contains("Webcam", (string)confirmation.GetType().GetProperty("content").GetValue(confirmation));
+            }
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
                 Assert.IsType<JsonResult>(request.Controller<TicketsController>("TakeThis").TakeThis(new TicketsTakeThisModel { TicketIds = Selected(a, b) }));
 
             Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(id).liHdTicketSolverPersonId));
@@ -172,7 +183,7 @@ namespace Mimerex.Tests.SdLists
         public void NoteIsWrittenToEachSelectedTicket()
         {
             int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");
-            Post<TicketsNewActModel>(c => c.Act(Selected(a, b), tActKind.ActKind.Note), m =>
+            Post<TicketsNewActModel>("Act", "Licence key", c => c.Act(Selected(a, b), tActKind.ActKind.Note), m =>
             {
                 m.Subject = "Ordered";
                 m.Text = "<p>The licences are ordered.</p>";
@@ -188,16 +199,18 @@ namespace Mimerex.Tests.SdLists
         public void EnabledFieldIsChangedOnTheSelectedTickets()
         {
             int a = TicketJobsTests.NewTicket("Chair"), b = TicketJobsTests.NewTicket("Desk");
-            // A desk's tickets have a priority, which the edit keeps (no priority values are defined here).
-            using (var c = new SqlConnection(TestDb.ConnectionString))
-                c.Execute("UPDATE tHdTicket SET Priority = 1 WHERE iHdTicketId IN @ids", new { ids = new[] { a, b } });
-            Post<TicketsEditModel>(c => c.Edit(Selected(a, b)), m =>
+            string priority = null;
+            Post<TicketsEditModel>("Edit", "Chair", c => c.Edit(Selected(a, b)), m =>
             {
                 m.mHdTicketNoticeEnabled = true;
                 m.mHdTicketNotice = "Office 12.";
+                // The tickets have no priority yet (the edit of each would fail on it): the list's first one is chosen.
+                m.sPriorityEnabled = true;
+                m.sPriority = priority = m.priorityList.First().Value;
             }, (c, m) => c.Edit(m));
 
             Assert.All(new[] { a, b }, id => Assert.Equal("Office 12.", tHdTicket.Get(id).mHdTicketNotice));
+            Assert.All(new[] { a, b }, id => Assert.Equal(priority, tHdTicket.Get(id).Priority.ToString()));
         }
 
         [Fact]
