@@ -80,7 +80,7 @@ namespace Mimerex.Tests.AppJobs
             WithApp(() =>
             {
                 int ticketId = TicketJobsTests.NewTicket("Noticed");
-                TicketJobsTests.Post<TicketEditModel>(c => c.Edit(ticketId), m =>
+                TicketJobsTests.Post<TicketEditModel>(ticketId, "Edit", c => c.Edit(ticketId), m =>
                 {
                     m.ticketName = "Noticed change";
                     m.sImpact = m.sUrgency = m.sPriority = null;

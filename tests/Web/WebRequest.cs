@@ -77,6 +77,9 @@ namespace Mimerex.Tests.Web
                 FormsAuthentication.Initialize();
                 RouteConfig.RegisterRoutes(RouteTable.Routes);
                 APIConfig.ConfigureMimerexAPI();
+                // As Application_Start sets the anti-forgery token's cookie and headers.
+                System.Web.Helpers.AntiForgeryConfig.SuppressXFrameOptionsHeader = true;
+                System.Web.Helpers.AntiForgeryConfig.CookieName = "__RequestVerificationToken";
                 ViewEngines.Engines.Clear();
                 ViewEngines.Engines.Add(new SiteViews());
                 started = true;
@@ -109,7 +112,6 @@ namespace Mimerex.Tests.Web
                 .Invoke(controller, new object[] { new ActionExecutedContext() });
             output.GetStringBuilder().Clear();
             result.ExecuteResult(controller.ControllerContext);
-            Context.Response.Flush();
             return output.ToString();
         }
 

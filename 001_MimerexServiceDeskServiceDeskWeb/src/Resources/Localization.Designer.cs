@@ -9562,5 +9562,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("NoWrongSettingsFound", resourceCulture);
             }
         }
+        
+        public static string DontChangeSolver {
+            get {
+                return ResourceManager.GetString("DontChangeSolver", resourceCulture);
+            }
+        }
     }
 }
