@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Web;
 using System.Web.Mvc;
 using Dapper;
@@ -13,6 +16,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Mimerex.Tests.AdminJobs
@@ -123,8 +127,14 @@ namespace Mimerex.Tests.AdminJobs
                 var found = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("SearchSectionsInTree").SearchSectionsInTree(name, null).Data;
                 Assert.Contains(found, s => s.id == id);
                 Assert.Equal(id, Assert.Single(AdminGrid.Rows(new SectionsGrid(), "sHdSection", name))["iHdSectionId"]);
-                var detail = (SectionDetailsModel)Assert.IsType<PartialViewResult>(web.Controller<SectionsController>("GetDetail").GetDetail(id)).Model;
+                var detailController = web.Controller<SectionsController>("GetDetail");
+                var detailResult = Assert.IsType<PartialViewResult>(detailController.GetDetail(id));
+                var detail = (SectionDetailsModel)detailResult.Model;
                 Assert.Equal((name, "Incident"), (detail.sHdSection, detail.TicketType));
+                Assert.Contains(name, web.Html(detailController, detailResult));
+                CurrentUserSettings.AdminSectionShowedAsGrid.Value = false;
+                var list = web.Controller<SectionsController>();
+                Assert.Contains(name, web.Html(list, list.Index()));
                 int child = Section(db, name + " child", id);
                 var children = (IEnumerable<SectionInTree>)web.Controller<SectionsController>("ExpandSectionsTree").ExpandSectionsTree(id, false).Data;
                 Assert.Equal(new[] { child }, children.Select(s => s.id));
@@ -135,6 +145,26 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.Equal(!grid, CurrentUserSettings.AdminSectionShowedAsGrid.Value);
                 Assert.IsType(grid ? typeof(SectionsTreeModel) : typeof(SectionsModel), shown.Model);
             }
+        }
+
+        [Fact]
+        public void ChosenSectionsAreNamedAndNoneGivesTheEmptyChoice()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmRows.Unique("Named");
+            int id = Section(db, name);
+            using var web = new WebRequest();
+            string Names(string selected)
+            {
+                // The grid's selection as its form posts it (Mono's HttpRequest takes a form through its internal SetForm).
+                var form = (NameValueCollection)Activator.CreateInstance(typeof(HttpRequest).Assembly.GetType("System.Web.WebROCollection"), true);
+                form.Add("SectionsGrid.SelectedKeyValues", selected);
+                typeof(HttpRequest).GetMethod("SetForm", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(web.Context.Request, new object[] { form });
+                var result = web.Controller<SectionsController>("GetSectionsNames").GetSectionsNames(new SectionsListModel { SectionsGrid = new HdSectionList() });
+                return JsonConvert.SerializeObject(Assert.IsType<JsonResult>(result).Data);
+            }
+            Assert.Equal($"{{\"sectionName\":\"{name}\",\"sectionIdList\":[\"{id}\"]}}", Names(id + ",-1"));
+            Assert.Equal("{\"sectionName\":\"\",\"sectionIdList\":[\"-1\"]}", Names("-1"));
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.Web;
 using Xunit;
 using TicketState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState;
@@ -53,15 +54,22 @@ namespace Mimerex.Tests.Sd
         public void SectionIsCreatedUnderItsParentWithItsProcess()
         {
             int sectionId;
+            SectionEditModel model;
             using (var request = new WebRequest())
             {
-                var model = (SectionEditModel)((ViewResult)request.Controller<SectionController>("Create").Create(ServiceDesk.SectionId)).Model;
-                model.sHdSection = model.sHdSectionShort = "Printers";
+                model = (SectionEditModel)((ViewResult)request.Controller<SectionController>("Create").Create(ServiceDesk.SectionId)).Model;
                 model.sHdSectionEmail = "printers@example.test";
+                Mimerex.API.Common.DbProperty.DefaultTimeZone = "UTC";   // the form offers the default time zone by its name
+                var refused = request.Controller<SectionController>("Edit");
+                Assert.Contains(Localization.FillInThisField, request.Html(refused, refused.Edit(model)));
+            }
+            using (var request = new WebRequest())
+            {
+                model.sHdSection = model.sHdSectionShort = "Printers";
                 var controller = request.Controller<SectionController>("Edit");
                 var result = controller.Edit(model);
                 Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
-                sectionId = (int)((RedirectToRouteResult)result).RouteValues["sectionId"];
+                sectionId = (int)((RedirectToRouteResult)result).RouteValues["id"];
             }
 
             var section = tHdSection.Get(sectionId);

@@ -260,7 +260,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                     targetHdSectionId = model.TargetHdSectionId
                 });
 
-            return RedirectToAction("SectionDetail", "Section", new { sectionId = model.iHdSectionId });
+            return RedirectToAction("SectionDetail", "Section", new { id = model.iHdSectionId });
         }
 
         private ActionResult EditView(SectionEditModel model, bool createSection)
