@@ -92,3 +92,8 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
     ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
     ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
     ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
+-- The severities of SLA alerts (tSla.CreateDefaultRule gives 1 to the alert when a deadline has passed and 3 to
+-- the one ahead of it; the SLA alert rule form offers them in the person's language).
+INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');
+INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlertSeverity) VALUES
+    (1033, 1, 'Error'), (1033, 2, 'Warning'), (1033, 3, 'Information');
