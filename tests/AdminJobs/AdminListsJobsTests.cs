@@ -34,10 +34,12 @@ namespace Mimerex.Tests.AdminJobs
         [Fact]
         public void ProcessesAreListedAndSuggestedByName()
         {
-            string name = AmRows.Unique("Change");
+            string name = AmRows.Unique("0 Change");   // first in the list's order by name
             int id = Insert("INSERT INTO TicketType (TicketType, TicketTypeBehaviorId) VALUES (@name, 1)", new { name });
             using var web = new WebRequest();
             Assert.Equal(id, Assert.Single(AdminGrid.Rows(new ProcessesModel().Grid, "TicketType", name))["id"]);
+            var list = web.Controller<ProcessesController>();
+            Assert.Contains(name, web.Html(list, list.Index()));
             var processes = web.Controller<ProcessesController>("SuggestAll");
             Assert.Equal($"[{{\"id\":{id},\"name\":\"{name}\"}}]", Json(processes.SuggestAll(Suggest(name.Substring(2)))));
             Assert.Equal($"[{{\"id\":{id},\"name\":\"{name}\"}}]", Json(processes.SuggestAll(Values(id))));
@@ -46,10 +48,12 @@ namespace Mimerex.Tests.AdminJobs
         [Fact]
         public void OpeningHoursAreListedAndSuggestedByName()
         {
-            string name = AmRows.Unique("Shift");
+            string name = AmRows.Unique("0 Shift");   // first in the list's order by name
             int id = Insert("INSERT INTO tOpeningHours (sOpeningHours) VALUES (@name)", new { name });
             using var web = new WebRequest();
             Assert.Equal(id, Assert.Single(AdminGrid.Rows(new OpeningHoursModel().Grid, "OpeningHour", name))["OpeningHourId"]);
+            var list = web.Controller<OpeningHoursController>();
+            Assert.Contains(name, web.Html(list, list.Index()));
             var hours = web.Controller<OpeningHoursController>("SuggestAll");
             Assert.Equal($"[{{\"value\":{id},\"name\":\"{name}\"}}]", Json(hours.SuggestAll(Suggest(name.Substring(2)))));
             Assert.Equal($"[{{\"value\":{id},\"name\":\"{name}\"}}]", Json(hours.SuggestAll(Values(id))));

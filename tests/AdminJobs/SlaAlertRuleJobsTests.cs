@@ -3,6 +3,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -38,9 +39,11 @@ namespace Mimerex.Tests.AdminJobs
                 same.Deadline = "02:30";
                 same.SendByEmail = true;
                 same.liToRoleStringId = custom;
+                // The form comes back with its message and the receivers as the action reads them.
                 var refused = web.Controller<SlaAlertRulesController>("EditRule");
-                Assert.IsType<PartialViewResult>(refused.EditRule(same, ""));
-                Assert.True(refused.ModelState.ContainsKey("AlreadyInDb"));
+                string html = web.Html(refused, Assert.IsType<PartialViewResult>(refused.EditRule(same, "{\"Id\":" + roleId + ",\"IsPerson\":false}")));
+                Assert.Contains(Localization.AlreadyInDb, html);
+                Assert.Contains($"{{&quot;Id&quot;:{roleId},&quot;IsPerson&quot;:false}}", html);
             }
 
             using (var web = new WebRequest())

@@ -26,10 +26,11 @@ namespace Mimerex.Tests.Sd
         public void ProcessIsCreatedWithItsDefaultStatesAndGetsANewState()
         {
             int processId;
+            string name = "Change " + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (var request = new WebRequest())
             {
                 var model = (EditProcessModel)((PartialViewResult)request.Controller<ProcessController>("New").New()).Model;
-                model.TicketType = "Change " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                model.TicketType = name;
                 var controller = request.Controller<ProcessController>("Edit");
                 var result = controller.Edit(model);
                 Assert.True(result is JsonResult, WebRequest.Errors(controller));
@@ -41,13 +42,20 @@ namespace Mimerex.Tests.Sd
 
             using (var request = new WebRequest())
             {
-                var state = (EditStateModel)((ViewResult)request.Controller<ProcessController>("EditState").EditState(processId, 0, 1)).Model;
+                var controller = request.Controller<ProcessController>("EditState");
+                var form = (ViewResult)controller.EditState(processId, 0, 1);
+                Assert.Contains(name, request.Html(controller, form));
+                var state = (EditStateModel)form.Model;
                 state.TicketState = "Waiting for parts";
                 state.MandatoryColumnsJson = Newtonsoft.Json.JsonConvert.SerializeObject(state.MandatoryColumns);   // the form's list of the columns
-                var controller = request.Controller<ProcessController>("EditState");
                 Assert.True(controller.EditState(state) is RedirectToRouteResult, WebRequest.Errors(controller));
             }
             Assert.Contains(TicketState.GetFromProcess(processId), s => s.LocalizedState == "Waiting for parts");
+            using (var request = new WebRequest())
+            {
+                var process = request.Controller<ProcessController>();
+                Assert.Contains("<li>Waiting for parts</li>", request.Html(process, process.Index(processId)));
+            }
         }
 
         [Fact]
@@ -106,6 +114,7 @@ namespace Mimerex.Tests.Sd
                     exception.From = new CustomDateTimeModel(from, false);
                     exception.To = new CustomDateTimeModel(to, false);
                     exception.bOpen = true;
+                    exception.mNotes = "Night work";
                     var controller = request.Controller<OpeningHourController>("EditOpeningHoursExceptions");
                     Assert.True(controller.EditOpeningHoursExceptions(exception) is JsonResult, WebRequest.Errors(controller));
                 }
@@ -119,7 +128,8 @@ namespace Mimerex.Tests.Sd
                 Assert.True(weekController.EditWeekOpeningHours(week) is JsonResult, WebRequest.Errors(weekController));
 
                 var sla = (SlaEditModel)((ViewResult)request.Controller<SlaController>("Create").Create()).Model;
-                sla.sSla = "Two open hours";
+                string slaName = "0 Two open hours " + Guid.NewGuid().ToString("N").Substring(0, 8);   // first in the list's order by name
+                sla.sSla = slaName;
                 sla.slaDeadline = true;
                 sla.nSlaDeadlineHours = 2;
                 sla.liOpeningHoursId = openingHoursId;
@@ -127,6 +137,10 @@ namespace Mimerex.Tests.Sd
                 var saved = slaController.Edit(sla, false);
                 Assert.True(saved is RedirectToRouteResult, WebRequest.Errors(slaController));
                 slaId = (int)((RedirectToRouteResult)saved).RouteValues["slaId"];
+                var slas = request.Controller<SlasController>();
+                Assert.Contains(slaName, request.Html(slas, slas.Index()));
+                var detail = request.Controller<OpeningHourController>();
+                Assert.Contains("<td>Night work</td>", request.Html(detail, detail.Index(openingHoursId)));
 
                 var right = (EditSlaRightsModel)((PartialViewResult)request.Controller<SlasController>("CreateSlasRight").CreateSlasRight(sectionId, 1)).Model;
                 right.liSlaRightsSlaId = slaId;
