@@ -55,6 +55,9 @@ namespace Mimerex.Tests.Sd
             {
                 var process = request.Controller<ProcessController>();
                 Assert.Contains("<li>Waiting for parts</li>", request.Html(process, process.Index(processId)));
+                int stateId = TicketState.GetFromProcess(processId).Single(s => s.LocalizedState == "Waiting for parts").id;
+                var stateForm = request.Controller<ProcessController>("EditState");
+                Assert.Contains("value=\"Waiting for parts\"", request.Html(stateForm, stateForm.EditState(processId, stateId)));
             }
         }
 

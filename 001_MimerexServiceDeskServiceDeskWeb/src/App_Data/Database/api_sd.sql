@@ -773,6 +773,11 @@ CREATE TABLE IF NOT EXISTS tSlaCust (
     liSlaId integer PRIMARY KEY
 );
 
+-- Custom columns of request states (EditStateModel.CustomColumns, key of CustomTables.KeyMapping).
+CREATE TABLE IF NOT EXISTS TicketStateCust (
+    TicketStateId integer PRIMARY KEY
+);
+
 -- Per-locale copies of the values of localized list columns (CustomItemsModel rebuilds them).
 CREATE TABLE IF NOT EXISTS ColumnValueLoc (
     ColumnValueId integer NOT NULL,
