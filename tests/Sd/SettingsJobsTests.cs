@@ -9,6 +9,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.Web;
 using Xunit;
 using TicketState = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketState;
@@ -25,10 +26,11 @@ namespace Mimerex.Tests.Sd
         public void ProcessIsCreatedWithItsDefaultStatesAndGetsANewState()
         {
             int processId;
+            string name = "Change " + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (var request = new WebRequest())
             {
                 var model = (EditProcessModel)((PartialViewResult)request.Controller<ProcessController>("New").New()).Model;
-                model.TicketType = "Change " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                model.TicketType = name;
                 var controller = request.Controller<ProcessController>("Edit");
                 var result = controller.Edit(model);
                 Assert.True(result is JsonResult, WebRequest.Errors(controller));
@@ -40,28 +42,45 @@ namespace Mimerex.Tests.Sd
 
             using (var request = new WebRequest())
             {
-                var state = (EditStateModel)((ViewResult)request.Controller<ProcessController>("EditState").EditState(processId, 0, 1)).Model;
+                var controller = request.Controller<ProcessController>("EditState");
+                var form = (ViewResult)controller.EditState(processId, 0, 1);
+                Assert.Contains(name, request.Html(controller, form));
+                var state = (EditStateModel)form.Model;
                 state.TicketState = "Waiting for parts";
                 state.MandatoryColumnsJson = Newtonsoft.Json.JsonConvert.SerializeObject(state.MandatoryColumns);   // the form's list of the columns
-                var controller = request.Controller<ProcessController>("EditState");
                 Assert.True(controller.EditState(state) is RedirectToRouteResult, WebRequest.Errors(controller));
             }
             Assert.Contains(TicketState.GetFromProcess(processId), s => s.LocalizedState == "Waiting for parts");
+            using (var request = new WebRequest())
+            {
+                var process = request.Controller<ProcessController>();
+                Assert.Contains("<li>Waiting for parts</li>", request.Html(process, process.Index(processId)));
+                int stateId = TicketState.GetFromProcess(processId).Single(s => s.LocalizedState == "Waiting for parts").id;
+                var stateForm = request.Controller<ProcessController>("EditState");
+                Assert.Contains("value=\"Waiting for parts\"", request.Html(stateForm, stateForm.EditState(processId, stateId)));
+            }
         }
 
         [Fact]
         public void SectionIsCreatedUnderItsParentWithItsProcess()
         {
             int sectionId;
+            SectionEditModel model;
             using (var request = new WebRequest())
             {
-                var model = (SectionEditModel)((ViewResult)request.Controller<SectionController>("Create").Create(ServiceDesk.SectionId)).Model;
-                model.sHdSection = model.sHdSectionShort = "Printers";
+                model = (SectionEditModel)((ViewResult)request.Controller<SectionController>("Create").Create(ServiceDesk.SectionId)).Model;
                 model.sHdSectionEmail = "printers@example.test";
+                Mimerex.API.Common.DbProperty.DefaultTimeZone = "UTC";   // the form offers the default time zone by its name
+                var refused = request.Controller<SectionController>("Edit");
+                Assert.Contains(Localization.FillInThisField, request.Html(refused, refused.Edit(model)));
+            }
+            using (var request = new WebRequest())
+            {
+                model.sHdSection = model.sHdSectionShort = "Printers";
                 var controller = request.Controller<SectionController>("Edit");
                 var result = controller.Edit(model);
                 Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
-                sectionId = (int)((RedirectToRouteResult)result).RouteValues["sectionId"];
+                sectionId = (int)((RedirectToRouteResult)result).RouteValues["id"];
             }
 
             var section = tHdSection.Get(sectionId);
@@ -98,6 +117,7 @@ namespace Mimerex.Tests.Sd
                     exception.From = new CustomDateTimeModel(from, false);
                     exception.To = new CustomDateTimeModel(to, false);
                     exception.bOpen = true;
+                    exception.mNotes = "Night work";
                     var controller = request.Controller<OpeningHourController>("EditOpeningHoursExceptions");
                     Assert.True(controller.EditOpeningHoursExceptions(exception) is JsonResult, WebRequest.Errors(controller));
                 }
@@ -111,7 +131,8 @@ namespace Mimerex.Tests.Sd
                 Assert.True(weekController.EditWeekOpeningHours(week) is JsonResult, WebRequest.Errors(weekController));
 
                 var sla = (SlaEditModel)((ViewResult)request.Controller<SlaController>("Create").Create()).Model;
-                sla.sSla = "Two open hours";
+                string slaName = "0 Two open hours " + Guid.NewGuid().ToString("N").Substring(0, 8);   // first in the list's order by name
+                sla.sSla = slaName;
                 sla.slaDeadline = true;
                 sla.nSlaDeadlineHours = 2;
                 sla.liOpeningHoursId = openingHoursId;
@@ -119,6 +140,10 @@ namespace Mimerex.Tests.Sd
                 var saved = slaController.Edit(sla, false);
                 Assert.True(saved is RedirectToRouteResult, WebRequest.Errors(slaController));
                 slaId = (int)((RedirectToRouteResult)saved).RouteValues["slaId"];
+                var slas = request.Controller<SlasController>();
+                Assert.Contains(slaName, request.Html(slas, slas.Index()));
+                var detail = request.Controller<OpeningHourController>();
+                Assert.Contains("<td>Night work</td>", request.Html(detail, detail.Index(openingHoursId)));
 
                 var right = (EditSlaRightsModel)((PartialViewResult)request.Controller<SlasController>("CreateSlasRight").CreateSlasRight(sectionId, 1)).Model;
                 right.liSlaRightsSlaId = slaId;

@@ -116,3 +116,8 @@ FROM tColumn C JOIN (VALUES ('Impact', 1, 'High', NULL), ('Impact', 2, 'Medium',
     ('Priority', 1, 'Very high', NULL), ('Priority', 2, 'High', NULL), ('Priority', 3, 'Medium', '1'), ('Priority', 4, 'Low', NULL),
     ('Priority', 5, 'Very low', NULL)) V(ColumnName, nOrder, Name, Extra) ON C.sTable = 'tHdTicket' AND C.sColumn = V.ColumnName
 ORDER BY C.iColumnId, V.nOrder;
+-- The severities of SLA alerts (tSla.CreateDefaultRule gives 1 to the alert when a deadline has passed and 3 to
+-- the one ahead of it; the SLA alert rule form offers them in the person's language).
+INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');
+INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlertSeverity) VALUES
+    (1033, 1, 'Error'), (1033, 2, 'Warning'), (1033, 3, 'Information');
