@@ -80,8 +80,8 @@ namespace Mimerex.Tests.AppJobs
             Assert.Equal(2, (int)both["rowCount"]);
             var one = Callback(Select(typeof(ApplicationsGrid), prefix + "Tw"), true);
             Assert.Equal(1, (int)one["rowCount"]);
-            // Cells are rendered by views, which need a web host: the row is known by its key.
             Assert.Contains("data-key=\"" + two + "\"", (string)one["html"]);
+            Assert.Contains(prefix + "Two", (string)one["html"]);
         }
 
         [Fact]

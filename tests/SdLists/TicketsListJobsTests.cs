@@ -220,6 +220,21 @@ namespace Mimerex.Tests.SdLists
             Assert.Equal(0, listed(c => c.RequesterTickets(Sd.ServiceDesk.SolverId)));
             Assert.Equal(1, listed(c => c.Communication(Sd.ServiceDesk.AdminId, null, null)));
             Assert.Equal(0, listed(c => c.Communication(Sd.ServiceDesk.SolverId, null, null)));
+
+            // The list's screen shows its first page through the shared grid partial: the list of a requester whose only ticket this is.
+            string only = "Dock" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int ticketId = TicketJobsTests.NewTicket(only), requester;
+            using (var connection = new SqlConnection(TestDb.ConnectionString))
+            {
+                requester = connection.QuerySingle<int>("INSERT INTO tPerson (sPerson) VALUES ('Dock requester'); SELECT CAST(SCOPE_IDENTITY() AS int)");
+                connection.Execute("UPDATE tHdTicket SET liHdTicketUserPersonId = @requester WHERE iHdTicketId = @ticketId", new { requester, ticketId });
+            }
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var controller = request.Controller<TicketsController>("RequesterTickets");
+                Assert.Contains(">" + only + "</a>", request.Html(controller, controller.RequesterTickets(requester)));
+            }
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace Mimerex.Tests.Web
         }
 
         /// <summary>
-        /// Once per process: the test database, then (before any HttpContext, with which Mono's
+        /// Once per process: the site's model metadata and the test database, then (before any HttpContext, with which Mono's
         /// configuration system fails outside a web host) the SQL client's configuration by a first
         /// connection and the forms authentication's by a first read, the routes and the container.
         /// </summary>
@@ -69,6 +69,8 @@ namespace Mimerex.Tests.Web
             lock (StartLock)
             {
                 if (started) return;
+                // The site's model metadata and validation messages, then the test database.
+                DatabaseConfig.Prepare(checkDbVersion: false);
                 TestDb.UseContext();
                 using (var connection = new Microsoft.Data.SqlClient.SqlConnection(TestDb.ConnectionString))
                     connection.Open();
@@ -119,7 +121,7 @@ namespace Mimerex.Tests.Web
             return string.Join("; ", controller.ModelState.SelectMany(e => e.Value.Errors.Select(x => e.Key + ": " + (string.IsNullOrEmpty(x.ErrorMessage) ? x.Exception?.ToString() : x.ErrorMessage))));
         }
 
-        /// <summary>The request as MVC sees it, from this machine (Mono reads IsLocal from a host's worker request, which this request lacks).</summary>
+        /// <summary>The request as MVC sees it, from this machine at the site's root (Mono reads IsLocal and ApplicationPath from a host's worker request, which this request lacks).</summary>
         private sealed class LocalContext : HttpContextWrapper
         {
             private readonly HttpRequestBase request;
@@ -138,6 +140,8 @@ namespace Mimerex.Tests.Web
                 }
 
                 public override bool IsLocal => true;
+
+                public override string ApplicationPath => "/";
             }
         }
 
