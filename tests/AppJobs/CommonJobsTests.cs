@@ -55,8 +55,9 @@ namespace Mimerex.Tests.AppJobs
             using (var web = new WebRequest())
             {
                 var main = web.Controller<MainController>();
-                var model = (MainPageModel)Assert.IsType<ViewResult>(main.Index()).Model;
-                Assert.Contains(model.Tickets, t => t.Id == ticketId && t.Name == name);
+                var page = Assert.IsType<ViewResult>(main.Index());
+                Assert.Contains(((MainPageModel)page.Model).Tickets, t => t.Id == ticketId && t.Name == name);
+                Assert.Contains(name, web.Html(main, page));
                 Assert.Equal(new byte[] { 137, 80, 78, 71 }, Assert.IsType<FileContentResult>(main.Background(documentId)).FileContents);
                 Assert.IsType<HttpNotFoundResult>(main.Background(documentId + 100000));
             }

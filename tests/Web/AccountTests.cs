@@ -97,8 +97,8 @@ namespace Mimerex.Tests.Web
             using (var web = new WebRequest(login))
             {
                 var person = web.Controller<PersonController>("ChangePassword");
-                person.ChangePassword(new ChangePasswordModel { CurrentPassword = "wrong", NewPassword = "Next-one2", NewPasswordAgain = "Next-one2" });
-                Assert.True(person.ModelState.ContainsKey("CurrentPassword"));
+                var refused = person.ChangePassword(new ChangePasswordModel { CurrentPassword = "wrong", NewPassword = "Next-one2", NewPasswordAgain = "Next-one2" });
+                Assert.Contains(Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization.IncorrectPassword, web.Html(person, refused));
 
                 var done = Assert.IsType<RedirectToRouteResult>(person.ChangePassword(new ChangePasswordModel { CurrentPassword = "Current1", NewPassword = "Next-one2", NewPasswordAgain = "Next-one2" }));
                 Assert.Equal("Settings", done.RouteValues["action"]);

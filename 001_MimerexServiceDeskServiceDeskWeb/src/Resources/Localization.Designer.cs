@@ -9400,5 +9400,125 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("YouDontHavePermissionToMoveTicketToSection", resourceCulture);
             }
         }
+        
+        public static string ResponsibleForAsset {
+            get {
+                return ResourceManager.GetString("ResponsibleForAsset", resourceCulture);
+            }
+        }
+        
+        public static string AllTickets {
+            get {
+                return ResourceManager.GetString("AllTickets", resourceCulture);
+            }
+        }
+        
+        public static string MarkUnreadTickets {
+            get {
+                return ResourceManager.GetString("MarkUnreadTickets", resourceCulture);
+            }
+        }
+        
+        public static string SmallGridSize {
+            get {
+                return ResourceManager.GetString("SmallGridSize", resourceCulture);
+            }
+        }
+        
+        public static string ShowGridLines {
+            get {
+                return ResourceManager.GetString("ShowGridLines", resourceCulture);
+            }
+        }
+        
+        public static string DetailedTiles {
+            get {
+                return ResourceManager.GetString("DetailedTiles", resourceCulture);
+            }
+        }
+        
+        public static string DetailHorizontal {
+            get {
+                return ResourceManager.GetString("DetailHorizontal", resourceCulture);
+            }
+        }
+        
+        public static string ProductDetailHorizontal {
+            get {
+                return ResourceManager.GetString("ProductDetailHorizontal", resourceCulture);
+            }
+        }
+        
+        public static string ColorTheme {
+            get {
+                return ResourceManager.GetString("ColorTheme", resourceCulture);
+            }
+        }
+        
+        public static string NotifyByTeams {
+            get {
+                return ResourceManager.GetString("NotifyByTeams", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketCreated {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketCreated", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnNewMessageReceived {
+            get {
+                return ResourceManager.GetString("NotifySolverOnNewMessageReceived", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketPassed {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketPassed", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketOpen {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketOpen", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketHdSectionChanged {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketHdSectionChanged", resourceCulture);
+            }
+        }
+        
+        public static string NotifySolverOnHdTicketReturnedToOperators {
+            get {
+                return ResourceManager.GetString("NotifySolverOnHdTicketReturnedToOperators", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketCreated {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketCreated", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketDeadlineChanged {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketDeadlineChanged", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketResolved {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketResolved", resourceCulture);
+            }
+        }
+        
+        public static string NotifyUserOnHdTicketSolverOpen {
+            get {
+                return ResourceManager.GetString("NotifyUserOnHdTicketSolverOpen", resourceCulture);
+            }
+        }
     }
 }

@@ -1,0 +1,63 @@
+using System;
+using System.Web.Mvc;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Xunit;
+
+namespace Mimerex.Tests.Web
+{
+    /// <summary>A person's detail (Person/Detail: its header and tabs, loaded from the controller's actions) and the team manager's edit of a person.</summary>
+    public class ProfileTests
+    {
+        /// <summary>The detail's header and general tab as the detail page loads them.</summary>
+        private static string Detail(int id)
+        {
+            using (var web = new WebRequest())
+            {
+                var person = web.Controller<PersonController>("GetDetailHeader");
+                string header = web.Html(person, person.GetDetailHeader(id, null));
+                person = web.Controller<PersonController>("GetDetailContent");
+                return header + web.Html(person, person.GetDetailContent(id, "general"));
+            }
+        }
+
+        [Fact]
+        public void OwnDetailShowsTheNameAndLogin()
+        {
+            int id;
+            using (var web = new WebRequest())
+            {
+                var person = web.Controller<PersonController>("Detail");
+                Assert.Contains("<title>Administrator</title>", web.Html(person, person.Detail(null, null)));
+                id = web.Person.Details.iPersonId;
+            }
+            Assert.Contains("<td>admin</td>", Detail(id));
+        }
+
+        [Fact]
+        public void TeamManagerCreatesAPersonAndEditsHisPhone()
+        {
+            var login = "team" + Guid.NewGuid().ToString("N").Substring(0, 10);
+            EditPersonModel model;
+            int id;
+            using (var web = new WebRequest())
+                model = (EditPersonModel)Assert.IsType<ViewResult>(web.Controller<PersonController>("Create").Create()).Model;
+            model.sPerson = "Member " + login;
+            model.sPersonLogin = login;
+            using (var web = new WebRequest())
+                id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<PersonController>("Edit").Edit(model)).RouteValues["id"];
+
+            using (var web = new WebRequest())
+            {
+                var person = web.Controller<PersonController>("Edit");
+                var form = Assert.IsType<ViewResult>(person.Edit(id));
+                Assert.Contains("value=\"" + login + "\"", web.Html(person, form));
+                model = (EditPersonModel)form.Model;
+            }
+            model.sPersonPhone = "+420 555 " + id;
+            using (var web = new WebRequest())
+                Assert.IsType<RedirectToRouteResult>(web.Controller<PersonController>("Edit").Edit(model));
+            Assert.Contains("+420 555 " + id, Detail(id));
+        }
+    }
+}
