@@ -12,6 +12,7 @@ document.addEventListener('DOMContentLoaded', function () {
 // into the field's hidden SelectedKeyValues; the rows selected before come checked.
 document.addEventListener('DOMContentLoaded', function () {
     document.querySelectorAll('table.grid[data-field]').forEach(function (table) {
+        if (!table.getAttribute('data-field')) return;
         var input = table.previousElementSibling;
         table.querySelectorAll('tr[data-key] input.grid-select').forEach(function (box) {
             box.checked = box.closest('tr').classList.contains('selected');

@@ -92,3 +92,6 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
     ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
     ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
     ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
+
+-- The default time zone of persons who chose none (tPerson.TimeZone; the language and time zone page offers it).
+INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('DefaultTimeZone', 'UTC');
