@@ -152,6 +152,13 @@ namespace Mimerex.Tests.Web
 
             public void Render(ViewContext viewContext, TextWriter writer)
             {
+                // A partial that the code renders with a context of its own over HttpContext.Current (PortraitModel.GetHtml,
+                // a tile's Html) sees the request as the site's host gives it, as a controller's does.
+                if (!(viewContext.HttpContext is WebRequest.LocalContext) && System.Web.HttpContext.Current != null)
+                {
+                    viewContext.HttpContext = new WebRequest.LocalContext(System.Web.HttpContext.Current);
+                    viewContext.RequestContext = new System.Web.Routing.RequestContext(viewContext.HttpContext, viewContext.RouteData);
+                }
                 var page = (WebViewPage)engine.CreateInstance(path);
                 if (layout != null)
                     typeof(WebViewPage).GetProperty("OverridenLayoutPath", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(page, layout);

@@ -122,7 +122,7 @@ namespace Mimerex.Tests.Web
         }
 
         /// <summary>The request as MVC sees it, from this machine at the site's root (Mono reads IsLocal and ApplicationPath from a host's worker request, which this request lacks).</summary>
-        private sealed class LocalContext : HttpContextWrapper
+        internal sealed class LocalContext : HttpContextWrapper
         {
             private readonly HttpRequestBase request;
 
