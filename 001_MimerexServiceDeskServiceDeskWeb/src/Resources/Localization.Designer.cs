@@ -9485,6 +9485,66 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string ResponsibleForAsset {
+            get {
+                return ResourceManager.GetString("ResponsibleForAsset", resourceCulture);
+            }
+        }
+        
+        public static string AllTickets {
+            get {
+                return ResourceManager.GetString("AllTickets", resourceCulture);
+            }
+        }
+        
+        public static string MarkUnreadTickets {
+            get {
+                return ResourceManager.GetString("MarkUnreadTickets", resourceCulture);
+            }
+        }
+        
+        public static string SmallGridSize {
+            get {
+                return ResourceManager.GetString("SmallGridSize", resourceCulture);
+            }
+        }
+        
+        public static string ShowGridLines {
+            get {
+                return ResourceManager.GetString("ShowGridLines", resourceCulture);
+            }
+        }
+        
+        public static string DetailedTiles {
+            get {
+                return ResourceManager.GetString("DetailedTiles", resourceCulture);
+            }
+        }
+        
+        public static string DetailHorizontal {
+            get {
+                return ResourceManager.GetString("DetailHorizontal", resourceCulture);
+            }
+        }
+        
+        public static string ProductDetailHorizontal {
+            get {
+                return ResourceManager.GetString("ProductDetailHorizontal", resourceCulture);
+            }
+        }
+        
+        public static string ColorTheme {
+            get {
+                return ResourceManager.GetString("ColorTheme", resourceCulture);
+            }
+        }
+        
+        public static string NotifyByTeams {
+            get {
+                return ResourceManager.GetString("NotifyByTeams", resourceCulture);
+            }
+        }
+        
         public static string NotifySolverOnHdTicketCreated {
             get {
                 return ResourceManager.GetString("NotifySolverOnHdTicketCreated", resourceCulture);
@@ -9568,5 +9628,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("DontChangeSolver", resourceCulture);
             }
         }
+            }
+        }
+        
     }
 }

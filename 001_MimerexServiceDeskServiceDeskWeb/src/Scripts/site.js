@@ -30,18 +30,34 @@ document.addEventListener('change', function (event) {
         .then(function (response) { return response.text(); })
         .then(function (html) { event.target.form.querySelector('.property-value').innerHTML = html; });
 });
-// The application's root, for the addresses that the code writes as AppBase + "Controller/Action/": this
-// script is served from its bundles/ folder.
-var AppBase = new URL('..', document.currentScript.src).href;
 
-// A task of a settings page (the script of its SettingsSite): confirmed by its text, then called; its
-// answer (a message) shown where showResult asks for it, the page reloaded where reload asks for it.
-function DoWork(url, text, showResult, reload) {
-    if (!confirm(text)) return;
+// A grid in a form (Shared/Grid/_Grid with a field): the keys of the rows whose selection box is checked go
+// into the field's hidden SelectedKeyValues; the rows selected before come checked.
+document.addEventListener('DOMContentLoaded', function () {
+    document.querySelectorAll('table.grid[data-field]').forEach(function (table) {
+        if (!table.getAttribute('data-field')) return;
+        var input = table.previousElementSibling;
+        table.querySelectorAll('tr[data-key] input.grid-select').forEach(function (box) {
+            box.checked = box.closest('tr').classList.contains('selected');
+            box.addEventListener('change', function () {
+                input.value = Array.prototype.map.call(table.querySelectorAll('tr[data-key] input.grid-select:checked'),
+                    function (checked) { return checked.closest('tr').getAttribute('data-key'); }).join(',');
+            });
+        });
+    });
+});
+
+// The settings pages' actions (SettingsSite.Js, the database maintenance): an action of the site, asked first by
+// its question; its answer (a message) shown and the page reloaded, or as showResult and reload say where given.
+var AppBase = document.body.getAttribute('data-app-base');
+function DoWorkNoDialog(url, showResult, reload) {
     fetch(url, { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
         .then(function (response) { return response.json(); })
         .then(function (message) {
-            if (showResult) alert(message);
-            if (reload) location.reload();
+            if (showResult !== false) alert(message);
+            if (reload !== false) location.reload();
         });
+}
+function DoWork(url, question, showResult, reload) {
+    if (confirm(question)) DoWorkNoDialog(url, showResult, reload);
 }
