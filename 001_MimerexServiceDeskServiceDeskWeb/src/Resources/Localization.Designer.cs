@@ -9628,8 +9628,5 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("DontChangeSolver", resourceCulture);
             }
         }
-            }
-        }
-        
     }
 }
