@@ -2,7 +2,7 @@
 // data-load gets the HTML of its address, requested as the page's own script requests it.
 document.addEventListener('DOMContentLoaded', function () {
     document.querySelectorAll('[data-load]').forEach(function (element) {
-        fetch(element.getAttribute('data-load'), { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+        fetch(element.getAttribute('data-load'), { method: element.getAttribute('data-method') || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
             .then(function (response) { return response.text(); })
             .then(function (html) { element.innerHTML = html; });
     });
