@@ -242,6 +242,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             sel.AdditionalParameters["year"] = year.ToString();
             sel.AdditionalParameters["insertWork"] = insertWork.ToString();
             sel.AdditionalParameters["insertTimeOff"] = insertTimeOff.ToString();
+            sel.Execute();
 
             return sel;
         }
