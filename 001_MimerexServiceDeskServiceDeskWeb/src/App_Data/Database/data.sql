@@ -92,3 +92,6 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
     ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
     ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
     ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
+-- The kinds of time off that attendance counts by id (Models.AttendanceModel: 1 illness, 2 vacation,
+-- 3 paid and 4 unpaid time off; a new time off is of kind 2); no screen makes them.
+INSERT INTO tTimeOffKind (iTimeOffKindId, sTimeOffKind) VALUES (1, 'Illness'), (2, 'Vacation'), (3, 'Paid time off'), (4, 'Unpaid time off');
