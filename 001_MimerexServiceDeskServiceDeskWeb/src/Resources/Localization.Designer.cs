@@ -9400,5 +9400,125 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("YouDontHavePermissionToMoveTicketToSection", resourceCulture);
             }
         }
+        
+        public static string Administrators {
+            get {
+                return ResourceManager.GetString("Administrators", resourceCulture);
+            }
+        }
+        
+        public static string Colleagues {
+            get {
+                return ResourceManager.GetString("Colleagues", resourceCulture);
+            }
+        }
+        
+        public static string Overtime {
+            get {
+                return ResourceManager.GetString("Overtime", resourceCulture);
+            }
+        }
+        
+        public static string OvertimeInYear {
+            get {
+                return ResourceManager.GetString("OvertimeInYear", resourceCulture);
+            }
+        }
+        
+        public static string OvertimeInTotal {
+            get {
+                return ResourceManager.GetString("OvertimeInTotal", resourceCulture);
+            }
+        }
+        
+        public static string ExhaustedVacation {
+            get {
+                return ResourceManager.GetString("ExhaustedVacation", resourceCulture);
+            }
+        }
+        
+        public static string HalfDay {
+            get {
+                return ResourceManager.GetString("HalfDay", resourceCulture);
+            }
+        }
+        
+        public static string FeedbackAccepted {
+            get {
+                return ResourceManager.GetString("FeedbackAccepted", resourceCulture);
+            }
+        }
+        
+        public static string Month {
+            get {
+                return ResourceManager.GetString("Month", resourceCulture);
+            }
+        }
+        
+        public static string Year {
+            get {
+                return ResourceManager.GetString("Year", resourceCulture);
+            }
+        }
+        
+        public static string Daily {
+            get {
+                return ResourceManager.GetString("Daily", resourceCulture);
+            }
+        }
+        
+        public static string Weekly {
+            get {
+                return ResourceManager.GetString("Weekly", resourceCulture);
+            }
+        }
+        
+        public static string Monthly {
+            get {
+                return ResourceManager.GetString("Monthly", resourceCulture);
+            }
+        }
+        
+        public static string Yearly {
+            get {
+                return ResourceManager.GetString("Yearly", resourceCulture);
+            }
+        }
+        
+        public static string Every {
+            get {
+                return ResourceManager.GetString("Every", resourceCulture);
+            }
+        }
+        
+        public static string Days {
+            get {
+                return ResourceManager.GetString("Days", resourceCulture);
+            }
+        }
+        
+        public static string Weeks {
+            get {
+                return ResourceManager.GetString("Weeks", resourceCulture);
+            }
+        }
+        
+        public static string Months {
+            get {
+                return ResourceManager.GetString("Months", resourceCulture);
+            }
+        }
+        
+        public static string Years {
+            get {
+                return ResourceManager.GetString("Years", resourceCulture);
+            }
+        }
+        
+        public static string AfterClosing {
+            get {
+                return ResourceManager.GetString("AfterClosing", resourceCulture);
+            }
+        }
     }
 }
