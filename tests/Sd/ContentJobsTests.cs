@@ -26,7 +26,10 @@ namespace Mimerex.Tests.Sd
             int articleId;
             using (var request = new WebRequest())
             {
-                var model = (Knowledge)((ViewResult)request.Controller<KnowledgeController>("New").New(ServiceDesk.SectionId)).Model;
+                var form = request.Controller<KnowledgeController>("New");
+                var opened = (ViewResult)form.New(ServiceDesk.SectionId);
+                Assert.Contains("Help desk", request.Html(form, opened));
+                var model = (Knowledge)opened.Model;
                 model.sArticle = "Replacing the toner";
                 model.HtmlArticle = "<p>Open the front cover and pull out the " + word + " cartridge.</p>";
                 model.Published = true;
@@ -41,9 +44,14 @@ namespace Mimerex.Tests.Sd
                 var article = Knowledge.GetArticle(articleId);
                 Assert.Equal("Replacing the toner", article.sArticle);
                 Assert.Contains(word, article.HtmlArticle);
-                var found = (KnowledgeListModel)((PartialViewResult)request.Controller<KnowledgeBaseController>("GetKnowledgeList")
-                    .GetKnowledgeList(word.ToLowerInvariant() + " cartridge")).Model;
-                Assert.Equal(articleId, found.knowledgeList.Single().iArticleId);
+                var list = request.Controller<KnowledgeBaseController>("GetKnowledgeList");
+                var found = (PartialViewResult)list.GetKnowledgeList(word.ToLowerInvariant() + " cartridge");
+                Assert.Equal(articleId, ((KnowledgeListModel)found.Model).knowledgeList.Single().iArticleId);
+                Assert.Contains("Replacing the toner", request.Html(list, found));
+                var page = request.Controller<KnowledgeController>("Index");
+                Assert.Contains(word + " cartridge", request.Html(page, page.Index(articleId)));
+                var knowledgeBase = request.Controller<KnowledgeBaseController>("Index");
+                Assert.Contains("searchedText=" + word, request.Html(knowledgeBase, knowledgeBase.Index(null, word)));
             }
         }
 
@@ -53,7 +61,10 @@ namespace Mimerex.Tests.Sd
             int newsId;
             using (var request = new WebRequest())
             {
-                var model = (NewsNewModel)((ViewResult)request.Controller<NewsController>("New").New()).Model;
+                var form = request.Controller<NewsController>("New");
+                var opened = (ViewResult)form.New();
+                Assert.Contains("name=\"Subject\"", request.Html(form, opened));
+                var model = (NewsNewModel)opened.Model;
                 model.Subject = "Planned outage";
                 model.HtmlText = "<p>The mail server is down on Sunday.</p>";
                 model.AttachedToServicesIds = ServiceDesk.SectionId.ToString();
@@ -66,12 +77,28 @@ namespace Mimerex.Tests.Sd
             var news = News.GetById(newsId);
             Assert.Equal("Planned outage", news.Subject);
             Assert.Contains("The mail server is down on Sunday.", news.Text);
+            using (var request = new WebRequest())
+            {
+                var edit = request.Controller<NewsController>("Edit");
+                Assert.Contains("value=\"Planned outage\"", request.Html(edit, edit.Edit(newsId)));
+                var manage = request.Controller<NewsController>("Manage");
+                Assert.Contains("Planned outage", request.Html(manage, manage.Manage()));
+                var page = request.Controller<NewsController>("ShowNews");
+                string html = request.Html(page, page.ShowNews(newsId));
+                Assert.Contains("Planned outage", html);
+                Assert.Contains("<p>The mail server is down on Sunday.</p>", html);
+                var list = request.Controller<NewsController>("Index");
+                Assert.Contains("Planned outage", request.Html(list, list.Index()));
+            }
 
             string pickup = Path.Combine(Path.GetTempPath(), "jobsd-mail-" + Guid.NewGuid().ToString("N"));
             Rebex.Net.Smtp.PickupDirectory = pickup;
             using (var request = new WebRequest())
             {
-                var model = (NewsSendModel)((ViewResult)request.Controller<NewsController>("Send").Send(newsId)).Model;
+                var form = request.Controller<NewsController>("Send");
+                var opened = (ViewResult)form.Send(newsId);
+                Assert.Contains("value=\"" + newsId + "\"", request.Html(form, opened));
+                var model = (NewsSendModel)opened.Model;
                 model.SpecificRecipients = true;
                 model.Recipients = "all@example.test";
                 var controller = request.Controller<NewsController>("Send");
@@ -90,7 +117,10 @@ namespace Mimerex.Tests.Sd
             string name = "Laptop request " + Guid.NewGuid().ToString("N").Substring(0, 8);
             using (var request = new WebRequest())
             {
-                var model = (TicketTemplateModel)((ViewResult)request.Controller<TicketTemplateController>("New").New()).Model;
+                var form = request.Controller<TicketTemplateController>("New");
+                var opened = (ViewResult)form.New();
+                Assert.Contains(">Help desk</option>", request.Html(form, opened));
+                var model = (TicketTemplateModel)opened.Model;
                 model.Name = name;
                 model.SectionId = ServiceDesk.SectionId;
                 model.TicketNameEnabled = true;
@@ -108,6 +138,10 @@ namespace Mimerex.Tests.Sd
                     .New(null, null, null, null, templateId)).Model;
                 Assert.Equal(ServiceDesk.SectionId, form.liHdTicketHdSectionId);
                 Assert.Equal("I need a laptop", form.sHdTicket);
+                var edit = request.Controller<TicketTemplateController>("Edit");
+                Assert.Contains("value=\"I need a laptop\"", request.Html(edit, edit.Edit(templateId)));
+                var schedule = request.Controller<TicketTemplateController>("Schedule");
+                Assert.Contains("value=\"" + name + "\"", request.Html(schedule, schedule.Schedule(templateId)));
             }
         }
 
