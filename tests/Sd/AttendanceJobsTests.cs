@@ -19,9 +19,10 @@ namespace Mimerex.Tests.Sd
         [Fact]
         public void WorkPutInCountsInTheMonthAndASecondOpenWorkLoadIsRefused()
         {
+            string login = "worker" + Guid.NewGuid().ToString("N").Substring(0, 8);
             int personId;
             using (var c = new SqlConnection(TestDb.ConnectionString))
-                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson) VALUES ('Worker'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Worker', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
             var today = DateTime.Today;
             var first = new DateTime(today.Year, today.Month, 1);
             using (var request = new WebRequest())
@@ -49,6 +50,19 @@ namespace Mimerex.Tests.Sd
                 month.Calculate();
                 Assert.StartsWith("04:00", month.workTime);
                 Assert.NotEqual("00:00", month.workLoad);
+            }
+
+            // The worker's own pages: the work and time off forms of a day, his month as its month and year form posts it, his work loads.
+            using (var request = new WebRequest(login))
+            {
+                var form = request.Controller<AttendanceController>("InsertWork");
+                Assert.Contains("value=\"" + first.ToString("yyyy-MM-dd") + "\"", request.Html(form, form.InsertWork(personId, first.Day, first.Month, first.Year, null)));
+                var timeOff = request.Controller<AttendanceController>("InsertTimeOff");
+                Assert.Contains("<option selected=\"selected\" value=\"2\">Vacation</option>", request.Html(timeOff, timeOff.InsertTimeOff(personId, first.Day, first.Month, first.Year)));
+                var page = request.Controller<AttendanceController>("Index");
+                Assert.Contains("<td>04:00 (4.00)</td>", request.Html(page, page.Index(new AttendanceModel { personId = personId, month = first.Month, year = first.Year })));
+                var loads = request.Controller<WorkLoadsController>("Index");
+                Assert.Contains("<h1>Worker</h1>", request.Html(loads, loads.Index(personId)));
             }
         }
     }
