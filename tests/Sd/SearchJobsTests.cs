@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Mimerex.Tests.Sd
 {
-    /// <summary>The requester's search box (Controllers/SD/RequesterSearchController).</summary>
+    /// <summary>The requester's search box and its page (Controllers/SD/RequesterSearchController).</summary>
     public class SearchJobsTests
     {
         [Fact]
@@ -24,6 +24,12 @@ namespace Mimerex.Tests.Sd
                 var tiles = (IEnumerable<BaseTileModel>)request.Controller<RequesterSearchController>("SuggestSearchItems")
                     .SuggestSearchItems(new SuggestQueryModel { Type = SuggestQueryModel.Suggestion, Query = word.ToLowerInvariant() }).Data;
                 Assert.Contains(tiles, t => t.Id == ticketId);
+            }
+            // The search's page of all results.
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<RequesterSearchController>("Index");
+                Assert.Contains(word + " jams", request.Html(page, page.Index(word.ToLowerInvariant(), null)));
             }
             using (var c = new SqlConnection(TestDb.ConnectionString))
                 Assert.Equal(1, c.ExecuteScalar<int>("SELECT COUNT(*) FROM SearchLog WHERE Query = @word AND PersonId = 1", new { word = word.ToLowerInvariant() }));

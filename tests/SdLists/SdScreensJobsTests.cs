@@ -56,8 +56,10 @@ namespace Mimerex.Tests.SdLists
 
             using (var request = new WebRequest())
             {
-                var page = (DefaultPageModel)((ViewResult)request.Controller<OutlookAddinController>().Index(sender)).Model;
-                Assert.Contains(page.SendersCommunication, t => t.Id == ticketId);
+                var controller = request.Controller<OutlookAddinController>();
+                var page = (ViewResult)controller.Index(sender);
+                Assert.Contains(((DefaultPageModel)page.Model).SendersCommunication, t => t.Id == ticketId);
+                Assert.Contains(subject, request.Html(controller, page));
             }
         }
 
@@ -99,8 +101,10 @@ namespace Mimerex.Tests.SdLists
             }
             using (var request = new WebRequest())
             {
-                var model = (TicketTemplatesModel)((ViewResult)request.Controller<TicketTemplatesController>("Index").Index(nodeId)).Model;
-                Assert.Equal(new object[] { templateId }, model.Grid.InitialSelect(null).Records.Select(r => r["id"]));
+                var controller = request.Controller<TicketTemplatesController>("Index");
+                var page = (ViewResult)controller.Index(nodeId);
+                Assert.Equal(new object[] { templateId }, ((TicketTemplatesModel)page.Model).Grid.InitialSelect(null).Records.Select(r => r["id"]));
+                Assert.Matches(@">\s*Toner\s*<", request.Html(controller, page));
             }
         }
 
@@ -113,16 +117,20 @@ namespace Mimerex.Tests.SdLists
                 c.Execute("INSERT INTO tAct (liActHdTicketId, sAct, dAct, liActKindId, liActFromPersonId, nActWorkHours, bNoCharge) VALUES (@ticketId, 'Moved', @now, 8, 1, 3, 0)",
                     new { ticketId, now });
             API.Common.DbProperty.ServiceDesk_WebApp_MonthBill_Enable = true;
+            string html = null;
             Func<DateTime, int[]> billed = month =>
             {
                 using (var request = new WebRequest())
                 {
-                    var model = (MonthBillModels)((ViewResult)request.Controller<MonthBillController>().Index(month.Month, month.Year)).Model;
-                    return model.Grid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iHdTicketId"])).ToArray();
+                    var controller = request.Controller<MonthBillController>();
+                    var page = (ViewResult)controller.Index(month.Month, month.Year);
+                    html = request.Html(controller, page);
+                    return ((MonthBillModels)page.Model).Grid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iHdTicketId"])).ToArray();
                 }
             };
 
             Assert.Contains(ticketId, billed(now));
+            Assert.Matches(@">\s*Server move\s*<", html);
             Assert.DoesNotContain(ticketId, billed(now.AddMonths(-1)));
         }
 
@@ -130,6 +138,7 @@ namespace Mimerex.Tests.SdLists
         public void TeamManagerSeesThePeopleHeManages()
         {
             string manager = "manager" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string email = "employee" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.test";
             int employeeId;
             using (var c = Db())
             {
@@ -138,13 +147,16 @@ namespace Mimerex.Tests.SdLists
                 c.Execute("INSERT INTO tRolePerson (liRolePersonRoleId, liRolePersonPersonId) VALUES (@roleId, @managerId)", new { roleId, managerId });
                 Func<string, int?, int> person = (name, managedBy) => c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, liPersonManagerPersonId) VALUES (@name, @managedBy); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, managedBy });
                 employeeId = person("Employee", managerId);
+                c.Execute("UPDATE tPerson SET sPersonEmail = @email WHERE iPersonId = @employeeId", new { email, employeeId });
                 person("Someone else's employee", Sd.ServiceDesk.AdminId);
             }
             using (var request = new WebRequest(manager))
             {
-                var model = (TeamManagementModel)((ViewResult)request.Controller<TeamManagementController>().Index(null)).Model;
-                var team = model.tmGrid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iPersonId"])).ToList();
+                var controller = request.Controller<TeamManagementController>();
+                var page = (ViewResult)controller.Index(null);
+                var team = ((TeamManagementModel)page.Model).tmGrid.InitialSelect(null).Records.Select(r => Convert.ToInt32(r["iPersonId"])).ToList();
                 Assert.Equal(new[] { employeeId }, team);
+                Assert.Contains(email, request.Html(controller, page));
             }
         }
 
@@ -163,6 +175,12 @@ namespace Mimerex.Tests.SdLists
                 }
             };
             Assert.NotEqual(0, listed());
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var controller = request.Controller<DiaryController>();
+                Assert.Contains(name, request.Html(controller, controller.Index()));
+            }
 
             using (var request = new WebRequest())
                 request.Controller<TicketsController>("Remove").Remove(ticketId.ToString());
@@ -190,6 +208,8 @@ VALUES (@name, @ProcessId, @parentId, @folder, 1); SELECT CAST(SCOPE_IDENTITY() 
                 var root = (RedirectToRouteResult)request.Controller<NewTicketController>("SectionCatalog").SectionCatalog((int?)null);
                 Assert.Equal("SectionCatalog", root.RouteValues["action"]);
                 Assert.Equal(folderId, root.RouteValues["id"]);
+                var catalog = request.Controller<NewTicketController>("Index");
+                Assert.Contains(">Office</a>", request.Html(catalog, catalog.Index()));
             }
         }
 
@@ -231,7 +251,10 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
                 c.Execute("UPDATE tHdTicket SET FeedbackLinkId = @link WHERE iHdTicketId = @ticketId", new { link, ticketId });
             }
             using (var request = new WebRequest("admin", "Id=" + link + "&FeedbackGeneral=satisfied"))
-                Assert.IsType<ViewResult>(request.Controller<FeedbackController>().Index());
+            {
+                var controller = request.Controller<FeedbackController>();
+                Assert.Contains("Laptop repaired", request.Html(controller, Assert.IsType<ViewResult>(controller.Index())));
+            }
 
             using (var c = Db())
                 Assert.Equal(satisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
