@@ -58,6 +58,7 @@ namespace Mimerex.Tests.Sd
         [Fact]
         public void NewsPostIsPublishedAndSentToTheChosenRecipients()
         {
+            int sectionId = ServiceDesk.SectionId;      // made before a page reads the administrator's rights (they are kept)
             int newsId;
             using (var request = new WebRequest())
             {
@@ -67,7 +68,7 @@ namespace Mimerex.Tests.Sd
                 var model = (NewsNewModel)opened.Model;
                 model.Subject = "Planned outage";
                 model.HtmlText = "<p>The mail server is down on Sunday.</p>";
-                model.AttachedToServicesIds = ServiceDesk.SectionId.ToString();
+                model.AttachedToServicesIds = sectionId.ToString();
                 model.EndShowDate = new CustomDateTimeModel();      // the form's end date, left empty
                 var controller = request.Controller<NewsController>("New");
                 var result = controller.New(model);
@@ -115,6 +116,7 @@ namespace Mimerex.Tests.Sd
         public void RequestTemplateFillsTheNewTicketForm()
         {
             string name = "Laptop request " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int sectionId = ServiceDesk.SectionId;      // made before a page reads the administrator's rights (they are kept)
             using (var request = new WebRequest())
             {
                 var form = request.Controller<TicketTemplateController>("New");
@@ -122,7 +124,7 @@ namespace Mimerex.Tests.Sd
                 Assert.Contains(">Help desk</option>", request.Html(form, opened));
                 var model = (TicketTemplateModel)opened.Model;
                 model.Name = name;
-                model.SectionId = ServiceDesk.SectionId;
+                model.SectionId = sectionId;
                 model.TicketNameEnabled = true;
                 model.TicketName = "I need a laptop";
                 var controller = request.Controller<TicketTemplateController>("New");

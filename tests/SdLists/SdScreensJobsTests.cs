@@ -179,7 +179,12 @@ namespace Mimerex.Tests.SdLists
             {
                 request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
                 var controller = request.Controller<DiaryController>();
-                Assert.Contains(name, request.Html(controller, controller.Index()));
+                var page = (ViewResult)controller.Index();
+                // The first page of events under a filter of their subject on the ticket's name (as a saved view keeps it).
+                var view = ((DiaryModel)page.Model).Grid.ActiveView;
+                view.FilterActive = true;
+                view.Columns.Single(c => c.Definition.Id == "sAct").Filter = name;
+                Assert.Contains(name, request.Html(controller, page));
             }
 
             using (var request = new WebRequest())
