@@ -121,3 +121,6 @@ ORDER BY C.iColumnId, V.nOrder;
 INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');
 INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlertSeverity) VALUES
     (1033, 1, 'Error'), (1033, 2, 'Warning'), (1033, 3, 'Information');
+-- The kinds of time off that attendance counts by id (Models.AttendanceModel: 1 illness, 2 vacation,
+-- 3 paid and 4 unpaid time off; a new time off is of kind 2); no screen makes them.
+INSERT INTO tTimeOffKind (iTimeOffKindId, sTimeOffKind) VALUES (1, 'Illness'), (2, 'Vacation'), (3, 'Paid time off'), (4, 'Unpaid time off');
