@@ -53,6 +53,8 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @solverId, 1, 0, 0)", new {
                 SectionId = section("Help desk");
                 OtherSectionId = section("Hardware");
             }
+            // The administrator's service roles may be cached from an earlier page: the new rights count at once.
+            Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.tPerson.ClearUserRightsCache(AdminId);
         }
     }
 }
