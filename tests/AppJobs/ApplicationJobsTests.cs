@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -41,19 +42,24 @@ namespace Mimerex.Tests.AppJobs
             using (var web = new WebRequest())
             {
                 var taken = web.Controller<ApplicationController>("Edit");
-                Assert.IsType<ViewResult>(taken.Edit(new EditAppViewModel { Name = name }, false));
-                Assert.Contains("Name", taken.ModelState.Keys);
+                Assert.Contains(Localization.ApplicationNameAlreadyUsed, web.Html(taken, taken.Edit(new EditAppViewModel { Name = name }, false)));
+                var list = web.Controller<ApplicationsController>("Index");
+                Assert.Contains(name, web.Html(list, list.Index()));
             }
             using (var web = new WebRequest())
             {
                 var apps = web.Controller<ApplicationController>("Edit");
-                var model = (EditAppViewModel)Assert.IsType<ViewResult>(apps.Edit(id)).Model;
+                var form = apps.Edit(id);
+                Assert.Contains("value=\"" + name + "\"", web.Html(apps, form));
+                var model = (EditAppViewModel)Assert.IsType<ViewResult>(form).Model;
                 model.Name = name + "b";
                 model.Description = "second";
                 Assert.Equal(id, Assert.IsType<RedirectToRouteResult>(apps.Edit(model, false)).RouteValues["id"]);
 
                 apps.AllowOrBlock(id, true);
-                var detail = (AppDetailViewModel)Assert.IsType<PartialViewResult>(apps.Index(id)).Model;
+                var page = apps.Index(id);
+                Assert.Contains("second", web.Html(apps, page));
+                var detail = (AppDetailViewModel)Assert.IsType<PartialViewResult>(page).Model;
                 Assert.Equal(name + "b", detail.Name);
                 Assert.Equal("second", detail.Description);
                 Assert.True(detail.IsEnabled);
@@ -76,7 +82,7 @@ namespace Mimerex.Tests.AppJobs
                 var scripts = web.Controller<ScriptController>("New");
                 var model = (NewScriptViewModel)Assert.IsType<PartialViewResult>(scripts.New(appId)).Model;
                 model.Name = "Not a name";
-                Assert.IsType<PartialViewResult>(scripts.New(model));
+                Assert.Contains("value=\"Not a name\"", web.Html(scripts, scripts.New(model)));
                 scripts.ModelState.Clear();
                 model.Name = "Greeter";
                 id = (int)Json(scripts.New(model));
@@ -89,8 +95,12 @@ namespace Mimerex.Tests.AppJobs
                 var broken = (string)Json(scripts.EditCode(id, "public class Hello\n{\n    int M() { return Missing; }\n}"), "errors");
                 Assert.Contains("Missing", broken);
                 Assert.IsType<EmptyResult>(Json(scripts.EditCode(id, "public class Hello { public int M() { return 1; } }"), "errors"));
-                var edit = (EditScriptViewModel)Assert.IsType<ViewResult>(scripts.Edit(id)).Model;
+                var page = scripts.Edit(id);
+                Assert.Contains("return 1;", web.Html(scripts, page));
+                var edit = (EditScriptViewModel)Assert.IsType<ViewResult>(page).Model;
                 Assert.Equal("Hello", edit.Name);
+                var list = web.Controller<ScriptsController>("Index");
+                Assert.Contains("Hello", web.Html(list, list.Index(appId)));
                 Assert.Contains("return 1;", edit.Code);
 
                 scripts.Delete(id);
