@@ -28,9 +28,13 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.IsType<RedirectToRouteResult>(controller.Edit(model, false));
                 id = db.QuerySingle<int>("SELECT id FROM NodeRelationType WHERE BeginName = @name", new { name });
 
-                Assert.Equal(id, Assert.Single(AdminGrid.Rows(new LinkTypesViewModel().Grid, "BeginName", name))["id"]);
+                var form = web.Controller<LinkTypeController>("Edit");
+                var edit = form.Edit(id);
+                Assert.Contains("value=\"" + name + "\"", web.Html(form, edit));
+                var list = web.Controller<LinkTypesController>("Index");
+                Assert.Contains(name, web.Html(list, list.Index()));
 
-                model = (EditLinkTypeViewModel)Assert.IsType<ViewResult>(web.Controller<LinkTypeController>("Edit").Edit(id)).Model;
+                model = (EditLinkTypeViewModel)Assert.IsType<ViewResult>(edit).Model;
                 model.Directional = false;
                 Assert.IsType<RedirectToRouteResult>(web.Controller<LinkTypeController>("Edit").Edit(model, false));
             }
