@@ -3,6 +3,8 @@ using System.Web.Mvc;
 using System.Web.Routing;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
@@ -31,7 +33,11 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Null(kind.intFlags);
 
                 var again = controller.Edit(new PropertyDefinitionEditViewModel { Name = name.ToUpper(), DataTypeId = 1 });
-                Assert.IsType<ViewResult>(again);
+                Assert.Contains(Localization.PropertyWithThisNameAlreadyExists, web.Html(controller, again));
+                var detail = web.Controller<PropertyDefinitionController>("Index");
+                Assert.Contains(name, web.Html(detail, detail.Index(kindId)));
+                var list = web.Controller<PropertyDefinitionsController>("Index");
+                Assert.Contains(name, web.Html(list, list.Index()));
 
                 AmRows.Property(db, AmRows.Node(db, "Notebook", template: true), kindId, "2 years");
                 var unused = AmRows.Kind(db);
@@ -80,6 +86,8 @@ namespace Mimerex.Tests.AmJobs
                 web.Controller<PropertyDefinitionController>("ValueList").ValueList(new PropertyDefinitionValueListViewModel { KindId = kind.id, ValueList = true, OnlySelection = true, ValueListValuesJson = values });
 
                 Assert.True(new PropertyDefinitionService().GetById(kind.id).bSelectOnly);
+                var page = web.Controller<PropertyDefinitionController>("ValueList");
+                Assert.Contains("blue", web.Html(page, page.ValueList(kind.id)));
                 var form = new EditPropertyValueViewModel { NodeId = AmRows.Node(db, "Car"), KindId = kind.id };
                 Assert.Equal(new[] { "blue", "red" }, form.Values.Select(v => v.Text));
             }
@@ -92,8 +100,8 @@ namespace Mimerex.Tests.AmJobs
             using (var web = new WebRequest())
             {
                 var kind = AmRows.Kind(db);
-                Assert.IsType<PartialViewResult>(web.Controller<PropertyDefinitionController>("EditSecurityRight").EditSecurityRight(new EditPropertyDefinitionSecurityViewModel { KindId = kind.id, ClassId = 0, CanRead = true }));
                 var controller = web.Controller<PropertyDefinitionController>("EditSecurityRight");
+                Assert.Contains(Localization.FillInThisField, web.Html(controller, controller.EditSecurityRight(new EditPropertyDefinitionSecurityViewModel { KindId = kind.id, ClassId = 0, CanRead = true })));
                 controller.ModelState.Clear();
                 Assert.IsType<JsonResult>(controller.EditSecurityRight(new EditPropertyDefinitionSecurityViewModel { KindId = kind.id, ClassId = 0, RoleId = 7, CanRead = true }));
 
@@ -101,6 +109,27 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Equal(7, (int)right.RoleId);
                 Assert.Null(right.ClassId);
                 Assert.True((bool)right.CanRead);
+            }
+        }
+
+        [Fact]
+        public void ValueIsRequiredInTheObjectsOfTheChosenKinds()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                var kind = AmRows.Kind(db);
+                string className = AmRows.Unique("Phone");
+                int classId = AmRows.Class(db, className);
+                int templates = Mimerex.API.AM.Object.GetSpecialObject(Mimerex.API.AM.Model.ObjectClass.Code.Templates).intNodeId;
+                AmRows.Property(db, AmRows.Node(db, "Phone template", classId, templates, template: true), kind.id, "");
+                web.Controller<PropertyDefinitionController>("ValueCheck").ValueCheck(new PropertyDefinitionValueCheckViewModel { KindId = kind.id, ValueCheckType = KindValueCheckType.SomeRequired, RequiredClasses = classId.ToString() });
+
+                Assert.Equal(new[] { classId }, db.Query<int>("select ClassId from RequiredClassKind where KindId = @kind", new { kind = kind.id }));
+                var page = web.Controller<PropertyDefinitionController>("ValueCheck");
+                Assert.Contains(className, web.Html(page, page.ValueCheck(kind.id)));
+                var classes = web.Controller<PropertyDefinitionController>("PropertyDefinitionClasses");
+                Assert.Contains(Localization.Count + ": 1", web.Html(classes, classes.PropertyDefinitionClasses(kind.id)));
             }
         }
     }

@@ -9400,5 +9400,29 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("YouDontHavePermissionToMoveTicketToSection", resourceCulture);
             }
         }
+        
+        public static string OnlySelectionFromValueList {
+            get {
+                return ResourceManager.GetString("OnlySelectionFromValueList", resourceCulture);
+            }
+        }
+        
+        public static string GlobalProperty {
+            get {
+                return ResourceManager.GetString("GlobalProperty", resourceCulture);
+            }
+        }
+        
+        public static string UniqueValue {
+            get {
+                return ResourceManager.GetString("UniqueValue", resourceCulture);
+            }
+        }
+        
+        public static string DeleteValueWhenCopying {
+            get {
+                return ResourceManager.GetString("DeleteValueWhenCopying", resourceCulture);
+            }
+        }
     }
 }
