@@ -33,6 +33,11 @@ namespace Mimerex.Tests.AmJobs
                     int folder = db.QuerySingle<int>("select id from DocumentFolder where Name = @folderName", new { folderName });
                     Assert.IsType<JsonResult>(web.Controller<DocumentFolderController>("EditFolderRight").EditFolderRight(new EditDocumentFolderRightViewModel
                         { DocumentFolderId = folder, MemberId = personId, IsPerson = true, CanRead = true, CanModify = true, CanDelete = true }));
+                    var folders = web.Controller<DocumentFolderController>("EditFolderRight");
+                    Assert.Contains(folderName, web.Html(folders, folders.EditFolderRight(folder, null)));
+                    Assert.Contains(folderName, web.Html(folders, folders.FolderRights(folder)));
+                    var list = web.Controller<DocumentFoldersController>("Index");
+                    Assert.Contains(folderName, web.Html(list, list.Index()));
                 }
 
                 using (var web = new WebRequest(login))

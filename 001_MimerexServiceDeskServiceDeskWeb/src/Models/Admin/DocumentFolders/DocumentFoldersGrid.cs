@@ -71,7 +71,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DocumentFolders
 
         public override string DefaultSortExpression()
         {
-            return @"[DocumentFolders] ASC";
+            return @"[Name] ASC";
         }
 
         public override bool EmptyInitialSelect()
