@@ -20,7 +20,8 @@ namespace Mimerex.Tests.AmJobs
             using (var web = new WebRequest())
             {
                 int templatesRoot = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.Templates).intNodeId;
-                int source = AmRows.Node(db, "Generic device", parentId: templatesRoot, template: true);
+                string sourceName = AmRows.Unique("Generic device");
+                int source = AmRows.Node(db, sourceName, parentId: templatesRoot, template: true);
                 string typeName = AmRows.Unique("Tablet");
 
                 var result = (JsonResult)web.Controller<ObjectTemplatesController>("Create").Create(new NewObjectTemplateModel
@@ -34,6 +35,9 @@ namespace Mimerex.Tests.AmJobs
                 Assert.True(node.lintClassId >= 5000);
                 Assert.Equal(typeName, repository.GetById(node.lintClassId.Value).Name);
                 Assert.True(repository.IsDefaultTemplate(templateId));
+                var templates = web.Controller<ObjectTemplatesController>("EditType");
+                Assert.Contains(typeName, web.Html(templates, templates.EditType("{\"TypeId\":" + node.lintClassId + "}")));
+                Assert.Contains(sourceName, web.Html(templates, templates.Lists(viewGuid: null)));
 
                 Assert.Equal(0, ((JsonResult)web.Controller<ObjectTemplatesController>("Delete").Delete(new[] { templateId })).Data);
                 int recycleBin = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.RecycleBin).intNodeId;

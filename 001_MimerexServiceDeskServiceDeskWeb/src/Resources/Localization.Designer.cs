@@ -9424,5 +9424,17 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("DeleteValueWhenCopying", resourceCulture);
             }
         }
+        
+        public static string Template {
+            get {
+                return ResourceManager.GetString("Template", resourceCulture);
+            }
+        }
+        
+        public static string NewObjectType {
+            get {
+                return ResourceManager.GetString("NewObjectType", resourceCulture);
+            }
+        }
     }
 }
