@@ -27,7 +27,11 @@ namespace Mimerex.Tests.AmAdminJobs
                     IsHwAndSwSettingsCommon = true, CommonMethodId = 5, CommonTcpIpPort = 8080, SwIsFull = true };
                 controller.Edit(first, false);
 
-                var second = (DetectProfileEditModel)((ViewResult)web.Controller<DetectProfileController>("Create").Create()).Model;
+                var create = web.Controller<DetectProfileController>("Create");
+                var form = (ViewResult)create.Create();
+                string method = db.QuerySingle<string>("select Name from DetectMethod where id = 5");
+                Assert.Contains("value=\"5\">" + method + "</option>", web.Html(create, form));
+                var second = (DetectProfileEditModel)form.Model;
                 Assert.Equal(8080, second.CommonTcpIpPort);
                 second.ProfileName = AmRows.Unique("Weekly");
                 second.DefaultProfile = true;
@@ -41,7 +45,12 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.False((bool)row.SwIsFull);
                 Assert.Equal(new[] { id }, db.Query<int>("select id from DetectProfile where DefaultProfile = 1"));
                 Assert.False(web.Controller<DetectProfileController>("IsProfileUsed").IsProfileUsed(id));
-                Assert.Equal(second.ProfileName, ((DetectProfileDetailModel)((ViewResult)web.Controller<DetectProfileController>("Index").Index(id)).Model).ProfileName);
+                var detail = web.Controller<DetectProfileController>("Index");
+                string html = web.Html(detail, detail.Index(id));
+                Assert.Contains(second.ProfileName, html);
+                Assert.Contains(method, html);
+                var list = web.Controller<DetectProfilesController>("Index");
+                Assert.Contains(second.ProfileName, web.Html(list, list.Index()));
                 web.Controller<DetectProfileController>("Delete").Delete(first.id);
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from DetectProfile where id = @id", new { id = first.id }));
             }

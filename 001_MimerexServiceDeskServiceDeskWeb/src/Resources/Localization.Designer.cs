@@ -9436,5 +9436,41 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("NewObjectType", resourceCulture);
             }
         }
+        
+        public static string DetectHardware {
+            get {
+                return ResourceManager.GetString("DetectHardware", resourceCulture);
+            }
+        }
+        
+        public static string DetectSoftware {
+            get {
+                return ResourceManager.GetString("DetectSoftware", resourceCulture);
+            }
+        }
+        
+        public static string SameHwAndSwSettings {
+            get {
+                return ResourceManager.GetString("SameHwAndSwSettings", resourceCulture);
+            }
+        }
+        
+        public static string SharedFolder {
+            get {
+                return ResourceManager.GetString("SharedFolder", resourceCulture);
+            }
+        }
+        
+        public static string IncludedFiles {
+            get {
+                return ResourceManager.GetString("IncludedFiles", resourceCulture);
+            }
+        }
+        
+        public static string ExcludedFiles {
+            get {
+                return ResourceManager.GetString("ExcludedFiles", resourceCulture);
+            }
+        }
     }
 }

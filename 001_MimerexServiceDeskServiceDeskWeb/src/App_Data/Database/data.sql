@@ -92,3 +92,11 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
     ('TransferConfirm', 3, 'Handover form not signed', 'The recipient has not signed the handover form yet.'),
     ('TransferConfirm', 4, 'Handover form not signed', 'A handover form has not been signed yet.'),
     ('TransferConfirm', 5, 'Handover form not signed', 'A handover form of your subordinate has not been signed yet.');
+
+-- The detection methods of detection profiles (DetectProfileEditModel.DetectMethods): the ids 1-8 that its
+-- query orders. The code names two of them: 3 is the shared-folder method (its SharePath settings,
+-- ShowSharedFolderOptions and the property AM.DetectionMethods.SharedFolder.IsEnabled), and 8 is offered only
+-- with the MEMC module (ActivationHelper.IsMemcActivated, ModuleInfo.ModuleId.Memc "MEMC"); the others are
+-- named by their ids, as nothing in the code names them.
+INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detection method 2'), (3, 'Shared folder'),
+    (4, 'Detection method 4'), (5, 'Detection method 5'), (6, 'Detection method 6'), (7, 'Detection method 7'), (8, 'MEMC');
