@@ -6,6 +6,7 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.SettingsAM;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -72,8 +73,7 @@ namespace Mimerex.Tests.AmAdminJobs
                 form.DetEvalCntAtOnce = 2;
                 Assert.Equal("PopupEmpty", ((ViewResult)web.Controller<ServerController>("Edit").Edit(form)).ViewName);
                 var again = web.Controller<ServerController>("Edit");
-                again.Edit(new ServerEditModel { Hostname = host });
-                Assert.False(again.ModelState.IsValid);
+                Assert.Contains(string.Format(Localization.ServerIsNotUnique, host), web.Html(again, again.Edit(new ServerEditModel { Hostname = host })));
 
                 var server = db.QuerySingle("select id, [Default], SchedDetDayExc, SchedEvalDayExc, SchedEvalTimeTo, ApprovedCollector from Server where Hostname = @host", new { host });
                 int id = server.id;
@@ -81,9 +81,11 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(65, (int)server.SchedDetDayExc);
                 Assert.Equal(1, (int)server.SchedEvalDayExc);
                 Assert.False((bool)server.ApprovedCollector);
-                Assert.Equal(host, ((ServerModel)((ViewResult)web.Controller<ServerController>("Index").Index(id)).Model).Hostname);
+                var detail = web.Controller<ServerController>("Index");
+                Assert.Contains(host, web.Html(detail, detail.Index(id)));
 
                 var servers = web.Controller<ServersController>("Index");
+                Assert.Contains(host, web.Html(servers, servers.Index()));
                 int active = db.ExecuteScalar<int>("select count(*) from Server where [Default] = 0 and DetEvalCntAtOnce != 0 and ApprovedCollector = 1");
                 Assert.Equal(active + 1, new RouteValueDictionary(servers.GetActiveDetectionCount(id.ToString()).Data)["count"]);
                 servers.AllowServers(id.ToString());
@@ -116,12 +118,16 @@ namespace Mimerex.Tests.AmAdminJobs
                 range.nPeriodHours = 12;
                 Assert.IsType<JsonResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(range));
                 var overlap = new NetScanRangeModel { FromIPAddress = net + "15", UseOneAddress = true };
-                Assert.IsType<PartialViewResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(overlap));
+                var refused = web.Controller<ServerController>("EditNetScanRange");
+                Assert.Contains(Localization.InvalidIPRange, web.Html(refused, refused.EditNetScanRange(overlap)));
 
                 var ranges = db.Query<int>("select intRangeId from tblNetScanRange where intFromIP = @from and intToIP = @to", new { from = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "10"), to = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "20") }).ToList();
                 Assert.Single(ranges);
                 Assert.Equal(net + "20", NetScanRangeModel.Get(id, ranges[0]).ToIPAddress);
-                var page = (NetScanModel)((ViewResult)web.Controller<ServerController>("NetScan").NetScan(id)).Model;
+                var scan = web.Controller<ServerController>("NetScan");
+                var result = scan.NetScan(id);
+                Assert.Contains(net + "20", web.Html(scan, result));
+                var page = (NetScanModel)((ViewResult)result).Model;
                 Assert.True(page.Settings.AlwaysSaveIP);
                 Assert.True((bool)AdminGridsTests.Rows(page.Grid, "Name", range.txtCollector).Single(r => (int)r["id"] == ranges[0])["ShowIcon"]);
                 web.Controller<ServerController>("DeleteNetScanRange").DeleteNetScanRange(ranges[0].ToString());

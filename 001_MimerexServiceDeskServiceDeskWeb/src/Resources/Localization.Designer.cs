@@ -9472,5 +9472,119 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("ExcludedFiles", resourceCulture);
             }
         }
+        
+        public static string Location {
+            get {
+                return ResourceManager.GetString("Location", resourceCulture);
+            }
+        }
+        
+        public static string ExcludedDays {
+            get {
+                return ResourceManager.GetString("ExcludedDays", resourceCulture);
+            }
+        }
+        
+        public static string DetectAfterComputerOffMinutes {
+            get {
+                return ResourceManager.GetString("DetectAfterComputerOffMinutes", resourceCulture);
+            }
+        }
+        
+        public static string DetectAfterErrorMinutes {
+            get {
+                return ResourceManager.GetString("DetectAfterErrorMinutes", resourceCulture);
+            }
+        }
+        
+        public static string DetectionsAtOnce {
+            get {
+                return ResourceManager.GetString("DetectionsAtOnce", resourceCulture);
+            }
+        }
+        
+        public static string EvaluationsAtOnce {
+            get {
+                return ResourceManager.GetString("EvaluationsAtOnce", resourceCulture);
+            }
+        }
+        
+        public static string PauseBetweenBlocksMinutes {
+            get {
+                return ResourceManager.GetString("PauseBetweenBlocksMinutes", resourceCulture);
+            }
+        }
+        
+        public static string FromInternet {
+            get {
+                return ResourceManager.GetString("FromInternet", resourceCulture);
+            }
+        }
+        
+        public static string FromFile {
+            get {
+                return ResourceManager.GetString("FromFile", resourceCulture);
+            }
+        }
+        
+        public static string DontUpdate {
+            get {
+                return ResourceManager.GetString("DontUpdate", resourceCulture);
+            }
+        }
+        
+        public static string PathToFile {
+            get {
+                return ResourceManager.GetString("PathToFile", resourceCulture);
+            }
+        }
+        
+        public static string CheckNewLibraryDays {
+            get {
+                return ResourceManager.GetString("CheckNewLibraryDays", resourceCulture);
+            }
+        }
+        
+        public static string EvaluateAllDetectionsAfterDownload {
+            get {
+                return ResourceManager.GetString("EvaluateAllDetectionsAfterDownload", resourceCulture);
+            }
+        }
+        
+        public static string LoadDetectionsAutomatically {
+            get {
+                return ResourceManager.GetString("LoadDetectionsAutomatically", resourceCulture);
+            }
+        }
+        
+        public static string DeleteLoadedFiles {
+            get {
+                return ResourceManager.GetString("DeleteLoadedFiles", resourceCulture);
+            }
+        }
+        
+        public static string DeleteFailedFiles {
+            get {
+                return ResourceManager.GetString("DeleteFailedFiles", resourceCulture);
+            }
+        }
+        
+        public static string AlwaysSaveIpAddress {
+            get {
+                return ResourceManager.GetString("AlwaysSaveIpAddress", resourceCulture);
+            }
+        }
+        
+        public static string DontShowIpWarning {
+            get {
+                return ResourceManager.GetString("DontShowIpWarning", resourceCulture);
+            }
+        }
+        
+        public static string OneIpAddress {
+            get {
+                return ResourceManager.GetString("OneIpAddress", resourceCulture);
+            }
+        }
     }
 }
