@@ -141,11 +141,17 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
+                var refused = web.Controller<SccmConnectionController>("Edit");
+                Assert.Contains(Localization.FillInThisField, web.Html(refused, refused.Edit(new EditSccmConnectionViewModel { SccmConnectionKindId = 1, Url = "https://sccm/" }, true)));
+                refused.ModelState.Clear();
                 string connection = "Server=sccm;Database=" + AmRows.Unique("CM");
                 var model = new EditSccmConnectionViewModel { SccmConnectionKindId = 2, Url = "https://sccm/", ConnectionString = connection };
                 var saved = (RedirectToRouteResult)web.Controller<SccmConnectionController>("Edit").Edit(model, true);
                 int id = (int)saved.RouteValues["id"];
-                var list = (SccmConnectionsViewModel)((ViewResult)web.Controller<SettingsAMController>("SccmConnections").SccmConnections()).Model;
+                var connections = web.Controller<SettingsAMController>("SccmConnections");
+                var page = connections.SccmConnections();
+                Assert.Contains(connection, web.Html(connections, page));
+                var list = (SccmConnectionsViewModel)((ViewResult)page).Model;
                 var row = AdminGridsTests.Rows(list.Grid, "ConnectionString", connection, "ConnectionKind", "Url").Single();
                 Assert.Equal(id, (int)row["id"]);
                 Assert.Equal("Database", (string)row["ConnectionKind"]);
@@ -153,7 +159,6 @@ namespace Mimerex.Tests.AmAdminJobs
 
                 web.Controller<SccmConnectionController>("Delete").Delete(id + ",x");
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from SccmConnection where id = @id", new { id }));
-                Assert.IsType<ViewResult>(web.Controller<SccmConnectionController>("Edit").Edit(new EditSccmConnectionViewModel { SccmConnectionKindId = 1, Url = "https://sccm/" }, true));
             }
         }
     }

@@ -5,6 +5,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.SettingsAM;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -46,7 +47,10 @@ namespace Mimerex.Tests.AmAdminJobs
 
                     general.DocumentSavingType = GeneralSettingsModel.DocumentSavingTypeSharedFolder;
                     general.DocumentSharedFolderPath = null;
-                    Assert.IsType<ViewResult>(web.Controller<SettingsAMController>("GeneralSettings").GeneralSettings(general));
+                    var refused = web.Controller<SettingsAMController>("GeneralSettings");
+                    Assert.Contains(Localization.FillInThisField, web.Html(refused, refused.GeneralSettings(general)));
+                    var sites = web.Controller<SettingsAMController>("Index");
+                    Assert.Contains(Localization.GeneralSettingsForAM, web.Html(sites, sites.Index()));
                 }
                 finally
                 {
@@ -84,14 +88,18 @@ namespace Mimerex.Tests.AmAdminJobs
                 library.SendAnonymously = true;
                 library.SendContactEmail = "it@example.com";
                 Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsAMController>("SwProductsLibrary").SwProductsLibrary(library));
-                var saved = (SwLibViewModel)((ViewResult)web.Controller<SettingsAMController>("SwProductsLibrary").SwProductsLibrary()).Model;
+                var page = web.Controller<SettingsAMController>("SwProductsLibrary");
+                var result = page.SwProductsLibrary();
+                Assert.Contains("value=\"\\\\share\\library.xml\"", web.Html(page, result));
+                var saved = (SwLibViewModel)((ViewResult)result).Model;
                 Assert.Equal(SwLibModel.UpdateKind.File, saved.UpdateKindId);
                 Assert.True(saved.DownloadLib);
                 Assert.Null(saved.SendContactEmail);
 
                 detection.AutoLoadFolderActive = true;
                 detection.AutoLoadFolder = null;
-                Assert.IsType<ViewResult>(web.Controller<SettingsAMController>("DetectionSettings").DetectionSettings(detection));
+                var refused = web.Controller<SettingsAMController>("DetectionSettings");
+                Assert.Contains("DefaultEndpointsProtocol=https;AccountName=mimerex", web.Html(refused, refused.DetectionSettings(detection)));
             }
         }
 
@@ -111,6 +119,8 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.IsType<RedirectToRouteResult>(controller.SamAlertRules(sam));
                 Assert.Equal(14, db.ExecuteScalar<int>("select AlertAfterDays from SamAlertRule where id = 2 and Active = 1"));
                 Assert.Equal("Still missing", db.ExecuteScalar<string>("select mSubject from tEmailTemplate where SamAlertRuleId = 2"));
+                var rules = web.Controller<SettingsAMController>("SamAlertRules");
+                Assert.Contains("Still missing", web.Html(rules, rules.SamAlertRules()));
 
                 var handover = ElectronicHandoverFormsModel.Get();
                 handover.AlertTeam = true;
@@ -133,6 +143,11 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal("Check your assets", tString.GetString(77));
                 Assert.DoesNotContain("script", tString.GetString(76));
                 Assert.Equal(DbProperty.MimerexStandardSenderAddress, DbProperty.Inventory_SenderAddress);
+            }
+            using (var web = new WebRequest("admin"))
+            {
+                var page = web.Controller<SettingsAMController>("WebBasedAssignedAssetCheck");
+                Assert.Contains("Check your assets", web.Html(page, page.WebBasedAssignedAssetCheck()));
             }
         }
     }

@@ -9586,5 +9586,221 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("OneIpAddress", resourceCulture);
             }
         }
+        
+        public static string TokenEndpoint {
+            get {
+                return ResourceManager.GetString("TokenEndpoint", resourceCulture);
+            }
+        }
+        
+        public static string ApplicationUri {
+            get {
+                return ResourceManager.GetString("ApplicationUri", resourceCulture);
+            }
+        }
+        
+        public static string UseTreeRights {
+            get {
+                return ResourceManager.GetString("UseTreeRights", resourceCulture);
+            }
+        }
+        
+        public static string CreateDocumentFiles {
+            get {
+                return ResourceManager.GetString("CreateDocumentFiles", resourceCulture);
+            }
+        }
+        
+        public static string CreateNewDocumentEnabled {
+            get {
+                return ResourceManager.GetString("CreateNewDocumentEnabled", resourceCulture);
+            }
+        }
+        
+        public static string WarnOfUnclassifiedInstallations {
+            get {
+                return ResourceManager.GetString("WarnOfUnclassifiedInstallations", resourceCulture);
+            }
+        }
+        
+        public static string ImportUsers {
+            get {
+                return ResourceManager.GetString("ImportUsers", resourceCulture);
+            }
+        }
+        
+        public static string DocumentsInDatabase {
+            get {
+                return ResourceManager.GetString("DocumentsInDatabase", resourceCulture);
+            }
+        }
+        
+        public static string DocumentsInSharedFolder {
+            get {
+                return ResourceManager.GetString("DocumentsInSharedFolder", resourceCulture);
+            }
+        }
+        
+        public static string DefaultComputerKind {
+            get {
+                return ResourceManager.GetString("DefaultComputerKind", resourceCulture);
+            }
+        }
+        
+        public static string ShowDomainInComputerName {
+            get {
+                return ResourceManager.GetString("ShowDomainInComputerName", resourceCulture);
+            }
+        }
+        
+        public static string ComputerName {
+            get {
+                return ResourceManager.GetString("ComputerName", resourceCulture);
+            }
+        }
+        
+        public static string HardDisk {
+            get {
+                return ResourceManager.GetString("HardDisk", resourceCulture);
+            }
+        }
+        
+        public static string NetworkCard {
+            get {
+                return ResourceManager.GetString("NetworkCard", resourceCulture);
+            }
+        }
+        
+        public static string Baseboard {
+            get {
+                return ResourceManager.GetString("Baseboard", resourceCulture);
+            }
+        }
+        
+        public static string Monitor {
+            get {
+                return ResourceManager.GetString("Monitor", resourceCulture);
+            }
+        }
+        
+        public static string AlertAfterDays {
+            get {
+                return ResourceManager.GetString("AlertAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string AlertSuperior {
+            get {
+                return ResourceManager.GetString("AlertSuperior", resourceCulture);
+            }
+        }
+        
+        public static string AlertSwManager {
+            get {
+                return ResourceManager.GetString("AlertSwManager", resourceCulture);
+            }
+        }
+        
+        public static string AlertRole {
+            get {
+                return ResourceManager.GetString("AlertRole", resourceCulture);
+            }
+        }
+        
+        public static string MaxDetectionAgeDays {
+            get {
+                return ResourceManager.GetString("MaxDetectionAgeDays", resourceCulture);
+            }
+        }
+        
+        public static string RepeatLastAlertAfterDays {
+            get {
+                return ResourceManager.GetString("RepeatLastAlertAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string Instructions {
+            get {
+                return ResourceManager.GetString("Instructions", resourceCulture);
+            }
+        }
+        
+        public static string AlertRecipient {
+            get {
+                return ResourceManager.GetString("AlertRecipient", resourceCulture);
+            }
+        }
+        
+        public static string AlertTransferringPerson {
+            get {
+                return ResourceManager.GetString("AlertTransferringPerson", resourceCulture);
+            }
+        }
+        
+        public static string AlertManager {
+            get {
+                return ResourceManager.GetString("AlertManager", resourceCulture);
+            }
+        }
+        
+        public static string AlertTeam {
+            get {
+                return ResourceManager.GetString("AlertTeam", resourceCulture);
+            }
+        }
+        
+        public static string RepeatAutomaticallyAfterDays {
+            get {
+                return ResourceManager.GetString("RepeatAutomaticallyAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string RequireUserAuthentication {
+            get {
+                return ResourceManager.GetString("RequireUserAuthentication", resourceCulture);
+            }
+        }
+        
+        public static string KeepOnlyLastDetection {
+            get {
+                return ResourceManager.GetString("KeepOnlyLastDetection", resourceCulture);
+            }
+        }
+        
+        public static string AgentAuthCode {
+            get {
+                return ResourceManager.GetString("AgentAuthCode", resourceCulture);
+            }
+        }
+        
+        public static string CreateNewComputers {
+            get {
+                return ResourceManager.GetString("CreateNewComputers", resourceCulture);
+            }
+        }
+        
+        public static string SendAnonymously {
+            get {
+                return ResourceManager.GetString("SendAnonymously", resourceCulture);
+            }
+        }
+        
+        public static string SearchUnknownSoftware {
+            get {
+                return ResourceManager.GetString("SearchUnknownSoftware", resourceCulture);
+            }
+        }
+        
+        public static string SendUnknownSoftwareRequests {
+            get {
+                return ResourceManager.GetString("SendUnknownSoftwareRequests", resourceCulture);
+            }
+        }
+        
+        public static string InitialMessage {
+            get {
+                return ResourceManager.GetString("InitialMessage", resourceCulture);
+            }
+        }
     }
 }
