@@ -21,7 +21,11 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
                 int id = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, GETUTCDATE()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Handover") });
-                var form = (PrintReportTemplateEditModel)((ViewResult)web.Controller<PrintReportTemplateController>("Edit").Edit(id)).Model;
+                var edit = web.Controller<PrintReportTemplateController>("Edit");
+                var page = edit.Edit(id);
+                string first = db.QuerySingle<string>("select Name from PrintReportTemplate where id = @id", new { id });
+                Assert.Contains("value=\"" + first + "\"", web.Html(edit, page));
+                var form = (PrintReportTemplateEditModel)((ViewResult)page).Model;
                 var html = new MemoryStream(System.Text.Encoding.UTF8.GetBytes("<html><body>{Name}</body></html>"));
                 Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore.DocumentsStore.GetStore().Add(form.Attachments.UniqueUploadId,
                     new tDocument { sDocument = "body.htm", sDocumentContentType = "text/html" }, html);
@@ -32,6 +36,11 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(form.Name, (string)template.Name);
                 Assert.Equal(web.Person.Details.iPersonId, (int)template.LastModifiedByPersonId);
                 int document = db.QuerySingle<int>("select iDocumentId from tDocument where PrintReportTemplateId = @id and sDocument = 'body.htm'", new { id });
+                var list = web.Controller<PrintReportTemplatesController>("Index");
+                Assert.Contains(form.Name, web.Html(list, list.Index()));
+                var recipient = web.Controller<PrintReportTemplatesController>("TransferInnerSelectUser");
+                Assert.Contains("name=\"RecipientUser.Name\" type=\"text\" value=\"" + form.Name + "\"",
+                    web.Html(recipient, recipient.TransferInnerSelectUser("{\"ObjectId\":1,\"Name\":\"" + form.Name + "\"}", "RecipientUser")));
 
                 var emptied = (PrintReportTemplateEditModel)((ViewResult)web.Controller<PrintReportTemplateController>("Edit").Edit(id)).Model;
                 emptied.AttachmentsToDelete = document.ToString();
