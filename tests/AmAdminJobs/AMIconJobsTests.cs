@@ -28,12 +28,17 @@ namespace Mimerex.Tests.AmAdminJobs
             {
                 bitmap.Save(bmp, ImageFormat.Bmp);
                 string name = AmRows.Unique("Printer"), svg = "<svg xmlns=\"http://www.w3.org/2000/svg\"/>";
-                var form = (AMIconEditViewModel)((PartialViewResult)web.Controller<AMIconController>("Create").Create(name, new[] {
+                var create = web.Controller<AMIconController>("Create");
+                var created = create.Create(name, new[] {
                     "data:image/svg+xml;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(svg)),
-                    "data:image/bmp;base64," + Convert.ToBase64String(bmp.ToArray()) })).Model;
+                    "data:image/bmp;base64," + Convert.ToBase64String(bmp.ToArray()) });
+                Assert.Contains("value=\"" + name + "\"", web.Html(create, created));
+                var form = (AMIconEditViewModel)((PartialViewResult)created).Model;
 
                 int id = (int)((JsonResult)web.Controller<AMIconController>("Edit").Edit(form)).Data;
                 Assert.Equal(id, ((JsonResult)web.Controller<AMIconController>("IconNameAlreadyExist").IconNameAlreadyExist(name)).Data);
+                var list = web.Controller<AMIconsController>("Index");
+                Assert.Contains(name, web.Html(list, list.Index()));
                 Assert.Equal(bmp.Length - 14, db.ExecuteScalar<byte[]>("select oleIcon from tblIcon where intIconId = @id", new { id }).Length);
 
                 var suggested = (System.Collections.Generic.IEnumerable<SuggestIconModel>)web.Controller<AMIconsController>("SuggestIcon")

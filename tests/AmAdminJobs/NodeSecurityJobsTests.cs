@@ -4,6 +4,7 @@ using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Xunit;
@@ -25,7 +26,7 @@ namespace Mimerex.Tests.AmAdminJobs
                 var form = (NodeSecurityRightModel)((PartialViewResult)web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(0, 0, roleId)).Model;
                 form.lintClassId = classId;
                 var refused = web.Controller<NodeController>("EditNodeSecurityRight");
-                Assert.IsType<PartialViewResult>(refused.EditNodeSecurityRight(form));
+                Assert.Contains(Localization.SelectAtLeastOnePermission, web.Html(refused, refused.EditNodeSecurityRight(form)));
                 refused.ModelState.Clear();
 
                 form.bolRead = true;
@@ -35,6 +36,9 @@ namespace Mimerex.Tests.AmAdminJobs
                 edit.bolWrite = true;
                 web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(edit);
                 Assert.True(db.QuerySingle<bool>("select bolWrite from tblUserNodeRight where intUserNodeRightId = @id", new { id }));
+
+                var page = web.Controller<NodeController>("NodeSecurity");
+                Assert.Contains("data-key=\"" + id + "\"", web.Html(page, page.NodeSecurity(0, roleId)));
 
                 web.Controller<NodeController>("DeleteNodeSecurityRight").DeleteNodeSecurityRight(id.ToString());
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblUserNodeRight where liRoleId = @roleId", new { roleId }));

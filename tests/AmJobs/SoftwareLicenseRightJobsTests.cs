@@ -3,6 +3,7 @@ using Dapper;
 using Mimerex.API.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -26,7 +27,7 @@ namespace Mimerex.Tests.AmJobs
                 using (var web = new WebRequest())
                 {
                     var controller = web.Controller<SoftwareLicenseRightController>("Edit");
-                    Assert.IsType<PartialViewResult>(controller.Edit(new SoftwareLicenseRightModel { IsPerson = true, Modify = true }));
+                    Assert.Contains(Localization.FieldIsMandatory2, web.Html(controller, controller.Edit(new SoftwareLicenseRightModel { IsPerson = true, Modify = true })));
                     controller.ModelState.Clear();
                     Assert.IsType<JsonResult>(controller.Edit(new SoftwareLicenseRightModel { MemberId = personId, IsPerson = true, Read = true, Modify = true, NodeId = 0 }));
                 }
@@ -39,7 +40,13 @@ namespace Mimerex.Tests.AmJobs
 
                 int rightId = db.QuerySingle<int>("select id from LicRight where PersonId = @personId", new { personId });
                 using (var web = new WebRequest())
+                {
+                    var form = web.Controller<SoftwareLicenseRightController>("Edit");
+                    Assert.Contains("value=\"" + personId + "\"", web.Html(form, form.Edit(rightId)));
+                    var list = web.Controller<SoftwareLicenseSecurityController>("Index");
+                    Assert.Contains("data-key=\"" + rightId + "\"", web.Html(list, list.Index()));
                     web.Controller<SoftwareLicenseRightController>("Remove").Remove(rightId.ToString());
+                }
 
                 using (var web = new WebRequest(login))
                     Assert.False(License.CanUserManage(unassigned));

@@ -101,9 +101,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
         public override string DefaultSortExpression()
         {
-            // Sorting by Name relies on a column the grid state or base class supplies, since the
-            // query itself returns none with that name.
-            return "Name ASC";
+            return "RightMember ASC";
         }
 
         public override Dictionary<string, object> CustomViewParameters(string dbColumn, IDictionary<string, object> rowData, ControllerContext ctx)

@@ -109,7 +109,8 @@ CREATE TABLE IF NOT EXISTS tblusernoderight (
     bolwrite smallint,
     bolmove smallint,
     boldelete smallint,
-    createobj smallint
+    createobj smallint,
+    bolrecursive smallint -- NodeSecurityGrid's column "including subordinate objects" (R.*)
 );
 
 CREATE TABLE IF NOT EXISTS troleperson (
