@@ -38,6 +38,8 @@ namespace Mimerex.Tests.AmAdminJobs
                 int document = db.QuerySingle<int>("select iDocumentId from tDocument where PrintReportTemplateId = @id and sDocument = 'body.htm'", new { id });
                 var list = web.Controller<PrintReportTemplatesController>("Index");
                 Assert.Contains(form.Name, web.Html(list, list.Index()));
+                var select = web.Controller<PrintReportTemplatesController>("SelectTemplate");
+                Assert.Contains(form.Name, web.Html(select, select.SelectTemplate()));
                 var recipient = web.Controller<PrintReportTemplatesController>("TransferInnerSelectUser");
                 Assert.Contains("name=\"RecipientUser.Name\" type=\"text\" value=\"" + form.Name + "\"",
                     web.Html(recipient, recipient.TransferInnerSelectUser("{\"ObjectId\":1,\"Name\":\"" + form.Name + "\"}", "RecipientUser")));

@@ -137,6 +137,11 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(7, (int)team.AlertRoleId);
                 Assert.Equal("Unsigned form", ElectronicHandoverFormsModel.Get().TeamMessageTemplateSubject);
                 Assert.Equal(2, db.ExecuteScalar<int>("select RepeatTeamAlertAfterDays from TransferConfirmAlertConfig"));
+                handover.AlertSendingTime = "late";
+                var refused = web.Controller<SettingsAMController>("ElectronicHandoverForms");
+                Assert.Contains("Unsigned form", web.Html(refused, refused.ElectronicHandoverForms(handover)));
+                Assert.Contains("Still missing", web.Html(refused, refused.EditEhfMessageTemplate("Sign it", "Still missing", TransferConfirmAlertRule.RuleType.Team)));
+                Assert.Contains("Recheck", web.Html(refused, refused.EditSamAlertNotification("Recheck", "Detect it", 2)));
 
                 var check = new AssetCheckSettingsModel { Subject = "Check your assets", FormText = "<p>Confirm</p><script>x()</script>", From = "" };
                 web.Controller<SettingsAMController>("WebBasedAssignedAssetCheck").WebBasedAssignedAssetCheck(check);
