@@ -6,6 +6,7 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Servers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin.SettingsAM;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -27,7 +28,11 @@ namespace Mimerex.Tests.AmAdminJobs
                     IsHwAndSwSettingsCommon = true, CommonMethodId = 5, CommonTcpIpPort = 8080, SwIsFull = true };
                 controller.Edit(first, false);
 
-                var second = (DetectProfileEditModel)((ViewResult)web.Controller<DetectProfileController>("Create").Create()).Model;
+                var create = web.Controller<DetectProfileController>("Create");
+                var form = (ViewResult)create.Create();
+                string method = db.QuerySingle<string>("select Name from DetectMethod where id = 5");
+                Assert.Contains("value=\"5\">" + method + "</option>", web.Html(create, form));
+                var second = (DetectProfileEditModel)form.Model;
                 Assert.Equal(8080, second.CommonTcpIpPort);
                 second.ProfileName = AmRows.Unique("Weekly");
                 second.DefaultProfile = true;
@@ -41,7 +46,12 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.False((bool)row.SwIsFull);
                 Assert.Equal(new[] { id }, db.Query<int>("select id from DetectProfile where DefaultProfile = 1"));
                 Assert.False(web.Controller<DetectProfileController>("IsProfileUsed").IsProfileUsed(id));
-                Assert.Equal(second.ProfileName, ((DetectProfileDetailModel)((ViewResult)web.Controller<DetectProfileController>("Index").Index(id)).Model).ProfileName);
+                var detail = web.Controller<DetectProfileController>("Index");
+                string html = web.Html(detail, detail.Index(id));
+                Assert.Contains(second.ProfileName, html);
+                Assert.Contains(method, html);
+                var list = web.Controller<DetectProfilesController>("Index");
+                Assert.Contains(second.ProfileName, web.Html(list, list.Index()));
                 web.Controller<DetectProfileController>("Delete").Delete(first.id);
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from DetectProfile where id = @id", new { id = first.id }));
             }
@@ -63,8 +73,7 @@ namespace Mimerex.Tests.AmAdminJobs
                 form.DetEvalCntAtOnce = 2;
                 Assert.Equal("PopupEmpty", ((ViewResult)web.Controller<ServerController>("Edit").Edit(form)).ViewName);
                 var again = web.Controller<ServerController>("Edit");
-                again.Edit(new ServerEditModel { Hostname = host });
-                Assert.False(again.ModelState.IsValid);
+                Assert.Contains(string.Format(Localization.ServerIsNotUnique, host), web.Html(again, again.Edit(new ServerEditModel { Hostname = host })));
 
                 var server = db.QuerySingle("select id, [Default], SchedDetDayExc, SchedEvalDayExc, SchedEvalTimeTo, ApprovedCollector from Server where Hostname = @host", new { host });
                 int id = server.id;
@@ -72,9 +81,11 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(65, (int)server.SchedDetDayExc);
                 Assert.Equal(1, (int)server.SchedEvalDayExc);
                 Assert.False((bool)server.ApprovedCollector);
-                Assert.Equal(host, ((ServerModel)((ViewResult)web.Controller<ServerController>("Index").Index(id)).Model).Hostname);
+                var detail = web.Controller<ServerController>("Index");
+                Assert.Contains(host, web.Html(detail, detail.Index(id)));
 
                 var servers = web.Controller<ServersController>("Index");
+                Assert.Contains(host, web.Html(servers, servers.Index()));
                 int active = db.ExecuteScalar<int>("select count(*) from Server where [Default] = 0 and DetEvalCntAtOnce != 0 and ApprovedCollector = 1");
                 Assert.Equal(active + 1, new RouteValueDictionary(servers.GetActiveDetectionCount(id.ToString()).Data)["count"]);
                 servers.AllowServers(id.ToString());
@@ -107,12 +118,16 @@ namespace Mimerex.Tests.AmAdminJobs
                 range.nPeriodHours = 12;
                 Assert.IsType<JsonResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(range));
                 var overlap = new NetScanRangeModel { FromIPAddress = net + "15", UseOneAddress = true };
-                Assert.IsType<PartialViewResult>(web.Controller<ServerController>("EditNetScanRange").EditNetScanRange(overlap));
+                var refused = web.Controller<ServerController>("EditNetScanRange");
+                Assert.Contains(Localization.InvalidIPRange, web.Html(refused, refused.EditNetScanRange(overlap)));
 
                 var ranges = db.Query<int>("select intRangeId from tblNetScanRange where intFromIP = @from and intToIP = @to", new { from = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "10"), to = Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IPStringToLong(net + "20") }).ToList();
                 Assert.Single(ranges);
                 Assert.Equal(net + "20", NetScanRangeModel.Get(id, ranges[0]).ToIPAddress);
-                var page = (NetScanModel)((ViewResult)web.Controller<ServerController>("NetScan").NetScan(id)).Model;
+                var scan = web.Controller<ServerController>("NetScan");
+                var result = scan.NetScan(id);
+                Assert.Contains(net + "20", web.Html(scan, result));
+                var page = (NetScanModel)((ViewResult)result).Model;
                 Assert.True(page.Settings.AlwaysSaveIP);
                 Assert.True((bool)AdminGridsTests.Rows(page.Grid, "Name", range.txtCollector).Single(r => (int)r["id"] == ranges[0])["ShowIcon"]);
                 web.Controller<ServerController>("DeleteNetScanRange").DeleteNetScanRange(ranges[0].ToString());
@@ -126,11 +141,17 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
+                var refused = web.Controller<SccmConnectionController>("Edit");
+                Assert.Contains(Localization.FillInThisField, web.Html(refused, refused.Edit(new EditSccmConnectionViewModel { SccmConnectionKindId = 1, Url = "https://sccm/" }, true)));
+                refused.ModelState.Clear();
                 string connection = "Server=sccm;Database=" + AmRows.Unique("CM");
                 var model = new EditSccmConnectionViewModel { SccmConnectionKindId = 2, Url = "https://sccm/", ConnectionString = connection };
                 var saved = (RedirectToRouteResult)web.Controller<SccmConnectionController>("Edit").Edit(model, true);
                 int id = (int)saved.RouteValues["id"];
-                var list = (SccmConnectionsViewModel)((ViewResult)web.Controller<SettingsAMController>("SccmConnections").SccmConnections()).Model;
+                var connections = web.Controller<SettingsAMController>("SccmConnections");
+                var page = connections.SccmConnections();
+                Assert.Contains(connection, web.Html(connections, page));
+                var list = (SccmConnectionsViewModel)((ViewResult)page).Model;
                 var row = AdminGridsTests.Rows(list.Grid, "ConnectionString", connection, "ConnectionKind", "Url").Single();
                 Assert.Equal(id, (int)row["id"]);
                 Assert.Equal("Database", (string)row["ConnectionKind"]);
@@ -138,7 +159,6 @@ namespace Mimerex.Tests.AmAdminJobs
 
                 web.Controller<SccmConnectionController>("Delete").Delete(id + ",x");
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from SccmConnection where id = @id", new { id }));
-                Assert.IsType<ViewResult>(web.Controller<SccmConnectionController>("Edit").Edit(new EditSccmConnectionViewModel { SccmConnectionKindId = 1, Url = "https://sccm/" }, true));
             }
         }
     }

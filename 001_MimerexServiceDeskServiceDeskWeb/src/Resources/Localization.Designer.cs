@@ -9730,5 +9730,407 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
                 return ResourceManager.GetString("AfterClosing", resourceCulture);
             }
         }
+        
+        public static string OnlySelectionFromValueList {
+            get {
+                return ResourceManager.GetString("OnlySelectionFromValueList", resourceCulture);
+            }
+        }
+        
+        public static string GlobalProperty {
+            get {
+                return ResourceManager.GetString("GlobalProperty", resourceCulture);
+            }
+        }
+        
+        public static string UniqueValue {
+            get {
+                return ResourceManager.GetString("UniqueValue", resourceCulture);
+            }
+        }
+        
+        public static string DeleteValueWhenCopying {
+            get {
+                return ResourceManager.GetString("DeleteValueWhenCopying", resourceCulture);
+            }
+        }
+        
+        public static string Template {
+            get {
+                return ResourceManager.GetString("Template", resourceCulture);
+            }
+        }
+        
+        public static string NewObjectType {
+            get {
+                return ResourceManager.GetString("NewObjectType", resourceCulture);
+            }
+        }
+        
+        public static string DetectHardware {
+            get {
+                return ResourceManager.GetString("DetectHardware", resourceCulture);
+            }
+        }
+        
+        public static string DetectSoftware {
+            get {
+                return ResourceManager.GetString("DetectSoftware", resourceCulture);
+            }
+        }
+        
+        public static string SameHwAndSwSettings {
+            get {
+                return ResourceManager.GetString("SameHwAndSwSettings", resourceCulture);
+            }
+        }
+        
+        public static string SharedFolder {
+            get {
+                return ResourceManager.GetString("SharedFolder", resourceCulture);
+            }
+        }
+        
+        public static string IncludedFiles {
+            get {
+                return ResourceManager.GetString("IncludedFiles", resourceCulture);
+            }
+        }
+        
+        public static string ExcludedFiles {
+            get {
+                return ResourceManager.GetString("ExcludedFiles", resourceCulture);
+            }
+        }
+        
+        public static string Location {
+            get {
+                return ResourceManager.GetString("Location", resourceCulture);
+            }
+        }
+        
+        public static string ExcludedDays {
+            get {
+                return ResourceManager.GetString("ExcludedDays", resourceCulture);
+            }
+        }
+        
+        public static string DetectAfterComputerOffMinutes {
+            get {
+                return ResourceManager.GetString("DetectAfterComputerOffMinutes", resourceCulture);
+            }
+        }
+        
+        public static string DetectAfterErrorMinutes {
+            get {
+                return ResourceManager.GetString("DetectAfterErrorMinutes", resourceCulture);
+            }
+        }
+        
+        public static string DetectionsAtOnce {
+            get {
+                return ResourceManager.GetString("DetectionsAtOnce", resourceCulture);
+            }
+        }
+        
+        public static string EvaluationsAtOnce {
+            get {
+                return ResourceManager.GetString("EvaluationsAtOnce", resourceCulture);
+            }
+        }
+        
+        public static string PauseBetweenBlocksMinutes {
+            get {
+                return ResourceManager.GetString("PauseBetweenBlocksMinutes", resourceCulture);
+            }
+        }
+        
+        public static string FromInternet {
+            get {
+                return ResourceManager.GetString("FromInternet", resourceCulture);
+            }
+        }
+        
+        public static string FromFile {
+            get {
+                return ResourceManager.GetString("FromFile", resourceCulture);
+            }
+        }
+        
+        public static string DontUpdate {
+            get {
+                return ResourceManager.GetString("DontUpdate", resourceCulture);
+            }
+        }
+        
+        public static string PathToFile {
+            get {
+                return ResourceManager.GetString("PathToFile", resourceCulture);
+            }
+        }
+        
+        public static string CheckNewLibraryDays {
+            get {
+                return ResourceManager.GetString("CheckNewLibraryDays", resourceCulture);
+            }
+        }
+        
+        public static string EvaluateAllDetectionsAfterDownload {
+            get {
+                return ResourceManager.GetString("EvaluateAllDetectionsAfterDownload", resourceCulture);
+            }
+        }
+        
+        public static string LoadDetectionsAutomatically {
+            get {
+                return ResourceManager.GetString("LoadDetectionsAutomatically", resourceCulture);
+            }
+        }
+        
+        public static string DeleteLoadedFiles {
+            get {
+                return ResourceManager.GetString("DeleteLoadedFiles", resourceCulture);
+            }
+        }
+        
+        public static string DeleteFailedFiles {
+            get {
+                return ResourceManager.GetString("DeleteFailedFiles", resourceCulture);
+            }
+        }
+        
+        public static string AlwaysSaveIpAddress {
+            get {
+                return ResourceManager.GetString("AlwaysSaveIpAddress", resourceCulture);
+            }
+        }
+        
+        public static string DontShowIpWarning {
+            get {
+                return ResourceManager.GetString("DontShowIpWarning", resourceCulture);
+            }
+        }
+        
+        public static string OneIpAddress {
+            get {
+                return ResourceManager.GetString("OneIpAddress", resourceCulture);
+            }
+        }
+        
+        public static string TokenEndpoint {
+            get {
+                return ResourceManager.GetString("TokenEndpoint", resourceCulture);
+            }
+        }
+        
+        public static string ApplicationUri {
+            get {
+                return ResourceManager.GetString("ApplicationUri", resourceCulture);
+            }
+        }
+        
+        public static string UseTreeRights {
+            get {
+                return ResourceManager.GetString("UseTreeRights", resourceCulture);
+            }
+        }
+        
+        public static string CreateDocumentFiles {
+            get {
+                return ResourceManager.GetString("CreateDocumentFiles", resourceCulture);
+            }
+        }
+        
+        public static string CreateNewDocumentEnabled {
+            get {
+                return ResourceManager.GetString("CreateNewDocumentEnabled", resourceCulture);
+            }
+        }
+        
+        public static string WarnOfUnclassifiedInstallations {
+            get {
+                return ResourceManager.GetString("WarnOfUnclassifiedInstallations", resourceCulture);
+            }
+        }
+        
+        public static string ImportUsers {
+            get {
+                return ResourceManager.GetString("ImportUsers", resourceCulture);
+            }
+        }
+        
+        public static string DocumentsInDatabase {
+            get {
+                return ResourceManager.GetString("DocumentsInDatabase", resourceCulture);
+            }
+        }
+        
+        public static string DocumentsInSharedFolder {
+            get {
+                return ResourceManager.GetString("DocumentsInSharedFolder", resourceCulture);
+            }
+        }
+        
+        public static string DefaultComputerKind {
+            get {
+                return ResourceManager.GetString("DefaultComputerKind", resourceCulture);
+            }
+        }
+        
+        public static string ShowDomainInComputerName {
+            get {
+                return ResourceManager.GetString("ShowDomainInComputerName", resourceCulture);
+            }
+        }
+        
+        public static string ComputerName {
+            get {
+                return ResourceManager.GetString("ComputerName", resourceCulture);
+            }
+        }
+        
+        public static string HardDisk {
+            get {
+                return ResourceManager.GetString("HardDisk", resourceCulture);
+            }
+        }
+        
+        public static string NetworkCard {
+            get {
+                return ResourceManager.GetString("NetworkCard", resourceCulture);
+            }
+        }
+        
+        public static string Baseboard {
+            get {
+                return ResourceManager.GetString("Baseboard", resourceCulture);
+            }
+        }
+        
+        public static string Monitor {
+            get {
+                return ResourceManager.GetString("Monitor", resourceCulture);
+            }
+        }
+        
+        public static string AlertAfterDays {
+            get {
+                return ResourceManager.GetString("AlertAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string AlertSuperior {
+            get {
+                return ResourceManager.GetString("AlertSuperior", resourceCulture);
+            }
+        }
+        
+        public static string AlertSwManager {
+            get {
+                return ResourceManager.GetString("AlertSwManager", resourceCulture);
+            }
+        }
+        
+        public static string AlertRole {
+            get {
+                return ResourceManager.GetString("AlertRole", resourceCulture);
+            }
+        }
+        
+        public static string MaxDetectionAgeDays {
+            get {
+                return ResourceManager.GetString("MaxDetectionAgeDays", resourceCulture);
+            }
+        }
+        
+        public static string RepeatLastAlertAfterDays {
+            get {
+                return ResourceManager.GetString("RepeatLastAlertAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string Instructions {
+            get {
+                return ResourceManager.GetString("Instructions", resourceCulture);
+            }
+        }
+        
+        public static string AlertRecipient {
+            get {
+                return ResourceManager.GetString("AlertRecipient", resourceCulture);
+            }
+        }
+        
+        public static string AlertTransferringPerson {
+            get {
+                return ResourceManager.GetString("AlertTransferringPerson", resourceCulture);
+            }
+        }
+        
+        public static string AlertManager {
+            get {
+                return ResourceManager.GetString("AlertManager", resourceCulture);
+            }
+        }
+        
+        public static string AlertTeam {
+            get {
+                return ResourceManager.GetString("AlertTeam", resourceCulture);
+            }
+        }
+        
+        public static string RepeatAutomaticallyAfterDays {
+            get {
+                return ResourceManager.GetString("RepeatAutomaticallyAfterDays", resourceCulture);
+            }
+        }
+        
+        public static string RequireUserAuthentication {
+            get {
+                return ResourceManager.GetString("RequireUserAuthentication", resourceCulture);
+            }
+        }
+        
+        public static string KeepOnlyLastDetection {
+            get {
+                return ResourceManager.GetString("KeepOnlyLastDetection", resourceCulture);
+            }
+        }
+        
+        public static string AgentAuthCode {
+            get {
+                return ResourceManager.GetString("AgentAuthCode", resourceCulture);
+            }
+        }
+        
+        public static string CreateNewComputers {
+            get {
+                return ResourceManager.GetString("CreateNewComputers", resourceCulture);
+            }
+        }
+        
+        public static string SendAnonymously {
+            get {
+                return ResourceManager.GetString("SendAnonymously", resourceCulture);
+            }
+        }
+        
+        public static string SearchUnknownSoftware {
+            get {
+                return ResourceManager.GetString("SearchUnknownSoftware", resourceCulture);
+            }
+        }
+        
+        public static string SendUnknownSoftwareRequests {
+            get {
+                return ResourceManager.GetString("SendUnknownSoftwareRequests", resourceCulture);
+            }
+        }
+        
+        public static string InitialMessage {
+            get {
+                return ResourceManager.GetString("InitialMessage", resourceCulture);
+            }
+        }
     }
 }

@@ -124,3 +124,11 @@ INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlert
 -- The kinds of time off that attendance counts by id (Models.AttendanceModel: 1 illness, 2 vacation,
 -- 3 paid and 4 unpaid time off; a new time off is of kind 2); no screen makes them.
 INSERT INTO tTimeOffKind (iTimeOffKindId, sTimeOffKind) VALUES (1, 'Illness'), (2, 'Vacation'), (3, 'Paid time off'), (4, 'Unpaid time off');
+
+-- The detection methods of detection profiles (DetectProfileEditModel.DetectMethods): the ids 1-8 that its
+-- query orders. The code names two of them: 3 is the shared-folder method (its SharePath settings,
+-- ShowSharedFolderOptions and the property AM.DetectionMethods.SharedFolder.IsEnabled), and 8 is offered only
+-- with the MEMC module (ActivationHelper.IsMemcActivated, ModuleInfo.ModuleId.Memc "MEMC"); the others are
+-- named by their ids, as nothing in the code names them.
+INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detection method 2'), (3, 'Shared folder'),
+    (4, 'Detection method 4'), (5, 'Detection method 5'), (6, 'Detection method 6'), (7, 'Detection method 7'), (8, 'MEMC');
