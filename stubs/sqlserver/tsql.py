@@ -1015,6 +1015,23 @@ def _xml_path(sel):
     return sel
 
 
+def _bit(n):
+    """'True' / 'False' where a bit is wanted: T-SQL converts them to 1 / 0 (PostgreSQL refuses them as
+    smallint); also as the value of a parenthesis, a one-column subquery or a CASE's branches."""
+    if isinstance(n, exp.Literal) and n.is_string and n.name.lower() in ("true", "false"):
+        return _pg("CAST(%d AS SMALLINT)" % (n.name.lower() == "true"))
+    if isinstance(n, exp.Paren):
+        n.set("this", _bit(n.this))
+    if isinstance(n, exp.Subquery) and isinstance(n.this, exp.Select) and len(n.this.expressions) == 1:
+        n.this.set("expressions", [_bit(n.this.expressions[0])])
+    if isinstance(n, exp.Case):
+        for i in n.args["ifs"]:
+            i.set("true", _bit(i.args["true"]))
+        if n.args.get("default"):
+            n.set("default", _bit(n.args["default"]))
+    return n
+
+
 def _mend(tree):
     aliases = {a.alias.lower(): a.this for a in tree.find_all(exp.Alias) if a.alias}
 
@@ -1031,6 +1048,10 @@ def _mend(tree):
         if isinstance(n, exp.EQ) and isinstance(n.parent, exp.Select) and n.arg_key == "expressions" \
                 and isinstance(n.this, exp.Column) and not n.this.table:
             return exp.alias_(n.expression, n.this.name)  # SELECT name = expr
+        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) == "bit":
+            n.set("this", _bit(n.this))                   # CONVERT(bit, 'False')
+        if isinstance(n, exp.Case) and typ(n) == "bit":
+            _bit(n)                                       # CASE ... THEN 'False' ... THEN bit END
         if isinstance(n, exp.DataType) and n.this in _TYPES:
             return exp.DataType.build(_TYPES[n.this], dialect="postgres")
         if isinstance(n, exp.Count) and not isinstance(n.parent, exp.Window):  # COUNT is int in T-SQL, bigint in PostgreSQL

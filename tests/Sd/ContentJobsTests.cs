@@ -52,6 +52,8 @@ namespace Mimerex.Tests.Sd
                 Assert.Contains(word + " cartridge", request.Html(page, page.Index(articleId)));
                 var knowledgeBase = request.Controller<KnowledgeBaseController>("Index");
                 Assert.Contains("searchedText=" + word, request.Html(knowledgeBase, knowledgeBase.Index(null, word)));
+                var manage = request.Controller<KnowledgeBaseController>("Manage");
+                Assert.Contains("Replacing the toner", request.Html(manage, manage.Manage()));
             }
         }
 
@@ -90,6 +92,8 @@ namespace Mimerex.Tests.Sd
                 Assert.Contains("<p>The mail server is down on Sunday.</p>", html);
                 var list = request.Controller<NewsController>("Index");
                 Assert.Contains("Planned outage", request.Html(list, list.Index()));
+                var services = request.Controller<NewsController>("ShowNewsSections");
+                Assert.Contains("Help desk", request.Html(services, services.ShowNewsSections(sectionId.ToString())));
             }
 
             string pickup = Path.Combine(Path.GetTempPath(), "jobsd-mail-" + Guid.NewGuid().ToString("N"));

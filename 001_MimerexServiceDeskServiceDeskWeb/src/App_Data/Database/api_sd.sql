@@ -1387,6 +1387,13 @@ CREATE FUNCTION spHdSection_UpdateName(SectionId integer) RETURNS void LANGUAGE 
     UPDATE tHdSection S SET sHdSection = Tree.Name FROM Tree WHERE S.iHdSectionId = Tree.iHdSectionId
 $$;
 
+-- A section's full name without its last part (its parent's full name; '' at the top): the services
+-- lists sort by it, so that sections stand in their parents' order.
+CREATE FUNCTION fnHdSectionWithoutLast(SectionId integer) RETURNS citext LANGUAGE sql STABLE AS $$
+    SELECT COALESCE(P.sHdSection, '') FROM tHdSection S LEFT JOIN tHdSection P ON P.iHdSectionId = S.liHdSectionParentHdSectionId
+    WHERE S.iHdSectionId = fnHdSectionWithoutLast.SectionId
+$$;
+
 -- The sections an operator (personId) may make a request in for a requester (requestedPersonId):
 -- those the requester may ask (SLA) where the operator is on the team or reports requests for
 -- the requester's groups (any such section when the request is moved), not removed, not folders,
