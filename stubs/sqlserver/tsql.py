@@ -1015,6 +1015,35 @@ def _xml_path(sel):
     return sel
 
 
+_PG_TYPES = {"text": "TEXT", "int": "INT", "bigint": "BIGINT", "bit": "SMALLINT", "numeric": "NUMERIC",
+             "float": "DOUBLE PRECISION", "datetime": "TIMESTAMP"}
+
+
+def _branches(n):
+    """The SELECTs whose columns a UNION's rows are (through SELECT * FROM (...) of one derived table)."""
+    if isinstance(n, (exp.Union, exp.Subquery)):
+        return _branches(n.this) + (_branches(n.expression) if isinstance(n, exp.Union) else [])
+    frm = n.args.get("from") if isinstance(n, exp.Select) else None
+    if frm and [type(e) for e in n.expressions] == [exp.Star] and len(frm.expressions) == 1 \
+            and isinstance(frm.expressions[0], exp.Subquery) and not n.args.get("joins"):
+        return _branches(frm.expressions[0].this)
+    return [n] if isinstance(n, exp.Select) else []
+
+
+def _union_types(union, typ):
+    """A UNION's column takes the type of highest precedence of its branches', as in T-SQL: a text beside a
+    number is converted to the number, a bare NULL (text in a derived table in PostgreSQL) to the type."""
+    selects = _branches(union)
+    if len({len(s.expressions) for s in selects}) != 1:
+        return
+    for cells in zip(*[[e.this if isinstance(e, exp.Alias) else e for e in s.expressions] for s in selects]):
+        types = [t for t in map(typ, cells) if t in _PG_TYPES]
+        top = max(types, key=_PRECEDENCE.index) if types else None
+        for cell in cells:
+            if top and (isinstance(cell, exp.Null) or (typ(cell) == "text" and top in _NUMBERS)):
+                cell.replace(exp.Cast(this=cell.copy(), to=exp.DataType.build(_PG_TYPES[top], dialect="postgres")))
+
+
 def _mend(tree):
     aliases = {a.alias.lower(): a.this for a in tree.find_all(exp.Alias) if a.alias}
 
@@ -1073,6 +1102,8 @@ def _mend(tree):
                 any(identity for _, identity in _schema()[1].get(n.this.name, [])):   # INSERT t VALUES: not the identity
             n.set("this", exp.Schema(this=n.this, expressions=[exp.Identifier(this=c, quoted=True)
                                                                 for c, identity in _schema()[1][n.this.name] if not identity]))
+        if isinstance(n, exp.Union) and not isinstance(n.parent, exp.Union):
+            _union_types(n, typ)
         if isinstance(n, exp.Create) and n.args["kind"].upper() == "TABLE" and n.find(exp.Table).name.startswith("#"):
             n.set("temporary", True)                      # CREATE TABLE #t: a temp table
         if isinstance(n, exp.Into) and n.this.name.startswith("#"):

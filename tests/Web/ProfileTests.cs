@@ -1,6 +1,8 @@
 using System;
 using System.Web.Mvc;
+using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Xunit;
 
@@ -58,6 +60,24 @@ namespace Mimerex.Tests.Web
             using (var web = new WebRequest())
                 Assert.IsType<RedirectToRouteResult>(web.Controller<PersonController>("Edit").Edit(model));
             Assert.Contains("+420 555 " + id, Detail(id));
+        }
+
+        [Fact]
+        public void NotificationsSettingsListTheServicesOfTheSolver()
+        {
+            string name = "Notified " + Guid.NewGuid().ToString("N").Substring(0, 10);
+            using (var web = new WebRequest())
+            {
+                using (var scope = ConnectionScope.Get())
+                {
+                    int section = scope.Connection.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, TileColor) VALUES (@name, @ProcessId, 43775); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                        new { name, Sd.ServiceDesk.ProcessId }, scope.Transaction);
+                    scope.Connection.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver) VALUES (@section, @AdminId, 1)",
+                        new { section, Sd.ServiceDesk.AdminId }, scope.Transaction);
+                }
+                var person = web.Controller<PersonController>("NotificationsSettings");
+                Assert.Contains(name, web.Html(person, person.NotificationsSettings()));
+            }
         }
     }
 }
