@@ -50,6 +50,9 @@ namespace Mimerex.Tests.AmJobs
 
                 Assert.Contains(name, web.Html(controller, controller.GetDetailHeader(nodeId)));
                 Assert.Contains(kind.name, web.Html(controller, controller.GetDetailContent(nodeId)));
+                string note = AmRows.Unique("Note");
+                db.Execute("insert into tblNotice (lintNodeId, liPersonId, dteDateTime, txtSubject) values (@nodeId, 1, getutcdate(), @note)", new { nodeId, note });
+                Assert.Contains(note, web.Html(controller, controller.GetDetailContent(nodeId, "diary")));
                 string row = JsonConvert.SerializeObject(new { PropertyId = propertyId, NodeId = nodeId, KindId = kind.id, Name = kind.name, KindDataTypeId = 1 });
                 Assert.Contains("value=\"" + value + "\"", web.Html(controller, controller.EditPropertyValue(row)));
             }

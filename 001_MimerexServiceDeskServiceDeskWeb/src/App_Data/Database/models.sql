@@ -580,7 +580,7 @@ WHERE R.bolMove = 1;
 -- Models/Database/tblDict.cs: the texts of asset management's lists, a row per text; the column
 -- that is set says what the text names: a class (lintClassId), all classes (lintAllClassObjId),
 -- a product type, a document kind, a language, a history entry, a message, a presence, a
--- licence status.
+-- licence status, a diary kind, an installation's message, a lending's subject and message, a media type.
 CREATE TABLE tblDict (
     txtText citext,
     lintClassId integer,
@@ -593,7 +593,12 @@ CREATE TABLE tblDict (
     liSwPresenceId integer,
     iLicErrMsgId integer,
     iSwProfErrMsgId integer,
-    iLicenseStatusId integer
+    iLicenseStatusId integer,
+    lintDiaryKindId integer,
+    lintInstallMsgId integer,
+    lintLendSubjId integer,
+    lintLendMsgId integer,
+    lintMediaTypeId integer
 );
 
 -- Models/LoginProtection.cs: the sign-in attempts of the web application (Success 1 or 0) and
