@@ -41,6 +41,9 @@ namespace Mimerex.Tests.AmJobs
                 var detail = web.Controller<ProductController>("GetDetailContent");
                 Assert.Contains(name, web.Html(detail, detail.GetDetailHeader(productId.ToString(), "general")));
                 Assert.Contains(name, web.Html(detail, detail.GetDetailContent(productId.ToString(), "general")));
+                string computer = AmRows.Unique("PC");
+                db.Execute("insert into tblInstHist (lintProductId, lintComputerNodeId, dteInstalled) values (@productId, @node, getutcdate())", new { productId, node = AmRows.Node(db, computer, AmRows.Class(db, computer: true)) });
+                Assert.Contains(computer, web.Html(detail, detail.GetDetailContent(productId.ToString(), "objects")));
             }
         }
 

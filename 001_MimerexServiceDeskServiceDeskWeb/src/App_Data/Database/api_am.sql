@@ -771,8 +771,9 @@ SELECT * FROM tblInstHist WHERE Uninstalled IS NULL;
 CREATE OR REPLACE VIEW vInstTrial AS
 SELECT * FROM tblInstTrial WHERE ValidUntil IS NULL OR ValidUntil >= timezone('UTC', now());
 
+-- (vLicTrans: txtLicComputer the name of the object whose licence is shared.)
 CREATE OR REPLACE VIEW vLicTrans AS
-SELECT * FROM tblLicTrans;
+SELECT lt.*, n.txtName AS txtLicComputer FROM tblLicTrans lt LEFT JOIN tblNode n ON n.intNodeId = lt.LicNodeId;
 
 -- The products a licence covers: its product, the parts of its product when that is a package
 -- (ProductPackId the package), and the products it may be used for instead (LicDowngrade).

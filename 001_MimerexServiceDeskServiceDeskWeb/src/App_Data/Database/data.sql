@@ -121,3 +121,6 @@ ORDER BY C.iColumnId, V.nOrder;
 INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');
 INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlertSeverity) VALUES
     (1033, 1, 'Error'), (1033, 2, 'Warning'), (1033, 3, 'Information');
+-- The warning of an installed product's state (tString 49, $1 the state), which the software grids show; the
+-- product detail's objects tab joins it to every row, so without it the tab listed no object.
+INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the state $1.');
