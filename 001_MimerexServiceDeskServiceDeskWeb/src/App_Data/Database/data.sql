@@ -132,3 +132,6 @@ INSERT INTO tTimeOffKind (iTimeOffKindId, sTimeOffKind) VALUES (1, 'Illness'), (
 -- named by their ids, as nothing in the code names them.
 INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detection method 2'), (3, 'Shared folder'),
     (4, 'Detection method 4'), (5, 'Detection method 5'), (6, 'Detection method 6'), (7, 'Detection method 7'), (8, 'MEMC');
+-- The warning of an installed product's state (tString 49, $1 the state), which the software grids show; the
+-- product detail's objects tab joins it to every row, so without it the tab listed no object.
+INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the state $1.');
