@@ -61,3 +61,14 @@ function DoWorkNoDialog(url, showResult, reload) {
 function DoWork(url, question, showResult, reload) {
     if (confirm(question)) DoWorkNoDialog(url, showResult, reload);
 }
+
+// The standard HW request form: its total price (each item's count times its price, data-price), which the
+// ticket's body takes, written as the counts change.
+document.addEventListener('input', function (event) {
+    if (!event.target.hasAttribute('data-price')) return;
+    var form = event.target.form, total = 0;
+    form.querySelectorAll('[data-price]').forEach(function (count) {
+        total += (parseFloat(count.value) || 0) * (parseFloat(count.getAttribute('data-price')) || 0);
+    });
+    form.TotalPrice.value = total + ' ' + form.TotalPrice.getAttribute('data-currency');
+});
