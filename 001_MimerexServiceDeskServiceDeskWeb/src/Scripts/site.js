@@ -1,8 +1,13 @@
+// A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies).
+function ask(url, method) {
+    return fetch(url, { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } });
+}
+
 // Parts of a page that their own actions render (a detail's commands, header and tab): each element with
 // data-load gets the HTML of its address, requested as the page's own script requests it.
 document.addEventListener('DOMContentLoaded', function () {
     document.querySelectorAll('[data-load]').forEach(function (element) {
-        fetch(element.getAttribute('data-load'), { method: element.getAttribute('data-method') || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+        ask(element.getAttribute('data-load'), element.getAttribute('data-method'))
             .then(function (response) { return response.text(); })
             .then(function (html) { element.innerHTML = html; });
     });
@@ -26,7 +31,7 @@ document.addEventListener('DOMContentLoaded', function () {
 document.addEventListener('change', function (event) {
     var kind = event.target.closest('[data-kind-url]');
     if (!kind) { return; }
-    fetch(kind.getAttribute('data-kind-url') + '?kindId=' + encodeURIComponent(event.target.value), { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+    ask(kind.getAttribute('data-kind-url') + '?kindId=' + encodeURIComponent(event.target.value))
         .then(function (response) { return response.text(); })
         .then(function (html) { event.target.form.querySelector('.property-value').innerHTML = html; });
 });
@@ -51,7 +56,7 @@ document.addEventListener('DOMContentLoaded', function () {
 // its question; its answer (a message) shown and the page reloaded, or as showResult and reload say where given.
 var AppBase = document.body.getAttribute('data-app-base');
 function DoWorkNoDialog(url, showResult, reload) {
-    fetch(url, { credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } })
+    ask(url)
         .then(function (response) { return response.json(); })
         .then(function (message) {
             if (showResult !== false) alert(message);
