@@ -69,6 +69,14 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void DataQueryWithoutANameIsRefusedWithTheMessage()
+        {
+            using var web = new WebRequest();
+            var edit = web.Controller<DataQueryController>("Edit");
+            Assert.Contains(Localization.FillInThisField, web.Html(edit, edit.Edit(new EditDataQueryViewModel { Name = "", Description = "Nameless" })));
+        }
+
+        [Fact]
         public void SqlOfADataQueryIsTriedSavedEnabledAndItsResultListed()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);

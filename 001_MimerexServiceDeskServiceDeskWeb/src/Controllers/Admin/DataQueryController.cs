@@ -99,9 +99,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 ModelState.AddModelError("Name", Localization.FillInThisField);
             }
 
-            // A name that is too long skips the uniqueness lookup. An empty name still reaches the
-            // lookup, because null length does not compare as greater than 255.
-            if (model.Name?.Length > 255)
+            // An empty or too long name skips the uniqueness lookup.
+            else if (model.Name?.Length > 255)
             {
                 ModelState.AddModelError("Name", string.Format(Localization.StringMaxLength, Localization.Name, 255));
             }
