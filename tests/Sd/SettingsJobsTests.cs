@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using Dapper;
@@ -58,6 +59,34 @@ namespace Mimerex.Tests.Sd
                 int stateId = TicketState.GetFromProcess(processId).Single(s => s.LocalizedState == "Waiting for parts").id;
                 var stateForm = request.Controller<ProcessController>("EditState");
                 Assert.Contains("value=\"Waiting for parts\"", request.Html(stateForm, stateForm.EditState(processId, stateId)));
+            }
+        }
+
+        [Fact]
+        public void NewStateIsSavedFromItsFormWithOneAllowedTransition()
+        {
+            int processId;
+            string form;
+            using (var request = new WebRequest())
+            {
+                var model = (EditProcessModel)((PartialViewResult)request.Controller<ProcessController>("New").New()).Model;
+                model.TicketType = "Repair " + Guid.NewGuid().ToString("N").Substring(0, 8);
+                processId = (int)((JsonResult)request.Controller<ProcessController>("Edit").Edit(model)).Data;
+                var controller = request.Controller<ProcessController>("EditState");
+                form = request.Html(controller, controller.EditState(processId, 0, 1));
+            }
+            var resolved = TicketState.GetFromProcess(processId).Single(s => s.TicketStateBehaviorId == (int)TicketStateBehavior.BehaviorId.Resolved);
+            using (var request = new WebRequest("admin", PostedForm.Fields(form, "/Process/EditState", new Dictionary<string, string>
+                { ["TicketState"] = "Ordered", ["TransitTo"] = "Selected", ["TransitToAllStates"] = "false", ["AllowedStatesIds"] = resolved.id.ToString() })))
+            {
+                var controller = request.Controller<ProcessController>("EditState");
+                Assert.True(controller.EditState(PostedForm.Model<EditStateModel>(controller)) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            int stateId = TicketState.GetFromProcess(processId).Single(s => s.LocalizedState == "Ordered").id;
+            using (var request = new WebRequest())
+            {
+                var stateForm = request.Controller<ProcessController>("EditState");
+                Assert.Contains(Localization.Allowed + ": " + resolved.LocalizedState + " ", request.Html(stateForm, stateForm.EditState(processId, stateId)));
             }
         }
 
