@@ -40,6 +40,37 @@ namespace Mimerex.Tests.AdminJobs
             public override string FileName => "sections.xml";
         }
 
+        /// <summary>A page of the service (its form or detail) as the action shows it.</summary>
+        private static string Page(string action, Func<SectionController, ActionResult> result)
+        {
+            using var web = new WebRequest();
+            var controller = web.Controller<SectionController>(action);
+            return web.Html(controller, result(controller));
+        }
+
+        /// <summary>The service form (Create's or Edit's) posted with the given name (and full name); the saved service's id.</summary>
+        private static int Saved(string form, string name)
+        {
+            using var web = new WebRequest("admin", PostedForm.Fields(form, "/Section/Edit", new Dictionary<string, string>
+                { ["sHdSectionShort"] = name, ["sHdSection"] = name, ["sHdSectionEmail"] = "desk@example.com", ["sHdSectionMessageTagPrefix"] = "[#", ["sHdSectionMessageTagSuffix"] = "]" }));
+            var edit = web.Controller<SectionController>("Edit");
+            var result = edit.Edit(PostedForm.Model<SectionEditModel>(edit));
+            Assert.True(result is RedirectToRouteResult, WebRequest.Errors(edit));
+            return (int)((RedirectToRouteResult)result).RouteValues["id"];
+        }
+
+        [Fact]
+        public void ServiceIsMadeOnItsFormAndEditedToANewName()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int parent = Section(db, AmRows.Unique("Parent"));
+            int id = Saved(Page("Create", c => c.Create(parent)), AmRows.Unique("Made"));
+            Assert.Equal(parent, Parent(db, id));
+            string renamed = AmRows.Unique("Renamed");
+            Assert.Equal(id, Saved(Page("Edit", c => c.Edit(id)), renamed));
+            Assert.Contains(renamed, Page("SectionDetail", c => c.SectionDetail(id)));
+        }
+
         [Fact]
         public void SectionIsMovedAndCopiedWithItsSubtree()
         {
