@@ -60,6 +60,17 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void TopLevelServicesAreMadeOnTheirFormAndListed()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            Section(db, AmRows.Unique("Coloured"));   // the form preselects the live services' most used tile colour
+            string name = AmRows.Unique("Top service");
+            var made = new[] { name + " A", name + " B" }.Select(service => Saved(Page("Create", c => c.Create(0)), service)).ToList();
+            Assert.All(made, id => Assert.Null(Parent(db, id)));
+            Assert.Equal(made, AdminGrid.Rows(new SectionsGrid(), "sHdSection", name).Select(r => (int)r["iHdSectionId"]).OrderBy(id => id));
+        }
+
+        [Fact]
         public void ServiceIsMadeOnItsFormAndEditedToANewName()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);

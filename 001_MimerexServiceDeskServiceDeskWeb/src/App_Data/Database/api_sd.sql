@@ -291,7 +291,7 @@ CREATE TABLE IF NOT EXISTS tHdSection (
     TargetHdSectionId integer,
     TicketNameTemplate citext,
     TicketTypeId integer NOT NULL DEFAULT 0,
-    TileColor citext,
+    TileColor integer,
     TileType integer NOT NULL DEFAULT 0,
     UseFeedback smallint NOT NULL DEFAULT 0,
     UserManagerCanReadTickets smallint NOT NULL DEFAULT 0,

@@ -67,7 +67,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
                         name = GetSectionName(item),
                         icon = Infrastructure.UrlHelperExtensions.DefaultAction(Url, "Icon", "Section", new { id = item.LibraryIconId, ver = CacheParams.SectionIcons.Value }),
                         isParent = item.hasChildren,
-                        color = ((string)(item.TileColor)).GetTileColorHexaString(),
+                        color = ((int?)(item.TileColor)).GetTileColorHexaString(),
                         tileType = (int?)(item.TileType),
                         targetSectionId = (int?)(item.TargetHdSectionId),
                         sectionRemoved = item.sectionRemoved != null, //Sections that have been removed
@@ -369,7 +369,7 @@ DROP TABLE #AvailableSections
                         name = (string)GetSectionName(item),
                         icon = Infrastructure.UrlHelperExtensions.DefaultAction(Url, "Icon", "Section", new { id = item.LibraryIconId, ver = CacheParams.SectionIcons.Value }),
                         isParent = item.hasChildren,
-                        color = ((string)(item.TileColor)).GetTileColorHexaString(),
+                        color = ((int?)(item.TileColor)).GetTileColorHexaString(),
                         tileType = (int?)(item.TileType),
                         targetSectionId = (int?)(item.TargetHdSectionId),
                         sectionRemoved = item.sectionRemoved != null, //Sections that have been removed
