@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Web.Mvc;
+using System.Web.Routing;
 using Dapper;
+using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
@@ -136,6 +138,28 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
                 var service = new PropertyService();
                 Assert.Equal(new[] { "new", "new" }, new[] { first, second }.Select(id => service.GetByObjectId(id, kind.id).txtValue));
                 Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from tblProperty where lintNodeId = @second and lintKindId = @kind", new { second, kind = kind.id }));
+            }
+        }
+
+        [Fact]
+        public void ObjectIsMovedInItsDialogAndRemovedIntoTheRecycleBin()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                string name = AmRows.Unique("Monitor");
+                int nodeId = AmRows.Node(db, name, parentId: AmRows.Node(db, "Office"));
+                int storeId = AmRows.Node(db, "Store");
+                var controller = web.Controller<ObjectController>("Move");
+
+                var dialog = controller.Move(new[] { nodeId }, storeId);
+                Assert.Contains(name, web.Html(controller, dialog));
+                Assert.Equal(storeId, ((JsonResult)controller.Move((MoveObjectViewModel)((PartialViewResult)dialog).Model)).Data);
+                Assert.Equal(storeId, db.QuerySingle<int>("select lintParentId from tblNode where intNodeId = @nodeId", new { nodeId }));
+
+                Assert.Equal(false, new RouteValueDictionary(((JsonResult)web.Controller<ObjectController>("Remove").Remove(nodeId)).Data)["Error"]);
+                int recycleBin = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.RecycleBin).intNodeId;
+                Assert.Equal(recycleBin, db.QuerySingle<int>("select lintParentId from tblNode where intNodeId = @nodeId and IsRemoved = 1", new { nodeId }));
             }
         }
 

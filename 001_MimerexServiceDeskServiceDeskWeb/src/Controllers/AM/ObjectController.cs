@@ -173,6 +173,60 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
             return PartialView(m.TabDetail.Path, m.TabDetail);
         }
 
+        public ActionResult Move(IEnumerable<int> nodeIds, int? destinationId, bool templates = false)
+        {
+            var model = new Models.Objects.MoveObjectModel(nodeIds, destinationId, templates).MapToViewModel();
+
+            ViewBag.HelpUrl = Help.GetUrl(@"list-of-windows/mimerex-webapp/objects/object/move");
+
+            return PartialView("~/Views/AM/Object/_Move.cshtml", model);
+        }
+
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public ActionResult Move(MoveObjectViewModel model)
+        {
+            ViewBag.HelpUrl = Help.GetUrl(@"list-of-windows/mimerex-webapp/objects/object/move");
+
+            try
+            {
+                if (model.DestId == null)
+                {
+                    ModelState.AddModelError("DestId", Localization.FillInThisField);
+                    return PartialView("~/Views/AM/Object/_Move.cshtml", model);
+                }
+
+                foreach (int id in model.Ids)
+                {
+                    Object.Move(PersonPrincipal.CurrentPersonId, id, (int)model.DestId, true);
+                }
+                return Json(model.DestId);
+            }
+            catch (ObjectMoveAutoActionException ex)
+            {
+                model.AutoActionErrorMessage = ex.Message;
+            }
+            catch (Exception ex1)
+            {
+                ModelState.AddModelError("DestId", ex1.Message);
+            }
+            return PartialView("~/Views/AM/Object/_Move.cshtml", model);
+        }
+
+        [HttpPost]
+        public ActionResult Remove(int nodeId)
+        {
+            try
+            {
+                Object.Delete(PersonPrincipal.CurrentPersonId, nodeId, true);
+                return Json(new { Error = false });
+            }
+            catch (Exception ex)
+            {
+                return Json(new { Error = true, Message = ex.Message });
+            }
+        }
+
         [HttpPost]
         public ActionResult Paste(int nodeId, int destinationId, bool template = false)
         {
