@@ -1,8 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Dapper;
 using Mimerex.API.AM.Model;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
@@ -138,6 +140,27 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
                 var service = new PropertyService();
                 Assert.Equal(new[] { "new", "new" }, new[] { first, second }.Select(id => service.GetByObjectId(id, kind.id).txtValue));
                 Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from tblProperty where lintNodeId = @second and lintKindId = @kind", new { second, kind = kind.id }));
+            }
+        }
+
+        [Fact]
+        public void NewObjectIsNamedByItsNamePropertyOnItsFormAndListedUnderThatName()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                var kind = AmRows.Kind(db);
+                int parentId = AmRows.Node(db, "Office");
+                int templateId = AmRows.Node(db, "Notebook", template: true);
+                db.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, intNameOrder, bolInheritable) values (@templateId, @kind, 'Notebook', 1, 0)", new { templateId, kind = kind.id });
+                int nodeId = (int)((JsonResult)web.Controller<ObjectController>("CreateNewObject").CreateNewObject(parentId, templateId)).Data;
+                string name = AmRows.Unique("Laptop");
+
+                web.Controller<ObjectController>("EditPropertyValue").EditPropertyValue(new EditPropertyValueViewModel
+                    { PropertyId = new PropertyService().GetByObjectId(nodeId, kind.id).intPropertyId, NodeId = nodeId, KindId = kind.id, Name = kind.name, KindDataTypeId = 1, Value = name });
+
+                var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(parentId).Data;
+                Assert.Equal(new[] { (nodeId, name) }, children.Select(o => (o.id, o.name)));
             }
         }
 

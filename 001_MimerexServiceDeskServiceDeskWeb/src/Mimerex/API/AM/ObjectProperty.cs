@@ -44,7 +44,8 @@ namespace Mimerex.API.AM
         /// <summary>
         /// Sets the values of the object's properties, given by the name of their kind. An empty
         /// value removes the property. A date or number that does not parse, or a value of a unique
-        /// kind that another object holds, is refused before anything is written.
+        /// kind that another object holds, is refused before anything is written. The object's name
+        /// follows its name-forming properties (spCalcNodeName).
         /// </summary>
         /// <param name="runAutoActions">Whether the custom applications' property actions are
         /// asked; they are run by the custom applications service, not here.</param>
@@ -77,6 +78,7 @@ namespace Mimerex.API.AM
                         scope.Connection.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) values (@objectId, @kindId, @value, 0)", parameters, scope.Transaction);
                     }
                 }
+                scope.Connection.Execute("exec spCalcNodeName @objectId", new { objectId }, scope.Transaction);
             }
         }
 
