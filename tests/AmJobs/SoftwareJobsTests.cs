@@ -26,7 +26,6 @@ namespace Mimerex.Tests.AmJobs
             {
                 string name = AmRows.Unique("Office");
                 var controller = web.Controller<ProductController>("Edit");
-                db.Execute("insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where not exists (select 1 from tblDict where lintProductTypeId = 1)");
 
                 var created = (RedirectToRouteResult)controller.Edit(new ProductEditViewModel { Name = name, Version = "16", AddToSoftwareLibrary = true, Licensing = 1 });
 
@@ -53,9 +52,7 @@ namespace Mimerex.Tests.AmJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute(@"insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1);
-insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1);
-insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where not exists (select 1 from tblDict where lintProductTypeId = 1)");
+                db.Execute("insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1)");
                 string suite = AmRows.Unique("Suite"), part = AmRows.Unique("Writer");
                 int[] ids = new[] { suite, part }.Select(name => db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name })).ToArray();
                 db.Execute("insert into tblProductPack (lintProductPackId, lintProductId, bolValid) values (@suite, @part, 1)", new { suite = ids[0], part = ids[1] });
@@ -75,7 +72,6 @@ insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where no
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
                 string productName = AmRows.Unique("Editor");
-                db.Execute("insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1)");
                 int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId) values (@productName, 1); select cast(SCOPE_IDENTITY() as int)", new { productName });
                 int[] computers = Enumerable.Range(0, 3).Select(i => AmRows.Node(db, AmRows.Unique("PC"))).ToArray();
 

@@ -135,3 +135,8 @@ INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detec
 -- The warning of an installed product's state (tString 49, $1 the state), which the software grids show; the
 -- product detail's objects tab joins it to every row, so without it the tab listed no object.
 INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the state $1.');
+
+-- The types of products, ids 1-4 as the product form offers them (ProductEditViewModel.GetLicensingList); the product's
+-- detail and its licences' products tab join them (tblDict, vProductType).
+INSERT INTO tblProductType (intProductTypeId, txtProductType) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
+INSERT INTO tblDict (lintProductTypeId, txtText) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
