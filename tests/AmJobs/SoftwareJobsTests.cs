@@ -6,6 +6,7 @@ using Dapper;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
@@ -62,6 +63,28 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Contains(suite, web.Html(controller, controller.ChangeStatus(new List<int> { ids[0] })));
                 controller.ChangeStatusPost(new ProductStatusModel { ProductIdsString = ids[0].ToString(), Status = 3, WillBeRetired = new CustomDateTimeModel(DateTime.UtcNow.Date) });
                 Assert.Equal(3, db.ExecuteScalar<int>("select ProductStateId from tblProduct where intProductId = @id", new { id = ids[0] }));
+            }
+        }
+
+        [Fact]
+        public void TwoLicencesAreRelatedInTheRelationDialog()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Suite") });
+                string[] names = { AmRows.Unique("Suite 2024"), AmRows.Unique("Suite 2025") };
+                int[] ids = names.Select(name => db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
+values (@productId, @name, 1, 1, 1, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { productId, name })).ToArray();
+                var controller = web.Controller<SoftwareLicenseController>("EditRelation");
+
+                var form = (EditLicRelationViewModel)((PartialViewResult)controller.EditRelation(ids[0], null)).Model;
+                form.TargetLicenseId = ids[1];
+                form.RelationTypeId = int.Parse(form.GetShownRelationTypes(0).First().Value);
+                Assert.Equal(1, ((JsonResult)controller.EditRelation(form)).Data);
+
+                var tabs = web.Controller<SoftwareLicenseController>("GetDetailContent");
+                Assert.Contains(names[1], web.Html(tabs, tabs.GetDetailContent(ids[0], SoftwareLicenseDetailModel.RelatedLicensesTab)));
             }
         }
 

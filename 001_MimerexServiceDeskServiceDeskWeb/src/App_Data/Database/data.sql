@@ -140,3 +140,7 @@ INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the stat
 -- detail and its licences' products tab join them (tblDict, vProductType).
 INSERT INTO tblProductType (intProductTypeId, txtProductType) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
 INSERT INTO tblDict (lintProductTypeId, txtText) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
+
+-- The types of relations between licences that the relation dialog offers (SoftwareLicenseRepository.GetSeparateRelationTypes):
+-- one both ways and one directional.
+INSERT INTO LicHistRelationType (BeginName, EndName, Directional) VALUES ('Relates to', 'Relates to', 0), ('Upgrades', 'Is upgraded by', 1);
