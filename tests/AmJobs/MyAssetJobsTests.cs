@@ -2,6 +2,7 @@ using System.Linq;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.Tests.Web;
 using Xunit;
@@ -37,6 +38,17 @@ namespace Mimerex.Tests.AmJobs
                     Assert.Equal(new[] { serial.name }, properties.Select(p => p.Name));
                     Assert.Equal("SN-7", properties[0].Value);
                 }
+            }
+        }
+
+        [Fact]
+        public void MyAssetOpensThePersonsDetailOnTheAssetTab()
+        {
+            using (var web = new WebRequest())
+            {
+                var redirect = (RedirectToRouteResult)web.Controller<MyAssetController>("Index").Index();
+                var detail = (ViewResult)web.Controller<PersonController>("Detail").Detail(null, (string)redirect.RouteValues["tab"]);
+                Assert.Equal("asset", ((PersonDetailModel)detail.Model).Tab);
             }
         }
     }

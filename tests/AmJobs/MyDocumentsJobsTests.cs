@@ -2,6 +2,8 @@ using System.Web.Mvc;
 using Dapper;
 using Mimerex.PortalLibs;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -35,6 +37,17 @@ namespace Mimerex.Tests.AmJobs
                 {
                     db.Execute("update TransferConfirmAlertConfig set RequireUserAuthentication = 0");
                 }
+            }
+        }
+
+        [Fact]
+        public void MyDocumentsOpenThePersonsDetailOnTheDocumentsTab()
+        {
+            using (var web = new WebRequest())
+            {
+                var redirect = (RedirectToRouteResult)web.Controller<MyDocumentsController>("Index").Index();
+                var detail = (ViewResult)web.Controller<PersonController>("Detail").Detail(null, (string)redirect.RouteValues["tab"]);
+                Assert.Equal("documents", ((PersonDetailModel)detail.Model).Tab);
             }
         }
     }

@@ -19,7 +19,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 
     public ActionResult Index()
     {
-      return RedirectToAction("Detail", "Person", new { TabName = "asset" });
+      return RedirectToAction("Detail", "Person", new { tab = "asset" });
     }
 
     public ActionResult Detail(int id, string tab)

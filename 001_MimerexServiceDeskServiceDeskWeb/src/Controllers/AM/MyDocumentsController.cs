@@ -18,7 +18,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 
     public ActionResult Index()
     {
-      return RedirectToAction("Detail", "Person", new { TabName = "documents" });
+      return RedirectToAction("Detail", "Person", new { tab = "documents" });
     }
 
     /// <summary>
