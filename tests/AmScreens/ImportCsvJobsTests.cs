@@ -3,7 +3,9 @@ using System.Diagnostics;
 using System.Threading;
 using System.Web.Mvc;
 using Dapper;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ImportCSV;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -34,12 +36,15 @@ namespace Mimerex.Tests.AmScreens
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                int classId = AmRows.Class(db);
+                // A type made on the templates screen, as a new user makes one.
+                var template = (JsonResult)web.Controller<ObjectTemplatesController>("Create").Create(new NewObjectTemplateModel
+                    { TemplateId = AmRows.Node(db, "Generic device", template: true), CreateNewObjectType = true, ObjectType = new ObjectTypeModel { Name = AmRows.Unique("Scanner") } });
+                int classId = db.QuerySingle<int>("select lintClassId from tblNode where intNodeId = @id", new { id = (int)template.Data });
                 var kind = AmRows.Kind(db);
                 int parentId = AmRows.Node(db, "Branch");
                 string name = AmRows.Unique("PC-");
 
-                var uploaded = (JsonResult)web.Controller<ImportCSVController>("SelectFile").SelectFile(new PostedFile($"name;{kind.name}\n{name};S1\n", "objects.csv"), parentId, isIdRequest: true);
+                var uploaded = (JsonResult)web.Controller<ImportCSVController>("SelectFile").SelectFile(new PostedFile($"name;{kind.name}\n{name};S1\n{name}b;S2\n", "objects.csv"), parentId, isIdRequest: true);
                 var guid = (Guid)uploaded.Data;
                 var page = web.Controller<ImportCSVController>("SetUpImport");
                 var setupPage = (ViewResult)page.SetUpImport(guid, parentId, false, ";");
@@ -61,6 +66,7 @@ namespace Mimerex.Tests.AmScreens
                 Assert.True(import.result, import.protocol);
                 Assert.Equal((parentId, classId, "S1"), db.QuerySingle<(int, int, string)>(@"select n.lintParentId, n.lintClassId, p.txtValue from tblNode n
 join tblProperty p on p.lintNodeId = n.intNodeId and p.lintKindId = @kind where n.txtName = @name", new { name, kind = kind.id }));
+                Assert.Equal(2, db.ExecuteScalar<int>("select count(*) from tblNode where lintParentId = @parentId and lintClassId = @classId", new { parentId, classId }));
             }
         }
     }

@@ -720,12 +720,6 @@ CREATE TABLE IF NOT EXISTS MediaLend (
     liAcceptingPersonId integer
 );
 
-CREATE OR REPLACE VIEW vclass AS SELECT intclassid, txtclass, bcomputer FROM tblclass;
-
--- Objects with their class.
-CREATE OR REPLACE VIEW vNodeClass AS
-SELECT n.*, c.txtClass, c.bComputer FROM tblNode n JOIN vClass c ON c.intClassId = n.lintClassId;
-
 -- Computers: objects of a computer class that are active; the full name is the object's path and name.
 CREATE OR REPLACE VIEW vComputer AS
 SELECT n.intNodeId, n.txtName AS txtComputerName,

@@ -3,6 +3,15 @@
 -- entities of models.sql); this file loads after them. PostgreSQL as described at the top of
 -- schema.sql.
 
+-- Classes with their names, which the code writes to tblDict (ObjectTypeRepository.Insert and Update, tblDict of
+-- models.sql).
+CREATE OR REPLACE VIEW vclass AS
+SELECT c.intclassid, coalesce(d.txttext, c.txtclass) AS txtclass, c.bcomputer FROM tblclass c LEFT JOIN tbldict d ON d.lintclassid = c.intclassid;
+
+-- Objects with their class.
+CREATE OR REPLACE VIEW vNodeClass AS
+SELECT n.*, c.txtClass, c.bComputer FROM tblNode n JOIN vClass c ON c.intClassId = n.lintClassId;
+
 -- Properties of objects with their kind: every property (vPropertyKindInherited, also the values an
 -- object takes from an object above it, lintParentNodeId that object) and the object's own ones
 -- (vPropertyKind). A value the directory import keeps (a system kind of an object imported from the

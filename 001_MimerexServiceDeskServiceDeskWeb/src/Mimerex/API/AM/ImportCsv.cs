@@ -211,7 +211,7 @@ namespace Mimerex.API.AM
                 {
                     return "The class of the new object is not given.";
                 }
-                row.ClassId = scope.Connection.QueryFirstOrDefault<int?>("select intClassId from tblClass where txtClass = @className", new { className }, scope.Transaction);
+                row.ClassId = scope.Connection.QueryFirstOrDefault<int?>("select intClassId from vClass where txtClass = @className", new { className }, scope.Transaction);
                 if (!row.ClassId.HasValue)
                 {
                     return $"Class {className} does not exist.";
