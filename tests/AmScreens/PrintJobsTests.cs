@@ -27,7 +27,6 @@ namespace Mimerex.Tests.AmScreens
                 using (var web = new WebRequest(AmRows.Administrator(db)))
                 {
                     int nodeId = AmRows.Node(db, office, parentId: AmRows.Node(db, "Site")), laptopTemplateId = AmRows.Node(db, name, template: true);
-                    db.Execute("insert into tblKind (intKindCode, txtName, KindDataTypeId) select 11, 'Inventory number', 1 where not exists (select 1 from tblKind where intKindCode = 11)");
                     db.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) select @laptopTemplateId, intKindId, 'INV-7', 0 from tblKind where intKindCode = 11", new { laptopTemplateId });
                     web.Controller<ObjectController>("CreateNewObject").CreateNewObject(nodeId, laptopTemplateId);
                     int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Report") });

@@ -144,3 +144,7 @@ INSERT INTO tblDict (lintProductTypeId, txtText) VALUES (1, 'Commercial'), (2, '
 -- The types of relations between licences that the relation dialog offers (SoftwareLicenseRepository.GetSeparateRelationTypes):
 -- one both ways and one directional.
 INSERT INTO LicHistRelationType (BeginName, EndName, Directional) VALUES ('Relates to', 'Relates to', 0), ('Upgrades', 'Is upgraded by', 1);
+
+-- The system property kinds by which assets are counted (intKindCode 11 inventory number, 102 registration number:
+-- ObjectPrintRepository's asset rows of print reports and handover forms).
+INSERT INTO tblKind (intKindCode, txtName, KindDataTypeId) VALUES (11, 'Inventory number', 1), (102, 'Registration number', 1);
