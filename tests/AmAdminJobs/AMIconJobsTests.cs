@@ -54,5 +54,27 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblIcon where intIconId = @id", new { id }));
             }
         }
+
+        /// <summary>On a new database the first uploaded icon is renamed in place too (the code keeps id 1 for the icon of data.sql).</summary>
+        [Fact]
+        public void UploadedIconIsRenamedInPlace()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            using (var bitmap = new Bitmap(16, 16))
+            using (var bmp = new MemoryStream())
+            {
+                bitmap.Save(bmp, ImageFormat.Bmp);
+                var created = (PartialViewResult)web.Controller<AMIconController>("Create").Create(AmRows.Unique("Scanner"), new[] {
+                    "data:image/svg+xml;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\"/>")),
+                    "data:image/bmp;base64," + Convert.ToBase64String(bmp.ToArray()) });
+                int id = (int)((JsonResult)web.Controller<AMIconController>("Edit").Edit((AMIconEditViewModel)created.Model)).Data;
+                var form = (AMIconEditViewModel)((PartialViewResult)web.Controller<AMIconController>("Edit").Edit(id)).Model;
+                form.Name = AmRows.Unique("Copier");
+
+                Assert.Equal(id, ((JsonResult)web.Controller<AMIconController>("Edit").Edit(form)).Data);
+                Assert.Equal(form.Name, db.QuerySingle<string>("select txtDesc from tblIcon where intIconId = @id", new { id }));
+            }
+        }
     }
 }

@@ -148,3 +148,6 @@ INSERT INTO LicHistRelationType (BeginName, EndName, Directional) VALUES ('Relat
 -- The system property kinds by which assets are counted (intKindCode 11 inventory number, 102 registration number:
 -- ObjectPrintRepository's asset rows of print reports and handover forms).
 INSERT INTO tblKind (intKindCode, txtName, KindDataTypeId) VALUES (11, 'Inventory number', 1), (102, 'Registration number', 1);
+
+-- The icon that the code keeps as id 1 (IconService updates only icons above 1): the first icon of a new database.
+INSERT INTO tblIcon (txtDesc) VALUES ('Object');
