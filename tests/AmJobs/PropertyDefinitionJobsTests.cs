@@ -49,6 +49,17 @@ namespace Mimerex.Tests.AmJobs
             }
         }
 
+        /// <summary>The object's property form stores text, date and number values (PropertyModel.GetValue); the user kind (4) is left out by the form's code.</summary>
+        [Fact]
+        public void DefinitionFormOffersTheDataTypesWhoseValuesTheObjectsFormStores()
+        {
+            using (var web = new WebRequest())
+            {
+                var form = (ViewResult)web.Controller<PropertyDefinitionController>("Edit").Edit((int?)null);
+                Assert.Equal(new[] { "1", "2", "3" }, ((PropertyDefinitionEditViewModel)form.Model).AllDataTypes.Select(t => t.Value));
+            }
+        }
+
         [Fact]
         public void TextValuesTurnIntoDatesInTheStoredFormWithABackupAndTheRestDropped()
         {

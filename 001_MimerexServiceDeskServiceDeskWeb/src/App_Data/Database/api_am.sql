@@ -528,12 +528,13 @@ CREATE TABLE IF NOT EXISTS RequiredClassKind (
     ClassId integer NOT NULL
 );
 
--- Data types of property kinds (KindDataType.DataTypeId, KindDataTypeIdEnum).
+-- Data types of property kinds (KindDataType.DataTypeId, KindDataTypeIdEnum): those whose values the object's
+-- property form stores (PropertyModel.GetValue), which the definition form offers (without the user, 4).
 CREATE TABLE IF NOT EXISTS KindDataType (
     KindDataTypeId integer PRIMARY KEY,
     DataTypeName citext
 );
-INSERT INTO KindDataType (KindDataTypeId, DataTypeName) VALUES (1, 'Text'), (2, 'Date'), (3, 'Number'), (4, 'User'), (5, 'Relationship')
+INSERT INTO KindDataType (KindDataTypeId, DataTypeName) VALUES (1, 'Text'), (2, 'Date'), (3, 'Number'), (4, 'User')
 ON CONFLICT DO NOTHING;
 
 -- A kind of property whose value, once filled in, locks another kind of the class against the scanner.
