@@ -23,10 +23,9 @@ namespace Mimerex.Tests.AmAdminJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute("insert into tblClass (intClassId, txtClass) select 8, 'Hard disk' where not exists (select * from tblClass where intClassId = 8)");
                 var before = (GeneralSettingsModel)((ViewResult)web.Controller<SettingsAMController>("GeneralSettings").GeneralSettings()).Model;
                 var identification = (ComputerIdentificationModel)((ViewResult)web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification()).Model;
-                bool disk = identification.HardDisk.Value;
+                bool disk = identification.HardDisk.Value, serial = identification.ComputerSerialNumber.Value;
                 try
                 {
                     int classId = AmRows.Class(db, computer: true);
@@ -39,10 +38,12 @@ namespace Mimerex.Tests.AmAdminJobs
                     Assert.Equal(!before.ShowDomainInComputerName, DbProperty.Show_Domain);
 
                     identification.HardDisk.Value = !disk;
+                    identification.ComputerSerialNumber.Value = !serial;
                     identification.Monitor.Value = true;
                     web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification(identification);
                     var saved = (ComputerIdentificationModel)((ViewResult)web.Controller<SettingsAMController>("ComputerIdentification").ComputerIdentification()).Model;
                     Assert.Equal(!disk, saved.HardDisk.Value);
+                    Assert.Equal(!serial, saved.ComputerSerialNumber.Value);
                     Assert.Equal(DbProperty.AM_ShowIdentificationByMonitorSerialNumber, saved.Monitor.Value);
 
                     general.DocumentSavingType = GeneralSettingsModel.DocumentSavingTypeSharedFolder;
@@ -56,6 +57,7 @@ namespace Mimerex.Tests.AmAdminJobs
                 {
                     before.Save();
                     identification.HardDisk.Value = disk;
+                    identification.ComputerSerialNumber.Value = serial;
                     identification.Save();
                 }
             }

@@ -65,6 +65,11 @@ INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNodeParent (lintNodeId, lintParentNodeId) SELECT intNodeId, intNodeId FROM tblNode; -- each object is its own ancestor too
+-- The classes by which computers are identified (ComputerIdentificationService: Class.ClassCode 5 computer, 8 hard
+-- disk, 13 network card, 15 mainboard, 17 monitor); tblComputerIdClass keeps only classes that stand in tblClass.
+INSERT INTO tblClass (intClassId, txtClass, bComputer) VALUES (5, 'Computer', 1), (8, 'Hard disk', 0), (13, 'Network card', 0),
+    (15, 'Mainboard', 0), (17, 'Monitor', 0);
+INSERT INTO tblDict (lintClassId, txtText) VALUES (5, 'Computer'), (8, 'Hard disk'), (13, 'Network card'), (15, 'Mainboard'), (17, 'Monitor');
 
 -- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
 -- server of the Mimerex service, which holds the detection and software library settings
