@@ -6,6 +6,7 @@ using Dapper;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
@@ -26,7 +27,6 @@ namespace Mimerex.Tests.AmJobs
             {
                 string name = AmRows.Unique("Office");
                 var controller = web.Controller<ProductController>("Edit");
-                db.Execute("insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where not exists (select 1 from tblDict where lintProductTypeId = 1)");
 
                 var created = (RedirectToRouteResult)controller.Edit(new ProductEditViewModel { Name = name, Version = "16", AddToSoftwareLibrary = true, Licensing = 1 });
 
@@ -53,9 +53,7 @@ namespace Mimerex.Tests.AmJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute(@"insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1);
-insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1);
-insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where not exists (select 1 from tblDict where lintProductTypeId = 1)");
+                db.Execute("insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1)");
                 string suite = AmRows.Unique("Suite"), part = AmRows.Unique("Writer");
                 int[] ids = new[] { suite, part }.Select(name => db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name })).ToArray();
                 db.Execute("insert into tblProductPack (lintProductPackId, lintProductId, bolValid) values (@suite, @part, 1)", new { suite = ids[0], part = ids[1] });
@@ -69,13 +67,34 @@ insert into tblDict (lintProductTypeId, txtText) select 1, 'Commercial' where no
         }
 
         [Fact]
+        public void TwoLicencesAreRelatedInTheRelationDialog()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Suite") });
+                string[] names = { AmRows.Unique("Suite 2024"), AmRows.Unique("Suite 2025") };
+                int[] ids = names.Select(name => db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
+values (@productId, @name, 1, 1, 1, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { productId, name })).ToArray();
+                var controller = web.Controller<SoftwareLicenseController>("EditRelation");
+
+                var form = (EditLicRelationViewModel)((PartialViewResult)controller.EditRelation(ids[0], null)).Model;
+                form.TargetLicenseId = ids[1];
+                form.RelationTypeId = int.Parse(form.GetShownRelationTypes(0).First().Value);
+                Assert.Equal(1, ((JsonResult)controller.EditRelation(form)).Data);
+
+                var tabs = web.Controller<SoftwareLicenseController>("GetDetailContent");
+                Assert.Contains(names[1], web.Html(tabs, tabs.GetDetailContent(ids[0], SoftwareLicenseDetailModel.RelatedLicensesTab)));
+            }
+        }
+
+        [Fact]
         public void LicenceIsCreatedAndAssignedToObjectsWithinItsQuantity()
         {
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
                 string productName = AmRows.Unique("Editor");
-                db.Execute("insert into tblProductType (intProductTypeId, txtProductType) select 1, 'Application' where not exists (select 1 from tblProductType where intProductTypeId = 1)");
                 int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId) values (@productName, 1); select cast(SCOPE_IDENTITY() as int)", new { productName });
                 int[] computers = Enumerable.Range(0, 3).Select(i => AmRows.Node(db, AmRows.Unique("PC"))).ToArray();
 

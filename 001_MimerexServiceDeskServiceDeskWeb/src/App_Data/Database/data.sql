@@ -65,6 +65,11 @@ INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNodeParent (lintNodeId, lintParentNodeId) SELECT intNodeId, intNodeId FROM tblNode; -- each object is its own ancestor too
+-- The classes by which computers are identified (ComputerIdentificationService: Class.ClassCode 5 computer, 8 hard
+-- disk, 13 network card, 15 mainboard, 17 monitor); tblComputerIdClass keeps only classes that stand in tblClass.
+INSERT INTO tblClass (intClassId, txtClass, bComputer) VALUES (5, 'Computer', 1), (8, 'Hard disk', 0), (13, 'Network card', 0),
+    (15, 'Mainboard', 0), (17, 'Monitor', 0);
+INSERT INTO tblDict (lintClassId, txtText) VALUES (5, 'Computer'), (8, 'Hard disk'), (13, 'Network card'), (15, 'Mainboard'), (17, 'Monitor');
 
 -- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
 -- server of the Mimerex service, which holds the detection and software library settings
@@ -135,3 +140,19 @@ INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detec
 -- The warning of an installed product's state (tString 49, $1 the state), which the software grids show; the
 -- product detail's objects tab joins it to every row, so without it the tab listed no object.
 INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the state $1.');
+
+-- The types of products, ids 1-4 as the product form offers them (ProductEditViewModel.GetLicensingList); the product's
+-- detail and its licences' products tab join them (tblDict, vProductType).
+INSERT INTO tblProductType (intProductTypeId, txtProductType) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
+INSERT INTO tblDict (lintProductTypeId, txtText) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
+
+-- The types of relations between licences that the relation dialog offers (SoftwareLicenseRepository.GetSeparateRelationTypes):
+-- one both ways and one directional.
+INSERT INTO LicHistRelationType (BeginName, EndName, Directional) VALUES ('Relates to', 'Relates to', 0), ('Upgrades', 'Is upgraded by', 1);
+
+-- The system property kinds by which assets are counted (intKindCode 11 inventory number, 102 registration number:
+-- ObjectPrintRepository's asset rows of print reports and handover forms).
+INSERT INTO tblKind (intKindCode, txtName, KindDataTypeId) VALUES (11, 'Inventory number', 1), (102, 'Registration number', 1);
+
+-- The icon that the code keeps as id 1 (IconService updates only icons above 1): the first icon of a new database.
+INSERT INTO tblIcon (txtDesc) VALUES ('Object');
