@@ -101,6 +101,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
         {
           try
           {
+            // Only an assembly that references MVC can hold a controller: the others are not searched
+            // (under Mono, GetTypes of a large one such as Microsoft.Graph takes seconds on every call).
+            if (!a.GetReferencedAssemblies().Any(r => r.Name == controllerBase.Assembly.GetName().Name))
+            {
+              return true;
+            }
             Type typeFound = a.GetTypes().FirstOrDefault(t => controllerBase.IsAssignableFrom(t) && t.IsPublic && t.IsClass && t.Name == controllerName + "Controller");
             if (typeFound != null)
             {
