@@ -18,6 +18,8 @@ stop() {
 if [ "$1" = stop ]; then stop; exit 0; fi
 stop
 for s in sqlserver customapps assetwebservice; do "$here/stubs/$s/start.sh"; done
+# The script libraries (jQuery, bootstrap, cytoscape) from npm, copied to src/Scripts (package.json).
+(cd "$here/001_MimerexServiceDeskServiceDeskWeb" && npm install --no-audit --no-fund --no-package-lock >/dev/null)
 export MONO_IOMAP=all TMPDIR="$run/tmp"
 fastcgi-mono-server4 --applications=/:"$webroot" --socket=tcp:127.0.0.1:$fcgi_port > "$run/fastcgi.log" 2>&1 &
 echo $! > "$run/fastcgi.pid"

@@ -12,7 +12,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
         public static void RegisterBundles(BundleCollection bundles)
         {
             bundles.Add(new CustomSassBundle("~/Content/css").Include("~/Content/site.scss"));
-            bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/site.js"));
+            // jQuery and bootstrap (npm: package.json copies them to Scripts/) before the site's own scripts.
+            bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
+                "~/Scripts/site.js"));
         }
     }
 }

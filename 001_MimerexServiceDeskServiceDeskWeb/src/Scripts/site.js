@@ -1,6 +1,69 @@
-// A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies).
-function ask(url, method) {
-    return fetch(url, { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } });
+// A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies). A post
+// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token.
+function ask(url, method, fields) {
+    var options = { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } };
+    if (options.method === 'POST') {
+        var body = fields instanceof FormData ? fields : new FormData();
+        if (!(fields instanceof FormData)) {
+            Object.keys(fields || {}).forEach(function (name) {
+                [].concat(fields[name]).forEach(function (value) { body.append(name, value); });
+            });
+        }
+        var token = document.querySelector('input[name="__RequestVerificationToken"]');
+        if (token && !body.has('__RequestVerificationToken')) body.append('__RequestVerificationToken', token.value);
+        options.body = body;
+    }
+    return fetch(url, options);
+}
+
+// The keys of the rows selected in the page's grid (Shared/Grid/_Grid: a row's checked .grid-select box).
+function selectedKeys() {
+    return Array.prototype.map.call(document.querySelectorAll('table.grid tr[data-key] input.grid-select:checked'),
+        function (box) { return box.closest('tr').getAttribute('data-key'); });
+}
+
+// What a command does with its action's answer: JSON with a message (Message, message or a text) shows it, with
+// an address (Url, url, RedirectUrl) goes there; a redirect is followed; else the page is reloaded.
+function showAnswer(response) {
+    if (response.redirected) { location.href = response.url; return; }
+    var type = response.headers.get('Content-Type') || '';
+    if (type.indexOf('json') < 0) { location.reload(); return; }
+    response.json().then(function (answer) {
+        var message = typeof answer === 'string' ? answer : answer && (answer.Message || answer.message);
+        var url = answer && (answer.Url || answer.url || answer.RedirectUrl);
+        if (message) alert(message);
+        if (url) location.href = url; else location.reload();
+    });
+}
+
+// A form that the code opens as a popup (a link's onclick, RequiredFieldsException's links): its HTML in a dialog,
+// posted with fetch; an answer in JSON or a redirect closes it and reloads the page (showAnswer), one in HTML (the
+// form with its errors) takes the dialog's place.
+function openPopup(event, url) {
+    if (event && event.preventDefault) event.preventDefault();
+    var dialog = document.getElementById('popup');
+    if (!dialog) {
+        dialog = document.createElement('dialog');
+        dialog.id = 'popup';
+        document.body.appendChild(dialog);
+        dialog.addEventListener('submit', function (submit) {
+            var form = submit.target;
+            submit.preventDefault();
+            var fields = new FormData(form);
+            if (submit.submitter && submit.submitter.name) fields.append(submit.submitter.name, submit.submitter.value);
+            ask(form.getAttribute('action') || dialog.getAttribute('data-url'), 'POST', fields).then(function (response) {
+                var type = response.headers.get('Content-Type') || '';
+                if (response.redirected || type.indexOf('json') >= 0) { dialog.close(); showAnswer(response); return; }
+                response.text().then(function (html) { dialog.innerHTML = html; });
+            });
+        });
+    }
+    dialog.setAttribute('data-url', url);
+    ask(url).then(function (response) { return response.text(); }).then(function (html) {
+        dialog.innerHTML = html;
+        if (!dialog.open) dialog.showModal();
+    });
+    return false;
 }
 
 // Parts of a page that their own actions render (a detail's commands, header and tab): each element with
