@@ -55,6 +55,40 @@ namespace Mimerex.Tests.Sd
             }
         }
 
+        /// <summary>
+        /// The action a redirect names, on the given controller, called with the redirect's route values bound to its
+        /// parameters as MVC's binder binds a request's (the action's filters are not run).
+        /// </summary>
+        internal static ActionResult Follow(Controller controller, RedirectToRouteResult redirect)
+        {
+            Assert.Equal(controller.GetType().Name, redirect.RouteValues["controller"] + "Controller");
+            foreach (var value in redirect.RouteValues)
+                controller.RouteData.Values[value.Key] = value.Value;
+            return new Invoker().Call(controller.ControllerContext);
+        }
+
+        private sealed class Invoker : ControllerActionInvoker
+        {
+            public ActionResult Call(ControllerContext context)
+            {
+                var action = FindAction(context, GetControllerDescriptor(context), (string)context.RouteData.Values["action"]);
+                return (ActionResult)action.Execute(context, GetParameterValues(context, action));
+            }
+        }
+
+        /// <summary>A service of the catalog under which the administrator may ask (the SLA of ServiceDesk, his default there).</summary>
+        private static int CatalogService(string name)
+        {
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                int sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, ShowInServiceCatalog)
+VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, ServiceDesk.ProcessId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)",
+                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+                return sectionId;
+            }
+        }
+
         [Fact]
         public void NewTicketFormCreatesTheTicketInTheSectionsFirstState()
         {
@@ -76,14 +110,7 @@ namespace Mimerex.Tests.Sd
         [Fact]
         public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
         {
-            int sectionId;
-            using (var c = new SqlConnection(TestDb.ConnectionString))
-            {
-                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, ShowInServiceCatalog)
-VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.ProcessId });
-                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)",
-                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
-            }
+            int sectionId = CatalogService("Catalog service");
             NewTicketFromCatalogViewModel form;
             using (var request = new WebRequest())
             {
@@ -107,6 +134,29 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
                 var created = controller.NewFromCatalog(posted("Broken chair"));
                 Assert.True(created is RedirectToRouteResult, WebRequest.Errors(controller));
                 Assert.Equal(sectionId, tHdTicket.Get((int)((RedirectToRouteResult)created).RouteValues["id"]).liHdTicketHdSectionId);
+            }
+        }
+
+        [Fact]
+        public void CatalogsServiceOpensItsFormAndTheNewTicketsDetail()
+        {
+            int sectionId = CatalogService("Chairs");
+            int ticketId;
+            using (var request = new WebRequest())
+            {
+                var catalog = (RedirectToRouteResult)request.Controller<NewTicketController>("SectionCatalog").SectionCatalog(sectionId);
+                var controller = request.Controller<TicketController>();
+                var opened = Follow(controller, catalog);
+                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"hidden\" value=\"" + sectionId + "\"", request.Html(controller, opened));
+                var form = (NewTicketFromCatalogViewModel)((ViewResult)opened).Model;
+                form.sHdTicket = "Wobbly chair";
+                form.RequestDescription = "<p>It wobbles.</p>";
+                ticketId = (int)((RedirectToRouteResult)request.Controller<TicketController>("NewFromCatalog").NewFromCatalog(form)).RouteValues["id"];
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailHeader");
+                Assert.Contains("Wobbly chair", request.Html(controller, controller.GetDetailHeader(ticketId, "communication")));
             }
         }
 

@@ -54,7 +54,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             // default ticket template.
             if (model.LastSection && model.actualSection.TargetHdSectionId.HasValue)
             {
-                return RedirectToAction("NewFromCatalog", "Ticket", new { hdSectionId = model.actualSection.TargetHdSectionId, ticketTemplateId = model.actualSection.DefaultTicketTemplateId });
+                return RedirectToAction("NewFromCatalog", "Ticket", new { SectionId = model.actualSection.TargetHdSectionId, DefaultTemplate = model.actualSection.DefaultTicketTemplateId });
             }
 
             if (model.LastSection && !model.actualSection.bHdSectionFolder)
@@ -63,7 +63,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 // URL; Id is set here because a null id returns on the empty-root branch or
                 // reaches here only via a root with two or more sections.
                 var sectionId = model.Section == null || (string.IsNullOrEmpty(model.Section.sHdSectionNewHdTicketUrl)) ? Id.Value : model.Section.iHdSectionId;
-                return RedirectToAction("NewFromCatalog", "Ticket", new { hdSectionId = sectionId });
+                return RedirectToAction("NewFromCatalog", "Ticket", new { SectionId = sectionId });
             }
 
             // Folders and non-leaf sections stay on the catalog page without the commands bar.
