@@ -329,6 +329,26 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void ApprovalsTabListsTheStartedApproval()
+        {
+            int ticketId = NewTicket("New headset");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+            }, (c, m) => c.StartApproval(m));
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string html = request.Html(controller, controller.GetDetailContent(ticketId, "approvals"));
+                Assert.Contains(System.Web.HttpUtility.HtmlEncode(Localization.WaitingForApprove), html);
+                // The approver's row links the message for the approver.
+                Assert.Contains("&amp;stampType=1\">" + Localization.Event + "</a>", html);
+            }
+        }
+
+        [Fact]
         public void ParentIsNotResolvedWhileItsChildIsOpen()
         {
             int parentId = NewTicket("New office"), childId = NewTicket("Desks for the new office");

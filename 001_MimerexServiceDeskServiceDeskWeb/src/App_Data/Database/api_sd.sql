@@ -411,7 +411,8 @@ CREATE TABLE IF NOT EXISTS tHdTicketApproval (
     ExpirationHours double precision,
     dHdTicketApprovalFinished timestamp(3),
     liHdTicketApprovalResultId integer,
-    liHdTicketApprovalStartedPersonId integer
+    liHdTicketApprovalStartedPersonId integer,
+    TicketStateId integer
 );
 
 -- Approvers' items of approvals; liHdTicketApprovalItemHdTicketApprovalItemResultId: tHdTicketApprovalItemResult.
@@ -424,8 +425,11 @@ CREATE TABLE IF NOT EXISTS tHdTicketApprovalItem (
     dHdTicketApprovalItem timestamp(3),
     mHdTicketApprovalItemNotes citext,
     ApprovalItemNotesHtml citext,
-    ExpirationDate timestamp(3),
-    CanceledPersonId integer
+    Started timestamp(3),
+    dExpiration timestamp(3),
+    CanceledPersonId integer,
+    MessageForApproverActId integer,
+    DeputyApproverPersonId integer
 );
 
 -- Results of approval items (tHdTicketApprovalItem.ApprovalResult).

@@ -32,7 +32,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public virtual DateTime? dHdTicketApprovalItem { get; set; }
         public virtual string mHdTicketApprovalItemNotes { get; set; }
         public virtual string ApprovalItemNotesHtml { get; set; }
-        public virtual DateTime? ExpirationDate { get; set; }
+        public virtual DateTime? dExpiration { get; set; }
 
         public static tHdTicketApprovalItem Get(int id)
         {

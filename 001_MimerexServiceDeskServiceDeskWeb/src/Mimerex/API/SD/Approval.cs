@@ -102,8 +102,8 @@ WHERE T.iHdTicketId = @ticketId AND AI.liHdTicketApprovalItemHdTicketApprovalIte
             if (Running(scope, ticketId) != null)
                 throw new Exceptions.ApprovalInProgressException(ServiceDesk.ServiceDeskWebApp.Resources.Localization.ApprovingIsInProgress);
             int approvalId = scope.Connection.ExecuteScalar<int>(@"
-INSERT INTO tHdTicketApproval (liHdTicketApprovalHdTicketId, liHdTicketApprovalApprovalSchemaId, dHdTicketApproval, liHdTicketApprovalPersonId, mHdTicketApprovalNotice, ExpirationHours)
-VALUES (@ticketId, @schemaId, GETUTCDATE(), @createPersonId, @notice, @expirationHours);
+INSERT INTO tHdTicketApproval (liHdTicketApprovalHdTicketId, liHdTicketApprovalApprovalSchemaId, dHdTicketApproval, liHdTicketApprovalPersonId, mHdTicketApprovalNotice, ExpirationHours, TicketStateId)
+VALUES (@ticketId, @schemaId, GETUTCDATE(), @createPersonId, @notice, @expirationHours, (SELECT TicketStateId FROM tHdTicket WHERE iHdTicketId = @ticketId));
 SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 new { ticketId, schemaId, createPersonId, notice = notice?.Html, expirationHours }, scope.Transaction);
             scope.Connection.Execute("UPDATE tHdTicket SET ApprovalId = @approvalId, LastActionDate = GETUTCDATE() WHERE iHdTicketId = @ticketId",
@@ -111,12 +111,17 @@ SELECT CAST(SCOPE_IDENTITY() AS INT)",
             return approvalId;
         }
 
+        /// <summary>
+        /// Adds an item to the approval; a waiting approver's item gets its message for the approver, an act of the
+        /// ticket to the approver from who started the approval (MessageForApproverActId, the approvals tab's link).
+        /// </summary>
         private static void AddItem(ScopeInfo scope, int approvalId, int? personId, int? schemaItemId, double? expirationHours, int result = ResultWaiting, string notesHtml = null)
         {
-            scope.Connection.Execute(@"
+            int itemId = scope.Connection.ExecuteScalar<int>(@"
 INSERT INTO tHdTicketApprovalItem (liHdTicketApprovalItemHdTicketApprovalId, liHdTicketApprovalItemPersonId, liHdTicketApprovalItemHdTicketApprovalItemResultId,
-    liHdTicketApprovalItemApprovalSchemaItemId, dHdTicketApprovalItem, ExpirationDate, mHdTicketApprovalItemNotes, ApprovalItemNotesHtml)
-VALUES (@approvalId, @personId, @result, @schemaItemId, @decided, @expiration, @notes, @notesHtml)",
+    liHdTicketApprovalItemApprovalSchemaItemId, Started, dHdTicketApprovalItem, dExpiration, mHdTicketApprovalItemNotes, ApprovalItemNotesHtml)
+VALUES (@approvalId, @personId, @result, @schemaItemId, GETUTCDATE(), @decided, @expiration, @notes, @notesHtml);
+SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 new
                 {
                     approvalId,
@@ -128,6 +133,16 @@ VALUES (@approvalId, @personId, @result, @schemaItemId, @decided, @expiration, @
                     notes = PlainText(notesHtml),
                     notesHtml
                 }, scope.Transaction);
+            if (result != ResultWaiting || personId == null)
+                return;
+            var approval = scope.Connection.QuerySingle<(int TicketId, int AuthorId)>(
+                "SELECT liHdTicketApprovalHdTicketId, liHdTicketApprovalPersonId FROM tHdTicketApproval WHERE iHdTicketApprovalId = @approvalId",
+                new { approvalId }, scope.Transaction);
+            string message = Mimerex.Hd.Approval.GetActualMessageForApproverForApprovalStep(scope.LegacyConnection, scope.LegacyTransaction, itemId, personId.Value, false, false);
+            int actId = Act.Insert(scope, approval.TicketId, ServiceDesk.ServiceDeskWebApp.Resources.Localization.MessageForApprover, message,
+                approval.AuthorId, personId, (int)tActKind.ActKind.Notification, new ActCreateSettings { IgnoreRights = true });
+            scope.Connection.Execute("UPDATE tHdTicketApprovalItem SET MessageForApproverActId = @actId WHERE iHdTicketApprovalItemId = @itemId",
+                new { actId, itemId }, scope.Transaction);
         }
 
         private static string PlainText(string html)
