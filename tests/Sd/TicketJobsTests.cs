@@ -241,6 +241,21 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void CommunicationTabListsTheStateChange()
+        {
+            int ticketId = NewTicket("No picture");
+            Post<ChangeTicketStateModel>(ticketId, "ChangeTicketState", c => c.ChangeTicketState(ticketId, ServiceDesk.WorkedStateId), m => { }, (c, m) => c.ChangeTicketState(m));
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string html = request.Html(controller, controller.GetDetailContent(ticketId, "communication", Mimerex.API.SD.Act.TicketLogMode.All));
+                // The state change's act has no subject: its link is named by the log.
+                Assert.Contains(">" + Localization.Event + "</a>", html);
+            }
+        }
+
+        [Fact]
         public void AssignGivesTheTicketToTheChosenSolver()
         {
             int ticketId = NewTicket("New monitor");
