@@ -311,7 +311,7 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             {
                 m.ticketName = "Wireless mouse";
                 m.mHdTicketNotice = "Left-handed.";
-                // The ticket has no impact, urgency and priority yet: the browser posts each list's first value.
+                // The ticket has no impact and urgency yet: the browser posts each list's first value (and the priority's first is chosen).
                 m.sImpact = m.impactList.First().Value;
                 m.sUrgency = m.urgencyList.First().Value;
                 m.sPriority = priority = m.priorityList.First().Value;

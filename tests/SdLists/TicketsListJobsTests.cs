@@ -196,6 +196,19 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void StateOfTheSelectedTicketsIsChanged()
+        {
+            int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Toner cartridge");
+            Post<TicketsEditModel>("Edit", "Toner cartridge", c => c.Edit(Selected(a, b)), m =>
+            {
+                m.TicketStateEnabled = true;
+                m.TicketStateId = Sd.ServiceDesk.WorkedStateId;
+            }, (c, m) => c.Edit(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.WorkedStateId, tHdTicket.Get(id).TicketStateId));
+        }
+
+        [Fact]
         public void EnabledFieldIsChangedOnTheSelectedTickets()
         {
             int a = TicketJobsTests.NewTicket("Chair"), b = TicketJobsTests.NewTicket("Desk");
@@ -204,7 +217,7 @@ namespace Mimerex.Tests.SdLists
             {
                 m.mHdTicketNoticeEnabled = true;
                 m.mHdTicketNotice = "Office 12.";
-                // The tickets have no priority yet (the edit of each would fail on it): the list's first one is chosen.
+                // The tickets have the default priority: the list's first one is chosen.
                 m.sPriorityEnabled = true;
                 m.sPriority = priority = m.priorityList.First().Value;
             }, (c, m) => c.Edit(m));

@@ -161,6 +161,10 @@ FROM tHdSection WHERE iHdSectionId = @sectionId AND dHdSectionRemoved IS NULL",
                     ticket.dHdTicket = DateTime.UtcNow;
                 if (ticket.RequestedForPersonId == 0)
                     ticket.RequestedForPersonId = ticket.liHdTicketUserPersonId;
+                // A form that shows no priority gives none: the ticket gets the default one (as PriorityCalculator
+                // answers for a section that shows neither impact nor urgency).
+                if (ticket.Priority == null)
+                    ticket.Priority = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.TicketPriority.Default();
 
                 if (!model.IgnoreRequiredColumns)
                 {
