@@ -180,6 +180,25 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void OneSelectedTicketIsTakenAndEditedOnTheTicketsOwnForms()
+        {
+            int taken = TicketJobsTests.NewTicket("Docking station"), edited = TicketJobsTests.NewTicket("Docking cable");
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
+            {
+                var redirect = (RedirectToRouteResult)request.Controller<TicketsController>("TakeThis").TakeThis(Selected(taken));
+                Assert.IsType<JsonResult>(TicketJobsTests.Follow(request.Controller<TicketController>(), redirect));
+            }
+            Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(taken).liHdTicketSolverPersonId);
+
+            using (var request = new WebRequest())
+            {
+                var redirect = (RedirectToRouteResult)request.Controller<TicketsController>("Edit").Edit(Selected(edited));
+                var controller = request.Controller<TicketController>();
+                Assert.Contains("Docking cable", request.Html(controller, TicketJobsTests.Follow(controller, redirect)));
+            }
+        }
+
+        [Fact]
         public void NoteIsWrittenToEachSelectedTicket()
         {
             int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");

@@ -376,11 +376,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("Edit", "Ticket", new { ticketId = model.TicketList[0].iHdTicketId, popup = true });
+                    return RedirectToAction("Edit", "Ticket", new { id = model.TicketList[0].iHdTicketId, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("Edit", "Ticket", new { ticketId = model.TicketList[0].iHdTicketId });
+                    return RedirectToAction("Edit", "Ticket", new { id = model.TicketList[0].iHdTicketId });
                 }
             }
 
@@ -950,7 +950,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 int ticketId = Int32.Parse(selectedTickets);
                 // A single ticket is taken over directly for the signed-in person, with no
                 // confirmation.
-                return RedirectToAction("TakeThis", "Ticket", new { ticketId, personId = PersonPrincipal.CurrentPersonId });
+                return RedirectToAction("TakeThis", "Ticket", new { id = ticketId, Person = PersonPrincipal.CurrentPersonId });
             }
             else
             {
