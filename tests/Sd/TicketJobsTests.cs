@@ -204,6 +204,26 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void NoteIsListedInTheCommunicationTab()
+        {
+            int ticketId = NewTicket("Toner low");
+            using (var request = new WebRequest())
+            {
+                var model = (ActNewModel)((ViewResult)request.Controller<ActController>("New")
+                    .New(ticketId, null, tActKind.ActKind.Note, ActNewModel.SendingModes.None, null, null)).Model;
+                model.Subject = "Toner";
+                model.Text = "Two cartridges are ordered.";
+                var controller = request.Controller<ActController>("New");
+                Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                Assert.Contains("Two cartridges are ordered.", request.Html(controller, controller.GetDetailContent(ticketId, "communication", Mimerex.API.SD.Act.TicketLogMode.All)));
+            }
+        }
+
+        [Fact]
         public void MessageIsWrittenToTheTicketAndMailed()
         {
             int ticketId = NewTicket("Scanner");

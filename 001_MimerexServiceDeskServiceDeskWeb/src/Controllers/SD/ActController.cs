@@ -310,7 +310,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 ModelState.AddModelError(string.Empty, ex.Message);
             }
 
-            if (model.liActKindId.Value == (int)tActKind.ActKind.Note)
+            if (model.liActKindId.Value == (int)tActKind.ActKind.Email)
             {
                 if (!tHdTicket.CanRead(model.Ticket.iHdTicketId, PersonPrincipal.Current.LocalIdentity.Details.iPersonId))
                 {
