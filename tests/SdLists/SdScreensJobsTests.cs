@@ -245,13 +245,8 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
             int satisfiedId;
             using (var c = Db())
             {
-                // The feedback column of requests and its values (1 satisfied ... 4 unsatisfied).
+                // The feedback column's value of order 1 (satisfied), a row of data.sql.
                 int columnId = c.ExecuteScalar<int>("SELECT iColumnId FROM tColumn WHERE sColumn = 'FeedbackGeneral'");
-                if (columnId == 0)
-                {
-                    columnId = c.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, bUseColumnValue) VALUES ('tHdTicket', 'FeedbackGeneral', 'Satisfaction', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
-                    c.Execute("INSERT INTO tColumnValue (liColumnId, nOrder, mColumnValue) VALUES (@columnId, 1, 'Satisfied'), (@columnId, 4, 'Unsatisfied')", new { columnId });
-                }
                 satisfiedId = c.ExecuteScalar<int>("SELECT iColumnValueId FROM tColumnValue WHERE liColumnId = @columnId AND nOrder = 1", new { columnId });
                 c.Execute("UPDATE tHdTicket SET FeedbackLinkId = @link WHERE iHdTicketId = @ticketId", new { link, ticketId });
             }
@@ -263,6 +258,50 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
 
             using (var c = Db())
                 Assert.Equal(satisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
+        }
+
+        [Fact]
+        public void TicketsFeedbackLinkOffersTheChoicesAndStoresTheChosenOne()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Monitor replaced");
+            int unsatisfiedId;
+            using (var c = Db())
+            {
+                c.Execute("UPDATE tHdSection SET UseFeedback = 1 WHERE iHdSectionId = @SectionId", new { Sd.ServiceDesk.SectionId });
+                unsatisfiedId = c.QuerySingle<int>("SELECT V.iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId WHERE C.sColumn = 'FeedbackGeneral' AND V.nOrder = 4");
+            }
+            // The ticket's own link names it in its path: /Feedback/Index/{id}, the route's id.
+            string link = API.SD.Ticket.GetFeedbackUrl(ticketId), html;
+            Func<WebRequest, FeedbackController> page = request =>
+            {
+                var controller = request.Controller<FeedbackController>();
+                controller.RouteData.Values["id"] = link.Substring(link.LastIndexOf('/') + 1);
+                return controller;
+            };
+            using (var request = new WebRequest())
+            {
+                var controller = page(request);
+                html = request.Html(controller, controller.Index());
+                Assert.Contains("name=\"FeedbackGeneral\" type=\"radio\" value=\"4\"", html);
+            }
+            using (var request = new WebRequest())
+            {
+                // The form's fields as the page posts them, the choice of order 4 among them (Mono's HttpRequest takes a form through its internal SetForm).
+                var form = (System.Collections.Specialized.NameValueCollection)Activator.CreateInstance(typeof(System.Web.HttpRequest).Assembly.GetType("System.Web.WebROCollection"), true);
+                foreach (System.Text.RegularExpressions.Match input in System.Text.RegularExpressions.Regex.Matches(html, "<input type=\"hidden\" name=\"([^\"]*)\" value=\"([^\"]*)\""))
+                    form.Add(input.Groups[1].Value, System.Web.HttpUtility.HtmlDecode(input.Groups[2].Value));
+                form.Add("FeedbackGeneral", "4");
+                typeof(System.Web.HttpRequest).GetMethod("SetForm", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(request.Context.Request, new object[] { form });
+                var controller = page(request);
+                Assert.True(controller.Index() is RedirectResult, WebRequest.Errors(controller));
+            }
+            using (var c = Db())
+                Assert.Equal(unsatisfiedId, c.ExecuteScalar<int>("SELECT FeedbackGeneral FROM tHdTicket WHERE iHdTicketId = @ticketId", new { ticketId }));
+
+            // A link that names no ticket is answered with the page's message.
+            using (var request = new WebRequest("admin", "Id=" + Guid.NewGuid()))
+                Assert.Equal(Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization.FeedbackIdError,
+                    Assert.Throws<System.Web.HttpException>(() => request.Controller<FeedbackController>().Index()).Message);
         }
 
         [Fact]

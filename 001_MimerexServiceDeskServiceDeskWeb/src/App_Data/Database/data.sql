@@ -116,6 +116,12 @@ FROM tColumn C JOIN (VALUES ('Impact', 1, 'High', NULL), ('Impact', 2, 'Medium',
     ('Priority', 1, 'Very high', NULL), ('Priority', 2, 'High', NULL), ('Priority', 3, 'Medium', '1'), ('Priority', 4, 'Low', NULL),
     ('Priority', 5, 'Very low', NULL)) V(ColumnName, nOrder, Name, Extra) ON C.sTable = 'tHdTicket' AND C.sColumn = V.ColumnName
 ORDER BY C.iColumnId, V.nOrder;
+-- The requester's feedback on a resolved ticket (tHdTicket.FeedbackGeneral): the choices of the feedback page,
+-- by their order (FeedbackController: 1 satisfied, 4 unsatisfied).
+INSERT INTO tColumn (sTable, sColumn, sTitle, Type, bUseColumnValue) VALUES ('tHdTicket', 'FeedbackGeneral', 'Satisfaction', 'int', 1);
+INSERT INTO tColumnValue (liColumnId, nOrder, mColumnValue, ColumnValueShort)
+SELECT iColumnId, V.nOrder, V.Name, V.Name FROM tColumn CROSS JOIN (VALUES (1, 'Satisfied'), (4, 'Unsatisfied')) V(nOrder, Name)
+WHERE sTable = 'tHdTicket' AND sColumn = 'FeedbackGeneral';
 -- The severities of SLA alerts (tSla.CreateDefaultRule gives 1 to the alert when a deadline has passed and 3 to
 -- the one ahead of it; the SLA alert rule form offers them in the person's language).
 INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');

@@ -18,9 +18,17 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
     [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDandFeedback)]
     public class FeedbackController : CustomPageController
     {
+        // The ticket's own link (API.SD.Ticket.GetFeedbackUrl) names the ticket in its path; a feedback mail's link
+        // names the ticket's FeedbackLinkId in Id.
+        private Models.Database.tHdTicket FeedbackTicket()
+        {
+            int ticketId;
+            return int.TryParse(RouteData.Values["id"] as string, out ticketId) ? Models.Database.tHdTicket.Get(ticketId) : FeedbackModel.GetTicket(Request.Params["Id"]);
+        }
+
         protected override void Process(string bodyText)
         {
-            var model = FeedbackModel.GetTicket(Request.Params["Id"]);
+            var model = FeedbackTicket();
 
             int feedback = 0;
             if (Int32.TryParse(Request.Form["FeedbackGeneral"], out feedback))
@@ -47,12 +55,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         protected override void ConfigControls()
         {
-            var model = FeedbackModel.GetTicket(Request.Params["Id"]);
-            var lastPersonFilled = GetLastPersonFilled(model.iHdTicketId);
-            bool personIsDifferent = (PersonPrincipal.CurrentPersonId != lastPersonFilled && lastPersonFilled != null);
-
+            var model = FeedbackTicket();
             if (model == null || model.iHdTicketId == 0)
                 throw new HttpException(Resources.Localization.FeedbackIdError);
+
+            var lastPersonFilled = GetLastPersonFilled(model.iHdTicketId);
+            bool personIsDifferent = (PersonPrincipal.CurrentPersonId != lastPersonFilled && lastPersonFilled != null);
 
             ViewBag.DoNotShowFeedback = null;
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSend);
