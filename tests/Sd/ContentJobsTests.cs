@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
@@ -54,6 +56,50 @@ namespace Mimerex.Tests.Sd
                 Assert.Contains("searchedText=" + word, request.Html(knowledgeBase, knowledgeBase.Index(null, word)));
                 var manage = request.Controller<KnowledgeBaseController>("Manage");
                 Assert.Contains("Replacing the toner", request.Html(manage, manage.Manage()));
+            }
+        }
+
+        [Fact]
+        public void ArticlesUploadedAttachmentsAreListedAndDownloadedBack()
+        {
+            var files = new[] { ("steps.txt", System.Text.Encoding.UTF8.GetBytes("Hold the button for ten seconds.")), ("reset.bin", new byte[] { 0, 255, 13, 10, 128 }) };
+            Knowledge model;
+            string html;
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<KnowledgeController>("New");
+                var opened = (ViewResult)form.New(ServiceDesk.SectionId);
+                html = request.Html(form, opened);
+                model = (Knowledge)opened.Model;
+            }
+            // The page's upload control sends the files to its upload id; the form posts the attachments' upload id.
+            Func<string, Guid> id = pattern => Guid.Parse(Regex.Match(html, pattern).Groups[1].Value);
+            using (var request = new WebRequest())
+            {
+                AmScreens.PostedFile.Post(request.Context.Request, files);
+                Assert.IsType<JsonResult>(request.Controller<DocumentController>("Upload").Upload(id("action=\"/Document/Upload\\?uniqueId=([^&\"]+)"), true));
+            }
+            int articleId;
+            using (var request = new WebRequest())
+            {
+                model.sArticle = "Resetting the router";
+                model.HtmlArticle = "<p>See the attached steps.</p>";
+                model.Attachments = new AttachmentsModel(id("name=\"Attachments.UniqueUploadId\" type=\"hidden\" value=\"([^\"]+)\""));
+                var controller = request.Controller<KnowledgeController>("Edit");
+                var result = controller.Edit(model);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                articleId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+            }
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<KnowledgeController>("Index");
+                html = request.Html(page, page.Index(articleId));
+                foreach (var (name, content) in files)
+                {
+                    int documentId = int.Parse(Regex.Match(html, "href=\"/Document/Get/(\\d+)\">" + name + "<").Groups[1].Value);
+                    var file = (FileContentResult)request.Controller<DocumentController>("Get").Get(documentId);
+                    Assert.Equal(content, file.FileContents);
+                }
             }
         }
 
