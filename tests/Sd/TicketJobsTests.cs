@@ -55,6 +55,40 @@ namespace Mimerex.Tests.Sd
             }
         }
 
+        /// <summary>
+        /// The action a redirect names, on the given controller, called with the redirect's route values bound to its
+        /// parameters as MVC's binder binds a request's (the action's filters are not run).
+        /// </summary>
+        internal static ActionResult Follow(Controller controller, RedirectToRouteResult redirect)
+        {
+            Assert.Equal(controller.GetType().Name, redirect.RouteValues["controller"] + "Controller");
+            foreach (var value in redirect.RouteValues)
+                controller.RouteData.Values[value.Key] = value.Value;
+            return new Invoker().Call(controller.ControllerContext);
+        }
+
+        private sealed class Invoker : ControllerActionInvoker
+        {
+            public ActionResult Call(ControllerContext context)
+            {
+                var action = FindAction(context, GetControllerDescriptor(context), (string)context.RouteData.Values["action"]);
+                return (ActionResult)action.Execute(context, GetParameterValues(context, action));
+            }
+        }
+
+        /// <summary>A service of the catalog under which the administrator may ask (the SLA of ServiceDesk, his default there).</summary>
+        private static int CatalogService(string name)
+        {
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                int sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, ShowInServiceCatalog)
+VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, ServiceDesk.ProcessId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)",
+                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+                return sectionId;
+            }
+        }
+
         [Fact]
         public void NewTicketFormCreatesTheTicketInTheSectionsFirstState()
         {
@@ -76,14 +110,7 @@ namespace Mimerex.Tests.Sd
         [Fact]
         public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
         {
-            int sectionId;
-            using (var c = new SqlConnection(TestDb.ConnectionString))
-            {
-                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix, ShowInServiceCatalog)
-VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.ProcessId });
-                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)",
-                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
-            }
+            int sectionId = CatalogService("Catalog service");
             NewTicketFromCatalogViewModel form;
             using (var request = new WebRequest())
             {
@@ -107,6 +134,29 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
                 var created = controller.NewFromCatalog(posted("Broken chair"));
                 Assert.True(created is RedirectToRouteResult, WebRequest.Errors(controller));
                 Assert.Equal(sectionId, tHdTicket.Get((int)((RedirectToRouteResult)created).RouteValues["id"]).liHdTicketHdSectionId);
+            }
+        }
+
+        [Fact]
+        public void CatalogsServiceOpensItsFormAndTheNewTicketsDetail()
+        {
+            int sectionId = CatalogService("Chairs");
+            int ticketId;
+            using (var request = new WebRequest())
+            {
+                var catalog = (RedirectToRouteResult)request.Controller<NewTicketController>("SectionCatalog").SectionCatalog(sectionId);
+                var controller = request.Controller<TicketController>();
+                var opened = Follow(controller, catalog);
+                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"hidden\" value=\"" + sectionId + "\"", request.Html(controller, opened));
+                var form = (NewTicketFromCatalogViewModel)((ViewResult)opened).Model;
+                form.sHdTicket = "Wobbly chair";
+                form.RequestDescription = "<p>It wobbles.</p>";
+                ticketId = (int)((RedirectToRouteResult)request.Controller<TicketController>("NewFromCatalog").NewFromCatalog(form)).RouteValues["id"];
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailHeader");
+                Assert.Contains("Wobbly chair", request.Html(controller, controller.GetDetailHeader(ticketId, "communication")));
             }
         }
 
@@ -154,6 +204,26 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
         }
 
         [Fact]
+        public void NoteIsListedInTheCommunicationTab()
+        {
+            int ticketId = NewTicket("Toner low");
+            using (var request = new WebRequest())
+            {
+                var model = (ActNewModel)((ViewResult)request.Controller<ActController>("New")
+                    .New(ticketId, null, tActKind.ActKind.Note, ActNewModel.SendingModes.None, null, null)).Model;
+                model.Subject = "Toner";
+                model.Text = "Two cartridges are ordered.";
+                var controller = request.Controller<ActController>("New");
+                Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                Assert.Contains("Two cartridges are ordered.", request.Html(controller, controller.GetDetailContent(ticketId, "communication", Mimerex.API.SD.Act.TicketLogMode.All)));
+            }
+        }
+
+        [Fact]
         public void MessageIsWrittenToTheTicketAndMailed()
         {
             int ticketId = NewTicket("Scanner");
@@ -188,6 +258,21 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
             Post<ChangeTicketStateModel>(ticketId, "ChangeTicketState", c => c.ChangeTicketState(ticketId, ServiceDesk.WorkedStateId), m => { }, (c, m) => c.ChangeTicketState(m));
 
             Assert.Equal(ServiceDesk.WorkedStateId, tHdTicket.Get(ticketId).TicketStateId);
+        }
+
+        [Fact]
+        public void CommunicationTabListsTheStateChange()
+        {
+            int ticketId = NewTicket("No picture");
+            Post<ChangeTicketStateModel>(ticketId, "ChangeTicketState", c => c.ChangeTicketState(ticketId, ServiceDesk.WorkedStateId), m => { }, (c, m) => c.ChangeTicketState(m));
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string html = request.Html(controller, controller.GetDetailContent(ticketId, "communication", Mimerex.API.SD.Act.TicketLogMode.All));
+                // The state change's act has no subject: its link is named by the log.
+                Assert.Contains(">" + Localization.Event + "</a>", html);
+            }
         }
 
         [Fact]
@@ -246,7 +331,7 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
             {
                 m.ticketName = "Wireless mouse";
                 m.mHdTicketNotice = "Left-handed.";
-                // The ticket has no impact, urgency and priority yet: the browser posts each list's first value.
+                // The ticket has no impact and urgency yet: the browser posts each list's first value (and the priority's first is chosen).
                 m.sImpact = m.impactList.First().Value;
                 m.sUrgency = m.urgencyList.First().Value;
                 m.sPriority = priority = m.priorityList.First().Value;
@@ -276,6 +361,26 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
                 Assert.IsType<JsonResult>(request.Controller<TicketController>("TakeThis").TakeThis(ticketId, ServiceDesk.SolverId));
 
             Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+        }
+
+        [Fact]
+        public void ApprovalsTabListsTheStartedApproval()
+        {
+            int ticketId = NewTicket("New headset");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+            }, (c, m) => c.StartApproval(m));
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string html = request.Html(controller, controller.GetDetailContent(ticketId, "approvals"));
+                Assert.Contains(System.Web.HttpUtility.HtmlEncode(Localization.WaitingForApprove), html);
+                // The approver's row links the message for the approver.
+                Assert.Contains("&amp;stampType=1\">" + Localization.Event + "</a>", html);
+            }
         }
 
         [Fact]

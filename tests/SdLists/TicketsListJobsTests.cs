@@ -180,6 +180,25 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void OneSelectedTicketIsTakenAndEditedOnTheTicketsOwnForms()
+        {
+            int taken = TicketJobsTests.NewTicket("Docking station"), edited = TicketJobsTests.NewTicket("Docking cable");
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
+            {
+                var redirect = (RedirectToRouteResult)request.Controller<TicketsController>("TakeThis").TakeThis(Selected(taken));
+                Assert.IsType<JsonResult>(TicketJobsTests.Follow(request.Controller<TicketController>(), redirect));
+            }
+            Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(taken).liHdTicketSolverPersonId);
+
+            using (var request = new WebRequest())
+            {
+                var redirect = (RedirectToRouteResult)request.Controller<TicketsController>("Edit").Edit(Selected(edited));
+                var controller = request.Controller<TicketController>();
+                Assert.Contains("Docking cable", request.Html(controller, TicketJobsTests.Follow(controller, redirect)));
+            }
+        }
+
+        [Fact]
         public void NoteIsWrittenToEachSelectedTicket()
         {
             int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");
@@ -196,6 +215,19 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void StateOfTheSelectedTicketsIsChanged()
+        {
+            int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Toner cartridge");
+            Post<TicketsEditModel>("Edit", "Toner cartridge", c => c.Edit(Selected(a, b)), m =>
+            {
+                m.TicketStateEnabled = true;
+                m.TicketStateId = Sd.ServiceDesk.WorkedStateId;
+            }, (c, m) => c.Edit(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.WorkedStateId, tHdTicket.Get(id).TicketStateId));
+        }
+
+        [Fact]
         public void EnabledFieldIsChangedOnTheSelectedTickets()
         {
             int a = TicketJobsTests.NewTicket("Chair"), b = TicketJobsTests.NewTicket("Desk");
@@ -204,7 +236,7 @@ namespace Mimerex.Tests.SdLists
             {
                 m.mHdTicketNoticeEnabled = true;
                 m.mHdTicketNotice = "Office 12.";
-                // The tickets have no priority yet (the edit of each would fail on it): the list's first one is chosen.
+                // The tickets have the default priority: the list's first one is chosen.
                 m.sPriorityEnabled = true;
                 m.sPriority = priority = m.priorityList.First().Value;
             }, (c, m) => c.Edit(m));
