@@ -62,8 +62,15 @@ class _Parser(TSQL.Parser):
         return super()._parse_limit(this, top)
 
 
+class _Tokenizer(TSQL.Tokenizer):
+    """nvarchar(max) stays apart from varchar(max) (sqlglot reads both as TEXT; both are written as TEXT),
+    for CONVERT(nvarchar(max), binary)."""
+    KEYWORDS = {**TSQL.Tokenizer.KEYWORDS, "NVARCHAR(MAX)": TokenType.LONGTEXT}
+
+
 class _Tsql(TSQL):
     Parser = _Parser
+    Tokenizer = _Tokenizer
 
 
 # ---------------------------------------------------------------- lexer and statement splitting
@@ -886,7 +893,7 @@ def _schema():
 
 
 _T = exp.DataType.Type
-_CAST_TYPES = {_T.VARCHAR: "text", _T.NVARCHAR: "text", _T.TEXT: "text", _T.CHAR: "text", _T.NCHAR: "text",
+_CAST_TYPES = {_T.VARCHAR: "text", _T.NVARCHAR: "text", _T.TEXT: "text", _T.LONGTEXT: "text", _T.CHAR: "text", _T.NCHAR: "text",
                _T.INT: "int", _T.BIGINT: "bigint", _T.SMALLINT: "bit", _T.BOOLEAN: "bit",  # (after _TYPES)
                _T.DATETIME: "datetime", _T.TIMESTAMP: "datetime", _T.DATE: "datetime", _T.DECIMAL: "numeric",
                _T.FLOAT: "float", _T.DOUBLE: "float", _T.VARBINARY: "binary", _T.BINARY: "binary"}
@@ -1152,6 +1159,9 @@ def _mend(tree):
         if isinstance(n, exp.TimeToStr) and typ(n.this) == "binary":   # CONVERT(varchar, binary, 1 | 2): hex digits
             return _pg("p || UPPER(ENCODE(b, 'hex'))", b=n.this, p=exp.Literal.string(
                 "0x" if n.args["format"].name == "%m/%d/%y" else ""))
+        if isinstance(n, exp.Cast) and typ(n.this) == "binary" and _CAST_TYPES.get(n.to.this) == "text":
+            national = n.to.this in (_T.NVARCHAR, _T.NCHAR, _T.LONGTEXT)   # CONVERT(varchar, binary): the bytes as
+            n.set("this", _pg("utf16le_text(b)" if national else "CONVERT_FROM(b, 'LATIN1')", b=n.this))  # characters; nvarchar: UTF-16LE
         if isinstance(n, exp.StrToTime):                  # CONVERT(datetime, s, style): no time zone
             return exp.Cast(this=n, to=exp.DataType.build("TIMESTAMP"))
         if isinstance(n, exp.CurrentTimestamp):           # GETDATE(): local time, no time zone

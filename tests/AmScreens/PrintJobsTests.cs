@@ -1,10 +1,15 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Objects;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
 using Mimerex.Tests.AmJobs;
@@ -66,6 +71,29 @@ namespace Mimerex.Tests.AmScreens
                     Assert.Equal("application/pdf", pdf.ContentType);
                     Assert.Contains(name, Encoding.UTF8.GetString(pdf.FileContents));
                 }
+            }
+        }
+
+        [Fact]
+        public void ObjectsPreviewFromAHandoverTemplateUploadedOnTheTemplateFormIsAHandover()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int nodeId = AmRows.Node(db, AmRows.Unique("Office"), parentId: AmRows.Node(db, "Site"));
+                int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Handover") });
+                var edit = (PrintReportTemplateEditModel)((ViewResult)web.Controller<PrintReportTemplateController>("Edit").Edit(templateId)).Model;
+                DocumentsStore.GetStore().Add(edit.Attachments.UniqueUploadId, new tDocument { sDocument = "handover.htm", sDocumentContentType = "text/html" },
+                    new MemoryStream(Encoding.UTF8.GetBytes("<html><body>@Model.PrintTemplateType = TransferInnerDifferential<table><tr><td>@Node.Name</td></tr></table></body></html>")));
+                web.Controller<PrintReportTemplateController>("Edit").Edit(edit, false);
+
+                var form = (ObjectsPrintModel)((PartialViewResult)web.Controller<PrintController>().Index(nodeId.ToString(), false)).Model;
+                form.PrintReportTemplateInfoData = JsonConvert.SerializeObject(JsonConvert.DeserializeObject<PrintReportTemplateInfo[]>(form.PrintReportTemplateInfoData).Single(t => t.Id == templateId));
+                form.GenerateNewDocument = true;
+                var previewing = web.Controller<PrintController>("PrintPreview");
+                string page = web.Html(previewing, previewing.PrintPreview(form));
+                Assert.Contains("name=\"PrintTemplateType\" type=\"hidden\" value=\"TransferInner\"", page);
+                Assert.Contains("name=\"GenerateNewDocument\" type=\"hidden\" value=\"True\"", page);
             }
         }
     }

@@ -25,3 +25,12 @@ CREATE VIEW sys.types AS
 SELECT CAST(name AS citext) AS name, id AS system_type_id, id AS user_type_id
 FROM (VALUES ('uniqueidentifier', 36), ('time', 41), ('int', 56), ('real', 59), ('datetime', 61), ('float', 62),
     ('bit', 104), ('numeric', 108), ('bigint', 127), ('varbinary', 165), ('nvarchar', 231)) AS t (name, id);
+
+-- CONVERT(nvarchar, varbinary): the bytes read as UTF-16LE (a surrogate pair one character), which the
+-- stand-in writes as utf16le_text(b) (PostgreSQL's convert_from has no UTF-16).
+CREATE FUNCTION utf16le_text(b bytea) RETURNS text LANGUAGE sql IMMUTABLE STRICT AS $$
+    SELECT COALESCE(string_agg(CASE WHEN u BETWEEN 56320 AND 57343 THEN '' WHEN u BETWEEN 55296 AND 56319
+        THEN chr(65536 + (u - 55296) * 1024 + next - 56320) ELSE chr(u) END, '' ORDER BY i), '')
+    FROM (SELECT i, u, lead(u) OVER (ORDER BY i) AS next
+          FROM (SELECT i, get_byte(b, i) + 256 * get_byte(b, i + 1) AS u FROM generate_series(0, length(b) - 2, 2) AS i) AS units) AS pairs
+$$;
