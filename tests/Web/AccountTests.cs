@@ -64,6 +64,18 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void SignInFormOfAFirstVisitHoldsTheTokenOfTheCookieItSets()
+        {
+            using (var web = new WebRequest())
+            {
+                var account = web.Controller<AccountController>("Login");
+                string form = System.Text.RegularExpressions.Regex.Match(web.Html(account, account.Login((string)null)),
+                    "<form.*?name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+                System.Web.Helpers.AntiForgery.Validate(web.Context.Response.Cookies["__RequestVerificationToken"].Value, form);
+            }
+        }
+
+        [Fact]
         public void ExpiredPasswordIsChangedAtSignIn()
         {
             var login = NewPerson("Old-pass1");
