@@ -119,6 +119,18 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void PasswordChangeSaveCommandClicksTheFormsOwnButton()
+        {
+            using (var web = new WebRequest(NewPerson("Button1")))
+            {
+                var person = web.Controller<PersonController>("ChangePassword");
+                string html = web.Html(person, person.ChangePassword());
+                Assert.Contains("onclick=\"$(&#39;.btn-primary&#39;).click();return(false);\"", html);
+                Assert.Matches("<form[^>]*action=\"/Person/ChangePassword\".*<input type=\"submit\" class=\"btn-primary\".*</form>", html.Replace("\n", " "));
+            }
+        }
+
+        [Fact]
         public void NewPasswordMustKeepTheRules()
         {
             var login = NewPerson("Rules1");
