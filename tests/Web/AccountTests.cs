@@ -64,6 +64,18 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void SignInFormOfAFirstVisitHoldsTheTokenOfTheCookieItSets()
+        {
+            using (var web = new WebRequest())
+            {
+                var account = web.Controller<AccountController>("Login");
+                string form = System.Text.RegularExpressions.Regex.Match(web.Html(account, account.Login((string)null)),
+                    "<form.*?name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+                System.Web.Helpers.AntiForgery.Validate(web.Context.Response.Cookies["__RequestVerificationToken"].Value, form);
+            }
+        }
+
+        [Fact]
         public void ExpiredPasswordIsChangedAtSignIn()
         {
             var login = NewPerson("Old-pass1");
@@ -103,6 +115,18 @@ namespace Mimerex.Tests.Web
                 var done = Assert.IsType<RedirectToRouteResult>(person.ChangePassword(new ChangePasswordModel { CurrentPassword = "Current1", NewPassword = "Next-one2", NewPasswordAgain = "Next-one2" }));
                 Assert.Equal("Settings", done.RouteValues["action"]);
                 Assert.True(PasswordIs(login, "Next-one2"));
+            }
+        }
+
+        [Fact]
+        public void PasswordChangeSaveCommandClicksTheFormsOwnButton()
+        {
+            using (var web = new WebRequest(NewPerson("Button1")))
+            {
+                var person = web.Controller<PersonController>("ChangePassword");
+                string html = web.Html(person, person.ChangePassword());
+                Assert.Contains("onclick=\"$(&#39;.btn-primary&#39;).click();return(false);\"", html);
+                Assert.Matches("<form[^>]*action=\"/Person/ChangePassword\".*<input type=\"submit\" class=\"btn-primary\".*</form>", html.Replace("\n", " "));
             }
         }
 
