@@ -14,7 +14,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             bundles.Add(new CustomSassBundle("~/Content/css").Include("~/Content/site.scss"));
             // jQuery and bootstrap (npm: package.json copies them to Scripts/) before the site's own scripts.
             bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
-                "~/Scripts/site.js"));
+                "~/Scripts/site.js",
+                // The commands' functions (part 2: tickets' attachments, services, rights, attendance, templates, ...).
+                "~/Scripts/pageRoute.js", "~/Scripts/formAttachments.js", "~/Scripts/sectionsIndex.js", "~/Scripts/userOrRoleRights.js",
+                "~/Scripts/attendance.js", "~/Scripts/knowledgeServices.js", "~/Scripts/ticketTemplatesIndex.js", "~/Scripts/personSettings.js",
+                "~/Scripts/teamManagement.js", "~/Scripts/organizations.js", "~/Scripts/openingHoursIndex.js", "~/Scripts/ticketColumns.js",
+                "~/Scripts/workflowStates.js", "~/Scripts/approvalSchemes.js", "~/Scripts/customItems.js", "~/Scripts/settingsSD.js"));
         }
     }
 }

@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
+using Mimerex.Tests.AmScreens;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -19,6 +25,36 @@ namespace Mimerex.Tests.Sd
     /// </summary>
     public class ContentJobsTests
     {
+        /// <summary>A file chosen by the form's attachment command: uploaded to its data-upload (Document/Upload of the form's attachments).</summary>
+        private static void Attach(string form, string name)
+        {
+            string upload = HttpUtility.HtmlDecode(Regex.Match(form, "data-upload=\"([^\"]*)\"").Groups[1].Value);
+            using (var web = new WebRequest())
+            {
+                PostedFile.Post(web.Context.Request, (name, Encoding.UTF8.GetBytes("page one")));
+                Assert.IsType<JsonResult>(web.Controller<DocumentController>("Upload").Upload(Guid.Parse(HttpUtility.ParseQueryString(upload.Split('?').Last())["uniqueId"]), true));
+            }
+        }
+
+        [Fact]
+        public void ArticleKeepsTheFileAttachedOnItsForm()
+        {
+            string form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<KnowledgeController>("New");
+                form = request.Html(page, page.New(ServiceDesk.SectionId));
+            }
+            Attach(form, "manual.txt");
+            using (var request = new WebRequest("admin", PostedForm.Fields(form, "/Knowledge/Edit", new Dictionary<string, string> { ["sArticle"] = "Attached manual", ["HtmlArticle"] = "See the manual." })))
+            {
+                var controller = request.Controller<KnowledgeController>("Edit");
+                var result = controller.Edit(PostedForm.Model<Knowledge>(controller));
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                Assert.Equal("manual.txt", Knowledge.GetKnowledgeAttachments((int)((RedirectToRouteResult)result).RouteValues["id"], false).Single().sDocument);
+            }
+        }
+
         [Fact]
         public void ArticleWrittenForASectionIsFoundByItsWords()
         {
@@ -55,6 +91,38 @@ namespace Mimerex.Tests.Sd
                 var manage = request.Controller<KnowledgeBaseController>("Manage");
                 Assert.Contains("Replacing the toner", request.Html(manage, manage.Manage()));
             }
+        }
+
+        [Fact]
+        public void NewsPostKeepsTheFilesAttachedOnItsNewAndEditForms()
+        {
+            int sectionId = ServiceDesk.SectionId, newsId;
+            string form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<NewsController>("New");
+                form = request.Html(page, page.New());
+            }
+            Attach(form, "outage.txt");
+            using (var request = new WebRequest("admin", PostedForm.Fields(form, "/News/New", new Dictionary<string, string> { ["Subject"] = "Attached outage", ["HtmlText"] = "See the plan.", ["AttachedToServicesIds"] = sectionId.ToString() })))
+            {
+                var controller = request.Controller<NewsController>("New");
+                var result = controller.New(PostedForm.Model<NewsNewModel>(controller));
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                newsId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+            }
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<NewsController>("Edit");
+                form = request.Html(page, page.Edit(newsId));
+            }
+            Attach(form, "plan.txt");
+            using (var request = new WebRequest("admin", PostedForm.Fields(form, "/News/Edit", new Dictionary<string, string> { ["SingleNews.HtmlText"] = "See the new plan." })))
+            {
+                var controller = request.Controller<NewsController>("Edit");
+                Assert.True(controller.Edit(PostedForm.Model<NewsEditModel>(controller)) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            Assert.Equal(new[] { "outage.txt", "plan.txt" }, tDocument.GetBySingleNews(newsId, false, false).Select(d => d.sDocument).OrderBy(n => n));
         }
 
         [Fact]

@@ -37,8 +37,8 @@ function showAnswer(response) {
 }
 
 // A form that the code opens as a popup (a link's onclick, RequiredFieldsException's links): its HTML in a dialog,
-// posted with fetch; an answer in JSON or a redirect closes it and reloads the page (showAnswer), one in HTML (the
-// form with its errors) takes the dialog's place.
+// posted with fetch; an answer in JSON or a redirect closes it and reloads the page (showAnswer), so does an empty one
+// (EmptyResult, 204), one in HTML (the form with its errors) takes the dialog's place.
 function openPopup(event, url) {
     if (event && event.preventDefault) event.preventDefault();
     var dialog = document.getElementById('popup');
@@ -54,7 +54,10 @@ function openPopup(event, url) {
             ask(form.getAttribute('action') || dialog.getAttribute('data-url'), 'POST', fields).then(function (response) {
                 var type = response.headers.get('Content-Type') || '';
                 if (response.redirected || type.indexOf('json') >= 0) { dialog.close(); showAnswer(response); return; }
-                response.text().then(function (html) { dialog.innerHTML = html; });
+                response.text().then(function (html) {
+                    if (!html.trim()) { dialog.close(); location.reload(); return; }
+                    dialog.innerHTML = html;
+                });
             });
         });
     }

@@ -1,0 +1,29 @@
+// Insert work (the attendance month report): the form Attendance/InsertWork of the report's person, month and year
+// (day 0: today's day), in a popup.
+function insertWork() {
+    var form = document.querySelector('input[name="personId"]').form;
+    openPopup(null, AppBase + 'Attendance/InsertWork?personId=' + form.personId.value + '&day=0&month=' + form.month.value + '&year=' + form.year.value);
+}
+
+// Insert time off (the attendance month report): the form Attendance/InsertTimeOff of the report's person, month and
+// year (day 0: today's day), in a popup.
+function insertDayOff() {
+    var form = document.querySelector('input[name="personId"]').form;
+    openPopup(null, AppBase + 'Attendance/InsertTimeOff?personId=' + form.personId.value + '&day=0&month=' + form.month.value + '&year=' + form.year.value);
+}
+
+// Add (the overtime corrections of a person, Attendance/OvertimeDisposal): the form Attendance/AddOvertimeDisposal
+// of the page's person, in a popup.
+function addOvertime() {
+    openPopup(null, AppBase + 'Attendance/AddOvertimeDisposal?personId=' + routeValue('personId'));
+}
+
+// Edit (an overtime correction selected): the form Attendance/EditOvertimeDisposal of the correction, in a popup.
+function editOvertime() {
+    openPopup(null, AppBase + 'Attendance/EditOvertimeDisposal?overtimeDisposalId=' + selectedKeys()[0]);
+}
+
+// Remove (an overtime correction selected): Attendance/RemoveOvertimeDisposal of the correction; the page reloaded.
+function removeOvertime() {
+    ask(AppBase + 'Attendance/RemoveOvertimeDisposal?overtimeDisposalId=' + selectedKeys()[0]).then(showAnswer);
+}
