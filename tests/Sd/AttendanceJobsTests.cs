@@ -65,5 +65,22 @@ namespace Mimerex.Tests.Sd
                 Assert.Contains("<h1>Worker</h1>", request.Html(loads, loads.Index(personId)));
             }
         }
+
+        [Fact]
+        public void OvertimeCorrectionIsListedAsTheRowItsEditAndRemoveActOn()
+        {
+            using (var request = new WebRequest())
+            {
+                int personId = request.Person.Details.iPersonId;
+                var correction = (AttendanceOvertimeDispose)((PartialViewResult)request.Controller<AttendanceController>("AddOvertimeDisposal").AddOvertimeDisposal(personId)).Model;
+                correction.Hours = 2;
+                Assert.IsType<EmptyResult>(request.Controller<AttendanceController>("AddOvertimeDisposal").AddOvertimeDisposal(correction));
+                int id;
+                using (var c = new SqlConnection(TestDb.ConnectionString))
+                    id = c.ExecuteScalar<int>("SELECT MAX(id) FROM WorkOvertimeDisposal WHERE PersonId = @personId", new { personId });
+                var page = request.Controller<AttendanceController>("OvertimeDisposal");
+                Assert.Contains("data-key=\"" + id + "\"", request.Html(page, page.OvertimeDisposal(personId, null, null, null)));
+            }
+        }
     }
 }

@@ -79,5 +79,19 @@ namespace Mimerex.Tests.Web
                 Assert.Contains(name, web.Html(person, person.NotificationsSettings()));
             }
         }
+
+        [Fact]
+        public void AbsenceListsThoseWhoseDelegateThePersonIsAsRowsToSetOutOfOffice()
+        {
+            using (var web = new WebRequest())
+            {
+                int id;
+                using (var scope = ConnectionScope.Get())
+                    id = scope.Connection.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, liPersonDelegatePersonId) VALUES ('Delegating', @AdminId); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                        new { Sd.ServiceDesk.AdminId }, scope.Transaction);
+                var person = web.Controller<PersonController>("OutOfOffice");
+                Assert.Contains("data-key=\"" + id + "\"", web.Html(person, person.OutOfOffice()));
+            }
+        }
     }
 }

@@ -60,7 +60,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             AddColumn(Localization.Notes, "Notes", SqlDbType.NVarChar, null, ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddColumn(Localization.InsertedBy, "sPerson", SqlDbType.NVarChar, null, ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
             AddCheckboxColumn();
-            AddDataColumn(@"id", false);
+            AddDataColumn(@"id", true);
             AddDataColumn(@"PersonId", false);
         }
 

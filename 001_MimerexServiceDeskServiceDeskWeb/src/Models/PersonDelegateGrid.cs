@@ -52,7 +52,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             AddColumn(Localization.OutOfOfficeUntil, "OutOfOfficeUntil", SqlDbType.DateTime, null, ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignRight, false);
 
             AddCheckboxColumn();
-            AddDataColumn("iPersonId", false);
+            AddDataColumn("iPersonId", true);
             AddDataColumn("PersonPortraitHash", false);
         }
 
