@@ -53,7 +53,8 @@ function openPopup(event, url) {
             if (submit.submitter && submit.submitter.name) fields.append(submit.submitter.name, submit.submitter.value);
             ask(form.getAttribute('action') || dialog.getAttribute('data-url'), 'POST', fields).then(function (response) {
                 var type = response.headers.get('Content-Type') || '';
-                if (response.redirected || type.indexOf('json') >= 0) { dialog.close(); showAnswer(response); return; }
+                if (response.redirected) { dialog.close(); location.reload(); return; }
+                if (type.indexOf('json') >= 0) { dialog.close(); showAnswer(response); return; }
                 response.text().then(function (html) { dialog.innerHTML = html; });
             });
         });
