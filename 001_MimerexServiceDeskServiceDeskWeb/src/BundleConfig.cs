@@ -19,7 +19,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/pageRoute.js", "~/Scripts/formAttachments.js", "~/Scripts/sectionsIndex.js", "~/Scripts/userOrRoleRights.js",
                 "~/Scripts/attendance.js", "~/Scripts/knowledgeServices.js", "~/Scripts/ticketTemplatesIndex.js", "~/Scripts/personSettings.js",
                 "~/Scripts/teamManagement.js", "~/Scripts/organizations.js", "~/Scripts/openingHoursIndex.js", "~/Scripts/ticketColumns.js",
-                "~/Scripts/workflowStates.js", "~/Scripts/approvalSchemes.js", "~/Scripts/customItems.js", "~/Scripts/settingsSD.js"));
+                "~/Scripts/workflowStates.js", "~/Scripts/approvalSchemes.js", "~/Scripts/customItems.js", "~/Scripts/settingsSD.js",
+                // Part 3: applications and scripts, the link diagram, the objects tree.
+                "~/Scripts/applications.js", "~/Scripts/linkDiagram.js", "~/Scripts/objectsTree.js"));
         }
     }
 }
