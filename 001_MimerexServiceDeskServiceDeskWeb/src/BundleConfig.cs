@@ -14,7 +14,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             bundles.Add(new CustomSassBundle("~/Content/css").Include("~/Content/site.scss"));
             // jQuery and bootstrap (npm: package.json copies them to Scripts/) before the site's own scripts.
             bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
-                "~/Scripts/site.js"));
+                "~/Scripts/site.js",
+                // part 3: servers, periodic alerts, profiles, acts, processes, print templates, the form editor, ...
+                "~/Scripts/pageCommands.js", "~/Scripts/servers.js", "~/Scripts/periodicAlerts.js", "~/Scripts/profiles.js",
+                "~/Scripts/acts.js", "~/Scripts/nodeSecurity.js", "~/Scripts/workLoads.js", "~/Scripts/printReportTemplates.js",
+                "~/Scripts/softwareLicenseRights.js", "~/Scripts/sccmConnections.js", "~/Scripts/documentFolders.js",
+                "~/Scripts/workflow.js", "~/Scripts/ticketTabs.js", "~/Scripts/ticketsDisplay.js", "~/Scripts/sectionsImport.js",
+                "~/Scripts/objectDetailTabs.js", "~/Scripts/formEditor.js"));
         }
     }
 }
