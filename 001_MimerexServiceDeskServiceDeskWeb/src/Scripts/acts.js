@@ -1,6 +1,7 @@
-// The ticket of the page: an act's page names it (Act/{id}?ticketId=...), a ticket's page is it (Ticket/{id}).
+// The ticket of the page: an act's page links to it (Act/Index), a ticket's page is it (Ticket/{id}).
 function pageTicketId() {
-    return routeValue('ticketId') || (/(^|\/)Ticket\//i.test(location.pathname) ? routeValue('id') : null);
+    var ticket = document.querySelector('.act a[href*="Ticket"]');
+    return ticket ? ticket.getAttribute('href').split('/').pop() : routeValue('id');
 }
 
 // Remove act (ActFromDiary, EditActGroup: deleteAct(id, deleteSucceededCallback, true)): the act removed
@@ -12,11 +13,11 @@ function deleteAct(actId, succeeded) {
     });
 }
 
-// After an act was removed: its ticket is shown when the page was the act's own, else the page is reloaded.
+// After an act was removed: on the act's own page (Act/Index) its ticket is shown (the page's link to it), else the
+// page is reloaded.
 function deleteSucceededCallback() {
-    var ticketId = pageTicketId();
-    if (/(^|\/)Act\//i.test(location.pathname) && ticketId) location.href = AppBase + 'Ticket/' + ticketId;
-    else location.reload();
+    var ticket = document.querySelector('.act a[href*="Ticket"]');
+    if (ticket) location.href = ticket.href; else location.reload();
 }
 
 // Mark as unread (ActFromDiary): nothing marks one act unread, so the act's ticket is marked unread for the
