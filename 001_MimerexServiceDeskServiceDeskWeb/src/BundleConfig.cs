@@ -21,7 +21,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/teamManagement.js", "~/Scripts/organizations.js", "~/Scripts/openingHoursIndex.js", "~/Scripts/ticketColumns.js",
                 "~/Scripts/workflowStates.js", "~/Scripts/approvalSchemes.js", "~/Scripts/customItems.js", "~/Scripts/settingsSD.js",
                 // Part 3: applications and scripts, the link diagram, the objects tree.
-                "~/Scripts/applications.js", "~/Scripts/linkDiagram.js", "~/Scripts/objectsTree.js"));
+                "~/Scripts/applications.js", "~/Scripts/linkDiagram.js", "~/Scripts/objectsTree.js",
+                // Part 3: servers, periodic alerts, profiles, acts, processes, print templates, the form editor, ...
+                "~/Scripts/pageCommands.js", "~/Scripts/servers.js", "~/Scripts/periodicAlerts.js", "~/Scripts/profiles.js",
+                "~/Scripts/acts.js", "~/Scripts/nodeSecurity.js", "~/Scripts/workLoads.js", "~/Scripts/printReportTemplates.js",
+                "~/Scripts/softwareLicenseRights.js", "~/Scripts/sccmConnections.js", "~/Scripts/documentFolders.js",
+                "~/Scripts/workflow.js", "~/Scripts/ticketTabs.js", "~/Scripts/ticketsDisplay.js", "~/Scripts/sectionsImport.js",
+                "~/Scripts/objectDetailTabs.js", "~/Scripts/formEditor.js"));
         }
     }
 }
