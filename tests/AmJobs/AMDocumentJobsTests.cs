@@ -60,6 +60,8 @@ namespace Mimerex.Tests.AmJobs
                         { DocumentId = documentId, AddDocumentType = AddDocumentType.Object, ObjectIdsJson = JsonConvert.SerializeObject(new[] { scanner }) });
                     Assert.IsType<JsonResult>(linked);
                     Assert.Equal(new[] { printer, scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null order by lintNodeId", new { documentId }));
+                    // The objects tab's rows carry the object each stands for, which its Remove object posts (objectIds).
+                    Assert.Contains("&quot;NodeId&quot;:" + printer, web.Html(detail, detail.GetDetailContent(documentId, "objects")));
 
                     web.Controller<AMDocumentController>("DeleteObject").DeleteObject(documentId, new[] { printer });
                     Assert.Equal(new[] { scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null", new { documentId }));

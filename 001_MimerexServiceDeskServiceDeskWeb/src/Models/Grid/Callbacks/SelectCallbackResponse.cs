@@ -450,6 +450,8 @@ option (optimize for unknown)" : "");
 
             View view = RequestedView ?? _grid.ActiveView;
             Dictionary<string, IView> viewCache = new Dictionary<string, IView>();
+            // The data columns (never shown): a row carries them, for the page's commands to post to their actions.
+            List<string> data = _grid.Columns.Where(c => !c.Display).Select(c => c.DisplayDbColumn).Distinct().ToList();
             foreach (IDictionary<string, object> row in Records)
             {
                 using (StringWriter writer = new StringWriter())
@@ -464,6 +466,7 @@ option (optimize for unknown)" : "");
                     writer.Write("<tr class=\"" + HttpUtility.HtmlAttributeEncode(rowClass) + "\"");
                     if (key != null)
                         writer.Write(" data-key=\"" + HttpUtility.HtmlAttributeEncode(key.ToString()) + "\"");
+                    writer.Write(" data-row=\"" + HttpUtility.HtmlAttributeEncode(Serializer.Serialize(data.ToDictionary(c => c, c => row.TryGetValue(c, out object value) ? value : null))) + "\"");
                     writer.Write(">");
                     foreach (Column column in view?.Columns ?? new List<Column>())
                         cells.RenderCell(column, row);
