@@ -23,9 +23,10 @@ function selectedKeys() {
 }
 
 // What a command does with its action's answer: JSON with a message (Message, message or a text) shows it, with
-// an address (Url, url, RedirectUrl) goes there; a redirect is followed; else the page is reloaded.
+// an address (Url, url, RedirectUrl) goes there; a redirect is followed, but one to PopupEmpty (the page a popup's
+// form lands on when done) reloads the page; else the page is reloaded.
 function showAnswer(response) {
-    if (response.redirected) { location.href = response.url; return; }
+    if (response.redirected) { if (/\/PopupEmpty([/?]|$)/.test(response.url)) location.reload(); else location.href = response.url; return; }
     var type = response.headers.get('Content-Type') || '';
     if (type.indexOf('json') < 0) { location.reload(); return; }
     response.json().then(function (answer) {
@@ -37,8 +38,8 @@ function showAnswer(response) {
 }
 
 // A form that the code opens as a popup (a link's onclick, RequiredFieldsException's links): its HTML in a dialog,
-// posted with fetch; an answer in JSON or a redirect closes it and reloads the page (showAnswer), one in HTML (the
-// form with its errors) takes the dialog's place.
+// posted with fetch; an answer in JSON, a redirect or an empty one closes it and reloads the page (showAnswer), one
+// in HTML (the form with its errors) takes the dialog's place.
 function openPopup(event, url) {
     if (event && event.preventDefault) event.preventDefault();
     var dialog = document.getElementById('popup');
@@ -54,7 +55,8 @@ function openPopup(event, url) {
             ask(form.getAttribute('action') || dialog.getAttribute('data-url'), 'POST', fields).then(function (response) {
                 var type = response.headers.get('Content-Type') || '';
                 if (response.redirected || type.indexOf('json') >= 0) { dialog.close(); showAnswer(response); return; }
-                response.text().then(function (html) { dialog.innerHTML = html; });
+                // An empty answer (EmptyResult) is done too.
+                response.text().then(function (html) { if (html.trim()) dialog.innerHTML = html; else { dialog.close(); location.reload(); } });
             });
         });
     }
