@@ -60,7 +60,10 @@ namespace Mimerex.Tests.AdminJobs
                 var list = web.Controller<DataQueriesController>("Index");
                 var queries = Assert.IsType<ViewResult>(list.Index());
                 ListFilter.Set(((DataQueriesViewModel)queries.Model).Grid, "Name", name);
-                Assert.Contains(name, web.Html(list, queries));
+                string listed = web.Html(list, queries);
+                Assert.Contains(name, listed);
+                // New data query's menu (a rollable command) offers the examples.
+                Assert.Contains("createExample(&#39;SigninLogExample&#39;)", listed);
 
                 web.Controller<DataQueriesController>("Delete").Delete(new[] { id });
             }
