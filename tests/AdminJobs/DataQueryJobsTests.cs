@@ -45,7 +45,10 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.Equal(new[] { (false, 1) }, ((DataQueryDetailViewModel)detail.Model).Permissions.Select(p => (p.IsGroup, p.Id)));
                 Assert.Contains("Tickets not resolved yet", web.Html(details, detail));
                 var page = web.Controller<DataQueryController>("Index");
-                Assert.Contains("Tickets not resolved yet", web.Html(page, page.Index(id)));
+                string shown = web.Html(page, page.Index(id));
+                Assert.Contains("Tickets not resolved yet", shown);
+                // Its Edit menu opens its pages as they bind it (id).
+                Assert.Contains("class=\"command\" href=\"/DataQuery/Permissions/" + id + "\"", shown);
                 var granted = web.Controller<DataQueryController>("Permissions");
                 var permissions = Assert.IsType<ViewResult>(granted.Permissions(id));
                 Assert.Equal(1, Assert.Single(((DataQueryPermissionsViewModel)permissions.Model).Grid.InitialSelect(null).Records)["PersonId"]);

@@ -35,7 +35,10 @@ namespace Mimerex.Tests.AmJobs
                 var again = controller.Edit(new PropertyDefinitionEditViewModel { Name = name.ToUpper(), DataTypeId = 1 });
                 Assert.Contains(Localization.PropertyWithThisNameAlreadyExists, web.Html(controller, again));
                 var detail = web.Controller<PropertyDefinitionController>("Index");
-                Assert.Contains(name, web.Html(detail, detail.Index(kindId)));
+                string shown = web.Html(detail, detail.Index(kindId));
+                Assert.Contains(name, shown);
+                // Its Edit menu opens its pages as they bind it (id).
+                Assert.Contains("class=\"command\" href=\"/PropertyDefinition/Security/" + kindId + "\"", shown);
                 var list = web.Controller<PropertyDefinitionsController>("Index");
                 Assert.Contains(name, web.Html(list, list.Index()));
 

@@ -319,11 +319,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 var editSubCommands = new List<Command>();
                 if (helper.ShowEditProperties)
                 {
-                    editSubCommands.Add(new Command(Localization.Properties, "Edit", "PropertyDefinition", new { propertyDefinitionId = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
+                    editSubCommands.Add(new Command(Localization.Properties, "Edit", "PropertyDefinition", new { id = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
                 }
-                editSubCommands.Add(new Command(Localization.ValueList, "ValueList", "PropertyDefinition", new { propertyDefinitionId = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
-                editSubCommands.Add(new Command(Localization.ValueCheck, "ValueCheck", "PropertyDefinition", new { propertyDefinitionId = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
-                editSubCommands.Add(new Command(Localization.Security, "Security", "PropertyDefinition", new { propertyDefinitionId = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
+                editSubCommands.Add(new Command(Localization.ValueList, "ValueList", "PropertyDefinition", new { id = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
+                editSubCommands.Add(new Command(Localization.ValueCheck, "ValueCheck", "PropertyDefinition", new { id = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
+                editSubCommands.Add(new Command(Localization.Security, "Security", "PropertyDefinition", new { id = helper.KindId }, new CommandIcon(null, "Edit", ""), true, true));
 
                 commands.Commands.Add(new RollableCommand(Localization.Edit, new CommandIcon(null, "Edit", ""), editSubCommands));
             }
@@ -520,10 +520,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             {
                 var editSubCommands = new List<Command>();
 
-                editSubCommands.Add(new Command(Localization.Properties, "Edit", "DataQuery", new { dataQueryId = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
+                editSubCommands.Add(new Command(Localization.Properties, "Edit", "DataQuery", new { id = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
                 if (PersonPrincipal.CurrentPerson.IsAdmin() && !API.Common.DbProperty.SaaS_HideSettings)
-                    editSubCommands.Add(new Command(Localization.Question, "Query", "DataQuery", new { dataQueryId = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
-                editSubCommands.Add(new Command(Localization.Permissions, "Permissions", "DataQuery", new { dataQueryId = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
+                    editSubCommands.Add(new Command(Localization.Question, "Query", "DataQuery", new { id = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
+                editSubCommands.Add(new Command(Localization.Permissions, "Permissions", "DataQuery", new { id = helper.QueryId }, new CommandIcon(null, "Edit", ""), true, true));
 
                 commands.Commands.Add(new RollableCommand(Localization.Edit, new CommandIcon(null, "Edit", ""), editSubCommands));
             }
@@ -540,7 +540,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 
             // The result view is only reachable for a single enabled query.
             if (helper.SelectedCount == 1 && helper.Enabled)
-                commands.Commands.Add(new Command(Localization.UserView, "Result", "DataQuery", new { dataQueryId = helper.QueryId }, new CommandIcon(null, "UserWindow", ""), true));
+                commands.Commands.Add(new Command(Localization.UserView, "Result", "DataQuery", new { id = helper.QueryId }, new CommandIcon(null, "UserWindow", ""), true));
 
 
             return commands;
