@@ -27,7 +27,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/acts.js", "~/Scripts/nodeSecurity.js", "~/Scripts/workLoads.js", "~/Scripts/printReportTemplates.js",
                 "~/Scripts/softwareLicenseRights.js", "~/Scripts/sccmConnections.js", "~/Scripts/documentFolders.js",
                 "~/Scripts/workflow.js", "~/Scripts/ticketTabs.js", "~/Scripts/ticketsDisplay.js", "~/Scripts/sectionsImport.js",
-                "~/Scripts/objectDetailTabs.js", "~/Scripts/formEditor.js"));
+                "~/Scripts/objectDetailTabs.js", "~/Scripts/formEditor.js",
+                // Part 4: the commands of CommandGroup.7 and 8 (detail.js first: what the others share).
+                "~/Scripts/detail.js", "~/Scripts/amIcons.js", "~/Scripts/linkTypes.js", "~/Scripts/printPreview.js", "~/Scripts/myAsset.js",
+                "~/Scripts/relatedTicketRules.js", "~/Scripts/propertyDefinitions.js", "~/Scripts/documents.js", "~/Scripts/objectDetail.js",
+                "~/Scripts/products.js", "~/Scripts/softwareLicenses.js", "~/Scripts/dataQueries.js", "~/Scripts/webhooks.js",
+                "~/Scripts/sectionSlas.js"));
         }
     }
 }
