@@ -16,7 +16,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
                 "~/Scripts/site.js",
                 // The commands' functions (part 2: tickets' attachments, services, rights, attendance, templates, ...).
-                "~/Scripts/pageRoute.js", "~/Scripts/formAttachments.js", "~/Scripts/sectionsIndex.js", "~/Scripts/userOrRoleRights.js",
+                "~/Scripts/formAttachments.js", "~/Scripts/sectionsIndex.js", "~/Scripts/userOrRoleRights.js",
                 "~/Scripts/attendance.js", "~/Scripts/knowledgeServices.js", "~/Scripts/ticketTemplatesIndex.js", "~/Scripts/personSettings.js",
                 "~/Scripts/teamManagement.js", "~/Scripts/organizations.js", "~/Scripts/openingHoursIndex.js", "~/Scripts/ticketColumns.js",
                 "~/Scripts/workflowStates.js", "~/Scripts/approvalSchemes.js", "~/Scripts/customItems.js", "~/Scripts/settingsSD.js",

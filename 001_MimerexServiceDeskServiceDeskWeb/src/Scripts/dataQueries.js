@@ -17,12 +17,12 @@ gridHelper.deleteQuery = function () {
 
 // Add (a data query's permissions): the form of the people and groups to add (DataQuery/AddPermission) in the popup.
 gridHelper.addPermission = function () {
-    openPopup(null, AppBase + 'DataQuery/AddPermission?id=' + pageValue('id'));
+    openPopup(null, AppBase + 'DataQuery/AddPermission?id=' + routeValue('id'));
 };
 
 // Remove (a data query's permissions): the selected people and groups removed from the query's permissions.
 gridHelper.deletePermission = function () {
-    ask(AppBase + 'DataQuery/DeletePermission', 'POST', { id: pageValue('id'), roleIds: checkedValues('RoleId'),
+    ask(AppBase + 'DataQuery/DeletePermission', 'POST', { id: routeValue('id'), roleIds: checkedValues('RoleId'),
         personIds: checkedValues('PersonId') }).then(showAnswer);
 };
 

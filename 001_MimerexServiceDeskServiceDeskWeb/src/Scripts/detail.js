@@ -31,11 +31,6 @@ function openPostedPopup(url, fields) {
     });
 }
 
-// The page's own id, as its address names it (?name=..., or the address's last part for id).
-function pageValue(name) {
-    return new URLSearchParams(location.search).get(name) || (name === 'id' ? location.pathname.split('/').pop() : null);
-}
-
 // Files chosen in an upload's input, put in the temporary store (Document/Upload) under a new upload id, which
 // then() gets; an upload refused (its message) is shown instead.
 function uploadFiles(input, then) {

@@ -14,12 +14,12 @@ gridHelper.deleteProperty = function () {
 
 // Add (a property definition's security): a new right's form (PropertyDefinition/EditSecurityRight) in the popup.
 propertyDefinitionSecurityHelper.addRight = function () {
-    openPopup(null, AppBase + 'PropertyDefinition/EditSecurityRight?kindId=' + pageValue('id') + '&kindRightId=0');
+    openPopup(null, AppBase + 'PropertyDefinition/EditSecurityRight?kindId=' + routeValue('id') + '&kindRightId=0');
 };
 
 // Edit (a property definition's security): the selected right's form in the popup.
 propertyDefinitionSecurityHelper.editRight = function () {
-    openPopup(null, AppBase + 'PropertyDefinition/EditSecurityRight?kindId=' + pageValue('id') + '&kindRightId=' + selectedKeys()[0]);
+    openPopup(null, AppBase + 'PropertyDefinition/EditSecurityRight?kindId=' + routeValue('id') + '&kindRightId=' + selectedKeys()[0]);
 };
 
 // Remove (a property definition's security): the selected rights removed.

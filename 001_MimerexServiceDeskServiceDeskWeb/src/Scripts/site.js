@@ -22,6 +22,15 @@ function selectedKeys() {
         function (box) { return box.closest('tr').getAttribute('data-key'); });
 }
 
+// A value of the page's own address that a command's action needs: the query's value of that name, or for the id
+// the route's {id} (the last segment of the path, as in Ticket/5 or SWProfile/Products/5).
+function routeValue(name) {
+    var value = new URLSearchParams(location.search).get(name || 'id');
+    if (value || (name && name !== 'id')) return value;
+    var last = location.pathname.split('/').filter(Boolean).pop();
+    return /^\d+$/.test(last) ? last : null;
+}
+
 // What a command does with its action's answer: JSON with a message (Message, message or a text) shows it, with
 // an address (Url, url, RedirectUrl) goes there; a redirect is followed, but one to PopupEmpty (the page a popup's
 // form lands on when done) reloads the page; else the page is reloaded.

@@ -3,7 +3,7 @@ var gridHelper = window.gridHelper || {};
 // The webhooks a webhook command acts on: the selected rows, else the webhook of the page (Webhook/Index/id).
 function commandWebhooks() {
     var ids = selectedKeys();
-    return ids.length ? ids : [pageValue('id')];
+    return ids.length ? ids : [routeValue('id')];
 }
 
 // Remove (webhooks): the webhooks removed; a webhook's own page then goes back where it was opened from.
