@@ -15,8 +15,7 @@ function detailOf(controller) {
 
 // The data of the rows selected in the page's grid (Shared/Grid/_Grid: a row's data-row, its data columns).
 function checkedRows() {
-    return Array.prototype.map.call(document.querySelectorAll('table.grid tr[data-row] input.grid-select:checked'),
-        function (box) { return JSON.parse(box.closest('tr').getAttribute('data-row')); });
+    return selectedRows().map(function (row) { return JSON.parse(row.getAttribute('data-row')); });
 }
 
 // The values of one data column of the selected rows, without the empty ones.

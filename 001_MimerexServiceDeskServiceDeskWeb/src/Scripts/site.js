@@ -16,10 +16,54 @@ function ask(url, method, fields) {
     return fetch(url, options);
 }
 
-// The keys of the rows selected in the page's grid (Shared/Grid/_Grid: a row's checked .grid-select box).
+// The rows selected in the page's grids (Shared/Grid/_Grid), or in one grid: those whose .grid-select box is checked,
+// and in a grid without such boxes the row chosen by a click (.selected).
+function selectedRows(grid) {
+    return Array.prototype.filter.call((grid || document).querySelectorAll('table.grid tbody tr'), function (row) {
+        var box = row.querySelector('input.grid-select');
+        return box ? box.checked : row.classList.contains('selected');
+    });
+}
+
+// The keys of the rows selected in the page's grid.
 function selectedKeys() {
-    return Array.prototype.map.call(document.querySelectorAll('table.grid tr[data-key] input.grid-select:checked'),
-        function (box) { return box.closest('tr').getAttribute('data-key'); });
+    return selectedRows().filter(function (row) { return row.hasAttribute('data-key'); })
+        .map(function (row) { return row.getAttribute('data-key'); });
+}
+
+// A grid's row chosen by a click: its box toggled, or in a grid without boxes the row itself, one at a time. Where the
+// list names its page's commands (data-commands: the page's CommandsForPage; data-commands-param: the data column of
+// the selected row, or an object of the helper's fields and their columns, that the commands take as param1), the
+// commands are asked again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show.
+document.addEventListener('click', function (event) {
+    var row = event.target.closest('table.grid tbody tr');
+    if (!row || event.target.closest('a, input, button, select, label')) return;
+    var box = row.querySelector('input.grid-select');
+    if (box) { box.click(); return; }
+    row.parentNode.querySelectorAll('tr.selected').forEach(function (other) { if (other !== row) other.classList.remove('selected'); });
+    row.classList.toggle('selected');
+    refreshCommands(row.closest('table'));
+});
+document.addEventListener('change', function (event) {
+    if (event.target.matches('table.grid input.grid-select')) refreshCommands(event.target.closest('table'));
+});
+function refreshCommands(table) {
+    var page = table.closest('[data-commands]'), nav = document.querySelector('nav.commands');
+    if (!page || !nav) return;
+    var rows = selectedRows(table);
+    var columns = page.getAttribute('data-commands-param') || '', param = '';
+    if (rows.length === 1) {
+        var row = JSON.parse(rows[0].getAttribute('data-row'));
+        if (columns.charAt(0) !== '{') param = row[columns];
+        else {
+            var helper = {}, fields = JSON.parse(columns);
+            Object.keys(fields).forEach(function (field) { helper[field] = row[fields[field]]; });
+            param = JSON.stringify(helper);
+        }
+    }
+    ask(AppBase + 'Ticket/GetCommands', 'POST', { type: page.getAttribute('data-commands'), param1: param == null ? '' : param })
+        .then(function (response) { return response.text(); })
+        .then(function (html) { nav.outerHTML = html; });
 }
 
 // A value of the page's own address that a command's action needs: the query's value of that name, or for the id
