@@ -278,6 +278,76 @@ VALUES ('Catalog service', @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY
             Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
         }
 
+        /// <summary>
+        /// The address that each script command of the ticket's detail hands its function (those in the detail's menus
+        /// too), as the page renders it (Shared/Commands/_Commands: its action with its route values, or the address in
+        /// its function), by the function's name; with the values that the address names.
+        /// </summary>
+        private static System.Collections.Generic.Dictionary<string, System.Collections.Specialized.NameValueCollection> ScriptAddresses(int ticketId, string login = "admin")
+        {
+            using (var request = new WebRequest(login))
+            {
+                var url = request.Controller<TicketController>("GetDetailCommands").Url;
+                var commands = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.GetCommandFor(
+                    Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.CommandsFor.TicketIndex, TicketDetailsModel.Get(ticketId), false).ToList();
+                for (int i = 0; i < commands.Count; i++)
+                    if (commands[i] is Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.RollableCommand menu)
+                        commands.AddRange(menu.Commands);
+                var addresses = new System.Collections.Generic.Dictionary<string, System.Collections.Specialized.NameValueCollection>();
+                foreach (var command in commands.Where(c => c.Function != null && c.Function.Contains("('")))
+                {
+                    string address = command.PutUrlIntoJSFunction ? url.Action(command.Action, command.Controller, command.RouteVariables) : command.Function.Split('\'')[1];
+                    var values = System.Web.HttpUtility.ParseQueryString(new Uri(new Uri("http://localhost"), address).Query);
+                    values["path"] = new Uri(new Uri("http://localhost"), address).AbsolutePath;
+                    addresses[command.Function.Replace("onclick=", "").Split('(')[0]] = values;
+                }
+                return addresses;
+            }
+        }
+
+        [Fact]
+        public void SolverTakesTheTicketByItsCommand()
+        {
+            int ticketId = NewTicket("Mouse");
+            var take = ScriptAddresses(ticketId, ServiceDesk.SolverLogin)["TakeThisControl"];
+            Assert.Equal("/Ticket/TakeThis/" + ticketId, take["path"]);
+            using (var request = new WebRequest(ServiceDesk.SolverLogin))
+                request.Controller<TicketController>("TakeThis").TakeThis(ticketId, int.Parse(take["Person"]));
+
+            Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+        }
+
+        [Fact]
+        public void StateChangeAndReadMarksOfTheDetailsCommandsReachTheirActions()
+        {
+            int ticketId = NewTicket("Monitor");
+            var addresses = ScriptAddresses(ticketId);
+            var change = addresses["ChangeStateControl"];
+            using (var request = new WebRequest())
+            {
+                Assert.IsType<JsonResult>(request.Controller<TicketController>("ChangeTicketStateWarning").ChangeTicketStateWarning(int.Parse(change["ticketId"]), int.Parse(change["stateId"]), true));
+                var read = addresses["markAsRead"];
+                Assert.IsType<JsonResult>(request.Controller<TicketController>("ReadAllEvents").ReadAllEvents(int.Parse(read["ticketId"]), int.Parse(read["personId"]), int.Parse(read["fullMode"])));
+                Assert.Equal("/Tickets/MarkAsUnread", addresses["markAsUnread"]["path"]);
+                Assert.IsType<JsonResult>(request.Controller<TicketsController>("MarkAsUnread").MarkAsUnread(addresses["markAsUnread"]["selectedTickets"]));
+            }
+
+            Assert.Equal(int.Parse(change["stateId"]), tHdTicket.Get(ticketId).TicketStateId);
+        }
+
+        [Fact]
+        public void TicketIsRemovedAndRestoredByItsCommands()
+        {
+            int ticketId = NewTicket("Old printer");
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("Remove").Remove(ScriptAddresses(ticketId)["RemoveTicket"]["selectedTickets"]);
+            Assert.NotNull(tHdTicket.Get(ticketId).dHdTicketRemoved);
+
+            using (var request = new WebRequest())
+                request.Controller<TicketsController>("RestoreRemoved").RestoreRemoved(ScriptAddresses(ticketId)["RemoveTicket"]["selectedTickets"]);
+            Assert.Null(tHdTicket.Get(ticketId).dHdTicketRemoved);
+        }
+
         [Fact]
         public void ParentIsNotResolvedWhileItsChildIsOpen()
         {

@@ -564,7 +564,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						commands.Add(NewEventCommand(model.iHdTicketId, target));
 					}
 					if (isPerformer) {
-						commands.Add(new Command(Resources.Localization.RestoreRemoved, "RestoreRemoved", "Tickets", new { outParam = model.iHdTicketId.ToString() }, null, "RemoveTicket('#placeholder#', false);", new CommandIcon(null, "RemoveFromTrash", ""), false, false, true, false));
+						commands.Add(new Command(Resources.Localization.RestoreRemoved, "RestoreRemoved", "Tickets", new { selectedTickets = model.iHdTicketId.ToString() }, null, "RemoveTicket('#placeholder#', false);", new CommandIcon(null, "RemoveFromTrash", ""), false, false, true, false));
 					}
 					commands.Add(new CommandWithCustomOption(Resources.Localization.Tag2, new CommandIcon(null, "Tag", ""), "", "", null, "~/Views/SD/Ticket/_TicketTagList.cshtml", new TicketTagTypes(model.TicketTagTypeId, model.iHdTicketId), false));
 				}
@@ -629,7 +629,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 					if (model.liHdTicketSolverPersonId != Infrastructure.PersonPrincipal.CurrentPersonId && !has_solver) {
 						if ((IsSolver || isOperator) || (has_SolverGroupRoleId && myTicketByGroup)) {
 							if (!canMoveTicketToService) {
-								commands.Add(new Command(Resources.Localization.TakeThis, "TakeThis", "Ticket", new { id = model.iHdTicketId, toPerson = person.iPersonId }, null, "TakeThisControl('#placeholder#');", new CommandIcon(null, "HandsFree", ""), false, false, true, false));
+								commands.Add(new Command(Resources.Localization.TakeThis, "TakeThis", "Ticket", new { id = model.iHdTicketId, Person = person.iPersonId }, null, "TakeThisControl('#placeholder#');", new CommandIcon(null, "HandsFree", ""), false, false, true, false));
 							}
 						}
 					}
@@ -683,7 +683,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 													new { id = model.iHdTicketId, iToStateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
 								} else {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketStateWarning", "Ticket",
-													new { id = model.iHdTicketId, iToStateId = toState.id, myChangeStateWindowOn = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
+													new { ticketId = model.iHdTicketId, stateId = toState.id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
 								}
 							}
 							// When next states exist, the first entry is also the button's direct
@@ -705,7 +705,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "NavigateForward", ""), target, true));
 							} else {
 								commands.Add(new Command(tooltip, "ChangeTicketStateWarning", "Ticket",
-															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id, myChangeStateWindowOn = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
+															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
 							}
 						}
 					}
@@ -773,7 +773,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 													new { id = model.iHdTicketId, iToStateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
 								} else {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketStateWarning", "Ticket",
-													new { id = model.iHdTicketId, iToStateId = toState.id, myChangeStateWindowOn = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
+													new { ticketId = model.iHdTicketId, stateId = toState.id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
 								}
 							}
 							moreCommands.Add(new RollableCommand(Resources.Localization.MoveToState, new CommandIcon(null, "NavigateForward", ""), others));
@@ -785,7 +785,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "Completed", ""), target, true));
 							} else {
 								moreCommands.Add(new Command(tooltip, "ChangeTicketStateWarning", "Ticket",
-															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id, myChangeStateWindowOn = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
+															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
 							}
 						}
 					}
@@ -803,7 +803,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 					if (model.liHdTicketSolverPersonId != Infrastructure.PersonPrincipal.CurrentPersonId) {
 						if ((IsSolver || isOperator) || (has_SolverGroupRoleId && myTicketByGroup)) {
 							if (has_solver || canMoveTicketToService) {
-								moreCommands.Add(new Command(Resources.Localization.TakeThis, "TakeThis", "Ticket", new { id = model.iHdTicketId, toPerson = person.iPersonId }, null, "TakeThisControl('#placeholder#');", new CommandIcon(null, "HandsFree", ""), false, false, true, false));
+								moreCommands.Add(new Command(Resources.Localization.TakeThis, "TakeThis", "Ticket", new { id = model.iHdTicketId, Person = person.iPersonId }, null, "TakeThisControl('#placeholder#');", new CommandIcon(null, "HandsFree", ""), false, false, true, false));
 							}
 						}
 					}
@@ -881,10 +881,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 							// because they are passed into JavaScript calls.
 							var url = new System.Web.Mvc.UrlHelper(System.Web.HttpContext.Current.Request.RequestContext);
 							add.Add(new Command(Resources.Localization.MarkAsRead, "", "", null, "",
-								"onclick=markAsRead('" + url.Action("ReadAllEvents", "Ticket", new { id = person.iPersonId, iTicketId = model.iHdTicketId, iActId = 0 },
+								"onclick=markAsRead('" + url.Action("ReadAllEvents", "Ticket", new { ticketId = model.iHdTicketId, personId = person.iPersonId, fullMode = 1 },
 									System.Web.HttpContext.Current.Request.Url.Scheme) + "')", new CommandIcon(null, "Read", "")));
 							add.Add(new Command(Resources.Localization.MarkAsNotRead, "", "", null, "",
-								"onclick=markAsUnread('" + url.Action("MarkTicketAsUnread", "Ticket", new { id = model.iHdTicketId },
+								"onclick=markAsUnread('" + url.Action("MarkAsUnread", "Tickets", new { selectedTickets = model.iHdTicketId },
 									System.Web.HttpContext.Current.Request.Url.Scheme) + "')", new CommandIcon(null, "Mail", "")));
 						}
 
@@ -913,7 +913,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						}
 
 						if (isPerformer) {
-							add.Add(new Command(Resources.Localization.Remove, "Remove", "Tickets", new { outParam = model.iHdTicketId.ToString() }, null, "RemoveTicket('#placeholder#', true);", new CommandIcon(null, "Delete", ""), false, false, true, false));
+							add.Add(new Command(Resources.Localization.Remove, "Remove", "Tickets", new { selectedTickets = model.iHdTicketId.ToString() }, null, "RemoveTicket('#placeholder#', true);", new CommandIcon(null, "Delete", ""), false, false, true, false));
 						}
 
 						// The nested "More" is added only when it has entries, so an empty
@@ -939,10 +939,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						var add = new System.Collections.Generic.List<Command>();
 						var url = new System.Web.Mvc.UrlHelper(System.Web.HttpContext.Current.Request.RequestContext);
 						add.Add(new Command(Resources.Localization.MarkAsRead, "", "", null, "",
-							"onclick=markAsRead('" + url.Action("ReadAllEvents", "Ticket", new { id = person.iPersonId, iTicketId = model.iHdTicketId, iActId = 0 },
+							"onclick=markAsRead('" + url.Action("ReadAllEvents", "Ticket", new { ticketId = model.iHdTicketId, personId = person.iPersonId, fullMode = 1 },
 								System.Web.HttpContext.Current.Request.Url.Scheme) + "')", new CommandIcon(null, "Read", "")));
 						add.Add(new Command(Resources.Localization.MarkAsNotRead, "", "", null, "",
-							"onclick=markAsUnread('" + url.Action("MarkTicketAsUnread", "Ticket", new { id = model.iHdTicketId },
+							"onclick=markAsUnread('" + url.Action("MarkAsUnread", "Tickets", new { selectedTickets = model.iHdTicketId },
 								System.Web.HttpContext.Current.Request.Url.Scheme) + "')", new CommandIcon(null, "Mail", "")));
 
 						if (add.Any())
