@@ -22,6 +22,36 @@ function selectedKeys() {
         function (box) { return box.closest('tr').getAttribute('data-key'); });
 }
 
+// A value that the page's address names (?name=5), else the id of the page's record: a detail's own (the address
+// of its parts, Shared/Detail/_Detail) or the number that ends the page's path (Controller/Action/5).
+function pageId(name) {
+    var query = new URLSearchParams(location.search);
+    if (name && query.get(name)) return query.get(name);
+    var part = document.querySelector('.detail [data-load]');
+    var match = (part ? part.getAttribute('data-load').split('?')[0] : location.pathname).match(/\/(\d+)\/?$/);
+    return match ? match[1] : query.get('id');
+}
+
+// A post whose answer is a page of its own (the form an action renders): the browser goes there as a form posts.
+function postAndGo(url, fields) {
+    var form = document.createElement('form');
+    form.method = 'post';
+    form.action = url;
+    Object.keys(fields).forEach(function (name) {
+        [].concat(fields[name]).forEach(function (value) {
+            var input = document.createElement('input');
+            input.type = 'hidden';
+            input.name = name;
+            input.value = value;
+            form.appendChild(input);
+        });
+    });
+    var token = document.querySelector('input[name="__RequestVerificationToken"]');
+    if (token) form.appendChild(token.cloneNode());
+    document.body.appendChild(form);
+    form.submit();
+}
+
 // What a command does with its action's answer: JSON with a message (Message, message or a text) shows it, with
 // an address (Url, url, RedirectUrl) goes there; a redirect is followed; else the page is reloaded.
 function showAnswer(response) {
@@ -41,6 +71,13 @@ function showAnswer(response) {
 // form with its errors) takes the dialog's place.
 function openPopup(event, url) {
     if (event && event.preventDefault) event.preventDefault();
+    ask(url).then(function (response) { return response.text(); }).then(function (html) { showPopup(html, url); });
+    return false;
+}
+
+// The popup of openPopup showing a form's HTML (also one that an action gave in its answer: a post's partial view,
+// the HTML in a JSON); url is where its form posts when the form names no action.
+function showPopup(html, url) {
     var dialog = document.getElementById('popup');
     if (!dialog) {
         dialog = document.createElement('dialog');
@@ -58,12 +95,9 @@ function openPopup(event, url) {
             });
         });
     }
-    dialog.setAttribute('data-url', url);
-    ask(url).then(function (response) { return response.text(); }).then(function (html) {
-        dialog.innerHTML = html;
-        if (!dialog.open) dialog.showModal();
-    });
-    return false;
+    dialog.setAttribute('data-url', url || '');
+    dialog.innerHTML = html;
+    if (!dialog.open) dialog.showModal();
 }
 
 // Parts of a page that their own actions render (a detail's commands, header and tab): each element with

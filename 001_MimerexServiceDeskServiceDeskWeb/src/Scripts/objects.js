@@ -1,0 +1,64 @@
+// The commands of the objects and templates (Objects, ObjectTemplates: tree and table; an object's detail Object/5).
+var objectCommands = window.objectCommands || {};
+
+// The objects a command acts on: the detail's own (forDetail, or no selection), else the selected rows.
+objectCommands.ids = function (forDetail) {
+    var keys = forDetail ? [] : selectedKeys();
+    return keys.length ? keys : [pageId()];
+};
+
+// One command of the objects by its name: move, moveTemplate, remove, deleteTemplate, emptyBin, print, addDocument,
+// addProperty, assignLicense, addInstallation, editTemplate, showTreeOrGrid (forDetail: the commands are the detail's;
+// for showTreeOrGrid, whether the tree is shown).
+objectCommands.objectCommands = function (command, forDetail) {
+    var ids = objectCommands.ids(forDetail);
+    var templates = location.pathname.indexOf('/ObjectTemplates') >= 0;
+    switch (command) {
+        case 'move':
+        case 'moveTemplate':
+            // Move: the dialog naming the destination (Object/Move), which moves them.
+            return openPopup(null, AppBase + 'Object/Move?nodeIds=' + ids.join('&nodeIds=') + (command === 'moveTemplate' ? '&templates=true' : ''));
+        case 'remove':
+            // Remove: each into the recycle bin (Object/Remove), its error shown, then the page again.
+            return Promise.all(ids.map(function (id) {
+                return ask(AppBase + 'Object/Remove', 'POST', { nodeId: id }).then(function (response) { return response.json(); });
+            })).then(function (answers) {
+                answers.forEach(function (answer) { if (answer.Error) alert(answer.Message); });
+                location.reload();
+            });
+        case 'deleteTemplate':
+            // Remove of templates: ObjectTemplates/Delete, then the page again.
+            return ask(AppBase + 'ObjectTemplates/Delete', 'POST', { ids: ids }).then(showAnswer);
+        case 'emptyBin':
+            // Empty bin: Object/EmptyRecycleBin, its error shown, then the page again.
+            return ask(AppBase + 'Object/EmptyRecycleBin', 'POST').then(function (response) { return response.json(); }).then(function (answer) {
+                if (answer.result) alert(answer.message);
+                location.reload();
+            });
+        case 'print':
+            // Print: the print's form (Print/Index) in the popup.
+            return openPopup(null, AppBase + 'Print/Index?ids=' + ids.join(',') + '&isPopup=true');
+        case 'addDocument':
+            // Add document: the form of a new document of the objects (AMDocument/Edit).
+            location.href = AppBase + 'AMDocument/Edit?ids=&objectIds=' + encodeURIComponent(JSON.stringify(ids.map(Number)));
+            return false;
+        case 'addProperty':
+            // Add property of a template: the property's form (Object/EditProperty) in the popup.
+            return ask(AppBase + 'Object/EditProperty', 'POST', { objectIds: ids }).then(function (response) { return response.text(); })
+                .then(function (html) { showPopup(html); });
+        case 'assignLicense':
+            // Assign license: its form for the objects (Object/AssignLicense).
+            return postAndGo(AppBase + 'Object/AssignLicense', { objectIds: ids.join(',') });
+        case 'addInstallation':
+            // Add installation: its form for the objects (Object/AddInstallation).
+            return postAndGo(AppBase + 'Object/AddInstallation', { objectIds: ids.join(',') });
+        case 'editTemplate':
+            // Edit of a template: its form (ObjectTemplates/EditPost) in the popup.
+            return ask(AppBase + 'ObjectTemplates/EditPost', 'POST', { ids: ids }).then(function (response) { return response.text(); })
+                .then(function (html) { showPopup(html); });
+        case 'showTreeOrGrid':
+            // Tree or Table: the objects (or templates) as a tree (Index) or a table (Lists).
+            location.href = AppBase + (templates ? 'ObjectTemplates/' : 'Objects/') + (forDetail ? 'Index' : 'Lists');
+            return false;
+    }
+};
