@@ -15,7 +15,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             // jQuery and bootstrap (npm: package.json copies them to Scripts/) before the site's own scripts.
             bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
                 "~/Scripts/site.js",
-                // The commands' functions (part 2: tickets' attachments, services, rights, attendance, templates, ...).
+                // The commands' functions, by area. Part 1: users, rights, SLAs, processes, tickets, knowledge, objects, ...
+                "~/Scripts/users.js", "~/Scripts/rights.js", "~/Scripts/slas.js", "~/Scripts/processes.js", "~/Scripts/openingHours.js",
+                "~/Scripts/receivedMessageRules.js", "~/Scripts/tickets.js", "~/Scripts/knowledge.js", "~/Scripts/news.js",
+                "~/Scripts/swProfiles.js", "~/Scripts/assetCheck.js", "~/Scripts/objects.js",
+                // Part 2: attachments, services, rights, attendance, templates, ...
                 "~/Scripts/formAttachments.js", "~/Scripts/sectionsIndex.js", "~/Scripts/userOrRoleRights.js",
                 "~/Scripts/attendance.js", "~/Scripts/knowledgeServices.js", "~/Scripts/ticketTemplatesIndex.js", "~/Scripts/personSettings.js",
                 "~/Scripts/teamManagement.js", "~/Scripts/organizations.js", "~/Scripts/openingHoursIndex.js", "~/Scripts/ticketColumns.js",
