@@ -25,9 +25,7 @@ function checkedValues(column) {
 
 // A form that its action answers to a post (a [HttpPost] form action), shown in openPopup's dialog and posted from it.
 function openPostedPopup(url, fields) {
-    ask(url, 'POST', fields).then(function (response) { return response.text(); }).then(function (html) {
-        openPopup(null, URL.createObjectURL(new Blob([html], { type: 'text/html' })));
-    });
+    ask(url, 'POST', fields).then(function (response) { return response.text(); }).then(function (html) { showPopup(html); });
 }
 
 // Files chosen in an upload's input, put in the temporary store (Document/Upload) under a new upload id, which

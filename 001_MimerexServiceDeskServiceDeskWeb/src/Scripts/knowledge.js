@@ -2,7 +2,7 @@
 
 // The article of a command: the one it names, else the selected one, else the page's.
 function knowledgeId(id) {
-    return id || selectedKeys()[0] || pageId();
+    return id || selectedKeys()[0] || routeValue();
 }
 
 // Remove of the article: Knowledge/Remove, then the page again.

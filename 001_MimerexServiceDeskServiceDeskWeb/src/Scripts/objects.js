@@ -4,7 +4,7 @@ var objectCommands = window.objectCommands || {};
 // The objects a command acts on: the detail's own (forDetail, or no selection), else the selected rows.
 objectCommands.ids = function (forDetail) {
     var keys = forDetail ? [] : selectedKeys();
-    return keys.length ? keys : [pageId()];
+    return keys.length ? keys : [routeValue()];
 };
 
 // One command of the objects by its name: move, moveTemplate, remove, deleteTemplate, emptyBin, print, addDocument,

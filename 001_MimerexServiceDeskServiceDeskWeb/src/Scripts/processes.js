@@ -12,6 +12,6 @@ function ShowModalWindow(url) {
 
 // Remove of the process (the page's or the selected one): Process/Delete, then the processes' list.
 function deleteProcess() {
-    ask(AppBase + 'Process/Delete', 'POST', { id: selectedKeys()[0] || pageId() })
+    ask(AppBase + 'Process/Delete', 'POST', { id: selectedKeys()[0] || routeValue() })
         .then(function () { location.href = AppBase + 'Processes'; });
 }

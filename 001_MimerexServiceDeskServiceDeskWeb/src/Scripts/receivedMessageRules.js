@@ -11,7 +11,7 @@ function rulePositions() {
 
 // Remove of the selected rules (or the detail's): ReceivedMessageRules/RemoveRules with their positions, then the list.
 function removeRules() {
-    ask(AppBase + 'ReceivedMessageRules/RemoveRules', 'POST', { ids: selectedKeys().join(',') || pageId('ruleId'), orders: rulePositions().join(',') })
+    ask(AppBase + 'ReceivedMessageRules/RemoveRules', 'POST', { ids: selectedKeys().join(',') || routeValue('ruleId'), orders: rulePositions().join(',') })
         .then(function () { location.href = AppBase + 'ReceivedMessageRules'; });
 }
 

@@ -3,12 +3,12 @@
 
 // Add of the service's authorizations: the form of a new right of the service (Rights/CreateRight, type 1) in the popup.
 function createRight() {
-    return openPopup(null, AppBase + 'Rights/CreateRight?id=' + pageId('sectionId') + '&type=1');
+    return openPopup(null, AppBase + 'Rights/CreateRight?id=' + routeValue('sectionId') + '&type=1');
 }
 
 // Rewrite of the service's authorizations: the form copying another service's rights (Rights/ReplaceAllSectionRights).
 function replaceAllRights() {
-    return openPopup(null, AppBase + 'Rights/ReplaceAllSectionRights?sectionId=' + pageId('sectionId') + '&multiSelectedSectionsIds=');
+    return openPopup(null, AppBase + 'Rights/ReplaceAllSectionRights?sectionId=' + routeValue('sectionId') + '&multiSelectedSectionsIds=');
 }
 
 // Edit of the selected authorization: its form (Rights/EditRight) in the popup.
@@ -31,7 +31,7 @@ function removeMultipleSectionRights() {
 function createSlasRight() {
     var query = new URLSearchParams(location.search);
     var type = query.get('userId') ? 2 : query.get('roleId') ? 3 : 1;
-    var id = query.get('userId') || query.get('roleId') || pageId('sectionId');
+    var id = query.get('userId') || query.get('roleId') || routeValue('sectionId');
     return openPopup(null, AppBase + 'Slas/CreateSlasRight?Id=' + id + '&type=' + type);
 }
 
@@ -42,7 +42,7 @@ function removeSlasRights(ids) {
 
 // Rewrite of the service's SLA assignments: its form (Slas/ReplaceSlasRights) in the popup.
 function replaceSlasRights() {
-    return openPopup(null, AppBase + 'Slas/ReplaceSlasRights?Id=' + pageId('sectionId'));
+    return openPopup(null, AppBase + 'Slas/ReplaceSlasRights?Id=' + routeValue('sectionId'));
 }
 
 // Edit of the service's selected SLA assignment: its form (Slas/EditSlaRight) in the popup.

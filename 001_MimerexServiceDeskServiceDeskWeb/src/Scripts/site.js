@@ -66,23 +66,15 @@ function refreshCommands(table) {
         .then(function (html) { nav.outerHTML = html; });
 }
 
-// A value of the page's own address that a command's action needs: the query's value of that name, or for the id
-// the route's {id} (the last segment of the path, as in Ticket/5 or SWProfile/Products/5).
+// A value of the page's own address that a command's action needs: the query's value of that name (?name=5), else
+// the id of the page's record: a detail's own (the address of its parts, Shared/Detail/_Detail) or the number that
+// ends the page's path (the route's {id}, as in Ticket/5 or SWProfile/Products/5).
 function routeValue(name) {
     var value = new URLSearchParams(location.search).get(name || 'id');
-    if (value || (name && name !== 'id')) return value;
-    var last = location.pathname.split('/').filter(Boolean).pop();
-    return /^\d+$/.test(last) ? last : null;
-}
-
-// A value that the page's address names (?name=5), else the id of the page's record: a detail's own (the address
-// of its parts, Shared/Detail/_Detail) or the number that ends the page's path (Controller/Action/5).
-function pageId(name) {
-    var query = new URLSearchParams(location.search);
-    if (name && query.get(name)) return query.get(name);
+    if (value) return value;
     var part = document.querySelector('.detail [data-load]');
     var match = (part ? part.getAttribute('data-load').split('?')[0] : location.pathname).match(/\/(\d+)\/?$/);
-    return match ? match[1] : query.get('id');
+    return match ? match[1] : null;
 }
 
 // A post whose answer is a page of its own (the form an action renders): the browser goes there as a form posts.

@@ -15,7 +15,7 @@ function recoverSla(slaIds) {
 
 // New rule of the SLA's warnings: its form (SlaAlertRules/CreateRule) in the popup.
 function createRule() {
-    return openPopup(null, AppBase + 'SlaAlertRules/CreateRule?slaId=' + pageId('slaId'));
+    return openPopup(null, AppBase + 'SlaAlertRules/CreateRule?slaId=' + routeValue('slaId'));
 }
 
 // Edit of the selected warning rule: its form (SlaAlertRules/EditRule) in the popup.
@@ -26,5 +26,5 @@ function editRule(ruleId) {
 // Remove of the selected warning rules: SlaAlertRules/RemoveRules, which goes back to the SLA's rules.
 function removeRule(rulesIds) {
     ask(AppBase + 'SlaAlertRules/RemoveRules?rulesIds=' + encodeURIComponent(rulesIds || selectedKeys().join(','))
-        + '&ruleSlaId=' + pageId('slaId')).then(showAnswer);
+        + '&ruleSlaId=' + routeValue('slaId')).then(showAnswer);
 }

@@ -3,7 +3,7 @@
 // Move to state, Resolve or Reopen while the ticket's approval has approved items: the approval is cancelled first
 // (Ticket/CancelApprovalPopup), then the page again, or the ticket's form or deadline that the cancel still needs.
 function ApprovalChangeStateControl() {
-    var id = pageId();
+    var id = routeValue();
     ask(AppBase + 'Ticket/CancelApprovalPopup?id=' + id).then(function (response) { return response.json(); }).then(function (answer) {
         if (answer.action === 'canceled') { location.reload(); return; }
         location.href = AppBase + 'Ticket/' + (answer.action === 'deadline' ? 'CancelApprovalDeadline' : 'CancelApprovalEdit')
@@ -49,7 +49,7 @@ function openInDetail(url) {
 
 // Add relation of the ticket's relations tab: the form of a relation ending at the ticket (Ticket/AddRelation) in the popup.
 function addRelation() {
-    return openPopup(null, AppBase + 'Ticket/AddRelation?EndTicketId=' + pageId() + '&EndTicketDisplayName=' + encodeURIComponent(document.title));
+    return openPopup(null, AppBase + 'Ticket/AddRelation?EndTicketId=' + routeValue() + '&EndTicketDisplayName=' + encodeURIComponent(document.title));
 }
 
 // Expand all of the communication tab: the texts of the log's entries shown, or hidden again when all are shown.
