@@ -163,6 +163,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // The row id is carried as data and is not shown, so row actions can find the tColumn
             // record.
             AddDataColumn("iColumnId", true);
+            // The page's commands (Edit's value list) read whether the selected item uses column values.
+            AddDataColumn("bUseColumnValue");
 
         }
         public override string DefaultSortExpression()

@@ -32,9 +32,9 @@ function selectedKeys() {
 }
 
 // A grid's row chosen by a click: its box toggled, or in a grid without boxes the row itself, one at a time. Where the
-// list names its page's commands (data-commands: the page's CommandsForPage; data-commands-param: the data column of
-// the selected row, or an object of the helper's fields and their columns, that the commands take as param1), the
-// commands are asked again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show.
+// list names its page's commands (data-commands: the page's CommandsForPage; data-commands-param and
+// data-commands-param2: what the commands take as param1 and param2, see commandsParam), the commands are asked
+// again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show.
 document.addEventListener('click', function (event) {
     var row = event.target.closest('table.grid tbody tr');
     if (!row || event.target.closest('a, input, button, select, label')) return;
@@ -50,20 +50,30 @@ document.addEventListener('change', function (event) {
 function refreshCommands(table) {
     var page = table.closest('[data-commands]'), nav = document.querySelector('nav.commands');
     if (!page || !nav) return;
-    var rows = selectedRows(table);
-    var columns = page.getAttribute('data-commands-param') || '', param = '';
-    if (rows.length === 1) {
-        var row = JSON.parse(rows[0].getAttribute('data-row'));
-        if (columns.charAt(0) !== '{') param = row[columns];
-        else {
-            var helper = {}, fields = JSON.parse(columns);
-            Object.keys(fields).forEach(function (field) { helper[field] = row[fields[field]]; });
-            param = JSON.stringify(helper);
-        }
-    }
-    ask(AppBase + 'Ticket/GetCommands', 'POST', { type: page.getAttribute('data-commands'), param1: param == null ? '' : param })
+    var rows = selectedRows(table), row = rows.length === 1 ? JSON.parse(rows[0].getAttribute('data-row')) : null;
+    var base = page.getAttribute('data-commands-base');
+    ask(AppBase + 'Ticket/GetCommands', 'POST', {
+        type: page.getAttribute('data-commands'),
+        param1: commandsParam(page.getAttribute('data-commands-param'), row, base),
+        param2: commandsParam(page.getAttribute('data-commands-param2'), row, base)
+    })
         .then(function (response) { return response.text(); })
         .then(function (html) { nav.outerHTML = html; });
+}
+
+// One param of a list's commands for its selected row (null: none, or several): a data column's name gives the row's
+// value ('' without a row); a number or true/false is that value, whatever is selected; an object of the helper's
+// fields gives the helper's JSON: the page's own fields (data-commands-base: those its action starts the commands
+// with), and with a row each field named, from its data column (a name) or as it is (a number or true/false).
+function commandsParam(spec, row, base) {
+    if (!spec) return '';
+    if (/^(-?\d+|true|false)$/.test(spec)) return spec;
+    if (spec.charAt(0) !== '{') return row && row[spec] != null ? row[spec] : '';
+    var helper = JSON.parse(base || '{}'), fields = JSON.parse(spec);
+    if (row) Object.keys(fields).forEach(function (field) {
+        helper[field] = typeof fields[field] === 'string' ? row[fields[field]] : fields[field];
+    });
+    return JSON.stringify(helper);
 }
 
 // A value of the page's own address that a command's action needs: the query's value of that name, or for the id

@@ -105,6 +105,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.AMIcons
             AddDbColumn(Localization.IsUsed, ColumnIds.IsUsed, SqlDbType.Bit, null, EGridListHeaderDataFlag.gccfSortable | EGridListHeaderDataFlag.gccfAlignLeft);
 
             this.AddDataColumn("id", true);
+            // The page's commands (Remove) read whether the selected icon is a system one or in use.
+            this.AddDataColumn("System");
+            this.AddDataColumn("IsUsed");
         }
 
         public override Dictionary<string, object> CustomViewParameters(string dbColumn, IDictionary<string, object> rowData, ControllerContext ctx)

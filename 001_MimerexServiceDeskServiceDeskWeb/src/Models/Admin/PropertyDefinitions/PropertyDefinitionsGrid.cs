@@ -160,6 +160,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions
             AddDataColumn(ColumnIds.KindId.ToString(), true);
             AddDataColumn(ColumnIds.KindDataTypeId.ToString(), false);
             AddDataColumn(ColumnIds.IconId.ToString(), false);
+            // The page's commands (Remove) read whether the selected property is a system one.
+            AddDataColumn(ColumnIds.IsSystem.ToString());
         }
 
         public override Dictionary<string, object> CustomViewParameters(
