@@ -174,6 +174,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // sort.
             AddDataColumn("id", true);
             AddDataColumn("isManagable", false);
+            // The page's commands (Hide for all) read whether the selected post still shows.
+            AddDataColumn("Active", false);
         }
 
         public override void LoadDefaultState()

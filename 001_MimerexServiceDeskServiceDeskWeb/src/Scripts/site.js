@@ -34,7 +34,10 @@ function selectedKeys() {
 // A grid's row chosen by a click: its box toggled, or in a grid without boxes the row itself, one at a time. Where the
 // list names its page's commands (data-commands: the page's CommandsForPage; data-commands-param and
 // data-commands-param2: what the commands take as param1 and param2, see commandsParam), the commands are asked
-// again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show.
+// again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show. A page may name
+// the type for one chosen row (data-commands-one) and for several (data-commands-many), each with its own params
+// where given (data-commands-one-param, data-commands-many-param2, ...); several rows on a page without a type for
+// them count as none.
 document.addEventListener('click', function (event) {
     var row = event.target.closest('table.grid tbody tr');
     if (!row || event.target.closest('a, input, button, select, label')) return;
@@ -50,28 +53,47 @@ document.addEventListener('change', function (event) {
 function refreshCommands(table) {
     var page = table.closest('[data-commands]'), nav = document.querySelector('nav.commands');
     if (!page || !nav) return;
-    var rows = selectedRows(table), row = rows.length === 1 ? JSON.parse(rows[0].getAttribute('data-row')) : null;
+    var rows = selectedRows(table);
+    if (rows.length > 1 && !page.hasAttribute('data-commands-many')) rows = [];
+    var kind = rows.length > 1 ? 'data-commands-many'
+        : rows.length && page.hasAttribute('data-commands-one') ? 'data-commands-one' : 'data-commands';
+    var spec = function (name) {
+        return page.getAttribute(page.hasAttribute(kind + name) ? kind + name : 'data-commands' + name);
+    };
     var base = page.getAttribute('data-commands-base');
     ask(AppBase + 'Ticket/GetCommands', 'POST', {
-        type: page.getAttribute('data-commands'),
-        param1: commandsParam(page.getAttribute('data-commands-param'), row, base),
-        param2: commandsParam(page.getAttribute('data-commands-param2'), row, base)
+        type: page.getAttribute(kind),
+        param1: commandsParam(spec('-param'), rows, base),
+        param2: commandsParam(spec('-param2'), rows, base)
     })
         .then(function (response) { return response.text(); })
         .then(function (html) { nav.outerHTML = html; });
 }
 
-// One param of a list's commands for its selected row (null: none, or several): a data column's name gives the row's
-// value ('' without a row); a number or true/false is that value, whatever is selected; an object of the helper's
-// fields gives the helper's JSON: the page's own fields (data-commands-base: those its action starts the commands
-// with), and with a row each field named, from its data column (a name) or as it is (a number or true/false).
-function commandsParam(spec, row, base) {
+// One param of a list's commands for its chosen rows (a row's values only where one is chosen): a data column's name
+// gives the row's value ('' without a row); a number or true/false is that value, whatever is chosen; #count is how
+// many rows are chosen, #keys their keys (data-key) joined by commas; a name ending in ? is whether the row holds a
+// value there (true/false); several of these joined by commas give their values so joined ("bHidden,dPersonRemoved").
+// An object of the helper's fields gives the helper's JSON: the page's own fields (data-commands-base: those its
+// action starts the commands with), and with rows chosen each field named, from its data column or word (#keys: a
+// list) or as it is (a number or true/false).
+function commandsParam(spec, rows, base) {
     if (!spec) return '';
-    if (/^(-?\d+|true|false)$/.test(spec)) return spec;
-    if (spec.charAt(0) !== '{') return row && row[spec] != null ? row[spec] : '';
+    var row = rows.length === 1 ? JSON.parse(rows[0].getAttribute('data-row')) : null;
+    var keys = rows.map(function (chosen) { return chosen.getAttribute('data-key'); });
+    var value = function (name) {
+        if (name === '#count') return rows.length;
+        if (name === '#keys') return keys;
+        if (name.slice(-1) === '?') return !!row && row[name.slice(0, -1)] != null;
+        return row ? row[name] : undefined;
+    };
+    if (spec.charAt(0) !== '{') return spec.split(',').map(function (part) {
+        var found = /^(-?\d+|true|false)$/.test(part) ? part : value(part);
+        return found == null ? '' : String(found);
+    }).join(',');
     var helper = JSON.parse(base || '{}'), fields = JSON.parse(spec);
-    if (row) Object.keys(fields).forEach(function (field) {
-        helper[field] = typeof fields[field] === 'string' ? row[fields[field]] : fields[field];
+    if (rows.length) Object.keys(fields).forEach(function (field) {
+        helper[field] = typeof fields[field] === 'string' ? value(fields[field]) : fields[field];
     });
     return JSON.stringify(helper);
 }

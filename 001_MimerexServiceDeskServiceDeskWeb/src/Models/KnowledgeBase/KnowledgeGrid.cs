@@ -207,7 +207,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.KnowledgeBase
 
             // These data columns are fetched for CustomViewParameters but are not shown; the false
             // argument hides the four tile and removed fields.
-            AddDataColumn("iArticleId");
+            // The row's key: the page's commands (Remove, Restore) act on the selected article.
+            AddDataColumn("iArticleId", true);
             AddDataColumn("removed", false);
             AddDataColumn("LibraryIconId", false);
             AddDataColumn("TileColor", false);

@@ -159,6 +159,8 @@ left join tHdSection s on s.iHdSectionId = r.MoveToSectionId";
             // Hidden "id" data column carries the rule key for each row, which row clicks and
             // checkbox selection need.
             AddDataColumn("id", true);
+            // The page's commands (Up, Down) read the selected rule's position.
+            AddDataColumn("OrderNum");
         }
 
         /// <summary>

@@ -416,6 +416,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
             AddDataColumn(ToViewString(ColumnIds.TargetSectionName));
             AddDataColumn("TargetHdSectionId");
             AddDataColumn("HomePage");
+            // The page's commands (Form for a new ticket) read whether the selected section is a folder.
+            AddDataColumn("bHdSectionFolder");
 
             AddDataColumn("TileColorInherit");
             AddDataColumn("TileTypeInherit");

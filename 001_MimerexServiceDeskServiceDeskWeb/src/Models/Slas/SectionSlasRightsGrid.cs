@@ -183,7 +183,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
             AddDbColumn(Localization.SlaRightsSectionName, ColumnIds.SlaRightsSectionName, SqlDbType.NVarChar, viewName: "~/Views/Shared/Grid/Cells/SectionCell.cshtml", flags: ColumnDefinition.EGridListHeaderDataFlag.gccfSortable | ColumnDefinition.EGridListHeaderDataFlag.gccfAlignLeft);
 
             // additional fields used for creating string for the form
-            AddDataColumn("iSlaRightsId");
+            // The row's key: the page's commands (Edit, Delete) act on the selected assignments.
+            AddDataColumn("iSlaRightsId", true);
             // These data columns are not displayed, but CustomViewParameters and RowClass read
             // them from rowData, so removing one breaks those lookups.
             AddDataColumn("liSlaRightsPersonId", false);
