@@ -368,16 +368,23 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         /// too), as the page renders it (Shared/Commands/_Commands: its action with its route values, or the address in
         /// its function), by the function's name; with the values that the address names.
         /// </summary>
+        /// <summary>The commands of the ticket's detail, those of its menus too, as the signed-in person's request builds them.</summary>
+        private static System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command> DetailCommands(int ticketId)
+        {
+            var commands = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.GetCommandFor(
+                Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.CommandsFor.TicketIndex, TicketDetailsModel.Get(ticketId), false).ToList();
+            for (int i = 0; i < commands.Count; i++)
+                if (commands[i] is Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.RollableCommand menu)
+                    commands.AddRange(menu.Commands);
+            return commands;
+        }
+
         private static System.Collections.Generic.Dictionary<string, System.Collections.Specialized.NameValueCollection> ScriptAddresses(int ticketId, string login = "admin")
         {
             using (var request = new WebRequest(login))
             {
                 var url = request.Controller<TicketController>("GetDetailCommands").Url;
-                var commands = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.GetCommandFor(
-                    Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.CommandsFor.TicketIndex, TicketDetailsModel.Get(ticketId), false).ToList();
-                for (int i = 0; i < commands.Count; i++)
-                    if (commands[i] is Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.RollableCommand menu)
-                        commands.AddRange(menu.Commands);
+                var commands = DetailCommands(ticketId);
                 var addresses = new System.Collections.Generic.Dictionary<string, System.Collections.Specialized.NameValueCollection>();
                 foreach (var command in commands.Where(c => c.Function != null && c.Function.Contains("('")))
                 {
@@ -418,6 +425,18 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             }
 
             Assert.Equal(int.Parse(change["stateId"]), tHdTicket.Get(ticketId).TicketStateId);
+        }
+
+        [Fact]
+        public void MergeCommandOfTheDetailOpensTheMergeFormOfTheTicket()
+        {
+            int ticketId = NewTicket("Duplicate request");
+            using (var request = new WebRequest())
+            {
+                var merge = new System.Web.Routing.RouteValueDictionary(DetailCommands(ticketId).First(c => c.Action == "Merge").RouteVariables);
+                var page = request.Controller<TicketsController>("Merge");
+                Assert.Contains("Duplicate request", request.Html(page, page.Merge((string)merge["selectedTickets"])));
+            }
         }
 
         [Fact]

@@ -680,7 +680,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 									others.Add(new Command(toState.LocalizedState, "", "", null, null, "onclick=ApprovalChangeStateControl()", new CommandIcon(null, "Completed", ""), false, false, false, separator));
 								} else if (Models.Database.TicketState.ShowStateChangeWindow(model.iHdTicketId, toState)) {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketState", "Ticket",
-													new { id = model.iHdTicketId, iToStateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
+													new { ticketId = model.iHdTicketId, stateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
 								} else {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketStateWarning", "Ticket",
 													new { ticketId = model.iHdTicketId, stateId = toState.id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
@@ -702,7 +702,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 								commands.Add(new Command(tooltip, "", "", null, "", "onclick=ApprovalChangeStateControl()", new CommandIcon(null, "Completed", ""), false, false, false, false));
 							} else if (Models.Database.TicketState.ShowStateChangeWindow(model.iHdTicketId, dynTicketState.AvailableStates.First())) {
 								commands.Add(new Command(tooltip, "ChangeTicketState", "Ticket",
-															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "NavigateForward", ""), target, true));
+															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "NavigateForward", ""), target, true));
 							} else {
 								commands.Add(new Command(tooltip, "ChangeTicketStateWarning", "Ticket",
 															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
@@ -770,7 +770,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 								bool separator = toState.id == dynTicketState.LastStateId && dynTicketState.ShowSeparator;
 								if (Models.Database.TicketState.ShowStateChangeWindow(model.iHdTicketId, toState)) {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketState", "Ticket",
-													new { id = model.iHdTicketId, iToStateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
+													new { ticketId = model.iHdTicketId, stateId = toState.id }, new CommandIcon(null, "Completed", ""), target, true, separator));
 								} else {
 									others.Add(new Command(toState.LocalizedState, "ChangeTicketStateWarning", "Ticket",
 													new { ticketId = model.iHdTicketId, stateId = toState.id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "CirclePlus", ""), false, false, true, separator));
@@ -782,7 +782,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 							string tooltip = Resources.Localization.MoveToState + " " + dynTicketState.AvailableStates.First().LocalizedState;
 							if (Models.Database.TicketState.ShowStateChangeWindow(model.iHdTicketId, dynTicketState.AvailableStates.First())) {
 								moreCommands.Add(new Command(tooltip, "ChangeTicketState", "Ticket",
-															new { id = model.iHdTicketId, iToStateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "Completed", ""), target, true));
+															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id }, new CommandIcon(null, "Completed", ""), target, true));
 							} else {
 								moreCommands.Add(new Command(tooltip, "ChangeTicketStateWarning", "Ticket",
 															new { ticketId = model.iHdTicketId, stateId = dynTicketState.AvailableStates.First().id, dontShowWarning = myChangeStateWindowOn }, null, "ChangeStateControl('#placeholder#', " + changeStateWindowOnJS + ")", new CommandIcon(null, "NavigateForward", ""), target, true, true));
@@ -908,7 +908,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						}
 						if (!approvalInProgress && (isSolverOrOperatorOrManager || IsSolver)) {
 							add.Add(new Command(Resources.Localization.MergeTickets, "Merge", "Tickets",
-								new { outParam = model.iHdTicketId.ToString() }, new CommandIcon(null, "CirclePlus", ""),
+								new { selectedTickets = model.iHdTicketId.ToString() }, new CommandIcon(null, "CirclePlus", ""),
 								target, true));
 						}
 
