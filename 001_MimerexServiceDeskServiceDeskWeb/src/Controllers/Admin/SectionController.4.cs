@@ -313,9 +313,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 Color outputColor = Color.FromArgb(inputColor.B, inputColor.G, inputColor.R);
                 model.TileColorHex = "#" + outputColor.R.ToString("X2") + outputColor.G.ToString("X2") + outputColor.B.ToString("X2");
             }
-            else
+            else if (model.AllColors.Any())
             {
-                // If AllColors is empty, FirstOrDefault returns null and this line throws.
+                // The live services' most used colour; a database without live services (a new one) has none, and
+                // the form then starts without a colour.
                 model.AllColors.FirstOrDefault().Selected = true;
                 model.TileColorHex = "#" + model.AllColors.FirstOrDefault().Value;
                 Color tileColor = ColorTranslator.FromHtml(model.TileColorHex);
