@@ -63,14 +63,15 @@ namespace Mimerex.Tests.AdminJobs
         public void TopLevelServicesAreMadeOnTheirFormAndListed()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
-            // A database without live services (a new one) has no tile colour to preselect: the form opens without one.
+            string name = AmRows.Unique("Top service");
+            // The first on a database without live services (a new one), which has no tile colour to preselect.
             var live = db.Query<int>("SELECT iHdSectionId FROM tHdSection WHERE dHdSectionRemoved IS NULL").ToList();
             db.Execute("UPDATE tHdSection SET dHdSectionRemoved = GETUTCDATE() WHERE iHdSectionId IN @live", new { live });
-            try { Assert.Contains("TileColorHex", Page("Create", c => c.Create(0))); }
+            int first;
+            try { first = Saved(Page("Create", c => c.Create(0)), name + " A"); }
             finally { db.Execute("UPDATE tHdSection SET dHdSectionRemoved = NULL WHERE iHdSectionId IN @live", new { live }); }
             Section(db, AmRows.Unique("Coloured"));   // the form preselects the live services' most used tile colour
-            string name = AmRows.Unique("Top service");
-            var made = new[] { name + " A", name + " B" }.Select(service => Saved(Page("Create", c => c.Create(0)), service)).ToList();
+            var made = new[] { first, Saved(Page("Create", c => c.Create(0)), name + " B") };
             Assert.All(made, id => Assert.Null(Parent(db, id)));
             Assert.Equal(made, AdminGrid.Rows(new SectionsGrid(), "sHdSection", name).Select(r => (int)r["iHdSectionId"]).OrderBy(id => id));
         }

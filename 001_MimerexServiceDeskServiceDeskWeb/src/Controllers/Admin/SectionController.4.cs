@@ -316,7 +316,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             else if (model.AllColors.Any())
             {
                 // The live services' most used colour; a database without live services (a new one) has none, and
-                // the form then starts without a colour.
+                // the form then starts with the default tile colour (below).
                 model.AllColors.FirstOrDefault().Selected = true;
                 model.TileColorHex = "#" + model.AllColors.FirstOrDefault().Value;
                 Color tileColor = ColorTranslator.FromHtml(model.TileColorHex);
@@ -325,6 +325,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 // The same byte swap as in Edit, so that a new service with no parent stores the
                 // default colour the way Edit would.
                 model.TileColor = int.Parse(calculatedColor, NumberStyles.HexNumber);
+            }
+            else
+            {
+                // The form posts TileColor back, and the binder's validation of the posted form reads DarkColor,
+                // which needs a colour (and Edit stores TileColorHex).
+                model.TileColor = tHdSection.DefaultTileColor;
+                model.TileColorHex = "#" + model.TileColorHexaString;
             }
 
 
