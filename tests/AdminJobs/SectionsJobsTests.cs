@@ -89,6 +89,18 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void ServiceWithoutTileColourIsEditedWhileNoLiveServiceHasOne()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int id = Section(db, AmRows.Unique("Imported"));
+            // The only live service, without a tile colour, as the import makes it: the form has none to preselect.
+            var live = db.Query<int>("SELECT iHdSectionId FROM tHdSection WHERE dHdSectionRemoved IS NULL AND iHdSectionId <> @id", new { id }).ToList();
+            db.Execute("UPDATE tHdSection SET TileColor = NULL WHERE iHdSectionId = @id; UPDATE tHdSection SET dHdSectionRemoved = GETUTCDATE() WHERE iHdSectionId IN @live", new { id, live });
+            try { Assert.Equal(id, Saved(Page("Edit", c => c.Edit(id)), AmRows.Unique("Edited"))); }
+            finally { db.Execute("UPDATE tHdSection SET dHdSectionRemoved = NULL WHERE iHdSectionId IN @live", new { live }); }
+        }
+
+        [Fact]
         public void SectionIsMovedAndCopiedWithItsSubtree()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);

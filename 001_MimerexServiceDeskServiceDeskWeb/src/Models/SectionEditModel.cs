@@ -171,11 +171,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 Color colorReverse = Color.FromArgb(color.B, color.G, color.R);
                 result.TileColorHex = "#" + colorReverse.R.ToString("X2") + colorReverse.G.ToString("X2") + colorReverse.B.ToString("X2");
             }
-            else
+            else if (result.AllColors.Any())
             {
                 // With no stored color, the most used color among live sections is preselected. If
-                // no section has a color yet, AllColors is empty and FirstOrDefault returns null
-                // here.
+                // no live section has a color (the import stores none), the default tile color (below).
                 result.AllColors.FirstOrDefault().Selected = true;
                 result.TileColorHex = "#" + result.AllColors.FirstOrDefault().Value;
 
@@ -185,6 +184,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 // and parsed as hex. For example, "#FF8000" becomes "0080FF", which is 33023.
                 string decRGB = color.B.ToString("X2") + color.G.ToString("X2") + color.R.ToString("X2");
                 result.TileColor = int.Parse(decRGB, System.Globalization.NumberStyles.HexNumber);
+            }
+            else
+            {
+                // The form posts TileColor back, and the binder's validation of the posted form reads DarkColor,
+                // which needs a colour (and Edit stores TileColorHex).
+                result.TileColor = DefaultTileColor;
+                result.TileColorHex = "#" + result.TileColorHexaString;
             }
 
             if (!string.IsNullOrEmpty(result.EwsServerName))
