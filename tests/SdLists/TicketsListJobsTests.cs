@@ -199,6 +199,26 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void OneSelectedTicketOpensTheTicketsOwnForms()
+        {
+            int id = TicketJobsTests.NewTicket("Keyboard");
+            var jobs = new Func<TicketsController, ActionResult>[] { c => c.Resolve(Selected(id)), c => c.Reopen(Selected(id)), c => c.Deadline(Selected(id)),
+                c => c.MoveToService(Selected(id)), c => c.Assign(Selected(id)), c => c.Act(Selected(id), tActKind.ActKind.Note) };
+            foreach (var job in jobs)
+                using (var request = new WebRequest())
+                {
+                    var redirect = (RedirectToRouteResult)job(request.Controller<TicketsController>());
+                    var controller = request.Controller<TicketController>((string)redirect.RouteValues["action"]);
+                    var form = TicketJobsTests.Follow(controller, redirect);
+                    // Send message goes on to the act's form for the ticket.
+                    if (form is RedirectToRouteResult act)
+                        Assert.Equal(id, act.RouteValues["TargetId"]);
+                    else
+                        Assert.Contains("Keyboard", request.Html(controller, form));
+                }
+        }
+
+        [Fact]
         public void NoteIsWrittenToEachSelectedTicket()
         {
             int a = TicketJobsTests.NewTicket("Licence"), b = TicketJobsTests.NewTicket("Licence key");

@@ -188,11 +188,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 // text is exactly "True".
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("Resolve", "Ticket", new { ticketId, popup = true });
+                    return RedirectToAction("Resolve", "Ticket", new { id = ticketId, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("Resolve", "Ticket", new { ticketId });
+                    return RedirectToAction("Resolve", "Ticket", new { id = ticketId });
                 }
             }
             else
@@ -275,11 +275,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 int ticketId = Int32.Parse(selectedTickets);
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("Reopen", "Ticket", new { ticketId, popup = true });
+                    return RedirectToAction("Reopen", "Ticket", new { id = ticketId, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("Reopen", "Ticket", new { ticketId });
+                    return RedirectToAction("Reopen", "Ticket", new { id = ticketId });
                 }
             }
             else
@@ -738,11 +738,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 int ticketId = Int32.Parse(selectedTickets);
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("Deadline", "Ticket", new { ticketId, popup = true });
+                    return RedirectToAction("Deadline", "Ticket", new { id = ticketId, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("Deadline", "Ticket", new { ticketId });
+                    return RedirectToAction("Deadline", "Ticket", new { id = ticketId });
                 }
             }
             else
@@ -783,11 +783,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 int ticketId = Int32.Parse(selectedTickets);
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("MoveToService", "Ticket", new { ticketId, popup = true });
+                    return RedirectToAction("MoveToService", "Ticket", new { id = ticketId, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("MoveToService", "Ticket", new { ticketId });
+                    return RedirectToAction("MoveToService", "Ticket", new { id = ticketId });
                 }
             }
             else
@@ -1012,11 +1012,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 tHdTicket ticket = tHdTicket.Get(ticketId);
                 if (Request.Params["Popup"] == "True")
                 {
-                    return RedirectToAction("Assign", "Ticket", new { ticketId, currentSolverId = ticket.liHdTicketSolverPersonId.GetValueOrDefault(), popup = true });
+                    return RedirectToAction("Assign", "Ticket", new { id = ticketId, currentSolverId = ticket.liHdTicketSolverPersonId.GetValueOrDefault(), popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("Assign", "Ticket", new { ticketId, currentSolverId = ticket.liHdTicketSolverPersonId.GetValueOrDefault() });
+                    return RedirectToAction("Assign", "Ticket", new { id = ticketId, currentSolverId = ticket.liHdTicketSolverPersonId.GetValueOrDefault() });
                 }
             }
             else
@@ -1254,11 +1254,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 //popup
                 if (popup)
                 {
-                    return RedirectToAction("SendMessage", "Ticket", new { ticketId, changeSolverGroup = true, popup = true });
+                    return RedirectToAction("SendMessage", "Ticket", new { id = ticketId, changeSolverGroup = true, popup = true });
                 }
                 else
                 {
-                    return RedirectToAction("SendMessage", "Ticket", new { ticketId, changeSolverGroup = true });
+                    return RedirectToAction("SendMessage", "Ticket", new { id = ticketId, changeSolverGroup = true });
                 }
             }
             var model = new TicketsNewActModel(selectedTickets, type, popup);
