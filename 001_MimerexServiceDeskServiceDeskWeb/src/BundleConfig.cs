@@ -36,7 +36,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/detail.js", "~/Scripts/amIcons.js", "~/Scripts/linkTypes.js", "~/Scripts/printPreview.js", "~/Scripts/myAsset.js",
                 "~/Scripts/relatedTicketRules.js", "~/Scripts/propertyDefinitions.js", "~/Scripts/documents.js", "~/Scripts/objectDetail.js",
                 "~/Scripts/products.js", "~/Scripts/softwareLicenses.js", "~/Scripts/dataQueries.js", "~/Scripts/webhooks.js",
-                "~/Scripts/sectionSlas.js"));
+                "~/Scripts/sectionSlas.js",
+                // The commands for the tickets chosen in a list.
+                "~/Scripts/ticketsMultiselect.js"));
         }
     }
 }

@@ -73,7 +73,8 @@ function refreshCommands(table) {
 // One param of a list's commands for its chosen rows (a row's values only where one is chosen): a data column's name
 // gives the row's value ('' without a row); a number or true/false is that value, whatever is chosen; #count is how
 // many rows are chosen, #keys their keys (data-key) joined by commas; a name ending in ? is whether the row holds a
-// value there (true/false); several of these joined by commas give their values so joined ("bHidden,dPersonRemoved").
+// value there (true/false); a text in quotes ('text') is that text, whatever is chosen; several of these joined by
+// commas give their values so joined ("bHidden,dPersonRemoved").
 // An object of the helper's fields gives the helper's JSON: the page's own fields (data-commands-base: those its
 // action starts the commands with), and with rows chosen each field named, from its data column or word (#keys: a
 // list) or as it is (a number or true/false).
@@ -88,7 +89,7 @@ function commandsParam(spec, rows, base) {
         return row ? row[name] : undefined;
     };
     if (spec.charAt(0) !== '{') return spec.split(',').map(function (part) {
-        var found = /^(-?\d+|true|false)$/.test(part) ? part : value(part);
+        var found = /^'.*'$/.test(part) ? part.slice(1, -1) : /^(-?\d+|true|false)$/.test(part) ? part : value(part);
         return found == null ? '' : String(found);
     }).join(',');
     var helper = JSON.parse(base || '{}'), fields = JSON.parse(spec);
@@ -109,11 +110,13 @@ function routeValue(name) {
     return match ? match[1] : null;
 }
 
-// A post whose answer is a page of its own (the form an action renders): the browser goes there as a form posts.
-function postAndGo(url, fields) {
+// A post whose answer is a page of its own (the form an action renders): the browser goes there as a form posts, in
+// the window named by target where given (_blank: a new one).
+function postAndGo(url, fields, target) {
     var form = document.createElement('form');
     form.method = 'post';
     form.action = url;
+    if (target) form.target = target;
     Object.keys(fields).forEach(function (name) {
         [].concat(fields[name]).forEach(function (value) {
             var input = document.createElement('input');
