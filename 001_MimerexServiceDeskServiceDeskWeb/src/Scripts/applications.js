@@ -7,15 +7,9 @@ function appsUrl(path) {
     return (AppBase || '/') + path;
 }
 
-// The id of the page's own record, the last part of its address (Application/Index/{id}, Scripts/Index/{appId},
-// Script/Edit/{id}).
-function appsPageId() {
-    return location.pathname.split('/').pop();
-}
-
 // The application a command acts on: the selected row of the applications list, else the application's own page.
 function selectedApplicationId() {
-    return selectedKeys()[0] || appsPageId();
+    return selectedKeys()[0] || routeValue();
 }
 
 // New application (the applications list): the application's form (Application/Edit) as a popup.
@@ -85,7 +79,7 @@ gridHelper.importApplication = function () {
 
 // New script (an application's scripts page, Scripts/Index/{appId}): the new script's form (Script/New) as a popup.
 gridHelper.newScript = function () {
-    return openPopup(window.event, appsUrl('Script/New?appId=' + appsPageId()));
+    return openPopup(window.event, appsUrl('Script/New?appId=' + routeValue()));
 };
 
 // Edit (a script of the list): its editor (Script/Edit/{id}).
@@ -113,7 +107,7 @@ editHelper.saveScript = function () {
 editHelper.renameScript = function () {
     var appId = document.querySelector('a[href*="/Scripts/Index/"]').getAttribute('href').split('/').pop();
     var name = document.querySelector('h1').textContent.trim();
-    return openPopup(window.event, appsUrl('Script/Rename?appId=' + appId + '&scriptId=' + appsPageId() + '&name=' + encodeURIComponent(name)));
+    return openPopup(window.event, appsUrl('Script/Rename?appId=' + appId + '&scriptId=' + routeValue() + '&name=' + encodeURIComponent(name)));
 };
 
 // Save (the code editor: a data query's SQL, DataQuery/Query; a service's javascript, Section/Javascript): the code

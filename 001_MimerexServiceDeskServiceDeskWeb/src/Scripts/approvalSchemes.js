@@ -40,7 +40,7 @@ approvalItemHelper.editApprovalItem = function () {
 // (their places in the list, which lists the items in their order); the page reloaded.
 approvalItemHelper.deleteApprovalItems = function () {
     var rows = Array.prototype.slice.call(document.querySelectorAll('table.grid tr[data-key]'));
-    var orders = rows.filter(function (row) { return row.querySelector('input.grid-select:checked'); })
+    var orders = selectedRows().filter(function (row) { return row.hasAttribute('data-key'); })
         .map(function (row) { return rows.indexOf(row) + 1; });
     ask(AppBase + 'ApprovalScheme/DeleteApprovalSchemeItems', 'POST', { ids: selectedKeys().join(','), orders: orders.join(',') })
         .then(showAnswer);

@@ -3,8 +3,8 @@ var tabDetailHelper = window.tabDetailHelper || {};
 
 // The data of the selected row of the tab's grid, as a cell of the row holds it (data-row), or null.
 function selectedRowData() {
-    var box = document.querySelector('table.grid tr input.grid-select:checked');
-    var cell = box && box.closest('tr').querySelector('[data-row]');
+    var row = selectedRows()[0];
+    var cell = row && row.querySelector('[data-row]');
     return cell ? JSON.parse(cell.getAttribute('data-row')) : null;
 }
 

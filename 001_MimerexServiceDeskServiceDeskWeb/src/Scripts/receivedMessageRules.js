@@ -5,8 +5,7 @@
 function rulePositions() {
     var rows = Array.prototype.slice.call(document.querySelectorAll('table.grid tr[data-key]'));
     if (!rows.length) return [document.querySelectorAll('dl.detail-fields dd')[1].textContent.trim()];
-    return rows.map(function (row, index) { return row.querySelector('input.grid-select:checked') ? index + 1 : 0; })
-        .filter(function (position) { return position; });
+    return selectedRows().map(function (row) { return rows.indexOf(row) + 1; }).filter(function (position) { return position; });
 }
 
 // Remove of the selected rules (or the detail's): ReceivedMessageRules/RemoveRules with their positions, then the list.
