@@ -84,7 +84,7 @@ namespace Dapper.Contrib.Extensions
             var map = MapOf(type);
             var columns = map.Writable.Except(map.Keys).Except(map.Computed).ToList();
             return "INSERT INTO " + map.Table + " (" + string.Join(", ", columns.Select(Col)) + ") VALUES (" +
-                string.Join(", ", columns.Select(p => "@" + p.Name)) + "); SELECT CAST(SCOPE_IDENTITY() AS INT)";
+                string.Join(", ", columns.Select(p => "@" + p.Name)) + ")" + (map.Keys.Any() ? "; SELECT CAST(SCOPE_IDENTITY() AS INT)" : "");
         }
 
         private static long SetIdentity(Type type, object entity, object scalar)
