@@ -104,6 +104,19 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void WebAppStoresTheCompanyLogoAndRemovesIt()
+        {
+            string logo = AmRows.Unique("logo") + ".png";
+            using (var web = new WebRequest())
+                Assert.IsType<RedirectToRouteResult>(web.Controller<SettingsController>("WebApp").WebApp(SettingsWebAppModel.Get(), new Mimerex.Tests.AmScreens.PostedFile(new byte[] { 137, 80, 78, 71 }, logo), null));
+            Assert.Contains(logo, Page("WebApp", c => c.WebApp()));
+
+            Save<SettingsWebAppModel>("WebApp", c => c.WebApp(), (c, m) => c.WebApp(m, null, null), new Dictionary<string, string> { ["LogoWasDeleted"] = "true" });
+            Assert.Equal(0, Stored(() => DbProperty.WebApp_CompanyLogo_BackgroundImageDocumentId));
+            Assert.DoesNotContain(logo, Page("WebApp", c => c.WebApp()));
+        }
+
+        [Fact]
         public void WebServicesStoreTheRestApiAddressAndTheOcrStartDate()
         {
             string url = "https://" + AmRows.Unique("api") + ".example.com/";
