@@ -738,6 +738,11 @@ def _dml_from(toks):
     if toks[verb].up == "UPDATE":
         sets = ", ".join("%s = %s" % (_column(c), e) for c, e in zip(lhs, exprs))
         return "%sUPDATE %s SET %s FROM %s%s" % (head, table, sets, from_, cond), "UPDATE"
+    if tables:
+        # The rows of the FROM's own alias: a column named without its table is the FROM's, as in T-SQL (with USING
+        # the target's second copy made it ambiguous).
+        where_ = " WHERE " + where.this.sql(dialect="postgres") if where else ""
+        return '%sDELETE FROM %s WHERE "__t".ctid IN (SELECT "%s".ctid FROM %s%s)' % (head, table, name, from_, where_), "DELETE"
     return "%sDELETE FROM %s USING %s%s" % (head, table, from_, cond), "DELETE"
 
 
