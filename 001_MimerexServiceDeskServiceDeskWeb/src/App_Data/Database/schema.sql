@@ -44,6 +44,8 @@ CREATE TABLE tPerson (
     sPersonEmail citext,
     sPersonAdGuid citext,
     sPersonAdPath citext,
+    dPersonAdCreated timestamp(3),
+    ImportAdLastFound timestamp(3),
     AzureAdObjectId citext,
     SamAccountName citext,
     sPersonPhone citext,
