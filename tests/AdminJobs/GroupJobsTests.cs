@@ -1,9 +1,11 @@
 using System.Linq;
 using System.Web.Mvc;
+using System.Web.Routing;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
@@ -129,6 +131,21 @@ namespace Mimerex.Tests.AdminJobs
             }
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM tRoleRole WHERE liRoleRoleRoleId = @parentId", new { parentId }));
             Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM tRolePerson WHERE liRolePersonRoleId = @parentId", new { parentId }));
+        }
+
+        [Fact]
+        public void UsersMembershipCommandOpensThePersonsMembership()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string group = AmRows.Unique("Drivers");
+            int personId = Person(db, AmRows.Unique("Dora"));
+            Member(db, Group(db, group), personId);
+            using var web = new WebRequest();
+            var menu = CommandGroup.SelectedUserGroup(personId, "False,,1").Commands.OfType<RollableCommand>().SelectMany(m => m.Commands);
+            var route = new RouteValueDictionary(menu.First(c => c.Action == "Membership").RouteVariables);
+            int Bound(string name) => route.ContainsKey(name) ? (int)route[name] : 0;
+            var membership = web.Controller<GroupController>("Membership");
+            Assert.Contains(group, web.Html(membership, membership.Membership(Bound("id"), Bound("userId"))));
         }
 
         [Fact]

@@ -47,7 +47,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 				// Admins always get Membership. Settings managers get it only when the target is
 				// not an admin.
 				if (Infrastructure.PersonPrincipal.CurrentPerson.IsAdmin() || (Infrastructure.PersonPrincipal.CurrentPerson.IsSettingsManager() && !isAdmin))
-					subCommands.Add(new Command(Localization.Membership, CommandAction.Membership, CommandController.Group, new { Id = personId }, new CommandIcon(), true, true));
+					subCommands.Add(new Command(Localization.Membership, CommandAction.Membership, CommandController.Group, new { userId = personId }, new CommandIcon(), true, true));
                 if (Infrastructure.ActivationHelper.IsSdActivated)
                 {
                     subCommands.Add(new Command(Localization.RequesterOfServices, CommandAction.UserSlas, CommandController.Slas, new { Id = personId }, new CommandIcon(), true, true));
