@@ -456,23 +456,12 @@ CREATE FUNCTION tfSplitString(string text, delimiter text) RETURNS TABLE (word i
 $$;
 
 -- spRebuildLocalizationCache (EditStateModel, after translations were removed): the tables that
--- hold the texts of records in each language (TicketStateLoc, TicketTypeLoc, TicketTagTypeLoc,
--- TicketAlertTypeLoc) are made again from the records and their translations (tLocalization,
--- sTable = the record's table, sAttribute = its column): a row per record and enabled language,
--- each text the translation, else the record's own.
+-- hold the texts of records in each language (TicketTypeLoc, TicketTagTypeLoc, TicketAlertTypeLoc;
+-- TicketStateLoc is a view of the live translations, api_sd.sql) are made again from the records
+-- and their translations (tLocalization, sTable = the record's table, sAttribute = its column): a
+-- row per record and enabled language, each text the translation, else the record's own.
 CREATE FUNCTION spRebuildLocalizationCache() RETURNS void LANGUAGE plpgsql AS $$
 BEGIN
-    DELETE FROM TicketStateLoc;
-    INSERT INTO TicketStateLoc (TicketStateId, LocaleId, TicketState, Description, SolverInstructions,
-        CustomMessageForApproverTemplate, CustomNotificationForRequesterTemplate)
-    SELECT s.id, l.iLocaleId,
-        COALESCE((SELECT mLocalization FROM tLocalization WHERE sTable = 'TicketState' AND sAttribute = 'TicketState' AND iRecordId = s.id AND iLocaleId = l.iLocaleId), s.TicketState),
-        COALESCE((SELECT mLocalization FROM tLocalization WHERE sTable = 'TicketState' AND sAttribute = 'Description' AND iRecordId = s.id AND iLocaleId = l.iLocaleId), s.Description),
-        COALESCE((SELECT mLocalization FROM tLocalization WHERE sTable = 'TicketState' AND sAttribute = 'SolverInstructions' AND iRecordId = s.id AND iLocaleId = l.iLocaleId), s.SolverInstructions),
-        COALESCE((SELECT mLocalization FROM tLocalization WHERE sTable = 'TicketState' AND sAttribute = 'CustomMessageForApproverTemplate' AND iRecordId = s.id AND iLocaleId = l.iLocaleId), s.CustomMessageForApproverTemplate),
-        COALESCE((SELECT mLocalization FROM tLocalization WHERE sTable = 'TicketState' AND sAttribute = 'CustomNotificationForRequesterTemplate' AND iRecordId = s.id AND iLocaleId = l.iLocaleId), s.CustomNotificationForRequesterTemplate)
-    FROM TicketState s CROSS JOIN tLocale l WHERE l.bLocaleEnabled = 1;
-
     DELETE FROM TicketTypeLoc;
     INSERT INTO TicketTypeLoc (TicketTypeId, LocaleId, TicketType, TicketTypeDesc)
     SELECT t.id, l.iLocaleId,
