@@ -105,6 +105,10 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
 -- The time zone of the people who have none of their own (DbProperty.DefaultTimeZone), an id of this
 -- machine's time zones: the user form offers it first among the time zones.
 INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('DefaultTimeZone', 'UTC');
+-- The time zones offered (TimeZone: uid, an id of this machine's time zones, and its name): the default's
+-- and a few others, so that the default time zone (Settings/LanguagesAndTimeZone) can be changed.
+INSERT INTO TimeZone (uid, DisplayName) VALUES ('UTC', '(UTC) Coordinated Universal Time'),
+    ('Europe/London', '(UTC+00:00) London'), ('Europe/Prague', '(UTC+01:00) Prague'), ('America/New_York', '(UTC-05:00) New York');
 
 -- The ticket's impact, urgency and priority: list columns of tHdTicket whose values the ticket forms offer
 -- (tHdTicket.GetImpactList, GetUrgencyList, GetPriorityList; a priority's text is its short text). Impact and
