@@ -38,7 +38,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/products.js", "~/Scripts/softwareLicenses.js", "~/Scripts/dataQueries.js", "~/Scripts/webhooks.js",
                 "~/Scripts/sectionSlas.js",
                 // The commands for the tickets chosen in a list.
-                "~/Scripts/ticketsMultiselect.js"));
+                "~/Scripts/ticketsMultiselect.js", "~/Scripts/settings.js"));
         }
     }
 }
