@@ -77,8 +77,7 @@ namespace Mimerex.Tests.AdminJobs
             using var db = new SqlConnection(TestDb.ConnectionString);
             Locale(db, 1029, "Czech", true);
             string text = "Printer jam " + Guid.NewGuid().ToString("N").Substring(0, 8);
-            int type = db.ExecuteScalar<int>("SELECT COALESCE(MAX(id), 0) + 1 FROM TicketType");
-            db.Execute("INSERT INTO TicketType (id, TicketType) VALUES (@type, @text)", new { type, text });
+            int type = db.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES (@text); SELECT CAST(SCOPE_IDENTITY() AS int)", new { text });
 
             using var web = new WebRequest();
             var file = Assert.IsType<FileContentResult>(web.Controller<SettingsController>("ExportLanguages").ExportLanguages());
