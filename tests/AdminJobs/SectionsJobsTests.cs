@@ -4,19 +4,23 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.API.SD.Model.XmlExport;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.AdminJobs
@@ -205,6 +209,29 @@ namespace Mimerex.Tests.AdminJobs
                 Assert.Equal(!grid, CurrentUserSettings.AdminSectionShowedAsGrid.Value);
                 Assert.IsType(grid ? typeof(SectionsTreeModel) : typeof(SectionsModel), shown.Model);
             }
+        }
+
+        [Fact]
+        public void RemovedServicesAreShownInTheGridOfTheList()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmRows.Unique("0 Removed");
+            int id = Section(db, name);
+            db.Execute("UPDATE tHdSection SET dHdSectionRemoved = GETUTCDATE() WHERE iHdSectionId = @id", new { id });
+            using var web = new WebRequest();
+            CurrentUserSettings.AdminSectionShowedAsGrid.Value = true;
+            var list = web.Controller<SectionsController>();
+            string page = web.Html(list, list.Index());
+            Assert.DoesNotContain(name, page);
+            // Show removed (Scripts/sectionsIndex.js): the grid's select callback with the removed rows, the page's view and its columns.
+            var model = new CallbackModel
+            {
+                name = Regex.Match(page, "data-type=\"([^\"]+)\"").Groups[1].Value, callback = CallbackModel.Callbacks.SELECT, removed = 1,
+                viewId = Guid.Parse(Regex.Match(page, "data-view=\"([^\"]*)\"").Groups[1].Value),
+                fields = Regex.Matches(page, "<th data-id=\"([^\"]+)\"").Cast<Match>().Select(m => new CallbackModel.Field { id = m.Groups[1].Value }).ToList()
+            };
+            var rows = JObject.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("Callback").Callback(model)).Content);
+            Assert.Contains(name, (string)rows["html"]);
         }
 
         [Fact]
