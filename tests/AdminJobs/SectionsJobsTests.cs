@@ -267,5 +267,23 @@ namespace Mimerex.Tests.AdminJobs
             Assert.Contains(Offered(""), c => c.Id == column && c.Title == title);
             Assert.DoesNotContain(Offered(column + ","), c => c.Id == column);
         }
+
+        [Fact]
+        public void FormEditorSavesTheItemsItsScriptPosts()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int section = Section(db, "Saved form");
+            string title = AmRows.Unique("Field");
+            int column = db.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, Type) VALUES ('tHdTicketCust', @title, @title, 'nvarchar'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { title });
+            // Save and exit (Scripts/formEditor.js): the editor's model, its items named by their types.
+            string fields = JsonConvert.SerializeObject(new
+            {
+                SectionId = section, ObjectClasses = new int[0],
+                FormItems = new[] { new Dictionary<string, object> { ["$type"] = typeof(ColumnModel).FullName + ", Mimerex.ServiceDesk.ServiceDeskWebApp", ["Id"] = column, ["Order"] = 0, ["Title"] = title, ["Required"] = true } }
+            });
+            using (var web = new WebRequest())
+                web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(fields);
+            Assert.Equal(new[] { (column, true) }, db.Query<(int, bool)>("SELECT ColumnId, Required FROM NewTicketFormColumn WHERE SectionId = @section", new { section }));
+        }
     }
 }

@@ -29,9 +29,12 @@ $.fn.newFormEditor = function (value, command) {
     var editor = this.get(0), model = JSON.parse(editor.getAttribute('data-model'));
     function keep() { editor.setAttribute('data-model', JSON.stringify(model)); }
     if (command === 'saveAndExit') {
-        // The items in their order saved with the form's settings, then the editor's form posted (back to the service).
+        // The items in their order, each named by its type (a text block, a subsection or a field), saved with the form's
+        // settings, then the editor's form posted (back to the service).
         model.FormItems = $(editor).children('li[data-id]').map(function (order, item) {
-            return { Id: +item.getAttribute('data-id'), Order: order, Title: item.textContent.trim(), Required: item.getAttribute('data-required') === 'true',
+            var type = item.classList.contains('text-block') ? 'TextBlockModel' : item.classList.contains('form-section') ? 'SectionModel' : 'ColumnModel';
+            return { $type: 'Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor.' + type + ', Mimerex.ServiceDesk.ServiceDeskWebApp',
+                Id: +item.getAttribute('data-id'), Order: order, Title: item.textContent.trim(), Required: item.getAttribute('data-required') === 'true',
                 TextHtml: item.classList.contains('text-block') ? item.innerHTML : null };
         }).get();
         ask(AppBase + 'Section/SaveFieldsForNewTicketForm', 'POST', { fields: JSON.stringify(model) }).then(function (response) {

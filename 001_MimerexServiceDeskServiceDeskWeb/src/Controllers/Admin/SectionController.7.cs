@@ -147,9 +147,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
         public ActionResult SaveFieldsForNewTicketForm(string fields)
         {
-            // The whole form layout arrives as one JSON string; type names embedded in it are
-            // ignored during deserialization.
-            var selectedSection = JsonConvert.DeserializeObject<SectionFormEditorModel>(fields, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None });
+            // The whole form layout arrives as one JSON string; each item names its type ($type: a
+            // field, text block or subsection), which the service writes back by its kind.
+            var selectedSection = JsonConvert.DeserializeObject<SectionFormEditorModel>(fields, new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
             this.sectionFormService.UpdateNewTicketForm(selectedSection);
             return this.Json(new { success = "ok" }, JsonRequestBehavior.AllowGet);
         }
