@@ -52,6 +52,22 @@ function addRelation() {
     return openPopup(null, AppBase + 'Ticket/AddRelation?EndTicketId=' + routeValue() + '&EndTicketDisplayName=' + encodeURIComponent(document.title));
 }
 
+// Edit relation (EditCommandsForRelations, a row chosen in the ticket's relations tab): the form of the row's relation
+// (its data column TrId; the row's key is the related ticket) seen from the ticket (Ticket/EditRelation's relationId,
+// endTicketId) in the popup.
+function editRelation() {
+    var row = checkedRows()[0];
+    if (row) openPopup(null, AppBase + 'Ticket/EditRelation?relationId=' + row.TrId + '&endTicketId=' + routeValue());
+    return false;
+}
+
+// Remove relation (the same row): Ticket/RemoveRelation of the row's relation (TrId), then the page again.
+function removeRelation() {
+    var row = checkedRows()[0];
+    if (row) ask(AppBase + 'Ticket/RemoveRelation?relationId=' + row.TrId).then(answerOrFailure);
+    return false;
+}
+
 // Expand all of the communication tab: the texts of the log's entries shown, or hidden again when all are shown.
 function expandCollapseAll() {
     var texts = document.querySelectorAll('.ticket-log .text');
