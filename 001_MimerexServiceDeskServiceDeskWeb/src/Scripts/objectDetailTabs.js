@@ -37,9 +37,10 @@ tabDetailHelper.newTicket = function () {
 };
 
 // Open attachment (OpenObjectDiaryAttachmentsGroup): the attachments of the selected diary record (a document's or a
-// notice's, Object/OpenDiaryAttachments): one file is downloaded, a link followed, several listed in a dialog.
+// notice's, Object/OpenDiaryAttachments of the row's data columns documentId and intNoticeId): one file is downloaded, a
+// link followed, several listed in a dialog.
 tabDetailHelper.openAttachment = function () {
-    var row = selectedRowData();
+    var row = checkedRows()[0];
     if (!row) return;
     var url = AppBase + 'Object/OpenDiaryAttachments?amDocumentId=' + (row.documentId || 0) + '&noticeId=' + (row.intNoticeId || 0);
     ask(url).then(function (response) {
