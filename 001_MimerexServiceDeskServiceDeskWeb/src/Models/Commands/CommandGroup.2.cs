@@ -50,11 +50,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 					subCommands.Add(new Command(Localization.Membership, CommandAction.Membership, CommandController.Group, new { Id = personId }, new CommandIcon(), true, true));
                 if (Infrastructure.ActivationHelper.IsSdActivated)
                 {
-                    subCommands.Add(new Command(Localization.RequesterOfServices, CommandAction.UserSlas, CommandController.Slas, new { Id = personId }, new CommandIcon(), true, true));
-                    subCommands.Add(new Command(Localization.ServiceTeamRoles, CommandAction.UserRights, CommandController.Rights, new { Id = personId }, new CommandIcon(), true, true));
+                    subCommands.Add(new Command(Localization.RequesterOfServices, CommandAction.UserSlas, CommandController.Slas, new { userId = personId }, new CommandIcon(), true, true));
+                    subCommands.Add(new Command(Localization.ServiceTeamRoles, CommandAction.UserRights, CommandController.Rights, new { userId = personId }, new CommandIcon(), true, true));
                 }
                 if (Infrastructure.ActivationHelper.IsAmActivated)
-                    subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { genid = personId, pkind =0 }, new CommandIcon(), true, true));
+                    subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { personId, roleId = 0 }, new CommandIcon(), true, true));
                 if (Infrastructure.ActivationHelper.IsAttendanceActivated)
                     subCommands.Add(new Command(Localization.WorkLoads, CommandAction.Index, CommandController.WorkLoads, new { assigneeId = personId }, new CommandIcon(), true, true));
                 commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
@@ -127,11 +127,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			}
 			if (Infrastructure.ActivationHelper.IsSdActivated)
             {
-				subCommands.Add(new Command(Localization.RequesterOfServices, CommandAction.RoleSlas, CommandController.Slas, new { Id = groupId }, new CommandIcon(), true, true));
-				subCommands.Add(new Command(Localization.ServiceTeamRoles, CommandAction.RoleRights, CommandController.Rights, new { Id = groupId }, new CommandIcon(), true, true));
+				subCommands.Add(new Command(Localization.RequesterOfServices, CommandAction.RoleSlas, CommandController.Slas, new { roleId = groupId }, new CommandIcon(), true, true));
+				subCommands.Add(new Command(Localization.ServiceTeamRoles, CommandAction.RoleRights, CommandController.Rights, new { roleId = groupId }, new CommandIcon(), true, true));
 			}
 			if(Infrastructure.ActivationHelper.IsAmActivated)
-				subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { genid = 0, pkind = groupId }, new CommandIcon(), true, true));
+				subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { personId = 0, roleId = groupId }, new CommandIcon(), true, true));
 			commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
 			if (!isAffectedByPrivateGroupRule)
 				commands.Add(new Command(Localization.Remove, "", "", null, "", "onclick=deleteGroup(" + groupId.ToString() + ");", new CommandIcon("Delete")));
