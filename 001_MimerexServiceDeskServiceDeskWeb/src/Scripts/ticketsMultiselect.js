@@ -56,3 +56,13 @@ document.addEventListener('click', function (event) {
     var tickets = selectedKeys();
     if (tickets.length) ticketsMultiselect[job](tickets.join(','), command.getAttribute('target'));
 });
+
+// Tag of the chosen tickets (the tag form of the list's commands, Tickets/SetTag, rendered without a ticket): the form
+// posts the chosen tickets (selectedTickets) with its tag, then the page again.
+document.addEventListener('submit', function (event) {
+    var form = event.target;
+    if (!/\/Tickets\/SetTag$/.test(form.getAttribute('action')) || form.elements.selectedTickets.value) return;
+    event.preventDefault();
+    form.elements.selectedTickets.value = selectedKeys().join(',');
+    ask(form.action, 'POST', new FormData(form)).then(showAnswer);
+});
