@@ -4,19 +4,23 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.API.SD.Model.XmlExport;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.AdminJobs
@@ -208,6 +212,29 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void RemovedServicesAreShownInTheGridOfTheList()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmRows.Unique("0 Removed");
+            int id = Section(db, name);
+            db.Execute("UPDATE tHdSection SET dHdSectionRemoved = GETUTCDATE() WHERE iHdSectionId = @id", new { id });
+            using var web = new WebRequest();
+            CurrentUserSettings.AdminSectionShowedAsGrid.Value = true;
+            var list = web.Controller<SectionsController>();
+            string page = web.Html(list, list.Index());
+            Assert.DoesNotContain(name, page);
+            // Show removed (Scripts/sectionsIndex.js): the grid's select callback with the removed rows, the page's view and its columns.
+            var model = new CallbackModel
+            {
+                name = Regex.Match(page, "data-type=\"([^\"]+)\"").Groups[1].Value, callback = CallbackModel.Callbacks.SELECT, removed = 1,
+                viewId = Guid.Parse(Regex.Match(page, "data-view=\"([^\"]*)\"").Groups[1].Value),
+                fields = Regex.Matches(page, "<th data-id=\"([^\"]+)\"").Cast<Match>().Select(m => new CallbackModel.Field { id = m.Groups[1].Value }).ToList()
+            };
+            var rows = JObject.Parse(Assert.IsType<ContentResult>(web.Controller<GridController>("Callback").Callback(model)).Content);
+            Assert.Contains(name, (string)rows["html"]);
+        }
+
+        [Fact]
         public void ChosenSectionsAreNamedAndNoneGivesTheEmptyChoice()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
@@ -239,6 +266,24 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<SectionsController>("NewFormField").NewFormField(section.ToString(), excluded)).Model).AvaliableColumns;
             Assert.Contains(Offered(""), c => c.Id == column && c.Title == title);
             Assert.DoesNotContain(Offered(column + ","), c => c.Id == column);
+        }
+
+        [Fact]
+        public void FormEditorSavesTheItemsItsScriptPosts()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int section = Section(db, "Saved form");
+            string title = AmRows.Unique("Field");
+            int column = db.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, Type) VALUES ('tHdTicketCust', @title, @title, 'nvarchar'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { title });
+            // Save and exit (Scripts/formEditor.js): the editor's model, its items named by their types.
+            string fields = JsonConvert.SerializeObject(new
+            {
+                SectionId = section, ObjectClasses = new int[0],
+                FormItems = new[] { new Dictionary<string, object> { ["$type"] = typeof(ColumnModel).FullName + ", Mimerex.ServiceDesk.ServiceDeskWebApp", ["Id"] = column, ["Order"] = 0, ["Title"] = title, ["Required"] = true } }
+            });
+            using (var web = new WebRequest())
+                web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(fields);
+            Assert.Equal(new[] { (column, true) }, db.Query<(int, bool)>("SELECT ColumnId, Required FROM NewTicketFormColumn WHERE SectionId = @section", new { section }));
         }
     }
 }
