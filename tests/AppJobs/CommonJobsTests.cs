@@ -74,6 +74,22 @@ namespace Mimerex.Tests.AppJobs
         }
 
         [Fact]
+        public void PersonsAreSuggestedByAnAsyncActionThatMonosPipelineEndsOnAnotherThread()
+        {
+            using (var web = new WebRequest(queryString: "Type=suggestion&Query=Admin"))
+            {
+                web.Context.Request.RequestType = "POST";
+                var controller = (System.Web.Mvc.Async.IAsyncController)web.Controller<PersonController>("SuggestPersonForApproval");
+                var done = new ManualResetEventSlim();
+                var execution = controller.BeginExecute(((Controller)controller).ControllerContext.RequestContext, _ => done.Set(), null);
+                done.Wait();
+                // Mono ends the request on the thread that completed the action, without HttpContext.Current.
+                System.Threading.Tasks.Task.Run(() => controller.EndExecute(execution)).Wait();
+                Assert.Contains("\"Name\":\"Administrator\"", web.Written);
+            }
+        }
+
+        [Fact]
         public void MeasurementOfTheBrowserIsKeptForTheSignedInPerson()
         {
             var started = new DateTime(2001, 2, 3, 4, 5, 6);

@@ -117,6 +117,9 @@ namespace Mimerex.Tests.Web
             return output.ToString();
         }
 
+        /// <summary>What the request wrote to its response.</summary>
+        public string Written => output.ToString();
+
         /// <summary>The errors an action put into its ModelState, for a failed assertion's message.</summary>
         public static string Errors(System.Web.Mvc.Controller controller)
         {
@@ -144,6 +147,9 @@ namespace Mimerex.Tests.Web
                 public override bool IsLocal => true;
 
                 public override string ApplicationPath => "/";
+
+                /// <summary>A test posts by setting the request's RequestType (Mono's HttpMethod reads the missing worker request).</summary>
+                public override string HttpMethod => RequestType;
             }
         }
 

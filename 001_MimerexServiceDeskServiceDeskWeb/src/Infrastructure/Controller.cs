@@ -22,6 +22,26 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
         public string SiteId { get; private set; }
         public Models.AppIds AppId { get; set; }
 
+        private System.Web.HttpContext requestContext;
+
+        protected override IAsyncResult BeginExecute(System.Web.Routing.RequestContext context, AsyncCallback callback, object state)
+        {
+            requestContext = System.Web.HttpContext.Current;
+            return base.BeginExecute(context, callback, state);
+        }
+
+        /// <summary>
+        /// Mono's pipeline ends an async action on the thread that completed it, where
+        /// HttpContext.Current is not the request's: the filters and the result (OutputCache)
+        /// read it there.
+        /// </summary>
+        protected override void EndExecute(IAsyncResult asyncResult)
+        {
+            if (System.Web.HttpContext.Current == null)
+                System.Web.HttpContext.Current = requestContext;
+            base.EndExecute(asyncResult);
+        }
+
         protected override void OnActionExecuted(ActionExecutedContext filterContext) {
             base.OnActionExecuted(filterContext);
             // Runs after the action and before its result executes, so the view sees the values
