@@ -45,6 +45,7 @@ namespace Mimerex.Tests.AmJobs
                 {
                     int folder = db.QuerySingle<int>("select id from DocumentFolder where Name = @folderName", new { folderName });
                     var edit = web.Controller<AMDocumentController>("Edit");
+                    Assert.Contains(">General document</option>", web.Html(edit, edit.Edit("")));
                     Assert.Contains(Localization.FillAtLeastOneField, web.Html(edit, edit.Edit(new DocumentEditViewModel { Type = 3, DocumentFolder = folder, Attachments = new AttachmentsModel(Guid.NewGuid()) })));
                     string name = AmRows.Unique("Lease");
                     var created = (RedirectToRouteResult)web.Controller<AMDocumentController>("Edit").Edit(new DocumentEditViewModel
@@ -62,6 +63,8 @@ namespace Mimerex.Tests.AmJobs
                     Assert.Equal(new[] { printer, scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null order by lintNodeId", new { documentId }));
                     // The objects tab's rows carry the object each stands for, which its Remove object posts (objectIds).
                     Assert.Contains("&quot;NodeId&quot;:" + printer, web.Html(detail, detail.GetDetailContent(documentId, "objects")));
+                    var objectDetail = web.Controller<ObjectController>("GetDetailContent");
+                    Assert.Contains("General document", web.Html(objectDetail, objectDetail.GetDetailContent(scanner, "diary")));
 
                     web.Controller<AMDocumentController>("DeleteObject").DeleteObject(documentId, new[] { printer });
                     Assert.Equal(new[] { scanner }, db.Query<int>("select lintNodeId from NodeDocument where AMDocumentId = @documentId and RemovedDate is null", new { documentId }));

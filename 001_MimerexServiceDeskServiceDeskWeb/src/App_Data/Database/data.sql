@@ -70,6 +70,15 @@ INSERT INTO tblNodeParent (lintNodeId, lintParentNodeId) SELECT intNodeId, intNo
 INSERT INTO tblClass (intClassId, txtClass, bComputer) VALUES (5, 'Computer', 1), (8, 'Hard disk', 0), (13, 'Network card', 0),
     (15, 'Mainboard', 0), (17, 'Monitor', 0);
 INSERT INTO tblDict (lintClassId, txtText) VALUES (5, 'Computer'), (8, 'Hard disk'), (13, 'Network card'), (15, 'Mainboard'), (17, 'Monitor');
+-- The kinds of asset management documents (AMDocumentsTypeModel.DocumentTypes) with their names, which the document
+-- form offers and the object's attachments and diary join, each with its numbering sequence (kind + 1,
+-- AMDocumentRepository.GetDocumentTypes; 3 is the handover protocols'), none in use.
+INSERT INTO tblDict (lintDocumentKindId, txtText) VALUES (1, 'Invoice'), (2, 'Transfer protocol'), (3, 'General document'),
+    (4, 'Certificate'), (5, 'License agreement'), (6, 'Contract'), (7, 'Ticket');
+INSERT INTO tblIdSeq (intIdSeqId, sName, NextNumber, bUse) VALUES (2, 'Invoice', '1', 0), (3, 'Transfer protocol', '1', 0),
+    (4, 'General document', '1', 0), (5, 'Certificate', '1', 0), (6, 'License agreement', '1', 0), (7, 'Contract', '1', 0),
+    (8, 'Ticket', '1', 0);
+SELECT setval(pg_get_serial_sequence('tblidseq', 'intidseqid'), 8);
 
 -- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
 -- server of the Mimerex service, which holds the detection and software library settings
