@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Web.Mvc;
+using System.Web.Routing;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
@@ -74,6 +77,17 @@ namespace Mimerex.Tests.Sd
                 var action = FindAction(context, GetControllerDescriptor(context), (string)context.RouteData.Values["action"]);
                 return (ActionResult)action.Execute(context, GetParameterValues(context, action));
             }
+        }
+
+        /// <summary>
+        /// The first of the page's commands (its sections' groups, their commands and menus) that names the action, followed as the
+        /// layout links it: the action called with the command's route values bound to its parameters.
+        /// </summary>
+        internal static ActionResult Follow(Controller controller, CommandsWrapper commands, string action)
+        {
+            var command = new[] { commands.GeneralSection, commands.SecondSection, commands.ThirdSection, commands.OthersSection }.SelectMany(s => s.Groups)
+                .SelectMany(g => new Command[] { g }.Concat(g.Commands)).SelectMany(c => (c as RollableCommand)?.Commands ?? new List<Command> { c }).First(c => c.Action == action);
+            return Follow(controller, new RedirectToRouteResult(new RouteValueDictionary(command.RouteVariables) { ["controller"] = command.Controller, ["action"] = action }));
         }
 
         /// <summary>A service of the catalog under which the administrator may ask (the SLA of ServiceDesk, his default there).</summary>
@@ -157,6 +171,22 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             {
                 var controller = request.Controller<TicketController>("GetDetailHeader");
                 Assert.Contains("Wobbly chair", request.Html(controller, controller.GetDetailHeader(ticketId, "communication")));
+            }
+        }
+
+        [Fact]
+        public void ActsReplyCommandOpensTheMessageFormAnsweringTheAct()
+        {
+            int ticketId = NewTicket("Reply to the request");
+            int actId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                actId = c.QueryFirst<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @ticketId", new { ticketId });
+            using (var request = new WebRequest())
+            {
+                var page = (ViewResult)request.Controller<ActController>("Index").Index(actId, null, ticketId, null, null);
+                var form = (ActNewModel)((ViewResult)Follow(request.Controller<ActController>(), (CommandsWrapper)page.ViewBag.Navigation, "New")).Model;
+                Assert.Equal(actId, form.iActId);
+                Assert.Equal(ActNewModel.SendingModes.ReplyToAll, form.SendingMode);
             }
         }
 

@@ -86,13 +86,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             if (model.liActKindId != (int)tActKind.ActKind.CreateChat && model.liActKindId != (int)tActKind.ActKind.ChangeSupportedByPerson && model.iActId != null)
             {
                 if (!isRequester)
-                    actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { id = model.iActId, ActKindId = tActKind.ActKind.Email, SendingMode = ActNewModel.SendingModes.ReplyToAll, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
+                    actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { actId = model.iActId, type = tActKind.ActKind.Email, mode = ActNewModel.SendingModes.ReplyToAll, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
 
                 if (isRequester)
-                    actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { id = model.iActId, ActKindId = tActKind.ActKind.Email, SendingMode = ActNewModel.SendingModes.ReplyMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
+                    actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { actId = model.iActId, type = tActKind.ActKind.Email, mode = ActNewModel.SendingModes.ReplyMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
 
                 if (!isRequester)
-                    actCommands.Commands.Add(new Command(Resources.Localization.Forward, "New", "Act", new { id = model.iActId, ActKindId = tActKind.ActKind.Email, SendingMode = ActNewModel.SendingModes.ForwardMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Forward")));
+                    actCommands.Commands.Add(new Command(Resources.Localization.Forward, "New", "Act", new { actId = model.iActId, type = tActKind.ActKind.Email, mode = ActNewModel.SendingModes.ForwardMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Forward")));
 
             }
 
@@ -103,8 +103,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 // Operators get reply and forward back for chat acts created by the creator, by a
                 // participant or from a ticket, even though the block above skips chat-creation
                 // acts.
-                actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { id = model.iActId, ActKindId = tActKind.ActKind.Email, SendingMode = ActNewModel.SendingModes.ReplyToAll, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
-                actCommands.Commands.Add(new Command(Resources.Localization.Forward, "New", "Act", new { id = model.iActId, ActKindId = tActKind.ActKind.Email, SendingMode = ActNewModel.SendingModes.ForwardMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Forward")));
+                actCommands.Commands.Add(new Command(Resources.Localization.Reply, "New", "Act", new { actId = model.iActId, type = tActKind.ActKind.Email, mode = ActNewModel.SendingModes.ReplyToAll, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Reply")));
+                actCommands.Commands.Add(new Command(Resources.Localization.Forward, "New", "Act", new { actId = model.iActId, type = tActKind.ActKind.Email, mode = ActNewModel.SendingModes.ForwardMessage, fromEmailCenter = fromEmailCenter, popup = popup }, new CommandIcon(null, "Forward")));
             }
 
             if (model.iActId != null)
