@@ -4,6 +4,7 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Xunit;
 
 namespace Mimerex.Tests.Web
@@ -77,6 +78,20 @@ namespace Mimerex.Tests.Web
                 }
                 var person = web.Controller<PersonController>("NotificationsSettings");
                 Assert.Contains(name, web.Html(person, person.NotificationsSettings()));
+            }
+        }
+
+        [Fact]
+        public void ChosenSignaturesEditCommandOpensItsForm()
+        {
+            using (var web = new WebRequest())
+            {
+                int id;
+                using (var scope = ConnectionScope.Get())
+                    id = scope.Connection.ExecuteScalar<int>("INSERT INTO tEmailSignature (sEmailSignature, EmailSignatureHtml, liEmailSignaturePersonId) VALUES ('Regards', '<p>Regards</p>', @AdminId); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                        new { Sd.ServiceDesk.AdminId }, scope.Transaction);
+                var commands = CommandsWrapper.SetCommands(CommandsForPage.SignatureSelect, id.ToString());
+                Assert.Equal(id, ((SignatureModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<PersonController>(), commands, "EditSignature")).Model).Signature.iEmailSignatureId);
             }
         }
 

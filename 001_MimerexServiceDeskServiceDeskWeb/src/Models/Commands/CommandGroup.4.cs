@@ -196,7 +196,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             {
                 Commands =
                 {
-                    new Command(Resources.Localization.Edit, "EditSignature", "Person", new { id = GetIntFromObject(param) }, new CommandIcon(null, "Edit"), show: true, separator: true),
+                    new Command(Resources.Localization.Edit, "EditSignature", "Person", new { signatureId = GetIntFromObject(param) }, new CommandIcon(null, "Edit"), show: true, separator: true),
                     new Command(Resources.Localization.Remove, "", "", null, "", "onclick=removeSignature();", new CommandIcon(null, "Delete"))
                 }
             };
