@@ -14,6 +14,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor;
@@ -102,6 +103,25 @@ namespace Mimerex.Tests.AdminJobs
             db.Execute("UPDATE tHdSection SET TileColor = NULL WHERE iHdSectionId = @id; UPDATE tHdSection SET dHdSectionRemoved = GETUTCDATE() WHERE iHdSectionId IN @live", new { id, live });
             try { Assert.Equal(id, Saved(Page("Edit", c => c.Edit(id)), AmRows.Unique("Edited"))); }
             finally { db.Execute("UPDATE tHdSection SET dHdSectionRemoved = NULL WHERE iHdSectionId IN @live", new { live }); }
+        }
+
+        [Fact]
+        public void ChosenServicesCommandsOpenANewServiceUnderItAndItsNewTicketForm()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int parentId = Section(db, AmRows.Unique("Parent"));
+            CommandsWrapper commands;
+            using (var web = new WebRequest())
+            {
+                commands = CommandsWrapper.SetCommands(CommandsForPage.SectionSingleSelect, JsonConvert.SerializeObject(new SectionsHelper { SelectedSectionId = parentId, SelectedCount = 1 }));
+                var create = (SectionEditModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<SectionController>(), commands, "Create")).Model;
+                Assert.Equal(parentId, create.liHdSectionParentHdSectionId);
+            }
+            using (var web = new WebRequest())
+            {
+                var form = (SectionFormEditorModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<SectionController>(), commands, "EditFieldsForNewTicketFormInit")).Model;
+                Assert.Equal((parentId, Sd.ServiceDesk.ProcessId), (form.SectionId, form.TypeId));
+            }
         }
 
         [Fact]

@@ -261,14 +261,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			};
 		}
 		/// <summary>
-		/// The parent id is passed through as SectionOrLdapId, so a new section is created under
+		/// The parent id is passed through as parentSectionId, so a new section is created under
 		/// the selected node.
 		/// </summary>
 		public static CommandGroup AddSectionGroup(object param1)
 		{
 			CommandGroup group = new CommandGroup(true);
 			int parentId = GetIntFromObject(param1);
-			group.Commands.Add(new Command(Localization.NewSection, CommandAction.Create, CommandController.Section, new { SectionOrLdapId = parentId }, new CommandIcon("CirclePlus")));
+			group.Commands.Add(new Command(Localization.NewSection, CommandAction.Create, CommandController.Section, new { parentSectionId = parentId }, new CommandIcon("CirclePlus")));
 			return group;
 		}
 		public static CommandGroup AddOrganizationGroup()

@@ -66,7 +66,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 }
                 if (!sectionHelper.Folder)
                 {
-                    list2.Add(new Command(ServiceDeskWebApp.Resources.Localization.FormForNewTicket, "EditFieldsForNewTicketFormInit", "Section", new { sectionId = sectionHelper.SelectedSectionId, selectedTabIndex = -1 }, new CommandIcon(null, "Edit"), true, true));
+                    list2.Add(new Command(ServiceDeskWebApp.Resources.Localization.FormForNewTicket, "EditFieldsForNewTicketFormInit", "Section", new { sectionId = sectionHelper.SelectedSectionId, processId = -1 }, new CommandIcon(null, "Edit"), true, true));
                 }
                 list2.Add(new Command(ServiceDeskWebApp.Resources.Localization.ServiceRequesters, "SectionSlas", "Slas", new { sectionId = sectionHelper.SelectedSectionId }, new CommandIcon(null, "Edit"), true, true));
                 list2.Add(new Command(ServiceDeskWebApp.Resources.Localization.ServiceTeam, "SectionRights", "Rights", new { sectionId = sectionHelper.SelectedSectionId }, new CommandIcon(null, "Edit"), true, true));
