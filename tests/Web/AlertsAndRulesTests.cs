@@ -10,6 +10,7 @@ using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ReceivedMessageRules;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
@@ -108,6 +109,26 @@ namespace Mimerex.Tests.Web
                 ListFilter.Set(((ReceivedMessageRulesModel)list.Model).Grid, "RuleName", ReceivedMessageRuleDetailsModel.Get(first).RuleName);
                 Assert.Contains(ReceivedMessageRuleDetailsModel.Get(first).RuleName, web.Html(rules, list));
             }
+        }
+
+        [Fact]
+        public void ReceivedMessageRulesEditCommandsOpenTheRulesForm()
+        {
+            string name = "Edited " + Guid.NewGuid();
+            CommandsWrapper[] pages;
+            using (var web = new WebRequest())
+            {
+                var rule = ReceivedMessageRuleEditModel.Get(0);
+                rule.RuleName = name;
+                rule.SubjectCondition = "refund";
+                int id = (int)Assert.IsType<RedirectToRouteResult>(web.Controller<ReceivedMessageRuleController>("Edit").Edit(rule, false)).RouteValues["ruleId"];
+                // The list's commands for the chosen rule (as its grid asks for them) and the rule's own page.
+                pages = new[] { CommandsWrapper.SetCommands(CommandsForPage.ReceivedMessageRuleSingleSelect, "1,1", id.ToString()),
+                    (CommandsWrapper)((ViewResult)web.Controller<ReceivedMessageRuleController>("Index").Index(id)).ViewBag.Navigation };
+            }
+            foreach (var commands in pages)
+                using (var web = new WebRequest())
+                    Assert.Equal(name, ((ReceivedMessageRuleEditModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<ReceivedMessageRuleController>(), commands, "Edit")).Model).RuleName);
         }
 
         [Fact]

@@ -449,7 +449,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			int maxPosition;
 			parsed2 = Int32.TryParse(first[1].ToString(), out maxPosition);
 			int idPersonRule = GetIntFromObject(param2);
-			group.Commands.Add(new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { Id = idPersonRule }, new CommandIcon("Edit")));
+			group.Commands.Add(new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { ruleId = idPersonRule }, new CommandIcon("Edit")));
 			group.Commands.Add(new Command(Localization.Remove, "", "", null, "", "onclick=removeRules();", new CommandIcon("Delete")));
 			// If either number fails to parse, no move commands are added.
 			if (parsed && parsed2)
@@ -470,7 +470,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			{
 				Commands =
 				{
-					new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { Id = idPersonRule }, new CommandIcon("Edit")),
+					new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { ruleId = idPersonRule }, new CommandIcon("Edit")),
 					new Command(Localization.Remove, "", "", null, "", "onclick=removeRules();", new CommandIcon("Delete"))
 				}
 			};
