@@ -2,6 +2,7 @@ using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.Tests.Web;
@@ -12,6 +13,18 @@ namespace Mimerex.Tests.AdminJobs
     /// <summary>The alert rules of an SLA: created with its receivers, changed, refused twice, listed and removed.</summary>
     public class SlaAlertRuleJobsTests
     {
+        [Fact]
+        public void SlasEditMenuOpensItsPropertiesAndItsAlertRules()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            string name = AmJobs.AmRows.Unique("Menu SLA");
+            int slaId = db.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours) VALUES (@name, 8); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name });
+            using var web = new WebRequest();
+            var commands = (CommandsWrapper)((ViewResult)web.Controller<SlaController>("Index").Index(slaId)).ViewBag.Navigation;
+            Assert.Equal(name, ((SlaEditModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<SlaController>(), commands, "Edit")).Model).sSla);
+            Assert.Equal(name, ((SlaAlertRulesModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<SlaAlertRulesController>(), commands, "Index")).Model).SlaName);
+        }
+
         [Fact]
         public void AlertRuleOfAnSlaIsCreatedWithReceiversChangedListedAndRemoved()
         {

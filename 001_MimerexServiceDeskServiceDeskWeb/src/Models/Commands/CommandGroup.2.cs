@@ -517,10 +517,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			int id = GetIntFromObject(param1);
 			List<Command> commands = new List<Command>();
 			List<Command> subCommands = new List<Command>();
-			subCommands.Add(new Command(Localization.Properties, CommandAction.Edit, CommandController.Sla, new { Id = id }, new CommandIcon(), true, true));
-			// No action name is given, so this command targets the SlaAlertRules controller's
-			// default route.
-			subCommands.Add(new Command(Localization.RulesForSendingWarnings, "", CommandController.SlaAlertRules, new { Id = id }, new CommandIcon(), true, true));
+			subCommands.Add(new Command(Localization.Properties, CommandAction.Edit, CommandController.Sla, new { slaId = id }, new CommandIcon(), true, true));
+			subCommands.Add(new Command(Localization.RulesForSendingWarnings, CommandAction.Index, CommandController.SlaAlertRules, new { slaId = id }, new CommandIcon(), true, true));
 			commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
 			// A null marker is treated like an empty one, so an SLA with no marker gets Remove.
 			if (param2 == null)
