@@ -6,6 +6,7 @@ using Dapper;
 using Mimerex.API.Common.Model.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
@@ -44,6 +45,19 @@ namespace Mimerex.Tests.AmJobs
                 string computer = AmRows.Unique("PC");
                 db.Execute("insert into tblInstHist (lintProductId, lintComputerNodeId, dteInstalled) values (@productId, @node, getutcdate())", new { productId, node = AmRows.Node(db, computer, AmRows.Class(db, computer: true)) });
                 Assert.Contains(computer, web.Html(detail, detail.GetDetailContent(productId.ToString(), "objects")));
+            }
+        }
+
+        [Fact]
+        public void ProductDetailsEditCommandOpensTheProductsForm()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Visio");
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name });
+                var commands = (CommandsWrapper)((PartialViewResult)web.Controller<ProductController>("GetDetailCommands").GetDetailCommands(productId.ToString(), "general")).Model;
+                Assert.Equal(name, ((ProductEditViewModel)((ViewResult)Sd.TicketJobsTests.Follow(web.Controller<ProductController>(), commands, "Edit")).Model).Name);
             }
         }
 

@@ -450,7 +450,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 {
                     commands.Add(new Command(Localization.Edit, "Edit", "Product", new
                     {
-                        productId = helper.SelectedId
+                        id = helper.SelectedId
                     }, new CommandIcon(null, "Edit"), !helper.IsNewPage, !helper.IsNewPage));
                     visibilityCommandsCount++;
 
