@@ -7,6 +7,7 @@ using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
@@ -37,6 +38,22 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Equal(parentId, node.lintParentId);
                 Assert.False(node.IsTemplate);
                 Assert.Equal("Lenovo", new PropertyService().GetByObjectId(newId, kind.id).txtValue);
+            }
+        }
+
+        [Fact]
+        public void RelatedTicketsNewTicketCommandOpensTheFormWithTheObject()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                web.Context.Session["MobileDevice"] = web.Context.Session["OutlookAddin"] = false;
+                int classId = AmRows.Class(db), nodeId = AmRows.Node(db, AmRows.Unique("Printer"), classId);
+                db.Execute("insert into HdSectionNodeClassMyAssets (HdSectionId, NodeClassId) values (@SectionId, @classId)", new { Sd.ServiceDesk.SectionId, classId });
+                // The tab's commands (the tab itself shows with the service desk activated).
+                var commands = CommandsWrapper.SetCommands(CommandsForPage.ObjectDetailRelatedTickets, new ObjectDetailRelatedTicketsHelper(nodeId, classId, false));
+                var form = (ViewResult)Sd.TicketJobsTests.Follow(web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD.TicketController>(), commands, "New");
+                Assert.Equal(nodeId.ToString(), ((Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket.RecordTicketViewModel)form.Model).Objects);
             }
         }
 

@@ -330,7 +330,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             var viewmodel = optionModel as NewTicketObjectsViewModel;
 
             // People who are only requesters do not get this command in the toolbar.
-            return new CommandWithCustomOption(Localization.NewTicket, new CommandIcon(IconName: CommandIcon.AddTo), "New", "Ticket", new { objectId = viewmodel.ObjectId }, "~/Views/AM/Object/_NewTicketCommandSectionList.cshtml", optionModel,
+            return new CommandWithCustomOption(Localization.NewTicket, new CommandIcon(IconName: CommandIcon.AddTo), "New", "Ticket", new { objects = viewmodel.ObjectId }, "~/Views/AM/Object/_NewTicketCommandSectionList.cshtml", optionModel,
                 showCommandInToolBar: !Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.PersonPrincipal.CurrentPerson.IsOnlyRequester());
         }
 
