@@ -5,6 +5,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.Tests.Sd;
 using Mimerex.Tests.Web;
@@ -299,6 +300,20 @@ namespace Mimerex.Tests.SdLists
                 request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
                 var controller = request.Controller<TicketsController>("RequesterTickets");
                 Assert.Contains(">" + only + "</a>", request.Html(controller, controller.RequesterTickets(requester)));
+            }
+        }
+
+        [Fact]
+        public void RequesterTicketsCommandListsTheTicketsOfItsPerson()
+        {
+            int requester;
+            using (var connection = new SqlConnection(TestDb.ConnectionString))
+                requester = connection.QuerySingle<int>("INSERT INTO tPerson (sPerson) VALUES ('Listed requester'); SELECT CAST(SCOPE_IDENTITY() AS int)");
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var commands = new CommandsWrapper { SecondSection = { Groups = { CommandGroup.GetPredefinedCommandGroup(CommandGroupPredefined.RequesterTickets, requester) } } };
+                Assert.Equal(requester, ((TicketsListModel)((ViewResult)TicketJobsTests.Follow(request.Controller<TicketsController>(), commands, "RequesterTickets")).Model).RequesterId);
             }
         }
 

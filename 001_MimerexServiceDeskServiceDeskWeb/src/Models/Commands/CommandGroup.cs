@@ -946,9 +946,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 }
 
                 // The label appends the count in brackets, for example "… (4)". The route passes
-                // the same person id as personId to the RequesterTickets action of the Tickets
+                // the same person id as id to the RequesterTickets action of the Tickets
                 // controller, and showForSolver lets solvers see the button.
-                result.Commands.Add(new Command(Localization.RequesterTickets + " (" + ticketsCount.ToString() + ")", "RequesterTickets", "Tickets", new { personId = GetIntFromObject(param) }, "requesterticketsbutton", "", new CommandIcon(null, "ContactInfo", ""), showForSolver: true));
+                result.Commands.Add(new Command(Localization.RequesterTickets + " (" + ticketsCount.ToString() + ")", "RequesterTickets", "Tickets", new { id = GetIntFromObject(param) }, "requesterticketsbutton", "", new CommandIcon(null, "ContactInfo", ""), showForSolver: true));
             }
             return result;
         }
