@@ -56,7 +56,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 if (Infrastructure.ActivationHelper.IsAmActivated)
                     subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { personId, roleId = 0 }, new CommandIcon(), true, true));
                 if (Infrastructure.ActivationHelper.IsAttendanceActivated)
-                    subCommands.Add(new Command(Localization.WorkLoads, CommandAction.Index, CommandController.WorkLoads, new { assigneeId = personId }, new CommandIcon(), true, true));
+                    subCommands.Add(new Command(Localization.WorkLoads, CommandAction.Index, CommandController.WorkLoads, new { personId }, new CommandIcon(), true, true));
                 commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
 			}
 
