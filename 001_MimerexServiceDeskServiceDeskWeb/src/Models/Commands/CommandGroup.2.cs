@@ -56,7 +56,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
                 if (Infrastructure.ActivationHelper.IsAmActivated)
                     subCommands.Add(new Command(Localization.NodeSecurity, CommandAction.NodeSecurity, CommandController.Node, new { personId, roleId = 0 }, new CommandIcon(), true, true));
                 if (Infrastructure.ActivationHelper.IsAttendanceActivated)
-                    subCommands.Add(new Command(Localization.WorkLoads, CommandAction.Index, CommandController.WorkLoads, new { assigneeId = personId }, new CommandIcon(), true, true));
+                    subCommands.Add(new Command(Localization.WorkLoads, CommandAction.Index, CommandController.WorkLoads, new { personId }, new CommandIcon(), true, true));
                 commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
 			}
 
@@ -261,14 +261,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			};
 		}
 		/// <summary>
-		/// The parent id is passed through as SectionOrLdapId, so a new section is created under
+		/// The parent id is passed through as parentSectionId, so a new section is created under
 		/// the selected node.
 		/// </summary>
 		public static CommandGroup AddSectionGroup(object param1)
 		{
 			CommandGroup group = new CommandGroup(true);
 			int parentId = GetIntFromObject(param1);
-			group.Commands.Add(new Command(Localization.NewSection, CommandAction.Create, CommandController.Section, new { SectionOrLdapId = parentId }, new CommandIcon("CirclePlus")));
+			group.Commands.Add(new Command(Localization.NewSection, CommandAction.Create, CommandController.Section, new { parentSectionId = parentId }, new CommandIcon("CirclePlus")));
 			return group;
 		}
 		public static CommandGroup AddOrganizationGroup()
@@ -449,7 +449,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			int maxPosition;
 			parsed2 = Int32.TryParse(first[1].ToString(), out maxPosition);
 			int idPersonRule = GetIntFromObject(param2);
-			group.Commands.Add(new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { Id = idPersonRule }, new CommandIcon("Edit")));
+			group.Commands.Add(new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { ruleId = idPersonRule }, new CommandIcon("Edit")));
 			group.Commands.Add(new Command(Localization.Remove, "", "", null, "", "onclick=removeRules();", new CommandIcon("Delete")));
 			// If either number fails to parse, no move commands are added.
 			if (parsed && parsed2)
@@ -470,7 +470,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			{
 				Commands =
 				{
-					new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { Id = idPersonRule }, new CommandIcon("Edit")),
+					new Command(Localization.Edit, CommandAction.Edit, CommandController.ReceivedMessageRule, new { ruleId = idPersonRule }, new CommandIcon("Edit")),
 					new Command(Localization.Remove, "", "", null, "", "onclick=removeRules();", new CommandIcon("Delete"))
 				}
 			};
@@ -517,10 +517,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
 			int id = GetIntFromObject(param1);
 			List<Command> commands = new List<Command>();
 			List<Command> subCommands = new List<Command>();
-			subCommands.Add(new Command(Localization.Properties, CommandAction.Edit, CommandController.Sla, new { Id = id }, new CommandIcon(), true, true));
-			// No action name is given, so this command targets the SlaAlertRules controller's
-			// default route.
-			subCommands.Add(new Command(Localization.RulesForSendingWarnings, "", CommandController.SlaAlertRules, new { Id = id }, new CommandIcon(), true, true));
+			subCommands.Add(new Command(Localization.Properties, CommandAction.Edit, CommandController.Sla, new { slaId = id }, new CommandIcon(), true, true));
+			subCommands.Add(new Command(Localization.RulesForSendingWarnings, CommandAction.Index, CommandController.SlaAlertRules, new { slaId = id }, new CommandIcon(), true, true));
 			commands.Add(new RollableCommand(Localization.Edit, new CommandIcon("Edit"), subCommands));
 			// A null marker is treated like an empty one, so an SLA with no marker gets Remove.
 			if (param2 == null)
