@@ -72,7 +72,7 @@ namespace Mimerex.Tests.Sd
             public ActionResult Call(ControllerContext context)
             {
                 var action = FindAction(context, GetControllerDescriptor(context), (string)context.RouteData.Values["action"]);
-                return (ActionResult)action.Execute(context, GetParameterValues(context, action));
+                return CreateActionResult(context, action, action.Execute(context, GetParameterValues(context, action)));
             }
         }
 
@@ -425,6 +425,46 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             }
 
             Assert.Equal(int.Parse(change["stateId"]), tHdTicket.Get(ticketId).TicketStateId);
+        }
+
+        /// <summary>
+        /// The ticket detail's links (those of its menus and of its diary's first row too), for the administrator, a solver and a requester:
+        /// each opens its action with its route values bound as MVC binds them (a redirect followed), and its form shows
+        /// the ticket (a new linked ticket's form links it). Not Forward ticket, whose form needs the texts tString 3, 4
+        /// and 46, which data.sql lacks, and HASHBYTES, which the SQL Server stand-in lacks.
+        /// </summary>
+        [Fact]
+        public void DetailsCommandsOpenTheirForms()
+        {
+            int ticketId = NewTicket("Projector");
+            string requester = "requester" + ticketId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("UPDATE tHdTicket SET liHdTicketUserPersonId = @id WHERE iHdTicketId = @ticketId", new { ticketId,
+                    id = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Requester', @requester); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { requester }) });
+            foreach (var login in new[] { "admin", ServiceDesk.SolverLogin, requester })
+            {
+                System.Collections.Generic.List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command> commands;
+                using (var request = new WebRequest(login))
+                {
+                    commands = DetailCommands(ticketId);
+                    commands.AddRange(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.GetCommandFor(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.CommandsFor.ActDiary,
+                        ActDetailModel.LoadAct(tHdTicket.GetStartingAct(ticketId).iActId, ActDetailModel.ActType.Act, ticketId)));
+                }
+                foreach (var command in commands.Where(c => c.Function == null && !string.IsNullOrEmpty(c.Action) && c.Action != "FILLER" && c.Text != Localization.ForwardRequest))
+                    using (var request = new WebRequest(login))
+                    {
+                        ActionResult result = new RedirectToRouteResult(new System.Web.Routing.RouteValueDictionary(command.RouteVariables) { ["controller"] = command.Controller, ["action"] = command.Action });
+                        System.Web.Mvc.Controller controller = null;
+                        while (result is RedirectToRouteResult redirect)
+                        {
+                            string name = (string)redirect.RouteValues["controller"], action = (string)redirect.RouteValues["action"];
+                            controller = name == "Act" ? request.Controller<ActController>(action) : name == "Tickets" ? request.Controller<TicketsController>(action) : (System.Web.Mvc.Controller)request.Controller<TicketController>(action);
+                            result = Follow(controller, redirect);
+                        }
+                        string html = request.Html(controller, result);
+                        Assert.True(html.Contains(result is ContentResult ? ticketId.ToString() : "Projector") || html.Contains("name=\"LinkedTicketId\" type=\"hidden\" value=\"" + ticketId + "\""), login + ": " + command.Controller + "/" + command.Action);
+                    }
+            }
         }
 
         [Fact]

@@ -212,7 +212,7 @@ namespace Mimerex.Tests.SdLists
                     var form = TicketJobsTests.Follow(controller, redirect);
                     // Send message goes on to the act's form for the ticket.
                     if (form is RedirectToRouteResult act)
-                        Assert.Equal(id, act.RouteValues["TargetId"]);
+                        Assert.Equal(id, act.RouteValues["ticketId"]);
                     else
                         Assert.Contains("Keyboard", request.Html(controller, form));
                 }

@@ -410,7 +410,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             // actId is never null here, because the fallback always assigns the starting
             // activity's id.
-            return RedirectToAction("New", "Act", new { actId, actKindId = tActKind.ActKind.Email, targetType = "ReplyToAll", popup, targetEmail = targetEmailReplyToAll, addReturnActivityRequesterId = true });
+            return RedirectToAction("New", "Act", new { actId, type = tActKind.ActKind.Email, mode = "ReplyToAll", popup, to = targetEmailReplyToAll, isReplyToRequester = true });
         }
 
         public JsonResult GetTicketSolverSituationForSection(int sectionId, int ticketId, int groupId)

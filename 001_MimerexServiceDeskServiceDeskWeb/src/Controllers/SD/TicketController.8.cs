@@ -45,7 +45,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             Mode = Mode ?? SendingModes.SendMessage.ToString();
             SendingModes ModeT = (SendingModes)Enum.Parse(typeof(SendingModes), Mode);
-            return RedirectToAction("New", "Act", new { TargetId = Id, ActKind = tActKind.ActKind.Email, Mode = ModeT, To, StateId, Body, LoadFromSession, Popup = isPopup });
+            return RedirectToAction("New", "Act", new { ticketId = Id, type = tActKind.ActKind.Email, Mode = ModeT, To, StateId, Body, LoadFromSession, Popup = isPopup });
         }
         #endregion
 

@@ -557,10 +557,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 					// Requester-side users may message on a removed ticket unless it is both
 					// resolved and protected against user reopening.
 					if (isRequesterSideOnly && !isFollower && (!model.dHdTicketResolved.HasValue || !model.bHdTicketUserOpenProtected)) {
-						commands.Add(new Command(Resources.Localization.SendMessage, "SendMessage", "Ticket", new { iTicketId = model.iHdTicketId, firstVisit = true }, new CommandIcon(null, "Mail", ""), target, true));
+						commands.Add(new Command(Resources.Localization.SendMessage, "SendMessage", "Ticket", new { id = model.iHdTicketId, firstVisit = true }, new CommandIcon(null, "Mail", ""), target, true));
 					}
 					else if (isSolverOrOperator || !isRequesterSideOnly || isFollower) {
-						commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { iTicketId = model.iHdTicketId, iActKindId = 1, iActId = 0 }, new CommandIcon(null, "Mail", ""), target, true));
+						commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { ticketId = model.iHdTicketId, type = 1, mode = 0 }, new CommandIcon(null, "Mail", ""), target, true));
 						commands.Add(NewEventCommand(model.iHdTicketId, target));
 					}
 					if (isPerformer) {
@@ -618,7 +618,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 							commands.Add(ReplyToRequesterCommand(model.iHdTicketId, target));
 						}
 						else {
-							commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { iTicketId = model.iHdTicketId, iActKindId = 1, iActId = 0 }, new CommandIcon(null, "Mail", ""), target, true));
+							commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { ticketId = model.iHdTicketId, type = 1, mode = 0 }, new CommandIcon(null, "Mail", ""), target, true));
 						}
 						commands.Add(NewEventCommand(model.iHdTicketId, target));
 					}
@@ -649,7 +649,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 							commands.Add(ReplyToRequesterCommand(model.iHdTicketId, target));
 						}
 						else {
-							commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { iTicketId = model.iHdTicketId, iActKindId = 1, iActId = 0 }, new CommandIcon(null, "Mail", ""), target, true));
+							commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { ticketId = model.iHdTicketId, type = 1, mode = 0 }, new CommandIcon(null, "Mail", ""), target, true));
 						}
 						commands.Add(NewEventCommand(model.iHdTicketId, target));
 					}
@@ -722,7 +722,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 
 					if (isRequesterSideOnly && !isFollower) {
 						if (!model.dHdTicketResolved.HasValue || !model.bHdTicketUserOpenProtected) {
-							commands.Add(new Command(Resources.Localization.SendMessage, "SendMessage", "Ticket", new { iTicketId = model.iHdTicketId, firstVisit = true }, new CommandIcon(null, "Mail", ""), target, true));
+							commands.Add(new Command(Resources.Localization.SendMessage, "SendMessage", "Ticket", new { id = model.iHdTicketId, firstVisit = true }, new CommandIcon(null, "Mail", ""), target, true));
 						}
 					}
 
@@ -835,10 +835,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						// New linked request takes the main bar only if nothing else reached it,
 						// so the bar is never empty for section role holders.
 						if (commands.Count == 0) {
-							commands.Add(new Command(Resources.Localization.NewLinkedRequest, "New", "Ticket", new { id = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, true));
+							commands.Add(new Command(Resources.Localization.NewLinkedRequest, "New", "Ticket", new { linkedTicketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, true));
 						}
 						else {
-							moreCommands.Add(new Command(Resources.Localization.NewLinkedRequest, "New", "Ticket", new { id = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, true));
+							moreCommands.Add(new Command(Resources.Localization.NewLinkedRequest, "New", "Ticket", new { linkedTicketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, true));
 						}
 					}
 
@@ -891,7 +891,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						if (!isRequesterSideOnly) {
 							// Forwarding creates an e-mail act flagged as a forward.
 							add.Add(new Command(Resources.Localization.ForwardRequest, "New", "Act",
-								new { iTicketId = model.iHdTicketId, iActKindId = Models.Database.tActKind.ActKind.Email, iActId = 3, forward = true }, new CommandIcon(null, "CirclePlus", ""), target, true));
+								new { ticketId = model.iHdTicketId, type = Models.Database.tActKind.ActKind.Email, mode = 3, forward = true }, new CommandIcon(null, "CirclePlus", ""), target, true));
 						}
 
 						// Subscribing is offered only to non-requesters who are not yet
@@ -899,12 +899,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						// one of the two appears.
 						if (!isRequesterOrAdmin && !isRequesterSideOnly && !isSubscriber) {
 							add.Add(new Command(Resources.Localization.GetNotifications, "GetNotifications", "Ticket",
-											new { id = person.iPersonId, iTicketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
+											new { personId = person.iPersonId, ticketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
 						}
 
 						if (isSubscriber) {
 							add.Add(new Command(Resources.Localization.CancelNotifications, "CancelNotifications", "Ticket",
-											new { id = person.iPersonId, iTicketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
+											new { personId = person.iPersonId, ticketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
 						}
 						if (!approvalInProgress && (isSolverOrOperatorOrManager || IsSolver)) {
 							add.Add(new Command(Resources.Localization.MergeTickets, "Merge", "Tickets",
@@ -928,7 +928,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
 						var add = new System.Collections.Generic.List<Command>();
 
 						add.Add(new Command(Resources.Localization.CancelNotifications, "CancelNotifications", "Ticket",
-							new { id = person.iPersonId, iTicketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
+							new { personId = person.iPersonId, ticketId = model.iHdTicketId }, new CommandIcon(null, "CirclePlus", ""), target, false));
 					
 						if (add.Any())
 						{
@@ -980,25 +980,25 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
             if (Infrastructure.PersonPrincipal.Current.InsiderPreview && target) {
                 // ShowIconInCollapsedState is set afterwards because this constructor overload
                 // always passes false for it.
-                commands.Add(new Command(Resources.Localization.Note, "New", "Act", new { iTicketId = ticketId, iActKindId = 8, iActId = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "QuickNote", "collapsed-command-fabric__green"), target, true, true, false) { ShowIconInCollapsedState = true });
-                commands.Add(new Command(Resources.Localization.PhoneCall, "New", "Act", new { iTicketId = ticketId, iActKindId = 2, iActId = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Phone", "collapsed-command-fabric__blue"), target, true, true, false) { ShowIconInCollapsedState = true });
-                commands.Add(new Command(Resources.Localization.Meeting, "New", "Act", new { iTicketId = ticketId, iActKindId = 3, iActId = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Cafe", "collapsed-command-fabric__red"), target, true, true, false) { ShowIconInCollapsedState = true });
-                commands.Add(new Command(Resources.Localization.Other, "New", "Act", new { iTicketId = ticketId, iActKindId = 10, iActId = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Chat", "collapsed-command-fabric__blue"), target, true, true, false) { ShowIconInCollapsedState = true });
+                commands.Add(new Command(Resources.Localization.Note, "New", "Act", new { ticketId = ticketId, type = 8, mode = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "QuickNote", "collapsed-command-fabric__green"), target, true, true, false) { ShowIconInCollapsedState = true });
+                commands.Add(new Command(Resources.Localization.PhoneCall, "New", "Act", new { ticketId = ticketId, type = 2, mode = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Phone", "collapsed-command-fabric__blue"), target, true, true, false) { ShowIconInCollapsedState = true });
+                commands.Add(new Command(Resources.Localization.Meeting, "New", "Act", new { ticketId = ticketId, type = 3, mode = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Cafe", "collapsed-command-fabric__red"), target, true, true, false) { ShowIconInCollapsedState = true });
+                commands.Add(new Command(Resources.Localization.Other, "New", "Act", new { ticketId = ticketId, type = 10, mode = -1 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Chat", "collapsed-command-fabric__blue"), target, true, true, false) { ShowIconInCollapsedState = true });
             } else {
                 commands.Add(new Command(Resources.Localization.Note, "New", "Act", 
-                    routeVariables: new { iTicketId = ticketId, iActKindId = 8, iActId = -1 }, 
+                    routeVariables: new { ticketId = ticketId, type = 8, mode = -1 }, 
                     icon: new CommandIcon(null, "QuickNote", "collapsed-command-fabric__green"),
                     openInNewWindow: target, openInPopup: true, showIconInCollapsedState: true));
                 commands.Add(new Command(Resources.Localization.PhoneCall, "New", "Act", 
-                    routeVariables: new { iTicketId = ticketId, iActKindId = 2, iActId = -1 }, 
+                    routeVariables: new { ticketId = ticketId, type = 2, mode = -1 }, 
                     icon: new CommandIcon(null, "Phone", "collapsed-command-fabric__blue"), 
                     openInNewWindow: target, openInPopup: true, showIconInCollapsedState: true));
                 commands.Add(new Command(Resources.Localization.Meeting, "New", "Act", 
-                    routeVariables: new { iTicketId = ticketId, iActKindId = 3, iActId = -1 }, 
+                    routeVariables: new { ticketId = ticketId, type = 3, mode = -1 }, 
                     icon: new CommandIcon(null, "Cafe", "collapsed-command-fabric__red"), 
                     openInNewWindow: target, openInPopup: true, showIconInCollapsedState: true));
                 commands.Add(new Command(Resources.Localization.Other, "New", "Act", 
-                    routeVariables: new { iTicketId = ticketId, iActKindId = 10, iActId = -1 }, 
+                    routeVariables: new { ticketId = ticketId, type = 10, mode = -1 }, 
                     icon: new CommandIcon(null, "Chat", "collapsed-command-fabric__blue"), 
                     openInNewWindow: target, openInPopup: true, showIconInCollapsedState: true));
             }
@@ -1020,7 +1020,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
                 {
                     firstQuarter.Add
                       (new Command(Resources.Localization.Forward, "New", "Act",
-                              new { iForwardActId = activityItem.iActId, iActKindId = Models.Database.tActKind.ActKind.Email, iActId = 2, forward = true },
+                              new { actId = activityItem.iActId, type = Models.Database.tActKind.ActKind.Email, mode = 2, forward = true },
                               new CommandIcon(null, "Forward", ""), openInNewWindow: true, openInPopup: true, separator: false, showIconInCollapsedState: false)
                               );
                 }
@@ -1031,7 +1031,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
             {
                 firstQuarter.Add
                     (new Command(Resources.Localization.Forward, "New", "Act",
-                            new { iForwardActId = activityItem.iActId, iActKindId = Models.Database.tActKind.ActKind.Email, iActId = 2, forward = true },
+                            new { actId = activityItem.iActId, type = Models.Database.tActKind.ActKind.Email, mode = 2, forward = true },
                             new CommandIcon(null, "Forward", ""), openInNewWindow: true, openInPopup: true, separator: false, showIconInCollapsedState: false)
                             );
             }
@@ -1066,12 +1066,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
         private static Command ReplyToRequesterCommand(int ticketId, bool target) {
             System.Collections.Generic.List<Command> commands = new System.Collections.Generic.List<Command>();
             if (Infrastructure.PersonPrincipal.Current.InsiderPreview && target) {
-                commands.Add(new Command(Resources.Localization.ReplyToRequester, "ReplyToRequester", "Ticket", new { id = ticketId }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "ReplyAll", ""), target, true, true, false));
-                commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { iTicketId = ticketId, iActKindId = 1, iActId = 0 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Mail", ""), target, true, true, false));
+                commands.Add(new Command(Resources.Localization.ReplyToRequester, "ReplyToRequester", "Ticket", new { ticketId }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "ReplyAll", ""), target, true, true, false));
+                commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { ticketId = ticketId, type = 1, mode = 0 }, null, "return openInDetail('#placeholder#');", new CommandIcon(null, "Mail", ""), target, true, true, false));
             }
             else {
-                commands.Add(new Command(Resources.Localization.ReplyToRequester, "ReplyToRequester", "Ticket", new { id = ticketId }, new CommandIcon(null, "ReplyAll",""), openInNewWindow: target, openInPopup: true));
-                commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { iTicketId = ticketId, iActKindId = 1, iActId = 0 }, new CommandIcon(null, "Mail", ""), openInNewWindow: target, openInPopup: true));
+                commands.Add(new Command(Resources.Localization.ReplyToRequester, "ReplyToRequester", "Ticket", new { ticketId }, new CommandIcon(null, "ReplyAll",""), openInNewWindow: target, openInPopup: true));
+                commands.Add(new Command(Resources.Localization.SendMessage, "New", "Act", new { ticketId = ticketId, type = 1, mode = 0 }, new CommandIcon(null, "Mail", ""), openInNewWindow: target, openInPopup: true));
             }
             return new RollableAndClickableCommand(Resources.Localization.ReplyToRequester, new CommandIcon(null, "ReplyAll", ""), commands, commands.First(), Resources.Localization.ReplyToRequester);
         }
