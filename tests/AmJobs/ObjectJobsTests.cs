@@ -62,6 +62,25 @@ namespace Mimerex.Tests.AmJobs
             }
         }
 
+        /// <summary>The detail's commands of a computer: Software licences opens the licences of that computer (its name above them).</summary>
+        [Fact]
+        public void ComputersSoftwareLicencesCommandOpensItsLicences()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string name = AmRows.Unique("Workstation");
+                int nodeId = AmRows.Node(db, name, AmRows.Class(db, computer: true));
+                web.Context.Session["MobileDevice"] = web.Context.Session["OutlookAddin"] = false;
+                var commands = (Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.CommandsWrapper)((PartialViewResult)web.Controller<ObjectController>("GetDetailCommands").GetDetailCommands(nodeId, false)).Model;
+                var licences = new[] { commands.GeneralSection, commands.SecondSection, commands.ThirdSection, commands.OthersSection }.SelectMany(s => s.Groups)
+                    .SelectMany(g => g.Commands).Single(c => c.Controller == "SoftwareLicenses");
+                var controller = web.Controller<SoftwareLicensesController>();
+                var redirect = new RedirectToRouteResult(new RouteValueDictionary(licences.RouteVariables) { ["controller"] = licences.Controller, ["action"] = licences.Action });
+                Assert.Contains(name, web.Html(controller, Mimerex.Tests.Sd.TicketJobsTests.Follow(controller, redirect)));
+            }
+        }
+
         [Fact]
         public void TicketRelationWithoutATicketComesBackWithItsMessage()
         {

@@ -1174,7 +1174,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands {
                     }
                     if(Infrastructure.PersonPrincipal.CurrentPerson.UserCanReadAnyLicenses() && (classIsComputerFlag || isComputerOrComputerSet)) {
                         commands.Add(new Command(Resources.Localization.SoftwareLicenses, "Index", "SoftwareLicenses",
-                            new { forIndex = objectId }, new CommandIcon(null, "SSLCertificate", ""), openInNewWindow: true));
+                            new { objectId }, new CommandIcon(null, "SSLCertificate", ""), openInNewWindow: true));
                     }
                     if(Infrastructure.ActivationHelper.IsConfigurationManagementActivated && Infrastructure.PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(
                        Models.Database.tPerson.GlobalRoles.AssetAdministrators | Models.Database.tPerson.GlobalRoles.AssetRelationsManagers | Models.Database.tPerson.GlobalRoles.AssetRelationsReaders, true) 
