@@ -70,7 +70,8 @@ namespace Mimerex.Tests.Sd
             return new Invoker().Call(controller.ControllerContext);
         }
 
-        private sealed class Invoker : ControllerActionInvoker
+        /// <summary>As the site's (async) invoker describes controllers, so that the descriptor MVC caches for a type is the same.</summary>
+        private sealed class Invoker : System.Web.Mvc.Async.AsyncControllerActionInvoker
         {
             public ActionResult Call(ControllerContext context)
             {
@@ -310,7 +311,7 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         {
             int ticketId = NewTicket("New monitor");
 
-            Post<TicketAssignModel>(ticketId, "Assign", c => c.Assign(ticketId), m =>
+            var assigned = (RedirectToRouteResult)Post<TicketAssignModel>(ticketId, "Assign", c => c.Assign(ticketId), m =>
             {
                 m.SolverAssignMode = (int)TicketAssignModel.SolverModeId.Solver;
                 m.NewSolverId = ServiceDesk.SolverId;
@@ -318,6 +319,12 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             }, (c, m) => c.Assign(m));
 
             Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+            // A solver of the service goes on to the ticket.
+            using (var request = new WebRequest())
+            {
+                var detail = request.Controller<TicketController>("Index");
+                Assert.Contains("New monitor", request.Html(detail, Follow(detail, assigned)));
+            }
         }
 
         [Fact]
@@ -460,8 +467,7 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         /// <summary>
         /// The ticket detail's links (those of its menus and of its diary's first row too), for the administrator, a solver and a requester:
         /// each opens its action with its route values bound as MVC binds them (a redirect followed), and its form shows
-        /// the ticket (a new linked ticket's form links it). Not Forward ticket, whose form needs the texts tString 3, 4
-        /// and 46, which data.sql lacks, and HASHBYTES, which the SQL Server stand-in lacks.
+        /// the ticket (a new linked ticket's form links it).
         /// </summary>
         [Fact]
         public void DetailsCommandsOpenTheirForms()
@@ -480,7 +486,7 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                     commands.AddRange(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.GetCommandFor(Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands.Command.CommandsFor.ActDiary,
                         ActDetailModel.LoadAct(tHdTicket.GetStartingAct(ticketId).iActId, ActDetailModel.ActType.Act, ticketId)));
                 }
-                foreach (var command in commands.Where(c => c.Function == null && !string.IsNullOrEmpty(c.Action) && c.Action != "FILLER" && c.Text != Localization.ForwardRequest))
+                foreach (var command in commands.Where(c => c.Function == null && !string.IsNullOrEmpty(c.Action) && c.Action != "FILLER"))
                     using (var request = new WebRequest(login))
                     {
                         ActionResult result = new RedirectToRouteResult(new System.Web.Routing.RouteValueDictionary(command.RouteVariables) { ["controller"] = command.Controller, ["action"] = command.Action });

@@ -36,6 +36,9 @@ INSERT INTO tLocale (iLocaleId, sLocale, sLangAbbr, bLocaleEnabled) VALUES (1033
 -- the kind of an account (UsersGrid: from a directory, local, an application's).
 INSERT INTO tString (iStringId, mString) VALUES (1, 'Default'), (62, 'Yes'), (63, 'No'),
     (96, 'Directory account'), (97, 'Local account'), (98, 'Application account');
+-- The texts of a forwarded ticket (ActNewModel, Forward ticket): 3 and 46 the captions of an act's To and Cc lines, 4
+-- the message's text before the ticket's history, with the sender's signature ($$<signature>$$).
+INSERT INTO tString (iStringId, mString) VALUES (3, 'To'), (46, 'Cc'), (4, E'$$<signature>$$\r\n');
 
 -- The system relation types of tickets, ids 1-5 in this order: TicketRelationTypeBehaviorId is the low
 -- four bits of TicketRelationType.SystemTicketRelationType (2 relates to, 3 parent/child, 4 precedes,

@@ -26,6 +26,11 @@ SELECT CAST(name AS citext) AS name, id AS system_type_id, id AS user_type_id
 FROM (VALUES ('uniqueidentifier', 36), ('time', 41), ('int', 56), ('real', 59), ('datetime', 61), ('float', 62),
     ('bit', 104), ('numeric', 108), ('bigint', 127), ('varbinary', 165), ('nvarchar', 231)) AS t (name, id);
 
+-- HASHBYTES('MD5', data) of SQL Server (WebTempStore: the content of a ticket's attachments).
+CREATE FUNCTION hashbytes(algorithm text, data bytea) RETURNS bytea LANGUAGE sql IMMUTABLE STRICT AS $$
+    SELECT CASE upper(algorithm) WHEN 'MD5' THEN decode(md5(data), 'hex') END
+$$;
+
 -- CONVERT(nvarchar, varbinary): the bytes read as UTF-16LE (a surrogate pair one character), which the
 -- stand-in writes as utf16le_text(b) (PostgreSQL's convert_from has no UTF-16).
 CREATE FUNCTION utf16le_text(b bytea) RETURNS text LANGUAGE sql IMMUTABLE STRICT AS $$

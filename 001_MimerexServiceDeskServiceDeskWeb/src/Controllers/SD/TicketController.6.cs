@@ -185,7 +185,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     if (person.HaveTicketRole(model.TicketId, null, tPerson.TicketRoles.SectionSolver | tPerson.TicketRoles.SectionOperator | tPerson.TicketRoles.SectionManager) ||
                         model.NewSolverId == person.iPersonId)
                     {
-                        return RedirectToAction("Index", new { ticketId = model.TicketId });
+                        return RedirectToAction("Index", new { id = model.TicketId });
                     }
                     return RedirectToAction("Index", "Tickets");
                 }
