@@ -35,10 +35,13 @@ namespace Mimerex.Tests.AmJobs
                 var shown = (PartialViewResult)diagramPage.Index(source, null, null, null);
                 Assert.Contains("\"source\":" + source + ",\"target\":" + other, ((ObjectLinkDiagramModel)shown.Model).JsonDiagram);
                 Assert.Contains(db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @other", new { other }), web.Html(diagramPage, shown));
+                var objectDetail = web.Controller<ObjectController>("GetDetailContent");
+                Assert.Contains("runs " + db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @source", new { source }), web.Html(objectDetail, objectDetail.GetDetailContent(other, "diary")));
 
                 int relationId = db.QuerySingle<int>("select id from NodeRelation where BeginNodeId = @source and EndNodeId = @other", new { source, other });
                 controller.Remove(relationId);
                 Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from NodeRelation where BeginNodeId = @source and RemovedDate is null", new { source }));
+                Assert.Contains("Relation removed: runs", web.Html(objectDetail, objectDetail.GetDetailContent(other, "diary")));
             }
         }
     }

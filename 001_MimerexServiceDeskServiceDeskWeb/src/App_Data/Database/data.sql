@@ -163,6 +163,11 @@ INSERT INTO DetectMethod (id, Name) VALUES (1, 'Detection method 1'), (2, 'Detec
 -- product detail's objects tab joins it to every row, so without it the tab listed no object.
 INSERT INTO tString (iStringId, mString) VALUES (49, 'The product is in the state $1.');
 
+-- The diary's texts of an object's relations (ObjectDiaryGrid, which joins them to each relation made or removed): 90 the
+-- kind of the record, 91 and 92 a relation made and removed ($1 the relation's name from this object's side, $2 the
+-- other object).
+INSERT INTO tString (iStringId, mString) VALUES (90, 'Relation'), (91, 'Relation added: $1 $2'), (92, 'Relation removed: $1 $2');
+
 -- The types of products, ids 1-4 as the product form offers them (ProductEditViewModel.GetLicensingList); the product's
 -- detail and its licences' products tab join them (tblDict, vProductType).
 INSERT INTO tblProductType (intProductTypeId, txtProductType) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
