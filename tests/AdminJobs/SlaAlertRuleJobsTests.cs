@@ -92,6 +92,9 @@ namespace Mimerex.Tests.AdminJobs
             {
                 var rule = Assert.Single(AdminGrid.Rows(new SlaAlertRulesModel(slaId).Grid, "fDeadlineExpireHours", "4"));
                 Assert.Equal(ruleId, rule["id"]);
+                // The SLA's detail names the receivers of its rules: the managers and the group chosen.
+                var slas = web.Controller<SlasController>("GetDetail");
+                Assert.Contains("Managers (1), Alert group (1)", web.Html(slas, slas.GetDetail(slaId)));
 
                 web.Controller<SlaAlertRulesController>("RemoveRules").RemoveRules(ruleId + "," + inactivityId, slaId);
                 Assert.Empty(new SlaAlertRulesModel(slaId).Grid.InitialSelect(null).Records);

@@ -148,6 +148,11 @@ WHERE sTable = 'tHdTicket' AND sColumn = 'FeedbackGeneral';
 INSERT INTO TicketAlertSeverity (id, TicketAlertSeverity) VALUES (1, 'Error'), (2, 'Warning'), (3, 'Information');
 INSERT INTO TicketAlertSeverityLoc (LocaleId, TicketAlertSeverityId, TicketAlertSeverity) VALUES
     (1033, 1, 'Error'), (1033, 2, 'Warning'), (1033, 3, 'Information');
+-- The receivers of SLA alerts, the ids of tString that an alert rule keeps (tSlaAlertRule.liToRoleStringId and
+-- liInactiveRoleStringId, as the rule form offers them, EditSlaAlertRulesModel.AllRoles): the SLA's detail joins them
+-- to its rules (SlaDetailsModel) and the list of its alert rules shows them; 29 the people and groups chosen.
+INSERT INTO tString (iStringId, mString) VALUES (9, 'Main solvers'), (10, 'Managers'), (11, 'Ticket solver'), (12, 'Requester'),
+    (13, 'Approvers'), (29, 'Other recipients'), (99, 'Solver group');
 -- The kinds of time off that attendance counts by id (Models.AttendanceModel: 1 illness, 2 vacation,
 -- 3 paid and 4 unpaid time off; a new time off is of kind 2); no screen makes them.
 INSERT INTO tTimeOffKind (iTimeOffKindId, sTimeOffKind) VALUES (1, 'Illness'), (2, 'Vacation'), (3, 'Paid time off'), (4, 'Unpaid time off');
