@@ -67,7 +67,6 @@ namespace Mimerex.Tests.AmJobs
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                db.Execute("insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1)");
                 string suite = AmRows.Unique("Suite"), part = AmRows.Unique("Writer");
                 int[] ids = new[] { suite, part }.Select(name => db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name })).ToArray();
                 db.Execute("insert into tblProductPack (lintProductPackId, lintProductId, bolValid) values (@suite, @part, 1)", new { suite = ids[0], part = ids[1] });

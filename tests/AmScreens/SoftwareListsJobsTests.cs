@@ -20,7 +20,6 @@ namespace Mimerex.Tests.AmScreens
         /// <summary>A product (of a product type and SAM type) with a valid licence of the given count.</summary>
         private static (int productId, int licenseId, string name) ProductWithLicense(SqlConnection db, int count)
         {
-            db.Execute("insert into SamType (id, Name) select 1, 'Commercial' where not exists (select 1 from SamType where id = 1)");
             string name = AmRows.Unique("Editor");
             int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name });
             int licenseId = db.ExecuteScalar<int>(@"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)

@@ -178,6 +178,10 @@ INSERT INTO tString (iStringId, mString) VALUES (90, 'Relation'), (91, 'Relation
 INSERT INTO tblProductType (intProductTypeId, txtProductType) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
 INSERT INTO tblDict (lintProductTypeId, txtText) VALUES (1, 'Commercial'), (2, 'Freeware'), (3, 'Shareware or trial'), (4, 'Unspecified');
 
+-- A product's audit (SamType), ids 1-3 as the product form offers them (ProductEditViewModel.GetAuditList: 1 yes, 2 no,
+-- 3 notify by email); the licences list and the product's components tab join them to every product.
+INSERT INTO SamType (id, Name) VALUES (1, 'Yes'), (2, 'No'), (3, 'Notify by email');
+
 -- The types of relations between licences that the relation dialog offers (SoftwareLicenseRepository.GetSeparateRelationTypes):
 -- one both ways and one directional.
 INSERT INTO LicHistRelationType (BeginName, EndName, Directional) VALUES ('Relates to', 'Relates to', 0), ('Upgrades', 'Is upgraded by', 1);
