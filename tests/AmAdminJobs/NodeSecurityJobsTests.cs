@@ -42,6 +42,15 @@ namespace Mimerex.Tests.AmAdminJobs
 
                 web.Controller<NodeController>("DeleteNodeSecurityRight").DeleteNodeSecurityRight(id.ToString());
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblUserNodeRight where liRoleId = @roleId", new { roleId }));
+
+                // A right on an object for objects of all classes: the group's detail names it so.
+                string branch = AmRows.Unique("Branch");
+                var all = (NodeSecurityRightModel)((PartialViewResult)web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(0, 0, roleId)).Model;
+                all.lintNodeId = AmRows.Node(db, branch);
+                all.bolRead = true;
+                Assert.IsType<JsonResult>(web.Controller<NodeController>("EditNodeSecurityRight").EditNodeSecurityRight(all));
+                var groups = web.Controller<GroupsController>("GetDetail");
+                Assert.Contains("All classes: " + branch, web.Html(groups, groups.GetDetail(roleId)));
             }
         }
 

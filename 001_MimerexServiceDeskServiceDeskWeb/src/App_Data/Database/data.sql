@@ -68,6 +68,10 @@ INSERT INTO tblClass (intClassId, txtClass) VALUES (1, 'Site'), (2, 'Recycle bin
 INSERT INTO tblDict (lintClassId, txtText) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNode (lintClassId, txtName) VALUES (1, 'Site'), (2, 'Recycle bin'), (3, 'Templates');
 INSERT INTO tblNodeParent (lintNodeId, lintParentNodeId) SELECT intNodeId, intNodeId FROM tblNode; -- each object is its own ancestor too
+-- The name of all classes (lintAllClassObjId 0): the class of an object right that names no class, which the
+-- detail of a group or a user shows (GroupDetailModel, UserDetailsModel), and the class picker's choice of all classes
+-- (tblDict.GetAllClassesSuggestion, id 0).
+INSERT INTO tblDict (lintAllClassObjId, txtText) VALUES (0, 'All classes');
 -- The classes by which computers are identified (ComputerIdentificationService: Class.ClassCode 5 computer, 8 hard
 -- disk, 13 network card, 15 mainboard, 17 monitor); tblComputerIdClass keeps only classes that stand in tblClass.
 INSERT INTO tblClass (intClassId, txtClass, bComputer) VALUES (5, 'Computer', 1), (8, 'Hard disk', 0), (13, 'Network card', 0),
