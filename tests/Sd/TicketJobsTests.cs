@@ -597,6 +597,12 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
 
             Assert.Equal(ServiceDesk.WorkedStateId, tHdTicket.Get(approvedId).TicketStateId);
             Assert.Equal(ServiceDesk.NewStateId, tHdTicket.Get(rejectedId).TicketStateId);
+            using (var request = new WebRequest())
+            {
+                // The ticket's diary shows the approver's decision under its heading (tString 65).
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                Assert.Contains("Approval: Approved", request.Html(controller, controller.GetDetailContent(approvedId, "communication", Mimerex.API.SD.Act.TicketLogMode.All)));
+            }
         }
     }
 }

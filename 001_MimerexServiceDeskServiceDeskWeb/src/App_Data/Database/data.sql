@@ -40,6 +40,9 @@ INSERT INTO tString (iStringId, mString) VALUES (1, 'Default'), (62, 'Yes'), (63
 -- the message's text before the ticket's history, with the sender's signature ($$<signature>$$).
 INSERT INTO tString (iStringId, mString) VALUES (3, 'To'), (46, 'Cc'), (4, E'$$<signature>$$\r\n');
 
+-- The heading of an approver's decision in the ticket's diary (tString 65, "<heading>: <result>": vAct, SearchDiaryGrid).
+INSERT INTO tString (iStringId, mString) VALUES (65, 'Approval');
+
 -- The system relation types of tickets, ids 1-5 in this order: TicketRelationTypeBehaviorId is the low
 -- four bits of TicketRelationType.SystemTicketRelationType (2 relates to, 3 parent/child, 4 precedes,
 -- 5 blocks, 6 duplicates); id 2 is TicketRelationTypeEnum.Parent (RelationModel's default type).
