@@ -128,6 +128,8 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
                 Assert.Contains(product, web.Html(controller, controller.AddInstallation(computer.ToString(), productId.ToString())));
                 controller.AddInstallationPost(new AddInstallationViewModel(computer.ToString(), productId.ToString()));
                 Assert.Equal(1, db.ExecuteScalar<int>("select count(*) from tblInstHist where lintComputerNodeId = @computer and lintProductId = @productId and dteInstalled is not null", new { computer, productId }));
+                var diary = web.Controller<ObjectController>("GetDetailContent");
+                Assert.Contains("Installation recorded", web.Html(diary, diary.GetDetailContent(computer, "diary")));
                 Assert.Contains(license, web.Html(controller, controller.AssignLicense(computer.ToString(), productId.ToString())));
                 Assert.Contains(Localization.FillInThisField, web.Html(controller, controller.MoveLicensePost(new MoveLicenseViewModel(computer, licenseId.ToString(), true) { MoveToObject = true })));
             }

@@ -89,6 +89,10 @@ INSERT INTO tblIdSeq (intIdSeqId, sName, NextNumber, bUse) VALUES (2, 'Invoice',
     (4, 'General document', '1', 0), (5, 'Certificate', '1', 0), (6, 'License agreement', '1', 0), (7, 'Contract', '1', 0),
     (8, 'Ticket', '1', 0);
 SELECT setval(pg_get_serial_sequence('tblidseq', 'intidseqid'), 8);
+-- The titles of installations in an object's diary (lintInstallMsgId, ObjectDiaryGrid: 0 an installation detected, 1 one
+-- recorded by a person, 2 an uninstallation detected, 3 one recorded by a person).
+INSERT INTO tblDict (lintInstallMsgId, txtText) VALUES (0, 'Installation detected'), (1, 'Installation recorded'),
+    (2, 'Uninstallation detected'), (3, 'Uninstallation recorded');
 
 -- The settings a new collector server starts from (the [Default] row, ServerEditModel.SetValues) and the
 -- server of the Mimerex service, which holds the detection and software library settings
