@@ -908,12 +908,13 @@ _FUNCTION_TYPES = {"LEFT": "text", "RIGHT": "text", "LTRIM": "text", "RTRIM": "t
                    "SYSDATETIME": "datetime", "TIMEZONE": "datetime"}
 
 
-def _type(n, aliases):
+def _type(n, aliases, tables=()):
     """The type ('text', 'int', 'datetime', ...: _SCHEMA_TYPES) of an expression as its form or the
     schema tells it, or None. aliases: the statement's column aliases (name -> expression), for the
-    columns of derived tables."""
+    columns of derived tables; tables: the names that qualify the schema's tables there (their columns
+    are theirs, not an alias's of the same name)."""
     if isinstance(n, (exp.Paren, exp.Alias, exp.Max, exp.Min, exp.Sum)):
-        return _type(n.this, aliases)
+        return _type(n.this, aliases, tables)
     if isinstance(n, exp.Literal):
         return "text" if n.is_string else "int" if n.name.isdigit() else "numeric"
     if isinstance(n, (exp.National, exp.DPipe, exp.Concat, exp.Upper, exp.Lower, exp.Substring, exp.Trim,
@@ -923,9 +924,9 @@ def _type(n, aliases):
         return _CAST_TYPES.get(n.to.this)
     if isinstance(n, exp.Column):
         name = n.name.lower()
-        if name in _schema()[0] or name not in aliases:
+        if name in _schema()[0] or name not in aliases or n.table.lower() in tables:
             return _schema()[0].get(name)
-        return _type(aliases[name], {k: v for k, v in aliases.items() if k != name})
+        return _type(aliases[name], {k: v for k, v in aliases.items() if k != name}, tables)
     if isinstance(n, (exp.Count, exp.Length)):
         return "int"
     if isinstance(n, (exp.CurrentTimestamp, exp.DateAdd)):
@@ -933,7 +934,7 @@ def _type(n, aliases):
     if isinstance(n, exp.Anonymous):
         return _FUNCTION_TYPES.get(n.name.upper())
     if isinstance(n, exp.Subquery) and isinstance(n.this, exp.Select):
-        return _type(n.this.expressions[0], aliases)
+        return _type(n.this.expressions[0], aliases, tables)
     parts = []
     if isinstance(n, exp.Coalesce):
         parts = [n.this] + n.expressions
@@ -941,7 +942,7 @@ def _type(n, aliases):
         parts = [i.args["true"] for i in n.args["ifs"]] + [n.args.get("default")]
     elif isinstance(n, (exp.Add, exp.Sub)):
         parts = [n.this, n.expression]
-    types = [t for t in (_type(p, aliases) for p in parts if p) if t in _PRECEDENCE]
+    types = [t for t in (_type(p, aliases, tables) for p in parts if p) if t in _PRECEDENCE]
     return max(types, key=_PRECEDENCE.index) if types else None
 
 
@@ -1075,9 +1076,10 @@ def _union_types(union, typ):
 
 def _mend(tree):
     aliases = {a.alias.lower(): a.this for a in tree.find_all(exp.Alias) if a.alias}
+    tables = {t.alias_or_name.lower() for t in tree.find_all(exp.Table) if t.name.lower() in _schema()[1]}
 
     def typ(n):
-        return _type(n, aliases)
+        return _type(n, aliases, tables)
 
     def fix(n):
         if isinstance(n, exp.Identifier):                 # case-insensitive names, [brackets]

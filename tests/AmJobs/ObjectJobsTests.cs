@@ -135,6 +135,35 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
             }
         }
 
+        /// <summary>A computer's Software tab (ObjectSoftwareGrid: its installations and its registry in one union) lists an installation added in its dialog.</summary>
+        [Fact]
+        public void InstallationAddedToAComputerShowsInItsSoftwareTab()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(SoftwareAdministrator(db)))
+            {
+                string product = AmRows.Unique("Editor");
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@product); select cast(SCOPE_IDENTITY() as int)", new { product });
+                int computer = AmRows.Node(db, "Workstation", AmRows.Class(db, computer: true));
+                web.Controller<ObjectController>("AddInstallation").AddInstallationPost(new AddInstallationViewModel(computer.ToString(), productId.ToString()));
+
+                var controller = web.Controller<ObjectController>("GetDetailContent");
+                Assert.Contains(product, web.Html(controller, controller.GetDetailContent(computer, "software")));
+            }
+        }
+
+        /// <summary>A new person in a role of administrators and one of software managers (RoleBehaviorId 19, AM_Lic): the Software tab shows only to an asset role, not to an administrator as such.</summary>
+        private static string SoftwareAdministrator(Microsoft.Data.SqlClient.SqlConnection db)
+        {
+            string login = AmRows.Person(db, AmRows.Unique("licences"));
+            foreach (int behavior in new[] { 2, 19 })
+            {
+                int roleId = db.ExecuteScalar<int>("insert into tRole (sRole, RoleBehaviorId) values (@login, @behavior); select cast(SCOPE_IDENTITY() as int)", new { login, behavior });
+                db.Execute("insert into tRolePerson (liRolePersonRoleId, liRolePersonPersonId) values (@roleId, @person)", new { roleId, person = AmRows.PersonId(db, login) });
+            }
+            return login;
+        }
+
         [Fact]
         public void DateValueIsStoredInTheDatabaseFormatAndANumberOutOfFormatIsRefused()
         {

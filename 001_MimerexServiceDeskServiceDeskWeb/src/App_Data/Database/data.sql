@@ -128,6 +128,10 @@ INSERT INTO tEmailTemplate (sNotificationKind, TransferConfirmAlertRuleId, mSubj
 -- The time zone of the people who have none of their own (DbProperty.DefaultTimeZone), an id of this
 -- machine's time zones: the user form offers it first among the time zones.
 INSERT INTO tProperty (sProperty, sPropertyValue) VALUES ('DefaultTimeZone', 'UTC');
+-- Whether an installation of an unclassified product is an error (DbProperty.NonClasProdStateWarn, the asset
+-- settings), never set: the software grids (an object's Software tab, the software list) join this row, without it
+-- they list nothing; unset, they still mark the installations of retired and rejected products.
+INSERT INTO tProperty (sProperty) VALUES ('NonClasProdStateWarn');
 -- The time zones offered (TimeZone: uid, an id of this machine's time zones, and its name): the default's
 -- and a few others, so that the default time zone (Settings/LanguagesAndTimeZone) can be changed.
 INSERT INTO TimeZone (uid, DisplayName) VALUES ('UTC', '(UTC) Coordinated Universal Time'),
