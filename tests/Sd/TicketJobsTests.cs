@@ -70,6 +70,20 @@ namespace Mimerex.Tests.Sd
             return new Invoker().Call(controller.ControllerContext);
         }
 
+        /// <summary>An address the site built (/controller/action[/id]?query), followed as the redirect to its route values.</summary>
+        internal static ActionResult Follow(Controller controller, string address)
+        {
+            var uri = new Uri(new Uri("http://localhost"), address);
+            var path = uri.AbsolutePath.Trim('/').Split('/');
+            var values = new RouteValueDictionary { ["controller"] = path[0], ["action"] = path[1] };
+            if (path.Length > 2)
+                values["id"] = path[2];
+            var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
+            foreach (string key in query)
+                values[key] = query[key];
+            return Follow(controller, new RedirectToRouteResult(values));
+        }
+
         /// <summary>As the site's (async) invoker describes controllers, so that the descriptor MVC caches for a type is the same.</summary>
         private sealed class Invoker : System.Web.Mvc.Async.AsyncControllerActionInvoker
         {
@@ -325,6 +339,89 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 var detail = request.Controller<TicketController>("Index");
                 Assert.Contains("New monitor", request.Html(detail, Follow(detail, assigned)));
             }
+        }
+
+        /// <summary>
+        /// A new ticket in a service of a process of its own, whose state Assigned (behaviour AssignedTo) mails the
+        /// requester a comment asked for by the state change form (its template names one): moving there opens that form.
+        /// </summary>
+        private static (int ticketId, int stateId) TicketBeforeStateWithForm(string name)
+        {
+            int sectionId, stateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Request'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES ('New', @processId, 1, 1, 1)", new { processId });
+                stateId = c.ExecuteScalar<int>(@"INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order], SendNotificationForRequester, CustomNotificationForRequesterTemplate)
+VALUES ('Assigned', @processId, 2, 1, 2, 1, '[$CommentForRequester$]'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                sectionId = c.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES (@name, @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { name, processId });
+                c.Execute(@"INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager)
+VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new { sectionId, ServiceDesk.AdminId, ServiceDesk.SolverId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1), (@SlaId, @SolverId, @sectionId, 1)",
+                    new { ServiceDesk.SlaId, ServiceDesk.AdminId, ServiceDesk.SolverId, sectionId });
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            return (NewTicket(name, sectionId), stateId);
+        }
+
+        /// <summary>The state change form that a redirect opens, as the site renders it.</summary>
+        private static string StateChangeForm(RedirectToRouteResult redirect)
+        {
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<TicketController>("ChangeTicketState");
+                return request.Html(form, Follow(form, redirect));
+            }
+        }
+
+        [Fact]
+        public void AssignToAStateWithItsFormOpensThatForm()
+        {
+            var (ticketId, stateId) = TicketBeforeStateWithForm("Docking station");
+
+            var assigned = (RedirectToRouteResult)Post<TicketAssignModel>(ticketId, "Assign", c => c.Assign(ticketId), m =>
+            {
+                m.SolverAssignMode = (int)TicketAssignModel.SolverModeId.Solver;
+                m.NewSolverId = ServiceDesk.SolverId;
+                m.TicketStateId = stateId;
+            }, (c, m) => c.Assign(m));
+
+            Assert.Contains("Docking station", StateChangeForm(assigned));
+        }
+
+        [Fact]
+        public void TakingATicketWhoseAssignedStateHasAFormOpensThatForm()
+        {
+            var (ticketId, _) = TicketBeforeStateWithForm("Headset");
+            RedirectToRouteResult taken;
+            using (var request = new WebRequest())
+                taken = (RedirectToRouteResult)request.Controller<TicketController>("TakeThis").TakeThis(ticketId, ServiceDesk.AdminId, noAjax: true);
+
+            Assert.Contains("Headset", StateChangeForm(taken));
+        }
+
+        [Fact]
+        public void MessageMovingTheTicketToAStateWithItsFormOpensThatForm()
+        {
+            var (ticketId, stateId) = TicketBeforeStateWithForm("Webcam");
+            Rebex.Net.Smtp.PickupDirectory = Path.Combine(Path.GetTempPath(), "jobsd-mail-" + Guid.NewGuid().ToString("N"));
+            ActionResult sent;
+            using (var request = new WebRequest())
+            {
+                var model = (ActNewModel)((ViewResult)request.Controller<ActController>("New")
+                    .New(ticketId, null, tActKind.ActKind.Email, ActNewModel.SendingModes.SendMessage, null, null)).Model;
+                model.RecipientsTo = "User <user@example.test>";
+                model.Text = "Which webcam is it?";
+                model.SelectedStateId = stateId;
+                var controller = request.Controller<ActController>("SendMessage");
+                sent = controller.SendMessage(model);
+                Assert.True(sent is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            if (Directory.Exists(Rebex.Net.Smtp.PickupDirectory))
+                Directory.Delete(Rebex.Net.Smtp.PickupDirectory, true);
+
+            Assert.Contains("Webcam", StateChangeForm((RedirectToRouteResult)sent));
         }
 
         [Fact]

@@ -787,7 +787,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     // The state window redirect comes before the normal return, so the user
                     // completes the state change first.
                     if (OpenMoveToStateWindow)
-                        return ctrl.PRedirectToAction("ChangeTicketState", "Ticket", new { selectedStateId = SelectedStateId, id = liActHdTicketId, popup = Popup });
+                        return ctrl.PRedirectToAction("ChangeTicketState", "Ticket", new { stateId = SelectedStateId, ticketId = liActHdTicketId, popup = Popup });
 
                     // A popup that was not opened from the diary gets a null result; the client
                     // closes it.

@@ -150,7 +150,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             catch (ChangeStateException ex)
             {
                 if (noAjax)
-                    return RedirectToAction("ChangeTicketState", new { id = model.TicketID, stateId = ex.StateId, forceChangeState = true, popup = popup });
+                    return RedirectToAction("ChangeTicketState", new { ticketId = model.TicketID, stateId = ex.StateId, forceChangeState = true, popup = popup });
                 else
                     return Json(new { forceChangeState = true, redirectUrl = Url.DefaultAction("TakeThis", "Ticket", new { id = id, Person = Person, noAjax = true }) }, JsonRequestBehavior.AllowGet);
             }

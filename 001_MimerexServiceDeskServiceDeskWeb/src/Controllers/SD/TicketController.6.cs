@@ -174,7 +174,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                         TempData["Cost"] = model.Cost;
                         TempData["AttachmentsForSolver"] = model.Attachments;
                         TempData["UniqueUploadIdForSolver"] = model.UniqueUploadId;
-                        return RedirectToAction("ChangeTicketState", new { ticketId = model.TicketId, ticketStateId = model.TicketStateId.GetValueOrDefault(), popup = model.Popup, returnToAssign = true });
+                        return RedirectToAction("ChangeTicketState", new { ticketId = model.TicketId, stateId = model.TicketStateId.GetValueOrDefault(), popup = model.Popup, returnToAssign = true });
                     }
 
                     if (model.Popup)
