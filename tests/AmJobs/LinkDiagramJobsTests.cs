@@ -1,9 +1,12 @@
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels;
+using Mimerex.Tests.Sd;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -22,6 +25,9 @@ namespace Mimerex.Tests.AmJobs
                 int source = AmRows.Node(db, AmRows.Unique("App"));
                 int linked = AmRows.Node(db, AmRows.Unique("Server"));
                 int other = AmRows.Node(db, AmRows.Unique("Server"));
+                byte[] svg = Encoding.UTF8.GetBytes("<svg id=\"" + AmRows.Unique("icon") + "\"/>");
+                db.Execute("update tblNode set lintIconId = @iconId where intNodeId = @linked",
+                    new { iconId = db.ExecuteScalar<int>("insert into tblIcon (txtDesc, Svg) values ('Server', @svg); select cast(SCOPE_IDENTITY() as int)", new { svg }), linked });
                 var controller = web.Controller<LinkDiagramController>("Edit");
                 controller.Edit(new EditRelationViewModel { SourceObject = new RelationObjectViewModel { Id = source }, TargetObjects = linked.ToString(), RelationTypeId = typeId });
 
@@ -30,6 +36,9 @@ namespace Mimerex.Tests.AmJobs
                 var data = new RouteValueDictionary(result.Data);
                 Assert.Equal(new[] { source.ToString(), other.ToString() }, data["edges"]);
                 Assert.Contains(db.ExecuteScalar<string>("select txtName from tblNode where intNodeId = @linked", new { linked }), (string)data["errorMessage"]);
+                // The target that failed shows its own icon.
+                string icon = System.Net.WebUtility.HtmlDecode(Regex.Match((string)data["errorMessage"], "src='([^']*)'").Groups[1].Value);
+                Assert.Equal(svg, ((FileContentResult)TicketJobsTests.Follow(web.Controller<ObjectController>("Icon"), icon)).FileContents);
                 web.Controller<LinkDiagramController>("ChangeShownRelations").ChangeShownRelations(source, typeId.ToString());
                 var diagramPage = web.Controller<LinkDiagramController>();
                 var shown = (PartialViewResult)diagramPage.Index(source, null, null, null);

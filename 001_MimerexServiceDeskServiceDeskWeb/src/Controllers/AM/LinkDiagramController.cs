@@ -242,7 +242,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
                                 // placed into the markup is encoded because the result is inserted
                                 // into the page as HTML.
                                 objectNames += $@"<div class='link-diagram__edit__object__wrapper'>
-                                                <img class='link-diagram__edit__object__icon' src='{System.Web.HttpUtility.HtmlAttributeEncode(Url.DefaultAction("Icon", "Object", new { iconId = objectModel.lintIconId, version = CacheParams.ObjectIcons.Value }))}' title='{System.Web.HttpUtility.HtmlEncode(objectModel.LocalizedClassName)}'>
+                                                <img class='link-diagram__edit__object__icon' src='{System.Web.HttpUtility.HtmlAttributeEncode(Url.DefaultAction("Icon", "Object", new { Id = objectModel.lintIconId, version = CacheParams.ObjectIcons.Value }))}' title='{System.Web.HttpUtility.HtmlEncode(objectModel.LocalizedClassName)}'>
                                                 <div>{System.Web.HttpUtility.HtmlEncode(objectModel.txtName)}</div>
                                             </div>";
                             }

@@ -26,7 +26,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 				inputTargetId, objectsTreePurpose);
 
 			foreach (var node in virtualTreeModel.nodes)
-				node.icon = Url.DefaultAction("Icon", "Object", new { filename = node.icon, version = Infrastructure.CacheParams.ObjectIcons.Value });
+				node.icon = Url.DefaultAction("Icon", "Object", new { id = node.icon, version = Infrastructure.CacheParams.ObjectIcons.Value });
 
 			return PartialView("_NodesTree", virtualTreeModel);
 		}
