@@ -244,6 +244,56 @@ namespace Mimerex.Tests.Sd
             }
         }
 
+        /// <summary>A request template with a file attached (its document row); the file's content.</summary>
+        private static (int templateId, int documentId, byte[] content) TemplateWithFile(string name)
+        {
+            byte[] content = Encoding.UTF8.GetBytes("The parts of " + name);
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                int templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES (@name, @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { name, ServiceDesk.SectionId });
+                int documentId = c.ExecuteScalar<int>("INSERT INTO tDocument (sDocument, sDocumentContentType, oDocument, TicketTemplateId) VALUES ('parts.txt', 'text/plain', @content, @templateId); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { content, templateId });
+                return (templateId, documentId, content);
+            }
+        }
+
+        /// <summary>The file that an address of the upload store (Document/Temporary) downloads.</summary>
+        private static byte[] Download(WebRequest request, string address)
+        {
+            var file = (FileStreamResult)TicketJobsTests.Follow(request.Controller<DocumentController>("Temporary"), address);
+            using (var read = new MemoryStream())
+            {
+                file.FileStream.CopyTo(read);
+                return read.ToArray();
+            }
+        }
+
+        [Fact]
+        public void TemplatesFileChosenOnTheNewTicketFormIsDownloadedAndRemovedByItsLinks()
+        {
+            var (templateId, documentId, content) = TemplateWithFile("Spare parts");
+            using (var request = new WebRequest())
+            {
+                var map = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>((string)request.Controller<TicketController>("GetTicketTemplateColumns")
+                    .GetTicketTemplateColumns(templateId, Guid.NewGuid().ToString()).Data);
+                string file = map["$Attachment-File" + documentId];
+                Assert.Equal(content, Download(request, HttpUtility.HtmlDecode(Regex.Match(file, "href=\"([^\"]*)\"").Groups[1].Value)));
+                Assert.IsType<EmptyResult>(TicketJobsTests.Follow(request.Controller<DocumentController>("RemoveTemporary"), HttpUtility.HtmlDecode(Regex.Match(file, "data-rmhref=\"([^\"]*)\"").Groups[1].Value)));
+            }
+        }
+
+        [Fact]
+        public void ExistingDocumentInsertedIntoAFormIsDownloadedFromItsUpload()
+        {
+            var (_, documentId, content) = TemplateWithFile("Cables");
+            using (var request = new WebRequest())
+            {
+                var inserted = new System.Web.Routing.RouteValueDictionary(((JsonResult)request.Controller<DocumentController>("InsertExistingDocuments")
+                    .InsertExistingDocuments(Guid.NewGuid(), new[] { documentId })).Data);
+                Assert.Equal(content, Download(request, ((List<KeyValuePair<int, string>>)inserted["documents"]).Single().Value));
+            }
+        }
+
         [Fact]
         public void ApprovalSchemeIsCreatedWithAGroupStep()
         {

@@ -418,7 +418,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 }
 
                 var docUId = DocumentsStore.GetStore().Copy(uniqueUploadId, documentId).FirstOrDefault();
-                result.Add(documentId, Url.DefaultAction("Temporary", "Document", new { id = docUId.Key.ToString(), uniqueUploadId = uniqueUploadId }));
+                result.Add(documentId, Url.DefaultAction("Temporary", "Document", new { id = docUId.Key.ToString(), uniqueId = uniqueUploadId }));
             }
 
             return Json(new { documents = result.ToList() });

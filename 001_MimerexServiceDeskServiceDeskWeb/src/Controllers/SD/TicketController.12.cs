@@ -245,14 +245,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                         "<span >" +
                         "<a tabindex=\"1\" class=\"download\" href=\"" + Url.DefaultAction("Temporary", "Document", new
                         {
-                            guidId = templateDoc.Key.ToString(),
-                            attachmentsUniqueUploadId = attachmentsUniqueUploadId
+                            id = templateDoc.Key.ToString(),
+                            uniqueId = attachmentsUniqueUploadId
                         }) + "\">" + HttpUtility.HtmlEncode(templateDoc.Value.sDocument) + "</a>" + sizeText +
                         @"<a href=""#"" tabindex=""1"" class=""delete"" data-rmhref=""" +
                         Url.DefaultAction("RemoveTemporary", "Document", new
                         {
-                            guidId = templateDoc.Key.ToString(),
-                            attachmentsUniqueUploadId = attachmentsUniqueUploadId
+                            id = templateDoc.Key.ToString(),
+                            uniqueId = attachmentsUniqueUploadId
                         }) + @""" onclick=""removeTemp(this); return false;""><div class=""icon-after-text ms-Icon ms-Icon--Cancel""></div></a>" +
                         "<br />" +
                         "</span>";
@@ -267,8 +267,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                         @"<a href=""#"" tabindex=""1"" class=""delete"" data-rmhref=""" +
                         Url.DefaultAction("RemoveTemporary", "Document", new
                         {
-                            guidId = templateDoc.Key.ToString(),
-                            attachmentsUniqueUploadId = attachmentsUniqueUploadId
+                            id = templateDoc.Key.ToString(),
+                            uniqueId = attachmentsUniqueUploadId
                         }) + @"""onclick=""removeTemp(this); return false; ""><div class=""icon-after-text ms-Icon ms-Icon--Cancel""></div></a>" +
                         "<br />" +
                         "</span>";
