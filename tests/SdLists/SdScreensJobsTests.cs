@@ -215,6 +215,9 @@ VALUES (@name, @ProcessId, @parentId, @folder, 1); SELECT CAST(SCOPE_IDENTITY() 
                 Assert.Equal(folderId, root.RouteValues["id"]);
                 var catalog = request.Controller<NewTicketController>("Index");
                 Assert.Contains(">Office</a>", request.Html(catalog, catalog.Index()));
+                // The folder named to the catalog's form opens in the catalog with its services.
+                var folder = request.Controller<NewTicketController>();
+                Assert.Contains("Furniture</a>", request.Html(folder, TicketJobsTests.Follow(folder, (RedirectToRouteResult)request.Controller<TicketController>("NewFromCatalog").NewFromCatalog(folderId))));
             }
         }
 

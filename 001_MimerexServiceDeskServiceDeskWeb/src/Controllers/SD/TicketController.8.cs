@@ -139,7 +139,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             if (model.Section.bHdSectionFolder)
             {
-                return RedirectToAction("SectionCatalog", "NewTicket", new { SectionId = model.Section.iHdSectionId });
+                return RedirectToAction("SectionCatalog", "NewTicket", new { Id = model.Section.iHdSectionId });
             }
 
             if (DefaultTemplate != null)
