@@ -305,5 +305,21 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(fields);
             Assert.Equal(new[] { (column, true) }, db.Query<(int, bool)>("SELECT ColumnId, Required FROM NewTicketFormColumn WHERE SectionId = @section", new { section }));
         }
+
+        [Fact]
+        public void SuggestedSectionShowsItsOwnIcon()
+        {
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + AmRows.Unique("icon") + "\"/>");
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int sectionId = Section(db, AmRows.Unique("Printers"));
+                db.Execute("UPDATE tHdSection SET LibraryIconId = @iconId WHERE iHdSectionId = @sectionId",
+                    new { iconId = db.ExecuteScalar<int>("INSERT INTO LibraryIcon (Name, Content) VALUES ('Printer', @content); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { content }), sectionId });
+                var suggested = (List<Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database.SuggestSectionModel>)web.Controller<SectionController>("SuggestForRights")
+                    .SuggestForRights(new SuggestQueryModel { Type = "value", Query = sectionId.ToString(), Delimiter = "," }).Data;
+                Assert.Equal(content, ((FileContentResult)Sd.TicketJobsTests.Follow(web.Controller<SectionController>("Icon"), suggested.Single().Icon)).FileContents);
+            }
+        }
     }
 }

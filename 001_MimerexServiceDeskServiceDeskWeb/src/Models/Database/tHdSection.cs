@@ -346,7 +346,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                 TileColorHexaString,
                 Url.DefaultAction("Icon", "Section", new
                 {
-                    iconId = LibraryIconId,
+                    Id = LibraryIconId,
                     CacheParams.SectionIcons.Value
                 }),
                 string.IsNullOrEmpty(sHdSectionNewHdTicketUrl) ? null : Url.Content(sHdSectionNewHdTicketUrl),
