@@ -295,6 +295,26 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void NewsPostsImageIsShownOnItsEditForm()
+        {
+            byte[] content = Encoding.UTF8.GetBytes("<svg id=\"" + Guid.NewGuid().ToString("N") + "\"/>");
+            int newsId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                newsId = c.ExecuteScalar<int>("INSERT INTO News (Subject, HtmlText, CreatedByPersonId) VALUES ('Floor plan', '', @AdminId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.AdminId });
+                c.Execute("INSERT INTO NewsHdSection (NewsId, HdSectionId) VALUES (@newsId, @SectionId)", new { newsId, ServiceDesk.SectionId });
+                int documentId = c.ExecuteScalar<int>("INSERT INTO tDocument (sDocument, sDocumentContentType, oDocument, NewsId, EmbededImage) VALUES ('plan.svg', 'image/svg+xml', @content, @newsId, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { content, newsId });
+                c.Execute("UPDATE News SET HtmlText = @html WHERE id = @newsId", new { html = "<p><img src=\"[$cid:" + documentId + "$]\"></p>", newsId });
+            }
+            using (var request = new WebRequest())
+            {
+                var form = (NewsEditModel)((ViewResult)request.Controller<NewsController>("Edit").Edit(newsId)).Model;
+                Assert.Equal(content, Download(request, Regex.Match(form.SingleNews.HtmlText, "src=\"([^\"]*)\"").Groups[1].Value));
+            }
+        }
+
+        [Fact]
         public void ApprovalSchemeIsCreatedWithAGroupStep()
         {
             int schemeId, groupId;

@@ -203,7 +203,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                     {
                         newId = store.Copy(uniqueUploadId, attachment.Item1).LastOrDefault().Key;
                     }
-                    message = message.Replace(attachment.Item2, UrlHelperExtensions.DefaultAction(urlHelper, "Temporary", "Document", new { Id = newId == Guid.Empty ? file : newId, uniqueUploadId }));
+                    message = message.Replace(attachment.Item2, UrlHelperExtensions.DefaultAction(urlHelper, "Temporary", "Document", new { Id = newId == Guid.Empty ? file : newId, uniqueId = uniqueUploadId }));
                     break;
                 }
 
@@ -211,7 +211,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                 if (attachments.Count() == 0)
                 {
                     Guid newId = store.Copy(uniqueUploadId, attachment.Item1).LastOrDefault().Key;
-                    message = message.Replace(attachment.Item2, UrlHelperExtensions.DefaultAction(urlHelper, "Temporary", "Document", new { Id = newId, uniqueUploadId }));
+                    message = message.Replace(attachment.Item2, UrlHelperExtensions.DefaultAction(urlHelper, "Temporary", "Document", new { Id = newId, uniqueId = uniqueUploadId }));
                 }
             }
 

@@ -127,7 +127,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     {
                         var newfile = store.Copy(UniqueUploadId, cid.Item1).Last();
                         HtmlArticle = HtmlArticle.Replace(cid.Item2, Url.DefaultAction("Temporary", "Document",
-                            new { id = newfile.Key, uniqueUploadId = UniqueUploadId }));
+                            new { id = newfile.Key, uniqueId = UniqueUploadId }));
                         break;
                     }
                 }

@@ -16,7 +16,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
     /// <summary>
     /// An act: one entry of a ticket's log (message, note, call, system event). Its HTML keeps
     /// in-text images as [$cid:documentId$] tokens; the helpers below turn the HTML that the editor
-    /// posts (images in the upload store at Document/Temporary/{fileId}?uniqueUploadId=...) into
+    /// posts (images in the upload store at Document/Temporary/{fileId}?uniqueId=...) into
     /// that stored form and back.
     /// </summary>
     [Table("dbo.tAct")]
@@ -262,7 +262,7 @@ WHERE iHdTicketId = @ticketId", new { ticketId = liActHdTicketId }, scope.Transa
 
         /// <summary>
         /// Reads the file id and upload id of an image URL of the upload store
-        /// (Document/Temporary/{id}?uniqueUploadId={upload}, or both as query parameters).
+        /// (Document/Temporary/{id}?uniqueId={upload}, or both as query parameters).
         /// </summary>
         private static bool TryParseTemporaryUrl(string src, out Guid file, out Guid upload)
         {

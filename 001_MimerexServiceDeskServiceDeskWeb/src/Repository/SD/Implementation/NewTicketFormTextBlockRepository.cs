@@ -107,7 +107,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.SD.Implementation
 
             foreach (var docId in temporaryDocuments.Keys)
             {
-                message = message.Replace(urlHelper.DefaultAction("Temporary", "Document", new { id = docId, uniqueUploadId }), "[$cid:" + docId.ToString() + "$]");
+                message = message.Replace(urlHelper.DefaultAction("Temporary", "Document", new { id = docId, uniqueId = uniqueUploadId }), "[$cid:" + docId.ToString() + "$]");
                 if (message.IndexOf(docId.ToString()) == -1)
                 {
                     store.Remove(uniqueUploadId, docId);
