@@ -34,5 +34,21 @@ namespace Mimerex.Tests.Sd
             using (var c = new SqlConnection(TestDb.ConnectionString))
                 Assert.Equal(1, c.ExecuteScalar<int>("SELECT COUNT(*) FROM SearchLog WHERE Query = @word AND PersonId = 1", new { word = word.ToLowerInvariant() }));
         }
+
+        [Fact]
+        public void SuggestionsMoreResultsOpenAllTheFoundTickets()
+        {
+            string word = "Beamer" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var names = Enumerable.Range(1, 6).Select(i => word + " " + i).ToList();
+            names.ForEach(name => TicketJobsTests.NewTicket(name));
+            using (var request = new WebRequest())
+            {
+                var tiles = (IEnumerable<BaseTileModel>)request.Controller<RequesterSearchController>("SuggestSearchItems")
+                    .SuggestSearchItems(new SuggestQueryModel { Type = SuggestQueryModel.Suggestion, Query = word.ToLowerInvariant() }).Data;
+                var page = request.Controller<RequesterSearchController>();
+                string html = request.Html(page, TicketJobsTests.Follow(page, tiles.Single(t => t.RowType == SuggestionRowType.FindNext).Url));
+                Assert.All(names, name => Assert.Contains(name, html));
+            }
+        }
     }
 }

@@ -93,7 +93,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                 foreach (var item in names.Take(top))
                 {
-                    item.Url = UrlHelper.Action("NewFromCatalog", "Ticket", new { sectionId = item.Id, query = isRequesterSearch ? query : "" });
+                    item.Url = UrlHelper.Action("NewFromCatalog", "Ticket", new { sectionId = item.Id, searchedText = isRequesterSearch ? query : "" });
                     item.Type = TileType.Section;
                     result.Add(item);
                 }
@@ -104,7 +104,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     {
                         RowType = SuggestionRowType.FindNext,
                         Name = Resources.Localization.MoreResults,
-                        Url = UrlHelper.Action("Index", "RequesterSearch", new { query = query, searchedEntity = "sections" })
+                        Url = UrlHelper.Action("Index", "RequesterSearch", new { searchedText = query, searchedType = "sections" })
                     });
                 }
             }
@@ -161,7 +161,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 
                 foreach (var item in names.Take(top))
                 {
-                    item.Url = UrlHelper.Action("Index", "Knowledge", new { id = item.Id, query = query });
+                    item.Url = UrlHelper.Action("Index", "Knowledge", new { id = item.Id, searchedText = query });
                     item.Type = TileType.Knowledge;
                     item.HideIcon = mainPage;
                     result.Add(item);
@@ -184,7 +184,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         {
                             RowType = SuggestionRowType.FindNext,
                             Name = Resources.Localization.MoreResults,
-                            Url = UrlHelper.Action("Index", "RequesterSearch", new { query = query, searchedEntity = "knowledges" })
+                            Url = UrlHelper.Action("Index", "RequesterSearch", new { searchedText = query, searchedType = "knowledges" })
                         });
                     }
                 }
@@ -348,11 +348,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 {
                     if (item.ProviderId > 0)
                     {
-                        item.Url = UrlHelper.Action("Index", "ProviderNews", new { id = item.Id, providerId = item.ProviderId, query = query });
+                        item.Url = UrlHelper.Action("Index", "ProviderNews", new { id = item.Id, providerId = item.ProviderId, searchedText = query });
                     }
                     else
                     { 
-                        item.Url = UrlHelper.Action("ShowNews", "News", new { id = item.Id, query = query });
+                        item.Url = UrlHelper.Action("ShowNews", "News", new { id = item.Id, searchedText = query });
                     }
                     item.HideIcon = mainPage;
                     item.Type = TileType.News;
@@ -376,7 +376,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         {
                             RowType = SuggestionRowType.FindNext,
                             Name = Resources.Localization.MoreResults,
-                            Url = UrlHelper.Action("Index", "RequesterSearch", new { query = query, searchedEntity = "news" })
+                            Url = UrlHelper.Action("Index", "RequesterSearch", new { searchedText = query, searchedType = "news" })
                         });
                     }
                 }
@@ -462,7 +462,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         {
                             RowType = SuggestionRowType.FindNext,
                             Name = Resources.Localization.MoreResults,
-                            Url = UrlHelper.Action("Index", "RequesterSearch", new { query = query, searchedEntity = "tickets" })
+                            Url = UrlHelper.Action("Index", "RequesterSearch", new { searchedText = query, searchedType = "tickets" })
                         });
                     }
                 }
@@ -598,11 +598,11 @@ ORDER BY Asset.MyAsset DESC, Asset.Class, Asset.Name";
                     string resultPage = string.Empty; 
                     if (suggestObjects)
                     {
-                        resultPage = UrlHelper.Action("SearchTree", "Objects", new { searchedText = query, nodeName = true});
+                        resultPage = UrlHelper.Action("SearchTree", "Objects", new { searchedText = query, searchInNames = true});
                     }
                     else
                     {
-                        resultPage = UrlHelper.Action("SearchTree", "Objects", new { searchedText = query,PV = true});
+                        resultPage = UrlHelper.Action("SearchTree", "Objects", new { searchedText = query,searchInProperties = true});
                     }
 
                     result.Add(new ObjectsSearchTileModel
