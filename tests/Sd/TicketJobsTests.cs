@@ -70,12 +70,12 @@ namespace Mimerex.Tests.Sd
             return new Invoker().Call(controller.ControllerContext);
         }
 
-        /// <summary>An address the site built (/controller/action[/id]?query), followed as the redirect to its route values.</summary>
+        /// <summary>An address the site built (/controller[/action[/id]]?query), followed as the redirect to its route values.</summary>
         internal static ActionResult Follow(Controller controller, string address)
         {
             var uri = new Uri(new Uri("http://localhost"), address);
             var path = uri.AbsolutePath.Trim('/').Split('/');
-            var values = new RouteValueDictionary { ["controller"] = path[0], ["action"] = path[1] };
+            var values = new RouteValueDictionary { ["controller"] = path[0], ["action"] = path.Length > 1 ? path[1] : "Index" };
             if (path.Length > 2)
                 values["id"] = path[2];
             var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
@@ -345,7 +345,7 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         /// A new ticket in a service of a process of its own, whose state Assigned (behaviour AssignedTo) mails the
         /// requester a comment asked for by the state change form (its template names one): moving there opens that form.
         /// </summary>
-        private static (int ticketId, int stateId) TicketBeforeStateWithForm(string name)
+        internal static (int ticketId, int stateId) TicketBeforeStateWithForm(string name)
         {
             int sectionId, stateId;
             using (var c = new SqlConnection(TestDb.ConnectionString))

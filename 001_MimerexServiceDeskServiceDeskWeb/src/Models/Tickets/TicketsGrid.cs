@@ -369,7 +369,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets
                 var flowSection = new SectionTile()
                 {
                     tile = url.DefaultAction("Icon", "Section",
-                        new { iconId = rowData["SectionIconId"], v = CacheParams.SectionIcons.Value }
+                        new { Id = rowData["SectionIconId"], v = CacheParams.SectionIcons.Value }
                     ),
                     color = (string)rowData["TileColor"],
                     isShortcut = false,
@@ -412,7 +412,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets
                 // The icon path is added only when the ticket has objects. A row without objects
                 // gets text null and no icon.
                 if (rowData["Objects"] != null)
-                    assets.Add("iconPath", url.DefaultAction("Icon", "Object", new { iconId = (int?)rowData["lintIconId"], v = CacheParams.ObjectIcons.Value }));
+                    assets.Add("iconPath", url.DefaultAction("Icon", "Object", new { Id = (int?)rowData["lintIconId"], v = CacheParams.ObjectIcons.Value }));
                 assets.Add("isGrayedOut", rowData["ClosedDate"] != null || rowData["dHdTicketRemoved"] != null);
                 return assets;
             }
