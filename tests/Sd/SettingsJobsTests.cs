@@ -170,9 +170,12 @@ namespace Mimerex.Tests.Sd
                 Assert.True(saved is RedirectToRouteResult, WebRequest.Errors(slaController));
                 slaId = (int)((RedirectToRouteResult)saved).RouteValues["slaId"];
                 var slas = request.Controller<SlasController>();
-                Assert.Contains(slaName, request.Html(slas, slas.Index()));
+                string list = request.Html(slas, slas.Index());
+                Assert.Contains(slaName, list);
+                // The list's link to the SLA's opening hours opens them.
                 var detail = request.Controller<OpeningHourController>();
-                Assert.Contains("<td>Night work</td>", request.Html(detail, detail.Index(openingHoursId)));
+                string hoursLink = System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(list, "/OpeningHour[^\"']*\\b" + openingHoursId + "\\b[^\"']*").Value);
+                Assert.Contains("<td>Night work</td>", request.Html(detail, TicketJobsTests.Follow(detail, hoursLink)));
 
                 var right = (EditSlaRightsModel)((PartialViewResult)request.Controller<SlasController>("CreateSlasRight").CreateSlasRight(sectionId, 1)).Model;
                 right.liSlaRightsSlaId = slaId;

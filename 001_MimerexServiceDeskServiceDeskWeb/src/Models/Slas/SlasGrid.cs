@@ -104,7 +104,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
                 return new Dictionary<string, object>
                 {
                     { "text", (string)rowData["sOpeningHours"] },
-                	{ "url", urlHelper.DefaultAction("Index", "OpeningHour", new { iSelectedId = (int?)rowData["liOpeningHoursId"] }) },
+                	{ "url", urlHelper.DefaultAction("Index", "OpeningHour", new { id = (int?)rowData["liOpeningHoursId"] }) },
                     { "openNewTab", true },
                     { "hiddenLink", true }
                 };
