@@ -93,10 +93,13 @@ namespace Mimerex.Tests.SdLists
         public void ObjectsTemplatesAreListedForIt()
         {
             int templateId, nodeId;
+            byte[] svg = Encoding.UTF8.GetBytes("<svg id=\"" + Guid.NewGuid().ToString("N") + "\"/>");
             using (var c = Db())
             {
                 templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Toner', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { Sd.ServiceDesk.SectionId });
                 nodeId = AmJobs.AmRows.Node(c, "Printer");
+                c.Execute("UPDATE tblNode SET lintIconId = @iconId WHERE intNodeId = @nodeId",
+                    new { iconId = c.ExecuteScalar<int>("INSERT INTO tblIcon (txtDesc, Svg) VALUES ('Printer', @svg); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { svg }), nodeId });
                 c.Execute("INSERT INTO TicketTemplateNode (NodeId, TicketTemplateId) VALUES (@nodeId, @templateId)", new { nodeId, templateId });
             }
             using (var request = new WebRequest())
@@ -104,7 +107,11 @@ namespace Mimerex.Tests.SdLists
                 var controller = request.Controller<TicketTemplatesController>("Index");
                 var page = (ViewResult)controller.Index(nodeId);
                 Assert.Equal(new object[] { templateId }, ((TicketTemplatesModel)page.Model).Grid.InitialSelect(null).Records.Select(r => r["id"]));
-                Assert.Matches(@">\s*Toner\s*<", request.Html(controller, page));
+                string html = request.Html(controller, page);
+                Assert.Matches(@">\s*Toner\s*<", html);
+                // The template's object is shown with its own icon.
+                var icon = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM.ObjectController>("Icon");
+                Assert.Equal(svg, ((FileContentResult)TicketJobsTests.Follow(icon, System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(html, "/Object/Icon[^\"']*").Value))).FileContents);
             }
         }
 

@@ -191,7 +191,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
             {
                 if (int.TryParse(rowData["LibraryIconId"]?.ToString(), out var iconId))
                 {
-                    rowData["LibraryIconId"] = urlHelper.DefaultAction("Icon", "Section", new { libraryIconId = iconId, iconSize = CacheParams.SectionIcons.Value });
+                    rowData["LibraryIconId"] = urlHelper.DefaultAction("Icon", "Section", new { Id = iconId, iconSize = CacheParams.SectionIcons.Value });
                 }
             }
 
@@ -225,7 +225,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
                 // cope with its absence.
                 if (rowData["Objects"] != null)
                 {
-                    viewParameters.Add("iconPath", urlHelper.DefaultAction("Icon", "Object", new { iconId = (int?)rowData["lintIconId"], iconSize = CacheParams.ObjectIcons.Value }));
+                    viewParameters.Add("iconPath", urlHelper.DefaultAction("Icon", "Object", new { Id = (int?)rowData["lintIconId"], iconSize = CacheParams.ObjectIcons.Value }));
                 }
 
                 viewParameters.Add("isGrayedOut", rowData["RemovedDate"] != null);
