@@ -63,6 +63,27 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void ProcessColumnsLinkOpensTheCustomItem()
+        {
+            string column = "Size" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var item = new CustomItemEditModel { sTable = "tHdTicketCust", sColumn = column, sTitle = column + " title", DbTypeName = "nvarchar", Length = 20 };
+            using (var request = new WebRequest())
+            {
+                item.CreateOrUpdate();
+                int processId;
+                using (var c = new SqlConnection(TestDb.ConnectionString))
+                {
+                    processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Ordering'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                    c.Execute("INSERT INTO TicketTypeColumn (TicketTypeId, ColumnId) VALUES (@processId, @iColumnId)", new { processId, item.iColumnId });
+                }
+                var columns = request.Controller<ProcessController>("TicketColumns");
+                string link = System.Text.RegularExpressions.Regex.Match(request.Html(columns, columns.TicketColumns(processId)), "/CustomItem[^\"']*\\b" + item.iColumnId + "\\b[^\"']*").Value;
+                var page = request.Controller<CustomItemController>();
+                Assert.Contains("<h1>" + item.sTitle + "</h1>", request.Html(page, TicketJobsTests.Follow(page, System.Net.WebUtility.HtmlDecode(link))));
+            }
+        }
+
+        [Fact]
         public void NewStateIsSavedFromItsFormWithOneAllowedTransition()
         {
             int processId;

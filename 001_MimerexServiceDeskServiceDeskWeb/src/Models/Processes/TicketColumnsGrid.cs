@@ -96,7 +96,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes
 				return new Dictionary<string, object>
 				{
 					{ "text", ((string)rowData[nameof(ColumnIds.colname)]) },
-					{ "url", (urlHelper.DefaultAction("Index", "CustomItem", new { writeId = (int?)rowData["iColumnId"] })) },
+					{ "url", (urlHelper.DefaultAction("Index", "CustomItem", new { id = (int?)rowData["iColumnId"] })) },
 					{ "openNewTab", true },
 					{ "hiddenLink", true },
 					{ "showLink", ((string)rowData["sTable"]) != "tHdTicket" }
