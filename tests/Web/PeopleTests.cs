@@ -152,6 +152,15 @@ namespace Mimerex.Tests.Web
                     Type = personRight, IsPerson = true, liHdSectionRightsPersonId = person, SectionIds = first + "," + second,
                     RequesterRoleId = requesters, bHdSectionRightsSolver = true
                 }));
+                // The person's rights list shows each section with its own icon.
+                byte[] content = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + Unique("icon") + "\"/>");
+                int iconId = Insert("INSERT INTO LibraryIcon (Name, Content) VALUES ('Rights', @content)", new { content });
+                using (var scope = ConnectionScope.Get())
+                    scope.Connection.Execute("UPDATE tHdSection SET LibraryIconId = @iconId WHERE iHdSectionId = @first", new { iconId, first }, scope.Transaction);
+                var list = web.Controller<RightsController>("UserRights");
+                string icon = System.Text.RegularExpressions.Regex.Match(web.Html(list, list.UserRights(person)), "/Section/Icon[^\"']*\\b" + iconId + "\\b[^\"']*").Value;
+                var section = web.Controller<SectionController>("Icon");
+                Assert.Equal(content, ((FileContentResult)Sd.TicketJobsTests.Follow(section, System.Net.WebUtility.HtmlDecode(icon))).FileContents);
                 using (var scope = ConnectionScope.Get())
                 {
                     var ids = scope.Connection.Query<int>("SELECT iHdSectionRightsId FROM tHdSectionRights WHERE liHdSectionRightsPersonId = @person AND bHdSectionRightsSolver = 1 AND RequesterRoleId = @requesters ORDER BY liHdSectionRightsHdSectionId",

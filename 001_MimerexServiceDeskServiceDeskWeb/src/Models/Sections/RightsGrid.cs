@@ -159,7 +159,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
             if (rowData["LibraryIconId"] != null)
             {
                 if (int.TryParse(rowData["LibraryIconId"]?.ToString(), out int tile))
-                    rowData["LibraryIconId"] = url.DefaultAction("Icon", "Section", new { iLibraryIconId = tile, iValidityParam = CacheParams.SectionIcons.Value });
+                    rowData["LibraryIconId"] = url.DefaultAction("Icon", "Section", new { Id = tile, iValidityParam = CacheParams.SectionIcons.Value });
             }
 
             if (dbColumn == nameof(ColumnIds.RequesterRole))
