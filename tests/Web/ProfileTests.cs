@@ -67,17 +67,25 @@ namespace Mimerex.Tests.Web
         public void NotificationsSettingsListTheServicesOfTheSolver()
         {
             string name = "Notified " + Guid.NewGuid().ToString("N").Substring(0, 10);
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + Guid.NewGuid().ToString("N") + "\"/>");
+            int iconId;
             using (var web = new WebRequest())
             {
                 using (var scope = ConnectionScope.Get())
                 {
-                    int section = scope.Connection.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, TileColor) VALUES (@name, @ProcessId, 43775); SELECT CAST(SCOPE_IDENTITY() AS int)",
-                        new { name, Sd.ServiceDesk.ProcessId }, scope.Transaction);
+                    iconId = scope.Connection.ExecuteScalar<int>("INSERT INTO LibraryIcon (Name, Content) VALUES ('Notified', @content); SELECT CAST(SCOPE_IDENTITY() AS int)", new { content }, scope.Transaction);
+                    int section = scope.Connection.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, TileColor, LibraryIconId) VALUES (@name, @ProcessId, 43775, @iconId); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                        new { name, Sd.ServiceDesk.ProcessId, iconId }, scope.Transaction);
                     scope.Connection.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver) VALUES (@section, @AdminId, 1)",
                         new { section, Sd.ServiceDesk.AdminId }, scope.Transaction);
                 }
                 var person = web.Controller<PersonController>("NotificationsSettings");
-                Assert.Contains(name, web.Html(person, person.NotificationsSettings()));
+                string html = web.Html(person, person.NotificationsSettings());
+                Assert.Contains(name, html);
+                // The service is shown with its own icon.
+                string icon = System.Text.RegularExpressions.Regex.Match(html, "/Section/Icon[^\"']*\\b" + iconId + "\\b[^\"']*").Value;
+                var icons = web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SectionController>("Icon");
+                Assert.Equal(content, ((FileContentResult)Sd.TicketJobsTests.Follow(icons, System.Net.WebUtility.HtmlDecode(icon))).FileContents);
             }
         }
 

@@ -94,7 +94,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 if(Int32.TryParse(rowData["LibraryIconId"]?.ToString(), out res))
                 {
-                    rowData["LibraryIconId"] = url.DefaultAction("Icon", "Section", new { iconId = res, iconCacheFolder = CacheParams.SectionIcons.Value });
+                    rowData["LibraryIconId"] = url.DefaultAction("Icon", "Section", new { Id = res, iconCacheFolder = CacheParams.SectionIcons.Value });
                 }
             }
 
