@@ -46,6 +46,26 @@ namespace Mimerex.Tests.AmAdminJobs
         }
 
         [Fact]
+        public void RightOnAnObjectIsListedWithTheObjectsIcon()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                byte[] svg = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + AmRows.Unique("icon") + "\"/>");
+                int iconId = db.ExecuteScalar<int>("insert into tblIcon (txtDesc, Svg) values ('Rack', @svg); select cast(SCOPE_IDENTITY() as int)", new { svg });
+                int nodeId = AmRows.Node(db, AmRows.Unique("Rack"));
+                db.Execute("update tblNode set lintIconId = @iconId where intNodeId = @nodeId", new { iconId, nodeId });
+                int roleId = db.ExecuteScalar<int>("insert into tRole (sRole, RoleBehaviorId) values (@name, 1); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Team") });
+                db.Execute("insert into tblUserNodeRight (lintNodeId, liRoleId, bolRead) values (@nodeId, @roleId, 1)", new { nodeId, roleId });
+
+                var page = web.Controller<NodeController>("NodeSecurity");
+                string icon = System.Text.RegularExpressions.Regex.Match(web.Html(page, page.NodeSecurity(0, roleId)), "/Object/Icon[^\"']*\\b" + iconId + "\\b[^\"']*").Value;
+                var icons = web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM.ObjectController>("Icon");
+                Assert.Equal(svg, ((FileContentResult)Sd.TicketJobsTests.Follow(icons, System.Net.WebUtility.HtmlDecode(icon))).FileContents);
+            }
+        }
+
+        [Fact]
         public void ClassesWithTemplatesAreSuggestedByNameAndNamedById()
         {
             using (var db = AmRows.Open())

@@ -123,7 +123,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Nodes
                     regImage.Add("iconPath",
                         url.DefaultAction("Icon", "Object",
                            new {
-                               iconId = (int?)rowData["lintIconId"],
+                               Id = (int?)rowData["lintIconId"],
                                size = CacheParams.ObjectIcons.Value
                            }
                         )
