@@ -213,8 +213,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product
                 return new Dictionary<string, object>()
                     {
                         {"text", rowData[ColumnIds.ObjectName.ToString()]},
-                        {"url", url.DefaultAction("Index", "Objects", new {objId = (int)rowData["ObjectId"]})},
-                        {"iconPath", url.DefaultAction("Icon", "Object", new {objIconId = (int?)rowData["ObjectIconId"], platform = CacheParams.ObjectIcons.Value})}
+                        {"url", url.DefaultAction("Index", "Objects", new {id = (int)rowData["ObjectId"]})},
+                        {"iconPath", url.DefaultAction("Icon", "Object", new {Id = (int?)rowData["ObjectIconId"], platform = CacheParams.ObjectIcons.Value})}
                     };
             }
 
@@ -223,7 +223,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Product
                 return new Dictionary<string, object>()
                     {
                         {"text", (string)rowData[ColumnIds.txtLicName.ToString()]},
-                        {"url", url.DefaultAction("Index", "SoftwareLicense", new {licHistId = (int?)rowData["intLicHistId"]})},
+                        {"url", url.DefaultAction("Index", "SoftwareLicense", new {id = (int?)rowData["intLicHistId"]})},
                         {"openNewTab", true},
                         {"hiddenLink", true}
                     };
