@@ -157,7 +157,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.Object
                 if (rowData["txtClass"] != null)
                 {
                     // The cast is to int? so a null icon id does not throw on unboxing.
-                    extyParams.Add("iconPath", url.DefaultAction("Icon", "Object", new { iconId = (int?)rowData["lintIconId"], type = CacheParams.ObjectIcons.Value }));
+                    extyParams.Add("iconPath", url.DefaultAction("Icon", "Object", new { Id = (int?)rowData["lintIconId"], type = CacheParams.ObjectIcons.Value }));
                 }
 
                 // Grays out the class cell for records that carry a removal date.
