@@ -641,7 +641,7 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
                 string html = request.Html(controller, controller.GetDetailContent(ticketId, "approvals"));
                 Assert.Contains(System.Web.HttpUtility.HtmlEncode(Localization.WaitingForApprove), html);
                 // The approver's row links the message for the approver.
-                Assert.Contains("&amp;stampType=1\">" + Localization.Event + "</a>", html);
+                Assert.Contains("type=1\">" + Localization.Event + "</a>", html);
             }
         }
 

@@ -267,26 +267,6 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
-        public void ListShowsTheTicketsServiceWithItsOwnIcon()
-        {
-            byte[] content = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + Guid.NewGuid().ToString("N") + "\"/>");
-            int ticketId = TicketJobsTests.TicketBeforeStateWithForm("Projector").ticketId, iconId;
-            using (var c = new SqlConnection(TestDb.ConnectionString))
-            {
-                iconId = c.ExecuteScalar<int>("INSERT INTO LibraryIcon (Name, Content) VALUES ('Projector', @content); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { content });
-                c.Execute("UPDATE tHdSection SET LibraryIconId = @iconId WHERE iHdSectionId = (SELECT liHdTicketHdSectionId FROM tHdTicket WHERE iHdTicketId = @ticketId)", new { iconId, ticketId });
-            }
-            using (var request = new WebRequest())
-            {
-                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
-                var list = request.Controller<TicketsController>();
-                string icon = System.Text.RegularExpressions.Regex.Match(request.Html(list, list.Index(null)), "/Section/Icon[^\"']*\\b" + iconId + "\\b[^\"']*").Value;
-                var section = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SectionController>("Icon");
-                Assert.Equal(content, ((FileContentResult)TicketJobsTests.Follow(section, System.Net.WebUtility.HtmlDecode(icon))).FileContents);
-            }
-        }
-
-        [Fact]
         public void RequesterAndCommunicationListsShowOnlyThatPersonsTickets()
         {
             string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words

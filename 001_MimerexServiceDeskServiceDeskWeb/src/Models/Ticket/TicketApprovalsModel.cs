@@ -208,8 +208,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
             }
             else
 			{
-                // Both links open the Index action of the Act controller. stampType 3 opens the
-                // item's own notes by approval item id, and stampType 1 opens the message act by
+                // Both links open the Index action of the Act controller. type 3 opens the
+                // item's own notes by approval item id, and type 1 opens the message act by
                 // its act id.
                 var l_urlHelper = new UrlHelper(ctx.RequestContext);
 
@@ -221,7 +221,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
                         {
                             { "text", Localization.Event},
                             { "title", (string)rowData["ApproverMessage"]},
-                            { "url", l_urlHelper.DefaultAction("Index", "Act", new { idAct = (int)rowData["ApprovalItemId"], stampType = 3 }) }
+                            { "url", l_urlHelper.DefaultAction("Index", "Act", new { id = (int)rowData["ApprovalItemId"], type = 3 }) }
                         };
                     }
                     else
@@ -239,7 +239,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
                         {
                             { "text", Localization.Event},
                             { "title", (string)rowData["MessageForApprover"]},
-                            { "url", l_urlHelper.DefaultAction("Index", "Act", new { idAct = (int)rowData["MessageForApproverId"], stampType = 1 }) }
+                            { "url", l_urlHelper.DefaultAction("Index", "Act", new { id = (int)rowData["MessageForApproverId"], type = 1 }) }
                         };
                     }
                     else

@@ -201,7 +201,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
                     // A row with no class gets no icon path, so the cell shows text only.
                     if (rowData["Class"] != null)
                     {
-                        ret1.Add("iconPath", url.DefaultAction("Icon", "Object", new { iconId = (int?)rowData["lintIconId"], sizeName = CacheParams.ObjectIcons.Value }));
+                        ret1.Add("iconPath", url.DefaultAction("Icon", "Object", new { Id = (int?)rowData["lintIconId"], sizeName = CacheParams.ObjectIcons.Value }));
                     }
                     ret1.Add("isGrayedOut", false);
                     return ret1;

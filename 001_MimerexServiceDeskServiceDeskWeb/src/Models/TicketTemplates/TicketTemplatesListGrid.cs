@@ -151,7 +151,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
                 int sectionIconId;
                 if (int.TryParse(rowData["LibraryIconId"]?.ToString(), out sectionIconId))
                 {
-                    rowData["LibraryIconId"] = urlHelper.DefaultAction("Icon", "Section", new { libraryIconId = sectionIconId, timestamp = CacheParams.SectionIcons.Value });
+                    rowData["LibraryIconId"] = urlHelper.DefaultAction("Icon", "Section", new { Id = sectionIconId, timestamp = CacheParams.SectionIcons.Value });
                 }
             }
 
@@ -180,7 +180,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
                 // cell.
                 if (rowData["Objects"] != null)
                 {                            
-                    result.Add("iconPath", urlHelper.DefaultAction("Icon", "Object", new { intNodeIconId = (int?)rowData["lintIconId"], timestamp = CacheParams.ObjectIcons.Value }));
+                    result.Add("iconPath", urlHelper.DefaultAction("Icon", "Object", new { Id = (int?)rowData["lintIconId"], timestamp = CacheParams.ObjectIcons.Value }));
                 }
                 result.Add("isGrayedOut", false);
                 return result;

@@ -140,7 +140,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
                     return new Dictionary<string, object>
                     {
                         { "text", rowData[ColumnIds.EndTxtLicName.ToString()] },
-                        { "url",  urlHelper.DefaultAction("Index", "SoftwareLicense", new { licHistId = (int)rowData["EndLicHistId"] }) },
+                        { "url",  urlHelper.DefaultAction("Index", "SoftwareLicense", new { id = (int)rowData["EndLicHistId"] }) },
                         { "showLink", (rowData["canRead"].ToString() == "1") ? true : false },
                         { "openNewTab", true }
                     };
