@@ -29,15 +29,21 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return View(new AdminSettingsSitesModel());
         }
 
+        /// <summary>A settings page's form with its Save command and its help page.</summary>
+        private ActionResult Form(string helpPage, object model)
+        {
+            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
+            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/" + helpPage);
+            return View(model);
+        }
+
         #region Sending messages
 
         [OverrideAuthorization]
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM)]
         public ActionResult SendingMessages()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/sending-messages");
-            return View(SettingsSendingMessagesModel.Get());
+            return Form("sending-messages", SettingsSendingMessagesModel.Get());
         }
 
         [HttpPost]
@@ -51,9 +57,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/sending-messages");
-            return View(model);
+            return Form("sending-messages", model);
         }
         #endregion
 
@@ -61,9 +65,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
         public ActionResult WebApp()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/web-app");
-            return View(SettingsWebAppModel.Get());
+            return Form("web-app", SettingsWebAppModel.Get());
         }
 
         /// <summary>
@@ -80,9 +82,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/web-app");
-            return View(model);
+            return Form("web-app", model);
         }
         #endregion
 
@@ -92,9 +92,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM)]
         public ActionResult WebServices()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/web-services");
-            return View(new SettingsWebServicesModel());
+            return Form("web-services", new SettingsWebServicesModel());
         }
 
         [HttpPost]
@@ -108,9 +106,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/web-services");
-            return View(model);
+            return Form("web-services", model);
         }
         #endregion
 
@@ -136,9 +132,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM)]
         public ActionResult ActiveDirectory()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/active-directory");
-            return View(SettingsActiveDirectoryModel.Get());
+            return Form("active-directory", SettingsActiveDirectoryModel.Get());
         }
 
         [HttpPost]
@@ -152,9 +146,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/active-directory");
-            return View(model);
+            return Form("active-directory", model);
         }
         #endregion
 
@@ -164,9 +156,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM, HideInSaaS = true)]
         public ActionResult PasswordPolicy()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/password-policy");
-            return View(SettingsPasswordPolicyModel.Get());
+            return Form("password-policy", SettingsPasswordPolicyModel.Get());
         }
 
         [HttpPost]
@@ -180,9 +170,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/password-policy");
-            return View(model);
+            return Form("password-policy", model);
         }
         #endregion
 
@@ -192,9 +180,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM, HideInSaaS = true)]
         public ActionResult DataAnalysis()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/data-analysis");
-            return View(SettingsDataAnalysisModel.Get());
+            return Form("data-analysis", SettingsDataAnalysisModel.Get());
         }
 
         [HttpPost]
@@ -208,9 +194,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index");
             }
 
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/data-analysis");
-            return View(model);
+            return Form("data-analysis", model);
         }
         #endregion
 
@@ -220,9 +204,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM)]
         public ActionResult InsiderPreview()
         {
-            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
-            ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/administration/settings/insider-preview");
-            return View(InsiderPreviewModel.Get());
+            return Form("insider-preview", InsiderPreviewModel.Get());
         }
 
         /// <summary>
