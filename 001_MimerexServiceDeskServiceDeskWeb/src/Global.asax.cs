@@ -450,8 +450,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
         protected void Application_EndRequest()
         {
             HttpContextWrapper context = new HttpContextWrapper(this.Context);
-            // AJAX callers get 401 instead of a login redirect they cannot follow.
-            if (FormsAuthentication.IsEnabled
+            // AJAX callers get 401 instead of a login redirect they cannot follow. (Mono's FormsAuthentication.IsEnabled
+            // is always false: the configured mode says whether Forms authentication is on.)
+            if (((System.Web.Configuration.AuthenticationSection)ConfigurationManager.GetSection("system.web/authentication")).Mode == System.Web.Configuration.AuthenticationMode.Forms
                     && context.User != null && !context.User.Identity.IsAuthenticated
                     && context.Response.StatusCode == 302 /* Redirect */
                     && context.Request.IsAjaxRequest())
