@@ -1,9 +1,11 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
@@ -90,6 +92,43 @@ namespace Mimerex.Tests.AmScreens
                     .SuggestAmOrganizations(new SuggestQueryModel { Type = "suggestion", Query = organization.Substring(2) }, CancellationToken.None).Result.Data;
                 Assert.Equal(new[] { organizationId }, organizations.Select(s => s.Id));
             }
+        }
+
+        /// <summary>
+        /// The divider between the objects (tree or list) and the chosen object's detail: its script posts the width to
+        /// the action that the divider names, and the next page opens at that width (another each run).
+        /// </summary>
+        private static void DividerWidthIsKept(string action, Func<PersonController, string, ActionResult> post, Func<ObjectsController, ActionResult> open)
+        {
+            string width = new Random().Next(200, 900).ToString();
+            using (var db = AmRows.Open())
+            {
+                string login = AmRows.Administrator(db);
+                Func<string> page = () =>
+                {
+                    using (var web = new WebRequest(login))
+                    {
+                        var controller = web.Controller<ObjectsController>();
+                        return web.Html(controller, open(controller));
+                    }
+                };
+                Assert.Contains("<div class=\"divider\" data-size=\"/Person/" + action + "\">", page());
+                using (var web = new WebRequest(login))
+                    Assert.Equal(1, ((JsonResult)post(web.Controller<PersonController>(action), width)).Data);
+                Assert.Contains("<div style=\"width: " + width + "px\">", page());
+            }
+        }
+
+        [Fact]
+        public void DividerBesideTheTreeKeepsTheTreesWidth()
+        {
+            DividerWidthIsKept("SetObjectDetailTreeWidth", (person, width) => person.SetObjectDetailTreeWidth(width), objects => objects.Index());
+        }
+
+        [Fact]
+        public void DividerBesideTheListKeepsTheListsWidth()
+        {
+            DividerWidthIsKept("SetObjectDetailGridWidth", (person, width) => person.SetObjectDetailGridWidth(width), objects => objects.Lists((string)null));
         }
     }
 }

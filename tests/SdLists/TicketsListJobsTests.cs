@@ -3,10 +3,15 @@ using System.Linq;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets;
 using Mimerex.Tests.Sd;
 using Mimerex.Tests.Web;
 using Xunit;
@@ -329,6 +334,64 @@ namespace Mimerex.Tests.SdLists
                 Assert.Contains(Sd.ServiceDesk.SolverId, suggested);
                 Assert.DoesNotContain(Sd.ServiceDesk.AdminId, suggested);
             }
+        }
+
+        /// <summary>
+        /// The list's divider dragged in a layout (the detail below the list as Person/Display keeps it, the list in
+        /// tiles as its grid keeps it): its script posts the size to the action that the divider names, and the next
+        /// list opens at that size (another each run); the layout is set back for the other tests.
+        /// </summary>
+        private static void DividerSizeIsKept(bool below, bool tiles, string action, Func<PersonController, string, ActionResult> post)
+        {
+            string size = new Random().Next(200, 900).ToString();
+            Action<bool, bool> layout = (detailBelow, showTiles) =>
+            {
+                using (var request = new WebRequest())
+                {
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    CurrentUserSettings.DetailHorizontal.Value = detailBelow;
+                    TableViewSettings.UpdateSettings(new CallbackModel { showTiles = showTiles }, new TicketsGrid());
+                }
+            };
+            Func<string> list = () =>
+            {
+                using (var request = new WebRequest())
+                {
+                    request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                    var controller = request.Controller<TicketsController>();
+                    return request.Html(controller, controller.Index(null));
+                }
+            };
+            layout(below, tiles);
+            try
+            {
+                Assert.Contains("<div class=\"divider\" data-size=\"/Person/" + action + "\">", list());
+                using (var request = new WebRequest())
+                    Assert.Equal(1, ((JsonResult)post(request.Controller<PersonController>(action), size)).Data);
+                Assert.Contains(below ? "<div class=\"detail-pane\" style=\"height: " + size + "px\">" : "<div style=\"width: " + size + "px\">", list());
+            }
+            finally
+            {
+                layout(false, false);
+            }
+        }
+
+        [Fact]
+        public void DividerBesideTheListKeepsTheListsWidth()
+        {
+            DividerSizeIsKept(false, false, "SetTicketDetailGridWidth", (person, size) => person.SetTicketDetailGridWidth(size));
+        }
+
+        [Fact]
+        public void DividerAboveTheDetailKeepsTheDetailsHeight()
+        {
+            DividerSizeIsKept(true, false, "SetTicketDetailHeight", (person, size) => person.SetTicketDetailHeight(size));
+        }
+
+        [Fact]
+        public void DividerBesideTheTilesKeepsTheirWidth()
+        {
+            DividerSizeIsKept(false, true, "SetTicketDetailTilesWidth", (person, size) => person.SetTicketDetailTilesWidth(size));
         }
     }
 }

@@ -51,6 +51,8 @@ document.addEventListener('change', function (event) {
     if (event.target.matches('table.grid input.grid-select')) refreshCommands(event.target.closest('table'));
 });
 function refreshCommands(table) {
+    // The list's detail pane follows the choice too (detailPane.js).
+    table.dispatchEvent(new CustomEvent('rowschosen', { bubbles: true }));
     var page = table.closest('[data-commands]'), nav = document.querySelector('nav.commands');
     if (!page || !nav) return;
     var rows = selectedRows(table);
@@ -186,14 +188,16 @@ function showPopup(html, url) {
 }
 
 // Parts of a page that their own actions render (a detail's commands, header and tab): each element with
-// data-load gets the HTML of its address, requested as the page's own script requests it.
-document.addEventListener('DOMContentLoaded', function () {
-    document.querySelectorAll('[data-load]').forEach(function (element) {
+// data-load gets the HTML of its address, requested as the page's own script requests it, and then its own parts;
+// loadParts(element) does the same for a part put into the page later (a list's detail pane).
+function loadParts(root) {
+    root.querySelectorAll('[data-load]').forEach(function (element) {
         ask(element.getAttribute('data-load'), element.getAttribute('data-method'))
             .then(function (response) { return response.text(); })
-            .then(function (html) { element.innerHTML = html; });
+            .then(function (html) { element.innerHTML = html; loadParts(element); });
     });
-});
+}
+document.addEventListener('DOMContentLoaded', function () { loadParts(document); });
 
 // A running CSV import's protocol (data-progress: its ReadProgress address), asked for until the run is finished.
 document.addEventListener('DOMContentLoaded', function () {

@@ -27,7 +27,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
         public bool AllowDetailedTiles { get; set; }
 
         /// <summary>
-        /// The detail of the selected row opens beside the grid rather than below it.
+        /// The detail of the selected row opens below the grid rather than beside it (Person/Display's
+        /// horizontal layout: the divider between them is horizontal).
         /// </summary>
         public bool DetailHorizontal { get; set; }
 
