@@ -27,3 +27,16 @@ function editOvertime() {
 function removeOvertime() {
     ask(AppBase + 'Attendance/RemoveOvertimeDisposal?overtimeDisposalId=' + selectedKeys()[0]).then(showAnswer);
 }
+
+// The month report's overview (data-overview: its Attendance/Overview?personId=&month=&year=) asked again in place when
+// a popup closes (Insert work, Insert time off), so that its sums follow the change.
+function refreshAttendanceOverview() {
+    var overview = document.querySelector('[data-overview]');
+    if (!overview) return;
+    ask(overview.getAttribute('data-overview'))
+        .then(function (response) { return response.text(); })
+        .then(function (html) { overview.innerHTML = html; });
+}
+document.addEventListener('close', function (event) {
+    if (event.target.id === 'popup') refreshAttendanceOverview();
+}, true);
