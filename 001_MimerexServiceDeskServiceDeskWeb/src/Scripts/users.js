@@ -44,3 +44,21 @@ function hideMultipleUsers() {
 function showMultipleUsers() {
     ask(AppBase + 'Users/Show?ids=' + selectedKeys().join(',')).then(showAnswer);
 }
+
+// The presence badges of people's portraits (Shared/_Presence, data-presence-id: the person's Azure object id): every
+// five minutes each is replaced by its person's presence now (Person/GetPresence), keeping its size.
+function refreshPresence() {
+    document.querySelectorAll('[data-presence-id]').forEach(function (badge) {
+        ask(AppBase + 'Person/GetPresence?azureObjectId=' + encodeURIComponent(badge.getAttribute('data-presence-id')))
+            .then(function (response) { return response.text(); })
+            .then(function (html) {
+                var answer = document.createElement('div');
+                answer.innerHTML = html;
+                var fresh = answer.querySelector('[data-presence-id]');
+                if (!fresh) return;
+                badge.classList.forEach(function (name) { if (/^presence-/.test(name)) fresh.classList.add(name); });
+                badge.replaceWith(fresh);
+            });
+    });
+}
+setInterval(refreshPresence, 5 * 60 * 1000);
