@@ -39,8 +39,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/sectionSlas.js",
                 // The commands for the tickets chosen in a list.
                 "~/Scripts/ticketsMultiselect.js", "~/Scripts/groups.js", "~/Scripts/settings.js",
-                // The detail pane of a list's chosen row.
-                "~/Scripts/detailPane.js"));
+                // The detail pane of a list's chosen row, the performance meter's client half.
+                "~/Scripts/detailPane.js", "~/Scripts/performance.js"));
         }
     }
 }

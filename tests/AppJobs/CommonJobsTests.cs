@@ -92,12 +92,23 @@ namespace Mimerex.Tests.AppJobs
         [Fact]
         public void MeasurementOfTheBrowserIsKeptForTheSignedInPerson()
         {
+            // The fields that performance.js posts: the Mimerex-Performance-* headers of the measured answer as
+            // Global.asax writes them (the start and the server's seconds in the request's culture), the data of its
+            // JSON, the seconds the person waited and the host; a person's id sent along is not taken.
             var started = new DateTime(2001, 2, 3, 4, 5, 6);
-            using (var web = new WebRequest())
+            int type = (int)AppOperation.OperationType.Click_On_Ticket_Solve_Button;
+            string fields = string.Join("&", "OperationType=" + type, "Started=" + Uri.EscapeDataString(started.ToString()),
+                "ServerDuration=" + Uri.EscapeDataString(0.25f.ToString()), "ClientDuration=" + Uri.EscapeDataString(1.5f.ToString()),
+                "Data[0].DataName=TicketId", "Data[0].IntDataValue=42", "Data[1].DataName=Device", "Data[1].TextDataValue=Desktop",
+                "Domain=localhost", "UserPersonId=-7");
+            using (var web = new WebRequest("admin", fields))
             {
-                web.Controller<PerformanceController>("SaveMeasurement").SaveMeasurement(new AppOperationRecord { Started = started, ClientDuration = 1.5f, UserPersonId = -7 });
+                var controller = web.Controller<PerformanceController>("SaveMeasurement");
+                controller.SaveMeasurement(PostedForm.Model<AppOperationRecord>(controller));
                 Assert.Equal(204, web.Context.Response.StatusCode);
-                Assert.Contains(Performance.Instance.Data.Records, r => r.Started == started && r.UserPersonId == web.Person.Details.iPersonId);
+                var record = Performance.Instance.Data.Records.Last(r => r.Started == started);
+                Assert.Equal((type, 0.25f, 1.5f, web.Person.Details.iPersonId, "localhost"), (record.OperationType, record.ServerDuration, record.ClientDuration, record.UserPersonId, record.Domain));
+                Assert.Equal(new[] { ("TicketId", (int?)42, (string)null), ("Device", null, "Desktop") }, record.Data.Select(d => (d.DataName, d.IntDataValue, d.TextDataValue)));
             }
         }
 

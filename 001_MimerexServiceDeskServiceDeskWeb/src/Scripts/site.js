@@ -1,5 +1,6 @@
 // A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies). A post
-// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token.
+// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token. The
+// answer of an operation that the performance meter measures in the browser is kept for it (performance.js).
 function ask(url, method, fields) {
     var options = { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } };
     if (options.method === 'POST') {
@@ -13,7 +14,8 @@ function ask(url, method, fields) {
         if (token && !body.has('__RequestVerificationToken')) body.append('__RequestVerificationToken', token.value);
         options.body = body;
     }
-    return fetch(url, options);
+    var started = Date.now();
+    return fetch(url, options).then(function (response) { measurePerformance(response, started); return response; });
 }
 
 // The rows selected in the page's grids (Shared/Grid/_Grid), or in one grid: those whose .grid-select box is checked,
