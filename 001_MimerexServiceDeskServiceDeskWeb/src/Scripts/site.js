@@ -1,5 +1,6 @@
 // A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies). A post
-// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token.
+// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token. The
+// answer of an operation that the performance meter measures in the browser is kept for it (performance.js).
 function ask(url, method, fields) {
     var options = { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } };
     if (options.method === 'POST') {
@@ -13,7 +14,8 @@ function ask(url, method, fields) {
         if (token && !body.has('__RequestVerificationToken')) body.append('__RequestVerificationToken', token.value);
         options.body = body;
     }
-    return fetch(url, options);
+    var started = Date.now();
+    return fetch(url, options).then(function (response) { measurePerformance(response, started); return response; });
 }
 
 // The rows selected in the page's grids (Shared/Grid/_Grid), or in one grid: those whose .grid-select box is checked,
@@ -51,6 +53,8 @@ document.addEventListener('change', function (event) {
     if (event.target.matches('table.grid input.grid-select')) refreshCommands(event.target.closest('table'));
 });
 function refreshCommands(table) {
+    // The list's detail pane follows the choice too (detailPane.js).
+    table.dispatchEvent(new CustomEvent('rowschosen', { bubbles: true }));
     var page = table.closest('[data-commands]'), nav = document.querySelector('nav.commands');
     if (!page || !nav) return;
     var rows = selectedRows(table);
@@ -186,14 +190,16 @@ function showPopup(html, url) {
 }
 
 // Parts of a page that their own actions render (a detail's commands, header and tab): each element with
-// data-load gets the HTML of its address, requested as the page's own script requests it.
-document.addEventListener('DOMContentLoaded', function () {
-    document.querySelectorAll('[data-load]').forEach(function (element) {
+// data-load gets the HTML of its address, requested as the page's own script requests it, and then its own parts;
+// loadParts(element) does the same for a part put into the page later (a list's detail pane).
+function loadParts(root) {
+    root.querySelectorAll('[data-load]').forEach(function (element) {
         ask(element.getAttribute('data-load'), element.getAttribute('data-method'))
             .then(function (response) { return response.text(); })
-            .then(function (html) { element.innerHTML = html; });
+            .then(function (html) { element.innerHTML = html; loadParts(element); });
     });
-});
+}
+document.addEventListener('DOMContentLoaded', function () { loadParts(document); });
 
 // A running CSV import's protocol (data-progress: its ReadProgress address), asked for until the run is finished.
 document.addEventListener('DOMContentLoaded', function () {
