@@ -1,5 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Web;
 using System.Web.Mvc;
+using System.Web.Mvc.Async;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Data;
@@ -114,6 +121,71 @@ namespace Mimerex.Tests.Web
                         new { Sd.ServiceDesk.AdminId }, scope.Transaction);
                 var person = web.Controller<PersonController>("OutOfOffice");
                 Assert.Contains("data-key=\"" + id + "\"", web.Html(person, person.OutOfOffice()));
+            }
+        }
+
+        [Fact]
+        public void AbsenceDelegateIsAColleagueFoundByPartOfHisNameAndNamedById()
+        {
+            string login = "absent" + Guid.NewGuid().ToString("N").Substring(0, 8), colleague = "Colleague " + login;
+            int colleagueId;
+            using (var web = new WebRequest())
+            using (var scope = ConnectionScope.Get())
+            {
+                int account = scope.Connection.ExecuteScalar<int>("INSERT INTO tAccount (sAccount) VALUES (@login); SELECT CAST(SCOPE_IDENTITY() AS int)", new { login }, scope.Transaction);
+                scope.Connection.Execute("INSERT INTO tPerson (sPerson, sPersonLogin, liAccountId) VALUES (@login, @login, @account)", new { login, account }, scope.Transaction);
+                colleagueId = scope.Connection.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin, liAccountId) VALUES (@colleague, @colleague, @account); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                    new { colleague, account }, scope.Transaction);
+            }
+            string field;
+            using (var web = new WebRequest(login))
+            {
+                var person = web.Controller<PersonController>("OutOfOffice");
+                field = Regex.Match(web.Html(person, person.OutOfOffice()), "<input[^>]*name=\"Delegate\"[^>]*>").Value;
+            }
+            // The delegate's field names its picker: the action and the values that its script sends with each ask.
+            string Attribute(string name) => HttpUtility.HtmlDecode(Regex.Match(field, name + "=\"([^\"]*)\"").Groups[1].Value);
+            string Ask(params (string name, object value)[] asked)
+            {
+                var fields = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, object>>(Attribute("data-suggest-with"));
+                foreach (var value in asked)
+                    fields[value.name] = value.value;
+                using (var web = new WebRequest(login))
+                    return ProfileTests.Ask(web, Attribute("data-suggest"), fields);
+            }
+            // Typed: part of the colleague's name; on load: the name of the id chosen.
+            Assert.Contains("\"Id\":" + colleagueId + ",\"Name\":\"" + colleague + "\"", Ask(("Type", "suggestion"), ("Query", login.Substring(3))));
+            Assert.Equal(colleague, Newtonsoft.Json.Linq.JArray.Parse(Ask(("Type", "value"), ("Query", colleagueId.ToString()), ("Delimiter", ",")))[0]["Name"].ToString());
+        }
+
+        /// <summary>
+        /// A picker's ask (site.js, shared/SUGGEST.md): the action at the field's address, posted with the fields as the request's
+        /// form, called with its parameters bound from them as MVC binds them; its answer as the site writes it. One ask to a
+        /// request (MVC keeps the form it read first).
+        /// </summary>
+        internal static string Ask(WebRequest web, string address, IDictionary<string, object> fields)
+        {
+            var form = (NameValueCollection)Activator.CreateInstance(typeof(HttpRequest).Assembly.GetType("System.Web.WebROCollection"), true);
+            foreach (var value in fields)
+                form.Add(value.Key, value.Value is bool ? value.Value.ToString().ToLowerInvariant() : Convert.ToString(value.Value));
+            typeof(HttpRequest).GetMethod("SetForm", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(web.Context.Request, new object[] { form });
+            web.Context.Request.RequestType = "POST";
+            var path = address.Trim('/').Split('/');
+            var type = typeof(PersonController).Assembly.GetTypes().Single(t => t.Name == path[0] + "Controller" && typeof(Controller).IsAssignableFrom(t));
+            var controller = (Controller)typeof(WebRequest).GetMethod("Controller").MakeGenericMethod(type).Invoke(web, new object[] { path[1] });
+            return web.Html(controller, new Invoker().Call(controller.ControllerContext));
+        }
+
+        /// <summary>As the site's (async) invoker finds and binds an action; the action itself is called (its filters are not run), a task's result awaited.</summary>
+        private sealed class Invoker : AsyncControllerActionInvoker
+        {
+            public ActionResult Call(ControllerContext context)
+            {
+                var action = FindAction(context, GetControllerDescriptor(context), (string)context.RouteData.Values["action"]);
+                var values = GetParameterValues(context, action);
+                var method = (action as ReflectedActionDescriptor)?.MethodInfo ?? ((TaskAsyncActionDescriptor)action).TaskMethodInfo;
+                object result = method.Invoke(context.Controller, action.GetParameters().Select(p => values[p.ParameterName]).ToArray());
+                return (ActionResult)(result is System.Threading.Tasks.Task task ? task.GetType().GetProperty("Result").GetValue(task) : result);
             }
         }
     }

@@ -259,3 +259,200 @@ document.addEventListener('input', function (event) {
     });
     form.TotalPrice.value = total + ' ' + form.TotalPrice.getAttribute('data-currency');
 });
+
+// The pickers (shared/SUGGEST.md): an input with data-suggest (a Suggest* action's address) gets a box beside it to
+// type in, which asks the action (Type suggestion, the typed Query and the values of data-suggest-with: a text
+// starting with # is the current value of that element, a box's or a radio's whether it is checked) and lists the
+// answers under it; a chosen answer's key (data-suggest-key, default Id) goes into the field, added to its ids where
+// data-suggest-multiple (joined by that attribute's value, default a comma), and the field fires change with the
+// answer on field.suggestItem. The field itself is hidden; the names (data-suggest-text, default Name) of the ids it
+// holds, asked on load and whenever another script changes it (Type value; data-suggest-names: those the page
+// knows, for an action that doesn't name them), are shown each with a button that takes it out. A field whose key
+// and text are one member holds texts (values, e-mail addresses): it is typed into itself, and a chosen text
+// replaces what is typed after its last delimiter.
+function suggestWith(field, fields) {
+    var extra = JSON.parse(field.getAttribute('data-suggest-with') || '{}');
+    Object.keys(extra).forEach(function (name) {
+        var value = extra[name], element;
+        if (typeof value === 'string' && value.charAt(0) === '#') {
+            element = (field.form && field.form.querySelector(value)) || document.querySelector(value);
+            value = !element ? '' : /^(checkbox|radio)$/.test(element.type) ? element.checked : element.value;
+        }
+        if (value != null) fields[name] = value;
+    });
+    return fields;
+}
+function suggestField(field) {
+    var key = field.getAttribute('data-suggest-key') || 'Id', text = field.getAttribute('data-suggest-text') || 'Name';
+    var multiple = field.hasAttribute('data-suggest-multiple'), delimiter = field.getAttribute('data-suggest-multiple') || ',';
+    var ownTexts = key === text, box = ownTexts ? field : document.createElement('input');
+    var list = document.createElement('ul'), chosen = document.createElement('span'), timer;
+    var names = JSON.parse(field.getAttribute('data-suggest-names') || '{}');
+    var ids = function () { return field.value.split(delimiter).map(function (id) { return id.trim(); }).filter(Boolean); };
+    var request = function (fields) {
+        return ask(field.getAttribute('data-suggest'), 'POST', suggestWith(field, fields))
+            .then(function (response) { return response.ok ? response.json() : null; })
+            .then(function (answer) { return [].concat(answer || []); }, function () { return []; });
+    };
+    var changed = function (item) {
+        field.suggestItem = item;
+        field.suggesting = true;
+        field.dispatchEvent(new Event('change', { bubbles: true }));
+        field.suggesting = false;
+    };
+    var show = function () {
+        chosen.innerHTML = '';
+        ids().filter(function (id) { return id !== '0' || id in names; }).forEach(function (id) {
+            var name = document.createElement('span'), remove = document.createElement('button');
+            name.textContent = (id in names ? names[id] : id) + ' ';
+            remove.type = 'button';
+            remove.textContent = '\u00d7';
+            remove.addEventListener('click', function () {
+                field.value = ids().filter(function (other) { return other !== id; }).join(delimiter);
+                show();
+                changed(null);
+            });
+            name.appendChild(remove);
+            chosen.appendChild(name);
+            chosen.appendChild(document.createTextNode(' '));
+        });
+    };
+    var load = function () {
+        if (ownTexts || !ids().length) { show(); return; }
+        request({ Type: 'value', Query: ids().join(delimiter), Delimiter: delimiter }).then(function (items) {
+            items.forEach(function (item) { if (item) names[String(item[key])] = item[text]; });
+            show();
+        });
+    };
+    var choose = function (item) {
+        var value = String(item[key]);
+        if (ownTexts) {
+            var parts = multiple ? field.value.split(delimiter).slice(0, -1).map(function (part) { return part.trim(); }) : [];
+            field.value = parts.concat(value).join(delimiter + ' ') + (multiple ? delimiter + ' ' : '');
+        } else {
+            names[value] = item[text];
+            field.value = multiple ? ids().filter(function (id) { return id !== value; }).concat(value).join(delimiter) : value;
+            box.value = '';
+            show();
+        }
+        list.hidden = true;
+        changed(item);
+    };
+    var suggest = function () {
+        var query = ownTexts && multiple ? box.value.split(delimiter).pop().trim() : box.value;
+        request({ Type: 'suggestion', Query: query }).then(function (items) {
+            list.innerHTML = '';
+            items.forEach(function (item) {
+                var entry = document.createElement('li'), label = item[text];
+                if (item.RowType && item.RowType !== 4) { entry.textContent = label; }
+                else {
+                    var button = document.createElement('button');
+                    button.type = 'button';
+                    button.textContent = label;
+                    button.title = item.Description || item.Path || '';
+                    button.addEventListener('click', function () { choose(item); });
+                    entry.appendChild(button);
+                }
+                list.appendChild(entry);
+            });
+            list.hidden = !items.length || document.activeElement !== box;
+        });
+    };
+    list.className = 'suggest-list';
+    list.hidden = true;
+    list.addEventListener('mousedown', function (event) { event.preventDefault(); });
+    if (!ownTexts) {
+        box.type = 'text';
+        chosen.className = 'suggest-chosen';
+        field.hidden = true;
+        field.after(chosen, box);
+    }
+    box.setAttribute('autocomplete', 'off');
+    box.after(list);
+    box.addEventListener('input', function () { clearTimeout(timer); timer = setTimeout(suggest, 250); });
+    box.addEventListener('focus', suggest);
+    box.addEventListener('blur', function () { list.hidden = true; });
+    box.addEventListener('keydown', function (event) {
+        if (event.key !== 'Enter' || (ownTexts && list.hidden)) return;
+        event.preventDefault();
+        var first = list.hidden ? null : list.querySelector('button');
+        if (first) first.click();
+    });
+    field.addEventListener('change', function () { if (!field.suggesting) load(); });
+    load();
+}
+
+// The service tree picker: a button with data-tree (Sections/SectionsTree with the field's name as
+// associatedComboName) shows the tree of services in a dialog, the field's service chosen; a service whose children
+// aren't shown yet is opened by its button (Sections/ExpandSectionsTree, the tree's data-expand). A service chosen
+// goes into the field, which fires change as a picker's choice does.
+document.addEventListener('click', function (event) {
+    var button = event.target.closest('button[data-tree]'), dialog = document.getElementById('tree');
+    if (!button) return;
+    var url = button.getAttribute('data-tree'), field = button.form.elements[new URL(url, location.href).searchParams.get('associatedComboName')];
+    if (!dialog) {
+        dialog = document.createElement('dialog');
+        dialog.id = 'tree';
+        document.body.appendChild(dialog);
+        dialog.addEventListener('change', function (change) {
+            dialog.close();
+            dialog.field.value = change.target.value;
+            dialog.field.suggestItem = { id: change.target.value, name: change.target.parentNode.textContent.trim() };
+            dialog.field.dispatchEvent(new Event('change', { bubbles: true }));
+        });
+        dialog.addEventListener('click', function (click) {
+            var node = click.target.closest('li[data-parent="true"] > button');
+            if (!node) return;
+            var li = node.parentNode, tree = dialog.querySelector('[data-expand]');
+            node.remove();
+            ask(tree.getAttribute('data-expand') + '&showRemoved=false&sectionId=' + li.getAttribute('data-id'))
+                .then(function (response) { return response.json(); })
+                .then(function (children) {
+                    var ul = document.createElement('ul'), name = dialog.field.name + '_tree';
+                    children.filter(function (child) { return !child.showMore; }).forEach(function (child) {
+                        var item = document.createElement('li'), label = document.createElement('label'), radio = document.createElement('input');
+                        item.setAttribute('data-id', child.id);
+                        if (child.isParent) item.setAttribute('data-parent', 'true');
+                        radio.type = 'radio';
+                        radio.name = name;
+                        radio.value = child.id;
+                        label.append(radio, ' ' + child.name);
+                        item.appendChild(label);
+                        ul.appendChild(item);
+                    });
+                    li.appendChild(ul);
+                    treeExpanders(ul);
+                });
+        });
+    }
+    dialog.field = field;
+    ask(url + '&currentSectionId=' + encodeURIComponent(field.value))
+        .then(function (response) { return response.text(); })
+        .then(function (html) {
+            dialog.innerHTML = html;
+            treeExpanders(dialog);
+            dialog.showModal();
+        });
+});
+function treeExpanders(tree) {
+    tree.querySelectorAll('li[data-parent="true"]').forEach(function (li) {
+        if (li.querySelector(':scope > ul, :scope > button')) return;
+        var button = document.createElement('button');
+        button.type = 'button';
+        button.textContent = '+';
+        li.insertBefore(button, li.firstChild);
+    });
+}
+
+// The pickers of the page, and of what is put into it later (a popup's form, a part loaded by data-load).
+document.addEventListener('DOMContentLoaded', function () {
+    var start = function (root) {
+        [].concat(root.matches && root.matches('input[data-suggest]') ? [root] : [],
+            Array.prototype.slice.call(root.querySelectorAll ? root.querySelectorAll('input[data-suggest]') : []))
+            .forEach(function (field) { if (!field.suggestStarted) { field.suggestStarted = true; suggestField(field); } });
+    };
+    start(document);
+    new MutationObserver(function (changes) {
+        changes.forEach(function (change) { change.addedNodes.forEach(start); });
+    }).observe(document.body, { childList: true, subtree: true });
+});
