@@ -132,6 +132,32 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void ManagerPickerOffersColleaguesButNotTheUsersSubordinates()
+        {
+            string name = Unique("Staff"), field;
+            int user, colleague, subordinate;
+            using (var web = new WebRequest())
+            {
+                user = Insert("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES (@user, @user)", new { user = name + " user" });
+                colleague = Insert("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES (@colleague, @colleague)", new { colleague = name + " colleague" });
+                subordinate = Insert("INSERT INTO tPerson (sPerson, sPersonLogin, liPersonManagerPersonId) VALUES (@subordinate, @subordinate, @user)", new { subordinate = name + " subordinate", user });
+                var users = web.Controller<UserController>("Edit");
+                field = System.Text.RegularExpressions.Regex.Match(web.Html(users, users.Edit(user)), "<input[^>]*name=\"liPersonManagerPersonId\"[^>]*>").Value;
+            }
+            // Asked as the form's picker asks (its address and values, the typed part of the name).
+            string Attribute(string attribute) => System.Web.HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(field, attribute + "=\"([^\"]*)\"").Groups[1].Value);
+            var fields = Newtonsoft.Json.JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(Attribute("data-suggest-with"));
+            fields["Type"] = "suggestion";
+            fields["Query"] = name;
+            string answer;
+            using (var web = new WebRequest())
+                answer = ProfileTests.Ask(web, Attribute("data-suggest"), fields);
+            Assert.Contains("\"Id\":" + colleague + ",", answer);
+            Assert.DoesNotContain("\"Id\":" + subordinate + ",", answer);
+            Assert.DoesNotContain("\"Id\":" + user + ",", answer);
+        }
+
+        [Fact]
         public void UserGetsRightsInTheChosenSections()
         {
             using (var web = new WebRequest())
