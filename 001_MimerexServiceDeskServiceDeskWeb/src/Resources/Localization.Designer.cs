@@ -6473,6 +6473,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string PropertyValuesConvertedKeptIn {
+            get {
+                return ResourceManager.GetString("PropertyValuesConvertedKeptIn", resourceCulture);
+            }
+        }
+        
         public static string PropertyWithThisNameAlreadyExists {
             get {
                 return ResourceManager.GetString("PropertyWithThisNameAlreadyExists", resourceCulture);

@@ -7,6 +7,22 @@ objectCommands.ids = function (forDetail) {
     return keys.length ? keys : [routeValue()];
 };
 
+// A product's licence on the assign licence form (Object/AssignLicense): the licence chosen in the product's row
+// (its picker, data-product: SoftwareLicense/SuggestLicenseForProduct, an answer with ItemId naming an assignment of
+// it) is the one that the form assigns (ProductsValue, the row of that product, Mode Assign); none taken out.
+document.addEventListener('change', function (event) {
+    var picker = event.target, item = picker.suggestItem;
+    if (!picker.hasAttribute('data-product')) return;
+    var field = picker.form.elements.ProductsValue, rows = JSON.parse(field.value);
+    rows.forEach(function (row) {
+        if (String(row.ProductId) !== picker.getAttribute('data-product')) return;
+        row.Mode = 0;
+        row.AssignLicenseId = item ? item.Id : null;
+        row.AssignLicenseItemId = item && item.ItemId || null;
+    });
+    field.value = JSON.stringify(rows);
+});
+
 // One command of the objects by its name: move, moveTemplate, remove, deleteTemplate, emptyBin, print, addDocument,
 // addProperty, assignLicense, addInstallation, editTemplate, showTreeOrGrid (forDetail: the commands are the detail's;
 // for showTreeOrGrid, whether the tree is shown).
