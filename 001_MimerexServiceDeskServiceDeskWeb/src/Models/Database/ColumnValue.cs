@@ -37,6 +37,28 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
         public bool ValueEnabled { get; set; }
         public bool Required { get; set; }
 
+        /// <summary>
+        /// The picker of the column's field (shared/SUGGEST.md): a user column offers its group's members
+        /// (Person/SuggestPersonFromGroup), a value list with values of its own offers its values
+        /// (CustomValues/Suggest: a text list's texts, a number list's value ids); other columns have none.
+        /// sectionId: the service whose values a list offers (an id, or the selector of the form's service field).
+        /// </summary>
+        public IDictionary<string, object> Suggest(UrlHelper url, object sectionId = null)
+        {
+            if (Column.ColumnType == tColumn.ColumnTypeValue.User)
+                return new Dictionary<string, object> { ["data-suggest"] = url.Action("SuggestPersonFromGroup", "Person"), ["data-suggest-with"] = Newtonsoft.Json.JsonConvert.SerializeObject(new { roleId = Column.RoleId }) };
+            if (!(this is ColumnValueWithCustom))
+                return null;
+            bool texts = Column.DbType == SqlDbType.NVarChar;
+            return new Dictionary<string, object>
+            {
+                ["data-suggest"] = url.Action("Suggest", "CustomValues"),
+                ["data-suggest-key"] = texts ? "mColumnValue" : "iColumnValueId",
+                ["data-suggest-text"] = texts ? "mColumnValue" : "LocalizedColumnValue",
+                ["data-suggest-with"] = Newtonsoft.Json.JsonConvert.SerializeObject(new { ColumnId = Column.iColumnId, SectionId = sectionId, ColumnType = texts ? "string" : "int" })
+            };
+        }
+
         #region Fetch Value
 
         /// <summary>
