@@ -124,7 +124,8 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             using (var request = new WebRequest())
             {
                 var form = request.Controller<TicketController>("New");
-                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"hidden\" value=\"" + ServiceDesk.SectionId + "\"", request.Html(form, form.New(null, null, null, null, null, sectionId: ServiceDesk.SectionId)));
+                // The operator's form shows the service (its picker).
+                Assert.Contains("name=\"liHdTicketHdSectionId\" type=\"text\" value=\"" + ServiceDesk.SectionId + "\"", request.Html(form, form.New(null, null, null, null, null, sectionId: ServiceDesk.SectionId)));
             }
             int ticketId = NewTicket("Printer broken");
 

@@ -38,10 +38,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
       }
     }
 
-    public static TicketsTileModel GetTileFromDynamic(dynamic tile) {
-      // Needs a live HTTP request, because the icon link is built from the current request's route
-      // data; calling this outside a request fails.
-      UrlHelper urlHelper = new UrlHelper(System.Web.HttpContext.Current.Request.RequestContext);
+    public static TicketsTileModel GetTileFromDynamic(dynamic tile, UrlHelper urlHelper) {
+      // The icon link is built by the caller's UrlHelper (the controller's: after an await, Mono runs on
+      // without the request's HttpContext.Current).
 
       // Built from a dynamic database row, so member names and types are only checked at run time;
       // a missing column throws when this runs, not at compile time.

@@ -35,7 +35,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                     var queryResult = await tHdTicket.TicketSuggestionAsync(string.IsNullOrEmpty(model.Query) ? string.Empty : model.Query, source.Token);
                     foreach (var item in queryResult)
                     {
-                        suggests.Add(TicketsTileModel.GetTileFromDynamic(item));
+                        suggests.Add(TicketsTileModel.GetTileFromDynamic(item, Url));
                     }
                 }
                 return Json(suggests);
@@ -88,7 +88,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
                 foreach (var item in queryResult)
                 {
-                    suggests.Add(TicketsTileModel.GetTileFromDynamic(item));
+                    suggests.Add(TicketsTileModel.GetTileFromDynamic(item, Url));
                 }
 
                 return Json(suggests);
