@@ -4,6 +4,9 @@ using System.Threading;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
@@ -19,24 +22,67 @@ namespace Mimerex.Tests.AmScreens
     /// <summary>The objects' tree, their list and the look-ups (Controllers/ObjectsController).</summary>
     public class ObjectsJobsTests
     {
+        /// <summary>
+        /// The tree page (as Scripts/objectsTree.js asks it): the tree's commands, an object found by its name with its
+        /// expander, expanded to its children and theirs, and a chosen object's commands (Object/GetObjectInfo, a JSON
+        /// string of it, then Ticket/GetCommands of ObjectsTreeIndex).
+        /// </summary>
         [Fact]
         public void TreeIsSearchedByNameAndANodeExpandedToItsChildren()
         {
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
+                web.Context.Session["MobileDevice"] = web.Context.Session["OutlookAddin"] = false;
                 string name = AmRows.Unique("Rack");
                 int rackId = AmRows.Node(db, name);
                 int serverId = AmRows.Node(db, "Server", parentId: rackId);
+                int diskId = AmRows.Node(db, "Disk", parentId: serverId);
 
                 var found = (JsonResult)web.Controller<ObjectsController>("SearchTree").SearchTree(name, searchInNames: true, modal: true);
                 var objects = JsonConvert.DeserializeObject<List<ObjectsTreeViewModel>>((string)found.Data);
                 Assert.Equal(new[] { rackId }, objects.Where(o => o.target).Select(o => o.id));
                 var tree = web.Controller<ObjectsController>("SearchTree");
-                Assert.Contains(">" + name + "</a>", web.Html(tree, tree.SearchTree(name, searchInNames: true)));
+                string page = web.Html(tree, tree.SearchTree(name, searchInNames: true));
+                Assert.Contains("<button type=\"button\" class=\"expander\">+</button>", page.Substring(page.IndexOf("data-id=\"" + rackId + "\"")));
+                Assert.Contains(">" + name + "</a>", page);
+                Assert.Contains("showTreeOrGrid&#39;, false", page);
 
-                var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId).Data;
-                Assert.Equal(new[] { (serverId, "Server") }, children.Select(o => (o.id, o.name)));
+                var children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(rackId, showRequiredPropAlert: true).Data;
+                Assert.Equal(new[] { (serverId, "Server", true) }, children.Select(o => (o.id, o.name, o.isParent)));
+                children = (IEnumerable<ObjectsTreeViewModel>)web.Controller<ObjectsController>("ExpandTree").ExpandTree(serverId, showRequiredPropAlert: true).Data;
+                Assert.Equal(new[] { (diskId, "Disk") }, children.Select(o => (o.id, o.name)));
+
+                var info = JsonConvert.DeserializeObject<Dictionary<string, object>>((string)((JsonResult)web.Controller<ObjectController>("GetObjectInfo").GetObjectInfo(serverId)).Data);
+                var commands = web.Controller<TicketController>("GetCommands");
+                string helper = JsonConvert.SerializeObject(new { ObjectIds = new[] { info["ObjectId"] }, ClassIds = new[] { info["ClassId"] }, IsTemplate = info["IsTemplate"],
+                    ParentObjectId = info["ParentObjectId"], CopiedObjectId = (string)null, ShowCommandsInContextMenu = true });
+                Assert.Contains("assetObjectsTree(&#39;CopyObject&#39;)", web.Html(commands, commands.GetCommands("ObjectsTreeIndex", helper)));
+            }
+        }
+
+        /// <summary>
+        /// The templates' table (ObjectTemplates/Lists, which the person's setting then keeps) goes back to their tree by
+        /// its Tree command (Scripts/objects.js: ObjectTemplates/SearchTree, whose redirect names the tree's purpose as
+        /// strategy, which Objects/SearchTree binds); ObjectTemplates/Index shows the tree again.
+        /// </summary>
+        [Fact]
+        public void TemplatesTableGoesBackToTheTreeOfTheTemplates()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var templates = web.Controller<ObjectTemplatesController>("Lists");
+                Assert.Contains("showTreeOrGrid&#39;, true", web.Html(templates, templates.Lists((string)null)));
+                Assert.IsType<ViewResult>(web.Controller<ObjectTemplatesController>().Index());
+
+                var redirect = (RedirectToRouteResult)web.Controller<ObjectTemplatesController>("SearchTree").SearchTree();
+                var tree = web.Controller<ObjectsController>("SearchTree");
+                var model = (ObjectsViewModel)((ViewResult)Sd.TicketJobsTests.Follow(tree, redirect)).Model;
+
+                Assert.Equal(ObjectTreePurpose.Templates, model.Purpose);
+                Assert.Equal(new[] { "Templates" }, model.Objects.Where(o => o.pId == null).Select(o => o.className));
+                Assert.IsType<RedirectToRouteResult>(web.Controller<ObjectTemplatesController>().Index());
             }
         }
 

@@ -2,6 +2,7 @@ using Mimerex.API.AM.Model;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
@@ -48,6 +49,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         public ActionResult Lists(string viewGuid = null)
         {
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/objects");
+            // The table's commands for no chosen row: the Tree/Table chooser (a chosen row's are asked by the list).
+            ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.ObjectsTableIndex, new ObjectDetailPropertiesHelper { ObjectIds = new List<int> { 0 }, ClassIds = new List<int> { 0 } });
             if (!string.IsNullOrEmpty(viewGuid))
             {
                 // A TempData entry survives only until it is read, so a reload or an unknown id
@@ -90,7 +93,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         [OverrideAuthorization]
         [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AM, ForbiddenRoles = "")]
         public ActionResult SearchTree(string searchedText = null, bool searchInNames = false, bool searchInProperties = false, int? selectedNodeId = null, bool showHidden = true, bool modal = false,
-                                        string purpose = null, bool showTreeRootObject = false, bool showRequiredPropAlert = false)
+                                        string purpose = null, bool showTreeRootObject = false, bool showRequiredPropAlert = false, ObjectTreePurpose? strategy = null)
         {
             ObjectsTreeModel objectsModel = new ObjectsTreeModel();
             ObjectsViewModel viewModel = new ObjectsViewModel();
@@ -107,7 +110,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             // The root is shown as a pseudo-node named in angle brackets, for example "<Tree
             // root>"; null hides it.
             string showTreeRootObjectName = showTreeRootObject ? $"<{Localization.TreeRoot}>" : null;
-            viewModel = objectsModel.GetViewModel(Url, showHidden, searchedText, searchInNames, searchInProperties, selectedNodeId, classForPurpose, showTreeRootObjectName, showRequiredPropAlert);
+            // The templates' tree (ObjectTemplates/SearchTree) names its purpose as strategy.
+            viewModel = strategy.HasValue ? objectsModel.GetViewModel(Url, strategy.Value, searchedText, searchInNames, searchInProperties, selectedNodeId)
+                : objectsModel.GetViewModel(Url, showHidden, searchedText, searchInNames, searchInProperties, selectedNodeId, classForPurpose, showTreeRootObjectName, showRequiredPropAlert);
 
             // A single hit is preselected. This relies on the matching object being flagged as
             // target; First throws if none is.
@@ -129,6 +134,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             }
             else
             {
+                // The tree's commands for no chosen object (a chosen one's are asked by Scripts/objectsTree.js).
+                ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.ObjectsTreeIndex, new ObjectDetailPropertiesHelper
+                    { ObjectIds = new List<int>(), ClassIds = new List<int>(), IsTemplate = strategy == ObjectTreePurpose.Templates });
                 return View("~/Views/AM/Objects/Index.cshtml", viewModel);
             }
         }

@@ -1,9 +1,11 @@
 // The commands of the objects and templates (Objects, ObjectTemplates: tree and table; an object's detail Object/5).
 var objectCommands = window.objectCommands || {};
 
-// The objects a command acts on: the detail's own (forDetail, or no selection), else the selected rows.
+// The objects a command acts on: the detail's own (forDetail, or no selection), else the object chosen in the tree
+// (Scripts/objectsTree.js) or the selected rows.
 objectCommands.ids = function (forDetail) {
-    var keys = forDetail ? [] : selectedKeys();
+    var chosen = document.querySelector('.objects-tree li.selected[data-id]');
+    var keys = forDetail ? [] : chosen ? [chosen.getAttribute('data-id')] : selectedKeys();
     return keys.length ? keys : [routeValue()];
 };
 
@@ -12,7 +14,7 @@ objectCommands.ids = function (forDetail) {
 // for showTreeOrGrid, whether the tree is shown).
 objectCommands.objectCommands = function (command, forDetail) {
     var ids = objectCommands.ids(forDetail);
-    var templates = location.pathname.indexOf('/ObjectTemplates') >= 0;
+    var templates = location.pathname.indexOf('/ObjectTemplates') >= 0 || new URLSearchParams(location.search).get('strategy') === 'Templates';
     switch (command) {
         case 'move':
         case 'moveTemplate':
@@ -57,8 +59,9 @@ objectCommands.objectCommands = function (command, forDetail) {
             return ask(AppBase + 'ObjectTemplates/EditPost', 'POST', { ids: ids }).then(function (response) { return response.text(); })
                 .then(function (html) { showPopup(html); });
         case 'showTreeOrGrid':
-            // Tree or Table: the objects (or templates) as a tree (Index) or a table (Lists).
-            location.href = AppBase + (templates ? 'ObjectTemplates/' : 'Objects/') + (forDetail ? 'Index' : 'Lists');
+            // Tree or Table: the objects (or templates: ObjectTemplates/SearchTree, the tree of the templates, which
+            // Index doesn't show once the table was chosen) as a tree or a table (Lists).
+            location.href = AppBase + (templates ? 'ObjectTemplates/' : 'Objects/') + (forDetail ? (templates ? 'SearchTree' : 'Index') : 'Lists');
             return false;
     }
 };

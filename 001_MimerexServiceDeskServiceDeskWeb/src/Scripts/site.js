@@ -77,7 +77,8 @@ function refreshCommands(table) {
 // commas give their values so joined ("bHidden,dPersonRemoved").
 // An object of the helper's fields gives the helper's JSON: the page's own fields (data-commands-base: those its
 // action starts the commands with), and with rows chosen each field named, from its data column or word (#keys: a
-// list) or as it is (a number or true/false).
+// list), a list of each chosen row's value of a data column named in brackets (["lintClassId"]) or as it is (a
+// number or true/false).
 function commandsParam(spec, rows, base) {
     if (!spec) return '';
     var row = rows.length === 1 ? JSON.parse(rows[0].getAttribute('data-row')) : null;
@@ -94,7 +95,8 @@ function commandsParam(spec, rows, base) {
     }).join(',');
     var helper = JSON.parse(base || '{}'), fields = JSON.parse(spec);
     if (rows.length) Object.keys(fields).forEach(function (field) {
-        helper[field] = typeof fields[field] === 'string' ? value(fields[field]) : fields[field];
+        helper[field] = Array.isArray(fields[field]) ? rows.map(function (chosen) { return JSON.parse(chosen.getAttribute('data-row'))[fields[field][0]]; })
+            : typeof fields[field] === 'string' ? value(fields[field]) : fields[field];
     });
     return JSON.stringify(helper);
 }

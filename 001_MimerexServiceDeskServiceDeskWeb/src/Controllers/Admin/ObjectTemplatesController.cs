@@ -221,6 +221,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
       CurrentUserSettings.AdminObjectTemplatesShowedAsGrid.Value = true;
 
       ViewBag.HelpUrl = Infrastructure.Help.GetUrl("list-of-windows/mimerex-webapp/objects");
+      // The table's commands for no chosen row: the Tree/Table chooser (a chosen row's are asked by the list).
+      ViewBag.Navigation = Models.Commands.CommandsWrapper.SetCommands(Models.Commands.CommandsForPage.ObjectsTableIndex,
+        new Models.Commands.ObjectDetailPropertiesHelper { ObjectIds = new List<int> { 0 }, ClassIds = new List<int> { 0 }, IsTemplate = true });
 
       if (!string.IsNullOrEmpty(viewGuid))
       {
