@@ -38,7 +38,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/products.js", "~/Scripts/softwareLicenses.js", "~/Scripts/dataQueries.js", "~/Scripts/webhooks.js",
                 "~/Scripts/sectionSlas.js",
                 // The commands for the tickets chosen in a list.
-                "~/Scripts/ticketsMultiselect.js", "~/Scripts/groups.js", "~/Scripts/settings.js"));
+                "~/Scripts/ticketsMultiselect.js", "~/Scripts/groups.js", "~/Scripts/settings.js",
+                // The context menu of a grid row and of a tree object.
+                "~/Scripts/contextMenu.js"));
         }
     }
 }

@@ -114,6 +114,33 @@ namespace Mimerex.Tests.AmScreens
             }
         }
 
+        /// <summary>
+        /// A right-click on an object's row of the objects' table (Scripts/contextMenu.js): the row's commands asked as the
+        /// list asks them (Ticket/GetCommands of ObjectsTableIndex with the row's key, kind and parent), whose groups for the
+        /// context menu their nav carries (data-context), shown by Ticket/GetContextMenu: the object's own commands.
+        /// </summary>
+        [Fact]
+        public void ObjectsRowContextMenuListsTheObjectsCommands()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                web.Context.Session["MobileDevice"] = web.Context.Session["OutlookAddin"] = false;
+                int classId = AmRows.Class(db), parentId = AmRows.Node(db, "Hall"), nodeId = AmRows.Node(db, AmRows.Unique("Beamer"), classId, parentId);
+                var commands = web.Controller<TicketController>("GetCommands");
+                string helper = JsonConvert.SerializeObject(new { ObjectIds = new[] { nodeId.ToString() }, ClassIds = new[] { classId }, IsTemplate = false,
+                    ShowCommandsInContextMenu = true, ParentObjectId = parentId });
+                string nav = web.Html(commands, commands.GetCommands("ObjectsTableIndex", helper));
+
+                string context = System.Web.HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(nav, "data-context=\"([^\"]+)\"").Groups[1].Value);
+                var menu = web.Controller<TicketController>("GetContextMenu");
+                string html = web.Html(menu, menu.GetContextMenu(context));
+
+                Assert.Contains("objectCommands.objectCommands(&#39;move&#39;,false)", html);
+                Assert.Contains("objectCommands.objectCommands(&#39;remove&#39;,false)", html);
+            }
+        }
+
         [Fact]
         public void AssetUsersAndOrganizationsAreSuggestedByNameAndFoundByTheirIds()
         {

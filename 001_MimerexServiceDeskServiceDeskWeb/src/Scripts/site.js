@@ -37,7 +37,7 @@ function selectedKeys() {
 // again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show. A page may name
 // the type for one chosen row (data-commands-one) and for several (data-commands-many), each with its own params
 // where given (data-commands-one-param, data-commands-many-param2, ...); several rows on a page without a type for
-// them count as none.
+// them count as none. refreshCommands answers the request (done when the commands show).
 document.addEventListener('click', function (event) {
     var row = event.target.closest('table.grid tbody tr');
     if (!row || event.target.closest('a, input, button, select, label')) return;
@@ -61,7 +61,7 @@ function refreshCommands(table) {
         return page.getAttribute(page.hasAttribute(kind + name) ? kind + name : 'data-commands' + name);
     };
     var base = page.getAttribute('data-commands-base');
-    ask(AppBase + 'Ticket/GetCommands', 'POST', {
+    return ask(AppBase + 'Ticket/GetCommands', 'POST', {
         type: page.getAttribute(kind),
         param1: commandsParam(spec('-param'), rows, base),
         param2: commandsParam(spec('-param2'), rows, base)
