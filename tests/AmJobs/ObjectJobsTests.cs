@@ -79,6 +79,33 @@ namespace Mimerex.Tests.AmJobs
             }
         }
 
+        /// <summary>
+        /// A property's value edited in its cell of the properties tab (Scripts/objectDetailTabs.js): the person may edit
+        /// the object (Object/CanCurrentUserEditObjectProp), and the cell's row (its span's data-row) posted with the typed
+        /// text to Object/EditPropertyValueGrid, which answers nothing, stores the value.
+        /// </summary>
+        [Fact]
+        public void PropertysValueEditedInItsCellIsStored()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var kind = AmRows.Kind(db);
+                int nodeId = AmRows.Node(db, AmRows.Unique("Scanner"));
+                int propertyId = AmRows.Property(db, nodeId, kind.id, "old");
+                var controller = web.Controller<ObjectController>("GetDetailContent");
+                string tab = web.Html(controller, controller.GetDetailContent(nodeId));
+                string row = System.Web.HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(tab, "cell-editable\"><div[^>]*>\\s*<span data-row=\"([^\"]*)\">old</span>").Groups[1].Value);
+
+                Assert.True((bool)((JsonResult)web.Controller<ObjectController>("CanCurrentUserEditObjectProp").CanCurrentUserEditObjectProp(nodeId)).Data);
+                string value = AmRows.Unique("SN");
+                var answer = web.Controller<ObjectController>("EditPropertyValueGrid").EditPropertyValueGrid(row, value);
+
+                Assert.IsType<EmptyResult>(answer);
+                Assert.Equal(value, new PropertyService().GetById(propertyId).txtValue);
+            }
+        }
+
         /// <summary>The detail's commands of a computer: Software licences opens the licences of that computer (its name above them).</summary>
         [Fact]
         public void ComputersSoftwareLicencesCommandOpensItsLicences()

@@ -50,3 +50,44 @@ tabDetailHelper.openAttachment = function () {
         else location.href = url;
     });
 };
+
+// A property's value edited in its cell (the properties tab's Value cells, td.cell-editable, whose span holds the
+// property's row): a double-click, where the person may edit the object (Object/CanCurrentUserEditObjectProp), puts
+// the value into an input; Enter or leaving it posts the text with the row (Object/EditPropertyValueGrid), whose
+// errors show under the cell; an empty answer (stored) shows the tab again, and the object in the objects tree.
+document.addEventListener('dblclick', function (event) {
+    var cell = event.target.closest('td.cell-editable');
+    var span = cell && cell.querySelector('span[data-row]');
+    if (!span || cell.querySelector('input')) return;
+    var id = routeValue('id');
+    ask(AppBase + 'Object/CanCurrentUserEditObjectProp?nodeId=' + id)
+        .then(function (response) { return response.json(); })
+        .then(function (canEdit) {
+            if (!canEdit) return;
+            var input = document.createElement('input'), error = document.createElement('p'), posted = false;
+            input.value = span.textContent.trim();
+            error.className = 'error';
+            span.hidden = true;
+            span.parentNode.insertBefore(input, span);
+            span.parentNode.appendChild(error);
+            input.focus();
+            var post = function () {
+                if (posted) return;
+                posted = true;
+                ask(AppBase + 'Object/EditPropertyValueGrid', 'POST', { rowData: span.getAttribute('data-row'), value: input.value })
+                    .then(function (response) { return response.text(); })
+                    .then(function (answer) {
+                        var errors = answer ? JSON.parse(answer) : [];
+                        if (errors.length) { error.textContent = errors.join(' '); posted = false; input.focus(); return; }
+                        refreshTreeObject(id);
+                        var part = cell.closest('[data-load]');
+                        if (!part) { location.reload(); return; }
+                        ask(part.getAttribute('data-load'), part.getAttribute('data-method'))
+                            .then(function (response) { return response.text(); })
+                            .then(function (html) { part.innerHTML = html; });
+                    });
+            };
+            input.addEventListener('keydown', function (key) { if (key.key === 'Enter') post(); });
+            input.addEventListener('blur', post);
+        });
+});
