@@ -35,6 +35,9 @@ namespace Mimerex.Tests.AmJobs
                 Assert.True(node.lintClassId >= 5000);
                 Assert.Equal(typeName, repository.GetById(node.lintClassId.Value).Name);
                 Assert.True(repository.IsDefaultTemplate(templateId));
+                // The template forms warn of a new kind named as this one (Scripts/objects.js).
+                Assert.Equal(1, ((JsonResult)web.Controller<ObjectTemplatesController>("ObjectTypeNameExists").ObjectTypeNameExists(typeName)).Data);
+                Assert.Equal(0, ((JsonResult)web.Controller<ObjectTemplatesController>("ObjectTypeNameExists").ObjectTypeNameExists(AmRows.Unique("Tablet"))).Data);
                 var templates = web.Controller<ObjectTemplatesController>("EditType");
                 Assert.Contains(typeName, web.Html(templates, templates.EditType("{\"TypeId\":" + node.lintClassId + "}")));
                 Assert.Contains(sourceName, web.Html(templates, templates.Lists(viewGuid: null)));

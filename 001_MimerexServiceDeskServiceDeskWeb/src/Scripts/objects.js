@@ -65,3 +65,22 @@ objectCommands.objectCommands = function (command, forDetail) {
             return false;
     }
 };
+
+// The template form's Edit beside the object kind (Views/Admin/ObjectTemplates/_Edit): the kind's form (its name, icon
+// and whether computers, ObjectTemplates/EditType of the chosen kind; posted to EditTypeDetail) in the popup.
+function editObjectKind(form) {
+    return openPopup(null, AppBase + 'ObjectTemplates/EditType?type=' + encodeURIComponent(JSON.stringify({ TypeId: Number(form.TypeId.value) || 0 }))
+        + '&multiselect=' + (form.Multiselect.value === 'True'));
+}
+
+// The template forms' new kind (New object type ticked): a name that a kind already has (ObjectTemplates/
+// ObjectTypeNameExists answers 1) is warned of beside it.
+document.addEventListener('change', function (event) {
+    var form = event.target.form, warning = form && form.querySelector('.type-name-exists');
+    if (!warning || ['ObjectType.Name', 'CreateNewObjectType'].indexOf(event.target.name) < 0) return;
+    var name = form.elements['ObjectType.Name'].value;
+    if (!form.querySelector('input[type="checkbox"][name="CreateNewObjectType"]').checked || !name) { warning.textContent = ''; return; }
+    ask(AppBase + 'ObjectTemplates/ObjectTypeNameExists?name=' + encodeURIComponent(name))
+        .then(function (response) { return response.json(); })
+        .then(function (exists) { warning.textContent = exists === 1 ? 'An object type with this name already exists.' : ''; });
+});
