@@ -74,6 +74,48 @@ namespace Mimerex.Tests.AmScreens
             }
         }
 
+        /// <summary>
+        /// The print dialog's parties chosen as Scripts/printPreview.js chooses them (a picker's item through
+        /// PrintReportTemplates/TransferInnerSelectUser or TransferOuterSelectOrganization, whose fields then post with the
+        /// form under the party's name): the chosen user is the receiver of the template's preview; the chosen
+        /// organization's fields carry its address.
+        /// </summary>
+        [Fact]
+        public void PreviewShowsTheUserAndTheOrganizationChosenForTheParties()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int nodeId = AmRows.Node(db, AmRows.Unique("Office"), parentId: AmRows.Node(db, "Site"));
+                var user = AssetCheckJobsTests.AssetInCheck(db);
+                db.Execute("insert into tblDict (lintClassId, txtText) select 7, 'User' where not exists (select 1 from tblDict where lintClassId = 7)");
+                int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Letter") });
+                db.Execute("insert into tDocument (sDocument, sDocumentContentType, oDocument, PrintReportTemplateId) values ('letter.htm', 'text/html', @html, @templateId)",
+                    new { html = Encoding.UTF8.GetBytes("<html><body><p>To @Model.Receiver.Name</p></body></html>"), templateId });
+                string userFields = web.Html(web.Controller<PrintReportTemplatesController>("TransferInnerSelectUser"), web.Controller<PrintReportTemplatesController>("TransferInnerSelectUser")
+                    .TransferInnerSelectUser(JsonConvert.SerializeObject(new { ObjectId = user.userNodeId, Name = user.login, PersonalNumber = "P7", Location = "Hall" }), "RecipientUser"));
+                var form = (ObjectsPrintModel)((PartialViewResult)web.Controller<PrintController>().Index(nodeId.ToString(), false)).Model;
+                form.RecipientUser = Party(userFields, "RecipientUser");
+                form.PrintReportTemplateInfoData = JsonConvert.SerializeObject(JsonConvert.DeserializeObject<PrintReportTemplateInfo[]>(form.PrintReportTemplateInfoData).Single(t => t.Id == templateId));
+                var preview = (PrintObjectPreviewViewModel)((ViewResult)web.Controller<PrintController>("PrintPreview").PrintPreview(form)).Model;
+                Assert.Contains("To " + user.login, preview.Html);
+
+                // An outer transfer's preview (its .rep and .xsl: GetXmlNodeTreeData, FOR XML over the schema's Internal.fnXml*
+                // functions) doesn't run on the SQL Server stand-in: the organization's fields are those the form posts.
+                string organizationFields = web.Html(web.Controller<PrintReportTemplatesController>("TransferOuterSelectOrganization"), web.Controller<PrintReportTemplatesController>("TransferOuterSelectOrganization")
+                    .TransferOuterSelectOrganization(JsonConvert.SerializeObject(new { ObjectId = nodeId, Name = "Branch", Location = "Main Street 1" }), "RecipientOrganization"));
+                var organization = Party(organizationFields, "RecipientOrganization");
+                Assert.Equal((nodeId, "Branch", "Main Street 1"), (organization.ObjectId, organization.Name, organization.Location));
+            }
+        }
+
+        /// <summary>A party as the form posts its fields (prefix.ObjectId, .Name, .Location, .PersonalNumber) from their HTML.</summary>
+        private static PrintTemplateTransferObject Party(string html, string prefix)
+        {
+            Func<string, string> field = name => System.Web.HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(html, "name=\"" + prefix + "." + name + "\"[^>]*value=\"([^\"]*)\"").Groups[1].Value);
+            return new PrintTemplateTransferObject { ObjectId = int.Parse(field("ObjectId")), Name = field("Name"), Location = field("Location"), PersonalNumber = field("PersonalNumber") };
+        }
+
         [Fact]
         public void ObjectsPreviewFromAHandoverTemplateUploadedOnTheTemplateFormIsAHandover()
         {
