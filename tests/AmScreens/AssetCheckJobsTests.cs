@@ -67,6 +67,34 @@ values (@inventoryId, @assetNodeId, 'Notebook', 'INV-1', 'SN-1', @readState); se
             }
         }
 
+        /// <summary>
+        /// An asset ticked Not found (Scripts/assetCheck.js): its note's dialog asks for the reason (AssetCheck/EditNote
+        /// with showReason, unticking it when closed without OK), and Save posts it not found with the reason and note.
+        /// </summary>
+        [Fact]
+        public void AssetNotFoundIsSavedWithItsReason()
+        {
+            using (var db = AmRows.Open())
+            {
+                var check = AssetInCheck(db);
+                string reason = AmRows.Unique("Stolen");
+                int reasonId = db.ExecuteScalar<int>("insert into AssetCheckReason (Name) values (@reason); select cast(SCOPE_IDENTITY() as int)", new { reason });
+                using (var web = new WebRequest(check.login))
+                {
+                    var notes = web.Controller<AssetCheckController>("EditNote");
+                    string dialog = web.Html(notes, notes.EditNote(check.inventoryAssetId, "", true, removeSelectedOptionOnClosed: true));
+                    Assert.Contains("<option value=\"" + reasonId + "\">" + reason + "</option>", dialog);
+                    Assert.Contains("data-remove-selected=\"True\"", dialog);
+
+                    string asset = JsonConvert.SerializeObject(new[] { new InventoryAsset { id = check.inventoryAssetId, found = "false", reasonId = reasonId.ToString(), note = "left in a taxi" } });
+                    Assert.IsType<RedirectToRouteResult>(web.Controller<AssetCheckController>("Save").Save(asset));
+
+                    Assert.Equal((1, reasonId, "left in a taxi"), db.QuerySingle<(int, int, string)>(
+                        "select txtRead_State, AssetCheckReasonId, NoteForAdmin from tblInventoryAsset where intInventoryAssetId = @id", new { id = check.inventoryAssetId }));
+                }
+            }
+        }
+
         [Fact]
         public void PackIsExportedToASheetAndItsFilledInCheckImportedBack()
         {
