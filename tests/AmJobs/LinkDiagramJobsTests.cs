@@ -53,5 +53,41 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Contains("Relation removed: runs", web.Html(objectDetail, objectDetail.GetDetailContent(other, "diary")));
             }
         }
+
+        /// <summary>
+        /// A relation type unchecked among the Relation types command's boxes (Scripts/linkDiagram.js): the checked types
+        /// posted to LinkDiagram/ChangeShownRelations, then the diagram asked again (LinkDiagram/Index), which draws no
+        /// relation of the unchecked type; the page checks the boxes of its data-relation-types.
+        /// </summary>
+        [Fact]
+        public void DiagramIsDrawnAgainWithoutARelationTypeUnchecked()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                string insertType = "insert into NodeRelationType (BeginName, EndName, Directional, Cyclic, OneToMany, NodeRelationTypeBehaviorId) values (@name, @name, 1, 0, 0, 3); select cast(SCOPE_IDENTITY() as int)";
+                int runsOn = db.ExecuteScalar<int>(insertType, new { name = AmRows.Unique("runs on") }), backs = db.ExecuteScalar<int>(insertType, new { name = AmRows.Unique("backs up") });
+                // As the relation type's form does once a type is saved: the persons' types are read again.
+                Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation.ObjectRelationService.InvalidateRelationTypesCache();
+                int source = AmRows.Node(db, AmRows.Unique("App")), server = AmRows.Node(db, AmRows.Unique("Server")), backup = AmRows.Node(db, AmRows.Unique("Backup"));
+                var edit = web.Controller<LinkDiagramController>("Edit");
+                edit.Edit(new EditRelationViewModel { SourceObject = new RelationObjectViewModel { Id = source }, TargetObjects = server.ToString(), RelationTypeId = runsOn });
+                edit.Edit(new EditRelationViewModel { SourceObject = new RelationObjectViewModel { Id = source }, TargetObjects = backup.ToString(), RelationTypeId = backs });
+                web.Controller<LinkDiagramController>("ChangeShownRelations").ChangeShownRelations(source, runsOn + "," + backs);
+                string diagram = ((ObjectLinkDiagramModel)((PartialViewResult)web.Controller<LinkDiagramController>().Index(source)).Model).JsonDiagram;
+                Assert.Contains("\"target\":" + backup, diagram);
+
+                web.Controller<LinkDiagramController>("ChangeShownRelations").ChangeShownRelations(source, runsOn.ToString());
+                var page = web.Controller<LinkDiagramController>();
+                var shown = (PartialViewResult)page.Index(source);
+
+                diagram = ((ObjectLinkDiagramModel)shown.Model).JsonDiagram;
+                Assert.Contains("\"target\":" + server, diagram);
+                Assert.DoesNotContain("\"target\":" + backup, diagram);
+                string html = web.Html(page, shown);
+                Assert.Contains("data-relation-types=\"" + runsOn + "\"", html);
+                Assert.Contains("name=\"showRelationTypeIds\" value=\"" + backs + "\"", html);
+            }
+        }
     }
 }

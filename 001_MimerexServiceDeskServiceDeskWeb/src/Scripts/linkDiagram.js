@@ -12,7 +12,64 @@
     function showCommands(cy, type, param1) {
         ask(actionUrl(cy, 'Ticket/GetCommands'), 'POST', { type: type, param1: param1 })
             .then(function (response) { return response.text(); })
-            .then(function (html) { $('nav.commands').first().replaceWith(html); });
+            .then(function (html) {
+                $('nav.commands').first().replaceWith(html);
+                checkRelationTypes($(cy.container()));
+            });
+    }
+
+    // The Relation types command's boxes (Views/AM/LinkDiagram/_RelationTypes) checked for the types the diagram shows
+    // (#cy's data-relation-types, the person's shown types).
+    function checkRelationTypes(container) {
+        var shown = (container.attr('data-relation-types') || '').split(',');
+        $('input[name="showRelationTypeIds"]').each(function () { this.checked = shown.indexOf(this.value) >= 0; });
+    }
+
+    // The diagram's elements from LinkDiagramController's JSON: names decoded, a relation's id (which may equal an
+    // object's) kept as relationId.
+    function diagramElements(json) {
+        var elements = JSON.parse(json || '[]');
+        elements.forEach(function (element) {
+            element.data.name = $('<textarea>').html(element.data.name).text();
+            if (element.group === 'edges') {
+                element.data.relationId = element.data.id;
+                element.data.id = 'relation-' + element.data.id;
+            }
+        });
+        return elements;
+    }
+
+    // A relation type checked or unchecked: the checked types stored as the person's shown types
+    // (LinkDiagram/ChangeShownRelations), then the diagram drawn again from its address (LinkDiagram/Index/{id}, whose
+    // AJAX answer is the diagram's JSON).
+    $(document).on('change', 'input[name="showRelationTypeIds"]', function () {
+        var container = $('#cy[data-diagram]'), cy = container.data('cy');
+        var ids = $('input[name="showRelationTypeIds"]:checked').map(function () { return this.value; }).get().join(',');
+        ask(actionUrl(cy, 'LinkDiagram/ChangeShownRelations'), 'POST', { id: container.attr('data-object'), showRelationTypeIds: ids })
+            .then(function () { return ask(container.attr('data-url')); })
+            .then(function (response) { return response.json(); })
+            .then(function (json) {
+                container.attr('data-relation-types', ids);
+                cy.elements().remove();
+                cy.add(diagramElements(json));
+                cy.layout({ name: 'breadthfirst', roots: cy.getElementById(container.attr('data-object')) }).run();
+            });
+    });
+
+    // The objects' health (their vertices' healthClass, green, yellow or red, and healthTooltip, shown on hover) asked
+    // again every minute (LinkDiagram/RefreshHealth of the diagram's objects).
+    function healthColor(node) {
+        var health = node.data('healthClass') || '';
+        return /red/.test(health) ? '#d13438' : /yellow/.test(health) ? '#ffaa44' : /green/.test(health) ? '#107c10' : '#c8c8c8';
+    }
+    function refreshHealth(cy) {
+        ask(actionUrl(cy, 'LinkDiagram/RefreshHealth'), 'POST', { objectIds: cy.nodes().map(function (node) { return node.id(); }) })
+            .then(function (response) { return response.json(); })
+            .then(function (vertices) {
+                vertices.forEach(function (vertex) {
+                    cy.getElementById(vertex.id).data({ healthClass: vertex.healthClass, healthTooltip: vertex.healthTooltip });
+                });
+            });
     }
 
     var commands = {
@@ -55,25 +112,17 @@
         return this;
     };
 
-    // The diagram: the objects with their icons and names, the relations in their types' colours and lines (a
-    // relation's id, which may equal an object's, is kept as relationId); the root object first.
+    // The diagram: the objects with their icons, names and health, the relations in their types' colours and lines; the
+    // root object first.
     $(function () {
         $('#cy[data-diagram]').each(function () {
             var container = $(this);
-            var elements = JSON.parse(container.attr('data-diagram') || '[]');
-            elements.forEach(function (element) {
-                element.data.name = $('<textarea>').html(element.data.name).text();
-                if (element.group === 'edges') {
-                    element.data.relationId = element.data.id;
-                    element.data.id = 'relation-' + element.data.id;
-                }
-            });
             var cy = cytoscape({
                 container: this,
-                elements: elements,
+                elements: diagramElements(container.attr('data-diagram')),
                 style: [
                     { selector: 'node', style: { 'label': 'data(name)', 'background-image': 'data(icon)', 'background-fit': 'contain',
-                        'background-color': '#ffffff', 'border-width': 1, 'border-color': '#c8c8c8', 'text-valign': 'bottom', 'font-size': 10 } },
+                        'background-color': '#ffffff', 'border-width': 1, 'border-color': healthColor, 'text-valign': 'bottom', 'font-size': 10 } },
                     { selector: 'edge', style: { 'label': 'data(name)', 'line-color': 'data(color)', 'target-arrow-color': 'data(color)',
                         'target-arrow-shape': 'data(targetArrowShape)', 'line-style': 'data(style)', 'curve-style': 'bezier', 'font-size': 8,
                         'line-dash-pattern': function (edge) { return edge.data('stylePattern'); } } },
@@ -82,6 +131,9 @@
             });
             cy.layout({ name: 'breadthfirst', roots: cy.getElementById(container.attr('data-object')) }).run();
             container.data('cy', cy);
+            checkRelationTypes(container);
+            cy.on('mouseover', 'node', function (event) { container.attr('title', event.target.data('healthTooltip') || ''); });
+            setInterval(function () { refreshHealth(cy); }, 60000);
             var chosen;
             cy.on('select unselect', function () {
                 clearTimeout(chosen);
