@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Mvc;
@@ -159,6 +160,44 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
                 Assert.Contains("Installation recorded", web.Html(diary, diary.GetDetailContent(computer, "diary")));
                 Assert.Contains(license, web.Html(controller, controller.AssignLicense(computer.ToString(), productId.ToString())));
                 Assert.Contains(Localization.FillInThisField, web.Html(controller, controller.MoveLicensePost(new MoveLicenseViewModel(computer, licenseId.ToString(), true) { MoveToObject = true })));
+            }
+        }
+
+        /// <summary>
+        /// A product's licence chosen on the assign licence form (Scripts/objects.js chooseProductLicense): the product's
+        /// licences for the computer (Object/AssignLicenseSelector), a row's licence written into the product's row of
+        /// ProductsValue, which AssignLicensePost assigns to the computer.
+        /// </summary>
+        [Fact]
+        public void LicenceChosenForAProductOnTheAssignFormIsAssigned()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string product = AmRows.Unique("Player"), license = AmRows.Unique("Player site");
+                int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@product); select cast(SCOPE_IDENTITY() as int)", new { product });
+                string insertLicense = @"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
+values (@productId, @name, 1, 1, 3, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)";
+                db.ExecuteScalar<int>(insertLicense, new { productId, name = AmRows.Unique("Player seats") });
+                int licenseId = db.ExecuteScalar<int>(insertLicense, new { productId, name = license });
+                int computer = AmRows.Node(db, "Workstation");
+                var assign = web.Controller<ObjectController>("AssignLicense");
+                var page = (ViewResult)assign.AssignLicense(computer.ToString(), productId.ToString());
+                var form = (AssignLicenseSoftwareTabViewModel)page.Model;
+                string productsValue = System.Web.HttpUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Match(web.Html(assign, page), "name=\"ProductsValue\" type=\"hidden\" value=\"([^\"]*)\"").Groups[1].Value);
+
+                var selector = web.Controller<ObjectController>("AssignLicenseSelector");
+                string licenses = web.Html(selector, selector.AssignLicenseSelector(productId, form.ObjectIds, false));
+                var chosen = JsonConvert.DeserializeObject<Dictionary<string, object>>(System.Web.HttpUtility.HtmlDecode(
+                    System.Text.RegularExpressions.Regex.Match(licenses, "data-row=\"([^\"]*" + license + "[^\"]*)\"").Groups[1].Value));
+                var products = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(productsValue);
+                Assert.NotEqual(licenseId, Convert.ToInt32(products[0]["AssignLicenseId"]));
+                products[0]["AssignLicenseId"] = chosen["Id"];
+                products[0]["AssignLicenseItemId"] = chosen["ItemId"];
+                form.ProductsValue = JsonConvert.SerializeObject(products);
+                web.Controller<ObjectController>("AssignLicensePost").AssignLicensePost(form);
+
+                Assert.Equal(new[] { licenseId }, db.Query<int>("select lintLicHistId from tblLicHistItem where NodeId = @computer", new { computer }));
             }
         }
 

@@ -84,3 +84,34 @@ document.addEventListener('change', function (event) {
         .then(function (response) { return response.json(); })
         .then(function (exists) { warning.textContent = exists === 1 ? 'An object type with this name already exists.' : ''; });
 });
+
+// The assign licence form's licence of a product (Views/AM/Object/AssignLicense, a row's link): the product's licences
+// for the form's objects (Object/AssignLicenseSelector) in a dialog over the form; a licence's row clicked (its data:
+// Id, ItemId, Name) becomes the product's licence and item in the form's ProductsValue, which AssignLicensePost assigns.
+function chooseProductLicense(link) {
+    var row = link.closest('tr[data-product]'), form = link.closest('form');
+    ask(AppBase + 'Object/AssignLicenseSelector?productId=' + row.getAttribute('data-product') + '&computerIds=' + encodeURIComponent(form.ObjectIds.value)
+        + '&multipleSelection=false')
+        .then(function (response) { return response.text(); })
+        .then(function (html) {
+            var dialog = document.createElement('dialog');
+            dialog.innerHTML = html;
+            document.body.appendChild(dialog);
+            dialog.addEventListener('close', function () { dialog.remove(); });
+            dialog.addEventListener('click', function (event) {
+                var chosen = event.target.closest('tr[data-row]');
+                if (!chosen) return;
+                var license = JSON.parse(chosen.getAttribute('data-row')), products = JSON.parse(form.ProductsValue.value);
+                products.forEach(function (product) {
+                    if (String(product.ProductId) !== row.getAttribute('data-product')) return;
+                    product.AssignLicenseId = license.Id;
+                    product.AssignLicenseItemId = license.ItemId;
+                });
+                form.ProductsValue.value = JSON.stringify(products);
+                row.querySelector('.license-name').textContent = license.Name;
+                dialog.close();
+            });
+            dialog.showModal();
+        });
+    return false;
+}
