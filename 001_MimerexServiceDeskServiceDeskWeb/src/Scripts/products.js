@@ -36,3 +36,23 @@ tabDetailHelper.addComponent = function () {
 tabDetailHelper.removeComponent = function () {
     ask(AppBase + 'Product/RemoveComponent', 'POST', { productId: detailRecordId(), componentIds: selectedKeys() }).then(showAnswer);
 };
+
+// The software list's detail pane (Views/AM/Software/Index: [data-products-detail]): as the list's rows are chosen, the
+// chosen products' detail (Product/IndexPost of their ids, comma-joined: one product's tabs, several products' objects),
+// then its parts (data-load); emptied when none is chosen.
+document.addEventListener('change', function (event) {
+    var pane = document.querySelector('[data-products-detail]');
+    if (!pane || !event.target.matches('table.grid input.grid-select')) return;
+    var ids = selectedRows(event.target.closest('table')).map(function (row) { return row.getAttribute('data-key'); });
+    if (!ids.length) { pane.innerHTML = ''; return; }
+    ask(pane.getAttribute('data-products-detail'), 'POST', { id: ids.join(',') })
+        .then(function (response) { return response.text(); })
+        .then(function (html) {
+            pane.innerHTML = html;
+            pane.querySelectorAll('[data-load]').forEach(function (part) {
+                ask(part.getAttribute('data-load'), part.getAttribute('data-method'))
+                    .then(function (response) { return response.text(); })
+                    .then(function (content) { part.innerHTML = content; });
+            });
+        });
+});
