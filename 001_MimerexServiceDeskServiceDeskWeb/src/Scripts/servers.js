@@ -1,7 +1,14 @@
 // The servers' list (Servers/Index, AllowForbidDeleteServersGroup): its commands act on the selected servers
-// (ServersController's actions take their ids as one comma-separated list); then the page is reloaded.
+// (ServersController's actions take their ids as one comma-separated list); then the page is reloaded. Allow asks
+// first, where more than one server would then evaluate detections (Servers/GetActiveDetectionCount).
 function allowServers() {
-    ask(AppBase + 'Servers/AllowServers', 'POST', { ids: selectedKeys().join(',') }).then(answerOrFailure);
+    var ids = selectedKeys().join(',');
+    ask(AppBase + 'Servers/GetActiveDetectionCount?ids=' + encodeURIComponent(ids))
+        .then(function (response) { return response.json(); })
+        .then(function (answer) {
+            if (answer.count > 1 && !confirm(answer.count + ' servers will evaluate detections. Do you want to continue?')) return;
+            ask(AppBase + 'Servers/AllowServers', 'POST', { ids: ids }).then(answerOrFailure);
+        });
 }
 
 function forbidServers() {
@@ -35,3 +42,21 @@ netScanHelper.editRange = function () {
 netScanHelper.deleteRange = function () {
     ask(AppBase + 'Server/DeleteNetScanRange', 'POST', { ids: selectedKeys().join(',') }).then(answerOrFailure);
 };
+
+// A server's form (Server/Edit): Evaluations at once set above 0 while another approved server already evaluates
+// detections (Server/IsDetectionEvalActive) is warned of beside the field.
+document.addEventListener('change', function (event) {
+    var field = event.target;
+    if (field.name !== 'DetEvalCntAtOnce' || !field.form.elements.id) return;
+    var warning = field.parentNode.querySelector('.field-warning');
+    if (!warning) {
+        warning = document.createElement('span');
+        warning.className = 'field-warning';
+        field.parentNode.appendChild(warning);
+    }
+    warning.textContent = '';
+    if (!(Number(field.value) > 0)) return;
+    ask(AppBase + 'Server/IsDetectionEvalActive?id=' + field.form.elements.id.value)
+        .then(function (response) { return response.json(); })
+        .then(function (answer) { if (answer.success) warning.textContent = 'Another server already evaluates detections.'; });
+});

@@ -70,3 +70,22 @@ tabDetailHelper.editAssignment = function () {
 tabDetailHelper.deleteAssignment = function () {
     ask(AppBase + 'SoftwareLicense/DeleteAssignment', 'POST', { licenseId: detailRecordId(), assignemntIds: selectedKeys() }).then(showAnswer);
 };
+
+// A licence's assignment form (SoftwareLicense/AssignLicense, posted to LicenseAssignment): an activation key that
+// another assignment of the licence already has (SoftwareLicense/IsActivationKeyAlreadyUsed) is warned of beside the
+// field; the assignment is not refused for it.
+document.addEventListener('change', function (event) {
+    var field = event.target, form = field.form;
+    if (field.name !== 'ActivationKey' || !form || !form.elements.LicenseId || !form.elements.AssignmentId) return;
+    var warning = field.parentNode.querySelector('.field-warning');
+    if (!warning) {
+        warning = document.createElement('span');
+        warning.className = 'field-warning';
+        field.parentNode.appendChild(warning);
+    }
+    warning.textContent = '';
+    if (!field.value) return;
+    ask(AppBase + 'SoftwareLicense/IsActivationKeyAlreadyUsed', 'POST', { licenseId: form.elements.LicenseId.value, assignmentId: form.elements.AssignmentId.value, activationKey: field.value })
+        .then(function (response) { return response.json(); })
+        .then(function (used) { if (used) warning.textContent = 'This activation key is already used by another assignment of the license.'; });
+});
