@@ -39,8 +39,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
                 "~/Scripts/sectionSlas.js",
                 // The commands for the tickets chosen in a list.
                 "~/Scripts/ticketsMultiselect.js", "~/Scripts/groups.js", "~/Scripts/settings.js",
-                // The detail pane of a list's chosen row, the performance meter's client half.
-                "~/Scripts/detailPane.js", "~/Scripts/performance.js"));
+                // The detail pane of a list's chosen row, the performance meter's client half, the context menu of a grid
+                // row and of a tree object.
+                "~/Scripts/detailPane.js", "~/Scripts/performance.js", "~/Scripts/contextMenu.js"));
         }
     }
 }

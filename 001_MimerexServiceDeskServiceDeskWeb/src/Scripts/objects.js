@@ -1,9 +1,11 @@
 // The commands of the objects and templates (Objects, ObjectTemplates: tree and table; an object's detail Object/5).
 var objectCommands = window.objectCommands || {};
 
-// The objects a command acts on: the detail's own (forDetail, or no selection), else the selected rows.
+// The objects a command acts on: the detail's own (forDetail, or no selection), else the object chosen in the tree
+// (Scripts/objectsTree.js) or the selected rows.
 objectCommands.ids = function (forDetail) {
-    var keys = forDetail ? [] : selectedKeys();
+    var chosen = document.querySelector('.objects-tree li.selected[data-id]');
+    var keys = forDetail ? [] : chosen ? [chosen.getAttribute('data-id')] : selectedKeys();
     return keys.length ? keys : [routeValue()];
 };
 
@@ -28,7 +30,7 @@ document.addEventListener('change', function (event) {
 // for showTreeOrGrid, whether the tree is shown).
 objectCommands.objectCommands = function (command, forDetail) {
     var ids = objectCommands.ids(forDetail);
-    var templates = location.pathname.indexOf('/ObjectTemplates') >= 0;
+    var templates = location.pathname.indexOf('/ObjectTemplates') >= 0 || new URLSearchParams(location.search).get('strategy') === 'Templates';
     switch (command) {
         case 'move':
         case 'moveTemplate':
@@ -73,8 +75,55 @@ objectCommands.objectCommands = function (command, forDetail) {
             return ask(AppBase + 'ObjectTemplates/EditPost', 'POST', { ids: ids }).then(function (response) { return response.text(); })
                 .then(function (html) { showPopup(html); });
         case 'showTreeOrGrid':
-            // Tree or Table: the objects (or templates) as a tree (Index) or a table (Lists).
-            location.href = AppBase + (templates ? 'ObjectTemplates/' : 'Objects/') + (forDetail ? 'Index' : 'Lists');
+            // Tree or Table: the objects (or templates: ObjectTemplates/SearchTree, the tree of the templates, which
+            // Index doesn't show once the table was chosen) as a tree or a table (Lists).
+            location.href = AppBase + (templates ? 'ObjectTemplates/' : 'Objects/') + (forDetail ? (templates ? 'SearchTree' : 'Index') : 'Lists');
             return false;
     }
 };
+
+// The template form's Edit beside the object kind (Views/Admin/ObjectTemplates/_Edit): the kind's form (its name, icon
+// and whether computers, ObjectTemplates/EditType of the chosen kind; posted to EditTypeDetail) in the popup.
+function editObjectKind(form) {
+    return openPopup(null, AppBase + 'ObjectTemplates/EditType?type=' + encodeURIComponent(JSON.stringify({ TypeId: Number(form.TypeId.value) || 0 }))
+        + '&multiselect=' + (form.Multiselect.value === 'True'));
+}
+
+// The template forms' new kind (New object type ticked): a name that a kind already has (ObjectTemplates/
+// ObjectTypeNameExists answers 1) is warned of beside it.
+document.addEventListener('change', function (event) {
+    var form = event.target.form, warning = form && form.querySelector('.type-name-exists');
+    if (!warning || ['ObjectType.Name', 'CreateNewObjectType'].indexOf(event.target.name) < 0) return;
+    var name = form.elements['ObjectType.Name'].value;
+    if (!form.querySelector('input[type="checkbox"][name="CreateNewObjectType"]').checked || !name) { warning.textContent = ''; return; }
+    ask(AppBase + 'ObjectTemplates/ObjectTypeNameExists?name=' + encodeURIComponent(name))
+        .then(function (response) { return response.json(); })
+        .then(function (exists) { warning.textContent = exists === 1 ? 'An object type with this name already exists.' : ''; });
+});
+
+// The assign licence form's licence of a product (Views/AM/Object/AssignLicense, a row's link): the product's licences
+// for the form's objects (Object/AssignLicenseSelector) in a dialog over the form; a licence's row clicked (its data:
+// Id, ItemId, Name) is chosen in the row's licence picker, as a suggestion chosen there is (ProductsValue above).
+function chooseProductLicense(link) {
+    var row = link.closest('tr[data-product]'), form = link.closest('form');
+    ask(AppBase + 'Object/AssignLicenseSelector?productId=' + row.getAttribute('data-product') + '&computerIds=' + encodeURIComponent(form.ObjectIds.value)
+        + '&multipleSelection=false')
+        .then(function (response) { return response.text(); })
+        .then(function (html) {
+            var dialog = document.createElement('dialog');
+            dialog.innerHTML = html;
+            document.body.appendChild(dialog);
+            dialog.addEventListener('close', function () { dialog.remove(); });
+            dialog.addEventListener('click', function (event) {
+                var chosen = event.target.closest('tr[data-row]');
+                if (!chosen) return;
+                var license = JSON.parse(chosen.getAttribute('data-row')), picker = row.querySelector('input[data-product]');
+                picker.value = license.Id;
+                picker.suggestItem = license;
+                picker.dispatchEvent(new Event('change', { bubbles: true }));
+                dialog.close();
+            });
+            dialog.showModal();
+        });
+    return false;
+}

@@ -39,7 +39,7 @@ function selectedKeys() {
 // again for the selection (Ticket/GetCommands): those of a selected row (Edit, Remove, ...) show. A page may name
 // the type for one chosen row (data-commands-one) and for several (data-commands-many), each with its own params
 // where given (data-commands-one-param, data-commands-many-param2, ...); several rows on a page without a type for
-// them count as none.
+// them count as none. refreshCommands answers the request (done when the commands show).
 document.addEventListener('click', function (event) {
     var row = event.target.closest('table.grid tbody tr');
     if (!row || event.target.closest('a, input, button, select, label')) return;
@@ -65,7 +65,7 @@ function refreshCommands(table) {
         return page.getAttribute(page.hasAttribute(kind + name) ? kind + name : 'data-commands' + name);
     };
     var base = page.getAttribute('data-commands-base');
-    ask(AppBase + 'Ticket/GetCommands', 'POST', {
+    return ask(AppBase + 'Ticket/GetCommands', 'POST', {
         type: page.getAttribute(kind),
         param1: commandsParam(spec('-param'), rows, base),
         param2: commandsParam(spec('-param2'), rows, base)
@@ -81,7 +81,8 @@ function refreshCommands(table) {
 // commas give their values so joined ("bHidden,dPersonRemoved").
 // An object of the helper's fields gives the helper's JSON: the page's own fields (data-commands-base: those its
 // action starts the commands with), and with rows chosen each field named, from its data column or word (#keys: a
-// list) or as it is (a number or true/false).
+// list), a list of each chosen row's value of a data column named in brackets (["lintClassId"]) or as it is (a
+// number or true/false).
 function commandsParam(spec, rows, base) {
     if (!spec) return '';
     var row = rows.length === 1 ? JSON.parse(rows[0].getAttribute('data-row')) : null;
@@ -98,7 +99,8 @@ function commandsParam(spec, rows, base) {
     }).join(',');
     var helper = JSON.parse(base || '{}'), fields = JSON.parse(spec);
     if (rows.length) Object.keys(fields).forEach(function (field) {
-        helper[field] = typeof fields[field] === 'string' ? value(fields[field]) : fields[field];
+        helper[field] = Array.isArray(fields[field]) ? rows.map(function (chosen) { return JSON.parse(chosen.getAttribute('data-row'))[fields[field][0]]; })
+            : typeof fields[field] === 'string' ? value(fields[field]) : fields[field];
     });
     return JSON.stringify(helper);
 }
@@ -273,7 +275,7 @@ document.addEventListener('input', function (event) {
 // data-suggest-multiple (joined by that attribute's value, default a comma), and the field fires change with the
 // answer on field.suggestItem. The field itself is hidden; the names (data-suggest-text, default Name) of the ids it
 // holds, asked on load and whenever another script changes it (Type value; data-suggest-names: those the page
-// knows, for an action that doesn't name them), are shown each with a button that takes it out. A field whose key
+// knows, for an action that doesn't name them; the answer that the other script put on field.suggestItem), are shown each with a button that takes it out. A field whose key
 // and text are one member holds texts (values, e-mail addresses): it is typed into itself, and a chosen text
 // replaces what is typed after its last delimiter.
 function suggestWith(field, fields) {
@@ -384,7 +386,11 @@ function suggestField(field) {
         var first = list.hidden ? null : list.querySelector('button');
         if (first) first.click();
     });
-    field.addEventListener('change', function () { if (!field.suggesting) load(); });
+    field.addEventListener('change', function () {
+        if (field.suggesting) return;
+        if (field.suggestItem && field.suggestItem[text] != null) names[String(field.suggestItem[key])] = field.suggestItem[text];
+        load();
+    });
     load();
 }
 
