@@ -478,6 +478,42 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void EditFormPostedRefusesAnEmptyNameAndSavesTheNameAndACustomValue()
+        {
+            int ticketId = NewTicket("Monitor");
+            var column = new CustomItemEditModel { sTable = "tHdTicketCust", sColumn = "Room" + Guid.NewGuid().ToString("N").Substring(0, 8), sTitle = "Room", DbTypeName = "nvarchar", Length = 20 };
+            using (new WebRequest())
+                column.CreateOrUpdate();
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("INSERT INTO TicketTypeColumn (TicketTypeId, ColumnId) VALUES (@ProcessId, @iColumnId)", new { ServiceDesk.ProcessId, column.iColumnId });
+            string Form()
+            {
+                using (var request = new WebRequest())
+                {
+                    var page = request.Controller<TicketController>("Edit");
+                    return request.Html(page, page.Edit(ticketId));
+                }
+            }
+            ActionResult Post(string form, string name, out string html)
+            {
+                using (var request = new WebRequest("admin", PostedForm.Fields(form, "/Ticket/Edit", new Dictionary<string, string> { ["ticketName"] = name, ["customCols." + column.sColumn + ".Value"] = "B-204" })))
+                {
+                    var controller = request.Controller<TicketController>("Edit");
+                    var result = controller.Edit(PostedForm.Model<TicketEditModel>(controller));
+                    html = result is ViewResult ? request.Html(controller, result) : null;
+                    return result;
+                }
+            }
+
+            Post(Form(), "", out string refused);
+            Assert.Contains(Localization.FillInThisField, refused);
+            Assert.IsType<RedirectToRouteResult>(Post(refused, "Flickering monitor", out _));
+            string shown = Form();
+            Assert.Contains("value=\"Flickering monitor\"", shown);
+            Assert.Contains("value=\"B-204\"", shown);
+        }
+
+        [Fact]
         public void MoveToServicePutsTheTicketIntoTheOtherSection()
         {
             int ticketId = NewTicket("Broken keyboard");

@@ -246,15 +246,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/requests/request/edit");
 
             bool isInvalid = false;
-            // Snapshot of the posted custom columns. It is put back on the model before the form
-            // is re-rendered.
-            CustomColumns tempCustomCols = model.customCols;
 
             if (model.Ticket == null)
                 throw new CustomHttpException(HttpStatusCode.NotFound);
 
             if (!model.Ticket.CanEdit(PersonPrincipal.Current.LocalIdentity.Details.iPersonId))
                 throw new CustomHttpException(HttpStatusCode.Forbidden);
+
+            // The form posts the custom columns' values only: the columns are the ticket's, as the bulk edit
+            // takes them. They are put back on the model before the form is re-rendered.
+            CustomColumns tempCustomCols = model.customCols = model.Ticket.CustomColumns();
 
             if (!ModelState.IsValid)
                 isInvalid = true;
