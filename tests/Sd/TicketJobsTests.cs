@@ -682,6 +682,31 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void ApprovalsTabEventOpensTheApproversComment()
+        {
+            int ticketId = NewTicket("New chair");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single().iHdTicketApprovalItemId;
+            Post<TicketApprovalModel>(ticketId, "Approve", c => c.Approve(itemId), m =>
+            {
+                m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Accepted;
+                m.Message = "The old one is broken.";
+            }, (c, m) => c.Approve(m), ServiceDesk.SolverLogin);
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string link = System.Text.RegularExpressions.Regex.Match(request.Html(controller, controller.GetDetailContent(ticketId, "approvals")), "href=\"([^\"]*type=3)\"").Groups[1].Value;
+                var page = request.Controller<ActController>();
+                Assert.Contains("The old one is broken.", request.Html(page, Follow(page, System.Net.WebUtility.HtmlDecode(link))));
+            }
+        }
+
+        [Fact]
         public void ParentIsNotResolvedWhileItsChildIsOpen()
         {
             int parentId = NewTicket("New office"), childId = NewTicket("Desks for the new office");

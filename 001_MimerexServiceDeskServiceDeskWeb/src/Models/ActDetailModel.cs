@@ -80,7 +80,7 @@ left join tHdTicketApprovalItem tAppr on tAppr.iHdTicketApprovalItemId = A.liAct
                 switch (type)
                 {
                     case ActType.ApprovalItem:
-                        sql = string.Format(sql, "liActHdTicketApprovalItemId = @id and ActLocaleId = @locale", string.Empty);
+                        sql = string.Format(sql, "A.liActHdTicketApprovalItemId = @id and ActLocaleId = @locale", string.Empty);
                         break;
                     case ActType.TicketChange:
                         sql = string.Format(sql, "TicketChangeId = @id and ActLocaleId = @locale", string.Empty);
