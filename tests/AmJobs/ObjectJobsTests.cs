@@ -79,6 +79,21 @@ namespace Mimerex.Tests.AmJobs
             }
         }
 
+        [Fact]
+        public void DetailHeaderShowsTheObjectsParentAsItsPath()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                string site = AmRows.Unique("Site");
+                int nodeId = AmRows.Node(db, AmRows.Unique("SN-"), parentId: AmRows.Node(db, site));
+                var controller = web.Controller<ObjectController>("GetDetailHeader");
+
+                string path = System.Text.RegularExpressions.Regex.Match(web.Html(controller, controller.GetDetailHeader(nodeId)), "<p class=\"path\">(.*?)</p>", System.Text.RegularExpressions.RegexOptions.Singleline).Groups[1].Value;
+                Assert.Equal(site + " /", System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(path, "<[^>]*>", ""), @"\s+", " ").Trim());
+            }
+        }
+
         /// <summary>The detail's commands of a computer: Software licences opens the licences of that computer (its name above them).</summary>
         [Fact]
         public void ComputersSoftwareLicencesCommandOpensItsLicences()

@@ -152,21 +152,22 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
             using (var scope = ConnectionScope.Get())
             {
                 // A recursive CTE climbs from the object through each parent up to the root, so
-                // the object itself is included. The query has no order by, so rows come back in
-                // no guaranteed order.
+                // the object itself is included. The rows come ordered by the depth it counts: the
+                // object first, then its parent, up to the root.
                 string query = @"with Nodes as
                         (
-                          select intNodeId, lintParentId
+                          select intNodeId, lintParentId, 0 as Depth
                           from tblNode
                           where intNodeId = @objectId
                           union all
-                          select node.intNodeId, node.lintParentId
+                          select node.intNodeId, node.lintParentId, nodes.Depth + 1
                           from tblNode node
                             inner join Nodes nodes on node.intNodeId= nodes.lintParentId
                         )
                         select e.intNodeId as NodeId, e.txtName as NodeName
                         from Nodes ch
-                          inner join tblNode e on ch.intNodeId = e.intNodeId";
+                          inner join tblNode e on ch.intNodeId = e.intNodeId
+                        order by ch.Depth";
 
                 return scope.Connection.Query<ObjectNavigation>(query, new
                 {
