@@ -80,6 +80,52 @@ namespace Mimerex.Tests.AmJobs
         }
 
         [Fact]
+        public void ProductMadeOnItsFormIsAComponentAndHasItsLicenceListedAndKeepsItsStateWhenEdited()
+        {
+            using (var db = AmRows.Open())
+            {
+                string login = AmRows.Administrator(db), name = AmRows.Unique("Viewer");
+                int Post(int? id, string field, string value)
+                {
+                    string form;
+                    using (var web = new WebRequest(login))
+                    {
+                        var page = web.Controller<ProductController>("Edit");
+                        form = web.Html(page, page.Edit(id));
+                    }
+                    using (var web = new WebRequest(login, PostedForm.Fields(form, "/Product/Edit", new Dictionary<string, string> { [field] = value })))
+                    {
+                        var controller = web.Controller<ProductController>("Edit");
+                        var result = controller.Edit(PostedForm.Model<ProductEditViewModel>(controller));
+                        Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                        return (int)((RedirectToRouteResult)result).RouteValues["id"];
+                    }
+                }
+                int productId = Post(null, "Name", name);
+                int suiteId = db.ExecuteScalar<int>("insert into tblProduct (txtName, lintProductTypeId, SamTypeId, ProductStateId) values (@name, 1, 1, 1); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Suite") });
+                using (var web = new WebRequest(login))
+                {
+                    web.Controller<ProductController>("AddComponent").AddComponent(new ProductAddComponentViewModel { ProductId = suiteId, ComponentIds = productId.ToString() });
+                    var detail = web.Controller<ProductController>("GetDetailContent");
+                    Assert.Contains(name, web.Html(detail, detail.GetDetailContent(suiteId.ToString(), "components")));
+                    int licenceId = (int)((RedirectToRouteResult)web.Controller<SoftwareLicenseController>("Edit").Edit(new SoftwareLicenseEditModel
+                    {
+                        ProductId = productId, Name = "Viewer 2 seats", Quantity = 2, QuantityUnitId = (int)tblLicHist.LicenseKind.Device,
+                        LicenseTypeId = (int)tblLicHist.LicenseType.Normal, ValidFrom = new CustomDateTimeModel(DateTime.UtcNow.Date), Organization = 0
+                    })).RouteValues["id"];
+                    var licences = web.Controller<SoftwareLicensesController>();
+                    Assert.Contains("data-key=\"" + licenceId + "\"", web.Html(licences, licences.Index(productId: productId)));
+                    web.Controller<ProductController>("ChangeStatusPost").ChangeStatusPost(new ProductStatusModel { ProductIdsString = productId.ToString(), Status = 3, WillBeRetired = new CustomDateTimeModel(DateTime.UtcNow.Date) });
+                }
+                db.Execute("update tblProduct set bolValid = 1, txtCertifiedBy = 'Vendor' where intProductId = @productId", new { productId });
+
+                Post(productId, "Description", "Reads the plans.");
+
+                Assert.Equal((3, true, "Vendor", "Reads the plans."), db.QuerySingle<(int, bool, string, string)>("select ProductStateId, bolValid, txtCertifiedBy, txtDescription from tblProduct where intProductId = @productId", new { productId }));
+            }
+        }
+
+        [Fact]
         public void TwoLicencesAreRelatedInTheRelationDialog()
         {
             using (var db = AmRows.Open())

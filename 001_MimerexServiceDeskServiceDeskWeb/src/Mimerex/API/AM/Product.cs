@@ -47,10 +47,21 @@ and isnull(txtVersion, '') = isnull(@version, '') and isnull(txtEdition, '') = i
                 }
                 if (product.intProductId == 0)
                 {
+                    // A new product starts as unclassified.
+                    product.ProductStateId = 1;
                     product.intProductId = (int)scope.Connection.Insert(product, scope.Transaction);
                 }
                 else
                 {
+                    // The form carries neither the state (the status dialog's columns) nor bolValid and
+                    // txtCertifiedBy: they keep their stored values.
+                    var stored = GetById(product.intProductId);
+                    product.ProductStateId = stored.ProductStateId;
+                    product.SupportedVersion = stored.SupportedVersion;
+                    product.ProductRejectedFrom = stored.ProductRejectedFrom;
+                    product.ProductStateModifiedPersonId = stored.ProductStateModifiedPersonId;
+                    product.bolValid = stored.bolValid;
+                    product.txtCertifiedBy = stored.txtCertifiedBy;
                     scope.Connection.Update(product, scope.Transaction);
                 }
                 return product.intProductId;
