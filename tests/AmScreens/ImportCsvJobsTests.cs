@@ -69,5 +69,29 @@ join tblProperty p on p.lintNodeId = n.intNodeId and p.lintKindId = @kind where 
                 Assert.Equal(2, db.ExecuteScalar<int>("select count(*) from tblNode where lintParentId = @parentId and lintClassId = @classId", new { parentId, classId }));
             }
         }
+
+        [Fact]
+        public void CheckWithTheClassEmptiedAnswersAsWithNoClass()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                int parentId = AmRows.Node(db, "Store");
+                string Check(int? classId)
+                {
+                    var guid = (Guid)((JsonResult)web.Controller<ImportCSVController>("SelectFile").SelectFile(new PostedFile($"name\n{AmRows.Unique("PC-")}\n", "objects.csv"), parentId, isIdRequest: true)).Data;
+                    var setup = (SetUpImportModel)((ViewResult)web.Controller<ImportCSVController>("SetUpImport").SetUpImport(guid, parentId, false, ";")).Model;
+                    setup.ClassId = classId;
+                    setup.KeyFields = "name";
+                    var checking = web.Controller<ImportCSVController>("CheckImport");
+                    Assert.Contains("objects.csv", web.Html(checking, checking.CheckImport(setup, false)));
+                    return Progress(web, guid).protocol;
+                }
+
+                string withNoClass = Check(0);
+                Assert.Contains("Row 2: The class of the new object is not given", withNoClass);
+                Assert.Equal(withNoClass, Check(null));
+            }
+        }
     }
 }

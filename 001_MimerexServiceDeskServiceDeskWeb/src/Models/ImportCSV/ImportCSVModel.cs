@@ -126,7 +126,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ImportCSV
                 InputFile = importSettings.CsvFile.GetStream(),
                 TextOutput = result,
                 ImportToDb = !OnlyCheckImport,
-                ImportObjectKind = importSettings.ClassId == 0 ? null : Database.tblDict.GetClassById(importSettings.ClassId.Value)?.txtClass,
+                ImportObjectKind = (importSettings.ClassId ?? 0) == 0 ? null : Database.tblDict.GetClassById(importSettings.ClassId.Value)?.txtClass,
                 ImportedObjectsParentId = importSettings.ParentObjectId == 0 ? (int?)null : importSettings.ParentObjectId,
                 ImportedByPersonId = PersonPrincipal.CurrentPersonId, // required for files-related operations
                 SkipErrors = true,
