@@ -514,6 +514,21 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void TemplatePickerOfTheNewTicketFormListsTheServicesTemplates()
+        {
+            string[] names = { "Toner " + Guid.NewGuid().ToString("N").Substring(0, 8), "Paper " + Guid.NewGuid().ToString("N").Substring(0, 8), "Staples " + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                foreach (string name in names)
+                    c.Execute("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES (@name, @SectionId)", new { name, ServiceDesk.SectionId });
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("UseTicketTemplate");
+                string html = request.Html(controller, controller.UseTicketTemplate(null, null, null));
+                Assert.All(names, name => Assert.Contains(name, html));
+            }
+        }
+
+        [Fact]
         public void MoveToServicePutsTheTicketIntoTheOtherSection()
         {
             int ticketId = NewTicket("Broken keyboard");

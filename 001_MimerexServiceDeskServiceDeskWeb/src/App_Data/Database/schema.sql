@@ -21,11 +21,16 @@ CREATE FUNCTION round(double precision, integer) RETURNS double precision LANGUA
 $$;
 
 -- T-SQL compares a text with a number by converting the text to the number (the ticket templates'
--- default values, text pivoted into columns, are joined to the ids they hold): the same comparison here.
+-- default values, text pivoted into columns, are joined to the ids they hold): the same comparison here,
+-- for citext and for text (the stand-in writes nvarchar parameters as literals, which PostgreSQL types text).
 CREATE FUNCTION citext_eq_int(citext, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT CAST($1 AS integer) = $2 $$;
 CREATE FUNCTION int_eq_citext(integer, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT $1 = CAST($2 AS integer) $$;
 CREATE OPERATOR = (LEFTARG = citext, RIGHTARG = integer, FUNCTION = citext_eq_int, COMMUTATOR = =);
 CREATE OPERATOR = (LEFTARG = integer, RIGHTARG = citext, FUNCTION = int_eq_citext, COMMUTATOR = =);
+CREATE FUNCTION text_eq_int(text, integer) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT CAST($1 AS integer) = $2 $$;
+CREATE FUNCTION int_eq_text(integer, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS $$ SELECT $1 = CAST($2 AS integer) $$;
+CREATE OPERATOR = (LEFTARG = text, RIGHTARG = integer, FUNCTION = text_eq_int, COMMUTATOR = =);
+CREATE OPERATOR = (LEFTARG = integer, RIGHTARG = text, FUNCTION = int_eq_text, COMMUTATOR = =);
 
 CREATE TABLE tDb (
     iDbVersion integer,
