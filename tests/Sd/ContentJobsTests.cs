@@ -244,6 +244,38 @@ namespace Mimerex.Tests.Sd
             }
         }
 
+        [Fact]
+        public void RequestTemplateKeepsItsDescriptionOrganizationAndDeviceCode()
+        {
+            string name = "Printer request " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int sectionId = ServiceDesk.SectionId, accountId, templateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                accountId = c.ExecuteScalar<int>("INSERT INTO tAccount (sAccount) VALUES ('Branch office'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+            using (var request = new WebRequest())
+            {
+                var model = (TicketTemplateModel)((ViewResult)request.Controller<TicketTemplateController>("New").New()).Model;
+                model.Name = name;
+                model.SectionId = sectionId;
+                model.TicketDescriptionEnabled = model.RelatedAccountIdEnabled = model.sHdTicketDeviceCodeEnabled = true;
+                model.TicketDescription = "A printer for the second floor.";
+                model.RelatedAccountId = accountId;
+                model.sHdTicketDeviceCode = "PC-2F";
+                var controller = request.Controller<TicketTemplateController>("New");
+                Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                templateId = c.QuerySingle<int>("SELECT id FROM TicketTemplate WHERE Name = @name", new { name });
+
+            using (var request = new WebRequest())
+            {
+                var edit = request.Controller<TicketTemplateController>("Edit");
+                string html = request.Html(edit, edit.Edit(templateId));
+                Assert.Contains("A printer for the second floor.", html);
+                Assert.Contains("value=\"" + accountId + "\"", html);
+                Assert.Contains("value=\"PC-2F\"", html);
+            }
+        }
+
         /// <summary>A request template with a file attached (its document row); the file's content.</summary>
         private static (int templateId, int documentId, byte[] content) TemplateWithFile(string name)
         {

@@ -52,12 +52,15 @@ INSERT INTO TicketRelationType (BeginName, EndName, Directional, MenuOrder, Tick
 
 -- The ticket columns of the column dictionary that the code looks up by name (tColumn.GetByTableName):
 -- the fixed fields of the new-ticket form (tHdSection.NewTicketTypeColumns), the deadline, solver and
--- requester; '@' names a field that is no column of tHdTicket.
+-- requester, and the request templates' defaults (TicketTemplateModel: the description, the related
+-- organization, the device code); '@' names a field that is no column of tHdTicket.
 INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
     ('tHdTicket', 'RequestedForPersonId', 'Requested for', 'user', 0, 0), ('tHdTicket', 'sHdTicket', 'Name', 'nvarchar', 1, 0),
     ('tHdTicket', '@Description', 'Description', 'nvarchar', 2, 1), ('tHdTicket', '@Attachments', 'Attachments', 'nvarchar', 3, 0),
     ('tHdTicket', 'liHdTicketSlaId', 'SLA', 'int', 4, 0), ('tHdTicket', 'dHdTicketDeadline', 'Deadline', 'datetime', 5, 0),
-    ('tHdTicket', 'liHdTicketSolverPersonId', 'Solver', 'user', 6, 0), ('tHdTicket', 'liHdTicketUserPersonId', 'Requester', 'user', 7, 0);
+    ('tHdTicket', 'liHdTicketSolverPersonId', 'Solver', 'user', 6, 0), ('tHdTicket', 'liHdTicketUserPersonId', 'Requester', 'user', 7, 0),
+    ('tHdTicket', 'mHdTicketNotice', 'Notes', 'nvarchar', 8, 1), ('tHdTicket', 'RelatedAccountId', 'Related organization', 'int', 9, 0),
+    ('tHdTicket', 'sHdTicketDeviceCode', 'Device code', 'nvarchar', 10, 0);
 
 -- The states a new process starts with (ProcessRepository.CreateDefaultStates copies the states without
 -- a process): new, assigned, resolved and closed (TicketStateBehavior.BehaviorId 1, 2, 3, 11).
