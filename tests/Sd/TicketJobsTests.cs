@@ -479,6 +479,57 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void EditFormPostedRefusesAnEmptyNameAndSavesTheNameAndACustomValue()
+        {
+            int ticketId = NewTicket("Monitor");
+            var column = new CustomItemEditModel { sTable = "tHdTicketCust", sColumn = "Room" + Guid.NewGuid().ToString("N").Substring(0, 8), sTitle = "Room", DbTypeName = "nvarchar", Length = 20 };
+            using (new WebRequest())
+                column.CreateOrUpdate();
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("INSERT INTO TicketTypeColumn (TicketTypeId, ColumnId) VALUES (@ProcessId, @iColumnId)", new { ServiceDesk.ProcessId, column.iColumnId });
+            string Form()
+            {
+                using (var request = new WebRequest())
+                {
+                    var page = request.Controller<TicketController>("Edit");
+                    return request.Html(page, page.Edit(ticketId));
+                }
+            }
+            ActionResult Post(string form, string name, out string html)
+            {
+                using (var request = new WebRequest("admin", PostedForm.Fields(form, "/Ticket/Edit", new Dictionary<string, string> { ["ticketName"] = name, ["customCols." + column.sColumn + ".Value"] = "B-204" })))
+                {
+                    var controller = request.Controller<TicketController>("Edit");
+                    var result = controller.Edit(PostedForm.Model<TicketEditModel>(controller));
+                    html = result is ViewResult ? request.Html(controller, result) : null;
+                    return result;
+                }
+            }
+
+            Post(Form(), "", out string refused);
+            Assert.Contains(Localization.FillInThisField, refused);
+            Assert.IsType<RedirectToRouteResult>(Post(refused, "Flickering monitor", out _));
+            string shown = Form();
+            Assert.Contains("value=\"Flickering monitor\"", shown);
+            Assert.Contains("value=\"B-204\"", shown);
+        }
+
+        [Fact]
+        public void TemplatePickerOfTheNewTicketFormListsTheServicesTemplates()
+        {
+            string[] names = { "Toner " + Guid.NewGuid().ToString("N").Substring(0, 8), "Paper " + Guid.NewGuid().ToString("N").Substring(0, 8), "Staples " + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                foreach (string name in names)
+                    c.Execute("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES (@name, @SectionId)", new { name, ServiceDesk.SectionId });
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("UseTicketTemplate");
+                string html = request.Html(controller, controller.UseTicketTemplate(null, null, null));
+                Assert.All(names, name => Assert.Contains(name, html));
+            }
+        }
+
+        [Fact]
         public void MoveToServicePutsTheTicketIntoTheOtherSection()
         {
             int ticketId = NewTicket("Broken keyboard");
@@ -643,6 +694,31 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
                 Assert.Contains(System.Web.HttpUtility.HtmlEncode(Localization.WaitingForApprove), html);
                 // The approver's row links the message for the approver.
                 Assert.Contains("type=1\">" + Localization.Event + "</a>", html);
+            }
+        }
+
+        [Fact]
+        public void ApprovalsTabEventOpensTheApproversComment()
+        {
+            int ticketId = NewTicket("New chair");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single().iHdTicketApprovalItemId;
+            Post<TicketApprovalModel>(ticketId, "Approve", c => c.Approve(itemId), m =>
+            {
+                m.ApprovalResultTicket = tHdTicketApprovalItem.ApprovalResult.Accepted;
+                m.Message = "The old one is broken.";
+            }, (c, m) => c.Approve(m), ServiceDesk.SolverLogin);
+
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                string link = System.Text.RegularExpressions.Regex.Match(request.Html(controller, controller.GetDetailContent(ticketId, "approvals")), "href=\"([^\"]*type=3)\"").Groups[1].Value;
+                var page = request.Controller<ActController>();
+                Assert.Contains("The old one is broken.", request.Html(page, Follow(page, System.Net.WebUtility.HtmlDecode(link))));
             }
         }
 

@@ -274,10 +274,10 @@ document.addEventListener('input', function (event) {
 // answers under it; a chosen answer's key (data-suggest-key, default Id) goes into the field, added to its ids where
 // data-suggest-multiple (joined by that attribute's value, default a comma), and the field fires change with the
 // answer on field.suggestItem. The field itself is hidden; the names (data-suggest-text, default Name) of the ids it
-// holds, asked on load and whenever another script changes it (Type value; data-suggest-names: those the page
-// knows, for an action that doesn't name them; the answer that the other script put on field.suggestItem), are shown each with a button that takes it out. A field whose key
-// and text are one member holds texts (values, e-mail addresses): it is typed into itself, and a chosen text
-// replaces what is typed after its last delimiter.
+// holds, asked on load and whenever another script changes it (Type value; data-suggest-names: those the page knows,
+// for an action that doesn't name them; the answer that the other script put on field.suggestItem), are shown each
+// with a button that takes it out. A field whose key and text are one member holds texts (values, e-mail addresses):
+// it is typed into itself, and a chosen text replaces what is typed after its last delimiter.
 function suggestWith(field, fields) {
     var extra = JSON.parse(field.getAttribute('data-suggest-with') || '{}');
     Object.keys(extra).forEach(function (name) {
