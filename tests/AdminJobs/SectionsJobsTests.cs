@@ -145,6 +145,28 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void ServiceUnderAnotherShowsWhenItsParentIsExpandedAndMovedUnderAThirdIsListedThere()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int parent = Section(db, AmRows.Unique("Tree parent")), child = Section(db, "Tree child", parent), third = Section(db, AmRows.Unique("Tree third"));
+            using var web = new WebRequest();
+            CurrentUserSettings.AdminSectionShowedAsGrid.Value = false;
+            string Tree() { var list = web.Controller<SectionsController>(); return web.Html(list, list.Index()); }
+            string Toggle(int id) => $"<li data-id=\"{id}\"[^>]*>\\s*<button type=\"button\" class=\"tree-toggle\">";
+            int[] Expanded(int id) => ((IEnumerable<SectionInTree>)web.Controller<SectionsController>("ExpandSectionsTree").ExpandSectionsTree(id, false).Data).Select(s => s.id).ToArray();
+            // The tree's first level: the parent with the toggle that expands it (Scripts/sectionsIndex.js), the third without.
+            Assert.Matches(Toggle(parent), Tree());
+            Assert.DoesNotMatch(Toggle(third), Tree());
+            Assert.Equal(new[] { child }, Expanded(parent));
+
+            // The child dropped onto the third, as the tree posts it.
+            Assert.Contains("success = True", Assert.IsType<JsonResult>(web.Controller<SectionsController>("MoveSections").MoveSections(child, third)).Data.ToString());
+            Assert.Matches(Toggle(third), Tree());
+            Assert.Equal(new[] { child }, Expanded(third));
+            Assert.Empty(Expanded(parent));
+        }
+
+        [Fact]
         public void SectionsAreEditedTogetherAndLoseTheirSlaRights()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);

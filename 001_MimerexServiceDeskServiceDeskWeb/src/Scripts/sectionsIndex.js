@@ -46,6 +46,72 @@ function showAsTreeOrGrid(element, asGrid) {
     ask(AppBase + 'Sections/ShowSectionAsTreeOrGrid').then(function () { location.reload(); });
 }
 
+// The services' tree (Views/Sections/_SectionsTree): a service's node as the view writes it, from a service of the tree's
+// answers (SectionInTree; a "show more" node, showMore, asks for the rest of its parent's services).
+function sectionTreeNode(section) {
+    var node = document.createElement('li');
+    node.setAttribute('data-id', section.id);
+    if (section.sectionRemoved) node.className = 'removed';
+    if (section.drop) node.setAttribute('data-drop', '');
+    node.innerHTML = section.showMore ? '<button type="button" class="tree-more"></button>'
+        : (section.isParent ? '<button type="button" class="tree-toggle">+</button> ' : '') + '<a></a>';
+    node.lastChild.textContent = section.name;
+    if (section.id > 0) { node.lastChild.href = AppBase + 'Section/SectionDetail/' + section.id; node.draggable = true; }
+    return node;
+}
+
+// A service's toggle in the tree: the services under it (Sections/ExpandSectionsTree) shown, or hidden again; "show more"
+// asks for the rest of them (loadNextChildren).
+document.addEventListener('click', function (event) {
+    var button = event.target.closest('.sections-tree .tree-toggle, .sections-tree .tree-more');
+    if (!button) return;
+    var node = button.closest('li'), more = button.classList.contains('tree-more');
+    var parent = more ? node.parentNode.closest('li') : node, list = parent.querySelector(':scope > ul');
+    if (!more && list) { list.remove(); return; }
+    ask(AppBase + 'Sections/ExpandSectionsTree?showRemoved=false&sectionId=' + parent.getAttribute('data-id') + (more ? '&loadNextChildren=true' : ''))
+        .then(function (response) { return response.json(); })
+        .then(function (sections) {
+            if (more) node.remove();
+            list = parent.querySelector(':scope > ul') || parent.appendChild(document.createElement('ul'));
+            sections.forEach(function (section) { list.appendChild(sectionTreeNode(section)); });
+        });
+});
+
+// The tree's search box: the services found and the services above them (Sections/SearchSectionsInTree), the tree drawn
+// again from them (an empty box gives its first level again).
+document.addEventListener('change', function (event) {
+    if (!event.target.matches('.sections-tree-search')) return;
+    ask(AppBase + 'Sections/SearchSectionsInTree?text=' + encodeURIComponent(event.target.value))
+        .then(function (response) { return response.json(); })
+        .then(function (sections) {
+            var root = document.createElement('ul'), nodes = {};
+            sections.forEach(function (section) { nodes[section.id] = sectionTreeNode(section); });
+            sections.forEach(function (section) {
+                var parent = section.pId && nodes[section.pId];
+                (parent ? parent.querySelector(':scope > ul') || parent.appendChild(document.createElement('ul')) : root).appendChild(nodes[section.id]);
+            });
+            root.className = 'tree';
+            document.querySelector('.sections-tree').replaceChildren(root);
+        });
+});
+
+// A service dragged in the tree onto another service (one that takes services, data-drop) or onto the tree's top is moved
+// there (Sections/MoveSections); a refusal's message shown, the page reloaded.
+document.addEventListener('dragstart', function (event) {
+    var node = event.target.closest && event.target.closest('.sections-tree li[data-id]');
+    if (node) event.dataTransfer.setData('text/plain', node.getAttribute('data-id'));
+});
+document.addEventListener('dragover', function (event) {
+    if (event.target.closest && event.target.closest('.sections-tree')) event.preventDefault();
+});
+document.addEventListener('drop', function (event) {
+    if (!event.target.closest || !event.target.closest('.sections-tree')) return;
+    event.preventDefault();
+    var sectionId = event.dataTransfer.getData('text/plain'), target = event.target.closest('li[data-id]');
+    if (!sectionId || target && (!target.hasAttribute('data-drop') || target.getAttribute('data-id') === sectionId)) return;
+    ask(AppBase + 'Sections/MoveSections', 'POST', { sectionId: sectionId, parentId: target ? target.getAttribute('data-id') : '' }).then(showAnswer);
+});
+
 // Copy (one service selected): the service is kept (in the session's storage) for Paste.
 function copySection() {
     sessionStorage.setItem('copiedSectionId', selectedKeys()[0]);
@@ -63,11 +129,19 @@ function pasteSection() {
 }
 
 // Export (no service or one selected): the XML of the selected service (with its subtree if the person wants), or of
-// all services (Sections/DownloadSection), downloaded.
+// all services (Sections/DownloadSection), downloaded; where rules of automatic ticket creation of the exported services'
+// processes make tickets in services outside the export (Sections/ExistsRelatedTicketRulesOutOfSubtree), asked first.
 function downloadSection() {
-    var sectionId = selectedKeys()[0];
-    location.href = AppBase + 'Sections/DownloadSection?sectionId=' + (sectionId || '') + '&includeSubTree=' +
-        (!sectionId || confirm('Export the service with the services under it?'));
+    var sectionId = selectedKeys()[0], includeSubTree = !sectionId || confirm('Export the service with the services under it?');
+    var download = function () {
+        location.href = AppBase + 'Sections/DownloadSection?sectionId=' + (sectionId || '') + '&includeSubTree=' + includeSubTree;
+    };
+    if (!sectionId) { download(); return; }
+    ask(AppBase + 'Sections/ExistsRelatedTicketRulesOutOfSubtree?sectionId=' + sectionId + '&includeSubTree=' + includeSubTree)
+        .then(function (response) { return response.json(); })
+        .then(function (outside) {
+            if (!outside || confirm('Rules of automatic ticket creation in the exported services\' processes make tickets in services outside the export. Export anyway?')) download();
+        });
 }
 
 // Upload (no service or one selected): an XML file of services, checked under the selected service or at the top
