@@ -60,9 +60,11 @@ INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
     ('tHdTicket', 'liHdTicketSolverPersonId', 'Solver', 'user', 6, 0), ('tHdTicket', 'liHdTicketUserPersonId', 'Requester', 'user', 7, 0);
 
 -- The states a new process starts with (ProcessRepository.CreateDefaultStates copies the states without
--- a process): new, assigned, resolved and closed (TicketStateBehavior.BehaviorId 1, 2, 3, 11).
+-- a process): new, assigned, resolved and closed (TicketStateBehavior.BehaviorId 1, 2, 3, 11), at the orders
+-- that bound a workflow's bands (WorkflowModel.Sort and IsThereStateBetweenResolvedAndClosed: New 1, Resolved
+-- 1000, Closed 2000).
 INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
-    ('New', 1, 1), ('Assigned', 2, 2), ('Resolved', 3, 3), ('Closed', 11, 4);
+    ('New', 1, 1), ('Assigned', 2, 2), ('Resolved', 3, 1000), ('Closed', 11, 2000);
 
 -- The special objects of the object tree, each a root of its system class (Models.Database.Class.ClassCode,
 -- API.AM.Model.ObjectClass.Code): the site new objects go under by default (1), the recycle bin (2) and the
