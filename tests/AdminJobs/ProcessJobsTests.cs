@@ -60,5 +60,30 @@ namespace Mimerex.Tests.AdminJobs
             }
             Assert.Equal(new[] { second, first }, Listed());
         }
+
+        [Fact]
+        public void ProcessIsRemovedWithItsServicesMovedToTheDefaultAndASystemOneIsRefused()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int custom, system = Process(db, AmRows.Unique("Incident"), 0);
+            using (var web = new WebRequest())
+            {
+                var model = (EditProcessModel)((PartialViewResult)web.Controller<ProcessController>("New").New()).Model;
+                model.TicketType = AmRows.Unique("Change");
+                custom = (int)((JsonResult)web.Controller<ProcessController>("Edit").Edit(model)).Data;
+            }
+            int section = db.ExecuteScalar<int>("INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES ('Changes', @custom, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { custom });
+            using (var web = new WebRequest())
+            {
+                // Remove (Scripts/processes.js) asks the process's kind first: a system process is refused there.
+                string Kind(int id) => JsonConvert.SerializeObject(web.Controller<ProcessController>("GetProcessType").GetProcessType(id).Data);
+                Assert.Equal("{\"processType\":\"SystemTicketType\"}", Kind(system));
+                Assert.Equal("{\"processType\":\"CustomTicketTypeUsed\"}", Kind(custom));
+            }
+            using (var web = new WebRequest())   // as the command posts it: id, useDefaultProcess true
+                web.Controller<ProcessController>("Delete").Delete(custom, true);
+            Assert.Equal(1, db.QuerySingle<int>("SELECT TicketTypeId FROM tHdSection WHERE iHdSectionId = @section", new { section }));
+            Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketType WHERE id = @custom", new { custom }));
+        }
     }
 }
