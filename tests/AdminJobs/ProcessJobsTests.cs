@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web.Mvc;
@@ -9,12 +10,14 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Processes;
 using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.AdminJobs
 {
-    /// <summary>Processes: the states of a workflow ordered and removed in its list, a process removed as its command asks
-    /// (its services moved to the default process, a system process refused).</summary>
+    /// <summary>Processes: the states of a workflow ordered and removed in its list, a state's transitions, required columns
+    /// and messages edited in its form's dialogs, a process removed as its command asks (its services moved to the default
+    /// process, a system process refused).</summary>
     public class ProcessJobsTests
     {
         private static int Process(SqlConnection db, string name, int behavior) => db.ExecuteScalar<int>(
@@ -59,6 +62,79 @@ namespace Mimerex.Tests.AdminJobs
                 web.Controller<ProcessController>("DeleteState").DeleteState(third);
             }
             Assert.Equal(new[] { second, first }, Listed());
+        }
+
+        [Fact]
+        public void StatesTransitionsRequiredColumnAndMessageAreEditedInTheirDialogsAndStored()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int process = Process(db, AmRows.Unique("Repair"), 1);
+            State(db, process, "New", 1, 1);
+            int worked = State(db, process, "Worked", 10, 2), waiting = State(db, process, "Waiting", 10, 3);
+            State(db, process, "Resolved", 3, 1000);
+            int deadline = db.QuerySingle<int>("SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'dHdTicketDeadline'");
+            string Form()
+            {
+                using var web = new WebRequest();
+                var controller = web.Controller<ProcessController>("EditState");
+                return web.Html(controller, controller.EditState(process, worked, 2));
+            }
+            string form = Form(), message = "Your ticket waits for " + AmRows.Unique("parts");
+            var columns = JArray.Parse(System.Net.WebUtility.HtmlDecode(Regex.Match(form, "name=\"MandatoryColumnsJson\"[^>]*value=\"([^\"]*)\"").Groups[1].Value));
+            using (var web = new WebRequest())
+            {
+                // The dialogs as Scripts/workflowStates.js asks them, from the form's fields.
+                string Dialog(string action, Func<ProcessController, ActionResult> result) { var c = web.Controller<ProcessController>(action); return web.Html(c, result(c)); }
+                Assert.Contains($"data-key=\"{waiting}\"", Dialog("EditAllowedStates", c => c.EditAllowedStates("", process, worked)));
+                Assert.Contains($"name=\"Mandatory\" value=\"{deadline}\"", Dialog("EditMandatoryColumns", c => c.EditMandatoryColumns(columns.ToString())));
+                Assert.Contains("class=\"variables\"", Dialog("EditMessageTemplate", c => c.EditMessageTemplate("", worked, true, false)));
+            }
+            // OK in each writes back: the checked state, the ticked column, the text without Default.
+            ((JObject)columns.Single(c => (int)c["ColumnId"] == deadline))["Mandatory"] = true;
+            string fields = PostedForm.Fields(form, "/Process/EditState", new Dictionary<string, string>
+            {
+                ["TransitTo"] = "Selected", ["TransitToAllStates"] = "false", ["AllowedStatesIds"] = waiting.ToString(),
+                ["UseDefaultNotificationForRequesterTemplate"] = "false", ["CustomNotificationForRequesterTemplate"] = message
+            });
+            fields = Regex.Replace(fields, "(?<=(^|&)MandatoryColumnsJson=)[^&]*", Uri.EscapeDataString(columns.ToString(Formatting.None)));
+            using (var web = new WebRequest("admin", fields))
+            {
+                var controller = web.Controller<ProcessController>("EditState");
+                Assert.True(controller.EditState(PostedForm.Model<EditStateModel>(controller)) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            Assert.Equal(new[] { waiting }, db.Query<int>("SELECT EndTicketStateId FROM TicketStateRelation WHERE BeginTicketStateId = @worked", new { worked }));
+            Assert.Equal(new[] { deadline }, db.Query<int>("SELECT ColumnId FROM TicketStateRequiredColumn WHERE TicketStateId = @worked", new { worked }));
+            Assert.Equal(message, db.QuerySingle<string>("SELECT CustomNotificationForRequesterTemplate FROM TicketState WHERE id = @worked", new { worked }));
+            form = Form();
+            Assert.Contains("<span class=\"allowed-states\">Waiting</span>", form);
+            Assert.Contains("<span class=\"mandatory-columns\">Deadline</span>", form);
+        }
+
+        [Fact]
+        public void ResolvedStatesAutomaticClosingIsStoredAndTheStatesBeforeClosedMoveBeforeIt()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int process = Process(db, AmRows.Unique("Repair"), 1);
+            State(db, process, "New", 1, 1);
+            State(db, process, "Worked", 10, 2);
+            int resolved = State(db, process, "Resolved", 3, 1000), verified = State(db, process, "Verified", 10, 1001);
+            State(db, process, "Closed", 11, 2000);
+            string form;
+            using (var web = new WebRequest())
+            {
+                var controller = web.Controller<ProcessController>("EditState");
+                form = web.Html(controller, controller.EditState(process, resolved, 1000));
+                // Ticking Automatic closing (Scripts/workflowStates.js) asks first whether states stand between Resolved and Closed.
+                Assert.True((bool)web.Controller<ProcessController>("IsThereStateBetweenResolvedAndClosed").IsThereStateBetweenResolvedAndClosed(process).Data);
+            }
+            using (var web = new WebRequest("admin", PostedForm.Fields(form, "/Process/EditState", new Dictionary<string, string> { ["CloseAfterSolution"] = "true", ["BackResolveDeadlineHours"] = "12" })))
+            {
+                var controller = web.Controller<ProcessController>("EditState");
+                Assert.True(controller.EditState(PostedForm.Model<EditStateModel>(controller)) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            Assert.Equal(1, db.QuerySingle<int>("SELECT CloseAfterSolution FROM TicketState WHERE id = @resolved", new { resolved }));
+            Assert.Equal(12.0, db.QuerySingle<double>("SELECT BackResolveDeadlineHours FROM TicketType WHERE id = @process", new { process }));
+            Assert.True(db.QuerySingle<int>("SELECT [Order] FROM TicketState WHERE id = @verified", new { verified }) < 1000);
         }
 
         [Fact]

@@ -23,6 +23,17 @@ function formEditorDialog(html, answered) {
     return dialog;
 }
 
+// A part of a form (an action's partial view: a choice or an editor) in a dialog with OK, whose grids' selected rows come
+// checked; OK calls ok(the dialog), which writes what was chosen back into the page's form (the state's, the rule's and the
+// service's forms).
+function askDialog(url, ok) {
+    ask(url).then(function (response) { return response.text(); }).then(function (html) {
+        var dialog = formEditorDialog('<form method="dialog">' + html + '<button value="ok" class="btn-primary">OK</button></form>');
+        dialog.querySelectorAll('tr.selected input.grid-select').forEach(function (box) { box.checked = true; });
+        dialog.addEventListener('close', function () { if (dialog.returnValue === 'ok') ok(dialog); });
+    });
+}
+
 // The editor's commands: saveAndExit (SaveAndExitGroup), changeType (FormKindChooserGroup: the form editor, true,
 // or a custom form's URL, false), setTicketTemplateShowModal and openJavascriptPopup (NewFormEditorOthersGroup).
 $.fn.newFormEditor = function (value, command) {

@@ -223,7 +223,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
 			EditStateModel model = EditStateModel.GetEditStateModel(processId, stateId, order);
 
-			if (new[] { (int)TicketStateBehavior.BehaviorId.New, (int)TicketStateBehavior.BehaviorId.Resolved, (int)TicketStateBehavior.BehaviorId.Closed }.Contains(model.TicketStateBehaviorId))
+			if (new[] { (int)TicketStateBehavior.BehaviorId.New, (int)TicketStateBehavior.BehaviorId.Closed }.Contains(model.TicketStateBehaviorId))
 			{
 				return new HttpStatusCodeResult(System.Net.HttpStatusCode.Forbidden);
 			}
