@@ -329,6 +329,42 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void ExistingTicketFieldAndTextBlockAddedToAServicesFormShowOnItsNewTicketForm()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int section = Section(db, AmRows.Unique("Cables"));
+            db.Execute("UPDATE tHdSection SET ShowInServiceCatalog = 1 WHERE iHdSectionId = @section; INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, 1, @section, 1)",
+                new { section, Sd.ServiceDesk.SlaId });
+            string column = AmRows.Unique("Length");
+            var item = new CustomItemEditModel { sTable = "tHdTicketCust", sColumn = column, sTitle = column + " title", DbTypeName = "nvarchar", Length = 20 };
+            using (new WebRequest())
+                item.CreateOrUpdate();
+            string editor = Page("EditFieldsForNewTicketFormInit", c => c.EditFieldsForNewTicketFormInit(-1, section, null));
+            var onForm = Regex.Matches(editor, "<li class=\"field\" data-id=\"(\\d+)\" data-type=\"\\w+\" data-required=\"(\\w+)\"").Cast<Match>()
+                .Select(m => (Id: int.Parse(m.Groups[1].Value), Required: m.Groups[2].Value == "true")).ToList();
+            Assert.NotEmpty(onForm);
+            // Add field and Text (Scripts/formEditor.js): the fields not on the form offer the column, a new text block its form.
+            Assert.Contains($"name=\"columnIds\" value=\"{item.iColumnId}\"", Page("NewFormField", c => c.NewFormField(section, string.Join(",", onForm.Select(f => f.Id)), true)));
+            Assert.Contains("name=\"TextHtml\"", Page("CreateOrUpdateTextBlockField", c => c.CreateOrUpdateTextBlockField(0, section.ToString(), "", Guid.NewGuid())));
+            // Save and exit: the editor's items, then the chosen field and the new block.
+            string Type(Type type) => type.FullName + ", Mimerex.ServiceDesk.ServiceDeskWebApp";
+            var items = onForm.Select(f => new Dictionary<string, object> { ["$type"] = Type(typeof(ColumnModel)), ["Id"] = f.Id, ["Required"] = f.Required }).ToList();
+            items.Add(new Dictionary<string, object> { ["$type"] = Type(typeof(ColumnModel)), ["Id"] = item.iColumnId, ["Title"] = item.sTitle, ["Required"] = false });
+            items.Add(new Dictionary<string, object> { ["$type"] = Type(typeof(TextBlockModel)), ["Id"] = 0, ["TextHtml"] = "<p>Measure the cable first.</p>" });
+            for (int i = 0; i < items.Count; i++)
+                items[i]["Order"] = i;
+            using (var web = new WebRequest())
+                web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(JsonConvert.SerializeObject(new { SectionId = section, ObjectClasses = new int[0], FormItems = items }));
+            using (var web = new WebRequest())
+            {
+                var form = web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD.TicketController>("NewFromCatalog");
+                string page = web.Html(form, form.NewFromCatalog(section));
+                Assert.Contains(item.sTitle, page);
+                Assert.Contains("<p>Measure the cable first.</p>", page);
+            }
+        }
+
+        [Fact]
         public void SuggestedSectionShowsItsOwnIcon()
         {
             byte[] content = System.Text.Encoding.UTF8.GetBytes("<svg id=\"" + AmRows.Unique("icon") + "\"/>");

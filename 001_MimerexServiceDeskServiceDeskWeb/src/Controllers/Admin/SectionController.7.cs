@@ -107,6 +107,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]
+        [ValidateInput(false)]
         public ActionResult CreateOrUpdateTextBlockField(int textBlockId, string sectionIds, string htmlText, Guid guid)
         {
             var newTextBlockField = new EditFormTextBlock();
@@ -144,6 +145,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]
+        [ValidateInput(false)]
         [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
         public ActionResult SaveFieldsForNewTicketForm(string fields)
         {
