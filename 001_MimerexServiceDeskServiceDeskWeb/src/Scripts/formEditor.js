@@ -24,12 +24,22 @@ function formEditorDialog(html, answered) {
 }
 
 // A part of a form (an action's partial view: a choice or an editor; asked with a post where fields are given) in a dialog
-// with OK, whose grids' selected rows come checked; OK calls ok(the dialog), which writes what was chosen back into the
-// page's form (the state's, the rule's and the service's forms, the form editor's items).
+// with OK, whose grids' rows are chosen by their boxes (a row the action selected comes checked, and a grid without boxes
+// gets them, so that several rows are chosen); OK calls ok(the dialog), which writes what was chosen back into the page's
+// form (the state's, the rule's and the service's forms, the form editor's items).
 function askDialog(url, ok, fields) {
     ask(url, fields ? 'POST' : 'GET', fields).then(function (response) { return response.text(); }).then(function (html) {
         var dialog = formEditorDialog('<form method="dialog">' + html + '<button value="ok" class="btn-primary">OK</button></form>');
-        dialog.querySelectorAll('tr.selected input.grid-select').forEach(function (box) { box.checked = true; });
+        dialog.querySelectorAll('table.grid tbody tr[data-key]').forEach(function (row) {
+            var box = row.querySelector('input.grid-select');
+            if (!box) {
+                box = document.createElement('input');
+                box.type = 'checkbox';
+                box.className = 'grid-select';
+                row.insertCell(0).appendChild(box);
+            }
+            box.checked = row.classList.contains('selected');
+        });
         dialog.addEventListener('close', function () { if (dialog.returnValue === 'ok') ok(dialog); });
     });
 }
