@@ -37,13 +37,19 @@ approvalItemHelper.editApprovalItem = function () {
 };
 
 // Remove (approval items selected): ApprovalScheme/DeleteApprovalSchemeItems of the selected items with their orders
-// (their places in the list, which lists the items in their order); the page reloaded.
+// (their places in the list, which lists the items in their order); where tickets' approvals used the items
+// (ApprovalScheme/ApprovalItemsHaveHistory), whose history goes with them, asked first; the page reloaded.
 approvalItemHelper.deleteApprovalItems = function () {
     var rows = Array.prototype.slice.call(document.querySelectorAll('table.grid tr[data-key]'));
     var orders = selectedRows().filter(function (row) { return row.hasAttribute('data-key'); })
         .map(function (row) { return rows.indexOf(row) + 1; });
-    ask(AppBase + 'ApprovalScheme/DeleteApprovalSchemeItems', 'POST', { ids: selectedKeys().join(','), orders: orders.join(',') })
-        .then(showAnswer);
+    var ids = selectedKeys().join(',');
+    ask(AppBase + 'ApprovalScheme/ApprovalItemsHaveHistory', 'POST', { ids: ids })
+        .then(function (response) { return response.json(); })
+        .then(function (history) {
+            if (history && !confirm('Tickets were approved by these items, and their approval history is removed with them. Do you want to remove the items?')) return;
+            ask(AppBase + 'ApprovalScheme/DeleteApprovalSchemeItems', 'POST', { ids: ids, orders: orders.join(',') }).then(showAnswer);
+        });
 };
 
 // Up / Down (approval items selected): ApprovalScheme/MoveItems of the selected items (down: true moves them down);
