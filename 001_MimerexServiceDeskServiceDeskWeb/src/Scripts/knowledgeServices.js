@@ -1,20 +1,16 @@
-// Assign to services (the knowledge article's form): the services (Knowledge/ShowArticleSections of the form's
-// AttachedToServicesIds, those come checked) in a dialog; the checked services' ids go into that field.
-function GetKnowledgeSections() {
+// Assign to services (the knowledge article's form; the news post's forms name News/ShowNewsSections and News): the
+// services (Knowledge/ShowArticleSections of the form's AttachedToServicesIds, those come checked) in a dialog
+// (askDialog); the checked services go into that field and their names beside it (Sections/GetSectionsNames: none gives
+// -1, which the form's post refuses with its message).
+function GetKnowledgeSections(address, gridType) {
     var field = document.querySelector('[name="AttachedToServicesIds"]');
-    ask(AppBase + 'Knowledge/ShowArticleSections', 'POST', { sectionIds: field.value })
-        .then(function (response) { return response.text(); })
-        .then(function (html) {
-            var dialog = document.createElement('dialog');
-            dialog.innerHTML = html + '<form method="dialog"><button class="btn-primary">OK</button></form>';
-            document.body.appendChild(dialog);
-            var boxes = dialog.querySelectorAll('tr[data-key] input.grid-select');
-            boxes.forEach(function (box) { box.checked = box.closest('tr').classList.contains('selected'); });
-            dialog.addEventListener('close', function () {
-                field.value = Array.prototype.filter.call(boxes, function (box) { return box.checked; })
-                    .map(function (box) { return box.closest('tr').getAttribute('data-key'); }).join(',');
-                dialog.remove();
+    askDialog(AppBase + (address || 'Knowledge/ShowArticleSections'), function (dialog) {
+        ask(AppBase + 'Sections/GetSectionsNames', 'POST', { GridType: gridType || 'Knowledge',
+            'SectionsGrid.SelectedKeyValues': selectedRows(dialog).map(function (row) { return row.getAttribute('data-key'); }).join(',') })
+            .then(function (response) { return response.json(); })
+            .then(function (answer) {
+                field.value = answer.sectionIdList.join(',');
+                field.parentNode.querySelector('.services-names').textContent = answer.sectionName;
             });
-            dialog.showModal();
-        });
+    }, { sectionIds: field.value });
 }
