@@ -107,7 +107,7 @@ namespace Mimerex.Tests.Sd
             using (var request = new WebRequest())
             {
                 var stateForm = request.Controller<ProcessController>("EditState");
-                Assert.Contains(Localization.Allowed + ": " + resolved.LocalizedState + " ", request.Html(stateForm, stateForm.EditState(processId, stateId)));
+                Assert.Contains(Localization.Allowed + ": <span class=\"allowed-states\">" + resolved.LocalizedState + "</span>", request.Html(stateForm, stateForm.EditState(processId, stateId)));
             }
         }
 
