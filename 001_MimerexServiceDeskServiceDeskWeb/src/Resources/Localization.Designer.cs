@@ -4529,6 +4529,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string SignInToMailbox {
+            get {
+                return ResourceManager.GetString("SignInToMailbox", resourceCulture);
+            }
+        }
+        
         public static string Main2 {
             get {
                 return ResourceManager.GetString("Main2", resourceCulture);

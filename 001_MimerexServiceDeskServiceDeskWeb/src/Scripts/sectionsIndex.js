@@ -112,6 +112,50 @@ document.addEventListener('drop', function (event) {
     ask(AppBase + 'Sections/MoveSections', 'POST', { sectionId: sectionId, parentId: target ? target.getAttribute('data-id') : '' }).then(showAnswer);
 });
 
+// Change (the icon on the service's form, Section/Edit, and on the services' form, Sections/Edit): the icon library
+// (Section/ChangeIcon) in a dialog; an icon chosen goes into LibraryIconId (the services' form then changes their icons)
+// with its image; Upload adds icons (Section/UploadIcon answers the library again); an icon's Delete removes it
+// (Section/DeleteIcon: an icon that a service uses stays, and the person is told).
+function changeSectionIcon() {
+    var field = document.querySelector('input[name="LibraryIconId"]');
+    ask(AppBase + 'Section/ChangeIcon').then(function (response) { return response.text(); }).then(function (html) {
+        var dialog = formEditorDialog(html);
+        dialog.addEventListener('change', function (event) {
+            if (event.target.name !== 'SelectedLibraryIconId') return;
+            field.value = event.target.value;
+            var image = field.form.querySelector('img.section-icon'), enabled = field.form.querySelector('input[type="checkbox"][name="ChangeIconEnabled"]');
+            if (image) image.src = AppBase + 'Section/Icon/' + field.value;
+            if (enabled) enabled.checked = true;
+            dialog.close();
+        });
+        dialog.addEventListener('click', function (event) {
+            var button = event.target.closest('.delete-icon');
+            if (!button) return;
+            ask(AppBase + 'Section/DeleteIcon?iconId=' + button.getAttribute('data-id'))
+                .then(function (response) { return response.json(); })
+                .then(function (answer) {
+                    if (answer.response === 'ok') button.closest('.icon').remove(); else alert('A service uses this icon.');
+                });
+        });
+    });
+}
+
+// Sign out (the service's form, its mailbox signed in): the service's tokens removed (Section/LogoutFromMailbox); the page
+// reloaded, which offers the sign-in again.
+function logoutFromMailbox(sectionId) {
+    ask(AppBase + 'Section/LogoutFromMailbox', 'POST', { sectionId: sectionId }).then(showAnswer);
+}
+
+// A shortcut's target chosen on the service's form: the target's default template (Section/GetTargetSectionDefaultTicketTemplate)
+// goes into the shortcut's DefaultTicketTemplateId.
+document.addEventListener('change', function (event) {
+    var form = event.target.form;
+    if (event.target.name !== 'TargetHdSectionId' || !event.target.value || !form || !form.DefaultTicketTemplateId) return;
+    ask(AppBase + 'Section/GetTargetSectionDefaultTicketTemplate?sectionId=' + event.target.value)
+        .then(function (response) { return response.json(); })
+        .then(function (answer) { form.DefaultTicketTemplateId.value = answer.defaultForwardingTicketTemplateId || ''; });
+});
+
 // Copy (one service selected): the service is kept (in the session's storage) for Paste.
 function copySection() {
     sessionStorage.setItem('copiedSectionId', selectedKeys()[0]);
