@@ -145,6 +145,28 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void ServiceUnderAnotherShowsWhenItsParentIsExpandedAndMovedUnderAThirdIsListedThere()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int parent = Section(db, AmRows.Unique("Tree parent")), child = Section(db, "Tree child", parent), third = Section(db, AmRows.Unique("Tree third"));
+            using var web = new WebRequest();
+            CurrentUserSettings.AdminSectionShowedAsGrid.Value = false;
+            string Tree() { var list = web.Controller<SectionsController>(); return web.Html(list, list.Index()); }
+            string Toggle(int id) => $"<li data-id=\"{id}\"[^>]*>\\s*<button type=\"button\" class=\"tree-toggle\">";
+            int[] Expanded(int id) => ((IEnumerable<SectionInTree>)web.Controller<SectionsController>("ExpandSectionsTree").ExpandSectionsTree(id, false).Data).Select(s => s.id).ToArray();
+            // The tree's first level: the parent with the toggle that expands it (Scripts/sectionsIndex.js), the third without.
+            Assert.Matches(Toggle(parent), Tree());
+            Assert.DoesNotMatch(Toggle(third), Tree());
+            Assert.Equal(new[] { child }, Expanded(parent));
+
+            // The child dropped onto the third, as the tree posts it.
+            Assert.Contains("success = True", Assert.IsType<JsonResult>(web.Controller<SectionsController>("MoveSections").MoveSections(child, third)).Data.ToString());
+            Assert.Matches(Toggle(third), Tree());
+            Assert.Equal(new[] { child }, Expanded(third));
+            Assert.Empty(Expanded(parent));
+        }
+
+        [Fact]
         public void SectionsAreEditedTogetherAndLoseTheirSlaRights()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
@@ -304,6 +326,42 @@ namespace Mimerex.Tests.AdminJobs
             using (var web = new WebRequest())
                 web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(fields);
             Assert.Equal(new[] { (column, true) }, db.Query<(int, bool)>("SELECT ColumnId, Required FROM NewTicketFormColumn WHERE SectionId = @section", new { section }));
+        }
+
+        [Fact]
+        public void ExistingTicketFieldAndTextBlockAddedToAServicesFormShowOnItsNewTicketForm()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int section = Section(db, AmRows.Unique("Cables"));
+            db.Execute("UPDATE tHdSection SET ShowInServiceCatalog = 1 WHERE iHdSectionId = @section; INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, 1, @section, 1)",
+                new { section, Sd.ServiceDesk.SlaId });
+            string column = AmRows.Unique("Length");
+            var item = new CustomItemEditModel { sTable = "tHdTicketCust", sColumn = column, sTitle = column + " title", DbTypeName = "nvarchar", Length = 20 };
+            using (new WebRequest())
+                item.CreateOrUpdate();
+            string editor = Page("EditFieldsForNewTicketFormInit", c => c.EditFieldsForNewTicketFormInit(-1, section, null));
+            var onForm = Regex.Matches(editor, "<li class=\"field\" data-id=\"(\\d+)\" data-type=\"\\w+\" data-required=\"(\\w+)\"").Cast<Match>()
+                .Select(m => (Id: int.Parse(m.Groups[1].Value), Required: m.Groups[2].Value == "true")).ToList();
+            Assert.NotEmpty(onForm);
+            // Add field and Text (Scripts/formEditor.js): the fields not on the form offer the column, a new text block its form.
+            Assert.Contains($"name=\"columnIds\" value=\"{item.iColumnId}\"", Page("NewFormField", c => c.NewFormField(section, string.Join(",", onForm.Select(f => f.Id)), true)));
+            Assert.Contains("name=\"TextHtml\"", Page("CreateOrUpdateTextBlockField", c => c.CreateOrUpdateTextBlockField(0, section.ToString(), "", Guid.NewGuid())));
+            // Save and exit: the editor's items, then the chosen field and the new block.
+            string Type(Type type) => type.FullName + ", Mimerex.ServiceDesk.ServiceDeskWebApp";
+            var items = onForm.Select(f => new Dictionary<string, object> { ["$type"] = Type(typeof(ColumnModel)), ["Id"] = f.Id, ["Required"] = f.Required }).ToList();
+            items.Add(new Dictionary<string, object> { ["$type"] = Type(typeof(ColumnModel)), ["Id"] = item.iColumnId, ["Title"] = item.sTitle, ["Required"] = false });
+            items.Add(new Dictionary<string, object> { ["$type"] = Type(typeof(TextBlockModel)), ["Id"] = 0, ["TextHtml"] = "<p>Measure the cable first.</p>" });
+            for (int i = 0; i < items.Count; i++)
+                items[i]["Order"] = i;
+            using (var web = new WebRequest())
+                web.Controller<SectionController>("SaveFieldsForNewTicketForm").SaveFieldsForNewTicketForm(JsonConvert.SerializeObject(new { SectionId = section, ObjectClasses = new int[0], FormItems = items }));
+            using (var web = new WebRequest())
+            {
+                var form = web.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD.TicketController>("NewFromCatalog");
+                string page = web.Html(form, form.NewFromCatalog(section));
+                Assert.Contains(item.sTitle, page);
+                Assert.Contains("<p>Measure the cable first.</p>", page);
+            }
         }
 
         [Fact]
