@@ -44,11 +44,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public string Url { get; set; }
 
         /// <summary>
-        /// Whether the entry shows; hidden entries stay in the list.
-        /// </summary>
-        public bool Visibility { get; set; } = true;
-
-        /// <summary>
         /// Optional values default to no custom command (0), no explicit url and a zero count
         /// badge.
         /// </summary>
@@ -69,13 +64,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         }
 
         /// <summary>
-        /// An entry by its visibility: the action or the custom url (customUrl) it opens, its icon
-        /// class (className), page id, custom command (appId) and unread count.
+        /// An entry by its visibility (Active: hidden entries stay in the list): the action or the custom url
+        /// (customUrl) it opens, its icon class (className), page id, custom command (appId) and unread count.
         /// </summary>
         public Site(string text, bool visibility, string actionName = null, string controllerName = null, string className = null, string id = null, int appId = 0, int unReadCount = 0, string customUrl = null)
-            : this(text, false, actionName, controllerName, id, className, appId, customUrl, unReadCount)
+            : this(text, visibility, actionName, controllerName, id, className, appId, customUrl, unReadCount)
         {
-            this.Visibility = visibility;
         }
     }
 
@@ -103,18 +97,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         }
 
         /// <summary>
-        /// A submenu item by its visibility.
+        /// A submenu item by its visibility (Active).
         /// </summary>
         public ChildSite(string text, bool? visibility, string actionName = null, string controllerName = null, string id = null)
-            : this(text, false, actionName, controllerName, id)
+            : this(text, visibility ?? true, actionName, controllerName, id)
         {
-            this.Visibility = visibility ?? true;
         }
-
-        /// <summary>
-        /// Whether the item shows.
-        /// </summary>
-        public bool Visibility { get; set; } = true;
     }
 
     /// <summary>

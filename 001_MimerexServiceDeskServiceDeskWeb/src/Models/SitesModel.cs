@@ -114,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 Localization.MyEntrustedAsset,
                 assetVisibility,
                 actionName: "Detail",
-                controllerName: "Person/",
+                controllerName: "Person",
                 id: SiteIds.MyAsset)
             {
                 LinkParam = new { tab = "asset" }

@@ -8147,6 +8147,30 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string StartWork {
+            get {
+                return ResourceManager.GetString("StartWork", resourceCulture);
+            }
+        }
+        
+        public static string StopWork {
+            get {
+                return ResourceManager.GetString("StopWork", resourceCulture);
+            }
+        }
+        
+        public static string StartBreak {
+            get {
+                return ResourceManager.GetString("StartBreak", resourceCulture);
+            }
+        }
+        
+        public static string StopBreak {
+            get {
+                return ResourceManager.GetString("StopBreak", resourceCulture);
+            }
+        }
+        
         public static string StartApproval {
             get {
                 return ResourceManager.GetString("StartApproval", resourceCulture);

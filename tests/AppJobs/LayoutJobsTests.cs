@@ -1,0 +1,43 @@
+using System.Web.Mvc;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.Web;
+using Xunit;
+
+namespace Mimerex.Tests.AppJobs
+{
+    /// <summary>The layout's header (Views/Shared/_Layout.cshtml): the menus of the page's area.</summary>
+    public class LayoutJobsTests
+    {
+        [Fact]
+        public void MenusLinkThePersonalAndAdministrationPagesAndTheMoreGroup()
+        {
+            using (var web = new WebRequest())
+            {
+                var applications = web.Controller<ApplicationsController>();
+                string html = web.Html(applications, applications.Index());
+                foreach (var page in new[] { "/Person/Settings", "/Account/Logout", "/Users", "/Groups", "/Settings", "/License", "/" })
+                    Assert.Contains("<a href=\"" + page + "\">", html);
+                Assert.Contains("<li class=\"active\">\n            <a href=\"/Applications\">", html.Replace("\r", ""));
+
+                // A service desk page: the More group holds the administration.
+                var person = web.Controller<PersonController>("Detail");
+                Assert.Contains("<a href=\"/Administration\">", web.Html(person, person.Detail(null, null)));
+            }
+        }
+
+        [Fact]
+        public void PageOpenedWithoutNavigationShowsNoMenu()
+        {
+            using (var web = new WebRequest())
+            {
+                var application = web.Controller<ApplicationController>("Edit");
+                string html = web.Html(application, application.Edit(new EditAppViewModel(), false));
+                Assert.Contains("name=\"Name\"", html);
+                Assert.DoesNotContain("<nav class=\"menu", html);
+                Assert.DoesNotContain("/Account/Logout", html);
+            }
+        }
+    }
+}
