@@ -1,13 +1,15 @@
 using System.Web.Mvc;
+using Mimerex.API.Utils;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
+using Mimerex.Tests.AmJobs;
 using Mimerex.Tests.Web;
 using Xunit;
 
 namespace Mimerex.Tests.AppJobs
 {
-    /// <summary>The layout's header (Views/Shared/_Layout.cshtml): the menus of the page's area.</summary>
+    /// <summary>The layout's header (Views/Shared/_Layout.cshtml): the menus of the page's area and the welcome notice.</summary>
     public class LayoutJobsTests
     {
         [Fact]
@@ -38,6 +40,29 @@ namespace Mimerex.Tests.AppJobs
                 Assert.DoesNotContain("<nav class=\"menu", html);
                 Assert.DoesNotContain("/Account/Logout", html);
             }
+        }
+
+        [Fact]
+        public void WelcomeNoticeShowsUntilItsCloseStoresTheVersion()
+        {
+            string login;
+            using (var connection = AmRows.Open())
+                login = AmRows.Person(connection, AmRows.Unique("welcome"));
+            string Detail()
+            {
+                using (var web = new WebRequest(login))
+                {
+                    var person = web.Controller<PersonController>("Detail");
+                    return web.Html(person, person.Detail(null, null));
+                }
+            }
+
+            Assert.Contains("<p class=\"welcome\">", Detail());
+            using (var web = new WebRequest(login))
+                Assert.IsType<JsonResult>(web.Controller<PersonController>("SetWelcomePageVersion").SetWelcomePageVersion());
+            // The notice is looked up once a day for a person: the next day's look.
+            CacheUtil.RemoveItem("CheckDbVersion");
+            Assert.DoesNotContain("<p class=\"welcome\">", Detail());
         }
     }
 }

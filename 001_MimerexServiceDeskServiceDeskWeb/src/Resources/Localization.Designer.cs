@@ -8171,6 +8171,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Resources {
             }
         }
         
+        public static string WelcomeGuide {
+            get {
+                return ResourceManager.GetString("WelcomeGuide", resourceCulture);
+            }
+        }
+        
         public static string StartApproval {
             get {
                 return ResourceManager.GetString("StartApproval", resourceCulture);

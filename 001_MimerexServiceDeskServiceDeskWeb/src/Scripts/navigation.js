@@ -47,6 +47,11 @@ function showBreakCommand() {
         });
 }
 
+// The welcome notice closed: Person/SetWelcomePageVersion stores the version seen, so it shows no more.
+function closeWelcome(button) {
+    ask(AppBase + 'Person/SetWelcomePageVersion', 'POST').then(function () { button.parentNode.remove(); });
+}
+
 // The session of a signed-in person's page: kept alive (Home/KeepSessionAlive) while one types or clicks, at most
 // every five minutes; after the minutes of Home/AutoLogoutMinutes (where above 0) without either, Account/Logout.
 document.addEventListener('DOMContentLoaded', function () {

@@ -18,12 +18,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
     {
         public WelcomePageViewModel()
         {
-            // The per-person map is cached for a day; the loader runs only the first time a person
-            // is looked up, and that call sets ShowWelcomePage to true.
+            // The per-person map is cached for a day: a person's first lookup finds false (not checked
+            // yet), which enables the page, and is then marked checked.
             var lastCheckedVersionsCache = CacheUtil.GetOrCreateCachedItem("CheckDbVersion", () => new LazyLoadMap<int, bool>(LastCheckedDbVersion), minutes: 1440);
-            // The stored value is ignored; the call is made only so that a first lookup sets
-            // ShowWelcomePage through the loader.
-            lastCheckedVersionsCache.GetOrCreateValue(PersonPrincipal.CurrentPersonId);
+            ShowWelcomePage = !lastCheckedVersionsCache.GetOrCreateValue(PersonPrincipal.CurrentPersonId);
+            lastCheckedVersionsCache.SetValue(PersonPrincipal.CurrentPersonId, true);
 
             if (ShowWelcomePage)
             {
@@ -60,12 +59,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels
         private IDbRepository dbRepository = new DbRepository();
 
         /// <summary>
-        /// Loader for the per-person cache; it runs only for a person missing from the cache, and
-        /// only then enables the page.
+        /// Loader for the per-person cache; it runs only for a person missing from the cache: not
+        /// checked yet.
         /// </summary>
-        private bool LastCheckedDbVersion(int key)
+        private static bool LastCheckedDbVersion(int key)
         {
-            ShowWelcomePage = true;
             return false;
         }
     }
