@@ -1,14 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Web.Mvc;
 using Dapper;
 using Microsoft.Data.SqlClient;
+using Mimerex.API.Common;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.Tests.Sd;
 using Mimerex.Tests.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.SdLists
@@ -314,6 +320,66 @@ namespace Mimerex.Tests.SdLists
                 request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
                 var commands = new CommandsWrapper { SecondSection = { Groups = { CommandGroup.GetPredefinedCommandGroup(CommandGroupPredefined.RequesterTickets, requester) } } };
                 Assert.Equal(requester, ((TicketsListModel)((ViewResult)TicketJobsTests.Follow(request.Controller<TicketsController>(), commands, "RequesterTickets")).Model).RequesterId);
+            }
+        }
+
+        /// <summary>
+        /// A callback of the tickets list's grid to the given GridController action, as the grid's script posts it: the
+        /// view of the list's page with its columns, a filter on the ticket's name, the page's state of the views.
+        /// </summary>
+        private static JObject GridCallback(string action, string callback, string ticketName, Dictionary<string, string> data = null)
+        {
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var grid = ((TicketsListModel)((ViewResult)request.Controller<TicketsController>().Index(null)).Model).Grid;
+                var model = new CallbackModel
+                {
+                    name = grid.GetType().FullName, callback = callback, viewId = grid.ActiveView.ViewId, viewName = grid.ActiveView.Name,
+                    filterActive = true, archive = -1, recordsPerSelect = 100,
+                    fields = grid.ActiveView.Columns.Select(c => new CallbackModel.Field { id = c.Definition.Id, filter = c.Definition.Id == "sHdTicket" ? ticketName : null }).ToList(),
+                    additionalData = new Dictionary<string, string>(data ?? new Dictionary<string, string>()) { ["statestring"] = grid.StateString }
+                };
+                var controller = request.Controller<GridController>(action);
+                var result = action == "CallbackAsync" ? controller.CallbackAsync(model, CancellationToken.None).Result
+                    : controller.CallbackForUnreadTicketsCountAsync(model, CancellationToken.None).Result;
+                return JObject.Parse(Assert.IsType<ContentResult>(result).Content);
+            }
+        }
+
+        [Fact]
+        public void RowsAskedAgainThroughTheAsynchronousCallbackShowTheirRequester()
+        {
+            string name = "Plotter" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int ticketId = TicketJobsTests.NewTicket(name);
+            var answer = GridCallback("CallbackAsync", CallbackModel.Callbacks.SELECT, name);
+            Assert.Equal(1, (int)answer["rowCount"]);
+            Assert.Contains("data-key=\"" + ticketId + "\"", (string)answer["html"]);
+            Assert.Contains("title=\"Administrator\"", (string)answer["html"]);
+        }
+
+        [Fact]
+        public void ListsViewCountsItsUnreadTickets()
+        {
+            int ticketId = TicketJobsTests.NewTicket("Toner" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            DbProperty.SD_WebApp_Requests_UnreadTicketsCount_MaxViews = 1;
+            try
+            {
+                // The view's Unread count box: a select that turns the count on.
+                var view = (string)GridCallback("CallbackAsync", CallbackModel.Callbacks.SELECT, null,
+                    new Dictionary<string, string> { ["__unreadTicketsCountEnabled"] = "true" })["view"]["ViewId"];
+                Func<int> unread = () => (int)GridCallback("CallbackForUnreadTicketsCountAsync", "unreadTicketsCount", null)["counts"][view];
+                using (var request = new WebRequest())
+                    request.Controller<TicketsController>("MarkAsRead").MarkAsRead(Selected(ticketId));
+                int read = unread();
+                using (var request = new WebRequest())
+                    request.Controller<TicketsController>("MarkAsUnread").MarkAsUnread(Selected(ticketId));
+                Assert.Equal(read + 1, unread());
+            }
+            finally
+            {
+                GridCallback("CallbackAsync", CallbackModel.Callbacks.SELECT, null, new Dictionary<string, string> { ["__unreadTicketsCountEnabled"] = "false" });
+                DbProperty.SD_WebApp_Requests_UnreadTicketsCount_MaxViews = 0;
             }
         }
 

@@ -48,6 +48,14 @@ namespace Mimerex.Tests.Web
             // fails outside a web host: the program's reads go to the test's own configuration.
             previousConfiguration = ChangeConfigurationSystem.Invoke(null, new[] {
                 Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true) });
+            // The site's connection string (Web.config's), which the program reads where it opens a connection of its own
+            // (View.SaveUnreadTicketCountToCache): the test database.
+            var connectionStrings = ConfigurationManager.ConnectionStrings;
+            if (connectionStrings[Mimerex.Global.Connection.ConnectionStringHelper.ConnectionStringName] == null)
+            {
+                typeof(ConfigurationElement).GetField("readOnly", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(connectionStrings, false);
+                connectionStrings.Add(new ConnectionStringSettings(Mimerex.Global.Connection.ConnectionStringHelper.ConnectionStringName, TestDb.ConnectionString));
+            }
 
             // Global.asax RecreateIdentity for a request with a forms sign-in of the login.
             Context.User = new System.Security.Principal.GenericPrincipal(new FormsIdentity(new FormsAuthenticationTicket(login, false, 60)), null);

@@ -370,11 +370,15 @@ option (optimize for unknown)" : "");
 
         protected async Task ExecuteQueryAsync()
         {
+            // Mono ends the query's await on a thread without the request's HttpContext, which the rows' cell views and
+            // the person's values read: it is given back there.
+            HttpContext context = HttpContext.Current;
             using (ScopeInfo scope = ConnectionScope.Get())
             {
                 try
                 {
                     IEnumerable<dynamic> records = await scope.Connection.QueryAsync<dynamic>(new CommandDefinition(_query, _whereParameters, scope.Transaction, 300, cancellationToken: _grid.currentCancellationToken));
+                    HttpContext.Current = context;
                     FillRecords(records);
                 }
                 catch (TaskCanceledException)

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web;
 using System.Web.Mvc;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
@@ -66,11 +67,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks
 
         public override async Task ExecuteAsync()
         {
+            // The request's HttpContext, which Mono's await does not give back and the counts' store and the next query read.
+            HttpContext context = HttpContext.Current;
             _grid.GetDataOnly = true;
             foreach (View view in CountedViews())
             {
                 PrepareView(view);
                 await ExecuteQueryAsync();
+                HttpContext.Current = context;
                 Keep(view);
             }
         }
