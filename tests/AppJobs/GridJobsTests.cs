@@ -131,6 +131,31 @@ namespace Mimerex.Tests.AppJobs
         }
 
         [Fact]
+        public void ViewSavedByAPersonWithoutSavedViewsIsTheListsOnlyView()
+        {
+            string login = AmRows.Unique("admin");
+            using (var connection = AmRows.Open())
+            {
+                int roleId = connection.QuerySingle<int>("select liRolePersonRoleId from tRolePerson where liRolePersonPersonId = @id", new { id = AmRows.PersonId(connection, AmRows.Administrator(connection)) });
+                connection.Execute("insert into tRolePerson (liRolePersonRoleId, liRolePersonPersonId) values (@roleId, @personId)",
+                    new { roleId, personId = AmRows.PersonId(connection, AmRows.Person(connection, login)) });
+            }
+            using (var web = new WebRequest(login))
+            {
+                // The list's page: its default view, which the grid's script saves with the page's state of the views.
+                var page = new ApplicationsGrid();
+                var save = ViewCommand(page.ActiveView.ViewId, CallbackModel.Callbacks.UPDATE_VIEW, "save");
+                save.additionalData["statestring"] = page.StateString;
+                web.Controller<GridController>("Callback").Callback(save);
+            }
+            using (var web = new WebRequest(login))
+            {
+                var view = Assert.Single(new ApplicationsGrid().Views);
+                Assert.Equal("Mine", view.Columns.Single(c => c.Definition.Id == "Name").Filter);
+            }
+        }
+
+        [Fact]
         public void FilteredListIsDownloadedAsAWorkbook()
         {
             var prefix = AmRows.Unique("Excel");

@@ -536,10 +536,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
             }
             else
             {
-                // Without a profile the default views are the persistent ones.
+                // Without a profile the default views are the persistent ones: those of the client's state when given, as
+                // its page showed them (a default view names no id, so each load gives it another), but for others' shared views.
                 LoadDefaultState();
                 if (!string.IsNullOrEmpty(stateString))
-                    LoadState(GetStateString(stateString), StateXml(PersistentViews, null));
+                {
+                    LoadState(GetStateString(stateString));
+                    PersistentViews.RemoveAll(v => v.IsShared());
+                }
             }
         }
 
