@@ -15,6 +15,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp
             // jQuery and bootstrap (npm: package.json copies them to Scripts/) before the site's own scripts.
             bundles.Add(new ScriptBundle("~/bundles/site").Include("~/Scripts/jQuery/jquery-3.7.0.js", "~/Scripts/bootstrap.js",
                 "~/Scripts/site.js",
+                // The grid's own client (every list's paging, sorting, filters, views, ...).
+                "~/Scripts/grid.js",
                 // The commands' functions, by area. Part 1: users, rights, SLAs, processes, tickets, knowledge, objects, ...
                 "~/Scripts/users.js", "~/Scripts/rights.js", "~/Scripts/slas.js", "~/Scripts/processes.js", "~/Scripts/openingHours.js",
                 "~/Scripts/receivedMessageRules.js", "~/Scripts/tickets.js", "~/Scripts/knowledge.js", "~/Scripts/news.js",

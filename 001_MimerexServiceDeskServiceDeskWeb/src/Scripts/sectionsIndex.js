@@ -85,18 +85,11 @@ function uploadSection() {
     form.file.click();
 }
 
-// Show removed (ControlHiddenSectionGroup, the services shown as a grid): the grid's rows with the removed services, from
-// the grid's select callback (Grid/Callback: removed 1, the page's view and its columns); clicked again, the page is
-// shown again without them.
+// Show removed (ControlHiddenSectionGroup, the services shown as a grid): the grid's rows with the removed services
+// (grid.js: its select with removed 1, which its pages keep); clicked again, the page is shown again without them.
 function showRemoved() {
     var grid = document.querySelector('table.grid[data-type]');
     if (grid.hasAttribute('data-removed')) { location.reload(); return; }
-    var fields = { name: grid.getAttribute('data-type'), callback: 'select', removed: 1, viewId: grid.getAttribute('data-view') };
-    grid.querySelectorAll('thead th[data-id]').forEach(function (column, i) { fields['fields[' + i + '].id'] = column.getAttribute('data-id'); });
-    ask(AppBase + 'Grid/Callback', 'POST', fields).then(function (response) { return response.json(); }).then(function (answer) {
-        grid.tBodies[0].innerHTML = answer.html;
-        grid.setAttribute('data-removed', '');
-        var count = grid.parentNode.querySelector('.grid-count');
-        if (count) count.textContent = count.textContent.replace(/\d+$/, answer.rowCount);
-    });
+    grid.setAttribute('data-removed', '');
+    gridReselect(grid);
 }

@@ -1,8 +1,12 @@
 // A request of the site's own, as the page's script makes it (an AJAX request, with the session's cookies). A post
-// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token.
+// sends its fields (an object, whose arrays post each value, or a FormData) and the layout's anti-forgery token, or
+// JSON text as it is (the grid's callbacks, whose views' state the check of a form's values refuses).
 function ask(url, method, fields) {
     var options = { method: method || 'GET', credentials: 'same-origin', headers: { 'X-Requested-With': 'XMLHttpRequest' } };
-    if (options.method === 'POST') {
+    if (options.method === 'POST' && typeof fields === 'string') {
+        options.headers['Content-Type'] = 'application/json';
+        options.body = fields;
+    } else if (options.method === 'POST') {
         var body = fields instanceof FormData ? fields : new FormData();
         if (!(fields instanceof FormData)) {
             Object.keys(fields || {}).forEach(function (name) {
@@ -219,19 +223,26 @@ document.addEventListener('change', function (event) {
 });
 
 // A grid in a form (Shared/Grid/_Grid with a field): the keys of the rows whose selection box is checked go
-// into the field's hidden SelectedKeyValues; the rows selected before come checked.
+// into the field's hidden SelectedKeyValues, where those of the grid's other pages stay; the rows selected before come
+// checked, also when the grid's script (grid.js) shows other rows.
+function checkSelectedRows(table) {
+    var keys = table.previousElementSibling.value.split(',');
+    table.querySelectorAll('tr[data-key] input.grid-select').forEach(function (box) {
+        box.checked = keys.indexOf(box.closest('tr').getAttribute('data-key')) >= 0;
+    });
+}
 document.addEventListener('DOMContentLoaded', function () {
     document.querySelectorAll('table.grid[data-field]').forEach(function (table) {
-        if (!table.getAttribute('data-field')) return;
-        var input = table.previousElementSibling;
-        table.querySelectorAll('tr[data-key] input.grid-select').forEach(function (box) {
-            box.checked = box.closest('tr').classList.contains('selected');
-            box.addEventListener('change', function () {
-                input.value = Array.prototype.map.call(table.querySelectorAll('tr[data-key] input.grid-select:checked'),
-                    function (checked) { return checked.closest('tr').getAttribute('data-key'); }).join(',');
-            });
-        });
+        if (table.getAttribute('data-field')) checkSelectedRows(table);
     });
+});
+document.addEventListener('change', function (event) {
+    var table = event.target.closest('table.grid[data-field]'), row = event.target.closest('tr[data-key]');
+    if (!table || !table.getAttribute('data-field') || !row || !event.target.matches('input.grid-select')) return;
+    var input = table.previousElementSibling, key = row.getAttribute('data-key');
+    var keys = input.value.split(',').filter(function (other) { return other && other !== key; });
+    if (event.target.checked) keys.push(key);
+    input.value = keys.join(',');
 });
 
 // The settings pages' actions (SettingsSite.Js, the database maintenance): an action of the site, asked first by

@@ -2,9 +2,12 @@
 // class names the job). A click does the job of its class through the Tickets action that does it, for the chosen
 // tickets (selectedTickets: their keys joined by commas), in the command's window (its target) where it opens a page.
 
-// A job whose action answers JSON (Tickets/Remove, RestoreRemoved, MarkAsRead, MarkAsUnread): posted, then the page again.
-function ticketsJob(action, tickets) {
-    ask(AppBase + 'Tickets/' + action, 'POST', { selectedTickets: tickets }).then(showAnswer);
+// A job whose action answers JSON (Tickets/Remove, RestoreRemoved, MarkAsRead, MarkAsUnread): posted, then the page
+// again, or only the tickets' rows again where rowsOnly and the list can show one row again (grid.js).
+function ticketsJob(action, tickets, rowsOnly) {
+    ask(AppBase + 'Tickets/' + action, 'POST', { selectedTickets: tickets }).then(function (response) {
+        if (!rowsOnly || !response.ok || !gridRefreshRows(tickets.split(','))) showAnswer(response);
+    });
 }
 
 // A job whose action answers its form (Mode tickets: Resolve, Reopen, Edit, Deadline, MoveToService, Assign, Act; one
@@ -27,8 +30,8 @@ function ticketsTakeThis(tickets) {
 
 // Each command's class and its job (tickets: the chosen tickets' ids; target: the command's window).
 var ticketsMultiselect = {
-    MarkAsReadMultiselect: function (tickets) { ticketsJob('MarkAsRead', tickets); },
-    MarkAsUnreadMultiselect: function (tickets) { ticketsJob('MarkAsUnread', tickets); },
+    MarkAsReadMultiselect: function (tickets) { ticketsJob('MarkAsRead', tickets, true); },
+    MarkAsUnreadMultiselect: function (tickets) { ticketsJob('MarkAsUnread', tickets, true); },
     MergeMultiselect: function (tickets, target) {
         window.open(AppBase + 'Tickets/Merge?selectedTickets=' + encodeURIComponent(tickets), target || '_self');
     },
