@@ -136,6 +136,108 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             Assert.Equal(ServiceDesk.AdminId, ticket.liHdTicketUserPersonId);
         }
 
+        /// <summary>The new-ticket form of the section as the administrator opens it.</summary>
+        private static RecordTicketViewModel NewTicketForm(WebRequest request, int sectionId)
+        {
+            return (RecordTicketViewModel)((ViewResult)request.Controller<TicketController>("New").New(null, null, null, null, null, sectionId: sectionId)).Model;
+        }
+
+        /// <summary>A JSON answer's member, as the page's script reads it.</summary>
+        private static object Member(ActionResult answer, string name)
+        {
+            var data = ((JsonResult)answer).Data;
+            return data?.GetType().GetProperty(name)?.GetValue(data);
+        }
+
+        [Fact]
+        public void NewTicketsRequesterChangedGetsHisDefaultSlaAndContactsAndPosts()
+        {
+            int personId, slaId;
+            string login = "requester" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin, sPersonEmail) VALUES ('Anna Gold', @login, 'anna@example.test'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+                slaId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Gold', 8, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@slaId, @personId, @SectionId, 1)", new { slaId, personId, ServiceDesk.SectionId });
+            }
+            RecordTicketViewModel form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<TicketController>("New");
+                var opened = (ViewResult)page.New(null, null, null, null, null, sectionId: ServiceDesk.SectionId);
+                Assert.Contains("<div class=\"ticket-columns\">", request.Html(page, opened));
+                form = (RecordTicketViewModel)opened.Model;
+            }
+            form.sHdTicket = "Gold request";
+            form.RequestDescription = "<p>For Anna.</p>";
+            form.StartingActKind = int.Parse(form.AvailableActKinds.First().Value);
+            // The requester changed: the administrator's SLA stays in the hidden field, which the post refuses.
+            form.liHdTicketUserPersonId = personId;
+            using (var request = new WebRequest())
+            {
+                var refused = request.Controller<TicketController>("New");
+                refused.New(form);
+                Assert.True(refused.ModelState.ContainsKey("liHdTicketSlaId"), WebRequest.Errors(refused));
+            }
+            // The form's reactions to the requester, as tickets.js asks them: his default SLA, his contacts.
+            using (var request = new WebRequest())
+            {
+                var sla = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SlaController>("GetDefaultSla");
+                form.liHdTicketSlaId = (int)Member(sla.GetDefaultSla(personId, ServiceDesk.SectionId, form.liHdTicketSlaId), "Id");
+                var contacts = (UserContactsModel)((JsonResult)request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common.PersonController>("GetPersonContacts").GetPersonContacts(personId)).Data;
+                form.RequesterContacts.sPerson = contacts.sPerson;
+                form.RequesterContacts.sPersonEmail = contacts.sPersonEmail;
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                var ticket = tHdTicket.Get((int)((RedirectToRouteResult)result).RouteValues["id"]);
+                Assert.Equal(slaId, ticket.liHdTicketSlaId);
+                Assert.Equal(personId, ticket.liHdTicketUserPersonId);
+                Assert.Equal("anna@example.test", ticket.sHdTicketUserEmail);
+            }
+        }
+
+        [Fact]
+        public void TemplateChosenOnTheNewTicketFormFillsItsNameDescriptionAndSolver()
+        {
+            int templateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId, SolverId) VALUES ('New starter', @SectionId, @SolverId); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { ServiceDesk.SectionId, ServiceDesk.SolverId });
+                int descriptionId = c.ExecuteScalar<int?>("SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'mHdTicketNotice'")
+                    ?? c.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, Type) VALUES ('tHdTicket', 'mHdTicketNotice', 'Notes', 'nvarchar'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute(@"INSERT INTO TicketTemplateColumnValue (TicketTemplateId, ColumnId, DefaultValue) VALUES
+(@templateId, (SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'sHdTicket'), 'Accounts for a new starter'),
+(@templateId, @descriptionId, '<p>Mail, phone and a laptop.</p>')", new { templateId, descriptionId });
+            }
+            using (var request = new WebRequest())
+            {
+                var form = NewTicketForm(request, ServiceDesk.SectionId);
+                // OK of Use template, as tickets.js's useTicketTemplate asks: the template's columns (a JSON string of
+                // 'table.column' values) into the form's fields, the signature after its text, its solver to assign.
+                var columns = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>((string)((JsonResult)request.Controller<TicketController>("GetTicketTemplateColumns")
+                    .GetTicketTemplateColumns(templateId, form.Attachments.UniqueUploadId.ToString())).Data);
+                form.sHdTicket = columns["tHdTicket.sHdTicket"];
+                form.RequestDescription = columns["tHdTicket.mHdTicketNotice"] + Newtonsoft.Json.JsonConvert.DeserializeObject<string>((string)((JsonResult)request.Controller<TicketController>("GetTicketDescriptionWithSignature")
+                    .GetTicketDescriptionWithSignature(form.UniqueUploadId.ToString())).Data);
+                var solver = request.Controller<TicketController>("GetTicketTemplateSolverAndSolverGroup").GetTicketTemplateSolverAndSolverGroup(templateId);
+                form.SolverPersonId = (int?)Member(solver, "solverId");
+                form.Assign = true;
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                int ticketId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+                var ticket = tHdTicket.Get(ticketId);
+                Assert.Equal("Accounts for a new starter", ticket.sHdTicket);
+                Assert.Equal(ServiceDesk.SolverId, ticket.liHdTicketSolverPersonId);
+                Assert.Contains("Mail, phone and a laptop.", tHdTicket.GetStartingAct(ticketId).ActHtml);
+            }
+        }
+
         [Fact]
         public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
         {

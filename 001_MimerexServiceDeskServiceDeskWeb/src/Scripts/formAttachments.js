@@ -20,3 +20,9 @@ document.addEventListener('change', function (event) {
             input.value = '';
         });
 });
+
+// The remove link of a file listed in a form's upload (a request template's file copied into the new ticket's form,
+// Ticket/GetTicketTemplateColumns: data-rmhref, Document/RemoveTemporary): the file removed from the upload and the list.
+function removeTemp(link) {
+    ask(link.getAttribute('data-rmhref')).then(function (response) { if (response.ok) link.parentElement.remove(); });
+}

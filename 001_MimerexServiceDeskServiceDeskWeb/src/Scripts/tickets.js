@@ -112,3 +112,110 @@ function selectTicketTemplate(requesterId, linkedTicketId, serviceCatalogueUsed)
     query.set('serviceCatalogueUsed', serviceCatalogueUsed !== false);
     return openPopup(null, AppBase + 'Ticket/UseTicketTemplate?' + query.toString());
 }
+
+// The new ticket's form (Ticket/New, its service's columns in .ticket-columns) follows the person's choices: a
+// requester (a chosen or typed id) gets his default SLA; a service gets its columns, solver, caption and SLA.
+document.addEventListener('change', function (event) {
+    var form = event.target.form;
+    if (!form || !form.querySelector('.ticket-columns')) return;
+    if (event.target.name === 'liHdTicketUserPersonId') newTicketRequester(form);
+    if (event.target.name === 'liHdTicketHdSectionId') newTicketService(form);
+});
+
+// A field of a form by its name (a box before the hidden value that posts with it).
+function formField(form, name) {
+    return form.querySelector('[name="' + name + '"]');
+}
+
+// The requester changed: his default SLA in the form's service.
+function newTicketRequester(form) {
+    if (!formField(form, 'liHdTicketUserPersonId').value) return;
+    newTicketDefaultSla(form);
+}
+
+// The requester's default SLA in the form's service (Sla/GetDefaultSla: the form's SLA where he may still use it)
+// into the form's SLA, which the post checks.
+function newTicketDefaultSla(form) {
+    var sla = formField(form, 'liHdTicketSlaId');
+    return ask(AppBase + 'Sla/GetDefaultSla?personId=' + formField(form, 'liHdTicketUserPersonId').value
+        + '&sectionId=' + formField(form, 'liHdTicketHdSectionId').value + '&currentSlaId=' + (sla.value || 0))
+        .then(function (response) { return response.json(); })
+        .then(function (answer) { sla.value = answer.Id || 0; });
+}
+
+// The service changed (Ticket/ChangeSection, the form posted as it stands): the service's columns in place of the
+// form's, with the values typed that the service keeps; its solver and group; the form's caption for the service's
+// process (Ticket/GetFormCaption); then the requester's default SLA there.
+function newTicketService(form) {
+    var fields = new FormData(form), heading = document.querySelector('h1');
+    fields.set('targetTicketTemplate', 0);
+    fields.set('useTargetTicketTemplate', false);
+    return ask(AppBase + 'Ticket/ChangeSection', 'POST', fields)
+        .then(function (response) { return response.json(); })
+        .then(function (answer) {
+            var part = document.createElement('div'), columns = form.querySelector('.ticket-columns');
+            part.innerHTML = answer.view;
+            columns.querySelectorAll('fieldset').forEach(function (fieldset) { fieldset.remove(); });
+            part.querySelectorAll('fieldset').forEach(function (fieldset) { columns.appendChild(fieldset); });
+            formField(form, 'SolverPersonId').value = answer.SolverPersonId || '';
+            formField(form, 'SolverGroupId').value = answer.SolverGroupId || '';
+            return ask(AppBase + 'Ticket/GetFormCaption?actSectionId=' + formField(form, 'liHdTicketHdSectionId').value
+                + '&caption=' + encodeURIComponent(heading.textContent));
+        })
+        .then(function (response) { return response.json(); })
+        .then(function (answer) {
+            heading.textContent = document.title = answer.caption;
+            return newTicketDefaultSla(form);
+        });
+}
+
+// OK of Use template (Ticket/UseTicketTemplate, a template chosen in its list). On the new ticket's form: the
+// template's service chosen (newTicketService) where it is another, then its values in the fields that its columns
+// name (Ticket/GetTicketTemplateColumns: 'table.column', and its files copied into the form's upload, listed), its text
+// followed by the person's signature (Ticket/GetTicketDescriptionWithSignature), its solver and group to assign
+// (Ticket/GetTicketTemplateSolverAndSolverGroup). From the service catalog: the service's form with the template.
+function useTicketTemplate(button) {
+    var dialog = button.closest('dialog'), row = selectedRows(dialog)[0];
+    if (!row) return;
+    var template = JSON.parse(row.getAttribute('data-row')), columns = document.querySelector('.ticket-columns');
+    if (!columns) {
+        location.href = AppBase + 'Ticket/NewFromCatalog?SectionId=' + template.HdSectionId + '&DefaultTemplate=' + template.id;
+        return;
+    }
+    var form = columns.closest('form'), service = formField(form, 'liHdTicketHdSectionId');
+    dialog.close();
+    var ready = Promise.resolve();
+    if (String(service.value) !== String(template.HdSectionId)) {
+        service.value = template.HdSectionId;
+        ready = newTicketService(form);
+    }
+    ready.then(function () {
+        var upload = formField(form, 'Attachments.UniqueUploadId') || formField(form, 'UniqueUploadId');
+        return ask(AppBase + 'Ticket/GetTicketTemplateColumns?ticketTemplateId=' + template.id + '&attachmentsUniqueUploadId=' + upload.value);
+    })
+        .then(function (response) { return response.json(); })
+        .then(function (text) {
+            var values = JSON.parse(text), files = form.querySelector('.fileinput-button');
+            Object.keys(values).forEach(function (key) {
+                if (key.indexOf('$Attachment-File') === 0) {
+                    if (files) files.insertAdjacentHTML('afterend', values[key]);
+                    return;
+                }
+                var column = key.split('.'), name = { mHdTicketNotice: 'RequestDescription', SolverId: 'SolverPersonId' }[column[1]] || column[1];
+                if (column[0] === 'tHdTicketCust') name = 'custom.' + name;
+                var field = formField(form, name) || formField(form, name + '.Value');
+                if (field && values[key] != null) field.value = values[key];
+            });
+            if (values['tHdTicket.mHdTicketNotice'] == null) return;
+            return ask(AppBase + 'Ticket/GetTicketDescriptionWithSignature?uniqueUploadId=' + formField(form, 'UniqueUploadId').value)
+                .then(function (response) { return response.json(); })
+                .then(function (signature) { formField(form, 'RequestDescription').value += JSON.parse(signature); });
+        })
+        .then(function () { return ask(AppBase + 'Ticket/GetTicketTemplateSolverAndSolverGroup?ticketTemplateId=' + template.id); })
+        .then(function (response) { return response.json(); })
+        .then(function (answer) {
+            if (answer.solverId) formField(form, 'SolverPersonId').value = answer.solverId;
+            if (answer.solverGroupId) formField(form, 'SolverGroupId').value = answer.solverGroupId;
+            if (answer.solverId || answer.solverGroupId) formField(form, 'Assign').checked = true;
+        });
+}
