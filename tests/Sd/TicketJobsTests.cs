@@ -239,6 +239,62 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void PriorityAndSlaFollowImpactAndUrgencyOnTheNewTicketForm()
+        {
+            int sectionId, goldId, slowId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // A service whose form shows impact, urgency and priority, with two SLAs of the administrator: the faster
+                // for the higher priority.
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Urgent matters', @ProcessId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.ProcessId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute(@"INSERT INTO NewTicketFormColumn (SectionId, ColumnId, ""order"") SELECT @sectionId, iColumnId, 10 FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn IN ('Impact', 'Urgency', 'Priority')", new { sectionId });
+                goldId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Two hours', 2, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                slowId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Two days', 48, 8); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@goldId, @AdminId, @sectionId, 0), (@slowId, @AdminId, @sectionId, 1)",
+                    new { goldId, slowId, ServiceDesk.AdminId, sectionId });
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            Func<string, int, int> value = (column, order) => { using (var c = new SqlConnection(TestDb.ConnectionString)) return c.QuerySingle<int>(
+                "SELECT iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId WHERE C.sTable = 'tHdTicket' AND C.sColumn = @column AND V.nOrder = @order", new { column, order }); };
+            int high = value("Impact", 1), low = value("Urgency", 3), urgent = value("Urgency", 1);
+            RecordTicketViewModel form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<TicketController>("New");
+                var opened = (ViewResult)page.New(null, null, null, null, null, sectionId: sectionId);
+                Assert.Contains("name=\"Urgency\"", request.Html(page, opened));
+                form = (RecordTicketViewModel)opened.Model;
+            }
+            Assert.Equal(slowId, form.liHdTicketSlaId);
+            // Impact high and urgency low, as tickets.js asks: the priority of order 1 + 3 - 1 (medium); the SLA stays the
+            // slower one (priority 3 of two SLAs). Urgency high then: priority 1, the two-hour SLA.
+            using (var request = new WebRequest())
+            {
+                Assert.Equal(value("Priority", 3), (int)((JsonResult)request.Controller<TicketController>("PriorityCalculator").PriorityCalculator(high, low, sectionId)).Data);
+                var sla = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SlaController>("SlaCalculator");
+                Assert.Equal(slowId, (int)Member(sla.SlaCalculator(ServiceDesk.AdminId, sectionId, high, low), "Id"));
+                form.Priority = (int)((JsonResult)request.Controller<TicketController>("PriorityCalculator").PriorityCalculator(high, urgent, sectionId)).Data;
+                form.liHdTicketSlaId = (int)Member(sla.SlaCalculator(ServiceDesk.AdminId, sectionId, high, urgent), "Id");
+            }
+            form.Impact = high;
+            form.Urgency = urgent;
+            form.sHdTicket = "Server down";
+            form.RequestDescription = "<p>Nobody can work.</p>";
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                var ticket = tHdTicket.Get((int)((RedirectToRouteResult)result).RouteValues["id"]);
+                Assert.Equal(value("Priority", 1), ticket.Priority);
+                Assert.Equal(goldId, ticket.liHdTicketSlaId);
+            }
+        }
+
+        [Fact]
         public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
         {
             int sectionId = CatalogService("Catalog service");

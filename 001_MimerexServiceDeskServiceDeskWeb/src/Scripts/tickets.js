@@ -219,3 +219,43 @@ function useTicketTemplate(button) {
             if (answer.solverId || answer.solverGroupId) formField(form, 'Assign').checked = true;
         });
 }
+
+// Impact or urgency changed on a ticket's form (the new ticket's, Ticket/Edit with its data-section and data-person,
+// the required columns of a move or a state change): the priority that they give in the form's service
+// (Ticket/PriorityCalculator) and, on a form with the ticket's SLA, the SLA (Sla/SlaCalculator, none where the service
+// doesn't use them). On the form of several tickets (Tickets/Edit, their SectionIds and RequesterIds) the same for all
+// of them (Tickets/PriorityCalculator, SlaCalculator), each field then checked to be changed.
+document.addEventListener('change', function (event) {
+    var form = event.target.form, match = /^(.*?)s?(Impact|Urgency)$/.exec(event.target.name);
+    if (!form || !match) return;
+    var field = function (name) { return formField(form, match[1] + name) || formField(form, match[1] + 's' + name); };
+    var impact = field('Impact'), urgency = field('Urgency'), priority = field('Priority'), sla = formField(form, 'liHdTicketSlaId');
+    if (!impact || !urgency || !impact.value || !urgency.value) return;
+    var values = 'impactColumnValueId=' + impact.value + '&urgencyColumnValueId=' + urgency.value;
+    var set = function (input, value) {
+        if (!input || value == null) return;
+        input.value = value;
+        var enabled = formField(form, input.name + 'Enabled');
+        if (enabled) enabled.checked = true;
+    };
+    var sections = formField(form, 'SectionIds');
+    if (sections) {
+        var tickets = values + '&sectionIdList=' + encodeURIComponent(sections.value);
+        ask(AppBase + 'Tickets/PriorityCalculator?' + tickets).then(function (response) { return response.json(); })
+            .then(function (id) { set(priority, id); });
+        ask(AppBase + 'Tickets/SlaCalculator?' + tickets + '&personIdList=' + encodeURIComponent(formField(form, 'RequesterIds').value))
+            .then(function (response) { return response.json(); })
+            .then(function (answer) { if (answer) set(sla, answer.iSlaId); });
+        return;
+    }
+    var section = formField(form, 'liHdTicketHdSectionId') || formField(form, 'liHdSectionId');
+    var person = formField(form, 'liHdTicketUserPersonId');
+    section = section ? section.value : form.getAttribute('data-section') || 0;
+    person = person ? person.value : form.getAttribute('data-person');
+    if (priority) ask(AppBase + 'Ticket/PriorityCalculator?' + values + '&sectionId=' + section)
+        .then(function (response) { return response.json(); })
+        .then(function (id) { set(priority, id); });
+    if (sla && person) ask(AppBase + 'Sla/SlaCalculator?personId=' + person + '&sectionId=' + section + '&' + values)
+        .then(function (response) { return response.json(); })
+        .then(function (answer) { if (answer) set(sla, answer.Id); });
+});

@@ -1360,6 +1360,23 @@ CREATE FUNCTION DefaultSlaId(SectionId integer, PersonId integer) RETURNS intege
     LIMIT 1
 $$;
 
+-- dbo.fnGetSlaByImpactUrgency (tSla.SlaCalculator): the SLA of a request by its impact and urgency. No table keeps
+-- an SLA for each impact and urgency: the priority they give (TicketPriority.PriorityCalculator's order, the impact's
+-- plus the urgency's minus 1) picks among the SLAs that reach the person in the section (as DefaultSlaId), the
+-- shortest deadline first: priority 1 the first, each lower priority the next, the lowest priorities the last.
+CREATE FUNCTION fnGetSlaByImpactUrgency(ImpactId integer, UrgencyId integer, SectionId integer, PersonId integer) RETURNS integer LANGUAGE sql STABLE AS $$
+    SELECT SlaId FROM (
+        SELECT S.iSlaId AS SlaId, row_number() OVER (ORDER BY S.nSlaDeadlineHours NULLS LAST, S.iSlaId) AS Rank, count(*) OVER () AS Slas
+        FROM tSla S
+        WHERE S.dSlaRemoved IS NULL AND S.iSlaId IN (SELECT R.liSlaRightsSlaId FROM tSlaRights R
+            WHERE R.liHdSectionId = fnGetSlaByImpactUrgency.SectionId
+                AND (R.liSlaRightsPersonId = fnGetSlaByImpactUrgency.PersonId
+                    OR R.liSlaRightsRoleId IN (SELECT liRolePersonRoleId FROM tRolePerson WHERE liRolePersonPersonId = fnGetSlaByImpactUrgency.PersonId)
+                    OR R.liSlaRightsRoleId IN (SELECT iRoleId FROM tRole WHERE bRoleEveryone = 1)))) A
+    WHERE A.Rank = LEAST(A.Slas, (SELECT I.nOrder + U.nOrder - 1 FROM tColumnValue I, tColumnValue U
+        WHERE I.iColumnValueId = fnGetSlaByImpactUrgency.ImpactId AND U.iColumnValueId = fnGetSlaByImpactUrgency.UrgencyId))
+$$;
+
 -- dbo.fRelatedCompany: the organization of a ticket: its related account, else the requester's
 -- account, else the company written on the ticket.
 CREATE FUNCTION fRelatedCompany(TicketId integer) RETURNS citext LANGUAGE sql STABLE AS $$
