@@ -646,6 +646,63 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void MoveToServiceShowsTheTargetsRequiredColumnBeforeThePostAndStoresIt()
+        {
+            int sectionId, high;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // Another process whose new state requires the impact, and a service of it.
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Change'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                int newStateId = c.ExecuteScalar<int>("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES ('New', @processId, 1, 1, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES ('Resolved', @processId, 3, 1, 3)", new { processId });
+                c.Execute("INSERT INTO TicketStateRequiredColumn (TicketStateId, ColumnId) SELECT @newStateId, iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'Impact'", new { newStateId });
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)", new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+                high = c.QuerySingle<int>("SELECT iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId WHERE C.sTable = 'tHdTicket' AND C.sColumn = 'Impact' AND V.nOrder = 1");
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            int ticketId = NewTicket("New firewall rule");
+            // The move's required fields, as tickets.js asks for them when the service is chosen: none where the move
+            // requires none (the post neither checks nor saves them), the target's impact where it does.
+            Func<string> requiredFields = () =>
+            {
+                using (var request = new WebRequest())
+                {
+                    var controller = request.Controller<TicketController>("MoveToServiceRequiredFields");
+                    return request.Html(controller, controller.MoveToServiceRequiredFields(ticketId, sectionId));
+                }
+            };
+            Assert.DoesNotContain("name=\"sImpact\"", requiredFields());
+            API.Common.DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields = true;
+            try
+            {
+                using (var request = new WebRequest())
+                {
+                    var form = request.Controller<TicketController>("MoveToService");
+                    string html = request.Html(form, form.MoveToService(ticketId, null));
+                    Assert.Contains("<div class=\"required-columns\">", html);
+                    Assert.DoesNotContain("name=\"sImpact\"", html);
+                }
+                Assert.Contains("name=\"sImpact\"", requiredFields());
+                Post<MoveToService>(ticketId, "MoveToService", c => c.MoveToService(ticketId, null), m =>
+                {
+                    m.liHdSectionId = sectionId;
+                    m.sImpact = high.ToString();
+                }, (c, m) => c.MoveToService(m));
+            }
+            finally
+            {
+                API.Common.DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields = false;
+            }
+            var ticket = tHdTicket.Get(ticketId);
+            Assert.Equal(sectionId, ticket.liHdTicketHdSectionId);
+            Assert.Equal(high, ticket.Impact);
+        }
+
+        [Fact]
         public void SolverTakesTheTicket()
         {
             int ticketId = NewTicket("Keyboard");

@@ -259,3 +259,42 @@ document.addEventListener('change', function (event) {
         .then(function (response) { return response.json(); })
         .then(function (answer) { if (answer) set(sla, answer.Id); });
 });
+
+// Move to another service (Ticket/MoveToService, Tickets/MoveToServiceMulti with the tickets' TicketIds): the chosen
+// service's required fields in place of the form's (Ticket/MoveToServiceRequiredFields, Tickets/...), shown before the
+// post, and its solver group field where the service has solver groups. One ticket (its solver situation in the
+// service, Ticket/GetTicketSolverSituationForSection, asked again for a chosen group): the ticket's solver named beside
+// Do not change the solver, and a group that is not the service's marked. Several tickets: the group field where any
+// of them has groups there (Tickets/IsAnySolverGroup), a new solver offered to the service's team (Section/GetRightsForTickets).
+document.addEventListener('change', function (event) {
+    var form = event.target.form, name = event.target.name;
+    if (!form || !form.querySelector('.required-columns') || (name !== 'liHdSectionId' && name !== 'NewSolverGroupId')) return;
+    var section = formField(form, 'liHdSectionId').value, ticket = formField(form, 'TicketId'), group = form.querySelector('.solver-group');
+    if (!section) return;
+    var showGroup = function (shown) { group.hidden = group.disabled = !shown; };
+    var json = function (response) { return response.json(); };
+    if (ticket) {
+        if (name === 'liHdSectionId') ask(AppBase + 'Ticket/MoveToServiceRequiredFields?ticketId=' + ticket.value + '&sectionId=' + section)
+            .then(function (response) { return response.text(); })
+            .then(function (html) { form.querySelector('.required-columns').innerHTML = html; });
+        ask(AppBase + 'Ticket/GetTicketSolverSituationForSection?sectionId=' + section + '&ticketId=' + ticket.value
+            + '&groupId=' + (formField(form, 'NewSolverGroupId').value || 0)).then(json).then(function (answer) {
+            showGroup(answer.theyAreAnySolver);
+            form.querySelector('.current-solver').textContent = '(' + answer.theyHaveSolverName + ')';
+            form.querySelector('.solver-warning').hidden = answer.theyAreGoodSolverInThisGroup;
+        });
+        return;
+    }
+    if (name !== 'liHdSectionId') return;
+    var tickets = formField(form, 'TicketIds').value;
+    ask(AppBase + 'Tickets/MoveToServiceRequiredFields?sectionId=' + section)
+        .then(function (response) { return response.text(); })
+        .then(function (html) { form.querySelector('.required-columns').innerHTML = html; });
+    ask(AppBase + 'Tickets/IsAnySolverGroup?ticketIds=' + encodeURIComponent(tickets) + '&sectionId=' + section).then(json)
+        .then(function (answer) { showGroup(answer.count); });
+    ask(AppBase + 'Section/GetRightsForTickets?sectionId=' + section).then(json).then(function (answer) {
+        var choice = form.querySelector('input[name="Solver"][value="newSolver"]');
+        choice.closest('p').hidden = !answer.rights;
+        if (!answer.rights && choice.checked) form.querySelector('input[name="Solver"][value="noChange"]').checked = true;
+    });
+});

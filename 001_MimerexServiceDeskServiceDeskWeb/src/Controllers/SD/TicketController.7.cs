@@ -94,9 +94,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             int lastTypeID = model.Ticket.Type.id;
             // Extra required columns are loaded only when the target section's ticket type differs
-            // from the ticket's current type. An unknown section gives null, which counts as
-            // different.
-            if (lastTypeID != tHdSection.Get(sectionId)?.TicketTypeId)
+            // from the ticket's current type (an unknown section gives null, which counts as
+            // different), and only where the move requires them, as its post checks and saves them.
+            if (DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields && lastTypeID != tHdSection.Get(sectionId)?.TicketTypeId)
                 model.LoadStuff(sectionId);
 
             return PartialView("~/Views/Ticket/_RequiredColumns.cshtml", model);  

@@ -806,7 +806,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         {
             var model = new TicketsMoveToService();
             model.RequiredColumns = new RequiredColumnsModel();
-            model.RequiredColumns.LoadStuff(sectionId);
+            // Only where the move requires them, as its post checks and saves them.
+            if (DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields)
+                model.RequiredColumns.LoadStuff(sectionId);
             return PartialView("~/Views/Tickets/_RequiredColumns.cshtml", model);
         }
 
