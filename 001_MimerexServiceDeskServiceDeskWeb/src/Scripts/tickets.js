@@ -122,6 +122,12 @@ document.addEventListener('change', function (event) {
     if (event.target.name === 'liHdTicketHdSectionId') newTicketService(form);
 });
 
+// The new ticket's form as loaded: the person's options in its service (newTicketServiceOptions).
+document.addEventListener('DOMContentLoaded', function () {
+    var columns = document.querySelector('.ticket-columns'), form = columns && columns.closest('form');
+    if (form && formField(form, 'TakeThis') && Number(formField(form, 'liHdTicketHdSectionId').value) > 0) newTicketServiceOptions(form, true);
+});
+
 // A field of a form by its name (a box before the hidden value that posts with it).
 function formField(form, name) {
     return form.querySelector('[name="' + name + '"]');
@@ -145,7 +151,7 @@ function newTicketDefaultSla(form) {
 
 // The service changed (Ticket/ChangeSection, the form posted as it stands): the service's columns in place of the
 // form's, with the values typed that the service keeps; its solver and group; the form's caption for the service's
-// process (Ticket/GetFormCaption); then the requester's default SLA there.
+// process (Ticket/GetFormCaption); then the requester's default SLA there and the person's options there.
 function newTicketService(form) {
     var fields = new FormData(form), heading = document.querySelector('h1');
     fields.set('targetTicketTemplate', 0);
@@ -165,8 +171,33 @@ function newTicketService(form) {
         .then(function (response) { return response.json(); })
         .then(function (answer) {
             heading.textContent = document.title = answer.caption;
-            return newTicketDefaultSla(form);
+            return Promise.all([newTicketDefaultSla(form), newTicketServiceOptions(form)]);
         });
+}
+
+// What the chosen service offers the person on the new ticket's form: the solver's options where he is its solver or
+// operator (Section/GetCurrentUserSolverRights: Take this, Assign and the solver fields; Assign checked where new
+// tickets are assigned to a solver by default), the solver group of the first state of its process where the form
+// has none (Section/GetFirstState), the name required unless the service names its tickets (Section/IsTicketNameTemplate).
+// The form as loaded (its service's, or as posted) keeps its values: only its options are shown so.
+function newTicketServiceOptions(form, loaded) {
+    var section = formField(form, 'liHdTicketHdSectionId').value, json = function (response) { return response.json(); };
+    return Promise.all([
+        ask(AppBase + 'Section/GetCurrentUserSolverRights?sectionId=' + section).then(json).then(function (rights) {
+            ['TakeThis', 'Assign', 'SolverPersonId', 'SolverGroupId'].forEach(function (name) {
+                formField(form, name).closest('p').hidden = !rights.isSolverOrOperator;
+            });
+            if (!loaded) formField(form, 'Assign').checked = rights.canAssignSolver;
+        }),
+        loaded || ask(AppBase + 'Section/GetFirstState?sectionId=' + section).then(json).then(function (state) {
+            var group = formField(form, 'SolverGroupId');
+            if (state.firstStateSolverGroupRoleId && (!group.value || group.value === '0')) group.value = state.firstStateSolverGroupRoleId;
+        }),
+        ask(AppBase + 'Section/IsTicketNameTemplate?sectionId=' + section).then(json).then(function (answer) {
+            var name = formField(form, 'sHdTicket');
+            if (name) name.required = !answer.result;
+        })
+    ]);
 }
 
 // OK of Use template (Ticket/UseTicketTemplate, a template chosen in its list). On the new ticket's form: the
@@ -296,5 +327,25 @@ document.addEventListener('change', function (event) {
         var choice = form.querySelector('input[name="Solver"][value="newSolver"]');
         choice.closest('p').hidden = !answer.rights;
         if (!answer.rights && choice.checked) form.querySelector('input[name="Solver"][value="noChange"]').checked = true;
+    });
+});
+
+// The service chosen on a request template's form (TicketTemplate/New and Edit): the rows of the custom columns that
+// the service's new tickets have (Section/GetNewTicketTypeColumns), those required there marked; its name template
+// shown only where the service names its tickets (Section/IsTicketNameTemplate).
+document.addEventListener('change', function (event) {
+    var form = event.target.form;
+    if (!form || event.target.name !== 'SectionId' || !formField(form, 'TicketNameEnabled') || !event.target.value) return;
+    var json = function (response) { return response.json(); };
+    ask(AppBase + 'Section/GetNewTicketTypeColumns?id=' + event.target.value).then(json).then(function (columns) {
+        form.querySelectorAll('input[name^="customCols."][name$=".ValueEnabled"][type="checkbox"]').forEach(function (box) {
+            var name = box.name.split('.')[1], row = box.closest('p');
+            var column = columns.filter(function (col) { return col.Column.sTable === 'tHdTicketCust' && col.Column.sColumn === name; })[0];
+            row.hidden = !column;
+            row.querySelector('.required-mark').hidden = !(column && column.Required);
+        });
+    });
+    ask(AppBase + 'Section/IsTicketNameTemplate?sectionId=' + event.target.value).then(json).then(function (answer) {
+        form.querySelector('.name-template').hidden = !answer.result;
     });
 });
