@@ -119,7 +119,7 @@ document.addEventListener('change', function (event) {
     var form = event.target.form;
     if (!form || !form.querySelector('.ticket-columns')) return;
     if (event.target.name === 'liHdTicketUserPersonId') newTicketRequester(form);
-    if (event.target.name === 'liHdTicketHdSectionId') newTicketService(form);
+    if (event.target.name === 'liHdTicketHdSectionId') newTicketService(form, event.target.suggestItem);
 });
 
 // The new ticket's form as loaded: the person's options in its service (newTicketServiceOptions).
@@ -133,10 +133,50 @@ function formField(form, name) {
     return form.querySelector('[name="' + name + '"]');
 }
 
-// The requester changed: his default SLA in the form's service.
+// The requester changed: his default SLA in the form's service, and his part of the form (ticketRequester).
 function newTicketRequester(form) {
     if (!formField(form, 'liHdTicketUserPersonId').value) return;
     newTicketDefaultSla(form);
+    ticketRequester(form);
+}
+
+// The requester chosen on a ticket's form (the new ticket's; Tickets/Edit): his contacts into the form's
+// (Person/GetPersonContacts, his organization kept for RequesterAccountId), the contacts of the person asking through a
+// shared account shown where he is one (Person/GetSharedAccount), and Requested for offered where he may ask for others
+// (Person/IsTicketRequesterAuthority).
+function ticketRequester(form) {
+    var id = formField(form, 'liHdTicketUserPersonId').value, json = function (response) { return response.json(); };
+    var shared = form.querySelector('.shared-account'), requestedFor = form.querySelector('.requested-for');
+    if (formField(form, 'RequesterContacts.sPerson')) ask(AppBase + 'Person/GetPersonContacts?id=' + id).then(json).then(function (contacts) {
+        Object.keys(contacts).forEach(function (name) {
+            var field = formField(form, 'RequesterContacts.' + name);
+            if (field) field.value = contacts[name] == null ? '' : contacts[name];
+        });
+        var account = formField(form, 'RequesterAccountId');
+        if (account) account.value = contacts.liAccountId == null ? '' : contacts.liAccountId;
+    });
+    if (shared) ask(AppBase + 'Person/GetSharedAccount?id=' + id).then(json).then(function (account) {
+        shared.hidden = shared.disabled = !account;
+    });
+    if (requestedFor) ask(AppBase + 'Person/IsTicketRequesterAuthority?personId=' + id).then(json).then(function (answer) {
+        requestedFor.hidden = !answer.isAuthority;
+        if (!answer.isAuthority) formField(form, 'RequestedForEnabled').checked = false;
+    });
+}
+
+// Tickets/Edit: the requester chosen for the tickets.
+document.addEventListener('change', function (event) {
+    if (event.target.name === 'liHdTicketUserPersonId' && event.target.form && formField(event.target.form, 'TicketIds') && event.target.value) ticketRequester(event.target.form);
+});
+
+// The contacts typed for the requester (an unregistered one's above all) kept for the form that the person goes on
+// to instead of this one (Person/SaveContactDetails, which Ticket/New and a service's custom form read back).
+function saveContactDetails(form) {
+    var contacts = {};
+    form.querySelectorAll('[name^="RequesterContacts."]').forEach(function (field) {
+        contacts['Contacts.' + field.name.split('.')[1]] = field.value;
+    });
+    return ask(AppBase + 'Person/SaveContactDetails', 'POST', contacts);
 }
 
 // The requester's default SLA in the form's service (Sla/GetDefaultSla: the form's SLA where he may still use it)
@@ -151,9 +191,18 @@ function newTicketDefaultSla(form) {
 
 // The service changed (Ticket/ChangeSection, the form posted as it stands): the service's columns in place of the
 // form's, with the values typed that the service keeps; its solver and group; the form's caption for the service's
-// process (Ticket/GetFormCaption); then the requester's default SLA there and the person's options there.
-function newTicketService(form) {
-    var fields = new FormData(form), heading = document.querySelector('h1');
+// process (Ticket/GetFormCaption); then the requester's default SLA there, the person's options there, and whether
+// the person is in its team (Person/IsSectionSolverTeam: the solver's part shown). A service chosen in the picker
+// that has a form of its own (its sHdSectionNewHdTicketUrl): that form, with the contacts typed kept.
+function newTicketService(form, chosen) {
+    var fields = new FormData(form), heading = document.querySelector('h1'), section = formField(form, 'liHdTicketHdSectionId').value;
+    if (chosen && chosen.sHdSectionNewHdTicketUrl) {
+        return saveContactDetails(form).then(function () {
+            location.href = AppBase + 'Ticket/New?sectionId=' + section + '&personId=' + formField(form, 'liHdTicketUserPersonId').value;
+        });
+    }
+    ask(AppBase + 'Person/IsSectionSolverTeam?sectionId=' + section).then(function (response) { return response.json(); })
+        .then(function (answer) { formField(form, 'TakeThis').closest('fieldset').hidden = !answer.isSolverTeam; });
     fields.set('targetTicketTemplate', 0);
     fields.set('useTargetTicketTemplate', false);
     return ask(AppBase + 'Ticket/ChangeSection', 'POST', fields)
