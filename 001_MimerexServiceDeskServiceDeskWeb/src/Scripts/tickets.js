@@ -77,12 +77,13 @@ function expandCollapseAll() {
 }
 
 // The act preview (Act/GetActHtml in the iframe whose id is its identity) calls this on its parent when its content
-// changes (an image zoomed, the quoted message shown or hidden): the iframe takes its content's height.
+// changes (an image zoomed, the quoted message shown or hidden), and the act's page as a frame loads (also
+// GetApprovalResultHtml's): the iframe takes its content's height (the act's wrapper, else the body's).
 function ResizeIFrameByIdentity(id) {
     var frame = document.getElementById(id);
     if (!frame || !frame.contentDocument || !frame.contentDocument.body) return;
-    var content = frame.contentDocument.body.firstElementChild || frame.contentDocument.body;
-    frame.style.height = content.scrollHeight + 'px';
+    var body = frame.contentDocument.body, wrapper = body.firstElementChild;
+    frame.style.height = (wrapper && wrapper.style.height === 'auto' ? wrapper : body).scrollHeight + 'px';
 }
 
 // A field of the new ticket's form, if the page has it.
