@@ -841,6 +841,56 @@ VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)"
         }
 
         [Fact]
+        public void ApproversMessageIsPreviewedOnTheStateChangeAndShownOnTheApproversForm()
+        {
+            int sectionId, approvalStateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // A process whose approval state starts its approval itself, with no message template of its own.
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Purchase'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                Func<string, int, int> state = (name, behavior) => c.ExecuteScalar<int>(
+                    "INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES (@name, @processId, @behavior, 1, @behavior); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { name, processId, behavior });
+                state("New", 1);
+                state("Resolved", 3);
+                approvalStateId = state("Approval", 5);
+                c.Execute("UPDATE TicketState SET IsApprovalState = 1, ApprovalAutoStart = 1 WHERE id = @approvalStateId", new { approvalStateId });
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Purchases', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)", new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            int ticketId = NewTicket("New monitor", sectionId);
+            using (var request = new WebRequest())
+            {
+                // The state change form links the approver's message as it will be (the comment's place in it).
+                var form = request.Controller<TicketController>("ChangeTicketState");
+                string link = System.Text.RegularExpressions.Regex.Match(request.Html(form, form.ChangeTicketState(ticketId, approvalStateId)),
+                    "href=\"(/Approval/ShowMessageForApproverPreview[^\"]*)\"").Groups[1].Value;
+                var preview = request.Controller<ApprovalController>();
+                Assert.Contains(System.Web.HttpUtility.HtmlEncode("<" + Localization.CommentForApprover + ">"), request.Html(preview, Follow(preview, System.Web.HttpUtility.HtmlDecode(link))));
+            }
+            // The approver's form loads his message: the comment the approval was started with.
+            ticketId = NewTicket("New docking station");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+                m.ApprovalNotice = "Please approve the monitor.";
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single(i => i.liHdTicketApprovalItemPersonId == ServiceDesk.SolverId).iHdTicketApprovalItemId;
+            using (var request = new WebRequest(ServiceDesk.SolverLogin))
+            {
+                var form = request.Controller<TicketController>("Approve");
+                string load = System.Text.RegularExpressions.Regex.Match(request.Html(form, form.Approve(itemId)), "<div class=\"message-for-approver\" data-load=\"([^\"]*)\"").Groups[1].Value;
+                var message = request.Controller<ApprovalController>();
+                Assert.Contains("Please approve the monitor.", request.Html(message, Follow(message, System.Web.HttpUtility.HtmlDecode(load))));
+            }
+        }
+
+        [Fact]
         public void ApprovalsTabListsTheStartedApproval()
         {
             int ticketId = NewTicket("New headset");

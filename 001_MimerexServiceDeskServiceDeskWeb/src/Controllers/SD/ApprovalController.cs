@@ -140,6 +140,9 @@ order by msg.[Order]
                     new { ticketId = ticketId, stateId = stateId, personId = personId, defaultLocaleId = defaultLocaleId },
                     transaction: scope.Transaction);
 
+                // A state without a template of its own sends the comment alone (Hd.Approval): the
+                // preview shows its place.
+                messageTemplate = messageTemplate ?? "<article id=\"MimerexApprovalCommentForApproverContent\"></article>";
                 // CRLF breaks become <br> before the placeholder patterns run. Because "." does
                 // not match a newline, a span that crossed a CRLF line break would otherwise not
                 // be replaced.
