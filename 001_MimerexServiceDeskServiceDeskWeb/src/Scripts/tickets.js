@@ -399,3 +399,13 @@ document.addEventListener('change', function (event) {
         form.querySelector('.name-template').hidden = !answer.result;
     });
 });
+
+// Important of an act in the ticket's log (_TicketLogList: .act-mark): the act's mark toggled (Act/ChangeActMark), the
+// box then showing the mark that the act has.
+document.addEventListener('change', function (event) {
+    var box = event.target;
+    if (!box.matches('.act-mark')) return;
+    ask(AppBase + 'Act/ChangeActMark', 'POST', { actId: box.getAttribute('data-act-id'), actMarkId: 1 })
+        .then(function (response) { return response.json(); })
+        .then(function (answer) { box.checked = answer.actMarkId === 1; });
+});
