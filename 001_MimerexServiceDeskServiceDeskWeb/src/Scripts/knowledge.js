@@ -30,3 +30,12 @@ function changeText() {
     command.textContent = advanced ? 'Basic search' : command.getAttribute('data-text');
     return false;
 }
+
+// More of a service's articles in the catalog (NewTicket/SectionCatalog): all of them (KnowledgeBase/GetKnowledgeListFromSection,
+// the link's address) in place of its tiles.
+function allServiceKnowledge(event, link) {
+    event.preventDefault();
+    ask(link.href).then(function (response) { return response.text(); })
+        .then(function (html) { link.closest('.service-knowledge').innerHTML = html; });
+    return false;
+}
