@@ -407,6 +407,54 @@ VALUES ('Urgent matters', @ProcessId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() A
         }
 
         [Fact]
+        public void KnowledgeArticleInsertedIntoANoteBringsItsTextAndFiles()
+        {
+            int ticketId = NewTicket("Printer queue stuck");
+            int articleId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                articleId = c.ExecuteScalar<int>(@"INSERT INTO tArticle (sArticle, mArticle, HtmlArticle, Published, dArticleCreated)
+VALUES ('Clearing the print queue', 'Restart the spooler.', '<p>Restart the spooler.</p>', 1, GETUTCDATE()); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO ArticleHdSection (ArticleId, SectionId) VALUES (@articleId, @SectionId)", new { articleId, ServiceDesk.SectionId });
+                c.Execute("INSERT INTO tDocument (sDocument, sDocumentContentType, oDocument, liDocumentArticleId, EmbededImage) VALUES ('spooler.txt', 'text/plain', @content, @articleId, 0)",
+                    new { content = System.Text.Encoding.UTF8.GetBytes("net stop spooler"), articleId });
+            }
+            ActNewModel model;
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<ActController>("New");
+                var opened = (ViewResult)form.New(ticketId, null, tActKind.ActKind.Note, ActNewModel.SendingModes.None, null, null);
+                Assert.Contains("<dialog class=\"insert-article\"", request.Html(form, opened));
+                model = (ActNewModel)opened.Model;
+            }
+            // The article chosen, as knowledge.js asks (an AJAX request): its text into the note, its file into the
+            // note's attachments.
+            using (var request = new WebRequest())
+            {
+                var headers = request.Context.Request.Headers;
+                typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(headers, false);
+                headers.Add("X-Requested-With", "XMLHttpRequest");
+                var article = (SelectedKnowledge)((JsonResult)request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD.KnowledgeBaseController>("SelectArticle")
+                    .SelectArticle(articleId, model.UniqueUploadId.ToString(), model.IsHtml)).Data;
+                model.Subject = article.sArticle;
+                model.Text = (article.HtmlArticle ?? article.mArticle) + model.Text;
+                var documents = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common.DocumentController>("CopyFromKBArticle");
+                Assert.False((bool)Member(documents.HasKBArticleProhibitedAttachment(model.Attachments.UniqueUploadId, articleId), "hasProhibited"));
+                documents.CopyFromKBArticle(model.Attachments.UniqueUploadId, articleId, !model.IsHtml);
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<ActController>("New");
+                Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            tAct act;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                act = tAct.Get(c.QuerySingle<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @ticketId AND sAct = 'Clearing the print queue'", new { ticketId }));
+            Assert.Contains("Restart the spooler.", act.ActHtml);
+            Assert.Equal(new[] { "spooler.txt" }, act.Attachments(false, false).Select(d => d.sDocument));
+        }
+
+        [Fact]
         public void NoteIsListedInTheCommunicationTab()
         {
             int ticketId = NewTicket("Toner low");

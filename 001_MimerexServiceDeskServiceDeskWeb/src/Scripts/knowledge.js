@@ -39,3 +39,63 @@ function allServiceKnowledge(event, link) {
         .then(function (html) { link.closest('.service-knowledge').innerHTML = html; });
     return false;
 }
+
+// Knowledge base of a message's form (Act/New: the .insert-article dialog, the knowledge base's search in its choose
+// mode): the articles found (KnowledgeBase/GetKnowledgeList), searched again by the dialog's form, in the dialog.
+function openInsertArticle(button) {
+    var dialog = button.form.parentNode.querySelector('dialog.insert-article');
+    dialog.actForm = button.form;
+    if (!dialog.hasAttribute('data-ready')) {
+        dialog.setAttribute('data-ready', '');
+        // The dialog's own search and choice (kept from the popup's form handling where the form is in one).
+        dialog.addEventListener('submit', function (event) {
+            event.preventDefault();
+            event.stopPropagation();
+            findArticles(dialog, event.target.querySelector('[name="searchedText"]').value);
+        });
+        dialog.addEventListener('click', function (event) {
+            var article = event.target.closest('[data-article-id]');
+            if (!article) return;
+            event.preventDefault();
+            dialog.close();
+            insertArticle(dialog.actForm, article.getAttribute('data-article-id'));
+        });
+    }
+    findArticles(dialog, '');
+    dialog.showModal();
+}
+function findArticles(dialog, text) {
+    ask(dialog.getAttribute('data-list') + '&searchedText=' + encodeURIComponent(text))
+        .then(function (response) { return response.text(); })
+        .then(function (html) { dialog.querySelector('.articles-found').innerHTML = html; });
+}
+
+// The chosen article into the message: its text at the cursor (KnowledgeBase/SelectArticle, its in-text images
+// copied into the form's upload; plain text where the message is), its name as the subject where there is none, and
+// its files among the message's attachments (Document/CopyFromKBArticle, a plain message's pictures too), after the
+// warning that files of forbidden kinds stay out (Document/HasKBArticleProhibitedAttachment).
+function insertArticle(form, id) {
+    var json = function (response) { return response.json(); };
+    var html = form.querySelector('[name$=".IsHtml"]'), isHtml = !!html && html.value.toLowerCase() === 'true';
+    var files = form.querySelector('[name="Attachments.UniqueUploadId"]').value;
+    ask(AppBase + 'KnowledgeBase/SelectArticle?id=' + id + '&uploadId=' + form.querySelector('[name="UniqueUploadId"]').value + '&isHtml=' + isHtml)
+        .then(json).then(function (article) {
+            var text = form.querySelector('[name="Text"]'), at = text.selectionStart || 0, subject = form.querySelector('[name="Subject"]');
+            text.value = text.value.slice(0, at) + (article.HtmlArticle || article.mArticle || '') + text.value.slice(at);
+            if (subject && !subject.value) subject.value = article.sArticle;
+        });
+    ask(AppBase + 'Document/HasKBArticleProhibitedAttachment?uniqueId=' + files + '&articleId=' + id).then(json)
+        .then(function (answer) {
+            if (answer.hasProhibited) alert(answer.message);
+            return ask(AppBase + 'Document/CopyFromKBArticle?uniqueId=' + files + '&articleId=' + id + '&picturesAsAttachment=' + !isHtml);
+        })
+        .then(json).then(function (copied) {
+            var list = form.querySelector('.fileinput-button').parentElement;
+            copied.forEach(function (file) {
+                var link = document.createElement('a');
+                link.href = file.showLink;
+                link.textContent = file.name;
+                list.appendChild(link);
+            });
+        });
+}

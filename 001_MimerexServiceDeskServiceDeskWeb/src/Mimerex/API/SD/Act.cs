@@ -51,7 +51,15 @@ namespace Mimerex.API.SD
                 if (!exists || (removed.HasValue && !settings.IgnoreRights))
                     throw new TicketNotFoundException(ticketId);
 
-                return Insert(scope, ticketId, subject, message?.Html, fromPersonId, toPersonId, (int)actKind, settings);
+                int actId = Insert(scope, ticketId, subject, message?.Html, fromPersonId, toPersonId, (int)actKind, settings);
+                // The message's files (its attachments and in-text images) are the act's documents.
+                foreach (var attachment in message?.Attachments ?? new System.Collections.Generic.List<Common.Model.AttachmentModel>())
+                {
+                    attachment.DocumentId = new Common.Repository.DocumentRepository().Insert(attachment, fromPersonId);
+                    scope.Connection.Execute("UPDATE tDocument SET liDocumentActId = @actId WHERE iDocumentId = @documentId",
+                        new { actId, documentId = attachment.DocumentId }, scope.Transaction);
+                }
+                return actId;
             }
         }
 
