@@ -26,3 +26,44 @@ document.addEventListener('change', function (event) {
 function removeTemp(link) {
     ask(link.getAttribute('data-rmhref')).then(function (response) { if (response.ok) link.parentElement.remove(); });
 }
+
+// An image pasted or dropped into a text of a form with an upload for its in-text images (UniqueUploadId; the form's
+// texts are HTML, unless its IsHtml says not): the image stored in that upload (Document/UploadImage) and put into the
+// text at the cursor as an <img>. Pasted HTML whose images are the site's stored documents (Document/Get/N) gets copies
+// of them in the upload (Document/InsertExistingDocuments), which its images then name, so that the text keeps them.
+function textImages(event, transfer) {
+    var area = event.target, form = area.form;
+    if (!transfer || !area.matches('textarea') || !form) return;
+    var upload = form.querySelector('[name="UniqueUploadId"]') || form.querySelector('[name^="UniqueUploadId"]');
+    var isHtml = form.querySelector('[name$="IsHtml"]');
+    if (!upload || (isHtml && isHtml.value.toLowerCase() === 'false')) return;
+    var insert = function (html) {
+        var at = area.selectionStart;
+        area.value = area.value.slice(0, at) + html + area.value.slice(area.selectionEnd);
+    };
+    var json = function (response) { return response.json(); };
+    var images = Array.prototype.filter.call(transfer.files || [], function (file) { return file.type.indexOf('image/') === 0; });
+    var html = transfer.getData('text/html'), stored = /src="[^"]*Document\/Get\/(\d+)[^"]*"/g;
+    if (images.length) {
+        event.preventDefault();
+        images.forEach(function (image) {
+            var fields = new FormData();
+            fields.append('file', image, image.name || 'image.png');
+            ask(AppBase + 'Document/UploadImage?uniqueId=' + upload.value + '&temporary=true', 'POST', fields).then(json).then(function (answer) {
+                if (answer.result) insert('<img src="' + answer.result.url + '" />');
+                else if (answer.error) alert(answer.error.message);
+            });
+        });
+    } else if (html && stored.test(html)) {
+        event.preventDefault();
+        var ids = [];
+        html.replace(stored, function (src, id) { ids.push(id); return src; });
+        ask(AppBase + 'Document/InsertExistingDocuments', 'POST', { uniqueUploadId: upload.value, documentIds: ids }).then(json).then(function (answer) {
+            var urls = {};
+            answer.documents.forEach(function (copy) { urls[copy.Key] = copy.Value; });
+            insert(html.replace(stored, function (src, id) { return 'src="' + urls[id] + '"'; }));
+        });
+    }
+}
+document.addEventListener('paste', function (event) { textImages(event, event.clipboardData); });
+document.addEventListener('drop', function (event) { textImages(event, event.dataTransfer); });
