@@ -67,3 +67,56 @@ function textImages(event, transfer) {
 }
 document.addEventListener('paste', function (event) { textImages(event, event.clipboardData); });
 document.addEventListener('drop', function (event) { textImages(event, event.dataTransfer); });
+
+// Insert link to a cloud file (the attachment command clicks the form's .insert-link-command): Microsoft's file picker
+// of the person's SharePoint (its FilePicker.aspx, version 8), opened with his token for the site and asking for the
+// token of the site or OneDrive that it names (FilePicker/GetSharepointAccessData); the files chosen there are put
+// into the form's text as links to them. Microsoft's service can't be reached from here: this part is untried.
+function insertCloudLink(button) {
+    var form = button.form, channel = String(Date.now()), picker, port;
+    var access = function (resource) {
+        return ask(AppBase + 'FilePicker/GetSharepointAccessData?resource=' + encodeURIComponent(resource || ''))
+            .then(function (response) { return response.text(); })
+            .then(function (text) { return text ? JSON.parse(text) : null; });
+    };
+    access().then(function (answer) {
+        if (!answer || !answer.AccessToken) return;
+        var options = { sdk: '8.0', entry: { oneDrive: {} }, authentication: {}, typesAndSources: { mode: 'files' },
+            messaging: { origin: location.origin, channelId: channel } };
+        picker = window.open('', 'cloud-file-picker', 'width=800,height=600');
+        var post = picker.document.createElement('form'), token = picker.document.createElement('input');
+        post.method = 'post';
+        post.action = answer.SiteUrl + '/_layouts/15/FilePicker.aspx?filePicker=' + encodeURIComponent(JSON.stringify(options));
+        token.type = 'hidden';
+        token.name = 'access_token';
+        token.value = answer.AccessToken;
+        post.appendChild(token);
+        picker.document.body.appendChild(post);
+        post.submit();
+    });
+    window.addEventListener('message', function (event) {
+        if (!picker || event.source !== picker || !event.data || event.data.type !== 'initialize' || event.data.channelId !== channel) return;
+        port = event.ports[0];
+        port.addEventListener('message', function (message) {
+            if (message.data.type !== 'command') return;
+            var id = message.data.id, command = message.data.data;
+            port.postMessage({ type: 'acknowledge', id: id });
+            if (command.command === 'authenticate') {
+                access(command.resource).then(function (answer) {
+                    port.postMessage({ type: 'result', id: id, data: { result: 'token', token: answer.AccessToken } });
+                });
+            } else if (command.command === 'pick') {
+                var text = form.querySelector('textarea');
+                (command.items || []).forEach(function (item) {
+                    text.value += '<p><a href="' + item.webUrl + '">' + item.name + '</a></p>';
+                });
+                port.postMessage({ type: 'result', id: id, data: { result: 'success' } });
+                picker.close();
+            } else if (command.command === 'close') {
+                picker.close();
+            }
+        });
+        port.start();
+        port.postMessage({ type: 'activate' });
+    });
+}
