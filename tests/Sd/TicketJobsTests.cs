@@ -137,6 +137,164 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
             Assert.Equal(ServiceDesk.AdminId, ticket.liHdTicketUserPersonId);
         }
 
+        /// <summary>The new-ticket form of the section as the administrator opens it.</summary>
+        private static RecordTicketViewModel NewTicketForm(WebRequest request, int sectionId)
+        {
+            return (RecordTicketViewModel)((ViewResult)request.Controller<TicketController>("New").New(null, null, null, null, null, sectionId: sectionId)).Model;
+        }
+
+        /// <summary>A JSON answer's member, as the page's script reads it.</summary>
+        private static object Member(ActionResult answer, string name)
+        {
+            var data = ((JsonResult)answer).Data;
+            return data?.GetType().GetProperty(name)?.GetValue(data);
+        }
+
+        [Fact]
+        public void NewTicketsRequesterChangedGetsHisDefaultSlaAndContactsAndPosts()
+        {
+            int personId, slaId;
+            string login = "requester" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin, sPersonEmail) VALUES ('Anna Gold', @login, 'anna@example.test'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+                slaId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Gold', 8, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@slaId, @personId, @SectionId, 1)", new { slaId, personId, ServiceDesk.SectionId });
+            }
+            RecordTicketViewModel form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<TicketController>("New");
+                var opened = (ViewResult)page.New(null, null, null, null, null, sectionId: ServiceDesk.SectionId);
+                Assert.Contains("<div class=\"ticket-columns\">", request.Html(page, opened));
+                form = (RecordTicketViewModel)opened.Model;
+            }
+            form.sHdTicket = "Gold request";
+            form.RequestDescription = "<p>For Anna.</p>";
+            form.StartingActKind = int.Parse(form.AvailableActKinds.First().Value);
+            // The requester changed: the administrator's SLA stays in the hidden field, which the post refuses.
+            form.liHdTicketUserPersonId = personId;
+            using (var request = new WebRequest())
+            {
+                var refused = request.Controller<TicketController>("New");
+                refused.New(form);
+                Assert.True(refused.ModelState.ContainsKey("liHdTicketSlaId"), WebRequest.Errors(refused));
+            }
+            // The form's reactions to the requester, as tickets.js asks them: his default SLA, his contacts.
+            using (var request = new WebRequest())
+            {
+                var sla = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SlaController>("GetDefaultSla");
+                form.liHdTicketSlaId = (int)Member(sla.GetDefaultSla(personId, ServiceDesk.SectionId, form.liHdTicketSlaId), "Id");
+                var contacts = (UserContactsModel)((JsonResult)request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common.PersonController>("GetPersonContacts").GetPersonContacts(personId)).Data;
+                form.RequesterContacts.sPerson = contacts.sPerson;
+                form.RequesterContacts.sPersonEmail = contacts.sPersonEmail;
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                var ticket = tHdTicket.Get((int)((RedirectToRouteResult)result).RouteValues["id"]);
+                Assert.Equal(slaId, ticket.liHdTicketSlaId);
+                Assert.Equal(personId, ticket.liHdTicketUserPersonId);
+                Assert.Equal("anna@example.test", ticket.sHdTicketUserEmail);
+            }
+        }
+
+        [Fact]
+        public void TemplateChosenOnTheNewTicketFormFillsItsNameDescriptionAndSolver()
+        {
+            int templateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId, SolverId) VALUES ('New starter', @SectionId, @SolverId); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { ServiceDesk.SectionId, ServiceDesk.SolverId });
+                int descriptionId = c.ExecuteScalar<int?>("SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'mHdTicketNotice'")
+                    ?? c.ExecuteScalar<int>("INSERT INTO tColumn (sTable, sColumn, sTitle, Type) VALUES ('tHdTicket', 'mHdTicketNotice', 'Notes', 'nvarchar'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute(@"INSERT INTO TicketTemplateColumnValue (TicketTemplateId, ColumnId, DefaultValue) VALUES
+(@templateId, (SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'sHdTicket'), 'Accounts for a new starter'),
+(@templateId, @descriptionId, '<p>Mail, phone and a laptop.</p>')", new { templateId, descriptionId });
+            }
+            using (var request = new WebRequest())
+            {
+                var form = NewTicketForm(request, ServiceDesk.SectionId);
+                // OK of Use template, as tickets.js's useTicketTemplate asks: the template's columns (a JSON string of
+                // 'table.column' values) into the form's fields, the signature after its text, its solver to assign.
+                var columns = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>((string)((JsonResult)request.Controller<TicketController>("GetTicketTemplateColumns")
+                    .GetTicketTemplateColumns(templateId, form.Attachments.UniqueUploadId.ToString())).Data);
+                form.sHdTicket = columns["tHdTicket.sHdTicket"];
+                form.RequestDescription = columns["tHdTicket.mHdTicketNotice"] + Newtonsoft.Json.JsonConvert.DeserializeObject<string>((string)((JsonResult)request.Controller<TicketController>("GetTicketDescriptionWithSignature")
+                    .GetTicketDescriptionWithSignature(form.UniqueUploadId.ToString())).Data);
+                var solver = request.Controller<TicketController>("GetTicketTemplateSolverAndSolverGroup").GetTicketTemplateSolverAndSolverGroup(templateId);
+                form.SolverPersonId = (int?)Member(solver, "solverId");
+                form.Assign = true;
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                int ticketId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+                var ticket = tHdTicket.Get(ticketId);
+                Assert.Equal("Accounts for a new starter", ticket.sHdTicket);
+                Assert.Equal(ServiceDesk.SolverId, ticket.liHdTicketSolverPersonId);
+                Assert.Contains("Mail, phone and a laptop.", tHdTicket.GetStartingAct(ticketId).ActHtml);
+            }
+        }
+
+        [Fact]
+        public void PriorityAndSlaFollowImpactAndUrgencyOnTheNewTicketForm()
+        {
+            int sectionId, goldId, slowId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // A service whose form shows impact, urgency and priority, with two SLAs of the administrator: the faster
+                // for the higher priority.
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Urgent matters', @ProcessId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.ProcessId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute(@"INSERT INTO NewTicketFormColumn (SectionId, ColumnId, ""order"") SELECT @sectionId, iColumnId, 10 FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn IN ('Impact', 'Urgency', 'Priority')", new { sectionId });
+                goldId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Two hours', 2, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                slowId = c.ExecuteScalar<int>("INSERT INTO tSla (sSla, nSlaDeadlineHours, nSlaReactionHours) VALUES ('Two days', 48, 8); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@goldId, @AdminId, @sectionId, 0), (@slowId, @AdminId, @sectionId, 1)",
+                    new { goldId, slowId, ServiceDesk.AdminId, sectionId });
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            Func<string, int, int> value = (column, order) => { using (var c = new SqlConnection(TestDb.ConnectionString)) return c.QuerySingle<int>(
+                "SELECT iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId WHERE C.sTable = 'tHdTicket' AND C.sColumn = @column AND V.nOrder = @order", new { column, order }); };
+            int high = value("Impact", 1), low = value("Urgency", 3), urgent = value("Urgency", 1);
+            RecordTicketViewModel form;
+            using (var request = new WebRequest())
+            {
+                var page = request.Controller<TicketController>("New");
+                var opened = (ViewResult)page.New(null, null, null, null, null, sectionId: sectionId);
+                Assert.Contains("name=\"Urgency\"", request.Html(page, opened));
+                form = (RecordTicketViewModel)opened.Model;
+            }
+            Assert.Equal(slowId, form.liHdTicketSlaId);
+            // Impact high and urgency low, as tickets.js asks: the priority of order 1 + 3 - 1 (medium); the SLA stays the
+            // slower one (priority 3 of two SLAs). Urgency high then: priority 1, the two-hour SLA.
+            using (var request = new WebRequest())
+            {
+                Assert.Equal(value("Priority", 3), (int)((JsonResult)request.Controller<TicketController>("PriorityCalculator").PriorityCalculator(high, low, sectionId)).Data);
+                var sla = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin.SlaController>("SlaCalculator");
+                Assert.Equal(slowId, (int)Member(sla.SlaCalculator(ServiceDesk.AdminId, sectionId, high, low), "Id"));
+                form.Priority = (int)((JsonResult)request.Controller<TicketController>("PriorityCalculator").PriorityCalculator(high, urgent, sectionId)).Data;
+                form.liHdTicketSlaId = (int)Member(sla.SlaCalculator(ServiceDesk.AdminId, sectionId, high, urgent), "Id");
+            }
+            form.Impact = high;
+            form.Urgency = urgent;
+            form.sHdTicket = "Server down";
+            form.RequestDescription = "<p>Nobody can work.</p>";
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<TicketController>("New");
+                var result = controller.New(form);
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                var ticket = tHdTicket.Get((int)((RedirectToRouteResult)result).RouteValues["id"]);
+                Assert.Equal(value("Priority", 1), ticket.Priority);
+                Assert.Equal(goldId, ticket.liHdTicketSlaId);
+            }
+        }
+
         [Fact]
         public void CatalogFormCreatesTheTicketInItsServiceAndAsksForAName()
         {
@@ -247,6 +405,54 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                 act = tAct.Get(c.QuerySingle<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @ticketId AND sAct = 'Called the user'", new { ticketId }));
             Assert.Equal((int)tActKind.ActKind.PhoneCall, act.liActKindId);
             Assert.Contains("The switch was restarted.", act.ActHtml);
+        }
+
+        [Fact]
+        public void KnowledgeArticleInsertedIntoANoteBringsItsTextAndFiles()
+        {
+            int ticketId = NewTicket("Printer queue stuck");
+            int articleId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                articleId = c.ExecuteScalar<int>(@"INSERT INTO tArticle (sArticle, mArticle, HtmlArticle, Published, dArticleCreated)
+VALUES ('Clearing the print queue', 'Restart the spooler.', '<p>Restart the spooler.</p>', 1, GETUTCDATE()); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                c.Execute("INSERT INTO ArticleHdSection (ArticleId, SectionId) VALUES (@articleId, @SectionId)", new { articleId, ServiceDesk.SectionId });
+                c.Execute("INSERT INTO tDocument (sDocument, sDocumentContentType, oDocument, liDocumentArticleId, EmbededImage) VALUES ('spooler.txt', 'text/plain', @content, @articleId, 0)",
+                    new { content = System.Text.Encoding.UTF8.GetBytes("net stop spooler"), articleId });
+            }
+            ActNewModel model;
+            using (var request = new WebRequest())
+            {
+                var form = request.Controller<ActController>("New");
+                var opened = (ViewResult)form.New(ticketId, null, tActKind.ActKind.Note, ActNewModel.SendingModes.None, null, null);
+                Assert.Contains("<dialog class=\"insert-article\"", request.Html(form, opened));
+                model = (ActNewModel)opened.Model;
+            }
+            // The article chosen, as knowledge.js asks (an AJAX request): its text into the note, its file into the
+            // note's attachments.
+            using (var request = new WebRequest())
+            {
+                var headers = request.Context.Request.Headers;
+                typeof(System.Collections.Specialized.NameObjectCollectionBase).GetProperty("IsReadOnly", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(headers, false);
+                headers.Add("X-Requested-With", "XMLHttpRequest");
+                var article = (SelectedKnowledge)((JsonResult)request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD.KnowledgeBaseController>("SelectArticle")
+                    .SelectArticle(articleId, model.UniqueUploadId.ToString(), model.IsHtml)).Data;
+                model.Subject = article.sArticle;
+                model.Text = (article.HtmlArticle ?? article.mArticle) + model.Text;
+                var documents = request.Controller<Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common.DocumentController>("CopyFromKBArticle");
+                Assert.False((bool)Member(documents.HasKBArticleProhibitedAttachment(model.Attachments.UniqueUploadId, articleId), "hasProhibited"));
+                documents.CopyFromKBArticle(model.Attachments.UniqueUploadId, articleId, !model.IsHtml);
+            }
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<ActController>("New");
+                Assert.True(controller.New(model) is RedirectToRouteResult, WebRequest.Errors(controller));
+            }
+            tAct act;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                act = tAct.Get(c.QuerySingle<int>("SELECT iActId FROM tAct WHERE liActHdTicketId = @ticketId AND sAct = 'Clearing the print queue'", new { ticketId }));
+            Assert.Contains("Restart the spooler.", act.ActHtml);
+            Assert.Equal(new[] { "spooler.txt" }, act.Attachments(false, false).Select(d => d.sDocument));
         }
 
         [Fact]
@@ -540,6 +746,63 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void MoveToServiceShowsTheTargetsRequiredColumnBeforeThePostAndStoresIt()
+        {
+            int sectionId, high;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // Another process whose new state requires the impact, and a service of it.
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Change'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                int newStateId = c.ExecuteScalar<int>("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES ('New', @processId, 1, 1, 1); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES ('Resolved', @processId, 3, 1, 3)", new { processId });
+                c.Execute("INSERT INTO TicketStateRequiredColumn (TicketStateId, ColumnId) SELECT @newStateId, iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'Impact'", new { newStateId });
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)", new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+                high = c.QuerySingle<int>("SELECT iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId WHERE C.sTable = 'tHdTicket' AND C.sColumn = 'Impact' AND V.nOrder = 1");
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            int ticketId = NewTicket("New firewall rule");
+            // The move's required fields, as tickets.js asks for them when the service is chosen: none where the move
+            // requires none (the post neither checks nor saves them), the target's impact where it does.
+            Func<string> requiredFields = () =>
+            {
+                using (var request = new WebRequest())
+                {
+                    var controller = request.Controller<TicketController>("MoveToServiceRequiredFields");
+                    return request.Html(controller, controller.MoveToServiceRequiredFields(ticketId, sectionId));
+                }
+            };
+            Assert.DoesNotContain("name=\"sImpact\"", requiredFields());
+            API.Common.DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields = true;
+            try
+            {
+                using (var request = new WebRequest())
+                {
+                    var form = request.Controller<TicketController>("MoveToService");
+                    string html = request.Html(form, form.MoveToService(ticketId, null));
+                    Assert.Contains("<div class=\"required-columns\">", html);
+                    Assert.DoesNotContain("name=\"sImpact\"", html);
+                }
+                Assert.Contains("name=\"sImpact\"", requiredFields());
+                Post<MoveToService>(ticketId, "MoveToService", c => c.MoveToService(ticketId, null), m =>
+                {
+                    m.liHdSectionId = sectionId;
+                    m.sImpact = high.ToString();
+                }, (c, m) => c.MoveToService(m));
+            }
+            finally
+            {
+                API.Common.DbProperty.ServiceDesk_MoveToService_RequireMandatoryFields = false;
+            }
+            var ticket = tHdTicket.Get(ticketId);
+            Assert.Equal(sectionId, ticket.liHdTicketHdSectionId);
+            Assert.Equal(high, ticket.Impact);
+        }
+
+        [Fact]
         public void SolverTakesTheTicket()
         {
             int ticketId = NewTicket("Keyboard");
@@ -675,6 +938,56 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
             using (var request = new WebRequest())
                 request.Controller<TicketsController>("RestoreRemoved").RestoreRemoved(ScriptAddresses(ticketId)["RemoveTicket"]["selectedTickets"]);
             Assert.Null(tHdTicket.Get(ticketId).dHdTicketRemoved);
+        }
+
+        [Fact]
+        public void ApproversMessageIsPreviewedOnTheStateChangeAndShownOnTheApproversForm()
+        {
+            int sectionId, approvalStateId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                // A process whose approval state starts its approval itself, with no message template of its own.
+                int processId = c.ExecuteScalar<int>("INSERT INTO TicketType (TicketType) VALUES ('Purchase'); SELECT CAST(SCOPE_IDENTITY() AS INT)");
+                Func<string, int, int> state = (name, behavior) => c.ExecuteScalar<int>(
+                    "INSERT INTO TicketState (TicketState, TicketTypeId, TicketStateBehaviorId, TransitToAllStates, [Order]) VALUES (@name, @processId, @behavior, 1, @behavior); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { name, processId, behavior });
+                state("New", 1);
+                state("Resolved", 3);
+                approvalStateId = state("Approval", 5);
+                c.Execute("UPDATE TicketState SET IsApprovalState = 1, ApprovalAutoStart = 1 WHERE id = @approvalStateId", new { approvalStateId });
+                sectionId = c.ExecuteScalar<int>(@"INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix)
+VALUES ('Purchases', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { processId });
+                c.Execute("INSERT INTO tHdSectionRights (liHdSectionRightsHdSectionId, liHdSectionRightsPersonId, bHdSectionRightsSolver, bHdSectionRightsOperator, bHdSectionRightsManager) VALUES (@sectionId, @AdminId, 1, 1, 1)",
+                    new { sectionId, ServiceDesk.AdminId });
+                c.Execute("INSERT INTO tSlaRights (liSlaRightsSlaId, liSlaRightsPersonId, liHdSectionId, bSlaRightsDefault) VALUES (@SlaId, @AdminId, @sectionId, 1)", new { ServiceDesk.SlaId, ServiceDesk.AdminId, sectionId });
+            }
+            tPerson.ClearUserRightsCache(ServiceDesk.AdminId);
+            int ticketId = NewTicket("New monitor", sectionId);
+            using (var request = new WebRequest())
+            {
+                // The state change form links the approver's message as it will be (the comment's place in it).
+                var form = request.Controller<TicketController>("ChangeTicketState");
+                string link = System.Text.RegularExpressions.Regex.Match(request.Html(form, form.ChangeTicketState(ticketId, approvalStateId)),
+                    "href=\"(/Approval/ShowMessageForApproverPreview[^\"]*)\"").Groups[1].Value;
+                var preview = request.Controller<ApprovalController>();
+                Assert.Contains(System.Web.HttpUtility.HtmlEncode("<" + Localization.CommentForApprover + ">"), request.Html(preview, Follow(preview, System.Web.HttpUtility.HtmlDecode(link))));
+            }
+            // The approver's form loads his message: the comment the approval was started with.
+            ticketId = NewTicket("New docking station");
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = ServiceDesk.SolverId.ToString();
+                m.ApprovalNotice = "Please approve the monitor.";
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single(i => i.liHdTicketApprovalItemPersonId == ServiceDesk.SolverId).iHdTicketApprovalItemId;
+            using (var request = new WebRequest(ServiceDesk.SolverLogin))
+            {
+                var form = request.Controller<TicketController>("Approve");
+                string load = System.Text.RegularExpressions.Regex.Match(request.Html(form, form.Approve(itemId)), "<div class=\"message-for-approver\" data-load=\"([^\"]*)\"").Groups[1].Value;
+                var message = request.Controller<ApprovalController>();
+                Assert.Contains("Please approve the monitor.", request.Html(message, Follow(message, System.Web.HttpUtility.HtmlDecode(load))));
+            }
         }
 
         [Fact]
