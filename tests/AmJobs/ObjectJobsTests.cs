@@ -189,12 +189,12 @@ values (@productId, @license, 1, 1, 3, getutcdate(), getutcdate()); select cast(
             using (var db = AmRows.Open())
             using (var web = new WebRequest(AmRows.Administrator(db)))
             {
-                string product = AmRows.Unique("Player"), license = AmRows.Unique("Player site");
+                string product = AmRows.Unique("Player");
                 int productId = db.ExecuteScalar<int>("insert into tblProduct (txtName) values (@product); select cast(SCOPE_IDENTITY() as int)", new { product });
                 string insertLicense = @"insert into tblLicHist (lintProductId, txtLicName, LicKindId, LicTypeId, LicenseCount, dteDate, CreatedDate)
 values (@productId, @name, 1, 1, 3, getutcdate(), getutcdate()); select cast(SCOPE_IDENTITY() as int)";
                 db.ExecuteScalar<int>(insertLicense, new { productId, name = AmRows.Unique("Player seats") });
-                int licenseId = db.ExecuteScalar<int>(insertLicense, new { productId, name = license });
+                db.ExecuteScalar<int>(insertLicense, new { productId, name = AmRows.Unique("Player site") });
                 int computer = AmRows.Node(db, "Workstation");
                 var assign = web.Controller<ObjectController>("AssignLicense");
                 var page = (ViewResult)assign.AssignLicense(computer.ToString(), productId.ToString());
@@ -203,10 +203,12 @@ values (@productId, @name, 1, 1, 3, getutcdate(), getutcdate()); select cast(SCO
 
                 var selector = web.Controller<ObjectController>("AssignLicenseSelector");
                 string licenses = web.Html(selector, selector.AssignLicenseSelector(productId, form.ObjectIds, false));
-                var chosen = JsonConvert.DeserializeObject<Dictionary<string, object>>(System.Web.HttpUtility.HtmlDecode(
-                    System.Text.RegularExpressions.Regex.Match(licenses, "data-row=\"([^\"]*" + license + "[^\"]*)\"").Groups[1].Value));
                 var products = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(productsValue);
-                Assert.NotEqual(licenseId, Convert.ToInt32(products[0]["AssignLicenseId"]));
+                // The licence that the form didn't preselect (both cover the product equally, so either may come first).
+                var chosen = System.Text.RegularExpressions.Regex.Matches(licenses, "data-row=\"([^\"]*)\"").Cast<System.Text.RegularExpressions.Match>()
+                    .Select(row => JsonConvert.DeserializeObject<Dictionary<string, object>>(System.Web.HttpUtility.HtmlDecode(row.Groups[1].Value)))
+                    .Single(row => Convert.ToInt32(row["Id"]) != Convert.ToInt32(products[0]["AssignLicenseId"]));
+                int licenseId = Convert.ToInt32(chosen["Id"]);
                 products[0]["AssignLicenseId"] = chosen["Id"];
                 products[0]["AssignLicenseItemId"] = chosen["ItemId"];
                 form.ProductsValue = JsonConvert.SerializeObject(products);

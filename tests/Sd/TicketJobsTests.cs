@@ -1031,7 +1031,11 @@ VALUES ('Purchases', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT
                 var controller = request.Controller<TicketController>("GetDetailContent");
                 string link = System.Text.RegularExpressions.Regex.Match(request.Html(controller, controller.GetDetailContent(ticketId, "approvals")), "href=\"([^\"]*type=3)\"").Groups[1].Value;
                 var page = request.Controller<ActController>();
-                Assert.Contains("The old one is broken.", request.Html(page, Follow(page, System.Net.WebUtility.HtmlDecode(link))));
+                string act = request.Html(page, Follow(page, System.Net.WebUtility.HtmlDecode(link)));
+                // The approver's notes are a document of their own, in the page's frame.
+                string frame = System.Text.RegularExpressions.Regex.Match(act, "<iframe[^>]* src=\"([^\"]*)\"").Groups[1].Value;
+                var notes = request.Controller<ActController>();
+                Assert.Contains("The old one is broken.", request.Html(notes, Follow(notes, System.Net.WebUtility.HtmlDecode(frame))));
             }
         }
 
