@@ -102,18 +102,14 @@ document.addEventListener('change', function (event) {
 });
 
 // The assign licence form's licence of a product (Views/AM/Object/AssignLicense, a row's link): the product's licences
-// for the form's objects (Object/AssignLicenseSelector) in a dialog over the form; a licence's row clicked (its data:
-// Id, ItemId, Name) is chosen in the row's licence picker, as a suggestion chosen there is (ProductsValue above).
+// for the form's objects (Object/AssignLicenseSelector) in a dialog over the form (printDialog); a licence's row
+// clicked (its data: Id, ItemId, Name) is chosen in the row's licence picker, as a suggestion chosen there is
+// (ProductsValue above).
 function chooseProductLicense(link) {
     var row = link.closest('tr[data-product]'), form = link.closest('form');
-    ask(AppBase + 'Object/AssignLicenseSelector?productId=' + row.getAttribute('data-product') + '&computerIds=' + encodeURIComponent(form.ObjectIds.value)
+    printDialog(AppBase + 'Object/AssignLicenseSelector?productId=' + row.getAttribute('data-product') + '&computerIds=' + encodeURIComponent(form.ObjectIds.value)
         + '&multipleSelection=false')
-        .then(function (response) { return response.text(); })
-        .then(function (html) {
-            var dialog = document.createElement('dialog');
-            dialog.innerHTML = html;
-            document.body.appendChild(dialog);
-            dialog.addEventListener('close', function () { dialog.remove(); });
+        .then(function (dialog) {
             dialog.addEventListener('click', function (event) {
                 var chosen = event.target.closest('tr[data-row]');
                 if (!chosen) return;
@@ -123,7 +119,6 @@ function chooseProductLicense(link) {
                 picker.dispatchEvent(new Event('change', { bubbles: true }));
                 dialog.close();
             });
-            dialog.showModal();
         });
     return false;
 }

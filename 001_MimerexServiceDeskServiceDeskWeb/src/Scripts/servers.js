@@ -48,13 +48,7 @@ netScanHelper.deleteRange = function () {
 document.addEventListener('change', function (event) {
     var field = event.target;
     if (field.name !== 'DetEvalCntAtOnce' || !field.form.elements.id) return;
-    var warning = field.parentNode.querySelector('.field-warning');
-    if (!warning) {
-        warning = document.createElement('span');
-        warning.className = 'field-warning';
-        field.parentNode.appendChild(warning);
-    }
-    warning.textContent = '';
+    var warning = fieldWarning(field);
     if (!(Number(field.value) > 0)) return;
     ask(AppBase + 'Server/IsDetectionEvalActive?id=' + field.form.elements.id.value)
         .then(function (response) { return response.json(); })

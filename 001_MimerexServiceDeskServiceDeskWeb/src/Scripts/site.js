@@ -142,6 +142,18 @@ function postAndGo(url, fields, target) {
     form.submit();
 }
 
+// The warning beside a form's field (.field-warning, made the first time), emptied for the field's new value.
+function fieldWarning(field) {
+    var warning = field.parentNode.querySelector('.field-warning');
+    if (!warning) {
+        warning = document.createElement('span');
+        warning.className = 'field-warning';
+        field.parentNode.appendChild(warning);
+    }
+    warning.textContent = '';
+    return warning;
+}
+
 // What a command does with its action's answer: JSON with a message (Message, message or a text) shows it, with
 // an address (Url, url, RedirectUrl) goes there; a redirect is followed, but one to PopupEmpty (the page a popup's
 // form lands on when done) reloads the page; else the page is reloaded.

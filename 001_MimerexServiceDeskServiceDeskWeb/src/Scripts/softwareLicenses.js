@@ -77,13 +77,7 @@ tabDetailHelper.deleteAssignment = function () {
 document.addEventListener('change', function (event) {
     var field = event.target, form = field.form;
     if (field.name !== 'ActivationKey' || !form || !form.elements.LicenseId || !form.elements.AssignmentId) return;
-    var warning = field.parentNode.querySelector('.field-warning');
-    if (!warning) {
-        warning = document.createElement('span');
-        warning.className = 'field-warning';
-        field.parentNode.appendChild(warning);
-    }
-    warning.textContent = '';
+    var warning = fieldWarning(field);
     if (!field.value) return;
     ask(AppBase + 'SoftwareLicense/IsActivationKeyAlreadyUsed', 'POST', { licenseId: form.elements.LicenseId.value, assignmentId: form.elements.AssignmentId.value, activationKey: field.value })
         .then(function (response) { return response.json(); })
