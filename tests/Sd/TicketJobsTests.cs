@@ -2,17 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
 using Dapper;
 using Microsoft.Data.SqlClient;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Callbacks;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.SD.Ticket;
 using Mimerex.Tests.Web;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Mimerex.Tests.Sd
@@ -747,6 +753,47 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
                 request.Controller<TicketController>("RemoveRelation").RemoveRelation(relationId);
                 var resolve = (TicketResolveModel)((ViewResult)request.Controller<TicketController>("Resolve").Resolve(parentId)).Model;
                 Assert.True(resolve.HasClosedAllChildRequests);
+            }
+        }
+
+        [Fact]
+        public void RelationsTabsSecondPageListsTheTicketsOwnRelations()
+        {
+            int ticketId = NewTicket("Move the office"), otherId = NewTicket("Move the lab");
+            int[] related = { NewTicket("Move the desks"), NewTicket("Move the chairs"), NewTicket("Move the benches") };
+            foreach (var (parent, child) in new[] { (ticketId, related[0]), (ticketId, related[1]), (otherId, related[2]) })
+                using (var request = new WebRequest())
+                {
+                    var relation = (RelationModel)((PartialViewResult)request.Controller<TicketController>("AddRelation").AddRelation(child, "Move")).Model;
+                    relation.BeginTicketId = parent;
+                    Assert.True(request.Controller<TicketController>("AddRelation").AddRelation(relation) is JsonResult);
+                }
+
+            // The tab's list as its page renders it: the grid's type, its view, its columns and the page's parameters of its callbacks.
+            string table;
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var controller = request.Controller<TicketController>("GetDetailContent");
+                table = Regex.Match(request.Html(controller, controller.GetDetailContent(ticketId, "relations")), "<table class=\"grid\".*?</thead>", RegexOptions.Singleline).Value;
+            }
+            string Attribute(string name) => HttpUtility.HtmlDecode(Regex.Match(table, " " + name + "=\"([^\"]*)\"").Groups[1].Value);
+            var options = JObject.Parse(Attribute("data-options"));
+            // Its second page of one row, as grid.js posts it to Grid/CallbackAsync: the views' state and the page's parameters as texts.
+            var model = new CallbackModel
+            {
+                callback = CallbackModel.Callbacks.SELECT, name = Attribute("data-type"), viewId = Guid.Parse(Attribute("data-view")),
+                startRow = 1, recordsPerSelect = 1, archive = -1,
+                fields = Regex.Matches(table, "<th data-id=\"([^\"]*)\"").Cast<Match>().Select(m => new CallbackModel.Field { id = m.Groups[1].Value }).ToList(),
+                additionalData = (options["additionalData"] as JObject)?.Properties().ToDictionary(p => p.Name, p => (string)p.Value) ?? new Dictionary<string, string>()
+            };
+            model.additionalData["statestring"] = (string)options["state"];
+            using (var request = new WebRequest())
+            {
+                request.Context.Session["MobileDevice"] = request.Context.Session["OutlookAddin"] = false;
+                var answer = JObject.Parse(((ContentResult)request.Controller<GridController>("CallbackAsync").CallbackAsync(model, CancellationToken.None).Result).Content);
+                Assert.Equal(2, (int)answer["rowCount"]);
+                Assert.Equal(new[] { related[1].ToString() }, Regex.Matches((string)answer["html"], "data-key=\"(\\d+)\"").Cast<Match>().Select(m => m.Groups[1].Value));
             }
         }
 

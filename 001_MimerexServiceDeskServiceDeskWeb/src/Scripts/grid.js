@@ -60,7 +60,7 @@ function gridModel(table, callback, extra) {
         if (column.Filter) model.filterActive = true;
     });
     [grid.options.additionalData || {}, additional].forEach(function (data) {
-        Object.keys(data).forEach(function (name) { model.additionalData[name] = String(data[name]); });
+        Object.keys(data).forEach(function (name) { if (data[name] != null) model.additionalData[name] = String(data[name]); });
     });
     Object.keys(extra || {}).forEach(function (name) { if (name !== 'additionalData') model[name] = extra[name]; });
     return model;

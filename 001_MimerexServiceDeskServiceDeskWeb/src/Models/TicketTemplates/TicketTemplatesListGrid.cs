@@ -30,6 +30,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.TicketTemplates
 		public TicketTemplatesListGrid(Dictionary<string, string> additionalData) : base(ProfileName)
 		{
 			PersonId = int.Parse(additionalData["PersonId"]);
+			SelectAllTemplates = additionalData.ContainsKey("SelectAllTemplates") && bool.Parse(additionalData["SelectAllTemplates"]);
 			ShowViews = false;
 			AllowHighlight = true;
 			DeclareColumns();
