@@ -26,8 +26,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid
             if (!typeof(WebGrid).IsAssignableFrom(type))
                 return null;
 
-            var atts = type.GetCustomAttribute<Infrastructure.Attributes.AccessAuthorizeAttribute>();
-            // Role check runs before the grid is constructed; types without the attribute skip it.
+            var atts = type.GetCustomAttribute<Infrastructure.Attributes.AccessAuthorizeAttribute>(false) ?? type.GetCustomAttribute<Infrastructure.Attributes.AccessAuthorizeAttribute>();
+            // Role check runs before the grid is constructed, with the grid's own roles where it names them (a grid
+            // whose base names others too has two); types without the attribute skip it.
             atts?.CheckRoles();
 
             WebGrid grid = (WebGrid)Activator.CreateInstance(type, new object[] { additionalParams });
