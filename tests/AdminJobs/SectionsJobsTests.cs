@@ -78,6 +78,8 @@ namespace Mimerex.Tests.AdminJobs
             Section(db, AmRows.Unique("Coloured"));   // the form preselects the live services' most used tile colour
             var made = new[] { first, Saved(Page("Create", c => c.Create(0)), name + " B") };
             Assert.All(made, id => Assert.Null(Parent(db, id)));
+            // A top-level service's process is the default one (id 1), whose tickets start in its New state.
+            Assert.All(made, id => Assert.Contains("New", db.Query<string>("SELECT S.TicketState FROM tHdSection H JOIN TicketState S ON S.TicketTypeId = H.TicketTypeId WHERE H.iHdSectionId = @id AND S.Removed IS NULL", new { id })));
             Assert.Equal(made, AdminGrid.Rows(new SectionsGrid(), "sHdSection", name).Select(r => (int)r["iHdSectionId"]).OrderBy(id => id));
         }
 

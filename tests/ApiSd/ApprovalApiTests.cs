@@ -31,6 +31,8 @@ namespace Mimerex.Tests.ApiSd
                 rejectedStateId = state("Rejected", 10);
                 c.Execute("UPDATE TicketState SET IsApprovalState = 1, OnApprovalStateId = @approvedStateId, OnRejectedStateId = @rejectedStateId WHERE id = @approvalStateId",
                     new { approvalStateId, approvedStateId, rejectedStateId });
+                // The process itself, as the site keeps it (the form of a new ticket of an admin's last service reads it).
+                c.Execute("INSERT INTO TicketType (id, TicketType) VALUES (@processId, 'Approval process')", new { processId });
                 sectionId = c.ExecuteScalar<int>(
                     "INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES ('Approvals', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                     new { processId });

@@ -32,6 +32,8 @@ namespace Mimerex.Tests.ApiSd
                 resolvedStateId = state("Resolved", 3);
                 c.Execute("INSERT INTO TicketStateRelation (BeginTicketStateId, EndTicketStateId) VALUES (@newStateId, @workedStateId)",
                     new { newStateId, workedStateId });
+                // The process itself, as the site keeps it (the form of a new ticket of an admin's last service reads it).
+                c.Execute("INSERT INTO TicketType (id, TicketType) VALUES (@processId, 'Test process')", new { processId });
                 sectionId = c.ExecuteScalar<int>(
                     "INSERT INTO tHdSection (sHdSection, TicketTypeId, sHdSectionMessageTagPrefix, sHdSectionMessageTagSuffix) VALUES ('Test service', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)",
                     new { processId });

@@ -69,6 +69,14 @@ INSERT INTO tColumn (sTable, sColumn, sTitle, Type, nOrder, Multiline) VALUES
 INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order") VALUES
     ('New', 1, 1), ('Assigned', 2, 2), ('Resolved', 3, 1000), ('Closed', 11, 2000);
 
+-- The default process, id 1: a new top-level service gets it (SectionController: TicketTypeId = 1), and the
+-- services of a removed process are moved to it (ProcessModel.DeleteProcess, useDefaultProcess). A system
+-- process (TicketTypeBehaviorId other than 1, ProcessModel.GetProcessType), with its own copy of the states above.
+INSERT INTO TicketType (id, TicketType, TicketTypeBehaviorId) VALUES (1, 'Request', 0);
+SELECT setval(pg_get_serial_sequence('tickettype', 'id'), 1);
+INSERT INTO TicketState (TicketState, TicketStateBehaviorId, "order", TicketTypeId)
+    SELECT TicketState, TicketStateBehaviorId, "order", 1 FROM TicketState WHERE TicketTypeId IS NULL;
+
 -- The special objects of the object tree, each a root of its system class (Models.Database.Class.ClassCode,
 -- API.AM.Model.ObjectClass.Code): the site new objects go under by default (1), the recycle bin (2) and the
 -- root of the object templates (3).
