@@ -1188,6 +1188,11 @@ def _mend(tree):
         if isinstance(n, exp.TimeToStr) and typ(n.this) == "binary":   # CONVERT(varchar, binary, 1 | 2): hex digits
             return _pg("p || UPPER(ENCODE(b, 'hex'))", b=n.this, p=exp.Literal.string(
                 "0x" if n.args["format"].name == "%m/%d/%y" else ""))
+        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in ("int", "bigint"):   # CAST(0x01 AS int), DECLARE @i int
+            b = n.this.this if isinstance(n.this, exp.Paren) else n.this   # = 0x01: the bytes as a big-endian number (the
+            if isinstance(b, exp.Cast) and typ(b) == "binary" and isinstance(b.this, exp.Literal):   # last 4 or 8), as SQL
+                size = 4 if _CAST_TYPES[n.to.this] == "int" else 8                                 # Server reads them
+                return exp.Literal.number(int.from_bytes((bytes(size) + bytes.fromhex(b.this.name[2:]))[-size:], "big", signed=True))
         if isinstance(n, exp.Cast) and typ(n.this) == "binary" and _CAST_TYPES.get(n.to.this) == "text":
             national = n.to.this in (_T.NVARCHAR, _T.NCHAR, _T.LONGTEXT)   # CONVERT(varchar, binary): the bytes as
             n.set("this", _pg("utf16le_text(b)" if national else "CONVERT_FROM(b, 'LATIN1')", b=n.this))  # characters; nvarchar: UTF-16LE
