@@ -637,8 +637,8 @@ def _unpivot(toks):
 
 
 def _for_xml(toks):
-    """SELECT ... FOR XML PATH('p')[, TYPE] [...).value('.', type)]: the SELECT gets a last column
-    __XMLPATH('p', TYPE?, value?), which _mend turns into the aggregate of the rows as XML text."""
+    """SELECT ... FOR XML PATH('p')[, TYPE][, ROOT('r')] [...).value('.', type)]: the SELECT gets a last column
+    __XMLPATH('p', TYPE?, value?, 'r'), which _mend turns into the aggregate of the rows as XML text."""
     for i, t in enumerate(toks):
         j = _next(toks, i)
         if t.up == "FOR" and j < len(toks) and toks[j].up == "XML":
@@ -650,10 +650,15 @@ def _for_xml(toks):
     if _next(toks, k) < len(toks) and toks[_next(toks, k)].text == "(":
         end = _close(toks, _next(toks, k))
         path = text_of(toks[_next(toks, k) + 1:end]).strip("'")
-    typed = _next(toks, end) < len(toks) and toks[_next(toks, end)].text == "," and \
-        toks[_next(toks, _next(toks, end))].up == "TYPE"
-    if typed:
+    typed, root = False, ""
+    while _next(toks, end) < len(toks) and toks[_next(toks, end)].text == "," and \
+            toks[_next(toks, _next(toks, end))].up in ("TYPE", "ROOT"):   # the directives, in any order
         end = _next(toks, _next(toks, end))
+        typed = typed or toks[end].up == "TYPE"
+        if toks[end].up == "ROOT":                      # ROOT or ROOT('r')
+            root, j = "root", _next(toks, end)
+            if j < len(toks) and toks[j].text == "(":
+                root, end = text_of(toks[j + 1:_close(toks, j)]).strip("'"), _close(toks, j)
     depth, s = 0, i                                     # the SELECT the clause belongs to
     while s > 0 and not (depth == 0 and toks[s].up == "SELECT"):
         s -= 1
@@ -667,7 +672,7 @@ def _for_xml(toks):
         value = True
         v_open = _next(toks, _next(toks, _next(toks, close)))
         toks = toks[:close + 1] + toks[_close(toks, v_open) + 1:]
-    marker = lex(", __XMLPATH('%s', %d, %d) " % (path, typed, value))
+    marker = lex(", __XMLPATH('%s', %d, %d, '%s') " % (path, typed, value, root))
     return _for_xml(toks[:frm] + marker + toks[frm:i] + toks[end + 1:])
 
 
@@ -1017,8 +1022,8 @@ def _xml_path(sel):
     """A SELECT ending in __XMLPATH('p', typed, value) (see _for_xml) becomes the one row FOR XML PATH
     gives: its rows concatenated in its order, each as <p>...</p> (no element for p = ''), each column
     as <name>value</name> or, unnamed or [text()], bare; NULLs left out; text escaped for XML unless
-    read back with .value('.', ...). With TYPE the result is PostgreSQL xml."""
-    path, typed, value = [a.name for a in sel.expressions[-1].expressions]
+    read back with .value('.', ...). With ROOT('r') the rows are in <r>...</r>; with TYPE the result is PostgreSQL xml."""
+    path, typed, value, root = [a.name for a in sel.expressions[-1].expressions]
     parts = []
     for e in sel.expressions[:-1]:
         v = e.this if isinstance(e, exp.Alias) else e
@@ -1037,12 +1042,14 @@ def _xml_path(sel):
     if path:
         row = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % path), expression=row),
                         expression=exp.Literal.string("</%s>" % path))
+    rooted = lambda v: exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % root), expression=v),
+                                 expression=exp.Literal.string("</%s>" % root)) if root else v   # (no rows: NULL, as in SQL Server)
     if not sel.args.get("from"):                        # one row (an aggregate here would be the outer query's)
-        sel.set("expressions", [_as_xml(row) if typed == "1" and value != "1" else row])
+        sel.set("expressions", [_as_xml(rooted(row)) if typed == "1" and value != "1" else rooted(row)])
         return sel
     order = sel.args.get("order")
-    agg = exp.GroupConcat(this=exp.Order(this=row, expressions=order.expressions) if order else row,
-                          separator=exp.Literal.string(""))
+    agg = rooted(exp.GroupConcat(this=exp.Order(this=row, expressions=order.expressions) if order else row,
+                                 separator=exp.Literal.string("")))
     if typed == "1" and value != "1":
         agg = _as_xml(agg)
     sel.set("expressions", [agg])
