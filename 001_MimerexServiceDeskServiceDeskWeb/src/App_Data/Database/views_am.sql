@@ -490,6 +490,77 @@ RETURNS TABLE (Id integer, Name citext, Value citext, PropertyName citext, Path 
     LIMIT $2
 $$;
 
+-- A print report's objects as XML (PrintReportTemplatesRepository.GetXmlNodeTreeData: each printed object a <node> of
+-- its name, path, icon, class, ... and the lists below as the template's flags ask, 1 or 0 each: Flag of
+-- Models/AM/Objects/ObjectAM.cs). Each gives the elements of its list, which the query names. Internal.fnXmlPropList:
+-- an object's properties, each a <prop> of its value, kind, kindcode and own (0: the value of an object above it), as
+-- GetXmlNonDbUserData writes a person's; its own ones (own), those it inherits (inherited). Nothing in the code tells
+-- what inheritedInfo, ownInfo and specialInfo add: nothing here.
+CREATE OR REPLACE FUNCTION internal.fnXmlPropList(nodeId integer, own integer, inherited integer, inheritedInfo integer,
+    ownInfo integer, specialInfo integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(xmlelement(name prop, xmlforest(p.txtValue AS value, k.txtName AS kind, k.intKindCode AS kindcode,
+        CASE WHEN p.ParentNodeId IS NULL THEN 1 ELSE 0 END AS own)) ORDER BY k.intOrder, k.txtName)
+    FROM tblProperty p JOIN tblKind k ON k.intKindId = p.lintKindId
+    WHERE p.lintNodeId = $1 AND CASE WHEN p.ParentNodeId IS NULL THEN $2 ELSE $3 END = 1
+$$;
+
+-- Internal.fnXmlNoticeList: an object's notes (not removed), each a <notice> of its date, person, subject and text.
+CREATE OR REPLACE FUNCTION internal.fnXmlNoticeList(nodeId integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(xmlelement(name notice, xmlforest(n.dteDateTime AS date, p.sPerson AS person, n.txtSubject AS subject,
+        n.txtDesc AS text)) ORDER BY n.dteDateTime)
+    FROM tblNotice n LEFT JOIN tPerson p ON p.iPersonId = n.liPersonId
+    WHERE n.lintNodeId = $1 AND n.RemovedDate IS NULL
+$$;
+
+-- Internal.fnXmlHistoryList: an object's moves (not removed), each a <history> of its date, person, from and to (the
+-- names of the objects it left and went to).
+CREATE OR REPLACE FUNCTION internal.fnXmlHistoryList(nodeId integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(xmlelement(name history, xmlforest(h.dteDateTime AS date, p.sPerson AS person, h.txtOp2NodeName AS "from",
+        h.txtOpNodeName AS "to")) ORDER BY h.dteDateTime)
+    FROM tblHistory h LEFT JOIN tPerson p ON p.iPersonId = h.liPersonId
+    WHERE h.lintNodeId = $1 AND h.RemovedDate IS NULL
+$$;
+
+-- Internal.fnXmlSwList: the products installed on a computer (not uninstalled), each a <sw> of its name and the date.
+CREATE OR REPLACE FUNCTION internal.fnXmlSwList(nodeId integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(xmlelement(name sw, xmlforest(p.FullName AS name, i.Installed AS installed)) ORDER BY p.FullName)
+    FROM tblInstHist i JOIN tblProduct p ON p.intProductId = i.lintProductId
+    WHERE i.lintComputerNodeId = $1 AND i.Uninstalled IS NULL
+$$;
+
+-- An object as a <node> of the form the query gives its objects, with the lists asked, its software and, with
+-- children, its objects (fnXmlNodeList); fnXmlNodeList's and fnXmlResponsibleList's objects.
+CREATE OR REPLACE FUNCTION internal.fnXmlNode(nodeId integer, own integer, inherited integer, inheritedInfo integer, ownInfo integer,
+    specialInfo integer, notice integer, history integer, children integer) RETURNS xml LANGUAGE plpgsql STABLE AS $$
+BEGIN
+    RETURN (SELECT xmlelement(name node, xmlforest(n.txtName AS name, n.txtPath AS path, i.txtDesc AS icon, n.lintClassId AS classid,
+        c.bComputer AS computer, n.IsHidden AS hidden, n.intState AS state, n.bolAutoUpdate AS autoupdate,
+        n.bolIgnoreDifferences AS ignoredifferences, c.txtClass AS class,
+        CASE WHEN own = 1 OR inherited = 1 THEN internal.fnXmlPropList(nodeId, own, inherited, inheritedInfo, ownInfo, specialInfo) END AS proplist,
+        CASE WHEN notice = 1 THEN internal.fnXmlNoticeList(nodeId) END AS noticelist,
+        CASE WHEN history = 1 THEN internal.fnXmlHistoryList(nodeId) END AS historylist,
+        internal.fnXmlSwList(nodeId) AS swlist,
+        CASE WHEN children = 1 THEN internal.fnXmlNodeList(nodeId, own, inherited, inheritedInfo, ownInfo, specialInfo, notice, history) END AS nodelist))
+    FROM tblNode n JOIN vClass c ON c.intClassId = n.lintClassId LEFT JOIN tblIcon i ON i.intIconId = n.lintIconId
+    WHERE n.intNodeId = fnXmlNode.nodeId);
+END $$;
+
+-- Internal.fnXmlNodeList: the objects under an object (active ones), with theirs in turn.
+CREATE OR REPLACE FUNCTION internal.fnXmlNodeList(nodeId integer, own integer, inherited integer, inheritedInfo integer,
+    ownInfo integer, specialInfo integer, notice integer, history integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(internal.fnXmlNode(n.intNodeId, $2, $3, $4, $5, $6, $7, $8, 1) ORDER BY n.txtName)
+    FROM tblNode n WHERE n.lintParentId = $1 AND n.IsActive = 1
+$$;
+
+-- Internal.fnXmlResponsibleList: the objects (active ones) whose responsible person (kind 145) is the object.
+CREATE OR REPLACE FUNCTION internal.fnXmlResponsibleList(nodeId integer, own integer, inherited integer, inheritedInfo integer,
+    ownInfo integer, specialInfo integer, notice integer, history integer) RETURNS xml LANGUAGE sql STABLE AS $$
+    SELECT xmlagg(internal.fnXmlNode(n.intNodeId, $2, $3, $4, $5, $6, $7, $8, 0) ORDER BY n.txtName)
+    FROM tblNode n
+    WHERE n.IsActive = 1 AND n.intNodeId IN (SELECT p.lintNodeId FROM tblProperty p JOIN tblKind k ON k.intKindId = p.lintKindId
+                                             WHERE k.intKindCode = 145 AND p.NodeIdValue = $1)
+$$;
+
 -- The licence a person draws (the users' lists): a person with rights in a section draws the
 -- licence of tString 70 when a section of theirs makes its people draw a solver licence (a guest
 -- has access to it through an SLA, or ForceUseSolverLicense), else that of tString 69, as the
