@@ -1022,7 +1022,7 @@ def _xml_path(sel):
     """A SELECT ending in __XMLPATH('p', typed, value) (see _for_xml) becomes the one row FOR XML PATH
     gives: its rows concatenated in its order, each as <p>...</p> (no element for p = ''), each column
     as <name>value</name> or, unnamed or [text()], bare; NULLs left out; text escaped for XML unless
-    read back with .value('.', ...). With ROOT('r') the rows are in <r>...</r>; with TYPE the result is PostgreSQL xml."""
+    read back with .value('.', ...) or of type xml. With ROOT('r') the rows are in <r>...</r>; with TYPE the result is PostgreSQL xml."""
     path, typed, value, root = [a.name for a in sel.expressions[-1].expressions]
     parts = []
     for e in sel.expressions[:-1]:
@@ -1032,8 +1032,9 @@ def _xml_path(sel):
             v.this.expressions[0].to.this == exp.DataType.Type.XML
         if value == "1" or xml:
             text = _pg("CAST(v AS TEXT)", v=v)
-        else:
-            text = _pg("REPLACE(REPLACE(REPLACE(CAST(v AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;')", v=v)
+        else:                                           # else a value of type xml (a function's) is markup as well
+            text = _pg("CASE WHEN CAST(PG_TYPEOF(v) AS TEXT) = 'xml' THEN CAST(v AS TEXT) ELSE "
+                       "REPLACE(REPLACE(REPLACE(CAST(v AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;') END", v=v)
         if name and name != "text()":
             text = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % name), expression=text),
                              expression=exp.Literal.string("</%s>" % name))
