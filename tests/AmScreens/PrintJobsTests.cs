@@ -100,12 +100,57 @@ namespace Mimerex.Tests.AmScreens
                 var preview = (PrintObjectPreviewViewModel)((ViewResult)web.Controller<PrintController>("PrintPreview").PrintPreview(form)).Model;
                 Assert.Contains("To " + user.login, preview.Html);
 
-                // An outer transfer's preview (its .rep and .xsl: GetXmlNodeTreeData, FOR XML over the schema's Internal.fnXml*
-                // functions) doesn't run on the SQL Server stand-in: the organization's fields are those the form posts.
+                // The organization's fields, as the form posts them (an outer transfer's preview shows its address:
+                // OuterTransfersPreviewShowsTheObjectsAndTheChosenOrganizations).
                 string organizationFields = web.Html(web.Controller<PrintReportTemplatesController>("TransferOuterSelectOrganization"), web.Controller<PrintReportTemplatesController>("TransferOuterSelectOrganization")
                     .TransferOuterSelectOrganization(JsonConvert.SerializeObject(new { ObjectId = nodeId, Name = "Branch", Location = "Main Street 1" }), "RecipientOrganization"));
                 var organization = Party(organizationFields, "RecipientOrganization");
                 Assert.Equal((nodeId, "Branch", "Main Street 1"), (organization.ObjectId, organization.Name, organization.Location));
+            }
+        }
+
+        /// <summary>
+        /// An outer transfer (a template whose .rep says "type = transfer outer", with its web.html and .xsl): the preview,
+        /// the .xsl over the report's XML (the object and its objects with their properties, FOR XML over the schema's
+        /// Internal.fnXml* functions, and the parties), shows the object, its laptop's inventory number and the addresses
+        /// of the organizations chosen for the parties as the dialog's pickers post them.
+        /// </summary>
+        [Fact]
+        public void OuterTransfersPreviewShowsTheObjectsAndTheChosenOrganizations()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                string office = AmRows.Unique("Office"), laptop = AmRows.Unique("Laptop");
+                int nodeId = AmRows.Node(db, office, parentId: AmRows.Node(db, "Site"));
+                db.Execute("insert into tblProperty (lintNodeId, lintKindId, txtValue, bolInheritable) select @laptopId, intKindId, 'INV-7', 0 from tblKind where intKindCode = 11",
+                    new { laptopId = AmRows.Node(db, laptop, parentId: nodeId) });
+                int templateId = db.ExecuteScalar<int>("insert into PrintReportTemplate (Name, LastModified) values (@name, getutcdate()); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Outer") });
+                string xsl = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\">"
+                    + "<xsl:for-each select=\"root/report/device/node\"><p><xsl:value-of select=\"name\" /></p>"
+                    + "<xsl:for-each select=\"nodelist/node\"><p><xsl:value-of select=\"name\" />: <xsl:value-of select=\"proplist/prop/value\" /></p></xsl:for-each></xsl:for-each>"
+                    + "<xsl:for-each select=\"root/report/originator/address\"><p>From <xsl:value-of select=\".\" /></p></xsl:for-each>"
+                    + "<xsl:for-each select=\"root/report/receiver/address\"><p>To <xsl:value-of select=\".\" /></p></xsl:for-each>"
+                    + "</xsl:template></xsl:stylesheet>";
+                foreach (var (name, type, content) in new[] {
+                    ("outer.rep", "text/plain", Encoding.ASCII.GetBytes("type = transfer outer\r\nflags = OwnProp, Children\r\n")),
+                    ("web.html", "text/html", Encoding.UTF8.GetBytes("<html><head></head><body>[$xsl$]</body></html>")),
+                    ("outer.xsl", "text/xml", Encoding.Unicode.GetPreamble().Concat(Encoding.Unicode.GetBytes(xsl)).ToArray()) })
+                    db.Execute("insert into tDocument (sDocument, sDocumentContentType, oDocument, PrintReportTemplateId) values (@name, @type, @content, @templateId)", new { name, type, content, templateId });
+
+                var form = (ObjectsPrintModel)((PartialViewResult)web.Controller<PrintController>().Index(nodeId.ToString(), false)).Model;
+                var template = JsonConvert.DeserializeObject<PrintReportTemplateInfo[]>(form.PrintReportTemplateInfoData).Single(t => t.Id == templateId);
+                Assert.Equal(PrintReportTemplateInfo.PrintTemplateType.TransferOuter, template.Type);
+                form.PrintReportTemplateInfoData = JsonConvert.SerializeObject(template);
+                foreach (var (party, name, location) in new[] { ("HandingOverOrganization", "Head office", "Main Square 5;Capital"), ("RecipientOrganization", "Branch", "Main Street 1;Springfield") })
+                {
+                    var choose = web.Controller<PrintReportTemplatesController>("TransferOuterSelectOrganization");
+                    var fields = Party(web.Html(choose, choose.TransferOuterSelectOrganization(JsonConvert.SerializeObject(new { ObjectId = nodeId, Name = name, Location = location }), party)), party);
+                    if (party == "HandingOverOrganization") form.HandingOverOrganization = fields; else form.RecipientOrganization = fields;
+                }
+                var preview = (PrintObjectPreviewViewModel)((ViewResult)web.Controller<PrintController>("PrintPreview").PrintPreview(form)).Model;
+                Assert.Contains("<p>" + office + "</p><p>" + laptop + ": INV-7</p>", preview.Html);
+                Assert.Contains("<p>From Main Square 5</p><p>From Capital</p><p>To Main Street 1</p><p>To Springfield</p>", preview.Html);
             }
         }
 
