@@ -637,8 +637,8 @@ def _unpivot(toks):
 
 
 def _for_xml(toks):
-    """SELECT ... FOR XML PATH('p')[, TYPE] [...).value('.', type)]: the SELECT gets a last column
-    __XMLPATH('p', TYPE?, value?), which _mend turns into the aggregate of the rows as XML text."""
+    """SELECT ... FOR XML PATH('p')[, TYPE][, ROOT('r')] [...).value('.', type)]: the SELECT gets a last column
+    __XMLPATH('p', TYPE?, value?, 'r'), which _mend turns into the aggregate of the rows as XML text."""
     for i, t in enumerate(toks):
         j = _next(toks, i)
         if t.up == "FOR" and j < len(toks) and toks[j].up == "XML":
@@ -650,10 +650,15 @@ def _for_xml(toks):
     if _next(toks, k) < len(toks) and toks[_next(toks, k)].text == "(":
         end = _close(toks, _next(toks, k))
         path = text_of(toks[_next(toks, k) + 1:end]).strip("'")
-    typed = _next(toks, end) < len(toks) and toks[_next(toks, end)].text == "," and \
-        toks[_next(toks, _next(toks, end))].up == "TYPE"
-    if typed:
+    typed, root = False, ""
+    while _next(toks, end) < len(toks) and toks[_next(toks, end)].text == "," and \
+            toks[_next(toks, _next(toks, end))].up in ("TYPE", "ROOT"):   # the directives, in any order
         end = _next(toks, _next(toks, end))
+        typed = typed or toks[end].up == "TYPE"
+        if toks[end].up == "ROOT":                      # ROOT or ROOT('r')
+            root, j = "root", _next(toks, end)
+            if j < len(toks) and toks[j].text == "(":
+                root, end = text_of(toks[j + 1:_close(toks, j)]).strip("'"), _close(toks, j)
     depth, s = 0, i                                     # the SELECT the clause belongs to
     while s > 0 and not (depth == 0 and toks[s].up == "SELECT"):
         s -= 1
@@ -667,7 +672,7 @@ def _for_xml(toks):
         value = True
         v_open = _next(toks, _next(toks, _next(toks, close)))
         toks = toks[:close + 1] + toks[_close(toks, v_open) + 1:]
-    marker = lex(", __XMLPATH('%s', %d, %d) " % (path, typed, value))
+    marker = lex(", __XMLPATH('%s', %d, %d, '%s') " % (path, typed, value, root))
     return _for_xml(toks[:frm] + marker + toks[frm:i] + toks[end + 1:])
 
 
@@ -1017,8 +1022,8 @@ def _xml_path(sel):
     """A SELECT ending in __XMLPATH('p', typed, value) (see _for_xml) becomes the one row FOR XML PATH
     gives: its rows concatenated in its order, each as <p>...</p> (no element for p = ''), each column
     as <name>value</name> or, unnamed or [text()], bare; NULLs left out; text escaped for XML unless
-    read back with .value('.', ...). With TYPE the result is PostgreSQL xml."""
-    path, typed, value = [a.name for a in sel.expressions[-1].expressions]
+    read back with .value('.', ...) or of type xml. With ROOT('r') the rows are in <r>...</r>; with TYPE the result is PostgreSQL xml."""
+    path, typed, value, root = [a.name for a in sel.expressions[-1].expressions]
     parts = []
     for e in sel.expressions[:-1]:
         v = e.this if isinstance(e, exp.Alias) else e
@@ -1027,8 +1032,9 @@ def _xml_path(sel):
             v.this.expressions[0].to.this == exp.DataType.Type.XML
         if value == "1" or xml:
             text = _pg("CAST(v AS TEXT)", v=v)
-        else:
-            text = _pg("REPLACE(REPLACE(REPLACE(CAST(v AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;')", v=v)
+        else:                                           # else a value of type xml (a function's) is markup as well
+            text = _pg("CASE WHEN CAST(PG_TYPEOF(v) AS TEXT) = 'xml' THEN CAST(v AS TEXT) ELSE "
+                       "REPLACE(REPLACE(REPLACE(CAST(v AS TEXT), '&', '&amp;'), '<', '&lt;'), '>', '&gt;') END", v=v)
         if name and name != "text()":
             text = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % name), expression=text),
                              expression=exp.Literal.string("</%s>" % name))
@@ -1037,12 +1043,14 @@ def _xml_path(sel):
     if path:
         row = exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % path), expression=row),
                         expression=exp.Literal.string("</%s>" % path))
+    rooted = lambda v: exp.DPipe(this=exp.DPipe(this=exp.Literal.string("<%s>" % root), expression=v),
+                                 expression=exp.Literal.string("</%s>" % root)) if root else v   # (no rows: NULL, as in SQL Server)
     if not sel.args.get("from"):                        # one row (an aggregate here would be the outer query's)
-        sel.set("expressions", [_as_xml(row) if typed == "1" and value != "1" else row])
+        sel.set("expressions", [_as_xml(rooted(row)) if typed == "1" and value != "1" else rooted(row)])
         return sel
     order = sel.args.get("order")
-    agg = exp.GroupConcat(this=exp.Order(this=row, expressions=order.expressions) if order else row,
-                          separator=exp.Literal.string(""))
+    agg = rooted(exp.GroupConcat(this=exp.Order(this=row, expressions=order.expressions) if order else row,
+                                 separator=exp.Literal.string("")))
     if typed == "1" and value != "1":
         agg = _as_xml(agg)
     sel.set("expressions", [agg])
@@ -1188,6 +1196,11 @@ def _mend(tree):
         if isinstance(n, exp.TimeToStr) and typ(n.this) == "binary":   # CONVERT(varchar, binary, 1 | 2): hex digits
             return _pg("p || UPPER(ENCODE(b, 'hex'))", b=n.this, p=exp.Literal.string(
                 "0x" if n.args["format"].name == "%m/%d/%y" else ""))
+        if isinstance(n, exp.Cast) and _CAST_TYPES.get(n.to.this) in ("int", "bigint"):   # CAST(0x01 AS int), DECLARE @i int
+            b = n.this.this if isinstance(n.this, exp.Paren) else n.this   # = 0x01: the bytes as a big-endian number (the
+            if isinstance(b, exp.Cast) and typ(b) == "binary" and isinstance(b.this, exp.Literal):   # last 4 or 8), as SQL
+                size = 4 if _CAST_TYPES[n.to.this] == "int" else 8                                 # Server reads them
+                return exp.Literal.number(int.from_bytes((bytes(size) + bytes.fromhex(b.this.name[2:]))[-size:], "big", signed=True))
         if isinstance(n, exp.Cast) and typ(n.this) == "binary" and _CAST_TYPES.get(n.to.this) == "text":
             national = n.to.this in (_T.NVARCHAR, _T.NCHAR, _T.LONGTEXT)   # CONVERT(varchar, binary): the bytes as
             n.set("this", _pg("utf16le_text(b)" if national else "CONVERT_FROM(b, 'LATIN1')", b=n.this))  # characters; nvarchar: UTF-16LE
