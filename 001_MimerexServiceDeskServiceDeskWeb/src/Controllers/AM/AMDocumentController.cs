@@ -472,11 +472,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
 					amDocumentService.LinkLicenses(model.DocumentId, new List<int> { model.LicenseId.Value });
 				}
 
-				return Json(new { Success = false });
+				return Json(new { Success = true });
 			}
 			catch (InvalidOperationException ex)
 			{
-				return Json(new { Success = true, Message = ex.Message });
+				return Json(new { Success = false, Message = ex.Message });
 			}
 		}
 	}
