@@ -172,7 +172,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         }
 
         [HttpPost]
-        [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager",
+        [AccessAuthorize(Roles = "AssetAdministrator,AssetManager,Accountant",
             RequiredModules = AccessAuthorizeAttribute.ModulesCombination.AMandIA)]
         public ActionResult Import(HttpPostedFileBase file, int assetPackId)
         {
