@@ -52,6 +52,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
                 {
                     model.Error = true;
                 }
+                else
+                {
+                    throw;
+                }
             }
 
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.LinkDiagramIndex);
