@@ -26,6 +26,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
     /// </summary>
     /// <param name="id">Document id</param>
     /// <param name="psswd">User password</param>
+    [HttpPost]
     public ActionResult Sign(int id, string psswd = null)
     {
       var ipAddress = "";
