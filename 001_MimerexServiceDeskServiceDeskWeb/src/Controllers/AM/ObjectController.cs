@@ -460,7 +460,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         {
             try
             {
-                if (template && parentId != null)
+                if (template && parentId == null)
                     parentId = Object.GetSpecialObject(ObjectClassCode.DefaultObjectType).intNodeId;
 
                 var newObjectId = Object.Create(PersonPrincipal.CurrentPersonId, selectedNode, parentId);
