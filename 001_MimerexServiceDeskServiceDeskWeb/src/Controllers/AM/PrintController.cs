@@ -114,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
             string contentType = "application/pdf";
 
             // to show pdf in popup
-            Response.AppendHeader("Content-Disposition", "inline; filename=" + document.sDocument + ".pdf");
+            Response.AppendHeader("Content-Disposition", "inline; " + (document.sDocument + ".pdf").HttpHeaderFilename(Request));
 
             return File(document.oDocument, contentType);
         }
