@@ -435,6 +435,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         [HttpPost]
         public ActionResult Create(ActModel model)
         {
+            if (!tHdTicket.CanRead(model.liActHdTicketId.GetValueOrDefault(), PersonPrincipal.CurrentPersonId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
+            }
             try
             {
                 HtmlTextModel htmlTextModel = HtmlHelperExtensions.PrepareHtmlMessageForAPI(model.ActHtml, Url, model.TempStoreUniqueId, model.TempStoreUniqueIdInTextImages);
@@ -1147,6 +1151,10 @@ window.onresize = function(event) {
             if (act == null)
             {
                 throw new CustomHttpException(HttpStatusCode.NotFound);
+            }
+            if (!tAct.HaveAccess(actId, PersonPrincipal.CurrentPersonId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
             }
 
             act.ActMarkId = act.ActMarkId == (byte)actMarkId ? null : (byte?)actMarkId;
