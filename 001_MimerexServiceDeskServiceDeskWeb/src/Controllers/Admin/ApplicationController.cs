@@ -62,6 +62,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
     }
 
     [HttpPost]
+    [ValidateAntiForgeryToken]
     public ActionResult AllowOrBlock(int id, bool allow)
     {
       this.appModel.AllowOrBlock(id, allow);
@@ -69,6 +70,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
     }
 
     [HttpPost]
+    [ValidateAntiForgeryToken]
     public ActionResult Delete(int id)
     {
       this.appModel.Delete(id);
