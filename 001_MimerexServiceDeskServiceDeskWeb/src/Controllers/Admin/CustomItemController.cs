@@ -57,7 +57,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         /// <param name="itemsId">List of custom items ids delimited by comma</param>
-        [HttpPost]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(string itemsId)
         {            
             try
