@@ -211,6 +211,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [HttpPost]
         [OverrideAuthorization]
         [AccessAuthorize(Roles = "Administrator", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SDorAM)]
+        [ValidateAntiForgeryToken]
         [ValidateInput(false)]
         public ActionResult Query(int id, string code)
         {
