@@ -78,7 +78,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return View("Edit", DetectProfileEditModel.GetDefaultProfileSettings());
         }
 
-        [HttpPost]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(int id)
         {
             DetectProfile.Delete(id);
