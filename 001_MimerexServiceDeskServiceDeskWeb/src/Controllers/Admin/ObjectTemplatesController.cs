@@ -178,7 +178,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
           {
             objectTypeRepository.UpdateDefaultTemplate(model.TypeId, singleId, false);
           }
-          else if (tblNode.lintClassId == objectTypeId && model.DefaultTemplate)
+          else if (tblNode != null && tblNode.lintClassId == objectTypeId && model.DefaultTemplate)
           {
             objectTypeRepository.UpdateDefaultTemplate(model.TypeId, singleId, model.DefaultTemplate);
           }
@@ -190,9 +190,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             {
               // nastavení iconId
               ObjectTypeModel type = objectTypeRepository.GetById(objectTypeId);
-              // For an existing type the type id itself is passed as the icon id; for a new type
+              // For an existing type its own icon id is used; for a new type
               // the icon chosen in the form is used.
-              int? iconId = model.CreateNewObjectType ? model.ObjectType.IconId : type.TypeId;
+              int? iconId = model.CreateNewObjectType ? model.ObjectType.IconId : type.IconId;
 
               // A type created here gets each processed template as its default, so with several
               // ids the last one processed ends up as the default.
