@@ -235,6 +235,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// ids is one string holding possibly several identifiers; parsing it and any failure are
         /// left to OpeningHourModel.Delete, whose result is sent back as JSON.
         /// </summary>
+        [HttpPost]
         public ActionResult Delete(string ids)
         {
             return Json(OpeningHourModel.Delete(ids));
