@@ -29,10 +29,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         #region Suggestions
 
         /// <summary>
-        /// Suppresses the class-level AccessAuthorize filter, so the lookup action is not limited
-        /// to the three admin roles.
+        /// Overrides the class-level AccessAuthorize filter and applies the same role check
+        /// to the lookup action.
         /// </summary>
         [OverrideAuthorization]
+        [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
         public JsonResult SuggestAll(SuggestQueryModel model)
         {
             OpeningHoursRepository repository = new OpeningHoursRepository();
