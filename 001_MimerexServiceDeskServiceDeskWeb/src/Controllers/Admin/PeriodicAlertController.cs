@@ -51,6 +51,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
         // POST: PeriodicAlert/Delete/{id}
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string itemsId)
         {
             try
