@@ -27,7 +27,7 @@ function deleteState(button) {
         .then(function (response) { return response.json(); })
         .then(function (answer) {
             if (!answer.ok) alert('Approval states go to this state: ' + answer.message);
-            else if (confirm('Do you want to remove the state?')) ask(AppBase + 'Process/DeleteState?id=' + id).then(showAnswer);
+            else if (confirm('Do you want to remove the state?')) ask(AppBase + 'Process/DeleteState', 'POST', { id: id }).then(showAnswer);
         });
 }
 

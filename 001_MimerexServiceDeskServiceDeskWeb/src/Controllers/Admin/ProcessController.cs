@@ -198,6 +198,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 		}
 
 
+		[HttpPost()]
 		public ActionResult DeleteState(int id)
 		{
 			WorkflowModel.DeleteState(id);
