@@ -38,6 +38,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return PartialView("~/Views/ReceivedMessageRule/_Detail.cshtml", detailsModel);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveRules(string ids, string orders)
         {
             // Order positions arrive comma-separated and are sorted highest first before removal,
