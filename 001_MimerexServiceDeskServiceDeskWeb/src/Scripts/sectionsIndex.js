@@ -26,7 +26,7 @@ function replaceMultipleSectionsRights(helper) {
 // Delete rights (several services selected): Rights/MultipleSectionsRightsDelete of the services; its redirect (the
 // services' list) followed.
 function removeMultipleSectionsRightsForSection(helper) {
-    ask(AppBase + 'Rights/MultipleSectionsRightsDelete?sectionsIds=' + helper.SelectedIds.join(',')).then(showAnswer);
+    ask(AppBase + 'Rights/MultipleSectionsRightsDelete', 'POST', { sectionsIds: helper.SelectedIds.join(',') }).then(showAnswer);
 }
 
 // Rewrite requesters (several services selected): the form Slas/ReplaceSlasRights of those services, in a popup.

@@ -282,6 +282,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// </summary>
         /// <param name="sectionsIds">sections identifiers</param>
         /// <returns>html response</returns>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult MultipleSectionsRightsDelete(string sectionsIds)
         {
             if (!string.IsNullOrEmpty(sectionsIds))
