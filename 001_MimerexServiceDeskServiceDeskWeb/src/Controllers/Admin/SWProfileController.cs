@@ -37,6 +37,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string ids)
         {
             Models.Database.tSwProfile.Delete(ids);
