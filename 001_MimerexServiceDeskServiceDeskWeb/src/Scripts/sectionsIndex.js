@@ -131,7 +131,7 @@ function changeSectionIcon() {
         dialog.addEventListener('click', function (event) {
             var button = event.target.closest('.delete-icon');
             if (!button) return;
-            ask(AppBase + 'Section/DeleteIcon?iconId=' + button.getAttribute('data-id'))
+            ask(AppBase + 'Section/DeleteIcon', 'POST', { iconId: button.getAttribute('data-id') })
                 .then(function (response) { return response.json(); })
                 .then(function (answer) {
                     if (answer.response === 'ok') button.closest('.icon').remove(); else alert('A service uses this icon.');

@@ -183,6 +183,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return PartialView("_ChangeIcon", model);
         }
 
+        [HttpPost]
         public JsonResult DeleteIcon(int iconId)
         {
             const string IconDeleted = "ok";
