@@ -243,6 +243,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return new EmptyResult();
         }
         
+        [HttpPost]
         public ActionResult DeleteNetScanRange(string ids)
         {
             NetScanRangeModel.Delete(ids);
