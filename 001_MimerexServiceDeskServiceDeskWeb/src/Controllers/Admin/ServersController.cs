@@ -39,16 +39,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// These actions return nothing, so the caller gets no result or error detail from the
         /// response body.
         /// </summary>
+        [HttpPost]
         public void AllowServers(string ids)
         {
             ServersModel.AllowServers(ids);
         }
 
+        [HttpPost]
         public void ForbidServers(string ids)
         {
             ServersModel.ForbidServers(ids);            
         }
 
+        [HttpPost]
         public void RemoveServers(string ids)
         {
             ServersModel.RemoveServers(ids);
