@@ -56,6 +56,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult General(SettingsSDGeneralModel model)
         {
             // Navigation is set before validation because both the redisplay and the redirect
