@@ -25,6 +25,6 @@ function editRule(ruleId) {
 
 // Remove of the selected warning rules: SlaAlertRules/RemoveRules, which goes back to the SLA's rules.
 function removeRule(rulesIds) {
-    ask(AppBase + 'SlaAlertRules/RemoveRules?rulesIds=' + encodeURIComponent(rulesIds || selectedKeys().join(','))
-        + '&ruleSlaId=' + routeValue('slaId')).then(showAnswer);
+    ask(AppBase + 'SlaAlertRules/RemoveRules', 'POST', { rulesIds: rulesIds || selectedKeys().join(','), ruleSlaId: routeValue('slaId') })
+        .then(showAnswer);
 }
