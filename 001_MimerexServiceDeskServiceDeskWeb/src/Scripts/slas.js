@@ -10,7 +10,7 @@ function removeSla(slaIds) {
 
 // Restore of the removed SLA or the selected SLAs: Sla/Recover, then the page again.
 function recoverSla(slaIds) {
-    ask(AppBase + 'Sla/Recover?slaIds=' + encodeURIComponent(slaIds || selectedKeys().join(','))).then(showAnswer);
+    ask(AppBase + 'Sla/Recover', 'POST', { slaIds: slaIds || selectedKeys().join(',') }).then(showAnswer);
 }
 
 // New rule of the SLA's warnings: its form (SlaAlertRules/CreateRule) in the popup.

@@ -401,6 +401,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
     }
 
     [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
+    [HttpPost]
+    [ValidateAntiForgeryToken]
     public ActionResult Recover(string slaIds)
     {
       // false marks recovery; 0 is the replacement id, which recovery does not use.
