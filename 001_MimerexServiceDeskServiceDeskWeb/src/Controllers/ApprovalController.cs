@@ -60,8 +60,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             {
                 // The union takes the approver's own locale first (Order 0), then the section's
                 // default language (1), then the database default locale (2); top 1 by Order picks
-                // the first that exists. If none match, the result is null and the Replace below
-                // throws.
+                // the first that exists. If none match, the result is null and an empty message
+                // is returned.
                 var messageCombinations = connInfo.Connection.QueryFirstOrDefault<string>(@"
 select top 1 template 
 from 
@@ -114,6 +114,8 @@ from
 ) msg
 order by msg.[Order]
                 ", new { ticketId, stateId, personId, defaultLocaleId }, connInfo.Transaction);
+                if (messageCombinations == null)
+                    return string.Empty;
                 // Template line breaks are turned into HTML breaks before evaluation so they
                 // survive rendering in the preview.
                 messageCombinations = messageCombinations.Replace("\r\n", "<br>");
