@@ -171,7 +171,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
         [HttpPost]
-        [AccessAuthorize(Roles = "Administrator,SectionAdmin,SettingsManager")]
+        [AccessAuthorize(Roles = "AssetAdministrator,AssetManager,Accountant")]
         public ActionResult Import(HttpPostedFileBase file, int assetPackId)
         {
             try
