@@ -227,11 +227,17 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 skipPromptKeyValue += !string.IsNullOrEmpty(skip_hint) ? "&login_hint=" + skip_hint : "";
             }
 
+            var nonceBytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(nonceBytes);
+            var nonce = HttpServerUtility.UrlTokenEncode(nonceBytes);
+            HttpRuntime.Cache.Insert("AADLoginNonce_" + nonce, nonce, null, DateTime.UtcNow.AddMinutes(Session.Timeout), System.Web.Caching.Cache.NoSlidingExpiration);
+
             uri.Query = "client_id=" + AzureADHelper.GetClientId() + "&response_type=code+id_token"
                 + "&redirect_uri=" + HttpUtility.UrlEncode(AzureADHelper.GetRedirectUri()) + skipPromptKeyValue
                 + "&response_mode=form_post&scope=offline_access+openid+email+profile+" + appId 
                 + "/.default&state=" + HttpUtility.UrlEncode(Request.Params["ReturnUrl"])
-                + "&nonce=678910";
+                + "&nonce=" + HttpUtility.UrlEncode(nonce);
 
             var url = uri.Uri.ToString();
             return Redirect(url);
@@ -251,6 +257,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 var token = Request.Form["id_token"];
                 var code = Request.Form["code"];
                 ClaimsPrincipal tokenValidation = ValidateToken(token);
+
+                string tokenNonce = tokenValidation.FindFirst("nonce")?.Value;
+                if (string.IsNullOrEmpty(tokenNonce) || HttpRuntime.Cache.Remove("AADLoginNonce_" + tokenNonce) == null)
+                    throw new Exception("Invalid login nonce.");
 
                 var tPerson = GetPersonFromClaimsPrincipal(tokenValidation);
                 if (tPerson == null) {
