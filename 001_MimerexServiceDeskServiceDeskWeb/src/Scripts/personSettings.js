@@ -1,7 +1,7 @@
 // Remove (an e-mail signature selected, Person/EmailSignatures): Person/RemoveSignature of the signature; the page
 // reloaded.
 function removeSignature() {
-    ask(AppBase + 'Person/RemoveSignature?signatureId=' + selectedKeys()[0]).then(showAnswer);
+    ask(AppBase + 'Person/RemoveSignature', 'POST', { signatureId: selectedKeys()[0] }).then(showAnswer);
 }
 
 // Set out of office for person (one whose delegate the person is, selected on Person/OutOfOffice): the form

@@ -42,7 +42,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             return View(model);
         }
 
-        [OverrideAuthorization]
+        [HttpPost, ValidateAntiForgeryToken, OverrideAuthorization]
         [AccessAuthorize(RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
         public ActionResult RemoveSignature(int signatureId)
         {
