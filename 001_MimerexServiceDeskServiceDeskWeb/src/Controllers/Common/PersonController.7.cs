@@ -214,7 +214,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 }
                 else
                 {
-                    dayBegin = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(date.Value.Date, timeZone, TimeZoneInfo.Utc.ToString());
+                    dayBegin = TimeZoneInfo.ConvertTimeBySystemTimeZoneId(date.Value.Date, timeZone, TimeZoneInfo.Utc.Id);
                 }
             }
             var dayEnd = dayBegin.AddDays(1);
