@@ -89,6 +89,19 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 
             }
 
+            if (model.iPersonId != 0)
+            {
+                if (PersonRights.IsAdmin(model.iPersonId) && !PersonPrincipal.CurrentPerson.IsAdmin())
+                {
+                    throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
+                }
+
+                if (!(PersonPrincipal.Current.IsTeamManager && EditPersonModel.CanEditPerson(model.iPersonId)))
+                {
+                    throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToEditPerson);
+                }
+            }
+
             try
             {
                 model.Execute();
@@ -126,6 +139,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             if (PersonRights.IsAdmin(id) && !PersonPrincipal.CurrentPerson.IsAdmin())
             {
                 throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
+            }
+
+            if (!(PersonPrincipal.Current.IsTeamManager && EditPersonModel.CanEditPerson(id)))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToEditPerson);
             }
 
             tPerson.RemoveOrRecoverUser(id, true);
