@@ -34,6 +34,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(string itemsId)
         {
             try
