@@ -121,6 +121,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         [ValidateAntiForgeryToken]
         public ActionResult Edit(Knowledge model)
         {
+            if (model.knowledgeId == 0 && !PersonPrincipal.CurrentPerson.CanManageKnowledges())
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToKnowledgeCreate);
+            if (model.knowledgeId != 0 && !PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(model.knowledgeId))
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToKnowledgeEdit);
+
             model.ModifierPersonId = PersonPrincipal.CurrentPersonId;
             model.dArticleModified = DateTime.Now.ToUtc();
 
@@ -179,6 +184,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 
         public ActionResult Remove(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToKnowledgeEdit);
+
             try
             {
                 Knowledge kb = new Knowledge(id);
@@ -193,6 +201,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
 
         public ActionResult Restore(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToKnowledgeEdit);
+
             try
             {
                 Knowledge kb = new Knowledge(id);
