@@ -26,6 +26,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             return RedirectToAction("Detail", "Person", new { id = "documents" });
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Sign(int id, string psswd = null)
         {
             // ziskam ip stroj prihlaseneho uzivatele
