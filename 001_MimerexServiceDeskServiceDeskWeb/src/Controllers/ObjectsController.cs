@@ -159,15 +159,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 }
                 else
                 {
-                    // Asset administrators and callers that pass showAllObjects get the whole
-                    // tree. Otherwise node rights decide what is visible.
-                    objects = objectsModel.MapTreeRootToViewModel(showAllObjects || PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(tPerson.GlobalRoles.AssetAdministrators),
+                    // Asset administrators get the whole tree; showAllObjects is honoured only when
+                    // node rights are off. Otherwise node rights decide what is visible.
+                    objects = objectsModel.MapTreeRootToViewModel((showAllObjects && !tPerson.UsingNodeRights()) || PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(tPerson.GlobalRoles.AssetAdministrators),
                         tPerson.UsingNodeRights(), PersonPrincipal.Current.LocalIdentity.Details.HaveAnyAMRole(), showHidden, showRequiredPropAlert);
                 }
             }
             else
             {
-                objects = objectsModel.MapExpandToViewModel(showAllObjects || PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(tPerson.GlobalRoles.AssetAdministrators),
+                objects = objectsModel.MapExpandToViewModel((showAllObjects && !tPerson.UsingNodeRights()) || PersonPrincipal.Current.LocalIdentity.Details.HaveGlobalRoles(tPerson.GlobalRoles.AssetAdministrators),
                                                             tPerson.UsingNodeRights(), PersonPrincipal.Current.LocalIdentity.Details.HaveAnyAMRole(), nodeId, showRequiredPropAlert);
             }
 
