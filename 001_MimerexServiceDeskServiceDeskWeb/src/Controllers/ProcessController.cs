@@ -183,6 +183,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             return Json(new { success = string.IsNullOrEmpty(error), error = error }, JsonRequestBehavior.AllowGet);
         }
 
+        [HttpPost]
         public ActionResult DeleteState(int id)
         {
             WorkflowModel.DeleteState(id);
