@@ -25,7 +25,7 @@ function editOvertime() {
 
 // Remove (an overtime correction selected): Attendance/RemoveOvertimeDisposal of the correction; the page reloaded.
 function removeOvertime() {
-    ask(AppBase + 'Attendance/RemoveOvertimeDisposal?overtimeDisposalId=' + selectedKeys()[0]).then(showAnswer);
+    ask(AppBase + 'Attendance/RemoveOvertimeDisposal', 'POST', { overtimeDisposalId: selectedKeys()[0] }).then(showAnswer);
 }
 
 // The month report's overview (data-overview: its Attendance/Overview?personId=&month=&year=) asked again in place when

@@ -238,6 +238,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public bool DeleteWork(int intervalId)
         {
             try
@@ -253,6 +254,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public bool DeleteTimeOff(int timeOffId)
         {
             try
@@ -322,7 +324,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         {
             var model = new AttendanceIntervalsModel(intervals, timeOffs, timeoffKind, day, personId, workTime, holiday, doLink, lastMidnight, nextMidnight, coverWithWorkLoad, tolerance);
 
-            return PartialView("~/Views/Shared/Grid/Cells/AttendanceCell.cshtml");
+            return PartialView("~/Views/Shared/Grid/Cells/AttendanceCell.cshtml", model);
         }
 
         [HttpPost, ValidateAntiForgeryToken]
@@ -435,6 +437,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult RemoveOvertimeDisposal(int overtimeDisposalId)
         {
             try
