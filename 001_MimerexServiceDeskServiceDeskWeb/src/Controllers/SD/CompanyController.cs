@@ -32,7 +32,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             // markup. Only an exact "application/json" entry in the Accept list matches.
             if (Request.AcceptTypes.Contains("application/json"))
             {
-                return Json(company);
+                return Json(company, JsonRequestBehavior.AllowGet);
             }
 
             // Ajax callers get the partial view without the page layout.
