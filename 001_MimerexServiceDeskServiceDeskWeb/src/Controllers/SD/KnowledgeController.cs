@@ -134,6 +134,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [ValidateAntiForgeryToken]
         public ActionResult Edit(Knowledge model)
         {
+            if (model.iArticleId == 0 ? !PersonPrincipal.CurrentPerson.CanManageKnowledges() : !PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(model.iArticleId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
 
             //natvrdo pridam aktualny datum a kto to ruchal
             model.ModifierPersonId = PersonPrincipal.CurrentPersonId;
@@ -204,6 +208,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public ActionResult Remove(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
+
             try
             {
                 Knowledge tmp = new Knowledge();
@@ -218,6 +227,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public ActionResult Restore(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
+
             try
             {
                 Knowledge tmp = new Knowledge();
