@@ -33,6 +33,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
     public partial class TicketController : Infrastructure.Controller
     {
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ChangeTicketState(ChangeTicketStateModel model)
         {
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitOk);
@@ -189,6 +190,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveObjects(int ticketId, string ids)
         {
             try
