@@ -267,6 +267,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult CancelApproval(int id)
         {
             var model = new TicketApprovalModel(id, tHdTicketApprovalItem.ApprovalResult.Canceled);
