@@ -64,7 +64,7 @@ function editRelation() {
 // Remove relation (the same row): Ticket/RemoveRelation of the row's relation (TrId), then the page again.
 function removeRelation() {
     var row = checkedRows()[0];
-    if (row) ask(AppBase + 'Ticket/RemoveRelation?relationId=' + row.TrId).then(answerOrFailure);
+    if (row) ask(AppBase + 'Ticket/RemoveRelation', 'POST', { relationId: row.TrId }).then(answerOrFailure);
     return false;
 }
 

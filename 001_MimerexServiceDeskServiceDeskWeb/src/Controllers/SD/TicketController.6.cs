@@ -272,6 +272,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         }
 
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveRelation(int relationId)
         {
             try
