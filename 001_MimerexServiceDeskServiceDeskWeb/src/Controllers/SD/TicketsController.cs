@@ -444,10 +444,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             if (model.RequestedForEnabled)
             {
-                // The requester-authority check reads liHdTicketUserPersonId.Value; with the
-                // person field enabled and no person chosen, this throws
-                // InvalidOperationException.
-                if (model.RequestedForSuggestionHelper.HasValue && model.liHdTicketUserPersonIdEnabled)
+                // The requester-authority check reads liHdTicketUserPersonId.Value, so it runs
+                // only when a person is chosen.
+                if (model.RequestedForSuggestionHelper.HasValue && model.liHdTicketUserPersonIdEnabled && model.liHdTicketUserPersonId.HasValue)
                 {
                     if (!tPerson.IsPersonTicketRequesterAuthority(model.liHdTicketUserPersonId.Value))
                     {
@@ -1320,11 +1319,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                             ModelState.AddModelError("liActFromPersonId", String.Format(Localization.FieldIsMandatory, Localization.From));
                             return View(model);
                         }
-                        // A bad creation date only adds a model error and Execute still runs; this
-                        // check does not stop the save.
+                        // A bad creation date adds a model error and shows the form again without
+                        // saving.
                         if (!model.DatetimeOfCreate.Validate())
                         {
                             ModelState.AddModelError("DatetimeOfCreate", Localization.InvalidFormat);
+                            return View(model);
                         }
                     }
                     model.Execute();
