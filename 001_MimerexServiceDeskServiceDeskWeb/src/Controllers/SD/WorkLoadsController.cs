@@ -89,11 +89,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 {
                     // Each stored period is turned back to inclusive with AddDays(-1). For
                     // example, a stored end of 11 March means the last day is 10 March. The edited
-                    // period is rejected if its start or its end falls inside another period,
+                    // period is rejected if it overlaps another period,
                     // including an open-ended one.
                     foreach (AllUserWorkLoadsModel item in allWorkLoads)
                     {
-                        if (model.iWorkLoadId != item.iWorkLoadId && ((item.dStart <= model.dStart && (item.dEnd == null || model.dStart <= item.dEnd.Value.AddDays(-1))) || (item.dStart <= model.dEnd && (model.dEnd <= item.dEnd?.AddDays(-1) || item.dEnd == null))))
+                        if (model.iWorkLoadId != item.iWorkLoadId && (model.dEnd == null || item.dStart <= model.dEnd) && (item.dEnd == null || model.dStart <= item.dEnd.Value.AddDays(-1)))
                         {
                             ModelState.AddModelError("", Localization.ChangesCannotBeSavedForWorkLoad);
                         }
