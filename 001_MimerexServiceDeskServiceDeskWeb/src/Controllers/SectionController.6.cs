@@ -197,7 +197,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             {
                 var icon = scope.Connection.Get<LibraryIcon>(Id, transaction: scope.Transaction);
                 if (icon != null)
+                {
+                    Response.AddHeader("Content-Security-Policy", "default-src 'none'; sandbox");
                     return new FileContentResult(icon.Content, "image");
+                }
                 else
                     return new HttpNotFoundResult();
             }
