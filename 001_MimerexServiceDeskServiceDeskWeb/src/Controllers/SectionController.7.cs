@@ -28,7 +28,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             // A column name must start with a letter; an empty name yields '\0' from
             // FirstOrDefault and fails too. The error is attached to sTitle so it shows on the
             // visible title input.
-            if (!Char.IsLetter(model.sColumn.FirstOrDefault()))
+            if (!Char.IsLetter((model.sColumn ?? string.Empty).FirstOrDefault()))
             {
                 ModelState.AddModelError(nameof(model.sTitle), Localization.InvalidFormat);
             }
