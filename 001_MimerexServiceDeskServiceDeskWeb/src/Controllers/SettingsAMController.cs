@@ -314,7 +314,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 tString.SetString(78, model.NotificationText);
             }
 
-            if (string.IsNullOrEmpty(model.Subject))
+            if (string.IsNullOrEmpty(model.From))
             {
                 model.From = DbProperty.MimerexStandardSenderAddress;
             }
