@@ -290,6 +290,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             } 
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveRules(string rulesIds, int ruleSlaId)
         {
             if (!string.IsNullOrEmpty(rulesIds))
