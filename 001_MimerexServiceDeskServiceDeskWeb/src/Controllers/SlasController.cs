@@ -63,6 +63,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         /// </summary>
         [OverrideAuthorization]
         [AccessAuthorize(Roles = "Administrator, SettingsManager, ContactManager, SectionAdmin")]
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult RemoveSlasRights(string rulesIds)
         {
             // A null or empty list deletes nothing, yet the client still gets the same success
