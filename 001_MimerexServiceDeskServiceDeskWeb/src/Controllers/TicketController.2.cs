@@ -271,8 +271,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 ModelState.AddModelError(string.Empty, ex.Message);
                 return View(model);
             }
-            catch (SoapException)
+            catch (SoapException ex)
             {
+                ModelState.AddModelError(string.Empty, ex.Message);
+                return View(model);
             }
 
             PerformanceHelper.AddPerformanceHeaders(Response, Mimerex.Global.Performance.Models.AppOperation.OperationType.Create_ticket_from_mail,
