@@ -158,8 +158,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 ModelState.AddModelError(ex.Field, ex.Message);
                 return View(model.ViewModel);
             }
-            catch (System.Web.Services.Protocols.SoapException)
+            catch (System.Web.Services.Protocols.SoapException ex)
             {
+                ModelState.AddModelError(string.Empty, ex.Message);
+                return View(model.ViewModel);
             }
 
             PerformanceHelper.AddPerformanceHeaders(Response, Global.Performance.Models.AppOperation.OperationType.NewTicket,
