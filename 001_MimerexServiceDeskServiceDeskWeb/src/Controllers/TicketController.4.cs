@@ -114,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 }
             }
 
-            model.ViewModel.Columns = NewTicketFormColumn.PrepareCustomColumns(data.liHdTicketHdSectionId, model.ViewModel.Columns);
+            data.Columns = NewTicketFormColumn.PrepareCustomColumns(data.liHdTicketHdSectionId, data.Columns);
             data.liHdTicketSlaId = model.ViewModel.liHdTicketSlaId;//we want to keep sla while changing section
 
             // HTML helpers prefer ModelState values over the model, so stale posted values and
@@ -277,8 +277,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 ModelState.AddModelError(ex.Field, ex.Message);
                 return View(model.ViewModel);
             }
-            catch (System.Web.Services.Protocols.SoapException)
+            catch (System.Web.Services.Protocols.SoapException ex)
             {
+                ModelState.AddModelError(string.Empty, ex.Message);
+                return View(model.ViewModel);
             }
 
 
