@@ -104,16 +104,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                             continue;
                         }
                         // Stored ends are exclusive, so AddDays(-1) gives the last working day.
-                        // The check asks whether the new start or new end falls inside an existing
-                        // period. For example, with an existing period from 1 Mar, stored end 1
+                        // The check asks whether the new period and an existing period share any
+                        // day. For example, with an existing period from 1 Mar, stored end 1
                         // Apr, a new start of 31 Mar clashes but 1 Apr does not. An empty existing
                         // end means the period covers every day from its start.
-                        if ((workLoad.dStart <= model.dStart) &&
-                                ((model.dStart <= (workLoad.dEnd != null ? workLoad.dEnd.Value.AddDays(-1) : workLoad.dEnd)) ||
-                                (workLoad.dEnd == null)) ||
-                            (workLoad.dStart <= model.dEnd) &&
-                                ((model.dEnd <= (workLoad.dEnd != null ? workLoad.dEnd.Value.AddDays(-1) : workLoad.dEnd)) ||
-                                (workLoad.dEnd == null)))
+                        if (((model.dEnd == null) || (workLoad.dStart <= model.dEnd)) &&
+                            ((workLoad.dEnd == null) || (model.dStart <= workLoad.dEnd.Value.AddDays(-1))))
                         {
                             ModelState.AddModelError("", Resources.Localization.ChangesCannotBeSavedForWorkLoad);
                         }
