@@ -48,6 +48,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
     /// </summary>
     static DateTime customAssemblyCreated = DateTime.MinValue;
     static Assembly customAssembly = null;
+    static readonly object customAssemblyLock = new object();
 
     protected override Type GetControllerType(RequestContext requestContext, string controllerName)
     {
@@ -61,8 +62,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
         (bool)requestContext.RouteData.DataTokens["custom"]
       )
       {
-        // Adds to the route values and throws if "controllerName" is already present.
-        requestContext.RouteData.Values.Add("controllerName", controllerName + "Controller");
+        // Sets "controllerName" in the route values, replacing any earlier value.
+        requestContext.RouteData.Values["controllerName"] = controllerName + "Controller";
         
         string customBinPath = requestContext.HttpContext.Server.MapPath("~/Custom/Bin");
         
@@ -70,6 +71,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
         
         // Rebuilds when nothing is built yet or any .cs file under ~/Custom was written after the
         // last build.
+        lock (customAssemblyLock)
+        {
         if (
           (requestContext.RouteData.DataTokens["custom"] != null && (bool)requestContext.RouteData.DataTokens["custom"])
           &&
@@ -88,6 +91,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
           // Each rebuild loads another assembly into the domain; earlier ones stay loaded, and
           // only the newest is searched.
           customAssembly = Assembly.LoadFrom(outputAssemblyPath);
+        }
         }
         
         type = customAssembly.GetTypes().FirstOrDefault(t => controllerBase.IsAssignableFrom(t) && t.IsPublic && t.IsClass && t.Name == controllerName + "Controller");
