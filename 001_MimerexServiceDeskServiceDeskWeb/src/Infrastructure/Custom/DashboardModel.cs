@@ -341,7 +341,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                     {
                         foreach (var item in tmp)
                         {
-                            limitToSection.Add(new Section(item.iHdSectionId, item.sHdSection));
+                            limitToSection.Add(new Section(item.iHdSectionId ?? 0, item.sHdSection));
                         }
                     }
                     else
@@ -514,6 +514,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                             }
                             tmpSubFilter = tmpSubFilter.Remove(tmpSubFilter.Length - 1);
                             tmpSubFilter += ")\n";
+                        }
+                        else if (item.Id == 0 && string.IsNullOrEmpty(item.Name))
+                        {
+                            tmpSubFilter = "and iHdSectionId is null\n";
                         }
                         else
                         {
