@@ -517,7 +517,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
             get { return _value; }
             set
             {
-                if (_determinedType == null)
+                if (_determinedType == null
+                    || _determinedType == typeof(int) && (value is int || value is int?)
+                    || _determinedType == typeof(string) && value is string)
                 {
                     if (value is int)
                     {
