@@ -86,7 +86,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
                 HtmlTextModel description;
                 if (_htmltext != null)
                 {
-                    description = _htmltext.PrepareHtmlMessageForAPI(null, uniqueUploadId, ticketModel.TicketBodyGuid);
+                    description = _htmltext.PrepareHtmlMessageForAPI(null, uniqueUploadId, ticketModel?.TicketBodyGuid ?? _intextGuid);
                 }
                 else
                 {
