@@ -54,8 +54,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             foreach (string message in errorMessages)
             {
                 TagBuilder li = new TagBuilder("li");
-                // Messages are inserted as raw HTML, not encoded.
-                li.InnerHtml = message;
+                // Messages are inserted as encoded text.
+                li.SetInnerText(message);
                 ul.InnerHtml += li;
             }
             divValidation.InnerHtml += ul;
