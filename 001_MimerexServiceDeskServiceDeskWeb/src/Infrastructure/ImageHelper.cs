@@ -54,7 +54,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                 g.DrawImage(bit, 0, 0, b.Width, b.Height);
             }
 
-            EncoderParameter qualityParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (byte)70);
+            EncoderParameter qualityParam = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 70L);
 
             // First throws if no JPEG encoder is installed.
             ImageCodecInfo jpegCodec = ImageCodecInfo.GetImageEncoders().First(ci => ci.MimeType.ToLower() == "image/jpeg");
