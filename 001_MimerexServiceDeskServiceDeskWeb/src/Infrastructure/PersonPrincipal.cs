@@ -222,7 +222,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
                 }
 
                 var person = Models.Database.tPerson.Get(personId);
-                var personNames = new List<string>(person.sPerson.Split());
+                var personNames = new List<string>(person.sPerson.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
                 if (!string.IsNullOrEmpty(person.sPersonLogin)) personNames.Add(person.sPersonLogin.Substring(person.sPersonLogin.LastIndexOf(@"\") + 1));
                 foreach (var p in personNames)
                     if (NewPassword.Contains(p, StringComparison.CurrentCultureIgnoreCase) || NewPassword.Contains(StringLib.StripDiacritics(p), StringComparison.CurrentCultureIgnoreCase))
