@@ -71,7 +71,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             }
             else if (request.UserAgent != null && request.UserAgent.ToLowerInvariant().Contains("android"))
             {
-                retval = "attachment; filename=\"" + MakeAndroidSafeFileName(source) + "\"";
+                retval = "filename=\"" + MakeAndroidSafeFileName(source) + "\"";
             }
             else
             {
