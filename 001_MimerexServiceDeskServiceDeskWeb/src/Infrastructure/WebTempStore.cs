@@ -397,7 +397,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
             var added = new Dictionary<Guid, StreamedDocument>();
             using (var cs = ConnectionScope.Get())
             {
-                // The MD5 is over oDocument cast to varbinary without a length, and length is
+                // The MD5 is over oDocument cast to varbinary(max), and length is
                 // compared alongside it. duplicityId is the smallest id in each name/hash/length
                 // group.
                 var q = cs.Connection.Query<tDocument>(@"
@@ -409,7 +409,7 @@ sDocument nvarchar(255)
 )
 
 INSERT INTO #Attachments
-SELECT iDocumentId, HashBytes('MD5', CAST(oDocument as varbinary)) as hash, DATALENGTH(oDocument) as length, sDocument
+SELECT iDocumentId, HashBytes('MD5', CAST(oDocument as varbinary(max))) as hash, DATALENGTH(oDocument) as length, sDocument
 	FROM tAct A
 		INNER JOIN tDocument D ON D.liDocumentActId = A.iActId
 	WHERE A.liActHdTicketId = @ticket
