@@ -853,7 +853,7 @@ FROM (
 			OR(D.lintDiaryKindId IN(6, 11) AND(@isAssetManager = 1 OR @isLicManager = 1))
 ) AS AUX
 LEFT JOIN tPerson P ON iPersonId = RemovedByPersonId
-WHERE lintNodeId = @objectId AND RemovedDate is null");
+WHERE lintNodeId = @objectId");
                 // These names must match the @ placeholders in the SQL text above; a missing one
                 // fails the query at run time.
                 _whereParameters.Add("personId", PersonPrincipal.CurrentPersonId, DbType.Int32);
