@@ -136,6 +136,7 @@ order by p.txtValue";
 
                     return string.Join("", views.Select((viewName) =>
                     {
+                        viewName = (viewName ?? string.Empty).Replace("/", "//");
                         return "<View View=/q" + viewName + "/q ViewTemplateId=/q-1/q Filter=/q1/q><Column ColumnId=/q" + (int)ColumnIds.State + "/q Visible=/q1/q Width=/q28/q//>" +
                                "<Column ColumnId=/q" + (int)ColumnIds.LocalizedName + "/q Visible=/q1/q Width=/q100/q//>" +
                                "<Column ColumnId=/q" + (int)ColumnIds.Value + "/q Visible=/q1/q Width=/q100/q//>" +
