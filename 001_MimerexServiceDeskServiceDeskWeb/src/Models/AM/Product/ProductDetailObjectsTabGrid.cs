@@ -783,8 +783,8 @@ and q.ProductId in ({3})
 
             /// <summary>
             /// This puts a batch before the wrapped query that drops and recreates #t, so the "left
-            /// join #t chc" inside it resolves. "select top 0" inserts no rows, so SubNodesCount
-            /// always comes out as 0 through isnull.
+            /// join #t chc" inside it resolves. It is filled with the child count of each parent
+            /// node, and nodes without children come out as 0 through isnull.
             /// </summary>
             private void WrapQueryWithTempTable()
             {
@@ -792,7 +792,7 @@ and q.ProductId in ({3})
 if exists (select 1 where object_id('tempdb..#t') is not null) drop table #t
 create table #t(id int primary key, ChildCnt int)
 insert #t
-select top 0
+select
 	n.lintParentId,
 	count(1) ChildCnt
 from tblNode n
