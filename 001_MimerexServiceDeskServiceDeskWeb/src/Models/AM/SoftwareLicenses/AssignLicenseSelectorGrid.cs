@@ -41,8 +41,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
             // A missing or non-numeric "productId" becomes 0, which turns off product filtering in
             // the query.
             ProductId = additionalData.ContainsKey("productId") && int.TryParse(additionalData["productId"], out int productId) ? productId : 0;
-            // A missing "computerIds" leaves this null. FormatQuery hands it to ToIntList and then
-            // calls First(), so it relies on getting at least one id back.
+            // A missing "computerIds" leaves this null. FormatQuery hands it to ToIntList and
+            // treats an empty result as computer id 0.
             ComputerIds = additionalData.ContainsKey("computerIds") ? additionalData["computerIds"] : null;
             Mode = SelectMode.Single;
             QueryAll = true;
@@ -236,7 +236,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
                 // For example "5" gives 5, and "5,7" gives 0. Under 0 the unassigned-item branch
                 // is left out and no activation key is looked up. Cost-centre and organisation
                 // matching also compare against whatever the views return for node 0.
-                var computersId = computerIds.Count > 1 ? 0 : computerIds.First();
+                var computersId = computerIds.Count != 1 ? 0 : computerIds.First();
 
                 // Placeholders: {0} holds the custom columns, and {1} is either the
                 // unassigned-item SELECT followed by UNION ALL, or empty. {2}/{5} and {6} are the
