@@ -280,8 +280,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.AM.SoftwareLicenses
                 bool isSearching = !string.IsNullOrWhiteSpace(searchedText);
                 
                 // The text is built by an inner string.Format that fills placeholders {0} to {58}.
-                // The outer string.Format runs again on the finished SQL with no arguments, so no
-                // brace may reach the generated text, including the search filter.
+                // The outer string.Format runs again on the finished SQL with no arguments, so any
+                // brace reaching the generated text, including the search filter, must be doubled.
                 _query = string.Format(string.Format(@"
 SELECT * FROM (select 
     *, 
@@ -547,7 +547,7 @@ from (
                         join tblNode pc on pc.intNodeId=np.lintNodeId
                         join tblClass c on c.intClassId=pc.lintClassId and c.bComputer=1
                 ) pcs on pcs.lintParentNodeId=lhi.NodeId
-                left join tblInstHist pih on pih.lintProductId=lpc.ProductPackId and pih.lintComputerNodeId=lhi.NodeId and pih.Uninstalled is null    --instalace baliku				
+                left join tblInstHist pih on pih.lintProductId=lpc.ProductPackId and pih.lintComputerNodeId=pcs.intNodeId and pih.Uninstalled is null    --instalace baliku				
                 left join tblInstHist ih on ih.lintProductId=lpc.ProductId and ih.lintComputerNodeId=pcs.intNodeId and ih.Uninstalled is null
                     and (lpc.ProductPackId is null or lh.CoverPackPartsWithoutPackageInstalled=1 or pih.intInstHistId is not null)
             where lh.LicKindId={46}
@@ -754,7 +754,7 @@ where (v.Installations>0 or v.TotalLicensesPerDevice>0 or v.TotalLicensesPerUser
                     1 IsSearch
                 from tblProduct as p" : "",
                     CustomColumnsJoin(),
-                    isSearching ? "where (1=1 " + Global.StringLib.LikeFilterWoDiacritics("p.FullName", searchedText) + ")" : "",
+                    isSearching ? "where (1=1 " + Global.StringLib.LikeFilterWoDiacritics("p.FullName", searchedText).Replace("{", "{{").Replace("}", "}}") + ")" : "",
                     isSearching ? "or v.IsSearch = 1" : ""
 ));
 
