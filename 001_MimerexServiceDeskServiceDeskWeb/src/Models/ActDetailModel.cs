@@ -60,7 +60,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         /// <summary>
         /// Builds the query from a template where {0} is the WHERE filter and {1} is an extra join
         /// that only relation and workflow-node kinds use. When id is 0, no query runs and an empty
-        /// model is returned that carries only ActTypeId.
+        /// model is returned that carries only ActTypeId; an id that matches no row gives null.
         /// </summary>
         public static ActDetailModel LoadAct(int id, ActType? type, int? ticketId)
         {
@@ -125,7 +125,8 @@ left join tHdTicketApprovalItem tAppr on tAppr.iHdTicketApprovalItemId = A.liAct
                     act = si.Connection.Query<ActDetailModel>(sql, new { id = id, locale = PersonPrincipal.CurrentPerson.LocaleId(), ticketId = ticketId }, si.Transaction).SingleOrDefault();
             }
             // When no type is passed, the entry is tagged as ActType.Act (1).
-            act.ActTypeId = type != null ? (int)type : 1; //default Act
+            if (act != null)
+                act.ActTypeId = type != null ? (int)type : 1; //default Act
             return act;
         }
 
