@@ -228,6 +228,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     // but it shuts them out of the flags block further down.
                     bool isIncompleteDiaryEmail = !haveRoleInTicket && PersonPrincipal.CurrentPerson.HaveTicketRole(act.liActHdTicketId, null, SectionReader | TicketFollower, true);
 
+                    bool deleteAttachments = false;
+
                     //Edit activity
                     if (isAuthor && isEditable && (haveRoleInTicket || isIncompleteDiaryEmail))
                     {
@@ -316,7 +318,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         if (this.AttachmentsToDelete != null)
                         {
                             caa.AddProperty(nameof(tDocument) + "." + nameof(tDocument.liDocumentActId));
-                            DeleteAttachments(AttachmentsToDelete);
+                            deleteAttachments = true;
                         }
 
                         // A recipient is kept only when one is posted and the kind is not 8.
@@ -396,6 +398,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     }
 
                     scope.BeginTransaction();
+                    if (deleteAttachments)
+                    {
+                        DeleteAttachments(AttachmentsToDelete);
+                    }
                     if (PersonPrincipal.CurrentPerson.HaveGlobalRole(RoleBehavior.BehaviorId.Work, false))
                     {
                         if (isAuthor)
