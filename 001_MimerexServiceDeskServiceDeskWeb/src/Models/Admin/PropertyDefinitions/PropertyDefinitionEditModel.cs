@@ -60,7 +60,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.PropertyDefinitions
                 editModel.Inherit = !((tblKind.KindFlags)model.intFlags.GetValueOrDefault()).HasFlag(tblKind.KindFlags.NotInherited);
                 return editModel;
             }
-            return mapper.Map<PropertyDefinitionEditModel>(model);
+            var newEditModel = mapper.Map<PropertyDefinitionEditModel>(model);
+            newEditModel.Inherit = !((tblKind.KindFlags)model.intFlags.GetValueOrDefault()).HasFlag(tblKind.KindFlags.NotInherited);
+            return newEditModel;
         }
 
         public IEnumerable<SelectListItem> GetDataTypesList()
