@@ -179,8 +179,8 @@ from tAct where liActFromPersonId=@personId and dAct>=@dayStart and dAct<@dayEnd
                     this.Warning = (Math.Abs(WorkTime - ReportTime) * 60 > this.Tolerance) ? Resources.Localization.AttendanceUnreportedTimeWarning : "";
                 }
 
-                // This compares the gap in hours, not minutes, against the same Tolerance.
-                this.OutOfTolerance = Math.Abs(WorkTime - ReportTime) > this.Tolerance;
+                // This compares the gap in minutes against the same Tolerance.
+                this.OutOfTolerance = Math.Abs(WorkTime - ReportTime) * 60 > this.Tolerance;
                 this.InsertTimeOff = AttendanceModel.CanInsertTimeOff(PersonId);
 
                 IntervalsLabel = new string[Intervals.Count];
