@@ -435,7 +435,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 					required = required.Union(GetServiceRequiredColumns(SectionId));
 				}
 
-				var forcedToShow = showed.Where(col => FilterColumn(col, ticketType));
+				showed = showed.Where(col => FilterColumn(col, ticketType));
 			}
 			else
 			{
@@ -619,7 +619,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 					return false;
 				}
 
-				return _ignoreColumns.Any(ignored => ignored.Trim() == tableColumn);
+				return !_ignoreColumns.Any(ignored => ignored.Trim() == tableColumn);
 			}
 			catch (Exception)
 			{
@@ -634,11 +634,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 				return new List<string>();
 			}
 
-			var colls = tHdSection.GetType(sectionId).Columns() ?? new List<tColumn>();
+			IEnumerable<tColumn> colls = tHdSection.GetType(sectionId).Columns() ?? new List<tColumn>();
 			var deadlineColumn = tColumn.GetByTableName("dHdTicketDeadline", "tHdTicket");
 			if (deadlineColumn != null)
 			{
-				colls.Union(new List<tColumn>() { deadlineColumn });
+				colls = colls.Union(new List<tColumn>() { deadlineColumn });
 			}
 
 			return colls.Select(col => (col.sTable + "." + col.sColumn));
