@@ -213,10 +213,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
             }
             #endregion
             result.OpenInPopup = true;
-            // commandNewAct can still be null here, so a null entry may lead the list.
-            // FirstOrDefault then returns null and the rollable reply button is skipped even if
-            // the copy commands that follow are present.
-            rollableCommandsCommands.Add(commandNewAct);
+            // commandNewAct can still be null here, so it is added only when set.
+            // Without it the copy commands that follow lead the list.
+            if (commandNewAct != null)
+            {
+                rollableCommandsCommands.Add(commandNewAct);
+            }
 
             var copyCommand = Command.GetCommandFor(Command.CommandsFor.ActDiary, model).ToList();
             // "FILLER" entries are placeholders in the shared command list and must not appear in
