@@ -856,14 +856,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands
         {
             // Commands is replaced here by a new list, so the list created by the parameterless
             // constructor is discarded. When RequesterTicketsGroup yields no button,
-            // FirstOrDefault returns null and the second entry of the list is null.
+            // FirstOrDefault returns null and that entry is left out of the list.
             return new CommandGroup
             {
                 Commands = new List<Command>
                 {
                     UseTemplateGroup(string.Empty).Commands.FirstOrDefault(),
                     RequesterTicketsGroup(param1).Commands.FirstOrDefault(),
-                },
+                }.Where(c => c != null).ToList(),
                 Class = param2.ToString(),
             };
         }
