@@ -389,7 +389,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                             switch (col.Column.DbType)
                             {
                                 case System.Data.SqlDbType.Bit:
-                                    if (((col.Value != null && ((bool)col.Value)) != ((bool)ccValue)))
+                                    if (((col.Value != null && ((bool)col.Value)) != (ccValue != null && (bool)ccValue)))
                                     {
                                         update = true;
                                     }
@@ -441,7 +441,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
                             {
                                 var b = col.Value != null && ((bool)col.Value);
                                 col.Value = b;
-                                ccValue = (bool)ccValue;
+                                ccValue = ccValue != null && (bool)ccValue;
                             }
 
                             if (col.Column.ColumnType == tColumn.ColumnTypeValue.User)
