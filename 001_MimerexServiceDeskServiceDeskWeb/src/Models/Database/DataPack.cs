@@ -5,13 +5,14 @@ using System;
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 {
 	/// <summary>
-	/// Key comes from the id naming convention, and here it is a string.
+	/// Key is the explicitly assigned id, and here it is a string.
 	/// </summary>
 	[Table("dbo.DataPack")]
 	public class DataPack
 	{
 		#region properties
 
+		[ExplicitKey]
 		public virtual string id { get; set; }
 
 		public virtual DateTime InsertedDate { get; set; }
