@@ -87,7 +87,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return ColumnId.GetHashCode();
         }
 
         public virtual int ColumnId { get; set; }
