@@ -470,14 +470,16 @@ ORDER BY nOrder,iColumnId ASC", new { table = tableName, column = columnName },
         {
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                // GetById returns null for a missing or already removed id, and the lines that
-                // follow read its fields without checking.
+                // GetById returns null for a missing or already removed id, in which case there
+                // is nothing to drop.
                 var customColumn = GetById(id);
+                if (customColumn == null)
+                    return;
                 var args = new DynamicParameters();
                 args.Add("@sTable", customColumn.sTable, System.Data.DbType.String);
                 args.Add("@sColumn", customColumn.sColumn, System.Data.DbType.String);
-                // The drop runs without scope.Transaction, unlike the queries above.
-                scope.Connection.Execute("spCustomColumn_Drop", args, commandType: CommandType.StoredProcedure);
+                // The drop runs within scope.Transaction, like the queries above.
+                scope.Connection.Execute("spCustomColumn_Drop", args, transaction: scope.Transaction, commandType: CommandType.StoredProcedure);
             }
         }
 
