@@ -1216,7 +1216,7 @@ ORDER BY nHdSectionOrder, LocalizedSection",
 
                     
 
-                    if (model.TargetHdSectionId.HasValue && model.TargetHdSectionId.Value != section.TargetHdSectionId.Value)
+                    if (model.TargetHdSectionId.HasValue && model.TargetHdSectionId != section.TargetHdSectionId)
                     {
                         API.SD.Section.EnableInheritance(model.iHdSectionId, false);
                     }
