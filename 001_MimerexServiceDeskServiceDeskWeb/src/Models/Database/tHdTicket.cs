@@ -2077,7 +2077,7 @@ FROM vHdTicketPersonRead
 	left join vTicketStateLoc TS on HDT.TicketStateId = TS.id and TS.TicketStateLocaleId = @localeId
 	JOIN TicketTypeColumn ON TicketTypeColumn.TicketTypeId = S.TicketTypeId
 WHERE liPersonId = @personId {0}  AND ColumnId = (SELECT iColumnId FROM tColumn WHERE sColumn = 'Objects') 
-	AND HDT.iHdTicketId NOT IN (SELECT TicketId FROM TicketNode WHERE NodeId = 5 AND Removed IS NULL) 
+	AND HDT.iHdTicketId NOT IN (SELECT TicketId FROM TicketNode WHERE NodeId = @nodeId AND Removed IS NULL) 
 	AND HDT.dHdTicketRemoved IS NULL
 ORDER BY PTD.LastDisplayed DESC
 ", StringLib.LikeFilterWoDiacritics("FullTextSearch", query)),
@@ -2526,10 +2526,10 @@ AND EXISTS(
                     requestParticipantsWereChanged = true;
                 }
 
-                //if Requester was changed and requester person was participant -  we must remove old requester from Request Participants 
+                //if Requester was changed and requester person was participant -  we must remove new requester from Request Participants 
                 if (currentRequestParticipants.Contains(updatedTicket.liHdTicketUserPersonId) && requesterPersonWasChanged)
                 {
-                    requestParitipantsToRemove.Add(updatedTicket.RequestedForPersonId);
+                    requestParitipantsToRemove.Add(updatedTicket.liHdTicketUserPersonId);
                     requestParticipantsWereChanged = true;
                 }
 
