@@ -188,9 +188,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database
 
         public static void SaveCustomColumns(int id, IEnumerable<ColumnValue> values)
         {
-            // Throws a NullReferenceException when the agreement has no row in the current locale,
-            // because Get returns null.
-            var model = tSla.Get(id);
+            // Reads the base row, so a missing translation in the current locale does not matter.
+            var model = tSla.GetWithoutLoc(id);
             model.CustomColumns.UpdateValues(values);
         }
 
@@ -356,7 +355,7 @@ select id from TicketTypeColumn where TicketTypeId = (SELECT TOP 1 TicketTypeId 
             {
                 if (model.iSlaId != 0)
                 {
-                    tSla previousValue = Get(model.iSlaId);
+                    tSla previousValue = GetWithoutLoc(model.iSlaId);
                     scope.Connection.Update((tSla)model, transaction: scope.Transaction);
                     // previousValue is read before Update so the old hour values can be compared.
                     // Moving the Get after the Update would make every comparison equal, and no
