@@ -4,6 +4,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DetectProfiles;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using System.Web.Mvc;
 
 namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
@@ -44,7 +45,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitOk);
             ViewBag.HelpUrl = Infrastructure.Help.GetUrl("list-of-windows/mimerex-webapp/administration/asset-management/detect-profiles/detail/edit");
 
-            return View(DetectProfileEditModel.Get(id));
+            return View(DetectProfileEditModel.Get(id) ?? throw new EntityNotFoundException(id));
         }
 
         [HttpPost, ValidateAntiForgeryToken]

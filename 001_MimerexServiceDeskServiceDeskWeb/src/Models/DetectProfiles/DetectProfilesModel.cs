@@ -162,8 +162,7 @@ WHERE dp.id =  @id";
         }
 
         /// <summary>
-        /// Hides the base Get. An id with no row leaves queryResult null, and the next line then
-        /// throws a NullReferenceException.
+        /// Hides the base Get. An id with no row leaves queryResult null, and null is returned.
         /// </summary>
         static public new DetectProfileEditModel Get(int id)
         {
@@ -177,7 +176,7 @@ WHERE dp.id =  @id";
                                                        ProfileId = id
                                                    },
                                                    scope.Transaction).SingleOrDefault();
-                queryResult.setAdditionalSettings();
+                queryResult?.setAdditionalSettings();
                 return queryResult;
             }
         }
