@@ -64,7 +64,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore
             {
                 if (base.oDocument == null)
                 {
-                    var stream = GetStream();
+                    using (var stream = GetStream())
                     if (stream != null)
                     {
                         base.oDocument = new byte[stream.Length];
@@ -97,7 +97,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.DocumentsStore
                         var d = scope.Connection.Get<tDocument>(OriginalId.Value, scope.Transaction);
                         // A source row with no content clears OriginalId, so later calls fall
                         // through to the other sources.
-                        if (d.oDocument == null)
+                        if (d == null || d.oDocument == null)
                         {
                             OriginalId = null;
                             return null;
