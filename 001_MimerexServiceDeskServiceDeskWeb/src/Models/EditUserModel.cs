@@ -49,7 +49,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     SELECT tPerson.*, tAccount.sAccount Organization FROM tPerson LEFT JOIN tAccount ON tAccount.iAccountId = tPerson.liAccountId WHERE iPersonId = @iPersonId", new { iPersonId = id }, scope.Transaction).SingleOrDefault();
                 // The custom columns are loaded separately because the Dapper mapping only fills
                 // tPerson columns and Organization.
-                result.customCols = new CustomColumns(id, "tPersonCust");
+                if (result != null)
+                    result.customCols = new CustomColumns(id, "tPersonCust");
                 return result;
             }
         }

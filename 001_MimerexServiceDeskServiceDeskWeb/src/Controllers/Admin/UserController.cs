@@ -4,6 +4,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using System;
@@ -26,7 +27,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             if (PersonRights.IsAdmin(id) && !PersonPrincipal.CurrentPerson.IsAdmin())
                 throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDenied);
 
-            EditUserModel model = Models.EditUserModel.GetPerson(id);
+            EditUserModel model = Models.EditUserModel.GetPerson(id) ?? throw new EntityNotFoundException(id);
 
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitOk);
             ViewBag.buttonLabel = Localization.Ok;
