@@ -80,8 +80,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     new { id},
                     tenant.Transaction).SingleOrDefault();
                 }
-                // If no row matches the id, SingleOrDefault leaves model null and this line throws
-                // a NullReferenceException.
+                // If no row matches the id, SingleOrDefault leaves model null and null is returned.
+                if (model == null)
+                {
+                    return null;
+                }
                 model.StartingDay = new CustomDateTimeModel(model.dStart, false, false);
                 // The stored end day is exclusive, so one day is taken off for display: a stored
                 // end of 2 March shows as 1 March. A null end stays null and means no end day.

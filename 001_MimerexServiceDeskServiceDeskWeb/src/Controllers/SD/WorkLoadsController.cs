@@ -3,6 +3,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using System;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public ActionResult Edit(int id)
         {
-            EditWorkLoadModel model = EditWorkLoadModel.Get(id);
+            EditWorkLoadModel model = EditWorkLoadModel.Get(id) ?? throw new EntityNotFoundException(id);
             return PartialView("~/Views/WorkLoads/_Edit.cshtml", model);
         }
 
