@@ -554,10 +554,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
         /// </summary>
         static Regex rxEuDate = new Regex(@"^(?:(?<dayNumber>[0-9]{1,2})|(?<dayLike>[0-9\*]+))\.(?: )*(?:(?<monthNumber>[0-9]{1,2})|(?<monthLike>[0-9\*]+))\.(?: )*(?:(?<yearNumber>[0-9]{2,4})|(?<yearLike>[0-9\*]+))(?<timePart>(?: )+(?:(?<hourNumber>[0-9]{1,2})|(?<hourLike>[0-9\*]+))(?::(?:(?<minNumber>[0-9]{1,2})|(?<minLike>[0-9\*]+))(?::(?:(?<secNumber>[0-9]{1,2})|(?<secLike>[0-9\*]+)))?)?)?$");
         /// <summary>
-        /// Month comes first, then day, with '/' as the separator. This pattern has no closing '$',
-        /// so trailing text after a valid prefix still matches. Only the prefix is read.
+        /// Month comes first, then day, with '/' as the separator. The pattern is anchored at both
+        /// ends, so any trailing text makes the match fail.
         /// </summary>
-        static Regex rxUsDate = new Regex(@"^(?:(?<monthNumber>[0-9]{1,2})|(?<monthLike>[0-9\*]+))/(?: )*(?:(?<dayNumber>[0-9]{1,2})|(?<dayLike>[0-9\*]+))/(?: )*(?:(?<yearNumber>[0-9]{2,4})|(?<yearLike>[0-9\*]+))(?<timePart>(?: )+(?:(?<hourNumber>[0-9]{1,2})|(?<hourLike>[0-9\*]+))(?::(?:(?<minNumber>[0-9]{1,2})|(?<minLike>[0-9\*]+))(?::(?:(?<secNumber>[0-9]{1,2})|(?<secLike>[0-9\*]+)))?)?)?");
+        static Regex rxUsDate = new Regex(@"^(?:(?<monthNumber>[0-9]{1,2})|(?<monthLike>[0-9\*]+))/(?: )*(?:(?<dayNumber>[0-9]{1,2})|(?<dayLike>[0-9\*]+))/(?: )*(?:(?<yearNumber>[0-9]{2,4})|(?<yearLike>[0-9\*]+))(?<timePart>(?: )+(?:(?<hourNumber>[0-9]{1,2})|(?<hourLike>[0-9\*]+))(?::(?:(?<minNumber>[0-9]{1,2})|(?<minLike>[0-9\*]+))(?::(?:(?<secNumber>[0-9]{1,2})|(?<secLike>[0-9\*]+)))?)?)?$");
         /// <summary>
         /// Year comes first, then month, then day, with '-' as the separator. Groups use the same
         /// names as the other two patterns, so Parse reads all three the same way.
@@ -579,7 +579,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
             string trimmed = value.Trim();
             Match match;
             // A string such as "1.2.2020" can only match the EU pattern because of its separators,
-            // so the order of tries matters only for the US pattern's looser end.
+            // so the order of tries does not change the result.
             match = rxEuDate.Match(trimmed);
             if (!match.Success)
             {
@@ -618,7 +618,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
                 _month = Int32.Parse(match.Groups["monthNumber"].Value);
                 _precision = (Precision)Math.Max((int)Precision.Months, (int)_precision);
             }
-            else if (_precision != Precision.Like && match.Groups["monthLike"].Value == "*")
+            else if (_precision != Precision.Like && match.Groups["monthLike"].Value == "*" && !match.Groups["dayNumber"].Success)
             {
                 _month = 1;
             }
@@ -631,7 +631,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
             if (match.Groups["dayNumber"].Success)
             {
                 _day = Int32.Parse(match.Groups["dayNumber"].Value);
-                _precision = (Precision)Math.Max((int)Precision.Days, (int)_precision);
+                _precision = _monthLike != null ? Precision.Like : (Precision)Math.Max((int)Precision.Days, (int)_precision);
             }
             else if (_precision != Precision.Like && match.Groups["dayLike"].Value == "*")
             {
