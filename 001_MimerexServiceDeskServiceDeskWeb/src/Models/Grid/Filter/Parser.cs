@@ -49,7 +49,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
             {
                 _current = tokens.GetNext();
                 expression = ParseFilter(tokens);
-                if (expression != null && tokens.EOF)
+                if (expression != null && tokens.EOF && _current == null)
                 {
                     // A LIKE on a date column means the text was not a usable date, so the filter
                     // matches nothing.
@@ -62,7 +62,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
                         _whereCondition = "(" + expression.Render(parameters) + ")";
                     }
                 }
-                else if (!tokens.EOF)
+                else if (!tokens.EOF || _current != null)
                 {
                     if (Column.DbType == DbType.DateTime)
                     {
