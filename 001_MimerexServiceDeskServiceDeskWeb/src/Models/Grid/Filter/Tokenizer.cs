@@ -86,7 +86,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
         /// Marks where a free-text value ends: at a bracket, or at not/or/and after whitespace,
         /// after ")", or at the start of the text.
         /// </summary>
-        static Regex FindSpecialString = new Regex(@"(\s*(\(|\)))|((\)|^)\s+(not|or|and))|^not|(\s*(not|or|and))", RegexOptions.IgnoreCase);
+        static Regex FindSpecialString = new Regex(@"(\s*(\(|\)))|((\)|^)\s+(not|or|and)(?=[ <>=!\)\(]|$))|^not(?=[ <>=!\)\(]|$)|(\s+(not|or|and)(?=[ <>=!\)\(]|$))", RegexOptions.IgnoreCase);
 
         public string Input
         {
@@ -414,7 +414,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Filter
 
         string GeIntValue()
         {
-            Regex gregex = new Regex(@"^[^\(\)<>=! $]+");
+            Regex gregex = new Regex(@"^[^\(\)<>=! ]+");
             Match gmatch = gregex.Match(ss.Rest);
 
             if (gmatch.Success)
