@@ -148,12 +148,22 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.ImportCSV
             {
                 // The background task needs its own database context; sharing the request's
                 // context across threads is avoided.
-                MimerexContext.DbContextProvider.StartNewContextAfterFork();
+                try
+                {
+                    MimerexContext.DbContextProvider.StartNewContextAfterFork();
 
-                importProgress.Result = ImportCsv.Run(settings);
-                // Finished is set after Result, so a poller that sees Finished true also sees the
-                // final Result.
-                importProgress.Finished = true;
+                    importProgress.Result = ImportCsv.Run(settings);
+                }
+                catch (Exception ex)
+                {
+                    result.WriteLine(ex.Message);
+                }
+                finally
+                {
+                    // Finished is set after Result, so a poller that sees Finished true also sees the
+                    // final Result.
+                    importProgress.Finished = true;
+                }
             });
         }
 
