@@ -71,9 +71,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         ";
                 QueryArgs qa = new QueryArgs();
                 qa.Add("articleId", id);
-                // FirstOrDefault yields null for an unknown id, and the next line then throws
-                // NullReferenceException.
+                // FirstOrDefault yields null for an unknown id, and null is then returned to the
+                // caller.
                 Knowledge article = scopeInfo.Connection.Query<Knowledge>(query, qa, scopeInfo.Transaction).FirstOrDefault();
+                if (article == null)
+                    return null;
 
                 // Attachments are loaded before the HTML is prepared, because view mode moves
                 // inline images out of this list.

@@ -3,6 +3,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using System;
@@ -41,7 +42,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 Knowledge knowledge = new Knowledge();
 
-                knowledge = Knowledge.GetArticle(id, false);
+                knowledge = Knowledge.GetArticle(id, false) ?? throw new EntityNotFoundException(id);
 
                 if(!Knowledge.HaveKnowledgeRights(id, PersonPrincipal.CurrentPerson.iPersonId))
                 {
@@ -113,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             Knowledge model = new Knowledge();
 
-            model = Knowledge.GetArticle(id, true);
+            model = Knowledge.GetArticle(id, true) ?? throw new EntityNotFoundException(id);
 
             (model.AttachedToServices, model.AttachedToServicesIds) = Knowledge.getAttachedToServices(id);
 
