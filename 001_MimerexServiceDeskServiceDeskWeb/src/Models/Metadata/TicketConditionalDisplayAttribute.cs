@@ -230,6 +230,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Metadata
                 }
             }
 
+            // Without a ticket to judge by, the field is hidden.
+            if (ticketList == null && ticket == null)
+            {
+                return false;
+            }
+
             // A single ticket is used when the container is a tHdTicket or has an int key.
             if (ticketList == null)
             {
