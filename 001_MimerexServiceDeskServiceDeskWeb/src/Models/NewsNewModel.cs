@@ -84,9 +84,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             using (var conn = ConnectionScope.Get())
             {
-                // AttachedToServicesIds is a comma-separated list of service ids. An empty or
-                // non-numeric entry makes int.Parse throw.
-                var hdSections = AttachedToServicesIds.Split(',');
+                // AttachedToServicesIds is a comma-separated list of service ids. Empty entries are
+                // skipped; a non-numeric entry makes int.Parse throw.
+                var hdSections = AttachedToServicesIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 Database.News news = new Database.News();
                 
