@@ -104,8 +104,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects
         }
 
         /// <summary>
-        /// Builds the tree for one purpose; for Templates with no template root, Objects is null
-        /// and the Count below throws.
+        /// Builds the tree for one purpose; for Templates with no template root, Objects is empty.
         /// </summary>
         public ObjectsViewModel GetViewModel(UrlHelper url, ObjectTreePurpose objectsTreePurpose, string searchedText, bool searchInNames, bool searchInProperties, int? selectedNodeId)
         {
@@ -132,13 +131,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Objects
                 }
                 else
                 {
-                    viewModel.Objects = null;
+                    viewModel.Objects = new List<ObjectsTreeViewModel>();
                 }
             }
             else
             {
                 var haveAnyAMRole = PersonPrincipal.Current.LocalIdentity.Details.HaveAnyAMRole() || dtp.ShowAllObjects;
-                viewModel.Objects = MapSearchToViewModel((isAmAdmin || dtp.ShowAllObjects), usingRights, haveAnyAMRole, searchedText, searchInNames, searchInProperties, selectedNodeId, dtp.ShowHidden, dtp.ClassIDs, dtp.TreeRootName, dtp.ShowRequiredPropAlert, dtp.ShowDiscardedAssets).ToList();
+                viewModel.Objects = MapSearchToViewModel((isAmAdmin || dtp.ShowAllObjects), usingRights, haveAnyAMRole, searchedText, searchInNames, searchInProperties, selectedNodeId, dtp.ShowHidden, dtp.ClassIDs, dtp.TreeRootName, dtp.ShowRequiredPropAlert, dtp.ShowDiscardedAssets, dtp.ShowTemplates).ToList();
             }
             // Hits are the nodes flagged target; the other returned nodes are shown around them.
             viewModel.ResultsCount = viewModel.Objects.Count(o => o.target);
