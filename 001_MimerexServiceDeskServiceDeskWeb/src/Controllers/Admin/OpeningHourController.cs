@@ -86,7 +86,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             // Hours.Validate narrows OpenedFrom to the accepted hour format, and both must pass
             // before the parsed value is compared.
             TimeSpan openedFromTimeSpan = new TimeSpan();
-            TimeSpan openedToTimeSpan = new TimeSpan();
+            TimeSpan openedToTimeSpan = model.OpenedTo == "24:00" ? TimeSpan.FromHours(24) : new TimeSpan();
             // The outcome is kept in a flag so the OpenedTo check below can skip the ordering
             // comparison when OpenedFrom is invalid, avoiding a second error on a value that was
             // never parsed.
@@ -120,8 +120,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 }
             }
             // The order of the operands matters: TryParse runs first and fills openedToTimeSpan,
-            // and Hours.Validate is reached only when parsing succeeded.
-            if (!TimeSpan.TryParse(model.OpenedTo, out openedToTimeSpan) || !Hours.Validate(model.OpenedTo))
+            // and Hours.Validate is reached only when parsing succeeded. A closing hour of "24:00"
+            // (open until midnight) is taken as it is.
+            if (model.OpenedTo != "24:00" && (!TimeSpan.TryParse(model.OpenedTo, out openedToTimeSpan) || !Hours.Validate(model.OpenedTo)))
             {
                 if (String.IsNullOrEmpty(model.OpenedTo))
                 {

@@ -46,9 +46,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours
                     // SingleOrDefault returns null for an unknown id, so the next line then
                     // throws.
                     model = scope.Connection.Query<WeekOpeningHourModel>("select * from tWeekOpeningHours where iWeekOpeningHoursId  = @weekOpeningHoursId", new { weekOpeningHoursId }, scope.Transaction).SingleOrDefault();
-                    // Stored hours are fractional, so 17.5 is shown as "17:30"; a value of 24 or
-                    // more wraps, since "hh" shows only the hours part.
-                    model.OpenedTo = TimeSpan.FromHours(model.nClosingHour).ToString(@"hh\:mm");
+                    // Stored hours are fractional, so 17.5 is shown as "17:30"; a closing hour of
+                    // 24 is shown as "24:00".
+                    model.OpenedTo = model.nClosingHour == 24 ? "24:00" : TimeSpan.FromHours(model.nClosingHour).ToString(@"hh\:mm");
                     model.OpenedFrom = TimeSpan.FromHours(model.nOpeningHour).ToString(@"hh\:mm");
                 }
                 else
@@ -73,7 +73,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.OpeningHours
 
                 // TimeSpan.Parse throws on empty or malformed text; "08:30" becomes 8.5.
                 model.nOpeningHour = TimeSpan.Parse(model.OpenedFrom).TotalHours;
-                model.nClosingHour = TimeSpan.Parse(model.OpenedTo).TotalHours;
+                model.nClosingHour = model.OpenedTo == "24:00" ? 24 : TimeSpan.Parse(model.OpenedTo).TotalHours;
 
                 if (model.iWeekOpeningHoursId != 0)
                 {
