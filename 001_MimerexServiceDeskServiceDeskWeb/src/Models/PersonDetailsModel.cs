@@ -56,6 +56,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 using (var scope = ConnectionScope.Get())
                 {
                     act = scope.Connection.Get<tAct>(actId.Value, scope.Transaction);
+                    if (act == null)
+                    {
+                        throw new CustomHttpException(HttpStatusCode.NotFound);
+                    }
                     // An act with no sender person is shown as the system person.
                     if (act.liActFromPersonId != null)
                     {
