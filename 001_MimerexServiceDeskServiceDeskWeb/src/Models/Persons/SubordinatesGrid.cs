@@ -228,6 +228,7 @@ M.PersonPortraitHash ManagerPortraitHash,
 D.sPerson Delegate, 
 D.iPersonId DelegatePersonId, 
 D.PersonPortraitHash DelegatePortraitHash, 
+ISNULL(Z.DisplayName, defZ.DisplayName) TimeZoneName, 
 CAST (CASE WHEN  PM.ManagerPersonId = @iPersonId and PM.Distance = 1 THEN 1 ELSE 0 END AS BIT) DirectSubordinate
 {0}
 FROM tPerson AS P 
