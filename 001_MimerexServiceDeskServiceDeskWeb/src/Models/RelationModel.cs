@@ -196,7 +196,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             {
                 return false;
             }
-            // Returns false when the label matches no type; the result is ignored by Create.
+            // Returns false when the label matches no type; Create refuses to insert on false.
             return rel.CheckDuplicity(); ;
 
         }
@@ -299,13 +299,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             this.BeginTicketId = beginTicketId;
             this.EndTicketId = endTicketId;
             // Both ids must be set before Create, which reads them through GetRelation.
-            this.Create();
-
-
-            if (checkRelation)
+            if (checkRelation && !this.CheckRelation())
             {
-                this.CheckRelation();
+                throw new InvalidOperationException();
             }
+
+            this.Create();
         }
 
         public void Create()
