@@ -413,7 +413,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     sqlWhere,
                     (Tile, Props, Icon) =>
                     {
-                        Tile.Icon = Icon;
+                        Tile.Icon = Icon ?? new TileIconModel();
                         Tile.TicketProperties = Props;
                         return Tile;
                     }
