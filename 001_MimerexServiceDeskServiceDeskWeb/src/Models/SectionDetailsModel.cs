@@ -65,6 +65,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                                                                                           WHERE s1.iHdSectionId = @iHdSectionId", new { iHdSectionId = id }, scope.Transaction)
 				.SingleOrDefault();
 
+				if (details == null)
+				{
+					throw new Infrastructure.CustomHttpException(System.Net.HttpStatusCode.NotFound);
+				}
+
 				// The built-in new-request form is loaded only when no external new-request URL is
 				// set; otherwise NewTicketFormItems stays null. Items use the default database
 				// locale, not the user's.
