@@ -302,6 +302,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections.FormEditor
 			catch (Exception)
 			{
 				ColumnValues = new List<NewFieldColumnValues>();
+				throw;
 			}
 		}
 
