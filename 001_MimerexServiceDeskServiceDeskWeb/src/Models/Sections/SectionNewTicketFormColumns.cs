@@ -273,14 +273,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
         {
             string strCount = @"select TOP 1 1 from HdSectionNodeClass where NodeClassId not in (
 
-SELECT e1.NodeClassId FROM HdSectionNodeClass e1, HdSectionNodeClass e2 
-WHERE e1.NodeClassId = e2.NodeClassId 
-AND e1.HdSectionId != e2.HdSectionId and e1.HdSectionId in @sectionsId and e2.HdSectionId in @sectionsId)
+SELECT NodeClassId FROM HdSectionNodeClass
+WHERE HdSectionId in @sectionsId
+GROUP BY NodeClassId HAVING COUNT(DISTINCT HdSectionId) = @sectionCount)
 
 and HdSectionId in @sectionsId";
 
             using (var scope = ConnectionScope.Get())
-                return scope.Connection.Query<int>(strCount, new { sectionsId }, scope.Transaction).Count() == 1;
+                return scope.Connection.Query<int>(strCount, new { sectionsId, sectionCount = sectionsId.Distinct().Count() }, scope.Transaction).Count() == 1;
         }
 
         private static string GetTicketNameTemplate(IEnumerable<int> sectionsId)
