@@ -162,7 +162,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
 						) AS ch ON ch.ParentSectionId = q.iHdSectionId
 						ORDER BY q.nHdSectionOrder, q.SectionName 
                     ",
-                    expandSectionId != 0 ? "AND S.liHdSectionParentHdSectionId =" + expandSectionId : "AND S.liHdSectionParentHdSectionId IS NULL",
+                    expandSectionId.GetValueOrDefault() != 0 ? "AND S.liHdSectionParentHdSectionId =" + expandSectionId : "AND S.liHdSectionParentHdSectionId IS NULL",
                     showRemoved ? "" : "AND S.dHdSectionRemoved IS NULL",
                     showRemoved ? "" : "AND S2.dHdSectionRemoved IS NULL",
                     showLocalizedNames ? "LocalizedSectionShort" : "sHdSectionShort",
@@ -257,7 +257,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
 						) AS ch ON ch.ParentSectionId = q.iHdSectionId
 						ORDER BY q.nHdSectionOrder, q.SectionName
                     ",
-                    expandSectionId != 0 ? "AND S.liHdSectionParentHdSectionId =" + expandSectionId : "AND S.liHdSectionParentHdSectionId IS NULL",
+                    expandSectionId.GetValueOrDefault() != 0 ? "AND S.liHdSectionParentHdSectionId =" + expandSectionId : "AND S.liHdSectionParentHdSectionId IS NULL",
                     showRemoved ? "" : "AND S.dHdSectionRemoved IS NULL",
                     showLocalizedNames ? "LocalizedSectionShort" : "sHdSectionShort",
                     hideLinks
