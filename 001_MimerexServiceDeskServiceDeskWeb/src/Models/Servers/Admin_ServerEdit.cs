@@ -298,12 +298,13 @@ where s.[Default] = 1", new { }, scope.Transaction).SingleOrDefault();
                 AutoloadDeleteOnFail = defaultValue.AutoloadDeleteOnFail;
             }
 
-            // Internet and File both set the download flag. Any other kind clears the path and the
-            // evaluate-after-download flag as well.
+            // Internet and File both set the download flag, and Internet clears the path. Any other
+            // kind clears the path and the evaluate-after-download flag as well.
             switch (SwLibUpdateKindId)
             {
                 case SwLibUpdateKind.Internet:
                     SwLibDownloadLib = true;
+                    SwLibLoadFromPath = null;
                     break;
                 case SwLibUpdateKind.File:
                     SwLibDownloadLib = true;
@@ -336,7 +337,7 @@ where s.[Default] = 1", new { }, scope.Transaction).SingleOrDefault();
             TimeSpan time = TimeSpan.FromHours(utcHours ?? 0);
             DateTime result = PersonPrincipal.Current.LocalIdentity.Details.ConvertUtcDateToLocal(new DateTime(2010, 10, 10, time.Hours, time.Minutes, time.Seconds));
 
-            return result.ToString("t");
+            return result.ToString(@"HH\:mm");
         }
 
     }
