@@ -106,7 +106,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.SettingsAM
                         UPDATE TransferConfirmAlertConfig
                             SET SendTimeHour = @time,
                             RepeatTeamAlertAfterDays = @repeat,
-                            RequireUserAuthentication = @RequireUserAuthentication", new { time = AlertSendingTime.GetUtcSendingTimeDouble(), repeat = AlertTeamAutomaticallyRepeatAfterDays, RequireUserAuthentication = RequireUserAuthentication }, scope.Transaction);
+                            RequireUserAuthentication = @RequireUserAuthentication", new { time = AlertSendingTime.GetUtcSendingTimeDouble(), repeat = AlertTeamAutomaticallyRepeat ? AlertTeamAutomaticallyRepeatAfterDays : null, RequireUserAuthentication = RequireUserAuthentication }, scope.Transaction);
 
                     scope.CommitTransaction();
                 }
