@@ -205,6 +205,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
             using (ScopeInfo scope = ConnectionScope.Get())
             {
+                try
+                {
+                scope.BeginTransaction();
+
                 int? personId = null;
 
                 if (SignatureType == "personal")
@@ -244,6 +248,15 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     record3.EmailSignatureId = Signature.iEmailSignatureId;
                     record3.HdSectionId = null;
                     scope.Connection.Insert(record3, scope.Transaction);
+                }
+
+                scope.CommitTransaction();
+                }
+                catch (Exception)
+                {
+                    scope.RollbackTransaction();
+
+                    throw;
                 }
             }
             
