@@ -44,8 +44,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
             }
             using (var info = ConnectionScope.Get())
             {
-                // An unknown nonzero id gives null here, and setting customCols below would then
-                // throw.
+                // An unknown nonzero id gives null here, which is answered as not found.
                 SlaEditModel model = info.Connection.Query<SlaEditModel>(@"SELECT iSlaId
       ,sSla
       ,sSla as sSlaOld
@@ -60,6 +59,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Slas
       ,Pause
   FROM tSla
   WHERE iSlaId = @id", new { id = slaId }, transaction: info.Transaction).SingleOrDefault();
+                if (model == null) throw new Infrastructure.CustomHttpException(System.Net.HttpStatusCode.NotFound);
                 model.customCols = new CustomColumns(slaId, "tSlaCust");
                 return model;
             }
