@@ -172,12 +172,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 using (var cs = ConnectionScope.Get())
                 {
                     // The union adds a "0" entry for Unassigned, selected when the right has no
-                    // NodeId; organization entries compare node id with 0, so they are normally
-                    // never preselected.
+                    // NodeId; an organization entry is selected when its node id matches the
+                    // right's NodeId.
                     var organizations =
                         cs.Connection.Query<SelectListItem>(@"select cast(nc.intNodeId as nvarchar(32)) as [Value],
 	p.txtValue as [Text],
-	cast(case when nc.intNodeId = 0 then 1 else 0 end as bit) as Selected
+	cast(case when nc.intNodeId = @selId then 1 else 0 end as bit) as Selected
 from tblNode nc
     join vPropertyKind p on p.lintNodeId = nc.intNodeId and p.intKindCode = 48
 where nc.lintClassId = @classId and nc.IsActive = 1
