@@ -347,7 +347,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
 
             ViewModel.sHdTicket = (string)ticketTemplateColumns.sHdTicket;                              //Nazev
 
-            if (ticketTemplateColumns.PriorityId != null)
+            if (ticketTemplateColumns.Priority != null)
             {
                 ViewModel.Priority = Int32.Parse((string)ticketTemplateColumns.Priority);   //Priorita
             }
