@@ -324,8 +324,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
 			protected override void FormatQuery()
 			{
 				// The localized strings are inlined as literals, while the ticket id goes in as
-				// the @ticketId parameter. Because tAct is joined with an inner JOIN, approval
-				// items without a message act are left out. CurrentApproval is 1 when the ticket's
+				// the @ticketId parameter. Because tAct is joined with a LEFT JOIN, approval
+				// items without a message act are kept. CurrentApproval is 1 when the ticket's
 				// current ApprovalId points at this approval. For open items (no end date), the
 				// approvers list is built from ftApprovers, with delegate or out-of-office notes
 				// added. STUFF(...,1,2,'') removes the leading ", ". For finished items, the list
@@ -376,7 +376,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
                         FROM ftApprovers(AI.iHdTicketApprovalItemId) a
                         JOIN tPerson p ON a.iPersonId = p.iPersonId
                         LEFT JOIN tPerson delegate ON p.liPersonDelegatePersonId = delegate.iPersonId  
-                        WHERE p.iPersonId = AI.liHdTicketApprovalItemPersonId
+                        WHERE AI.liHdTicketApprovalItemPersonId IS NULL OR p.iPersonId = AI.liHdTicketApprovalItemPersonId
                         FOR XML PATH('')), 1, 2, ''))
                     ELSE PER.sPerson + ISNULL(', (' + N'" + SqlText(Localization.ApprovalsGridDelegate) + @"'+ ': ' + Deputy.sPerson + ')', '')
                 END AS ApproversList,
@@ -386,7 +386,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Ticket
                 FROM tHdTicketApproval TA 
                 LEFT JOIN tHdTicket TT ON TT.ApprovalId = TA.iHdTicketApprovalId
                 JOIN tHdTicketApprovalItem AI ON AI.liHdTicketApprovalItemHdTicketApprovalId = TA.iHdTicketApprovalId
-                JOIN tAct ON tAct.iActId = AI.MessageForApproverActId
+                LEFT JOIN tAct ON tAct.iActId = AI.MessageForApproverActId
                 LEFT JOIN tApprovalSchema TAS ON TA.liHdTicketApprovalApprovalSchemaId = TAS.iApprovalSchemaId
                 LEFT JOIN tApprovalSchemaItem TSI ON AI.liHdTicketApprovalItemApprovalSchemaItemId = TSI.iApprovalSchemaItemId
                 LEFT JOIN tPerson PER ON PER.iPersonId = AI.liHdTicketApprovalItemPersonId
