@@ -176,15 +176,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     Ticket.liHdTicketUserPersonId = tPerson.GetGuestPersonId();
                 }
 
+                bool recalcInternalTargetAlert = false;
                 if (InternalTarget != null)
                 {
                     // This dereferences Deadline.Value, so InternalTarget must hold a Deadline.
-                    // Both constructors create one. The alert is recalculated before the new
-                    // deadline is copied to the ticket, so it runs while the old value is still
-                    // stored on Ticket.
+                    // Both constructors create one. The change is detected here while the old
+                    // value is still stored on Ticket, and the alert is recalculated after the
+                    // ticket is saved.
                     if (InternalTarget.Deadline.Value != Ticket.InternalTargetDeadline)
                     {
-                        Ticket.RecalcInternalTargetTicketAlert(Ticket.iHdTicketId);
+                        recalcInternalTargetAlert = true;
                     }
 
                     if (InternalTarget.IsSet)
@@ -249,6 +250,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 Ticket.FullTextSearch = actualTicket.FullTextSearch;
                 Ticket.TopTicketAlertId = actualTicket.TopTicketAlertId;
                 si.Connection.Update(Ticket, si.Transaction);
+
+                if (recalcInternalTargetAlert)
+                {
+                    Ticket.RecalcInternalTargetTicketAlert(Ticket.iHdTicketId);
+                }
 
                 // The stored procedures run after the Update so that they see the new requester
                 // and internal target deadline. The same transaction is used so that a rollback
