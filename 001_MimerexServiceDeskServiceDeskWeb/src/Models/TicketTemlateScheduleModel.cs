@@ -475,44 +475,46 @@ where T.sColumn = 'liHdTicketSlaId' and TTCV.TicketTemplateId = @id", new { id }
         }
 
         /// <summary>
-        /// Returns true if any schedule field differs from the stored row. Nullable fields compare
-        /// equal when both are null. Name, UserId and HdSectionId are not compared, so changing
-        /// them does not reset progress.
+        /// Returns true if any schedule field, taken as Execute would store it, differs from the
+        /// stored row. Nullable fields compare equal when both are null. Name, UserId and
+        /// HdSectionId are not compared, so changing them does not reset progress.
         /// </summary>
         private bool IsPlanningChanged(TicketTemplate t)
         {
+            bool daily = Planning && Daily, weekly = Planning && Weekly, monthly = Planning && Monthly, yearly = Planning && Yearly;
+            bool weeklyDays = weekly && WeeklyRepetition == "WeeklyEveryXDays";
             if (t.Planning == Planning &&
-                t.StartDate == StartDate &&
-                t.EndDate == EndDate &&
-                t.EndAfter == EndAfter &&
-                t.Daily == Daily &&
-                t.DailyAfterClosing == DailyAfterClosing &&
-                t.DailyEveryWeekday == DailyEveryWeekday &&
-                t.DailyEveryXDays == DailyEveryXDays &&
-                t.Weekly == Weekly &&
-                t.WeeklyAfterClosing == WeeklyAfterClosing &&
-                t.WeeklyEveryXDays == WeeklyEveryXDays &&
-                t.WeeklyFriday == WeeklyFriday &&
-                t.WeeklyMonday == WeeklyMonday &&
-                t.WeeklySaturday == WeeklySaturday &&
-                t.WeeklySunday == WeeklySunday &&
-                t.WeeklyThursday == WeeklyThursday &&
-                t.WeeklyTuesday == WeeklyTuesday &&
-                t.WeeklyWednesday == WeeklyWednesday &&
-                t.Monthly == Monthly &&
-                t.MonthlyAfterClosing == MonthlyAfterClosing &&
-                t.MonthlyDayInMonth == MonthlyDayInMonth &&
-                t.MonthlyDayInMonthEveryXMonths == MonthlyDayInMonthEveryXMonths &&
-                t.MonthlyDayInWeek == MonthlyDayInWeek &&
-                t.MonthlyDayInWeekEveryXMonths == MonthlyDayInWeekEveryXMonths &&
-                t.MonthlyEveryXDayInWeek == MonthlyEveryXDayInWeek &&
-                t.Yearly == Yearly &&
-                t.YearlyAfterClosing == YearlyAfterClosing &&
-                t.YearlyDayInMonth == YearlyDayInMonth &&
-                t.YearlyDayInMonthOnMonth == YearlyDayInMonthOnMonth &&
-                t.YearlyDayInWeek == YearlyDayInWeek &&
-                t.YearlyDayInWeekOnMonth == YearlyDayInWeekOnMonth &&
-                t.YearlyEveryXDayInWeek == YearlyEveryXDayInWeek
+                t.StartDate == (Planning ? StartDate : null) &&
+                t.EndDate == (Planning && RepetitionEnd == "date" ? EndDate : null) &&
+                t.EndAfter == (Planning && RepetitionEnd == "count" ? EndAfter : null) &&
+                t.Daily == daily &&
+                t.DailyAfterClosing == (daily && DailyRepetition == "DailyAfterClosing" ? DailyAfterClosing : null) &&
+                t.DailyEveryWeekday == (daily && DailyRepetition == "DailyEveryWeekday") &&
+                t.DailyEveryXDays == (daily && DailyRepetition == "DailyEveryXDays" ? DailyEveryXDays : null) &&
+                t.Weekly == weekly &&
+                t.WeeklyAfterClosing == (weekly && WeeklyRepetition == "WeeklyAfterClosing" ? WeeklyAfterClosing : null) &&
+                t.WeeklyEveryXDays == (weeklyDays ? WeeklyEveryXDays : null) &&
+                t.WeeklyFriday == (weeklyDays && WeeklyFriday) &&
+                t.WeeklyMonday == (weeklyDays && WeeklyMonday) &&
+                t.WeeklySaturday == (weeklyDays && WeeklySaturday) &&
+                t.WeeklySunday == (weeklyDays && WeeklySunday) &&
+                t.WeeklyThursday == (weeklyDays && WeeklyThursday) &&
+                t.WeeklyTuesday == (weeklyDays && WeeklyTuesday) &&
+                t.WeeklyWednesday == (weeklyDays && WeeklyWednesday) &&
+                t.Monthly == monthly &&
+                t.MonthlyAfterClosing == (monthly && MonthlyRepetition == "MonthlyAfterClosing" ? MonthlyAfterClosing : null) &&
+                t.MonthlyDayInMonth == (monthly && MonthlyRepetition == "MonthlyDayInMonth" ? MonthlyDayInMonth : null) &&
+                t.MonthlyDayInMonthEveryXMonths == (monthly && MonthlyRepetition == "MonthlyDayInMonth" ? MonthlyDayInMonthEveryXMonths : null) &&
+                t.MonthlyDayInWeek == (monthly && MonthlyRepetition == "MonthlyDayInWeek" ? MonthlyDayInWeek : null) &&
+                t.MonthlyDayInWeekEveryXMonths == (monthly && MonthlyRepetition == "MonthlyDayInWeek" ? MonthlyDayInWeekEveryXMonths : null) &&
+                t.MonthlyEveryXDayInWeek == (monthly && MonthlyRepetition == "MonthlyDayInWeek" ? MonthlyEveryXDayInWeek : null) &&
+                t.Yearly == yearly &&
+                t.YearlyAfterClosing == (yearly && YearlyRepetition == "YearlyAfterClosing" ? YearlyAfterClosing : null) &&
+                t.YearlyDayInMonth == (yearly && YearlyRepetition == "YearlyDayInMonth" ? YearlyDayInMonth : null) &&
+                t.YearlyDayInMonthOnMonth == (yearly && YearlyRepetition == "YearlyDayInMonth" ? YearlyDayInMonthOnMonth : null) &&
+                t.YearlyDayInWeek == (yearly && YearlyRepetition == "YearlyDayInWeek" ? YearlyDayInWeek : null) &&
+                t.YearlyDayInWeekOnMonth == (yearly && YearlyRepetition == "YearlyDayInWeek" ? YearlyDayInWeekOnMonth : null) &&
+                t.YearlyEveryXDayInWeek == (yearly && YearlyRepetition == "YearlyDayInWeek" ? YearlyEveryXDayInWeek : null)
             )
             {
                 return false;
