@@ -496,7 +496,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Tickets
                 var icons = new List<Tuple<string, string, string>>();
                 // The raw value must be read as a double before the row value is overwritten with
                 // formatted text further down.
-                var leftHours = (double?)rowData["NextActionDeadlineHoursLeft"];
+                var leftHours = getDeadlineRemainingTimeDouble(rowData["NextActionDeadlineHoursLeft"]);
 
                 // A paused SLA takes precedence over the hours left, because the deadline is not
                 // running while paused.
