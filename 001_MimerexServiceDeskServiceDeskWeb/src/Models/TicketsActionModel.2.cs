@@ -281,7 +281,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // some were left out.
             removeInvalidTickets();
             //get signature
-            var aaa = TicketList[0];
+            var aaa = TicketList.FirstOrDefault();
 
             String signature = Signature;
             Message = String.IsNullOrEmpty(signature) ? "" : "<br />" + signature;
@@ -396,7 +396,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public string _skipMsg = String.Empty;
         public string SkippedMsg
         {
-            get { return string.Format(_skipMsg, SkippedTickets, Tickets); }
+            get { return string.Format(_skipMsg ?? String.Empty, SkippedTickets, Tickets); }
             set { _skipMsg = value; }
         }
 
@@ -566,9 +566,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         
                             scope.CommitTransaction();
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             scope.RollbackTransaction();
+                            Error.AddErrorReason(ex.Message);
                         }
                     }
                 }
