@@ -258,7 +258,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     return;
                 }
 
-                var email = hdt.sHdTicketUserEmail != null ? hdt.sHdTicketUserEmail : hdt.UserEmail2;
+                var email = !string.IsNullOrEmpty(hdt.sHdTicketUserEmail) ? hdt.sHdTicketUserEmail : hdt.UserEmail2;
                 replaceIn = replaceIn.Replace(Localization.MarkRequester, hdt.sHdTicketUser + " <" + email + ">");
             }
         }
@@ -275,7 +275,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     return;
                 }
 
-                var email = hdt.SolverPerson.sPersonEmail != null ? hdt.SolverPerson.sPersonEmail : hdt.SolverPerson.Email2;
+                var email = !string.IsNullOrEmpty(hdt.SolverPerson.sPersonEmail) ? hdt.SolverPerson.sPersonEmail : hdt.SolverPerson.Email2;
                 replaceIn = replaceIn.Replace(Localization.MarkSolver, hdt.SolverPerson.sPerson + " <" + email + ">");
             }
         }
