@@ -100,11 +100,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models {
 
                         var actId = tHdTicket.ResolveTicket(ticket, PersonPrincipal.CurrentPersonId, model, this.Cost?.ToApiCostModel(), backResolved: this.BackResolveDate?.Value, notifyUser: !this.DontNotifyUser);
 
-                        // The transaction is left open when no act id is returned.
+                        // The transaction is rolled back when no act id is returned.
                         if (actId > 0) {
                             var act = Database.tAct.Get(actId);
                             db.CommitTransaction();
                             acts.Add(act);
+                        } else {
+                            db.RollbackTransaction();
                         }
                     } catch (Exception ex) {
                         // These errors only raise a notice for the user; any other exception is
