@@ -256,7 +256,7 @@ left join tRolePerson rp on rp.liRolePersonRoleId = dfr.RoleId
 
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.QueryFirstOrDefault<bool>(sql, new { id, personId }, scope.Transaction);
+                return scope.Connection.QueryFirstOrDefault<bool?>(sql, new { id, personId }, scope.Transaction) ?? false;
             }
         }
 
@@ -275,7 +275,7 @@ left join tRolePerson rp on rp.liRolePersonRoleId = dfr.RoleId
             // collapses all matching rights into one 0/1 row.
             using (var scope = ConnectionScope.Get())
             {
-                return scope.Connection.QueryFirstOrDefault<bool>(sql, new { id, personId }, scope.Transaction);
+                return scope.Connection.QueryFirstOrDefault<bool?>(sql, new { id, personId }, scope.Transaction) ?? false;
             }
         }
         public IEnumerable<dynamic> SuggestDocument(int personId)
