@@ -24,7 +24,7 @@ from (
 	from wDocument TP
 	join tDocument D on D.AMDocumentId = TP.id
 	left join vAssetUserPerson AUPdest on AUPdest.NodeId = TP.lintDestNodeId
-	join tPerson Pdest on AUPdest.PersonId = Pdest.iPersonId 
+	left join tPerson Pdest on AUPdest.PersonId = Pdest.iPersonId 
 	left join tblProperty email on TP.lintDestNodeId = lintNodeId and lintKindId = (select intKindId from tblKind where intKindCode = 46)
 	where lintDocumentKindId = 2 
 		and SignDate is null 
