@@ -37,8 +37,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
         {
             using (ScopeInfo scope = ConnectionScope.Get())
             {
-                // This call passes no transaction, unlike the other calls in this class.
-                scope.Connection.Insert(value);
+                // This call passes the scope's transaction, like the other calls in this class.
+                scope.Connection.Insert(value, scope.Transaction);
             }
         }
     }
