@@ -300,9 +300,8 @@ order by CreatedDate desc";
         /// </summary>
         public (bool ReceiverEntrusted, bool ReceiverResponsible, bool OriginatorEntrusted, bool OriginatorResponsible) GetAssetsRelationships(int originatorId, int receiverId, string objectIds)
         {
-            // r2 joins on 1=1, so ReceiverResponsible reflects whether the receiver is responsible
-            // for any active non-user node, not for these objects. r3 and r4 use only the latest
-            // history row with flags 768 per node.
+            // r2 matches each object against the active non-user nodes the receiver is responsible
+            // for. r3 and r4 use only the latest history row with flags 768 per node.
             var sql = @"select
 	max(ReceiverEntrusted) ReceiverEntrusted,
 	max(ReceiverResponsible) ReceiverResponsible,
@@ -325,15 +324,16 @@ from (
 				where np.lintParentNodeId=@receiverId
 			) r1 on r1.lintNodeId=o.intNodeId
 			left join (
-				select
-					1 Responsible
+				select distinct
+					1 Responsible,
+					p.lintNodeId
 				from tblProperty p
 					join tblNode n on n.intNodeId=p.lintNodeId
 				where p.NodeIdValue=@receiverId
 					and p.ParentNodeId is null
 					and n.lintClassId!=7
 					and n.IsActive = 1
-			) r2 on 1=1
+			) r2 on r2.lintNodeId=o.intNodeId
 			left join (
 				select
 					h.lintNodeId
