@@ -21,8 +21,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation {
             // object's neighbours, then the collapse. Returns nothing when rootObjectId is null or
             // when both expandedObjectId and collapsedObjectId are given. Relation types with
             // NodeRelationTypeBehaviorId 4 are followed through tblNode parent links instead of
-            // NodeRelation rows. The level loop ends only once all diagram ids are reached, so an
-            // id that cannot be reached from the root through the shown types keeps it looping.
+            // NodeRelation rows. The level loop ends once all diagram ids are reached or a level adds
+            // no vertex, so an id that cannot be reached from the root through the shown types is left out.
             // Collapsing removes every vertex one level deeper than the collapsed node that is
             // linked to it, then repeats level by level; for example, collapsing a node at level 1
             // removes its linked level-2 nodes, then their linked level-3 nodes. Expandable is
@@ -130,6 +130,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation {
 						where v.lvl=@actLvl-1
 							and vprev.id is null
 						group by r.EndNodeId
+
+						if not exists(select top 1 1 from #vertexes where lvl=@actLvl)
+							break
 
 						set @actLvl+=1
 					end
