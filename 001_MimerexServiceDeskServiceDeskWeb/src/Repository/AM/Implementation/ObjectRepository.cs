@@ -209,7 +209,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Repository.AM.Implementation
 						select n.*, cl.LocalizedText as LocalizedClassName 
 						from tblNode n 
 						join vClassLoc cl ON cl.lintClassId = n.lintClassId and cl.ClassLocaleId = @localeId
-						where lintClassId = @classId", new
+						where n.lintClassId = @classId", new
                 {
                     classId,
                     localeId = PersonPrincipal.CurrentPerson.LocaleId()
