@@ -206,7 +206,7 @@ where logp.iPersonId=@personId";
     p.[{(int) Kinds.AbstractOrganizationLocation}] [Location]
 from tblNodeParent np
 	left join tblNode currorg on currorg.intNodeId=np.lintParentNodeId and currorg.lintClassId={(int)ClassKinds.clcOrganization}
-	left join tblHistory h on h.lintNodeId=@nodeId and h.intFlags=768 and h.lintOpNodeId!=currorg.intNodeId
+	left join tblHistory h on h.lintNodeId=@nodeId and h.intFlags=768 and h.lintOpNodeId!=isnull(currorg.intNodeId,0)
 	left join tblNodeParent np2 on np2.lintNodeId=h.lintOpNodeId
 	left join tblNode prevorg on prevorg.intNodeId=np2.lintParentNodeId and prevorg.lintClassId={(int)ClassKinds.clcOrganization}
 	left join (
