@@ -74,8 +74,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
                 var amAttachmentIdsList = new List<int>();
 
                 // An attachment with an AMDocumentId is an AM document that may be shared, so only
-                // its link to this object is dropped; otherwise, when NodeId is set, the document
-                // belongs to the node and is removed whole. Rows with neither id are skipped, and
+                // its link to this object is dropped; otherwise, when NodeId is this object, the document
+                // belongs to the node and is removed whole. Other rows are skipped, and
                 // duplicate ids are collected only once.
                 foreach (var attachmentInfo in attachmentInfoList)
                 {
@@ -84,7 +84,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
                     {
                         amAttachmentIdsList.Add((int)attachmentInfo.AMDocumentId);
                     }
-                    else if (attachmentInfo.NodeId != null && !generalAttachmentIdsList.Contains(attachmentInfo.iDocumentId))
+                    else if (attachmentInfo.NodeId == objectId && !generalAttachmentIdsList.Contains(attachmentInfo.iDocumentId))
                     {
                         generalAttachmentIdsList.Add(attachmentInfo.iDocumentId);
                     }
