@@ -68,8 +68,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Common.Implementation
                 {
                     var customErr = Localization.CouldntCompileFollowingScripts + String.Join(", ", scriptsOnCreateCompileError);
                     // The summary goes in at row 0, column 0 as a single extra error. When the
-                    // library script produced no error list, the summary is dropped.
-                    compilationErrors = compilationErrors?.Append(new CompilationModel { Column = 0, Row = 0, FullText = customErr, Text = customErr });
+                    // library script produced no error list, the summary is the only error.
+                    compilationErrors = (compilationErrors ?? Enumerable.Empty<CompilationModel>()).Append(new CompilationModel { Column = 0, Row = 0, FullText = customErr, Text = customErr, Severity = Microsoft.CodeAnalysis.DiagnosticSeverity.Error });
                 }
 
 
