@@ -305,7 +305,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD.Implementation
                                     // Only the first five object names are listed; with more, a
                                     // localized ellipsis is appended, e.g. 7 ids give five names
                                     // followed by ", " and the ellipsis.
-                                    var objects = model.Objects.Split(',').Select(int.Parse);
+                                    var objects = GetLinkedObjects(model);
                                     objectsNames = (string.Join(", <br />", tblNode.GetNodesNames(objects.Take(5)).Select(x => HttpUtility.HtmlEncode(x))));
                                     objectsNames = objects.Count() > 5 ? $"{objectsNames}, {Localization.Dots}" : objectsNames;
                                 }
