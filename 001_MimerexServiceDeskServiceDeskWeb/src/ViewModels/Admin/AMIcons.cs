@@ -55,16 +55,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin
         }
 
         /// <summary>
-        /// A missing Id becomes 0 in the database model. Convert.FromBase64String throws
-        /// ArgumentNullException when BMP is null, which happens when no BMP data URL was given,
-        /// and FormatException for malformed base64.
+        /// A missing Id becomes 0 in the database model. A null BMP, which happens when no BMP
+        /// data URL was given, gives an empty oleIcon, which an update leaves as stored.
+        /// Convert.FromBase64String throws FormatException for malformed base64.
         /// </summary>
         internal API.Common.Model.Database.tblIcon ToDbModel()
         {
             return new API.Common.Model.Database.tblIcon
             {
                 intIconId = Id.GetValueOrDefault(),
-                oleIcon = Convert.FromBase64String(BMP),
+                oleIcon = Convert.FromBase64String(BMP ?? string.Empty),
                 Svg = Convert.FromBase64String(SVG),
                 txtDesc = Name,
             };
