@@ -19,7 +19,7 @@ namespace Mimerex.PortalLibs
 		{
 			using (SqlCommand cmd = new SqlCommand(
 				"SELECT iPersonId from tPerson where LOWER(sPersonLogin) = LOWER(@login) " +
-				"and App = 1 and bPersonAccountDisabled = 0 and dPersonRemoved is null", con))
+				"and App = 1 and bPersonAccountDisabled = 0 and dPersonRemoved is null", con, trans))
 			{
 				cmd.Parameters.Add("@login", SqlDbType.NVarChar, 255).Value = login;
 				using (SqlDataReader dr = cmd.ExecuteReader())
@@ -120,7 +120,7 @@ AND ISNULL(PFL.Guest,0) = 0 AND p.App = 0", con, trans))
 		{
 			int? passwordMaximumAgeDays;
 			using (SqlCommand cmdPp = new SqlCommand(@"
-SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximumAgeDays'", con))
+SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximumAgeDays'", con, trans))
 			{
 				passwordMaximumAgeDays = cmdPp.ExecuteScalar() as int?;
 			}
@@ -128,7 +128,7 @@ SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximum
 				return false;
 			using (SqlCommand cmd = new SqlCommand(
 @"select top 1 case when GETUTCDATE() > dateadd(day, @maxAge, SinceDate) then 1 else 0 end expired 
-                        from PersonPasswordHistory where PersonId = @personId order by SinceDate desc", con))
+                        from PersonPasswordHistory where PersonId = @personId order by SinceDate desc", con, trans))
 			{
 				cmd.Parameters.Add("@maxAge", SqlDbType.Int).Value = passwordMaximumAgeDays;
 				cmd.Parameters.Add("@personId", SqlDbType.Int).Value = personId;
@@ -179,7 +179,7 @@ SELECT ISNULL(iPropertyValue, 0) FROM tProperty WHERE sProperty='PasswordMaximum
             string[] parts = sDomain.Split('.');
 
             string LdapServer = "";
-            using (SqlCommand command = new SqlCommand("SELECT ISNULL((SELECT TOP 1 sPropertyValue FROM tProperty WHERE sProperty='Authentication.LdapServer'), 'LDAP://')", connection))
+            using (SqlCommand command = new SqlCommand("SELECT ISNULL((SELECT TOP 1 sPropertyValue FROM tProperty WHERE sProperty='Authentication.LdapServer'), 'LDAP://')", connection, transaction))
             {
                 LdapServer = (string)command.ExecuteScalar();
             }
