@@ -19,11 +19,11 @@ namespace Mimerex
             {
                 using(SqlDataReader dr = com.ExecuteReader())
                 {
-                    dr.Read();
+                    bool hasRow = dr.Read();
 
                     // A missing or non-int iDbVersion becomes 0, so the result is "0" and never
                     // matches the required version.
-                    int iDbVersion=(dr["iDbVersion"] as int?)??0;
+                    int iDbVersion=hasRow ? ((dr["iDbVersion"] as int?)??0) : 0;
                     if( iDbVersion==100)        // strings were introduced in iDbVersion=100
                         dbVersion=dr["Version"].ToString();
                     else
