@@ -181,6 +181,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// <param name="rightId">right identifier</param>
         /// <returns>json object</returns>
         [OverrideAuthorization, AccessAuthorize(Roles = "Administrator, SectionAdmin, SettingsManager, ContactManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteRight(int rightId)
         {
             SectionRight.DeleteRight(rightId);
@@ -193,6 +194,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// <param name="rightsIds">rights identifiers</param>
         /// <returns>json object</returns>
         [OverrideAuthorization, AccessAuthorize(Roles = "Administrator, SectionAdmin, SettingsManager, ContactManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteMultipleRights(string rightsIds)
         {
             SectionRight.DeleteRights(rightsIds);
