@@ -65,6 +65,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult AllowOrBlock(int id, bool allow)
         {
             appModel.AllowOrBlock(id, allow);
@@ -72,6 +73,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Delete(int id)
         {
             appModel.Delete(id);
