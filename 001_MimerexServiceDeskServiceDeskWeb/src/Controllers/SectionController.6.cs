@@ -164,6 +164,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
 
+        [HttpPost]
         public JsonResult DeleteIcon(int iconId)
         {
             using (var scope = ConnectionScope.Get())
