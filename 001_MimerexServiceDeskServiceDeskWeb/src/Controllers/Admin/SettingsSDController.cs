@@ -92,6 +92,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult Notifications(SettingsSDNotificationsModel model)
         {
             ViewBag.Navigation = CommandsWrapper.SetCommands(CommandsForPage.OnlySubmitSave);
@@ -137,6 +138,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         }
 
         [HttpPost]        
+        [ValidateAntiForgeryToken]
         public ActionResult Attendance(SettingsSDAttendanceModel model)
         {        
             // Blank, non-numeric or out-of-range text fails TryParse and gets the "enter a number"
