@@ -51,5 +51,23 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Equal(0, db.ExecuteScalar<int>("select count(*) from tblNode where lintParentId = @recycleBin", new { recycleBin }));
             }
         }
+
+        [Fact]
+        public void TemplateGivenAnExistingTypeTakesTheTypesIcon()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int templatesRoot = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.Templates).intNodeId;
+                int source = AmRows.Node(db, AmRows.Unique("Generic device"), parentId: templatesRoot, template: true);
+                int typed = (int)((JsonResult)web.Controller<ObjectTemplatesController>("Create").Create(new NewObjectTemplateModel
+                    { TemplateId = source, CreateNewObjectType = true, ObjectType = new ObjectTypeModel { Name = AmRows.Unique("Plotter"), IconId = 5 } })).Data;
+                int typeId = db.QuerySingle<int>("select lintClassId from tblNode where intNodeId = @typed", new { typed });
+                int template = AmRows.Node(db, AmRows.Unique("Generic device"), parentId: templatesRoot, template: true);
+
+                Assert.Equal(0, ((JsonResult)web.Controller<ObjectTemplatesController>("Edit").Edit(new EditObjectTemplateModel { TemplateIds = template.ToString(), TypeId = typeId })).Data);
+                Assert.Equal((typeId, 5), db.QuerySingle<(int, int)>("select lintClassId, lintIconId from tblNode where intNodeId = @template", new { template }));
+            }
+        }
     }
 }
