@@ -496,6 +496,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [HttpPost]
         public ActionResult Create(ActModel model)
         {
+            if (!tHdTicket.CanRead(model.liActHdTicketId, PersonPrincipal.CurrentPersonId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
+            }
             try
             {
                 Mimerex.API.Common.Model.HtmlTextModel actHtml = HtmlHelperExtensions.PrepareHtmlMessageForAPI(model.ActHtml, Url, model.TempStoreUniqueId, model.TempStoreUniqueIdInTextImages);
@@ -985,6 +989,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             if (act == null)
             {
                 throw new CustomHttpException(HttpStatusCode.NotFound);
+            }
+            if (!tHdTicket.CanRead(act.liActHdTicketId, PersonPrincipal.CurrentPersonId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
             }
 
             act = act.ChangeActMark(act, actMarkId);
