@@ -4,6 +4,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -80,6 +81,18 @@ namespace Mimerex.Tests.Sd
                     id = c.ExecuteScalar<int>("SELECT MAX(id) FROM WorkOvertimeDisposal WHERE PersonId = @personId", new { personId });
                 var page = request.Controller<AttendanceController>("OvertimeDisposal");
                 Assert.Contains("data-key=\"" + id + "\"", request.Html(page, page.OvertimeDisposal(personId, null, null, null)));
+            }
+        }
+
+        [Fact]
+        public void DaysIntervalsCellShowsTheDay()
+        {
+            var day = DateTime.Today;
+            using (var request = new WebRequest())
+            {
+                var cell = request.Controller<AttendanceController>("Intervals");
+                Assert.Contains("Founders Day", request.Html(cell, cell.Intervals(new tWorkTime[0], new tTimeOff[0], new tTimeOffKind[0], day,
+                    request.Person.Details.iPersonId, 0, "Founders Day", false, day, day.AddDays(1), false, 0)));
             }
         }
     }
