@@ -29,7 +29,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
 			}
 			else if (request.UserAgent != null && request.UserAgent.ToLowerInvariant().Contains("android"))
 			{
-				result = $"attachment; filename=\"{MakeAndroidSafeFileName(source)}\"";
+				result = $"filename=\"{MakeAndroidSafeFileName(source)}\"";
 			}
 			else
 			{
