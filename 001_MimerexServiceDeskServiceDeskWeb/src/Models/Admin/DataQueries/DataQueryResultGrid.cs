@@ -172,7 +172,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries
 	                            column_ordinal as [Order],
 	                            t.error_state as HasError,
 	                            t.error_message as ErrorMessage
-                            FROM sys.dm_exec_describe_first_result_set (@query, NULL, 0)  t
+                            FROM sys.dm_exec_describe_first_result_set (@query, N'@personId int, @localeId int, @customId int', 0)  t
 	                            cross apply sys.types o
                             where (t.system_type_id =  o.user_type_id) or (t.system_type_id is null and t.error_state is not null)
 							order by column_ordinal
@@ -180,9 +180,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.DataQueries
 
                 #endregion
 
-                // personId, localeId and customId are passed even though the describe SQL does not
-                // name them. The saved query may reference them, and they match the parameters
-                // FormatQuery supplies at run time.
+                // personId, localeId and customId are declared to the describe function, as the
+                // saved query may reference them; they match the parameters FormatQuery supplies at
+                // run time.
                 var resultColumns = scope.Connection.Query<ColumnTypes>(sql,
                                                         new
                                                         {
