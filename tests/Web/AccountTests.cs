@@ -172,6 +172,30 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void PersonWhoseNameHasADoubleSpaceChangesHisPasswordUnderTheComplexityRule()
+        {
+            var login = NewPerson("Spaced1");
+            using (var scope = ConnectionScope.Get())
+                scope.Connection.Execute("UPDATE tPerson SET sPerson = 'Jane  Doe' WHERE sPersonLogin = @login", new { login }, scope.Transaction);
+            bool complexity = DbProperty.PasswordComplexity;
+            DbProperty.PasswordComplexity = true;
+            try
+            {
+                using (var web = new WebRequest(login))
+                {
+                    var person = web.Controller<PersonController>("ChangePassword");
+                    var result = person.ChangePassword(new ChangePasswordModel { CurrentPassword = "Spaced1", NewPassword = "Next-one2", NewPasswordAgain = "Next-one2" });
+                    Assert.True(result is RedirectToRouteResult, WebRequest.Errors(person));
+                    Assert.True(PasswordIs(login, "Next-one2"));
+                }
+            }
+            finally
+            {
+                DbProperty.PasswordComplexity = complexity;
+            }
+        }
+
+        [Fact]
         public void LogOutEndsTheSession()
         {
             var login = NewPerson("Leave1");
