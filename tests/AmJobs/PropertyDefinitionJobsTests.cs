@@ -64,6 +64,16 @@ namespace Mimerex.Tests.AmJobs
         }
 
         [Fact]
+        public void NewDefinitionFormStartsInherited()
+        {
+            using (var web = new WebRequest())
+            {
+                var form = (ViewResult)web.Controller<PropertyDefinitionController>("Edit").Edit((int?)null);
+                Assert.True(((PropertyDefinitionEditViewModel)form.Model).Inherit);
+            }
+        }
+
+        [Fact]
         public void TextValuesTurnIntoDatesInTheStoredFormWithABackupAndTheRestDropped()
         {
             using (var db = AmRows.Open())
