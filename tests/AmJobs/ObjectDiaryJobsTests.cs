@@ -30,5 +30,21 @@ namespace Mimerex.Tests.AmJobs
                 Assert.Equal(svg, ((FileContentResult)TicketJobsTests.Follow(icons, Regex.Match(diary, "/Object/Icon[^\"']*\\b" + iconId + "\\b[^\"']*").Value)).FileContents);
             }
         }
+
+        [Fact]
+        public void DiaryShowsTheAdministratorARemovedNote()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest())
+            {
+                int nodeId = AmRows.Node(db, AmRows.Unique("Scanner"));
+                string subject = AmRows.Unique("Lamp replaced");
+                db.Execute("insert into tblNotice (lintNodeId, liPersonId, dteDateTime, txtSubject, RemovedDate, RemovedByPersonId) values (@nodeId, 1, getutcdate(), @subject, getutcdate(), 1)",
+                    new { nodeId, subject });
+
+                var controller = web.Controller<ObjectController>("GetDetailContent");
+                Assert.Contains(subject, web.Html(controller, controller.GetDetailContent(nodeId, "diary")));
+            }
+        }
     }
 }
