@@ -96,6 +96,19 @@ namespace Mimerex.Tests.AdminJobs
         }
 
         [Fact]
+        public void ServiceIsEditedIntoAShortcutToAnotherService()
+        {
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            int target = Section(db, AmRows.Unique("Target"));
+            int id = Section(db, AmRows.Unique("Shortcut"));
+            using var web = new WebRequest("admin", PostedForm.Fields(Page("Edit", c => c.Edit(id)), "/Section/Edit", new Dictionary<string, string>
+                { ["UseTargetSection"] = "true", ["TargetHdSectionId"] = target.ToString() }));
+            var edit = web.Controller<SectionController>("Edit");
+            Assert.True(edit.Edit(PostedForm.Model<SectionEditModel>(edit)) is RedirectToRouteResult, WebRequest.Errors(edit));
+            Assert.Equal(target, db.QuerySingle<int?>("SELECT TargetHdSectionId FROM tHdSection WHERE iHdSectionId = @id", new { id }));
+        }
+
+        [Fact]
         public void ServiceWithoutTileColourIsEditedWhileNoLiveServiceHasOne()
         {
             using var db = new SqlConnection(TestDb.ConnectionString);
