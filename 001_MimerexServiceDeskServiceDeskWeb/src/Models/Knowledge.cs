@@ -336,7 +336,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // Null leaves the existing links untouched, while any non-null string replaces them
             // all.
             if (selectedSections == null) return;
-            List<string> ids = selectedSections.Split(',').ToList();
+            List<string> ids = selectedSections.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             using (ScopeInfo scopeInfo = ConnectionScope.Get())
             {
@@ -352,8 +352,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                 foreach (string id in ids)
                 {
-                    // -1 marks "no section" and is not inserted. int.Parse throws on empty or
-                    // non-numeric parts, including the one from an empty string.
+                    // -1 marks "no section" and is not inserted. int.Parse throws on non-numeric
+                    // parts.
                     if (int.Parse(id) != -1)
                     {
                         ArticleHdSection articleHdSection = new ArticleHdSection();
