@@ -119,6 +119,37 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void ArticleWithACommaTypedAfterItsServiceIsSavedForThatService()
+        {
+            using var request = new WebRequest();
+            var model = (Knowledge)((ViewResult)request.Controller<KnowledgeController>("New").New(ServiceDesk.SectionId)).Model;
+            model.sArticle = "Printer moved";
+            model.HtmlArticle = "<p>It is on the second floor now.</p>";
+            model.AttachedToServicesIds = ServiceDesk.SectionId + ",";
+            var controller = request.Controller<KnowledgeController>("Edit");
+            var result = controller.Edit(model);
+            Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+            int articleId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+            using var db = new SqlConnection(TestDb.ConnectionString);
+            Assert.Equal(new int?[] { ServiceDesk.SectionId }, db.Query<int?>("SELECT SectionId FROM ArticleHdSection WHERE ArticleId = @articleId", new { articleId }));
+        }
+
+        [Fact]
+        public void NewsPostWithACommaTypedAfterItsServiceIsSaved()
+        {
+            using var request = new WebRequest();
+            var model = (NewsNewModel)((ViewResult)request.Controller<NewsController>("New").New()).Model;
+            model.Subject = "Printer moved";
+            model.HtmlText = "<p>It is on the second floor now.</p>";
+            model.AttachedToServicesIds = ServiceDesk.SectionId + ",";
+            model.EndShowDate = new CustomDateTimeModel();
+            var controller = request.Controller<NewsController>("New");
+            var result = controller.New(model);
+            Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+            Assert.Equal("Printer moved", News.GetById((int)((RedirectToRouteResult)result).RouteValues["id"]).Subject);
+        }
+
+        [Fact]
         public void NewsPostKeepsTheFilesAttachedOnItsNewAndEditForms()
         {
             int sectionId = ServiceDesk.SectionId, newsId;
