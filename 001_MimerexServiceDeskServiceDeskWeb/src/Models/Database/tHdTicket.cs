@@ -1983,9 +1983,9 @@ ORDER BY TD.LastDisplayed DESC";
                         sql,
                         (Tile, Props, Icon) =>
                         {                            
-                            Tile.Icon = Icon;
+                            Tile.Icon = Icon ?? new Models.TileIconModel();
                             Tile.Url = urlHelper.DefaultAction("Index", "Ticket", new { id = Tile.Id });
-                            Tile.Icon.ImgUrl = urlHelper.DefaultAction("Icon", "Section", new { id = Icon.ImgId, v = CacheParams.SectionIcons.Value });
+                            Tile.Icon.ImgUrl = urlHelper.DefaultAction("Icon", "Section", new { id = Tile.Icon.ImgId, v = CacheParams.SectionIcons.Value });
                             Tile.TicketProperties = Props;
                             return Tile;
                         },
