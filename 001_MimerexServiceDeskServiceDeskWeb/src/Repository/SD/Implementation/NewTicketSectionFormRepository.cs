@@ -236,20 +236,20 @@ SELECT  T.iColumnId as Id,
                 return false;
             }
 
-            // Returns true when one of the sections has a node class that no other selected
+            // Returns true when one of the sections has a node class that not every selected
             // section has, i.e. the selected sections' classes differ.
             var query =
                 "select TOP 1 1 from HdSectionNodeClass where NodeClassId not in (\r\n" +
                 " \r\n" +
-                "SELECT e1.NodeClassId FROM HdSectionNodeClass e1, HdSectionNodeClass e2 \r\n" +
-                "WHERE e1.NodeClassId = e2.NodeClassId \r\n" +
-                "AND e1.HdSectionId != e2.HdSectionId and e1.HdSectionId in @sectionsId and e2.HdSectionId in @sectionsId)\r\n" +
+                "SELECT NodeClassId FROM HdSectionNodeClass \r\n" +
+                "WHERE HdSectionId in @sectionsId \r\n" +
+                "GROUP BY NodeClassId HAVING COUNT(DISTINCT HdSectionId) = @sectionCount)\r\n" +
                 " \r\n" +
                 "and HdSectionId in @sectionsId";
 
             using (var scopeInfo = ConnectionScope.Get())
             {
-                return scopeInfo.Connection.Query<int>(query, new { sectionsId }, scopeInfo.Transaction).Count() == 1;
+                return scopeInfo.Connection.Query<int>(query, new { sectionsId, sectionCount = sectionsId.Distinct().Count() }, scopeInfo.Transaction).Count() == 1;
             }
         }
 
