@@ -348,12 +348,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             int actId = Mimerex.API.SD.Ticket.ChangeDeadline(tick.iHdTicketId, Deadline.Value.Value, message);
 
                             // The transaction is committed and the act kept only for a positive
-                            // act id.
+                            // act id; otherwise it is rolled back.
                             if (actId > 0)
                             {
                                 tAct act = tAct.Get(actId);
                                 scope.CommitTransaction();
                                 acts.Add(act);
+                            }
+                            else
+                            {
+                                scope.RollbackTransaction();
                             }
                         }
                         catch (Exception)
