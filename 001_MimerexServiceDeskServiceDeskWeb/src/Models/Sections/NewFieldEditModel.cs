@@ -181,7 +181,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
         /// <summary>
         /// Syncs the stored value list with the posted JSON. The posted order sets nOrder starting
         /// at 1. Posted values whose id matches a stored one update it, the others are inserted.
-        /// Stored values left unmatched are deleted. Any exception leaves ColumnValues empty.
+        /// Stored values left unmatched are deleted. Any exception leaves ColumnValues empty and is
+        /// passed on.
         /// </summary>
         public void CreateOrUpdateColumnValues(List<NewFieldColumnValues> columns)
         {
@@ -228,6 +229,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Sections
             catch (Exception)
             {
                 ColumnValues = new List<NewFieldColumnValues>();
+                throw;
             }
         }
 
