@@ -111,6 +111,30 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void SubordinatesTabListsTheTimeZoneOfASubordinate()
+        {
+            string login = "manager" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int managerId, subordinateId;
+            using (var web = new WebRequest())
+            using (var scope = ConnectionScope.Get())
+            {
+                int account = scope.Connection.ExecuteScalar<int>("INSERT INTO tAccount (sAccount) VALUES (@login); SELECT CAST(SCOPE_IDENTITY() AS int)", new { login }, scope.Transaction);
+                managerId = scope.Connection.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin, liAccountId) VALUES (@login, @login, @account); SELECT CAST(SCOPE_IDENTITY() AS int)",
+                    new { login, account }, scope.Transaction);
+                subordinateId = scope.Connection.ExecuteScalar<int>(@"INSERT INTO tPerson (sPerson, liAccountId, liPersonManagerPersonId, TimeZone)
+VALUES ('Subordinate', @account, @managerId, 'Europe/Prague'); SELECT CAST(SCOPE_IDENTITY() AS int)", new { account, managerId }, scope.Transaction);
+            }
+            using (var web = new WebRequest(login))
+            {
+                // The tab's grid with its time zone column shown (a column that the person adds to the grid's view).
+                var grid = new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Persons.SubordinatesGrid(managerId);
+                grid.ActiveView.Columns.Add(new Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Grid.Column(grid.Columns.Single(d => d.Id == "TimeZoneName")));
+                var rows = grid.InitialSelect(null).Records;
+                Assert.Equal("(UTC+01:00) Prague", rows.Single(r => Convert.ToInt32(r["iPersonId"]) == subordinateId)["TimeZoneName"]);
+            }
+        }
+
+        [Fact]
         public void AbsenceListsThoseWhoseDelegateThePersonIsAsRowsToSetOutOfOffice()
         {
             using (var web = new WebRequest())
