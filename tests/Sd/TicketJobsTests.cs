@@ -246,6 +246,25 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void TemplateOpenedAsANewTicketGivesItsPriority()
+        {
+            int templateId, priorityId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                priorityId = c.ExecuteScalar<int>(@"SELECT V.iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId
+WHERE C.sTable = 'tHdTicket' AND C.sColumn = 'Priority' AND V.nOrder = 2");
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Outage', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.SectionId });
+                c.Execute(@"INSERT INTO TicketTemplateColumnValue (TicketTemplateId, ColumnId, DefaultValue)
+VALUES (@templateId, (SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'Priority'), @priority)", new { templateId, priority = priorityId.ToString() });
+            }
+            using (var request = new WebRequest())
+            {
+                var form = (RecordTicketViewModel)((ViewResult)request.Controller<TicketController>("New").New(null, null, null, null, templateId)).Model;
+                Assert.Equal(priorityId, form.Priority);
+            }
+        }
+
+        [Fact]
         public void PriorityAndSlaFollowImpactAndUrgencyOnTheNewTicketForm()
         {
             int sectionId, goldId, slowId;
