@@ -710,6 +710,19 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
         }
 
         [Fact]
+        public void EditOfAnInternalTargetWhoseDeadlinePassedRaisesItsAlert()
+        {
+            int ticketId = NewTicket("Backup tape");
+
+            Post<TicketEditModel>(ticketId, "Edit", c => c.Edit(ticketId), m =>
+                m.InternalTarget = new InternalTarget("Call the vendor", DateTime.UtcNow.AddHours(-1)), (c, m) => c.Edit(m));
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(1, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketAlert WHERE TicketId = @ticketId AND TicketAlertTypeId = @type",
+                    new { ticketId, type = (int)TicketAlertType.AlertTypeEnum.InternalDeadline }));
+        }
+
+        [Fact]
         public void EditFormPostedRefusesAnEmptyNameAndSavesTheNameAndACustomValue()
         {
             int ticketId = NewTicket("Monitor");
