@@ -106,6 +106,23 @@ namespace Mimerex.Tests.AmAdminJobs
         }
 
         [Fact]
+        public void HandoverTeamAlertRepetitionTurnedOffStaysOff()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            {
+                var handover = ElectronicHandoverFormsModel.Get();
+                handover.AlertTeamAutomaticallyRepeat = false;
+                handover.AlertTeamAutomaticallyRepeatAfterDays = 2;
+                handover.AlertSendingTime = "9";
+                var controller = web.Controller<SettingsAMController>("ElectronicHandoverForms");
+                Assert.True(controller.ElectronicHandoverForms(handover) is RedirectToRouteResult, WebRequest.Errors(controller));
+                Assert.Null(db.ExecuteScalar<int?>("select RepeatTeamAlertAfterDays from TransferConfirmAlertConfig"));
+                Assert.False(ElectronicHandoverFormsModel.Get().AlertTeamAutomaticallyRepeat);
+            }
+        }
+
+        [Fact]
         public void SamAlertRulesHandoverAlertsAndAssetCheckTextsAreSaved()
         {
             using (var db = AmRows.Open())
