@@ -76,5 +76,29 @@ namespace Mimerex.Tests.AmAdminJobs
                 Assert.Equal(form.Name, db.QuerySingle<string>("select txtDesc from tblIcon where intIconId = @id", new { id }));
             }
         }
+
+        /// <summary>An icon's form posted without a bitmap (only its SVG) is saved and keeps the stored bitmap.</summary>
+        [Fact]
+        public void IconPostedWithoutABitmapKeepsItsStoredBitmap()
+        {
+            using (var db = AmRows.Open())
+            using (var web = new WebRequest(AmRows.Administrator(db)))
+            using (var bitmap = new Bitmap(16, 16))
+            using (var bmp = new MemoryStream())
+            {
+                bitmap.Save(bmp, ImageFormat.Bmp);
+                var created = (PartialViewResult)web.Controller<AMIconController>("Create").Create(AmRows.Unique("Router"), new[] {
+                    "data:image/svg+xml;base64," + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\"/>")),
+                    "data:image/bmp;base64," + Convert.ToBase64String(bmp.ToArray()) });
+                int id = (int)((JsonResult)web.Controller<AMIconController>("Edit").Edit((AMIconEditViewModel)created.Model)).Data;
+                var form = (AMIconEditViewModel)((PartialViewResult)web.Controller<AMIconController>("Edit").Edit(id)).Model;
+                form.Name = AmRows.Unique("Switch");
+                form.BMP = null;
+
+                Assert.Equal(id, ((JsonResult)web.Controller<AMIconController>("Edit").Edit(form)).Data);
+                Assert.Equal(form.Name, db.QuerySingle<string>("select txtDesc from tblIcon where intIconId = @id", new { id }));
+                Assert.Equal(bmp.Length - 14, db.ExecuteScalar<byte[]>("select oleIcon from tblIcon where intIconId = @id", new { id }).Length);
+            }
+        }
     }
 }
