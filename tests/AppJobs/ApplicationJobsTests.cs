@@ -6,6 +6,7 @@ using System.Web;
 using System.Web.Mvc;
 using Dapper;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Admin.Scripts;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.ViewModels.Admin;
 using Mimerex.Tests.AmJobs;
@@ -107,6 +108,24 @@ namespace Mimerex.Tests.AppJobs
             }
             using (var connection = AmRows.Open())
                 Assert.Equal(0, connection.ExecuteScalar<int>("select count(*) from Apps.Script where AppId = @appId", new { appId }));
+        }
+
+        /// <summary>A library's code that compiles but breaks another script of its app answers that script's name among the errors.</summary>
+        [Fact]
+        public void LibraryCodeThatBreaksAnotherScriptNamesItAmongTheErrors()
+        {
+            int appId = NewApp(AmRows.Unique("App"));
+            using (var web = new WebRequest())
+            {
+                var scripts = web.Controller<ScriptController>("New");
+                int library = (int)Json(scripts.New(new NewScriptViewModel { AppId = appId, Name = "Shared", TemplateType = (int)ScriptTemplateType.LibCode }));
+                int user = (int)Json(scripts.New(new NewScriptViewModel { AppId = appId, Name = "User", TemplateType = (int)ScriptTemplateType.Empty }));
+                scripts.EditCode(library, "public class Shared { public static int One() { return 1; } }");
+                scripts.EditCode(user, "public class User { int M() { return Shared.One(); } }");
+
+                var errors = Json(scripts.EditCode(library, "public class Shared { }"), "errors");
+                Assert.Contains(Localization.CouldntCompileFollowingScripts + "User", Assert.IsType<string>(errors));
+            }
         }
 
         private class PostedFile : HttpPostedFileBase
