@@ -233,6 +233,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
                 if (icon != null)
                 {
+                    Response.AddHeader("Content-Security-Policy", "default-src 'none'; sandbox");
                     return new FileContentResult(icon.Content, "image");
                 }
             }
