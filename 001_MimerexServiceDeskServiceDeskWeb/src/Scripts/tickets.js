@@ -4,7 +4,7 @@
 // (Ticket/CancelApprovalPopup), then the page again, or the ticket's form or deadline that the cancel still needs.
 function ApprovalChangeStateControl() {
     var id = routeValue();
-    ask(AppBase + 'Ticket/CancelApprovalPopup?id=' + id).then(function (response) { return response.json(); }).then(function (answer) {
+    ask(AppBase + 'Ticket/CancelApprovalPopup', 'POST', { id: id }).then(function (response) { return response.json(); }).then(function (answer) {
         if (answer.action === 'canceled') { location.reload(); return; }
         location.href = AppBase + 'Ticket/' + (answer.action === 'deadline' ? 'CancelApprovalDeadline' : 'CancelApprovalEdit')
             + '?id=' + id + '&errorMessage=' + encodeURIComponent(answer.message);

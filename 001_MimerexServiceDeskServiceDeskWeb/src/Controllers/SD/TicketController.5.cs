@@ -21,7 +21,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 {
     public partial class TicketController : Infrastructure.Controller
     {
-        [HttpGet]
+        [HttpPost, ValidateAntiForgeryToken]
         public JsonResult CancelApprovalPopup(int id)
         {
             var model = new TicketApprovalModel(id, tHdTicketApprovalItem.ApprovalResult.Canceled);
