@@ -68,6 +68,28 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void WorkLoadAroundAnExistingOneIsRefused()
+        {
+            int personId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Worker', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { login = "worker" + Guid.NewGuid().ToString("N").Substring(0, 8) });
+            using (var request = new WebRequest())
+            {
+                Func<DateTime, DateTime, ActionResult> workLoad = (start, end) =>
+                {
+                    var load = (EditWorkLoadModel)((PartialViewResult)request.Controller<WorkLoadsController>("Create").Create(0, personId)).Model;
+                    load.iWorkHoursPerDay = 8;
+                    load.StartingDay = new CustomDateTimeModel(start.ToUniversalTime(), false);
+                    load.EndingDay = new CustomDateTimeModel(end.ToUniversalTime(), false);
+                    return request.Controller<WorkLoadsController>("Edit").Edit(load);
+                };
+                Assert.IsType<JsonResult>(workLoad(new DateTime(2030, 3, 10), new DateTime(2030, 3, 20)));
+                Assert.IsType<PartialViewResult>(workLoad(new DateTime(2030, 3, 1), new DateTime(2030, 3, 31)));
+            }
+        }
+
+        [Fact]
         public void OvertimeCorrectionIsListedAsTheRowItsEditAndRemoveActOn()
         {
             using (var request = new WebRequest())
