@@ -276,6 +276,24 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void EnabledRequesterLeftEmptyIsAskedForBesideRequestedFor()
+        {
+            int a = TicketJobsTests.NewTicket("Lamp"), b = TicketJobsTests.NewTicket("Lamp bulb");
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsEditModel)((ViewResult)request.Controller<TicketsController>("Edit").Edit(Selected(a, b))).Model;
+                model.liHdTicketUserPersonIdEnabled = true;
+                model.liHdTicketUserPersonId = null;
+                model.UnregisteredUser = false;     // the form has no such field
+                model.RequestedForEnabled = true;
+                model.RequestedForSuggestionHelper = Sd.ServiceDesk.SolverId;
+                var controller = request.Controller<TicketsController>("Edit");
+                Assert.IsType<ViewResult>(controller.Edit(model));
+                Assert.False(controller.ModelState.IsValidField("liHdTicketUserPersonId"));
+            }
+        }
+
+        [Fact]
         public void RequesterAndCommunicationListsShowOnlyThatPersonsTickets()
         {
             string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words
