@@ -245,6 +245,23 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void NoteWithAWrongDateIsNotWritten()
+        {
+            int a = TicketJobsTests.NewTicket("Backup"), b = TicketJobsTests.NewTicket("Backup tape");
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsNewActModel)((ViewResult)request.Controller<TicketsController>("Act").Act(Selected(a, b), tActKind.ActKind.Note)).Model;
+                model.Subject = "Restored";
+                model.Text = "<p>The files are back.</p>";
+                model.DatetimeOfCreate = new CustomDateTimeModel { HasValue = true, Date = "yesterday" };
+                Assert.IsType<ViewResult>(request.Controller<TicketsController>("Act").Act(model));
+            }
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM tAct WHERE liActHdTicketId IN @ids AND sAct = 'Restored'", new { ids = new[] { a, b } }));
+        }
+
+        [Fact]
         public void StateOfTheSelectedTicketsIsChanged()
         {
             int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Toner cartridge");
