@@ -4,6 +4,7 @@ using Dapper;
 using Microsoft.Data.SqlClient;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Database;
 using Mimerex.Tests.Web;
 using Xunit;
 
@@ -67,6 +68,28 @@ namespace Mimerex.Tests.Sd
         }
 
         [Fact]
+        public void WorkLoadAroundAnExistingOneIsRefused()
+        {
+            int personId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Worker', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)",
+                    new { login = "worker" + Guid.NewGuid().ToString("N").Substring(0, 8) });
+            using (var request = new WebRequest())
+            {
+                Func<DateTime, DateTime, ActionResult> workLoad = (start, end) =>
+                {
+                    var load = (EditWorkLoadModel)((PartialViewResult)request.Controller<WorkLoadsController>("Create").Create(0, personId)).Model;
+                    load.iWorkHoursPerDay = 8;
+                    load.StartingDay = new CustomDateTimeModel(start.ToUniversalTime(), false);
+                    load.EndingDay = new CustomDateTimeModel(end.ToUniversalTime(), false);
+                    return request.Controller<WorkLoadsController>("Edit").Edit(load);
+                };
+                Assert.IsType<JsonResult>(workLoad(new DateTime(2030, 3, 10), new DateTime(2030, 3, 20)));
+                Assert.IsType<PartialViewResult>(workLoad(new DateTime(2030, 3, 1), new DateTime(2030, 3, 31)));
+            }
+        }
+
+        [Fact]
         public void OvertimeCorrectionIsListedAsTheRowItsEditAndRemoveActOn()
         {
             using (var request = new WebRequest())
@@ -80,6 +103,18 @@ namespace Mimerex.Tests.Sd
                     id = c.ExecuteScalar<int>("SELECT MAX(id) FROM WorkOvertimeDisposal WHERE PersonId = @personId", new { personId });
                 var page = request.Controller<AttendanceController>("OvertimeDisposal");
                 Assert.Contains("data-key=\"" + id + "\"", request.Html(page, page.OvertimeDisposal(personId, null, null, null)));
+            }
+        }
+
+        [Fact]
+        public void DaysIntervalsCellShowsTheDay()
+        {
+            var day = DateTime.Today;
+            using (var request = new WebRequest())
+            {
+                var cell = request.Controller<AttendanceController>("Intervals");
+                Assert.Contains("Founders Day", request.Html(cell, cell.Intervals(new tWorkTime[0], new tTimeOff[0], new tTimeOffKind[0], day,
+                    request.Person.Details.iPersonId, 0, "Founders Day", false, day, day.AddDays(1), false, 0)));
             }
         }
     }

@@ -246,6 +246,25 @@ VALUES (@name, @ProcessId, '[#', ']', 1); SELECT CAST(SCOPE_IDENTITY() AS INT)",
         }
 
         [Fact]
+        public void TemplateOpenedAsANewTicketGivesItsPriority()
+        {
+            int templateId, priorityId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+            {
+                priorityId = c.ExecuteScalar<int>(@"SELECT V.iColumnValueId FROM tColumnValue V JOIN tColumn C ON C.iColumnId = V.liColumnId
+WHERE C.sTable = 'tHdTicket' AND C.sColumn = 'Priority' AND V.nOrder = 2");
+                templateId = c.ExecuteScalar<int>("INSERT INTO TicketTemplate (Name, HdSectionId) VALUES ('Outage', @SectionId); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { ServiceDesk.SectionId });
+                c.Execute(@"INSERT INTO TicketTemplateColumnValue (TicketTemplateId, ColumnId, DefaultValue)
+VALUES (@templateId, (SELECT iColumnId FROM tColumn WHERE sTable = 'tHdTicket' AND sColumn = 'Priority'), @priority)", new { templateId, priority = priorityId.ToString() });
+            }
+            using (var request = new WebRequest())
+            {
+                var form = (RecordTicketViewModel)((ViewResult)request.Controller<TicketController>("New").New(null, null, null, null, templateId)).Model;
+                Assert.Equal(priorityId, form.Priority);
+            }
+        }
+
+        [Fact]
         public void PriorityAndSlaFollowImpactAndUrgencyOnTheNewTicketForm()
         {
             int sectionId, goldId, slowId;
@@ -688,6 +707,19 @@ VALUES (@sectionId, @AdminId, 1, 1, 1), (@sectionId, @SolverId, 1, 0, 0)", new {
             Assert.Equal(priority, ticket.Priority.ToString());
             Assert.Equal("Wireless mouse", ticket.sHdTicket);
             Assert.Equal("Left-handed.", ticket.mHdTicketNotice);
+        }
+
+        [Fact]
+        public void EditOfAnInternalTargetWhoseDeadlinePassedRaisesItsAlert()
+        {
+            int ticketId = NewTicket("Backup tape");
+
+            Post<TicketEditModel>(ticketId, "Edit", c => c.Edit(ticketId), m =>
+                m.InternalTarget = new InternalTarget("Call the vendor", DateTime.UtcNow.AddHours(-1)), (c, m) => c.Edit(m));
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(1, c.ExecuteScalar<int>("SELECT COUNT(*) FROM TicketAlert WHERE TicketId = @ticketId AND TicketAlertTypeId = @type",
+                    new { ticketId, type = (int)TicketAlertType.AlertTypeEnum.InternalDeadline }));
         }
 
         [Fact]

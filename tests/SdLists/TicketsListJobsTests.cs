@@ -245,6 +245,23 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void NoteWithAWrongDateIsNotWritten()
+        {
+            int a = TicketJobsTests.NewTicket("Backup"), b = TicketJobsTests.NewTicket("Backup tape");
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsNewActModel)((ViewResult)request.Controller<TicketsController>("Act").Act(Selected(a, b), tActKind.ActKind.Note)).Model;
+                model.Subject = "Restored";
+                model.Text = "<p>The files are back.</p>";
+                model.DatetimeOfCreate = new CustomDateTimeModel { HasValue = true, Date = "yesterday" };
+                Assert.IsType<ViewResult>(request.Controller<TicketsController>("Act").Act(model));
+            }
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM tAct WHERE liActHdTicketId IN @ids AND sAct = 'Restored'", new { ids = new[] { a, b } }));
+        }
+
+        [Fact]
         public void StateOfTheSelectedTicketsIsChanged()
         {
             int a = TicketJobsTests.NewTicket("Toner"), b = TicketJobsTests.NewTicket("Toner cartridge");
@@ -273,6 +290,24 @@ namespace Mimerex.Tests.SdLists
 
             Assert.All(new[] { a, b }, id => Assert.Equal("Office 12.", tHdTicket.Get(id).mHdTicketNotice));
             Assert.All(new[] { a, b }, id => Assert.Equal(priority, tHdTicket.Get(id).Priority.ToString()));
+        }
+
+        [Fact]
+        public void EnabledRequesterLeftEmptyIsAskedForBesideRequestedFor()
+        {
+            int a = TicketJobsTests.NewTicket("Lamp"), b = TicketJobsTests.NewTicket("Lamp bulb");
+            using (var request = new WebRequest())
+            {
+                var model = (TicketsEditModel)((ViewResult)request.Controller<TicketsController>("Edit").Edit(Selected(a, b))).Model;
+                model.liHdTicketUserPersonIdEnabled = true;
+                model.liHdTicketUserPersonId = null;
+                model.UnregisteredUser = false;     // the form has no such field
+                model.RequestedForEnabled = true;
+                model.RequestedForSuggestionHelper = Sd.ServiceDesk.SolverId;
+                var controller = request.Controller<TicketsController>("Edit");
+                Assert.IsType<ViewResult>(controller.Edit(model));
+                Assert.False(controller.ModelState.IsValidField("liHdTicketUserPersonId"));
+            }
         }
 
         [Fact]

@@ -164,6 +164,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         }
 
 
+        [HttpPost]
         public JsonResult DeleteIcon(int iconId)
         {
             using (var scope = ConnectionScope.Get())
@@ -197,7 +198,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
             {
                 var icon = scope.Connection.Get<LibraryIcon>(Id, transaction: scope.Transaction);
                 if (icon != null)
+                {
+                    Response.AddHeader("Content-Security-Policy", "default-src 'none'; sandbox");
                     return new FileContentResult(icon.Content, "image");
+                }
                 else
                     return new HttpNotFoundResult();
             }

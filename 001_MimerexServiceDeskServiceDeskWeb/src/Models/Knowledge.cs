@@ -71,9 +71,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         ";
                 QueryArgs qa = new QueryArgs();
                 qa.Add("articleId", id);
-                // FirstOrDefault yields null for an unknown id, and the next line then throws
-                // NullReferenceException.
+                // FirstOrDefault yields null for an unknown id, and null is then returned to the
+                // caller.
                 Knowledge article = scopeInfo.Connection.Query<Knowledge>(query, qa, scopeInfo.Transaction).FirstOrDefault();
+                if (article == null)
+                    return null;
 
                 // Attachments are loaded before the HTML is prepared, because view mode moves
                 // inline images out of this list.
@@ -334,7 +336,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // Null leaves the existing links untouched, while any non-null string replaces them
             // all.
             if (selectedSections == null) return;
-            List<string> ids = selectedSections.Split(',').ToList();
+            List<string> ids = selectedSections.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
 
             using (ScopeInfo scopeInfo = ConnectionScope.Get())
             {
@@ -350,8 +352,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                 foreach (string id in ids)
                 {
-                    // -1 marks "no section" and is not inserted. int.Parse throws on empty or
-                    // non-numeric parts, including the one from an empty string.
+                    // -1 marks "no section" and is not inserted. int.Parse throws on non-numeric
+                    // parts.
                     if (int.Parse(id) != -1)
                     {
                         ArticleHdSection articleHdSection = new ArticleHdSection();

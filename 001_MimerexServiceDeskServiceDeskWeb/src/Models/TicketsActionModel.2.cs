@@ -281,7 +281,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             // some were left out.
             removeInvalidTickets();
             //get signature
-            var aaa = TicketList[0];
+            var aaa = TicketList.FirstOrDefault();
 
             String signature = Signature;
             Message = String.IsNullOrEmpty(signature) ? "" : "<br />" + signature;
@@ -348,12 +348,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                             int actId = Mimerex.API.SD.Ticket.ChangeDeadline(tick.iHdTicketId, Deadline.Value.Value, message);
 
                             // The transaction is committed and the act kept only for a positive
-                            // act id.
+                            // act id; otherwise it is rolled back.
                             if (actId > 0)
                             {
                                 tAct act = tAct.Get(actId);
                                 scope.CommitTransaction();
                                 acts.Add(act);
+                            }
+                            else
+                            {
+                                scope.RollbackTransaction();
                             }
                         }
                         catch (Exception)
@@ -396,7 +400,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         public string _skipMsg = String.Empty;
         public string SkippedMsg
         {
-            get { return string.Format(_skipMsg, SkippedTickets, Tickets); }
+            get { return string.Format(_skipMsg ?? String.Empty, SkippedTickets, Tickets); }
             set { _skipMsg = value; }
         }
 
@@ -566,9 +570,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         
                             scope.CommitTransaction();
                         }
-                        catch (Exception)
+                        catch (Exception ex)
                         {
                             scope.RollbackTransaction();
+                            Error.AddErrorReason(ex.Message);
                         }
                     }
                 }

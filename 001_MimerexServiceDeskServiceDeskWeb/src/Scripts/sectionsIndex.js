@@ -26,7 +26,7 @@ function replaceMultipleSectionsRights(helper) {
 // Delete rights (several services selected): Rights/MultipleSectionsRightsDelete of the services; its redirect (the
 // services' list) followed.
 function removeMultipleSectionsRightsForSection(helper) {
-    ask(AppBase + 'Rights/MultipleSectionsRightsDelete?sectionsIds=' + helper.SelectedIds.join(',')).then(showAnswer);
+    ask(AppBase + 'Rights/MultipleSectionsRightsDelete', 'POST', { sectionsIds: helper.SelectedIds.join(',') }).then(showAnswer);
 }
 
 // Rewrite requesters (several services selected): the form Slas/ReplaceSlasRights of those services, in a popup.
@@ -131,7 +131,7 @@ function changeSectionIcon() {
         dialog.addEventListener('click', function (event) {
             var button = event.target.closest('.delete-icon');
             if (!button) return;
-            ask(AppBase + 'Section/DeleteIcon?iconId=' + button.getAttribute('data-id'))
+            ask(AppBase + 'Section/DeleteIcon', 'POST', { iconId: button.getAttribute('data-id') })
                 .then(function (response) { return response.json(); })
                 .then(function (answer) {
                     if (answer.response === 'ok') button.closest('.icon').remove(); else alert('A service uses this icon.');

@@ -181,6 +181,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// <param name="rightId">right identifier</param>
         /// <returns>json object</returns>
         [OverrideAuthorization, AccessAuthorize(Roles = "Administrator, SectionAdmin, SettingsManager, ContactManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteRight(int rightId)
         {
             SectionRight.DeleteRight(rightId);
@@ -193,6 +194,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// <param name="rightsIds">rights identifiers</param>
         /// <returns>json object</returns>
         [OverrideAuthorization, AccessAuthorize(Roles = "Administrator, SectionAdmin, SettingsManager, ContactManager", RequiredModules = AccessAuthorizeAttribute.ModulesCombination.SD)]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult DeleteMultipleRights(string rightsIds)
         {
             SectionRight.DeleteRights(rightsIds);
@@ -282,6 +284,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// </summary>
         /// <param name="sectionsIds">sections identifiers</param>
         /// <returns>html response</returns>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult MultipleSectionsRightsDelete(string sectionsIds)
         {
             if (!string.IsNullOrEmpty(sectionsIds))

@@ -183,6 +183,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return PartialView("_ChangeIcon", model);
         }
 
+        [HttpPost]
         public JsonResult DeleteIcon(int iconId)
         {
             const string IconDeleted = "ok";
@@ -232,6 +233,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
                 if (icon != null)
                 {
+                    Response.AddHeader("Content-Security-Policy", "default-src 'none'; sandbox");
                     return new FileContentResult(icon.Content, "image");
                 }
             }

@@ -3,6 +3,7 @@ using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Attributes;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Commands;
+using Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Exceptions;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Resources;
 using Mimerex.ServiceDesk.ServiceDeskWebApp.Service.SD;
 using System;
@@ -41,7 +42,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             {
                 Knowledge knowledge = new Knowledge();
 
-                knowledge = Knowledge.GetArticle(id, false);
+                knowledge = Knowledge.GetArticle(id, false) ?? throw new EntityNotFoundException(id);
 
                 if(!Knowledge.HaveKnowledgeRights(id, PersonPrincipal.CurrentPerson.iPersonId))
                 {
@@ -113,7 +114,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
             Knowledge model = new Knowledge();
 
-            model = Knowledge.GetArticle(id, true);
+            model = Knowledge.GetArticle(id, true) ?? throw new EntityNotFoundException(id);
 
             (model.AttachedToServices, model.AttachedToServicesIds) = Knowledge.getAttachedToServices(id);
 
@@ -134,6 +135,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [ValidateAntiForgeryToken]
         public ActionResult Edit(Knowledge model)
         {
+            if (model.iArticleId == 0 ? !PersonPrincipal.CurrentPerson.CanManageKnowledges() : !PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(model.iArticleId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
 
             //natvrdo pridam aktualny datum a kto to ruchal
             model.ModifierPersonId = PersonPrincipal.CurrentPersonId;
@@ -204,6 +209,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public ActionResult Remove(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
+
             try
             {
                 Knowledge tmp = new Knowledge();
@@ -218,6 +228,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public ActionResult Restore(int id)
         {
+            if (!PersonPrincipal.CurrentPerson.CanManageTargetKnowledge(id))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessDeniedToKnowledgeEdit);
+            }
+
             try
             {
                 Knowledge tmp = new Knowledge();
