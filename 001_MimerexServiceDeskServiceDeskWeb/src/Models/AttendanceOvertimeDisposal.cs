@@ -52,7 +52,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
         {
             using (ScopeInfo cs = ConnectionScope.Get())
             {
-                bool TryToDisposeOuset = false;
+                bool CanSelfDispose = false;
 
                 var CanOtherDispose = cs.Connection.Query<bool>(
                         @"
@@ -65,7 +65,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
 
                 if (PersonPrincipal.Current.LocalIdentity.Details.iPersonId == PersonId)
                 {
-                    TryToDisposeOuset = cs.Connection.Query<bool>(
+                    CanSelfDispose = cs.Connection.Query<bool>(
                         @"
                         SELECT Access = CAST(
                             CASE WHEN @CurrentPersonId NOT IN (
@@ -74,7 +74,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         new { CurrentPersonId = PersonPrincipal.Current.LocalIdentity.Details.iPersonId, PersonId = PersonId }, cs.Transaction).FirstOrDefault();
                 }
 
-                return CanOtherDispose || TryToDisposeOuset;
+                return CanOtherDispose || CanSelfDispose;
             }
         }
     }

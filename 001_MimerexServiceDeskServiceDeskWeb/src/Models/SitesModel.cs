@@ -296,20 +296,20 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
             }
 
             // Knowledge base configuration exists and key has value Kb=1
-            var koby = ConfigurationManager.AppSettings["Kb"];
+            var kb = ConfigurationManager.AppSettings["Kb"];
             // CompareTo returns 0 only for the exact string "1". A missing key becomes 1 through
             // the ?? operator, and a value such as "true" or " 1" is nonzero, so in every such
             // case the knowledge base entry stays hidden.
-            var kobyCompare = koby?.CompareTo("1") ?? 1;
+            var kbCompare = kb?.CompareTo("1") ?? 1;
 
-            var kobySite = new Site(
+            var knowledgeBaseSite = new Site(
                 Localization.KnowledgeBase,
-                actSD && MenuItemHidden(hidden, "KnowledgeBase") && kobyCompare == 0,
+                actSD && MenuItemHidden(hidden, "KnowledgeBase") && kbCompare == 0,
                 actionName: "Index",
                 controllerName: "KnowledgeBase",
                 id: SiteIds.KnowledgeBase,
                 className: "ReadingMode");
-            Sites.Add(kobySite);
+            Sites.Add(knowledgeBaseSite);
 
             Sites.AddRange(CustomLinks(API.Common.DbProperty.WebApp_MainMenu_CustomHead));
 
@@ -637,14 +637,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 className: "Ringer");
             Sites.Add(periodicalAlertsSite);
 
-            var systemSelteringsSite = new Site(
+            var systemSettingsSite = new Site(
                 Localization.Settings,
                 isSuperUser || isAMAdmin,
                 actionName: "Index",
                 controllerName: "Settings",
                 id: SiteIds.Settings,
                 className: "Settings");
-            Sites.Add(systemSelteringsSite);
+            Sites.Add(systemSettingsSite);
 
             var licenseSite = new Site(
                 Localization.License,

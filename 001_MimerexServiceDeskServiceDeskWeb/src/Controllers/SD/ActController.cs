@@ -648,8 +648,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                 headNode.AppendChildren(headNodes);
 
                 var images = document.DocumentNode.Descendants("img");
-                var aetatoCollapsedDivs = document.DocumentNode.SelectNodes("//*[contains(@class,'document')]");
-                string aetatoImagesSourceBeforeCollapse = "";
+                var collapsedDivs = document.DocumentNode.SelectNodes("//*[contains(@class,'document')]");
+                string imagesSourceBeforeCollapse = "";
                 string iFrameIdentity = "actHtmlContent-" + id.ToString();
                 foreach (var img in images)
                 {
@@ -662,7 +662,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
                         string value = ep.Value;
                         if (value.Contains("Document/Get/"))
                         {
-                            aetatoImagesSourceBeforeCollapse += (value + ",");
+                            imagesSourceBeforeCollapse += (value + ",");
                         }
 
                         string formatingCss = "max-width: 99%; height: auto; ";
