@@ -60,13 +60,14 @@ namespace Mimerex.Tests.AmJobs
             {
                 int templatesRoot = Mimerex.API.AM.Object.GetSpecialObject(ObjectClass.Code.Templates).intNodeId;
                 int source = AmRows.Node(db, AmRows.Unique("Generic device"), parentId: templatesRoot, template: true);
+                int icon = db.ExecuteScalar<int>("insert into tblIcon (txtDesc) values (@name); select cast(SCOPE_IDENTITY() as int)", new { name = AmRows.Unique("Icon") });
                 int typed = (int)((JsonResult)web.Controller<ObjectTemplatesController>("Create").Create(new NewObjectTemplateModel
-                    { TemplateId = source, CreateNewObjectType = true, ObjectType = new ObjectTypeModel { Name = AmRows.Unique("Plotter"), IconId = 5 } })).Data;
+                    { TemplateId = source, CreateNewObjectType = true, ObjectType = new ObjectTypeModel { Name = AmRows.Unique("Plotter"), IconId = icon } })).Data;
                 int typeId = db.QuerySingle<int>("select lintClassId from tblNode where intNodeId = @typed", new { typed });
                 int template = AmRows.Node(db, AmRows.Unique("Generic device"), parentId: templatesRoot, template: true);
 
                 Assert.Equal(0, ((JsonResult)web.Controller<ObjectTemplatesController>("Edit").Edit(new EditObjectTemplateModel { TemplateIds = template.ToString(), TypeId = typeId })).Data);
-                Assert.Equal((typeId, 5), db.QuerySingle<(int, int)>("select lintClassId, lintIconId from tblNode where intNodeId = @template", new { template }));
+                Assert.Equal((typeId, icon), db.QuerySingle<(int, int)>("select lintClassId, lintIconId from tblNode where intNodeId = @template", new { template }));
             }
         }
     }
