@@ -91,15 +91,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 
             if (model.iPersonId != 0)
             {
-                if (PersonRights.IsAdmin(model.iPersonId) && !PersonPrincipal.CurrentPerson.IsAdmin())
-                {
-                    throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
-                }
-
-                if (!(PersonPrincipal.Current.IsTeamManager && EditPersonModel.CanEditPerson(model.iPersonId)))
-                {
-                    throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToEditPerson);
-                }
+                DemandCanEditPerson(model.iPersonId);
             }
 
             try
@@ -136,6 +128,16 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
 
         public ActionResult Delete(int id)
         {
+            DemandCanEditPerson(id);
+
+            tPerson.RemoveOrRecoverUser(id, true);
+            return RedirectToAction("Index", "TeamManagement");
+        }
+
+        // An administrator is edited or removed only by an administrator, and any person only by a team manager who
+        // may edit him.
+        private static void DemandCanEditPerson(int id)
+        {
             if (PersonRights.IsAdmin(id) && !PersonPrincipal.CurrentPerson.IsAdmin())
             {
                 throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDenied);
@@ -145,9 +147,6 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             {
                 throw new CustomHttpException(HttpStatusCode.Forbidden, Resources.Localization.AccessDeniedToEditPerson);
             }
-
-            tPerson.RemoveOrRecoverUser(id, true);
-            return RedirectToAction("Index", "TeamManagement");
         }
     }
 }
