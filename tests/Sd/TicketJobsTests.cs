@@ -850,6 +850,20 @@ VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)"
             Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
         }
 
+        [Fact]
+        public void PersonWithoutRightsInTheTicketsServiceDoesNotTakeIt()
+        {
+            int ticketId = NewTicket("Scanner"), personId;
+            string login = "outsider" + ticketId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Outsider', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+            using (var request = new WebRequest(login))
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("TakeThis").TakeThis(ticketId, personId)).GetHttpCode());
+
+            Assert.NotEqual(personId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+        }
+
         /// <summary>
         /// The address that each script command of the ticket's detail hands its function (those in the detail's menus
         /// too), as the page renders it (Shared/Commands/_Commands: its action with its route values, or the address in

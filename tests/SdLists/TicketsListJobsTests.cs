@@ -193,10 +193,17 @@ namespace Mimerex.Tests.SdLists
         public void OneSelectedTicketIsTakenAndEditedOnTheTicketsOwnForms()
         {
             int taken = TicketJobsTests.NewTicket("Docking station"), edited = TicketJobsTests.NewTicket("Docking cable");
+            string takeThisUrl;
             using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin))
             {
-                var redirect = (RedirectToRouteResult)request.Controller<TicketsController>("TakeThis").TakeThis(Selected(taken));
-                Assert.IsType<JsonResult>(TicketJobsTests.Follow(request.Controller<TicketController>(), redirect));
+                object answer = ((JsonResult)request.Controller<TicketsController>("TakeThis").TakeThis(Selected(taken))).Data;
+                takeThisUrl = (string)answer.GetType().GetProperty("takeThisUrl").GetValue(answer);
+            }
+            // The ticket's own Take this, posted as TakeThisControl posts the address.
+            using (var request = new WebRequest(Sd.ServiceDesk.SolverLogin, new Uri(new Uri("http://localhost"), takeThisUrl).Query.TrimStart('?')))
+            {
+                request.Context.Request.RequestType = "POST";
+                Assert.IsType<JsonResult>(TicketJobsTests.Follow(request.Controller<TicketController>(), takeThisUrl));
             }
             Assert.Equal(Sd.ServiceDesk.SolverId, tHdTicket.Get(taken).liHdTicketSolverPersonId);
 

@@ -19,11 +19,12 @@ function ChangeStateControl(url, showWindow) {
     });
 }
 
-// Take this (Ticket/TakeThis of the command's address): a ticket that has a solver or a solver group gives the
-// warning's form, shown in the popup; else the page goes where the answer says (the ticket, or what the taking needs).
+// Take this (Ticket/TakeThis of the command's address, posted): a ticket that has a solver or a solver group gives the
+// warning's form, shown in the popup; else the page goes where the answer says (the ticket, or the taking posted again
+// as a page, which goes to what the taking needs).
 function TakeThisControl(url) {
-    ask(url).then(function (response) { return response.json(); }).then(function (answer) {
-        if (answer.formHtml) showPopup(answer.formHtml); else location.href = answer.redirectUrl;
+    ask(url, 'POST').then(function (response) { return response.json(); }).then(function (answer) {
+        if (answer.formHtml) showPopup(answer.formHtml); else if (answer.forceChangeState) postAndGo(answer.redirectUrl, {}); else location.href = answer.redirectUrl;
     });
 }
 

@@ -18,13 +18,13 @@ function ticketsForm(action, tickets, target, fields) {
     postAndGo(AppBase + 'Tickets/' + action, posted, target);
 }
 
-// Take this (Tickets/TakeThis, a GET): the confirmation for several tickets (content), or one ticket's warning
-// (formHtml), in the popup, whose post takes them; else the page the answer names (the ticket taken).
+// Take this (Tickets/TakeThis, a GET): the confirmation for several tickets (content) in the popup, whose post takes
+// them; one ticket is taken by the ticket's own Take this, whose address the answer names (takeThisUrl, TakeThisControl).
 function ticketsTakeThis(tickets) {
     ask(AppBase + 'Tickets/TakeThis?selectedTickets=' + encodeURIComponent(tickets))
         .then(function (response) { return response.json(); })
         .then(function (answer) {
-            if (answer.content || answer.formHtml) showPopup(answer.content || answer.formHtml); else location.href = answer.redirectUrl;
+            if (answer.takeThisUrl) TakeThisControl(answer.takeThisUrl); else showPopup(answer.content);
         });
 }
 

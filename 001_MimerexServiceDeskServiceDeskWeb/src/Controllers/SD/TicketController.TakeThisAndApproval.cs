@@ -106,9 +106,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
-        [HttpGet]
+        [HttpPost, ValidateAntiForgeryToken, Require("Person")]
         public ActionResult TakeThis(int id, int Person, bool noAjax = false, bool popup = false)
         {
+            DemandCanTakeThis(id);
             var model = TicketTakeThisModel.Get(id);
             model.TicketID = id;
             model.PersonID = Person;
@@ -195,15 +196,29 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }, JsonRequestBehavior.AllowGet);
         }
 
-        [HttpPost, ValidateAntiForgeryToken]
+        [HttpPost, ValidateAntiForgeryToken, Require("TicketID")]
         public ActionResult TakeThis(TicketTakeThisModel model)
         {
+            DemandCanTakeThis(model.TicketID);
             model.Execute();
             return Json(new
             {
                 formHtml = "",
                 status = -1
             }, JsonRequestBehavior.AllowGet);
+        }
+
+        // The ticket is taken only by whom its detail offers Take this: a solver or operator of its service, or a member
+        // of its solver group.
+        private static void DemandCanTakeThis(int id)
+        {
+            var ticket = tHdTicket.Get(id);
+            if (ticket == null)
+                throw new CustomHttpException(HttpStatusCode.NotFound);
+            if (!PersonPrincipal.CurrentPerson.HaveTicketRole(id, null, tPerson.TicketRoles.SectionSolver | tPerson.TicketRoles.SectionOperator, true)
+                && !(ticket.SolverGroupRoleId != null && Mimerex.API.Common.Person.GetGroupMembership(PersonPrincipal.CurrentPerson.iPersonId, false).Contains(ticket.SolverGroupRoleId.Value)))
+                throw new CustomHttpException(HttpStatusCode.Forbidden,
+                    String.Format(Localization.AccessDeniedTextExtended, id));
         }
 
         public ActionResult StartApproval(int id)

@@ -949,9 +949,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             if (!selectedTickets.Contains(","))
             {
                 int ticketId = Int32.Parse(selectedTickets);
-                // A single ticket is taken over directly for the signed-in person, with no
-                // confirmation.
-                return RedirectToAction("TakeThis", "Ticket", new { id = ticketId, Person = PersonPrincipal.CurrentPersonId });
+                // A single ticket is taken over for the signed-in person by the ticket's own Take this,
+                // whose address the client posts, with no confirmation.
+                return Json(new { takeThisUrl = Url.DefaultAction("TakeThis", "Ticket", new { id = ticketId, Person = PersonPrincipal.CurrentPersonId }) }, JsonRequestBehavior.AllowGet);
             }
             else
             {
