@@ -864,6 +864,18 @@ VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)"
             Assert.NotEqual(personId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
         }
 
+        [Fact]
+        public void NotificationsOfAnotherPersonAreNotSubscribed()
+        {
+            int ticketId = NewTicket("Printer toner");
+            using (var request = new WebRequest())
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("GetNotifications").GetNotifications(ServiceDesk.SolverId, ticketId)).GetHttpCode());
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM Subscriber WHERE TicketId = @ticketId", new { ticketId }));
+        }
+
         /// <summary>
         /// The address that each script command of the ticket's detail hands its function (those in the detail's menus
         /// too), as the page renders it (Shared/Commands/_Commands: its action with its route values, or the address in

@@ -51,18 +51,24 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
 
         public int GetNotifications(int personId, int ticketId)
         {
+            if (personId != PersonPrincipal.CurrentPersonId)
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
             SubscriberModel.GetNotifications(personId, ticketId);
             return ticketId;
         }
 
         public int CancelNotifications(int personId, int ticketId)
         {
+            if (personId != PersonPrincipal.CurrentPersonId)
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
             SubscriberModel.CancelNotifications(personId, ticketId);
             return ticketId;
         }
 
         public ActionResult CancelNotificationsMail(int personId, int ticketId)
         {
+            if (personId != PersonPrincipal.CurrentPersonId)
+                throw new CustomHttpException(HttpStatusCode.Forbidden, Localization.AccessIsDenied);
             SubscriberModel.CancelNotifications(personId, ticketId);
             return RedirectToAction("Index", new { id = ticketId });
         }
