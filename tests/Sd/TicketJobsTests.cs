@@ -1055,6 +1055,26 @@ VALUES ('Purchases', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT
         }
 
         [Fact]
+        public void ApproverWithoutRightsInTheTicketsServiceDoesNotCancelItsApproval()
+        {
+            int ticketId = NewTicket("New laptop"), personId;
+            string login = "approver" + ticketId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Approver', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = personId.ToString();
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single().iHdTicketApprovalItemId;
+            using (var request = new WebRequest(login))
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("CancelApprovalItems").CancelApprovalItems(ticketId, new[] { itemId })).GetHttpCode());
+
+            Assert.True(tHdTicket.ApprovalInProgress(ticketId));
+        }
+
+        [Fact]
         public void ApprovalsTabListsTheStartedApproval()
         {
             int ticketId = NewTicket("New headset");

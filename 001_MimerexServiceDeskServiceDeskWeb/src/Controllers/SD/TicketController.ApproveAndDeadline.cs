@@ -88,9 +88,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             return View(nameof(Deadline), model);
         }
 
-        [HttpPost]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult CancelApprovalItems(int id, int[] items)
         {
+            if (!tHdTicket.canPersonCancelApproval(id, PersonPrincipal.CurrentPersonId))
+            {
+                throw new CustomHttpException(HttpStatusCode.Forbidden, string.Format(Localization.AccessDeniedTextExtended, id));
+            }
+
             try
             {
                 ticketService.CancelApproval(id, items);
