@@ -850,6 +850,32 @@ VALUES ('Changes', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT)"
             Assert.Equal(ServiceDesk.SolverId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
         }
 
+        [Fact]
+        public void PersonWithoutRightsInTheTicketsServiceDoesNotTakeIt()
+        {
+            int ticketId = NewTicket("Scanner"), personId;
+            string login = "outsider" + ticketId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Outsider', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+            using (var request = new WebRequest(login))
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("TakeThis").TakeThis(ticketId, personId)).GetHttpCode());
+
+            Assert.NotEqual(personId, tHdTicket.Get(ticketId).liHdTicketSolverPersonId);
+        }
+
+        [Fact]
+        public void NotificationsOfAnotherPersonAreNotSubscribed()
+        {
+            int ticketId = NewTicket("Printer toner");
+            using (var request = new WebRequest())
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("GetNotifications").GetNotifications(ServiceDesk.SolverId, ticketId)).GetHttpCode());
+
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM Subscriber WHERE TicketId = @ticketId", new { ticketId }));
+        }
+
         /// <summary>
         /// The address that each script command of the ticket's detail hands its function (those in the detail's menus
         /// too), as the page renders it (Shared/Commands/_Commands: its action with its route values, or the address in
@@ -1026,6 +1052,26 @@ VALUES ('Purchases', @processId, '[#', ']'); SELECT CAST(SCOPE_IDENTITY() AS INT
                 var message = request.Controller<ApprovalController>();
                 Assert.Contains("Please approve the monitor.", request.Html(message, Follow(message, System.Web.HttpUtility.HtmlDecode(load))));
             }
+        }
+
+        [Fact]
+        public void ApproverWithoutRightsInTheTicketsServiceDoesNotCancelItsApproval()
+        {
+            int ticketId = NewTicket("New laptop"), personId;
+            string login = "approver" + ticketId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                personId = c.ExecuteScalar<int>("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Approver', @login); SELECT CAST(SCOPE_IDENTITY() AS INT)", new { login });
+            Post<TicketStartApprovalModel>(ticketId, "StartApproval", c => c.StartApproval(ticketId), m =>
+            {
+                m.StateId = ServiceDesk.ApprovalStateId;
+                m.ApproverIds = personId.ToString();
+            }, (c, m) => c.StartApproval(m));
+            int itemId = API.SD.Approval.GetCurrentApprovalItems(ticketId).Single().iHdTicketApprovalItemId;
+            using (var request = new WebRequest(login))
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(
+                    () => request.Controller<TicketController>("CancelApprovalItems").CancelApprovalItems(ticketId, new[] { itemId })).GetHttpCode());
+
+            Assert.True(tHdTicket.ApprovalInProgress(ticketId));
         }
 
         [Fact]
