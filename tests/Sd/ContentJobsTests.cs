@@ -181,6 +181,34 @@ namespace Mimerex.Tests.Sd
             Assert.Equal(new[] { "outage.txt", "plan.txt" }, tDocument.GetBySingleNews(newsId, false, false).Select(d => d.sDocument).OrderBy(n => n));
         }
 
+        /// <summary>A person who is no service's solver, operator or manager, to whom the news' New and Edit forms answer 403, posts them all the same.</summary>
+        [Fact]
+        public void NewsFormsPostedByAPersonWithoutAServiceRoleAreRefused()
+        {
+            string login = "reader" + Guid.NewGuid().ToString("N").Substring(0, 8), subject = "Canteen closed " + login;
+            int newsId;
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("INSERT INTO tPerson (sPerson, sPersonLogin) VALUES ('Reader', @login)", new { login });
+            using (var request = new WebRequest())
+            {
+                var controller = request.Controller<NewsController>("New");
+                var result = controller.New(new NewsNewModel { Subject = "Canteen open", HtmlText = "<p>Lunch at noon.</p>", AttachedToServicesIds = ServiceDesk.SectionId.ToString(), EndShowDate = new CustomDateTimeModel() });
+                Assert.True(result is RedirectToRouteResult, WebRequest.Errors(controller));
+                newsId = (int)((RedirectToRouteResult)result).RouteValues["id"];
+            }
+            using (var request = new WebRequest(login))
+            {
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(() => request.Controller<NewsController>("New").New()).GetHttpCode());
+                var posted = new NewsNewModel { Subject = subject, HtmlText = "<p>No lunch today.</p>", AttachedToServicesIds = ServiceDesk.SectionId.ToString(), EndShowDate = new CustomDateTimeModel() };
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(() => request.Controller<NewsController>("New").New(posted)).GetHttpCode());
+                var edited = new NewsEditModel { id = newsId, SingleNews = new News { Subject = subject, HtmlText = "<p>No lunch today.</p>" }, AttachedToServicesIds = ServiceDesk.SectionId.ToString(), EndShowDate = new CustomDateTimeModel() };
+                Assert.Equal(403, Assert.Throws<Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.CustomHttpException>(() => request.Controller<NewsController>("Edit").Edit(edited)).GetHttpCode());
+            }
+            using (var db = new SqlConnection(TestDb.ConnectionString))
+                Assert.Equal(0, db.ExecuteScalar<int>("SELECT COUNT(*) FROM News WHERE Subject = @subject", new { subject }));
+            Assert.Equal("Canteen open", News.GetById(newsId).Subject);
+        }
+
         [Fact]
         public void NewsPostIsPublishedAndSentToTheChosenRecipients()
         {

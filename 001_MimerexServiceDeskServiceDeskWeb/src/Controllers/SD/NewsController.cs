@@ -103,6 +103,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [HttpPost, ValidateAntiForgeryToken]
         public ActionResult New(NewsNewModel model)
         {
+            if (!NewsModel.ShowManageControl())
+                throw new CustomHttpException(HttpStatusCode.Forbidden);
+
             ViewBag.Heading = Localization.NewNewsPost;
             ViewBag.HelpUrl = Help.GetUrl("list-of-windows/mimerex-webapp/news/manage/new-news");
 
@@ -174,6 +177,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Edit(NewsEditModel model)
         {
+            if (!NewsSingleModel.IsManagable(model.id))
+                throw new CustomHttpException(HttpStatusCode.Forbidden);
+
             model.AttachmentList = tDocument.GetBySingleNews(model.id, false, false);
 
             ViewBag.Heading = Localization.Edit;
