@@ -209,6 +209,16 @@ namespace Mimerex.Tests.Sd
             Assert.Equal("Canteen open", News.GetById(newsId).Subject);
         }
 
+        /// <summary>Hide for all (Scripts/news.js) posts with the page's token; another site's link or post, without it, hides nothing.</summary>
+        [Fact]
+        public void NewsPostIsHiddenOnlyByThePagesOwnPost()
+        {
+            using var request = new WebRequest();
+            Assert.False(ForeignRequest.Reaches(request.Controller<NewsController>("Hide"), "GET"));
+            Assert.False(ForeignRequest.Reaches(request.Controller<NewsController>("Hide"), "POST"));
+            Assert.True(ForeignRequest.Reaches(request.Controller<NewsController>("Hide"), "POST", token: true));
+        }
+
         [Fact]
         public void NewsPostIsPublishedAndSentToTheChosenRecipients()
         {

@@ -2,5 +2,5 @@
 
 // Hide for all of the news post (the page's or the selected one): News/Hide, then the page again.
 function hide() {
-    ask(AppBase + 'News/Hide?id=' + (selectedKeys()[0] || routeValue())).then(showAnswer);
+    ask(AppBase + 'News/Hide', 'POST', { id: selectedKeys()[0] || routeValue() }).then(showAnswer);
 }

@@ -212,6 +212,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public bool Hide(int id)
         {
             if (!NewsSingleModel.IsManagable(id))
