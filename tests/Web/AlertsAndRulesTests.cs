@@ -65,6 +65,17 @@ namespace Mimerex.Tests.Web
             }
         }
 
+        /// <summary>Allow / Forbid (Scripts/periodicAlerts.js) post with the page's token; another site's post, without it, changes no alert.</summary>
+        [Fact]
+        public void PeriodicAlertIsEnabledOrDisabledOnlyByThePagesOwnPost()
+        {
+            using (var web = new WebRequest())
+            {
+                Assert.False(ForeignRequest.Reaches(web.Controller<PeriodicAlertController>("SetEnabled"), "POST"));
+                Assert.True(ForeignRequest.Reaches(web.Controller<PeriodicAlertController>("SetEnabled"), "POST", token: true));
+            }
+        }
+
         [Fact]
         public void ReceivedMessageRulesKeepTheirOrderWhenMovedAndRemoved()
         {

@@ -138,6 +138,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
 
         // POST: PeriodicAlert/SetEnabled/{id}
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult SetEnabled(string itemsId, bool allow)
         {
             try
