@@ -55,6 +55,22 @@ namespace Mimerex.Tests.AmJobs
         }
 
         /// <summary>
+        /// The diagram's posts (Scripts/linkDiagram.js and the relation's form in its popup) send the token of the diagram's
+        /// page; another site's post, without it, makes, removes or hides no relation.
+        /// </summary>
+        [Fact]
+        public void RelationsAreMadeRemovedAndShownOnlyByTheDiagramsOwnPosts()
+        {
+            foreach (var action in new[] { "Edit", "Remove", "ChangeShownRelations" })
+            {
+                using (var web = new WebRequest())
+                    Assert.False(ForeignRequest.Reaches(web.Controller<LinkDiagramController>(action), "POST"), action);
+                using (var web = new WebRequest())
+                    Assert.True(ForeignRequest.Reaches(web.Controller<LinkDiagramController>(action), "POST", token: true), action);
+            }
+        }
+
+        /// <summary>
         /// A relation type unchecked among the Relation types command's boxes (Scripts/linkDiagram.js): the checked types
         /// posted to LinkDiagram/ChangeShownRelations, then the diagram asked again (LinkDiagram/Index), which draws no
         /// relation of the unchecked type; the page checks the boxes of its data-relation-types.

@@ -85,6 +85,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         /// settings.
         /// </summary>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult ChangeShownRelations(int id, string showRelationTypeIds)
         {
             IObjectRelationService objectRelationService = new ObjectRelationService();
@@ -137,6 +138,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         /// </summary>
         /// <param name="viewModel">View model</param>
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [OverrideAuthorization]
         [AccessAuthorize(
             Roles = "AssetAdministrator,AssetRelationsManager",
@@ -266,6 +268,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.AM
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         [OverrideAuthorization]
         [AccessAuthorize(
             Roles = "AssetAdministrator,AssetRelationsManager",
