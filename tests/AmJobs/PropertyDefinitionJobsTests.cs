@@ -45,9 +45,9 @@ namespace Mimerex.Tests.AmJobs
                 AmRows.Property(db, AmRows.Node(db, "Notebook", template: true), kindId, "2 years");
                 var unused = AmRows.Kind(db);
                 var refused = new RouteValueDictionary(controller.Delete(new[] { kindId }).Data);
-                Assert.True((bool)refused["success"]);
+                Assert.False((bool)refused["success"]);
                 var deleted = new RouteValueDictionary(controller.Delete(new[] { unused.id }).Data);
-                Assert.False((bool)deleted["success"]);
+                Assert.True((bool)deleted["success"]);
                 Assert.Equal(new[] { kindId }, db.Query<int>("select intKindId from tblKind where intKindId in @ids", new { ids = new[] { kindId, unused.id } }));
             }
         }

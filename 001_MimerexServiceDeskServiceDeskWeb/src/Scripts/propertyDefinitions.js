@@ -1,13 +1,13 @@
 var gridHelper = window.gridHelper || {};
 var propertyDefinitionSecurityHelper = window.propertyDefinitionSecurityHelper || {};
 
-// Remove (property definitions): the selected definitions removed (PropertyDefinition/Delete answers success true
+// Remove (property definitions): the selected definitions removed (PropertyDefinition/Delete answers success false
 // when one of them could not be removed).
 gridHelper.deleteProperty = function () {
     ask(AppBase + 'PropertyDefinition/Delete', 'POST', { idsToDelete: selectedKeys() })
         .then(function (response) { return response.json(); })
         .then(function (answer) {
-            if (answer.success) alert('This item cannot be removed.');
+            if (!answer.success) alert('This item cannot be removed.');
             location.reload();
         });
 };

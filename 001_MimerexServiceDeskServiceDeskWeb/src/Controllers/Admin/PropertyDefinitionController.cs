@@ -128,14 +128,12 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         [HttpPost]
         public JsonResult Delete(IEnumerable<int> idsToDelete)
         {
-            bool success = false;
+            bool success = true;
             foreach (var id in idsToDelete)
             {
-                // Despite its name, success turns true as soon as any Delete call returns false;
-                // it stays false only when every deletion returns true. Callers must read the flag
-                // with that inversion in mind. An empty id list returns false, and all ids are
+                // success stays true only when every Delete call returns true; all ids are
                 // attempted even after one returns false.
-                success |= !this.propertyDefinitionService.Delete(id);
+                success &= this.propertyDefinitionService.Delete(id);
             }
             return Json(new { success });
         }
