@@ -94,6 +94,44 @@ namespace Mimerex.Tests.Web
             }
         }
 
+        /// <summary>
+        /// A request for the action as a link or a form of another site sends it, without the page's anti-forgery token: as a GET
+        /// the site's invoker finds no action (404), as a post the action's filters refuse it.
+        /// </summary>
+        internal static void RefusesRequestsWithoutToken(Controller controller, string action)
+        {
+            var invoker = new Invoker();
+            var context = controller.ControllerContext;
+            context.HttpContext.Request.RequestType = "GET";
+            Assert.Null(invoker.Find(context, action));
+            context.HttpContext.Request.RequestType = "POST";
+            var posted = invoker.Find(context, action);
+            Assert.NotNull(posted);
+            Assert.Throws<HttpAntiForgeryException>(() =>
+            {
+                foreach (var filter in invoker.AuthorizationFilters(context, posted).OfType<ValidateAntiForgeryTokenAttribute>())
+                    filter.OnAuthorization(new AuthorizationContext(context, posted));
+            });
+        }
+
+        /// <summary>As the site's (async) invoker selects an action for the request's method, and the action's filters.</summary>
+        private sealed class Invoker : System.Web.Mvc.Async.AsyncControllerActionInvoker
+        {
+            public ActionDescriptor Find(ControllerContext context, string action) => FindAction(context, GetControllerDescriptor(context), action);
+
+            public System.Collections.Generic.IList<IAuthorizationFilter> AuthorizationFilters(ControllerContext context, ActionDescriptor action) => GetFilters(context, action).AuthorizationFilters;
+        }
+
+        [Fact]
+        public void UserIsRemovedOrHiddenOnlyByAPostWithThePagesToken()
+        {
+            using (var web = new WebRequest())
+            {
+                RefusesRequestsWithoutToken(web.Controller<UserController>("RemoveOrRecover"), "RemoveOrRecover");
+                RefusesRequestsWithoutToken(web.Controller<UserController>("ShowOrHide"), "ShowOrHide");
+            }
+        }
+
         [Fact]
         public void AdministratorSetsAUsersPassword()
         {

@@ -7,12 +7,12 @@ function isUserDetail() {
 
 // Remove (remove true) or Restore of a user: User/RemoveOrRecover, which goes back to the list or the detail.
 function removeOrRecoverUser(userId, remove) {
-    ask(AppBase + 'User/RemoveOrRecover?userId=' + userId + '&removeUser=' + remove + '&isDetail=' + isUserDetail()).then(showAnswer);
+    ask(AppBase + 'User/RemoveOrRecover', 'POST', { userId: userId, removeUser: remove, isDetail: isUserDetail() }).then(showAnswer);
 }
 
 // Hide (hide true) or Restore hidden of a user: User/ShowOrHide, which goes back to the list or the detail.
 function showOrHideUser(userId, hide) {
-    ask(AppBase + 'User/ShowOrHide?userId=' + userId + '&hideUser=' + hide + '&isDetail=' + isUserDetail()).then(showAnswer);
+    ask(AppBase + 'User/ShowOrHide', 'POST', { userId: userId, hideUser: hide, isDetail: isUserDetail() }).then(showAnswer);
 }
 
 // Out of office of a user: its form (Person/SetOutOfOffice) in the popup.

@@ -150,6 +150,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
             return View("~/Views/User/Detail.cshtml", model);
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult RemoveOrRecover(int userId, bool removeUser, bool isDetail)
         {
             if (PersonRights.IsAdmin(userId) && !PersonPrincipal.CurrentPerson.IsAdmin())
@@ -163,6 +164,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
                 return RedirectToAction("Index", "Users");
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult ShowOrHide(int userId, bool hideUser, bool isDetail)
         {
             tPerson.ShowOrHideUser(userId, hideUser);
