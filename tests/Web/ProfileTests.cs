@@ -71,6 +71,13 @@ namespace Mimerex.Tests.Web
         }
 
         [Fact]
+        public void TeamManagerRemovesAPersonOnlyByAPostWithThePagesToken()
+        {
+            using (var web = new WebRequest())
+                PeopleTests.RefusesRequestsWithoutToken(web.Controller<PersonController>("Delete"), "Delete");
+        }
+
+        [Fact]
         public void NotificationsSettingsListTheServicesOfTheSolver()
         {
             string name = "Notified " + Guid.NewGuid().ToString("N").Substring(0, 10);

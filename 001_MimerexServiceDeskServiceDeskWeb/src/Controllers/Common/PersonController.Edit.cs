@@ -126,6 +126,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
             }
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(int id)
         {
             DemandCanEditPerson(id);
