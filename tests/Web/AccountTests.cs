@@ -212,5 +212,18 @@ namespace Mimerex.Tests.Web
                 Assert.Null(web.Context.Session[Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Person.IdentitySessionKey]);
             }
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task MailboxSignInOfAServiceTakesOnlyTheStateThatTheSessionsLinkGave()
+        {
+            string state;
+            using (new WebRequest())
+                state = AccountController.EwsDelegatedState(Sd.ServiceDesk.SectionId);
+            using (var web = new WebRequest(queryString: "code=given&state=" + System.Web.HttpUtility.UrlEncode(state)))
+            {
+                var refused = await Assert.ThrowsAsync<CustomHttpException>(() => web.Controller<AccountController>("LoginEwsDelegatedEndpoint").LoginEwsDelegatedEndpoint());
+                Assert.Equal(403, refused.GetHttpCode());
+            }
+        }
     }
 }

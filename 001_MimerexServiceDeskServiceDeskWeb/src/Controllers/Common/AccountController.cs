@@ -556,10 +556,26 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Common
                 throw new CustomHttpException(System.Net.HttpStatusCode.BadRequest, $"Unrecognized ticket type {model.Type}");
         }
 
+        // The state of a service's mailbox sign-in link (Section/Edit): the service and a random value kept in the
+        // person's session, which LoginEwsDelegatedEndpoint demands back, so that only the person given the link stores
+        // the service's tokens.
+        public static string EwsDelegatedState(int sectionId)
+        {
+            var nonceBytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(nonceBytes);
+            var state = sectionId + "." + HttpServerUtility.UrlTokenEncode(nonceBytes);
+            System.Web.HttpContext.Current.Session["EwsDelegatedState" + sectionId] = state;
+            return state;
+        }
+
         public async Task<ActionResult> LoginEwsDelegatedEndpoint()
         {
             var code = Request.Params["code"];
-            var sectionId = int.Parse(Request.Params["state"]);
+            var state = Request.Params["state"];
+            var sectionId = int.Parse(state.Split('.')[0]);
+            if (state != Session["EwsDelegatedState" + sectionId] as string)
+                throw new CustomHttpException(System.Net.HttpStatusCode.Forbidden, Localization.AccessDenied);
 
             var refreshToken = string.Empty;
 
