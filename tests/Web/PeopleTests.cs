@@ -129,6 +129,9 @@ namespace Mimerex.Tests.Web
             {
                 RefusesRequestsWithoutToken(web.Controller<UserController>("RemoveOrRecover"), "RemoveOrRecover");
                 RefusesRequestsWithoutToken(web.Controller<UserController>("ShowOrHide"), "ShowOrHide");
+                RefusesRequestsWithoutToken(web.Controller<UsersController>("RemoveOrRecover"), "RemoveOrRecover");
+                RefusesRequestsWithoutToken(web.Controller<UsersController>("Hide"), "Hide");
+                RefusesRequestsWithoutToken(web.Controller<UsersController>("Show"), "Show");
             }
         }
 

@@ -39,6 +39,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         /// The remove flag sets the direction: true removes the listed people, false recovers them.
         /// The ids string goes to tPerson unparsed.
         /// </summary>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult RemoveOrRecover(string ids, Boolean remove)
         {
             tPerson.RemoveOrRecoverMultiple(ids, remove);
@@ -49,11 +50,13 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
         /// Hide and Show return an empty body, because the caller only needs the request to
         /// succeed.
         /// </summary>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Hide(string ids)
         {
             tPerson.HideMultiple(ids);
             return new EmptyResult();
         }
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Show(string ids)
         {
             tPerson.ShowMultiple(ids);

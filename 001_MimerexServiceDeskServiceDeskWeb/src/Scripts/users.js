@@ -32,17 +32,17 @@ function setUserPassword(personId) {
 
 // Remove (remove true) or Restore of the selected users: Users/RemoveOrRecover, then the list again.
 function deleteOrRecoverMultipleUsers(remove) {
-    ask(AppBase + 'Users/RemoveOrRecover?ids=' + selectedKeys().join(',') + '&remove=' + remove).then(showAnswer);
+    ask(AppBase + 'Users/RemoveOrRecover', 'POST', { ids: selectedKeys().join(','), remove: remove }).then(showAnswer);
 }
 
 // Hide the selected users: Users/Hide, then the list again.
 function hideMultipleUsers() {
-    ask(AppBase + 'Users/Hide?ids=' + selectedKeys().join(',')).then(showAnswer);
+    ask(AppBase + 'Users/Hide', 'POST', { ids: selectedKeys().join(',') }).then(showAnswer);
 }
 
 // Restore hidden of the selected users: Users/Show, then the list again.
 function showMultipleUsers() {
-    ask(AppBase + 'Users/Show?ids=' + selectedKeys().join(',')).then(showAnswer);
+    ask(AppBase + 'Users/Show', 'POST', { ids: selectedKeys().join(',') }).then(showAnswer);
 }
 
 // The presence badges of people's portraits (Shared/_Presence, data-presence-id: the person's Azure object id): every

@@ -37,6 +37,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// The ids string goes straight to tPerson, so splitting and validation happen there;
         /// remove selects removing versus recovering.
         /// </summary>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult RemoveOrRecover(string ids, bool remove)
         {
             tPerson.RemoveOrRecoverMultiple(ids, remove);
@@ -47,12 +48,14 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.Admin
         /// Returns an empty result, so an AJAX caller gets no content back and must refresh the
         /// list itself.
         /// </summary>
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Hide(string ids)
         {
             tPerson.HideMultiple(ids);
             return new EmptyResult();
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Show(string ids)
         {
             tPerson.ShowMultiple(ids);
