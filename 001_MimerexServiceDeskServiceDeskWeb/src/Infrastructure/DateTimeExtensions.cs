@@ -23,9 +23,9 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure
         public static DateTime ToSpecificTimeZone(this DateTime dt, string timeZone)
         {
             TimeZoneInfo specificTimezone = TimeZoneInfo.FindSystemTimeZoneById(timeZone);
-            // ToUniversalTime treats Unspecified and Local kinds as local time and leaves Utc
-            // values unchanged.
-            dt = dt.ToUniversalTime();
+            // A Local value is converted to UTC; an Unspecified one (as read from storage) is
+            // already in UTC, as ToUserLocal takes it.
+            dt = dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : DateTime.SpecifyKind(dt, DateTimeKind.Utc);
             return TimeZoneInfo.ConvertTimeFromUtc(dt, specificTimezone);
         }
 
