@@ -185,8 +185,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                         INNER JOIN vPropertyKind_Asset A ON n.intNodeId = A.intNodeId
                         INNER JOIN vClassLoc cl ON cl.lintClassId = n.lintClassId and cl.ClassLocaleId = @localeId
                         " + (((MyAssetGrid)_grid).CheckRights ? "INNER JOIN vPersonNodeRight_Read rr on rr.liNodeId = n.intNodeId and rr.liPersonId = @personId" : "") + @"
-                        WHERE exists(select 1 from tblNodeParent np where np.lintParentNodeId = @userNodeId and np.lintNodeId = n.intNodeId)
-                            AND n.intNodeId NOT IN(SELECT lintNodeId FROM vPropertyKindInherited WHERE intKindCode = 145 AND NodeIdValue IS NOT NULL AND NodeIdValue <> @userNodeId)
+                        WHERE exists(select 1 from tblNodeParent np where np.lintParentNodeId = @nodeId and np.lintNodeId = n.intNodeId)
+                            AND n.intNodeId NOT IN(SELECT lintNodeId FROM vPropertyKindInherited WHERE intKindCode = 145 AND NodeIdValue IS NOT NULL AND NodeIdValue <> @nodeId)
 
                         UNION
 
@@ -222,7 +222,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 }
 
                 _whereParameters.Add("nodeId", ((MyAssetGrid)_grid).NodeId, DbType.Int32);
-                _whereParameters.Add("userNodeId", ((MyAssetGrid)_grid).NodeId, DbType.Int32);
+                _whereParameters.Add("userNodeId", PersonPrincipal.Current.UserNodeId, DbType.Int32);
 
                 _whereParameters.Add("personId", PersonPrincipal.CurrentPersonId, DbType.Int32);  
                 _whereParameters.Add("localeId", PersonPrincipal.CurrentPerson.LocaleId(), DbType.Int32);  
