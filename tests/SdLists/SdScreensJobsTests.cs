@@ -315,6 +315,23 @@ VALUES ('Manager approval', @ProcessId, 5, 1, @template); SELECT CAST(SCOPE_IDEN
         }
 
         [Fact]
+        public void FeedbackPostedFromALinkOfNoTicketIsAnsweredWithThePagesMessage()
+        {
+            using (var request = new WebRequest("admin", "Id=" + Guid.NewGuid()))
+            {
+                // The page's form as it posts it, the choice of order 1 among its fields (Mono's HttpRequest takes a form through its internal SetForm).
+                var form = (System.Collections.Specialized.NameValueCollection)Activator.CreateInstance(typeof(System.Web.HttpRequest).Assembly.GetType("System.Web.WebROCollection"), true);
+                form.Add("__fields__", "[{\"type\":\"control\",\"ctrl\":\"columns-control\",\"name\":\"FeedbackColumnsControl\"}]");
+                form.Add("FeedbackColumnsControl.SectionId", Sd.ServiceDesk.SectionId.ToString());
+                form.Add("FeedbackGeneral", "1");
+                typeof(System.Web.HttpRequest).GetMethod("SetForm", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(request.Context.Request, new object[] { form });
+                var controller = request.Controller<FeedbackController>();
+                Assert.IsType<ViewResult>(controller.Index());
+                Assert.Equal(new[] { Mimerex.ServiceDesk.ServiceDeskWebApp.Resources.Localization.FeedbackIdError }, controller.ModelState.Values.SelectMany(v => v.Errors).Select(e => e.ErrorMessage));
+            }
+        }
+
+        [Fact]
         public void SchemesListNamesTheProcessesThatUseTheScheme()
         {
             string scheme = "Purchases" + Guid.NewGuid().ToString("N").Substring(0, 8), process = "Buying" + Guid.NewGuid().ToString("N").Substring(0, 8);

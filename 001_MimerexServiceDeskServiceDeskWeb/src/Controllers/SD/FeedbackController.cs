@@ -29,6 +29,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers.SD
         protected override void Process(string bodyText)
         {
             var model = FeedbackTicket();
+            if (model == null || model.iHdTicketId == 0)
+                throw new ValidationException(string.Empty, Resources.Localization.FeedbackIdError);
 
             int feedback = 0;
             if (Int32.TryParse(Request.Form["FeedbackGeneral"], out feedback))
