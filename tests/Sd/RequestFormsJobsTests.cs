@@ -117,5 +117,26 @@ namespace Mimerex.Tests.Sd
             string body = Post<StandardSwRequestFormController>(Form(html, "SWDropList=" + productId + "&PCDropList=" + computerId + "&Duvod=Invoices"), "Application installation request: " + product + "  - " + computer);
             Assert.Equal("Application: " + product + "\nTarget computer: " + computer + "\nReason: Invoices", body);
         }
+
+        [Fact]
+        public void HtmlTextOfAFormKeepsItsMarkupInTheTicketsHtmlBodyButNotItsScript()
+        {
+            // A custom page's text field that holds HTML ([Note].CustomFormHtml), in the body of a ticket written as HTML.
+            string fields = "[{\"type\":\"control\",\"ctrl\":\"text\",\"name\":\"Note\",\"text\":\"Note\",\"includeInBody\":true}]";
+            using (var request = new WebRequest("admin", "sectionId=" + ServiceDesk.SectionId + "&BodyHtmlUniqueidUploadId=" + Guid.NewGuid() + "&__fields__=" + Uri.EscapeDataString(fields)
+                + "&%5BNote%5D.CustomFormHtml=true"))
+            {
+                // The field's text as the page posts it (Mono's HttpRequest takes a form through its internal SetForm); the site
+                // takes markup in a form (Web.config's request validation mode 2.0), which the tests' host would refuse.
+                var form = (System.Collections.Specialized.NameValueCollection)Activator.CreateInstance(typeof(HttpRequest).Assembly.GetType("System.Web.WebROCollection"), true);
+                form.Add("[Note]", "<b onclick=\"expand()\">New</b> starter");
+                typeof(HttpRequest).GetMethod("SetForm", Own).Invoke(request.Context.Request, new object[] { form });
+                typeof(HttpRequest).GetField("checked_form", Own).SetValue(request.Context.Request, true);
+                var controller = request.Controller<StandardSwRequestFormController>();
+                Refused(controller).FetchFromRequest(controller.ModelState);
+                Assert.True(controller.ModelState.IsValid, WebRequest.Errors(controller));
+                Assert.Contains("Note: <b>New</b> starter<br>", (string)typeof(CustomPageController).GetMethod("MakeBody", Own).Invoke(controller, null));
+            }
+        }
     }
 }

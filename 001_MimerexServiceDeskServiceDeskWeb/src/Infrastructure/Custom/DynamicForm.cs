@@ -250,7 +250,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Infrastructure.Custom
             if (_value.Contains(Environment.NewLine) && !sb.ToString().EndsWith(Environment.NewLine))
                 sb.AppendLine(br);
             if (IsHtml)
-                sb.AppendLine(_value+br);
+                sb.AppendLine(StringLib.StripJavaScript(_value) + br);
             else
                 sb.AppendLine(StringLib.HtmlEncode2(_value) + br);
         }
