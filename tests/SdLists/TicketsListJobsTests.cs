@@ -422,6 +422,33 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void TicketListInRowsHidesTheStatusBarButNotTheHeader()
+        {
+            using (var request = new WebRequest())
+            {
+                // A desktop browser, as Global.asax marks the session.
+                request.Context.Session["MobileDevice"] = false;
+                request.Context.Session["OutlookAddin"] = false;
+                // The person's choice of rows (not tiles) for the list of all tickets: its header is shown.
+                const string key = @"Software\ALC\Service Desk\Layout\Console\HdTicketListCtrl_AllRequest_desktop_show_in_compact_mode";
+                int personId = PersonPrincipal.CurrentPersonId;
+                bool? before = ProfileValue.GetTableDisplayMode(personId, key);
+                ProfileValue.SetTableDisplayMode(personId, key, false);
+                try
+                {
+                    var options = Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common.LayoutHelperModel.GridOptions(request.Controller<TicketsController>("Index").Request);
+                    Assert.True(options.hideStateBar);
+                    Assert.False(options.hideHeader);
+                }
+                finally
+                {
+                    if (before.HasValue) ProfileValue.SetTableDisplayMode(personId, key, before.Value);
+                    else ProfileValue.Delete(key, personId);
+                }
+            }
+        }
+
+        [Fact]
         public void AssignDialogSuggestsTheSolversOfTheSelectedTickets()
         {
             int a = TicketJobsTests.NewTicket("Scanner jam"), b = TicketJobsTests.NewTicket("Scanner driver");

@@ -14,7 +14,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models.Common
         /// registry setting counts as hidden. Returns the header flag first and the status-bar flag
         /// second.
         /// </summary>
-        public static (bool showStateBar, bool showHeader) GridOptions(HttpRequestBase requestBase)
+        public static (bool hideHeader, bool hideStateBar) GridOptions(HttpRequestBase requestBase)
         {
             bool _hideGridHeader = false;
             bool _hideGridStatusBar = false;
