@@ -62,11 +62,10 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 System.Drawing.Color swappedColor = System.Drawing.Color.FromArgb(originalColor.B, originalColor.G, originalColor.R);
                 model.TileColorHex = "#" + swappedColor.R.ToString("X2") + swappedColor.G.ToString("X2") + swappedColor.B.ToString("X2");
             }
-            else
+            else if (model.AllColors.Any())
             {
-                // With no parent colour, the first palette entry is preselected; this assumes
-                // AllColors is never empty, since FirstOrDefault would return null and the next
-                // line would throw.
+                // With no parent colour, the first palette entry is preselected; with no live service's colour
+                // (a new database), the default tile colour (below).
                 model.AllColors.FirstOrDefault().Selected = true;
                 model.TileColorHex = "#" + model.AllColors.FirstOrDefault().Value;
                 // Reverse of the swap above: the palette's "#RRGGBB" is stored as BBGGRR, so
@@ -74,6 +73,11 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Controllers
                 Color C = ColorTranslator.FromHtml(model.TileColorHex);
                 var hexColor = C.B.ToString("X2") + C.G.ToString("X2") + C.R.ToString("X2");
                 model.TileColor = int.Parse(hexColor, System.Globalization.NumberStyles.HexNumber);
+            }
+            else
+            {
+                model.TileColor = tHdSection.DefaultTileColor;
+                model.TileColorHex = "#" + model.TileColorHexaString;
             }
             return View("Edit", model);
         }
