@@ -122,6 +122,19 @@ namespace Mimerex.Tests.AmJobs
             }
         }
 
+        /// <summary>An object's suggestion names it; no object gives none.</summary>
+        [Fact]
+        public void SuggestionOfAnObjectNamesItAndNoObjectGivesNone()
+        {
+            using (var db = AmRows.Open())
+            using (new WebRequest())
+            {
+                string name = AmRows.Unique("Printer");
+                Assert.Equal(name, tblNode.GetObjectSuggestModel(AmRows.Node(db, name)).Name);
+                Assert.Null(tblNode.GetObjectSuggestModel(null));
+            }
+        }
+
         /// <summary>The detail's commands of a computer: Software licences opens the licences of that computer (its name above them).</summary>
         [Fact]
         public void ComputersSoftwareLicencesCommandOpensItsLicences()

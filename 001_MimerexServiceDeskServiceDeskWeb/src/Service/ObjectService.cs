@@ -44,7 +44,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service
         /// </summary>
         DateTime? GetLastMovedDateTime(int nodeId);
         /// <summary>
-        /// A null object id is allowed; health is added only on request.
+        /// A null object id gives null, as the id of a node that isn't there does; health is added only on request.
         /// </summary>
         SuggestNodeModel GetObjectSuggestModel(int? objectId, bool showHealth = false);
         /// <summary>

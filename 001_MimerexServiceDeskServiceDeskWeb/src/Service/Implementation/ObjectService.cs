@@ -106,7 +106,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.Implementation
         {
             if (objectId == null)
             {
-                throw new ArgumentOutOfRangeException("Parameter objectId must be greater than 0");
+                return null;
             }
 
             return objectRepository.GetObjectSuggestModel((int)objectId, showHealth);

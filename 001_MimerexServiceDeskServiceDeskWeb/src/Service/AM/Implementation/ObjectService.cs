@@ -127,8 +127,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Service.AM.Implementation
 
         public SuggestNodeModel GetObjectSuggestModel(int? objectId, bool showHealth = false)
         {
-            // A null objectId throws InvalidOperationException here.
-            return objectRepository.GetObjectSuggestModel(objectId.Value, showHealth);
+            // A null objectId gives null, as the id of a node that isn't there does.
+            return objectId == null ? null : objectRepository.GetObjectSuggestModel(objectId.Value, showHealth);
         }
 
         public string GetObjectTreeTooltip(int objectId, int personId, int localeId, bool isAdmin)
