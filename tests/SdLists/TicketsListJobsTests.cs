@@ -318,6 +318,25 @@ namespace Mimerex.Tests.SdLists
         }
 
         [Fact]
+        public void TicketsWithoutAServiceAreEditedWithNoCommonServiceAndANewRequester()
+        {
+            int a = TicketJobsTests.NewTicket("Scanner"), b = TicketJobsTests.NewTicket("Scanner lid");
+            using (var c = new SqlConnection(TestDb.ConnectionString))
+                c.Execute("UPDATE tHdTicket SET liHdTicketHdSectionId = 0, liHdTicketSolverPersonId = @AdminId WHERE iHdTicketId IN (@a, @b)", new { a, b, Sd.ServiceDesk.AdminId });   // their solver may edit them
+            Post<TicketsEditModel>("Edit", "Scanner lid", c => c.Edit(Selected(a, b)), m =>
+            {
+                Assert.Equal(-1, m.SectionId);
+                m.liHdTicketUserPersonIdEnabled = true;
+                m.liHdTicketUserPersonId = Sd.ServiceDesk.AdminId;
+                m.UnregisteredUser = false;     // the form has no such field
+                m.RequestedForEnabled = true;
+                m.RequestedForSuggestionHelper = Sd.ServiceDesk.SolverId;
+            }, (c, m) => c.Edit(m));
+
+            Assert.All(new[] { a, b }, id => Assert.Equal(Sd.ServiceDesk.AdminId, tHdTicket.Get(id).liHdTicketUserPersonId));
+        }
+
+        [Fact]
         public void RequesterAndCommunicationListsShowOnlyThatPersonsTickets()
         {
             string name = "Monitor" + Guid.NewGuid().ToString("N").Substring(0, 8);   // one word: the filter looks for the words

@@ -432,9 +432,8 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                 UnregisteredUser = !tPerson.IsAnyoneGuest(TicketList.Select(p => p.RequesterPerson.iPersonId));
             }
 
-            // Reads the first ticket's Section without a null check, while the loop treats a null
-            // Section on any ticket as "differs" (-1).
-            SectionId = TicketList[0].Section.iHdSectionId;
+            // The loop treats a null Section on any ticket, the first one too, as "differs" (-1).
+            SectionId = TicketList[0].Section?.iHdSectionId;
             foreach (tHdTicket ticket in TicketList)
             {
                 if (ticket.Section == null || ticket.Section.iHdSectionId != SectionId)
@@ -466,7 +465,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                     }
                     // Tickets in a section with a custom workflow are never edited here; the
                     // ValidationException is reported through the state message, not as a crash.
-                    if (editticket.Ticket.Section.sHdSectionHdTicketCustomWorkflowUrl != null)
+                    if (editticket.Ticket.Section?.sHdSectionHdTicketCustomWorkflowUrl != null)
                     {
                         throw new ValidationException("workflow");
                     }
@@ -596,7 +595,7 @@ namespace Mimerex.ServiceDesk.ServiceDeskWebApp.Models
                                 // The requested-for person is applied only where that person has
                                 // some SLA in this ticket's section; other tickets keep their
                                 // value silently.
-                                if (tPerson.HasAnySla(this.RequestedForSuggestionHelper.Value, editticket.Ticket.Section.iHdSectionId))
+                                if (tPerson.HasAnySla(this.RequestedForSuggestionHelper.Value, editticket.Ticket.liHdTicketHdSectionId))
                                 {
                                     editticket.RequestedForEnabled = true;
                                     editticket.RequestedForSuggestionHelper = this.RequestedForSuggestionHelper.Value;
